@@ -1,0 +1,11 @@
+namespace PostSharp.Compiler.Client
+{
+    public enum HostKind
+    {
+        Default,
+        Managed,
+        Native,
+        PipeServer,
+        Invalid
+    }
+}

@@ -1,0 +1,13 @@
+namespace PostSharp.Compiler.Client.Pipe
+{
+    public enum PipePacketKind : byte
+    {
+        Unknown,
+        Start,
+        Message,
+        End,
+        Ack,
+        Hello,
+        Shutdown,
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace PostSharp.HQ
+{
+    public static class VersionExtensions
+    {
+        public static Version WithoutRevision( this Version version )
+        {
+            if ( version == null )
+            {
+                return null;
+            }
+
+            return new Version( version.Major, version.Minor, version.Build );
+        }
+    }
+}

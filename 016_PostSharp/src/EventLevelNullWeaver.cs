@@ -1,0 +1,42 @@
+using PostSharp.Aspects;
+using PostSharp.Aspects.Configuration;
+using PostSharp.Extensibility;
+using PostSharp.Sdk.AspectInfrastructure;
+using PostSharp.Sdk.AspectWeaver;
+using PostSharp.Sdk.AspectWeaver.AspectWeavers;
+using PostSharp.Sdk.CodeModel;
+
+internal class EventLevelNullWeaver : EventLevelAspectWeaver
+{
+    private static readonly AspectConfigurationAttribute defaultConfiguration = new AspectConfigurationAttribute();
+
+    public EventLevelNullWeaver()
+      : base(EventLevelNullWeaver.defaultConfiguration)
+    {
+    }
+
+    protected override AspectWeaverInstance CreateAspectWeaverInstance(AspectInstanceInfo aspectInstanceInfo)
+    {
+        return new EventLevelNullWeaver.EventLevelNullWeaverInstance(this, aspectInstanceInfo);
+    }
+
+    protected override void Initialize()
+    {
+        base.Initialize();
+        this.RequiresRuntimeInstance = false;
+        this.RequiresRuntimeReflectionObject = false;
+    }
+
+    private class EventLevelNullWeaverInstance : EventLevelAspectWeaverInstance
+    {
+        public EventLevelNullWeaverInstance(EventLevelAspectWeaver aspectWeaver, AspectInstanceInfo aspectInstanceInfo)
+          : base(aspectWeaver, aspectInstanceInfo)
+        {
+        }
+
+        public override void ProvideAspectTransformations(AspectWeaverTransformationAdder adder)
+        {
+            adder.AddNullTransformation(this.TargetElement, this.AspectWeaver.GetAspectDisplayName(), this.Dependencies);
+        }
+    }
+}

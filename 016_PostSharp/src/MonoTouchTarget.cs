@@ -1,0 +1,14 @@
+using System;
+
+
+internal class MonoTouchTarget : FrameworkTargetBase
+{
+    public MonoTouchTarget()
+        : base( "MonoTouch",
+                FrameworkKind.None,
+                true,
+                new Version( 1, 0 ),
+                null )
+    {
+    }
+}

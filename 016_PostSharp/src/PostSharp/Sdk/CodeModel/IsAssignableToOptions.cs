@@ -1,0 +1,11 @@
+using System;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    [Flags]
+    internal enum IsAssignableToOptions
+    {
+        None = 0,
+        DisallowUnconditionalObjectAssignability = 1,
+    }
+}

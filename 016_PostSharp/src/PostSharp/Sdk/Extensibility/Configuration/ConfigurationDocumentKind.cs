@@ -1,0 +1,10 @@
+namespace PostSharp.Sdk.Extensibility.Configuration
+{
+    internal enum ConfigurationDocumentKind
+    {
+        Application,
+        PlugIn,
+        Project,
+        ExternalAssemblyBinding
+    }
+}

@@ -1,0 +1,11 @@
+namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
+{
+    public enum TaskInfoKind
+    {
+        Method,
+        CorrelatedContext,
+
+        WhenAny,
+        WhenAll
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using PostSharp.Patterns.Diagnostics.Formatters;
+
+namespace PostSharp.Patterns.Diagnostics.Transactions
+{
+    /// <summary>
+    /// See <see cref="TransactionPolicySelectorOptions"/>.
+    /// </summary>
+    [Flags]
+    public enum ExtendedTransactionExpressionOptions
+    {
+        None = 0,
+        /// <summary>
+        /// <see cref="TransactionPolicySelectorOptions.ThrowOnExtendedFormattableMemberFailure"/>. To be
+        /// used when evaluating extended properties for creating or closing transactions.
+        /// </summary>
+        Throwing = 1,
+
+        /// <summary>
+        /// <see cref="TransactionPolicySelectorOptions.AllowSamplingFunctions"/>.
+        /// </summary>
+        AllowSamplingFunctions = 2
+    }
+}

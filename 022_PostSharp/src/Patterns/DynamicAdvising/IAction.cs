@@ -1,0 +1,12 @@
+namespace PostSharp.Patterns.DynamicAdvising
+{
+    public interface IAction<TResult>
+    {
+        TResult Execute();
+    }
+
+
+
+
+
+}

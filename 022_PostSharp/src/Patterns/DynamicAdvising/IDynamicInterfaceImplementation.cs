@@ -1,0 +1,9 @@
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.DynamicAdvising
+{
+    public interface IDynamicInterfaceImplementation
+    {
+        object AdvisedObject { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Formatters
+{
+    public interface IOptionAwareFormatter : IFormatter
+    {
+        IOptionAwareFormatter WithOptions( FormattingOptions options );
+    }
+}

@@ -1,0 +1,10 @@
+namespace PostSharp.Patterns.Model
+{
+    
+    internal enum EnumeratorJoinPointKind
+    {
+        OnEnumeratorCreating,
+        OnMoveNext,
+        OnEnumeratorDisposing
+    }
+}

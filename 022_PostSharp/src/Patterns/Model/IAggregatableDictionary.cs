@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Model
+{
+    internal interface IAggregatableDictionary : IAttachable, IAggregatable
+    {
+        RelationshipKind ItemsRelationship { get; }
+    }
+}

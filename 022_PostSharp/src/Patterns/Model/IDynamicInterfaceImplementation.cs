@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Model
+{
+    public interface IDynamicInterfaceImplementation
+    {
+        object PrincipalObject { get; }
+    }
+}

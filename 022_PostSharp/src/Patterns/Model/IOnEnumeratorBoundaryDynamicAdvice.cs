@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Model
+{
+    internal interface IOnEnumeratorBoundaryDynamicAdvice : IDynamicAdvice, IDynamicInterfaceImplementation
+    {
+        void OnEnumeratorBoundary( EnumeratorJoinPointKind joinPointKind,ref object payload );
+    }
+}

@@ -1,0 +1,10 @@
+namespace PostSharp.Patterns.Model
+{
+    internal enum JoinPointKind
+    {
+        OnEntry,
+        OnSuccess,
+        OnException,
+        OnResume
+    }
+}

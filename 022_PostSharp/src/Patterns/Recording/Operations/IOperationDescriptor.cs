@@ -1,0 +1,8 @@
+namespace PostSharp.Patterns.Recording.Operations
+{
+    public interface IOperationDescriptor
+    {
+        OperationKind OperationKind { get; }
+
+    }
+}

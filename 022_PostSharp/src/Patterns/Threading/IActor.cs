@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Threading
+{
+    public interface IActor : IDispatcherObject, IThreadAware
+    {
+        IActorDispatcher Dispatcher { get; }
+    }
+}

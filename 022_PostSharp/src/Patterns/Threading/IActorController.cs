@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Threading
+{
+    public interface IActorController : IConcurrencyController, IDispatcherObject
+    {
+        IActorDispatcher Dispatcher { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Threading
+{
+    public interface IActorDispatcher : IDispatcher
+    {
+        void Initialize();
+    }
+}

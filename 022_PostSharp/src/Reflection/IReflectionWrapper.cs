@@ -1,0 +1,10 @@
+using System;
+
+namespace PostSharp.Reflection
+{
+    [Obsolete]
+    public interface IReflectionWrapper
+    {
+        object UnderlyingPostSharpObject { get; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace PostSharp.Reflection
+{
+    
+    public enum ParameterDirection : byte
+    {
+        InValue,
+        ByRefIn,
+        ByRefOut,
+        ByRefInOut,
+        ReturnValue,
+        ReturnRef
+    }
+}

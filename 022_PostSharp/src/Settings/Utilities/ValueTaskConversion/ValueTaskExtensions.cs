@@ -1,0 +1,14 @@
+#if !NETSTANDARD
+using System.Threading.Tasks;
+
+namespace PostSharp.Settings.Utilities.ValueTaskConversion
+{
+    public static class ValueTaskExtensions
+    {
+        public static ValueTask<T> ToValueTask<T>(this T value)
+        {
+            return new ValueTask<T>(value);
+        }
+    }
+}
+#endif

@@ -1,0 +1,8 @@
+using System;
+
+namespace System.Runtime.CompilerServices
+{
+    internal sealed class IsReadOnlyAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PostSharp.VisualStudio.Services
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class SafeAsyncInitializedObjectAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
+
+namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
+{
+    public class AspNetCoreFormattingOptions : TextFormattingOptions
+    {
+        private Func<AspNetCoreLoggingLoggingCategory, ILogger> GetLogger { get; set; } =
+            category => ((AspNetCoreLoggingLoggingBackend)category.Backend).LoggerFactory.CreateLogger(
+                ((LoggingCategory)category).Role);
+    }
+}

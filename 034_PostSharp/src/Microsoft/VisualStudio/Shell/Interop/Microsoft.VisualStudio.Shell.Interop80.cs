@@ -1,0 +1,3 @@
+namespace Microsoft.VisualStudio.Shell.Interop
+{
+}

@@ -1,0 +1,30 @@
+namespace PostSharp.Platform.Neutral
+{
+    internal sealed class CommonDirectoryProvider : ICommonDirectoryProvider
+{
+    public CommonDirectoryProvider(string binaryDirectory, string cacheDirectory, string spoolDirectory, string configDirectory, string userConfigDirectory, string tempDirectory, string logDirectory)
+    {
+        this.BinaryDirectory = binaryDirectory;
+        this.CacheDirectory = cacheDirectory;
+        this.SpoolDirectory = spoolDirectory;
+        this.ConfigDirectory = configDirectory;
+        this.UserConfigDirectory = userConfigDirectory;
+        this.TempDirectory = tempDirectory;
+        this.LogDirectory = logDirectory;
+    }
+
+    public string BinaryDirectory { get; }
+
+    public string CacheDirectory { get; }
+
+    public string SpoolDirectory { get; }
+
+    public string ConfigDirectory { get; }
+
+    public string UserConfigDirectory { get; }
+
+    public string TempDirectory { get; }
+
+    public string LogDirectory { get; }
+}
+}

@@ -1,0 +1,10 @@
+namespace PostSharp.VisualStudio.Model.Code
+{
+    internal class MethodDeclarationInfo : ParametrizedMemberDeclaration
+    {
+        public MethodDeclarationInfo(DeclarationKind kind, string fullName, string memberName, string interfaceName, string[] parameters, TypeDeclarationInfo declaringType)
+            : base(kind, fullName, memberName, interfaceName, parameters, declaringType)
+        {
+        }
+    }
+}

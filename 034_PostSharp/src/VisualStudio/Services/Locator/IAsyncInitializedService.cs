@@ -1,0 +1,9 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PostSharp.VisualStudio.Services.Locator;
+
+public interface IAsyncInitializedService
+{
+    Task WhenInitializedAsync(CancellationToken cancellationToken = default);
+}

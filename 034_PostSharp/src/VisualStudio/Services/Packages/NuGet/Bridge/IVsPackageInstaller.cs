@@ -1,0 +1,9 @@
+using PostSharp.VisualStudio.Services.TypeForwarding;
+
+namespace PostSharp.VisualStudio.Services.Packages.NuGet.Bridge;
+
+[TypeMapping("NuGet.VisualStudio.IVsPackageInstaller, NuGet.VisualStudio")]
+internal interface IVsPackageInstaller
+{
+    void InstallPackage(IPackageRepository repository, EnvDTE.Project project, string packageId, string version, bool ignoreDependencies, bool skipAssemblyReferences);
+}

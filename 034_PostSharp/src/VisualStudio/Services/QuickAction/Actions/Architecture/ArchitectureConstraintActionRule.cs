@@ -1,0 +1,9 @@
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
+{
+    [Immutable]
+    public abstract class ArchitectureConstraintActionRule : CustomAttributeQuickActionRule
+    {
+    }
+}

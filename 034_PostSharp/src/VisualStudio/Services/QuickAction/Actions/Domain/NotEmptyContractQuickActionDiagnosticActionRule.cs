@@ -1,0 +1,11 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Services.CodeFix.QuickActions;
+using PostSharp.VisualStudio.Services.Language;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    [Immutable]
+    public class NotEmptyContractQuickActionDiagnosticActionRule : StringContractQuickActionDiagnosticActionRule
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using PostSharp.Aspects;
+using PostSharp.CodeModel;
+using PostSharp.CodeModel.Helpers;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.Reflection;
+using PostSharp.Settings.Utilities.ValueTaskConversion;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    [Immutable]
+    internal class NotNullQuickAction : ContractQuickAction
+    {
+    }
+}

@@ -1,0 +1,23 @@
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Services.Assistant;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
+using PostSharp.VisualStudio.Services.ToolWindow.Common.ObjectModel;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    [Immutable]
+    internal sealed class NotifyPropertyChangedActionDiagnosticActionRule : CustomAttributeQuickActionRule
+    {
+        [Immutable]
+        private sealed class NotifyPropertyChangedAction : CustomAttributeQuickAction
+        {
+            public override void PopulateAssistantTasks(AssistantContent assistantContent)
+            {
+                base.PopulateAssistantTasks(assistantContent);
+
+                assistantContent.DocumentationArticles.Add(new DocumentationArticle("inotifypropertychanged", "Automatically implementing INotifyPropertyChanged"));
+            }
+        }
+    }
+}

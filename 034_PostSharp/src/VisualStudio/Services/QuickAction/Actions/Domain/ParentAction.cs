@@ -1,0 +1,10 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    [Immutable]
+    internal class ParentAction : MemberRelationshipAction
+    {
+    }
+}

@@ -1,0 +1,30 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.Settings.Utilities.ValueTaskConversion;
+using PostSharp.VisualStudio.Services.Assistant;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
+using PostSharp.VisualStudio.Services.ToolWindow.Common.ObjectModel;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    [Immutable]
+    internal sealed class RecordableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
+    {
+        [Immutable]
+        private sealed class RecordableAction : CustomAttributeQuickAction
+        {
+            public override void PopulateAssistantTasks(AssistantContent assistantContent)
+            {
+                base.PopulateAssistantTasks(assistantContent);
+
+                assistantContent.DocumentationArticles.Add(new DocumentationArticle("undoredo", "Implementing Undo/Redo"));
+            }
+
+            public override ValueTask<IQuickActionInstance> CreateInstanceAsync(QuickActionContext context, CancellationToken cancellationToken)
+            {
+                return new AggregatableClientActionInstance((CustomAttributeQuickAction)this, context).ToValueTask<IQuickActionInstance>();
+            }
+        }
+    }
+}

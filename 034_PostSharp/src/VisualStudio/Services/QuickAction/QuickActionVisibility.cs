@@ -1,0 +1,8 @@
+namespace PostSharp.VisualStudio.Services.QuickAction;
+
+public enum QuickActionVisibility
+{
+    Default,
+    Hidden,
+    Featured
+}

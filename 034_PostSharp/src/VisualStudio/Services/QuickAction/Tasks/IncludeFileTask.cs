@@ -1,0 +1,36 @@
+using System.IO;
+using EnvDTE;
+using PostSharp.Extensibility;
+using PostSharp.Patterns.Collections;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
+{
+    [Immutable]
+    internal class IncludeFileTask : OpenFileTask
+    {
+        [Reference]
+        private readonly Project project;
+        private readonly string fileName;
+
+        protected override FileCodeModel GetFileCodeModel()
+        {
+            return this.project.ProjectItems.AddFromFile(this.fileName).FileCodeModel;
+        }
+
+        public override string Caption
+        {
+            get
+            {
+                return string.Format("Include existing file {0} into project {1}.",
+                    Path.GetFileName(this.fileName), this.project.Name);
+            }
+        }
+
+        public override bool IsLongRunning
+        {
+            get { return false; }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PostSharp.VisualStudio.View.Dialogs.Model;
+
+public enum FieldRelationshipKind
+{
+    None,
+    Child,
+    Reference,
+    Parent,
+    ChildCollectionOfReferences,
+}

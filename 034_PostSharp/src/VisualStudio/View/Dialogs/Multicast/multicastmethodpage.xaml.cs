@@ -1,0 +1,40 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using PostSharp.Extensibility;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.Settings.Wizard;
+using PostSharp.VisualStudio.Services.QuickAction;
+using PostSharp.VisualStudio.ViewModel.Dialogs;
+using ProjectSystem.Utilities;
+
+namespace PostSharp.VisualStudio.View.Dialogs.Multicast
+{
+    /// <summary>
+    /// Page of the <see cref="WizardWindow"/> to select the aspect parameters.
+    /// </summary>
+    [HasInherited]
+    [NotifyPropertyChanged]
+    [ThreadAffine]
+    public partial class MulticastMethodPage : WizardPage
+    {
+        public MulticastMethodPage()
+        {
+            this.InitializeComponent();
+        }
+
+        [OnParentChanged]
+        private void WizardModeChanged(object sender, EventArgs e)
+        {
+            var model = (MulticastOptions) this.Parent;
+            model.PropertyChanged += (s, a) =>
+            {
+                this.NextButtonEnabled = model.IncludeAnyMethodVisibility && 
+                                        (model.IncludeNormalMethod
+                                        || model.IncludeInstanceConstructor
+                                        || model.IncludeStaticConstructor);
+            };
+        }
+    }
+}

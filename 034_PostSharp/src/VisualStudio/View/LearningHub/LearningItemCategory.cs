@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace PostSharp.VisualStudio.View.LearningHub;
+
+internal enum LearningItemCategory
+{
+    None,
+    [Description("Assert System Behavior")]
+    AreaOfInterest,
+
+}

@@ -1,0 +1,9 @@
+namespace PostSharp.VisualStudio.View.PropertyPages;
+
+enum ProjectPropertyStatus
+{
+    Default,
+    Set,
+    Indeterminate,
+    Unmodified
+}

@@ -1,0 +1,10 @@
+using PostSharp.Model;
+using PostSharp.Reflection;
+
+namespace PostSharp.Aspects.Advices
+{
+    internal interface IImportMemberAdviseInstance : IImportMemberAdviseProperties
+    {
+        System.Reflection.MemberInfo Member { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using PostSharp.Patterns.Collections;
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Services.Assistant;
+
+namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
+{
+    /// <summary>
+    /// Adds no members; it only fixes the item type for the generic base.
+    /// </summary>
+    [Immutable]
+    public class OtherAssistantItemViewModel : AssistantItemViewModel<OtherAssistantItem>
+    {
+    }
+}

@@ -1,0 +1,19 @@
+using System.IO;
+using Microsoft.Build.Framework;
+
+namespace PostSharp.MSBuild
+{
+    public class PostSharpMoveWithRetry : MoveOrCopyWithRetry
+    {
+        public PostSharpMoveWithRetry()
+            : base("move" )
+        {
+
+        }
+
+        internal override void Do( string source, string destination )
+        {
+            File.Move( source, destination );
+        }
+    }
+}

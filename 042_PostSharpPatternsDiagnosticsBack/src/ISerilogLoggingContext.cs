@@ -1,0 +1,8 @@
+using Serilog;
+
+namespace PostSharp.Patterns.Diagnostics.Backends.Serilog
+{
+    public interface ISerilogLoggingContext : ILoggingContext
+    {
+    }
+}

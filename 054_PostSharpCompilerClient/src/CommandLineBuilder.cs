@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace PostSharp.Compiler.Client
+{
+    internal sealed class CommandLineBuilder
+    {
+        private static readonly Regex allowedUnquoted = new Regex(@"^[a-z\\/:0-9\._+\-=]*$", RegexOptions.IgnoreCase);
+        private readonly List<string> arguments = new List<string>();
+
+        public void Append( string argument )
+        {
+            this.arguments.Add( argument );
+        }
+
+        public void Append( string format, params object[] arguments )
+        {
+            this.Append(string.Format(format, arguments));
+        }
+
+        public void Append( IEnumerable<string> arguments )
+        {
+            foreach ( string argument in arguments )
+            {
+                this.Append( argument );
+            }
+        }
+
+        public override string ToString()
+        {
+            return this.ToString( " ", true );
+        }
+        public string ToString( string separator = " ", bool useQuotes = true )
+        {
+            StringBuilder builder = new StringBuilder();
+
+            foreach ( var argument in this.arguments )
+            {
+                if ( builder.Length > 0 )
+                    builder.Append( separator );
+
+                bool quote = useQuotes && !allowedUnquoted.IsMatch( argument );
+
+                if ( quote )
+                    builder.Append( '"' );
+
+                builder.Append( argument );
+
+                if ( quote && argument.EndsWith( @"\" ) )
+                    builder.Append( ' ' );
+
+                if ( quote )
+                    builder.Append( '"' );
+            }
+
+            return builder.ToString();
+        }
+
+        public string[] ToArray()
+        {
+            return this.arguments.ToArray();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Diagnostics;
+using PostSharp.Patterns.Diagnostics.RecordBuilders;
+
+namespace PostSharp.Patterns.Diagnostics.Backends.Trace
+{
+    /// <summary>
+    /// Settings of the <see cref="TraceLoggingBackend"/>. 
+    /// </summary>
+    public class TraceLoggingBackendOptions : TextLoggingBackendOptions
+    {
+
+    }
+}

@@ -1,0 +1,11 @@
+namespace Newtonsoft.Json
+{
+    public enum TraceLevel
+    {
+        Off,
+        Error,
+        Warning,
+        Info,
+        Verbose
+    }
+}

@@ -1,0 +1,11 @@
+namespace Newtonsoft.Json.Utilities
+{
+    internal enum MemberTypes
+    {
+        Property,
+        Field,
+        Event,
+        Method,
+        Other
+    }
+}

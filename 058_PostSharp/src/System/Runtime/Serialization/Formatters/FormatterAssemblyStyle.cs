@@ -1,0 +1,8 @@
+namespace System.Runtime.Serialization.Formatters
+{
+    public enum FormatterAssemblyStyle
+    {
+        Simple,
+        Full
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using PostSharp.Aspects;
+
+namespace PostSharp.Patterns.Model.NotifyPropertyChanged.DependencyAnalysis
+{
+    internal class LocationRecordStore
+    {
+        private readonly Dictionary<Tuple<Type, string>, FieldLocationRecord> fieldRecordMap;
+        private readonly Dictionary<Tuple<Type, string>, PropertyLocationRecord> propertyRecordMap;
+
+        public LocationRecordStore()
+        {
+            this.fieldRecordMap = new Dictionary<Tuple<Type, string>, FieldLocationRecord>();
+            this.propertyRecordMap = new Dictionary<Tuple<Type, string>, PropertyLocationRecord>();
+        }
+
+        public FieldLocationRecord GetField( Type genericTypeInstance, string locationName )
+        {
+            FieldLocationRecord record;
+            this.fieldRecordMap.TryGetValue( Tuple.Create< Type, string >( genericTypeInstance, locationName ), out record );
+            return record;
+        }
+
+        public FieldLocationRecord AddField(
+            Type genericTypeInstance,
+            string locationName,
+            string locationFullName,
+            Type locationType,
+            Type declaringType,
+            ILocationBinding locationBinding )
+        {
+            FieldLocationRecord newRecord = new FieldLocationRecord( genericTypeInstance, locationName, locationFullName, locationType, declaringType, locationBinding );
+            this.fieldRecordMap.Add( Tuple.Create(genericTypeInstance, locationName), newRecord );
+
+            return newRecord;
+        }
+
+        public PropertyLocationRecord GetProperty( Type genericTypeInstance, string locationName )
+        {
+            PropertyLocationRecord record;
+            this.propertyRecordMap.TryGetValue( Tuple.Create< Type, string >( genericTypeInstance, locationName ), out record );
+            return record;
+        }
+
+        public PropertyLocationRecord AddProperty(
+            Type genericTypeInstance,
+            string locationName,
+            string locationFullName,
+            Type locationType,
+            Type declaringType,
+            ILocationBinding locationBinding )
+        {
+            PropertyLocationRecord newRecord = new PropertyLocationRecord( genericTypeInstance, locationName, locationFullName, locationType, declaringType, locationBinding );
+            this.propertyRecordMap.Add( Tuple.Create( genericTypeInstance, locationName ), newRecord );
+
+            return newRecord;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PostSharp.Patterns.Model
+{
+    [AttributeUsage( AttributeTargets.Property )]
+    public class RelayCollectionChangesAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+
+namespace PostSharp.Compiler.Client.Pipe
+{
+    [Serializable]
+    internal sealed class PipeHelloPacket : PipePacket
+    {
+        public PipeHelloPacket()
+            : base(PipePacketKind.Hello)
+        {
+        }
+
+        public PipeHelloPacket( string version, int processId ) : this()
+        {
+            this.Version = version;
+            this.ProcessId = processId;
+        }
+
+        public int ProcessId { get; set; }
+
+        public string Version { get; set; }
+
+        protected override void ReadContent(BinaryReader reader)
+        {
+            this.Version = reader.ReadString();
+        }
+
+        protected override void WriteContent(BinaryWriter writer)
+        {
+            writer.Write(this.Version);
+        }
+    }
+}

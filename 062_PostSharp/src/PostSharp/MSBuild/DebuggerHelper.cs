@@ -1,0 +1,15 @@
+using System.Diagnostics;
+using System.Threading;
+
+// ReSharper disable CheckNamespace
+
+namespace PostSharp.MSBuild
+{
+    public static class DebuggerHelper
+    {
+        public static void AttachDebugger( CancellationToken cancellationToken = default )
+        {
+            Debugger.Launch();
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using PostSharp.VisualStudio.Services;
+
+namespace PostSharp.VisualStudio
+{
+    public static class ServiceProviderHelper
+    {
+        public static void GetService<T>(this IServiceProvider site, out T service) where T : class
+        {
+            service = (T) site.GetServiceChecked(typeof (T));
+        }
+
+        public static object GetServiceChecked( this IServiceProvider site, Type serviceType )
+        {
+            object service = site.GetService(serviceType);
+            if ( service == null )
+                throw new ServiceNotFoundException(serviceType);
+
+            return service;
+        }
+
+        
+    }
+}

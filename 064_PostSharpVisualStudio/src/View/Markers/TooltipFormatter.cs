@@ -1,0 +1,6 @@
+namespace PostSharp.VisualStudio.View.Markers
+{
+    public sealed class TooltipFormatter
+    {
+    }
+}

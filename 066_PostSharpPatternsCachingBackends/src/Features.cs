@@ -1,0 +1,9 @@
+using PostSharp.Patterns.Caching.Implementation;
+
+namespace PostSharp.Patterns.Caching.Backends.Redis
+{
+    internal class Features : CachingBackendFeatures
+    {
+        public override bool Clear => false;
+    }
+}

@@ -1,0 +1,17 @@
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.Services.Configuration
+{
+    /// <summary>
+    /// Tool options for metrics in the solution explorer.
+    /// </summary>
+    internal class MetricsOptions : Options, IMetricsOptions
+    {
+        /// <inheritdoc />
+        public bool ShowAvoidedRatio { get; set; }
+
+        /// <inheritdoc />
+        public bool ShowSavedRatio { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.Services.Configuration
+{
+    /// <summary>
+    /// Synchronized makes accessors to these settings lock, so threads can read and write them.
+    /// </summary>
+    [Synchronized]
+    internal class AdvancedOptions : Options, IAdvancedOptions
+    {
+        public bool DiagnosticWindow { get; set; }
+        public int DelayAfterSymbolFileChanged { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+#region Using Directives
+
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using PostSharp.Patterns.Threading;
+
+#endregion
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
+{
+    [Export( typeof( IQuickActionRule ) )]
+    internal sealed partial class ProtectedConstraintActionDiagnostic : ArchitectureConstraintRule
+    {
+        [Freezable]
+        private partial class ProtectedConstraintAction : CustomAttributeQuickAction
+        {
+        }
+
+        /// <summary>
+        /// Offers one quick action per diagnostic, marking the element as usable only by derived
+        /// types. The action gets this rule so it can reach the diagnostic context.
+        /// </summary>
+        protected override void PopulateActions( IList<IQuickAction> quickActions )
+        {
+            quickActions.Add( new ProtectedConstraintAction( this ) );
+        }
+    }
+}

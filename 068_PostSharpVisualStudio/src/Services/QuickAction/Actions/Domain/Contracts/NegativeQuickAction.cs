@@ -1,0 +1,9 @@
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
+{
+    /// <summary>
+    /// Adds no members, so it behaves exactly as ContractQuickAction does.
+    /// </summary>
+    internal class NegativeQuickAction : ContractQuickAction
+    {
+    }
+}

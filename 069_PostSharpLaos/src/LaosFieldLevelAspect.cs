@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace PostSharp.Laos
+{
+    /// <summary>
+    /// Base class for all implementations of <see cref="ILaosWeavableAspect"/> that also implement <see cref="ILaosFieldLevelAspect"/>.
+    /// </summary>
+    [Serializable]
+    [DebuggerNonUserCode]
+    [Obsolete( "Replaced by PostSharp.Aspects.FieldLevelAspect.", true )]
+    public abstract class LaosFieldLevelAspect : LaosWeavableAspect, ILaosFieldLevelAspect, ILaosFieldLevelAspectBuildSemantics
+    {
+
+        /// <summary>
+        /// Validates a custom attribute based on its invocation semantics.
+        /// This method is implicitly invoked by the PostSharp Core framework.
+        /// This method is not a user level API, calling it explicitly can
+        /// cause inconsistent behavior in the PostSharp Core framework.
+        /// </summary>
+        /// <param name="field">The field on which the <see cref="LaosFieldLevelAspect"/> was declared.</param>
+        /// <returns>
+        /// <b>true</b> if the custom attribute is valid with respect to its invocation 
+        /// semantics, <b>false</b> if it is invalid.
+        /// </returns>
+        /// <remarks>
+        /// If validation fails, the PostSharp Core framework will report an error to the tool user.
+        /// </remarks>
+        /// <exception cref="ArgumentNullException"><paramref name="field"/> is a <b>null</b>reference.</exception>
+        public virtual bool CompileTimeValidate( FieldInfo field )
+        {
+            // Virtual, so a subclass may replace the throw. The sealed object overload below never
+            // forwards here, so an override is only reached when it is called with a FieldInfo
+            // directly.
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Validates a custom attribute based on its externalized property
+        /// <see cref="MulticastAttribute.AttributeTargetMemberAttributes"/>
+        /// and <see cref="MulticastAttribute.AttributeTargetElements"/>. This method
+        /// is implicitly invoked by the PostSharp Core framework. 
+        /// This method is not a user level API, calling it 
+        /// can cause inconsistent behavior in the PostSharp Core framework.
+        /// </summary>
+        /// <param name="target">Should be <see cref="FieldInfo"/></param>
+        /// <returns>Always <b>true</b>.</returns>
+        public sealed override bool CompileTimeValidate( object target )
+        {
+            // Sealed. Subclasses cannot replace it, so any validation call that passes an object
+            // always throws NotSupportedException, whatever the target is.
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Method invoked at build time and used to initialize the current <see cref="LaosMethodLevelAspect"/>
+        /// according to its semantics of usage. The method is invoked by the <see cref="AspectBroker"/><i>singleton</i>.
+        /// This method is not a user level API, calling it explicitly can lead to inconsistent 
+        /// behavior at run time.
+        /// </summary>
+        /// <param name="field"><see cref="FieldInfo"/> from which the current custom attribute is serialized.</param>
+        /// <exception cref="ArgumentNullException"><paramref name="field"/> is a <b>null</b>reference.</exception>
+        public virtual void CompileTimeInitialize( FieldInfo field )
+        {
+            // Throws before the field is checked, so a null field also gives NotSupportedException
+            // rather than ArgumentNullException. An override replaces this, but nothing here calls
+            // it.
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Method invoked at run time and used to wire, in the current object,
+        /// references to the external context. The method is invoked by the <see cref="AspectBroker"/><i>singleton</i>.
+        /// This method is not a user level API, calling it explicitly can lead to inconsistent 
+        /// behavior at run time.
+        /// </summary>
+        /// <param name="field"><see cref="FieldInfo"/> from which the current custom attribute is serialized.</param>
+        /// <exception cref="ArgumentNullException">The field is a <b>null</b>reference.</exception>
+        public virtual void RuntimeInitialize( FieldInfo field )
+        {
+            // Same rule as CompileTimeInitialize. The base throws for any field, including null,
+            // and no shown code routes a run-time call to an override.
+            throw new NotSupportedException();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.ObjectModel;
+
+namespace PostSharp.Convert
+{
+    internal class ProjectCollection : ObservableCollection<Project>
+    {
+    }
+}

@@ -1,0 +1,22 @@
+namespace PostSharp.Frigate.FileFormat.Structure
+{
+    public struct WaitAnyRecord : ILogFileRecord
+	{
+		public int Count;
+		private readonly int reserved;
+		RecordKind ILogFileRecord.RecordKind
+		{
+			get
+			{
+				return RecordKind.WaitAny;
+			}
+		}
+		int ILogFileRecord.RecordSize
+		{
+			get
+			{
+				return 0;
+			}
+		}
+	}
+}

@@ -1,0 +1,13 @@
+namespace PostSharp.Frigate.FileFormat.Structure
+{
+    internal unsafe struct WaitDependencyExtensionRecord : ILogFileRecord
+    {
+        public RecordReference WaitDependency;
+
+        RecordKind ILogFileRecord.RecordKind => RecordKind.WaitDependencyExtension;
+
+        int? ILogFileRecord.FixedRecordSize => sizeof(WaitDependencyExtensionRecord);
+
+        bool ILogFileRecord.IsExtensible => true;
+    }
+}

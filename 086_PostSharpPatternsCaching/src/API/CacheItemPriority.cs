@@ -1,0 +1,8 @@
+namespace PostSharp.Patterns.Caching.API
+{
+    public enum CacheItemPriority
+    {
+        Default,
+        NotRemovable
+    }
+}

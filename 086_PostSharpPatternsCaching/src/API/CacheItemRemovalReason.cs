@@ -1,0 +1,11 @@
+namespace PostSharp.Patterns.Caching.API
+{
+    public enum CacheItemRemovalReason
+    {
+        Removal,
+        Expiration,
+        Eviction,
+        Dependency,
+        Other
+    }
+}

@@ -1,0 +1,11 @@
+namespace PostSharp.Patterns.Caching.Helpers
+{
+    internal sealed class SpecialCacheValues
+    {
+        public static readonly SpecialCacheValues NullValue = new SpecialCacheValues();
+
+        private SpecialCacheValues()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace PostSharp.Patterns.Caching
+{
+    public enum ReturnValueKind
+    {
+        Object,
+        Task,
+        GenericTask,
+    }
+}

@@ -1,0 +1,7 @@
+namespace PostSharp.VisualStudio.Debugging.Server
+{
+    internal class DebuggerTraceSettings
+    {
+        public static bool IsEnabled;
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using PostSharp.Serialization;
+
+namespace PostSharp.VisualStudio.Package
+{
+    public class VisualStudioSerializationBinder : PortableSerializationBinder
+    {
+        public override Type BindToType( string typeName, string assemblyName )
+        {
+            var type = base.BindToType( typeName, assemblyName );
+            if (type == null)
+            {
+                var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault( a => a.FullName.Equals( assemblyName, StringComparison.Ordinal ) )
+                               ?? Assembly.Load( assemblyName );
+
+                if (assembly == null)
+                {
+                    throw new InvalidOperationException( string.Format( "Cannot find or load assembly {0}", assemblyName ) );
+                }
+
+                type = assembly.GetType( typeName );
+                if (type == null)
+                {
+                    throw new InvalidOperationException( string.Format( "Cannot find {0}, {1}", typeName, assemblyName ) );
+                }
+            }
+
+            return type;
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using EnvDTE;
+using PostSharp.Settings;
+
+namespace PostSharp.VisualStudio.Utils
+{
+    public static class DteExtensions
+    {
+        public static string GetActiveDocumentFullName( this _DTE dte )
+        {
+            try
+            {
+                if ( dte == null || dte.ActiveDocument == null ||
+                    dte.ActiveDocument.FullName == null )
+                {
+                    TraceUtility.TraceInformation( "Cannot retrieve active document FullName" );
+                    return null;
+                }
+                else
+                {
+                    return dte.ActiveDocument.FullName;
+                }
+            }
+            catch ( System.Exception ex )
+            {
+                TraceUtility.TraceWarning( "Cannot retrieve ActiveDocument.FullName: {0}", ex.ToString() );
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace PostSharp.Patterns.Diagnostics.Fluent
+{
+    public interface ILoggingActivityFactory
+    {
+        ILogger2 Logger { get; }
+
+        LogActivityOptions Options { get; }
+
+        bool IsSemantic { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Diagnostics
+{
+    public interface ILateValued
+    {
+        object Value { get; }
+    }
+}

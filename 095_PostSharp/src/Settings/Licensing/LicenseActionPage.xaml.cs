@@ -1,0 +1,41 @@
+using System.Windows;
+using PostSharp.Patterns.Diagnostics;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.Settings.Shell;
+using PostSharp.Settings.Wizard;
+
+namespace PostSharp.Settings.Licensing
+{
+    /// <summary>
+    /// Interaction logic for LicenseActionPage.xaml
+    /// </summary>
+    [Log( AttributeExclude = true )]
+    [NotifyPropertyChanged]
+    [ThreadAffine]
+    partial class LicenseActionPage : WizardPage
+    {
+        [Reference] private readonly LicenseProcess process;
+
+        private void StartEvaluationButton_OnClick( object sender, RoutedEventArgs routedEventArgs )
+        {
+            this.process.BranchToEvaluation( this.Controller );
+        }
+
+
+        private void NoLicenseButton_OnClick( object sender, RoutedEventArgs routedEventArgs )
+        {
+            this.process.BranchToRegisterAnonymousLicense( this.Controller );
+        }
+
+        private void RegisterLicenseButton_OnClick( object sender, RoutedEventArgs e )
+        {
+            this.process.BranchToRegisterLicense( this.Controller );
+        }
+
+        private void RegisterExpressButton_OnClick( object sender, RoutedEventArgs e )
+        {
+            this.process.BranchToRegisterExpress( this.Controller );
+        }
+    }
+}

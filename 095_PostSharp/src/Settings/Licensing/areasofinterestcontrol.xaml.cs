@@ -1,0 +1,38 @@
+using System.Windows;
+using System.Windows.Controls;
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.Settings.Licensing
+{
+    /// <summary>
+    /// User control that lets the user choose the areas of interest.
+    /// </summary>
+    // ReSharper disable once PartialTypeWithSinglePart
+    [ThreadAffine]
+    public partial class AreasOfInterestControl : UserControl
+    {
+        public AreasOfInterestControl()
+        {
+            InitializeComponent();
+        }
+
+        public bool Validate()
+        {
+            if (!IsAnyProblemChecked())
+            {
+                MessageBox.Show( Window.GetWindow( this ), "Please select at least 1 area of interest.", "Error", MessageBoxButton.OK,
+                    MessageBoxImage.Hand );
+                return false;
+            }
+
+            ((AreasOfInterestSet)DataContext).Save();
+            return true;
+        }
+
+        private bool IsAnyProblemChecked()
+        {
+            return ((AreasOfInterestSet)DataContext).AnySelected();
+        }
+
+    }
+}

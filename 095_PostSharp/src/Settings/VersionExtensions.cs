@@ -1,0 +1,19 @@
+using System;
+
+namespace PostSharp.Settings
+{
+    public static class VersionExtensions
+    {
+        public static Version WithoutRevision(this Version version)
+        {
+            if (version == null)
+            {
+                return null;
+            }
+            else
+            {
+                return new Version(version.Major, version.Minor, version.Build);
+            }
+        }
+    }
+}

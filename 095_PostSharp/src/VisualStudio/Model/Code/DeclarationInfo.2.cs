@@ -1,0 +1,3 @@
+namespace PostSharp.VisualStudio.Model.Code
+{
+}

@@ -1,0 +1,30 @@
+using EnvDTE;
+using PostSharp.VisualStudio.Services.Language;
+
+
+namespace PostSharp.VisualStudio.Model.Code
+{
+    public sealed class TextBufferRange
+    {
+        public TextBufferRange( int line, int startColumn, int endColumn )
+        {
+            this.Line = line;
+            this.StartColumn = startColumn;
+            this.EndColumn = endColumn;
+        }
+
+        public TextBufferRange( TextPoint point, int length ) :
+            this( point.Line, point.LineCharOffset, point.LineCharOffset + length )
+        {
+        }
+
+        public TextBufferRange( TextToken textToken ) :
+            this( textToken.Line, textToken.StartColumn, textToken.StartColumn + textToken.Text.Length )
+        {
+        }
+
+        public int Line { get; private set; }
+        public int StartColumn { get; private set; }
+        public int EndColumn { get; private set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
+{
+	[Export(typeof(IQuickActionRule))]
+	internal sealed class InternalImplementConstraintActionDiagnostic : ArchitectureConstraintRule
+	{
+		[Freezable]
+		private class InternalImplementConstraintAction : CustomAttributeQuickAction
+		{
+		}
+
+		protected override void PopulateActions(IList<IQuickAction> quickActions)
+		{
+			quickActions.Add((IQuickAction) new InternalImplementConstraintAction(this));
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    internal class CreditCardQuickAction : ContractQuickAction
+    {
+        public CreditCardQuickAction(ContractQuickActionDiagnostic diagnostic) : base(diagnostic)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
+{
+    internal class EmailAddressQuickAction : ContractQuickAction
+    {
+        public EmailAddressQuickAction(ContractQuickActionDiagnostic diagnostic) : base(diagnostic)
+        {
+        }
+    }
+}

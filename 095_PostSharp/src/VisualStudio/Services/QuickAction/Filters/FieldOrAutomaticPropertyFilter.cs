@@ -1,0 +1,20 @@
+using PostSharp.Extensibility;
+using PostSharp.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Services.CodeNavigation;
+using PostSharp.Patterns.Model;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Filters
+{
+    [Immutable]
+    public class FieldOrAutomaticPropertyFilter : CachableQuickActionFilter
+    {
+        public override QuickActionFilterKind Kind
+        {
+            get
+            {
+                return QuickActionFilterKind.FieldOrAutomaticProperty;
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using PostSharp.Constraints;
+using PostSharp.Extensibility;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using System.Collections.Generic;
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Filters
+{
+    public class LocationTypeFilter : StringFilterBase
+    {
+        public ISet<string> Types { get { return this.strings; } }
+        public override QuickActionFilterKind Kind
+        {
+            get { return QuickActionFilterKind.LocationType; }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace PostSharp.VisualStudio.View.AspectExplorer
+{
+    internal delegate CodeTreeNode CreateTreeNodeCallback();
+}

@@ -1,0 +1,8 @@
+namespace PostSharp.VisualStudio.View.LearningHub
+{
+    internal enum LearningItemCategory
+    {
+        None,
+        AreaOfInterest,
+    }
+}

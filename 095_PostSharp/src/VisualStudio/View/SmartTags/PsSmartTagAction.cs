@@ -1,0 +1,31 @@
+using System.Collections.ObjectModel;
+using System.Threading;
+using System.Windows.Media;
+using Microsoft.VisualStudio.Language.Intellisense;
+using PostSharp.Patterns.Contracts;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.View.QuickActions;
+
+namespace PostSharp.VisualStudio.View.SmartTags;
+
+[Immutable]
+internal sealed class PsSmartTagAction : ISmartTagAction
+{
+    [Reference] private readonly QuickActionInstanceViewModel action;
+
+    public PsSmartTagAction( [Required] QuickActionInstanceViewModel action )
+    {
+        this.action = action;
+    }
+
+    public ReadOnlyCollection<SmartTagActionSet> ActionSets => null;
+
+    public ImageSource Icon => this.action.Icon;
+
+    public string DisplayText => this.action.Title;
+
+    public bool IsEnabled => this.action.IsEnabled;
+
+    public void Invoke() { this.action.Invoke( CancellationToken.None ); }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.ComponentModel.Composition;
+using Microsoft.VisualStudio.ComponentModelHost;
+using Microsoft.VisualStudio.Language.Intellisense;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.Text.Tagging;
+using Microsoft.VisualStudio.Utilities;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.View.SmartTags
+{
+    [Export( typeof(IViewTaggerProvider) )]
+    [ContentType( "text" )]
+    [TagType( typeof(SmartTag) )]
+    [Order( Before = "default" )]
+    [Immutable]
+    internal class PsSmartTaggerProvider : IViewTaggerProvider
+    {
+        [Reference] readonly ISmartTagBroker smartTagBroker;
+        private readonly bool disabled;
+        [Reference] private readonly ICompositionService defaultCompositionService;
+
+        protected PsSmartTaggerProvider( IIdeService ideService, SVsServiceProvider serviceProvider, ISmartTagBroker smartTagBroker )
+        {
+            this.smartTagBroker = smartTagBroker;
+            this.disabled = ideService.IsPackageInstalled( new Guid( "fc8d0600-8f16-4a89-a49c-a4f6c38b216a" ) );
+            this.defaultCompositionService =
+                ((IComponentModel) serviceProvider.GetService( typeof(SComponentModel) )).DefaultCompositionService;
+        }
+
+        ITagger<T> IViewTaggerProvider.CreateTagger<T>( ITextView textView, ITextBuffer buffer )
+        {
+            return this.CreateSmartTagger( textView, buffer ) as ITagger<T>;
+        }
+
+        private ITagger<SmartTag> CreateSmartTagger( ITextView textView, ITextBuffer buffer )
+        {
+            if ( buffer == null || textView == null )
+                return null;
+
+            if ( buffer == textView.TextBuffer )
+                return new PsSmartTagger( buffer, textView, this.defaultCompositionService, this.smartTagBroker );
+            else
+                return null;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+
+namespace PostSharp.Platform
+{
+    internal interface IOperatingSystemVersionService : ISystemService
+    {
+        string Identifier { get; }
+        Version Version { get; }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using PostSharp.Aspects.Dependencies;
+using PostSharp.Sdk.AspectInfrastructure;
+using PostSharp.Sdk.AspectWeaver;
+using PostSharp.Sdk.AspectWeaver.Dependencies;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.User.Metrics.CompilerUsage;
+
+internal class AspectTypeDependencyParser : AspectDependencyAttributeParser
+{
+    /// <summary>
+    /// Gets the type of the parsed attribute.
+    /// </summary>
+    public override Type GetAttributeType()
+    {
+        return typeof (AspectTypeDependencyAttribute);
+    }
+
+
+    /// <summary>
+    /// Parses the action part of the dependency definition.
+    /// </summary>
+    protected override AspectDependencyCondition ParseCondition( AspectDependencyAttribute att, ModuleDeclaration declaringModule )
+    {
+        UsedFeatures.Set.AddIfAbsent( "AspectTypeDependency" );
+        return new AspectTypeDependencyCondition( declaringModule.FindType( ((AspectTypeDependencyAttribute) att).AspectType ) );
+    }
+}

@@ -1,0 +1,612 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Text;
+
+[ComImport]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+[Guid("9FD93CCF-3280-4391-B3A9-96E1CDE77C8D")]
+[SuppressUnmanagedCodeSecurity]
+internal unsafe interface INativeApi
+{
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int QueryValue([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int SetValue([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int ReadBuffer(byte* source, uint sourceSize, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int DeleteValue([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int OpenKey([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int QueryHandleValue(IntPtr handle, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int CreateKey([MarshalAs(UnmanagedType.LPWStr)] string container, [MarshalAs(UnmanagedType.LPWStr)] string name, out uint result);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int FreeBuffer(byte* buffer);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int GetSize([MarshalAs(UnmanagedType.LPWStr)] string name, byte* buffer, uint* size);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int ConvertBuffer(byte* source, uint sourceSize, byte* target, uint* targetSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int EncryptData([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize, out byte* result, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int GetLastError(uint code, out uint result);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int RemoveKey([MarshalAs(UnmanagedType.LPWStr)] string name);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int ReadResource([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out byte* result, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int ReadRange([MarshalAs(UnmanagedType.LPWStr)] string name, uint start, uint length, out byte* result, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int WriteData([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int TransformData([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int TransformValue([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize, uint flags);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int CalculateChecksum(byte* data, uint dataSize, out uint result);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int GetKeyCount([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out uint result);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int SetFlag([MarshalAs(UnmanagedType.LPWStr)] string name, bool force, bool* result);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int GetBlockSize(byte* data, uint dataSize, uint flags, out uint result);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int LoadFile([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* result, out uint resultSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    int LoadFilePair([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* first, out uint firstSize, out byte* second, out uint secondSize);
+    int DecodeBuffer(byte* data, uint dataSize, out byte* result, out uint resultSize);
+}
+
+internal struct ByteBlob
+{
+    internal byte[] Data;
+}
+
+internal struct SectionEntry
+{
+    internal uint Offset;
+    internal arj Header;
+}
+
+internal struct IdPair
+{
+    internal uint Major;
+    internal uint Minor;
+}
+
+internal struct ModuleRecord
+{
+    internal ushort Kind;
+    internal ushort Level;
+    internal uint Start;
+    internal uint Length;
+    internal string Text;
+}
+
+internal struct UlongPair
+{
+    internal ulong Low;
+    internal ulong High;
+}
+
+internal struct UlongValue
+{
+    internal ulong Value;
+}
+
+internal struct ByteValue
+{
+    internal byte Flag;
+}
+
+[ComImport]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+[Guid("BD39D1D2-BA2F-486a-89B0-B4B0CB466891")]
+[SuppressUnmanagedCodeSecurity]
+internal interface INativeMetadata
+{
+    int GetName([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int GetVersion([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int IsLoaded(IntPtr handle, out bool result);
+    int GetEnvironmentString(int id, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length, int flags);
+    int OpenModule([MarshalAs(UnmanagedType.LPWStr)] string name, out IntPtr handle);
+    int OpenModuleAnsi([MarshalAs(UnmanagedType.LPStr)] string name, out IntPtr handle);
+    int CreateInstance(ref Guid classId, ref Guid interfaceId, out IntPtr instance);
+    int IsEnabled(out bool result);
+    int SetOption(int option, [MarshalAs(UnmanagedType.LPWStr)] string value);
+    int GetOptionText(out int option, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int Reset();
+    int GetState(out bool started, out int flags);
+}
+
+internal struct NameRecord
+{
+    internal uint Position;
+    internal uint Size;
+    internal string Label;
+}
+
+internal struct DebugRecord
+{
+    internal uint Address;
+    internal uint Extent;
+    internal uint Flags;
+    internal uint Checksum;
+    internal ushort Ordinal;
+    internal string Title;
+}
+
+namespace PostSharp.Hosting
+{
+    public interface IPlatformExtension
+    {
+        void Initialize(Platform platform);
+    }
+    [Flags]
+    [Obfuscation(Exclude = true)]
+    internal enum StrongNameFlags
+    {
+        Default = 0,
+        SignAll = 1,
+        TestSign = 2
+    }
+}
+namespace PostSharp.Sdk
+{
+    namespace Binary
+    {
+        [Flags]
+        public enum LoadAssemblyOptions
+        {
+            None = 0,
+            LazyLoading = 1,
+            MetadataOnly = 2,
+        }
+        namespace Debug
+        {
+            [Obfuscation(Exclude = true)]
+            internal interface IDebugConstant
+            {
+                [Obfuscation(Exclude = true)]
+                string Name { get; }
+                [Obfuscation(Exclude = true)]
+                object Value { get; }
+                [Obfuscation(Exclude = true)]
+                uint TypeToken { get; }
+            }
+            [Obfuscation(Exclude = true)]
+            internal interface IDebugScope
+            {
+                [Obfuscation(Exclude = true)]
+                IDebugScope[] GetChildren();
+                [Obfuscation(Exclude = true)]
+                IDebugVariable[] GetVariables();
+                [Obfuscation(Exclude = true)]
+                IDebugConstant[] GetConstants();
+                [Obfuscation(Exclude = true)]
+                int StartOffset { get; }
+                [Obfuscation(Exclude = true)]
+                int EndOffset { get; }
+            }
+            [Obfuscation(Exclude = true)]
+            internal interface IDebugVariable
+            {
+                [Obfuscation(Exclude = true)]
+                string Name { get; }
+                [Obfuscation(Exclude = true)]
+                bool IsCompilerGenerated { get; }
+                [Obfuscation(Exclude = true)]
+                int Ordinal { get; }
+            }
+        }
+        [Flags]
+        [Obfuscation(Exclude = true)]
+        internal enum ILWriterCompatibility
+        {
+            Default = 0,
+            ForceWriteTypePacking = 1,
+            Ms = 1024,
+            Bugs = 8196,
+            EmitTypeList = 2,
+            EmitMethodSemanticsBySemanticOrder = 4,
+            IgnoreEscapeQuestionMark = 8,
+            LowerCaseFloat = 16,
+            AllDigitsFloat = 32,
+            MsRoundtrip = 10499,
+            [Obfuscation(Exclude = true)]
+            Mono = 9848,
+            MonoRoundtrip = 12024,
+            IgnoreCilQualifierInDataSection = 64,
+            ForceBreakBeforeBlobs = 128,
+            EmitForwardDeclarations = 256,
+            IgnoreMscorlibHeader = 512,
+            ForbidVerboseCustomAttribute = 1024,
+            DisableLocalVariablePruning = 2048,
+            DisableOptimizations = 4096,
+            PreserveOrdering = 8192,
+            DisableDebuggerExtensions = 16384
+        }
+    }
+        namespace ObfuscationAwareness
+        {
+        public struct DirectoryHeader
+        {
+            public DirectorySignature Signature;
+            public int MemberCount;
+        }
+        public enum DirectorySignature
+        {
+            RunTime = 1173310720,
+            BuildTime = 1173310721
+        }
+        public struct InfoEntry
+        {
+            public int DeclaringAssembly;
+            public int Namespace;
+            public int Type;
+            public uint Hint;
+        }
+        public struct NameEntry
+        {
+            public int Name;
+            public int Signature;
+        }
+    }
+        namespace WeavingSymbols.Collections
+    {
+        using System.Reflection;
+        using PostSharp.Sdk.CodeModel.Collections;
+        using PostSharp.Sdk.Collections;
+        using PostSharp.Sdk.CodeModel;
+
+
+        /// <summary>
+        /// A collection of <see cref="SymAnnotation"/> instances.
+        /// </summary>
+        public sealed partial class SymAnnotationCollection : ElementCollection<SymAnnotation>
+        {
+            internal SymAnnotationCollection(Element parent, string role)
+                : base(parent, role)
+            {
+            }
+
+            internal override ICollectionFactory<SymAnnotation> GetFactory()
+            {
+                return AnnotationFactory;
+            }
+
+            protected override bool IsLazyLoadingSupported
+            {
+                get { return false; }
+            }
+
+            protected override void DoLazyLoading()
+            {
+                throw new NotSupportedException();
+            }
+
+            static SymAnnotationCollection()
+            {
+                AnnotationFactory = ListFactory<SymAnnotation>.Default;
+            }
+        }
+
+        /// <summary>
+        /// A collection of <see cref="SymAspectInstance"/> instances.
+        /// </summary>
+        public sealed partial class SymAspectInstanceCollection : ElementCollection<SymAspectInstance>
+        {
+            internal SymAspectInstanceCollection(Element parent, string role)
+                : base(parent, role)
+            {
+            }
+
+            internal override ICollectionFactory<SymAspectInstance> GetFactory()
+            {
+                return AspectInstanceFactory;
+            }
+
+            protected override bool IsLazyLoadingSupported
+            {
+                get { return false; }
+            }
+
+            protected override void DoLazyLoading()
+            {
+                throw new NotSupportedException();
+            }
+
+            static SymAspectInstanceCollection()
+            {
+                AspectInstanceFactory = ListFactory<SymAspectInstance>.Default;
+            }
+        }
+
+        /// <summary>
+        /// A collection of <see cref="SymAspectUsage"/> instances.
+        /// </summary>
+        public partial class SymAspectUsageCollection : ElementCollection<SymAspectUsage>
+        {
+            internal SymAspectUsageCollection(Element parent, string role)
+                : base(parent, role)
+            {
+            }
+
+            internal override ICollectionFactory<SymAspectUsage> GetFactory()
+            {
+                return AspectUsageFactory;
+            }
+
+            protected override bool IsLazyLoadingSupported
+            {
+                get { return false; }
+            }
+
+            protected override void DoLazyLoading()
+            {
+                throw new NotSupportedException();
+            }
+
+            static SymAspectUsageCollection()
+            {
+                AspectUsageFactory = ListFactory<SymAspectUsage>.Default;
+            }
+        }
+
+        /// <summary>
+        /// A collection of <see cref="SymEvolution"/> instances.
+        /// </summary>
+        public sealed partial class SymEvolutionCollection : ElementCollection<SymEvolution>
+        {
+            internal SymEvolutionCollection(Element parent, string role)
+                : base(parent, role)
+            {
+            }
+
+            internal override ICollectionFactory<SymEvolution> GetFactory()
+            {
+                return EvolutionFactory;
+            }
+
+            public SymEvolution Add(MetadataDeclaration source, SymEvolutionKind kind)
+            {
+                SymEvolution symEvolution = new SymEvolution(source, kind);
+                this.Add(symEvolution);
+                return symEvolution;
+            }
+
+            public SymEvolution Add(MetadataDeclaration source, SymEvolutionKind kind, MetadataDeclaration target)
+            {
+                SymEvolution symEvolution = new SymEvolution(source, kind);
+                symEvolution.SetTarget(target);
+                this.Add(symEvolution);
+                return symEvolution;
+            }
+
+            protected override bool IsLazyLoadingSupported
+            {
+                get { return false; }
+            }
+
+            protected override void DoLazyLoading()
+            {
+                throw new NotSupportedException();
+            }
+
+            static SymEvolutionCollection()
+            {
+                EvolutionFactory = ListFactory<SymEvolution>.Default;
+            }
+        }
+
+        /// <summary>
+        /// Collection of <see cref="SymJoinPoint"/> instances.
+        /// </summary>
+        public sealed partial class SymJoinPointCollection : ElementCollection<SymJoinPoint>
+        {
+            internal SymJoinPointCollection(Element parent, string role)
+                : base(parent, role)
+            {
+            }
+
+            internal override ICollectionFactory<SymJoinPoint> GetFactory()
+            {
+                return JoinPointFactory;
+            }
+
+            protected override bool IsLazyLoadingSupported
+            {
+                get { return false; }
+            }
+
+            protected override void DoLazyLoading()
+            {
+                throw new NotSupportedException();
+            }
+
+            static SymJoinPointCollection()
+            {
+                JoinPointFactory = ListFactory<SymJoinPoint>.Default;
+            }
+        }
+    }
+    namespace CodeModel
+    {
+        using System.Diagnostics;
+        using System.Runtime.ConstrainedExecution;
+        using PostSharp.Sdk.CodeModel;
+        using PostSharp.Sdk.CodeModel.Collections;
+        using PostSharp.Sdk.Collections;
+        using PostSharp.Sdk.CodeModel.Helpers;
+        using System.Runtime.InteropServices;
+        using System.Text;
+        using System.Reflection;
+        using System.Runtime.Versioning;
+        using PostSharp.Sdk.Binary;
+        using PostSharp.Sdk.Extensibility;
+        using PostSharp.CompilerServices;
+        using PostSharp.Reflection;
+
+        public enum AssemblyLoadExceptionReason
+        {
+            None,
+            ProcessorArchitectureMismatch,
+            MixedAssembly,
+            CannotLoadModule,
+            ShouldNotLoadAssembly,
+            CultureMismatch,
+            PublicKeyMismatch,
+            VersionMismatch
+        }
+        /// <summary>
+        /// Flags influencing how assemblies are located.
+        /// </summary>
+        [Flags()]
+        public enum AssemblyLocatorOptions
+        {
+            /// <summary>
+            /// Don't perform any specific operation.
+            /// </summary>
+            None = 0,
+            /// <summary>
+            /// Probe the GAC.
+            /// </summary>
+            ProbeGlobalCache = 1,
+            /// <summary>
+            /// Probe the current application domain.
+            /// </summary>
+            ProbeAppDomain = 2,
+            /// <summary>
+            /// Checks assembly binding policies.
+            /// </summary>
+            EvaluateSystemPolicies = 4,
+            /// <summary>
+            /// Checks platform compatibility.
+            /// </summary>
+            CheckPlatformCompatibility = 8,
+            /// <summary>
+            /// Probes the current application domain directories.
+            /// </summary>
+            ProbeAppDomainDirectories = 16,
+            /// <summary>
+            /// Probe the GAC first.
+            /// </summary>
+            ProbeGlobalCacheFirst = 32,
+            /// <summary>
+            /// Options commonly used for CLR loading.
+            /// </summary>
+            ForClrLoading = ProbeGlobalCache | ProbeAppDomain | EvaluateSystemPolicies | CheckPlatformCompatibility | ProbeGlobalCacheFirst,
+            /// <summary>
+            /// Represents the default option, considered to be the value of all flags enabled.
+            /// </summary>
+            Default = -1
+        }
+        public interface IAssemblyBindingPolicy
+        {
+            bool Matches(IAssemblyName assemblyName);
+            IAssemblyName Apply(IAssemblyName oldAssemblyName);
+            string OldName { get; }
+        }
+        /// <summary>
+        /// Describes the general kind (data model) of a PE image.
+        /// </summary>
+        public enum PortableExecutableKind : ushort
+        {
+            /// <summary>
+            /// The file is a conventional PE.
+            /// </summary>
+            PE32 = 0x010B,
+            /// <summary>
+            /// The file is a PE+.
+            /// </summary>
+            PE32Plus = 0x020B
+        }
+        /// <summary>
+        /// Obsolete. Defines the options of the resolution of required referenced modules or assemblies.
+        /// </summary>
+        [Obsolete]
+        [Flags]
+        public enum ReflectionLoadOptions
+        {
+            /// <summary>
+            /// No option defined.
+            /// </summary>
+            None = 0,
+            /// <summary>
+            /// Default behavior.
+            /// </summary>
+            ForExecution = 1,
+            /// <summary>
+            /// Loads the assemblies in the reflection-only context.
+            /// </summary>
+            ForReflectionOnly = 2,
+            /// <summary>
+            /// Perform resolution for all supported contexts.
+            /// </summary>
+            All = -1
+        }
+
+        /// <summary>
+        /// Strategy used to read a module.
+        /// </summary>
+        public enum ReadModuleStrategy
+        {
+            FromMemoryImage,
+            FromDisk
+        }
+    }
+}
+namespace PostSharp.Sdk.CodeModel
+{
+    [Flags]
+    public enum TypeClassifications
+    {
+        None = 0,
+        Interface = 2,
+        Class = 4,
+        Struct = 8,
+        Enum = 16,
+        Module = 32,
+        Delegate = 64,
+        Pointer = ManagedPointer | NativePointer,
+        ManagedPointer = 128,
+        NativePointer = 256,
+        MethodPointer = 512,
+        Array = 1024,
+        Boxed = 2048,
+        GenericTypeInstance = 4096,
+        GenericParameter = 8192,
+        Intrinsic = 16384,
+        Signature = ManagedPointer | NativePointer | MethodPointer | Array | Boxed | GenericParameter | GenericTypeInstance | Intrinsic,
+        ReferenceType = Interface | Class | Delegate | Array | Boxed,
+        ValueType = Struct | Enum | ManagedPointer | NativePointer | MethodPointer,
+        Any = Interface | Class | Struct | Enum | Delegate | Pointer | MethodPointer | Array | Boxed | GenericParameter | GenericTypeInstance | Intrinsic,
+        NoAutoBoxing = 0x01000000,
+        Flags = 0x01000000
+    }
+}
+namespace PostSharp.Sdk.Extensibility
+{
+    using System.Reflection;
+    using PostSharp.Sdk.CodeModel;
+    using System;
+    public enum DebugOption
+    {
+        Auto = 0, Pdb, None
+    }
+}
+namespace PostSharp.Sdk.Extensibility.Tasks
+{
+    public enum CompileBackend
+    {
+        Default,
+        Ilasm,
+        BuiltIn
+    }
+}

@@ -1,0 +1,6 @@
+using PostSharp.Sdk.AspectInfrastructure;
+
+internal class LocalStorageHolder
+{
+    public ILocalStorage LocalStorage;
+}

@@ -1,0 +1,28 @@
+using System.Globalization;
+
+namespace PostSharp.Sdk.AspectInfrastructure.Dependencies;
+
+public sealed class AspectEffectDependencyCondition : AspectDependencyCondition
+{
+    private readonly string effect;
+    
+    public AspectEffectDependencyCondition(string effect)
+    {
+        this.effect = effect;
+    }
+
+    public override bool Match(IAspectDependencyObject left, IAspectDependencyObject right)
+    {
+        return right.HasEffect(this.effect);
+    }
+
+    public override string FormatCondition(IAspectDependencyObject right)
+    {
+        return string.Format(CultureInfo.InvariantCulture, "provides the effect '{0}'", this.effect);
+    }
+    
+    public override string ToString()
+    {
+        return "Effect=" + this.effect;
+    }
+}

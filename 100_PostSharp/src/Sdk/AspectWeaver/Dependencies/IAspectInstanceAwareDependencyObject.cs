@@ -1,0 +1,9 @@
+using PostSharp.Sdk.AspectInfrastructure;
+
+namespace PostSharp.Sdk.AspectWeaver.Dependencies
+{
+    internal interface IAspectInstanceAwareDependencyObject : IPriorityAwareDependencyObject, IAspectDependencyObject
+    {
+        AspectWeaverInstance AspectWeaverInstance { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using PostSharp.Sdk.AspectInfrastructure;
+
+namespace PostSharp.Sdk.AspectWeaver.Dependencies
+{
+    public interface IPriorityAwareDependencyObject : IAspectDependencyObject
+    {
+        int Priority { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using PostSharp.Constraints;
+
+namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
+{
+    [InternalImplement]
+    public interface IMethodBodyWrappingStrategy
+    {
+        void InjectAdvices();
+    }
+}

@@ -1,0 +1,4 @@
+namespace PostSharp.Sdk.Binary
+{
+    internal enum AddressDistance { Near, Far, Undeterminate }
+}

@@ -1,0 +1,7 @@
+namespace PostSharp.Sdk.Binary
+{
+    internal interface IWriteILDefinition
+    {
+        void WriteILDefinition( ILWriter writer );
+    }
+}

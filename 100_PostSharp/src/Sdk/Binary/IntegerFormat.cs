@@ -1,0 +1,4 @@
+namespace PostSharp.Sdk.Binary
+{
+    internal enum IntegerFormat { Decimal = 0, HexUpper, HexLower }
+}

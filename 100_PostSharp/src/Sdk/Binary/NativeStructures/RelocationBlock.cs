@@ -1,0 +1,8 @@
+namespace PostSharp.Sdk.Binary.NativeStructures
+{
+    internal struct RelocationBlock
+    {
+        public uint PageRva;
+        public uint BlockSize;
+    }
+}

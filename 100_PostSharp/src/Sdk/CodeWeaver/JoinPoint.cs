@@ -1,0 +1,6 @@
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility;
+
+namespace PostSharp.Sdk.CodeWeaver
+{
+}

@@ -1,0 +1,34 @@
+using System;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Collections;
+using PostSharp.Sdk.Collections;
+
+namespace PostSharp.Sdk.WeavingSymbols.Collections
+{
+    public sealed class SymAspectInstanceCollection : ElementCollection<SymAspectInstance>
+    {
+        /// <summary>
+        /// One shared list factory serves every instance. The collection is filled only by explicit
+        /// adds and never lazily.
+        /// </summary>
+        private static readonly ICollectionFactory<SymAspectInstance> factory
+            = ListFactory<SymAspectInstance>.Default;
+
+        internal SymAspectInstanceCollection(Element parent, string role) : base(parent, role) { }
+
+        internal override ICollectionFactory<SymAspectInstance> GetCollectionFactory()
+        {
+            return factory;
+        }
+
+        protected override bool IsLazyLoadingSupported => false;
+
+        /// <summary>
+        /// This is never reached, because IsLazyLoadingSupported returns false.
+        /// </summary>
+        protected override void DoLazyLoading()
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using PostSharp.Sdk.Buffers;
+
+internal sealed class Utf8StringHeapWriter : StringHeapBase
+{
+    private readonly Dictionary<string, uint> stringTable = new Dictionary<string, uint>(1024, StringComparer.Ordinal);
+
+    public Utf8StringHeapWriter()
+    {
+        ((BufferWriter) this.gcj()).WriteByte(0);
+    }
+
+    public uint GetOffset(string textString)
+    {
+        if (!this.stringTable.TryGetValue(textString, out var offset))
+        {
+            offset = AddString2(textString);
+            this.stringTable.Add(textString, offset);
+        }
+
+        return offset;
+    }
+
+    private unsafe uint AddString2(string textString)
+    {
+        fixed (char* text = textString)
+        {
+            var offset = (uint) ((BufferWriter) this.gcj()).Offset;
+            var byteSize = Encoding.UTF8.GetMaxByteCount(textString.Length) + 1;
+            var bytes = ((BufferWriter) this.gcj()).GetAddress(byteSize);
+            var actualByteLength = Encoding.UTF8.GetBytes(text, textString.Length, bytes, byteSize);
+            ((BufferWriter) this.gcj()).Move(actualByteLength);
+            ((BufferWriter) this.gcj()).WriteByte(0);
+            return offset;
+        }
+    }
+}

@@ -1,0 +1,65 @@
+using System.Runtime.InteropServices;
+
+namespace PostSharp.Platform.NetCoreApp
+{
+	internal class UnixInterop
+	{
+		[StructLayout(LayoutKind.Explicit)]
+		public struct timespec
+		{
+			[FieldOffset( 0 )]
+			public long tv_sec;   /* Seconds */
+			[FieldOffset( 8 )]
+			public long tv_nsec;  /* Nanoseconds [0 .. 999999999] */
+		}
+		
+		public const int EINTR = 4;
+		public const int EAGAIN = 11;
+		public const int EEXIST = 17;
+		public const int ETIMEDOUT = 110;
+		public const int EWOULDBLOCK = 11;
+
+		public const int O_RDONLY = 0;
+		public const int O_WRONLY = 1;
+		public const int O_RDWR = 2;
+		public const int O_CREAT = 0x40;
+		public const int O_EXCL = 0x80;
+		public const int O_TRUNC = 0x200;
+
+		public const int S_IRWXU = 0x1C0;
+		public const int S_IRUSR = 0x100;
+		public const int S_IWUSR = 0x80;
+		public const int S_IXUSR = 0x40;
+
+		public const int S_IRWXG = 0x38;
+		public const int S_IRGRP = 0x20;
+		public const int S_IWGRP = 0x10;
+		public const int S_IXGRP = 0x8;
+
+		public const int S_IRWXO = 0007;
+		public const int S_IROTH = 0004;
+		public const int S_IWOTH = 0002;
+		public const int S_IXOTH = 0001;
+
+		
+		public const int LOCK_SH = 1; // shared lock
+		public const int LOCK_EX = 2; // exclusive lock
+		public const int LOCK_NB = 4; // don't block when locking
+		public const int LOCK_UN = 8; // unlock
+		
+		private const string libc = "libc";
+
+		[DllImport( libc, SetLastError = true )]
+		public static extern int open( string pathname, int flags );
+
+		[DllImport( libc, SetLastError = true )]
+		public static extern int open( string pathname, int flags, int mode );
+		
+		[DllImport( libc, SetLastError = true )]
+		public static extern int close ( int fd );
+		
+		// Applies or removes an advisory lock on the file associated with the file descriptor fd.
+		[DllImport( libc, SetLastError = true )]
+		public static extern int flock (  int fd, int operation );
+	}
+}

@@ -1,0 +1,33 @@
+namespace PostSharp.Hosting.NetFramework
+{
+    using System.Reflection;
+    using System.Security;
+    using PostSharp.Platform.Neutral;
+    using PostSharp.Sdk.CodeModel;
+    using PostSharp.Sdk.CodeModel.Binding;
+
+    [Obfuscation(Exclude = true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal class NativeNetFrameworkAssemblyFileLoadingService : AssemblyFileLoadingService
+    {
+        private readonly PostSharpDomainManager domainManager;
+        
+
+        public NativeNetFrameworkAssemblyFileLoadingService( PostSharpDomainManager domainManager ) : base()
+        {
+            this.domainManager = domainManager;
+        }
+
+        protected override Assembly LoadAssemblyImpl( IAssemblyIdentity assemblyName )
+        {
+            if (assemblyName.Path != null)
+            {
+                this.domainManager.SetAssemblyLocation( assemblyName );
+            }
+
+            var reference = assemblyName.GetReferenceName();
+            AssemblyLoadHelper.WriteLine( "Invoking Assembly.Load({{{0}}})", reference );
+            return Assembly.Load( reference );
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Windows;
+using PostSharp.HQ.Wizard;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+using PostSharp.Sdk.Extensibility.Licensing;
+
+namespace PostSharp.HQ.Licensing
+{
+    [NotifyPropertyChanged]
+    [ThreadAffine]
+    internal partial class ExpressRegistrationPage2 : WizardPage
+    {
+        [Reference] private readonly RegisterLicenseProcess process;
+
+        public override void OnActivated()
+        {
+            this.DataContext = this.process;
+        }
+
+        public override void OnNext()
+        {
+            if (this.registrationForm.Validate())
+            {
+                this.process.License = new CoreLicense
+                {
+                    LicenseType = LicenseType.Express,
+                    LicenseGuid = Guid.NewGuid(),
+                    Licensee = $"{this.process.RegistrationForm.Name.FirstName} {this.process.RegistrationForm.Name.LastName}",
+                };
+
+
+                this.process.LicenseKey = this.process.License.Serialize();
+
+                base.OnNext();
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PostSharp.HQ.Wizard.Progress
+{
+    public interface IProgressTaskObserver
+    {
+        void SetStatusText(string status);
+    }
+}

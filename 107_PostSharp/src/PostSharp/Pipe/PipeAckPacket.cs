@@ -1,0 +1,19 @@
+using System.IO;
+
+namespace PostSharp.Pipe
+{
+    internal sealed class PipeAckPacket : PipePacket
+    {
+        public PipeAckPacket() : base( PipePacketKind.Ack )
+        {
+        }
+
+        protected override void ReadContent( BinaryReader reader )
+        {
+        }
+
+        protected override void WriteContent( BinaryWriter writer )
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace PostSharp.Patterns.Diagnostics.Contexts
+{
+    public enum LoggingContextKind
+    {
+        Thread,
+        AsyncMethod,
+        SyncMethod,
+        SyncCustomActivity,
+        AsyncCustomActivity,
+        Ephemeral,
+        Iterator
+    }
+}

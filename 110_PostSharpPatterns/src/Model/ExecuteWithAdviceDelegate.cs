@@ -1,0 +1,4 @@
+namespace PostSharp.Patterns.Model
+{
+    delegate TResult ExecuteWithAdviceDelegate<TArg,TResult>(ref TArg arg);
+}

@@ -1,0 +1,11 @@
+using System.Threading;
+
+namespace PostSharp.Patterns.Threading
+{
+    internal class DegradableLock : ReaderWriterLockSlim
+    {
+        public DegradableLock()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Threading
+{
+    interface IAccessTokenDisposeStrategy
+    {
+        void DisposeToken(ref ConcurrentAccessToken token);
+    }
+}

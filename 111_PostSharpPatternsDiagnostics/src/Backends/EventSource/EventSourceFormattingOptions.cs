@@ -1,0 +1,7 @@
+namespace PostSharp.Patterns.Diagnostics.Backends.EventSource
+{
+    public class EventSourceFormattingOptions : TextFormattingOptions
+    {
+        
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using Common.Logging;
+
+namespace PostSharp.Patterns.Diagnostics.Backends.CommonLogging
+{
+    public class CommonLoggingFormattingOptions : TextFormattingOptions
+    {
+        public Func<CommonLoggingLoggingCategory, ILog> CreateLogger { get; set; } = category => LogManager.GetLogger(category.Role);
+    }
+}

@@ -1,0 +1,9 @@
+namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
+{
+    internal enum AggregateTaskKind
+    {
+        CorrelatedContext,
+        WaitAny,
+        WaitAll
+    }
+}

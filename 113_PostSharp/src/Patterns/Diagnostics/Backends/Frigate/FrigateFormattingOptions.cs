@@ -1,0 +1,10 @@
+namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
+{
+    public class FrigateFormattingOptions : TextFormattingOptions
+    {
+        public FrigateFormattingOptions()
+        {
+            this.IncludeType = false;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Windows.Input;
+using PostSharp.Patterns.Threading;
+using PostSharp.Patterns.Xaml;
+using PostSharp.Settings.Abstractions;
+
+namespace PostSharp.Settings.Licensing
+{
+  [Immutable]
+    internal class ActionView
+    {
+        readonly Action<ActionView> _action;
+
+        public ActionView(Action<ActionView> action)
+        {
+            _action = action;
+        }
+
+        public ILicenseRegistrationManager LicenseManager { get; } = AbstractionServices.LicenseRegistrationManager;
+
+        public string Title { get; set; }
+
+        [Command] public ICommand ActionCommand { get; private set; }
+
+
+        public void Action()
+        {
+            this._action(this);
+        }
+
+
+    }
+}

@@ -1,0 +1,9 @@
+using System.Linq;
+
+namespace PostSharp.Settings.Utilities
+{
+    public static class StringHelper
+    {
+        public static bool IsAnyNullOrEmpty( params string[] strings ) => strings.Any( s => string.IsNullOrEmpty( s ) );
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using PostSharp.Sdk.User;
+using PostSharp.Settings.Abstractions;
+
+namespace PostSharp.Settings.PostSharpIL
+{
+  internal static class PostSharpEnumMappings
+  {
+    public static AbstractReportingAction ToAbstract( this ReportingAction reportingAction )
+    {
+      switch ( reportingAction )
+      {
+        case ReportingAction.SilentAccept:
+          return AbstractReportingAction.SilentAccept;
+        case ReportingAction.SilentIgnore:
+          return AbstractReportingAction.SilentIgnore;
+        case ReportingAction.Prompt:
+          return AbstractReportingAction.Prompt;
+      }
+
+      throw new ArgumentOutOfRangeException( nameof( reportingAction ), reportingAction, null );
+    }
+
+    public static ReportingAction FromAbstract( this AbstractReportingAction reportingAction )
+    {
+      switch ( reportingAction )
+      {
+        case AbstractReportingAction.SilentAccept:
+          return ReportingAction.SilentAccept;
+        case AbstractReportingAction.SilentIgnore:
+          return ReportingAction.SilentIgnore;
+        case AbstractReportingAction.Prompt:
+          return ReportingAction.Prompt;
+        case AbstractReportingAction.Default:
+          throw new NotSupportedException();
+        default:
+          throw new ArgumentOutOfRangeException( nameof( reportingAction ), reportingAction, null );
+      }
+    }
+
+    public static ExceptionReportingKind FromAbstract( this AbstractExceptionReportingKind exceptionReportingKind )
+    {
+      switch ( exceptionReportingKind )
+      {
+        case AbstractExceptionReportingKind.AskDeveloper:
+          return ExceptionReportingKind.AskDeveloper;
+        case AbstractExceptionReportingKind.ForcedSubmission:
+          return ExceptionReportingKind.ForcedSubmission;
+        default:
+          throw new ArgumentOutOfRangeException( nameof( exceptionReportingKind ), exceptionReportingKind, null );
+      }
+    }
+  }
+}

@@ -1,0 +1,9 @@
+namespace PostSharp.Settings.Licensing
+{
+    public enum LicenseProcessFlow
+    {        
+        EnterKey,
+        StartTrial,
+        StartEssentials
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.ObjectModel;
+
+namespace PostSharp.UI.Convert
+{
+    class ProjectCollection : ObservableCollection<Project>
+    {
+    }
+}
