@@ -107,7 +107,7 @@ namespace PostSharp.Extensibility
             if ( sink != null )
                 sink.Write( message );
             else
-                Console.Error.WriteLine( message.ToString() );
+                System.Console.Error.WriteLine( message.ToString() );
 
             if ( message.Severity == SeverityType.Fatal )
                 throw new MessageException( message );
