@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using PostSharp.Platform.NetStandard;
 
 namespace PostSharp.Platform.NetCoreApp
 {
@@ -9,7 +10,7 @@ namespace PostSharp.Platform.NetCoreApp
 		{
 			createdNew = false;
 
-			var semaphoreName = "/pssem-" + PostSharp.Sdk.Utilities.HashHelper.GetStringHash( name );
+			var semaphoreName = "/pssem-" + PostSharp.Platform.Utilities.HashHelper.GetStringHash( name );
 
 			var semPtr = LinuxInterop.sem_open( semaphoreName, UnixInterop.O_CREAT | UnixInterop.O_EXCL, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
 			

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using PostSharp.Platform.NetStandard;
 using System.Threading;
 
 namespace PostSharp.Platform.NetCoreApp
@@ -10,9 +11,9 @@ namespace PostSharp.Platform.NetCoreApp
 		{
 			createdNew = false;
 
-			var semaphoreName = "/pssem-" + PostSharp.Sdk.Utilities.HashHelper.GetStringHash( name );
+			var semaphoreName = "/pssem-" + PostSharp.Platform.Utilities.HashHelper.GetStringHash( name );
 
-			var semPtr = MacOsInterop.sem_open( semaphoreName, UnixInterop.O_CREAT | UnixInterop.O_EXCL, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
+			var semPtr = OsxInterop.sem_open( semaphoreName, UnixInterop.O_CREAT | UnixInterop.O_EXCL, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
 			
 			if ( semPtr == null )
 			{
@@ -20,7 +21,7 @@ namespace PostSharp.Platform.NetCoreApp
 				
 				if ( errorCode == UnixInterop.EEXIST )
 				{
-					semPtr = MacOsInterop.sem_open( semaphoreName, UnixInterop.O_CREAT, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
+					semPtr = OsxInterop.sem_open( semaphoreName, UnixInterop.O_CREAT, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
 
 					if ( semPtr == null )
 					{
@@ -69,7 +70,7 @@ namespace PostSharp.Platform.NetCoreApp
 			
 			public void Dispose()
 			{
-				if ( MacOsInterop.sem_close( this.ptr ) != 0 )
+				if ( OsxInterop.sem_close( this.ptr ) != 0 )
 				{
 					throw new Exception( string.Format( "Could not close the semaphore. Error code: {0}", Marshal.GetLastWin32Error() ) );
 				}
@@ -81,12 +82,12 @@ namespace PostSharp.Platform.NetCoreApp
 			{
 				int val;
 
-				if ( MacOsInterop.sem_getvalue( this.ptr, &val ) != 0 )
+				if ( OsxInterop.sem_getvalue( this.ptr, &val ) != 0 )
 				{
 					throw new Exception( string.Format( "Could not obtain semaphore value. Error code: {0}", Marshal.GetLastWin32Error() ) );
 				}
 
-				if ( MacOsInterop.sem_post( this.ptr ) != 0 )
+				if ( OsxInterop.sem_post( this.ptr ) != 0 )
 				{
 					throw new Exception( string.Format( "Could not release the semaphore. Error code: {0}", Marshal.GetLastWin32Error() ) );
 				}
@@ -96,7 +97,7 @@ namespace PostSharp.Platform.NetCoreApp
 
 			public bool WaitOne()
 			{
-				while ( MacOsInterop.sem_wait( this.ptr ) != 0 )
+				while ( OsxInterop.sem_wait( this.ptr ) != 0 )
 				{
 					if ( Marshal.GetLastWin32Error() != UnixInterop.EINTR )
 					{
@@ -112,7 +113,7 @@ namespace PostSharp.Platform.NetCoreApp
 				DateTime now = DateTime.Now;
 				DateTime end = now.AddMilliseconds( millisecondsTimeout );
 				
-				while ( MacOsInterop.sem_trywait( this.ptr ) != 0 )
+				while ( OsxInterop.sem_trywait( this.ptr ) != 0 )
 				{
 					var errorCode = Marshal.GetLastWin32Error();
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using PostSharp.Platform;
+using PostSharp.Platform.NetStandard;
 
 namespace PostSharp.Platform.NetCoreApp
 {

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace PostSharp.Platform.NetCoreApp
+namespace PostSharp.Platform.NetStandard
 {
 	internal class UnixInterop
 	{
@@ -61,5 +61,24 @@ namespace PostSharp.Platform.NetCoreApp
 		// Applies or removes an advisory lock on the file associated with the file descriptor fd.
 		[DllImport( libc, SetLastError = true )]
 		public static extern int flock (  int fd, int operation );
+
+		public const int RUSAGE_THREAD = 1;
+
+		public struct timeval
+		{
+			public long tv_sec;
+			public long tv_usec;
+		}
+
+		public struct rusage
+		{
+			public timeval ru_utime; /* user CPU time used */
+			public timeval ru_stime; /* system CPU time used */
+			public long ru_maxrss, ru_ixrss, ru_idrss, ru_isrss, ru_minflt, ru_majflt, ru_nswap;
+			public long ru_inblock, ru_oublock, ru_msgsnd, ru_msgrcv, ru_nsignals, ru_nvcsw, ru_nivcsw;
+		}
+
+		[DllImport( libc, SetLastError = true )]
+		public static extern unsafe int getrusage( int who, rusage* usage );
 	}
 }

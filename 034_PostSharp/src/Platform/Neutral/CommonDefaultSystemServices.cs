@@ -21,6 +21,7 @@ namespace PostSharp.Platform.Neutral
             SystemServiceLocator.SetService<IDateTimeProvider>(service);
             SystemServiceLocator.SetService<IWebClientService>(service);
             SystemServiceLocator.SetService<IFileSystemService>(service);
+            SystemServiceLocator.SetService<IOperatingSystemVersionService>(new WindowsSystemServices(), true);
         }
 
         DateTime IDateTimeProvider.GetCurrentDateTime()

@@ -1,8 +1,8 @@
 namespace PostSharp.Platform.Neutral
 {
-    internal sealed class CommonDirectoryProvider : ICommonDirectoryProvider
+    internal sealed class CommonDirectoryProvider : ICommonDirectoryProvider2
 {
-    public CommonDirectoryProvider(string binaryDirectory, string cacheDirectory, string spoolDirectory, string configDirectory, string userConfigDirectory, string tempDirectory, string logDirectory)
+    public CommonDirectoryProvider(string binaryDirectory, string cacheDirectory, string spoolDirectory, string configDirectory, string userConfigDirectory, string tempDirectory, string logDirectory, string dependencyDirectory)
     {
         this.BinaryDirectory = binaryDirectory;
         this.CacheDirectory = cacheDirectory;
@@ -11,6 +11,7 @@ namespace PostSharp.Platform.Neutral
         this.UserConfigDirectory = userConfigDirectory;
         this.TempDirectory = tempDirectory;
         this.LogDirectory = logDirectory;
+        this.DependencyDirectory = dependencyDirectory;
     }
 
     public string BinaryDirectory { get; }
@@ -26,5 +27,7 @@ namespace PostSharp.Platform.Neutral
     public string TempDirectory { get; }
 
     public string LogDirectory { get; }
+
+    public string DependencyDirectory { get; }
 }
 }

@@ -26,6 +26,16 @@ namespace PostSharp.Platform.NetFramework
                 return;
             }
 
+            // Off Windows (Mono on Linux or macOS) and on .NET Core, the providers are chosen by operating system.
+#if NETFRAMEWORK
+            if ( !System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform( System.Runtime.InteropServices.OSPlatform.Windows ) )
+#endif
+            {
+                NetCoreApp.NetCoreAppDefaultPlatformServices.Initialize();
+                return;
+            }
+#if NETFRAMEWORK
+
             // Registered as persistent, so any instance already active for a type stays in use.
             SystemServiceLocator.SetService<ISystemVersionProvider>( new NetStandardOnWindowsSystemVersionProvider(), true );
 
@@ -36,6 +46,7 @@ namespace PostSharp.Platform.NetFramework
             SystemServiceLocator.SetService<ISystemCancellationProvider>( new NetStandardOnWindowsSystemCancellationProvider(), true );
 
             SystemServiceLocator.SetService<IResourceMonitorService>( new NetStandardOnWindowsResourceMonitorService(), true );
+#endif
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using PostSharp.Sdk.Utilities;
 
 namespace PostSharp.Platform.Utilities
 {
@@ -70,7 +71,7 @@ namespace PostSharp.Platform.Utilities
         /// <summary>
         /// Returns the hashcode of a string, i.e. the hash in hexadecimal format.
         /// </summary>
-        public static string GetStringHash(string str)
+        public static string GetStringHash(this string str)
         {
             return FormatHex(GetHash(str));
         }

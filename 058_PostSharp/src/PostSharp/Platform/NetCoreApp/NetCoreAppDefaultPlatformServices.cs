@@ -38,9 +38,9 @@ namespace PostSharp.Platform.NetCoreApp
                 SystemServiceLocator.SetService<ISystemVersionProvider>(
                     new NetCoreAppOnUnixSystemVersionProvider(), true);
                 SystemServiceLocator.SetService<ISystemLockProvider>(
-                    new NetStandardMutexLockProvider(), true);
+                    new NetCoreAppOnUnixLockProvider(), true);
                 SystemServiceLocator.SetService<ISystemSemaphoreProvider>(
-                    new NetStandardDisabledSystemSemaphoreProvider(), true);
+                    new NetCoreAppOnMacOsSemaphoreProvider(), true);
                 SystemServiceLocator.SetService<ISystemCancellationProvider>(
                     new NetStandardDisabledSystemCancellationProvider(), true);
                 SystemServiceLocator.SetService<IResourceMonitorService>(
@@ -51,9 +51,9 @@ namespace PostSharp.Platform.NetCoreApp
                 SystemServiceLocator.SetService<ISystemVersionProvider>(
                     new NetCoreAppOnUnixSystemVersionProvider(), true);
                 SystemServiceLocator.SetService<ISystemLockProvider>(
-                    new NetStandardMutexLockProvider(), true);
+                    new NetCoreAppOnUnixLockProvider(), true);
                 SystemServiceLocator.SetService<ISystemSemaphoreProvider>(
-                    new NetStandardDisabledSystemSemaphoreProvider(), true);
+                    new NetCoreAppOnLinuxSemaphoreProvider(), true);
                 SystemServiceLocator.SetService<ISystemCancellationProvider>(
                     new NetStandardDisabledSystemCancellationProvider(), true);
                 SystemServiceLocator.SetService<IResourceMonitorService>(
