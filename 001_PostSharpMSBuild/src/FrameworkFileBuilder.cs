@@ -38,7 +38,7 @@ namespace PostSharp.MSBuild
             var fileName = Path.Combine(frameworkInfoFolder, this.prefix + "-" + cachedDocumentHash + ".xml");
             if (!File.Exists(fileName))
             {
-                using (LoggingSystemLock.Acquire(this.buildClient.Logger, this.buildClient.CacheDirectory,
+                using (SystemLock.Acquire(this.buildClient.Logger, this.buildClient.CacheDirectory,
                            TimeSpan.FromMilliseconds(this.buildClient.MutexTimeout), cancellationToken,
                            cachedDocumentHash))
                 {

@@ -35,8 +35,8 @@ namespace PostSharp.MSBuild
         /// </summary>
         internal const int IntermittentRuntimeFailureErrorCode = 15;
 
-        internal static readonly NuGetFramework CompilerNetFrameworkTargetFramework = new NuGetFramework(FrameworkConstants.FrameworkIdentifiers.NetFramework, new Version(4, 7, 2));
-        internal static readonly NuGetFramework CompilerNetCoreTargetFramework = new NuGetFramework(FrameworkConstants.FrameworkIdentifiers.NetFramework, new Version(6, 0, 0));
+        internal static readonly NuGetFramework CompilerNetFrameworkTargetFramework = new NuGetFramework(FrameworkConstants.FrameworkIdentifiers.Net, new Version(4, 7, 2));
+        internal static readonly NuGetFramework CompilerNetCoreTargetFramework = new NuGetFramework(FrameworkConstants.FrameworkIdentifiers.NetCoreApp, new Version(6, 0, 0));
 
         private readonly ILogger logger;
         private readonly BuildToolsHelper buildToolsHelper;
@@ -618,7 +618,7 @@ namespace PostSharp.MSBuild
 
                         Logger.LogDiagnosticMessage("Detected .NET Core runtimes:\n    " + string.Join("\n    ", otherFrameworks.Select(x => $"{{{x.Name}; {x.Version}; {x.Directory}  }}")));
 
-                        var nativeFramework = netCoreResolver.ResolveNativeFramework(buildFramework);
+                        var nativeFramework = netCoreResolver.ResolveNativeFramework(buildFramework, netCoreSdkVersion);
                         logger.LogVerbose("Detected native framework: " + nativeFramework.GetShortFolderName());
 
                         // Override native framework if necessary

@@ -7,7 +7,7 @@ using System.Xml.Linq;
 using Microsoft.Build.Utilities;
 using Microsoft.Win32;
 
-namespace PostSharp.Compiler.Client
+namespace PostSharp.MSBuild
 {
     /// <summary>
     /// Builds the InstalledFrameworks document. It lists each supported target framework that has
@@ -15,7 +15,7 @@ namespace PostSharp.Compiler.Client
     /// </summary>
     internal class InstalledFrameworksFileBuilder : FrameworkFileBuilder<InstalledFrameworksFileBuilder>
     {
-        public InstalledFrameworksFileBuilder( BuildClient buildClient ) : base( buildClient, "InstalledFrameworks" )
+        public InstalledFrameworksFileBuilder( IBuildClient buildClient ) : base( buildClient, "InstalledFrameworks" )
         {
         }
 

@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using NuGet.Frameworks;
 using NuGet.ProjectModel;
 using NuGet.Versioning;
-using PostSharp.Backstage.Journaling;
 using PostSharp.Compiler.Client;
 
 namespace PostSharp.MSBuild.NetCore
@@ -49,6 +48,11 @@ namespace PostSharp.MSBuild.NetCore
         private HashSet<string>            nativeAssemblies;
 
         public bool Initialized { get; private set; }
+
+        public NativeImageManager(IBuildClient buildClient, NuGetVersion sdkVersion, NuGetFramework runtimeFramework, string runtimeIdentifier, string compilerDepsJsonFilePath, string compilerAssetsJsonFilePath, string projectDepsJsonFilePath)
+            : this(buildClient, sdkVersion, runtimeFramework, new NuGetVersion(runtimeFramework.Version), runtimeIdentifier, compilerDepsJsonFilePath, compilerAssetsJsonFilePath, projectDepsJsonFilePath)
+        {
+        }
 
         public NativeImageManager(IBuildClient buildClient, NuGetVersion sdkVersion, NuGetFramework runtimeFramework, NuGetVersion runtimeVersion, string runtimeIdentifier, string compilerDepsJsonFilePath, string compilerAssetsJsonFilePath, string projectDepsJsonFilePath)
         {

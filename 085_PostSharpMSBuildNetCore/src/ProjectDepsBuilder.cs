@@ -2,8 +2,6 @@ using NuGet.Frameworks;
 using NuGet.Versioning;
 using PostSharp.Compiler.Client;
 using PostSharp.Platform;
-using PostSharp.Platform.Model;
-using PostSharp.Platform.Utilities.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -176,7 +174,7 @@ namespace PostSharp.MSBuild.NetCore
 
                 if (shouldGenerateRuntimeConfig)
                 {
-                    using var @lock = LoggingSystemLock.Acquire(this.buildClient.Logger, cachedRuntimeConfigFilePath,
+                    using var @lock = SystemLock.Acquire(this.buildClient.Logger, cachedRuntimeConfigFilePath,
                         TimeSpan.FromMilliseconds(this.buildClient.MutexTimeout), cancellationToken);
 
                     // check again, we could have been blocked while another build was writing the files
@@ -200,7 +198,7 @@ namespace PostSharp.MSBuild.NetCore
 
                 if (shouldGenerateDeps)
                 {
-                    using var @lock = LoggingSystemLock.Acquire(this.buildClient.Logger, cachedDepsFilePath,
+                    using var @lock = SystemLock.Acquire(this.buildClient.Logger, cachedDepsFilePath,
                         TimeSpan.FromMilliseconds(this.buildClient.MutexTimeout), cancellationToken);
 
                     // check again, we could have been blocked while another build was writing the files

@@ -138,7 +138,7 @@ namespace PostSharp.MSBuild.NetCore
 
             // The lock is keyed on the dependency directory, the package folder that restore
             // writes to. MutexTimeout is taken in milliseconds.
-            using (LoggingSystemLock.Acquire(buildClient.Logger, buildClient.DependencyDirectory, TimeSpan.FromMilliseconds(buildClient.MutexTimeout), cancellationToken))
+            using (SystemLock.Acquire(buildClient.Logger, buildClient.DependencyDirectory, TimeSpan.FromMilliseconds(buildClient.MutexTimeout), cancellationToken))
             {
                 if (CheckUpToDate())
                 {

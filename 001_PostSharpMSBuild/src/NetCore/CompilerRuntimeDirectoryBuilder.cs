@@ -146,14 +146,14 @@ namespace PostSharp.MSBuild.NetCore
 
                         if ( resourceManagerService.IsGetProcessesUsingFilesSupported )
                         {
-                            foreach ( var process in resourceManagerService.GetProcessesUsingFiles( destinationPath ) )
+                            foreach ( var process in resourceManagerService.GetProcessesUsingFiles( new[] { destinationPath } ) )
                             {
                                 buildClient.Logger.LogDiagnosticMessage( string.Format(
                                     "    Destination \"{0}\" is being used by (PID: {1}) \"{2}\" Command line: \"{3}\"", destinationPath,
                                     process.Id, process.ProcessName, GetProcessCommandLine( process ) ) );
                             }
 
-                            foreach ( var process in resourceManagerService.GetProcessesUsingFiles( sourcePath ) )
+                            foreach ( var process in resourceManagerService.GetProcessesUsingFiles( new[] { sourcePath } ) )
                             {
                                 buildClient.Logger.LogDiagnosticMessage( string.Format(
                                     "    Source \"{0}\" is being used by (PID: {1}) \"{2}\" Command line: \"{3}\"", sourcePath,

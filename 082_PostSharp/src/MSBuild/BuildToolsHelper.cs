@@ -9,12 +9,12 @@ namespace PostSharp.MSBuild
 {
     internal sealed class BuildToolsHelper
     {
-        private readonly IBuildClient buildClient;
+        private readonly IBuildSettingsProvider buildClient;
         private string binDirectory;
 
         private static readonly Regex VersionRegex = new Regex(@"[\\/]PostSharp[\\/][0-9]+\.[0-9]+\.[0-9]+(-(preview|rc))?[\\/]?$");
 
-        public BuildToolsHelper(IBuildClient buildClient)
+        public BuildToolsHelper(IBuildSettingsProvider buildClient)
         {
             this.buildClient = buildClient;
 

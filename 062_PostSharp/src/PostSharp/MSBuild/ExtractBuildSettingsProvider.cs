@@ -4,10 +4,6 @@ namespace PostSharp.MSBuild;
 
 using PostSharp.Compiler;
 using PostSharp.Compiler.Client;
-using PostSharp.Compiler.Project.CommandLine;
-using PostSharp.Configuration;
-using PostSharp.PostSharpToolsLocator;
-using PostSharp.Settings;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 

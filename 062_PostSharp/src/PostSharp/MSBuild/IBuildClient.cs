@@ -66,6 +66,12 @@ interface IBuildClient : IBuildSettingsProvider
     string LogDirectory { get; }
 
     bool DependencyRestoreDisabled { get; }
+
+    string? NetCoreRoot { get; }
+
+    bool UnsupportedSdkWarningDisabled { get; }
+
+    bool UseLinksIfPossible { get; }
 }
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using PostSharp.Extensibility;
 
 namespace PostSharp.Compiler.Client
 {

@@ -11,7 +11,7 @@ namespace PostSharp.Compiler.Client.Pipe
     /// Implements a duplex pipe.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    public class PipeStream : Stream
+    public partial class PipeStream : Stream
     {
         public enum ServerMode
         {

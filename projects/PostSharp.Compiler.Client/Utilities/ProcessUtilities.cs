@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+
+namespace PostSharp.Compiler.Client
+{
+    /// <summary>
+    /// Tells whether the current process runs without a user who could answer (a build server, a service).
+    /// </summary>
+    internal static class ProcessUtilities
+    {
+        private static readonly string[] buildServerVariables =
+        {
+            "TF_BUILD", "CI", "JENKINS_URL", "TEAMCITY_VERSION", "BUILD_NUMBER", "GITHUB_ACTIONS", "GITLAB_CI", "APPVEYOR", "TRAVIS"
+        };
+
+        private static bool? isCurrentProcessUnattended;
+
+        /// <summary>
+        /// Gets or sets whether the current process is unattended; detected on first read unless set.
+        /// </summary>
+        public static bool IsCurrentProcessUnattended
+        {
+            get => isCurrentProcessUnattended ?? (bool) ( isCurrentProcessUnattended = DetectUnattendedProcess( out _ ) );
+            set => isCurrentProcessUnattended = value;
+        }
+
+        /// <summary>
+        /// Detects whether the current process is unattended, and says in <paramref name="log"/> why.
+        /// </summary>
+        public static bool DetectUnattendedProcess( out string log )
+        {
+            var reasons = new List<string>();
+
+            if ( !Environment.UserInteractive )
+            {
+                reasons.Add( "the process is not in an interactive session" );
+            }
+
+            foreach ( var variable in buildServerVariables )
+            {
+                if ( !string.IsNullOrEmpty( Environment.GetEnvironmentVariable( variable ) ) )
+                {
+                    reasons.Add( "the environment variable " + variable + " is set" );
+                }
+            }
+
+            log = reasons.Count == 0
+                ? "The process is attended."
+                : "The process is unattended because " + string.Join( ", ", reasons ) + ".";
+
+            return reasons.Count > 0;
+        }
+    }
+}
