@@ -14,7 +14,7 @@ namespace PostSharp.MSBuild
     /// MSBuild task that forwards its parameters to a BuildClient and runs it; most properties read
     /// and write the client's state directly, so a value set here is only kept in the client.
     /// </summary>
-    public sealed class PostSharp30 : BaseTask, ICancelableTask
+    public sealed partial class PostSharp30 : BaseTask, ICancelableTask
     {
         readonly BuildClient buildClient;
         ITaskItem[] hostConfigurationFiles;
@@ -87,18 +87,6 @@ namespace PostSharp.MSBuild
             set { this.buildClient.InputReferenceDirectory = value; }
         }
 
-        public string BootstrapperPath
-        {
-            get { return this.buildClient.BootstrapperFile; }
-            set { this.buildClient.BootstrapperFile = value; }
-        }
-
-        public string BootstrapperArguments
-        {
-            get { return this.buildClient.BootstrapperArguments; }
-            set { this.buildClient.BootstrapperArguments = value; }
-        }
-
         /// <summary>
         /// The items are kept so the getter returns them as given, while the client only receives
         /// their ItemSpec strings; null clears the client's list.
@@ -148,37 +136,11 @@ namespace PostSharp.MSBuild
             set { this.buildClient.AttachDebugger = value; }
         }
 
-        public bool ClientAttachDebugger
-        {
-            get { return this.buildClient.ClientAttachDebugger; }
-            set { this.buildClient.ClientAttachDebugger = value; }
-        }
-
-        public bool TraceLicensing
-        {
-            get { return this.buildClient.TraceLicensing; }
-            set { this.buildClient.TraceLicensing = value; }
-        }
-
-        [Obsolete]
-        public bool DisableReflection
-        {
-            get { return this.buildClient.DisableReflection; }
-            set { this.buildClient.DisableReflection = value; }
-        }
-
-        [Obsolete]
-        public bool DisableSystemBindingPolicies
-        {
-            get { return this.buildClient.DisableSystemBindingPolicies; }
-            set { this.buildClient.DisableSystemBindingPolicies = value; }
-        }
-
         public string Host
         {
-            get { return RenderHost(this.buildClient.Host); }
-            // An empty or missing host reads back as null, because HostKind.None renders as null.
-            set { this.buildClient.Host = HostKindParser.Parse(value); }
+            get { return RenderHost(this.buildClient.UsePipeServer ? HostKind.PipeServer : HostKind.Default); }
+            // An empty or missing host reads back as null, because HostKind.Default renders as null.
+            set { this.buildClient.UsePipeServer = HostKindParser.Parse(value) == HostKind.PipeServer; }
         }
 
         public int PipeTimeout
@@ -240,11 +202,10 @@ namespace PostSharp.MSBuild
             }
         }
 
-        [Required]
         public string TargetPlatform
         {
-            get { return this.buildClient.TargetPlatform; }
-            set { this.buildClient.TargetPlatform = value; }
+            get { return this.buildClient.ProcessorArchitecture; }
+            set { this.buildClient.ProcessorArchitecture = value; }
         }
 
         public string CompatibilityLevel
@@ -284,14 +245,8 @@ namespace PostSharp.MSBuild
 
         public string ToolDirectory
         {
-            get { return this.buildClient.ToolDirectory; }
-            set { this.buildClient.ToolDirectory = value; }
-        }
-
-        public string ProgramDataDirectory
-        {
-            get { return this.buildClient.ProgramDataDirectory; }
-            set { this.buildClient.ProgramDataDirectory = value; }
+            get { return this.buildClient.ToolsDirectory; }
+            set { this.buildClient.ToolsDirectory = value; }
         }
 
         public bool RequiresVsix
@@ -439,7 +394,7 @@ namespace PostSharp.MSBuild
 
         private static string RenderHost(HostKind host)
         {
-            if (host == HostKind.None)
+            if (host == HostKind.Default)
             {
                 return null;
             }
