@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace PostSharp.MSBuild.Tests
+{
+    /// <summary>
+    /// Writes a small project into a fresh directory and builds it with `dotnet msbuild`.
+    /// </summary>
+    internal sealed class MSBuildRunner
+    {
+        public static readonly string TargetsFile = Path.GetFullPath( Path.Combine(
+            AppContext.BaseDirectory, "..", "..", "..", "..", "..", "projects", "PostSharp.MSBuild", "bin",
+            new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net8.0", "PostSharp.targets" ) );
+
+        public MSBuildRunner()
+        {
+            this.Directory = Path.Combine( Path.GetTempPath(), "psmsb-" + Guid.NewGuid().ToString( "N" ) );
+            System.IO.Directory.CreateDirectory( this.Directory );
+        }
+
+        public string Directory { get; }
+
+        public string Output { get; private set; } = "";
+
+        public string PathOf( string name ) => Path.Combine( this.Directory, name );
+
+        public string Write( string name, string content )
+        {
+            var path = this.PathOf( name );
+            System.IO.Directory.CreateDirectory( Path.GetDirectoryName( path )! );
+            File.WriteAllText( path, content );
+            return path;
+        }
+
+        /// <summary>
+        /// Builds a plain project whose body (targets, items) follows the import of the targets file; returns the
+        /// exit code.
+        /// </summary>
+        public int RunTarget( string body, string target = "Test" )
+        {
+            this.Write( "test.proj", $"<Project>\n  <Import Project=\"{TargetsFile}\" />\n{body}\n</Project>" );
+            return this.Run( "msbuild test.proj -t:" + target );
+        }
+
+        public int Run( string arguments )
+        {
+            var startInfo = new ProcessStartInfo( "dotnet", arguments + " -nologo -v:n -nodeReuse:false" )
+            {
+                WorkingDirectory = this.Directory,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            startInfo.Environment["DOTNET_CLI_TELEMETRY_OPTOUT"] = "1";
+            startInfo.Environment["MSBUILDDISABLENODEREUSE"] = "1";
+
+            using var process = Process.Start( startInfo )!;
+            var stderr = process.StandardError.ReadToEndAsync();
+            this.Output = process.StandardOutput.ReadToEnd() + stderr.Result;
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+    }
+}
