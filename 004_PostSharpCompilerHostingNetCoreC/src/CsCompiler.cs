@@ -19,7 +19,7 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli
 
         public int Run(CancellationToken cancellationToken)
         {
-            return RunProcess("dotnet", $"compile-csc --suppress-warning:CS1701 --suppress-warning:CS1702 --suppress-warning:CS1705 @\"{rsp}\"", projectDirectory,
+            return RunProcess("dotnet", CscCommand.GetArguments(rsp, projectDirectory, "CS1701", "CS1702", "CS1705"), projectDirectory,
                               cancellationToken);
         }
 

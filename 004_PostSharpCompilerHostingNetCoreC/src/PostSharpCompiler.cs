@@ -75,7 +75,8 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli
         {
             MoveSourceFiles(cancellationToken);
 
-            buildClient.Execute(cancellationToken);
+            if (!buildClient.Execute(cancellationToken) && buildClient.ExitCode == 0)
+                return 1;
 
             return buildClient.ExitCode;
         }

@@ -218,12 +218,12 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli
             string text;
             if (!ConfigHelper.TryParseValue(argument, "/Host:", out text))
             {
-                host = Client.HostKind.Unspecified;
+                host = Client.HostKind.Default;
                 return false;
             }
 
             host = Client.HostKindParser.Parse(text);
-            if (host == Client.HostKind.Unspecified)
+            if (host == Client.HostKind.Invalid)
             {
                 Console.Error.WriteLine(
                     "Error: Parameter /Host: in \"{0}\" ({1}) has invalid value \"{2}\". Expected \"Native\", \"Managed\", or \"PipeServer\".",

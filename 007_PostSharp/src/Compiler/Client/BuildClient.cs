@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using Microsoft.Build.Utilities;
 using PostSharp.Compiler.Client.Pipe;
 using PostSharp.HQ.Vsx;
+using PostSharp.Sdk.Utilities;
 using Environment = System.Environment;
 
 namespace PostSharp.Compiler.Client
@@ -34,7 +35,7 @@ namespace PostSharp.Compiler.Client
                 return false;
             }
 
-            VsxUtilities vsxUtilities = new VsxUtilities();
+            VsxPackageChecker vsxUtilities = new VsxPackageChecker();
             if (vsxUtilities.MustInstallVsx())
                 return true;
 

@@ -7,24 +7,24 @@ namespace PostSharp.HQ.Vsx
     {
         // ReSharper disable InconsistentNaming
 
-        public static readonly VsixPackageRequirement PostSharpToolsVs11Package =
-            new VsixPackageRequirement( OurPackageId, "PostSharp Tools for Visual Studio 2012", false, "PostSharp.VisualStudio.Package.VS11.0.dll",
+        public static readonly VsxPackage PostSharpToolsVs11Package =
+            new VsxPackage( OurPackageId, "PostSharp Tools for Visual Studio 2012", false, "PostSharp.VisualStudio.Package.VS11.0.dll",
                    new Version( 3, 1 ), null, "PostSharp.VisualStudio.v11.0.vsix", new Version( 11, 0 ), null );
 
-        public static readonly VsixPackageRequirement PostSharpToolsVs12Package =
-            new VsixPackageRequirement( OurPackageId, "PostSharp Tools for Visual Studio 2013", false, "PostSharp.VisualStudio.Package.VS12.0.dll",
+        public static readonly VsxPackage PostSharpToolsVs12Package =
+            new VsxPackage( OurPackageId, "PostSharp Tools for Visual Studio 2013", false, "PostSharp.VisualStudio.Package.VS12.0.dll",
                    new Version( 3, 1 ), null, "PostSharp.VisualStudio.v12.0.vsix", new Version( 12, 0 ), null );
 
-        public static readonly VsixPackageRequirement PostSharpToolsVs14Package =
-            new VsixPackageRequirement( OurPackageId, "PostSharp Tools for Visual Studio 2015", false, "PostSharp.VisualStudio.Package.VS14.0.dll",
+        public static readonly VsxPackage PostSharpToolsVs14Package =
+            new VsxPackage( OurPackageId, "PostSharp Tools for Visual Studio 2015", false, "PostSharp.VisualStudio.Package.VS14.0.dll",
                    new Version( 3, 1 ), null, "PostSharp.VisualStudio.v14.0.vsix", new Version( 14, 0 ), new Version( 14, 0, 23107 ) );
 
-        public static readonly VsixPackageRequirement PostSharpToolsVs15Package =
-            new VsixPackageRequirement( OurPackageId, "PostSharp Tools for Visual Studio vNext", false, "PostSharp.VisualStudio.Package.VS14.0.dll",
+        public static readonly VsxPackage PostSharpToolsVs15Package =
+            new VsxPackage( OurPackageId, "PostSharp Tools for Visual Studio vNext", false, "PostSharp.VisualStudio.Package.VS14.0.dll",
                    new Version( 3, 1 ), null, "PostSharp.VisualStudio.v14.0.vsix", new Version( 15, 0 ), null );
 
-        public static readonly VsixPackageRequirement PostSharpToolsBackwardCompatibilityPackage =
-            new VsixPackageRequirement( "34FD9961-296E-432B-9394-DD3BF15E2F05", "PostSharp Backward Compatibility Tools", false,
+        public static readonly VsxPackage PostSharpToolsBackwardCompatibilityPackage =
+            new VsxPackage( "34FD9961-296E-432B-9394-DD3BF15E2F05", "PostSharp Backward Compatibility Tools", false,
                    "PostSharp.VisualStudio.Package.BackwardCompatibility.dll", new Version( 3, 1 ), null,
                    "PostSharp.VisualStudio.BackwardCompatibility.vsix", new Version( 14, 0 ), new Version( 14, 0, 23107 ) );
 
@@ -43,19 +43,19 @@ namespace PostSharp.HQ.Vsx
                                                                            { "15.0.25024", "Visual Studio vNext CTP" },
                                                                        };
 
-        public static readonly VsixPackageRequirement[] OurVsxPackages = { PostSharpToolsVs11Package, PostSharpToolsVs12Package, PostSharpToolsVs14Package, PostSharpToolsVs15Package, PostSharpToolsBackwardCompatibilityPackage };
+        public static readonly VsxPackage[] OurVsxPackages = { PostSharpToolsVs11Package, PostSharpToolsVs12Package, PostSharpToolsVs14Package, PostSharpToolsVs15Package, PostSharpToolsBackwardCompatibilityPackage };
 
         public static readonly string[] VsVersions = { "11.0", "12.0", "14.0", "15.0" };
 
-        IVsxInstallationChecker vsxRepository;
+        IVsxRepository vsxRepository;
 
-        public VsxPackageChecker( IVsxInstallationChecker repository )
+        public VsxPackageChecker( IVsxRepository repository )
         {
             this.vsxRepository = repository;
         }
 
         public VsxPackageChecker()
-            : this( new VsxRepository2() )
+            : this( new VsxRepository() )
         {
         }
 
@@ -74,7 +74,7 @@ namespace PostSharp.HQ.Vsx
 
 
 
-        bool MustInstallVsxUnobtrusive( VsixPackageRequirement package )
+        bool MustInstallVsxUnobtrusive( VsxPackage package )
         {
             if ( VsVersions.Any( ( version ) => vsxRepository.IsVsxInstalled( version, package, package.RequiredVersion ) ) )
             {
@@ -84,7 +84,7 @@ namespace PostSharp.HQ.Vsx
             return true;
         }
 
-        public bool MustInstallVsx( VsixPackageRequirement package, Version minimalVersion )
+        public bool MustInstallVsx( VsxPackage package, Version minimalVersion )
         {
             if ( VsVersions.Where( v => package.IsVsSupported( v ) && vsxRepository.IsVisualStudioInstalled( v ) )
                 .All( v => vsxRepository.IsVsxInstalled( v, package, minimalVersion ) ) )

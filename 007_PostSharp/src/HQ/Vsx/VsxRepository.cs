@@ -166,7 +166,7 @@ namespace PostSharp.HQ.Vsx
         public static string FindVsixInstaller()
         {
             string ideDirectory = null;
-            foreach ( var version in VsxUtilities.VsVersions.OrderByDescending(s => s) )
+            foreach ( var version in VsxPackageChecker.VsVersions.OrderByDescending(s => s) )
             {
                 ideDirectory = GetIdeDirectory( version );
                 if ( ideDirectory != null )
