@@ -4,6 +4,7 @@ using PostSharp.Frigate.FileFormat.Structure;
 using System;
 using System.IO;
 using System.Linq;
+using ReferenceFormat = PostSharp.Frigate.FileFormat.Model.JsonReferenceFormat;
 
 namespace PostSharp.Frigate.FileFormat.Access
 {

@@ -7,7 +7,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 namespace PostSharp.Frigate.FileFormat.Access
 {
-	public sealed class GrowableMemoryMappedFile : IDisposable
+	public sealed partial class GrowableMemoryMappedFile : IDisposable
 	{
 		private FileStream stream;
 		private List<WeakReference> sections = new List<WeakReference>();
@@ -64,7 +64,7 @@ namespace PostSharp.Frigate.FileFormat.Access
 				fileMapAccess = Win32FileMapping.FileMapAccess.ReadWrite,
 				fileMapProtection = Win32FileMapping.FileMapProtection.ReadWrite,
 				IsReadOnly = false,
-				stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None),
+				stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None),
 				SectionSize = pageSize
 			};
 		}

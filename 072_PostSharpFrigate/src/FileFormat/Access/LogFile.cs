@@ -12,7 +12,7 @@ using System.Threading;
 
 namespace PostSharp.Frigate.FileFormat.Access
 {
-    public class LogFile : IDisposable
+    public partial class LogFile : IDisposable
     {
         private const ulong signature = 14581720930915917029UL;
 
@@ -20,7 +20,7 @@ namespace PostSharp.Frigate.FileFormat.Access
         private RecordAddress<ProcessRecord> processAddress;
         private LogFilePage currentProcessPage;
         private readonly ReaderWriterLockSlim sync = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
-        private readonly ExpandableMemoryMappedFile file;
+        private readonly GrowableMemoryMappedFile file;
         private Dictionary<long, WeakReference<LogFileSection>> sections = new Dictionary<long, WeakReference<LogFileSection>>();
         internal int FileHeaderSize { get; }
         LogFileSection lastSection;
@@ -34,7 +34,7 @@ namespace PostSharp.Frigate.FileFormat.Access
 
         private readonly Dictionary<string, RecordAddress<IndexRecord>> indexes = new Dictionary<string, RecordAddress<IndexRecord>>();
 
-        private LogFile( ExpandableMemoryMappedFile file, int fileHeaderSize, int pageSize )
+        private LogFile( GrowableMemoryMappedFile file, int fileHeaderSize, int pageSize )
         {
             this.file = file;
             this.FileHeaderSize = fileHeaderSize;
@@ -47,7 +47,7 @@ namespace PostSharp.Frigate.FileFormat.Access
             int pageSize = 1024 * 1024;
             int sectionSize = pageSize * pagesPerSection;
             LogFile log = new LogFile(
-                    ExpandableMemoryMappedFile.Create( path, sectionSize ),
+                    GrowableMemoryMappedFile.Create( path, sectionSize ),
                     sizeof(FileHeader),
                     pageSize );
             log.InitializeNewFile();

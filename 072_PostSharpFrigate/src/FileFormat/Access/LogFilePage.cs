@@ -6,8 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security;
-using PostSharp.Patterns.Collections;
-using PostSharp.Patterns.Threading;
 using PostSharp.Patterns.Utilities;
 
 namespace PostSharp.Frigate.FileFormat.Access

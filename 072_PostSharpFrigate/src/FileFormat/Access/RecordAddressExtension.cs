@@ -1,15 +1,15 @@
 using PostSharp.Frigate.FileFormat.Structure;
 namespace PostSharp.Frigate.FileFormat.Access
 {
-	public static class RecordAddressExtension
+	internal static class RecordAddressExtension
 	{
-		public unsafe static RecordAddress<TExtension> FindExtension<TExtended, TExtension>(this RecordAddress<TExtended> extended) where TExtended : struct, IExtensibleLogFileRecord where TExtension : struct, IExtensibleLogFileRecord
+		public unsafe static RecordAddress<TExtension> FindExtension<TExtended, TExtension>(this RecordAddress<TExtended> extended) where TExtended : unmanaged, IExtensibleLogFileRecord where TExtension : unmanaged, IExtensibleLogFileRecord
 		{
 			TExtension tExtension = default(TExtension);
 			RecordAddress recordAddress = (RecordAddress)extended;
 			do
 			{
-				RecordReference* ptr = (RecordReference*)((void*)recordAddress.Record);
+				RecordReference* ptr = RecordHeader.GetExtension(recordAddress.Header);
 				if (ptr->IsNull)
 				{
 					return RecordAddress<TExtension>.Null;

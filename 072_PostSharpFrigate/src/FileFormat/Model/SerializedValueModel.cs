@@ -18,7 +18,7 @@ namespace PostSharp.Frigate.FileFormat.Model
 
         public bool IsNull => this.address == null;
 
-        private SerializationType SerializationType => (SerializationType) *this.address;
+        private SerializationType SerializationType => (SerializationType) (*this.address);
 
         private void* Value => this.address + 1;
 

@@ -29,7 +29,7 @@ namespace PostSharp.Frigate.FileFormat.Model
                 return null;
             }
 
-            if ( this.address.Header->RecordSubkind == StringRecordSubkinds.Default )
+            if ( this.address.Header->RecordSubkind == (int) StringRecordSubkind.UtfChars )
             {
                 return this.address.Page.ReadString( this.address );
             }
@@ -89,7 +89,7 @@ namespace PostSharp.Frigate.FileFormat.Model
             throw new NotImplementedException();
         }
 
-        public bool IsFormattedString => this.address.Header->RecordSubkind == StringRecordSubkinds.FormattedString;
+        public bool IsFormattedString => this.address.Header->RecordSubkind == (int) StringRecordSubkind.FormattedFragment;
 
         public FormattedStringModel AsFormattedString()
         {

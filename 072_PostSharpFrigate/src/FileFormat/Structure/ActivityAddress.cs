@@ -2,7 +2,7 @@ using PostSharp.Frigate.FileFormat.Access;
 using System;
 namespace PostSharp.Frigate.FileFormat.Structure
 {
-    public struct ActivityAddress : IEquatable<ActivityAddress>
+    internal struct ActivityAddress : IEquatable<ActivityAddress>
 	{
 		public readonly RecordAddress<ActivityRecord> Address;
 		public bool Equals(ActivityAddress other)
@@ -120,13 +120,7 @@ namespace PostSharp.Frigate.FileFormat.Structure
 			{
 				return RecordAddress<ThreadRecord>.Null;
 			}
-			RecordAddress<ThreadSegmentRecord> recordAddress = this.Address.Page.GetRecordAddress<ThreadSegmentRecord>(this.Activity->ThreadSegment);
-			ThreadSegmentRecord* ptr = (ThreadSegmentRecord*)recordAddress.Record;
-			if (ptr == null)
-			{
-				return RecordAddress<ThreadRecord>.Null;
-			}
-			return recordAddress.Page.GetRecordAddress<ThreadRecord>(ptr->ThreadInfo);
+			return this.Address.Page.GetRecordAddress<ThreadRecord>(this.Activity->Thread);
 		}
 		public unsafe ActivityAddress Parent
 		{
@@ -189,13 +183,6 @@ namespace PostSharp.Frigate.FileFormat.Structure
 			get
 			{
 				return this.Page.ReadString(this.Activity->SourceInfo.MethodName);
-			}
-		}
-		public unsafe RecordAddress<ThreadSegmentRecord> ThreadSegment
-		{
-			get
-			{
-				return this.Page.GetRecordAddress<ThreadSegmentRecord>(this.Activity->ThreadSegment);
 			}
 		}
 		public RecordAddress<WaitDependencyExtensionRecord> WaitDependencyExtension

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace PostSharp.Frigate.FileFormat.Structure
 {
     [StructLayout( LayoutKind.Sequential )]
-    internal struct ActivityCorrelationExtensionRecord : ILogFileRecord
+    internal struct ActivityCorrelationExtensionRecord : IExtensibleLogFileRecord
     {
         RecordReference parent;
         RecordReference child;

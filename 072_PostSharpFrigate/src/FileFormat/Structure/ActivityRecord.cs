@@ -3,7 +3,7 @@ using System;
 namespace PostSharp.Frigate.FileFormat.Structure
 {
     [CLSCompliant(false)]
-    internal unsafe struct ActivityRecord : ILogFileRecord
+    internal unsafe struct ActivityRecord : IExtensibleLogFileRecord
     {
         public ActivityKind ActivityKind;
         public ActivityStatus Status;

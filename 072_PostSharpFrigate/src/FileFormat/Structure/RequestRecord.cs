@@ -1,6 +1,6 @@
 namespace PostSharp.Frigate.FileFormat.Structure
 {
-    public struct RequestRecord : ILogFileRecord
+    internal struct RequestRecord : ILogFileRecord
     {
         private RecordReference activity;
         private RecordReference previousRequest;
@@ -27,5 +27,9 @@ namespace PostSharp.Frigate.FileFormat.Structure
         public RecordKind RecordKind => RecordKind.Request;
 
         public unsafe int RecordSize => sizeof( RequestRecord );
+
+        int? ILogFileRecord.FixedRecordSize => this.RecordSize;
+
+        bool ILogFileRecord.IsExtensible => false;
     }
 }

@@ -4,12 +4,12 @@ using PostSharp.Frigate.FileFormat.Access;
 
 namespace PostSharp.Frigate.FileFormat.Structure
 {
-    public static class ThreadAddressExtensions
+    internal static class ThreadAddressExtensions
     {
         public unsafe static bool IsMainThread(this RecordAddress<ThreadRecord> thread)
         {
             ThreadRecord* threadRecord = thread.Record;
-            return thread.Page.Section.File.Process->MainThreadId == threadRecord->ManagedThreadId;
+            return thread.Page.Section.File.Process.MainThreadId == threadRecord->ManagedThreadId;
         }
 
         public unsafe static string GetName(this RecordAddress<ThreadRecord> thread)

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 namespace PostSharp.Frigate.FileFormat.Structure
 {
-    public struct ThreadSegmentRecord : ILogFileRecord
+    internal struct ThreadSegmentRecord : ILogFileRecord
 	{
 		private RecordReference threadInfo;
 		private RecordReference activity;
@@ -66,5 +66,7 @@ namespace PostSharp.Frigate.FileFormat.Structure
 				return sizeof(ThreadSegmentRecord);
 			}
 		}
+		int? ILogFileRecord.FixedRecordSize => this.RecordSize;
+		bool ILogFileRecord.IsExtensible => false;
 	}
 }

@@ -16,5 +16,7 @@ namespace PostSharp.Frigate.FileFormat.Structure
 				return 0;
 			}
 		}
+		int? ILogFileRecord.FixedRecordSize => null;
+		bool ILogFileRecord.IsExtensible => false;
 	}
 }

@@ -11,12 +11,13 @@ namespace PostSharp.Frigate.FileFormat.Structure
 				return RecordKind.WaitAny;
 			}
 		}
-		int ILogFileRecord.RecordSize
+		int? ILogFileRecord.FixedRecordSize
 		{
 			get
 			{
-				return 0;
+				return null;
 			}
 		}
+		bool ILogFileRecord.IsExtensible => false;
 	}
 }

@@ -1,6 +1,6 @@
 namespace PostSharp.Frigate.FileFormat.Structure
 {
-    internal unsafe struct WaitDependencyExtensionRecord : ILogFileRecord
+    internal unsafe struct WaitDependencyExtensionRecord : IExtensibleLogFileRecord
     {
         public RecordReference WaitDependency;
 

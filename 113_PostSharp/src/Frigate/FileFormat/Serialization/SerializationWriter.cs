@@ -36,7 +36,7 @@ namespace PostSharp.Frigate.FileFormat.Serialization
 
         public RecordReference<FormattingStringRecord> FormattingString
         {
-            get => (RecordReference<FormattingStringRecord>) *this.formattingString;
+            get => (RecordReference<FormattingStringRecord>) (*this.formattingString);
             set => *this.formattingString = (RecordReference) value;
         }
 

@@ -1,0 +1,10 @@
+namespace PostSharp.Frigate.Enumerators
+{
+    /// <summary>
+    /// Finds the logical relatives (parent, children, siblings) of an activity, as done by
+    /// <see cref="ActivityVirtualEnumerator"/>.
+    /// </summary>
+    public interface ILogicalActivityFinder
+    {
+    }
+}

@@ -1,0 +1,174 @@
+using Newtonsoft.Json.Linq;
+using PostSharp.Frigate.FileFormat;
+using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.FileFormat.Model;
+using PostSharp.Frigate.FileFormat.Structure;
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Xunit;
+
+namespace PostSharp.Frigate.Tests
+{
+    public sealed class LogFileTests : IDisposable
+    {
+        private readonly string directory = Path.Combine( Path.GetTempPath(), "frigate-tests-" + Guid.NewGuid().ToString( "N" ) );
+
+        public LogFileTests() => Directory.CreateDirectory( this.directory );
+
+        public void Dispose() => Directory.Delete( this.directory, true );
+
+        private string NewPath( string name ) => Path.Combine( this.directory, name );
+
+        [Fact]
+        public void WrittenLogIsReadBack()
+        {
+            var path = this.NewPath( "sample.log" );
+            SampleLog.Write( path );
+
+            using ( var log = LogFile.OpenReadOnly( path ) )
+            {
+                var process = log.Process;
+                Assert.Equal( "sample", process.Name.ToString() );
+                Assert.Equal( "machine", process.MachineName.ToString() );
+
+                var threads = process.Threads.ToList();
+                Assert.Equal( new[] { "Main", "Worker" }, threads.Select( t => t.Name.ToString() ) );
+                Assert.Equal( new[] { SampleLog.MainThreadId, SampleLog.WorkerThreadId }, threads.Select( t => t.ManagedThreadId ) );
+                Assert.True( threads[0].IsMainThread );
+
+                var outer = threads[0].RootActivity.FirstChild;
+                Assert.Equal( "Outer", outer.Description.ToString() );
+                Assert.Equal( 1, outer.ChildCount );
+                Assert.Equal( ActivityStatus.Failed, outer.Status );
+                Assert.True( outer.Exception.IsNull );
+
+                var inner = outer.FirstChild;
+                Assert.Equal( "Inner", inner.Description.ToString() );
+                Assert.Equal( "Inner failed", inner.Outcome.ToString() );
+                Assert.Equal( outer, inner.Parent );
+                Assert.Equal( SampleLog.MainThreadId, inner.ThreadId );
+                Assert.Equal( "Disk full", inner.Exception.Message.ToString() );
+                Assert.Equal( "System.IO.IOException", inner.Exception.ExceptionType.ToString() );
+                var frame = Assert.Single( inner.Exception.StackFrames );
+                Assert.Equal( "Sample.Inner", frame.SourceInfo.TypeName.ToString() );
+                Assert.Equal( 41, frame.SourceInfo.LineNumber );
+
+                var workerRoot = threads[1].RootActivity;
+                Assert.Equal( ActivityKind.Thread, workerRoot.ActivityKind );
+                Assert.Equal( new[] { "Request 1", "Request 2" }, Children( workerRoot ).Select( a => a.Description.ToString() ) );
+                Assert.Equal( workerRoot.FirstChild, workerRoot.LastChild.PreviousSibling );
+
+                var index = process.Indexes["requests"];
+                Assert.Equal( "Request 1", Assert.Single( index ).Activity.Description.ToString() );
+            }
+        }
+
+        [Fact]
+        public void LogIsDumpedToJson()
+        {
+            var logPath = this.NewPath( "sample.log" );
+            var jsonPath = this.NewPath( "sample.json" );
+            SampleLog.Write( logPath );
+
+            FrigateToJsonSerializer.ConvertToFile( logPath, jsonPath, new FrigateToJsonSerializerSettings { IncludeThreadIds = true } );
+
+            var records = JObject.Parse( File.ReadAllText( jsonPath ) )["pages"].SelectMany( p => p["records"] ).ToList();
+
+            var process = Assert.Single( records, r => (string) r["recordKind"] == "Process" );
+            Assert.Equal( "sample", (string) process["name"] );
+            Assert.Equal( new[] { "Main", "Worker" }, process["threads"].Select( t => (string) t["name"] ) );
+            Assert.Equal( SampleLog.WorkerThreadId, (int) process["threads"][1]["managedThreadId"] );
+            Assert.Equal( "CustomActivity", (string) process["indexes"]["requests"]["items"][0] );
+
+            var activities = records.Where( r => (string) r["recordKind"] == "Activity" ).ToList();
+            Assert.Equal( 6, activities.Count );
+            var inner = Assert.Single( activities, a => (string) a["description"] == "Inner" );
+            Assert.Equal( "Failed", (string) inner["status"] );
+            Assert.Equal( "Inner failed", (string) inner["outcome"] );
+            Assert.Equal( "Inner", (string) inner["source"]["methodName"] );
+
+            var exception = Assert.Single( records, r => (string) r["recordKind"] == "Exception" );
+            Assert.Equal( "Disk full", (string) exception["message"] );
+            Assert.Equal( "Write", (string) exception["stackFrames"][0]["source"]["methodName"] );
+        }
+
+        [Theory]
+        [InlineData( "signature" )]
+        [InlineData( "schema" )]
+        [InlineData( "truncated" )]
+        public void InvalidFileIsRefused( string fault )
+        {
+            var path = this.NewPath( "invalid.log" );
+            SampleLog.Write( path );
+            var bytes = File.ReadAllBytes( path );
+
+            switch ( fault )
+            {
+                case "signature":
+                    bytes[0] ^= 0xFF;
+                    break;
+
+                case "schema":
+                    bytes[(int) Marshal.OffsetOf( typeof(FileHeader), nameof(FileHeader.SchemaMajorVersion) )] = 2;
+                    break;
+
+                case "truncated":
+                    bytes = bytes.Take( 20 ).ToArray();
+                    break;
+            }
+
+            File.WriteAllBytes( path, bytes );
+
+            Assert.Throws<InvalidLogFileException>( () => LogFile.OpenReadOnly( path ) );
+        }
+
+        [Fact]
+        public unsafe void RecordsPastTheFirstSectionAreReadBack()
+        {
+            var path = this.NewPath( "large.log" );
+            const int pageCount = 40;
+
+            using ( var log = LogFile.Create( path ) )
+            {
+                for ( var i = 0; i < pageCount; i++ )
+                {
+                    var page = log.AllocatePage();
+                    var thread = page.ReserveRecord<ThreadRecord>();
+                    thread.Value->ManagedThreadId = i;
+                    thread.Value->ThreadName = page.WriteString( "thread " + i );
+                    log.AddThread( thread );
+                }
+            }
+
+            using ( var log = LogFile.OpenReadOnly( path ) )
+            {
+                Assert.True( log.Length > 32L * log.PageSize );
+                Assert.Equal( Enumerable.Range( 0, pageCount ).Select( i => "thread " + i ), log.Process.Threads.Select( t => t.Name.ToString() ) );
+            }
+        }
+
+        [Fact]
+        public void CreateReplacesAnExistingFile()
+        {
+            var path = this.NewPath( "reused.log" );
+            File.WriteAllBytes( path, new byte[100000] );
+
+            SampleLog.Write( path );
+
+            using ( var log = LogFile.OpenReadOnly( path ) )
+            {
+                Assert.Equal( "sample", log.Process.Name.ToString() );
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<ActivityModel> Children( ActivityModel activity )
+        {
+            for ( var child = activity.FirstChild; !child.IsNull; child = child.NextSibling )
+            {
+                yield return child;
+            }
+        }
+    }
+}
