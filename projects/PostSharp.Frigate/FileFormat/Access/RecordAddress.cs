@@ -87,8 +87,6 @@ namespace PostSharp.Frigate.FileFormat.Access
 
         public long Rva => this.address.Rva;
 
-        public RecordKind RecordKind => this.address.RecordKind;
-
         /// <summary>
         /// Gets a pointer to the record.
         /// </summary>
