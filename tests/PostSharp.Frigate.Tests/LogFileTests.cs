@@ -39,7 +39,7 @@ namespace PostSharp.Frigate.Tests
                 Assert.True( threads[0].IsMainThread );
 
                 var outer = threads[0].RootActivity.FirstChild;
-                Assert.Equal( "Outer", outer.Description.ToString() );
+                Assert.Equal( "Outer(\"disk\", 3, 2.5)", outer.Description.ToString() );
                 Assert.Equal( 1, outer.ChildCount );
                 Assert.Equal( ActivityStatus.Failed, outer.Status );
                 Assert.True( outer.Exception.IsNull );
@@ -88,6 +88,7 @@ namespace PostSharp.Frigate.Tests
             Assert.Equal( "Failed", (string) inner["status"] );
             Assert.Equal( "Inner failed", (string) inner["outcome"] );
             Assert.Equal( "Inner", (string) inner["source"]["methodName"] );
+            Assert.Single( activities, a => (string) a["description"] == "Outer(\"disk\", 3, 2.5)" );
 
             var exception = Assert.Single( records, r => (string) r["recordKind"] == "Exception" );
             Assert.Equal( "Disk full", (string) exception["message"] );

@@ -1,5 +1,7 @@
 using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.FileFormat.Serialization;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Patterns.Formatters;
 
 namespace PostSharp.Frigate.Tests
 {
@@ -11,8 +13,9 @@ namespace PostSharp.Frigate.Tests
         public const int MainThreadId = 1, WorkerThreadId = 7;
 
         /// <summary>
-        /// A process with two threads: the main thread runs "Outer", which runs "Inner", which fails with an
-        /// exception; the worker thread runs two activities, the first one being indexed under "requests".
+        /// A process with two threads: the main thread runs "Outer" (described by a formatted string with three
+        /// arguments), which runs "Inner", which fails with an exception; the worker thread runs two activities,
+        /// the first one being indexed under "requests".
         /// </summary>
         public static void Write( string path )
         {
@@ -26,6 +29,7 @@ namespace PostSharp.Frigate.Tests
 
                 var main = new ThreadWriter( log, MainThreadId, "Main" );
                 var outer = main.Open( ActivityKind.Method, "Outer", main.Root );
+                outer.Value->Description = main.WriteFormattedString( "Outer(\uE458, \uE458, \uE458)", "disk", 3, 2.5 );
                 var inner = main.Open( ActivityKind.Method, "Inner", outer );
                 inner.Value->Status = ActivityStatus.Failed;
                 inner.Value->Outcome = main.Page.WriteString( "Inner failed" );
@@ -94,6 +98,28 @@ namespace PostSharp.Frigate.Tests
                 }
 
                 return activity;
+            }
+
+            /// <summary>
+            /// Writes a formatting string whose first parameter is quoted, then the string formatted with the arguments.
+            /// </summary>
+            public RecordAddress<StringRecord> WriteFormattedString( string template, string arg0, int arg1, double arg2 )
+            {
+                var templateBuilder = new UnsafeStringBuilderPool( 256, true, 1 ).GetInstance();
+                templateBuilder.Append( template );
+                var parameters = new FormattingStringParameterInfo[3];
+                parameters[0].Attributes = FormattingStringParameterAttributes.Quote;
+                var formattingString = this.Page.WriteFormattingString( default, templateBuilder.ToUnsafeString(), parameters );
+
+                using ( var writer = new SerializationWriter() )
+                {
+                    writer.FormattingString = formattingString;
+                    writer.TrySerialize( arg0 );
+                    writer.TrySerialize( arg1 );
+                    writer.TrySerialize( arg2 );
+
+                    return this.Page.WriteFormattedString( (byte*) writer.Address, writer.Length );
+                }
             }
 
             public void AttachException( RecordAddress<ActivityRecord> activity, string message, string type, string frameType, string frameMethod )
