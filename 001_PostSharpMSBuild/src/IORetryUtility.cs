@@ -70,7 +70,7 @@ namespace PostSharp.MSBuild
                 try
                 {
                     var destinationDirectory = Path.GetDirectoryName(destination);
-                    if (!Directory.Exists(destinationDirectory))
+                    if (destinationDirectory != "" && !Directory.Exists(destinationDirectory))
                     {
                         Directory.CreateDirectory(destinationDirectory);
                     }
