@@ -43,7 +43,7 @@ namespace PostSharp.Setup
                 this.msbuildTargetFiles.Add(
                     new TargetFileInfo
                     {
-                        Name = Environment.ExpandEnvironmentVariables( "%ProgramFiles%\\MSBuild\\" + version + "\\Custom.After.Microsoft.Common.targets" ),
+                        Name = Path.Combine( Environment.ExpandEnvironmentVariables( "%ProgramFiles%" ), "MSBuild", version, "Custom.After.Microsoft.Common.targets" ),
                         CreateIfAbsent = true
                     } );
 
@@ -53,7 +53,7 @@ namespace PostSharp.Setup
                     this.msbuildTargetFiles.Add(
                         new TargetFileInfo
                         {
-                            Name = Environment.ExpandEnvironmentVariables( "%ProgramFiles(x86)%\\MSBuild\\" + version + "\\Custom.After.Microsoft.Common.targets" ),
+                            Name = Path.Combine( Environment.ExpandEnvironmentVariables( "%ProgramFiles(x86)%" ), "MSBuild", version, "Custom.After.Microsoft.Common.targets" ),
                             CreateIfAbsent = true
                         } );
                 }
