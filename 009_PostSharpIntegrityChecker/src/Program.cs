@@ -27,7 +27,7 @@ namespace PostSharp.IntegrityChecker
             }
           }
 
-          Dictionary<string, string> localDictionary = GetFiles( Path.GetDirectoryName( Process.GetCurrentProcess().MainModule.FileName ) );
+          Dictionary<string, string> localDictionary = GetFiles( Path.GetDirectoryName( typeof(Program).Assembly.Location ) );
           string s;
 
           int modifiedFiles = 0;
@@ -70,7 +70,7 @@ namespace PostSharp.IntegrityChecker
           {
             Console.WriteLine(
                 "Valid copy. Please verify the digital signature of {0}.",
-                Path.GetFileName (Process.GetCurrentProcess().MainModule.FileName) );
+                Path.GetFileName (typeof(Program).Assembly.Location) );
             return 0;
           }
         }
