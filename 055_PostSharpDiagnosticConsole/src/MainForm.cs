@@ -20,8 +20,8 @@ namespace PostSharp.DiagnosticConsole
         {
             InitializeComponent();
 
-            DiscoverMSBuildPrograms( @"Microsoft.NET\Framework" );
-            DiscoverMSBuildPrograms( @"Microsoft.NET\Framework64" );
+            DiscoverMSBuildPrograms( Path.Combine( "Microsoft.NET", "Framework" ) );
+            DiscoverMSBuildPrograms( Path.Combine( "Microsoft.NET", "Framework64" ) );
 
             // The temp file is created up front and is reused for each build's detailed log.
             tempLogFile = Path.GetTempFileName();
