@@ -1,7 +1,6 @@
 using System;
 using PostSharp.Extensibility;
 using PostSharp.Reflection;
-using PostSharp.Utilities;
 
 namespace PostSharp.Extensibility
 {
@@ -14,7 +13,7 @@ namespace PostSharp.Extensibility
         static private PostSharp.Reflection.Syntax.ISyntaxReflectionService syntaxReflectionService;
 
         internal static T GetServiceSafely<T>()
-			where T : class, PostSharp.IService
+			where T : class, IService
 		{
 			IProject project = PostSharpEnvironment.CurrentProject;
 			if ( project == null )

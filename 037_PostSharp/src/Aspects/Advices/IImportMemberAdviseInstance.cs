@@ -1,4 +1,3 @@
-using PostSharp.Model;
 using PostSharp.Reflection;
 
 namespace PostSharp.Aspects.Advices

@@ -1,11 +1,9 @@
 using System;
 using PostSharp.Constraints;
 using PostSharp.Extensibility;
-using PostSharp.Extensibility.Project;
 using PostSharp.Serialization;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
-using PostSharp.Model;
 using PostSharp.Aspects.Configuration;
 using PostSharp.Reflection;
 using PostSharp.Aspects.Dependencies;

@@ -1,0 +1,30 @@
+using System;
+using System.Diagnostics;
+using PostSharp.Reflection;
+
+namespace PostSharp.Aspects
+{
+    /// <summary>
+    /// Base class of the arguments that woven code passes to advices.
+    /// </summary>
+    [DebuggerNonUserCode, DebuggerStepThrough]
+    public abstract class AdviceArgs
+    {
+        [DebuggerHidden]
+        protected AdviceArgs( object instance )
+        {
+            this.Instance = instance;
+        }
+
+        /// <summary>
+        /// Gets or sets the object on which the advised member runs (<c>null</c> for static members). For value types
+        /// the woven code copies a changed instance back.
+        /// </summary>
+        public object Instance { [DebuggerHidden] get; [DebuggerHidden] set; }
+
+        /// <summary>
+        /// Gets or sets the identifier of the advised declaration, set by woven code.
+        /// </summary>
+        public DeclarationIdentifier DeclarationIdentifier { [DebuggerHidden] get; [DebuggerHidden] set; }
+    }
+}

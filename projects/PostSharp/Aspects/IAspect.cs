@@ -1,0 +1,9 @@
+namespace PostSharp.Aspects
+{
+    /// <summary>
+    /// Implemented by every aspect.
+    /// </summary>
+    public interface IAspect
+    {
+    }
+}

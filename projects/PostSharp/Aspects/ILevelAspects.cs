@@ -1,0 +1,37 @@
+using System;
+using System.Reflection;
+using PostSharp.Reflection;
+
+namespace PostSharp.Aspects
+{
+    /// <summary>
+    /// Aspect applied to a type.
+    /// </summary>
+    public interface ITypeLevelAspect : IAspect
+    {
+        void RuntimeInitialize( Type type );
+    }
+
+    /// <summary>
+    /// Aspect applied to a method.
+    /// </summary>
+    public interface IMethodLevelAspect : IAspect
+    {
+        void RuntimeInitialize( MethodBase method );
+    }
+
+    /// <summary>
+    /// Aspect applied to a field, a property or a parameter.
+    /// </summary>
+    public interface ILocationLevelAspect : IAspect
+    {
+        void RuntimeInitialize( LocationInfo locationInfo );
+    }
+
+    /// <summary>
+    /// Aspect applied to an assembly.
+    /// </summary>
+    public interface IAssemblyLevelAspect : IAspect
+    {
+    }
+}

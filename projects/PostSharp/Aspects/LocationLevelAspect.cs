@@ -1,0 +1,52 @@
+using System;
+using PostSharp.Extensibility;
+using PostSharp.Reflection;
+
+namespace PostSharp.Aspects
+{
+    /// <summary>
+    /// Base class of the aspects applied to fields, properties and parameters.
+    /// </summary>
+    [Serializable]
+    [MulticastAttributeUsage( MulticastTargets.Field | MulticastTargets.Property )]
+    [AttributeUsage( AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Property |
+                     AttributeTargets.Field | AttributeTargets.Interface, AllowMultiple = true )]
+    public abstract class LocationLevelAspect : Aspect, ILocationLevelAspect
+    {
+        public virtual void CompileTimeInitialize( LocationInfo targetLocation, AspectInfo aspectInfo )
+        {
+        }
+
+        public virtual bool CompileTimeValidate( LocationInfo locationInfo )
+        {
+            return true;
+        }
+
+        public virtual void RuntimeInitialize( LocationInfo locationInfo )
+        {
+        }
+
+        internal override bool CompileTimeValidateCore( object target )
+        {
+            return this.CompileTimeValidate( target as LocationInfo ?? ToLocationInfo( target ) );
+        }
+
+        private static LocationInfo ToLocationInfo( object target )
+        {
+            switch ( target )
+            {
+                case System.Reflection.FieldInfo field:
+                    return new LocationInfo( field );
+
+                case System.Reflection.PropertyInfo property:
+                    return new LocationInfo( property );
+
+                case System.Reflection.ParameterInfo parameter:
+                    return new LocationInfo( parameter );
+
+                default:
+                    return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace PostSharp.Extensibility
+{
+    /// <summary>
+    /// Tells code of the runtime library and of aspects whether it runs inside the weaver, and which project the
+    /// weaver builds.
+    /// </summary>
+    public static class PostSharpEnvironment
+    {
+        /// <summary>
+        /// Gets the project being built, or <c>null</c> outside the weaver. The weaver sets it.
+        /// </summary>
+        public static IProject CurrentProject { get; internal set; }
+
+        /// <summary>
+        /// Gets whether the code runs inside the weaver.
+        /// </summary>
+        public static bool IsPostSharpRunning => CurrentProject != null;
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Reflection;
+
+namespace PostSharp.Reflection
+{
+    /// <summary>
+    /// A location (field, property, parameter or return value) seen the same way whatever its kind. Aspects get
+    /// fields as <see cref="LocationInfo"/> because the weaver may turn a field into a property.
+    /// </summary>
+    [Serializable]
+    public sealed class LocationInfo
+    {
+        private readonly FieldInfo fieldInfo;
+        private readonly PropertyInfo propertyInfo;
+        private readonly ParameterInfo parameterInfo;
+
+        public LocationInfo( FieldInfo fieldInfo )
+        {
+            this.fieldInfo = fieldInfo ?? throw new ArgumentNullException( nameof(fieldInfo) );
+        }
+
+        public LocationInfo( PropertyInfo propertyInfo )
+        {
+            this.propertyInfo = propertyInfo ?? throw new ArgumentNullException( nameof(propertyInfo) );
+        }
+
+        public LocationInfo( ParameterInfo parameterInfo )
+        {
+            this.parameterInfo = parameterInfo ?? throw new ArgumentNullException( nameof(parameterInfo) );
+        }
+
+        public LocationKind LocationKind
+        {
+            get
+            {
+                if ( this.fieldInfo != null )
+                    return LocationKind.Field;
+
+                if ( this.propertyInfo != null )
+                    return LocationKind.Property;
+
+                return this.parameterInfo.Position < 0 ? LocationKind.ReturnValue : LocationKind.Parameter;
+            }
+        }
+
+        public FieldInfo FieldInfo => this.fieldInfo;
+
+        public PropertyInfo PropertyInfo => this.propertyInfo;
+
+        public ParameterInfo ParameterInfo => this.parameterInfo;
+
+        /// <summary>
+        /// Gets the <see cref="FieldInfo"/>, <see cref="PropertyInfo"/> or <see cref="ParameterInfo"/>.
+        /// </summary>
+        public object UnderlyingReflectionObject => (object) this.fieldInfo ?? (object) this.propertyInfo ?? this.parameterInfo;
+
+        public string Name => this.fieldInfo?.Name ?? this.propertyInfo?.Name ?? this.parameterInfo.Name;
+
+        public Type LocationType => this.fieldInfo?.FieldType ?? this.propertyInfo?.PropertyType ?? this.parameterInfo.ParameterType;
+
+        /// <summary>
+        /// Gets the type that declares the location (for a parameter, the type of its method).
+        /// </summary>
+        public Type DeclaringType => this.fieldInfo?.DeclaringType ?? this.propertyInfo?.DeclaringType ?? this.parameterInfo.Member.DeclaringType;
+
+        public override bool Equals( object obj )
+        {
+            return obj is LocationInfo other && Equals( this.UnderlyingReflectionObject, other.UnderlyingReflectionObject );
+        }
+
+        public override int GetHashCode() => this.UnderlyingReflectionObject.GetHashCode();
+
+        public override string ToString()
+        {
+            if ( this.parameterInfo != null )
+            {
+                MemberInfo member = this.parameterInfo.Member;
+                return member.DeclaringType?.FullName + "." + member.Name + "(" + ( this.parameterInfo.Name ?? "return" ) + ")";
+            }
+
+            return this.DeclaringType?.FullName + "." + this.Name;
+        }
+    }
+}
