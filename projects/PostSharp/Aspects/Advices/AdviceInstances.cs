@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using PostSharp.Reflection;
+
+namespace PostSharp.Aspects.Advices
+{
+    /// <summary>
+    /// Implemented by aspects that give some of their advices programmatically, at build time, instead of by custom
+    /// attributes on their members.
+    /// </summary>
+    public interface IAdviceProvider
+    {
+        IEnumerable<AdviceInstance> ProvideAdvices( object targetElement );
+    }
+
+    /// <summary>
+    /// An advice given by an <see cref="IAdviceProvider"/>: the member of the aspect class it comes from, and the
+    /// properties that the custom attribute of the advice would have held.
+    /// </summary>
+    public abstract class AdviceInstance
+    {
+        private protected AdviceInstance( MemberInfo aspectMember )
+        {
+            this.AspectMember = aspectMember ?? throw new ArgumentNullException( nameof(aspectMember) );
+        }
+
+        /// <summary>
+        /// Gets the member of the aspect class that the advice is made of.
+        /// </summary>
+        public MemberInfo AspectMember { get; }
+    }
+
+    /// <summary>
+    /// Introduces a method of the aspect class into the target type (like <see cref="IntroduceMember"/>).
+    /// </summary>
+    public sealed class IntroduceMethodAdviceInstance : AdviceInstance
+    {
+        public IntroduceMethodAdviceInstance( MethodInfo aspectMethod, Visibility visibility, bool isVirtual, MemberOverrideAction overrideAction )
+            : base( aspectMethod )
+        {
+            this.Visibility = visibility;
+            this.IsVirtual = isVirtual;
+            this.OverrideAction = overrideAction;
+        }
+
+        public Visibility Visibility { get; }
+
+        public bool IsVirtual { get; }
+
+        public MemberOverrideAction OverrideAction { get; }
+    }
+
+    /// <summary>
+    /// Makes the target type implement an interface (like <see cref="IntroduceInterfaceAttribute"/>).
+    /// </summary>
+    public sealed class IntroduceInterfaceAdviceInstance : AdviceInstance
+    {
+        public IntroduceInterfaceAdviceInstance( Type interfaceType, InterfaceOverrideAction overrideAction, InterfaceOverrideAction ancestorOverrideAction )
+            : base( interfaceType )
+        {
+            this.InterfaceType = interfaceType;
+            this.OverrideAction = overrideAction;
+            this.AncestorOverrideAction = ancestorOverrideAction;
+        }
+
+        public Type InterfaceType { get; }
+
+        public InterfaceOverrideAction OverrideAction { get; }
+
+        public InterfaceOverrideAction AncestorOverrideAction { get; }
+    }
+
+    /// <summary>
+    /// Binds a delegate field of the aspect class to a method of the target type (like <see cref="ImportMember"/>).
+    /// </summary>
+    public sealed class ImportMethodAdviceInstance : AdviceInstance, IImportMemberAdviseProperties
+    {
+        public ImportMethodAdviceInstance( FieldInfo aspectField, string methodName, bool isRequired, ImportMemberOrder order )
+            : base( aspectField )
+        {
+            this.MemberName = methodName;
+            this.IsRequired = isRequired;
+            this.Order = order;
+        }
+
+        public string MemberName { get; }
+
+        string[] IImportMemberAdviseProperties.MemberNames => new[] { this.MemberName };
+
+        public bool IsRequired { get; }
+
+        public ImportMemberOrder Order { get; }
+    }
+
+    /// <summary>
+    /// Binds a field of the aspect class (an <see cref="ILocationBinding"/>) to a field or property of the target
+    /// type.
+    /// </summary>
+    public sealed class ImportLocationAdviceInstance : AdviceInstance
+    {
+        public ImportLocationAdviceInstance( FieldInfo aspectField, LocationInfo location )
+            : base( aspectField )
+        {
+            this.Location = location ?? throw new ArgumentNullException( nameof(location) );
+        }
+
+        public LocationInfo Location { get; }
+    }
+
+    /// <summary>
+    /// A property of the target type imported into an aspect by <see cref="ImportMember"/>: woven code sets
+    /// <see cref="Get"/> and <see cref="Set"/> to its accessors.
+    /// </summary>
+    public sealed class Property<TValue>
+    {
+        public Property( Func<TValue> getter, Action<TValue> setter )
+        {
+            this.Get = getter;
+            this.Set = setter;
+        }
+
+        public Func<TValue> Get { get; }
+
+        public Action<TValue> Set { get; }
+    }
+}
