@@ -9,7 +9,7 @@ namespace PostSharp.Sdk.Buffers
     /// keep reads inside the buffer and keep the memory alive while reading. Being a struct, a copy
     /// has its own cursor, so passing it by value never moves the caller's cursor.
     /// </summary>
-    public unsafe struct BufferReader
+    internal unsafe struct BufferReader
     {
         private byte* cursor;
         private readonly byte* start;

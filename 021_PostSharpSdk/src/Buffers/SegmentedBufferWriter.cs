@@ -10,7 +10,7 @@ namespace PostSharp.Sdk.Buffers
     /// Collects output in a list of segments that sit back to back in offset space. Segment i + 1
     /// always starts where segment i's written bytes end.
     /// </summary>
-    public class SegmentedBufferWriter : BufferWriter, IDisposable
+    internal class SegmentedBufferWriter : BufferWriter, IDisposable
     {
         /// <summary>
         /// Size is the full capacity while the segment is current. CloseCurrentSegment then cuts it
@@ -212,7 +212,7 @@ namespace PostSharp.Sdk.Buffers
         }
 
         [SecurityPermission(SecurityAction.Demand, UnmanagedCode = true)]
-        public override unsafe void WriteToStream(Stream stream)
+        public unsafe void WriteToStream(Stream stream)
         {
             for (int i = 0; i <= this.currentSegmentIndex; i++)
             {
@@ -273,12 +273,12 @@ namespace PostSharp.Sdk.Buffers
         }
 
         [SecurityPermission(SecurityAction.Demand, UnmanagedCode = true)]
-        public unsafe IBuffer ToBuffer()
+        public unsafe IManagedBuffer ToBuffer()
         {
             // With a single segment, the buffer is built over that segment's pointer instead of
             // copying it through ToArray.
             if (this.currentSegmentIndex == 0)
-                return new NativeBuffer((IntPtr)this.segments[0].Pointer, this.Offset, null).ToBuffer();
+                return new NativeBuffer((IntPtr)this.segments[0].Pointer, this.Offset, null).ToManagedBuffer();
             else
                 return new ManagedBuffer(this.ToArray());
         }
