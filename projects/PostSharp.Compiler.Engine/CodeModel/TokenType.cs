@@ -1,0 +1,53 @@
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// Kind of a metadata token: the table ordinal in the high byte, as in the token value itself.
+    /// </summary>
+    public enum TokenType
+    {
+        None = -1,
+        Module = 0x00000000,
+        TypeRef = 0x01000000,
+        TypeDef = 0x02000000,
+        FieldDef = 0x04000000,
+        MethodDef = 0x06000000,
+        ParamDef = 0x08000000,
+        InterfaceImpl = 0x09000000,
+        MemberRef = 0x0a000000,
+        Constant = 0x0b000000,
+        CustomAttribute = 0x0c000000,
+        FieldMarshal = 0x0d000000,
+        Permission = 0x0e000000,
+        ClassLayout = 0x0f000000,
+        FieldLayout = 0x10000000,
+        Signature = 0x11000000,
+        EventMap = 0x12000000,
+        Event = 0x14000000,
+        PropertyMap = 0x15000000,
+        Property = 0x17000000,
+        MethodSemantic = 0x18000000,
+        MethodImpl = 0x19000000,
+        ModuleRef = 0x1a000000,
+        TypeSpec = 0x1b000000,
+        ImplMap = 0x1c000000,
+        FieldRva = 0x1d000000,
+        Assembly = 0x20000000,
+        AssemblyRef = 0x23000000,
+        File = 0x26000000,
+        ExportedType = 0x27000000,
+        ManifestResource = 0x28000000,
+        NestedClass = 0x29000000,
+        GenericParam = 0x2a000000,
+        MethodSpec = 0x2b000000,
+        GenericParamConstraint = 0x2c000000,
+        Document = 0x30000000,
+        MethodDebugInformation = 0x31000000,
+        LocalScope = 0x32000000,
+        LocalVariable = 0x33000000,
+        LocalConstant = 0x34000000,
+        ImportScope = 0x35000000,
+        StateMachineMethod = 0x36000000,
+        CustomDebugInformation = 0x37000000,
+        String = 0x70000000,
+    }
+}
