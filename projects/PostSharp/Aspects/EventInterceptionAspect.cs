@@ -19,7 +19,7 @@ namespace PostSharp.Aspects
     [HasInherited]
     [AttributeUsage( AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Event |
                      AttributeTargets.Interface, AllowMultiple = true )]
-    public abstract class EventInterceptionAspect : Aspect, IEventInterceptionAspect
+    public abstract class EventInterceptionAspect : Aspect, IEventInterceptionAspect, IEventLevelAspectBuildSemantics
     {
         public virtual void OnAddHandler( EventInterceptionArgs args )
         {

@@ -34,4 +34,28 @@ namespace PostSharp.Aspects
     public interface IAssemblyLevelAspect : IAspect
     {
     }
+
+    /// <summary>
+    /// Build-time initialization of a type-level aspect.
+    /// </summary>
+    public interface ITypeLevelAspectBuildSemantics : IAspectBuildSemantics
+    {
+        void CompileTimeInitialize( Type type, AspectInfo aspectInfo );
+    }
+
+    /// <summary>
+    /// Build-time initialization of a method-level aspect.
+    /// </summary>
+    public interface IMethodLevelAspectBuildSemantics : IAspectBuildSemantics
+    {
+        void CompileTimeInitialize( MethodBase method, AspectInfo aspectInfo );
+    }
+
+    /// <summary>
+    /// Build-time initialization of a location-level aspect.
+    /// </summary>
+    public interface ILocationLevelAspectBuildSemantics : IAspectBuildSemantics
+    {
+        void CompileTimeInitialize( LocationInfo targetLocation, AspectInfo aspectInfo );
+    }
 }

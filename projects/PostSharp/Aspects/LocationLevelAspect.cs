@@ -11,7 +11,7 @@ namespace PostSharp.Aspects
     [MulticastAttributeUsage( MulticastTargets.Field | MulticastTargets.Property )]
     [AttributeUsage( AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Property |
                      AttributeTargets.Field | AttributeTargets.Interface, AllowMultiple = true )]
-    public abstract class LocationLevelAspect : Aspect, ILocationLevelAspect
+    public abstract class LocationLevelAspect : Aspect, ILocationLevelAspect, ILocationLevelAspectBuildSemantics
     {
         public virtual void CompileTimeInitialize( LocationInfo targetLocation, AspectInfo aspectInfo )
         {

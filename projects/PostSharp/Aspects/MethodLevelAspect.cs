@@ -12,7 +12,7 @@ namespace PostSharp.Aspects
     [AttributeUsage( AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method |
                      AttributeTargets.Constructor | AttributeTargets.Property | AttributeTargets.Event | AttributeTargets.Interface,
                      AllowMultiple = true )]
-    public abstract class MethodLevelAspect : Aspect, IMethodLevelAspect
+    public abstract class MethodLevelAspect : Aspect, IMethodLevelAspect, IMethodLevelAspectBuildSemantics
     {
         public virtual void CompileTimeInitialize( MethodBase method, AspectInfo aspectInfo )
         {

@@ -9,7 +9,7 @@ namespace PostSharp.Aspects
     [Serializable]
     [MulticastAttributeUsage( MulticastTargets.Class | MulticastTargets.Struct | MulticastTargets.Interface )]
     [AttributeUsage( AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = true )]
-    public abstract class TypeLevelAspect : Aspect, ITypeLevelAspect
+    public abstract class TypeLevelAspect : Aspect, ITypeLevelAspect, ITypeLevelAspectBuildSemantics
     {
         /// <summary>
         /// Initializes the aspect at build time, after it was validated.

@@ -109,19 +109,57 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// A property of the target type imported into an aspect by <see cref="ImportMember"/>: woven code sets
-    /// <see cref="Get"/> and <see cref="Set"/> to its accessors.
+    /// Reads a property of the target type imported into an aspect.
+    /// </summary>
+    public delegate TValue PropertyGetter<TValue>();
+
+    /// <summary>
+    /// Writes a property of the target type imported into an aspect.
+    /// </summary>
+    public delegate void PropertySetter<TValue>( TValue value );
+
+    /// <summary>
+    /// Reads an indexed property of the target type imported into an aspect.
+    /// </summary>
+    public delegate TValue PropertyGetter<TValue, TIndex>( TIndex index );
+
+    /// <summary>
+    /// Writes an indexed property of the target type imported into an aspect.
+    /// </summary>
+    public delegate void PropertySetter<TValue, TIndex>( TIndex index, TValue value );
+
+    /// <summary>
+    /// A property of the target type imported into an aspect by <see cref="ImportMember"/>: woven code builds it
+    /// from delegates bound to the accessors of the property on the target object.
     /// </summary>
     public sealed class Property<TValue>
     {
-        public Property( Func<TValue> getter, Action<TValue> setter )
+        public Property( PropertyGetter<TValue> getter, PropertySetter<TValue> setter )
         {
             this.Get = getter;
             this.Set = setter;
         }
 
-        public Func<TValue> Get { get; }
+        /// <summary>Gets the getter, or <c>null</c> when the property has none.</summary>
+        public PropertyGetter<TValue> Get { get; }
 
-        public Action<TValue> Set { get; }
+        /// <summary>Gets the setter, or <c>null</c> when the property has none.</summary>
+        public PropertySetter<TValue> Set { get; }
+    }
+
+    /// <summary>
+    /// An indexed property of the target type imported into an aspect by <see cref="ImportMember"/>.
+    /// </summary>
+    public sealed class Property<TValue, TIndex>
+    {
+        public Property( PropertyGetter<TValue, TIndex> getter, PropertySetter<TValue, TIndex> setter )
+        {
+            this.Get = getter;
+            this.Set = setter;
+        }
+
+        public PropertyGetter<TValue, TIndex> Get { get; }
+
+        public PropertySetter<TValue, TIndex> Set { get; }
     }
 }
