@@ -4,7 +4,7 @@ using System.Text;
 
 namespace PostSharp.Sdk.Buffers
 {
-    public struct BufferReader
+    internal struct BufferReader
     {
         public BufferReader(NativeBuffer nativeBuffer)
             : this(nativeBuffer.Address, nativeBuffer.Length)

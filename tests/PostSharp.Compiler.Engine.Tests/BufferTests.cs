@@ -1,0 +1,85 @@
+using System;
+using PostSharp.Sdk.Buffers;
+using Xunit;
+
+namespace PostSharp.Compiler.Engine.Tests
+{
+    // The blob and signature heaps rest on the compressed integers of ECMA-335 II.23.2, written by the module
+    // writer's segmented buffers and read back by the buffer reader.
+    public class BufferTests
+    {
+        [Theory]
+        [InlineData( 3u, "03" )]
+        [InlineData( 0x7Fu, "7F" )]
+        [InlineData( 0x80u, "8080" )]
+        [InlineData( 0x3FFFu, "BFFF" )]
+        [InlineData( 0x4000u, "C0004000" )]
+        [InlineData( 0x1FFFFFFFu, "DFFFFFFF" )]
+        public void CompressedUnsignedIntegers( uint value, string expected )
+        {
+            byte[] bytes = Write( w => w.WriteCompressedUInt32( value ) );
+
+            Assert.Equal( expected, BitConverter.ToString( bytes ).Replace( "-", "" ) );
+            Assert.Equal( value, Read( bytes, ( ref BufferReader r ) => r.ReadCompressedUInt32() ) );
+        }
+
+        [Theory]
+        [InlineData( 3, "06" )]
+        [InlineData( -3, "7B" )]
+        [InlineData( 64, "8080" )]
+        [InlineData( -64, "01" )]
+        [InlineData( 8192, "C0004000" )]
+        [InlineData( -8192, "8001" )]
+        [InlineData( 268435455, "DFFFFFFE" )]
+        [InlineData( -268435456, "C0000001" )]
+        public void CompressedSignedIntegers( int value, string expected )
+        {
+            byte[] bytes = Write( w => w.WriteCompressedInt32( value ) );
+
+            Assert.Equal( expected, BitConverter.ToString( bytes ).Replace( "-", "" ) );
+            Assert.Equal( value, Read( bytes, ( ref BufferReader r ) => r.ReadCompressedInt32() ) );
+        }
+
+        [Fact]
+        public void SegmentedWriterKeepsBytesAcrossSegments()
+        {
+            using ( SegmentedBufferWriter writer = new SegmentedBufferWriter( 16 ) )
+            {
+                for ( int i = 0; i < 1000; i++ )
+                {
+                    writer.WriteInt32( i );
+                }
+
+                byte[] bytes = writer.ToArray();
+
+                Assert.Equal( 4000, bytes.Length );
+                for ( int i = 0; i < 1000; i++ )
+                {
+                    Assert.Equal( i, BitConverter.ToInt32( bytes, i * 4 ) );
+                }
+            }
+        }
+
+        private delegate T ReadFunc<T>( ref BufferReader reader );
+
+        private static byte[] Write( Action<SegmentedBufferWriter> write )
+        {
+            using ( SegmentedBufferWriter writer = new SegmentedBufferWriter() )
+            {
+                write( writer );
+                return writer.ToArray();
+            }
+        }
+
+        private static unsafe T Read<T>( byte[] bytes, ReadFunc<T> read )
+        {
+            fixed ( byte* p = bytes )
+            {
+                BufferReader reader = new BufferReader( p, bytes.Length );
+                T value = read( ref reader );
+                Assert.True( reader.IsAtEnd );
+                return value;
+            }
+        }
+    }
+}
