@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using PostSharp.Sdk.Binary;
 
 namespace PostSharp.Sdk.Buffers;
 
