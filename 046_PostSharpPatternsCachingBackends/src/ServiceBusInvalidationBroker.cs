@@ -49,7 +49,7 @@ namespace PostSharp.Patterns.Caching.Backends.ServiceBus
 
                     if ( body.StartsWith( prefix ) )
                     {
-                        this.OnDependencyInvalidationReceived( body );
+                        this.OnDependencyInvalidationReceived( body.Substring( prefix.Length ) );
                     }
                 }
                 catch ( Exception e )

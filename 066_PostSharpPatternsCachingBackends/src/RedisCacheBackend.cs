@@ -22,7 +22,7 @@ namespace PostSharp.Patterns.Caching.Backends.Redis
 
         public RedisInvalidationBroker SubscribeInvalidationBroker( string channel )
         {
-            return new RedisInvalidationBroker( this.redis.GetSubscriber(), channel );
+            return new RedisInvalidationBroker( this.redis, channel );
         }
 
         private static void CheckUnsupportedFeatures( CacheItem item, CacheItemPolicy policy )

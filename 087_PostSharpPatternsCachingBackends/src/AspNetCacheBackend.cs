@@ -59,10 +59,10 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache
             switch (sourcePriority)
             {
                     case null:
-                    case API.CacheItemPriority.Normal:
+                    case API.CacheItemPriority.Default:
                     return CacheItemPriority.Normal;
                     
-                    case API.CacheItemPriority.NeverRemove:
+                    case API.CacheItemPriority.NotRemovable:
                     return CacheItemPriority.NotRemovable;
 
                 default:

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using PostSharp.Patterns.Caching.API;
+using PostSharp.Patterns.Caching.API.Dependencies;
+using Xunit;
+
+namespace PostSharp.Patterns.Caching.Backends.AspNetCache.Tests
+{
+    public class AspNetCacheBackendTests
+    {
+        private sealed class Customer : ICacheDependency
+        {
+            public int Id;
+            public string GetCacheDependencyKey() => "customer:" + this.Id;
+        }
+
+        private sealed class UnknownDependency : CacheItemDependency
+        {
+        }
+
+        private readonly AspNetCacheBackend backend = new AspNetCacheBackend();
+        private readonly string prefix = Guid.NewGuid().ToString( "N" ) + ":";
+
+        private CacheItem Item( string key, object value, params CacheItemDependency[] dependencies )
+            => new CacheItem { Key = this.prefix + key, Value = value, Dependencies = new List<CacheItemDependency>( dependencies ) };
+
+        [Fact]
+        public void StoredItemComesBackUntilItsDependencyIsInvalidated()
+        {
+            var customer = new ObjectDependency( new Customer { Id = 42 } );
+            this.backend.SetItem( this.Item( "orders", "three orders", customer ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromMinutes( 1 ) } );
+
+            Assert.True( this.backend.ContainsKey( this.prefix + "orders" ) );
+            Assert.Equal( "three orders", this.backend.GetItem( this.prefix + "orders" ).Value );
+
+            this.backend.InvalidateObjectDependency( "customer:42" );
+
+            Assert.Null( this.backend.GetItem( this.prefix + "orders" ) );
+        }
+
+        [Fact]
+        public void ItemsExpire()
+        {
+            this.backend.SetItem( this.Item( "absolute", 1 ), new CacheItemPolicy { AbsoluteExpiration = DateTimeOffset.Now.AddSeconds( 1 ) } );
+            this.backend.SetItem( this.Item( "sliding", 2 ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromSeconds( 1 ) } );
+            Assert.Equal( 1, this.backend.GetItem( this.prefix + "absolute" ).Value );
+
+            Thread.Sleep( 2500 );
+
+            Assert.Null( this.backend.GetItem( this.prefix + "absolute" ) );
+            Assert.False( this.backend.ContainsKey( this.prefix + "sliding" ) );
+        }
+
+        [Fact]
+        public void RemovedItemIsGone()
+        {
+            this.backend.SetItem( this.Item( "a", "hello" ), new CacheItemPolicy() );
+
+            this.backend.RemoveItem( this.prefix + "a" );
+
+            Assert.False( this.backend.ContainsKey( this.prefix + "a" ) );
+        }
+
+        [Fact]
+        public void ContradictoryPoliciesAndUnknownDependenciesAreRefused()
+        {
+            Assert.Throws<InvalidOperationException>( () => this.backend.SetItem(
+                this.Item( "a", 1 ), new CacheItemPolicy { AbsoluteExpiration = DateTimeOffset.Now.AddMinutes( 1 ), SlidingExpirationOffset = TimeSpan.FromMinutes( 1 ) } ) );
+            Assert.Throws<InvalidOperationException>( () => this.backend.SetItem(
+                this.Item( "a", 1 ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromMinutes( 1 ), Priority = CacheItemPriority.NotRemovable } ) );
+            Assert.Throws<NotSupportedException>( () => this.backend.SetItem( this.Item( "a", 1, new UnknownDependency() ), new CacheItemPolicy() ) );
+        }
+    }
+}
