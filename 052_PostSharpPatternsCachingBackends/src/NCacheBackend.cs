@@ -9,8 +9,8 @@ using Alachisoft.NCache.Runtime.Events;
 using Alachisoft.NCache.Web.Caching;
 using PostSharp.Patterns.Caching.Implementation;
 using CacheItem = PostSharp.Patterns.Caching.Implementation.CacheItem;
-using CacheItemPriority = PostSharp.Patterns.Caching.Implementation.CacheItemPriority;
-using CacheItemRemovedReason = PostSharp.Patterns.Caching.Implementation.CacheItemRemovedReason;
+using CacheItemPriority = PostSharp.Patterns.Caching.API.CacheItemPriority;
+using CacheItemRemovedReason = PostSharp.Patterns.Caching.API.CacheItemRemovalReason;
 
 namespace PostSharp.Patterns.Caching.Backends.NCache
 {
@@ -37,16 +37,16 @@ namespace PostSharp.Patterns.Caching.Backends.NCache
             switch ( cacheEventArgs.CacheItemRemovedReason )
             {
                 case Alachisoft.NCache.Web.Caching.CacheItemRemovedReason.Removed:
-                    cacheItemRemovedReason = CacheItemRemovedReason.Removed;
+                    cacheItemRemovedReason = CacheItemRemovedReason.Removal;
                     break;
                 case Alachisoft.NCache.Web.Caching.CacheItemRemovedReason.Expired:
-                    cacheItemRemovedReason = CacheItemRemovedReason.Expired;
+                    cacheItemRemovedReason = CacheItemRemovedReason.Expiration;
                     break;
                 case Alachisoft.NCache.Web.Caching.CacheItemRemovedReason.Underused:
-                    cacheItemRemovedReason = CacheItemRemovedReason.Evicted;
+                    cacheItemRemovedReason = CacheItemRemovedReason.Eviction;
                     break;
                 case Alachisoft.NCache.Web.Caching.CacheItemRemovedReason.DependencyChanged:
-                    cacheItemRemovedReason = CacheItemRemovedReason.Invalidated;
+                    cacheItemRemovedReason = CacheItemRemovedReason.Dependency;
                     break;
                 default:
                     cacheItemRemovedReason = CacheItemRemovedReason.Other;

@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Caching;
 using PostSharp.Patterns.Caching.Implementation;
 using CacheItemPriority = System.Web.Caching.CacheItemPriority;
+using CacheItemRemovalReason = PostSharp.Patterns.Caching.API.CacheItemRemovalReason;
 
 
 namespace PostSharp.Patterns.Caching.Backends.AspNetCache
@@ -45,14 +46,14 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache
             return new CacheDependency(new string[0], dependencies.ToArray());
         }
 
-        private static CacheItemPriority CreateCacheItemPriority(PostSharp.Patterns.Caching.Implementation.CacheItemPriority? sourcePriority)
+        private static CacheItemPriority CreateCacheItemPriority(PostSharp.Patterns.Caching.API.CacheItemPriority? sourcePriority)
         {
             switch (sourcePriority)
             {
                 case null:
-                case PostSharp.Patterns.Caching.Implementation.CacheItemPriority.Normal:
+                case PostSharp.Patterns.Caching.API.CacheItemPriority.Default:
                     return CacheItemPriority.Normal;
-                case PostSharp.Patterns.Caching.Implementation.CacheItemPriority.NotRemovable:
+                case PostSharp.Patterns.Caching.API.CacheItemPriority.NotRemovable:
                     return CacheItemPriority.NotRemovable;
             }
 
@@ -61,14 +62,15 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache
         }
 
         /// <inheritdoc/>
-        protected override void SetItemCore(string key, CacheItem item, CacheItemConfiguration configuration)
+        protected override void SetItemCore(string key, CacheItem item)
         {
+            CacheItemConfiguration configuration = item.Configuration;
             this.cache.Insert(
                 key,
                 item,
                 this.CreateAndAddDependencies(item.Dependencies),
                 configuration.AbsoluteExpiration == null ? Cache.NoAbsoluteExpiration : (DateTime.UtcNow + configuration.AbsoluteExpiration.Value),
-                configuration.SlidingExpirationOffset ?? Cache.NoSlidingExpiration,
+                configuration.SlidingExpiration ?? Cache.NoSlidingExpiration,
                 CreateCacheItemPriority(configuration.Priority),
                 this.OnCacheItemRemoved);
         }
@@ -81,35 +83,36 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache
             switch (reason)
             {
                 case CacheItemRemovedReason.DependencyChanged:
-                    reasonName = CacheItemRemovalReason.DependencyModified;
+                    reasonName = CacheItemRemovalReason.Dependency;
                     break;
                 case CacheItemRemovedReason.Expired:
-                    reasonName = CacheItemRemovalReason.Expired;
+                    reasonName = CacheItemRemovalReason.Expiration;
                     break;
                 case CacheItemRemovedReason.Removed:
-                    reasonName = CacheItemRemovalReason.Explicit;
+                    reasonName = CacheItemRemovalReason.Removal;
                     break;
                 case CacheItemRemovedReason.Underused:
-                    reasonName = CacheItemRemovalReason.Memory;
+                    reasonName = CacheItemRemovalReason.Eviction;
                     break;
                 default:
-                    reasonName = CacheItemRemovalReason.Unknown;
+                    reasonName = CacheItemRemovalReason.Other;
                     break;
             }
 
-            base.OnCacheItemRemoved(this, new CacheItemRemovedEventArgs(key, item, reasonName, this));
+            this.OnItemRemoved(key, reasonName, this.Id);
         }
 
         /// <inheritdoc/>
-        protected override bool ContainsKeyCore(string key)
+        protected override bool ContainsItemCore(string key)
         {
             return this.cache.Get(key) != null;
         }
 
         /// <inheritdoc/>
-        protected override CacheItem GetItemCore(string key)
+        protected override CacheValue GetItemCore(string key, bool includeDependencies)
         {
-            return (CacheItem)this.cache.Get(key);
+            var item = (CacheItem)this.cache.Get(key);
+            return item == null ? null : new CacheValue(item.Value, item.Dependencies);
         }
 
         /// <inheritdoc/>
@@ -133,6 +136,13 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache
         }
 
         /// <inheritdoc/>
-        public override bool IsClearSupported => false;
+        protected override CachingBackendFeatures GetFeatures() => new Features();
+
+        private class Features : CachingBackendFeatures
+        {
+            public override bool Clear => false;
+
+            public override bool Events => true;
+        }
     }
 }
