@@ -1,7 +1,6 @@
 using Enyim.Caching;
 using PostSharp.Patterns.Caching.API;
 using System;
-using PostSharp.Patterns.Caching.Implementation;
 using Enyim.Caching.Memcached;
 
 

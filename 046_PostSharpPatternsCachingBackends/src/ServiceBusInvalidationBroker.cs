@@ -54,7 +54,7 @@ namespace PostSharp.Patterns.Caching.Backends.ServiceBus
                 }
                 catch ( Exception e )
                 {
-                    Console.WriteLine( e );
+                    System.Console.WriteLine( e );
                     // Protect the loop against exceptions
                 }
             }

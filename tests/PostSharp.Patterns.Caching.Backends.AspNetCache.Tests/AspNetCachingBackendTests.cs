@@ -44,15 +44,13 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache.Tests
         }
 
         [Fact]
-        public void ItemsExpire()
+        public void ItemExpires()
         {
             this.backend.SetItem( this.Item( "absolute", 1 ), new CacheItemPolicy { AbsoluteExpiration = DateTimeOffset.Now.AddSeconds( 1 ) } );
-            this.backend.SetItem( this.Item( "sliding", 2 ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromSeconds( 1 ) } );
 
             Thread.Sleep( 2500 );
 
             Assert.Null( this.backend.GetItem( this.prefix + "absolute" ) );
-            Assert.False( this.backend.ContainsKey( this.prefix + "sliding" ) );
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PostSharp.Patterns.Caching.Common.Decoration;
 using PostSharp.Patterns.Caching.ConfigurationModel;
 using PostSharp.Patterns.Caching.API;
 using PostSharp.Reflection;
