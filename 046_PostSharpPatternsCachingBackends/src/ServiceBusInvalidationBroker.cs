@@ -49,12 +49,12 @@ namespace PostSharp.Patterns.Caching.Backends.ServiceBus
 
                     if ( body.StartsWith( prefix ) )
                     {
-                        this.OnDependencyInvalidationReceived( body );
+                        this.OnDependencyInvalidationReceived( body.Substring( prefix.Length ) );
                     }
                 }
                 catch ( Exception e )
                 {
-                    Console.WriteLine( e );
+                    System.Console.WriteLine( e );
                     // Protect the loop against exceptions
                 }
             }
