@@ -54,7 +54,7 @@ namespace PostSharp.Patterns.Caching.Backends.ServiceBus
                 }
                 catch ( Exception e )
                 {
-                    System.Console.WriteLine( e );
+                    Console.WriteLine( e );
                     // Protect the loop against exceptions
                 }
             }
