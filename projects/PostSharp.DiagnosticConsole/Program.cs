@@ -3,13 +3,12 @@ using System.Windows.Forms;
 
 namespace PostSharp.DiagnosticConsole
 {
-    // The entry point, missing from part 055: opens the main form.
+    // Entry point of the diagnostic console (part 055 has the form only).
     static class Program
     {
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
             Application.Run( new MainForm() );
         }
     }

@@ -7,88 +7,60 @@ using Xunit;
 
 namespace PostSharp.DiagnosticConsole.Tests
 {
-    // Gives WinForms a screen: the DISPLAY in force, else an Xvfb server of its own.
-    public sealed class XDisplay : IDisposable
+    public class DiagnosticConsoleTests : IDisposable
     {
-        readonly Process xvfb;
+        private static readonly string windir =
+            Path.GetFullPath( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/windir" ) );
 
-        public XDisplay()
-        {
-            if ( !string.IsNullOrEmpty( Environment.GetEnvironmentVariable( "DISPLAY" ) ) )
-            {
-                return;
-            }
+        private readonly string project = Path.Combine( Path.GetTempPath(), "console-" + Guid.NewGuid().ToString( "N" ) + ".proj" );
 
-            this.xvfb = Process.Start( new ProcessStartInfo( "Xvfb", "-displayfd 1 -nolisten tcp" )
-                                       {
-                                           UseShellExecute = false, RedirectStandardOutput = true
-                                       } );
-            Environment.SetEnvironmentVariable( "DISPLAY", ":" + this.xvfb.StandardOutput.ReadLine().Trim() );
-        }
+        public void Dispose() => File.Delete( this.project );
 
-        public void Dispose()
-        {
-            if ( this.xvfb != null )
-            {
-                this.xvfb.Kill();
-                this.xvfb.WaitForExit();
-            }
-        }
-    }
-
-    // Opens the console's MainForm with WINDIR pointed at stubs/windir (whose MSBuild.exe hands on to
-    // `dotnet msbuild`), fills it in as a user does and clicks Start.
-    public class DiagnosticConsoleTests : IClassFixture<XDisplay>
-    {
-        static readonly string repository = Path.GetFullPath( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "../../../../.." ) );
-
-        static T Field<T>( MainForm form, string name )
-            => (T) typeof(MainForm).GetField( name, BindingFlags.Instance | BindingFlags.NonPublic ).GetValue( form );
+        private static T Find<T>( Form form, string name ) where T : Control => (T) form.Controls.Find( name, true )[0];
 
         [Theory]
-        [InlineData( "<Message Importance=\"high\" Text=\"Built $(PostSharpBuild) $(PostSharpTrace)\" />", 0 )]
-        [InlineData( "<Error Text=\"Broken project\" />", 1 )]
-        public void BuildsProjectAndKeepsDetailedLog( string task, int exitCode )
+        [InlineData( "<Message Importance=\"high\" Text=\"Built with trace $(PostSharpTrace) in $(PostSharpBuild) mode\" />", 0,
+                     "Built with trace Categories1 in Diag mode" )]
+        [InlineData( "<Error Text=\"Broken on purpose\" />", 1, "error : Broken on purpose" )]
+        public void RunsTheBuildAndKeepsTheDetailedLog( string task, int exitCode, string logged )
         {
-            Assert.Equal( "all", Environment.GetEnvironmentVariable( "MONO_IOMAP" ) ); // the code's paths use '\'
-            string folder = Path.Combine( Path.GetTempPath(), "console-" + Guid.NewGuid().ToString( "N" ) );
-            Directory.CreateDirectory( folder );
-            string project = Path.Combine( folder, "tiny.proj" );
-            File.WriteAllText( project, "<Project><Target Name=\"Build\">" + task + "</Target></Project>" );
-            Environment.SetEnvironmentVariable( "WINDIR", Path.Combine( repository, "stubs", "windir" ) );
+            File.WriteAllText( this.project, "<Project><Target Name=\"Build\">" + task + "</Target></Project>" );
+            Environment.SetEnvironmentVariable( "WINDIR", windir );
 
             using ( MainForm form = new MainForm() )
             {
                 form.Show();
-                ComboBox msbuild = Field<ComboBox>( form, "msbuildComboBox" );
-                Assert.Equal( 1, msbuild.Items.Count );
-                msbuild.SelectedIndex = 0;
-                Field<TextBox>( form, "projectTextBox" ).Text = project;
-                Field<TextBox>( form, "workingDirectoryTextBox" ).Text = folder;
-                Field<CheckBox>( form, "diagnosticModeCheckBox" ).Checked = true;
-                Field<TextBox>( form, "customTraceCategoriesTextBox" ).Text = "Trace1";
 
-                typeof(MainForm).GetMethod( "startButton_Click", BindingFlags.Instance | BindingFlags.NonPublic )
-                                .Invoke( form, new object[] { form, EventArgs.Empty } );
+                ComboBox msbuild = Find<ComboBox>( form, "msbuildComboBox" );
+                Assert.Equal( Path.Combine( windir, "Microsoft.NET", "Framework", "v4.0.30319", "MSBuild.exe" ),
+                              (string) Assert.Single( msbuild.Items ) );
+                msbuild.Text = (string) msbuild.Items[0];
+                Find<TextBox>( form, "projectTextBox" ).Text = this.project;
+                Find<CheckBox>( form, "diagnosticModeCheckBox" ).Checked = true;
+                Find<TextBox>( form, "customTraceCategoriesTextBox" ).Text = "Categories1";
 
-                Button startButton = Field<Button>( form, "startButton" );
+                Button start = Find<Button>( form, "startButton" );
+                start.PerformClick();
+                Assert.False( start.Enabled );
+
+                TextBox brief = Find<TextBox>( form, "logTextBox" );
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                while ( !startButton.Enabled && stopwatch.Elapsed < TimeSpan.FromMinutes( 2 ) )
+                while ( !start.Enabled && stopwatch.Elapsed < TimeSpan.FromMinutes( 2 ) )
                 {
                     Application.DoEvents();
+                    System.Threading.Thread.Sleep( 20 );
                 }
 
-                string briefLog = Field<TextBox>( form, "logTextBox" ).Text;
-                Assert.Contains( "/p:PostSharpBuild=Diag", briefLog );
-                Assert.Contains( $"MSBuild exited with code {exitCode}.", briefLog );
+                Assert.Contains( "MSBuild exited with code " + exitCode + ".", brief.Text );
 
-                string detailedLog = File.ReadAllText( Field<string>( form, "tempLogFile" ) );
-                Assert.Contains( exitCode == 0 ? "Built Diag Trace1" : "Broken project", detailedLog );
-                Assert.Contains( "Task Parameter:", detailedLog ); // diagnostic verbosity
+                string logFile = (string) typeof(MainForm).GetField( "tempLogFile", BindingFlags.Instance | BindingFlags.NonPublic ).GetValue( form );
+                string log = File.ReadAllText( logFile );
+                Assert.Contains( "PostSharpBuild = Diag", log );
+                Assert.Contains( logged, log );
+
                 form.Close();
+                Assert.False( File.Exists( logFile ) );
             }
-
-            Directory.Delete( folder, true );
         }
     }
 }

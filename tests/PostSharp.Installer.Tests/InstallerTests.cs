@@ -5,113 +5,134 @@ using Xunit;
 
 namespace PostSharp.Setup.Tests
 {
-    // Starts PostSharp.Installer.exe under Mono as the installer does (/q), with the machine registry, %ProgramFiles%
-    // and %TEMP% pointed at a temporary folder.
     public class InstallerTests : IDisposable
     {
-        const string original = "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n  <PropertyGroup><X>1</X></PropertyGroup>\n</Project>\n";
+        private const string Original = "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n  <PropertyGroup />\n</Project>";
 
-        readonly string root = Path.Combine( Path.GetTempPath(), "installer-" + Guid.NewGuid().ToString( "N" ) );
-        readonly string installDir, programFiles, registry;
+        private readonly string root = Path.Combine( Path.GetTempPath(), "installer-" + Guid.NewGuid().ToString( "N" ) );
+        private readonly string registry, programFiles, temp, location, stateFile;
 
         public InstallerTests()
         {
-            this.installDir = Path.Combine( this.root, "install" );
-            this.programFiles = Path.Combine( this.root, "ProgramFiles" );
             this.registry = Path.Combine( this.root, "registry" );
-            Directory.CreateDirectory( this.installDir );
-            Directory.CreateDirectory( Path.Combine( this.root, "tmp" ) );
-            Directory.CreateDirectory( Path.GetDirectoryName( Targets( "v4.0" ) ) );
-            File.WriteAllText( Targets( "v4.0" ), original );
+            this.programFiles = Path.Combine( this.root, "pf" );
+            this.temp = Path.Combine( this.root, "tmp" );
+            this.location = Path.Combine( this.root, "install" );
+            this.stateFile = Path.Combine( this.root, "state.xml" );
+            Directory.CreateDirectory( this.programFiles );
+            Directory.CreateDirectory( this.temp );
+            Directory.CreateDirectory( this.location );
         }
 
         public void Dispose() => Directory.Delete( this.root, true );
 
-        string Targets( string version ) => Path.Combine( this.programFiles, "MSBuild", version, "Custom.After.Microsoft.Common.targets" );
+        private string Targets( string version ) => Path.Combine( this.programFiles, "MSBuild", version, "Custom.After.Microsoft.Common.targets" );
 
-        string Import => $"<Import Project=\"{this.installDir}/PostSharp.targets\"";
+        private string Log => File.ReadAllText( Path.Combine( this.temp, "PostSharp 2.0 Setup Custom Actions.log" ) );
 
-        // The installation folder as setup writes it: HKLM\SOFTWARE\BrineMex\PostSharp 2.0, value Location
-        // (Mono's file-backed registry under MONO_REGISTRY_PATH).
-        void WriteInstallKey()
+        // The installation folder key, as Mono's registry emulation stores it.
+        private void CreateInstallationKey()
         {
             string key = Path.Combine( this.registry, "LocalMachine", "software", "brinemex", "postsharp 2.0" );
             Directory.CreateDirectory( key );
             File.WriteAllText( Path.Combine( key, "values.xml" ),
-                               $"<values>\n<value name=\"Location\" type=\"string\">{this.installDir}</value>\n</values>\n" );
+                               "<values><value name=\"Location\" type=\"string\">" + this.location + "</value></values>" );
         }
 
-        int Run( params string[] args )
+        private int Run( params string[] args )
         {
-            ProcessStartInfo start = new ProcessStartInfo( "mono" )
+            ProcessStartInfo startInfo = new ProcessStartInfo( "mono" )
             {
-                Arguments = "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Installer.exe" ) + "\" /q " + string.Join( " ", args ),
-                UseShellExecute = false,
-                WorkingDirectory = this.root,
-                RedirectStandardError = true
+                Arguments = "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Installer.exe" ) + "\" " +
+                            string.Join( " ", args ),
+                UseShellExecute = false
             };
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = this.registry;
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["ProgramFiles"] = this.programFiles;
-            start.EnvironmentVariables["TMPDIR"] = Path.Combine( this.root, "tmp" );
-            using ( Process process = Process.Start( start ) )
+            startInfo.EnvironmentVariables["ProgramFiles"] = this.programFiles;
+            startInfo.EnvironmentVariables.Remove( "ProgramFiles(x86)" );
+            startInfo.EnvironmentVariables["TMPDIR"] = this.temp;
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = this.registry;
+
+            using ( Process process = Process.Start( startInfo ) )
             {
-                process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
         }
 
-        [Fact]
-        public void InstallAddsImportAndRollbackRestores()
+        private string Import => "<Import Project=\"" + Path.Combine( this.location, "PostSharp.targets" ) + "\"";
+
+        private void Install()
         {
-            WriteInstallKey();
-
-            Assert.Equal( 0, Run( "install", "state.xml" ) );
-            string modified = File.ReadAllText( Targets( "v4.0" ) );
-            Assert.Contains( "<X>1</X>", modified );
-            Assert.Contains( Import, modified );
-            Assert.Contains( Import, File.ReadAllText( Targets( "v2.0" ) ) );
-            Assert.True( File.Exists( Targets( "v4.0" ) + ".bak" ) );
-
-            Assert.Equal( 0, Run( "rollback", "state.xml" ) );
-            Assert.Equal( original, File.ReadAllText( Targets( "v4.0" ) ) );
-            Assert.False( File.Exists( Targets( "v4.0" ) + ".bak" ) );
-            Assert.False( File.Exists( Targets( "v2.0" ) ) );
-            Assert.False( File.Exists( Path.Combine( this.root, "state.xml" ) ) );
+            this.CreateInstallationKey();
+            Directory.CreateDirectory( Path.GetDirectoryName( this.Targets( "v4.0" ) ) );
+            File.WriteAllText( this.Targets( "v4.0" ), Original );
+            Assert.Equal( 0, this.Run( "/q", "install", this.stateFile ) );
         }
 
         [Fact]
-        public void UninstallRemovesImportAndCommitDropsBackup()
+        public void InstallAddsTheImport()
         {
-            WriteInstallKey();
-            Assert.Equal( 0, Run( "install" ) );
+            this.Install();
 
-            Assert.Equal( 0, Run( "uninstall", "state.xml" ) );
-            string text = File.ReadAllText( Targets( "v4.0" ) );
-            Assert.DoesNotContain( Import, text );
-            Assert.DoesNotContain( "added by PostSharp Setup Program", text );
-            Assert.True( File.Exists( Targets( "v4.0" ) + ".bak" ) );
+            foreach ( string version in new[] { "v2.0", "v3.5", "v4.0" } )
+            {
+                Assert.Contains( this.Import, File.ReadAllText( this.Targets( version ) ) );
+            }
 
-            Assert.Equal( 0, Run( "commit", "state.xml" ) );
-            Assert.False( File.Exists( Targets( "v4.0" ) + ".bak" ) );
-            Assert.DoesNotContain( Import, File.ReadAllText( Targets( "v4.0" ) ) );
+            Assert.Contains( "<PropertyGroup />", File.ReadAllText( this.Targets( "v4.0" ) ) );
+            Assert.Equal( Original, File.ReadAllText( this.Targets( "v4.0" ) + ".bak" ) );
+            Assert.True( File.Exists( this.stateFile ) );
+        }
+
+        [Fact]
+        public void UninstallRemovesTheImport()
+        {
+            this.Install();
+            Assert.Equal( 0, this.Run( "/q", "commit", this.stateFile ) );
+
+            Assert.Equal( 0, this.Run( "/q", "uninstall" ) );
+
+            string targets = File.ReadAllText( this.Targets( "v4.0" ) );
+            Assert.DoesNotContain( "<Import", targets );
+            Assert.DoesNotContain( "Setup Program", targets );
+            Assert.Contains( "<PropertyGroup />", targets );
+        }
+
+        [Fact]
+        public void CommitKeepsTheChangesAndDropsTheBackups()
+        {
+            this.Install();
+
+            Assert.Equal( 0, this.Run( "/q", "commit", this.stateFile ) );
+
+            Assert.Contains( this.Import, File.ReadAllText( this.Targets( "v4.0" ) ) );
+            Assert.False( File.Exists( this.Targets( "v4.0" ) + ".bak" ) );
+            Assert.False( File.Exists( this.stateFile ) );
+        }
+
+        [Fact]
+        public void RollbackRestoresModifiedFilesAndDeletesCreatedOnes()
+        {
+            this.Install();
+
+            Assert.Equal( 0, this.Run( "/q", "rollback", this.stateFile ) );
+
+            Assert.Equal( Original, File.ReadAllText( this.Targets( "v4.0" ) ) );
+            Assert.False( File.Exists( this.Targets( "v4.0" ) + ".bak" ) );
+            Assert.False( File.Exists( this.Targets( "v2.0" ) ) );
+            Assert.False( File.Exists( this.stateFile ) );
         }
 
         [Theory]
-        [InlineData( 2, true, "install" )]             // no installation folder in the registry
-        [InlineData( 1, false, "frob" )]               // unknown action
-        [InlineData( 4, false, "rollback" )]           // no state file named
-        [InlineData( 5, false, "commit", "none.xml" )] // state file does not exist
-        public void ErrorsGiveTheirExitCode( int exitCode, bool withoutKey, params string[] args )
+        [InlineData( 2, "Cannot find the PostSharp installation directory.", "/q", "install" )]
+        [InlineData( 1, "Invalid action: {reinstall}.", "/q", "reinstall" )]
+        [InlineData( 4, "State filename must be provided.", "/q", "commit" )]
+        [InlineData( 5, "The state file does not exist.", "/q", "rollback", "missing.xml" )]
+        public void MistakesEndWithTheirExitCode( int exitCode, string error, params string[] args )
         {
-            if ( !withoutKey )
-            {
-                WriteInstallKey();
-            }
-
-            Assert.Equal( exitCode, Run( args ) );
-            Assert.Equal( original, File.ReadAllText( Targets( "v4.0" ) ) );
+            Assert.Equal( exitCode, this.Run( args ) );
+            Assert.Contains( error, this.Log );
+            Assert.Empty( Directory.GetFileSystemEntries( this.programFiles ) );
         }
     }
 }

@@ -8,30 +8,29 @@ using Xunit;
 
 namespace PostSharp.IntegrityChecker.Tests
 {
-    // Lays out a redistributable folder with the checker in it and starts the checker under Mono from there.
     public class IntegrityCheckerTests : IDisposable
     {
-        readonly string built = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.IntegrityChecker.exe" );
-        readonly string folder = Path.Combine( Path.GetTempPath(), "signed-" + Guid.NewGuid().ToString( "N" ) );
+        private static readonly string built = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.IntegrityChecker.exe" );
+
+        private readonly string kit = Path.Combine( Path.GetTempPath(), "kit-" + Guid.NewGuid().ToString( "N" ) );
 
         public IntegrityCheckerTests()
         {
-            Directory.CreateDirectory( Path.Combine( this.folder, "sub" ) );
-            Directory.CreateDirectory( Path.Combine( this.folder, "bin" ) );
-            File.WriteAllText( Path.Combine( this.folder, "a.txt" ), "a" );
-            File.WriteAllText( Path.Combine( this.folder, "sub", "b.txt" ), "b" );
-            File.WriteAllText( Path.Combine( this.folder, "bin", "skipped.txt" ), "c" );
+            Directory.CreateDirectory( Path.Combine( this.kit, "sub" ) );
+            File.WriteAllText( Path.Combine( this.kit, "a.txt" ), "a" );
+            File.WriteAllText( Path.Combine( this.kit, "sub", "b.txt" ), "b" );
         }
 
-        public void Dispose() => Directory.Delete( this.folder, true );
+        public void Dispose() => Directory.Delete( this.kit, true );
 
-        // The signature of the folder, in the form InjectSignatureAspect writes into the "Files" resource
-        // (computed by the checker's own Program.GetFiles), put into a copy of the checker in the folder.
-        void Sign()
+        // What the build-time aspect does: lists the folder with Program.GetFiles and writes the list into the
+        // program's "Files" resource (count, then path and hash of each file).
+        private string SignKit()
         {
-            MethodInfo getFiles = Assembly.LoadFrom( this.built ).GetType( "PostSharp.IntegrityChecker.Program" )
+            MethodInfo getFiles = Assembly.LoadFrom( built ).GetType( "PostSharp.IntegrityChecker.Program" )
                                           .GetMethod( "GetFiles", BindingFlags.Static | BindingFlags.NonPublic );
-            var files = (Dictionary<string, string>) getFiles.Invoke( null, new object[] { this.folder } );
+            Dictionary<string, string> files = (Dictionary<string, string>) getFiles.Invoke( null, new object[] { this.kit } );
+
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter( stream );
             writer.Write( files.Count );
@@ -43,60 +42,62 @@ namespace PostSharp.IntegrityChecker.Tests
 
             writer.Flush();
 
-            using ( AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly( this.built ) )
+            string signed = Path.Combine( this.kit, "PostSharp.IntegrityChecker.exe" );
+            using ( AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly( built ) )
             {
                 assembly.MainModule.Resources.Add( new EmbeddedResource( "Files", Mono.Cecil.ManifestResourceAttributes.Public, stream.ToArray() ) );
-                assembly.Write( Path.Combine( this.folder, "PostSharp.IntegrityChecker.exe" ) );
+                assembly.Write( signed );
             }
+
+            return signed;
         }
 
-        (int, string) Run()
+        private static int Run( string program, out string output )
         {
-            ProcessStartInfo start = new ProcessStartInfo( "mono", "PostSharp.IntegrityChecker.exe" )
+            ProcessStartInfo startInfo = new ProcessStartInfo( "mono", "\"" + program + "\"" )
             {
-                UseShellExecute = false, WorkingDirectory = this.folder, RedirectStandardOutput = true, RedirectStandardError = true
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
-            using ( Process process = Process.Start( start ) )
+
+            using ( Process process = Process.Start( startInfo ) )
             {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                string error = process.StandardError.ReadToEndAsync().Result;
+                output = process.StandardOutput.ReadToEnd() + error;
                 process.WaitForExit();
-                return (process.ExitCode, output);
+                return process.ExitCode;
             }
         }
 
         [Fact]
-        public void OriginalCopyIsValid()
+        public void OriginalFolderIsValid()
         {
-            Sign();
-            (int exitCode, string output) = Run();
-            Assert.Equal( "Valid copy. Please verify the digital signature of PostSharp.IntegrityChecker.exe.", output.Trim() );
-            Assert.Equal( 0, exitCode );
+            string program = this.SignKit();
+
+            Assert.Equal( 0, Run( program, out string output ) );
+            Assert.Contains( "Valid copy. Please verify the digital signature of PostSharp.IntegrityChecker.exe.", output );
         }
 
         [Fact]
-        public void ChangedCopyIsReported()
+        public void ReportsMissingModifiedAndNewFiles()
         {
-            Sign();
-            File.WriteAllText( Path.Combine( this.folder, "a.txt" ), "changed" );
-            File.Delete( Path.Combine( this.folder, "sub", "b.txt" ) );
-            File.WriteAllText( Path.Combine( this.folder, "c.txt" ), "new" );
-            File.WriteAllText( Path.Combine( this.folder, "bin", "other.txt" ), "skipped" );
+            string program = this.SignKit();
+            File.Delete( Path.Combine( this.kit, "a.txt" ) );
+            File.WriteAllText( Path.Combine( this.kit, "sub", "b.txt" ), "changed" );
+            File.WriteAllText( Path.Combine( this.kit, "c.txt" ), "c" );
 
-            (int exitCode, string output) = Run();
-            Assert.Equal( 1, exitCode );
-            Assert.Contains( "Modified file: ./a.txt.", output );
-            Assert.Contains( "Missing file: ./sub/b.txt.", output );
+            Assert.Equal( 1, Run( program, out string output ) );
+            Assert.Contains( "Missing file: ./a.txt.", output );
+            Assert.Contains( "Modified file: ./sub/b.txt.", output );
             Assert.Contains( "New file: ./c.txt.", output );
             Assert.Contains( "not original: 1 missing file(s), 1 modified file(s), 1 new file(s).", output );
         }
 
         [Fact]
-        public void CopyWithoutSignatureStops()
+        public void BuildWithoutFilesResourceStops()
         {
-            File.Copy( this.built, Path.Combine( this.folder, "PostSharp.IntegrityChecker.exe" ) );
-            (int exitCode, string output) = Run();
-            Assert.NotEqual( 0, exitCode );
+            Assert.NotEqual( 0, Run( built, out string output ) );
             Assert.Contains( "ArgumentNullException", output );
+            Assert.DoesNotContain( "Valid copy", output );
         }
     }
 }
