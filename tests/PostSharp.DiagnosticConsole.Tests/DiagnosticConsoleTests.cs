@@ -20,7 +20,7 @@ namespace PostSharp.DiagnosticConsole.Tests
 
         [Theory]
         [InlineData( "<Message Importance=\"high\" Text=\"Built with trace $(PostSharpTrace) in $(PostSharpBuild) mode\" />", 0,
-                     "Built with trace Categories1 in Diag mode" )]
+                     "Built with trace Categories1;Categories2 in Diag mode" )]
         [InlineData( "<Error Text=\"Broken on purpose\" />", 1, "error : Broken on purpose" )]
         public void RunsTheBuildAndKeepsTheDetailedLog( string task, int exitCode, string logged )
         {
@@ -37,7 +37,7 @@ namespace PostSharp.DiagnosticConsole.Tests
                 msbuild.Text = (string) msbuild.Items[0];
                 Find<TextBox>( form, "projectTextBox" ).Text = this.project;
                 Find<CheckBox>( form, "diagnosticModeCheckBox" ).Checked = true;
-                Find<TextBox>( form, "customTraceCategoriesTextBox" ).Text = "Categories1";
+                Find<TextBox>( form, "customTraceCategoriesTextBox" ).Text = "Categories1" + Environment.NewLine + "Categories2";
 
                 Button start = Find<Button>( form, "startButton" );
                 start.PerformClick();
