@@ -38,6 +38,6 @@ namespace PostSharp.Patterns.Diagnostics
         /// <summary>
         /// Events causing the application and maybe the machine to crash.
         /// </summary>
-        Fatal
+        Critical
     }
 }

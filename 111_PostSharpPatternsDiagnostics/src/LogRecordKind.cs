@@ -8,6 +8,8 @@ namespace PostSharp.Patterns.Diagnostics
     [Flags]
     public enum LogRecordKind
     {
+        None = 0,
+
         /// <summary>
         /// The method entry.
         /// </summary>
@@ -26,16 +28,27 @@ namespace PostSharp.Patterns.Diagnostics
         /// <summary>
         /// The method suspend.
         /// </summary>
-        MethodSuspend = 16,
+        AsyncMethodAwait = 16,
 
         /// <summary>
         /// The method resume.
         /// </summary>
-        MethodResume = 32,
+        AsyncMethodResume = 32,
 
         /// <summary>
         /// The value changed.
         /// </summary>
-        ValueChanged = 64
+        ValueChanged = 64,
+
+        CustomRecord = 128,
+        CustomActivityEntry = 256,
+        CustomActivityException = 512,
+        CustomActivitySuccess = 1024,
+        CustomActivityFailure = 2048,
+        IteratorYield = 4096,
+        IteratorMoveNext = 8192,
+        ExecutionPoint = 16384,
+        MethodOvertime = 32768,
+        CustomActivityExit = 65536
     }
 }
