@@ -196,7 +196,7 @@ namespace PostSharp.Patterns.Diagnostics
                 namespaceSource = this.GetSource(role, parentNamespaceName);
             }
 
-            return namespaceSource.GetOrCreateChild(childName, type);
+            return type == null && sourceFullName == null ? namespaceSource.GetOrCreateNamespaceChild(childName) : namespaceSource.GetOrCreateChild(childName, type);
 
         }
 

@@ -21,7 +21,7 @@ namespace PostSharp.Patterns.Diagnostics
     /// Abstract class inherited by all logging back-ends.
     /// </summary>
     [HasInherited]
-    public abstract class LoggingBackend : IDisposable
+    public abstract partial class LoggingBackend : IDisposable
     {
         #region Optimization fields
 
@@ -50,7 +50,7 @@ namespace PostSharp.Patterns.Diagnostics
             public const int Enabling = 6;
         }
 
-        private readonly AsyncLocal<ContextLocalData> contextLocalData;
+        private readonly AsyncLocal<LoggingExecutionContextData> contextLocalData;
 
         #endregion
 
@@ -61,13 +61,11 @@ namespace PostSharp.Patterns.Diagnostics
         [PublicAPI]
         protected LoggingBackend()
         {
-            this.contextLocalData = new AsyncLocal<ContextLocalData>(  this.OnAsyncLocalDataChanged );
+            this.contextLocalData = new AsyncLocal<LoggingExecutionContextData>(  this.OnAsyncLocalDataChanged );
             this.currentThreadContext = new ThreadLocal<ThreadLoggingContext>( this.CreateThreadContext );
-
-            this.DefaultContextLocalConfiguration = this.CreateContextLocalConfiguration( this.CreateVerbosityConfiguration() );
         }
 
-        private void OnAsyncLocalDataChanged( AsyncLocalValueChangedArgs<ContextLocalData> args )
+        private void OnAsyncLocalDataChanged( AsyncLocalValueChangedArgs<LoggingExecutionContextData> args )
         {
 
             try
@@ -77,11 +75,10 @@ namespace PostSharp.Patterns.Diagnostics
 
                 var threadContext = this.GetThreadContext();
 
-                ContextLocalData localData = args.CurrentValue;
-                threadContext.SetCachedContextLocalData( ref localData );
+                threadContext.OnExecutionContextChanged( args.CurrentValue ?? this.GetEmptyExecutionContextData() );
                 
-                var currentConfiguration = args.CurrentValue.Configuration;
-                var previousConfiguration = args.PreviousValue.Configuration;
+                var currentConfiguration = args.CurrentValue?.CurrentVerbosityConfiguration;
+                var previousConfiguration = args.PreviousValue?.CurrentVerbosityConfiguration;
                
                 this.TrackActiveContextConfigurations( previousConfiguration, currentConfiguration );
             }
@@ -196,12 +193,17 @@ namespace PostSharp.Patterns.Diagnostics
         public abstract LogRecordBuilder CreateRecordBuilder();
 
         /// <summary>
-        /// Gets the <see cref="ContextLocalData"/> in current asynchronous context.
+        /// Gets the <see cref="LoggingExecutionContextData"/> in current asynchronous context.
         /// </summary>
-        internal ContextLocalData ContextLocalData
+        internal LoggingExecutionContextData ExecutionContextData
         {
-            get { return this.contextLocalData.Value; }
-            set { this.contextLocalData.Value = value; }
+            get { return this.contextLocalData.Value ?? this.GetEmptyExecutionContextData(); }
+            set
+            {
+                var oldValue = this.contextLocalData.Value;
+                this.contextLocalData.Value = value;
+                this.OnExecutionContextDataSet( oldValue, value );
+            }
         }
 
         /// <summary>
@@ -226,7 +228,7 @@ namespace PostSharp.Patterns.Diagnostics
 
         [MethodImpl( MethodImplOptions.AggressiveInlining )]
         private LoggingContext GetCurrentContext( ref ThreadLoggingContext threadLoggingContext, bool skipCallContext = false )
-            => GetThreadContext( ref threadLoggingContext ).CurrentAsyncLocalContext;
+            => GetThreadContext( ref threadLoggingContext ).CurrentThreadLocalContext;
 
         internal bool IsConfigurationContextSensitive => this.activeContextConfigurationCount > 0;
 
@@ -312,7 +314,7 @@ namespace PostSharp.Patterns.Diagnostics
         /// Creates a <see cref="LoggingVerbosityConfiguration"/> for the current backend.
         /// </summary>
         /// <returns></returns>
-        public LoggingVerbosityConfiguration CreateVerbosityConfiguration()
+        public virtual LoggingVerbosityConfiguration CreateVerbosityConfiguration()
         {
             return new LoggingVerbosityConfiguration( this );
         }
@@ -646,7 +648,12 @@ namespace PostSharp.Patterns.Diagnostics
             }
         }
 
-        public LoggingContextLocalConfiguration DefaultContextLocalConfiguration { get; }
+        public LoggingContextLocalConfiguration DefaultContextLocalConfiguration
+            // Created on first use: derived backends (the multiplexer) make their verbosity from state their constructor sets.
+            => LazyInitializer.EnsureInitialized( ref this.defaultContextLocalConfiguration,
+                                                  () => this.CreateContextLocalConfiguration( this.CreateVerbosityConfiguration() ) );
+
+        private LoggingContextLocalConfiguration defaultContextLocalConfiguration;
 
         public LoggingVerbosityConfiguration DefaultVerbosity => this.DefaultContextLocalConfiguration.Verbosity;
 

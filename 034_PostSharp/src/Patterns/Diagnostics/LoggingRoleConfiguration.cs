@@ -9,7 +9,7 @@ namespace PostSharp.Patterns.Diagnostics
     /// <summary>
     /// Configures options on a specific logging role. 
     /// </summary>
-    public sealed class LoggingRoleConfiguration : INotifyPropertyChanged, ILoggerFactory2
+    public sealed partial class LoggingRoleConfiguration : INotifyPropertyChanged, ILoggerFactory2
     {
         private LoggingBackend backend;
         private readonly ConcurrentDictionary<System.Type, LoggingAbstractSource> abstractSources =

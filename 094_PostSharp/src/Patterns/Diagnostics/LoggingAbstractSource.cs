@@ -3,7 +3,7 @@ using System;
 
 namespace PostSharp.Patterns.Diagnostics
 {
-    public sealed class LoggingAbstractSource
+    public sealed partial class LoggingAbstractSource
     {
         private LoggingTypeSource source;
 

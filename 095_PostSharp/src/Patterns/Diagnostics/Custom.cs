@@ -26,7 +26,7 @@ namespace PostSharp.Patterns.Diagnostics
   /// <seealso cref="LoggingContextLocalConfiguration"/>
   /// <seealso cref="LoggingContextLocalConfigurationScope"/>
   /// <seealso cref="LoggingVerbosityConfiguration"/>
-  public class LoggingContextLocalConfiguration
+  public partial class LoggingContextLocalConfiguration
   {
     [Required] private LoggingVerbosityConfiguration verbosity;
 
@@ -88,7 +88,7 @@ namespace PostSharp.Patterns.Diagnostics
   /// <seealso cref="LoggingContextLocalConfiguration"/>
   /// <seealso cref="LoggingContextLocalConfigurationScope"/>
   /// <seealso cref="LoggingVerbosityConfiguration"/>
-  public struct LoggingContextLocalConfigurationScope : IDisposable
+  public partial struct LoggingContextLocalConfigurationScope : IDisposable
   {
     private LoggingBackend? backend;
     private readonly LoggingContextLocalConfiguration? oldContext;
@@ -265,7 +265,7 @@ namespace PostSharp.Patterns.Diagnostics
 
       if (Debugger.IsAttached)
       {
-        ExceptionHandler = new ThrowingLoggingExceptionHandler();
+        ExceptionHandler = new ThrowLoggingExceptionHandler();
       }
       else
       {

@@ -12,7 +12,7 @@ namespace PostSharp.Patterns.Diagnostics
   /// <summary>
   /// Represents a namespace or type in the tree of logging sources.
   /// </summary>
-  public class LoggingNamespaceSource 
+  public partial class LoggingNamespaceSource
   {
     private const LogLevel defaultLevel = LogLevel.Debug;
 
@@ -111,7 +111,7 @@ namespace PostSharp.Patterns.Diagnostics
     /// <summary>
     /// Gets the logging level of this source.
     /// </summary>
-    public LogLevel Level { get; private set; }
+    public LogLevel Level { get; protected set; }
 
     public void SetLevel(LogLevel level)
     {
@@ -125,7 +125,7 @@ namespace PostSharp.Patterns.Diagnostics
     /// <param name="level">New level</param>
     private void SetLogLevelImpl(LogLevel level)
     {
-      this.Level = level;
+      this.SetLevelInternal( level );
 
       if ( this.children != null )
       {

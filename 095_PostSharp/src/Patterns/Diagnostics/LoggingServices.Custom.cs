@@ -6,7 +6,7 @@ using PostSharp.Patterns.Diagnostics.Formatters;
 
 namespace PostSharp.Patterns.Diagnostics
 {
-  internal sealed class LoggerFactoryImpl
+  internal sealed partial class LoggerFactoryImpl
 #pragma warning disable 612, 618
       :  ILoggerFactory, ILoggerFactoryProvider
 #pragma warning restore 612, 618

@@ -19,7 +19,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
 
         public override LogRecordBuilder CreateRecordBuilder()
         {
-            return new ConsoleLogRecordBuilder(this);
+            return new ConsoleRecordBuilder(this);
         }
 
         protected override TextLoggingBackendOptions GetTextBackendOptions()

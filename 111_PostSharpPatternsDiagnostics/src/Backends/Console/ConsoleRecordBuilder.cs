@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Text;
 using PostSharp.Patterns.Formatters;
+using PostSharp.Patterns.Diagnostics.RecordBuilders;
 
 #endregion
 
@@ -12,12 +13,12 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
     /// <summary>
     /// Console-specific implementation of <see cref="LogRecordBuilder"/>.
     /// </summary>
-    public class ConsoleRecordBuilder : TextRecordBuilder
+    public class ConsoleRecordBuilder : TextLogRecordBuilder
     {
         /// <summary>
         /// Gets the <see cref="ConsoleFormattingOptions"/>.
         /// </summary>
-        public new ConsoleFormattingOptions FormattingOptions { get; }
+        public ConsoleLoggingBackendOptions FormattingOptions { get; }
 
         /// <summary>
         /// Initializes a new <see cref="ConsoleRecordBuilder"/>.
@@ -25,25 +26,25 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
         /// <param name="backend">Parent <see cref="LoggingBackend"/>.</param>
         public ConsoleRecordBuilder(ConsoleLoggingBackend backend) : base(backend)
         {
-            this.FormattingOptions = backend.FormattingOptions;
+            this.FormattingOptions = backend.Options;
         }
 
         /// <summary>
         /// Called when appending the prefix of the main action.
         /// </summary>
-        protected override void BeginActionText()
+        protected override void AppendProlog()
         {
             this.StringBuilder.Append(GetPrefix(this.Level));
             this.AppendDelimiter();
 
             if (this.FormattingOptions.IncludeRole)
             {
-                this.StringBuilder.Append(this.Category.Role);
-                this.AppendSpaces(this.FormattingOptions.RoleWidth - this.Category.Role.Length);
+                this.StringBuilder.Append(this.TypeSource.Role);
+                this.AppendSpaces(this.FormattingOptions.RoleWidth - this.TypeSource.Role.Length);
                 this.AppendDelimiter();
             }
 
-            base.BeginActionText();
+            base.AppendProlog();
         }
 
 
@@ -66,8 +67,8 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
                 case LogLevel.Error:
                     return "Error  ";
 
-                case LogLevel.Fatal:
-                    return "Fatal  ";
+                case LogLevel.Critical:
+                    return "Critical";
 
                 default:
                     return level.ToString();
@@ -88,7 +89,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
         /// <param name="message">Message being written.</param>
         protected override void Write(UnsafeString message)
         {
-            if ( ConsoleLoggingBackend.DisableColors )
+            if ( this.FormattingOptions.Theme == ConsoleThemes.None )
             {
                 System.Console.WriteLine(message.ToString());
             }
@@ -107,7 +108,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
         {
             switch (level)
             {
-                case LogLevel.Fatal:
+                case LogLevel.Critical:
                     System.Console.BackgroundColor = ConsoleColor.Red;
                     System.Console.ForegroundColor = ConsoleColor.White;
                     break;

@@ -18,7 +18,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Console
         /// <summary>
         /// The background colour is optional and defaults to null.
         /// </summary>
-        public ConsoleThemeStyle( string ansiCode, ConsoleColor? foregroundColor, ConsoleColor? backgroundColor = default )
+        public ConsoleThemeStyle( string ansiCode = null, ConsoleColor? foregroundColor = null, ConsoleColor? backgroundColor = default )
         {
             this.AnsiCode = ansiCode;
             this.ForegroundColor = foregroundColor;

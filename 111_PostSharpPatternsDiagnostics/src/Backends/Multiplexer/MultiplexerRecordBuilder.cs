@@ -176,7 +176,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Multiplexer
         public override void WriteCustomParameter<T>(
             int index,
             ArraySegment<char> parameterName,
-            T? value,
+            T value,
             IFormatter<T>? formatter )
         {
             for ( var i = 0; i < this.builders.Length; i++ )
@@ -198,7 +198,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Multiplexer
             }
         }
 
-        public override void SetThis<T>( T? value, IFormatter<T>? formatter )
+        public override void SetThis<T>( T value, IFormatter<T>? formatter )
         {
             for ( var i = 0; i < this.builders.Length; i++ )
             {
@@ -224,7 +224,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Multiplexer
             string? parameterName,
             ParameterKind parameterKind,
             string? typeName,
-            T? value,
+            T value,
             IFormatter<T>? formatter )
         {
             for ( var i = 0; i < this.builders.Length; i++ )
@@ -312,7 +312,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Multiplexer
         public override void WriteCustomParameter<T>(
             int index,
             in CharSpan parameterName,
-            T? value,
+            T value,
             in CustomLogParameterOptions options,
             IFormatter<T>? formatter )
         {
@@ -339,7 +339,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Multiplexer
             int index,
             string? returnValueName,
             string? typeName,
-            T? value,
+            T value,
             IFormatter<T>? formatter )
         {
             for ( var i = 0; i < this.builders.Length; i++ )

@@ -84,7 +84,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends
 
             if ( this.toConsole )
             {
-                Console.WriteLine( messageString );
+                System.Console.WriteLine( messageString );
             }
         }
 

@@ -1,4 +1,5 @@
 using PostSharp.Patterns.Diagnostics.Backends.Null;
+using PostSharp.Patterns.Diagnostics.Custom;
 using System;
 using System.Globalization;
 using System.Threading;

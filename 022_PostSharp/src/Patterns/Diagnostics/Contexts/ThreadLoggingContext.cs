@@ -149,7 +149,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         /// <param name="context">Logging context for the current record.</param>
         /// <param name="logRecordInfo">Logging record information.</param>
         /// <param name="logMemberInfo">Logging information about the member.</param>
-        public LogRecordBuilder GetRecordBuilder( LoggingContext context, in LogRecordInfo logRecordInfo, in LogMemberInfo logMemberInfo )
+        public LogRecordBuilder GetRecordBuilder( LoggingContext context, ref LogRecordInfo logRecordInfo, ref LogMemberInfo logMemberInfo )
         {
             if ( this.IsLogging )
             {
@@ -157,7 +157,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
             }
 
             var recordBuilder = this.recordBuilder;
-            recordBuilder.BeginRecord( context, logRecordInfo, logMemberInfo );
+            recordBuilder.BeginRecord( context, ref logRecordInfo, ref logMemberInfo );
             return recordBuilder;
         }
 
@@ -166,7 +166,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         /// </summary>
         /// <param name="context">Logging context.</param>
         /// <param name="recordInfo">Custom log record information.</param>
-        public LogRecordBuilder GetCustomRecordBuilder( LoggingContext context, in CustomLogRecordInfo recordInfo )
+        public LogRecordBuilder GetCustomRecordBuilder( LoggingContext context, ref CustomLogRecordInfo recordInfo )
         {
             if ( this.IsLogging )
             {
@@ -174,7 +174,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
             }
 
             var recordBuilder = this.recordBuilder;
-            recordBuilder.BeginCustomRecord( context, recordInfo );
+            recordBuilder.BeginCustomRecord( context, ref recordInfo );
             return recordBuilder;
         }
 

@@ -19,6 +19,16 @@ namespace PostSharp.Patterns.Diagnostics.Transactions
         /// <summary>
         /// <see cref="TransactionPolicySelectorOptions.AllowSamplingFunctions"/>.
         /// </summary>
-        AllowSamplingFunctions = 2
+        AllowSamplingFunctions = 2,
+
+        /// <summary>
+        /// The name under which the configuration manager (027) reads <see cref="Throwing"/>.
+        /// </summary>
+        Fallback = Throwing,
+
+        /// <summary>
+        /// The name under which the configuration manager (027) reads <see cref="Throwing"/>.
+        /// </summary>
+        ThrowIfCannotParse = Throwing
     }
 }

@@ -388,8 +388,17 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
             switch (item)
             {
                 case CustomLogRecordItem.ActivityDescription:
+                    this.EndContextDescriptionConditional();
+                    break;
+
                 case CustomLogRecordItem.Message:
                     this.EndContextDescriptionConditional();
+
+                    if (this.requiredPunctuation == noPunctuation)
+                    {
+                        this.RequireComma();
+                    }
+
                     break;
 
                 case CustomLogRecordItem.ActivityOutcome:
@@ -455,7 +464,7 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
         {
             if (this.UseParentContextDescription())
             {
-                if (this.Context.ParentContext != null && this.Context.ParentContext.Kind != LoggingContextKind.Root && this.Context.ParentContext.Source == this.Context.Source)
+                if (this.Context.ParentContext != null && this.Context.ParentContext.Kind != LoggingContextKind.Thread && this.Context.ParentContext.Source == this.Context.Source)
                 {
                     this.AppendContextDescription(this.Context.ParentContext);
                 }
@@ -470,7 +479,7 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
             }
             else
             {
-                if (this.Context.Kind == LoggingContextKind.Root)
+                if (this.Context.Kind == LoggingContextKind.Thread)
                 {
                     if (this.BackendOptions.IncludeType)
                     {
@@ -1250,7 +1259,7 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         protected bool ShouldLogExceptionDetails()
         {
-            return this.RecordKind == LogRecordKind.MethodException && this.BackendOptions.IncludeExceptionDetails;
+            return this.Exception != null && this.BackendOptions.IncludeExceptionDetails;
         }
 
         /// <summary>

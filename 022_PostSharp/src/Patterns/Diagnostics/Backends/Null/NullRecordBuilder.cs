@@ -23,7 +23,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Null
         {
         }
 
-        public override void BeginCustomRecord( LoggingContext threadLoggingContext, in CustomLogRecordInfo recordInfo )
+        public override void BeginCustomRecord( LoggingContext threadLoggingContext, ref CustomLogRecordInfo recordInfo )
         {
 
         }
@@ -57,6 +57,6 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Null
         {
         }
 
-        public override void BeginRecord(LoggingContext context, in LogRecordInfo logRecordInfo, in LogMemberInfo logMemberInfo) { }
+        public override void BeginRecord(LoggingContext context, ref LogRecordInfo logRecordInfo, ref LogMemberInfo logMemberInfo) { }
     }
 }
