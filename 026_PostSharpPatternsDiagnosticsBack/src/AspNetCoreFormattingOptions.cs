@@ -3,10 +3,10 @@ using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
 {
-    public class AspNetCoreFormattingOptions : TextFormattingOptions
+    public class AspNetCoreFormattingOptions : TextLoggingBackendOptions
     {
         private Func<AspNetCoreLoggingLoggingCategory, ILogger> GetLogger { get; set; } =
             category => ((AspNetCoreLoggingLoggingBackend)category.Backend).LoggerFactory.CreateLogger(
-                ((LoggingCategory)category).Role);
+                ((LoggingTypeSource)category).Role);
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using PostSharp.Patterns.Formatters;
+using PostSharp.Patterns.Diagnostics.RecordBuilders;
 using System;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
@@ -32,14 +33,14 @@ namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
         }
 
         /// <inheritdoc />
-        protected override LoggingCategory CreateCategory(LoggingCategoryNamespace parent, string role, Type type) => new AspNetCoreLoggingLoggingCategory(
-            parent, LoggerFactory, role, type);
+        protected override LoggingTypeSource CreateTypeSource(LoggingNamespaceSource parent, Type type) => new AspNetCoreLoggingLoggingCategory(
+            parent, LoggerFactory, type);
 
         /// <inheritdoc />
         public override LogRecordBuilder CreateRecordBuilder() => new AspNetCoreRecordBuilder(this);
 
         /// <inheritdoc />
-        protected override TextFormattingOptions GetTextFormattingOptions() => this.FormattingOptions;
+        protected override TextLoggingBackendOptions GetTextBackendOptions() => this.FormattingOptions;
 
 
     }

@@ -5,11 +5,11 @@ using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
 {
-    public class AspNetCoreLoggingLoggingCategory : LoggingCategory
+    public class AspNetCoreLoggingLoggingCategory : LoggingTypeSource
     {
         internal readonly ILogger Logger;
 
-        public AspNetCoreLoggingLoggingCategory(LoggingCategoryNamespace parent, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, string role, Type type) : base(parent, role, type)
+        public AspNetCoreLoggingLoggingCategory(LoggingNamespaceSource parent, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, Type type) : base( parent, type.FullName, type )
         {
             Logger = loggerFactory.CreateLogger(Role);
         }

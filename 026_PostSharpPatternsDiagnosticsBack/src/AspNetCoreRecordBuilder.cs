@@ -2,9 +2,11 @@ using System;
 using PostSharp.Patterns.Diagnostics.Backends;
 using PostSharp.Patterns.Formatters;
 
+using PostSharp.Patterns.Diagnostics.RecordBuilders;
+
 namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
 {
-    public class AspNetCoreRecordBuilder : TextRecordBuilder
+    public class AspNetCoreRecordBuilder : TextLogRecordBuilder
     {
         public AspNetCoreRecordBuilder(AspNetCoreLoggingLoggingBackend backend) : base(backend)
         {
@@ -18,7 +20,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.AspNetCoreLogging
         {
             var exception = this.ShouldLogExceptionDetails() ? this.Exception : null;
             var level = AspNetCoreLoggingLoggingCategory.GetAspNetLogLevel(Level) ?? Microsoft.Extensions.Logging.LogLevel.Trace;
-            ((AspNetCoreLoggingLoggingCategory)Category).Logger.Log(level, (int)RecordKind, message.ToString(), exception, (state, x) =>
+            ((AspNetCoreLoggingLoggingCategory) this.TypeSource).Logger.Log(level, (int)RecordKind, message.ToString(), exception, (state, x) =>
             {
                 var s = state;
                 if (x is not null)

@@ -3,7 +3,7 @@ using Common.Logging;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.CommonLogging
 {
-    public class CommonLoggingFormattingOptions : TextFormattingOptions
+    public class CommonLoggingFormattingOptions : TextLoggingBackendOptions
     {
         public Func<CommonLoggingLoggingCategory, ILog> CreateLogger { get; set; } = category => LogManager.GetLogger(category.Role);
     }

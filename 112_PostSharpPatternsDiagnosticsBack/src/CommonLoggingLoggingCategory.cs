@@ -3,13 +3,13 @@ using System;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.CommonLogging
 {
-	public class CommonLoggingLoggingCategory : LoggingCategory
+	public class CommonLoggingLoggingCategory : LoggingTypeSource
 	{
 		protected internal ILog Logger { get; private set; }
 
-		public CommonLoggingLoggingCategory(LoggingCategoryNamespace parent, string role, Type type,
+		public CommonLoggingLoggingCategory(LoggingNamespaceSource parent, Type type,
 			CommonLoggingFormattingOptions formattingOptions)
-			: base(parent, role, type)
+			: base( parent, type.FullName, type )
 		{
 			Logger = formattingOptions.CreateLogger(this);
 		}

@@ -7,7 +7,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
     /// Allows to specify the way a <see cref="Log4NetLoggingBackend"/> must format records,
     /// using method <see cref="LoggingServices.SetFormattingOptions{T}"/>.
     /// </summary>
-    public class Log4NetFormattingOptions : TextFormattingOptions
+    public class Log4NetFormattingOptions : TextLoggingBackendOptions
     {
         /// <summary>
         /// Gets or sets a <see cref="Func{T,T}"/> delegate that returns an <see cref="ILog"/> instance given a category.

@@ -5,7 +5,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
     /// <summary>
     /// Represents a logging category that uses the <see cref="Log4NetLoggingBackend"/>.
     /// </summary>
-    public class Log4NetLoggingCategory : LoggingCategory
+    public class Log4NetLoggingCategory : LoggingTypeSource
     {
         internal readonly ILog Logger;
    
@@ -16,7 +16,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
         /// <param name="role">Logging category rol</param>
         /// <param name="type">Logging category type</param>
         /// <param name="formattingOptions">Formatting options</param>
-        public Log4NetLoggingCategory( LoggingCategoryNamespace parent, string role, System.Type type, Log4NetFormattingOptions formattingOptions) : base( parent, role, type )
+        public Log4NetLoggingCategory( LoggingNamespaceSource parent, System.Type type, Log4NetFormattingOptions formattingOptions) : base( parent, type.FullName, type )
         {
             this.Logger = formattingOptions.GetLogger( this );
         }
@@ -37,7 +37,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
                     return this.Logger.IsWarnEnabled;
                 case LogLevel.Error:
                     return this.Logger.IsErrorEnabled;
-                case LogLevel.Failure:
+                case LogLevel.Critical:
                     return this.Logger.IsFatalEnabled;    
 #pragma warning restore 612
 #pragma warning restore 618

@@ -1,12 +1,14 @@
 using System;
 using log4net;
 
+using PostSharp.Patterns.Diagnostics.RecordBuilders;
+
 namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
 {
     /// <summary>
     /// A <see cref="TextRecordBuilder"/> that builds diagnostic records for the <see cref="Log4NetLoggingBackend"/>.
     /// </summary>
-    public class Log4NetRecordBuilder : TextRecordBuilder
+    public class Log4NetRecordBuilder : TextLogRecordBuilder
     {
         /// <summary>
         /// Initializes a new <see cref="Log4NetRecordBuilder"/>.
@@ -17,9 +19,9 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
         }
 
         /// <inheritdoc />
-        protected override void Write(Formatters.UnsafeString message)
+        protected override void Write(PostSharp.Patterns.Formatters.UnsafeString message)
         {
-            ILog logger = ((Log4NetLoggingCategory) this.Category).Logger;
+            ILog logger = ((Log4NetLoggingCategory) this.TypeSource).Logger;
             if (this.ShouldLogExceptionDetails())
             {
                 switch (this.Level)
@@ -40,7 +42,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
                         logger.Error(message, this.Exception);
 #pragma warning disable 612 // .NET 4.0 support
                         break;
-                    case LogLevel.Failure:
+                    case LogLevel.Critical:
                         logger.Fatal(message, this.Exception);    
 #pragma warning restore 612
                         break;                    
@@ -66,7 +68,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Log4Net
                         logger.Error(message);
 #pragma warning disable 612 // .NET 4.0 support
                         break;
-                    case LogLevel.Failure:
+                    case LogLevel.Critical:
                         logger.Fatal(message);    
 #pragma warning restore 612
                         break;                    

@@ -3,7 +3,7 @@ using NLog;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.NLog
 {
-    public class NLogFormattingOptions : TextFormattingOptions
+    public class NLogFormattingOptions : TextLoggingBackendOptions
     {
         public NLogFormattingOptions()
         {

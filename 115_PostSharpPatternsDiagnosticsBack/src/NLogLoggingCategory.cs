@@ -3,11 +3,11 @@ using NLog;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.NLog
 {
-    public class NLogLoggingCategory : LoggingCategory
+    public class NLogLoggingCategory : LoggingTypeSource
     {
         internal readonly global::NLog.Logger Logger;
 
-        public NLogLoggingCategory(LoggingCategoryNamespace parent, string role, Type type, NLogFormattingOptions options) : base(parent, role, type)
+        public NLogLoggingCategory(LoggingNamespaceSource parent, Type type, NLogFormattingOptions options) : base( parent, type.FullName, type )
         {
             this.Logger = options.GetLogger(this);
         }
@@ -28,7 +28,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.NLog
                     return this.Logger.IsWarnEnabled;
                 case LogLevel.Error:
                     return this.Logger.IsErrorEnabled;
-                case LogLevel.Fatal:
+                case LogLevel.Critical:
                     return this.Logger.IsFatalEnabled;
                 default:
                     return false;

@@ -1,8 +1,10 @@
 using PostSharp.Patterns.Formatters;
 
+using PostSharp.Patterns.Diagnostics.RecordBuilders;
+
 namespace PostSharp.Patterns.Diagnostics.Backends.NLog
 {
-    public class NLogRecordBuilder : TextRecordBuilder
+    public class NLogRecordBuilder : TextLogRecordBuilder
     {
         public NLogRecordBuilder(NLogLoggingBackend backend) : base(backend)
         {
@@ -17,7 +19,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.NLog
         {
             var textMessage = message.ToString();
 
-            var logger = ((NLogLoggingCategory) this.Category).Logger;
+            var logger = ((NLogLoggingCategory) this.TypeSource).Logger;
             switch (this.Level)
             {
                 case LogLevel.Trace:
@@ -40,7 +42,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.NLog
                     logger.Error(textMessage);
                     break;
 
-                case LogLevel.Fatal:
+                case LogLevel.Critical:
                     logger.Fatal(textMessage);
                     break;
             }
