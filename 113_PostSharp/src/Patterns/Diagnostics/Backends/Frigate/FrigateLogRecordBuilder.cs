@@ -16,7 +16,7 @@ using PostSharp.Patterns.Formatters;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 {
-    internal class FrigateLogRecordBuilder : TextLogRecordBuilder
+    internal partial class FrigateLogRecordBuilder : TextLogRecordBuilder
     {
         public FrigateLogRecordBuilder( FrigateLoggingBackend backend )
             : base( backend )
@@ -123,7 +123,10 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 
             switch ( logRecordKind )
             {
-                case LogRecordKind.BeginActivity:
+                case LogRecordKind.MethodEntry:
+                case LogRecordKind.CustomActivityEntry:
+                case LogRecordKind.IteratorMoveNext:
+                case LogRecordKind.AsyncMethodResume:
                     this.context.Activity.Value->Description = descriptionAddress;
 
                     break;
@@ -174,10 +177,10 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 
             switch ( kind )
             {
-                case SemanticParameterKind.Param:
+                case SemanticParameterKind.ParameterValue:
                 case SemanticParameterKind.ReturnValue:
-                case SemanticParameterKind.Field:
-                case SemanticParameterKind.Property:
+                case SemanticParameterKind.CustomParameterValue:
+                case SemanticParameterKind.PropertyValue:
                     attributes |= FormattingStringParameterAttributes.Semantic;
 
                     break;
@@ -346,6 +349,11 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
         protected override void AppendProlog()
         {
             this.AppendRecordKind();
+
+            if ( this.HasRecordKindName() )
+            {
+                this.RequirePunctuation( ':' );
+            }
         }
 
         /// <inheritdoc />
@@ -365,8 +373,10 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
         {
             var logRecordKind = this.RecordKind;
 
-            if ( logRecordKind == LogRecordKind.BeginActivity )
+            if ( logRecordKind.IsOpen() )
             {
+                // The record that opens the activity writes its description (parameters included), not a message.
+                this.EndContextDescriptionConditional();
                 this.context.Activity.Value->Status = this.GetStatus();
             }
             else
@@ -387,16 +397,18 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 
                 this.context.Activity.Value->Status = this.GetStatus();
 
-                if ( this.Context.Kind == LoggingContextKind.Thread || this.Context.Kind == LoggingContextKind.LogicalThread )
+                if ( this.Context.Kind == LoggingContextKind.Thread || this.Context.Kind == LoggingContextKind.Ephemeral )
                 {
                     switch ( this.RecordKind )
                     {
-                        case LogRecordKind.EndSuccessful:
-                        case LogRecordKind.EndFailed:
-                        case LogRecordKind.Report:
-                        case LogRecordKind.WaitEnd:
-                        case LogRecordKind.ReportException:
-                        case LogRecordKind.ReportAndCopyToParent:
+                        case LogRecordKind.MethodSuccess:
+                        case LogRecordKind.MethodOvertime:
+                        case LogRecordKind.MethodException:
+                        case LogRecordKind.CustomActivitySuccess:
+                        case LogRecordKind.CustomActivityFailure:
+                        case LogRecordKind.CustomActivityException:
+                        case LogRecordKind.CustomActivityExit:
+                        case LogRecordKind.CustomRecord:
 
                             this.context.LogicalActivity.Value->Outcome = this.context.Activity.Value->Outcome;
                             this.context.LogicalActivity.Value->Status = this.context.Activity.Value->Status;
@@ -411,17 +423,19 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
         {
             switch ( this.RecordKind )
             {
-                case LogRecordKind.EndSuccessful:
-                case LogRecordKind.WaitEnd:
+                case LogRecordKind.MethodSuccess:
+                case LogRecordKind.CustomActivitySuccess:
                     return this.overtime
                         ? this.GetStatusFromLevel()
                         : ActivityStatus.Succeeded;
-                case LogRecordKind.EndFailed:
-                case LogRecordKind.Report:
-                case LogRecordKind.ReportException:
+                case LogRecordKind.MethodException:
+                case LogRecordKind.CustomActivityFailure:
+                case LogRecordKind.CustomActivityException:
                     return ActivityStatus.Failed;
-                case LogRecordKind.BeginActivity:
-                case LogRecordKind.ReportMetric:
+                case LogRecordKind.MethodEntry:
+                case LogRecordKind.CustomActivityEntry:
+                case LogRecordKind.IteratorMoveNext:
+                case LogRecordKind.AsyncMethodResume:
                     return ActivityStatus.InProgress;
                 default:
                     return this.GetStatusFromLevel();

@@ -1,4 +1,5 @@
 using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
@@ -10,10 +11,10 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 
     internal interface IFrigateLoggingContext
     {
-        void AppendChild(ActivityAddress address, bool addToLogicalContext);
+        void AppendChild(ActivityModel address, bool addToLogicalContext);
 
-        ActivityAddress Activity { get; }
+        ActivityModel Activity { get; }
 
-        ActivityAddress LogicalActivity { get; }
+        ActivityModel LogicalActivity { get; }
     }
 }

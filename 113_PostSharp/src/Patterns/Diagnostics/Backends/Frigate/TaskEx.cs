@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using PostSharp.Patterns.Diagnostics.Contexts;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 {

@@ -18,7 +18,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Contexts
         }
 
         /// <inheritdoc />
-        public override void Open( LoggingTypeSource typeSource, LogActivityOptions options )
+        public override void Open( LoggingTypeSource typeSource, in OpenActivityOptions options )
         {
             base.Open( typeSource, options );
             this.asyncContextImpl.Open( ActivityKind.AsyncActivity, ActivityKind.AsyncActivitySegment );

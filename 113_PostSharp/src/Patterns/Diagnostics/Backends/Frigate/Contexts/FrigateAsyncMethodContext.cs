@@ -39,7 +39,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Contexts
         {
             base.Suspend();
 
-            this.asyncContextImpl.Suspend( this, addAsLogicalChild: true );
+            this.asyncContextImpl.Suspend( this, emitWaitRecord: true );
         }
 
         protected override void Dispose( bool disposing )

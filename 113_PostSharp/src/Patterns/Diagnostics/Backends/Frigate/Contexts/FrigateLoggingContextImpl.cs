@@ -146,8 +146,8 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Contexts
                             sizeof( WaitAllRecord ) + taskInfo.Tasks.Count * sizeof( RecordReference ) );
 
                         (*record.Header).RecordSubkind = taskInfo.Kind == TaskInfoKind.WhenAll
-                            ? (byte) WaitCompositeMode.WaitAll
-                            : (byte) WaitCompositeMode.WaitAny;
+                            ? (byte) WaitAllOperator.WaitAll
+                            : (byte) WaitAllOperator.WaitAny;
 
                         WaitAllRecord* recordValue = record.Value;
                         (*recordValue).Count = taskInfo.Tasks.Count;
@@ -173,7 +173,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Contexts
                     threadContext.StringBuilderPool.ReturnInstance( stringBuilder );
                     return threadContext.WriteString( str );
 
-                case TaskInfoKind.Context:
+                case TaskInfoKind.CorrelatedContext:
                     return ( (ICorrelatedContext) taskInfo.Context ).ActivityCorrelationAddress;
 
                 default:

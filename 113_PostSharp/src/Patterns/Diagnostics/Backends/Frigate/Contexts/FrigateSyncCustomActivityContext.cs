@@ -22,7 +22,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Contexts
             this.contextImpl = new FrigateLoggingContextImpl( this );
         }
 
-        public override void Open( LoggingTypeSource source, LogActivityOptions options )
+        public override void Open( LoggingTypeSource source, in OpenActivityOptions options )
         {
             base.Open( source, options );
             this.contextImpl.Open( ActivityKind.CustomActivity, true );

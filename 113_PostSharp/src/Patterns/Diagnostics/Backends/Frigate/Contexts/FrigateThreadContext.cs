@@ -84,7 +84,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Contexts
 
         private void AllocatePage()
         {
-            this.currentFilePage = this.file.AllocatePage( pinLowFrequencyRecords: false );
+            this.currentFilePage = this.file.AllocatePage( isShared: false );
         }
 
         public RecordAddress<T> ReserveRecord<T>( int? size = null ) where T : unmanaged, ILogFileRecord

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.FileFormat.Model;
+using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Patterns.Diagnostics.Tests;
+using Xunit;
+
+namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Tests
+{
+    public class FrigateBackendTests : IDisposable
+    {
+        private readonly string path = Path.Combine( Path.GetTempPath(), "frigate-backend-" + Guid.NewGuid().ToString( "N" ) + ".log" );
+
+        public void Dispose()
+        {
+            LoggingServices.DefaultBackend = null;
+            File.Delete( this.path );
+        }
+
+        private static IEnumerable<ActivityModel> Children( ActivityModel activity )
+        {
+            for ( var child = activity.FirstChild; !child.IsNull; child = child.NextSibling )
+            {
+                yield return child;
+            }
+        }
+
+        [Fact]
+        public void Records_AreWrittenToALogFileAndReadBack()
+        {
+            var backend = new FrigateLoggingBackend( this.path );
+            LoggingServices.DefaultBackend = backend;
+            SampleProgram.Run();
+            LoggingServices.DefaultBackend = null;
+            backend.Dispose();
+
+            using ( var log = LogFile.OpenReadOnly( this.path ) )
+            {
+                var thread = log.Process.Threads.Single( t => t.ManagedThreadId == Thread.CurrentThread.ManagedThreadId );
+                var activities = Children( thread.RootActivity ).ToList();
+
+                Assert.Equal( "Hello world.", activities[0].Outcome.ToString() );
+
+                var method = activities[1];
+                Assert.Equal( ActivityKind.Method, method.ActivityKind );
+                Assert.Equal( "Add(a = 3, b = four)", method.Description.ToString() );
+                Assert.Equal( "Succeeded: returnValue = 7.", method.Outcome.ToString() );
+                Assert.Equal( "Add", method.MethodName.ToString() );
+
+                Assert.Equal( ActivityStatus.Failed, activities[2].Status );
+                Assert.Equal( "disk full", activities[2].Exception.Message.ToString() );
+
+                var order = activities[3];
+                Assert.Equal( "ProcessOrder(OrderId = 42)", order.Description.ToString() );
+                var payment = Assert.Single( Children( order ) );
+                Assert.Equal( "Charging 10.5", payment.Description.ToString() );
+                Assert.Equal( "Succeeded: Result = approved.", payment.Outcome.ToString() );
+            }
+        }
+    }
+}
