@@ -1,5 +1,4 @@
-// Stands in for the memory-copy routines of the logging library's BufferHelper (PostSharp.Patterns.Utilities), which
-// no part holds, until the logging library builds; the log-file project then references it and drops this folder.
+// The memory-copy routines that 095's BufferHelper (partial) calls and that no part holds.
 using System;
 
 namespace PostSharp.Patterns.Utilities
