@@ -1,42 +1,40 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using PostSharp.Reflection;
 using PostSharp.Serialization;
 using Xunit;
 
 namespace PostSharp.Tests
 {
-    // The serializers below are written the way the weaver generates them for [PSerializable] types.
     public class PortableFormatterTests
     {
         public enum Color
         {
             Red,
-            Green
+            Blue
         }
 
+        // A [PSerializable] class with the serializer that the weaver generates for it.
         [PSerializable]
         [Serializer( typeof(Node.Serializer) )]
-        public sealed class Node
+        public class Node
         {
             public string Name;
             public Node Next;
             public List<Node> Children = new List<Node>();
-            public Color Color;
             public Point Position;
-            public Dictionary<string, object> Tags;
+            public Color Color;
 
             public Node( string name )
             {
                 this.Name = name;
             }
 
-            private Node( PortableFormatterConstructorContext context )
+            protected Node( PortableFormatterConstructorContext context )
             {
             }
 
-            public sealed class Serializer : ReferenceTypeSerializer
+            public class Serializer : ReferenceTypeSerializer
             {
                 public override object CreateInstance( Type type, IArgumentsReader constructorArguments )
                 {
@@ -45,34 +43,34 @@ namespace PostSharp.Tests
 
                 public override void SerializeObject( object obj, IArgumentsWriter constructorArguments, IArgumentsWriter initializationArguments )
                 {
-                    Node node = (Node) obj;
-                    initializationArguments.SetValue( "Name", node.Name, "Node" );
-                    initializationArguments.SetValue( "Next", node.Next, "Node" );
-                    initializationArguments.SetValue( "Children", node.Children, "Node" );
-                    initializationArguments.SetValue( "Color", node.Color, "Node" );
-                    initializationArguments.SetValue( "Position", node.Position, "Node" );
-                    initializationArguments.SetValue( "Tags", node.Tags, "Node" );
+                    var node = (Node) obj;
+                    initializationArguments.SetValue( "Name", node.Name, "PostSharp.Tests.PortableFormatterTests.Node" );
+                    initializationArguments.SetValue( "Next", node.Next, "PostSharp.Tests.PortableFormatterTests.Node" );
+                    initializationArguments.SetValue( "Children", node.Children, "PostSharp.Tests.PortableFormatterTests.Node" );
+                    initializationArguments.SetValue( "Position", node.Position, "PostSharp.Tests.PortableFormatterTests.Node" );
+                    initializationArguments.SetValue( "Color", node.Color, "PostSharp.Tests.PortableFormatterTests.Node" );
                 }
 
                 public override void DeserializeFields( object obj, IArgumentsReader initializationArguments )
                 {
-                    Node node = (Node) obj;
-                    node.Name = initializationArguments.GetValue<string>( "Name", "Node" );
-                    node.Next = initializationArguments.GetValue<Node>( "Next", "Node" );
-                    node.Children = initializationArguments.GetValue<List<Node>>( "Children", "Node" );
-                    node.Color = initializationArguments.GetValue<Color>( "Color", "Node" );
-                    node.Position = initializationArguments.GetValue<Point>( "Position", "Node" );
-                    node.Tags = initializationArguments.GetValue<Dictionary<string, object>>( "Tags", "Node" );
+                    var node = (Node) obj;
+                    node.Name = initializationArguments.GetValue<string>( "Name", "PostSharp.Tests.PortableFormatterTests.Node" );
+                    node.Next = initializationArguments.GetValue<Node>( "Next", "PostSharp.Tests.PortableFormatterTests.Node" );
+                    node.Children = initializationArguments.GetValue<List<Node>>( "Children", "PostSharp.Tests.PortableFormatterTests.Node" );
+                    node.Position = initializationArguments.GetValue<Point>( "Position", "PostSharp.Tests.PortableFormatterTests.Node" );
+                    node.Color = initializationArguments.GetValue<Color>( "Color", "PostSharp.Tests.PortableFormatterTests.Node" );
                 }
             }
         }
 
+        [PSerializable]
         [Serializer( typeof(Point.Serializer) )]
         public struct Point
         {
-            public int X, Y;
+            public int X;
+            public int Y;
 
-            public sealed class Serializer : ValueTypeSerializer<Point>
+            public class Serializer : ValueTypeSerializer<Point>
             {
                 public override void SerializeObject( Point value, IArgumentsWriter constructorArguments )
                 {
@@ -87,68 +85,79 @@ namespace PostSharp.Tests
             }
         }
 
-        private static object RoundTrip( object value )
+        // A [PSerializable] class whose serializer the weaver has not generated: the formatter reads its fields.
+        [PSerializable]
+        public class Settings : ISerializationCallback
         {
-            MemoryStream stream = new MemoryStream();
+            public Dictionary<string, Node> Nodes = new Dictionary<string, Node>();
+            public Type Kind;
+
+            [PNonSerialized]
+            public string Cache = "cached";
+
+            public bool Deserialized;
+
+            void ISerializationCallback.OnDeserialized() => this.Deserialized = true;
+
+            void ISerializationCallback.OnSerializing()
+            {
+            }
+        }
+
+        private static T RoundTrip<T>( T value )
+        {
+            var stream = new MemoryStream();
             new PortableFormatter().Serialize( value, stream );
             stream.Position = 0;
-            return new PortableFormatter().Deserialize( stream );
+            return (T) new PortableFormatter().Deserialize( stream );
         }
 
         [Fact]
-        public void GraphWithSharedReferencesAndCyclesRoundTrips()
+        public void GraphWithSharedReferencesAndCyclesComesBackWhole()
         {
-            Node a = new Node( "a" ) { Color = Color.Green, Position = new Point { X = 1, Y = 2 } };
-            Node b = new Node( "b" ) { Next = a };
+            var a = new Node( "a" ) { Position = new Point { X = 1, Y = 2 }, Color = Color.Blue };
+            var b = new Node( "b" ) { Next = a };
             a.Next = b;
             a.Children.Add( b );
-            a.Children.Add( b );
-            a.Tags = new Dictionary<string, object> { { "self", a }, { "when", new DateTime( 2020, 1, 2 ) }, { "type", typeof(Node) } };
+            a.Children.Add( a );
+            var settings = new Settings { Kind = typeof(Node) };
+            settings.Nodes["first"] = a;
+            settings.Nodes["second"] = b;
 
-            Node copy = (Node) RoundTrip( a );
+            Settings copy = RoundTrip( settings );
 
-            Assert.NotSame( a, copy );
-            Assert.Equal( "a", copy.Name );
-            Assert.Equal( "b", copy.Next.Name );
-            Assert.Same( copy, copy.Next.Next );
-            Assert.Same( copy.Next, copy.Children[0] );
-            Assert.Same( copy.Children[0], copy.Children[1] );
-            Assert.Equal( Color.Green, copy.Color );
-            Assert.Equal( 2, copy.Position.Y );
-            Assert.Same( copy, copy.Tags["self"] );
-            Assert.Equal( new DateTime( 2020, 1, 2 ), copy.Tags["when"] );
-            Assert.Equal( typeof(Node), copy.Tags["type"] );
+            Node a2 = copy.Nodes["first"];
+            Node b2 = copy.Nodes["second"];
+            Assert.NotSame( a, a2 );
+            Assert.Equal( "a", a2.Name );
+            Assert.Same( b2, a2.Next );
+            Assert.Same( a2, b2.Next );
+            Assert.Same( b2, a2.Children[0] );
+            Assert.Same( a2, a2.Children[1] );
+            Assert.Equal( 2, a2.Position.Y );
+            Assert.Equal( Color.Blue, a2.Color );
+            Assert.Same( typeof(Node), copy.Kind );
+            Assert.Null( copy.Cache );
+            Assert.True( copy.Deserialized );
+        }
+
+        public class NotSerializable
+        {
         }
 
         [PSerializable]
-        public sealed class NotWoven
+        [Serializer( typeof(SelfReferencing.Serializer) )]
+        public class SelfReferencing
         {
-        }
+            public SelfReferencing Self;
 
-        [Fact]
-        public void TypesWithoutSerializerAreRejected()
-        {
-            PortableSerializationException e = Assert.Throws<PortableSerializationException>( () => RoundTrip( new NotWoven() ) );
-            Assert.Contains( "not woven", e.Message );
-            Assert.Throws<PortableSerializationException>( () => RoundTrip( new object[] { new Uri( "http://localhost/" ) } ) );
-        }
-
-        [Serializer( typeof(Pair.Serializer) )]
-        public sealed class Pair
-        {
-            public Pair Other;
-
-            public sealed class Serializer : ReferenceTypeSerializer
+            public class Serializer : ReferenceTypeSerializer
             {
                 public override object CreateInstance( Type type, IArgumentsReader constructorArguments )
-                {
-                    return new Pair { Other = constructorArguments.GetValue<Pair>( "other" ) };
-                }
+                    => new SelfReferencing { Self = constructorArguments.GetValue<SelfReferencing>( "Self" ) };
 
                 public override void SerializeObject( object obj, IArgumentsWriter constructorArguments, IArgumentsWriter initializationArguments )
-                {
-                    constructorArguments.SetValue( "other", ( (Pair) obj ).Other );
-                }
+                    => constructorArguments.SetValue( "Self", ( (SelfReferencing) obj ).Self );
 
                 public override void DeserializeFields( object obj, IArgumentsReader initializationArguments )
                 {
@@ -157,13 +166,16 @@ namespace PostSharp.Tests
         }
 
         [Fact]
-        public void CyclesThroughConstructorArgumentsAndCorruptStreamsAreRejected()
+        public void ObjectsTheFormatterCannotRebuildAreRejected()
         {
-            Pair p = new Pair();
-            p.Other = new Pair { Other = p };
-            Assert.Throws<PortableSerializationException>( () => RoundTrip( p ) );
+            Assert.Throws<PortableSerializationException>( () => new PortableFormatter().Serialize( new NotSerializable(), new MemoryStream() ) );
 
-            Assert.Throws<PortableSerializationException>( () => new PortableFormatter().Deserialize( new MemoryStream( new byte[] { 1, 2, 3, 4 } ) ) );
+            // A cycle through constructor arguments cannot be read back: the object does not exist yet.
+            var self = new SelfReferencing();
+            self.Self = self;
+            Assert.Throws<PortableSerializationException>( () => RoundTrip( self ) );
+
+            Assert.Throws<PortableSerializationException>( () => new PortableFormatter().Deserialize( new MemoryStream( new byte[] { 1, 2, 3, 4, 5 } ) ) );
         }
     }
 }

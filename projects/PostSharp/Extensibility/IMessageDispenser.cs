@@ -1,8 +1,7 @@
 namespace PostSharp.Extensibility
 {
     /// <summary>
-    /// Gives the format string of a message by its identifier (for instance <c>LA0001</c>), or <c>null</c> when it
-    /// has none.
+    /// Gives the text of a message by its identifier, or <c>null</c> when it doesn't know it.
     /// </summary>
     public interface IMessageDispenser
     {

@@ -3,11 +3,13 @@ using System;
 namespace PostSharp.Extensibility
 {
     /// <summary>
-    /// Formats the text of messages (set by the weaver's host in <see cref="MessageSource.Formatter"/>, which then
-    /// names code elements as they stand in source).
+    /// Formats message texts; the weaver installs one (see <see cref="MessageSource.Formatter"/>) that writes code
+    /// elements under their readable names.
     /// </summary>
     public interface IMessageFormatter
     {
+        string Format( string format, params object[] arguments );
+
         string Format( IFormatProvider provider, string format, params object[] arguments );
     }
 }

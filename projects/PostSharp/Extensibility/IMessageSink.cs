@@ -1,7 +1,7 @@
 namespace PostSharp.Extensibility
 {
     /// <summary>
-    /// Receives the messages written by message sources.
+    /// Receives messages.
     /// </summary>
     public interface IMessageSink
     {

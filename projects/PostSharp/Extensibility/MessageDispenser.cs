@@ -1,8 +1,11 @@
+using System;
+using System.Globalization;
+
 namespace PostSharp.Extensibility
 {
     /// <summary>
-    /// <see cref="IMessageDispenser"/> for one family of messages, whose identifiers are a prefix followed by a number
-    /// (<c>LA0073</c>): the derived class gives the format string of each number.
+    /// <see cref="IMessageDispenser"/> for identifiers made of a prefix and a number (for instance <c>SR0001</c>):
+    /// derived classes give the text by number.
     /// </summary>
     public abstract class MessageDispenser : IMessageDispenser
     {
@@ -10,24 +13,18 @@ namespace PostSharp.Extensibility
 
         protected MessageDispenser( string prefix )
         {
-            this.prefix = prefix;
+            this.prefix = prefix ?? throw new ArgumentNullException( nameof(prefix) );
         }
 
-        /// <summary>
-        /// Gets the format string of a message number, or <c>null</c> when the number has none.
-        /// </summary>
         protected abstract string GetMessage( int number );
 
         public string GetMessage( string key )
         {
-            // Keys of other families return null, so that another dispenser can answer them.
-            if ( key == null || !key.StartsWith( this.prefix ) )
+            if ( key == null || key.Length <= this.prefix.Length ||
+                 !key.StartsWith( this.prefix, StringComparison.OrdinalIgnoreCase ) )
                 return null;
 
-            key = key.TrimEnd( '?' );
-
-            int number;
-            if ( !int.TryParse( key.Substring( this.prefix.Length ), out number ) )
+            if ( !int.TryParse( key.Substring( this.prefix.Length ), NumberStyles.None, CultureInfo.InvariantCulture, out int number ) )
                 return null;
 
             return this.GetMessage( number );

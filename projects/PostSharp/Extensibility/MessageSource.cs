@@ -1,116 +1,120 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
+using System.Text;
 
 namespace PostSharp.Extensibility
 {
     /// <summary>
-    /// Emits the messages of one family: builds each <see cref="Message"/> from its identifier (whose format string
-    /// the <see cref="IMessageDispenser"/> gives) and its arguments, and writes it to the current
-    /// <see cref="MessageSink"/>. Writing a <see cref="SeverityType.Fatal"/> message throws a <see cref="MessageException"/>.
+    /// Writes messages whose texts come from an <see cref="IMessageDispenser"/>, by identifier, to the current
+    /// <see cref="MessageSink"/>.
     /// </summary>
-    public class MessageSource : IMessageSink
+    public class MessageSource
     {
-        private readonly IMessageDispenser dispenser;
+        private readonly string source;
+        private readonly IMessageDispenser messageDispenser;
 
-        public MessageSource( string name, IMessageDispenser dispenser )
+        public MessageSource( string source, IMessageDispenser messageDispenser )
         {
-            this.Name = name;
-            this.dispenser = dispenser;
+            this.source = source;
+            this.messageDispenser = messageDispenser ?? throw new ArgumentNullException( nameof(messageDispenser) );
         }
 
-        public string Name { get; private set; }
-
         /// <summary>
-        /// Gets or sets the sink that receives every message. Without one, messages are written to the standard
-        /// error stream.
+        /// Gets or sets the sink that receives all messages (the weaver's messenger during a build).
         /// </summary>
         public static IMessageSink MessageSink { get; set; }
 
         /// <summary>
-        /// Gets or sets the formatter of message texts; without one, texts are formatted with the invariant culture.
+        /// Gets or sets the formatter of message texts, or <c>null</c> for plain <see cref="string.Format(IFormatProvider,string,object[])"/>.
         /// </summary>
         public static IMessageFormatter Formatter { get; set; }
 
-        public Message CreateMessage( MessageLocation location, SeverityType severity, string messageId, Exception innerException, params object[] arguments )
+        /// <summary>
+        /// Creates a message whose text is the dispenser's text for <paramref name="messageId"/>, formatted with
+        /// <paramref name="arguments"/>.
+        /// </summary>
+        public Message CreateMessage( MessageLocation location, SeverityType severity, string messageId, Exception innerException,
+                                      params object[] arguments )
         {
-            string format = this.dispenser != null ? this.dispenser.GetMessage( messageId ) : null;
-            string text;
-            if ( format != null )
-            {
-                text = FormatText( format, arguments );
-            }
-            else
-            {
-                // No text is known for this identifier: the message carries the identifier and the arguments.
-                text = arguments == null || arguments.Length == 0
-                    ? messageId
-                    : messageId + ": " + string.Join( ", ", arguments.Select( a => a == null ? "null" : a.ToString() ) );
-            }
-
-            return new Message( location, severity, messageId, text, null, this.Name, innerException );
+            return new Message( location, severity, messageId, this.GetMessageText( messageId, arguments ), null, this.source,
+                                innerException );
         }
 
-        public void Write( MessageLocation location, SeverityType severity, string messageId, Exception innerException, params object[] arguments )
+        public void Write( MessageLocation location, SeverityType severity, string messageId, Exception innerException,
+                           object[] arguments )
         {
-            Send( this.CreateMessage( location, severity, messageId, innerException, arguments ) );
+            WriteMessage( this.CreateMessage( location, severity, messageId, innerException, arguments ) );
         }
 
         public void Write( MessageLocation location, SeverityType severity, string messageId, params object[] arguments )
         {
-            this.Write( location, severity, messageId, (Exception) null, arguments );
-        }
-
-        /// <summary>
-        /// Writes a message about a code element (see <see cref="MessageLocation.Of"/>).
-        /// </summary>
-        public void Write( object codeElement, SeverityType severity, string messageId, params object[] arguments )
-        {
-            this.Write( MessageLocation.Of( codeElement ), severity, messageId, (Exception) null, arguments );
+            this.Write( location, severity, messageId, null, arguments );
         }
 
         public void Write( SeverityType severity, string messageId, params object[] arguments )
         {
-            this.Write( MessageLocation.Unknown, severity, messageId, (Exception) null, arguments );
+            this.Write( MessageLocation.Unknown, severity, messageId, null, arguments );
         }
 
         /// <summary>
-        /// Writes a message built elsewhere to the current sink.
+        /// Writes a message about a code element (a reflection object or a <c>LocationInfo</c>).
         /// </summary>
-        public void Write( Message message )
+        public void Write( object codeElement, SeverityType severity, string messageId, params object[] arguments )
         {
-            Send( message );
+            this.Write( MessageLocation.Of( codeElement ), severity, messageId, null, arguments );
+        }
+
+        private string GetMessageText( string messageId, object[] arguments )
+        {
+            string format = this.messageDispenser.GetMessage( messageId );
+
+            if ( format != null )
+                return FormatText( format, arguments );
+
+            // No text for this identifier: the message says the identifier and its arguments.
+            StringBuilder builder = new StringBuilder( messageId );
+
+            if ( arguments != null && arguments.Length > 0 )
+            {
+                builder.Append( ": " );
+
+                for ( int i = 0; i < arguments.Length; i++ )
+                {
+                    if ( i > 0 )
+                        builder.Append( ", " );
+
+                    builder.Append( arguments[i] );
+                }
+            }
+
+            return builder.ToString();
         }
 
         internal static string FormatText( string format, object[] arguments )
         {
-            if ( arguments == null || arguments.Length == 0 )
+            if ( format == null || arguments == null || arguments.Length == 0 )
                 return format;
 
             IMessageFormatter formatter = Formatter;
-            if ( formatter != null )
-                return formatter.Format( CultureInfo.InvariantCulture, format, arguments );
 
-            try
-            {
-                return string.Format( CultureInfo.InvariantCulture, format, arguments );
-            }
-            catch ( FormatException e )
-            {
-                return "Cannot format the message \"" + format + "\": " + e.Message;
-            }
+            return formatter != null
+                ? formatter.Format( CultureInfo.InvariantCulture, format, arguments )
+                : string.Format( CultureInfo.InvariantCulture, format, arguments );
         }
 
-        internal static void Send( Message message )
+        internal static void WriteMessage( Message message )
         {
             IMessageSink sink = MessageSink;
-            if ( sink != null )
-                sink.Write( message );
-            else
-                System.Console.Error.WriteLine( message.ToString() );
 
-            if ( message.Severity == SeverityType.Fatal )
-                throw new MessageException( message );
+            if ( sink != null )
+            {
+                sink.Write( message );
+            }
+            else
+            {
+                Trace.WriteLine( message.ToString() );
+            }
         }
     }
 }

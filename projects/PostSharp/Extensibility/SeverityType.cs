@@ -1,8 +1,8 @@
 namespace PostSharp.Extensibility
 {
     /// <summary>
-    /// Severity of a <see cref="Message"/>, ordered from the least to the most severe (callers compare with
-    /// <c>&lt;=</c> and <c>&gt;=</c>); <see cref="None"/> stands below all and means that no message is to be emitted.
+    /// Severity of a <see cref="Message"/>. The values from <see cref="Debug"/> to <see cref="Fatal"/> follow the
+    /// build client's severity numbering, so that a message keeps its severity when it crosses the pipe.
     /// </summary>
     public enum SeverityType
     {
@@ -11,9 +11,9 @@ namespace PostSharp.Extensibility
         Verbose = 1,
         Info = 2,
         ImportantInfo = 3,
-        Warning = 4,
-        Error = 5,
-        Fatal = 6,
-        ConfigurationError = 7
+        Warning = 5,
+        Error = 6,
+        Fatal = 7,
+        ConfigurationError = 8
     }
 }

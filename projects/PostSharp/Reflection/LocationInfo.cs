@@ -4,260 +4,81 @@ using System.Reflection;
 namespace PostSharp.Reflection
 {
     /// <summary>
-    /// Kind of a <see cref="LocationInfo"/>.
-    /// </summary>
-    public enum LocationKind
-    {
-        Field,
-        Property,
-        Parameter,
-        ReturnValue
-    }
-
-    /// <summary>
-    /// Context in which the value of a location is validated.
-    /// </summary>
-    public enum LocationValidationContext
-    {
-        Default = 0,
-        InputValue = 1,
-        Precondition = InputValue,
-        SuccessPostcondition = 2
-    }
-
-    /// <summary>
-    /// A location, that is a field, a property, a parameter or a return value, seen the same way whatever its
-    /// kind: its name, type and declaring type, and access to its value.
+    /// A location (field, property, parameter or return value) seen the same way whatever its kind. Aspects get
+    /// fields as <see cref="LocationInfo"/> because the weaver may turn a field into a property.
     /// </summary>
     [Serializable]
-    public sealed class LocationInfo : IEquatable<LocationInfo>
+    public sealed class LocationInfo
     {
-        private readonly FieldInfo field;
-        private readonly PropertyInfo property;
-        private readonly ParameterInfo parameter;
+        private readonly FieldInfo fieldInfo;
+        private readonly PropertyInfo propertyInfo;
+        private readonly ParameterInfo parameterInfo;
 
-        public LocationInfo( FieldInfo field )
+        public LocationInfo( FieldInfo fieldInfo )
         {
-            if ( field == null )
-                throw new ArgumentNullException( "field" );
-
-            this.field = field;
+            this.fieldInfo = fieldInfo ?? throw new ArgumentNullException( nameof(fieldInfo) );
         }
 
-        public LocationInfo( PropertyInfo property )
+        public LocationInfo( PropertyInfo propertyInfo )
         {
-            if ( property == null )
-                throw new ArgumentNullException( "property" );
-
-            this.property = property;
+            this.propertyInfo = propertyInfo ?? throw new ArgumentNullException( nameof(propertyInfo) );
         }
 
-        public LocationInfo( ParameterInfo parameter )
+        public LocationInfo( ParameterInfo parameterInfo )
         {
-            if ( parameter == null )
-                throw new ArgumentNullException( "parameter" );
-
-            this.parameter = parameter;
-        }
-
-        /// <summary>
-        /// Gets the <see cref="LocationInfo"/> of a field, property or parameter, or <c>null</c> for any other object.
-        /// </summary>
-        public static LocationInfo ToLocationInfo( object reflectionObject )
-        {
-            if ( reflectionObject is LocationInfo location )
-                return location;
-            if ( reflectionObject is FieldInfo field )
-                return new LocationInfo( field );
-            if ( reflectionObject is PropertyInfo property )
-                return new LocationInfo( property );
-            if ( reflectionObject is ParameterInfo parameter )
-                return new LocationInfo( parameter );
-
-            return null;
+            this.parameterInfo = parameterInfo ?? throw new ArgumentNullException( nameof(parameterInfo) );
         }
 
         public LocationKind LocationKind
         {
             get
             {
-                if ( this.field != null )
+                if ( this.fieldInfo != null )
                     return LocationKind.Field;
-                if ( this.property != null )
+
+                if ( this.propertyInfo != null )
                     return LocationKind.Property;
 
-                return this.parameter.Position < 0 ? LocationKind.ReturnValue : LocationKind.Parameter;
+                return this.parameterInfo.Position < 0 ? LocationKind.ReturnValue : LocationKind.Parameter;
             }
         }
 
-        public FieldInfo FieldInfo
-        {
-            get { return this.field; }
-        }
+        public FieldInfo FieldInfo => this.fieldInfo;
 
-        public PropertyInfo PropertyInfo
-        {
-            get { return this.property; }
-        }
+        public PropertyInfo PropertyInfo => this.propertyInfo;
 
-        public ParameterInfo ParameterInfo
-        {
-            get { return this.parameter; }
-        }
-
-        public string Name
-        {
-            get
-            {
-                if ( this.field != null )
-                    return this.field.Name;
-                if ( this.property != null )
-                    return this.property.Name;
-
-                return this.parameter.Name;
-            }
-        }
-
-        public Type LocationType
-        {
-            get
-            {
-                if ( this.field != null )
-                    return this.field.FieldType;
-                if ( this.property != null )
-                    return this.property.PropertyType;
-
-                return this.parameter.ParameterType;
-            }
-        }
-
-        public Type DeclaringType
-        {
-            get
-            {
-                if ( this.field != null )
-                    return this.field.DeclaringType;
-                if ( this.property != null )
-                    return this.property.DeclaringType;
-
-                return this.parameter.Member.DeclaringType;
-            }
-        }
+        public ParameterInfo ParameterInfo => this.parameterInfo;
 
         /// <summary>
-        /// Gets the value of a field or property on an instance (<c>null</c> for static locations).
+        /// Gets the <see cref="FieldInfo"/>, <see cref="PropertyInfo"/> or <see cref="ParameterInfo"/>.
         /// </summary>
-        public object GetValue( object instance )
-        {
-            if ( this.field != null )
-                return this.field.GetValue( instance );
-            if ( this.property != null )
-                return this.property.GetValue( instance, null );
+        public object UnderlyingReflectionObject => (object) this.fieldInfo ?? (object) this.propertyInfo ?? this.parameterInfo;
 
-            throw new InvalidOperationException( "The value of a parameter cannot be read through its location." );
-        }
+        public string Name => this.fieldInfo?.Name ?? this.propertyInfo?.Name ?? this.parameterInfo.Name;
 
-        public void SetValue( object instance, object value )
-        {
-            if ( this.field != null )
-                this.field.SetValue( instance, value );
-            else if ( this.property != null )
-                this.property.SetValue( instance, value, null );
-            else
-                throw new InvalidOperationException( "The value of a parameter cannot be written through its location." );
-        }
+        public Type LocationType => this.fieldInfo?.FieldType ?? this.propertyInfo?.PropertyType ?? this.parameterInfo.ParameterType;
 
-        public bool Equals( LocationInfo other )
-        {
-            return other != null && Equals( this.field, other.field ) && Equals( this.property, other.property ) &&
-                   Equals( this.parameter, other.parameter );
-        }
+        /// <summary>
+        /// Gets the type that declares the location (for a parameter, the type of its method).
+        /// </summary>
+        public Type DeclaringType => this.fieldInfo?.DeclaringType ?? this.propertyInfo?.DeclaringType ?? this.parameterInfo.Member.DeclaringType;
 
         public override bool Equals( object obj )
         {
-            return this.Equals( obj as LocationInfo );
+            return obj is LocationInfo other && Equals( this.UnderlyingReflectionObject, other.UnderlyingReflectionObject );
         }
 
-        public override int GetHashCode()
-        {
-            return ( (object) this.field ?? (object) this.property ?? this.parameter ).GetHashCode();
-        }
+        public override int GetHashCode() => this.UnderlyingReflectionObject.GetHashCode();
 
         public override string ToString()
         {
-            return this.DeclaringType.FullName + "." + this.Name;
+            if ( this.parameterInfo != null )
+            {
+                MemberInfo member = this.parameterInfo.Member;
+                return member.DeclaringType?.FullName + "." + member.Name + "(" + ( this.parameterInfo.Name ?? "return" ) + ")";
+            }
+
+            return this.DeclaringType?.FullName + "." + this.Name;
         }
-    }
-
-    /// <summary>
-    /// Identifier of a declaration that the weaver gives to the woven code (the low 16 bits hold the index of the
-    /// member within its type).
-    /// </summary>
-    [Serializable]
-    public struct DeclarationIdentifier : IEquatable<DeclarationIdentifier>
-    {
-        private readonly long id;
-
-        public DeclarationIdentifier( long id )
-        {
-            this.id = id;
-        }
-
-        public bool IsNull
-        {
-            get { return this.id == 0; }
-        }
-
-        /// <summary>
-        /// Gets the index of the member within its declaring type.
-        /// </summary>
-        public int MemberIndex
-        {
-            get { return (int) ( this.id & 0xFFFF ); }
-        }
-
-        public bool Equals( DeclarationIdentifier other )
-        {
-            return this.id == other.id;
-        }
-
-        public override bool Equals( object obj )
-        {
-            return obj is DeclarationIdentifier other && this.Equals( other );
-        }
-
-        public override int GetHashCode()
-        {
-            return this.id.GetHashCode();
-        }
-
-        public static bool operator ==( DeclarationIdentifier left, DeclarationIdentifier right )
-        {
-            return left.id == right.id;
-        }
-
-        public static bool operator !=( DeclarationIdentifier left, DeclarationIdentifier right )
-        {
-            return left.id != right.id;
-        }
-
-        public override string ToString()
-        {
-            return this.id.ToString( "x16" );
-        }
-    }
-
-    /// <summary>
-    /// Visibility of a member introduced by an aspect.
-    /// </summary>
-    public enum Visibility
-    {
-        Default,
-        Public,
-        Family,
-        Assembly,
-        FamilyOrAssembly,
-        FamilyAndAssembly,
-        Private
     }
 }

@@ -1,89 +1,60 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Text;
 
 namespace PostSharp.Reflection
 {
     /// <summary>
-    /// The construction of an object (typically a custom attribute or an aspect): its type, the arguments of its
-    /// constructor and the values of its named fields and properties.
+    /// How to build an object (typically a custom attribute or an aspect): its type or constructor, the
+    /// constructor arguments and the named (field or property) arguments.
     /// </summary>
     [Serializable]
     public sealed class ObjectConstruction
     {
-        private readonly List<object> constructorArguments;
-        private readonly Dictionary<string, object> namedArguments = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> namedArguments = new Dictionary<string, object>( StringComparer.Ordinal );
+        private readonly object[] constructorArguments;
 
         public ObjectConstruction( Type type, params object[] constructorArguments )
         {
-            if ( type == null )
-                throw new ArgumentNullException( "type" );
-
-            this.Type = type;
+            this.Type = type ?? throw new ArgumentNullException( nameof(type) );
             this.TypeName = type.AssemblyQualifiedName;
-            this.constructorArguments = new List<object>( constructorArguments ?? new object[0] );
+            this.constructorArguments = constructorArguments ?? Array.Empty<object>();
         }
 
         public ObjectConstruction( ConstructorInfo constructor, params object[] constructorArguments )
-            : this( constructor.DeclaringType, constructorArguments )
+            : this( constructor?.DeclaringType, constructorArguments )
         {
             this.Constructor = constructor;
         }
 
         public ObjectConstruction( string typeName, params object[] constructorArguments )
         {
-            if ( typeName == null )
-                throw new ArgumentNullException( "typeName" );
-
-            this.TypeName = typeName;
-            this.constructorArguments = new List<object>( constructorArguments ?? new object[0] );
+            this.TypeName = typeName ?? throw new ArgumentNullException( nameof(typeName) );
+            this.constructorArguments = constructorArguments ?? Array.Empty<object>();
         }
 
         /// <summary>
-        /// Gets the type to construct, or <c>null</c> when it is given only by its name.
+        /// Gets the type of the object, or <c>null</c> when only its name is known.
         /// </summary>
-        public Type Type { get; private set; }
+        public Type Type { get; }
+
+        public string TypeName { get; }
 
         /// <summary>
-        /// Gets the assembly-qualified name of the type to construct.
+        /// Gets the constructor, or <c>null</c> when it is to be chosen by the types of the arguments.
         /// </summary>
-        public string TypeName { get; private set; }
+        public ConstructorInfo Constructor { get; }
 
         /// <summary>
-        /// Gets the constructor, when it was given.
+        /// Gets the arguments of the constructor.
         /// </summary>
-        public ConstructorInfo Constructor { get; private set; }
+        public IList<object> ConstructorArguments => this.constructorArguments;
 
-        public IList<object> ConstructorArguments
-        {
-            get { return this.constructorArguments; }
-        }
+        /// <summary>
+        /// Gets the values of fields and properties to set after the object is built.
+        /// </summary>
+        public IDictionary<string, object> NamedArguments => this.namedArguments;
 
-        public IDictionary<string, object> NamedArguments
-        {
-            get { return this.namedArguments; }
-        }
-
-        public override string ToString()
-        {
-            StringBuilder builder = new StringBuilder( this.TypeName );
-            builder.Append( '(' );
-            for ( int i = 0; i < this.constructorArguments.Count; i++ )
-            {
-                if ( i > 0 )
-                    builder.Append( ", " );
-                builder.Append( this.constructorArguments[i] );
-            }
-
-            foreach ( KeyValuePair<string, object> pair in this.namedArguments )
-            {
-                if ( builder[builder.Length - 1] != '(' )
-                    builder.Append( ", " );
-                builder.Append( pair.Key ).Append( " = " ).Append( pair.Value );
-            }
-
-            return builder.Append( ')' ).ToString();
-        }
+        public override string ToString() => "new " + this.TypeName + "(...)";
     }
 }

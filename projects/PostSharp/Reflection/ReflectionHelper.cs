@@ -1,39 +1,49 @@
 using System;
-using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using PostSharp.Extensibility;
 
 namespace PostSharp.Reflection
 {
     /// <summary>
-    /// Helpers over reflection objects (types, members, parameters, locations) that build-time and woven code use.
+    /// Helpers on reflection objects, used by woven code, aspects and the weaver.
     /// </summary>
     public static class ReflectionHelper
     {
-        /// <summary>
-        /// Gets the location of a property given by its accessors (the woven code calls it with the accessors it
-        /// generated, which still belong to the property).
-        /// </summary>
-        public static LocationInfo GetLocation( Type declaringType, MethodInfo getter, MethodInfo setter )
+        internal static IReflectionHelperService GetService()
         {
-            MethodInfo accessor = getter ?? setter;
-            if ( accessor == null )
-                throw new ArgumentNullException( "getter" );
+            IProject project = PostSharpEnvironment.CurrentProject;
 
-            const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic |
-                                                       System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static |
-                                                       System.Reflection.BindingFlags.DeclaredOnly;
+            if ( project == null )
+                throw new InvalidOperationException( "This method can be called only while the weaver builds a project." );
 
-            foreach ( PropertyInfo property in declaringType.GetProperties( all ) )
-            {
-                if ( property.GetGetMethod( true ) == accessor || property.GetSetMethod( true ) == accessor )
-                    return new LocationInfo( property );
-            }
-
-            throw new ArgumentException( string.Format( "The type {0} has no property with the accessor {1}.", declaringType, accessor.Name ) );
+            return project.GetService<IReflectionHelperService>( true );
         }
 
         /// <summary>
-        /// Gets the type that declares a reflection object (the type itself for a type).
+        /// Gets the location of the property whose accessors are <paramref name="getter"/> and <paramref name="setter"/>
+        /// (either may be <c>null</c>) in <paramref name="declaringType"/>.
+        /// </summary>
+        public static LocationInfo GetLocation( Type declaringType, MethodInfo getter, MethodInfo setter )
+        {
+            if ( declaringType == null )
+                throw new ArgumentNullException( nameof(declaringType) );
+
+            MethodInfo accessor = getter ?? setter ?? throw new ArgumentNullException( nameof(getter) );
+
+            foreach ( PropertyInfo property in declaringType.GetProperties( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
+                                                                             BindingFlags.Static | BindingFlags.DeclaredOnly ) )
+            {
+                if ( accessor.Equals( property.GetGetMethod( true ) ) || accessor.Equals( property.GetSetMethod( true ) ) )
+                    return new LocationInfo( property );
+            }
+
+            throw new ArgumentException( $"The type {declaringType} has no property with the accessor {accessor.Name}." );
+        }
+
+        /// <summary>
+        /// Gets the type that declares a reflection object (a type declares itself; a parameter is declared by the type of
+        /// its method; a <see cref="LocationInfo"/> by the type of its underlying object).
         /// </summary>
         public static Type GetDeclaringType( this object reflectionObject )
         {
@@ -41,86 +51,159 @@ namespace PostSharp.Reflection
             {
                 case Type type:
                     return type;
+
                 case MemberInfo member:
                     return member.DeclaringType;
+
                 case ParameterInfo parameter:
                     return parameter.Member.DeclaringType;
+
                 case LocationInfo location:
                     return location.DeclaringType;
+
                 default:
                     return null;
             }
         }
 
         /// <summary>
-        /// Gets the outermost type that nests a type (the type itself when it is not nested).
+        /// Gets the outermost type that nests <paramref name="type"/> (the type itself when it is not nested).
         /// </summary>
         public static Type GetNestingType( this Type type )
         {
-            while ( type.DeclaringType != null )
+            while ( type != null && type.DeclaringType != null && !type.IsGenericParameter )
+            {
                 type = type.DeclaringType;
+            }
 
             return type;
         }
 
         /// <summary>
-        /// Gets the kind of a reflection object as a word for messages ("type", "method", "field"…).
+        /// Gets the kind of a reflection object as a word (<c>Class</c>, <c>Method</c>, <c>Field</c>...).
         /// </summary>
         public static string GetReflectionObjectKindName( this object reflectionObject )
         {
             switch ( reflectionObject )
             {
                 case Type type:
-                    return type.IsInterface ? "Interface" : type.IsValueType ? ( type.IsEnum ? "Enum" : "Struct" ) :
-                        typeof(Delegate).IsAssignableFrom( type ) ? "Delegate" : "Class";
+                    if ( type.IsInterface )
+                        return "Interface";
+                    if ( type.IsEnum )
+                        return "Enum";
+                    if ( typeof(Delegate).IsAssignableFrom( type ) )
+                        return "Delegate";
+                    return type.IsValueType ? "Struct" : "Class";
+
                 case ConstructorInfo _:
                     return "Constructor";
+
                 case MethodInfo _:
                     return "Method";
+
                 case FieldInfo _:
                     return "Field";
+
                 case PropertyInfo _:
                     return "Property";
+
                 case EventInfo _:
                     return "Event";
-                case ParameterInfo _:
-                    return "Parameter";
+
+                case ParameterInfo parameter:
+                    return parameter.Position < 0 ? "Return Value" : "Parameter";
+
+                case LocationInfo location:
+                    return GetReflectionObjectKindName( location.UnderlyingReflectionObject );
+
                 case Assembly _:
                     return "Assembly";
-                case LocationInfo location:
-                    return location.LocationKind.ToString();
+
                 default:
-                    return reflectionObject == null ? "null" : reflectionObject.GetType().Name;
+                    return reflectionObject?.GetType().Name;
             }
         }
 
         /// <summary>
-        /// Gets the full name of a reflection object for messages.
+        /// Gets the name of a reflection object qualified by its declaring type.
         /// </summary>
         public static string GetReflectionObjectName( this object reflectionObject )
         {
             switch ( reflectionObject )
             {
                 case Type type:
-                    return type.FullName;
+                    return type.FullName ?? type.Name;
+
                 case MemberInfo member:
-                    return member.DeclaringType == null ? member.Name : member.DeclaringType.FullName + "." + member.Name;
+                    return ( member.DeclaringType?.FullName ?? "" ) + "." + member.Name;
+
                 case ParameterInfo parameter:
-                    return GetReflectionObjectName( parameter.Member ) + "(" + parameter.Name + ")";
+                    return GetReflectionObjectName( parameter.Member ) + "/" + ( parameter.Name ?? "return" );
+
+                case LocationInfo location:
+                    return GetReflectionObjectName( location.UnderlyingReflectionObject );
+
                 case Assembly assembly:
                     return assembly.GetName().Name;
+
                 default:
-                    return reflectionObject == null ? "null" : reflectionObject.ToString();
+                    return reflectionObject?.ToString();
             }
         }
 
         /// <summary>
-        /// Splits an assembly-qualified type name at the comma that ends the type name (commas inside generic
-        /// arguments do not count).
+        /// Determines whether a type is visible outside its assembly (public, and nested only in public types).
+        /// </summary>
+        public static bool IsExported( Type type )
+        {
+            for ( ; type != null; type = type.DeclaringType )
+            {
+                if ( type.IsNested ? !type.IsNestedPublic : !type.IsPublic )
+                    return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Determines whether the assembly being built can reference the internal types of <paramref name="assembly"/>:
+        /// it is the same assembly, or <paramref name="assembly"/> makes its internals visible to it.
+        /// </summary>
+        public static bool CanInternalsBeReferenced( Assembly assembly )
+        {
+            Assembly targetAssembly = PostSharpEnvironment.CurrentProject?.TargetAssembly;
+
+            if ( targetAssembly == null )
+                return false;
+
+            string targetName = targetAssembly.GetName().Name;
+
+            if ( string.Equals( assembly.GetName().Name, targetName, StringComparison.OrdinalIgnoreCase ) )
+                return true;
+
+            foreach ( InternalsVisibleToAttribute attribute in assembly.GetCustomAttributes( typeof(InternalsVisibleToAttribute), false ) )
+            {
+                string friendName = attribute.AssemblyName;
+                int comma = friendName.IndexOf( ',' );
+
+                if ( comma >= 0 )
+                    friendName = friendName.Substring( 0, comma );
+
+                if ( string.Equals( friendName.Trim(), targetName, StringComparison.OrdinalIgnoreCase ) )
+                    return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Splits an assembly-qualified type name into the type name and the assembly name (<c>null</c> when there is
+        /// none); commas inside the brackets of generic arguments belong to the type name.
         /// </summary>
         public static void ParseAssemblyQualifiedTypeName( string assemblyQualifiedTypeName, out string typeName, out string assemblyName )
         {
             int depth = 0;
+
             for ( int i = 0; i < assemblyQualifiedTypeName.Length; i++ )
             {
                 switch ( assemblyQualifiedTypeName[i] )
@@ -128,9 +211,11 @@ namespace PostSharp.Reflection
                     case '[':
                         depth++;
                         break;
+
                     case ']':
                         depth--;
                         break;
+
                     case ',':
                         if ( depth == 0 )
                         {
@@ -146,131 +231,5 @@ namespace PostSharp.Reflection
             typeName = assemblyQualifiedTypeName.Trim();
             assemblyName = null;
         }
-
-        /// <summary>
-        /// Gets whether a type is visible outside its assembly (public, and nested only in public types).
-        /// </summary>
-        public static bool IsExported( Type type )
-        {
-            return type.IsVisible;
-        }
-
-        /// <summary>
-        /// Gets whether the internal members of an assembly can be referenced from other assemblies (it declares
-        /// friend assemblies).
-        /// </summary>
-        public static bool CanInternalsBeReferenced( Assembly assembly )
-        {
-            return assembly.GetCustomAttributes( typeof(System.Runtime.CompilerServices.InternalsVisibleToAttribute), false ).Any();
-        }
-    }
-
-    /// <summary>
-    /// Reflection calls used by the pattern libraries, in one place so that they run the same way on every
-    /// platform.
-    /// </summary>
-    public static class ReflectionApiWrapper
-    {
-        public static string FullName( Type type )
-        {
-            return type.FullName;
-        }
-
-        public static string FullName( MemberInfo member )
-        {
-            return member.DeclaringType == null ? member.Name : member.DeclaringType.FullName + "." + member.Name;
-        }
-
-        public static Assembly GetAssembly( Type type )
-        {
-            return type.Assembly;
-        }
-
-        public static Type GetBaseType( Type type )
-        {
-            return type.BaseType;
-        }
-
-        public static Type GetAttributeType( CustomAttributeData attribute )
-        {
-            return attribute.Constructor.DeclaringType;
-        }
-
-        /// <summary>
-        /// Gets the generic type definition of a generic type, or the type itself.
-        /// </summary>
-        public static Type GetTypeDefinition( Type type )
-        {
-            return type.IsGenericType && !type.IsGenericTypeDefinition ? type.GetGenericTypeDefinition() : type;
-        }
-
-        public static bool IsEnum( Type type )
-        {
-            return type.IsEnum;
-        }
-
-        public static bool IsGenericType( Type type )
-        {
-            return type.IsGenericType;
-        }
-
-        public static bool IsGenericTypeDefinition( Type type )
-        {
-            return type.IsGenericTypeDefinition;
-        }
-
-        public static bool IsPrimitive( Type type )
-        {
-            return type.IsPrimitive;
-        }
-
-        public static bool IsSealed( Type type )
-        {
-            return type.IsSealed;
-        }
-
-        public static bool IsValueType( Type type )
-        {
-            return type.IsValueType;
-        }
-
-        /// <summary>
-        /// Gets whether a method is the getter of a property of its declaring type.
-        /// </summary>
-        public static bool IsPropertyGetter( MethodBase method )
-        {
-            return method.IsSpecialName && method.Name.StartsWith( "get_", StringComparison.Ordinal ) &&
-                   method.DeclaringType.GetProperties( AllDeclared ).Any( p => p.GetGetMethod( true ) == method );
-        }
-
-        public static bool IsPropertySetter( MethodBase method )
-        {
-            return method.IsSpecialName && method.Name.StartsWith( "set_", StringComparison.Ordinal ) &&
-                   method.DeclaringType.GetProperties( AllDeclared ).Any( p => p.GetSetMethod( true ) == method );
-        }
-
-        private const System.Reflection.BindingFlags AllDeclared =
-            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly;
-    }
-
-    /// <summary>
-    /// Name of an assembly as the weaver's code model and the runtime library see it.
-    /// </summary>
-    public interface IAssemblyName
-    {
-        string Name { get; }
-
-        Version Version { get; }
-
-        string Culture { get; }
-
-        byte[] GetPublicKey();
-
-        byte[] GetPublicKeyToken();
-
-        bool IsMscorlib { get; }
-
-        ProcessorArchitecture ProcessorArchitecture { get; }
     }
 }

@@ -7,191 +7,61 @@ using PostSharp.Extensibility;
 namespace PostSharp.Reflection
 {
     /// <summary>
-    /// Options of <see cref="ReflectionSearch"/>.
-    /// </summary>
-    [Flags]
-    public enum ReflectionSearchOptions
-    {
-        None = 0,
-        IncludeTypeElement = 1,
-        Inherited = IncludeTypeElement,
-        IncludeDerivedTypes = 2,
-        SkipDeclaringType = 4,
-        FlattenHierarchy = 8
-    }
-
-    /// <summary>
-    /// A custom attribute (or aspect) and the element it applies to, as the weaver's annotation repository knows it
-    /// (including the attributes multicast and provided at build time).
-    /// </summary>
-    public sealed class CustomAttributeInstance
-    {
-        public CustomAttributeInstance( Attribute attribute, object target )
-        {
-            this.Attribute = attribute;
-            this.Target = target;
-        }
-
-        public Attribute Attribute { get; private set; }
-
-        public object Target { get; private set; }
-    }
-
-    /// <summary>
-    /// A reference from a declaration (the referencing one) to another (the referenced one).
-    /// </summary>
-    public interface ICodeReference
-    {
-        object ReferencingDeclaration { get; }
-
-        object ReferencedDeclaration { get; }
-    }
-
-    /// <summary>
-    /// A type derives from (or implements) another.
-    /// </summary>
-    public sealed class TypeInheritanceCodeReference : ICodeReference
-    {
-        public TypeInheritanceCodeReference( Type baseType, Type derivedType )
-        {
-            this.BaseType = baseType;
-            this.DerivedType = derivedType;
-        }
-
-        public Type BaseType { get; private set; }
-
-        public Type DerivedType { get; private set; }
-
-        object ICodeReference.ReferencingDeclaration
-        {
-            get { return this.DerivedType; }
-        }
-
-        object ICodeReference.ReferencedDeclaration
-        {
-            get { return this.BaseType; }
-        }
-    }
-
-    /// <summary>
-    /// A member (field, property, parameter, method return value) is typed by a type.
-    /// </summary>
-    public sealed class MemberTypeCodeReference : ICodeReference
-    {
-        public MemberTypeCodeReference( Type memberType, object member )
-        {
-            this.MemberType = memberType;
-            this.Member = member;
-        }
-
-        public Type MemberType { get; private set; }
-
-        public object Member { get; private set; }
-
-        object ICodeReference.ReferencingDeclaration
-        {
-            get { return this.Member; }
-        }
-
-        object ICodeReference.ReferencedDeclaration
-        {
-            get { return this.MemberType; }
-        }
-    }
-
-    /// <summary>
-    /// A method uses (calls, reads, writes) a declaration.
-    /// </summary>
-    public sealed class MethodUsageCodeReference : ICodeReference
-    {
-        public MethodUsageCodeReference( MethodBase usingMethod, object usedDeclaration )
-        {
-            this.UsingMethod = usingMethod;
-            this.UsedDeclaration = usedDeclaration;
-        }
-
-        public MethodBase UsingMethod { get; private set; }
-
-        public object UsedDeclaration { get; private set; }
-
-        object ICodeReference.ReferencingDeclaration
-        {
-            get { return this.UsingMethod; }
-        }
-
-        object ICodeReference.ReferencedDeclaration
-        {
-            get { return this.UsedDeclaration; }
-        }
-    }
-
-    // Services that the weaver's project exposes to build-time code; ReflectionSearch is their front.
-
-    public interface IAnnotationRepositoryReflectionService : IService
-    {
-        CustomAttributeInstance[] GetAnnotationsOfType( Type attributeType, ReflectionSearchOptions options );
-
-        CustomAttributeInstance[] GetAnnotationsOnTarget( object target, ReflectionSearchOptions options );
-    }
-
-    public interface ITypeHierarchyReflectionService : IService
-    {
-        TypeInheritanceCodeReference[] GetDerivedTypes( Type baseType, ReflectionSearchOptions options );
-    }
-
-    public interface IMemberTypeIndexReflectionService : IService
-    {
-        MemberTypeCodeReference[] GetMembersOfType( Type type, ReflectionSearchOptions options );
-    }
-
-    public interface IMethodUsageIndexReflectionService : IService
-    {
-        MethodUsageCodeReference[] GetMethodsUsingDeclaration( object declaration );
-    }
-
-    /// <summary>
-    /// Searches, at build time, the custom attributes and code references of the assembly that the weaver
-    /// processes (through the services of <see cref="PostSharpEnvironment.CurrentProject"/>).
+    /// Searches the assembly being built for custom attributes, derived types and uses of declarations. Inside the
+    /// weaver the searches go to its services, which know multicast attributes and method bodies; outside it, the
+    /// custom-attribute searches read the attributes through reflection.
     /// </summary>
     public static class ReflectionSearch
     {
-        public static CustomAttributeInstance[] GetCustomAttributesOfType( Type attributeType )
+        /// <summary>
+        /// Gets the custom attributes of type <paramref name="attributeType"/> (or derived types) in the assembly being
+        /// built.
+        /// </summary>
+        public static IEnumerable<CustomAttributeInstance> GetCustomAttributesOfType( Type attributeType )
         {
-            return GetCustomAttributesOfType( attributeType, ReflectionSearchOptions.None );
+            return ServiceProvider.GetAnnotationRepositoryService().GetAnnotationsOfType( attributeType, true );
         }
 
-        public static CustomAttributeInstance[] GetCustomAttributesOfType( Type attributeType, ReflectionSearchOptions options )
-        {
-            return ServiceProvider.GetAnnotationRepositoryService().GetAnnotationsOfType( attributeType, options );
-        }
-
-        public static IEnumerable<CustomAttributeInstance> GetCustomAttributesOnTarget( this object target )
+        /// <summary>
+        /// Gets the custom attributes applied to <paramref name="target"/>.
+        /// </summary>
+        public static IEnumerable<CustomAttributeInstance> GetCustomAttributesOnTarget( object target )
         {
             return GetCustomAttributesOnTarget( target, ReflectionSearchOptions.None );
         }
 
-        public static IEnumerable<CustomAttributeInstance> GetCustomAttributesOnTarget( this object target, ReflectionSearchOptions options )
+        public static IEnumerable<CustomAttributeInstance> GetCustomAttributesOnTarget( object target, ReflectionSearchOptions options )
         {
-            return ServiceProvider.GetAnnotationRepositoryService().GetAnnotationsOnTarget( target, options );
+            if ( PostSharpEnvironment.IsPostSharpRunning )
+                return ServiceProvider.GetAnnotationRepositoryService().GetAnnotationsOnTarget( target, options );
+
+            bool inherit = ( options & ( ReflectionSearchOptions.Inherited | ReflectionSearchOptions.FlattenHierarchy ) ) != 0;
+
+            return GetReflectionProvider( target )
+                   .GetCustomAttributes( inherit )
+                   .OfType<Attribute>()
+                   .Select( a => new CustomAttributeInstance( target, a, null ) )
+                   .ToList();
         }
 
         /// <summary>
-        /// Gets the custom attributes of a type (derived attribute types included) that apply to an element.
+        /// Gets the custom attributes of type <typeparamref name="T"/> applied to <paramref name="target"/>.
         /// </summary>
-        public static IList<T> GetCustomAttributesOnTarget<T>( this object target, ReflectionSearchOptions options )
+        public static IList<T> GetCustomAttributesOnTarget<T>( object target, ReflectionSearchOptions options )
             where T : Attribute
         {
             return GetCustomAttributesOnTarget( target, options ).Select( a => a.Attribute ).OfType<T>().ToList();
         }
 
         /// <summary>
-        /// Gets whether a custom attribute of a type (or of a derived type, when <paramref name="inherit"/> is set)
-        /// applies to an element.
+        /// Determines whether an attribute of type <paramref name="attributeType"/> (or a derived type) is applied to
+        /// <paramref name="target"/>.
         /// </summary>
         public static bool HasCustomAttribute( object target, Type attributeType, bool inherit )
         {
-            return GetCustomAttributesOnTarget( target, inherit ? ReflectionSearchOptions.IncludeDerivedTypes : ReflectionSearchOptions.None )
-                .Any( a => inherit ? attributeType.IsInstanceOfType( a.Attribute ) : a.Attribute.GetType() == attributeType );
+            return GetCustomAttributesOnTarget( target, inherit ? ReflectionSearchOptions.Inherited : ReflectionSearchOptions.None )
+                .Any( a => a.Attribute != null ? attributeType.IsInstanceOfType( a.Attribute )
+                                               : a.Construction?.Type != null && attributeType.IsAssignableFrom( a.Construction.Type ) );
         }
 
         public static TypeInheritanceCodeReference[] GetDerivedTypes( Type baseType, ReflectionSearchOptions options )
@@ -207,6 +77,21 @@ namespace PostSharp.Reflection
         public static MethodUsageCodeReference[] GetMethodsUsingDeclaration( MemberInfo declaration )
         {
             return ServiceProvider.GetIndexUsageService().GetMethodsUsingDeclaration( declaration );
+        }
+
+        private static ICustomAttributeProvider GetReflectionProvider( object target )
+        {
+            switch ( target )
+            {
+                case LocationInfo location:
+                    return (ICustomAttributeProvider) location.UnderlyingReflectionObject;
+
+                case ICustomAttributeProvider provider:
+                    return provider;
+
+                default:
+                    throw new ArgumentException( "The target must be a reflection object or a LocationInfo.", nameof(target) );
+            }
         }
     }
 }

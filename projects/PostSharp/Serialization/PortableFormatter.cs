@@ -1,125 +1,95 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
-using PostSharp.Extensibility;
+using System.Text;
 using PostSharp.Reflection;
 
 namespace PostSharp.Serialization
 {
     /// <summary>
-    /// Serializes graphs of objects (with shared references and cycles) to a stream and back, through the
-    /// serializer of each type (see <see cref="SerializerAttribute"/>, <see cref="ReferenceTypeSerializer"/>).
-    /// Primitive values, strings, enums, <see cref="Type"/>s, <see cref="DateTime"/>, <see cref="TimeSpan"/>,
-    /// <see cref="Guid"/> and <see cref="decimal"/> are written directly; arrays, lists and dictionaries have
-    /// serializers of their own.
+    /// Serializes a graph of objects to a stream and reads it back, keeping shared references and cycles. Each object
+    /// goes through the serializer of its type (see <see cref="SerializerAttribute"/>, <see cref="PSerializableAttribute"/>);
+    /// primitive values, strings, enums, arrays, types and reflection objects are written directly.
     /// </summary>
     public sealed class PortableFormatter
     {
-        private const int Magic = 0x31465350; // "PSF1"
+        private const uint Magic = 0x52455350; // "PSER"
+        private const byte FormatVersion = 1;
 
-        private readonly DefaultSerializerFactoryProvider defaultProvider = new DefaultSerializerFactoryProvider();
-        private readonly Dictionary<Type, ISerializer> serializers = new Dictionary<Type, ISerializer>();
-        private ISerializerFactoryProvider provider;
+        private static PortableSerializationBinder defaultBinder = new PortableSerializationBinder();
+
+        /// <summary>
+        /// Gets or sets the binder that formatters created later use to name types.
+        /// </summary>
+        public static PortableSerializationBinder DefaultBinder
+        {
+            get => defaultBinder;
+            set => defaultBinder = value ?? throw new ArgumentNullException( nameof(value) );
+        }
 
         public PortableFormatter()
         {
             this.Binder = DefaultBinder;
         }
 
-        /// <summary>
-        /// Gets or sets the binder that the formatters use unless another is given.
-        /// </summary>
-        public static PortableSerializationBinder DefaultBinder { get; set; } = new PortableSerializationBinder();
-
         public PortableSerializationBinder Binder { get; set; }
 
         /// <summary>
-        /// Gets or sets, at build time, the emitter that writes the types as metadata indexes of the woven assembly
-        /// (readable only from that assembly).
+        /// Gets or sets, at build time, what gives the indexes under which types and members of the assembly being
+        /// built are written (instead of their names).
         /// </summary>
         public IMetadataEmitter MetadataEmitter { get; set; }
 
+        /// <summary>
+        /// Gets or sets, at run time, what gives back the types and members written as indexes.
+        /// </summary>
+        public IMetadataDispenser MetadataDispenser { get; set; }
+
         public void Serialize( object obj, Stream stream )
         {
-            GraphWriter writer = new GraphWriter( this );
-            Value root = writer.Encode( obj );
-            writer.Complete();
+            if ( stream == null )
+                throw new ArgumentNullException( nameof(stream) );
 
-            using ( BinaryWriter binaryWriter = new BinaryWriter( stream, System.Text.Encoding.UTF8, true ) )
+            using ( BinaryWriter writer = new BinaryWriter( stream, Encoding.UTF8, true ) )
             {
-                binaryWriter.Write( Magic );
-                writer.Write( binaryWriter, root );
+                writer.Write( Magic );
+                writer.Write( FormatVersion );
+                new GraphWriter( this, writer ).WriteValue( obj );
             }
         }
 
         public object Deserialize( Stream stream )
         {
-            using ( BinaryReader binaryReader = new BinaryReader( stream, System.Text.Encoding.UTF8, true ) )
+            if ( stream == null )
+                throw new ArgumentNullException( nameof(stream) );
+
+            using ( BinaryReader reader = new BinaryReader( stream, Encoding.UTF8, true ) )
             {
-                if ( binaryReader.ReadInt32() != Magic )
+                if ( reader.ReadUInt32() != Magic )
                     throw new PortableSerializationException( "The stream was not written by the portable formatter." );
 
-                return new GraphReader( this, binaryReader ).Read();
+                byte version = reader.ReadByte();
+
+                if ( version != FormatVersion )
+                    throw new PortableSerializationException( $"Unsupported version {version} of the portable serialization format." );
+
+                GraphReader graphReader = new GraphReader( this, reader );
+                object result = graphReader.ReadValue();
+                graphReader.CompleteDeserialization();
+                return result;
             }
         }
-
-        private ISerializerFactoryProvider Provider
-        {
-            get
-            {
-                if ( this.provider == null )
-                {
-                    IProject project = PostSharpEnvironment.CurrentProject;
-                    IBuildTimeSerializerLocatorFactory buildTimeFactory = project != null ? project.GetService<IBuildTimeSerializerLocatorFactory>() : null;
-                    this.provider = buildTimeFactory != null ? buildTimeFactory.Create( this.defaultProvider ) : this.defaultProvider;
-                }
-
-                return this.provider;
-            }
-        }
-
-        private ISerializer GetSerializer( Type type )
-        {
-            ISerializer serializer;
-            if ( this.serializers.TryGetValue( type, out serializer ) )
-                return serializer;
-
-            this.defaultProvider.ScanImports( type );
-
-            Type factoryKey = type.IsGenericType && !type.IsArray ? type.GetGenericTypeDefinition() : type;
-            for ( ISerializerFactoryProvider current = this.Provider; current != null; current = current.NextProvider )
-            {
-                ISerializerFactory factory = current.GetSerializerFactory( type ) ?? current.GetSerializerFactory( factoryKey );
-                if ( factory != null )
-                {
-                    serializer = factory.CreateSerializer( type );
-                    break;
-                }
-            }
-
-            if ( serializer == null )
-            {
-                string reason = type.IsDefined( typeof(PSerializableAttribute), false )
-                    ? "it is marked [PSerializable] but has no serializer (its assembly was not woven)"
-                    : "it has no serializer";
-                throw new PortableSerializationException( string.Format( CultureInfo.InvariantCulture, "Cannot serialize the type {0}: {1}.", type, reason ) );
-            }
-
-            this.serializers.Add( type, serializer );
-            return serializer;
-        }
-
-        #region Values
 
         private enum Tag : byte
         {
             Null,
             Boolean,
-            Byte,
-            SByte,
             Char,
+            SByte,
+            Byte,
             Int16,
             UInt16,
             Int32,
@@ -133,578 +103,659 @@ namespace PostSharp.Serialization
             DateTime,
             TimeSpan,
             Guid,
-            Type,
             Enum,
+            Type,
+            Array,
             Reference,
-            Struct
+            Object,
+            Struct,
+            Method,
+            Constructor,
+            Field,
+            Property,
+            Event,
+            Parameter,
+            Location
         }
 
-        /// <summary>
-        /// A value as written in the stream: an intrinsic value, a reference to an object of the graph, or a value
-        /// type with its constructor arguments.
-        /// </summary>
-        private sealed class Value
+        private enum TypeTag : byte
         {
-            public Tag Tag;
-            public object Intrinsic;
-            public int ReferenceId;
-            public Type Type;
-            public Arguments Arguments;
+            Reference,
+            Named,
+            Metadata,
+            GenericInstance,
+            Array
         }
 
-        /// <summary>
-        /// Named arguments written by a serializer; also the reader that gives them back.
-        /// </summary>
-        private sealed class Arguments : IArgumentsWriter, IArgumentsReader
+        private static ISerializer GetSerializer( Type type )
         {
-            public readonly List<KeyValuePair<string, Value>> Items = new List<KeyValuePair<string, Value>>();
-            private readonly GraphWriter writer;
-            private GraphReader reader;
+            SerializerFactoryProvider.Instance.ImportSerializers( type );
 
-            public Arguments( GraphWriter writer )
+            for ( ISerializerFactoryProvider provider = SerializerFactoryProvider.Instance; provider != null; provider = provider.NextProvider )
             {
-                this.writer = writer;
+                ISerializerFactory factory = provider.GetSerializerFactory( type );
+
+                if ( factory != null )
+                    return factory.CreateSerializer( type );
             }
 
-            public void AttachReader( GraphReader graphReader )
-            {
-                this.reader = graphReader;
-            }
-
-            private static string Key( string name, string scope )
-            {
-                return scope == null ? name : scope + "::" + name;
-            }
-
-            public void SetValue( string name, object value, string scope = null )
-            {
-                if ( name == null )
-                    throw new ArgumentNullException( "name" );
-
-                string key = Key( name, scope );
-                foreach ( KeyValuePair<string, Value> item in this.Items )
-                {
-                    if ( item.Key == key )
-                        throw new PortableSerializationException( string.Format( CultureInfo.InvariantCulture, "The argument \"{0}\" was written twice.", key ) );
-                }
-
-                this.Items.Add( new KeyValuePair<string, Value>( key, this.writer.Encode( value ) ) );
-            }
-
-            public T GetValue<T>( string name, string scope = null )
-            {
-                T value;
-                this.TryGetValue( name, out value, scope );
-                return value;
-            }
-
-            public bool TryGetValue<T>( string name, out T value, string scope = null )
-            {
-                string key = Key( name, scope );
-                foreach ( KeyValuePair<string, Value> item in this.Items )
-                {
-                    if ( item.Key == key )
-                    {
-                        object decoded = this.reader.Decode( item.Value );
-                        if ( decoded != null && !( decoded is T ) )
-                        {
-                            throw new PortableSerializationException( string.Format( CultureInfo.InvariantCulture,
-                                "The argument \"{0}\" holds a {1}, not a {2}.", key, decoded.GetType(), typeof(T) ) );
-                        }
-
-                        value = decoded == null ? default(T) : (T) decoded;
-                        return true;
-                    }
-                }
-
-                value = default(T);
-                return false;
-            }
+            throw new PortableSerializationException( $"The type {type} is not serializable by the portable formatter: " +
+                                                      "it has no [PSerializable] or [Serializer] attribute." );
         }
-
-        /// <summary>
-        /// An object of the graph: its type and the arguments its serializer wrote.
-        /// </summary>
-        private sealed class ObjectRecord
-        {
-            public object Instance;
-            public Type Type;
-            public Arguments ConstructorArguments;
-            public Arguments InitializationArguments;
-            public bool Created;
-            public bool Creating;
-        }
-
-        #endregion
-
-        #region Writing
 
         private sealed class GraphWriter
         {
-            private readonly PortableFormatter parent;
-            private readonly Dictionary<object, int> ids = new Dictionary<object, int>( ReferenceComparer.Instance );
-            private readonly List<ObjectRecord> records = new List<ObjectRecord>();
-            private int nextToSerialize;
+            private readonly PortableFormatter formatter;
+            private readonly BinaryWriter writer;
+            private readonly Dictionary<object, int> objectIds = new Dictionary<object, int>( ReferenceEqualityComparer.Instance );
+            private readonly Dictionary<Type, int> typeIds = new Dictionary<Type, int>();
 
-            public GraphWriter( PortableFormatter parent )
+            public GraphWriter( PortableFormatter formatter, BinaryWriter writer )
             {
-                this.parent = parent;
+                this.formatter = formatter;
+                this.writer = writer;
             }
 
-            public Value Encode( object value )
+            public void WriteValue( object value )
             {
-                if ( value == null )
-                    return new Value { Tag = Tag.Null };
+                switch ( value )
+                {
+                    case null:
+                        this.WriteTag( Tag.Null );
+                        return;
+
+                    case string s:
+                        this.WriteTag( Tag.String );
+                        this.writer.Write( s );
+                        return;
+
+                    case Enum e:
+                        this.WriteTag( Tag.Enum );
+                        this.WriteType( e.GetType() );
+                        this.writer.Write( System.Convert.ToInt64( e, System.Globalization.CultureInfo.InvariantCulture ) );
+                        return;
+
+                    case Type t:
+                        this.WriteTag( Tag.Type );
+                        this.WriteType( t );
+                        return;
+
+                    case MemberInfo member:
+                        this.WriteMember( member );
+                        return;
+
+                    case ParameterInfo parameter:
+                        this.WriteTag( Tag.Parameter );
+                        this.WriteMember( parameter.Member );
+                        this.writer.Write( parameter.Position );
+                        return;
+
+                    case LocationInfo location:
+                        this.WriteTag( Tag.Location );
+                        this.WriteValue( location.UnderlyingReflectionObject );
+                        return;
+                }
+
+                if ( this.TryWritePrimitive( value ) )
+                    return;
 
                 Type type = value.GetType();
-                Tag tag;
-                if ( TryGetIntrinsicTag( value, out tag ) )
-                    return new Value { Tag = tag, Intrinsic = value };
 
-                if ( type.IsEnum )
-                    return new Value { Tag = Tag.Enum, Type = type, Intrinsic = System.Convert.ToInt64( value, CultureInfo.InvariantCulture ) };
-
-                if ( value is Type typeValue )
-                    return new Value { Tag = Tag.Type, Type = typeValue };
-
-                ISerializer serializer = this.parent.GetSerializer( type );
-
-                if ( type.IsValueType )
+                if ( !type.IsValueType )
                 {
-                    Arguments constructorArguments = new Arguments( this );
-                    serializer.SerializeObject( value, constructorArguments, new Arguments( this ) );
-                    return new Value { Tag = Tag.Struct, Type = type, Arguments = constructorArguments };
+                    if ( this.objectIds.TryGetValue( value, out int id ) )
+                    {
+                        this.WriteTag( Tag.Reference );
+                        this.writer.Write( id );
+                        return;
+                    }
+
+                    this.objectIds.Add( value, this.objectIds.Count );
                 }
 
-                int id;
-                if ( !this.ids.TryGetValue( value, out id ) )
+                if ( value is Array array )
                 {
-                    id = this.records.Count;
-                    this.ids.Add( value, id );
-                    this.records.Add( new ObjectRecord { Instance = value, Type = type } );
+                    if ( array.Rank != 1 )
+                        throw new PortableSerializationException( "Only single-dimension arrays can be serialized." );
+
+                    this.WriteTag( Tag.Array );
+                    this.WriteType( type.GetElementType() );
+                    this.writer.Write( array.Length );
+
+                    foreach ( object item in array )
+                    {
+                        this.WriteValue( item );
+                    }
+
+                    return;
                 }
 
-                return new Value { Tag = Tag.Reference, ReferenceId = id };
+                ISerializer serializer = GetSerializer( type );
+                ( value as ISerializationCallback )?.OnSerializing();
+
+                ArgumentsCollection constructorArguments = new ArgumentsCollection();
+                ArgumentsCollection initializationArguments = new ArgumentsCollection();
+                serializer.SerializeObject( value, constructorArguments, initializationArguments );
+
+                this.WriteTag( type.IsValueType ? Tag.Struct : Tag.Object );
+                this.WriteType( type );
+                this.WriteArguments( constructorArguments );
+
+                if ( !type.IsValueType )
+                    this.WriteArguments( initializationArguments );
             }
 
-            /// <summary>
-            /// Serializes the objects of the graph in the order they were found (breadth first from the root).
-            /// </summary>
-            public void Complete()
+            private bool TryWritePrimitive( object value )
             {
-                for ( ; this.nextToSerialize < this.records.Count; this.nextToSerialize++ )
+                switch ( value )
                 {
-                    ObjectRecord record = this.records[this.nextToSerialize];
-                    ( record.Instance as ISerializationCallback )?.OnSerializing();
-
-                    record.ConstructorArguments = new Arguments( this );
-                    record.InitializationArguments = new Arguments( this );
-                    this.parent.GetSerializer( record.Type )
-                        .SerializeObject( record.Instance, record.ConstructorArguments, record.InitializationArguments );
+                    case bool v:
+                        this.WriteTag( Tag.Boolean );
+                        this.writer.Write( v );
+                        return true;
+                    case char v:
+                        this.WriteTag( Tag.Char );
+                        this.writer.Write( (ushort) v );
+                        return true;
+                    case sbyte v:
+                        this.WriteTag( Tag.SByte );
+                        this.writer.Write( v );
+                        return true;
+                    case byte v:
+                        this.WriteTag( Tag.Byte );
+                        this.writer.Write( v );
+                        return true;
+                    case short v:
+                        this.WriteTag( Tag.Int16 );
+                        this.writer.Write( v );
+                        return true;
+                    case ushort v:
+                        this.WriteTag( Tag.UInt16 );
+                        this.writer.Write( v );
+                        return true;
+                    case int v:
+                        this.WriteTag( Tag.Int32 );
+                        this.writer.Write( v );
+                        return true;
+                    case uint v:
+                        this.WriteTag( Tag.UInt32 );
+                        this.writer.Write( v );
+                        return true;
+                    case long v:
+                        this.WriteTag( Tag.Int64 );
+                        this.writer.Write( v );
+                        return true;
+                    case ulong v:
+                        this.WriteTag( Tag.UInt64 );
+                        this.writer.Write( v );
+                        return true;
+                    case float v:
+                        this.WriteTag( Tag.Single );
+                        this.writer.Write( v );
+                        return true;
+                    case double v:
+                        this.WriteTag( Tag.Double );
+                        this.writer.Write( v );
+                        return true;
+                    case decimal v:
+                        this.WriteTag( Tag.Decimal );
+                        this.writer.Write( v );
+                        return true;
+                    case DateTime v:
+                        this.WriteTag( Tag.DateTime );
+                        this.writer.Write( v.ToBinary() );
+                        return true;
+                    case TimeSpan v:
+                        this.WriteTag( Tag.TimeSpan );
+                        this.writer.Write( v.Ticks );
+                        return true;
+                    case Guid v:
+                        this.WriteTag( Tag.Guid );
+                        this.writer.Write( v.ToByteArray() );
+                        return true;
+                    default:
+                        return false;
                 }
             }
 
-            public void Write( BinaryWriter writer, Value root )
+            private void WriteMember( MemberInfo member )
             {
-                writer.Write( this.records.Count );
-                foreach ( ObjectRecord record in this.records )
+                switch ( member )
                 {
-                    this.WriteType( writer, record.Type );
-                    this.WriteArguments( writer, record.ConstructorArguments );
-                    this.WriteArguments( writer, record.InitializationArguments );
-                }
+                    case ConstructorInfo constructor:
+                        this.WriteTag( Tag.Constructor );
+                        this.WriteType( constructor.DeclaringType );
+                        this.writer.Write( constructor.IsStatic );
+                        this.WriteParameterTypes( constructor );
+                        return;
 
-                this.WriteValue( writer, root );
+                    case MethodInfo method:
+                        this.WriteTag( Tag.Method );
+                        this.WriteType( method.DeclaringType );
+                        this.writer.Write( method.Name );
+                        this.WriteParameterTypes( method );
+                        return;
+
+                    case FieldInfo field:
+                        this.WriteTag( Tag.Field );
+                        this.WriteType( field.DeclaringType );
+                        this.writer.Write( field.Name );
+                        return;
+
+                    case PropertyInfo property:
+                        this.WriteTag( Tag.Property );
+                        this.WriteType( property.DeclaringType );
+                        this.writer.Write( property.Name );
+                        return;
+
+                    case EventInfo @event:
+                        this.WriteTag( Tag.Event );
+                        this.WriteType( @event.DeclaringType );
+                        this.writer.Write( @event.Name );
+                        return;
+
+                    default:
+                        throw new PortableSerializationException( $"Cannot serialize the reflection object {member}." );
+                }
             }
 
-            private void WriteArguments( BinaryWriter writer, Arguments arguments )
+            private void WriteParameterTypes( MethodBase method )
             {
-                writer.Write( arguments.Items.Count );
-                foreach ( KeyValuePair<string, Value> item in arguments.Items )
+                // Generic methods are written as their definition with their arguments.
+                Type[] genericArguments = method.IsGenericMethod ? method.GetGenericArguments() : Type.EmptyTypes;
+                MethodBase definition = method is MethodInfo methodInfo && method.IsGenericMethod ? methodInfo.GetGenericMethodDefinition() : method;
+                ParameterInfo[] parameters = definition.GetParameters();
+
+                this.writer.Write( genericArguments.Length );
+
+                foreach ( Type argument in genericArguments )
                 {
-                    writer.Write( item.Key );
-                    this.WriteValue( writer, item.Value );
+                    this.WriteType( argument );
+                }
+
+                this.writer.Write( parameters.Length );
+
+                foreach ( ParameterInfo parameter in parameters )
+                {
+                    this.writer.Write( parameter.ParameterType.ToString() );
                 }
             }
 
-            private void WriteType( BinaryWriter writer, Type type )
+            private void WriteArguments( ArgumentsCollection arguments )
             {
-                string typeName, assemblyName;
-                if ( this.parent.MetadataEmitter != null )
+                this.writer.Write( arguments.Entries.Count );
+
+                foreach ( ArgumentsCollection.Entry entry in arguments.Entries )
                 {
-                    assemblyName = "<md>";
-                    typeName = this.parent.MetadataEmitter.GetMetadataIndex( type ).ToString( "x", CultureInfo.InvariantCulture );
+                    this.writer.Write( entry.Name );
+                    this.writer.Write( entry.Scope != null );
+
+                    if ( entry.Scope != null )
+                        this.writer.Write( entry.Scope );
+
+                    this.WriteValue( entry.Value );
+                }
+            }
+
+            private void WriteType( Type type )
+            {
+                if ( this.typeIds.TryGetValue( type, out int id ) )
+                {
+                    this.writer.Write( (byte) TypeTag.Reference );
+                    this.writer.Write( id );
+                    return;
+                }
+
+                if ( type.IsArray )
+                {
+                    this.writer.Write( (byte) TypeTag.Array );
+                    this.WriteType( type.GetElementType() );
+                }
+                else if ( type.IsGenericType && !type.IsGenericTypeDefinition )
+                {
+                    this.writer.Write( (byte) TypeTag.GenericInstance );
+                    this.WriteType( type.GetGenericTypeDefinition() );
+                    Type[] arguments = type.GetGenericArguments();
+                    this.writer.Write( arguments.Length );
+
+                    foreach ( Type argument in arguments )
+                    {
+                        this.WriteType( argument );
+                    }
+                }
+                else if ( this.formatter.MetadataEmitter != null && this.formatter.MetadataEmitter.GetMetadataIndex( type ) is int index && index >= 0 )
+                {
+                    this.writer.Write( (byte) TypeTag.Metadata );
+                    this.writer.Write( index );
                 }
                 else
                 {
-                    this.parent.Binder.BindToName( type, out typeName, out assemblyName );
+                    this.formatter.Binder.BindToName( type, out string typeName, out string assemblyName );
+                    this.writer.Write( (byte) TypeTag.Named );
+                    this.writer.Write( typeName );
+                    this.writer.Write( assemblyName );
                 }
 
-                writer.Write( typeName );
-                writer.Write( assemblyName );
+                this.typeIds.Add( type, this.typeIds.Count );
             }
 
-            private void WriteValue( BinaryWriter writer, Value value )
-            {
-                writer.Write( (byte) value.Tag );
-                switch ( value.Tag )
-                {
-                    case Tag.Null:
-                        break;
-                    case Tag.Boolean:
-                        writer.Write( (bool) value.Intrinsic );
-                        break;
-                    case Tag.Byte:
-                        writer.Write( (byte) value.Intrinsic );
-                        break;
-                    case Tag.SByte:
-                        writer.Write( (sbyte) value.Intrinsic );
-                        break;
-                    case Tag.Char:
-                        writer.Write( (char) value.Intrinsic );
-                        break;
-                    case Tag.Int16:
-                        writer.Write( (short) value.Intrinsic );
-                        break;
-                    case Tag.UInt16:
-                        writer.Write( (ushort) value.Intrinsic );
-                        break;
-                    case Tag.Int32:
-                        writer.Write( (int) value.Intrinsic );
-                        break;
-                    case Tag.UInt32:
-                        writer.Write( (uint) value.Intrinsic );
-                        break;
-                    case Tag.Int64:
-                        writer.Write( (long) value.Intrinsic );
-                        break;
-                    case Tag.UInt64:
-                        writer.Write( (ulong) value.Intrinsic );
-                        break;
-                    case Tag.Single:
-                        writer.Write( (float) value.Intrinsic );
-                        break;
-                    case Tag.Double:
-                        writer.Write( (double) value.Intrinsic );
-                        break;
-                    case Tag.Decimal:
-                        writer.Write( (decimal) value.Intrinsic );
-                        break;
-                    case Tag.String:
-                        writer.Write( (string) value.Intrinsic );
-                        break;
-                    case Tag.DateTime:
-                        writer.Write( ( (DateTime) value.Intrinsic ).ToBinary() );
-                        break;
-                    case Tag.TimeSpan:
-                        writer.Write( ( (TimeSpan) value.Intrinsic ).Ticks );
-                        break;
-                    case Tag.Guid:
-                        writer.Write( ( (Guid) value.Intrinsic ).ToByteArray() );
-                        break;
-                    case Tag.Type:
-                        this.WriteType( writer, value.Type );
-                        break;
-                    case Tag.Enum:
-                        this.WriteType( writer, value.Type );
-                        writer.Write( (long) value.Intrinsic );
-                        break;
-                    case Tag.Reference:
-                        writer.Write( value.ReferenceId );
-                        break;
-                    case Tag.Struct:
-                        this.WriteType( writer, value.Type );
-                        this.WriteArguments( writer, value.Arguments );
-                        break;
-                }
-            }
-
-            private static bool TryGetIntrinsicTag( object value, out Tag tag )
-            {
-                switch ( Type.GetTypeCode( value.GetType() ) )
-                {
-                    case TypeCode.Boolean:
-                        tag = Tag.Boolean;
-                        break;
-                    case TypeCode.Byte:
-                        tag = Tag.Byte;
-                        break;
-                    case TypeCode.SByte:
-                        tag = Tag.SByte;
-                        break;
-                    case TypeCode.Char:
-                        tag = Tag.Char;
-                        break;
-                    case TypeCode.Int16:
-                        tag = Tag.Int16;
-                        break;
-                    case TypeCode.UInt16:
-                        tag = Tag.UInt16;
-                        break;
-                    case TypeCode.Int32:
-                        tag = Tag.Int32;
-                        break;
-                    case TypeCode.UInt32:
-                        tag = Tag.UInt32;
-                        break;
-                    case TypeCode.Int64:
-                        tag = Tag.Int64;
-                        break;
-                    case TypeCode.UInt64:
-                        tag = Tag.UInt64;
-                        break;
-                    case TypeCode.Single:
-                        tag = Tag.Single;
-                        break;
-                    case TypeCode.Double:
-                        tag = Tag.Double;
-                        break;
-                    case TypeCode.Decimal:
-                        tag = Tag.Decimal;
-                        break;
-                    case TypeCode.String:
-                        tag = Tag.String;
-                        break;
-                    case TypeCode.DateTime:
-                        tag = Tag.DateTime;
-                        break;
-                    default:
-                        if ( value is TimeSpan )
-                            tag = Tag.TimeSpan;
-                        else if ( value is Guid )
-                            tag = Tag.Guid;
-                        else
-                        {
-                            tag = Tag.Null;
-                            return false;
-                        }
-
-                        break;
-                }
-
-                // Enums have the type code of their underlying type; they are written with their type.
-                return !value.GetType().IsEnum;
-            }
+            private void WriteTag( Tag tag ) => this.writer.Write( (byte) tag );
         }
-
-        #endregion
-
-        #region Reading
 
         private sealed class GraphReader
         {
-            private readonly PortableFormatter parent;
-            private readonly BinaryReader reader;
-            private ObjectRecord[] records;
+            private static readonly object NotCreated = new object();
 
-            public GraphReader( PortableFormatter parent, BinaryReader reader )
+            private readonly PortableFormatter formatter;
+            private readonly BinaryReader reader;
+            private readonly List<object> objects = new List<object>();
+            private readonly List<Type> types = new List<Type>();
+            private readonly List<ISerializationCallback> callbacks = new List<ISerializationCallback>();
+
+            public GraphReader( PortableFormatter formatter, BinaryReader reader )
             {
-                this.parent = parent;
+                this.formatter = formatter;
                 this.reader = reader;
             }
 
-            public object Read()
+            public void CompleteDeserialization()
             {
-                int count = this.reader.ReadInt32();
-                this.records = new ObjectRecord[count];
-                for ( int i = 0; i < count; i++ )
+                foreach ( ISerializationCallback callback in this.callbacks )
                 {
-                    ObjectRecord record = new ObjectRecord { Type = this.ReadType() };
-                    record.ConstructorArguments = this.ReadArguments();
-                    record.InitializationArguments = this.ReadArguments();
-                    this.records[i] = record;
+                    callback.OnDeserialized();
                 }
-
-                Value root = this.ReadValue();
-
-                // First create every object (constructor arguments may reference other objects, which are created
-                // first), then fill the fields, deepest objects first so that collections see initialized items.
-                for ( int i = 0; i < count; i++ )
-                    this.Create( i );
-
-                for ( int i = count - 1; i >= 0; i-- )
-                {
-                    ObjectRecord record = this.records[i];
-                    ISerializer serializer = this.parent.GetSerializer( record.Type );
-                    if ( serializer.IsTwoPhase )
-                    {
-                        object instance = record.Instance;
-                        serializer.DeserializeFields( ref instance, record.InitializationArguments );
-                        record.Instance = instance;
-                    }
-                }
-
-                for ( int i = count - 1; i >= 0; i-- )
-                    ( this.records[i].Instance as ISerializationCallback )?.OnDeserialized();
-
-                return this.Decode( root );
             }
 
-            private object Create( int id )
+            public object ReadValue()
             {
-                ObjectRecord record = this.records[id];
-                if ( record.Created )
-                    return record.Instance;
+                Tag tag = (Tag) this.reader.ReadByte();
 
-                if ( record.Creating )
-                {
-                    throw new PortableSerializationException( string.Format( CultureInfo.InvariantCulture,
-                        "The object of type {0} is referenced by the constructor arguments of an object it references itself.", record.Type ) );
-                }
-
-                record.Creating = true;
-                record.Instance = this.parent.GetSerializer( record.Type ).CreateInstance( record.Type, record.ConstructorArguments );
-                record.Created = true;
-                return record.Instance;
-            }
-
-            public object Decode( Value value )
-            {
-                switch ( value.Tag )
+                switch ( tag )
                 {
                     case Tag.Null:
                         return null;
-                    case Tag.Type:
-                        return value.Type;
+                    case Tag.Boolean:
+                        return this.reader.ReadBoolean();
+                    case Tag.Char:
+                        return (char) this.reader.ReadUInt16();
+                    case Tag.SByte:
+                        return this.reader.ReadSByte();
+                    case Tag.Byte:
+                        return this.reader.ReadByte();
+                    case Tag.Int16:
+                        return this.reader.ReadInt16();
+                    case Tag.UInt16:
+                        return this.reader.ReadUInt16();
+                    case Tag.Int32:
+                        return this.reader.ReadInt32();
+                    case Tag.UInt32:
+                        return this.reader.ReadUInt32();
+                    case Tag.Int64:
+                        return this.reader.ReadInt64();
+                    case Tag.UInt64:
+                        return this.reader.ReadUInt64();
+                    case Tag.Single:
+                        return this.reader.ReadSingle();
+                    case Tag.Double:
+                        return this.reader.ReadDouble();
+                    case Tag.Decimal:
+                        return this.reader.ReadDecimal();
+                    case Tag.String:
+                        return this.reader.ReadString();
+                    case Tag.DateTime:
+                        return DateTime.FromBinary( this.reader.ReadInt64() );
+                    case Tag.TimeSpan:
+                        return new TimeSpan( this.reader.ReadInt64() );
+                    case Tag.Guid:
+                        return new Guid( this.reader.ReadBytes( 16 ) );
                     case Tag.Enum:
-                        return Enum.ToObject( value.Type, value.Intrinsic );
+                        return Enum.ToObject( this.ReadType(), this.reader.ReadInt64() );
+                    case Tag.Type:
+                        return this.ReadType();
                     case Tag.Reference:
-                        if ( value.ReferenceId < 0 || value.ReferenceId >= this.records.Length )
-                            throw new PortableSerializationException( "The stream references an object that it does not hold." );
-
-                        return this.Create( value.ReferenceId );
+                        return this.ReadReference();
+                    case Tag.Array:
+                        return this.ReadArray();
+                    case Tag.Object:
+                        return this.ReadObject();
                     case Tag.Struct:
-                        object instance = this.parent.GetSerializer( value.Type ).CreateInstance( value.Type, value.Arguments );
-                        ( instance as ISerializationCallback )?.OnDeserialized();
-                        return instance;
+                        return this.ReadStruct();
+                    case Tag.Method:
+                    case Tag.Constructor:
+                    case Tag.Field:
+                    case Tag.Property:
+                    case Tag.Event:
+                        return this.ReadMember( tag );
+                    case Tag.Parameter:
+                        MethodBase method = (MethodBase) this.ReadMember( (Tag) this.reader.ReadByte() );
+                        int position = this.reader.ReadInt32();
+                        return position < 0 ? ( (MethodInfo) method ).ReturnParameter : method.GetParameters()[position];
+                    case Tag.Location:
+                        switch ( this.ReadValue() )
+                        {
+                            case FieldInfo field:
+                                return new LocationInfo( field );
+                            case PropertyInfo property:
+                                return new LocationInfo( property );
+                            case ParameterInfo parameter:
+                                return new LocationInfo( parameter );
+                            default:
+                                throw new PortableSerializationException( "Invalid location in the stream." );
+                        }
+
                     default:
-                        return value.Intrinsic;
+                        throw new PortableSerializationException( $"Invalid tag {(byte) tag} in the stream." );
                 }
             }
 
-            private Arguments ReadArguments()
+            private object ReadReference()
             {
-                Arguments arguments = new Arguments( null );
-                arguments.AttachReader( this );
+                int id = this.reader.ReadInt32();
+
+                if ( id < 0 || id >= this.objects.Count )
+                    throw new PortableSerializationException( $"Invalid object reference {id} in the stream." );
+
+                object value = this.objects[id];
+
+                if ( value == NotCreated )
+                    throw new PortableSerializationException( "An object refers to itself through the constructor arguments of its serializer." );
+
+                return value;
+            }
+
+            private object ReadArray()
+            {
+                int id = this.objects.Count;
+                this.objects.Add( NotCreated );
+                Type elementType = this.ReadType();
+                Array array = Array.CreateInstance( elementType, this.reader.ReadInt32() );
+                this.objects[id] = array;
+
+                for ( int i = 0; i < array.Length; i++ )
+                {
+                    array.SetValue( ConvertElement( this.ReadValue(), elementType ), i );
+                }
+
+                return array;
+            }
+
+            private object ReadObject()
+            {
+                int id = this.objects.Count;
+                this.objects.Add( NotCreated );
+                Type type = this.ReadType();
+                ISerializer serializer = GetSerializer( type );
+
+                object obj = serializer.CreateInstance( type, this.ReadArguments() );
+                this.objects[id] = obj;
+                serializer.DeserializeFields( ref obj, this.ReadArguments() );
+                this.objects[id] = obj;
+
+                if ( obj is ISerializationCallback callback )
+                    this.callbacks.Add( callback );
+
+                return obj;
+            }
+
+            private object ReadStruct()
+            {
+                Type type = this.ReadType();
+                object value = GetSerializer( type ).CreateInstance( type, this.ReadArguments() );
+
+                if ( value is ISerializationCallback callback )
+                    this.callbacks.Add( callback );
+
+                return value;
+            }
+
+            private ArgumentsCollection ReadArguments()
+            {
+                ArgumentsCollection arguments = new ArgumentsCollection();
                 int count = this.reader.ReadInt32();
+
                 for ( int i = 0; i < count; i++ )
                 {
-                    string key = this.reader.ReadString();
-                    arguments.Items.Add( new KeyValuePair<string, Value>( key, this.ReadValue() ) );
+                    string name = this.reader.ReadString();
+                    string scope = this.reader.ReadBoolean() ? this.reader.ReadString() : null;
+                    arguments.SetValue( name, this.ReadValue(), scope );
                 }
 
                 return arguments;
             }
 
+            private object ReadMember( Tag tag )
+            {
+                Type declaringType = this.ReadType();
+                const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static |
+                                         BindingFlags.DeclaredOnly;
+                MemberInfo member;
+
+                switch ( tag )
+                {
+                    case Tag.Constructor:
+                        bool isStatic = this.reader.ReadBoolean();
+                        member = this.FindMethod( declaringType.GetConstructors( all ).Where( c => c.IsStatic == isStatic ) );
+                        break;
+
+                    case Tag.Method:
+                        string name = this.reader.ReadString();
+                        member = this.FindMethod( declaringType.GetMethods( all ).Where( m => m.Name == name ) );
+                        break;
+
+                    case Tag.Field:
+                        member = declaringType.GetField( this.reader.ReadString(), all );
+                        break;
+
+                    case Tag.Property:
+                        member = declaringType.GetProperty( this.reader.ReadString(), all );
+                        break;
+
+                    case Tag.Event:
+                        member = declaringType.GetEvent( this.reader.ReadString(), all );
+                        break;
+
+                    default:
+                        throw new PortableSerializationException( $"Invalid tag {(byte) tag} in the stream." );
+                }
+
+                return member ?? throw new PortableSerializationException( $"Cannot find a member of {declaringType} read from the stream." );
+            }
+
+            private MethodBase FindMethod( IEnumerable<MethodBase> candidates )
+            {
+                Type[] genericArguments = new Type[this.reader.ReadInt32()];
+
+                for ( int i = 0; i < genericArguments.Length; i++ )
+                {
+                    genericArguments[i] = this.ReadType();
+                }
+
+                string[] parameterTypes = new string[this.reader.ReadInt32()];
+
+                for ( int i = 0; i < parameterTypes.Length; i++ )
+                {
+                    parameterTypes[i] = this.reader.ReadString();
+                }
+
+                foreach ( MethodBase candidate in candidates )
+                {
+                    if ( candidate.IsGenericMethodDefinition != genericArguments.Length > 0 ||
+                         ( candidate.IsGenericMethodDefinition && candidate.GetGenericArguments().Length != genericArguments.Length ) )
+                        continue;
+
+                    if ( candidate.GetParameters().Select( p => p.ParameterType.ToString() ).SequenceEqual( parameterTypes ) )
+                        return genericArguments.Length > 0 ? ( (MethodInfo) candidate ).MakeGenericMethod( genericArguments ) : candidate;
+                }
+
+                return null;
+            }
+
             private Type ReadType()
             {
-                string typeName = this.reader.ReadString();
-                string assemblyName = this.reader.ReadString();
-                if ( assemblyName == "<md>" )
-                    throw new PortableSerializationException( "The stream names types by metadata indexes of a woven assembly; it can be read only from that assembly." );
+                TypeTag tag = (TypeTag) this.reader.ReadByte();
+                Type type;
 
-                Type type = this.parent.Binder.BindToType( typeName, assemblyName );
-                if ( type == null )
-                    throw new PortableSerializationException( string.Format( CultureInfo.InvariantCulture, "Cannot find the type {0}, {1}.", typeName, assemblyName ) );
+                switch ( tag )
+                {
+                    case TypeTag.Reference:
+                        return this.types[this.reader.ReadInt32()];
 
+                    case TypeTag.Array:
+                        type = this.ReadType().MakeArrayType();
+                        break;
+
+                    case TypeTag.GenericInstance:
+                        Type definition = this.ReadType();
+                        Type[] arguments = new Type[this.reader.ReadInt32()];
+
+                        for ( int i = 0; i < arguments.Length; i++ )
+                        {
+                            arguments[i] = this.ReadType();
+                        }
+
+                        type = definition.MakeGenericType( arguments );
+                        break;
+
+                    case TypeTag.Metadata:
+                        int index = this.reader.ReadInt32();
+
+                        if ( this.formatter.MetadataDispenser == null )
+                            throw new PortableSerializationException( "The stream refers to metadata, but the formatter has no metadata dispenser." );
+
+                        type = (Type) this.formatter.MetadataDispenser.GetMetadata( index );
+                        break;
+
+                    case TypeTag.Named:
+                        string typeName = this.reader.ReadString();
+                        string assemblyName = this.reader.ReadString();
+                        type = this.formatter.Binder.BindToType( typeName, assemblyName ) ??
+                               throw new PortableSerializationException( $"Cannot find the type {typeName}, {assemblyName}." );
+                        break;
+
+                    default:
+                        throw new PortableSerializationException( $"Invalid type tag {(byte) tag} in the stream." );
+                }
+
+                this.types.Add( type );
                 return type;
             }
 
-            private Value ReadValue()
+            private static object ConvertElement( object value, Type elementType )
             {
-                Value value = new Value { Tag = (Tag) this.reader.ReadByte() };
-                switch ( value.Tag )
-                {
-                    case Tag.Null:
-                        break;
-                    case Tag.Boolean:
-                        value.Intrinsic = this.reader.ReadBoolean();
-                        break;
-                    case Tag.Byte:
-                        value.Intrinsic = this.reader.ReadByte();
-                        break;
-                    case Tag.SByte:
-                        value.Intrinsic = this.reader.ReadSByte();
-                        break;
-                    case Tag.Char:
-                        value.Intrinsic = this.reader.ReadChar();
-                        break;
-                    case Tag.Int16:
-                        value.Intrinsic = this.reader.ReadInt16();
-                        break;
-                    case Tag.UInt16:
-                        value.Intrinsic = this.reader.ReadUInt16();
-                        break;
-                    case Tag.Int32:
-                        value.Intrinsic = this.reader.ReadInt32();
-                        break;
-                    case Tag.UInt32:
-                        value.Intrinsic = this.reader.ReadUInt32();
-                        break;
-                    case Tag.Int64:
-                        value.Intrinsic = this.reader.ReadInt64();
-                        break;
-                    case Tag.UInt64:
-                        value.Intrinsic = this.reader.ReadUInt64();
-                        break;
-                    case Tag.Single:
-                        value.Intrinsic = this.reader.ReadSingle();
-                        break;
-                    case Tag.Double:
-                        value.Intrinsic = this.reader.ReadDouble();
-                        break;
-                    case Tag.Decimal:
-                        value.Intrinsic = this.reader.ReadDecimal();
-                        break;
-                    case Tag.String:
-                        value.Intrinsic = this.reader.ReadString();
-                        break;
-                    case Tag.DateTime:
-                        value.Intrinsic = DateTime.FromBinary( this.reader.ReadInt64() );
-                        break;
-                    case Tag.TimeSpan:
-                        value.Intrinsic = new TimeSpan( this.reader.ReadInt64() );
-                        break;
-                    case Tag.Guid:
-                        value.Intrinsic = new Guid( this.reader.ReadBytes( 16 ) );
-                        break;
-                    case Tag.Type:
-                        value.Type = this.ReadType();
-                        break;
-                    case Tag.Enum:
-                        value.Type = this.ReadType();
-                        value.Intrinsic = this.reader.ReadInt64();
-                        break;
-                    case Tag.Reference:
-                        value.ReferenceId = this.reader.ReadInt32();
-                        break;
-                    case Tag.Struct:
-                        value.Type = this.ReadType();
-                        value.Arguments = this.ReadArguments();
-                        break;
-                    default:
-                        throw new PortableSerializationException( "The stream holds an unknown value tag." );
-                }
+                if ( value == null || elementType.IsInstanceOfType( value ) )
+                    return value;
 
-                return value;
+                return elementType.IsEnum ? Enum.ToObject( elementType, value ) : value;
             }
         }
 
-        #endregion
-
-        private sealed class ReferenceComparer : IEqualityComparer<object>
+        private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
         {
-            public static readonly ReferenceComparer Instance = new ReferenceComparer();
+            public static readonly ReferenceEqualityComparer Instance = new ReferenceEqualityComparer();
 
-            public new bool Equals( object x, object y )
-            {
-                return ReferenceEquals( x, y );
-            }
+            public new bool Equals( object x, object y ) => ReferenceEquals( x, y );
 
-            public int GetHashCode( object obj )
-            {
-                return RuntimeHelpers.GetHashCode( obj );
-            }
+            public int GetHashCode( object obj ) => RuntimeHelpers.GetHashCode( obj );
         }
     }
 }

@@ -2,11 +2,8 @@ using System;
 
 namespace PostSharp.Aspects.Dependencies
 {
-    // Dependencies between aspects, declared on aspect classes and read by the weaver to order the aspects applied
-    // to one element, or to reject combinations that conflict.
-
     /// <summary>
-    /// What a dependency requires of the aspects it names.
+    /// What a dependency between aspects asks for.
     /// </summary>
     public enum AspectDependencyAction
     {
@@ -18,7 +15,7 @@ namespace PostSharp.Aspects.Dependencies
     }
 
     /// <summary>
-    /// Position of the aspect bearing a dependency relative to the aspects it names.
+    /// Where the other aspect stands relatively to the aspect declaring the dependency.
     /// </summary>
     public enum AspectDependencyPosition
     {
@@ -30,7 +27,17 @@ namespace PostSharp.Aspects.Dependencies
     }
 
     /// <summary>
-    /// Base class of the custom attributes that declare dependencies of an aspect class.
+    /// On which elements the other aspect of a dependency is looked for.
+    /// </summary>
+    public enum AspectDependencyTarget
+    {
+        Default,
+        Type,
+        DeclaringType = Type
+    }
+
+    /// <summary>
+    /// Base class of the custom attributes, on aspect classes, that declare a dependency on other aspects.
     /// </summary>
     [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Assembly, AllowMultiple = true, Inherited = true )]
     public abstract class AspectDependencyAttribute : Attribute
@@ -41,14 +48,26 @@ namespace PostSharp.Aspects.Dependencies
             this.Position = position;
         }
 
-        public AspectDependencyAction Action { get; private set; }
+        protected AspectDependencyAttribute( AspectDependencyAction action )
+            : this( action, AspectDependencyPosition.Any )
+        {
+        }
 
-        public AspectDependencyPosition Position { get; private set; }
+        public AspectDependencyAction Action { get; }
+
+        public AspectDependencyPosition Position { get; }
+
+        public AspectDependencyTarget Target { get; set; }
 
         /// <summary>
-        /// Gets or sets the type of the aspects to which this dependency applies (on assembly-level declarations).
+        /// Gets or sets the type that the other aspect must target, or <c>null</c>.
         /// </summary>
-        public Type Target { get; set; }
+        public Type TargetType { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether breaking the dependency is a warning rather than an error.
+        /// </summary>
+        public bool IsWarning { get; set; }
     }
 
     /// <summary>
@@ -63,15 +82,16 @@ namespace PostSharp.Aspects.Dependencies
         }
 
         public AspectTypeDependencyAttribute( AspectDependencyAction action, Type aspectType )
-            : this( action, AspectDependencyPosition.Any, aspectType )
+            : base( action )
         {
+            this.AspectType = aspectType;
         }
 
-        public Type AspectType { get; private set; }
+        public Type AspectType { get; }
     }
 
     /// <summary>
-    /// Dependency on the aspects that provide a role (see <see cref="ProvideAspectRoleAttribute"/>).
+    /// Dependency on the aspects that play a given role (see <see cref="ProvideAspectRoleAttribute"/>).
     /// </summary>
     public sealed class AspectRoleDependencyAttribute : AspectDependencyAttribute
     {
@@ -82,15 +102,16 @@ namespace PostSharp.Aspects.Dependencies
         }
 
         public AspectRoleDependencyAttribute( AspectDependencyAction action, string role )
-            : this( action, AspectDependencyPosition.Any, role )
+            : base( action )
         {
+            this.Role = role;
         }
 
-        public string Role { get; private set; }
+        public string Role { get; }
     }
 
     /// <summary>
-    /// Dependency on the aspects that have an effect (see <see cref="StandardEffects"/>).
+    /// Dependency on the aspects that have a given effect (see <see cref="StandardEffects"/>).
     /// </summary>
     public sealed class AspectEffectDependencyAttribute : AspectDependencyAttribute
     {
@@ -100,53 +121,45 @@ namespace PostSharp.Aspects.Dependencies
             this.Effect = effect;
         }
 
-        public string Effect { get; private set; }
+        public string Effect { get; }
     }
 
     /// <summary>
-    /// Dependency of an advice on another advice of the same aspect.
+    /// Dependency, put on an advice method, on another advice of the same aspect.
     /// </summary>
     public sealed class AdviceDependencyAttribute : AspectDependencyAttribute
     {
-        public AdviceDependencyAttribute( AspectDependencyAction action, string adviceName )
-            : base( action, AspectDependencyPosition.Any )
+        public AdviceDependencyAttribute( AspectDependencyAction action, string adviceMethod )
+            : base( action )
         {
-            this.AdviceName = adviceName;
+            this.AdviceMethod = adviceMethod;
         }
 
-        public string AdviceName { get; private set; }
+        public AdviceDependencyAttribute( AspectDependencyAction action, AspectDependencyPosition position, string adviceMethod )
+            : base( action, position )
+        {
+            this.AdviceMethod = adviceMethod;
+        }
+
+        public string AdviceMethod { get; }
     }
 
     /// <summary>
-    /// Declares that an aspect class provides a role, on which other aspects can depend.
+    /// Says that the aspect class carrying it plays a role (see <see cref="StandardRoles"/>).
     /// </summary>
     [AttributeUsage( AttributeTargets.Class, AllowMultiple = true, Inherited = true )]
     public sealed class ProvideAspectRoleAttribute : Attribute
     {
-        public ProvideAspectRoleAttribute( string role )
+        public ProvideAspectRoleAttribute( string aspectRole )
         {
-            this.Role = role;
+            this.AspectRole = aspectRole;
         }
 
-        public string Role { get; private set; }
+        public string AspectRole { get; }
     }
 
     /// <summary>
-    /// Declares that an aspect class does not have an effect that aspects of its kind have by default.
-    /// </summary>
-    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true, Inherited = true )]
-    public sealed class WaiveAspectEffectAttribute : Attribute
-    {
-        public WaiveAspectEffectAttribute( params string[] effects )
-        {
-            this.Effects = effects;
-        }
-
-        public string[] Effects { get; private set; }
-    }
-
-    /// <summary>
-    /// Names of the roles that aspects commonly provide.
+    /// Names of the roles that aspects commonly play.
     /// </summary>
     public static class StandardRoles
     {
@@ -158,23 +171,14 @@ namespace PostSharp.Aspects.Dependencies
     }
 
     /// <summary>
-    /// Names of the effects that advices have, on which dependencies can be declared.
+    /// Names of the effects that advices have on the code, used by effect dependencies.
     /// </summary>
     public static class StandardEffects
     {
-        public static string GetMemberIntroductionEffect( string memberName )
-        {
-            return "IntroduceMember:" + memberName;
-        }
+        public static string GetMemberImportEffect( string memberName ) => "ImportMember:" + memberName;
 
-        public static string GetMemberImportEffect( string memberName )
-        {
-            return "ImportMember:" + memberName;
-        }
+        public static string GetMemberIntroductionEffect( string memberName ) => "IntroduceMember:" + memberName;
 
-        public static string GetInterfaceIntroductionEffect( string interfaceTypeName )
-        {
-            return "IntroduceInterface:" + interfaceTypeName;
-        }
+        public static string GetInterfaceIntroductionEffect( string interfaceName ) => "IntroduceInterface:" + interfaceName;
     }
 }
