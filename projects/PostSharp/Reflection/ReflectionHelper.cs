@@ -21,6 +21,36 @@ namespace PostSharp.Reflection
         }
 
         /// <summary>
+        /// Gets the kind of state machine that the compiler generated for a method: from the weaver's code model while
+        /// the weaver runs, otherwise from the state-machine custom attribute that the compiler puts on the method.
+        /// </summary>
+        public static StateMachineKind GetStateMachineKind( this MethodInfo method )
+        {
+            if ( method == null )
+                throw new ArgumentNullException( nameof(method) );
+
+            if ( PostSharpEnvironment.IsPostSharpRunning )
+                return GetService().GetStateMachineKind( method );
+
+            foreach ( object attribute in method.GetCustomAttributes( false ) )
+            {
+                switch ( attribute.GetType().FullName )
+                {
+                    case "System.Runtime.CompilerServices.AsyncStateMachineAttribute":
+                        return StateMachineKind.Async;
+
+                    case "System.Runtime.CompilerServices.IteratorStateMachineAttribute":
+                        return StateMachineKind.Iterator;
+
+                    case "System.Runtime.CompilerServices.AsyncIteratorStateMachineAttribute":
+                        return StateMachineKind.AsyncIterator;
+                }
+            }
+
+            return StateMachineKind.None;
+        }
+
+        /// <summary>
         /// Gets the location of the property whose accessors are <paramref name="getter"/> and <paramref name="setter"/>
         /// (either may be <c>null</c>) in <paramref name="declaringType"/>.
         /// </summary>
