@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
+using PostSharp.Extensibility;
 using PostSharp.Extensibility.BuildTimeLogging;
+using PostSharp.Serialization;
 using PostSharp.Reflection;
 using Xunit;
 
@@ -84,5 +86,89 @@ namespace PostSharp.Tests
             Assert.Equal( unchecked( (int) 0x80070005 ), failure.HResult );
             HResultHelper.ThrowExceptionForHResult( 0 );
         }
-    }
+    
+        // A type being woven: it has no serializer yet, the weaver's build-time provider serializes it.
+        public sealed class Woven
+        {
+            public int Value;
+        }
+
+        private sealed class WeaverProject : IProject, IReflectionHelperService, IBuildTimeSerializerLocatorFactory
+        {
+            public T GetService<T>( bool throwIfMissing ) where T : class, IService => this as T;
+
+            public T GetServiceChecked<T>() where T : class, IService => this as T;
+
+            public string EvaluateExpression( string expression ) => expression;
+
+            public Assembly TargetAssembly => typeof(WeaverProject).Assembly;
+
+            public Assembly GetTargetAssembly( bool throwIfMissing ) => this.TargetAssembly;
+
+            public IStateStore StateStore => null;
+
+            public DeclarationIdentifier GetDeclarationIdentifier( MemberInfo member ) => default;
+
+            public StateMachineKind GetStateMachineKind( MethodInfo method ) => StateMachineKind.AsyncIterator;
+
+            public ISerializerFactoryProvider Create( ISerializerFactoryProvider next ) => new Provider( next );
+
+            private sealed class Provider : ISerializerFactoryProvider, ISerializerFactory
+            {
+                public Provider( ISerializerFactoryProvider next ) => this.NextProvider = next;
+
+                public ISerializerFactoryProvider NextProvider { get; }
+
+                public Type GetSurrogateType( Type objectType ) => null;
+
+                public ISerializerFactory GetSerializerFactory( Type objectType ) => objectType == typeof(Woven) ? this : null;
+
+                public ISerializer CreateSerializer( Type objectType ) => new WovenSerializer();
+            }
+
+            private sealed class WovenSerializer : ReferenceTypeSerializer
+            {
+                public override object CreateInstance( Type type, IArgumentsReader constructorArguments ) => new Woven();
+
+                public override void SerializeObject( object obj, IArgumentsWriter constructorArguments, IArgumentsWriter initializationArguments )
+                    => initializationArguments.SetValue( "Value", ( (Woven) obj ).Value );
+
+                public override void DeserializeFields( object obj, IArgumentsReader initializationArguments )
+                    => ( (Woven) obj ).Value = initializationArguments.GetValue<int>( "Value" );
+            }
+        }
+
+        private static void SetCurrentProject( IProject project )
+        {
+            typeof(PostSharpEnvironment).GetProperty( nameof(PostSharpEnvironment.CurrentProject) ).SetValue( null, project );
+        }
+
+        private static Woven RoundTrip( Woven value )
+        {
+            System.IO.MemoryStream stream = new System.IO.MemoryStream();
+            new PortableFormatter().Serialize( value, stream );
+            stream.Position = 0;
+            return (Woven) new PortableFormatter().Deserialize( stream );
+        }
+
+        [Fact]
+        public void InsideTheWeaverTheProjectServicesAnswer()
+        {
+            MethodInfo plain = typeof(BuildTimeServicesTests).GetMethod( nameof(PlainMethod), BindingFlags.NonPublic | BindingFlags.Static );
+
+            SetCurrentProject( new WeaverProject() );
+            try
+            {
+                Assert.Equal( StateMachineKind.AsyncIterator, plain.GetStateMachineKind() );
+                Assert.Equal( 7, RoundTrip( new Woven { Value = 7 } ).Value );
+            }
+            finally
+            {
+                SetCurrentProject( null );
+            }
+
+            Assert.Equal( StateMachineKind.None, plain.GetStateMachineKind() );
+            Assert.Throws<PortableSerializationException>( () => RoundTrip( new Woven() ) );
+        }
+}
 }

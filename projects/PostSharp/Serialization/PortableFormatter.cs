@@ -1,4 +1,5 @@
 using System;
+using PostSharp.Extensibility;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -131,7 +132,13 @@ namespace PostSharp.Serialization
         {
             SerializerFactoryProvider.Instance.ImportSerializers( type );
 
-            for ( ISerializerFactoryProvider provider = SerializerFactoryProvider.Instance; provider != null; provider = provider.NextProvider )
+            // Inside the weaver, the serializers of the types being woven come first.
+            ISerializerFactoryProvider first = SerializerFactoryProvider.Instance;
+            IBuildTimeSerializerLocatorFactory buildTimeFactory = PostSharpEnvironment.CurrentProject?.GetService<IBuildTimeSerializerLocatorFactory>( false );
+            if ( buildTimeFactory != null )
+                first = buildTimeFactory.Create( first );
+
+            for ( ISerializerFactoryProvider provider = first; provider != null; provider = provider.NextProvider )
             {
                 ISerializerFactory factory = provider.GetSerializerFactory( type );
 

@@ -127,16 +127,4 @@ namespace PostSharp.Aspects.Advices
     public sealed class OnInstanceConstructedAdvice : Advice
     {
     }
-
-    /// <summary>
-    /// What the weaver does with an advice on a method it cannot advise (for instance an async iterator).
-    /// </summary>
-    public enum UnsupportedTargetAction
-    {
-        Default,
-        Error,
-        Fail = Error,
-        Fallback,
-        Ignore
-    }
 }

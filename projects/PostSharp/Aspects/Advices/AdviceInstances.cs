@@ -34,7 +34,7 @@ namespace PostSharp.Aspects.Advices
     /// <summary>
     /// Introduces a method of the aspect class into the target type (like <see cref="IntroduceMember"/>).
     /// </summary>
-    public sealed class IntroduceMethodAdviceInstance : AdviceInstance
+    public sealed class IntroduceMethodAdviceInstance : AdviceInstance, IIntroduceMemberAdviceProperties
     {
         public IntroduceMethodAdviceInstance( MethodInfo aspectMethod, Visibility visibility, bool isVirtual, MemberOverrideAction overrideAction )
             : base( aspectMethod )

@@ -41,6 +41,13 @@ namespace PostSharp.Aspects.Advices
     {
     }
 
+    /// <summary>
+    /// The advice parameter receives the <see cref="Reflection.DeclarationIdentifier"/> of the advised element.
+    /// </summary>
+    public sealed class DeclarationIdentifierAttribute : AdviceParameterAttribute
+    {
+    }
+
     /// <summary>On a parameter of an advice method: the <see cref="FlowBehavior"/> the advice sets.</summary>
     public sealed class FlowBehaviorAttribute : AdviceParameterAttribute
     {

@@ -7,13 +7,39 @@ namespace PostSharp.Aspects.Advices
     /// Introduces the member of the aspect class that carries it into the target type.
     /// </summary>
     [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Event, AllowMultiple = false, Inherited = true )]
-    public sealed class IntroduceMember : Advice
+    public sealed class IntroduceMember : Advice, IIntroduceMemberAdviceProperties
     {
         public Visibility Visibility { get; set; } = Visibility.Public;
 
         public bool IsVirtual { get; set; }
 
         public MemberOverrideAction OverrideAction { get; set; }
+    }
+
+    /// <summary>
+    /// What the weaver reads from an <see cref="IntroduceMember"/> advice (or an
+    /// <see cref="IntroduceMethodAdviceInstance"/>).
+    /// </summary>
+    public interface IIntroduceMemberAdviceProperties
+    {
+        Visibility Visibility { get; }
+
+        bool IsVirtual { get; }
+
+        MemberOverrideAction OverrideAction { get; }
+    }
+
+    /// <summary>
+    /// Kinds of members of the target type that an import looks for.
+    /// </summary>
+    [Flags]
+    public enum ImportKind
+    {
+        None = 0,
+        Field = 1,
+        Property = 2,
+        Event = 4,
+        Method = 8
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
 
-namespace PostSharp.Aspects.Advices
+namespace PostSharp.Aspects
 {
     /// <summary>
     /// Kinds of methods (async, iterator...) whose semantics an advice follows: for these, the advice applies to the
@@ -12,11 +12,13 @@ namespace PostSharp.Aspects.Advices
         None = 0,
         Async = 1,
         Iterator = 2,
-        AsyncIterator = 4,
-        ReturnsAwaitable = 8,
-        ReturnsEnumerable = 0x10,
+        ReturnsAwaitable = 4,
+        ReturnsEnumerable = 8,
+        AsyncIterator = 0x10,
         NonAsync = 0x20,
         Argument = 0x40,
-        Default = Async | Iterator | AsyncIterator
+
+        // The weaver's default for boundary aspects is this value (23).
+        Default = Async | Iterator | ReturnsAwaitable | AsyncIterator
     }
 }
