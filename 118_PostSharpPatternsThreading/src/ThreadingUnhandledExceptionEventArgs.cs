@@ -8,7 +8,7 @@ namespace PostSharp.Patterns.Threading
     /// </summary>
     public class ThreadingUnhandledExceptionEventArgs : EventArgs
     {
-        internal ThreadingUnhandledExceptionEventArgs(Exception exception, ThreadingUnhandledExceptionSource source, MethodInfo method, bool isTask)
+        internal ThreadingUnhandledExceptionEventArgs(Exception exception, ThreadingUnhandledExceptionSource source, MethodInfo method = null, bool isTask = false)
         {
             this.Exception = exception;
             this.Source = source;

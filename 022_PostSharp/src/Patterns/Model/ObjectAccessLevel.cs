@@ -39,6 +39,35 @@ namespace PostSharp.Patterns.Model
         /// <summary>
         /// Meta value inherited from the parent instance.
         /// </summary>
-        Inherit = 7
+        Inherit = 7,
+
+        /// <summary>
+        /// The level is given by the method itself (a property getter reads, a setter writes).
+        /// </summary>
+        Implicit = 8,
+
+        /// <summary>
+        /// The level of an asynchronous method that is not an entry point.
+        /// </summary>
+        AsyncImplicit = 9,
+
+        /// <summary>
+        /// The method does not need access to the object.
+        /// </summary>
+        NotApplicable = 10,
+
+        /// <summary>
+        /// The method must not access the object.
+        /// </summary>
+        NoAccess = 11,
+
+        // Names of the same levels in later versions.
+        Reader = Read,
+        Writer = Write,
+        UpgradeableReader = UpgradeableRead,
+        UpgradableReader = UpgradeableRead,
+        Yielder = Yield,
+        Observer = Yield,
+        Inherited = Inherit
     }
 }
