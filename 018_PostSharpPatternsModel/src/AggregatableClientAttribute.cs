@@ -35,6 +35,14 @@ namespace PostSharp.Patterns.Model
         private Type appliedOnType;
         [PNonSerialized] private AspectInitializationStatus initializationStatus;
         [PNonSerialized] private bool appliedToCurrentType;
+
+        protected AggregatableClientAttribute()
+        {
+        }
+
+        protected AggregatableClientAttribute( PortableFormatterConstructorContext context )
+        {
+        }
         
         [ImportMember( "VisitChildrenCore", Order = ImportMemberOrder.BeforeIntroductions )]
         [Internal]

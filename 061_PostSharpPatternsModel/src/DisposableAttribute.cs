@@ -84,7 +84,6 @@ namespace PostSharp.Patterns.Model
         /// </summary>
         [EditorBrowsable( EditorBrowsableState.Never )]
         [DebuggerStepThrough]
-        [DebuggerStepThrough]
         [IntroduceMember( OverrideAction = MemberOverrideAction.Ignore )]
         [Internal]
         public void Dispose()

@@ -23,7 +23,13 @@ namespace PostSharp.Patterns.Model
 
 
 
-        AcquireUpgradableReaderAccess = 4
+        AcquireUpgradableReaderAccess = 4,
+
+        /// <summary>
+        /// Copies the children of a collection before visiting them, so that the visitor never runs against a
+        /// collection being changed.
+        /// </summary>
+        Snapshot = 8
     }
 
     /// <summary>

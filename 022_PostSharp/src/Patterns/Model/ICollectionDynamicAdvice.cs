@@ -1,4 +1,6 @@
-namespace PostSharp.Patterns.Model
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.Collections.Advices
 {
     internal interface ICollectionDynamicAdvice<T> : ICollectionDynamicAdviceBase, IDynamicAdvice,
                                                      IDynamicInterfaceImplementation

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 
-namespace PostSharp.Patterns.Model
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.Collections.Advices
 {
     internal interface IDictionaryDynamicAdvice<TKey, TValue> : ICollectionDynamicAdviceBase
     {

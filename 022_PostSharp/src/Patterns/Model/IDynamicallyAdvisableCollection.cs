@@ -1,6 +1,8 @@
 using System.Collections;
 
-namespace PostSharp.Patterns.Model
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.Collections.Advices
 {
     internal interface IDynamicallyAdvisableCollection : IDynamicallyAdvisable, IQueryInterface, ICollection
     {

@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 
-namespace PostSharp.Patterns.Model
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.Collections.Advices
 {
-    internal interface IDynamicallyAdvisableSet : IDynamicallyAdvisable, IQueryInterface, ICollection, IEnumerable
+    internal interface IDynamicallyAdvisableHashSet : IDynamicallyAdvisable, IQueryInterface, ICollection, IEnumerable
     {
         /// <summary>
         /// Gets the item type of the collection.

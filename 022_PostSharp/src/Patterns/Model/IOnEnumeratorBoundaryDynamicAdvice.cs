@@ -1,3 +1,5 @@
+using PostSharp.Patterns.DynamicAdvising;
+
 namespace PostSharp.Patterns.Model
 {
     internal interface IOnEnumeratorBoundaryDynamicAdvice : IDynamicAdvice, IDynamicInterfaceImplementation

@@ -1,24 +1,26 @@
 using System.Collections;
 using System.Collections.Generic;
 
-namespace PostSharp.Patterns.Model
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.Collections.Advices
 {
     /// <summary>
     /// Dynamic advice for a modification of a set:
-    /// Principal: An AdvisableSet object.
+    /// Principal: An AdvisableHashSet object.
     /// Scope: Depends on the specific advice implementation.
     /// </summary>
     /// <typeparam name="T">Type of items in the collection.</typeparam>
-    internal interface ISetDynamicAdvice<T> : ICollectionDynamicAdviceBase
+    internal interface IHashSetDynamicAdvice<T> : ICollectionDynamicAdviceBase
     {
-        void AddItem( T item, AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvices );
+        void AddItem( T item, AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvices );
 
-        void RemoveItem( T item, AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvices );
+        void RemoveItem( T item, AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvices );
 
-        void ClearItems( AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvices );
+        void ClearItems( AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvices );
 
-        void ChangeMany( AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvices, IList<T> itemsToAdd, IList<T> itemsToRemove );
+        void ChangeMany( AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvices, IList<T> itemsToAdd, IList<T> itemsToRemove );
 
-        T[] ToArray( AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvices );
+        T[] ToArray( AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvices );
     }
 }

@@ -1,7 +1,9 @@
-namespace PostSharp.Patterns.Model
+using PostSharp.Patterns.DynamicAdvising;
+
+namespace PostSharp.Patterns.Collections.Advices
 {
-    internal interface ISetDynamicAdviceFactory<in TPayload>
+    internal interface IHashSetDynamicAdviceFactory<in TPayload>
     {
-        IDynamicAdvice Create( IDynamicallyAdvisableSet set, TPayload payload );
+        IDynamicAdvice Create( IDynamicallyAdvisableHashSet set, TPayload payload );
     }
 }

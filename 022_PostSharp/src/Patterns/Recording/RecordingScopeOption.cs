@@ -23,6 +23,11 @@ namespace PostSharp.Patterns.Recording
         /// atomic private scope recording operations. This allows to override the behavior
         /// enforced by <see cref="RecordableAttribute.DefaultRecordingScope"/>.
         /// </summary>
-        Atomic = 2
+        Atomic = 2,
+
+        /// <summary>
+        /// The name of <see cref="Default"/> in later versions: the method opens a scope when no scope is open.
+        /// </summary>
+        Implicit = Default
     }
 }

@@ -46,7 +46,7 @@ namespace PostSharp.Patterns.DynamicAdvising
         /// return <c>null</c> when the interface is not implemented. The default is <c>true</c>.</param>
         /// <returns>The implementation of the interface <typeparamref name="T"/>, or <c>null</c> if the object
         /// does not implement the interface <typeparamref name="T"/> and <paramref name="throwing"/> is <c>false</c>.</returns>
-        public static T QueryInterface<T>( object obj, bool throwing = true )
+        public static T QueryInterface<T>( this object obj, bool throwing = false )
             where T : class
         {
             // Null input throws only when throwing is true. Otherwise null is returned.

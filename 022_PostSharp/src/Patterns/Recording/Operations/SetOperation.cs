@@ -2,7 +2,8 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using PostSharp.Patterns.Collections;
-using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Collections.Advices;
+using PostSharp.Patterns.DynamicAdvising;
 
 namespace PostSharp.Patterns.Recording.Operations
 {
@@ -12,11 +13,11 @@ namespace PostSharp.Patterns.Recording.Operations
     /// <typeparam name="T"></typeparam>
     [DebuggerDisplay( "{Kind}, Item={NewItem}" )]
     [DebuggerNonUserCode]
-    public abstract class SetOperation<T> : Operation, ISetOperation
+    public abstract class HashSetOperation<T> : Operation, ISetOperation, IHashSetOperation
     {
-        private readonly AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvice;
+        private readonly AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvice;
 
-        internal SetOperation( AdvisableHashSet<T> set, AdviceEnumerator<ISetDynamicAdvice<T>> nextAdvice )
+        internal HashSetOperation( AdvisableHashSet<T> set, AdviceEnumerator<IHashSetDynamicAdvice<T>> nextAdvice )
         {
             this.Set = set;
             this.nextAdvice = nextAdvice;
@@ -24,9 +25,9 @@ namespace PostSharp.Patterns.Recording.Operations
 
         public AdvisableHashSet<T> Set { get; private set; }
 
-        internal ISetDynamicAdvice<T> Advice => this.nextAdvice.Current;
+        internal IHashSetDynamicAdvice<T> Advice => this.nextAdvice.Current;
 
-        internal AdviceEnumerator<ISetDynamicAdvice<T>> GetNextAdviceIterator()
+        internal AdviceEnumerator<IHashSetDynamicAdvice<T>> GetNextAdviceIterator()
         {
             return this.nextAdvice.GetNext();
         }
@@ -55,5 +56,11 @@ namespace PostSharp.Patterns.Recording.Operations
         object ISetOperation.NewItem => this.NewItem;
 
         object ISetOperation.OldItem => this.OldItem;
+
+        ICollection IHashSetOperation.HashSet => this.Set;
+
+        object IHashSetOperation.NewItem => this.NewItem;
+
+        object IHashSetOperation.OldItem => this.OldItem;
     }
 }
