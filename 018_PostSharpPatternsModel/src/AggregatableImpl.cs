@@ -141,7 +141,7 @@ namespace PostSharp.Patterns.Model
             if ((relationship.Relationship & this.parentRelationship) != parentRelationship)
                 throw new AssertionFailedException();
 
-            return this.AttachToParent(attacher, relationship.Relationship.GetRealRelationshipKind(defaultToSurrogate, RelationshipKind.Reference));
+            return this.AttachToParent(attacher, relationship.Relationship.GetRealRelationshipKind(defaultToSurrogate, relationship.ItemsRelationship));
 
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using PostSharp.Patterns.Collections.Advices;
 using PostSharp.Patterns.DynamicAdvising;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Recording.Operations;
@@ -402,6 +403,13 @@ namespace PostSharp.Patterns.Recording
         internal void AttachImpl( object target, bool addOperation )
         {
             var recordable = target.QueryInterface<IRecordable>();
+            if ( recordable == null && target is IDynamicallyAdvisableCollection collection )
+            {
+                // An advisable collection becomes recordable when it is attached.
+                RecordableImpl.Advice( collection, RecordableOptions.Default );
+                recordable = target.QueryInterface<IRecordable>();
+            }
+
             if ( recordable == null )
             {
                 throw new ArgumentException( "The object is not recordable.", nameof(target) );
