@@ -16,5 +16,9 @@ namespace PostSharp.Patterns
         public AssertionFailedException( string message ) : base( message )
         {
         }
+
+        public AssertionFailedException( string message, Exception innerException ) : base( message, innerException )
+        {
+        }
     }
 }

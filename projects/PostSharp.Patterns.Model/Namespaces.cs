@@ -7,3 +7,4 @@ namespace PostSharp.Patterns.Model.Serialization { }
 namespace PostSharp.Patterns.Recording.Recorders { }
 namespace PostSharp.Patterns.Common { }
 namespace PostSharp.Patterns.Common.Utilities { }
+namespace PostSharp.Collections { }

@@ -57,7 +57,7 @@ namespace PostSharp.Constraints
     /// <summary>
     /// Marks a public element as internal to its assembly: the weaver reports uses from other assemblies.
     /// </summary>
-    [AttributeUsage( AttributeTargets.All, AllowMultiple = false, Inherited = false )]
+    [AttributeUsage( AttributeTargets.All, AllowMultiple = true, Inherited = false )]
     [MulticastAttributeUsage( MulticastTargets.AnyType | MulticastTargets.AnyMember )]
     public sealed class InternalAttribute : MulticastAttribute
     {

@@ -11,7 +11,7 @@ namespace PostSharp.Extensibility
         /// Gets a service of the project.
         /// </summary>
         /// <param name="throwIfMissing">Whether to throw an exception when the project has no such service.</param>
-        T GetService<T>( bool throwIfMissing ) where T : class, IService;
+        T GetService<T>( bool throwIfMissing = true ) where T : class, IService;
 
         /// <summary>
         /// Gets a service of the project, or <c>null</c> when the project has none.

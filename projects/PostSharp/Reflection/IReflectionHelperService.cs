@@ -9,5 +9,7 @@ namespace PostSharp.Reflection
     public interface IReflectionHelperService : IService
     {
         DeclarationIdentifier GetDeclarationIdentifier( MemberInfo member );
+
+        SemanticInfo GetSemanticInfo( MemberInfo member );
     }
 }

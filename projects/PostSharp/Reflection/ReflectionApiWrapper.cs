@@ -9,9 +9,9 @@ namespace PostSharp.Reflection
     /// </summary>
     public static class ReflectionApiWrapper
     {
-        public static Assembly GetAssembly( Type type ) => type.Assembly;
+        public static Assembly GetAssembly( this Type type ) => type.Assembly;
 
-        public static Type GetBaseType( Type type ) => type.BaseType;
+        public static Type GetBaseType( this Type type ) => type.BaseType;
 
         public static Type GetTypeDefinition( Type type ) => type.IsGenericType ? type.GetGenericTypeDefinition() : type;
 
@@ -25,16 +25,20 @@ namespace PostSharp.Reflection
 
         public static bool IsPrimitive( Type type ) => type.IsPrimitive;
 
-        public static bool IsValueType( Type type ) => type.IsValueType;
+        public static bool IsValueType( this Type type ) => type.IsValueType;
 
         public static bool IsSealed( Type type ) => type.IsSealed;
 
-        public static bool IsGenericType( Type type ) => type.IsGenericType;
+        public static bool IsGenericType( this Type type ) => type.IsGenericType;
 
         public static bool IsGenericTypeDefinition( Type type ) => type.IsGenericTypeDefinition;
 
-        public static bool IsPropertyGetter( MethodBase method ) => method.IsSpecialName && method.Name.StartsWith( "get_", StringComparison.Ordinal );
+        public static bool IsPropertyGetter( this MethodBase method ) => method.IsSpecialName && method.Name.StartsWith( "get_", StringComparison.Ordinal );
 
         public static bool IsPropertySetter( MethodBase method ) => method.IsSpecialName && method.Name.StartsWith( "set_", StringComparison.Ordinal );
+
+        public static bool IsEventAccessor( this MethodBase method )
+            => method.IsSpecialName && ( method.Name.StartsWith( "add_", StringComparison.Ordinal ) || method.Name.StartsWith( "remove_", StringComparison.Ordinal ) ||
+                                         method.Name.StartsWith( "raise_", StringComparison.Ordinal ) );
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using PostSharp.Extensibility;
@@ -18,6 +20,115 @@ namespace PostSharp.Reflection
                 throw new InvalidOperationException( "This method can be called only while the weaver builds a project." );
 
             return project.GetService<IReflectionHelperService>( true );
+        }
+
+        /// <summary>
+        /// Gets the semantics of a declaration of the assembly being built (only inside the weaver).
+        /// </summary>
+        public static SemanticInfo GetSemanticInfo( MemberInfo member )
+        {
+            return GetService().GetSemanticInfo( member );
+        }
+
+        /// <summary>
+        /// Gets the kind of state machine that the compiler made of <paramref name="method"/>, read from the attribute
+        /// that the compiler puts on it.
+        /// </summary>
+        public static StateMachineKind GetStateMachineKind( this MethodInfo method )
+        {
+            foreach ( CustomAttributeData attribute in method.GetCustomAttributesData() )
+            {
+                switch ( ReflectionApiWrapper.GetAttributeType( attribute ).FullName )
+                {
+                    case "System.Runtime.CompilerServices.AsyncIteratorStateMachineAttribute":
+                        return StateMachineKind.AsyncIterator;
+
+                    case "System.Runtime.CompilerServices.AsyncStateMachineAttribute":
+                        return StateMachineKind.Async;
+
+                    case "System.Runtime.CompilerServices.IteratorStateMachineAttribute":
+                        return StateMachineKind.Iterator;
+                }
+            }
+
+            return StateMachineKind.None;
+        }
+
+        /// <summary>
+        /// Determines whether a property is an automatic property (the compiler wrote its accessors, over a backing
+        /// field).
+        /// </summary>
+        public static bool IsAutomaticProperty( this PropertyInfo property )
+        {
+            MethodInfo accessor = property.GetGetMethod( true ) ?? property.GetSetMethod( true );
+
+            return accessor != null && accessor.IsDefined( typeof(CompilerGeneratedAttribute), false ) &&
+                   property.DeclaringType.GetField( "<" + property.Name + ">k__BackingField",
+                                                    BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly ) != null;
+        }
+
+        /// <summary>
+        /// Gets the automatic property whose backing field is <paramref name="field"/>, or <c>null</c> when the field
+        /// backs no property.
+        /// </summary>
+        /// <param name="throwIfNotFound">Whether to throw when the field is named as a backing field but its type has no
+        /// such property.</param>
+        public static PropertyInfo GetAutomaticProperty( this FieldInfo field, bool throwIfNotFound = false )
+        {
+            const string suffix = ">k__BackingField";
+
+            if ( !field.Name.StartsWith( "<", StringComparison.Ordinal ) || !field.Name.EndsWith( suffix, StringComparison.Ordinal ) )
+                return null;
+
+            string propertyName = field.Name.Substring( 1, field.Name.Length - suffix.Length - 1 );
+            PropertyInfo property = field.DeclaringType.GetProperty( propertyName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public |
+                                                                                    BindingFlags.NonPublic | BindingFlags.DeclaredOnly );
+
+            if ( property == null && throwIfNotFound )
+                throw new ArgumentException( $"The type {field.DeclaringType} has no property {propertyName} backed by the field {field.Name}." );
+
+            return property;
+        }
+
+        /// <summary>
+        /// Determines whether an attribute is defined on a field or, when the field backs an automatic property, on the
+        /// property.
+        /// </summary>
+        public static bool IsDefinedOnFieldOrProperty( this FieldInfo field, Type attributeType, bool inherit )
+        {
+            return field.IsDefined( attributeType, inherit ) || ( field.GetAutomaticProperty()?.IsDefined( attributeType, inherit ) ?? false );
+        }
+
+        /// <summary>
+        /// Gets the attributes of type <typeparamref name="T"/> of a method or, when it is an accessor, of its property.
+        /// </summary>
+        public static IList<T> GetCustomAttributesFromMethodOrProperty<T>( this MethodInfo method )
+            where T : Attribute
+        {
+            IList<T> attributes = method.GetCustomAttributes( typeof(T), false ).Cast<T>().ToList();
+
+            if ( attributes.Count == 0 && method.IsSpecialName && method.DeclaringType != null )
+            {
+                PropertyInfo property = method.DeclaringType
+                                              .GetProperties( BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic |
+                                                              BindingFlags.DeclaredOnly )
+                                              .FirstOrDefault( p => method.Equals( p.GetGetMethod( true ) ) || method.Equals( p.GetSetMethod( true ) ) );
+
+                if ( property != null )
+                    attributes = property.GetCustomAttributes( typeof(T), false ).Cast<T>().ToList();
+            }
+
+            return attributes;
+        }
+
+        /// <summary>
+        /// Gets the attributes of type <typeparamref name="T"/> applied to a member (see
+        /// <see cref="ReflectionSearch.GetCustomAttributesOnTarget{T}"/>).
+        /// </summary>
+        public static IList<T> GetCustomAttributesOnTarget<T>( this MemberInfo member, ReflectionSearchOptions options )
+            where T : Attribute
+        {
+            return ReflectionSearch.GetCustomAttributesOnTarget<T>( member, options );
         }
 
         /// <summary>

@@ -34,6 +34,8 @@ namespace PostSharp.Aspects.Advices
         public InterfaceOverrideAction AncestorOverrideAction { get; set; }
 
         public bool IsProtected { get; set; }
+
+        public int LinesOfCodeAvoided { get; set; }
     }
 
     /// <summary>
@@ -120,6 +122,11 @@ namespace PostSharp.Aspects.Advices
     /// </summary>
     [AttributeUsage( AttributeTargets.Parameter, AllowMultiple = false, Inherited = true )]
     public abstract class AdviceParameterAttribute : Attribute
+    {
+    }
+
+    /// <summary>On a parameter of a location advice: the <see cref="PostSharp.Reflection.DeclarationIdentifier"/> of the location.</summary>
+    public sealed class DeclarationIdentifierAttribute : AdviceParameterAttribute
     {
     }
 }

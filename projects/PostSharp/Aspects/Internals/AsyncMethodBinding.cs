@@ -36,7 +36,7 @@ namespace PostSharp.Aspects.Internals
 
         MethodBindingInvokeAwaitable IAsyncMethodBinding.InvokeAsync( ref object instance, Arguments arguments )
         {
-            return new MethodBindingInvokeAwaitable( this.InvokeAsync( ref instance, arguments, null ) );
+            return MethodBindingInvokeAwaitable.Create( this.InvokeAsync( ref instance, arguments, null ) );
         }
 
         object IMethodBinding.Invoke( ref object instance, Arguments arguments )

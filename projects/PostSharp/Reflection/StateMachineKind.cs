@@ -1,0 +1,14 @@
+namespace PostSharp.Reflection
+{
+    /// <summary>
+    /// The kind of state machine that the compiler made of a method, given by
+    /// <see cref="ReflectionHelper.GetStateMachineKind"/>.
+    /// </summary>
+    public enum StateMachineKind
+    {
+        None,
+        Iterator,
+        Async,
+        AsyncIterator
+    }
+}
