@@ -35,7 +35,8 @@ namespace PostSharp.Patterns.Caching.Backends.Memcached.Tests
             Assert.Equal( 1, this.backend.GetItem( this.prefix + "absolute" ).Value );
             Assert.Equal( 2, this.backend.GetItem( this.prefix + "sliding" ).Value );
 
-            Thread.Sleep( 2500 );
+            // memcached counts whole seconds on a clock it updates once a second: an item set to live 1 s may live almost 3.
+            Thread.Sleep( 4000 );
 
             Assert.Null( this.backend.GetItem( this.prefix + "absolute" ) );
             Assert.False( this.backend.ContainsKey( this.prefix + "sliding" ) );
