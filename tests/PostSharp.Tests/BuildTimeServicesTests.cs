@@ -109,6 +109,8 @@ namespace PostSharp.Tests
 
             public DeclarationIdentifier GetDeclarationIdentifier( MemberInfo member ) => default;
 
+            public SemanticInfo GetSemanticInfo( MemberInfo member ) => default;
+
             public StateMachineKind GetStateMachineKind( MethodInfo method ) => StateMachineKind.AsyncIterator;
 
             public ISerializerFactoryProvider Create( ISerializerFactoryProvider next ) => new Provider( next );

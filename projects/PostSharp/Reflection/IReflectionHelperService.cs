@@ -10,6 +10,8 @@ namespace PostSharp.Reflection
     {
         DeclarationIdentifier GetDeclarationIdentifier( MemberInfo member );
 
+        SemanticInfo GetSemanticInfo( MemberInfo member );
+
         StateMachineKind GetStateMachineKind( MethodInfo method );
     }
 }

@@ -1,7 +1,8 @@
 namespace PostSharp.Reflection
 {
     /// <summary>
-    /// Kind of state machine that the compiler generates for a method.
+    /// The kind of state machine that the compiler made of a method, given by
+    /// <see cref="ReflectionHelper.GetStateMachineKind"/>.
     /// </summary>
     public enum StateMachineKind
     {
@@ -9,6 +10,8 @@ namespace PostSharp.Reflection
         Iterator,
         Async,
         AsyncIterator,
+
+        // Other names of the same kinds, used by the weaver and the caching aspects.
         Asynchronous = Async,
         AsynchronousIterator = AsyncIterator,
         AsyncTask = Async
