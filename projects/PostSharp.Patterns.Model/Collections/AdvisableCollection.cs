@@ -29,6 +29,13 @@ namespace PostSharp.Patterns.Collections
         }
 
         /// <summary>
+        /// Initializes an empty <see cref="AdvisableCollection{T}"/> with room for <paramref name="capacity"/> items.
+        /// </summary>
+        public AdvisableCollection( int capacity ) : this( new List<T>( capacity ) )
+        {
+        }
+
+        /// <summary>
         /// Initializes an <see cref="AdvisableCollection{T}"/> with the given items.
         /// </summary>
         public AdvisableCollection( IEnumerable<T> items ) : this( new List<T>( items ) )
