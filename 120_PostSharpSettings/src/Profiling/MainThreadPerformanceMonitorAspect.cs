@@ -8,6 +8,7 @@ using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Configuration;
 using PostSharp.Aspects.Dependencies;
 using PostSharp.Aspects.Serialization;
+using PostSharp.Extensibility;
 using PostSharp.Serialization;
 using PostSharp.Settings.Abstractions;
 using PostSharp.Settings.ErrorHandling;

@@ -125,7 +125,7 @@ namespace PostSharp.Reflection
         /// Gets the attributes of type <typeparamref name="T"/> applied to a member (see
         /// <see cref="ReflectionSearch.GetCustomAttributesOnTarget{T}"/>).
         /// </summary>
-        public static IList<T> GetCustomAttributesOnTarget<T>( this MemberInfo member, ReflectionSearchOptions options )
+        public static IList<T> GetCustomAttributesOnTarget<T>( this MemberInfo member, ReflectionSearchOptions options = ReflectionSearchOptions.None )
             where T : Attribute
         {
             return ReflectionSearch.GetCustomAttributesOnTarget<T>( member, options );

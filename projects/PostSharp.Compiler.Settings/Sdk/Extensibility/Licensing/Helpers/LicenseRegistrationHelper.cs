@@ -1,0 +1,123 @@
+using System;
+using System.Linq;
+using System.Security;
+using PostSharp.Platform;
+using PostSharp.Sdk.User;
+
+namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
+{
+    /// <summary>
+    /// Registers and unregisters licence keys (or licence-server addresses) for the current user or for all users
+    /// of the machine. Keys are read and checked by the licensing classes (<see cref="License"/>); a key that does
+    /// not deserialize or whose signature does not verify is refused. Registered keys are the values of the
+    /// <c>LicenseKeys</c> subkey of the settings key (HKCU, or HKLM for all users); a licence-server address is
+    /// registered as it is (no server is asked at registration).
+    /// </summary>
+    public static class LicenseRegistrationHelper
+    {
+        private const string licenseKeysKeyName = "LicenseKeys";
+
+        /// <summary>
+        /// Registers <paramref name="licenseKey"/>. Returns <c>false</c> if the key is refused; throws
+        /// <see cref="SecurityException"/> if the registry can't be written (all users without the rights).
+        /// </summary>
+        public static bool RegisterLicense( string licenseKey, bool allUsers )
+        {
+            if ( string.IsNullOrWhiteSpace( licenseKey ) )
+            {
+                return false;
+            }
+
+            string registeredString;
+            if ( UserLicenseManager.IsLicenseServerUrl( licenseKey.Trim() ) )
+            {
+                registeredString = licenseKey.Trim();
+            }
+            else
+            {
+                License license = License.Deserialize( licenseKey );
+                if ( license == null || !license.VerifySignature() )
+                {
+                    return false;
+                }
+
+                registeredString = License.CleanLicenseString( licenseKey );
+            }
+
+            return WithRegistryRights( () =>
+            {
+                if ( allUsers )
+                {
+                    // A key registered for all users no longer needs the current user's copy.
+                    Unregister( registeredString, false );
+                }
+
+                using ( IRegistryKey key = UserSettings.OpenRegistryKey( allUsers, true, licenseKeysKeyName ) )
+                {
+                    if ( key.GetValueNames().Any( n => string.Equals( key.GetValue( n, null ) as string, registeredString, StringComparison.OrdinalIgnoreCase ) ) )
+                    {
+                        return true;
+                    }
+
+                    int index = 0;
+                    while ( key.GetValue( index.ToString(), null ) != null )
+                    {
+                        index++;
+                    }
+
+                    ((UserRegistryKey) key).SetValue( index.ToString(), registeredString );
+                }
+
+                return true;
+            } );
+        }
+
+        /// <summary>
+        /// Unregisters <paramref name="licenseKey"/>. Returns <c>false</c> if it was not registered. This program holds
+        /// no lease of a licence server, so <paramref name="evenIfOtherClientsUseTheSameCredentials"/> has nothing to
+        /// release.
+        /// </summary>
+        public static bool UnregisterLicense( string licenseKey, bool allUsers, bool evenIfOtherClientsUseTheSameCredentials )
+        {
+            if ( string.IsNullOrWhiteSpace( licenseKey ) )
+            {
+                return false;
+            }
+
+            string trimmed = licenseKey.Trim();
+            string registeredString = UserLicenseManager.IsLicenseServerUrl( trimmed ) ? trimmed : License.CleanLicenseString( trimmed );
+
+            return WithRegistryRights( () => Unregister( registeredString, allUsers ) );
+        }
+
+        private static bool Unregister( string registeredString, bool allUsers )
+        {
+            bool found = false;
+            using ( IRegistryKey key = UserSettings.OpenRegistryKey( allUsers, true, licenseKeysKeyName ) )
+            {
+                foreach ( string name in key.GetValueNames() )
+                {
+                    if ( string.Equals( key.GetValue( name, null ) as string, registeredString, StringComparison.OrdinalIgnoreCase ) )
+                    {
+                        key.DeleteValue( name, false );
+                        found = true;
+                    }
+                }
+            }
+
+            return found;
+        }
+
+        private static bool WithRegistryRights( Func<bool> action )
+        {
+            try
+            {
+                return action();
+            }
+            catch ( UnauthorizedAccessException e )
+            {
+                throw new SecurityException( e.Message, e );
+            }
+        }
+    }
+}
