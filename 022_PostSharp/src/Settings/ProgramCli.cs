@@ -11,7 +11,6 @@ using PostSharp.Sdk;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.Extensibility.Licensing.Helpers;
 using PostSharp.Sdk.User;
-using PostSharp.Settings.Ceip;
 using PostSharp.Settings.Vsx;
 using File = System.IO.File;
 

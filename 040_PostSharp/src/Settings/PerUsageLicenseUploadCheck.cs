@@ -1,7 +1,7 @@
 using System;
 using PostSharp.Platform;
 using PostSharp.Sdk.User;
-using PostSharp.Settings.Ceip.Bits;
+using PostSharp.Settings.PostSharpIL.Ceip.Bits;
 using System.Globalization;
 
 namespace PostSharp.Settings

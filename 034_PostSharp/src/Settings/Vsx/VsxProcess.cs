@@ -10,7 +10,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Platform;
 using PostSharp.Settings.Vsx.Installation;
-using PostSharp.Settings.Vsx.Installation.Messages.Report;
 using PostSharp.Settings.Vsx.VisualStudio;
 using PostSharp.Settings.Wizard.Progress;
 
@@ -32,13 +31,13 @@ namespace PostSharp.Settings.Vsx
         [Child, NotNull] private AdvisableCollection<string> lockingFiles = new AdvisableCollection<string>();
 
         [Child(ItemsRelationship = RelationshipKind.Reference), NotNull]
-        private ProcessCollection lockingProcesses = new ProcessCollection();
+        private AdvisableCollection<Process> lockingProcesses = new AdvisableCollection<Process>();
 
         internal bool ArePrerequisitesMissing;
-        internal ProcessCollection LockingProcesses => this.lockingProcesses;
+        internal AdvisableCollection<Process> LockingProcesses => this.lockingProcesses;
         internal bool WarnThatNoVsInstallationExists;
 
-        protected VsxProcess(IVsxRepository compositeVsxRepository)
+        protected VsxProcess(IVsxRepository compositeVsxRepository = null)
         {
             this.installationInstances = new AdvisableCollection<InstallationInstance>();
             this.vsxRepository = compositeVsxRepository;
@@ -69,7 +68,7 @@ namespace PostSharp.Settings.Vsx
             {
                 foreach (VisualStudioInstance visualStudioInstance in this.vsxRepository.GetAllInstances())
                 {
-                    if (vsxPackage.IsVsSupported(visualStudioInstance))
+                    if (vsxPackage.IsVsSupported(visualStudioInstance.Version))
                     {
                         // If at least one VS instance exist, then no warning that no VS pacjage was found
                         this.WarnThatNoVsInstallationExists = false;
@@ -95,15 +94,15 @@ namespace PostSharp.Settings.Vsx
                                 TraceUtility.TraceInformation("Some prerequisite is not available, " +
                                                               vsxPackage.Name + " cannot be installed.");
                                 this.installationInstances.Add(
-                                    new IneligibleInstallationInstance(vsxPackage, missingPrerequisites,
-                                        visualStudioInstance));
+                                    new IneligibleInstallationInstance(visualStudioInstance, vsxPackage, vsxPackage.Name,
+                                        string.Join(", ", missingPrerequisites.Select(p => p.Package.DisplayName + " is missing"))));
                             }
                             else
                             {
                                 this.anyEligibleVisualStudioVersion = true;
                                 TraceUtility.TraceInformation("Missing package: {0}", vsxPackage.Name);
-                                this.installationInstances.Add(new EligibleInstallationInstance(vsxPackage,
-                                    visualStudioInstance));
+                                this.installationInstances.Add(new EligibleInstallationInstance(visualStudioInstance,
+                                    vsxPackage));
                             }
                         }
                         else
@@ -116,7 +115,7 @@ namespace PostSharp.Settings.Vsx
                                     : vsxPackage.MinimalVsUpdateVersion.ToString());
 
                             this.installationInstances.Add(new IneligibleInstallationInstance(
-                                vsxPackage, visualStudioInstance));
+                                visualStudioInstance, vsxPackage, vsxPackage.Name, "Visual Studio update " + detectedVsUpdateVersion + " is older than " + vsxPackage.MinimalVsUpdateVersion));
                         }
 
                         installationVerifyRequired = true;

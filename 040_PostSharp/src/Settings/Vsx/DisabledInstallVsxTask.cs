@@ -11,7 +11,7 @@ namespace PostSharp.Settings.Vsx
         [Reference]
         private readonly IneligibleInstallationInstance ineligibleVsxPackage;
 
-        protected DisabledInstallVsxTask( IneligibleInstallationInstance ineligibleVsxPackage )
+        internal DisabledInstallVsxTask( IneligibleInstallationInstance ineligibleVsxPackage )
         {
             this.ineligibleVsxPackage = ineligibleVsxPackage;
 

@@ -150,6 +150,16 @@ namespace PostSharp.Sdk.User
             set => SetValue( nameof(Email), value ?? "", RegistryValueKind.String );
         }
 
+        /// <summary>
+        /// Whether the welcome page of the Visual Studio extension was shown (value <c>VsxWelcomePageDisplayed</c>);
+        /// the setup sets it so that an update doesn't show it again.
+        /// </summary>
+        public static bool VsxWelcomePageDisplayed
+        {
+            get => GetValue( nameof(VsxWelcomePageDisplayed) ) is int value && value != 0;
+            set => SetValue( nameof(VsxWelcomePageDisplayed), value ? 1 : 0, RegistryValueKind.DWord );
+        }
+
         /// <summary>The per-user data directory of the product.</summary>
         public static string LocalApplicationDataDirectory =>
             Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "PostSharp" );

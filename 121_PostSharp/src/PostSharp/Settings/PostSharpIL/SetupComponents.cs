@@ -1,7 +1,6 @@
 using System;
-using PostSharp.Settings.PostSharpIL.LicenseManager;
 
-namespace PostSharp.Settings.PostSharpIL
+namespace PostSharp.Settings
 {
     /// <summary>
     /// Each component owns one bit so selections combine. None (0) selects nothing to install.

@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Xunit;
+
+namespace PostSharp.Settings.Tests
+{
+    public class SettingsProgramTests : IDisposable
+    {
+        private const string settingsKey = "software/brinemex/postsharp 3";
+
+        private readonly string profile = Path.Combine( Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString( "N" ) );
+
+        private string Home => Path.Combine( this.profile, "home" );
+
+        private string Machine => Path.Combine( this.profile, "machine" );
+
+        private string UploadQueue => Path.Combine( this.Home, ".local", "share", "PostSharp", "UploadQueue" );
+
+        public SettingsProgramTests()
+        {
+            Directory.CreateDirectory( this.Home );
+            Directory.CreateDirectory( this.Machine );
+        }
+
+        public void Dispose() => Directory.Delete( this.profile, true );
+
+        private int Run( out string output, params string[] args )
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo( "mono" )
+            {
+                Arguments = "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Settings.exe" ) + "\" " +
+                            string.Join( " ", args ),
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            startInfo.EnvironmentVariables["HOME"] = this.Home;
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = this.Machine;
+
+            using ( Process process = Process.Start( startInfo ) )
+            {
+                output = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        // The values of a key of Mono's emulated registry (a values.xml file per key).
+        private static Dictionary<string, string> ReadKey( string hiveDirectory, string key )
+        {
+            string file = Path.Combine( hiveDirectory, key, "values.xml" );
+            return File.Exists( file )
+                ? XDocument.Load( file ).Root.Elements( "value" ).ToDictionary( v => (string) v.Attribute( "name" ), v => v.Value )
+                : new Dictionary<string, string>();
+        }
+
+        private Dictionary<string, string> UserSettings => ReadKey( Path.Combine( this.Home, ".mono", "registry", "CurrentUser" ), settingsKey );
+
+        private Dictionary<string, string> AllUsersLicenses => ReadKey( Path.Combine( this.Machine, "LocalMachine" ), settingsKey + "/licensekeys" );
+
+        private void WriteUserSetting( string name, string value )
+        {
+            string directory = Path.Combine( this.Home, ".mono", "registry", "CurrentUser", settingsKey );
+            Directory.CreateDirectory( directory );
+            new XElement( "values", new XElement( "value", new XAttribute( "name", name ), new XAttribute( "type", "string" ), value ) )
+                .Save( Path.Combine( directory, "values.xml" ) );
+        }
+
+        [Theory]
+        [InlineData( "" )]
+        [InlineData( "/unknown" )]
+        [InlineData( "/reset extra" )]
+        [InlineData( "/register-all" )]
+        public void WrongCommandLinePrintsTheUsage( string arguments )
+        {
+            Assert.Equal( 0, this.Run( out string output, arguments ) );
+            Assert.Contains( "Usage:", output );
+            Assert.Contains( "PostSharp.Settings.exe /register-all <license>", output );
+            Assert.Empty( this.UserSettings );
+        }
+
+        [Fact]
+        public void DisableThenResetSetTheReportingChoices()
+        {
+            Assert.Equal( 0, this.Run( out _, "/disable" ) );
+            Assert.Equal( "2", this.UserSettings["ErrorReportingAction"] );
+            Assert.Equal( "2", this.UserSettings["UsageReportingAction"] );
+
+            Assert.Equal( 0, this.Run( out _, "/reset" ) );
+            Assert.Equal( "0", this.UserSettings["ErrorReportingAction"] );
+            Assert.Equal( "0", this.UserSettings["UsageReportingAction"] );
+            Assert.Equal( "", this.UserSettings["Email"] );
+        }
+
+        [Theory]
+        [InlineData( "not-a-license" )]
+        [InlineData( "123-AAAAAAAA" )]
+        public void AKeyThatDoesNotVerifyIsNotRegistered( string key )
+        {
+            Assert.Equal( 3, this.Run( out string output, "/register-all", key ) );
+            Assert.Equal( "Error: cannot register license key " + key + ".", output );
+            Assert.Empty( this.AllUsersLicenses );
+        }
+
+        [Fact]
+        public void ALicenseServerIsRegisteredAndUnregisteredForAllUsers()
+        {
+            const string server = "http://127.0.0.1:9/license-server";
+
+            Assert.Equal( 0, this.Run( out _, "/register-all", server ) );
+            Assert.Equal( new[] { server }, this.AllUsersLicenses.Values );
+
+            Assert.Equal( 0, this.Run( out _, "/register-all", server ) );
+            Assert.Single( this.AllUsersLicenses );
+
+            Assert.Equal( 0, this.Run( out string output, "/unregister-all", server ) );
+            Assert.Equal( "", output );
+            Assert.Empty( this.AllUsersLicenses );
+
+            this.Run( out output, "/unregister-all", server );
+            Assert.Equal( "Error: cannot unregister license key " + server + ".", output );
+        }
+
+        [Fact]
+        public void UploadSendsTheQueuedFilesAsOnePackage()
+        {
+            Directory.CreateDirectory( this.UploadQueue );
+            File.WriteAllText( Path.Combine( this.UploadQueue, "Usage-0.log" ), "usage" );
+            File.WriteAllText( Path.Combine( this.UploadQueue, "exception-1234.xml" ), "<exception/>" );
+
+            int port = FreePort();
+            this.WriteUserSetting( "UploadUrl", "http://127.0.0.1:" + port + "/upload/" );
+
+            using ( HttpListener listener = new HttpListener() )
+            {
+                listener.Prefixes.Add( "http://127.0.0.1:" + port + "/upload/" );
+                listener.Start();
+                Task<(string Method, string Path, byte[] Body)> received = Task.Run( () =>
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    MemoryStream body = new MemoryStream();
+                    context.Request.InputStream.CopyTo( body );
+                    context.Response.StatusCode = 200;
+                    context.Response.Close();
+                    return (context.Request.HttpMethod, context.Request.Url.AbsolutePath, body.ToArray());
+                } );
+
+                Assert.Equal( 0, this.Run( out _, "/upload" ) );
+                Assert.True( received.Wait( TimeSpan.FromSeconds( 30 ) ) );
+
+                Assert.Equal( "PUT", received.Result.Method );
+                Assert.EndsWith( ".psf", received.Result.Path );
+                using ( ZipArchive package = new ZipArchive( new MemoryStream( received.Result.Body ) ) )
+                {
+                    Assert.Equal( new[] { "Usage-0.log", "exception-1234.xml" }, package.Entries.Select( e => e.Name ).OrderBy( n => n, StringComparer.Ordinal ) );
+                }
+            }
+
+            Assert.Empty( Directory.GetFiles( this.UploadQueue ) );
+        }
+
+        [Fact]
+        public void WithoutAnUploadAddressThePackageWaitsInTheQueue()
+        {
+            Directory.CreateDirectory( this.UploadQueue );
+            File.WriteAllText( Path.Combine( this.UploadQueue, "Usage-0.log" ), "usage" );
+
+            Assert.Equal( 0, this.Run( out _, "/upload" ) );
+
+            string package = Assert.Single( Directory.GetFiles( this.UploadQueue ) );
+            Assert.EndsWith( ".psf", package );
+        }
+
+        [Fact]
+        public void AServerThatRefusesLeavesThePackageInTheQueue()
+        {
+            Directory.CreateDirectory( this.UploadQueue );
+            File.WriteAllText( Path.Combine( this.UploadQueue, "Usage-0.log" ), "usage" );
+            this.WriteUserSetting( "UploadUrl", "http://127.0.0.1:" + FreePort() + "/upload/" );
+
+            Assert.Equal( 0, this.Run( out _, "/upload" ) );
+
+            Assert.EndsWith( ".psf", Assert.Single( Directory.GetFiles( this.UploadQueue ) ) );
+        }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
+            listener.Start();
+            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
