@@ -43,6 +43,7 @@ namespace PostSharp.Settings.Tests
             };
             startInfo.EnvironmentVariables["HOME"] = this.Home;
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = this.Machine;
+            startInfo.EnvironmentVariables["TMPDIR"] = this.profile;
 
             using ( Process process = Process.Start( startInfo ) )
             {
