@@ -79,6 +79,7 @@ namespace PostSharp.Settings.Tests
         [InlineData( "/unknown" )]
         [InlineData( "/reset extra" )]
         [InlineData( "/register-all" )]
+        [InlineData( "/setup /license" )]
         public void WrongCommandLinePrintsTheUsage( string arguments )
         {
             Assert.Equal( 0, this.Run( out string output, arguments ) );
@@ -127,6 +128,27 @@ namespace PostSharp.Settings.Tests
 
             this.Run( out output, "/unregister-all", server );
             Assert.Equal( "Error: cannot unregister license key " + server + ".", output );
+        }
+
+        [Fact]
+        public void SetupSetsTheUsageReportingAndTheLicenseThenLooksForVisualStudio()
+        {
+            const string server = "http://127.0.0.1:9/license-server";
+
+            Assert.Equal( 0, this.Run( out string output, "/setup", "/license-all", server, "/ceip" ) );
+            Assert.Equal( new[] { "Enabling CEIP", "Registering license " + server + " for all users.", "Detecting PostSharp Tools for Visual Studio..." },
+                          output.Split( new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries ).Select( l => l.Trim() ) );
+            Assert.Equal( "1", this.UserSettings["UsageReportingAction"] );
+            Assert.Equal( new[] { server }, this.AllUsersLicenses.Values );
+        }
+
+        [Fact]
+        public void SetupStopsAtALicenseThatDoesNotVerify()
+        {
+            Assert.Equal( 3, this.Run( out string output, "/setup", "/license", "not-a-license" ) );
+            Assert.EndsWith( "Error: cannot register license key not-a-license.", output );
+            Assert.DoesNotContain( "Visual Studio", output );
+            Assert.Equal( "2", this.UserSettings["UsageReportingAction"] );
         }
 
         [Fact]

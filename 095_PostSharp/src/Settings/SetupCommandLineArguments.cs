@@ -5,7 +5,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.Settings
 {
     [Freezable]
-    public sealed class SetupCommandLineArguments
+    public sealed partial class SetupCommandLineArguments
     {
         public bool Wait { get; private set; }
 
