@@ -2,6 +2,7 @@ namespace PostSharp.HQ.Convert
 {
     using System;
     using System.Collections.ObjectModel;
+    using PostSharp.Convert;
 
     class ProjectCollection : ObservableCollection<Project>
     {

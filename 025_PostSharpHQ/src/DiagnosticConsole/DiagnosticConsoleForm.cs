@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Security;
 using Microsoft.Win32;
-using PostSharp.Settings;
 
 namespace PostSharp.HQ.DiagnosticConsole
 {
