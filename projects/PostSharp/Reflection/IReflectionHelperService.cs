@@ -11,5 +11,7 @@ namespace PostSharp.Reflection
         DeclarationIdentifier GetDeclarationIdentifier( MemberInfo member );
 
         SemanticInfo GetSemanticInfo( MemberInfo member );
+
+        StateMachineKind GetStateMachineKind( MethodInfo method );
     }
 }

@@ -31,11 +31,14 @@ namespace PostSharp.Reflection
         }
 
         /// <summary>
-        /// Gets the kind of state machine that the compiler made of <paramref name="method"/>, read from the attribute
-        /// that the compiler puts on it.
+        /// Gets the kind of state machine that the compiler made of <paramref name="method"/>: from the weaver's code
+        /// model while the weaver runs, otherwise from the attribute that the compiler puts on the method.
         /// </summary>
         public static StateMachineKind GetStateMachineKind( this MethodInfo method )
         {
+            if ( PostSharpEnvironment.IsPostSharpRunning )
+                return GetService().GetStateMachineKind( method );
+
             foreach ( CustomAttributeData attribute in method.GetCustomAttributesData() )
             {
                 switch ( ReflectionApiWrapper.GetAttributeType( attribute ).FullName )

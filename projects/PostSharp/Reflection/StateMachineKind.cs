@@ -9,6 +9,11 @@ namespace PostSharp.Reflection
         None,
         Iterator,
         Async,
-        AsyncIterator
+        AsyncIterator,
+
+        // Other names of the same kinds, used by the weaver and the caching aspects.
+        Asynchronous = Async,
+        AsynchronousIterator = AsyncIterator,
+        AsyncTask = Async
     }
 }
