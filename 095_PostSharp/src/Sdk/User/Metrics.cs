@@ -4,9 +4,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using PostSharp.Collections;
-using PostSharp.CommandLine;
 using PostSharp.Extensibility;
-using PostSharp.Extensibility.Utilities;
 using PostSharp.Platform;
 using PostSharp.Serialization;
 using PostSharp.Sdk.Collections;
@@ -21,7 +19,7 @@ namespace PostSharp.Sdk.User
 	/// adds everything else, and Flush writes all items as one line.
 	/// </summary>
 	[Obfuscation(Exclude = true)]
-	internal class Metrics
+	internal partial class Metrics
 	{
 		private readonly MetricCollection items = new MetricCollection();
 
