@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace PostSharp.Compiler.Hosting.Tests
+{
+    /// <summary>
+    /// The build client's .NET route: an SDK project that imports the MSBuild tasks' targets file, with a tools folder
+    /// holding the .NET build of the command-line host, is built with `dotnet build`; the client starts the host with
+    /// `dotnet exec`.
+    /// </summary>
+    public class BuildClientRouteTests : IDisposable
+    {
+        private static readonly string configuration = new DirectoryInfo( AppDomain.CurrentDomain.BaseDirectory ).Parent.Name;
+        private static readonly string root = Path.GetFullPath( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".." ) );
+
+        private readonly string directory = Path.Combine( Path.GetTempPath(), "pshostroute-" + Guid.NewGuid().ToString( "N" ) );
+
+        public void Dispose() => Directory.Delete( this.directory, true );
+
+        [Fact]
+        public void TheBuildClientStartsTheHostWhichReportsThroughTheBuild()
+        {
+            string tools = Path.Combine( this.directory, "tools", "netcoreapp2.1" );
+            string hostOutput = Path.Combine( root, "projects", "PostSharp.Compiler.Hosting.CommandLine", "bin", configuration, "net8.0" );
+            Directory.CreateDirectory( tools );
+
+            foreach ( string file in Directory.GetFiles( hostOutput ) )
+                File.Copy( file, Path.Combine( tools, Path.GetFileName( file ) ) );
+
+            string targets = Path.Combine( root, "projects", "PostSharp.MSBuild", "bin", configuration, "net8.0", "PostSharp.targets" );
+            File.WriteAllText( Path.Combine( this.directory, "Lib.csproj" ),
+                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>" +
+                               "<Import Project='" + targets + "' /></Project>" );
+            File.WriteAllText( Path.Combine( this.directory, "C.cs" ), "public class C { }" );
+
+            ProcessStartInfo startInfo = new ProcessStartInfo( "dotnet",
+                                                               "build Lib.csproj -nologo -nodeReuse:false -p:PostSharpToolsDirectory=tools -p:PostSharpReadyToRunDisabled=True " +
+                                                               "-p:PostSharpDependencyRestoreDisabled=True -p:PostSharpNoProjectAssetsFile=True" )
+            {
+                WorkingDirectory = this.directory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            startInfo.EnvironmentVariables["DOTNET_CLI_TELEMETRY_OPTOUT"] = "1";
+            startInfo.EnvironmentVariables["MSBUILDDISABLENODEREUSE"] = "1";
+
+            string output;
+            int exitCode;
+            using ( Process process = Process.Start( startInfo ) )
+            {
+                var errors = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + errors.Result;
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+            }
+
+            string input = Path.Combine( this.directory, "obj", "Debug", "net10.0", "PostSharp", "Before-PostSharp", "Lib.dll" );
+            Assert.NotEqual( 0, exitCode );
+            Assert.Contains( "error : " + input + ": error PSH001: The assembly " + input + " cannot be loaded", output );
+        }
+    }
+}
