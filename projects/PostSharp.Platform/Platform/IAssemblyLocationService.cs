@@ -5,7 +5,7 @@ namespace PostSharp.Platform
 {
     /// <summary>
     /// Tells where an assembly was loaded from when <see cref="Assembly.Location"/> can't (a host that loads
-    /// assemblies from bytes); <see cref="PostSharp.Sdk.ApplicationInfo"/> asks it first. Declared in no part: written
+    /// assemblies from bytes); ApplicationInfo asks it first. Declared in no part: written
     /// from its callers (ApplicationInfo) and implementers (the settings programs' NullAssemblyLocationService).
     /// </summary>
     public interface IAssemblyLocationService : ISystemService
