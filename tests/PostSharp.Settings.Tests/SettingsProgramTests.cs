@@ -118,6 +118,8 @@ namespace PostSharp.Settings.Tests
 
             Assert.Equal( 0, this.Run( out _, "/register-all", server ) );
             Assert.Equal( new[] { server }, this.AllUsersLicenses.Values );
+            // The stamp that a running compiler process watches to reload the licences.
+            Assert.True( this.UserSettings.ContainsKey( "LicensesChangedTime" ) );
 
             Assert.Equal( 0, this.Run( out _, "/register-all", server ) );
             Assert.Single( this.AllUsersLicenses );

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 using PostSharp.Extensibility;
+using PostSharp.Platform;
 using PostSharp.Sdk.User;
 
 namespace PostSharp.Sdk.Extensibility.Licensing
@@ -144,7 +144,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
 
             try
             {
-                using ( RegistryKey key = UserSettings.OpenRegistryKey( allUsers, false ) )
+                using ( IRegistryKey key = UserSettings.OpenRegistryKey( allUsers, false ) )
                 {
                     if ( key == null )
                         return;
@@ -152,7 +152,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
                     List<string> strings = new List<string>();
                     strings.Add( key.GetValue( "LicenseKey", null ) as string );
 
-                    using ( RegistryKey licenseKeys = key.OpenSubKey( "LicenseKeys" ) )
+                    using ( IRegistryKey licenseKeys = UserSettings.OpenRegistryKey( allUsers, false, "LicenseKeys" ) )
                     {
                         if ( licenseKeys != null )
                         {

@@ -11,49 +11,45 @@ using PostSharp.Platform;
 namespace PostSharp.Sdk.User
 {
     /// <summary>
-    /// Whether usage data may be collected and sent.
-    /// </summary>
-    public enum ReportingAction
-    {
-        Undefined,
-        On
-    }
-
-    /// <summary>
-    /// Settings of the current user and machine that the engine and its hosts read and write: values under the
-    /// product's registry key (per user, or for all users), the folders of the usage-report queue, and the programs
-    /// of the settings tool. Where the registry cannot be reached (no registry on the platform), every value reads as
-    /// its default and writes are dropped.
+    /// Settings of the current user and machine that the engine, its hosts and the settings programs read and write:
+    /// values under the product's registry key (<see cref="UserRegistryKeyName"/> in HKCU,
+    /// <see cref="LocalMachineRegistryKeyName"/> in HKLM), the folders of the upload queue, and the settings programs.
+    /// A value that cannot be read gives its default, and one that cannot be written is dropped (with a trace);
+    /// <see cref="OpenRegistryKey"/> itself lets access errors through, so that its callers can ask for elevation.
     /// </summary>
     public static class UserSettings
     {
-        public const string RegistryKeyName = @"Software\BrineMex\PostSharp";
+        public const string UserRegistryKeyName = @"Software\BrineMex\PostSharp 3";
 
-        private const string uiProgramName = "PostSharp.Settings.UI.exe";
-        private const string cliProgramName = "PostSharp.Settings.exe";
+        public const string LocalMachineRegistryKeyName = @"SOFTWARE\BrineMex\PostSharp 3";
+
+        private const string cliProgramFileName = "PostSharp.Settings.exe";
+        private const string uiProgramFileName = "PostSharp.Settings.UI.exe";
 
         private static string[] programPaths = new string[0];
 
         public static bool IsWindows => RuntimeInformation.IsOSPlatform( OSPlatform.Windows );
 
         /// <summary>
-        /// Opens the product's registry key of the current user or of all users (created when <paramref name="writable"/>),
-        /// or one of its sub-keys; <c>null</c> when it does not exist or the registry cannot be reached.
+        /// Opens the settings key of the user (or, with <paramref name="allUsers"/>, of the machine), or its
+        /// <paramref name="subKey"/>. Opened for writing, the key is created if missing; opened for reading, a missing
+        /// key gives <c>null</c>.
         /// </summary>
-        public static RegistryKey OpenRegistryKey( bool allUsers, bool writable, string subKey = null )
+        public static IRegistryKey OpenRegistryKey( bool allUsers = false, bool writable = false, string subKey = null )
         {
-            string name = subKey == null ? RegistryKeyName : RegistryKeyName + "\\" + subKey;
+            return UserRegistryKey.Create( OpenKey( allUsers, writable, subKey ) );
+        }
 
-            try
+        private static RegistryKey OpenKey( bool allUsers, bool writable, string subKey )
+        {
+            RegistryKey hive = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
+            string name = allUsers ? LocalMachineRegistryKeyName : UserRegistryKeyName;
+            if ( subKey != null )
             {
-                RegistryKey root = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
-                return writable ? root.CreateSubKey( name ) : root.OpenSubKey( name, false );
+                name += @"\" + subKey;
             }
-            catch ( Exception e ) when ( e is SystemException || e is UnauthorizedAccessException )
-            {
-                CommonTrace.UserSettings?.WriteLine( "Cannot open the registry key {0}: {1}", name, e.Message );
-                return null;
-            }
+
+            return writable ? hive.CreateSubKey( name ) : hive.OpenSubKey( name );
         }
 
         /// <summary>
@@ -74,33 +70,42 @@ namespace PostSharp.Sdk.User
             }
         }
 
+        /// <summary>
+        /// Reads a date written by <see cref="RegistryKeyExtensions.SetValueDateTime"/>; <c>false</c> if the key or value
+        /// is missing or holds no date.
+        /// </summary>
+        public static bool TryGetDateTimeFromRegistry( IRegistryKey key, string name, out DateTime value )
+        {
+            return key.TryGetValueDateTime( name, out value );
+        }
+
         private static object GetValue( string name, object defaultValue )
         {
-            using ( RegistryKey key = OpenRegistryKey( false, false ) )
+            try
             {
-                try
+                using ( RegistryKey key = OpenKey( false, false, null ) )
                 {
                     return key?.GetValue( name, defaultValue ) ?? defaultValue;
                 }
-                catch ( SystemException )
-                {
-                    return defaultValue;
-                }
+            }
+            catch ( SystemException )
+            {
+                return defaultValue;
             }
         }
 
         private static void SetValue( string name, object value )
         {
-            using ( RegistryKey key = OpenRegistryKey( false, true ) )
+            try
             {
-                try
+                using ( RegistryKey key = OpenKey( false, true, null ) )
                 {
-                    key?.SetValue( name, value );
+                    key.SetValue( name, value );
                 }
-                catch ( SystemException e )
-                {
-                    CommonTrace.UserSettings?.WriteLine( "Cannot write the registry value {0}: {1}", name, e.Message );
-                }
+            }
+            catch ( SystemException e )
+            {
+                CommonTrace.UserSettings?.WriteLine( "Cannot write the registry value {0}: {1}", name, e.Message );
             }
         }
 
@@ -116,6 +121,11 @@ namespace PostSharp.Sdk.User
 
         private static void SetDateTime( string name, DateTime value ) => SetValue( name, value.ToString( "o", CultureInfo.InvariantCulture ) );
 
+        private static ReportingAction GetReportingAction( string name )
+        {
+            return GetValue( name, null ) is int value && Enum.IsDefined( typeof(ReportingAction), value ) ? (ReportingAction) value : ReportingAction.Ask;
+        }
+
         /// <summary>
         /// Gets the current time (from the date service of the platform layer when one is registered, so that tests
         /// can move it).
@@ -125,13 +135,28 @@ namespace PostSharp.Sdk.User
             return SystemServiceLocator.GetService<IDateTimeProvider>( false )?.GetCurrentDateTime() ?? DateTime.Now;
         }
 
-        public static bool LicenseMessagesDisabled => GetBoolean( "LicenseMessagesDisabled", false );
+        /// <summary>Whether error reports are sent (value <c>ErrorReportingAction</c>).</summary>
+        public static ReportingAction ErrorReportingAction
+        {
+            get => GetReportingAction( nameof(ErrorReportingAction) );
+            set => SetValue( nameof(ErrorReportingAction), (int) value );
+        }
 
+        /// <summary>Whether usage data (the customer experience improvement program) is sent (value <c>UsageReportingAction</c>).</summary>
         public static ReportingAction UsageReportingAction
         {
-            get => GetValue( "UsageReportingAction", 0 ) is int i && Enum.IsDefined( typeof(ReportingAction), i ) ? (ReportingAction) i : ReportingAction.Undefined;
-            set => SetValue( "UsageReportingAction", (int) value );
+            get => GetReportingAction( nameof(UsageReportingAction) );
+            set => SetValue( nameof(UsageReportingAction), (int) value );
         }
+
+        /// <summary>The e-mail address sent with reports; empty if the user gave none.</summary>
+        public static string Email
+        {
+            get => GetValue( nameof(Email), null ) as string ?? "";
+            set => SetValue( nameof(Email), value ?? "" );
+        }
+
+        public static bool LicenseMessagesDisabled => GetBoolean( "LicenseMessagesDisabled", false );
 
         /// <summary>
         /// Gets the identifier of this device, created on first use.
@@ -198,6 +223,16 @@ namespace PostSharp.Sdk.User
 
         public static DateTime VsxDetectedTime => GetDateTime( "VsxDetectedTime" );
 
+        /// <summary>
+        /// Whether the welcome page of the Visual Studio extension was shown (value <c>VsxWelcomePageDisplayed</c>);
+        /// the setup sets it so that an update doesn't show it again.
+        /// </summary>
+        public static bool VsxWelcomePageDisplayed
+        {
+            get => GetBoolean( nameof(VsxWelcomePageDisplayed), false );
+            set => SetValue( nameof(VsxWelcomePageDisplayed), value ? 1 : 0 );
+        }
+
         public static DateTime LastPrepareToolTime
         {
             get => GetDateTime( "LastPrepareToolTime" );
@@ -217,50 +252,78 @@ namespace PostSharp.Sdk.User
         }
 
         /// <summary>
-        /// Gets the time the registered licences last changed (written by the settings tool).
+        /// Gets or sets the time the registered licences last changed (set by the licence registration, watched by the
+        /// licence manager of a long-lived compiler process).
         /// </summary>
-        public static DateTime LicensesChangedTime => GetDateTime( "LicensesChangedTime" );
-
-        /// <summary>
-        /// Gets the folder where usage and licence-audit records wait for upload.
-        /// </summary>
-        public static string UploadQueueDirectory
-            => Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "PostSharp", "UploadQueue" );
-
-        /// <summary>
-        /// Sets the folders where the programs of the settings tool are looked for first.
-        /// </summary>
-        public static void SetPostSharpProgramPaths( string[] paths )
+        public static DateTime LicensesChangedTime
         {
-            programPaths = paths ?? new string[0];
+            get => GetDateTime( "LicensesChangedTime" );
+            set => SetDateTime( "LicensesChangedTime", value );
+        }
+
+        /// <summary>The per-user data directory of the product.</summary>
+        public static string LocalApplicationDataDirectory =>
+            Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "PostSharp" );
+
+        /// <summary>
+        /// Gets the folder where usage, error and licence-audit records wait until the upload manager sends them.
+        /// </summary>
+        public static string UploadQueueDirectory => Path.Combine( LocalApplicationDataDirectory, "UploadQueue" );
+
+        /// <summary>
+        /// Where the upload manager sends report packages (value <c>UploadUrl</c>); <c>null</c> if not set, in which
+        /// case packages wait in the queue.
+        /// </summary>
+        public static string UploadUrl => GetValue( nameof(UploadUrl), null ) as string;
+
+        /// <summary>
+        /// Tells in which directories the settings programs (<c>PostSharp.Settings.exe</c>,
+        /// <c>PostSharp.Settings.UI.exe</c>) are; the first that holds a program is used, then the directory of the
+        /// engine.
+        /// </summary>
+        public static void SetPostSharpProgramPaths( params string[] directories )
+        {
+            programPaths = directories?.Where( d => d != null ).ToArray() ?? new string[0];
+        }
+
+        /// <summary>The path of the settings window program, or <c>null</c> if no program directory holds it.</summary>
+        public static string UiProgramPath => FindProgram( uiProgramFileName );
+
+        /// <summary>The path of the settings command-line program, or <c>null</c> if no program directory holds it.</summary>
+        public static string CliProgramPath => FindProgram( cliProgramFileName );
+
+        private static string FindProgram( string fileName )
+        {
+            return programPaths.Concat( new[] { ApplicationInfo.BaseDirectory } )
+                               .Where( d => !string.IsNullOrEmpty( d ) )
+                               .Select( d => Path.Combine( d, fileName ) )
+                               .FirstOrDefault( File.Exists );
         }
 
         /// <summary>
-        /// Starts the user-interface program of the settings tool; <c>null</c> when it cannot be started.
+        /// Starts the settings window program with <paramref name="arguments"/>; with
+        /// <paramref name="blockingChildProcess"/>, waits for it to end. Returns the process, or <c>null</c> if the
+        /// program can't be found or started.
         /// </summary>
-        public static Process StartUiProgram( string arguments, bool elevated )
+        public static Process StartUiProgram( string arguments, bool blockingChildProcess )
         {
-            return StartProgram( uiProgramName, arguments, elevated, false, false );
+            return StartProgram( UiProgramPath, arguments, false, blockingChildProcess, false );
         }
 
         /// <summary>
-        /// Starts the command-line program of the settings tool; <c>null</c> when it cannot be started.
+        /// Starts the settings command-line program, elevated if asked; <c>null</c> when it cannot be started.
         /// </summary>
         public static Process StartCliProgram( string arguments, bool elevated, bool wait, bool hidden )
         {
-            return StartProgram( cliProgramName, arguments, elevated, wait, hidden );
+            return StartProgram( CliProgramPath, arguments, elevated, wait, hidden );
         }
 
-        private static Process StartProgram( string programName, string arguments, bool elevated, bool wait, bool hidden )
+        // The settings programs are Windows programs: they are started only there.
+        private static Process StartProgram( string path, string arguments, bool elevated, bool wait, bool hidden )
         {
-            string path = programPaths.Concat( new[] { ApplicationInfo.BaseDirectory } )
-                                      .Where( d => !string.IsNullOrEmpty( d ) )
-                                      .Select( d => Path.Combine( d, programName ) )
-                                      .FirstOrDefault( File.Exists );
-
             if ( path == null || !IsWindows )
             {
-                CommonTrace.UserSettings?.WriteLine( "Cannot start {0} {1}: the program is not available.", programName, arguments );
+                CommonTrace.UserSettings?.WriteLine( "Cannot start the settings program {0} {1}: it is not available.", path, arguments );
                 return null;
             }
 
@@ -275,7 +338,9 @@ namespace PostSharp.Sdk.User
             {
                 Process process = Process.Start( startInfo );
                 if ( wait )
+                {
                     process?.WaitForExit();
+                }
 
                 return process;
             }

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Security;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Win32;
 using PostSharp.Platform;
 using PostSharp.Sdk.User;
 
@@ -11,7 +14,9 @@ namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
     /// of the machine. Keys are read and checked by the licensing classes (<see cref="License"/>); a key that does
     /// not deserialize or whose signature does not verify is refused. Registered keys are the values of the
     /// <c>LicenseKeys</c> subkey of the settings key (HKCU, or HKLM for all users); a licence-server address is
-    /// registered as it is (no server is asked at registration).
+    /// registered as it is (no server is asked at registration). A change stamps <see cref="UserSettings.LicensesChangedTime"/>,
+    /// which a running compiler process watches. Also gives the anonymous user and machine identifiers of licence audit
+    /// records.
     /// </summary>
     public static class LicenseRegistrationHelper
     {
@@ -68,6 +73,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
                     ((UserRegistryKey) key).SetValue( index.ToString(), registeredString );
                 }
 
+                UserSettings.LicensesChangedTime = UserSettings.GetCurrentDateTime();
                 return true;
             } );
         }
@@ -77,7 +83,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
         /// no lease of a licence server, so <paramref name="evenIfOtherClientsUseTheSameCredentials"/> has nothing to
         /// release.
         /// </summary>
-        public static bool UnregisterLicense( string licenseKey, bool allUsers, bool evenIfOtherClientsUseTheSameCredentials )
+        public static bool UnregisterLicense( string licenseKey, bool allUsers = false, bool evenIfOtherClientsUseTheSameCredentials = false )
         {
             if ( string.IsNullOrWhiteSpace( licenseKey ) )
             {
@@ -105,7 +111,40 @@ namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
                 }
             }
 
+            if ( found )
+            {
+                UserSettings.LicensesChangedTime = UserSettings.GetCurrentDateTime();
+            }
+
             return found;
+        }
+
+        public static long GetCurrentUserHash()
+        {
+            return ComputeStringHash64( Environment.UserName );
+        }
+
+        public static long GetCurrentMachineHash()
+        {
+            string machineId = null;
+
+            try
+            {
+                machineId = Registry.GetValue( @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null ) as string;
+            }
+            catch ( SystemException )
+            {
+            }
+
+            return ComputeStringHash64( machineId ?? Environment.MachineName );
+        }
+
+        private static long ComputeStringHash64( string s )
+        {
+            using ( SHA256 sha256 = SHA256.Create() )
+            {
+                return BitConverter.ToInt64( sha256.ComputeHash( Encoding.UTF8.GetBytes( s ) ), 0 );
+            }
         }
 
         private static bool WithRegistryRights( Func<bool> action )

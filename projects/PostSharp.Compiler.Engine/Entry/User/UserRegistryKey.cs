@@ -7,9 +7,9 @@ namespace PostSharp.Sdk.User
 {
     /// <summary>
     /// A key of the settings in the registry, as <see cref="UserSettings.OpenRegistryKey"/> hands it out. It is a
-    /// platform <see cref="IRegistryKey"/> that can also write strings (dates are kept as strings).
+    /// platform <see cref="IRegistryKey"/> that can also write strings (dates and licence strings are kept as strings).
     /// </summary>
-    internal sealed class UserRegistryKey : IRegistryKey
+    public sealed class UserRegistryKey : IRegistryKey
     {
         private readonly RegistryKey key;
 
