@@ -106,6 +106,13 @@ namespace PostSharp.Patterns.Threading
             exception?.Throw();
         }
 
+        /// <summary>
+        /// Called on the actor's thread each time the dispatcher has run every work item of its queue.
+        /// </summary>
+        protected virtual void OnQueueEmpty()
+        {
+        }
+
         private void ProcessQueue()
         {
             var previousDispatcher = current;
@@ -132,6 +139,8 @@ namespace PostSharp.Patterns.Threading
                             }
                         }
                     }
+
+                    this.OnQueueEmpty();
 
                     Volatile.Write( ref this.isProcessing, 0 );
 

@@ -29,6 +29,7 @@ namespace PostSharp.Patterns.Threading
     public abstract class ThreadAwareAttribute : AggregatableClientAttribute, IThreadAware
     {
         [PNonSerialized] private IConcurrencyController controller;
+        [PNonSerialized] private IConcurrencyController parentController;
         private ObjectAccessLevel[] accessLevels;
 
         /// <summary>
@@ -50,10 +51,16 @@ namespace PostSharp.Patterns.Threading
         internal abstract IConcurrencyController CreateControllerImpl();
 
         /// <summary>
-        /// Gets the controller of the current object, created on first use.
+        /// Gets the controller of the current object: its parent's, when it is a child, else its own, created on
+        /// first use.
         /// </summary>
         internal virtual IConcurrencyController GetConcurrencyController()
         {
+            if ( this.parentController != null )
+            {
+                return this.parentController;
+            }
+
             if ( this.controller == null )
             {
                 Interlocked.CompareExchange( ref this.controller, this.CreateControllerImpl(), null );
@@ -68,6 +75,8 @@ namespace PostSharp.Patterns.Threading
         protected IConcurrencyController GetActualController() => this.GetConcurrencyController();
 
         IConcurrencyController IThreadAware.ConcurrencyController => this.GetConcurrencyController();
+
+        void IThreadAware.OnParentControllerChanged( IConcurrencyController parentController ) => this.parentController = parentController;
 
         /// <summary>
         /// Determines whether a method that is neither public nor internal is still an entry point of the object.

@@ -1,7 +1,30 @@
-// Namespaces that files of this assembly import but whose types stand elsewhere or nowhere: PostSharp.Settings is
-// the settings library's (no type of it is used by the files built here), PostSharp.VisualStudio.Model.Code holds
-// the declaration model that is not built yet, the Tagging ones are declared by no part.
+// Namespaces that files of this assembly import but that hold no type the files use (they stand in no part, or
+// their types are not built here); declaring them lets those imports resolve.
 namespace PostSharp.Settings { }
 namespace PostSharp.VisualStudio.Model.Code { }
 namespace PostSharp.VisualStudio.Tagging.Code { }
 namespace PostSharp.VisualStudio.Tagging.Concurrency { }
+namespace PostSharp.Extensibility.Errors { }
+namespace PostSharp.Patterns.Audit { }
+namespace PostSharp.Patterns.Caching { }
+namespace PostSharp.Patterns.Graphs { }
+namespace PostSharp.Patterns.Model.Implementation { }
+namespace PostSharp.Patterns.Recording.Implementation { }
+namespace PostSharp.Patterns.Threading.Performance { }
+namespace PostSharp.Patterns.Threading.Tasks { }
+namespace PostSharp.Patterns.Xaml { }
+namespace PostSharp.Utilities { }
+namespace PostSharp.VisualStudio.Model.Document { }
+namespace PostSharp.VisualStudio.Model.Solution { }
+namespace PostSharp.VisualStudio.Model.Utils { }
+namespace PostSharp.VisualStudio.Model.Workspace { }
+namespace PostSharp.VisualStudio.Services.ProjectSystem { }
+namespace PostSharp.VisualStudio.Services.SymbolReferences { }
+namespace PostSharp.VisualStudio.Services.Threading { }
+namespace PostSharp.VisualStudio.Services.ToolWindows { }
+namespace PostSharp.VisualStudio.Services.Utilities { }
+namespace PostSharp.VisualStudio.UI { }
+namespace PostSharp.VisualStudio.Utils.ProjectSystem { }
+namespace PostSharp.Extensibility.Errors.Definition { }
+namespace PostSharp.Patterns.Diagnostics.Backstage { }
+namespace PostSharp.VisualStudio.View { }

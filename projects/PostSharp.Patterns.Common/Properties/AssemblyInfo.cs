@@ -9,3 +9,4 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo( "PostSharp.Frigate" )]
 [assembly: InternalsVisibleTo( "PostSharp.Patterns.Diagnostics.Backends.Frigate" )]
 [assembly: InternalsVisibleTo( "PostSharp.Patterns.Diagnostics.Backends.Serilog" )]
+[assembly: InternalsVisibleTo( "PostSharp.VisualStudio.Package" )]

@@ -36,6 +36,25 @@ namespace PostSharp.Patterns.Collections
             this.host = new AdviceHost( this, new Implementation( this ) );
         }
 
+        /// <summary>
+        /// Initializes an empty <see cref="AdvisableDictionary{TKey,TValue}"/> that can hold <paramref name="capacity"/>
+        /// items without growing.
+        /// </summary>
+        public AdvisableDictionary( int capacity )
+        {
+            this.items = new Dictionary<TKey, TValue>( capacity );
+            this.host = new AdviceHost( this, new Implementation( this ) );
+        }
+
+        /// <summary>
+        /// Initializes an <see cref="AdvisableDictionary{TKey,TValue}"/> that holds the items of <paramref name="dictionary"/>.
+        /// </summary>
+        public AdvisableDictionary( IDictionary<TKey, TValue> dictionary )
+        {
+            this.items = new Dictionary<TKey, TValue>( dictionary );
+            this.host = new AdviceHost( this, new Implementation( this ) );
+        }
+
         /// <inheritdoc />
         public event NotifyCollectionChangedEventHandler CollectionChanged;
 

@@ -11,6 +11,13 @@ namespace PostSharp.Patterns.Threading
         /// Gets the controller that grants access to the object.
         /// </summary>
         IConcurrencyController ConcurrencyController { get; }
+
+        /// <summary>
+        /// Tells the object that it has become the child of an object whose controller is
+        /// <paramref name="parentController"/> (<c>null</c> when it no longer has a parent): a child is accessed
+        /// under its parent's controller.
+        /// </summary>
+        void OnParentControllerChanged( IConcurrencyController parentController );
     }
 
     /// <summary>

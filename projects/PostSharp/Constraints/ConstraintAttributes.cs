@@ -65,6 +65,16 @@ namespace PostSharp.Constraints
     }
 
     /// <summary>
+    /// Marks a public element as usable only from derived types: the weaver reports other uses.
+    /// </summary>
+    [AttributeUsage( AttributeTargets.All, AllowMultiple = true, Inherited = false )]
+    [MulticastAttributeUsage( MulticastTargets.AnyType | MulticastTargets.AnyMember )]
+    public sealed class ProtectedAttribute : MulticastAttribute
+    {
+        public SeverityType Severity { get; set; } = SeverityType.Warning;
+    }
+
+    /// <summary>
     /// Marks a public interface or class that other assemblies may use but not implement or derive from.
     /// </summary>
     [AttributeUsage( AttributeTargets.Class | AttributeTargets.Interface, AllowMultiple = false, Inherited = false )]

@@ -63,6 +63,25 @@ namespace PostSharp.Reflection
         /// </summary>
         public Type DeclaringType => this.fieldInfo?.DeclaringType ?? this.propertyInfo?.DeclaringType ?? this.parameterInfo.Member.DeclaringType;
 
+        /// <summary>
+        /// Sets the value of the field or property in <paramref name="instance"/> (<c>null</c> for a static one).
+        /// </summary>
+        public void SetValue( object instance, object value )
+        {
+            if ( this.fieldInfo != null )
+            {
+                this.fieldInfo.SetValue( instance, value );
+            }
+            else if ( this.propertyInfo != null )
+            {
+                this.propertyInfo.SetValue( instance, value );
+            }
+            else
+            {
+                throw new InvalidOperationException( "Cannot set the value of a parameter." );
+            }
+        }
+
         public override bool Equals( object obj )
         {
             return obj is LocationInfo other && Equals( this.UnderlyingReflectionObject, other.UnderlyingReflectionObject );

@@ -341,13 +341,13 @@ namespace PostSharp.VisualStudio.Utils
                 case vsCMElement.vsCMElementFunction:
                     var function = (CodeFunction)codeElement;
 
-                    switch ( function.Parent.Kind )
+                    switch ( ( (CodeElement) function.Parent ).Kind )
                     {
                         case vsCMElement.vsCMElementProperty:
                             return (CodeType)( (CodeProperty2)function.Parent ).Parent2;
 
                         case vsCMElement.vsCMElementEvent:
-                            return ( (CodeEvent)function.Parent ).Parent;
+                            return (CodeType)( (CodeEvent)function.Parent ).Parent;
 
                         default:
                             return (CodeType)( (CodeFunction)codeElement ).Parent;
@@ -357,7 +357,7 @@ namespace PostSharp.VisualStudio.Utils
                     return (CodeType)( (CodeProperty2)codeElement ).Parent2;
 
                 case vsCMElement.vsCMElementEvent:
-                    return ( (CodeEvent)codeElement ).Parent;
+                    return (CodeType)( (CodeEvent)codeElement ).Parent;
 
                 case vsCMElement.vsCMElementVariable:
                     return (CodeType)( (CodeVariable)codeElement ).Parent;

@@ -264,7 +264,7 @@ namespace PostSharp.VisualStudio.Utils
         {
             var projectGuid = Guid.Empty;
                                     
-            PostSharp.Settings.ExceptionHandler.ThrowOnFailure( solution.GetProjectEnum( (uint)__VSENUMPROJFLAGS.EPF_ALLPROJECTS, ref projectGuid, out IEnumHierarchies enumerator ), "IVsSolution.GetProjectEnum" );
+            PostSharp.Settings.ErrorHandling.ExceptionHandler.ThrowOnFailure( solution.GetProjectEnum( (uint)__VSENUMPROJFLAGS.EPF_ALLPROJECTS, ref projectGuid, out IEnumHierarchies enumerator ), "IVsSolution.GetProjectEnum" );
 
             foreach ( IVsHierarchy h in ComUtilities.EnumerableFrom( enumerator ) )
             {

@@ -87,6 +87,11 @@ namespace PostSharp.Patterns.Threading
       }
     }
 
+    // The advice is the collection's controller, whatever the collection's parent.
+    void IThreadAware.OnParentControllerChanged( IConcurrencyController parentController )
+    {
+    }
+
     void IConcurrencyController.AcquireAccess( ObjectAccessLevel objectAccessLevel,
       ref ConcurrentAccessToken concurrencyAccessToken )
     {

@@ -35,7 +35,7 @@ namespace PostSharp.VisualStudio.Utils
             xsdFiles = new Lazy<string[]>( GetXsdFiles, LazyThreadSafetyMode.PublicationOnly );
         }
 
-        protected XmlSchemaLoader( IVsTextView textViewAdapter, ITextView wpfTextView )
+        internal XmlSchemaLoader( IVsTextView textViewAdapter, ITextView wpfTextView )
         {
             this.textViewAdapter = textViewAdapter;
             this.wpfTextView = wpfTextView;

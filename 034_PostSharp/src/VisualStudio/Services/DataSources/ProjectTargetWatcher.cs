@@ -44,7 +44,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
         public event EventHandler Dirty;
 
-        protected ProjectTargetWatcher( [Required] PsProjectTargetInfo project, [Required] SolutionParserActor solutionParserActor,
+        internal ProjectTargetWatcher( [Required] PsProjectTargetInfo project, [Required] SolutionParserActor solutionParserActor,
             [Required] VisualStudioWorkspace workspace )
         {
             this.symbolFileTimestamp = DateTime.MinValue;

@@ -35,7 +35,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
             if (Project.IsShared)
             {
-                if (Microsoft.Internal.VisualStudio.PlatformUI.HierarchyUtilities.TryGetHierarchyProperty((IVsHierarchy)Project.VsHierarchy, (uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID6.VSHPROPID_SharedItemContextHierarchy, out IVsHierarchy activeProjectHierarchy))
+                if (Microsoft.Internal.VisualStudio.PlatformUI.HierarchyUtilities.TryGetHierarchyProperty((IVsHierarchy)Project.VsHierarchy, (uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID7.VSHPROPID_SharedItemContextHierarchy, out IVsHierarchy activeProjectHierarchy))
                 {
                     Project.ActiveSharedProjectId = new PsProjectId(activeProjectHierarchy);
                 }
@@ -43,7 +43,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 {
                     Project.ActiveSharedProjectId = default;
 
-                    // Property __VSHPROPID6.VSHPROPID_SharedItemContextHierarchy is not guaranteed to exist.
+                    // Property __VSHPROPID7.VSHPROPID_SharedItemContextHierarchy is not guaranteed to exist.
                     // Sometimes it's provided later.
 
                     if (count < 5)
@@ -77,7 +77,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 string activeProjectContext;
 
                 if (Microsoft.Internal.VisualStudio.PlatformUI.HierarchyUtilities.TryGetHierarchyProperty((IVsHierarchy)Project.VsHierarchy,
-                    (uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID7.VSHPROPID_ActiveIntellisenseProjectContext, out activeProjectContext))
+                    (uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID8.VSHPROPID_ActiveIntellisenseProjectContext, out activeProjectContext))
                 {
                     // activeProjectContext == C:\Source\InheritedSample\InheritedSample_Lib_Composable\InheritedSample_Lib_Composable_Child1.1.bin\Debug\InheritedSample_Lib_Composable_Child1.1.dll(netstandard2.1;ProjectPreludeContext;TargetPreludeContext){21FABA05}
                     int index1 = activeProjectContext.LastIndexOf('(');
@@ -147,14 +147,14 @@ namespace PostSharp.VisualStudio.Services.DataSources
         // This method may be called from a thread other than the main thread.
         private void RefreshImportingProjects()
         {
-            this.solutionWatcher.Refresh(silent: false);
+            this.solutionWatcher.Refresh(false);
         }
 
         int IVsSharedAssetsProjectEvents.OnImportingProjectRemovedOrUnloaded(Guid removedOrUnloadedProjectGuid)
         {
             TraceUtility.TraceInformation("OnImportingProjectRemovedOrUnloaded(VSHPROPID_SharedItemsImportFullPaths) for {0}", this.Project.Name);
    
-            this.solutionWatcher.Refresh(silent: false);
+            this.solutionWatcher.Refresh(false);
             return 0;
         }
 
@@ -192,20 +192,20 @@ namespace PostSharp.VisualStudio.Services.DataSources
             // This method may be called from a thread other than the main thread.
             switch (propid)
             {
-                case (int)__VSHPROPID7.VSHPROPID_ActiveIntellisenseProjectContext:
+                case (int)__VSHPROPID8.VSHPROPID_ActiveIntellisenseProjectContext:
                     {
                         TraceUtility.TraceInformation("OnPropertyChanged(VSHPROPID_ActiveIntellisenseProjectContext) for {0}", this.Project.Name);
                         RefreshActiveMultiTargetingTarget();
                     }
                     break;
-                case (int)__VSHPROPID6.VSHPROPID_SharedItemsImportFullPaths:
+                case (int)__VSHPROPID7.VSHPROPID_SharedItemsImportFullPaths:
                     {
                         TraceUtility.TraceInformation("OnPropertyChanged(VSHPROPID_SharedItemsImportFullPaths) for {0}", this.Project.Name);
-                        this.solutionWatcher.Refresh(silent: false);
+                        this.solutionWatcher.Refresh(false);
                     }
 
                     break;
-                case (int)__VSHPROPID6.VSHPROPID_SharedItemContextHierarchy:
+                case (int)__VSHPROPID7.VSHPROPID_SharedItemContextHierarchy:
                     {
                         TraceUtility.TraceInformation("OnPropertyChanged(VSHPROPID_SharedItemContextHierarchy) for {0}", this.Project.Name);
                         RefreshActiveSharedProject()  ;

@@ -86,13 +86,6 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
         private VisualStudioWorkspace visualStudioWorkspace { get; set; }
 
-        private IAdvancedOptions advancedOptions { get; set; }
-
-        private ILanguageService languageService { get; set; }
-
-        private IVsSolution vsSolution { get; set; }
-        private IVsSolutionBuildManager5 solutionBuildManager { get; set; }
-        private DTE2 dte { get; set; }
         public PsSolutionInfo Solution
         {
             get => this.solution;

@@ -85,8 +85,6 @@ namespace PostSharp.VisualStudio.Services.DataSources
         [Reference]
         private DTE2 dte { get; set; }
 
-        public PsSolutionInfo Solution { get; private set; }
-
         public bool IsRefreshing
             => !this.isInitialized ||
                this.isRefreshNeeded ||

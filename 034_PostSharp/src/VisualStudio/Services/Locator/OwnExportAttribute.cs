@@ -42,7 +42,7 @@ namespace PostSharp.VisualStudio.Services.Locator
       if ( !typeof(IThreadAffineService).IsAssignableFrom( type ) )
       {
         var aspectRepository =
-          PostSharpEnvironment.CurrentProject.GetService<IAspectRepositoryService>( isOptional: true );
+          PostSharpEnvironment.CurrentProject.GetService<IAspectRepositoryService>( false );
         aspectRepository.AspectDiscoveryCompleted += ( sender, args ) =>
         {
           if ( aspectRepository.HasAspect( type, typeof(ThreadAffineAttribute ) ) )

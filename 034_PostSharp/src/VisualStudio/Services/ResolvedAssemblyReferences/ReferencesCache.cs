@@ -8,7 +8,7 @@ using NuGet.Frameworks;
 using PostSharp.VisualStudio.Model.Code;
 using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services.TargetFramework.TargetFrameworks;
-using MainThreadPerformanceMonitorAspect = PostSharp.Settings.MainThreadPerformanceMonitorAspect;
+using MainThreadPerformanceMonitorAspect = PostSharp.Settings.Profiling.MainThreadPerformanceMonitorAspect;
 
 namespace PostSharp.VisualStudio.Services.ResolvedAssemblyReferences
 {

@@ -47,7 +47,7 @@ namespace PostSharp.VisualStudio.Services.TargetFramework
 
 		public static readonly LibraryCompatibilitySet ThreadingLibraryNetStandard = new LibraryCompatibilitySet( new[] { FrameworkMoniker.NetStandard13 } );
 
-		private LibraryCompatibilitySet( IEnumerable<FrameworkMoniker> compatibleFrameworks ) : base( compatibleFrameworks )
+		internal LibraryCompatibilitySet( IEnumerable<FrameworkMoniker> compatibleFrameworks ) : base( compatibleFrameworks )
 		{
 		}
 

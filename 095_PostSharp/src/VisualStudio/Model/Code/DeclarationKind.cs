@@ -55,8 +55,9 @@ namespace PostSharp.VisualStudio.Model.Code
 
         TypeConstraint,
 
-        TypeParameter
-        
+        TypeParameter,
+
+        Any
 
     }
 

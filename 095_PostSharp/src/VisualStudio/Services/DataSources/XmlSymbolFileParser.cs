@@ -13,6 +13,7 @@ using PostSharp.Sdk;
 using PostSharp.Sdk.User;
 using PostSharp.VisualStudio.Model.Aspects;
 using PostSharp.VisualStudio.Model.Code;
+using PostSharp.VisualStudio.Model.ProjectSystem;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.Settings;
@@ -27,15 +28,15 @@ namespace PostSharp.VisualStudio.Services.DataSources
     {
         private static readonly object errorMessageLock = new object();
 
-        public static ProjectInfo Parse( SolutionInfo solution, string projectName, string assemblyName, string symbolFilePath, CancellationToken cancellationToken = default )
+        public static ProjectAspectInfo Parse( PsProjectTargetInfo project, string symbolFilePath, NameTable nameTable, CancellationToken cancellationToken = default )
         {
-            TraceUtility.TraceInformation( "Parsing file {0} into {1}.", symbolFilePath, solution );
+            TraceUtility.TraceInformation( "Parsing file {0} into {1}.", symbolFilePath, project.Solution );
 
             TraceUtility.TraceInformation(
                 "Aspect classes before: {0}.",
-                solution.AspectClasses.Count );
+                project.Solution.Aspects.Count );
 
-            Impl parser = new Impl( solution, projectName, assemblyName, symbolFilePath, cancellationToken );
+            Impl parser = new Impl( project, symbolFilePath, nameTable, cancellationToken );
 
             try
             {
@@ -52,7 +53,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
             TraceUtility.TraceInformation(
                 "Aspect classes after: {0}.",
-                solution.AspectClasses.Count );
+                project.Solution.Aspects.Count );
 
             return parser.ProjectInfo;
         }
@@ -125,7 +126,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
             private CancellationToken cancellationToken;
 
             [Reference]
-            public ProjectInfo ProjectInfo { get; private set; }
+            public ProjectAspectInfo ProjectInfo { get; private set; }
 
             public void Parse()
             {
@@ -266,7 +267,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
                 bool limitedLicense = this.reader.GetAttribute( "LimitedLicense" ) == "true";
 
-                var classInfo = this.ProjectInfo.Solution.AspectClasses.GetOrAdd(classDeclaration, _ => new AspectClassInfo(this.ProjectInfo.Solution, classDeclaration));
+                var classInfo = this.ProjectInfo.Project.Solution.Aspects.GetOrAdd(classDeclaration, _ => new AspectInfo(this.ProjectInfo.Project.Solution, classDeclaration));
                 
                 if ( this.reader.ReadToDescendant( "Instance", defaultXmlNamespace ) )
                 {
@@ -277,7 +278,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 }
             }
 
-            private void ReadAspectInstance( AspectClassInfo aspectClass )
+            private void ReadAspectInstance( AspectInfo aspectClass )
             {
                 var declaration = this.ParseDeclaration( this.reader.GetAttribute( "Declaration" ) );
 
@@ -292,11 +293,11 @@ namespace PostSharp.VisualStudio.Services.DataSources
                         string token = this.reader.GetAttribute( "Token" );
                         if ( token != null )
                         {
-                            instanceId = declaration.GetUniqueId() + ":" + token;
+                            instanceId = GetUniqueId( declaration ) + ":" + token;
                         }
                         else
                         {
-                            instanceId = declaration.GetUniqueId();
+                            instanceId = GetUniqueId( declaration );
                         }
                     }
 
@@ -380,17 +381,17 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 target.IncrementTotalLinesOfCodeAvoided( linesOfCodeAvoided );
                 
                 this.ProjectInfo.AddAnnotation( annotation );
-                this.ProjectInfo.Solution.AddAspectReference( annotation );
+                this.ProjectInfo.Project.Solution.AddAspectReference( annotation );
             }
 
             private void ReadAspectTarget( AspectInstanceInfo aspectInstance )
             {
                 var targetDeclaration = this.ParseDeclaration( this.reader.GetAttribute( "Target" ) ) ??
-                                         aspectInstance.DefinedOn;
+                                         (DeclarationInfo) aspectInstance.DefinedOn;
 
                 var aspectTarget = aspectInstance.Targets.GetOrAdd(
                     targetDeclaration,
-                    d => new AspectTargetInfo( aspectInstance, d ) );
+                    d => new AspectTargetInfo( aspectInstance, d, this.ResolveString( this.reader.GetAttribute( "Tags" ) ) ) );
 
                 int linesOfCodeAvoided = this.ReadLinesAvoidedAttribute();
 
@@ -413,13 +414,13 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
                 this.ProjectInfo.AddAspectTarget( aspectTarget );
 
-                this.ProjectInfo.Solution.AddAspectReference( aspectTarget );
+                this.ProjectInfo.Project.Solution.AddAspectReference( aspectTarget );
             }
             
             private void ReadJoinPoint( AspectTargetInfo target, int index )
             {
                 DeclarationInfo advised = this.ParseDeclaration( this.reader.GetAttribute( "Advised" ) ) ?? target.TargetDeclaration;
-                DeclarationInfo advising = this.ParseDeclaration( this.reader.GetAttribute( "Advising" ) ) ?? target.AspectClass.AspectClassDeclaration;
+                DeclarationInfo advising = this.ParseDeclaration( this.reader.GetAttribute( "Advising" ) ) ?? target.Aspect.AspectDeclaration;
 
                 string semantic = this.reader.GetAttribute( "Semantic" );
                 if ( semantic != null )
@@ -442,7 +443,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 ordinal = ordinal << 4 | index;
 
                 string description = this.ResolveString( this.reader.GetAttribute( "Description" ) );
-                PostSharp.VisualStudio.Model.Aspects.AdviceInfo advice = this.ProjectInfo.Solution.Advices.GetOrAdd(advising, a => new PostSharp.VisualStudio.Model.Aspects.AdviceInfo( a ));
+                PostSharp.VisualStudio.Model.Aspects.AdviceInfo advice = this.ProjectInfo.Project.Solution.Advices.GetOrAdd(advising, a => new PostSharp.VisualStudio.Model.Aspects.AdviceInfo( a ));
 
                 int linesOfCodeAvoided = this.ReadLinesAvoidedAttribute();
                 JoinPointInfo joinPoint = new JoinPointInfo(
@@ -456,8 +457,8 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
                 target.JoinPoints.Add( joinPoint );
 
-                advice.AspectClasses.GetOrAdd( target.AspectClass );
-                target.AspectClass.Advices.GetOrAdd( advice );
+                advice.Aspects.GetOrAdd( target.Aspect );
+                target.Aspect.Advices.GetOrAdd( advice );
                 advice.JoinPoints.Add( joinPoint );
 
                 if ( linesOfCodeAvoided != 0 )
@@ -465,7 +466,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
                     advised.IncrementTotalLinesOfCodeAvoided( linesOfCodeAvoided );
                 }
 
-                this.ProjectInfo.Solution.AddAspectReference( joinPoint );
+                this.ProjectInfo.Project.Solution.AddAspectReference( joinPoint );
             }
 
             private int ReadLinesAvoidedAttribute()

@@ -6,7 +6,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.TargetFramework
 {
     [Immutable]
-    public sealed class FrameworkMoniker : IEquatable<FrameworkMoniker>, IImmutable
+    public sealed partial class FrameworkMoniker : IEquatable<FrameworkMoniker>, IImmutable
     {
         private bool profileCheckStartsWith;
         

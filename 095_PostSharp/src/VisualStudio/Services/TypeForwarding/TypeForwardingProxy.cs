@@ -160,7 +160,7 @@ namespace PostSharp.VisualStudio.Services.TypeForwarding
             return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
         }
 
-        protected TypeForwardingProxy(object obj, Type targetInterfaceType, TypeForwardingService service) : base(targetInterfaceType)
+        internal TypeForwardingProxy(object obj, Type targetInterfaceType, TypeForwardingService service) : base(targetInterfaceType)
         {
             this.obj = obj;
             this.service = service;

@@ -9,7 +9,7 @@ using PostSharp.VisualStudio.Utils;
 
 namespace PostSharp.VisualStudio.Services.TargetFramework.TargetFrameworks
 {
-    internal static class FrameworkVersionUtils
+    internal static partial class FrameworkVersionUtils
     {
         private static readonly ConcurrentDictionary<string, LibraryCompatibilitySet> targetFrameworksCache =
             new ConcurrentDictionary<string, LibraryCompatibilitySet>(StringComparer.OrdinalIgnoreCase);
@@ -58,7 +58,7 @@ namespace PostSharp.VisualStudio.Services.TargetFramework.TargetFrameworks
             }
         }
 
-        private static LibraryCompatibilitySet ParseMoniker(string moniker)
+        internal static LibraryCompatibilitySet ParseMoniker(string moniker)
         {
             return targetFrameworksCache.GetOrAdd(moniker, s =>
             {
