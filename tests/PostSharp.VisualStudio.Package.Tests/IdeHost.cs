@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Host.Mef;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.LanguageServices;
+using Microsoft.VisualStudio.Shell.Interop;
+
+namespace PostSharp.VisualStudio.Package.Tests
+{
+    /// <summary>
+    /// What the IDE hands the extension for a loaded C# project, answered by the test: the project node of the
+    /// solution hierarchy, whose root gives the automation object of the project.
+    /// </summary>
+    internal static class IdeHost
+    {
+        public const string CSharpProjectKind = "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
+
+        public static IVsHierarchy CreateProjectHierarchy( string projectFilePath, string name )
+        {
+            var dteProject = HostObject<EnvDTE.Project>.Create( call =>
+            {
+                switch ( call.MethodName )
+                {
+                    case "get_FileName":
+                    case "get_FullName":
+                        return projectFilePath;
+                    case "get_Name":
+                    case "get_UniqueName":
+                        return name;
+                    case "get_Kind":
+                        return CSharpProjectKind;
+                    default:
+                        return null;
+                }
+            } );
+
+            return HostObject<IVsHierarchy>.Create( call =>
+            {
+                if ( call.MethodName == "GetProperty" && (uint) call.Args[0] == VSConstants.VSITEMID_ROOT )
+                {
+                    switch ( (int) call.Args[1] )
+                    {
+                        case (int) __VSHPROPID.VSHPROPID_ExtObject:
+                            call.Out[2] = dteProject;
+                            return VSConstants.S_OK;
+                        case (int) __VSHPROPID.VSHPROPID_Name:
+                            call.Out[2] = name;
+                            return VSConstants.S_OK;
+                    }
+                }
+
+                return VSConstants.E_NOTIMPL;
+            } );
+        }
+
+        /// <summary>The IDE's Roslyn workspace, on the default host services.</summary>
+        public sealed class Workspace : VisualStudioWorkspace
+        {
+            public Workspace() : base( MefHostServices.DefaultHost )
+            {
+            }
+
+            public override bool TryGoToDefinition( ISymbol symbol, Microsoft.CodeAnalysis.Project project, CancellationToken cancellationToken ) => false;
+
+            public override IVsHierarchy GetHierarchy( ProjectId projectId ) => null;
+        }
+    }
+
+    /// <summary>A call made on a <see cref="HostObject{T}"/>.</summary>
+    internal sealed class HostCall
+    {
+        public string MethodName;
+        public object[] Args;
+        public object[] Out;
+    }
+
+    /// <summary>An object of an IDE interface whose calls the test answers.</summary>
+    internal sealed class HostObject<T> : RealProxy
+    {
+        private readonly Func<HostCall, object> answer;
+
+        private HostObject( Func<HostCall, object> answer ) : base( typeof(T) )
+        {
+            this.answer = answer;
+        }
+
+        public static T Create( Func<HostCall, object> answer ) => (T) new HostObject<T>( answer ).GetTransparentProxy();
+
+        public override IMessage Invoke( IMessage msg )
+        {
+            var call = (IMethodCallMessage) msg;
+            var args = call.Args;
+            var hostCall = new HostCall { MethodName = call.MethodName, Args = args, Out = (object[]) args.Clone() };
+            var result = this.answer( hostCall );
+            return new ReturnMessage( result, hostCall.Out, hostCall.Out.Length, call.LogicalCallContext, call );
+        }
+    }
+}

@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Build.Construction;
+using Microsoft.Build.Evaluation;
+using PostSharp.VisualStudio.Model.Aspects;
+using PostSharp.VisualStudio.Model.ProjectSystem;
+using PostSharp.VisualStudio.Services.DataSources;
+using PostSharp.VisualStudio.Services.ResolvedAssemblyReferences;
+using Xunit;
+
+namespace PostSharp.VisualStudio.Package.Tests
+{
+    // The weaver writes, next to the assembly, a symbol file telling which aspects it applied where. The extension
+    // finds it from the project's TargetPath, loads it in its parser actor and answers, for a declaration of the
+    // editor, the aspects and advices that enhance it (markers, tooltips, Aspect Explorer). The tests drive the
+    // project-target watcher as the solution watcher does on a refresh, on a C# project loaded in the IDE's MSBuild
+    // project collection.
+    public sealed class SymbolFileTests : IDisposable
+    {
+        private const string Place = "M:Shop.OrderService::Place(System.Int32)";
+
+        private const string Symbols = @"<Symbols xmlns='http://schemas.postsharp.org/2.0/symbols' SchemaVersion='1' LinesOfCode='120' PostSharpLinesOfCode='14' EnhancedTypesCount='1'>
+  <Class Class='#1=T:Shop.LogAttribute'>
+    <Instance Declaration='#2=" + Place + @"' Token='1'>
+      <Target Target='#2' LinesAvoided='3'>
+        <JoinPoint Advising='M:Shop.LogAttribute::OnEntry(PostSharp.Aspects.MethodExecutionArgs)' Semantic='OnEntry' Description='Logs the call' LinesAvoided='2' />
+      </Target>
+    </Instance>
+  </Class>
+  <Annotation Target='T:Shop.OrderService' Class='#1' Description='Audited' LinesAvoided='1' />
+</Symbols>";
+
+        private readonly string directory = Path.Combine( Path.GetTempPath(), "pssym-" + Guid.NewGuid().ToString( "N" ) );
+        private readonly Microsoft.Build.Evaluation.Project msBuildProject;
+        private readonly string symbolFile;
+        private readonly List<PsProjectTargetInfo> targets = new List<PsProjectTargetInfo>();
+
+        public SymbolFileTests()
+        {
+            Directory.CreateDirectory( Path.Combine( this.directory, "bin" ) );
+            var projectFile = Path.Combine( this.directory, "Shop.csproj" );
+            File.WriteAllText( projectFile, @"<Project xmlns='http://schemas.microsoft.com/developer/msbuild/2003' ToolsVersion='4.0'>
+  <PropertyGroup>
+    <AssemblyName>Shop</AssemblyName>
+    <TargetFrameworkMoniker>.NETFramework,Version=v4.8</TargetFrameworkMoniker>
+    <TargetPath>bin\Shop.dll</TargetPath>
+    <PostSharp30Imported>True</PostSharp30Imported>
+  </PropertyGroup>
+</Project>" );
+
+            // The IDE keeps the projects of the solution loaded, for the active configuration.
+            this.msBuildProject = new Microsoft.Build.Evaluation.Project(
+                ProjectRootElement.Open( projectFile ),
+                new Dictionary<string, string> { ["Configuration"] = "Debug", ["Platform"] = "AnyCPU" },
+                null,
+                ProjectCollection.GlobalProjectCollection );
+
+            this.symbolFile = Path.Combine( this.directory, "bin", "Shop.pssym" );
+        }
+
+        private async Task<PsProjectTargetInfo> OpenProjectAsync( PsSolutionInfo solution )
+        {
+            var hierarchy = IdeHost.CreateProjectHierarchy( this.msBuildProject.FullPath, "Shop" );
+            var project = await PsProjectInfo.CreateAsync( hierarchy, solution );
+            solution.Projects.Add( project );
+
+            var target = await PsProjectTargetInfo.CreateAsync( project, new SolutionParserActor(), new IdeHost.Workspace(), null );
+            project.Targets.Add( target );
+            solution.ProjectTargets.Add( target );
+            this.targets.Add( target );
+            return target;
+        }
+
+        private static async Task RefreshAsync( PsSolutionInfo solution )
+        {
+            // The steps of the solution watcher's refresh.
+            foreach ( var target in solution.ProjectTargets )
+            {
+                target.Watcher.RefreshSymbolPaths();
+            }
+
+            await ReferencesCache.RefreshAllAssemblyReferencesImplAsync( solution.ProjectTargets );
+
+            foreach ( var target in solution.ProjectTargets )
+            {
+                await target.Watcher.ScheduleLoadAsync();
+            }
+        }
+
+        [Fact]
+        public async Task LoadsTheAspectsOfTheBuiltAssembly()
+        {
+            File.WriteAllText( this.symbolFile, Symbols );
+            var solution = new PsSolutionInfo( null );
+            var target = await this.OpenProjectAsync( solution );
+
+            await RefreshAsync( solution );
+
+            Assert.Equal( 120, target.AspectInfo.ManualLinesOfCode );
+            Assert.Equal( 14, target.AspectInfo.PostSharpLinesOfCode );
+
+            var aspect = Assert.Single( solution.Aspects );
+            Assert.Equal( "Shop.LogAttribute", aspect.AspectDeclaration.FullName );
+            var instance = Assert.Single( aspect.Instances );
+            var aspectTarget = Assert.Single( instance.Targets );
+            var method = aspectTarget.TargetDeclaration;
+            var joinPoint = Assert.Single( aspectTarget.JoinPoints );
+            Assert.Equal( "OnEntry", joinPoint.Semantic );
+            Assert.Same( aspect, Assert.Single( solution.Advices ).Aspects.Single() );
+
+            // What the editor asks for the method: the aspect applied to it and the advice that transforms it.
+            var references = solution.FindAspectReferences( target.Id, method.FullName );
+            Assert.Equal( 2, references.Count );
+            Assert.Contains( aspectTarget, references );
+            Assert.Contains( joinPoint, references );
+
+            // Lines of code avoided add up to the enclosing declarations (3 + 2 on the method, + 1 of the annotation
+            // on its type).
+            Assert.Equal( 5, method.TotalLinesOfCodeAvoided );
+            Assert.Equal( 6, method.Parent.TotalLinesOfCodeAvoided );
+            Assert.Single( solution.FindAspectReferences( target.Id, method.Parent.FullName ) );
+        }
+
+        [Fact]
+        public async Task ReloadsWhenTheWeaverRewritesTheFile()
+        {
+            File.WriteAllText( this.symbolFile, Symbols );
+            var solution = new PsSolutionInfo( null );
+            var target = await this.OpenProjectAsync( solution );
+            await RefreshAsync( solution );
+            var method = solution.Aspects.Single().Instances.Single().Targets.Single().TargetDeclaration;
+
+            // Unchanged file: nothing is read again.
+            var loaded = target.AspectInfo;
+            await RefreshAsync( solution );
+            Assert.Same( loaded, target.AspectInfo );
+
+            // The next build removed the aspect: its references go away with the old symbols.
+            File.WriteAllText( this.symbolFile, "<Symbols xmlns='http://schemas.postsharp.org/2.0/symbols' LinesOfCode='121' />" );
+            File.SetLastWriteTime( this.symbolFile, DateTime.Now.AddSeconds( 5 ) );
+            await RefreshAsync( solution );
+
+            Assert.NotSame( loaded, target.AspectInfo );
+            Assert.Equal( 121, target.AspectInfo.ManualLinesOfCode );
+            Assert.Empty( solution.Aspects );
+            Assert.Empty( solution.FindAspectReferences( target.Id, method.FullName ) );
+        }
+
+        public void Dispose()
+        {
+            this.targets.ForEach( t => t.Watcher.Dispose() );
+            ProjectCollection.GlobalProjectCollection.UnloadProject( this.msBuildProject );
+            Directory.Delete( this.directory, true );
+        }
+    }
+}
