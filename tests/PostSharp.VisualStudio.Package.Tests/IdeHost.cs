@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading;
@@ -57,6 +58,45 @@ namespace PostSharp.VisualStudio.Package.Tests
             } );
         }
 
+        /// <summary>
+        /// A project node that also stores build properties, the way the IDE's project systems do: evaluated values
+        /// come from <paramref name="evaluatedValue"/> (property name, configuration name).
+        /// </summary>
+        public static IVsHierarchy CreateProjectHierarchyWithStorage( string projectFilePath, string name, Func<string, string, string> evaluatedValue )
+        {
+            var hierarchy = CreateProjectHierarchy( projectFilePath, name );
+            return HostObject<IVsHierarchy>.Create( call =>
+            {
+                if ( call.MethodName == "GetPropertyValue" )
+                {
+                    call.Out[3] = evaluatedValue( (string) call.Args[0], (string) call.Args[1] );
+                    return call.Out[3] == null ? VSConstants.E_FAIL : VSConstants.S_OK;
+                }
+
+                return call.Method.Invoke( hierarchy, call.Out );
+            }, typeof(IVsBuildPropertyStorage) );
+        }
+
+        /// <summary>A configuration of a project, as the IDE passes it to a property page.</summary>
+        public static IVsCfg CreateConfiguration( string displayName, IVsHierarchy project )
+        {
+            return HostObject<IVsCfg>.Create( call =>
+            {
+                switch ( call.MethodName )
+                {
+                    case "get_DisplayName":
+                        call.Out[0] = displayName;
+                        return VSConstants.S_OK;
+                    case "GetProjectItem":
+                        call.Out[0] = project;
+                        call.Out[1] = VSConstants.VSITEMID_ROOT;
+                        return VSConstants.S_OK;
+                    default:
+                        return VSConstants.E_NOTIMPL;
+                }
+            }, typeof(IVsBrowseObject) );
+        }
+
         /// <summary>The IDE's Roslyn workspace, on the default host services.</summary>
         public sealed class Workspace : VisualStudioWorkspace
         {
@@ -73,28 +113,38 @@ namespace PostSharp.VisualStudio.Package.Tests
     /// <summary>A call made on a <see cref="HostObject{T}"/>.</summary>
     internal sealed class HostCall
     {
+        public System.Reflection.MethodInfo Method;
         public string MethodName;
         public object[] Args;
         public object[] Out;
     }
 
     /// <summary>An object of an IDE interface whose calls the test answers.</summary>
-    internal sealed class HostObject<T> : RealProxy
+    internal sealed class HostObject<T> : RealProxy, IRemotingTypeInfo
     {
         private readonly Func<HostCall, object> answer;
+        private readonly Type[] otherInterfaces;
 
-        private HostObject( Func<HostCall, object> answer ) : base( typeof(T) )
+        private HostObject( Func<HostCall, object> answer, Type[] otherInterfaces ) : base( typeof(T) )
         {
             this.answer = answer;
+            this.otherInterfaces = otherInterfaces;
         }
 
-        public static T Create( Func<HostCall, object> answer ) => (T) new HostObject<T>( answer ).GetTransparentProxy();
+        /// <summary>Creates the object; it also implements <paramref name="otherInterfaces"/>.</summary>
+        public static T Create( Func<HostCall, object> answer, params Type[] otherInterfaces )
+            => (T) new HostObject<T>( answer, otherInterfaces ).GetTransparentProxy();
+
+        string IRemotingTypeInfo.TypeName { get; set; } = typeof(T).FullName;
+
+        bool IRemotingTypeInfo.CanCastTo( Type fromType, object o )
+            => fromType.IsAssignableFrom( typeof(T) ) || Array.Exists( this.otherInterfaces, i => fromType.IsAssignableFrom( i ) );
 
         public override IMessage Invoke( IMessage msg )
         {
             var call = (IMethodCallMessage) msg;
             var args = call.Args;
-            var hostCall = new HostCall { MethodName = call.MethodName, Args = args, Out = (object[]) args.Clone() };
+            var hostCall = new HostCall { Method = (System.Reflection.MethodInfo) call.MethodBase, MethodName = call.MethodName, Args = args, Out = (object[]) args.Clone() };
             var result = this.answer( hostCall );
             return new ReturnMessage( result, hostCall.Out, hostCall.Out.Length, call.LogicalCallContext, call );
         }

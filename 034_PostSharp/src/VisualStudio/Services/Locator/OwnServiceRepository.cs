@@ -60,7 +60,8 @@ namespace PostSharp.VisualStudio.Services.Locator
             }
             else
             {
-                RunTimeInstance = new OwnServiceRepository() { Catalogue = OwnServiceRepositoryAspect.Instance.Catalogue };
+                // Unwoven, no aspect brings the build-time catalogue: the services are registered at run time.
+                RunTimeInstance = new OwnServiceRepository() { Catalogue = OwnServiceRepositoryAspect.Instance?.Catalogue ?? new Dictionary<Type, List<Type>>() };
             }
         }
 

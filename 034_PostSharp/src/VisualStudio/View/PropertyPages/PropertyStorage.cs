@@ -38,7 +38,8 @@ namespace PostSharp.VisualStudio.View.PropertyPages
         [Reference]
         public PsProjectInfo Project { get; private set; }
 
-        private IWorkspaceService workspace { get; set; }
+        // Imported from the package's service repository (the import aspect is not woven here).
+        private IWorkspaceService workspace => (IWorkspaceService) Services.Locator.OwnServiceRepository.RunTimeInstance.GetService( typeof(IWorkspaceService) );
 
         private PropertyStorage()
         {
@@ -352,7 +353,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
             foreach ( string configurationName in configurationNameSet )
             {
                 // This hack is here to prevent the project from being made dirty if the new value matches the existing value.
-                if ( this.GetProperty( msbuildProject, property, configurationNameSet ).Value != newValue )
+                if ( this.GetProperty( msbuildProject, property, new[] { configurationName } ).Value != newValue )
                 {
                     this.SetMsBuildProperty( msbuildProject, property, configurationName, newValue );
                 }
