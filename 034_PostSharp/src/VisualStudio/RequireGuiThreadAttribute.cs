@@ -5,6 +5,7 @@ using PostSharp.Aspects.Configuration;
 using PostSharp.Aspects.Dependencies;
 using PostSharp.Aspects.Internals;
 using PostSharp.Aspects.Serialization;
+using PostSharp.Extensibility;
 using PostSharp.Settings;
 
 namespace PostSharp.VisualStudio
