@@ -31,5 +31,7 @@ namespace PostSharp.Settings
         void IFreezable.Freeze() => ( (IFreezable) this.Aspect ).Freeze();
 
         IConcurrencyController IThreadAware.ConcurrencyController => ( (IThreadAware) this.Aspect ).ConcurrencyController;
+
+        void IThreadAware.OnParentControllerChanged( IConcurrencyController parentController ) => ( (IThreadAware) this.Aspect ).OnParentControllerChanged( parentController );
     }
 }
