@@ -1,3 +1,11 @@
 // The package's line (034) names the settings library's profiling aspects ([MainThreadPerformanceMonitorAspect],
 // [Profile]) from PostSharp.Settings; the settings library keeps them in PostSharp.Settings.Profiling.
 global using PostSharp.Settings.Profiling;
+// 038's Roslyn helpers, which the 034 language adapters call, keep the namespaces of the SinceVS140 assembly; they in
+// turn name the package's syntax-node identifier.
+global using PostSharp.VisualStudio.SinceVS140.Services;
+global using PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp;
+global using PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic;
+global using PostSharp.VisualStudio.Services.Language;
+global using PostSharp.VisualStudio.Services.Language.CSharp;
+global using PostSharp.VisualStudio.Services.Language.VisualBasic;

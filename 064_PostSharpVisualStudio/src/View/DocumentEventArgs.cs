@@ -1,16 +1,16 @@
 namespace PostSharp.VisualStudio.View
 {
     using System;
-    using PostSharp.VisualStudio.Model.Code;
+    using PostSharp.VisualStudio.Model.ProjectSystem;
 
-    internal class DocumentEventArgs : EventArgs
+    public class DocumentEventArgs : EventArgs
     {
-        public  DocumentEventArgs(DocumentInfo document)
+        public  DocumentEventArgs(PsDocumentInfo document)
         {
             this.Document = document;
         }
 
-        public DocumentInfo Document
+        public PsDocumentInfo Document
         {
             get;
             protected set;

@@ -36,6 +36,23 @@ namespace PostSharp.Patterns.Collections
             this.host = new AdviceHost( this, new Implementation( this ) );
         }
 
+        /// <summary>
+        /// Initializes an <see cref="AdvisableHashSet{T}"/> holding the distinct items of a collection.
+        /// </summary>
+        public AdvisableHashSet( IEnumerable<T> collection ) : this( collection, null )
+        {
+        }
+
+        /// <summary>
+        /// Initializes an <see cref="AdvisableHashSet{T}"/> holding the distinct items of a collection, compared with
+        /// an item comparer.
+        /// </summary>
+        public AdvisableHashSet( IEnumerable<T> collection, IEqualityComparer<T> comparer )
+        {
+            this.items = new HashSet<T>( collection, comparer );
+            this.host = new AdviceHost( this, new Implementation( this ) );
+        }
+
         /// <inheritdoc />
         public event NotifyCollectionChangedEventHandler CollectionChanged;
 

@@ -33,6 +33,7 @@ using PostSharp.VisualStudio.Package.Tasks;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.VisualStudio.Text.Classification;
 using PostSharp.Settings.Recommendations;
+using JetBrains.Annotations;
 
 namespace PostSharp.VisualStudio.Services
 {
@@ -420,7 +421,7 @@ namespace PostSharp.VisualStudio.Services
 
         private ISymbol GetSymbol(SemanticModel semanticModel, SyntaxNode declaringNode)
         {
-            var declaringSymbol = declaringNode.GetLanguageAdapter().ToSymbol(declaringNode, semanticModel);
+            var declaringSymbol = RoslynLanguageService.GetLanguageAdapter(declaringNode).ToSymbol(declaringNode, semanticModel, false);
             if (declaringSymbol == null)
             {
                 TraceUtility.TraceInformation("  no symbol");
@@ -500,7 +501,7 @@ namespace PostSharp.VisualStudio.Services
             }
 
 
-            var declaringNode = syntaxNode.GetLanguageAdapter().GetDeclaringNode(syntaxNode);
+            var declaringNode = RoslynLanguageService.GetLanguageAdapter(syntaxNode).GetDeclaringNode(syntaxNode);
             if (declaringNode == null)
             {
                 TraceUtility.TraceInformation("  no usable declaring node");

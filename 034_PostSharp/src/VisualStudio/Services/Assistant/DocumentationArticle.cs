@@ -11,7 +11,7 @@ namespace PostSharp.VisualStudio.Services.Assistant
     /// Represents a single entry in Assistant window.
     /// </summary>
     [Immutable]
-    public class DocumentationArticle : AssistantItem
+    public partial class DocumentationArticle : AssistantItem
     {
         public string ArticleId { get; private set; }
 

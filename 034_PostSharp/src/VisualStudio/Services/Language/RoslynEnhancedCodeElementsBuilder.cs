@@ -9,7 +9,7 @@ using PostSharp.VisualStudio.Model.ProjectSystem;
 namespace PostSharp.VisualStudio.Services.Language
 {
     [Freezable]
-    internal class RoslynEnhancedCodeElementsBuilder : EnhancedCodeElementsBuilder
+    internal partial class RoslynEnhancedCodeElementsBuilder : EnhancedCodeElementsBuilder
     {
         private readonly PsProjectTargetId activeProject;
 

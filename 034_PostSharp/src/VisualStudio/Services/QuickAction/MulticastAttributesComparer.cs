@@ -101,7 +101,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                         return MulticastTargets.Method;
                     }
                 case EnvDTE.vsCMElement.vsCMElementOther:
-                    return (MulticastTargets)MulticastTargetsInternal.Assembly;
+                    return (MulticastTargets)MulticastTargets.Assembly;
 
                 case EnvDTE.vsCMElement.vsCMElementProperty:
                     return MulticastTargets.Property;

@@ -7,7 +7,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.Language;
 using PostSharp.VisualStudio.Model.Compilation;
 using PostSharp.VisualStudio.Model.ProjectSystem;
-using PostSharp.VisualStudio.Patterns.Collections;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;

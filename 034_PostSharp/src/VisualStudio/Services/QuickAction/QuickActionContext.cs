@@ -11,6 +11,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         IEquatable<QuickActionContext>
     {
         protected QuickActionContext(MulticastTargets declarationKind, [Required] ICodeElement codeElement, QuickActionEvaluationCache cache)
+            : this()
         {
             this.CodeElement = codeElement;
             this.DeclarationKind = declarationKind;

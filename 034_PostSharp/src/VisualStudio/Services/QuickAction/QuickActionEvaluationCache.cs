@@ -9,7 +9,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [ReaderWriterSynchronized]
-    public class QuickActionEvaluationCache : IDisposable
+    public partial class QuickActionEvaluationCache : IDisposable
     {
         private readonly struct FilterResultCacheKey : IEquatable<FilterResultCacheKey>
         {

@@ -120,7 +120,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 if (context.ContextKind != QuickActionContextKind.Declaration)
                 {
                     if (
-                        (rule.AcceptableTargets & (MulticastTargets.Assembly | MulticastTargets.Namespace)) == 0 )
+                        (rule.AcceptableTargets & (MulticastTargets.Assembly | MulticastTargetsEx.Namespace)) == 0 )
                     {
                         TraceUtility.TraceInformation("   Invalid target kind.");
                         return false;
@@ -128,7 +128,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 }
                 else if (context.CodeElement.Kind == CodeElementKind.Namespace)
                 {
-                    if ((rule.AcceptableTargets & MulticastTargets.Namespace) == 0 )
+                    if ((rule.AcceptableTargets & MulticastTargetsEx.Namespace) == 0 )
                     {
                         TraceUtility.TraceInformation("   Invalid on a namespace.");
                         return false;
@@ -288,7 +288,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
 
         private static bool IsUnreferencedSharedProjectContext(QuickActionContext context)
         {
-            return context.ContextKind != QuickActionContextKind.Unit &&
+            return context.ContextKind != QuickActionContextKind.Solution &&
                    context.Project.IsShared &&
                    context.Project.ImportingProjects.Length == 0;
         }

@@ -3,7 +3,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using PostSharp.VisualStudio.Model.Code;
 using PostSharp.VisualStudio.Services.Language;
 using PostSharp.VisualStudio.Utils;
-using PostSharp.VisualStudio.VisualStudio;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -35,9 +34,9 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
             this.BuildClassViewName(stringBuilder, constructor.DeclaringType, options );
             stringBuilder.Append('.');
             stringBuilder.Append(shortTypeName);
-            // ForceReturnType is added to the caller's options for the parameter list of
+            // ForceParenthesis is added to the caller's options for the parameter list of
             // constructors only.
-            this.BuildClassViewParameterName(stringBuilder, constructor.GetParameters(), options | ClassViewNameOptions.ForceReturnType, parenthesis );
+            this.BuildClassViewParameterName(stringBuilder, constructor.GetParameters(), options | ClassViewNameOptions.ForceParenthesis, parenthesis );
         }
 
        
@@ -49,8 +48,8 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
             {
                 this.BuildClassViewName(stringBuilder, property.DeclaringType, options );
                 stringBuilder.Append( ".this" );
-                // With NoParameters set, only "Type.this" is written, without brackets.
-                if ( (options & ClassViewNameOptions.NoParameters) == 0 )
+                // With IgnoreParameters set, only "Type.this" is written, without brackets.
+                if ( (options & ClassViewNameOptions.IgnoreParameters) == 0 )
                      this.BuildClassViewParameterName( stringBuilder, property.GetParameters(), options, brackets );
             }
             else
@@ -81,7 +80,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
             {
                 { OperatorSemantic.Addition, "+" },
                 { OperatorSemantic.Subtraction, "-" },
-                { OperatorSemantic.Multiplication, "*" },
+                { OperatorSemantic.Multiply, "*" },
                 { OperatorSemantic.Division, "/" },
                 { OperatorSemantic.Modulus, "%" },
                 { OperatorSemantic.ExclusiveOr, "^" },
@@ -92,10 +91,10 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
                 { OperatorSemantic.Assign, "=" },
                 { OperatorSemantic.LeftShift, "<<" },
                 { OperatorSemantic.RightShift, ">>" },
-                { OperatorSemantic.Equals, "==" },
+                { OperatorSemantic.Equality, "==" },
                 { OperatorSemantic.GreaterThan, ">" },
                 { OperatorSemantic.LessThan, "<" },
-                { OperatorSemantic.NotEquals, "!=" },
+                { OperatorSemantic.Inequality, "!=" },
                 { OperatorSemantic.GreaterThanOrEqual, ">=" },
                 { OperatorSemantic.LessThanOrEqual, "<=" },
                 { OperatorSemantic.MemberSelection, "." },
@@ -120,7 +119,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
                 { OperatorSemantic.False, "false" },
                 { OperatorSemantic.AddressOf, "&" },
                 { OperatorSemantic.OnesComplement, "~" },
-                { OperatorSemantic.PointerIndirection, "*" },
+                { OperatorSemantic.PointerDereference, "*" },
                 { OperatorSemantic.Implicit, "implicit" },
                 { OperatorSemantic.Explicit, "explicit" }
             });
@@ -142,13 +141,13 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
 
             // Conversion operators share a flag bit, so "implicit" and "explicit" are written
             // before "operator", while every other operator puts its symbol after it.
-            if ((@operator.Semantic & OperatorSemantic.IsConversion) != 0)
+            if ((@operator.Semantic & OperatorSemantic.ConversionFlag) != 0)
             {
                 // The indexer throws if a semantic value has no entry in the map, so each semantic
                 // that reaches this point needs a symbol.
                 stringBuilder.Append(this.OperatorsSemanticToSymbol[@operator.Semantic]);
                 stringBuilder.Append(" operator");
-                if ((options & ClassViewNameOptions.MinimalOperator) != 0)
+                if ((options & ClassViewNameOptions.PrintParametersOfOperator) != 0)
                 {
                     stringBuilder.Append(' ');
                     // The minimal form lists the first parameter and then the conversion target
@@ -156,7 +155,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
                     // fail here at index 0.
                     this.BuildClassViewParameterName(stringBuilder, new[] { @operator.GetParameters()[0], @operator.ConversionTypeName }, options, parenthesis);
                 }
-                else if ((options & ClassViewNameOptions.NoParameter) == 0)
+                else if ((options & ClassViewNameOptions.IgnoreParameters) == 0)
                 {
                     stringBuilder.Append(' ');
                     // The full form writes the target type on its own, with built-in aliases, for

@@ -14,8 +14,8 @@ namespace PostSharp.VisualStudio.Services.Assistant
 
         public string HyperlinkAddress { get; private set; }
 
-        public OtherAssistantItem(string id, string title, string icon, string message, string tooltip, string filePath, int startPosition, string hyperlinkText, string hyperlinkAddress )
-            : base(id, title, icon, message, tooltip, filePath, startPosition)
+        public OtherAssistantItem(string id, string title, string description, string hyperlinkText, string hyperlinkAddress )
+            : base(id, title, description)
         {
             this.HyperlinkText = hyperlinkText;
             this.HyperlinkAddress = hyperlinkAddress;

@@ -4,6 +4,7 @@ using PostSharp.VisualStudio.Model.Code;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.VisualStudio.Model.Aspects;
+using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.Settings;
 using PostSharp.Patterns.Threading;
 using PostSharp.Sdk;
@@ -19,13 +20,13 @@ namespace PostSharp.VisualStudio.Services.Language
         public ICollection<EnhancedCodeElement> Build() => this.enhancedCodeElements.Values;
 
         protected EnhancedCodeElement AddElement( string codeElementName, string? semantic, string? displayName,
-                                                  TextBufferRange? codeLocation, bool createIfNoAspect, string? elementProjectName,
+                                                  TextBufferRange? codeLocation, bool createIfNoAspect, PsProjectTargetId elementProjectName,
                                                   IFindAspectReferences referenceFinder, DeclarationInfo? declarationInfo = null )
             => this.AddElementImpl( codeElementName, semantic, displayName, codeLocation, createIfNoAspect, elementProjectName, referenceFinder, declarationInfo, false );
 
 
         private EnhancedCodeElement? AddElementImpl( string codeElementName, string? semantic, string? displayName,
-                                                    TextBufferRange? codeLocation, bool createIfNoAspect, string? elementProjectName,
+                                                    TextBufferRange? codeLocation, bool createIfNoAspect, PsProjectTargetId elementProjectName,
                                                     IFindAspectReferences referenceFinder, DeclarationInfo? declarationInfo, bool isHidden )
         {
             var combinedName = codeElementName;
@@ -83,7 +84,7 @@ namespace PostSharp.VisualStudio.Services.Language
         }
 
         protected void AddHiddenElement( string codeElementName, string parentCodeElementName, TextBufferRange parentElementLocation,
-                                         string? semantic, string codeElementDisplayName, string? parentElementProjectName, IFindAspectReferences referenceFinder )
+                                         string? semantic, string codeElementDisplayName, PsProjectTargetId parentElementProjectName, IFindAspectReferences referenceFinder )
         {
             TraceUtility.TraceInformation( "Scanning hidden code element {0}.", codeElementName );
 

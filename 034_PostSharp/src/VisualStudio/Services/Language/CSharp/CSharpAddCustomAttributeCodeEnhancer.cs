@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.Language.CSharp
 {
     [Immutable]
-    internal class CSharpAddCustomAttributeCodeEnhancer : RoslynCodeEnhancer<AddCustomAttributeSpec> 
+    internal partial class CSharpAddCustomAttributeCodeEnhancer : RoslynCodeEnhancer<AddCustomAttributeSpec> 
     {
         public override string Title => Specification.Caption;
 

@@ -19,7 +19,7 @@ using PostSharp.VisualStudio.Services.Language.TransformationSpecs;
 namespace PostSharp.VisualStudio.Services.Language.CSharp
 {
     [Immutable]
-    internal class CSharpLanguageAdapter : RoslynLanguageAdapter
+    internal partial class CSharpLanguageAdapter : RoslynLanguageAdapter
     {
         private static readonly Regex propertyBackingFieldRegex = new Regex( @"<(?<property>\w+)>k__BackingField" );
         private static readonly CSharpDeclaringNodeVisitor declaringNodeVisitor = new CSharpDeclaringNodeVisitor();
@@ -135,9 +135,6 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                     return new CSharpAddCustomAttributeCodeEnhancer(addCustomAttributeSpec);
                 case ChangeChildFieldTypeEnhancementSpec changeChildFieldTypeEnhancementSpec:
                     return new CSharpChildFieldTypeEnhancer( changeChildFieldTypeEnhancementSpec );
-                case AddCommandSpec addCommandSpec:
-                    VisualStudioWorkspace workspace = await workspaceService.GetValueAsync();
-                    return new CSharpAddCommandEnhancer( addCommandSpec, workspace );
             }
 
             throw new AssertionFailedException();

@@ -2,7 +2,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Recording;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.Language.CSharp;
-using PostSharp.VisualStudio.Services.Language.CSharp.SemanticModel;
 
 namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
 {

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.Language.VisualBasic
 {
     [Immutable]
-    internal class VisualBasicLanguageAdapter : RoslynLanguageAdapter
+    internal partial class VisualBasicLanguageAdapter : RoslynLanguageAdapter
     {
         private static readonly Regex propertyBackingFieldRegex = new Regex( @"<(?<property>\w+)>k__BackingField" );
 

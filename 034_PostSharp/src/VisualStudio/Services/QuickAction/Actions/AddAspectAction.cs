@@ -1,7 +1,6 @@
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.QuickActions;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Threading;

@@ -12,7 +12,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 {
     [Immutable]
-    public class DeclaringTypeFilter : IQuickActionFilter
+    public partial class DeclaringTypeFilter : IQuickActionFilter
     {
         [Child]
         private AdvisableHashSet<IQuickActionFilter> declaringTypeFilters;

@@ -1,9 +1,6 @@
-using PostSharp.VisualStudio.Services.CodeModel;
-using PostSharp.VisualStudio.Services.Diagnostics;
 using PostSharp.Patterns.Caching;
 using PostSharp.Extensibility;
 using System.Collections.Immutable;
-using PostSharp.Model.Bindings;
 using PostSharp.VisualStudio.Services.Assistant;
 using PostSharp.Patterns.Threading;
 

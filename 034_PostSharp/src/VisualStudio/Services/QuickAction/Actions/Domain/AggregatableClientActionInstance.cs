@@ -15,7 +15,6 @@ using PostSharp.VisualStudio.Services.Language.TransformationSpecs;
 using PostSharp.VisualStudio.Services.Language;
 using PostSharp.VisualStudio.View.Dialogs.Model;
 using PostSharp.VisualStudio.View.Dialogs;
-using PostSharp.VisualStudio.Views;
 using PostSharp.VisualStudio;
 using System;
 using System.Collections.Generic;

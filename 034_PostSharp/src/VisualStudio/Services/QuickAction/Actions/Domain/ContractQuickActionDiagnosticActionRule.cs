@@ -1,7 +1,5 @@
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.Services.CodeFix.QuickActions;
 using PostSharp.VisualStudio.Services.Language;
-using PostSharp.VisualStudio.Services.Roslyn;
 using Roslyn.Utilities;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain

@@ -1,6 +1,4 @@
 using PostSharp.Aspects;
-using PostSharp.CodeModel;
-using PostSharp.CodeModel.Helpers;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Reflection;

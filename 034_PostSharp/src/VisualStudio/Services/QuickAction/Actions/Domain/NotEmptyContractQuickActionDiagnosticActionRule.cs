@@ -1,5 +1,4 @@
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.Services.CodeFix.QuickActions;
 using PostSharp.VisualStudio.Services.Language;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain

@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Aspects;
-using PostSharp.CodeModel;
-using PostSharp.CodeModel.Helpers;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Reflection;

@@ -1,7 +1,6 @@
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Threading;
 using PostSharp.Platform;
-using PostSharp.VisualStudio.QuickActions;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

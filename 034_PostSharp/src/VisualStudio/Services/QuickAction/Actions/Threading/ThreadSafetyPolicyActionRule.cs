@@ -1,8 +1,6 @@
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.Assistant;
-using PostSharp.VisualStudio.Services.CodeModel;
-using PostSharp.VisualStudio.Services.Diagnostics;
 using System.Collections.Immutable;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading

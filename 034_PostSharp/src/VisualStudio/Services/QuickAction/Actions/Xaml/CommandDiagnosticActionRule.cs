@@ -12,12 +12,10 @@ using PostSharp.VisualStudio.Services.Language.TransformationSpecs;
 using PostSharp.VisualStudio.Services.Language.TransformationSpecs.Model;
 using PostSharp.VisualStudio.Services.Packages;
 using PostSharp.VisualStudio.Services.QuickAction.Filters;
-using PostSharp.VisualStudio.Services.Wizard.Progress;
 using PostSharp.VisualStudio.View.Dialogs.Packages;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using PostSharp.VisualStudio.Services.Roslyn;
 using PostSharp.VisualStudio.Services.Assistant;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Xaml

@@ -17,7 +17,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.CSharp
 {
     [Immutable]
-    internal class CSharpChildFieldTypeEnhancer : CSharpSyntaxRewriterEnhancer<ChangeChildFieldTypeEnhancementSpec>
+    internal partial class CSharpChildFieldTypeEnhancer : CSharpSyntaxRewriterEnhancer<ChangeChildFieldTypeEnhancementSpec>
     {
         private static readonly GenericNameSyntax advisableCollectionSyntax = SyntaxFactory.GenericName("AdvisableCollection");
         private static readonly GenericNameSyntax advisableHashSetSyntax = SyntaxFactory.GenericName("AdvisableHashSet");

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.CSharp
 {
     [Immutable]
-    internal abstract class CSharpSyntaxRewriterEnhancer<T> : RoslynCodeEnhancer<T>
+    internal abstract partial class CSharpSyntaxRewriterEnhancer<T> : RoslynCodeEnhancer<T>
             where T : ICodeEnhancementSpec
     {
         protected abstract ValueTask<CSharpSyntaxRewriter>

@@ -46,7 +46,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.VisualBasic
 
     private bool IsUsingMissing( SyntaxNode root )
     {
-      return !root.DescendantNodes( visitIntoStructuredTrivia: false ).OfType<ImportsStatementSyntax>().Any( x => x.ImportsClauses.Any( y => y.ToString() == "PostSharp.Patterns.Collections" ) );
+      return !root.DescendantNodes( descendIntoTrivia: false ).OfType<ImportsStatementSyntax>().Any( x => x.ImportsClauses.Any( y => y.ToString() == "PostSharp.Patterns.Collections" ) );
     }
 
     public async Task<Document> RewriteAsync( CancellationToken cancellationToken )

@@ -5,9 +5,10 @@ using Microsoft.CodeAnalysis.Text;
 using PostSharp.Extensibility;
 using PostSharp.VisualStudio.SinceVS140.Services;
 using PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp;
+using PostSharp.VisualStudio.Services.Language.CSharp;
 using Xunit;
 
-namespace PostSharp.VisualStudio.SinceVS140.Tests
+namespace PostSharp.VisualStudio.Package.Tests
 {
     public class RoslynNodeTrackingTests
     {
