@@ -13,7 +13,7 @@ namespace PostSharp.Settings.Wizard
     /// A linear series of wizard parts.
     /// </summary>
     [ThreadAffine]
-    class WizardSequence : IWizardController
+    class WizardSequence : IWizardController, IWizardPart
     {
         [Child(ItemsRelationship = RelationshipKind.Reference)]
         private AdvisableCollection<IWizardPart> parts = new AdvisableCollection<IWizardPart>();

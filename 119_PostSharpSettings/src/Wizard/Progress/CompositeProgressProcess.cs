@@ -12,7 +12,7 @@ namespace PostSharp.Settings.Wizard.Progress
     [Immutable]
     public class CompositeProgressProcess : IProgressProcess
     {
-        [Child( ItemsRelationship = RelationshipKind.Composition )]
+        [Child( ItemsRelationship = RelationshipKind.Child )]
         private ImmutableArray<IWizardProcess> processes;
 
         public CompositeProgressProcess( IWizardProcess[] processes )

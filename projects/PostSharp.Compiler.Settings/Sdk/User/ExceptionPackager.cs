@@ -19,5 +19,18 @@ namespace PostSharp.Sdk.User
             applicationVersion = version;
             applicationBuild = build;
         }
+
+        /// <summary>
+        /// Tells whether an exception is a fault worth a report: not a cancellation, and not an error of the user's
+        /// (a <see cref="PostSharp.Settings.UserException"/>), which the program shows instead.
+        /// </summary>
+        public static bool ShouldReportException( Exception exception )
+            => !(exception is OperationCanceledException) && !(exception is PostSharp.Settings.UserException);
+
+        /// <summary>Queues a report of the exception, as the engine's packager does.</summary>
+        public static void ReportException( Exception exception )
+        {
+            PostSharp.Sdk.Utilities.ExceptionPackagerHelper.ReportException( exception );
+        }
     }
 }

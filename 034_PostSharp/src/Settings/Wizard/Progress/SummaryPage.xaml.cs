@@ -15,7 +15,7 @@ using PostSharp.Patterns.Threading;
 
 namespace PostSharp.Settings.Wizard.Progress
 {
-    [NotifyPropertyChanged(AttributeExclusions = new[] { typeof(TraceAttribute) })]
+    [NotifyPropertyChanged]
     [ThreadAffine]
     public partial class SummaryPage
     {
