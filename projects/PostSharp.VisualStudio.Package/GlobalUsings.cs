@@ -9,3 +9,6 @@ global using PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic;
 global using PostSharp.VisualStudio.Services.Language;
 global using PostSharp.VisualStudio.Services.Language.CSharp;
 global using PostSharp.VisualStudio.Services.Language.VisualBasic;
+// The quick actions name the settings library's main-thread monitoring aspect [MainThreadPerformance]; the settings
+// library declares it as MainThreadPerformanceMonitorAspect.
+global using MainThreadPerformanceAttribute = PostSharp.Settings.Profiling.MainThreadPerformanceMonitorAspect;

@@ -66,3 +66,5 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Activities { }
 namespace PostSharp.VisualStudio.Services.ToolWindow { }
 namespace PostSharp.Settings.Ceip { }
 namespace PostSharp.VisualStudio.Services.ToolWindow.Common { }
+namespace PostSharp.VisualStudio.View.LearningHub { }
+namespace PostSharp.Sdk.Extensibility.Compilers { }

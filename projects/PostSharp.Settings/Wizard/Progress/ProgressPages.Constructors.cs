@@ -74,3 +74,28 @@ namespace PostSharp.Settings.Wizard.Progress
         }
     }
 }
+
+namespace PostSharp.Settings.Wizard.Progress
+{
+    using System.Drawing;
+    using System.Windows.Interop;
+    using System.Windows.Media.Imaging;
+
+    /// <summary>A page that shows a message beside an icon (a warning before a package upgrade, for instance).</summary>
+    public partial class MessagePage
+    {
+        public MessagePage( IWizardController controller, string message, Icon icon )
+            : base( controller )
+        {
+            this.Message = message;
+            this.Image = Imaging.CreateBitmapSourceFromHIcon( icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions() );
+
+            var panel = new DockPanel();
+            var image = new System.Windows.Controls.Image { Source = this.Image, Width = 32, Height = 32, Margin = new Thickness( 0, 0, 10, 0 ), VerticalAlignment = VerticalAlignment.Top };
+            DockPanel.SetDock( image, Dock.Left );
+            panel.Children.Add( image );
+            panel.Children.Add( new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap } );
+            this.Content = panel;
+        }
+    }
+}

@@ -26,7 +26,7 @@ namespace PostSharp.Settings.Wizard.Progress
 
         public string Caption { get; set; }
 
-        protected ProgressProcess( [Required] IProgressTaskProvider taskProvider, bool includeDonePage = false, bool includeSummaryPage = false)
+        public ProgressProcess( [Required] IProgressTaskProvider taskProvider, bool includeDonePage = false, bool includeSummaryPage = false)
         {
             Label = "Progress";
             Caption = "Please wait while the operation is in progress.";

@@ -6,7 +6,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.Assistant
 {
     [Freezable]
-    public sealed class AssistantContent
+    public sealed partial class AssistantContent
     {
         public AssistantContent( string title )
         {

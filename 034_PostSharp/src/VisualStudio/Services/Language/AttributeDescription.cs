@@ -7,7 +7,7 @@ namespace PostSharp.VisualStudio.Services.Language
     [Immutable]
     public class AttributeDescription
     {
-        protected AttributeDescription( string name = null, ImmutableDictionary<string, string> properties = null, ImmutableList<string> arguments = null, ImmutableList<string> imports = null, string value = null )
+        public AttributeDescription( string name = null, ImmutableDictionary<string, string> properties = null, ImmutableList<string> arguments = null, ImmutableList<string> imports = null, string value = null )
         {
             this.Name = name;
             this.Properties = properties ?? ImmutableDictionary<string, string>.Empty;

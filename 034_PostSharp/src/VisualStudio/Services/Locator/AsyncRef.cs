@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Services.Locator
 {
-    public struct AsyncRef<T>
+    public partial struct AsyncRef<T>
     {
         private readonly bool isAsyncInitializedDeclaringType;
 

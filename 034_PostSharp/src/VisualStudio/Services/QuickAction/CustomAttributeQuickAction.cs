@@ -9,7 +9,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
     /// <summary>
     /// Base class of a quick action acting on a custom attribute.
     /// </summary>
-    public abstract class CustomAttributeQuickAction : QuickAction
+    public abstract partial class CustomAttributeQuickAction : QuickAction
     {
         private readonly string attributeShortName;
         private readonly string attributeNamespace;

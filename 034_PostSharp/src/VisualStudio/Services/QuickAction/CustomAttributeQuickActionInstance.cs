@@ -37,7 +37,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         /// Initializes a new <see cref="CustomAttributeQuickActionInstance" />.
         /// </summary>
         /// <param name="parent"></param>
-        public CustomAttributeQuickActionInstance( CustomAttributeQuickAction parent )
+        public CustomAttributeQuickActionInstance( CustomAttributeQuickAction parent, QuickActionContext context )
+            : base( parent, context )
         {
             this.parent = parent;
         }

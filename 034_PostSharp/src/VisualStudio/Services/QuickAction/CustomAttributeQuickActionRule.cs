@@ -9,7 +9,7 @@ using PostSharp.VisualStudio.Services.Workers;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [Immutable]
-    public abstract class CustomAttributeQuickActionRule : QuickActionRule
+    public abstract partial class CustomAttributeQuickActionRule : QuickActionRule
     {
         protected override void OnActionAdded( IQuickAction action )
         {

@@ -24,7 +24,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
     /// Base class for the <see cref="IQuickActionInstance"/> interface.
     /// </summary>
     [Immutable]
-    public abstract class QuickActionInstance : IQuickActionInstance
+    public abstract class QuickActionInstance : IQuickActionInstance, IProgressTaskProvider
     {
         [Reference]
         private readonly Lazy<QuickActionInstanceState> state;

@@ -26,8 +26,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 return 0;
             }
 
-            int aPriority = a.Priority;
-            int bPriority = b.Priority;
+            float aPriority = a.Priority;
+            float bPriority = b.Priority;
 
             int priorityComparison = aPriority.CompareTo( bPriority );
 

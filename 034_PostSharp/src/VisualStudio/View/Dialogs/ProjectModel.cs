@@ -16,7 +16,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
         public string ProjectName => Project.Name;
 
-        protected ProjectModel(PsProjectInfo project, bool isSelected, bool selectionEnabled) {
+        public ProjectModel(PsProjectInfo project, bool isSelected, bool selectionEnabled) {
             Project = project;
             IsSelected = isSelected;
             SelectionEnabled = selectionEnabled;

@@ -78,7 +78,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
         protected QuickActionInstanceViewModel() { }
 
-        protected QuickActionInstanceViewModel(IQuickActionProperties quickActionInstance, IQuickActionVisibilityManager quickActionVisibilityManager, QuickActionCategoryViewModel category)
+        public QuickActionInstanceViewModel(IQuickActionProperties quickActionInstance, IQuickActionVisibilityManager quickActionVisibilityManager, QuickActionCategoryViewModel category)
         {
             this.quickActionVisibilityManager = quickActionVisibilityManager;
 

@@ -3,7 +3,6 @@
 
 using PostSharp.Settings.Wizard;
 using PostSharp.VisualStudio.Services.QuickAction;
-using PostSharp.VisualStudio.View.Controls;
 using System;
 using System.Collections.Immutable;
 using System.ComponentModel;

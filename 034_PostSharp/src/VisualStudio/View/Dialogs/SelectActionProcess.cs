@@ -77,7 +77,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
         private readonly AsyncRef<INuGetService> nuGetService = AsyncRef<INuGetService>.Service<INuGetService>();
 
-        protected SelectActionProcess(
+        public SelectActionProcess(
             QuickActionContext context,
             [Required, ItemRequired] IEnumerable<IQuickActionInstance> actions,
             SelectActionOptions options)

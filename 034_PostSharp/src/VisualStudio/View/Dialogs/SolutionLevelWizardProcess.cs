@@ -10,7 +10,6 @@ namespace PostSharp.VisualStudio.View.Dialogs
     using PostSharp.VisualStudio.Services.Locator;
     using PostSharp.VisualStudio.Services.QuickAction;
     using PostSharp.VisualStudio.View.Dialogs.Packages;
-    using PostSharp.VisualStudio.View.Dialogs.SolutionLevel;
     using System.Collections.Generic;
     using System.Collections.Immutable;
     using System.Linq;
@@ -47,7 +46,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
                     if (project != null && project.IsSupported && !project.IsShared)
                     {
                         QuickActionContext context = (await quickActionContextFactory.GetValueAsync()).Create(project);
-                        bool eligible = await quickActionContextEvaluator.IsEligibleAsync(context, Model.Parent.Rule);
+                        bool eligible = await quickActionContextEvaluator.IsEligibleAsync(context, Model.Parent.Rule, System.Threading.CancellationToken.None);
                         projectModels.Add(new ProjectModel(project, eligible, eligible));
                     }
                 }

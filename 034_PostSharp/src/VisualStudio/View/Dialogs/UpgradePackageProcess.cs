@@ -16,7 +16,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
-using System.Threading.Aspects;
 using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.View.Dialogs

@@ -84,7 +84,7 @@ namespace PostSharp.VisualStudio.Services.Packages
         public PackageInstallationMethods AllowedInstallationMethods { get; private set; }
         public bool RequiresPostSharpTargetsImported { get; private set; }
         public string AssemblyFileName { get; private set; }
-        protected DependencySpec(string name, Version minVersion, string publicKeyToken = null, Version maxVersion = null, bool maxVersionIncluded = false, IEnumerable<DependencySpec> dependencies = null, PackageInstallationMethods allowedInstallationMethods = PackageInstallationMethods.All, bool requiresPostSharpTargetsImported = false)
+        public DependencySpec(string name, Version minVersion, string publicKeyToken = null, Version maxVersion = null, bool maxVersionIncluded = false, IEnumerable<DependencySpec> dependencies = null, PackageInstallationMethods allowedInstallationMethods = PackageInstallationMethods.All, bool requiresPostSharpTargetsImported = false)
         {
             this.Name = name;
             this.AssemblyFileName = name + ".dll";

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using EnvDTE;
+using PostSharp.VisualStudio.Model.ProjectSystem;
 using NuGet.Versioning;
 using PostSharp.Constraints;
 using PostSharp.Patterns.Contracts;
@@ -15,7 +15,7 @@ namespace PostSharp.VisualStudio.Services.Packages
         /// Both arguments are rejected when null, so Package and TargetProject are always set once
         /// construction finishes.
         /// </summary>
-        public InstallPackageRequest( [Required] DependencySpec package, [Required] Project targetProject )
+        public InstallPackageRequest( [Required] DependencySpec package, [Required] PsProjectInfo targetProject )
         {
             this.Package = package;
             this.TargetProject = targetProject;
@@ -25,6 +25,6 @@ namespace PostSharp.VisualStudio.Services.Packages
         public DependencySpec Package { get; private set; }
 
         [Reference]
-        public Project TargetProject { get; private set; }
+        public PsProjectInfo TargetProject { get; private set; }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Immutable;
 using System.Linq;
 using PostSharp.Patterns.Model;
@@ -9,15 +11,15 @@ using PostSharp.VisualStudio.View.Dialogs;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [Freezable]
-    internal abstract class SelectActionAction : QuickAction
+    internal abstract partial class SelectActionAction : QuickAction
     {
         [Reference] private readonly SelectActionOptions options;
 
-        protected abstract IEnumerable<IQuickActionInstance> GetActions( QuickActionContext context );
+        protected abstract ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync( QuickActionContext context, CancellationToken cancellationToken );
 
-        public override IQuickActionInstance CreateInstance( QuickActionContext context )
+        public override async ValueTask<IQuickActionInstance> CreateInstanceAsync( QuickActionContext context, CancellationToken cancellationToken )
         {
-            var actions = this.GetActions( context ).Cast<QuickActionInstance>().ToImmutableList();
+            var actions = (await this.GetActionsAsync( context, cancellationToken )).Cast<QuickActionInstance>().ToImmutableList();
 
             if ( actions.Count == 0 )
             {

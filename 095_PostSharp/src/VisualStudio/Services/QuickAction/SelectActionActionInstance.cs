@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Immutable;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
@@ -13,7 +15,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
     /// Quick action instance of <see cref="SelectActionQuickAction"/>.
     /// </summary>
     [Immutable]
-    internal class SelectActionActionInstance : QuickActionInstance, IQuickActionInstanceGroup
+    internal partial class SelectActionActionInstance : QuickActionInstance, IQuickActionInstanceGroup
     {
         [Reference]
         private ImmutableList<QuickActionInstance> quickActionInstances;
@@ -45,9 +47,9 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         }
 
         /// <inheritdoc cref="IQuickActionInstance"/>
-        public override IEnumerable<IProgressTask> GetTasks(bool acceptCache)
+        public override Task<IEnumerable<IProgressTask>> GetTasksAsync(bool acceptCache, CancellationToken cancellationToken)
         {
-            return ((SelectActionActionInstanceState) this.State).SelectedQuickActionInstance.GetTasks(acceptCache);
+            return ((SelectActionActionInstanceState) this.State).SelectedQuickActionInstance.GetTasksAsync(acceptCache, cancellationToken);
         }
 
         /// <inheritdoc />

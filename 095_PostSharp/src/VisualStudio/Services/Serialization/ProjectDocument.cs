@@ -11,12 +11,7 @@ using PostSharp.Reflection;
 using PostSharp.Patterns.Contracts;
 using PostSharp.Sdk;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.CodeModel.Binary;
 using PostSharp.Sdk.CodeModel.Collections;
-using PostSharp.Sdk.CodeModel.CustomAttributes;
-using PostSharp.Sdk.CodeModel.LLCodeModel;
-using PostSharp.Sdk.CodeModel.Serialization;
-using PostSharp.Sdk.CodeModel.Source;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.VisualStudio.Services;
@@ -29,6 +24,9 @@ using PostSharp.Patterns.Diagnostics;
 using PostSharp.Extensibility;
 using System.Text;
 using PostSharp.Sdk.Extensibility;
+using Project = EnvDTE.Project;
+using PostSharp.Settings;
+using PostSharp.VisualStudio.Utils;
 
 namespace PostSharp.VisualStudio.Services.Serialization
 {

@@ -18,14 +18,14 @@ namespace PostSharp.VisualStudio.Services.Serialization
         [Child]
         public ImmutableDictionary<string, string> AttributeProperties { get; private set; }
 
-        protected XmlCustomAttributeModel( string attributeName, string attributeNamespace, Dictionary<string, string> attributeProperties )
+        public XmlCustomAttributeModel( string attributeName, string attributeNamespace, Dictionary<string, string> attributeProperties )
         {
             this.AttributeName = attributeName;
             this.AttributeNamespace = attributeNamespace;
             this.AttributeProperties = attributeProperties.ToImmutableDictionary();
         }
 
-        protected XmlCustomAttributeModel( XmlNode xmlNode )
+        public XmlCustomAttributeModel( XmlNode xmlNode )
         {
             this.AttributeName = xmlNode.Name;
             this.AttributeNamespace = xmlNode.NamespaceURI;

@@ -8,7 +8,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
     [ThreadAffine]
     [NotifyPropertyChanged]
-    public sealed class QuickActionCategoryViewModel
+    public sealed partial class QuickActionCategoryViewModel
     {
         #region  Properties
 

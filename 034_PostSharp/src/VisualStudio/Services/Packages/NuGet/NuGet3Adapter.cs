@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.ComponentModelHost;
 using NuGet.Versioning;
-using NuGet.VisualStudio;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;

@@ -1,6 +1,5 @@
 using EnvDTE;
 using NuGet.Versioning;
-using PostSharp.Model.Common;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
@@ -15,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using PostSharp.Patterns.Contracts;
-using PostSharp.Patterns.Diagnostics.Threading;
 using PostSharp.Settings.Wizard.Progress;
 using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services.Hosting;

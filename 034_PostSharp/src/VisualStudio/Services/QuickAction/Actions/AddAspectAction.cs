@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions
 {
   [Immutable]
-  internal sealed class AddAspectAction : SelectActionAction
+  internal sealed partial class AddAspectAction : SelectActionAction
   {
     [Child( ItemsRelationship = RelationshipKind.Reference )]
     private ImmutableArray<IQuickActionInstance> actions;
@@ -20,7 +20,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions
     }
 
     [Immutable]
-    private class DiagnosticActionRule : QuickActionRule
+    private partial class DiagnosticActionRule : QuickActionRule
     {
     }
   }

@@ -23,7 +23,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
         private ImmutableDictionary<string, string> attributeProperties;
         readonly string condition;
 
-        protected AddXmlCustomAttributeTask( PsSolutionInfo solution, string attributeName, string attributeNamespace, string attributeAssembly, Dictionary<string, string> attributeProperties, string condition )
+        public AddXmlCustomAttributeTask( PsSolutionInfo solution, string attributeName, string attributeNamespace, string attributeAssembly, Dictionary<string, string> attributeProperties, string condition )
         {
             this.solution = solution;
             this.attributeName = attributeName;

@@ -7,7 +7,7 @@ using System.IO;
 namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
 {
     [Immutable]
-    class CreateFileTask : OpenFileTask
+    partial class CreateFileTask : OpenFileTask
     {
         [Reference]
         readonly Project project;

@@ -8,7 +8,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
 {
     [Immutable]
-    internal class IncludeFileTask : OpenFileTask
+    internal partial class IncludeFileTask : OpenFileTask
     {
         [Reference]
         private readonly Project project;

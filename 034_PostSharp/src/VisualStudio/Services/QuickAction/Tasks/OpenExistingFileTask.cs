@@ -7,7 +7,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
 {
     [Immutable]
-    internal class OpenExistingFileTask : OpenFileTask
+    internal partial class OpenExistingFileTask : OpenFileTask
     {
         [Reference]
         private readonly FileCodeModel fileCodeModel;

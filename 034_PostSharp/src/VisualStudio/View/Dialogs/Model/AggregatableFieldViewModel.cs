@@ -46,7 +46,7 @@ namespace PostSharp.VisualStudio.View.Dialogs.Model
 			return string.Format( "{0}: {1}", this.MemberName, this.RelationshipKind );
 		}
 
-		protected AggregatableFieldViewModel( ICodeElement codeElement )
+		public AggregatableFieldViewModel( ICodeElement codeElement )
 		{
 			this.CodeElement = codeElement;
 			this.IsEnabled = true;
@@ -86,7 +86,7 @@ namespace PostSharp.VisualStudio.View.Dialogs.Model
 				}
 			}
 
-			if ( this.RelationshipKind == FieldRelationshipKind.Undefined && !this.IsCollection )
+			if ( this.RelationshipKind == FieldRelationshipKind.None && !this.IsCollection )
 			{
 				this.RelationshipKind = FieldRelationshipKind.Reference;
 			}

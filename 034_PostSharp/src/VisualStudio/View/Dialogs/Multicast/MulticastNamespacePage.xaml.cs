@@ -4,7 +4,6 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.QuickAction;
-using PostSharp.VisualStudio.Themes;
 
 namespace PostSharp.VisualStudio.View.Dialogs.Multicast
 {

@@ -3,7 +3,6 @@ using PostSharp.Sdk.CodeModel;
 
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.Settings.Visibility;
 
 namespace PostSharp.VisualStudio.View.Dialogs.Multicast
 {

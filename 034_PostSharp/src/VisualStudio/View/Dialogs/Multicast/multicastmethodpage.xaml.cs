@@ -6,7 +6,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Wizard;
 using PostSharp.VisualStudio.Services.QuickAction;
-using PostSharp.VisualStudio.ViewModel.Dialogs;
 using ProjectSystem.Utilities;
 
 namespace PostSharp.VisualStudio.View.Dialogs.Multicast

@@ -7,12 +7,7 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Wizard;
 using PostSharp.VisualStudio.Model.ProjectSystem;
-using PostSharp.VisualStudio.Services.Configuration.Message;
 using PostSharp.VisualStudio.Services.QuickAction;
-using PostSharp.VisualStudio.View.Dialogs.AddDependency;
-using PostSharp.VisualStudio.View.Windows;
-using PostSharp.VisualStudio.ViewModel.Dialogs;
-using ProjectSystem.Utilities;
 
 namespace PostSharp.VisualStudio.View.Dialogs.Packages
 {

@@ -1,5 +1,4 @@
 using EnvDTE;
-using PostSharp.ImplementationDetails;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Threading;

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 {
-    public class CustomAttributeFilter : CachableQuickActionFilter
+    public partial class CustomAttributeFilter : CachableQuickActionFilter
     {
         
         [Child]

@@ -27,7 +27,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    public class AggregatableClientActionInstance : CustomAttributeQuickActionInstance
+    public partial class AggregatableClientActionInstance : CustomAttributeQuickActionInstance
     {
         protected override QuickActionInstanceState CreateState()
             => new AggregatableClientActionInstanceState();

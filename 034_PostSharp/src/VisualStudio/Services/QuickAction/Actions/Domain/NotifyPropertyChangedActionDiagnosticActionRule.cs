@@ -2,7 +2,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.Assistant;
 using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
-using PostSharp.VisualStudio.Services.ToolWindow.Common.ObjectModel;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {

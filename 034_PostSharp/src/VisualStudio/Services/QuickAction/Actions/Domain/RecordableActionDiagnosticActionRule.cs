@@ -2,7 +2,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
 using PostSharp.VisualStudio.Services.Assistant;
 using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
-using PostSharp.VisualStudio.Services.ToolWindow.Common.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 
