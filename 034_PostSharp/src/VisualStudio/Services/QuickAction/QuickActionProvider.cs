@@ -16,7 +16,7 @@ using PostSharp.VisualStudio.Services.QuickAction.Diagnostics;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [Immutable]
-    public class QuickActionProvider
+    public partial class QuickActionProvider
     {
         [Reference]
         private IQuickActionContextFilterEvaluator quickActionContextEvaluator;

@@ -1,0 +1,146 @@
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Microsoft.CodeAnalysis.Text;
+using PostSharp.Extensibility;
+using PostSharp.VisualStudio.Model.ProjectSystem;
+using PostSharp.VisualStudio.Services;
+using PostSharp.VisualStudio.Services.Language;
+using PostSharp.VisualStudio.Services.Language.TransformationSpecs;
+using PostSharp.VisualStudio.Services.Locator;
+using PostSharp.VisualStudio.Services.Packages;
+using PostSharp.VisualStudio.Services.QuickAction;
+using PostSharp.VisualStudio.Services.QuickAction.Filters;
+using Xunit;
+
+namespace PostSharp.VisualStudio.Package.Tests
+{
+    // The light bulb and the analyzer of the extension ask, for a declaration of the C# editor, which quick actions
+    // (aspects to add) apply: the context factory wraps the declaration's Roslyn symbol, the provider takes the rules
+    // of its multicast target, and the filter evaluator checks each rule's filters on the symbol. Choosing an action
+    // adds its custom attribute to the declaration through the language adapter's rewriter. No part holds the rules
+    // of the product's catalogue with their targets and actions, so the test gives one, as the catalogue's rules are
+    // written: a contract on locations of reference type.
+    public sealed class QuickActionTests
+    {
+        private const string Code = @"namespace PostSharp.Patterns.Contracts
+{
+    public sealed class NotNullAttribute : System.Attribute { }
+}
+
+namespace Shop
+{
+    public class Order
+    {
+        public string Customer { get; set; }
+        public int Quantity { get; set; }
+        [PostSharp.Patterns.Contracts.NotNull] public string Note { get; set; }
+        public void Ship( string address ) { }
+    }
+
+    [PostSharp.Patterns.Contracts.NotNull]
+    public class Invoice
+    {
+        public string Number { get; set; }
+    }
+}
+";
+
+        private sealed class NotNullRule : CustomAttributeQuickActionRule
+        {
+            public NotNullRule()
+                : base( null, MulticastTargets.Field | MulticastTargets.Property | MulticastTargets.Parameter, MulticastAttributes.All,
+                        DependencySpec.CommonPatternsPackage )
+            {
+                this.AddFilter( new ReferenceTypeLocationFilter() );
+                this.AddAction( new NotNullAction( this ) );
+            }
+        }
+
+        private sealed class NotNullAction : CustomAttributeQuickAction
+        {
+            public NotNullAction( QuickActionRule rule ) : base( rule, "Require a non-null value", "PostSharp.Patterns.Contracts.NotNullAttribute" )
+            {
+            }
+        }
+
+        private readonly AdhocWorkspace workspace = new AdhocWorkspace();
+        private readonly Document document;
+        private readonly RoslynQuickActionFilterEvaluator evaluator = new RoslynQuickActionFilterEvaluator();
+        private readonly QuickActionProvider provider;
+
+        public QuickActionTests()
+        {
+            const string projectPath = @"C:\Shop\Shop.csproj";
+            var project = this.workspace.AddProject( ProjectInfo.Create( ProjectId.CreateNewId(), VersionStamp.Create(), "Shop", "Shop", LanguageNames.CSharp,
+                                                                         filePath: projectPath,
+                                                                         metadataReferences: new[] { MetadataReference.CreateFromFile( typeof(object).Assembly.Location ) } ) );
+            this.document = this.workspace.AddDocument( project.Id, "Order.cs", SourceText.From( Code ) );
+            this.provider = new QuickActionProvider( new IQuickActionRule[] { new NotNullRule() }, this.evaluator, default );
+        }
+
+        private async Task<(RoslynContext Context, List<IQuickAction> Actions)> GetActionsAsync<TSyntax>( string name )
+            where TSyntax : SyntaxNode
+        {
+            var solution = new PsSolutionInfo( null );
+            var project = await PsProjectInfo.CreateAsync( IdeHost.CreateProjectHierarchy( this.document.Project.FilePath, "Shop" ), solution );
+            solution.Projects.Add( project );
+
+            var root = await this.document.GetSyntaxRootAsync();
+            var semanticModel = await this.document.GetSemanticModelAsync();
+            var node = root.DescendantNodes().OfType<TSyntax>().Single( n => semanticModel.GetDeclaredSymbol( n )?.Name == name );
+            var symbol = semanticModel.GetDeclaredSymbol( node );
+
+            using ( var cache = new QuickActionEvaluationCache( nameof(QuickActionTests) ) )
+            {
+                var context = new RoslynContextFactory().CreateContext( symbol, node, semanticModel, this.document, project, cache );
+                return (context, await this.provider.GetActionsAsync( this.evaluator, context, null, CancellationToken.None ));
+            }
+        }
+
+        [Fact]
+        public async Task OffersTheActionAndAddsItsAttribute()
+        {
+            var (context, actions) = await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer" );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( actions );
+            Assert.Equal( "Require a non-null value", action.Caption );
+
+            // The step that the chosen action queues: its attribute, by its short name, with a using of its namespace,
+            // added by the language adapter's rewriter.
+            var instance = new CustomAttributeQuickActionInstance( action, context );
+            var description = new AttributeDescription( instance.AttributeShortName, ImmutableDictionary<string, string>.Empty, ImmutableList<string>.Empty,
+                                                        instance.GetImports().ToImmutableList(), null );
+            var rewriter = (IRoslynCodeEnhancer) await context.LanguageAdapter.GetRewriterAsync(
+                new AddCustomAttributeSpec( context.CodeElement.FullName, description, context.CodeElement ), CancellationToken.None );
+            var solution = await rewriter.RewriteAsync( this.workspace.CurrentSolution, CancellationToken.None );
+
+            var text = ( await solution.GetDocument( this.document.Id ).GetTextAsync() ).ToString();
+            Assert.Contains( "using PostSharp.Patterns.Contracts;", text );
+            Assert.Matches( @"\[NotNull\]\s*public string Customer", text );
+        }
+
+        // The rule's targets and filters: a location of reference type, without the attribute on it or on its type.
+        [Theory]
+        [InlineData( "Quantity" )] // value type
+        [InlineData( "Note" )] // has the attribute
+        [InlineData( "Number" )] // its type has the attribute, which multicasts to it
+        public async Task DoesNotOfferTheActionWhereAFilterFails( string property )
+        {
+            var (_, actions) = await this.GetActionsAsync<PropertyDeclarationSyntax>( property );
+
+            Assert.Empty( actions );
+        }
+
+        [Fact]
+        public async Task OffersTheActionOnParametersButNotOnTypes()
+        {
+            Assert.Single( ( await this.GetActionsAsync<ParameterSyntax>( "address" ) ).Actions );
+            Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order" ) ).Actions );
+        }
+    }
+}
