@@ -339,7 +339,7 @@ namespace PostSharp.VisualStudio.Services
         /// <param name="documentInfo">Optional parameter to avoid fetching the document info from Roslyn.</param>
         /// <returns></returns>
         public RoslynContext Create(Document document, SemanticModel semanticModel, SyntaxNode syntaxRoot, Location caretLocation,
-            QuickActionEvaluationCache cache, PsDocumentInfo documentInfo = null)
+            QuickActionEvaluationCache cache = null, PsDocumentInfo documentInfo = null)
         {
             var declaringNode = this.GetDeclaringNode(syntaxRoot, caretLocation);
             if (declaringNode == null)
@@ -421,7 +421,7 @@ namespace PostSharp.VisualStudio.Services
 
         private ISymbol GetSymbol(SemanticModel semanticModel, SyntaxNode declaringNode)
         {
-            var declaringSymbol = RoslynLanguageService.GetLanguageAdapter(declaringNode).ToSymbol(declaringNode, semanticModel, false);
+            var declaringSymbol = RoslynLanguageService.GetLanguageAdapter(declaringNode).ToSymbol(declaringNode, semanticModel);
             if (declaringSymbol == null)
             {
                 TraceUtility.TraceInformation("  no symbol");

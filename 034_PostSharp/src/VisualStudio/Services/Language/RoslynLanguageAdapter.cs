@@ -80,7 +80,7 @@ namespace PostSharp.VisualStudio.Services.Language
         /// <param name="findSymbolInAncestors">This will probe to ancestors until requesting a namespace or compilation unit declaration for the symbol of the method/constructor/etc.</param>
         /// <param name="cancellationToken">Cancellation token for async operation.</param>
         /// <returns>Found symbol for the declaring code element.</returns>
-        public abstract ISymbol ToSymbol( SyntaxNode node, SemanticModel semanticModel, bool findSymbolInAncestors,
+        public abstract ISymbol ToSymbol( SyntaxNode node, SemanticModel semanticModel, bool findSymbolInAncestors = false,
             CancellationToken cancellationToken = default );
 
         /// <summary>

@@ -20,7 +20,6 @@ namespace PostSharp.VisualStudio.View.Diagnostics
 {
     [Immutable]
     [ExportCodeFixProvider( "PostSharp", "C#", "Visual Basic" )]
-    [MainThreadPerformanceMonitorAspect]
     internal class PostSharpCodeFixProvider : CodeFixProvider
     {
         [Reference]

@@ -18,6 +18,7 @@ using PostSharp.VisualStudio.Model.Code;
 using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services;
 using PostSharp.VisualStudio.Services.Configuration;
+using IEditorOptions = PostSharp.VisualStudio.Services.Configuration.IEditorOptions;
 using PostSharp.VisualStudio.Services.Language;
 using PostSharp.VisualStudio.Services.QuickAction;
 
