@@ -20,7 +20,6 @@ namespace PostSharp.VisualStudio.View
     using Microsoft.VisualStudio.Text.Operations;
     using Microsoft.VisualStudio.TextManager.Interop;
     using PostSharp.Patterns.Model;
-    using PostSharp.VisualStudio.Extensibility;
     using PostSharp.VisualStudio.Model.Code;
     using PostSharp.VisualStudio.Services;
     using PostSharp.VisualStudio.Services.Locator;

@@ -8,7 +8,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 
 using PostSharp.VisualStudio.Services.Serialization;
-using PostSharp.VisualStudio.Services.Shell;
 using PostSharp.VisualStudio.Services.Threading;
 using PostSharp.VisualStudio.Utilities;
 using Task = System.Threading.Tasks.Task;
