@@ -5,6 +5,8 @@ using PostSharp.Aspects;
 using PostSharp.Aspects.Internals;
 using Xunit;
 
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.Tests
 {
     // The calls below are those that the weaver writes into an advised method (see the woven code kept in the parts).

@@ -10,6 +10,8 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell.Interop;
 
+[assembly: Xunit.CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.VisualStudio.Package.Tests
 {
     /// <summary>
