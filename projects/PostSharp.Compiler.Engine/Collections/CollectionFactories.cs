@@ -39,6 +39,13 @@ namespace PostSharp.Sdk.Collections
     /// </summary>
     public interface IIndex<TKey, TValue> : ICollection<TValue>
     {
-        bool TryGetValue( TKey key, out TValue value );
+        TValue GetFirstValueByKey( TKey key );
+
+        bool TryGetFirstValueByKey( TKey key, out TValue value );
+
+        IEnumerable<TValue> GetValuesByKey( TKey key );
+
+        /// <summary>Removes an item filed under a key it no longer has (after a rename or a move).</summary>
+        bool Remove( TValue item, TKey oldKey );
     }
 }

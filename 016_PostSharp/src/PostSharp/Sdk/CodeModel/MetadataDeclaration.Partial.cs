@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using PostSharp.Sdk.CodeModel.Collections;
+using PostSharp.Extensibility;
 using PostSharp.Sdk.Extensibility.Licensing;
 
 namespace PostSharp.Sdk.CodeModel
@@ -11,7 +12,7 @@ namespace PostSharp.Sdk.CodeModel
     {
         static MetadataDeclaration()
         {
-            if (UserLicenseManager.Current == null)
+            if (!LocalUserLicenseManager.IsInitialized)
             {
                 throw new SystemException("The license manager is not properly initialized.");
             }
@@ -75,29 +76,19 @@ namespace PostSharp.Sdk.CodeModel
         object IMetadataDeclaration.GetReflectionObject(Type[] genericMethodParameters, Type[] genericMethodArguments,
                                                         BindingOptions bindingOptions)
         {
-            return this.GetReflectionObjectCore(genericMethodParameters, genericMethodArguments, bindingOptions);
+            return this.GetReflectionObjectImpl(genericMethodParameters, genericMethodArguments, bindingOptions);
         }
 
-        object IMetadataDeclaration.GetReflectionWrapperObject(Type[] genericMethodParameters, Type[] genericMethodArguments)
-        {
-            return this.GetReflectionObjectCore(genericMethodParameters, genericMethodArguments, BindingOptions.ForReflectionOnly);
-        }
-
-        object IMetadataDeclaration.GetReflectionSystemObject(Type[] genericMethodParameters, Type[] genericMethodArguments)
-        {
-            return this.GetReflectionObjectCore(genericMethodParameters, genericMethodArguments, BindingOptions.Default);
-        }
-
-        internal abstract object GetReflectionObjectCore(Type[] genericMethodParameters, Type[] genericMethodArguments,
+        internal abstract object GetReflectionObjectImpl(Type[] genericMethodParameters, Type[] genericMethodArguments,
                                              BindingOptions bindingOptions);
 
-        public object GetTag(TagId tagId)
+        public T GetTag<T>(TagId tagId)
         {
             ModuleDeclaration module = this.Module;
-            return module.GetCustomTags( tagId )[this];
+            return (T) module.GetCustomTags( tagId )[this];
         }
 
-        public void SetTag(TagId tagId, object value)
+        public void SetTag<T>(TagId tagId, T value)
         {
             ModuleDeclaration module = this.Module;
             module.GetCustomTags( tagId )[this] = value;
@@ -126,9 +117,9 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
-        internal override void InitializeFromElement(Element other, string affectationPath, bool keepOriginal)
+        internal override void OnAttaching(Element other, string affectationPath, bool keepOriginal)
         {
-            base.InitializeFromElement(other, affectationPath, keepOriginal);
+            base.OnAttaching(other, affectationPath, keepOriginal);
 
             if ( !this.metadataToken.IsNull )
                 return;
@@ -147,12 +138,12 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
-        internal override void InternalUninitialize( bool clearParentRefs )
+        internal override void OnDetached( bool clearParentRefs )
         {
             if ( !this.metadataToken.IsNull && !clearParentRefs )
                 this.Module.GetDeclarationIndex().RemoveDeclaration( this );
 
-            base.InternalUninitialize( clearParentRefs );
+            base.OnDetached( clearParentRefs );
         }
 
         private bool isDisposed;

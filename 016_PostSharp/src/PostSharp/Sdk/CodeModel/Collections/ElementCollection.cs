@@ -11,7 +11,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
     /// of a given element. The implementation is normally lazy: elements are
     /// read from the binary stream only when they are requested.
     /// </summary>
-    public abstract class ElementCollection<T> : ElementCollection, IPreAllocatedCollection<T>, ICollection<T>, ICollection, IDisposable
+    public abstract partial class ElementCollection<T> : ElementCollection, IPreAllocatedCollection<T>, ICollection<T>, ICollection, IDisposable
 
         where T : Element
     {
@@ -19,13 +19,15 @@ namespace PostSharp.Sdk.CodeModel.Collections
         /// Called on every EnsureCapacity call. The factory it returns decides the concrete type of
         /// the internal collection.
         /// </summary>
-        internal abstract ICollectionFactory<T> CreateFactory();
+        internal abstract ICollectionFactory<T> GetCollectionFactory();
         private ICollection<T> implementation;
         private Element owner;
         private readonly string role;
         private ElementCollectionState state;
-        protected abstract bool IsLazyLoadingSupported { get; }
-        protected abstract void DoLazyLoading();
+        protected virtual bool IsLazyLoadingSupported => false;
+        protected virtual void DoLazyLoading() { }
+
+        protected internal ICollection<T> Implementation => this.GetLoadedItems();
 
         /// <summary>
         /// Gives the internal implementation of the collection, providing
@@ -87,11 +89,11 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
             if (implementation == null)
             {
-                implementation = this.CreateFactory().CreateCollection(capacity);
+                implementation = this.GetCollectionFactory().CreateCollection(capacity);
             }
             else
             {
-                this.CreateFactory().EnsureCapacity(implementation, capacity);
+                this.GetCollectionFactory().EnsureCapacity(implementation, capacity);
             }
         }
 
@@ -102,7 +104,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         {
             // After Dispose the owner is null, so items added then get no parent.
             if (owner != null)
-                item.SetParent(owner, role, moving);
+                item.SetParent(owner, this, role, moving);
         }
 
         protected void OnItemRemoved(T item, bool moving)
@@ -134,7 +136,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
             this.implementation.Add(item);
         }
 
-        internal override void AddInternal(Element item, bool moving)
+        internal override void InternalAdd(Element item, bool moving)
         {
             // Throws InvalidCastException when the element is not a T.
             this.Add((T) item, moving);
@@ -278,7 +280,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         /// <summary>
         /// Unlike the public Remove, this path performs no lazy loading.
         /// </summary>
-        internal override void RemoveInternal(Element item, bool moving)
+        internal override void InternalRemove(Element item, bool moving)
         {
             this.Remove((T) item, moving);
         }

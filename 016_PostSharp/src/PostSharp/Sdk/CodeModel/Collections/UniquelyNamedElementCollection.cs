@@ -16,7 +16,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         internal UniquelyNamedElementCollection( Element parent, string role ) : base( parent, role ) { }
 
 
-        internal override ICollectionFactory<T> CreateCollectionFactory()
+        internal override ICollectionFactory<T> GetCollectionFactory()
         {
             return UniqueNameFactory;
         }
@@ -39,7 +39,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         internal T FindByName( string name, bool boost )
         {
-            IIndex<string, T> nameIndex = (IIndex<string, T>)this.GetImplementation( boost );
+            IIndex<string, T> nameIndex = (IIndex<string, T>)this.Implementation;
             if ( nameIndex == null )
                 return null;
             else

@@ -1,0 +1,257 @@
+using System;
+using System.Globalization;
+using System.Reflection;
+using System.Text;
+using PostSharp.Reflection;
+using PostSharp.Sdk.CodeModel.Collections;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// Name parts shared by the assembly manifest and the assembly references.
+    /// </summary>
+    public abstract class AssemblyNameDeclaration : NamedMetadataDeclaration, IAssemblyName, IWriteReflectionName
+    {
+        private byte[] publicKey;
+        private byte[] publicKeyToken;
+
+        internal AssemblyNameDeclaration()
+        {
+        }
+
+        public Version Version { get; set; }
+
+        public string Culture { get; set; }
+
+        /// <summary>
+        /// Gets or sets the public key (manifest, or a reference given with a full key).
+        /// </summary>
+        public byte[] PublicKey
+        {
+            get => this.publicKey;
+            set
+            {
+                this.publicKey = value;
+                this.publicKeyToken = null;
+            }
+        }
+
+        public byte[] GetPublicKey() => this.publicKey;
+
+        public byte[] GetPublicKeyToken()
+        {
+            if ( this.publicKeyToken == null && this.publicKey != null && this.publicKey.Length > 0 )
+            {
+                AssemblyName name = new AssemblyName();
+                name.SetPublicKey( this.publicKey );
+                this.publicKeyToken = name.GetPublicKeyToken();
+            }
+
+            return this.publicKeyToken;
+        }
+
+        internal void SetPublicKeyToken( byte[] token )
+        {
+            this.publicKey = null;
+            this.publicKeyToken = token;
+        }
+
+        /// <summary>
+        /// Gets the display name (<c>Name, Version=…, Culture=…, PublicKeyToken=…</c>).
+        /// </summary>
+        public string FullName
+        {
+            get
+            {
+                StringBuilder builder = new StringBuilder( this.Name );
+                if ( this.Version != null )
+                    builder.Append( ", Version=" ).Append( this.Version );
+                builder.Append( ", Culture=" ).Append( string.IsNullOrEmpty( this.Culture ) ? "neutral" : this.Culture );
+                byte[] token = this.GetPublicKeyToken();
+                builder.Append( ", PublicKeyToken=" );
+                if ( token == null || token.Length == 0 )
+                {
+                    builder.Append( "null" );
+                }
+                else
+                {
+                    foreach ( byte b in token )
+                        builder.Append( b.ToString( "x2", CultureInfo.InvariantCulture ) );
+                }
+
+                return builder.ToString();
+            }
+        }
+
+        public override IType ParentType => null;
+
+        public override IMember ParentMember => null;
+
+        public void WriteReflectionName( StringBuilder stringBuilder, ReflectionNameOptions options ) => stringBuilder.Append( this.FullName );
+
+        public void WriteReflectionName( StringBuilder stringBuilder, ReflectionNameOptions options, NameMapper mapper ) => stringBuilder.Append( this.FullName );
+
+        public override string ToString() => this.FullName;
+    }
+
+    /// <summary>
+    /// The manifest of an assembly (in its manifest module).
+    /// </summary>
+    public sealed partial class AssemblyManifestDeclaration : AssemblyNameDeclaration, IAssemblyDeclaration
+    {
+        public AssemblyManifestDeclaration()
+        {
+            this.ManifestResources = new ManifestResourceDeclarationCollection( this, "manifestResources" );
+            this.ExportedTypes = new ExportedTypeDeclarationCollection( this, "exportedTypes" );
+        }
+
+        public System.Configuration.Assemblies.AssemblyHashAlgorithm HashAlgorithm { get; set; }
+
+        public AssemblyAttributes Attributes { get; set; }
+
+        public ManifestResourceDeclarationCollection ManifestResources { get; }
+
+        public ExportedTypeDeclarationCollection ExportedTypes { get; }
+
+        public override TokenType GetTokenType() => TokenType.Assembly;
+
+        public IAssemblyDeclaration TranslateAssembly( ModuleDeclaration targetModule )
+            => targetModule == this.Module ? this : targetModule.FindAssemblyRef( this, true );
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
+            => this.Module.AssemblyEnvelope?.GetSystemAssembly( bindingOptions );
+    }
+
+    /// <summary>
+    /// A reference of a module to an assembly; the type references it scopes are its <see cref="TypeRefs"/>.
+    /// </summary>
+    public sealed partial class AssemblyRefDeclaration : AssemblyNameDeclaration, IAssembly, IAssemblyDeclaration, ITypeRefResolutionScope
+    {
+        public AssemblyRefDeclaration()
+        {
+            this.TypeRefs = new TypeRefDeclarationCollection( this, "typeRefs" );
+        }
+
+        public TypeRefDeclarationCollection TypeRefs { get; }
+
+        public AssemblyRefAttributes Attributes { get; set; }
+
+        /// <summary>
+        /// Gets or sets the hash of the referenced file (rarely set).
+        /// </summary>
+        public byte[] HashValue { get; set; }
+
+        public override TokenType GetTokenType() => TokenType.AssemblyRef;
+
+        public IAssemblyDeclaration AssemblyDeclaration => this;
+
+        /// <summary>
+        /// Gets the referenced assembly in the domain of the module, reading it when needed.
+        /// </summary>
+        public AssemblyEnvelope GetAssemblyEnvelope( BindingOptions bindingOptions = BindingOptions.Default )
+            => this.Domain?.GetAssembly( this, bindingOptions ) ??
+               MemberLookup.NotFound<AssemblyEnvelope>( bindingOptions, "assembly", this.FullName, this.Module );
+
+        public Assembly GetSystemAssembly( BindingOptions options = BindingOptions.Default ) => this.GetAssemblyEnvelope( options )?.GetSystemAssembly( options );
+
+        public IAssemblyDeclaration TranslateAssembly( ModuleDeclaration targetModule )
+            => targetModule == this.Module ? this : targetModule.FindAssemblyRef( this, true );
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
+            => this.GetSystemAssembly( bindingOptions );
+    }
+
+    /// <summary>
+    /// A reference to another module of the same assembly (or to a native library of P/Invoke methods).
+    /// </summary>
+    public sealed partial class ModuleRefDeclaration : NamedMetadataDeclaration, ITypeRefResolutionScope
+    {
+        public ModuleRefDeclaration()
+        {
+            this.TypeRefs = new TypeRefDeclarationCollection( this, "typeRefs" );
+        }
+
+        public TypeRefDeclarationCollection TypeRefs { get; }
+
+        public override IType ParentType => null;
+
+        public override IMember ParentMember => null;
+
+        public override TokenType GetTokenType() => TokenType.ModuleRef;
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
+            => this.Module.AssemblyEnvelope?.GetSystemAssembly( bindingOptions )?.GetModule( this.Name );
+    }
+
+    /// <summary>
+    /// A resource of the assembly manifest, embedded in the module or found in another file or assembly.
+    /// </summary>
+    public sealed partial class ManifestResourceDeclaration : NamedMetadataDeclaration
+    {
+        public ManifestResourceAttributes Attributes { get; set; }
+
+        /// <summary>
+        /// Gets or sets the content of an embedded resource.
+        /// </summary>
+        public byte[] ContentBytes { get; set; }
+
+        /// <summary>
+        /// Gets or sets the assembly that holds a resource that is not embedded.
+        /// </summary>
+        public AssemblyRefDeclaration ImplementationAssembly { get; set; }
+
+        /// <summary>
+        /// Gets or sets the name of the file that holds a resource that is not embedded.
+        /// </summary>
+        public string ImplementationFileName { get; set; }
+
+        public bool IsPublic => (this.Attributes & ManifestResourceAttributes.VisibilityMask) == ManifestResourceAttributes.Public;
+
+        public override IType ParentType => null;
+
+        public override IMember ParentMember => null;
+
+        public override TokenType GetTokenType() => TokenType.ManifestResource;
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions ) => null;
+    }
+
+    /// <summary>
+    /// A type that the assembly exports from another module or forwards to another assembly.
+    /// </summary>
+    public sealed partial class ExportedTypeDeclaration : NamedMetadataDeclaration, ITypeDeclaration
+    {
+        private readonly System.Collections.Generic.List<ITypeDeclaration> nestedTypes = new System.Collections.Generic.List<ITypeDeclaration>();
+
+        public TypeAttributes Attributes { get; set; }
+
+        /// <summary>
+        /// Gets or sets the assembly the type is forwarded to.
+        /// </summary>
+        public AssemblyRefDeclaration ForwardedTo { get; set; }
+
+        /// <summary>
+        /// Gets or sets the exported type that declares the current one.
+        /// </summary>
+        public ExportedTypeDeclaration DeclaringExportedType { get; set; }
+
+        public System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> NestedTypes => this.nestedTypes;
+
+        internal void AddNestedType( ExportedTypeDeclaration nested ) => this.nestedTypes.Add( nested );
+
+        /// <summary>
+        /// Gets the definition of the type in the assembly it is forwarded to.
+        /// </summary>
+        public TypeDefDeclaration GetTypeDefinition()
+            => this.ForwardedTo?.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( this.Name, BindingOptions.DontThrowException );
+
+        public override IType ParentType => null;
+
+        public override IMember ParentMember => null;
+
+        public override TokenType GetTokenType() => TokenType.ExportedType;
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
+            => this.GetTypeDefinition()?.GetSystemType( genericTypeArguments, genericMethodArguments, bindingOptions );
+    }
+}

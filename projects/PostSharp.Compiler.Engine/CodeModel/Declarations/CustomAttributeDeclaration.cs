@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using PostSharp.Sdk.CodeModel.Collections;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// A custom attribute on a declaration: its constructor and its arguments. An attribute read from a file keeps its
+    /// value blob; the arguments are decoded from it when first asked for.
+    /// </summary>
+    public sealed partial class CustomAttributeDeclaration : MetadataDeclaration, IAnnotationValue, IAnnotationInstance
+    {
+        private MemberValuePairCollection constructorArguments;
+        private MemberValuePairCollection namedArguments;
+
+        public CustomAttributeDeclaration()
+        {
+        }
+
+        public CustomAttributeDeclaration( IMethod constructor )
+        {
+            this.Constructor = constructor;
+            this.constructorArguments = new MemberValuePairCollection();
+            this.namedArguments = new MemberValuePairCollection();
+        }
+
+        /// <summary>
+        /// Gets or sets the constructor of the attribute (a method definition or reference).
+        /// </summary>
+        public IMethod Constructor { get; set; }
+
+        /// <summary>
+        /// Gets the value blob the attribute was read with (<c>null</c> for an attribute made in the code model).
+        /// </summary>
+        public byte[] Blob { get; internal set; }
+
+        /// <summary>
+        /// Gets the arguments of the constructor, in order.
+        /// </summary>
+        public MemberValuePairCollection ConstructorArguments
+        {
+            get
+            {
+                this.EnsureArguments();
+                return this.constructorArguments;
+            }
+        }
+
+        /// <summary>
+        /// Gets the fields and properties set by the attribute.
+        /// </summary>
+        public MemberValuePairCollection NamedArguments
+        {
+            get
+            {
+                this.EnsureArguments();
+                return this.namedArguments;
+            }
+        }
+
+        private void EnsureArguments()
+        {
+            if ( this.constructorArguments != null )
+                return;
+
+            MemberValuePairCollection ctorArguments = new MemberValuePairCollection();
+            MemberValuePairCollection named = new MemberValuePairCollection();
+            if ( this.Blob != null )
+                this.Module.ModuleReader.DecodeCustomAttribute( this, ctorArguments, named );
+
+            this.namedArguments = named;
+            this.constructorArguments = ctorArguments;
+        }
+
+        IAnnotationValue IAnnotationInstance.Value => this;
+
+        MetadataDeclaration IAnnotationInstance.TargetElement => this.Parent as MetadataDeclaration;
+
+        /// <summary>
+        /// Gets the declaration the attribute is applied to.
+        /// </summary>
+        public MetadataDeclaration TargetElement => this.Parent as MetadataDeclaration;
+
+        public IAnnotationValue Translate( ModuleDeclaration module )
+        {
+            if ( module == this.Module )
+                return this;
+
+            CustomAttributeDeclaration translated = new CustomAttributeDeclaration( this.Constructor.TranslateMethod( module ) );
+            foreach ( MemberValuePair pair in this.ConstructorArguments )
+                translated.ConstructorArguments.Add( pair.Translate( module ) );
+            foreach ( MemberValuePair pair in this.NamedArguments )
+                translated.NamedArguments.Add( pair.Translate( module ) );
+            return translated;
+        }
+
+        public override IType ParentType => this.Parent as IType ?? (this.Parent as IMember)?.DeclaringType;
+
+        public override IMember ParentMember => this.Parent as IMember;
+
+        public override TokenType GetTokenType() => TokenType.CustomAttribute;
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions ) => null;
+    }
+
+    /// <summary>
+    /// An argument of a custom attribute: a constructor parameter (by position) or a field or property (by name).
+    /// </summary>
+    public sealed partial class MemberValuePair
+    {
+        public MemberValuePair( MemberKind memberKind, int ordinal, string memberName, SerializedValue value )
+        {
+            this.MemberKind = memberKind;
+            this.Ordinal = ordinal;
+            this.MemberName = memberName;
+            this.Value = value;
+        }
+
+        public MemberKind MemberKind { get; }
+
+        public int Ordinal { get; }
+
+        public string MemberName { get; }
+
+        public SerializedValue Value { get; set; }
+
+        public MemberValuePair Translate( ModuleDeclaration module )
+            => new MemberValuePair( this.MemberKind, this.Ordinal, this.MemberName, DeclarationSignatures.TranslateValue( this.Value, module ) );
+
+        public override string ToString() => this.MemberName == null ? this.Ordinal + ": " + this.Value : this.MemberName + " = " + this.Value;
+    }
+
+    /// <summary>
+    /// The arguments of a custom attribute.
+    /// </summary>
+    public sealed partial class MemberValuePairCollection : List<MemberValuePair>
+    {
+        public MemberValuePairCollection()
+        {
+        }
+
+        /// <summary>
+        /// Gets the argument of a member name, or <c>null</c>.
+        /// </summary>
+        public MemberValuePair this[ string memberName ] => this.FirstOrDefault( p => p.MemberName == memberName );
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// The token map of a module: each metadata declaration of the module by its token. The reader files the declarations
+    /// it reads under their tokens; a declaration added later gets the next free token of its table (weakly referenced
+    /// declarations, which the writer emits only when used, are kept apart).
+    /// </summary>
+    internal sealed class DeclarationIndex
+    {
+        private readonly Dictionary<TokenType, List<MetadataDeclaration>> tables = new Dictionary<TokenType, List<MetadataDeclaration>>();
+        private readonly HashSet<MetadataDeclaration> transient = new HashSet<MetadataDeclaration>();
+
+        private List<MetadataDeclaration> GetTable( TokenType tokenType )
+        {
+            if ( !this.tables.TryGetValue( tokenType, out List<MetadataDeclaration> table ) )
+            {
+                table = new List<MetadataDeclaration>();
+                this.tables.Add( tokenType, table );
+            }
+
+            return table;
+        }
+
+        /// <summary>
+        /// Files a declaration under the token it already has (the reader's path).
+        /// </summary>
+        public void AddReadDeclaration( MetadataDeclaration declaration )
+        {
+            MetadataToken token = declaration.MetadataToken;
+            List<MetadataDeclaration> table = this.GetTable( token.TokenType );
+            while ( table.Count <= token.Index )
+                table.Add( null );
+            table[token.Index] = declaration;
+        }
+
+        /// <summary>
+        /// Gives a new declaration the next token of its table.
+        /// </summary>
+        public void AddStronglyReferencedDeclaration( MetadataDeclaration declaration )
+        {
+            TokenType tokenType = declaration.GetTokenType();
+            List<MetadataDeclaration> table = this.GetTable( tokenType );
+            table.Add( declaration );
+            declaration.SetMetadataTokenCore( new MetadataToken( tokenType, table.Count - 1 ), false );
+        }
+
+        public void AddTransientDeclaration( MetadataDeclaration declaration ) => this.transient.Add( declaration );
+
+        public void RemoveTransientDeclaration( MetadataDeclaration declaration ) => this.transient.Remove( declaration );
+
+        public void RemoveDeclaration( MetadataDeclaration declaration )
+        {
+            MetadataToken token = declaration.MetadataToken;
+            if ( this.tables.TryGetValue( token.TokenType, out List<MetadataDeclaration> table ) && token.Index < table.Count &&
+                 table[token.Index] == declaration )
+            {
+                table[token.Index] = null;
+            }
+
+            this.transient.Remove( declaration );
+        }
+
+        public MetadataDeclaration GetDeclaration( MetadataToken token )
+        {
+            if ( token.IsNull || !this.tables.TryGetValue( token.TokenType, out List<MetadataDeclaration> table ) || token.Index >= table.Count )
+                return null;
+
+            return table[token.Index];
+        }
+
+        public int GetTableSize( TokenType tokenType ) => this.tables.TryGetValue( tokenType, out List<MetadataDeclaration> table ) ? table.Count : 0;
+
+        public IEnumerable<MetadataDeclaration> GetDeclarations( TokenType tokenType )
+        {
+            if ( !this.tables.TryGetValue( tokenType, out List<MetadataDeclaration> table ) )
+                yield break;
+
+            // A copy: callers may add declarations while they enumerate.
+            foreach ( MetadataDeclaration declaration in table.ToArray() )
+            {
+                if ( declaration != null )
+                    yield return declaration;
+            }
+        }
+    }
+}

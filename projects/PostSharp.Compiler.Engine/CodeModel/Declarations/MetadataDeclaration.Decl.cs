@@ -1,0 +1,20 @@
+using PostSharp.Sdk.CodeModel.Collections;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    // The rest of 016's MetadataDeclaration: the custom-attribute collection and the reaction to a new token.
+    public abstract partial class MetadataDeclaration
+    {
+        private CustomAttributeDeclarationCollection customAttributes;
+
+        /// <summary>
+        /// Files the declaration under its new token in the module's token map (when the token changes outside the
+        /// map's own numbering).
+        /// </summary>
+        internal virtual void OnMetadataTokenChanged( bool clearTokenMap )
+        {
+            if ( clearTokenMap && !this.MetadataToken.IsNull && this.Module != null && this.Module != this )
+                this.Module.GetDeclarationIndex().AddReadDeclaration( this );
+        }
+    }
+}
