@@ -9,14 +9,16 @@ namespace PostSharp.Sdk.CodeModel
     {
         private Domain domain;
         [Browsable(false)]
-        public ModuleDeclaration Module { get; protected set; }
+        public ModuleDeclaration Module { get => this.module ?? (this.Parent as Declaration)?.Module; protected set => this.module = value; }
+
+        private ModuleDeclaration module;
 
         [Browsable(false)]
         public virtual IAssembly DeclaringAssembly => Module?.Assembly;
 
         internal override Domain GetDomain()
         {
-            return this.domain;
+            return this.domain ?? this.Parent?.Domain;
         }
 
         IModuleElement IModuleElement.Translate(ModuleDeclaration targetModule)

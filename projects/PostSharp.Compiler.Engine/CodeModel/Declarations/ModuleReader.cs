@@ -610,7 +610,7 @@ namespace PostSharp.Sdk.CodeModel
                     Name = this.GetString( resource.Name ), Attributes = resource.Attributes
                 };
 
-                switch ( resource.Implementation.Kind )
+                switch ( resource.Implementation.IsNil ? HandleKind.ModuleDefinition : resource.Implementation.Kind )
                 {
                     case HandleKind.AssemblyReference:
                         declaration.ImplementationAssembly = this.Get<AssemblyRefDeclaration>( resource.Implementation );

@@ -125,7 +125,7 @@ namespace PostSharp.Sdk.CodeModel
                 return;
 
             ModuleDeclaration module = this.Module;
-            if ( this == module )
+            if ( module == null || this == module )
                 return;
          
             if ( this.isTransient )

@@ -1,0 +1,58 @@
+using System;
+using System.Linq;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility.Licensing;
+using Xunit;
+
+namespace PostSharp.Compiler.Engine.Tests
+{
+    // The module reader fills the code model from a file: this test assembly is read into a domain, and its types,
+    // methods, parameters and attributes are found as the engine's callers look them up; a reference to the core library
+    // resolves by reading that assembly through the domain's locator.
+    public class ModuleReaderTests
+    {
+        public ModuleReaderTests()
+        {
+            // The declarations need the licence manager that the host starts first.
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
+
+        private sealed class Nested
+        {
+            internal static string Join( string separator, int count ) => string.Join( separator, Enumerable.Repeat( "x", count ) );
+        }
+
+        [Fact]
+        public void ReadsTypesMethodsParametersAndReferences()
+        {
+            using Domain domain = new Domain();
+            AssemblyEnvelope assembly = domain.LoadAssembly( typeof(ModuleReaderTests).Assembly.Location );
+            ModuleDeclaration module = assembly.ManifestModule;
+
+            Assert.Equal( typeof(ModuleReaderTests).Assembly.GetName().Name, assembly.Name );
+            Assert.Same( assembly, domain.Assemblies.GetOneByName( assembly.Name ) );
+
+            TypeDefDeclaration testType = assembly.GetTypeDefinition( typeof(ModuleReaderTests).FullName );
+            TypeDefDeclaration nested = assembly.GetTypeDefinition( typeof(ModuleReaderTests).FullName + "+Nested" );
+            Assert.Same( testType, nested.DeclaringType );
+            Assert.Equal( typeof(Nested).FullName, nested.GetReflectionName() );
+
+            MethodDefDeclaration join = nested.Methods.GetOneByName( "Join" );
+            Assert.Equal( new[] { "separator", "count" }, join.Parameters.Select( p => p.Name ) );
+            Assert.Equal( "System.Int32", join.Parameters[1].ParameterType.GetReflectionName() );
+            Assert.Equal( "System.String", join.ReturnType.GetReflectionName() );
+            Assert.True( join.IsStatic );
+            Assert.Same( join, module.GetDeclaration( new MetadataToken( (uint) typeof(Nested).GetMethod( "Join", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic ).MetadataToken ) ) );
+
+            // The base type is a reference into the core library, which the domain reads when it is resolved.
+            TypeDefDeclaration objectType = testType.BaseType.GetTypeDefinition();
+            Assert.Equal( "System.Object", objectType.Name );
+            Assert.NotSame( module, objectType.Module );
+
+            // The test method carries the attribute of the test framework, through a constructor reference.
+            MethodDefDeclaration testMethod = testType.Methods.GetOneByName( nameof(this.ReadsTypesMethodsParametersAndReferences) );
+            Assert.Contains( testMethod.CustomAttributes, a => a.Constructor.DeclaringType.GetReflectionName() == typeof(FactAttribute).FullName );
+        }
+    }
+}
