@@ -28,8 +28,17 @@ namespace PostSharp.Sdk.CodeModel
         private Domain domain;
         private string name;
 
-        public ModuleDeclaration()
+        public ModuleDeclaration() : this( null, new Binary.ImageProperties { MetadataProperties = new Binary.MetadataProperties() } )
         {
+        }
+
+        /// <summary>
+        /// Creates an empty module of a domain, with the properties of the image it is to be written as.
+        /// </summary>
+        public ModuleDeclaration( Domain domain, Binary.ImageProperties imageProperties )
+        {
+            this.domain = domain;
+            this.ImageProperties = imageProperties;
             this.Module = this;
             this.SetMetadataTokenCore( new MetadataToken( TokenType.Module, 0 ), false );
             this.Types = new TypeDefDeclarationCollection( this, "types" );
@@ -54,6 +63,11 @@ namespace PostSharp.Sdk.CodeModel
                 this.OnPropertyChanged( nameof(this.Name), oldName, value );
             }
         }
+
+        /// <summary>
+        /// Gets or sets the properties of the PE image (read from the file, or given to a new module).
+        /// </summary>
+        public Binary.ImageProperties ImageProperties { get; set; }
 
         /// <summary>
         /// Gets the path of the file the module was read from, or <c>null</c>.

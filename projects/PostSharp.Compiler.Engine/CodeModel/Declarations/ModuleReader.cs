@@ -94,6 +94,8 @@ namespace PostSharp.Sdk.CodeModel
             this.module.Name = this.GetString( moduleDefinition.Name );
             this.module.ModuleGuid = this.metadata.GetGuid( moduleDefinition.Mvid );
 
+            this.module.ImageProperties = this.ReadImageProperties();
+
             if ( this.metadata.IsAssembly )
                 this.ReadAssemblyManifest();
 
@@ -111,6 +113,42 @@ namespace PostSharp.Sdk.CodeModel
             int entryPoint = this.peReader.PEHeaders.CorHeader.EntryPointTokenOrRelativeVirtualAddress;
             if ( entryPoint != 0 && (this.peReader.PEHeaders.CorHeader.Flags & CorFlags.NativeEntryPoint) == 0 )
                 this.module.EntryPoint = this.module.GetDeclaration( new MetadataToken( entryPoint ) ) as MethodDefDeclaration;
+        }
+
+        private Binary.ImageProperties ReadImageProperties()
+        {
+            PEHeaders headers = this.peReader.PEHeaders;
+            PEHeader pe = headers.PEHeader;
+            DllCharacteristics dllCharacteristics = pe.DllCharacteristics;
+            return new Binary.ImageProperties
+            {
+                TargetMachine = (ImageFileMachine) (int) headers.CoffHeader.Machine,
+                LargeAddressAware = (headers.CoffHeader.Characteristics & Characteristics.LargeAddressAware) != 0,
+                Kind = (PeKind) (ushort) pe.Magic,
+                LinkerMajorVersion = pe.MajorLinkerVersion,
+                LinkerMinorVersion = pe.MinorLinkerVersion,
+                BaseAddress = pe.ImageBase,
+                FileAlignment = (uint) pe.FileAlignment,
+                SectionAlignment = (uint) pe.SectionAlignment,
+                OperatingSystemMajorVersion = pe.MajorOperatingSystemVersion,
+                OperatingSystemMinorVersion = pe.MinorOperatingSystemVersion,
+                ImageMajorVersion = pe.MajorImageVersion,
+                ImageMinorVersion = pe.MinorImageVersion,
+                SubsystemMajorVersion = pe.MajorSubsystemVersion,
+                SubsystemMinorVersion = pe.MinorSubsystemVersion,
+                Subsystem = (int) pe.Subsystem,
+                SupportsHighEntropyVirtualAddresses = (dllCharacteristics & DllCharacteristics.HighEntropyVirtualAddressSpace) != 0,
+                RequiresAppContainer = (dllCharacteristics & DllCharacteristics.AppContainer) != 0,
+                SupportsControlFlowGuard = ((int) dllCharacteristics & 0x4000) != 0,
+                StackReserve = pe.SizeOfStackReserve,
+                StackCommit = pe.SizeOfStackCommit,
+                HeapReserve = pe.SizeOfHeapReserve,
+                HeapCommit = pe.SizeOfHeapCommit,
+                Attributes = (ImageAttributes) (int) headers.CorHeader.Flags,
+                RuntimeMajorVersion = headers.CorHeader.MajorRuntimeVersion,
+                RuntimeMinorVersion = headers.CorHeader.MinorRuntimeVersion,
+                MetadataProperties = new Binary.MetadataProperties { VersionString = this.metadata.MetadataVersion }
+            };
         }
 
         private void ReadAssemblyManifest()

@@ -13,7 +13,9 @@ namespace PostSharp.Sdk.CodeModel
     //   ReadTypeSpecSignature    -> SignatureReader.ReadTypeSpecSignature( module, metadata.GetBlobReader( blob ) )
     //   ReadMethodSignature      -> SignatureReader.ReadMethodSignature( module, metadata.GetBlobReader( blob ) )
     //   ReadMethodSpecArguments  -> SignatureReader.ReadMethodSpecSignature( module, metadata.GetBlobReader( blob ) )
-    //   ReadMethodBody           -> MethodBodyReader.ReadMethodBody( method, image, GetFileOffset( method.BodyRva ), this )
+    //   ReadLocalVariableTypes   -> SignatureReader.ReadLocalVariableSignature( module, metadata.GetBlobReader( blob ) )
+    //   ReadMethodBody           -> MethodBodyReader.ReadMethodBody( method, GetMethodBodyBytes( method, out int offset ), offset, this )
+    //                               (and ModuleReader implements IMethodBodyTokenResolver with ModuleReader.Bodies.cs)
     public sealed partial class ModuleReader
     {
         /// <summary>
@@ -74,6 +76,12 @@ namespace PostSharp.Sdk.CodeModel
         {
             BlobReader reader = this.metadata.GetBlobReader( blob );
             return new SignatureDecoder<ITypeSignature, object>( this.TypeProvider, this.metadata, null ).DecodeMethodSpecificationSignature( ref reader );
+        }
+
+        private IList<ITypeSignature> ReadLocalVariableTypes( BlobHandle blob )
+        {
+            BlobReader reader = this.metadata.GetBlobReader( blob );
+            return new SignatureDecoder<ITypeSignature, object>( this.TypeProvider, this.metadata, null ).DecodeLocalSignature( ref reader );
         }
 
         private SerializedValue ReadConstantValue( ConstantTypeCode typeCode, BlobReader reader ) => null;

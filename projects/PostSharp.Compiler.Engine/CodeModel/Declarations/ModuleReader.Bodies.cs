@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    // What the method-body reader asks the module reader while it decodes IL: the declarations behind the tokens of the
+    // operands, the user strings, and the local variables of a local-variable signature.
+    public sealed partial class ModuleReader
+    {
+        /// <summary>
+        /// Gets the declaration of a token of an IL operand (type, method, field or standalone signature).
+        /// </summary>
+        public object ResolveToken( MetadataToken token, MethodDefDeclaration method ) => this.module.GetDeclaration( token );
+
+        /// <summary>
+        /// Gets the string of a user-string token (<c>ldstr</c>).
+        /// </summary>
+        public string ResolveUserString( MetadataToken token ) => this.metadata.GetUserString( MetadataTokens.UserStringHandle( token.GetRowId() ) );
+
+        /// <summary>
+        /// Gets the types of the local variables of a local-variable signature (none for the null token).
+        /// </summary>
+        public IList<ITypeSignature> ResolveLocalVariableTypes( MetadataToken localVariableSignatureToken, MethodDefDeclaration method )
+        {
+            if ( localVariableSignatureToken.IsNull )
+                return new ITypeSignature[0];
+
+            StandaloneSignature signature = this.metadata.GetStandaloneSignature( MetadataTokens.StandaloneSignatureHandle( localVariableSignatureToken.GetRowId() ) );
+            return this.ReadLocalVariableTypes( signature.Signature );
+        }
+
+        /// <summary>
+        /// Gets the bytes of the file and the position of a method's body in them (its RVA mapped to the file).
+        /// </summary>
+        internal byte[] GetMethodBodyBytes( MethodDefDeclaration method, out int offset )
+        {
+            offset = this.GetFileOffset( method.BodyRva );
+            return this.image;
+        }
+    }
+}
