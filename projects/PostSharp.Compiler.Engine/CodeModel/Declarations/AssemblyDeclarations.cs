@@ -83,6 +83,19 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
+        /// <summary>
+        /// Gets the name as a <see cref="AssemblyName"/>.
+        /// </summary>
+        public AssemblyName ToAssemblyName()
+        {
+            AssemblyName name = new AssemblyName { Name = this.Name, Version = this.Version, CultureInfo = string.IsNullOrEmpty( this.Culture ) ? CultureInfo.InvariantCulture : new CultureInfo( this.Culture ) };
+            if ( this.publicKey != null )
+                name.SetPublicKey( this.publicKey );
+            else if ( this.GetPublicKeyToken() != null )
+                name.SetPublicKeyToken( this.GetPublicKeyToken() );
+            return name;
+        }
+
         public override IType ParentType => null;
 
         public override IMember ParentMember => null;

@@ -82,17 +82,29 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public MetadataDeclaration TargetElement => this.Parent as MetadataDeclaration;
 
-        public IAnnotationValue Translate( ModuleDeclaration module )
-        {
-            if ( module == this.Module )
-                return this;
+        public IAnnotationValue Translate( ModuleDeclaration module ) => module == this.Module ? this : this.Clone( module );
 
-            CustomAttributeDeclaration translated = new CustomAttributeDeclaration( this.Constructor.TranslateMethod( module ) );
+        /// <summary>
+        /// Copies the attribute (constructor and arguments) for a declaration of a module.
+        /// </summary>
+        public CustomAttributeDeclaration Clone( ModuleDeclaration module )
+        {
+            CustomAttributeDeclaration clone = new CustomAttributeDeclaration( this.Constructor.TranslateMethod( module ) );
             foreach ( MemberValuePair pair in this.ConstructorArguments )
-                translated.ConstructorArguments.Add( pair.Translate( module ) );
+                clone.ConstructorArguments.Add( pair.Clone( module ) );
             foreach ( MemberValuePair pair in this.NamedArguments )
-                translated.NamedArguments.Add( pair.Translate( module ) );
-            return translated;
+                clone.NamedArguments.Add( pair.Clone( module ) );
+            return clone;
+        }
+
+        /// <summary>
+        /// Drops the value blob the attribute was read with, after its arguments changed (the writer serializes them
+        /// anew).
+        /// </summary>
+        public void InvalidateSerialization()
+        {
+            this.EnsureArguments();
+            this.Blob = null;
         }
 
         public override IType ParentType => this.Parent as IType ?? (this.Parent as IMember)?.DeclaringType;
@@ -125,8 +137,13 @@ namespace PostSharp.Sdk.CodeModel
 
         public SerializedValue Value { get; set; }
 
-        public MemberValuePair Translate( ModuleDeclaration module )
-            => new MemberValuePair( this.MemberKind, this.Ordinal, this.MemberName, DeclarationSignatures.TranslateValue( this.Value, module ) );
+        public MemberValuePair Clone( ModuleDeclaration module ) => this.Clone( module, this.Ordinal );
+
+        /// <summary>
+        /// Copies the argument for a module, at another position.
+        /// </summary>
+        public MemberValuePair Clone( ModuleDeclaration module, int ordinal )
+            => new MemberValuePair( this.MemberKind, ordinal, this.MemberName, DeclarationSignatures.TranslateValue( this.Value, module ) );
 
         public override string ToString() => this.MemberName == null ? this.Ordinal + ": " + this.Value : this.MemberName + " = " + this.Value;
     }

@@ -112,6 +112,11 @@ namespace PostSharp.Sdk.CodeModel
             this.ParameterType = parameterType;
         }
 
+        /// <summary>
+        /// Creates the return parameter of a method (ordinal -1, no name).
+        /// </summary>
+        public static ParameterDeclaration CreateReturnParameter( ITypeSignature returnType ) => new ParameterDeclaration( -1, null, returnType );
+
         public ParameterAttributes Attributes { get; set; }
 
         public ITypeSignature ParameterType { get; set; }

@@ -196,6 +196,11 @@ namespace PostSharp.Sdk.CodeModel
 
         public IMethod TranslateMethod( ModuleDeclaration targetModule ) => targetModule == this.Module ? this : targetModule.FindMethod( this );
 
+        /// <summary>
+        /// Gets the method of another module that stands for this one (a reference to it).
+        /// </summary>
+        public IMethod Translate( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
+
         internal override IModuleElement TranslateImpl( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
 
         public MethodBase GetSystemMethod( Type[] genericTypeArguments, Type[] genericMethodArguments )

@@ -149,6 +149,38 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public bool IsMscorlib => this.Types.GetByName( "System.Object" ) != null;
 
+        /// <summary>
+        /// Gets the processor architecture of an image from its PE kind, machine, CLI flags, assembly flags and metadata
+        /// version (as the assembly name reports it).
+        /// </summary>
+        public static PostSharp.Reflection.AssemblyProcessorArchitecture GetProcessorArchitecture( PeKind kind, ImageFileMachine machine, ImageAttributes attributes,
+                                                                                                AssemblyAttributes assemblyAttributes, string metadataVersion )
+        {
+            if ( metadataVersion != null && metadataVersion.StartsWith( "WindowsRuntime", StringComparison.Ordinal ) )
+                return PostSharp.Reflection.AssemblyProcessorArchitecture.WinMD;
+
+            if ( (assemblyAttributes & AssemblyAttributes.PlatformMask) == AssemblyAttributes.NoPlatform )
+                return PostSharp.Reflection.AssemblyProcessorArchitecture.NoPlatform;
+
+            switch ( (int) machine )
+            {
+                case 0x0200:
+                    return PostSharp.Reflection.AssemblyProcessorArchitecture.IA64;
+                case 0x8664:
+                    return PostSharp.Reflection.AssemblyProcessorArchitecture.Amd64;
+                case 0x01c4:
+                case 0x01c0:
+                    return PostSharp.Reflection.AssemblyProcessorArchitecture.Arm;
+                case 0xAA64:
+                    return PostSharp.Reflection.AssemblyProcessorArchitecture.Arm64;
+            }
+
+            if ( kind == PeKind.Pe32 && (attributes & ImageAttributes.ILOnly) != 0 && (attributes & ImageAttributes.Requires32Bits) == 0 )
+                return PostSharp.Reflection.AssemblyProcessorArchitecture.MSIL;
+
+            return kind == PeKind.Pe32 ? PostSharp.Reflection.AssemblyProcessorArchitecture.X86 : PostSharp.Reflection.AssemblyProcessorArchitecture.None;
+        }
+
         internal void SetDomain( Domain domain ) => this.domain = domain;
 
         internal override Domain GetDomain() => this.domain ?? this.Parent?.Domain;

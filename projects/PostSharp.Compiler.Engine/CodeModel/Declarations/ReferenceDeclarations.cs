@@ -152,6 +152,8 @@ namespace PostSharp.Sdk.CodeModel
 
         public IMethod TranslateMethod( ModuleDeclaration targetModule ) => targetModule == this.Module ? this : targetModule.FindMethod( this );
 
+        public IMethod Translate( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
+
         internal override IModuleElement TranslateImpl( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
 
         public IGenericMethodDefinition GetGenericMethod() => this.GetMethodDefinition( BindingOptions.DontThrowException );
@@ -218,6 +220,12 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the generic method (definition or reference) that the specification instantiates (its parent).
         /// </summary>
         public IGenericMethodDefinition GenericMethod => this.Parent as IGenericMethodDefinition;
+
+        /// <summary>
+        /// Gets the definition of the generic method the specification instantiates.
+        /// </summary>
+        public MethodDefDeclaration GetMethodDefinition( BindingOptions bindingOptions = BindingOptions.Default )
+            => this.GenericMethod?.GetMethodDefinition( bindingOptions ) ?? MemberLookup.NotFound<MethodDefDeclaration>( bindingOptions, "method", "method specification", this.Parent );
 
         public override IType ParentType => (this.Parent as IMember)?.DeclaringType;
 

@@ -212,6 +212,63 @@ namespace PostSharp.Sdk.CodeModel
             return false;
         }
 
+        public ITypeSignature Translate( ModuleDeclaration targetModule ) => this.TranslateType( targetModule );
+
+        /// <summary>
+        /// Gets the interfaces the type implements, with those of its base types and those the interfaces extend.
+        /// </summary>
+        public IEnumerable<ITypeSignature> GetInterfacesRecursive()
+        {
+            HashSet<ITypeSignature> seen = new HashSet<ITypeSignature>();
+            List<ITypeSignature> result = new List<ITypeSignature>();
+            for ( TypeDefDeclaration cursor = this; cursor != null; cursor = cursor.BaseTypeDef )
+                AddInterfaces( cursor, seen, result );
+            return result;
+        }
+
+        private static void AddInterfaces( TypeDefDeclaration type, HashSet<ITypeSignature> seen, List<ITypeSignature> result )
+        {
+            foreach ( InterfaceImplementationDeclaration implementation in type.InterfaceImplementations )
+            {
+                if ( implementation.ImplementedInterface == null || !seen.Add( implementation.ImplementedInterface ) )
+                    continue;
+
+                result.Add( implementation.ImplementedInterface );
+                if ( implementation.ImplementedInterface.GetTypeDefinition( BindingOptions.DontThrowException ) is TypeDefDeclaration interfaceDef )
+                    AddInterfaces( interfaceDef, seen, result );
+            }
+        }
+
+        /// <summary>
+        /// Gets a property of the type by name and, when given, by the types of its index parameters; <c>null</c> when none.
+        /// </summary>
+        public PropertyDeclaration FindProperty( string name, IList<ITypeSignature> parameterTypes = null )
+        {
+            foreach ( PropertyDeclaration property in this.Properties.GetByName( name ) )
+            {
+                if ( parameterTypes == null )
+                    return property;
+
+                MethodDefDeclaration getter = property.Getter;
+                MethodDefDeclaration setter = property.Setter;
+                int count = getter != null ? getter.Parameters.Count : setter != null ? setter.Parameters.Count - 1 : 0;
+                if ( count != parameterTypes.Count )
+                    continue;
+
+                bool matches = true;
+                for ( int i = 0; i < count && matches; i++ )
+                {
+                    ITypeSignature parameterType = (getter ?? setter).Parameters[i].ParameterType;
+                    matches = MemberLookup.TypeMatches( parameterType, parameterTypes[i] );
+                }
+
+                if ( matches )
+                    return property;
+            }
+
+            return null;
+        }
+
         /// <summary>
         /// Removes the type from its parent.
         /// </summary>
