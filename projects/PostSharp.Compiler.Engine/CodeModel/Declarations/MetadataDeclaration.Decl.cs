@@ -14,7 +14,7 @@ namespace PostSharp.Sdk.CodeModel
         internal virtual void OnMetadataTokenChanged( bool clearTokenMap )
         {
             if ( clearTokenMap && !this.MetadataToken.IsNull && this.Module != null && this.Module != this )
-                this.Module.GetDeclarationIndex().AddReadDeclaration( this );
+                this.Module.Tables.AddReadDeclaration( this );
         }
     }
 }

@@ -23,7 +23,6 @@ namespace PostSharp.Sdk.CodeModel
                                                     Binary.Debug.IDebugRecoverableErrorObserver
     {
         private readonly Dictionary<TagId, Dictionary<MetadataDeclaration, object>> customTags = new Dictionary<TagId, Dictionary<MetadataDeclaration, object>>();
-        private readonly DeclarationIndex declarationIndex = new DeclarationIndex();
         private AssemblyManifestDeclaration assemblyManifest;
         private Domain domain;
         private string name;
@@ -185,7 +184,17 @@ namespace PostSharp.Sdk.CodeModel
 
         internal override Domain GetDomain() => this.domain ?? this.Parent?.Domain;
 
-        internal DeclarationIndex GetDeclarationIndex() => this.declarationIndex;
+        /// <summary>
+        /// Gets or sets the token map of the module.
+        /// </summary>
+        public MetadataDeclarationTables Tables { get; set; } = new MetadataDeclarationTables();
+
+        internal MetadataDeclarationTables GetDeclarationIndex() => this.Tables;
+
+        /// <summary>
+        /// Sets the token of the module itself.
+        /// </summary>
+        public void SetMetadataToken( MetadataToken token ) => this.SetMetadataTokenCore( token, false );
 
         internal IDictionary<MetadataDeclaration, object> GetCustomTags( TagId tagId )
         {
@@ -205,13 +214,13 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the declaration of a token of the module, or <c>null</c>.
         /// </summary>
         public MetadataDeclaration GetDeclaration( MetadataToken token )
-            => token.TokenType == TokenType.Module ? this : this.declarationIndex.GetDeclaration( token );
+            => token.TokenType == TokenType.Module ? this : this.Tables.GetDeclaration( token );
 
         /// <summary>
         /// Enumerates the declarations of one table of the module.
         /// </summary>
         public IEnumerator<MetadataDeclaration> GetDeclarationEnumerator( TokenType tokenType )
-            => this.declarationIndex.GetDeclarations( tokenType ).GetEnumerator();
+            => this.Tables.GetDeclarations( tokenType ).GetEnumerator();
 
         public override IType ParentType => null;
 

@@ -78,7 +78,7 @@ namespace PostSharp.Sdk.CodeModel
         private T Register<T>( T declaration, EntityHandle handle ) where T : MetadataDeclaration
         {
             declaration.SetMetadataTokenCore( Token( handle ), false );
-            this.module.GetDeclarationIndex().AddReadDeclaration( declaration );
+            this.module.Tables.AddReadDeclaration( declaration );
             return declaration;
         }
 

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace PostSharp.Sdk.CodeModel
 {
     /// <summary>
-    /// The token map of a module: each metadata declaration of the module by its token. The reader files the declarations
-    /// it reads under their tokens; a declaration added later gets the next free token of its table (weakly referenced
-    /// declarations, which the writer emits only when used, are kept apart).
+    /// The token map of a module (<see cref="ModuleDeclaration.Tables"/>): each metadata declaration of the module by its
+    /// token. The reader files the declarations it reads under their tokens; a declaration added later gets the next free
+    /// token of its table (weakly referenced declarations, which the writer emits only when used, are kept apart).
     /// </summary>
-    internal sealed class DeclarationIndex
+    public sealed partial class MetadataDeclarationTables
     {
         private readonly Dictionary<TokenType, List<MetadataDeclaration>> tables = new Dictionary<TokenType, List<MetadataDeclaration>>();
         private readonly HashSet<MetadataDeclaration> transient = new HashSet<MetadataDeclaration>();
@@ -37,14 +37,16 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
-        /// Gives a new declaration the next token of its table.
+        /// Gives a new declaration the next token of its table, and returns it.
         /// </summary>
-        public void AddStronglyReferencedDeclaration( MetadataDeclaration declaration )
+        public MetadataToken AddStronglyReferencedDeclaration( MetadataDeclaration declaration )
         {
             TokenType tokenType = declaration.GetTokenType();
             List<MetadataDeclaration> table = this.GetTable( tokenType );
             table.Add( declaration );
-            declaration.SetMetadataTokenCore( new MetadataToken( tokenType, table.Count - 1 ), false );
+            MetadataToken token = new MetadataToken( tokenType, table.Count - 1 );
+            declaration.SetMetadataTokenCore( token, false );
+            return token;
         }
 
         public void AddTransientDeclaration( MetadataDeclaration declaration ) => this.transient.Add( declaration );
@@ -71,7 +73,19 @@ namespace PostSharp.Sdk.CodeModel
             return table[token.Index];
         }
 
+        /// <summary>
+        /// Gets the method of a MethodDef or MemberRef token.
+        /// </summary>
+        public IMethod GetMethod( MetadataToken token ) => this.GetDeclaration( token ) as IMethod;
+
         public int GetTableSize( TokenType tokenType ) => this.tables.TryGetValue( tokenType, out List<MetadataDeclaration> table ) ? table.Count : 0;
+
+        public int GetTableSize( Binary.Metadata.MetadataTableOrdinal ordinal ) => this.GetTableSize( TokenTypeHelper.FromOrdinal( (int) ordinal ) );
+
+        /// <summary>
+        /// Enumerates the declarations of a table in token order.
+        /// </summary>
+        public IEnumerator<MetadataDeclaration> GetEnumerator( TokenType tokenType ) => this.GetDeclarations( tokenType ).GetEnumerator();
 
         public IEnumerable<MetadataDeclaration> GetDeclarations( TokenType tokenType )
         {
