@@ -54,5 +54,34 @@ namespace PostSharp.Compiler.Engine.Tests
             MethodDefDeclaration testMethod = testType.Methods.GetOneByName( nameof(this.ReadsTypesMethodsParametersAndReferences) );
             Assert.Contains( testMethod.CustomAttributes, a => a.Constructor.DeclaringType.GetReflectionName() == typeof(FactAttribute).FullName );
         }
+
+        [Fact]
+        public void NewDeclarationsGetTokensAndRenamesRefileThem()
+        {
+            ModuleDeclaration module = new ModuleDeclaration();
+            TypeDefDeclaration first = new TypeDefDeclaration { Name = "Ns.First" };
+            TypeDefDeclaration second = new TypeDefDeclaration { Name = "Ns.Second" };
+            module.Types.Add( first );
+            module.Types.Add( second );
+
+            Assert.Equal( TokenType.TypeDef, second.MetadataToken.TokenType );
+            Assert.NotEqual( first.MetadataToken, second.MetadataToken );
+            Assert.Same( second, module.GetDeclaration( second.MetadataToken ) );
+
+            first.Name = "Ns.Renamed";
+            Assert.Null( module.Types.GetByName( "Ns.First" ) );
+            Assert.Same( first, module.Types.GetByName( "Ns.Renamed" ) );
+            Assert.Equal( new[] { first, second }, module.Types.GetByEmitOrder() );
+        }
+
+        [Fact]
+        public void AnAssemblyThatCannotBeFoundIsReported()
+        {
+            using Domain domain = new Domain();
+            AssemblyRefDeclaration missing = new AssemblyRefDeclaration { Name = "No.Such.Assembly" };
+
+            Assert.Null( domain.GetAssembly( missing, BindingOptions.DontThrowException ) );
+            Assert.Throws<AssemblyLoadException>( () => domain.GetAssembly( missing ) );
+        }
     }
 }
