@@ -9,8 +9,8 @@ namespace PostSharp.Sdk.CodeModel
 {
     /// <summary>
     /// Finds the file of an assembly by name: first the locations set explicitly (and the assemblies already read), then
-    /// the handlers of <see cref="LocatingAssembly"/>, then the search directories, then the directory of the running
-    /// framework.
+    /// the handlers of <see cref="LocatingAssembly"/>, then the search directories, the directories of the assemblies
+    /// already read, and the directory of the running framework.
     /// </summary>
     public partial class AssemblyLocator
     {
@@ -84,7 +84,7 @@ namespace PostSharp.Sdk.CodeModel
                 }
             }
 
-            IEnumerable<string> probed = this.directories.Concat( GetFrameworkDirectories() );
+            IEnumerable<string> probed = this.directories.Concat( this.GetDirectoriesOfLoadedAssemblies() ).Concat( GetFrameworkDirectories() );
             foreach ( string directory in probed )
             {
                 foreach ( string extension in extensions )
@@ -110,6 +110,13 @@ namespace PostSharp.Sdk.CodeModel
             => AppDomain.CurrentDomain.GetAssemblies()
                         .FirstOrDefault( a => string.Equals( a.GetName().Name, requestedAssemblyName.Name, StringComparison.OrdinalIgnoreCase ) &&
                                               (requestedAssemblyName.Version == null || a.GetName().Version >= requestedAssemblyName.Version) );
+
+        // The directories of the assemblies read in the domain (an assembly's references usually stand beside it).
+        private IEnumerable<string> GetDirectoriesOfLoadedAssemblies()
+            => this.Domain.Assemblies.Select( a => a.Location == null ? null : Path.GetDirectoryName( a.Location ) )
+                   .Where( d => !string.IsNullOrEmpty( d ) )
+                   .Distinct( StringComparer.OrdinalIgnoreCase )
+                   .ToList();
 
         // The directory of the running core library and its facades.
         private static IEnumerable<string> GetFrameworkDirectories()

@@ -35,7 +35,7 @@ namespace PostSharp.Sdk.CodeModel
                 return true;
             if ( a == null || b == null )
                 return false;
-            if ( a.Equals( b ) || a.MatchesReference( b ) || b.MatchesReference( a ) )
+            if ( a.Equals( b ) || b.Equals( a ) )
                 return true;
 
             // The same type seen from two modules (a definition and a reference to it).

@@ -169,7 +169,7 @@ namespace PostSharp.Sdk.CodeModel
 
         TypeDefDeclaration ITypeDeclaration.GetTypeDefinition() => this;
 
-        public bool MatchesReference( ITypeSignature reference ) => MemberLookup.TypeMatches( this, reference );
+        public bool MatchesReference( ITypeSignature reference ) => this.Equals( reference ) || (reference != null && reference.Equals( this ));
 
         public int GetCanonicalHashCode() => NamedTypeHelper.GetCanonicalHashCode( this );
 

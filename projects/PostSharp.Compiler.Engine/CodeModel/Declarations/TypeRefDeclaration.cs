@@ -163,7 +163,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public ITypeSignature TranslateType( ModuleDeclaration targetModule ) => targetModule == this.Module ? this : targetModule.FindType( this );
 
-        public bool MatchesReference( ITypeSignature reference ) => MemberLookup.TypeMatches( this, reference );
+        public bool MatchesReference( ITypeSignature reference ) => this.Equals( reference ) || (reference != null && reference.Equals( this ));
 
         public int GetCanonicalHashCode() => NamedTypeHelper.GetCanonicalHashCode( this );
 
