@@ -21,6 +21,8 @@ namespace PostSharp.Compiler.Engine.Tests
         private sealed class Nested
         {
             internal static string Join( string separator, int count ) => string.Join( separator, Enumerable.Repeat( "x", count ) );
+
+            internal static string Concat( string a, string b ) => string.Concat( a, b );
         }
 
         [Fact]
@@ -49,6 +51,12 @@ namespace PostSharp.Compiler.Engine.Tests
             TypeDefDeclaration objectType = testType.BaseType.GetTypeDefinition();
             Assert.Equal( "System.Object", objectType.Name );
             Assert.NotSame( module, objectType.Module );
+
+            // A member reference resolves to the overload of its signature in the referenced assembly.
+            TypeRefDeclaration stringRef = module.AssemblyRefs.ToArray().Select( a => a.TypeRefs.GetByName( "System.String" ) ).Single( t => t != null );
+            MethodDefDeclaration concat = stringRef.MethodRefs.GetOneByName( "Concat" ).GetMethodDefinition();
+            Assert.Same( stringRef.GetTypeDefinition(), concat.DeclaringType );
+            Assert.Equal( new[] { "System.String", "System.String" }, concat.Parameters.Select( p => p.ParameterType.GetReflectionName() ) );
 
             // The test method carries the attribute of the test framework, through a constructor reference.
             MethodDefDeclaration testMethod = testType.Methods.GetOneByName( nameof(this.ReadsTypesMethodsParametersAndReferences) );
