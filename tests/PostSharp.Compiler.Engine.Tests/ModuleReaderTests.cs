@@ -64,6 +64,29 @@ namespace PostSharp.Compiler.Engine.Tests
         }
 
         [Fact]
+        public void ReflectionObjectsMapToTheDeclarationsOfTheModule()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(ModuleReaderTests).Assembly.Location ).ManifestModule;
+
+            // Own types are definitions; types of other assemblies are the references the module already has.
+            Assert.IsType<TypeDefDeclaration>( module.FindType( typeof(Nested) ) );
+            TypeRefDeclaration stringRef = Assert.IsType<TypeRefDeclaration>( module.FindType( typeof(string) ) );
+            Assert.Same( stringRef, module.FindType( "System.String" ) );
+            int typeRefCount = stringRef.Parent is AssemblyRefDeclaration scope ? scope.TypeRefs.Count : -1;
+
+            IMethod concat = module.FindMethod( typeof(string).GetMethod( nameof(string.Concat), new[] { typeof(string), typeof(string) } ) );
+            Assert.Same( stringRef.MethodRefs.GetOneByName( "Concat" ), concat );
+            Assert.Same( module.FindType( typeof(string) ), stringRef );
+            Assert.Equal( typeRefCount, ((AssemblyRefDeclaration) stringRef.Parent).TypeRefs.Count );
+
+            // A type of the core library gets a reference in the scope of the core library.
+            ITypeSignature builder = module.FindType( typeof(System.Text.StringBuilder) );
+            Assert.Same( stringRef.Parent, ((TypeRefDeclaration) builder).Parent );
+            Assert.Equal( "System.Text.StringBuilder", builder.GetTypeDefinition().Name );
+        }
+
+        [Fact]
         public void NewDeclarationsGetTokensAndRenamesRefileThem()
         {
             ModuleDeclaration module = new ModuleDeclaration();

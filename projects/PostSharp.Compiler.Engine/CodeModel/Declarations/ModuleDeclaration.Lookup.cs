@@ -51,7 +51,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the type of this module (a definition, or a reference it creates when needed) for a named type given by
         /// its assembly and its name (<c>Ns.Outer+Inner</c>).
         /// </summary>
-        internal INamedType FindNamedType( IAssemblyName assemblyName, string typeName, BindingOptions bindingOptions )
+        internal INamedType FindNamedTypeIn( IAssemblyName assemblyName, string typeName, BindingOptions bindingOptions )
         {
             if ( assemblyName == null || this.IsOwnAssembly( assemblyName ) )
             {
@@ -88,10 +88,30 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
+        /// Gets a named type by its name (<c>Ns.Outer+Inner</c>) and the name of its assembly: <c>null</c> for the module's
+        /// own types, <c>mscorlib</c> for the core library whatever its name in the module's references.
+        /// </summary>
+        public INamedType FindNamedType( string typeName, string assemblyName, BindingOptions bindingOptions = BindingOptions.Default )
+        {
+            if ( assemblyName == null )
+                return this.FindNamedTypeIn( null, typeName, bindingOptions );
+
+            if ( string.Equals( assemblyName, "mscorlib", StringComparison.OrdinalIgnoreCase ) && !this.IsMscorlib &&
+                 this.AssemblyRefs.GetOneByName( "mscorlib" ) == null )
+            {
+                // The core library under the name the module knows it by; the type must exist there.
+                INamedType coreType = this.FindCoreType( typeName, true );
+                return coreType ?? MemberLookup.NotFound<INamedType>( bindingOptions, "type", typeName, "the core library" );
+            }
+
+            return this.FindNamedTypeIn( AssemblyNameAdapter.Of( new AssemblyName( assemblyName ) ), typeName, bindingOptions );
+        }
+
+        /// <summary>
         /// Gets a type of the core library (<c>System.Int32</c>…) in the module: its definition in the core library
         /// itself, else a reference through the module's reference to the core library.
         /// </summary>
-        internal INamedType FindCoreType( string typeName )
+        internal INamedType FindCoreType( string typeName, bool mustExist = false )
         {
             if ( this.IsMscorlib )
                 return this.FindTypeDefinition( typeName );
@@ -110,6 +130,10 @@ namespace PostSharp.Sdk.CodeModel
             }
 
             coreLibrary ??= this.FindAssemblyRef( AssemblyNameAdapter.Of( typeof(object).Assembly.GetName() ), true );
+            if ( mustExist && coreLibrary.TypeRefs.GetByName( typeName ) == null &&
+                 coreLibrary.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( typeName, BindingOptions.DontThrowException ) == null )
+                return null;
+
             return GetOrCreateTypeRef( coreLibrary.TypeRefs, typeName, BindingOptions.Default );
         }
 
@@ -121,7 +145,11 @@ namespace PostSharp.Sdk.CodeModel
             if ( type.HasElementType || type.IsGenericParameter || (type.IsGenericType && !type.IsGenericTypeDefinition) )
                 return DeclarationSignatures.FindConstructedType( this, type, bindingOptions );
 
-            return this.FindNamedType( AssemblyNameAdapter.Of( type.Assembly.GetName() ), type.FullName, bindingOptions );
+            // A type of the running core library stands for the type of the module's core library.
+            if ( type.Assembly == typeof(object).Assembly && !this.IsMscorlib )
+                return this.FindCoreType( type.FullName, true ) ?? MemberLookup.NotFound<ITypeSignature>( bindingOptions, "type", type.FullName, this );
+
+            return this.FindNamedTypeIn( AssemblyNameAdapter.Of( type.Assembly.GetName() ), type.FullName, bindingOptions );
         }
 
         /// <summary>
@@ -134,7 +162,7 @@ namespace PostSharp.Sdk.CodeModel
             if ( comma >= 0 )
             {
                 AssemblyName assemblyName = new AssemblyName( typeName.Substring( comma + 1 ).Trim() );
-                return this.FindNamedType( AssemblyNameAdapter.Of( assemblyName ), typeName.Substring( 0, comma ).Trim(), bindingOptions );
+                return this.FindNamedTypeIn( AssemblyNameAdapter.Of( assemblyName ), typeName.Substring( 0, comma ).Trim(), bindingOptions );
             }
 
             INamedType own = this.FindTypeDefinition( typeName );
@@ -144,7 +172,7 @@ namespace PostSharp.Sdk.CodeModel
             AssemblyName coreLibrary = typeof(object).Assembly.GetName();
             Type coreType = typeof(object).Assembly.GetType( typeName, false );
             if ( coreType != null )
-                return this.FindNamedType( AssemblyNameAdapter.Of( coreLibrary ), typeName, bindingOptions );
+                return this.FindNamedTypeIn( AssemblyNameAdapter.Of( coreLibrary ), typeName, bindingOptions );
 
             return MemberLookup.NotFound<ITypeSignature>( bindingOptions, "type", typeName, this );
         }
@@ -158,7 +186,7 @@ namespace PostSharp.Sdk.CodeModel
                 return type;
 
             if ( type is INamedType namedType && type.TypeSignatureElementKind is TypeSignatureElementKind.TypeDef or TypeSignatureElementKind.TypeRef )
-                return this.FindNamedType( namedType.DeclaringAssembly, NamedTypeHelper.GetRuntimeName( namedType ), bindingOptions );
+                return this.FindNamedTypeIn( namedType.DeclaringAssembly, NamedTypeHelper.GetRuntimeName( namedType ), bindingOptions );
 
             return type.TranslateType( this );
         }
