@@ -148,7 +148,11 @@ namespace PostSharp.Patterns.Threading.Tests
         [Fact]
         public void ThreadAffineObjectRefusesOtherThreads()
         {
-            IConcurrencyController controller = Task.Run( () => (IConcurrencyController) ThreadAffineController.GetInstance() ).Result;
+            // Created on a thread of its own: a task waited on may run inline on the waiting thread.
+            IConcurrencyController controller = null;
+            var thread = new Thread( () => controller = ThreadAffineController.GetInstance() );
+            thread.Start();
+            thread.Join();
 
             var token = ConcurrentAccessToken.Null;
             Assert.Throws<ThreadMismatchException>( () => controller.AcquireAccess( ObjectAccessLevel.Write, ref token ) );
