@@ -52,6 +52,10 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.Equal( "System.Object", objectType.Name );
             Assert.NotSame( module, objectType.Module );
 
+            // Events are read when first asked for, with their accessors.
+            EventDeclaration assemblyResolve = objectType.Module.FindTypeDefinition( "System.AppDomain" ).Events.GetByName( "AssemblyResolve" );
+            Assert.Equal( "add_AssemblyResolve", assemblyResolve.Adder.Name );
+
             // A member reference resolves to the overload of its signature in the referenced assembly.
             TypeRefDeclaration stringRef = module.AssemblyRefs.ToArray().Select( a => a.TypeRefs.GetByName( "System.String" ) ).Single( t => t != null );
             MethodDefDeclaration concat = stringRef.MethodRefs.GetOneByName( "Concat" ).GetMethodDefinition();
@@ -95,6 +99,7 @@ namespace PostSharp.Compiler.Engine.Tests
             module.Types.Add( first );
             module.Types.Add( second );
 
+            Assert.Empty( second.Events );
             Assert.Equal( TokenType.TypeDef, second.MetadataToken.TokenType );
             Assert.NotEqual( first.MetadataToken, second.MetadataToken );
             Assert.Same( second, module.GetDeclaration( second.MetadataToken ) );

@@ -216,7 +216,8 @@ namespace PostSharp.Sdk.CodeModel
                 TypeDefDeclaration typeDef = new TypeDefDeclaration
                 {
                     Name = definition.GetDeclaringType().IsNil && !string.IsNullOrEmpty( ns ) ? ns + "." + name : name,
-                    Attributes = definition.Attributes
+                    Attributes = definition.Attributes,
+                    IsReadFromFile = true
                 };
 
                 TypeLayout layout = definition.GetLayout();

@@ -33,6 +33,14 @@ namespace PostSharp.Sdk.CodeModel
         public TypeAttributes Attributes { get; set; }
 
         /// <summary>
+        /// Gets or sets whether the type was read from a file (its events are then read when first asked for).
+        /// </summary>
+        internal bool IsReadFromFile { get; set; }
+
+        // A type made in memory has nothing to load lazily.
+        internal override bool IsDeeplyLoaded() => this.IsReadFromFile && this.Module?.ModuleReader != null;
+
+        /// <summary>
         /// Gets or sets the base type (<c>null</c> for <c>System.Object</c> and interfaces).
         /// </summary>
         public ITypeSignature BaseType
