@@ -380,7 +380,7 @@ namespace PostSharp.Sdk.Extensibility
 
                     if ( reflectionType != null )
                     {
-                        ITypeSignature t = module.FindType( reflectionType, reflectionType.IsGenericType && !reflectionType.IsGenericTypeDefinition ? BindingOptions.GenericInstance : BindingOptions.Default );
+                        ITypeSignature t = module.FindType( reflectionType, reflectionType.IsGenericType && !reflectionType.IsGenericTypeDefinition ? BindingOptions.RequireGenericInstance : BindingOptions.Default );
                         declaration = t.GetTypeDefinition( BindingOptions.DontThrowException );
                         if ( declaration == null )
                         {

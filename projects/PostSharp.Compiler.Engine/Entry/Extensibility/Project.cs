@@ -15,7 +15,7 @@ namespace PostSharp.Sdk.Extensibility
     /// tasks, run phase by phase. While it runs it is the <see cref="PostSharpEnvironment.CurrentProject"/>.
     /// The first phase hands the input assembly to the engine's code model, which reads it.
     /// </summary>
-    public sealed class Project : IProject, IDisposable
+    public sealed partial class Project : IProject, IDisposable
     {
         /// <summary>
         /// Namespace of the XML elements of project files.

@@ -1,4 +1,3 @@
-using PostSharp.Compiler.Tokens.Parsing;
 using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;

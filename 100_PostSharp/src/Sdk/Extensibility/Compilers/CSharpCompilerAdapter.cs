@@ -1,4 +1,3 @@
-using PostSharp.CodeWeaver;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Helpers;

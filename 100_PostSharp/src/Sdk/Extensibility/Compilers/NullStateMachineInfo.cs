@@ -22,5 +22,10 @@ namespace PostSharp.Sdk.Extensibility.Compilers
         internal override string GetParameterFieldName(ParameterDeclaration parameter) => throw new System.NotSupportedException();
 
         internal override bool ImplementsPrototype => throw new System.NotSupportedException();
+
+        // A method that is no state machine has no prototype to clone, nor fields of one.
+        internal override string GetPrototypeParameterFieldName(ParameterDeclaration parameter) => null;
+
+        internal override MethodDefDeclaration GetPrototypeCloningMethod() => null;
     }
 }
