@@ -1,15 +1,13 @@
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.CodeModel.TypeSignatures;
 
 namespace PostSharp.Sdk.Extensibility.Tasks
 {
     /// <summary>
     /// The task that gives <see cref="IIndexMethodUsageService"/>: it reads the method bodies of a module once, when
-    /// the index of that module is first asked for, and keeps, for each declaration an instruction names, the methods
-    /// that name it. A reference (member reference on a generic instance, method specification) to a declaration of the
-    /// same module counts as a use of that declaration too.
+    /// the index of that module is first asked for, and keeps, for each declaration an instruction names (as the
+    /// instruction names it: a member of a generic instance is its member reference), the methods that name it.
     /// </summary>
     public sealed class IndexMethodUsageServiceImpl : Task, IIndexMethodUsageService
     {
@@ -106,10 +104,6 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                                         : IndexUsagesInstructions.Other;
 
                                     this.AddUse( method, used, kind );
-
-                                    MetadataDeclaration definition = GetLocalDefinition( used );
-                                    if ( definition != null && definition != used )
-                                        this.AddUse( method, definition, kind );
                                 }
 
                                 break;
@@ -139,41 +133,6 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 uses.TryGetValue( used, out IndexUsagesInstructions kinds );
                 uses[used] = kinds | kind;
             }
-
-            /// <summary>
-            /// The definition, in the same module, that a method specification or a member reference stands for
-            /// (a member of a generic instance of a type of the module); <c>null</c> for anything else.
-            /// </summary>
-            private static MetadataDeclaration GetLocalDefinition( MetadataDeclaration declaration )
-            {
-                switch ( declaration )
-                {
-                    case MethodSpecDeclaration methodSpec:
-                        return methodSpec.Parent as MethodDefDeclaration ?? GetLocalDefinition( methodSpec.Parent as MetadataDeclaration );
-
-                    case MemberRefDeclaration memberRef when IsLocalType( memberRef.Parent ):
-                        switch ( memberRef )
-                        {
-                            case MethodRefDeclaration methodRef:
-                                return methodRef.GetMethodDefinition( BindingOptions.DontThrowException );
-                            case FieldRefDeclaration fieldRef:
-                                return fieldRef.GetFieldDefinition( BindingOptions.DontThrowException );
-                        }
-
-                        return null;
-
-                    case TypeSpecDeclaration typeSpec when typeSpec.Signature is GenericTypeInstanceTypeSignature instance:
-                        return instance.GenericDefinition as TypeDefDeclaration;
-
-                    default:
-                        return null;
-                }
-            }
-
-            private static bool IsLocalType( object parent )
-                => parent is TypeDefDeclaration
-                   || ( parent is TypeSpecDeclaration typeSpec && typeSpec.Signature is GenericTypeInstanceTypeSignature instance
-                                                               && instance.GenericDefinition is TypeDefDeclaration );
         }
     }
 }
