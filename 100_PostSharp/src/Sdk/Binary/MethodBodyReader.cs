@@ -2,7 +2,6 @@ using PostSharp.Extensibility;
 using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.CodeModel.Tokens;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Utilities;
 using System;
@@ -188,13 +187,13 @@ namespace PostSharp.Sdk.Binary
             }
             else
             {
+                InstructionBlock blockToMove;
                 if ( !containerBlock.HasExceptionHandlers && !containerBlock.HasChildrenBlocks &&
                      !containerBlock.HasLocalVariableSymbols && !containerBlock.HasLocalConstantSymbols &&
                      !containerBlock.HasStateMachineFields && !containerBlock.HasLocalConstantSymbols &&
                      containerBlock.ParentBlock != null && containerBlock.ParentExceptionHandler == null)
                 {
                     InstructionBlock[] splittedBlocks;
-                    InstructionBlock blockToMove;
                     SplitBlock( containerBlock, start, end, out splittedBlocks, out blockToMove );
                     containerBlock.ParentBlock.AddChildBlock( splittedBlocks[0], NodePosition.After, containerBlock );
                     containerBlock.ParentBlock.AddChildBlock( splittedBlocks[1], NodePosition.After, splittedBlocks[0] );
@@ -209,7 +208,6 @@ namespace PostSharp.Sdk.Binary
                     // If the current block cannot be split, the split parts are added as children of the current block.
 
                     InstructionBlock[] splittedBlocks;
-                    InstructionBlock blockToMove;
                     SplitBlock( containerBlock, start, end, out splittedBlocks, out blockToMove );
                     containerBlock.AddChildBlock( splittedBlocks[0], NodePosition.Before, null );
                     containerBlock.AddChildBlock( splittedBlocks[1], NodePosition.After, null );

@@ -32,7 +32,7 @@ namespace PostSharp.Sdk.CodeModel
                         return false;
                 }
             }
-            else if (level <= MethodBodyVisitLevel.InstructionSequence)
+            else if (level <= MethodBodyVisitLevel.Sequence)
             {
                 for (
                     InstructionSequence sequence = block.FirstInstructionSequence;

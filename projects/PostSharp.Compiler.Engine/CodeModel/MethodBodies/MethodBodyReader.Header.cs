@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using PostSharp.Sdk.CodeModel;
+
+namespace PostSharp.Sdk.Binary
+{
+    /// <summary>
+    /// The part of the method-body reader that decodes the body header, the exception-handling sections and the
+    /// local variables, and builds the blocks of the body.
+    /// </summary>
+    internal partial class MethodBodyReader
+    {
+        private const byte tinyFormat = 0x2;
+        private const byte fatFormat = 0x3;
+        private const ushort initLocalsFlag = 0x10;
+        private const ushort moreSectionsFlag = 0x8;
+        private const byte sectionExceptionHandlingTable = 0x1;
+        private const byte sectionFatFormat = 0x40;
+        private const byte sectionMoreSections = 0x80;
+
+        private byte[] data;
+        private int bodyOffset;
+        private IMethodBodyTokenResolver tokenResolver;
+
+        /// <summary>
+        /// Reads the body of a method into blocks, sequences, exception handlers and locals, and sets it as
+        /// <c>methodDef.MethodBody</c>. This is the entry point of the module reader: <paramref name="data"/> holds the
+        /// body at <paramref name="offset"/> (the file position of the method's RVA), header included;
+        /// <paramref name="resolver"/> gives the declarations behind the tokens of the IL and of the local signature.
+        /// </summary>
+        public static MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration methodDef, byte[] data, int offset, IMethodBodyTokenResolver resolver )
+        {
+            MethodBodyReader reader = new MethodBodyReader( methodDef ) { data = data, bodyOffset = offset, tokenResolver = resolver };
+            reader.ReadMethodBody();
+            return reader.methodBody;
+        }
+
+        private void ReadMethodBody()
+        {
+            if ( this.data == null )
+                throw new InvalidOperationException( "The method body reader was given no IL to read." );
+
+            this.methodBody.Method = this.methodDef;
+            this.methodBody.TokenResolver = this.tokenResolver;
+
+            byte[] bytes = this.data;
+            int position = this.bodyOffset;
+            int codeSize;
+            bool moreSections = false;
+            MetadataToken localVariableSignature = MetadataToken.Null;
+
+            switch ( bytes[position] & 0x3 )
+            {
+                case tinyFormat:
+                    codeSize = bytes[position] >> 2;
+                    this.methodBody.MaxStack = 8;
+                    this.methodBody.InitLocalVariables = false;
+                    position += 1;
+                    break;
+
+                case fatFormat:
+                    ushort flagsAndSize = BitConverter.ToUInt16( bytes, position );
+                    int headerSize = ( flagsAndSize >> 12 ) * 4;
+                    this.methodBody.InitLocalVariables = ( flagsAndSize & initLocalsFlag ) != 0;
+                    moreSections = ( flagsAndSize & moreSectionsFlag ) != 0;
+                    this.methodBody.MaxStack = BitConverter.ToUInt16( bytes, position + 2 );
+                    codeSize = BitConverter.ToInt32( bytes, position + 4 );
+                    localVariableSignature = new MetadataToken( BitConverter.ToUInt32( bytes, position + 8 ) );
+                    position += headerSize;
+                    break;
+
+                default:
+                    throw new BadImageFormatException( "Invalid method body header." );
+            }
+
+            byte[] code = new byte[codeSize];
+            Buffer.BlockCopy( bytes, position, code, 0, codeSize );
+            this.methodBody.OriginalInstructions = code;
+            position += codeSize;
+
+            // Local variables.
+            if ( !localVariableSignature.IsNull )
+            {
+                foreach ( ITypeSignature type in this.tokenResolver.ResolveLocalVariableTypes( localVariableSignature, this.methodDef ) )
+                    this.methodBody.CreateLocalVariable( type );
+            }
+
+            InstructionBlock rootBlock = this.methodBody.CreateInstructionBlock( 0, codeSize );
+            this.methodBody.RootInstructionBlock = rootBlock;
+
+            // Exception-handling sections.
+            List<Clause> clauses = new List<Clause>();
+            while ( moreSections )
+            {
+                position = ( position + 3 ) & ~3;
+                byte kind = bytes[position];
+                bool fat = ( kind & sectionFatFormat ) != 0;
+                int sectionSize = fat ? bytes[position + 1] | ( bytes[position + 2] << 8 ) | ( bytes[position + 3] << 16 ) : bytes[position + 1];
+
+                if ( ( kind & sectionExceptionHandlingTable ) != 0 )
+                {
+                    int clauseSize = fat ? 24 : 12;
+                    int count = ( sectionSize - 4 ) / clauseSize;
+                    for ( int i = 0; i < count; i++ )
+                    {
+                        int p = position + 4 + i * clauseSize;
+                        clauses.Add( fat
+                            ? new Clause( BitConverter.ToInt32( bytes, p ), BitConverter.ToInt32( bytes, p + 4 ), BitConverter.ToInt32( bytes, p + 8 ),
+                                          BitConverter.ToInt32( bytes, p + 12 ), BitConverter.ToInt32( bytes, p + 16 ), BitConverter.ToUInt32( bytes, p + 20 ) )
+                            : new Clause( BitConverter.ToUInt16( bytes, p ), BitConverter.ToUInt16( bytes, p + 2 ), bytes[p + 4],
+                                          BitConverter.ToUInt16( bytes, p + 5 ), bytes[p + 7], BitConverter.ToUInt32( bytes, p + 8 ) ) );
+                    }
+                }
+
+                moreSections = ( kind & sectionMoreSections ) != 0;
+                position += sectionSize;
+            }
+
+            // The clauses come innermost first; blocks are made outermost first, so that each inner range is
+            // carved out of the block of its outer range.
+            for ( int i = clauses.Count - 1; i >= 0; i-- )
+            {
+                Clause clause = clauses[i];
+                InstructionBlock tryBlock = GetBlock( rootBlock, clause.TryOffset, clause.TryOffset + clause.TryLength );
+                InstructionBlock handlerBlock = GetBlock( rootBlock, clause.HandlerOffset, clause.HandlerOffset + clause.HandlerLength );
+
+                switch ( clause.Options )
+                {
+                    case ExceptionHandlingClauseOptions.Clause:
+                        ITypeSignature catchType = (ITypeSignature) this.tokenResolver.ResolveToken( new MetadataToken( clause.ClassTokenOrFilterOffset ), this.methodDef );
+                        tryBlock.AddExceptionHandlerCatch( catchType, handlerBlock, NodePosition.Before, tryBlock.FirstExceptionHandler );
+                        break;
+
+                    case ExceptionHandlingClauseOptions.Filter:
+                        InstructionBlock filterBlock = GetBlock( rootBlock, (int) clause.ClassTokenOrFilterOffset, clause.HandlerOffset );
+                        tryBlock.AddExceptionHandlerFilter( handlerBlock, filterBlock, NodePosition.Before, tryBlock.FirstExceptionHandler );
+                        break;
+
+                    case ExceptionHandlingClauseOptions.Finally:
+                        tryBlock.AddExceptionHandlerFinally( handlerBlock, NodePosition.Before, tryBlock.FirstExceptionHandler );
+                        break;
+
+                    case ExceptionHandlingClauseOptions.Fault:
+                        tryBlock.AddExceptionHandlerFault( handlerBlock, NodePosition.Before, tryBlock.FirstExceptionHandler );
+                        break;
+
+                    default:
+                        throw new BadImageFormatException( string.Format( "Invalid exception clause kind {0}.", clause.Options ) );
+                }
+            }
+
+            this.BuildInstructionSequences();
+        }
+
+        private readonly struct Clause
+        {
+            public Clause( int flags, int tryOffset, int tryLength, int handlerOffset, int handlerLength, uint classTokenOrFilterOffset )
+            {
+                this.Options = (ExceptionHandlingClauseOptions) flags;
+                this.TryOffset = tryOffset;
+                this.TryLength = tryLength;
+                this.HandlerOffset = handlerOffset;
+                this.HandlerLength = handlerLength;
+                this.ClassTokenOrFilterOffset = classTokenOrFilterOffset;
+            }
+
+            public ExceptionHandlingClauseOptions Options { get; }
+
+            public int TryOffset { get; }
+
+            public int TryLength { get; }
+
+            public int HandlerOffset { get; }
+
+            public int HandlerLength { get; }
+
+            public uint ClassTokenOrFilterOffset { get; }
+        }
+    }
+}

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using OperandType = System.Reflection.Emit.OperandType;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
+using PostSharp.Reflection;
+using PostSharp.Sdk.Binary;
+using PostSharp.Sdk.CodeModel;
+using Xunit;
+
+namespace PostSharp.Compiler.Engine.Tests
+{
+    // A method body read from this assembly's IL into blocks and sequences, rewritten through the instruction writer,
+    // and encoded again gives the same IL bytes, exception regions and locals.
+    public class MethodBodyTests
+    {
+        private static int Sample( int count )
+        {
+            int total = 0;
+            try
+            {
+                for ( int i = 0; i < count; i++ )
+                    total += i;
+                if ( total > 100 )
+                    total = 100;
+            }
+            finally
+            {
+                total++;
+            }
+
+            switch ( count )
+            {
+                case 1: return total + 10;
+                case 2: return total + 20;
+                case 3: return total * 3;
+                default: return total;
+            }
+        }
+
+        [Fact]
+        public void BodyKeepsInstructionsBranchesHandlersAndLocals()
+        {
+            MethodInfo sample = typeof(MethodBodyTests).GetMethod( nameof(Sample), BindingFlags.NonPublic | BindingFlags.Static );
+            using PEReader peReader = new PEReader( File.OpenRead( typeof(MethodBodyTests).Assembly.Location ) );
+            MetadataReader metadata = peReader.GetMetadataReader();
+            MethodDefinition definition = metadata.GetMethodDefinition( (MethodDefinitionHandle) MetadataTokens.Handle( sample.MetadataToken ) );
+            MethodBodyBlock original = peReader.GetMethodBody( definition.RelativeVirtualAddress );
+            byte[] data = peReader.GetSectionData( definition.RelativeVirtualAddress ).GetContent().ToArray();
+            int localCount = sample.GetMethodBody().LocalVariables.Count;
+
+            MethodDefDeclaration method = new MethodDefDeclaration { Attributes = MethodAttributes.Static };
+            MethodBodyDeclaration body = MethodBodyReader.ReadMethodBody( method, data, 0, new LocalsOnlyResolver( localCount ) );
+
+            // The try block is protected by a finally handler that follows it.
+            InstructionBlock tryBlock = FindBlocks( body.RootInstructionBlock ).Single( b => b.HasExceptionHandlers );
+            Assert.Equal( ExceptionHandlingClauseOptions.Finally, tryBlock.FirstExceptionHandler.Options );
+            Assert.Same( tryBlock.NextSiblingBlock, tryBlock.FirstExceptionHandler.HandlerBlock );
+
+            // Rewrite every sequence through the instruction writer, as a transformation does.
+            using ( InstructionReader reader = body.CreateInstructionReader() )
+            using ( InstructionWriter writer = InstructionWriter.GetInstance() )
+            {
+                foreach ( InstructionBlock block in FindBlocks( body.RootInstructionBlock ) )
+                {
+                    reader.JumpToInstructionBlock( block );
+                    for ( InstructionSequence sequence = block.FirstInstructionSequence; sequence != null; sequence = sequence.NextSiblingSequence )
+                    {
+                        reader.EnterInstructionSequence( sequence );
+                        writer.AttachInstructionSequence( sequence );
+                        while ( reader.ReadInstruction() )
+                            reader.CurrentInstruction.Write( writer );
+                        writer.DetachInstructionSequence();
+                        reader.LeaveInstructionSequence();
+                    }
+                }
+            }
+
+            IlEncoder encoder = new IlEncoder( body );
+            Assert.Equal( original.GetILBytes(), encoder.Code );
+            Assert.Equal( localCount, body.LocalVariableCount );
+            Assert.Equal(
+                original.ExceptionRegions.Select( r => (r.Kind.ToString(), r.TryOffset, r.TryLength, r.HandlerOffset, r.HandlerLength) ),
+                encoder.Regions.Select( r => (r.Options.ToString(), r.TryOffset, r.TryLength, r.HandlerOffset, r.HandlerLength) ) );
+        }
+
+        private static IEnumerable<InstructionBlock> FindBlocks( InstructionBlock block )
+        {
+            yield return block;
+            for ( InstructionBlock child = block.FirstChildBlock; child != null; child = child.NextSiblingBlock )
+                foreach ( InstructionBlock descendant in FindBlocks( child ) )
+                    yield return descendant;
+        }
+
+        private sealed class LocalsOnlyResolver : IMethodBodyTokenResolver
+        {
+            private readonly int localCount;
+
+            public LocalsOnlyResolver( int localCount ) => this.localCount = localCount;
+
+            public object ResolveToken( MetadataToken token, MethodDefDeclaration method ) => throw new ArgumentException( token.ToString() );
+
+            public string ResolveUserString( MetadataToken token ) => throw new ArgumentException( token.ToString() );
+
+            public IList<ITypeSignature> ResolveLocalVariableTypes( MetadataToken token, MethodDefDeclaration method ) => new ITypeSignature[this.localCount];
+        }
+
+        // Encodes the blocks of a body to IL the way they stand (short forms stay short), in two passes for the branches.
+        private sealed class IlEncoder : BaseInstructionWriter, IMethodBodyVisitor
+        {
+            private readonly MemoryStream stream = new MemoryStream();
+            private readonly Dictionary<InstructionSequence, int> sequenceOffsets = new Dictionary<InstructionSequence, int>();
+            private readonly Dictionary<InstructionBlock, int> blockStarts = new Dictionary<InstructionBlock, int>();
+            private readonly Dictionary<InstructionBlock, int> blockEnds = new Dictionary<InstructionBlock, int>();
+            private readonly List<ExceptionHandler> handlers = new List<ExceptionHandler>();
+
+            public IlEncoder( MethodBodyDeclaration body )
+            {
+                body.Visit( new IMethodBodyVisitor[] { this } );
+                this.stream.SetLength( 0 );
+                this.handlers.Clear();
+                body.Visit( new IMethodBodyVisitor[] { this } );
+            }
+
+            public byte[] Code => this.stream.ToArray();
+
+            public IEnumerable<(ExceptionHandlingClauseOptions Options, int TryOffset, int TryLength, int HandlerOffset, int HandlerLength)> Regions
+                => this.handlers.Select( h => (h.Options, this.blockStarts[h.TryBlock], this.blockEnds[h.TryBlock] - this.blockStarts[h.TryBlock],
+                                               this.blockStarts[h.HandlerBlock], this.blockEnds[h.HandlerBlock] - this.blockStarts[h.HandlerBlock]) );
+
+            public void EnterInstructionBlock( InstructionBlock block ) => this.blockStarts[block] = (int) this.stream.Length;
+
+            public void LeaveInstructionBlock( InstructionBlock block )
+            {
+                this.blockEnds[block] = (int) this.stream.Length;
+                if ( block.IsExceptionHandler && block.ParentExceptionHandler.HandlerBlock == block )
+                    this.handlers.Add( block.ParentExceptionHandler );
+            }
+
+            public void EnterInstructionSequence( InstructionSequence sequence ) => this.sequenceOffsets[sequence] = (int) this.stream.Length;
+
+            public void LeaveInstructionSequence( InstructionSequence sequence ) { }
+
+            public void VisitInstruction( InstructionReader reader ) => reader.CurrentInstruction.Write( this );
+
+            private void Op( OpCodeNumber code )
+            {
+                if ( (ushort) code > 0xFF )
+                    this.stream.WriteByte( 0xFE );
+                this.stream.WriteByte( (byte) code );
+            }
+
+            private void Bytes( byte[] bytes ) => this.stream.Write( bytes, 0, bytes.Length );
+
+            public override void EmitPrefix( InstructionPrefixes prefix ) => throw new NotSupportedException();
+            public override void EmitPrefixType( OpCodeNumber prefix, ITypeSignature type ) => throw new NotSupportedException();
+            public override void EmitInstruction( OpCodeNumber code ) => this.Op( code );
+            public override void EmitInstructionField( OpCodeNumber code, IField field ) => throw new NotSupportedException();
+            public override void EmitInstructionByte( OpCodeNumber code, byte operand ) { this.Op( code ); this.stream.WriteByte( operand ); }
+            public override void EmitInstructionInt16( OpCodeNumber code, short operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
+
+            public override void EmitInstructionInt32( OpCodeNumber code, int operand )
+            {
+                this.Op( code );
+                if ( code == OpCodeNumber.Ldc_I4_S )
+                    this.stream.WriteByte( (byte) (sbyte) operand );
+                else
+                    this.Bytes( BitConverter.GetBytes( operand ) );
+            }
+
+            public override void EmitInstructionInt64( OpCodeNumber code, long operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
+            public override void EmitInstructionSingle( OpCodeNumber code, float operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
+            public override void EmitInstructionDouble( OpCodeNumber code, double operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
+            public override void EmitInstructionString( OpCodeNumber code, LiteralString operand ) => throw new NotSupportedException();
+            public override void EmitInstructionMethod( OpCodeNumber code, IMethod method ) => throw new NotSupportedException();
+            public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) => throw new NotSupportedException();
+            public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter ) => throw new NotSupportedException();
+            public override void EmitInstructionSignature( OpCodeNumber code, StandaloneSignatureDeclaration signature ) => throw new NotSupportedException();
+            public override void EmitSymbolSequencePoint( SymbolSequencePoint sequencePoint ) { }
+
+            public override void EmitInstructionLocalVariable( OpCodeNumber code, LocalVariableSymbol symbol )
+            {
+                int ordinal = symbol.LocalVariable.Ordinal;
+                if ( OpCodeMap.GetOperandType( code ) == OperandType.ShortInlineVar )
+                    this.EmitInstructionByte( code, (byte) ordinal );
+                else
+                    this.EmitInstructionInt16( code, (short) ordinal );
+            }
+
+            public override void EmitBranchingInstruction( OpCodeNumber code, InstructionSequence target )
+            {
+                this.Op( code );
+                bool near = OpCodeMap.GetOperandType( code ) == OperandType.ShortInlineBrTarget;
+                int after = (int) this.stream.Length + ( near ? 1 : 4 );
+                int delta = this.sequenceOffsets.TryGetValue( target, out int offset ) ? offset - after : 0;
+                if ( near )
+                    this.stream.WriteByte( (byte) (sbyte) delta );
+                else
+                    this.Bytes( BitConverter.GetBytes( delta ) );
+            }
+
+            public override void EmitSwitchInstruction( InstructionSequence[] targets )
+            {
+                this.Op( OpCodeNumber.Switch );
+                this.Bytes( BitConverter.GetBytes( targets.Length ) );
+                int after = (int) this.stream.Length + 4 * targets.Length;
+                foreach ( InstructionSequence target in targets )
+                    this.Bytes( BitConverter.GetBytes( this.sequenceOffsets.TryGetValue( target, out int offset ) ? offset - after : 0 ) );
+            }
+        }
+    }
+}
