@@ -24,6 +24,8 @@ namespace PostSharp.Sdk.CodeModel
 
         public MethodBodyDeclaration MethodBody { get; }
 
+        public Domain Domain => this.MethodBody.Domain;
+
         /// <summary>Index of the block in its method body, unique among its blocks (see <see cref="MethodBodyDeclaration.InstructionBlockCount"/>).</summary>
         public int Token { get; }
 
@@ -319,11 +321,6 @@ namespace PostSharp.Sdk.CodeModel
         public ExceptionHandler ParentExceptionHandler { get; private set; }
 
         public bool IsExceptionHandler => this.ParentExceptionHandler != null;
-
-        public InstructionBlockExceptionHandlingKind ExceptionHandlerKind
-            => this.ParentExceptionHandler == null ? InstructionBlockExceptionHandlingKind.Default
-                : this.ParentExceptionHandler.FilterBlock == this ? InstructionBlockExceptionHandlingKind.ExceptionFilter
-                : InstructionBlockExceptionHandlingKind.ExceptionHandler;
 
         /// <summary>Whether the block is the catch handler that the async stepping information points at.</summary>
         public bool IsAsyncCatchHandler { get; set; }

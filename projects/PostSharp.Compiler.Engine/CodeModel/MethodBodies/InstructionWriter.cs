@@ -57,8 +57,6 @@ namespace PostSharp.Sdk.CodeModel
         public virtual void EmitSymbolAsyncResumePoint()
         {
         }
-
-        public void EmitInstructionString( OpCodeNumber code, string operand ) => this.EmitInstructionString( code, new LiteralString( operand ) );
     }
 
     /// <summary>
@@ -191,7 +189,8 @@ namespace PostSharp.Sdk.CodeModel
 
         public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter )
         {
-            int ordinal = parameter.Ordinal + ( this.MethodBody.Method != null && !this.MethodBody.Method.IsStatic ? 1 : 0 );
+            MethodDefDeclaration method = this.MethodBody?.Method;
+            int ordinal = parameter.Ordinal + ( method != null && !method.IsStatic ? 1 : 0 );
             this.Add( code, ordinal, operand: parameter );
         }
 

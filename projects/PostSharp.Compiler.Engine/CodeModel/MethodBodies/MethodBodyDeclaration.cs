@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.CodeModel
     /// The body of a method: a tree of <see cref="InstructionBlock"/>s whose leaves hold
     /// <see cref="InstructionSequence"/>s, the local variables, and the header settings (max stack, init locals).
     /// </summary>
-    public sealed class MethodBodyDeclaration
+    public sealed class MethodBodyDeclaration : Element
     {
         private readonly List<LocalVariableDeclaration> localVariables = new List<LocalVariableDeclaration>();
         private readonly List<InstructionSequence> instructionSequences = new List<InstructionSequence>();
@@ -22,8 +22,10 @@ namespace PostSharp.Sdk.CodeModel
             this.InitLocalVariables = true;
         }
 
-        /// <summary>The method that owns the body (set when the body is assigned to a method).</summary>
-        public MethodDefDeclaration Method { get; internal set; }
+        /// <summary>The method that owns the body (its parent, set when the body is assigned to the method).</summary>
+        public MethodDefDeclaration Method => this.Parent as MethodDefDeclaration;
+
+        internal override Domain GetDomain() => this.Method?.Domain;
 
         public ModuleDeclaration Module => this.Method?.Module;
 

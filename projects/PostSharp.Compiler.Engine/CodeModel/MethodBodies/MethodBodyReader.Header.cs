@@ -41,7 +41,6 @@ namespace PostSharp.Sdk.Binary
             if ( this.data == null )
                 throw new InvalidOperationException( "The method body reader was given no IL to read." );
 
-            this.methodBody.Method = this.methodDef;
             this.methodBody.TokenResolver = this.tokenResolver;
 
             byte[] bytes = this.data;
