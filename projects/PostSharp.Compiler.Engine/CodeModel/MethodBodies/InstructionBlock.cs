@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.CodeModel.Symbols;
 
 namespace PostSharp.Sdk.CodeModel
@@ -10,7 +11,7 @@ namespace PostSharp.Sdk.CodeModel
     /// is a lexical scope (local variable and constant symbols) and may be protected (it has exception handlers,
     /// whose handler and filter blocks are its following siblings).
     /// </summary>
-    public sealed class InstructionBlock
+    public sealed class InstructionBlock : IDebugLocalScopeMembers
     {
         private List<LocalVariableSymbol> localVariableSymbols;
         private List<LocalConstantSymbol> localConstantSymbols;
@@ -40,7 +41,8 @@ namespace PostSharp.Sdk.CodeModel
 
         public InstructionBlock ParentBlock { get; private set; }
 
-        public InstructionBlock Parent => this.ParentBlock;
+        /// <summary>The parent block, or the method body for its root block.</summary>
+        public object Parent => (object) this.ParentBlock ?? ( this.MethodBody.RootInstructionBlock == this ? this.MethodBody : null );
 
         public InstructionBlock FirstChildBlock { get; private set; }
 
@@ -499,6 +501,12 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         public CustomDebuggingInformation CustomDebuggingInformation { get; set; }
+
+        IReadOnlyList<IDebugLocalVariable> IDebugLocalScopeMembers.Variables
+            => (IReadOnlyList<IDebugLocalVariable>) this.localVariableSymbols ?? Array.Empty<IDebugLocalVariable>();
+
+        IReadOnlyList<IDebugLocalConstant> IDebugLocalScopeMembers.Constants
+            => (IReadOnlyList<IDebugLocalConstant>) this.localConstantSymbols ?? Array.Empty<IDebugLocalConstant>();
 
         /// <summary>Appends a chain of custom debugging information to the block's chain.</summary>
         internal void InsertCustomDebuggingInformation( CustomDebuggingInformation information )

@@ -10,6 +10,20 @@ namespace PostSharp.Sdk.CodeModel
     /// </summary>
     public abstract class BaseInstructionWriter
     {
+        private readonly MethodBodyDeclaration methodBody;
+
+        protected BaseInstructionWriter()
+        {
+        }
+
+        protected BaseInstructionWriter( MethodBodyDeclaration methodBody )
+        {
+            this.methodBody = methodBody;
+        }
+
+        /// <summary>The method body being written.</summary>
+        public virtual MethodBodyDeclaration MethodBody => this.methodBody;
+
         public abstract void EmitPrefix( InstructionPrefixes prefix );
 
         public abstract void EmitPrefixType( OpCodeNumber prefix, ITypeSignature type );
@@ -89,7 +103,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public InstructionSequence CurrentInstructionSequence { get; private set; }
 
-        public MethodBodyDeclaration MethodBody => this.CurrentInstructionSequence?.MethodBody;
+        public override MethodBodyDeclaration MethodBody => this.CurrentInstructionSequence?.MethodBody;
 
         /// <summary>
         /// Starts writing into a sequence; what the sequence held is replaced.

@@ -27,7 +27,7 @@ namespace PostSharp.Sdk.CodeModel
     /// A named view of a <see cref="LocalVariableDeclaration"/> inside an <see cref="InstructionBlock"/> (its
     /// lexical scope).
     /// </summary>
-    public sealed class LocalVariableSymbol : ICustomDebuggingInformationOwner
+    public sealed class LocalVariableSymbol : ICustomDebuggingInformationOwner, IDebugLocalVariable
     {
         public LocalVariableSymbol( LocalVariableDeclaration localVariable, string name )
         {
@@ -42,6 +42,10 @@ namespace PostSharp.Sdk.CodeModel
         public bool IsDebuggerHidden { get; set; }
 
         public CustomDebuggingInformation CustomDebuggingInformation { get; set; }
+
+        int IDebugLocalVariable.Ordinal => this.LocalVariable.Ordinal;
+
+        ITypeSignature IDebugLocalVariable.Type => this.LocalVariable.Type;
 
         /// <summary>The block in which the symbol is defined, or <c>null</c> for a symbol in no block.</summary>
         public InstructionBlock Parent { get; internal set; }
