@@ -9,6 +9,7 @@ using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using PostSharp.Reflection;
 using PostSharp.Sdk.Binary;
+using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.CodeModel;
 using Xunit;
 
@@ -107,6 +108,8 @@ namespace PostSharp.Compiler.Engine.Tests
             public string ResolveUserString( MetadataToken token ) => throw new ArgumentException( token.ToString() );
 
             public IList<ITypeSignature> ResolveLocalVariableTypes( MetadataToken token, MethodDefDeclaration method ) => new ITypeSignature[this.localCount];
+
+            public IDebugMethod GetDebugMethod( MethodDefDeclaration method ) => null;
         }
 
         // Encodes the blocks of a body to IL the way they stand (short forms stay short), in two passes for the branches.

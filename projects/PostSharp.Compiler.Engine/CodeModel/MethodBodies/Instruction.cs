@@ -213,6 +213,7 @@ namespace PostSharp.Sdk.CodeModel
         internal static Instruction Decode( MethodBodyDeclaration methodBody, ref int offset )
         {
             byte[] il = methodBody.OriginalInstructions;
+            int startOffset = offset;
             InstructionPrefixes prefixes = InstructionPrefixes.None;
             object prefixType = null;
 
@@ -247,6 +248,7 @@ namespace PostSharp.Sdk.CodeModel
                     throw new BadImageFormatException( string.Format( "Invalid opcode 0x{0:x} at offset 0x{1:x} of the method body.", (int) opCodeNumber, offset ) );
 
                 Instruction instruction = new Instruction( methodBody, opCodeNumber ) { Prefixes = prefixes, prefixType = prefixType };
+                methodBody.ApplyOriginalSymbols( instruction, startOffset );
 
                 switch ( opCode.Value.OperandType )
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PostSharp.Reflection;
+using PostSharp.Sdk.Binary.Debug;
 
 namespace PostSharp.Sdk.CodeModel
 {
@@ -73,6 +74,41 @@ namespace PostSharp.Sdk.CodeModel
             if ( this.nullStateMachineFields == null )
                 this.nullStateMachineFields = new List<int>();
             this.nullStateMachineFields.Add( fieldPosition );
+        }
+
+        private Dictionary<int, SymbolSequencePoint> originalSequencePointsByOffset;
+        private HashSet<int> originalYieldOffsets, originalResumeOffsets;
+
+        /// <summary>Sets the symbols of the original IL, which the instructions decoded from it then carry.</summary>
+        internal void SetOriginalSymbols( SymbolSequencePoint[] sequencePoints, IEnumerable<int> yieldOffsets, IEnumerable<int> resumeOffsets )
+        {
+            this.OriginalSymbolSequencePoints = sequencePoints;
+            this.originalSequencePointsByOffset = null;
+            if ( sequencePoints != null )
+            {
+                this.originalSequencePointsByOffset = new Dictionary<int, SymbolSequencePoint>();
+                foreach ( SymbolSequencePoint sequencePoint in sequencePoints )
+                {
+                    if ( !this.originalSequencePointsByOffset.ContainsKey( sequencePoint.Offset ) )
+                        this.originalSequencePointsByOffset.Add( sequencePoint.Offset, sequencePoint );
+                }
+            }
+
+            this.originalYieldOffsets = yieldOffsets != null ? new HashSet<int>( yieldOffsets ) : null;
+            this.originalResumeOffsets = resumeOffsets != null ? new HashSet<int>( resumeOffsets ) : null;
+        }
+
+        /// <summary>Gives an instruction decoded at an offset of the original IL its symbols.</summary>
+        internal void ApplyOriginalSymbols( Instruction instruction, int offset )
+        {
+            if ( this.originalSequencePointsByOffset != null && this.originalSequencePointsByOffset.TryGetValue( offset, out SymbolSequencePoint sequencePoint ) )
+                instruction.SymbolSequencePoint = sequencePoint;
+
+            if ( this.originalYieldOffsets != null && this.originalYieldOffsets.Contains( offset ) )
+                instruction.IsAsyncYieldPoint = true;
+
+            if ( this.originalResumeOffsets != null && this.originalResumeOffsets.Contains( offset ) )
+                instruction.IsAsyncResumePoint = true;
         }
 
         /// <summary>Resolves the metadata tokens of the original IL (set by the reader of the body).</summary>
@@ -230,5 +266,8 @@ namespace PostSharp.Sdk.CodeModel
 
         /// <summary>The types of the local variables of a local-variable signature token (null token: none).</summary>
         IList<ITypeSignature> ResolveLocalVariableTypes( MetadataToken localVariableSignatureToken, MethodDefDeclaration method );
+
+        /// <summary>The symbols of a method (sequence points, scopes, state-machine data), or <c>null</c> when the module has none.</summary>
+        IDebugMethod GetDebugMethod( MethodDefDeclaration method );
     }
 }

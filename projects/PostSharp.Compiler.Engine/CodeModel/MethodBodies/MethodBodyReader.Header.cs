@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.CodeModel;
 
 namespace PostSharp.Sdk.Binary
@@ -149,7 +150,92 @@ namespace PostSharp.Sdk.Binary
                 }
             }
 
+            IDebugMethod debugMethod = this.tokenResolver.GetDebugMethod( this.methodDef );
+            if ( debugMethod != null )
+                this.ReadDebugInformation( debugMethod );
+
             this.BuildInstructionSequences();
+        }
+
+        /// <summary>
+        /// Takes the symbols of the method: sequence points and await points (carried by the instructions), lexical
+        /// scopes with their local names and constants, and the scopes of hoisted locals (blocks made before the
+        /// sequences are).
+        /// </summary>
+        private unsafe void ReadDebugInformation( IDebugMethod debugMethod )
+        {
+            IReadOnlyList<int> yieldOffsets = null, resumeOffsets = null;
+            int catchHandlerOffset = -1;
+            if ( !debugMethod.TryGetAsyncMethodSteppingInfo( out catchHandlerOffset, out yieldOffsets, out resumeOffsets ) )
+                catchHandlerOffset = -1;
+
+            this.methodBody.SetOriginalSymbols( debugMethod.SequencePoints, yieldOffsets, resumeOffsets );
+            this.methodBody.StateMachineMoveNextMethod = debugMethod.StateMachineMoveNextMethod;
+            this.methodBody.StateMachineKickoffMethod = debugMethod.StateMachineKickoffMethod;
+            this.methodBody.CustomDebuggingInformation = debugMethod.CustomDebuggingInformation;
+
+            byte[] code = this.methodBody.OriginalInstructions;
+            if ( code.Length == 0 )
+                return;
+
+            List<int> instructionBoundaries = new List<int>();
+            for ( int offset = 0; offset < code.Length; )
+            {
+                instructionBoundaries.Add( offset );
+                Instruction.Decode( this.methodBody, ref offset );
+            }
+
+            InstructionBlock rootBlock = this.methodBody.RootInstructionBlock;
+
+            fixed ( byte* ilBytes = code )
+            {
+                if ( debugMethod.RootScope != null )
+                    this.ProcessLexicalScope( debugMethod.RootScope, rootBlock, ilBytes, instructionBoundaries );
+
+                IReadOnlyList<IDebugStateMachineHoistedLocalScope> hoistedScopes = debugMethod.StateMachineHoistedLocalScopes;
+                if ( hoistedScopes != null )
+                {
+                    for ( int field = 0; field < hoistedScopes.Count; field++ )
+                    {
+                        IDebugStateMachineHoistedLocalScope scope = hoistedScopes[field];
+                        if ( scope == null || scope.EndOffset <= scope.StartOffset )
+                        {
+                            this.methodBody.AddNullStateMachineField( field );
+                            continue;
+                        }
+
+                        InstructionBlock block = this.CreateInstructionBlock( rootBlock, ilBytes, instructionBoundaries, scope.StartOffset,
+                                                                              scope.EndOffset, out GetBlockErrorCode errorCode );
+                        if ( block != null )
+                            block.AddStateMachineField( field );
+                        else
+                            this.errorObserver.OnRecoverableError( "Cannot create the hoisted local scope 0x{0:x}-0x{1:x}: {2}.",
+                                                                   scope.StartOffset, scope.EndOffset, errorCode );
+                    }
+                }
+            }
+
+            if ( catchHandlerOffset >= 0 )
+            {
+                InstructionBlock handlerBlock = FindHandlerBlockAt( rootBlock, catchHandlerOffset );
+                if ( handlerBlock != null )
+                    handlerBlock.IsAsyncCatchHandler = true;
+            }
+        }
+
+        private static InstructionBlock FindHandlerBlockAt( InstructionBlock block, int offset )
+        {
+            if ( block.IsExceptionHandler && block.StartOffset == offset && block == block.ParentExceptionHandler.HandlerBlock )
+                return block;
+
+            for ( InstructionBlock child = block.FirstChildBlock; child != null; child = child.NextSiblingBlock )
+            {
+                InstructionBlock found = FindHandlerBlockAt( child, offset );
+                if ( found != null )
+                    return found;
+            }
+
+            return null;
         }
 
         private readonly struct Clause
