@@ -43,10 +43,46 @@ namespace PostSharp.Compiler.Engine.Tests
             }
         }
 
-        [Fact]
-        public void BodyKeepsInstructionsBranchesHandlersAndLocals()
+        private static int NestedSample( int count )
         {
-            MethodInfo sample = typeof(MethodBodyTests).GetMethod( nameof(Sample), BindingFlags.NonPublic | BindingFlags.Static );
+            int total = 0;
+            try
+            {
+                for ( int i = 0; i < count; i++ )
+                {
+                    try
+                    {
+                        if ( i % 3 == 0 )
+                            continue;
+                        total += i;
+                    }
+                    finally
+                    {
+                        try
+                        {
+                            total--;
+                        }
+                        finally
+                        {
+                            total *= 2;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                total++;
+            }
+
+            return total;
+        }
+
+        [Theory]
+        [InlineData( nameof(Sample), 1 )]
+        [InlineData( nameof(NestedSample), 3 )]
+        public void BodyKeepsInstructionsBranchesHandlersAndLocals( string methodName, int handlerCount )
+        {
+            MethodInfo sample = typeof(MethodBodyTests).GetMethod( methodName, BindingFlags.NonPublic | BindingFlags.Static );
             using PEReader peReader = new PEReader( File.OpenRead( typeof(MethodBodyTests).Assembly.Location ) );
             MetadataReader metadata = peReader.GetMetadataReader();
             MethodDefinition definition = metadata.GetMethodDefinition( (MethodDefinitionHandle) MetadataTokens.Handle( sample.MetadataToken ) );
@@ -57,10 +93,14 @@ namespace PostSharp.Compiler.Engine.Tests
             MethodDefDeclaration method = new MethodDefDeclaration { Attributes = MethodAttributes.Static };
             MethodBodyDeclaration body = MethodBodyReader.ReadMethodBody( method, data, 0, new LocalsOnlyResolver( localCount ) );
 
-            // The try block is protected by a finally handler that follows it.
-            InstructionBlock tryBlock = FindBlocks( body.RootInstructionBlock ).Single( b => b.HasExceptionHandlers );
-            Assert.Equal( ExceptionHandlingClauseOptions.Finally, tryBlock.FirstExceptionHandler.Options );
-            Assert.Same( tryBlock.NextSiblingBlock, tryBlock.FirstExceptionHandler.HandlerBlock );
+            // Each try block is protected by a finally handler that follows it.
+            InstructionBlock[] tryBlocks = FindBlocks( body.RootInstructionBlock ).Where( b => b.HasExceptionHandlers ).ToArray();
+            Assert.Equal( handlerCount, tryBlocks.Length );
+            foreach ( InstructionBlock tryBlock in tryBlocks )
+            {
+                Assert.Equal( ExceptionHandlingClauseOptions.Finally, tryBlock.FirstExceptionHandler.Options );
+                Assert.Same( tryBlock.NextSiblingBlock, tryBlock.FirstExceptionHandler.HandlerBlock );
+            }
 
             // Rewrite every sequence through the instruction writer, as a transformation does.
             using ( InstructionReader reader = body.CreateInstructionReader() )
