@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using PostSharp.Reflection;
+using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.Utilities;
 using PostSharp.Extensibility;
 
@@ -12,7 +14,7 @@ namespace PostSharp.Sdk.Binary
     /// Implementation of the <see cref="InstructionWriter"/> class that writes IL instructions
     /// to a method body.
     /// </summary>
-    internal class BinaryInstructionWriter : BaseInstructionWriter
+    internal partial class BinaryInstructionWriter : BaseInstructionWriter
     {
         private readonly ModuleWriter moduleWriter;
         private readonly List<InstructionSequenceReference> instructionSequenceReferences;
@@ -70,7 +72,7 @@ namespace PostSharp.Sdk.Binary
         /// <param name="newLocalVariableOrdinals">Ordinals of local variables after optimization.</param>
         public BinaryInstructionWriter(MethodDefDeclaration methodDef, ModuleWriter moduleWriter,
             BufferWriter bufferWriter, bool dry, int[] estimatedInstructionSequenceAddresses, 
-            int[] newLocalVariableOrdinals)
+            int[] newLocalVariableOrdinals) : base(methodDef.MethodBody)
         {
             this.method = methodDef;
             this.moduleWriter = moduleWriter;
@@ -89,7 +91,7 @@ namespace PostSharp.Sdk.Binary
                 // binary equal if PDB generation fails (which can happen).
                 this.instructionSequenceReferences = new List<InstructionSequenceReference>();
 
-                if (this.method.Module.HasDebugInfo)
+                if (this.moduleWriter.DebugWriter != null)
                     this.sequencePoints = new List<KeyValuePair<int, SymbolSequencePoint>>();
             }
         }
@@ -321,7 +323,7 @@ namespace PostSharp.Sdk.Binary
         {
             this.EmitOpCode(code);
             // A user-string token is the heap offset ORed with table tag 0x70 in the top byte.
-            this.writer.WriteUInt32(this.moduleWriter.ImageWriter.GetUserStringToken(operand) |
+            this.writer.WriteUInt32(this.moduleWriter.PeWriter.MetadataWriter.GetUserStringToken(operand) |
                 0x70000000u);
         }
 
@@ -533,7 +535,7 @@ namespace PostSharp.Sdk.Binary
         {
             // Callers must check HasSymbolSequencePoints first; on a dry writer or without debug
             // info the list is null.
-            moduleWriter.SymbolWriter.DefineSequencePoints(sequencePoints);
+            moduleWriter.DebugWriter.DefineSequencePoints(sequencePoints);
         }
     }
 }
