@@ -27,6 +27,8 @@ namespace PostSharp.Sdk.CodeModel
             this.OpCodeNumber = opCodeNumber;
         }
 
+        public MethodBodyDeclaration MethodBody => this.methodBody;
+
         /// <summary>The reader that returned this instruction (it gives the scope of local variables).</summary>
         internal InstructionReader Reader { get; set; }
 
