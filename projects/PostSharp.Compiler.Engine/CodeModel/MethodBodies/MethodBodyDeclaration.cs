@@ -9,7 +9,7 @@ namespace PostSharp.Sdk.CodeModel
     /// The body of a method: a tree of <see cref="InstructionBlock"/>s whose leaves hold
     /// <see cref="InstructionSequence"/>s, the local variables, and the header settings (max stack, init locals).
     /// </summary>
-    public sealed class MethodBodyDeclaration : Element
+    public sealed partial class MethodBodyDeclaration : Element
     {
         private readonly List<LocalVariableDeclaration> localVariables = new List<LocalVariableDeclaration>();
         private readonly List<InstructionSequence> instructionSequences = new List<InstructionSequence>();
