@@ -7,7 +7,7 @@ namespace PostSharp
     /// Loggers of the engine's own trace categories (enabled by <c>/T:category</c> on the command line).
     /// </summary>
     [Obfuscation( Exclude = true )]
-    internal static class CoreTrace
+    internal static partial class CoreTrace
     {
         internal static BuildTimeLogger ProjectLoader, MessageLocationResolver;
 
