@@ -6,8 +6,6 @@ using PostSharp.Sdk.CodeModel.Helpers;
 using System.Collections;
 using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.CodeWeaver;
-using PostSharp.Sdk.Binary.Strings;
-using PostSharp.Sdk.Diagnostics;
 using PostSharp.Sdk.Binary.NativeStructures;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.Buffers;
