@@ -9,16 +9,23 @@ using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using PostSharp.Reflection;
 using PostSharp.Sdk.Binary;
-using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 
 namespace PostSharp.Compiler.Engine.Tests
 {
-    // A method body read from this assembly's IL into blocks and sequences, rewritten through the instruction writer,
-    // and encoded again gives the same IL bytes, exception regions and locals.
+    // A method body of this assembly, read through the module reader into blocks and sequences, rewritten through the
+    // instruction writer, and encoded again gives the same IL bytes, exception regions and locals.
     public class MethodBodyTests
     {
+        public MethodBodyTests()
+        {
+            // The declarations need the licence manager that the host starts first.
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
+
         private static int Sample( int count )
         {
             int total = 0;
@@ -77,29 +84,55 @@ namespace PostSharp.Compiler.Engine.Tests
             return total;
         }
 
+        private static int CatchSample( int count )
+        {
+            int result = 0;
+            try
+            {
+                result = checked( count * 1000000 );
+                result = Math.Max( result, count );
+            }
+            catch ( OverflowException )
+            {
+                result = -1;
+            }
+            catch ( InvalidOperationException ) when ( count > 3 )
+            {
+                result = -2;
+            }
+
+            return result;
+        }
+
         [Theory]
         [InlineData( nameof(Sample), 1 )]
         [InlineData( nameof(NestedSample), 3 )]
-        public void BodyKeepsInstructionsBranchesHandlersAndLocals( string methodName, int handlerCount )
+        [InlineData( nameof(CatchSample), 1 )]
+        public void BodyKeepsInstructionsBranchesHandlersAndLocals( string methodName, int tryBlockCount )
         {
             MethodInfo sample = typeof(MethodBodyTests).GetMethod( methodName, BindingFlags.NonPublic | BindingFlags.Static );
             using PEReader peReader = new PEReader( File.OpenRead( typeof(MethodBodyTests).Assembly.Location ) );
             MetadataReader metadata = peReader.GetMetadataReader();
             MethodDefinition definition = metadata.GetMethodDefinition( (MethodDefinitionHandle) MetadataTokens.Handle( sample.MetadataToken ) );
             MethodBodyBlock original = peReader.GetMethodBody( definition.RelativeVirtualAddress );
-            byte[] data = peReader.GetSectionData( definition.RelativeVirtualAddress ).GetContent().ToArray();
-            int localCount = sample.GetMethodBody().LocalVariables.Count;
 
-            MethodDefDeclaration method = new MethodDefDeclaration { Attributes = MethodAttributes.Static };
-            MethodBodyDeclaration body = MethodBodyReader.ReadMethodBody( method, data, 0, new LocalsOnlyResolver( localCount ) );
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(MethodBodyTests).Assembly.Location ).ManifestModule;
+            MethodDefDeclaration method = (MethodDefDeclaration) module.GetDeclaration( new MetadataToken( (uint) sample.MetadataToken ) );
+            byte[] data = module.ModuleReader.GetMethodBodyBytes( method, out int offset );
+            MethodBodyDeclaration body = MethodBodyReader.ReadMethodBody( method, data, offset, module.ModuleReader );
 
-            // Each try block is protected by a finally handler that follows it.
+            // Each try block is followed by the blocks of its handlers (a filter before its handler), in the order of the handlers.
             InstructionBlock[] tryBlocks = FindBlocks( body.RootInstructionBlock ).Where( b => b.HasExceptionHandlers ).ToArray();
-            Assert.Equal( handlerCount, tryBlocks.Length );
+            Assert.Equal( tryBlockCount, tryBlocks.Length );
             foreach ( InstructionBlock tryBlock in tryBlocks )
             {
-                Assert.Equal( ExceptionHandlingClauseOptions.Finally, tryBlock.FirstExceptionHandler.Options );
-                Assert.Same( tryBlock.NextSiblingBlock, tryBlock.FirstExceptionHandler.HandlerBlock );
+                InstructionBlock previous = tryBlock;
+                for ( ExceptionHandler handler = tryBlock.FirstExceptionHandler; handler != null; handler = handler.NextSiblingExceptionHandler )
+                {
+                    Assert.Same( previous.NextSiblingBlock, handler.FilterBlock ?? handler.HandlerBlock );
+                    previous = handler.HandlerBlock;
+                }
             }
 
             // Rewrite every sequence through the instruction writer, as a transformation does.
@@ -123,10 +156,12 @@ namespace PostSharp.Compiler.Engine.Tests
 
             IlEncoder encoder = new IlEncoder( body );
             Assert.Equal( original.GetILBytes(), encoder.Code );
-            Assert.Equal( localCount, body.LocalVariableCount );
+            Assert.Equal( sample.GetMethodBody().LocalVariables.Count, body.LocalVariableCount );
             Assert.Equal(
-                original.ExceptionRegions.Select( r => (r.Kind.ToString(), r.TryOffset, r.TryLength, r.HandlerOffset, r.HandlerLength) ),
-                encoder.Regions.Select( r => (r.Options.ToString(), r.TryOffset, r.TryLength, r.HandlerOffset, r.HandlerLength) ) );
+                original.ExceptionRegions.Select( r => (r.Kind.ToString(), r.TryOffset, r.TryLength, r.HandlerOffset, r.HandlerLength,
+                                                        r.Kind == ExceptionRegionKind.Filter ? r.FilterOffset : 0,
+                                                        r.CatchType.IsNil ? 0 : MetadataTokens.GetToken( r.CatchType )) ),
+                encoder.Regions );
         }
 
         private static IEnumerable<InstructionBlock> FindBlocks( InstructionBlock block )
@@ -135,21 +170,6 @@ namespace PostSharp.Compiler.Engine.Tests
             for ( InstructionBlock child = block.FirstChildBlock; child != null; child = child.NextSiblingBlock )
                 foreach ( InstructionBlock descendant in FindBlocks( child ) )
                     yield return descendant;
-        }
-
-        private sealed class LocalsOnlyResolver : IMethodBodyTokenResolver
-        {
-            private readonly int localCount;
-
-            public LocalsOnlyResolver( int localCount ) => this.localCount = localCount;
-
-            public object ResolveToken( MetadataToken token, MethodDefDeclaration method ) => throw new ArgumentException( token.ToString() );
-
-            public string ResolveUserString( MetadataToken token ) => throw new ArgumentException( token.ToString() );
-
-            public IList<ITypeSignature> ResolveLocalVariableTypes( MetadataToken token, MethodDefDeclaration method ) => new ITypeSignature[this.localCount];
-
-            public IDebugMethod GetDebugMethod( MethodDefDeclaration method ) => null;
         }
 
         // Encodes the blocks of a body to IL the way they stand (short forms stay short), in two passes for the branches.
@@ -171,9 +191,13 @@ namespace PostSharp.Compiler.Engine.Tests
 
             public byte[] Code => this.stream.ToArray();
 
-            public IEnumerable<(ExceptionHandlingClauseOptions Options, int TryOffset, int TryLength, int HandlerOffset, int HandlerLength)> Regions
-                => this.handlers.Select( h => (h.Options, this.blockStarts[h.TryBlock], this.blockEnds[h.TryBlock] - this.blockStarts[h.TryBlock],
-                                               this.blockStarts[h.HandlerBlock], this.blockEnds[h.HandlerBlock] - this.blockStarts[h.HandlerBlock]) );
+            public IEnumerable<(string, int, int, int, int, int, int)> Regions
+                => this.handlers.Select( h => (h.Options == ExceptionHandlingClauseOptions.Clause ? "Catch" : h.Options.ToString(),
+                                               this.blockStarts[h.TryBlock], this.blockEnds[h.TryBlock] - this.blockStarts[h.TryBlock],
+                                               this.blockStarts[h.HandlerBlock], this.blockEnds[h.HandlerBlock] - this.blockStarts[h.HandlerBlock],
+                                               h.FilterBlock != null ? this.blockStarts[h.FilterBlock] : 0, Token( h.CatchType )) );
+
+            private static int Token( object declaration ) => declaration == null ? 0 : (int) ( (MetadataDeclaration) declaration ).MetadataToken.Value;
 
             public void EnterInstructionBlock( InstructionBlock block ) => this.blockStarts[block] = (int) this.stream.Length;
 
@@ -202,7 +226,7 @@ namespace PostSharp.Compiler.Engine.Tests
             public override void EmitPrefix( InstructionPrefixes prefix ) => throw new NotSupportedException();
             public override void EmitPrefixType( OpCodeNumber prefix, ITypeSignature type ) => throw new NotSupportedException();
             public override void EmitInstruction( OpCodeNumber code ) => this.Op( code );
-            public override void EmitInstructionField( OpCodeNumber code, IField field ) => throw new NotSupportedException();
+            public override void EmitInstructionField( OpCodeNumber code, IField field ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( Token( field ) ) ); }
             public override void EmitInstructionByte( OpCodeNumber code, byte operand ) { this.Op( code ); this.stream.WriteByte( operand ); }
             public override void EmitInstructionInt16( OpCodeNumber code, short operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
 
@@ -219,8 +243,8 @@ namespace PostSharp.Compiler.Engine.Tests
             public override void EmitInstructionSingle( OpCodeNumber code, float operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
             public override void EmitInstructionDouble( OpCodeNumber code, double operand ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( operand ) ); }
             public override void EmitInstructionString( OpCodeNumber code, LiteralString operand ) => throw new NotSupportedException();
-            public override void EmitInstructionMethod( OpCodeNumber code, IMethod method ) => throw new NotSupportedException();
-            public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) => throw new NotSupportedException();
+            public override void EmitInstructionMethod( OpCodeNumber code, IMethod method ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( Token( method ) ) ); }
+            public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( Token( type ) ) ); }
             public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter ) => throw new NotSupportedException();
             public override void EmitInstructionSignature( OpCodeNumber code, StandaloneSignatureDeclaration signature ) => throw new NotSupportedException();
             public override void EmitSymbolSequencePoint( SymbolSequencePoint sequencePoint ) { }
