@@ -104,13 +104,23 @@ namespace PostSharp.Compiler.Engine.Tests
             return result;
         }
 
+        private int ArgumentSample( int a, int b, int c, int d, int e )
+        {
+            e += a;
+            Increment( ref d );
+            return e + d + b + c + this.GetHashCode();
+        }
+
+        private static void Increment( ref int value ) => value++;
+
         [Theory]
+        [InlineData( nameof(ArgumentSample), 0 )]
         [InlineData( nameof(Sample), 1 )]
         [InlineData( nameof(NestedSample), 3 )]
         [InlineData( nameof(CatchSample), 1 )]
         public void BodyKeepsInstructionsBranchesHandlersAndLocals( string methodName, int tryBlockCount )
         {
-            MethodInfo sample = typeof(MethodBodyTests).GetMethod( methodName, BindingFlags.NonPublic | BindingFlags.Static );
+            MethodInfo sample = typeof(MethodBodyTests).GetMethod( methodName, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance );
             using PEReader peReader = new PEReader( File.OpenRead( typeof(MethodBodyTests).Assembly.Location ) );
             MetadataReader metadata = peReader.GetMetadataReader();
             MethodDefinition definition = metadata.GetMethodDefinition( (MethodDefinitionHandle) MetadataTokens.Handle( sample.MetadataToken ) );
@@ -181,7 +191,7 @@ namespace PostSharp.Compiler.Engine.Tests
             private readonly Dictionary<InstructionBlock, int> blockEnds = new Dictionary<InstructionBlock, int>();
             private readonly List<ExceptionHandler> handlers = new List<ExceptionHandler>();
 
-            public IlEncoder( MethodBodyDeclaration body )
+            public IlEncoder( MethodBodyDeclaration body ) : base( body )
             {
                 body.Visit( new IMethodBodyVisitor[] { this } );
                 this.stream.SetLength( 0 );
@@ -245,7 +255,14 @@ namespace PostSharp.Compiler.Engine.Tests
             public override void EmitInstructionString( OpCodeNumber code, LiteralString operand ) => throw new NotSupportedException();
             public override void EmitInstructionMethod( OpCodeNumber code, IMethod method ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( Token( method ) ) ); }
             public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) { this.Op( code ); this.Bytes( BitConverter.GetBytes( Token( type ) ) ); }
-            public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter ) => throw new NotSupportedException();
+            public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter )
+            {
+                int ordinal = parameter.Ordinal + ( this.MethodBody.Method.IsStatic ? 0 : 1 );
+                if ( OpCodeMap.GetOperandType( code ) == OperandType.ShortInlineVar )
+                    this.EmitInstructionByte( code, (byte) ordinal );
+                else
+                    this.EmitInstructionInt16( code, (short) ordinal );
+            }
             public override void EmitInstructionSignature( OpCodeNumber code, StandaloneSignatureDeclaration signature ) => throw new NotSupportedException();
             public override void EmitSymbolSequencePoint( SymbolSequencePoint sequencePoint ) { }
 
