@@ -64,8 +64,13 @@ namespace PostSharp.Sdk.CodeModel
 
         public bool HasInstructionSequences => this.FirstInstructionSequence != null;
 
-        /// <summary>Whether the block is in the tree of its method body (it is the root or has a parent).</summary>
-        public bool IsAttached => this.ParentBlock != null || this.MethodBody.RootInstructionBlock == this;
+        private bool isDeleted;
+
+        /// <summary>
+        /// Whether the block is in the tree of its method body (it is the root or has a parent); a deleted block is not,
+        /// though it keeps its former parent.
+        /// </summary>
+        public bool IsAttached => !this.isDeleted && ( this.ParentBlock != null || this.MethodBody.RootInstructionBlock == this );
 
         /// <summary>
         /// Adds a child block. With <paramref name="block"/> <c>null</c>, a new block is created. A block that has
@@ -131,6 +136,14 @@ namespace PostSharp.Sdk.CodeModel
         public void Detach()
         {
             InstructionBlock parent = this.ParentBlock;
+            if ( this.isDeleted )
+            {
+                // A deleted block is in no list any more; it only forgets its former parent.
+                this.isDeleted = false;
+                this.ParentBlock = null;
+                return;
+            }
+
             if ( parent == null )
             {
                 if ( this.MethodBody.RootInstructionBlock == this )
@@ -154,14 +167,18 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
-        /// Removes the block from the tree for good, with its exception handlers.
+        /// Removes the block from the tree for good, with the exception handler it belongs to; it keeps its former
+        /// parent, so that a walk that stood on it can go on from there.
         /// </summary>
         public void Delete()
         {
             if ( this.ParentExceptionHandler != null )
                 this.ParentExceptionHandler.TryBlock?.RemoveExceptionHandler( this.ParentExceptionHandler );
 
+            InstructionBlock formerParent = this.ParentBlock;
             this.Detach();
+            this.ParentBlock = formerParent;
+            this.isDeleted = formerParent != null;
         }
 
         /// <summary>
