@@ -10,7 +10,7 @@ namespace PostSharp.Sdk.Buffers
     /// Collects output in a list of segments that sit back to back in offset space. Segment i + 1
     /// always starts where segment i's written bytes end.
     /// </summary>
-    internal class SegmentedBufferWriter : BufferWriter, IDisposable
+    internal partial class SegmentedBufferWriter : BufferWriter, IDisposable
     {
         /// <summary>
         /// Size is the full capacity while the segment is current. CloseCurrentSegment then cuts it
@@ -45,8 +45,16 @@ namespace PostSharp.Sdk.Buffers
             }
 		
             public Segment(int offset, int size)
-                : this(offset, HeapBuffer.GetBuffer(size))
+                : this(offset, new ManagedBuffer(size))
             {
+            }
+
+            public ManagedBuffer ManagedBuffer;
+
+            private Segment(int offset, ManagedBuffer managedBuffer)
+                : this(offset, new NativeBuffer(managedBuffer.Address, managedBuffer.Length))
+            {
+                this.ManagedBuffer = managedBuffer;
             }
 
             [SecurityPermission(SecurityAction.Demand, UnmanagedCode = true)]
@@ -56,6 +64,13 @@ namespace PostSharp.Sdk.Buffers
                 {
                     this.heapBuffer.Dispose();
                     this.heapBuffer = null;
+                }
+
+                // A buffer left to the finalizer frees its own pin.
+                if (this.ManagedBuffer != null && disposing)
+                {
+                    this.ManagedBuffer.Dispose();
+                    this.ManagedBuffer = null;
                 }
 
                 // A null Pointer is what IsDisposed checks.

@@ -84,7 +84,7 @@ namespace PostSharp.Sdk.Binary
 
         public void WriteBlob<T>( T declaration,
                                   WriteBlobHeapCallback<T> writeAction,
-                                  MetadataRow? row,
+                                  MetadataRow row,
                                   MetadataColumnBlob? column,
                                   Dictionary<T, uint>? cache,
                                   int maxSize, int reserveSize )

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Extensibility;
+using PostSharp.Sdk.Extensibility;
 
 
 namespace PostSharp.Sdk.Binary.Metadata

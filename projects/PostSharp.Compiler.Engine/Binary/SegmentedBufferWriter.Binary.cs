@@ -1,0 +1,72 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace PostSharp.Sdk.Buffers
+{
+    /// <summary>
+    /// The members the binary writer (100's <c>PeWriter</c>, heap writers) uses on <see cref="SegmentedBufferWriter"/>:
+    /// the written bytes as segments of managed buffers.
+    /// </summary>
+    internal partial class SegmentedBufferWriter : IEnumerable<ManagedBufferSegment>
+    {
+        /// <summary>
+        /// Gets the bytes from an offset of the writer, which must lie within one segment, so that they can be
+        /// patched after the writer has moved on (e.g. the module id).
+        /// </summary>
+        public ManagedBufferSegment GetSegment( int offset, int size )
+        {
+            var segment = this.FindSegment( offset );
+            return new ManagedBufferSegment( GetManagedBuffer( segment ), offset - segment.Offset, size );
+        }
+
+        private Segment FindSegment( int offset )
+        {
+            for ( int i = 0; i <= this.currentSegmentIndex; i++ )
+            {
+                var segment = this.segments[i];
+                if ( offset >= segment.Offset && offset < segment.Offset + Math.Max( segment.Size, this.GetWrittenLength( i ) ) )
+                {
+                    return segment;
+                }
+            }
+
+            throw new ArgumentOutOfRangeException( nameof(offset) );
+        }
+
+        private int GetWrittenLength( int index )
+            => index == this.currentSegmentIndex ? this.Offset - this.segments[index].Offset : this.segments[index].Size;
+
+        /// <summary>
+        /// Segments included from native memory have no managed buffer; a copy of their bytes is made on first request.
+        /// </summary>
+        private static unsafe ManagedBuffer GetManagedBuffer( Segment segment )
+        {
+            if ( segment.ManagedBuffer == null )
+            {
+                var copy = new ManagedBuffer( segment.Size );
+                BufferUtilities.CopyMemory( segment.Pointer, (byte*) copy.Address, segment.Size );
+                segment.ManagedBuffer = copy;
+            }
+
+            return segment.ManagedBuffer;
+        }
+
+        /// <summary>
+        /// Enumerates the written bytes, segment by segment, in offset order.
+        /// </summary>
+        public IEnumerator<ManagedBufferSegment> GetEnumerator()
+        {
+            for ( int i = 0; i <= this.currentSegmentIndex; i++ )
+            {
+                int length = this.GetWrittenLength( i );
+                if ( length > 0 )
+                {
+                    yield return new ManagedBufferSegment( GetManagedBuffer( this.segments[i] ), 0, length );
+                }
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
+    }
+}
