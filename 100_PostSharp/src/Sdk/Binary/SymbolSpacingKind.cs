@@ -1,12 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using PostSharp.Extensibility;
-using PostSharp.Sdk.Annotations;
 using PostSharp.Sdk.Binary.Metadata;
-using PostSharp.Sdk.Binary.Metadata.TableReaders;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Binding;
-using PostSharp.Sdk.CodeModel.CustomAttributes;
 using PostSharp.Sdk.CodeModel.Helpers;
 
 namespace PostSharp.Sdk.Binary
