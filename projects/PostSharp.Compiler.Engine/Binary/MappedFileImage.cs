@@ -13,12 +13,12 @@ namespace PostSharp.Sdk.Binary
         private MemoryMappedFile file;
         private MemoryMappedViewAccessor view;
 
-        private MappedFileImage( string fileName, long size )
+        private MappedFileImage( string fileName, FileStream stream )
         {
             this.Name = fileName;
-            this.Size = size;
-            this.file = MemoryMappedFile.CreateFromFile( fileName, FileMode.Open, null, 0, MemoryMappedFileAccess.Read );
-            this.view = this.file.CreateViewAccessor( 0, size, MemoryMappedFileAccess.Read );
+            this.Size = stream.Length;
+            this.file = MemoryMappedFile.CreateFromFile( stream, null, 0, MemoryMappedFileAccess.Read, null, HandleInheritability.None, false );
+            this.view = this.file.CreateViewAccessor( 0, this.Size, MemoryMappedFileAccess.Read );
 
             byte* pointer = null;
             this.view.SafeMemoryMappedViewHandle.AcquirePointer( ref pointer );
@@ -36,13 +36,23 @@ namespace PostSharp.Sdk.Binary
         /// </summary>
         public static FileImage GetFileImage( string fileName )
         {
-            long size = new FileInfo( fileName ).Length;
-            if ( size == 0 )
+            // The length of the opened stream, not of the path: a symbolic link has a length of its own.
+            var stream = new FileStream( fileName, FileMode.Open, FileAccess.Read, FileShare.Read );
+            if ( stream.Length == 0 )
             {
+                stream.Dispose();
                 return new ManagedMemoryFileImage( Array.Empty<byte>(), fileName );
             }
 
-            return new MappedFileImage( fileName, size );
+            try
+            {
+                return new MappedFileImage( fileName, stream );
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
         }
 
         protected override void Dispose( bool disposing )

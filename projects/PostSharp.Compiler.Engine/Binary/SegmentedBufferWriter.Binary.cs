@@ -53,6 +53,14 @@ namespace PostSharp.Sdk.Buffers
         }
 
         /// <summary>
+        /// Appends the first bytes of a buffer.
+        /// </summary>
+        public unsafe void Include( IManagedBuffer buffer, int count )
+        {
+            this.WriteBytes( (byte*) buffer.Address, count );
+        }
+
+        /// <summary>
         /// Enumerates the written bytes, segment by segment, in offset order.
         /// </summary>
         public IEnumerator<ManagedBufferSegment> GetEnumerator()
