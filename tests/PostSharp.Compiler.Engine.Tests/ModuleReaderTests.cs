@@ -52,6 +52,10 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.Equal( "System.Object", objectType.Name );
             Assert.NotSame( module, objectType.Module );
 
+            // Events are read when first asked for, with their accessors.
+            EventDeclaration assemblyResolve = objectType.Module.FindTypeDefinition( "System.AppDomain" ).Events.GetByName( "AssemblyResolve" );
+            Assert.Equal( "add_AssemblyResolve", assemblyResolve.Adder.Name );
+
             // A member reference resolves to the overload of its signature in the referenced assembly.
             TypeRefDeclaration stringRef = module.AssemblyRefs.ToArray().Select( a => a.TypeRefs.GetByName( "System.String" ) ).Single( t => t != null );
             MethodDefDeclaration concat = stringRef.MethodRefs.GetOneByName( "Concat" ).GetMethodDefinition();
@@ -64,6 +68,29 @@ namespace PostSharp.Compiler.Engine.Tests
         }
 
         [Fact]
+        public void ReflectionObjectsMapToTheDeclarationsOfTheModule()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(ModuleReaderTests).Assembly.Location ).ManifestModule;
+
+            // Own types are definitions; types of other assemblies are the references the module already has.
+            Assert.IsType<TypeDefDeclaration>( module.FindType( typeof(Nested) ) );
+            TypeRefDeclaration stringRef = Assert.IsType<TypeRefDeclaration>( module.FindType( typeof(string) ) );
+            Assert.Same( stringRef, module.FindType( "System.String" ) );
+            int typeRefCount = stringRef.Parent is AssemblyRefDeclaration scope ? scope.TypeRefs.Count : -1;
+
+            IMethod concat = module.FindMethod( typeof(string).GetMethod( nameof(string.Concat), new[] { typeof(string), typeof(string) } ) );
+            Assert.Same( stringRef.MethodRefs.GetOneByName( "Concat" ), concat );
+            Assert.Same( module.FindType( typeof(string) ), stringRef );
+            Assert.Equal( typeRefCount, ((AssemblyRefDeclaration) stringRef.Parent).TypeRefs.Count );
+
+            // A type of the core library gets a reference in the scope of the core library.
+            ITypeSignature builder = module.FindType( typeof(System.Text.StringBuilder) );
+            Assert.Same( stringRef.Parent, ((TypeRefDeclaration) builder).Parent );
+            Assert.Equal( "System.Text.StringBuilder", builder.GetTypeDefinition().Name );
+        }
+
+        [Fact]
         public void NewDeclarationsGetTokensAndRenamesRefileThem()
         {
             ModuleDeclaration module = new ModuleDeclaration();
@@ -72,6 +99,7 @@ namespace PostSharp.Compiler.Engine.Tests
             module.Types.Add( first );
             module.Types.Add( second );
 
+            Assert.Empty( second.Events );
             Assert.Equal( TokenType.TypeDef, second.MetadataToken.TokenType );
             Assert.NotEqual( first.MetadataToken, second.MetadataToken );
             Assert.Same( second, module.GetDeclaration( second.MetadataToken ) );
