@@ -53,6 +53,18 @@ namespace PostSharp.Sdk.Buffers
         }
 
         /// <summary>
+        /// Reserves bytes at the current offset, to be filled later through the returned segment (e.g. the strong-name
+        /// signature, computed once the rest of the image is written).
+        /// </summary>
+        public unsafe ManagedBufferSegment ReserveSegment( int size )
+        {
+            this.Reserve( size );
+            int offset = this.Offset;
+            this.Move( size );
+            return this.GetSegment( offset, size );
+        }
+
+        /// <summary>
         /// Appends the first bytes of a buffer.
         /// </summary>
         public unsafe void Include( IManagedBuffer buffer, int count )

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.Binary.Debug;
-using PostSharp.Sdk.Binary.Layouts;
 using PostSharp.Sdk.Binary.Metadata;
 using PostSharp.Sdk.Binary.NativeStructures;
 using PostSharp.Sdk.Buffers;
@@ -13,7 +12,6 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.CodeModel.Helpers;
-using PostSharp.Sdk.CodeModel.Remoting;
 using PostSharp.Sdk.CodeModel.SerializationTypes;
 using PostSharp.Sdk.Utilities;
 using TokenType = PostSharp.Sdk.CodeModel.TokenType;
@@ -158,9 +156,9 @@ namespace PostSharp.Sdk.Binary
 
             // Create tables.
             this.tables = MetadataTables.GetInstance( this.PeWriter.MetadataWriter,
-                                                      HeapSizes.ForceWideBlob |
-                                                      HeapSizes.ForceWideGuid |
-                                                      HeapSizes.ForceWideString,
+                                                      HeapSizes.LargeBlob |
+                                                      HeapSizes.LargeGuid |
+                                                      HeapSizes.LargeString,
                                                       newTableSizes );
 
             // Allocate declarations.
