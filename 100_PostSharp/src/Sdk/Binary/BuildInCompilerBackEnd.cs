@@ -1,7 +1,6 @@
 using PostSharp.Extensibility;
 using PostSharp.Sdk;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.Exceptions;
 using PostSharp.Sdk.Extensibility.Tasks;
 
 namespace PostSharp.Sdk.Binary

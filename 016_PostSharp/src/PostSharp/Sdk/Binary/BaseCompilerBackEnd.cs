@@ -23,7 +23,7 @@ namespace PostSharp.Sdk.Binary
         /// Compiles the current module.
         /// </summary>
         /// <returns><b>true</b> if the compilation has succeeeded, <b>false</b> if it has failed.</returns>
-        public abstract bool Compile(bool sign, StrongNameOptions strongNameOptions, StrongNameKey strongNameKey);
+        public abstract bool Compile(PeWriterOptions options, StrongNameOptions strongNameOptions, StrongNameKey strongNameKey);
 
         /// <summary>
         /// Gets the compiler task.
