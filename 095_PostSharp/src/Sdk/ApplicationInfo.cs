@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime;
 using System.Runtime.Versioning;
+using JetBrains.Annotations;
 using PostSharp.Platform;
 
 namespace PostSharp.Sdk

@@ -4,9 +4,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using PostSharp.Collections;
-using PostSharp.CommandLine;
 using PostSharp.Extensibility;
-using PostSharp.Extensibility.Utilities;
 using PostSharp.Platform;
 using PostSharp.Serialization;
 using PostSharp.Sdk.Collections;
@@ -52,6 +50,7 @@ namespace PostSharp.Sdk.User
 		public readonly MetricSet UsedFeatures = new MetricSet("UsedFeatures");
 		public readonly MetricSet ErrorCodes = new MetricSet("ErrorCodes");
 		public readonly MetricString ReportedLicenseType = new MetricString("ReportedLicenseType");
+		public readonly MetricString ReportedLicensedProduct = new MetricString("ReportedLicensedProduct");
 
 		public static readonly Metrics CompilerUsage = new Metrics(MetricsEventKind.CompilerUsage);
 		public static readonly Metrics VisualStudioUsage = new Metrics(MetricsEventKind.VisualStudioUsage);
