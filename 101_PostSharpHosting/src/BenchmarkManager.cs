@@ -2,7 +2,7 @@ using PostSharp.Sdk.Utilities;
 
 namespace PostSharp.Hosting
 {
-    internal sealed class BenchmarkManager : PostSharp.Sdk.Utilities.BenchmarkManager
+    internal sealed class HostingBenchmarkManager : PostSharp.Sdk.Utilities.BenchmarkManager
     {
         private PostSharp.Sdk.Extensibility.Project currentProject;
 

@@ -71,13 +71,12 @@ namespace PostSharp.Hosting
             this.CurrentProject = project;
             PostSharpEnvironment.CurrentProject = project;
 
+            IDisposable measure = EarlyBenchmark.PostSharpObject?.Measure( "InvokeProject" );
+
             try
             {
-                using ( EarlyBenchmark.PostSharpObject?.Measure( "InvokeProject" ) )
-                {
-                    bool success = project.Execute();
-                    HostingTrace.PostSharpObject?.WriteLine( "The project {0}.", success ? "succeeded" : "failed" );
-                }
+                bool success = project.Execute();
+                HostingTrace.PostSharpObject?.WriteLine( "The project {0}.", success ? "succeeded" : "failed" );
             }
             catch ( Exception e ) when ( this.settings.ReportExceptions && !( e is MessageException ) )
             {
@@ -97,6 +96,9 @@ namespace PostSharp.Hosting
                 this.CurrentProject = null;
                 project.Dispose();
                 MessageSource.MessageSink = previousSink;
+
+                // Measured after the project is gone, so that the measure has no project as context.
+                measure?.Dispose();
             }
         }
 

@@ -34,9 +34,25 @@ namespace PostSharp.Sdk.User
         /// Opens the settings key of the user (or, with <paramref name="allUsers"/>, of the machine). Opened for
         /// writing, the key is created if missing; opened for reading, a missing key gives <c>null</c>.
         /// </summary>
+        /// <remarks>
+        /// On a platform without a registry (.NET on Linux or macOS), gives <c>null</c>: the settings keep their defaults
+        /// and changes are not kept.
+        /// </remarks>
         public static RegistryKey OpenRegistryKey( bool allUsers = false, bool writable = false )
         {
-            RegistryKey hive = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
+            RegistryKey hive;
+            try
+            {
+                hive = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
+            }
+            catch ( PlatformNotSupportedException )
+            {
+                return null;
+            }
+
+            if ( hive == null )
+                return null;
+
             string name = allUsers ? LocalMachineRegistryKeyName : UserRegistryKeyName;
 
             return writable ? hive.CreateSubKey( name ) : hive.OpenSubKey( name );
@@ -48,9 +64,16 @@ namespace PostSharp.Sdk.User
         /// </summary>
         public static object GetRegistryValue( bool allUsers, string keyName, string valueName, object defaultValue )
         {
-            using ( RegistryKey key = ( allUsers ? Registry.LocalMachine : Registry.CurrentUser ).OpenSubKey( keyName ) )
+            try
             {
-                return key?.GetValue( valueName, defaultValue ) ?? defaultValue;
+                using ( RegistryKey key = ( allUsers ? Registry.LocalMachine : Registry.CurrentUser )?.OpenSubKey( keyName ) )
+                {
+                    return key?.GetValue( valueName, defaultValue ) ?? defaultValue;
+                }
+            }
+            catch ( PlatformNotSupportedException )
+            {
+                return defaultValue;
             }
         }
 
@@ -73,7 +96,7 @@ namespace PostSharp.Sdk.User
         {
             using ( RegistryKey key = OpenRegistryKey( false, true ) )
             {
-                key.SetValue( name, value, kind );
+                key?.SetValue( name, value, kind );
             }
         }
 
@@ -154,15 +177,16 @@ namespace PostSharp.Sdk.User
             List<string> toReport = new List<string>();
             DateTime today = GetCurrentDateTime().Date;
 
-            using ( RegistryKey key = Registry.CurrentUser.CreateSubKey( UserRegistryKeyName + @"\LicenseAudit" ) )
+            using ( RegistryKey settingsKey = OpenRegistryKey( false, true ) )
+            using ( RegistryKey key = settingsKey?.CreateSubKey( "LicenseAudit" ) )
             {
                 foreach ( string license in licenses.Distinct() )
                 {
                     string name = license.GetStringHash();
-                    if ( key.GetValue( name ) is long ticks && new DateTime( ticks ).Date == today )
+                    if ( key?.GetValue( name ) is long ticks && new DateTime( ticks ).Date == today )
                         continue;
 
-                    key.SetValue( name, today.Ticks, RegistryValueKind.QWord );
+                    key?.SetValue( name, today.Ticks, RegistryValueKind.QWord );
                     toReport.Add( license );
                 }
             }

@@ -1,5 +1,6 @@
 using PostSharp.Extensibility;
 using PostSharp.Extensibility.BuildTimeLogging;
+using PostSharp.Hosting;
 using PostSharp.Platform;
 using PostSharp.Platform.Utilities;
 using PostSharp.Sdk;
