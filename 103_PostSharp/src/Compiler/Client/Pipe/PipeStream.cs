@@ -9,7 +9,7 @@ using System.Threading;
 namespace PostSharp.Compiler.Client.Pipe
 {
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public class PipeStream : Stream
+    public partial class PipeStream : Stream
     {
         private const int ERROR_IO_PENDING = 997;
         private const uint SDDL_REVISION_1 = 1;

@@ -51,7 +51,7 @@ namespace PostSharp.Compiler.Hosting.NetFramework
             {
                 var packet = new PipeMessagePacket(
                     new ClientMessage(
-                        message.Severity,
+                        (ClientMessageSeverity) message.Severity,
                         message.MessageId,
                         message.MessageText,
                         message.HelpLink,
@@ -75,7 +75,7 @@ namespace PostSharp.Compiler.Hosting.NetFramework
         {
             var packet = new PipeMessagePacket(
                 new ClientMessage(
-                    severity,
+                    (ClientMessageSeverity) severity,
                     null,
                     message,
                     null,

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace PostSharp.Compiler.Client.Pipe
 {
-    internal sealed class PipeEndpoint : MarshalByRefObject, IDisposable
+    internal sealed partial class PipeEndpoint : MarshalByRefObject, IDisposable
     {
         private readonly BinaryReader reader;
         private readonly BinaryWriter writer;

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace PostSharp.Compiler.Client.Pipe
 {
-    internal sealed class PipeEndpointName
+    internal sealed partial class PipeEndpointName
     {
         [DllImport( "shell32.dll")]
         [SuppressUnmanagedCodeSecurity]
