@@ -19,7 +19,7 @@ namespace PostSharp.Sdk.User
 	/// adds everything else, and Flush writes all items as one line.
 	/// </summary>
 	[Obfuscation(Exclude = true)]
-	internal class Metrics
+	internal partial class Metrics
 	{
 		private readonly MetricCollection items = new MetricCollection();
 

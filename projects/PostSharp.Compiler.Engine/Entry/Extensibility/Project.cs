@@ -3,346 +3,268 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
-using System.Xml.Linq;
 using PostSharp.Extensibility;
 using PostSharp.Hosting;
-using PostSharp.Sdk.Collections;
 
 namespace PostSharp.Sdk.Extensibility
 {
     /// <summary>
-    /// A build of one assembly: the properties given by the host and by the project files, the tasks that work on
-    /// the assembly, in their phases, and the services they offer one another. <see cref="PostSharpObject"/> creates
-    /// the project of each <see cref="ProjectInvocation"/>; the project reads its files, finds its input and hands it
-    /// to the loading step (<see cref="LoadModule"/>), then runs its tasks.
+    /// One build of one assembly: the properties of its project files and of the invocation, its services and
+    /// tasks, run phase by phase. While it runs it is the <see cref="PostSharpEnvironment.CurrentProject"/>.
+    /// The first phase hands the input assembly to the engine's code model, which reads it.
     /// </summary>
-    public sealed partial class Project : MarshalByRefObject, IProject, IDisposable
+    public sealed class Project : IProject, IDisposable
     {
         /// <summary>
-        /// Namespace of the elements of project files.
+        /// Namespace of the XML elements of project files.
         /// </summary>
         public const string ConfigurationNamespace = "http://schemas.postsharp.org/1.0/configuration";
 
-        private const string defaultProjectName = "default";
+        private static readonly Regex propertyReference = new Regex( @"\{\$(?<name>[\w.]+)\}" );
+        private static readonly MessageSource messageSource = new MessageSource( "PostSharp.Hosting", new HostingMessages() );
 
-        private readonly ProjectInvocation invocation;
+        private readonly ProjectInvocationParameters invocationParameters;
+        private readonly Dictionary<Type, IService> services = new Dictionary<Type, IService>();
         private readonly List<Task> tasks = new List<Task>();
-        private readonly Set<string> loadedProjectFiles = new Set<string>( StringComparer.OrdinalIgnoreCase );
         private readonly StateStore stateStore = new StateStore();
 
-        internal Project( ProjectInvocation invocation )
+        internal Project( ProjectInvocationParameters invocationParameters )
         {
-            this.invocation = invocation ?? throw new ArgumentNullException( nameof(invocation) );
+            this.invocationParameters = invocationParameters;
         }
 
         /// <summary>
-        /// Gets the properties of the project: those of its files, overridden by those of the invocation.
+        /// Gets the properties of the project (project files first, then the invocation's, which win).
         /// </summary>
         public PropertyCollection Properties { get; } = new PropertyCollection();
 
         /// <summary>
-        /// Gets the project files of the invocation (<c>default</c> for the default project).
+        /// Gets the add-ins that the invocation asks for (<c>/A:</c>).
         /// </summary>
-        public IList<string> ProjectConfigurationFiles => this.invocation.InvocationParameters.ProjectConfigurationFiles;
-
-        /// <summary>
-        /// Gets the add-ins (plug-in files) that the project uses: those of the invocation and of its files.
-        /// </summary>
-        public Set<string> AddIns { get; } = new Set<string>( StringComparer.OrdinalIgnoreCase );
-
-        /// <summary>
-        /// Gets the tasks of the project, in the order they run.
-        /// </summary>
-        public IList<Task> Tasks => this.tasks.OrderBy( t => t.Phase ).ToList();
-
-        /// <summary>
-        /// Gets the full path of the assembly that the project builds, once the project files are read.
-        /// </summary>
-        public string InputPath { get; private set; }
+        public IEnumerable<string> AddIns => this.invocationParameters.AddIns;
 
         public IStateStore StateStore => this.stateStore;
 
         /// <summary>
-        /// Gets the assembly being built, loaded for reflection; <c>null</c> before the loading step has loaded it.
+        /// Gets the assembly being built, loaded for reflection; <c>null</c> until the code model has read it.
         /// </summary>
-        public Assembly TargetAssembly => this.GetTargetAssembly( false );
-
-        public Assembly GetTargetAssembly( bool throwIfMissing )
-        {
-            if ( this.targetAssembly == null && throwIfMissing )
-                throw new InvalidOperationException( "The assembly of the project is not loaded." );
-
-            return this.targetAssembly;
-        }
-
-        private Assembly targetAssembly;
+        public Assembly TargetAssembly => null;
 
         /// <summary>
-        /// Adds a task to the project; it runs in <paramref name="phase"/> and serves the service interfaces it
-        /// implements.
+        /// Reads the project files and merges the invocation's properties. Reports the files that cannot be read.
         /// </summary>
-        public void AddTask( string taskName, Task task, TaskPhase phase )
+        internal bool Load()
         {
-            this.tasks.Add( task );
-            task.Attach( this, taskName, phase );
+            bool success = true;
+
+            foreach ( string file in this.invocationParameters.ProjectConfigurationFiles )
+            {
+                if ( string.Equals( file, "default", StringComparison.OrdinalIgnoreCase ) )
+                    continue;
+
+                // A project file may be followed by ';' and more text (the project name); the file is the first part.
+                int semiColon = file.LastIndexOf( ';' );
+                success &= this.LoadProjectFile( semiColon < 0 ? file : file.Substring( 0, semiColon ) );
+            }
+
+            this.Properties.Merge( this.invocationParameters.Properties );
+
+            return success;
+        }
+
+        private bool LoadProjectFile( string path )
+        {
+            CoreTrace.ProjectLoader?.WriteLine( "Loading the project file {0}.", path );
+
+            try
+            {
+                XmlDocument document = new XmlDocument();
+                document.Load( path );
+
+                XmlElement root = document.DocumentElement;
+                if ( root == null || root.LocalName != "Project" || root.NamespaceURI != ConfigurationNamespace )
+                {
+                    messageSource.Write( MessageLocation.Explicit( path ), SeverityType.Error, "PSH003", path, ConfigurationNamespace );
+                    return false;
+                }
+
+                foreach ( XmlElement element in root.ChildNodes.OfType<XmlElement>().Where( e => e.LocalName == "Property" && e.NamespaceURI == ConfigurationNamespace ) )
+                {
+                    string name = element.GetAttribute( "Name" );
+                    if ( name.Length == 0 )
+                    {
+                        messageSource.Write( MessageLocation.Explicit( path ), SeverityType.Error, "PSH004", path );
+                        return false;
+                    }
+
+                    this.Properties.SetValue( name, element.GetAttribute( "Value" ), MessageLocation.Explicit( path ) );
+                }
+
+                return true;
+            }
+            catch ( XmlException e )
+            {
+                messageSource.Write( MessageLocation.Explicit( path, e.LineNumber, e.LinePosition ), SeverityType.Error, "PSH005", path, e.Message );
+                return false;
+            }
+            catch ( IOException e )
+            {
+                messageSource.Write( MessageLocation.Explicit( path ), SeverityType.Error, "PSH005", path, e.Message );
+                return false;
+            }
         }
 
         /// <summary>
-        /// Gets the service of a kind: the first task of the project that implements it.
+        /// Runs the phases in order; <c>false</c> when the build stopped on an error.
         /// </summary>
-        public T GetService<T>( bool throwIfMissing = true ) where T : class, IService
+        internal bool Execute()
         {
-            T service = this.tasks.OfType<T>().FirstOrDefault();
+            string input = this.Evaluate( "{$Input}" );
 
-            if ( service == null && throwIfMissing )
-                throw new InvalidOperationException( string.Format( "The project has no service {0}.", typeof(T).FullName ) );
+            if ( string.IsNullOrEmpty( input ) )
+            {
+                messageSource.Write( MessageLocation.Unknown, SeverityType.Error, "PSH002" );
+                return false;
+            }
 
-            return service;
+            if ( !File.Exists( input ) )
+            {
+                messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH006", input );
+                return false;
+            }
+
+            foreach ( TaskPhase phase in new[] { TaskPhase.Load, TaskPhase.Analyze, TaskPhase.Transform, TaskPhase.Generate } )
+            {
+                if ( phase == TaskPhase.Load && !this.LoadModule( input ) )
+                    return false;
+
+                foreach ( Task task in this.tasks.Where( t => t.Phase == phase && !t.Disabled ) )
+                {
+                    if ( !task.Execute() )
+                        return false;
+                }
+            }
+
+            return true;
         }
 
-        public T GetServiceChecked<T>() where T : class, IService => this.GetService<T>( false );
+        /// <summary>
+        /// The loading step: the input assembly goes to the engine's code model, which reads it into a module of the
+        /// project's domain. This build has no code model yet, so the build stops here.
+        /// </summary>
+        private bool LoadModule( string input )
+        {
+            CoreTrace.ProjectLoader?.WriteLine( "Loading the assembly {0}.", input );
+            messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH001", input );
+            return false;
+        }
 
         /// <summary>
-        /// Evaluates an expression: each <c>{$Name}</c> is replaced by the value of the property <c>Name</c> (empty
-        /// when it has none), <c>{{</c> and <c>}}</c> stand for braces.
+        /// Evaluates an expression: each <c>{$Name}</c> is replaced by the value of the property (expressions in
+        /// property values are evaluated in turn; an unknown property is empty).
         /// </summary>
         public string Evaluate( string expression )
         {
             return this.Evaluate( expression, 0 );
         }
 
-        string IProject.EvaluateExpression( string expression ) => this.Evaluate( expression );
-
         private string Evaluate( string expression, int depth )
         {
-            if ( expression == null || expression.IndexOfAny( new[] { '{', '}' } ) < 0 )
-                return expression;
+            if ( expression == null )
+                return null;
 
             if ( depth > 32 )
-                throw new InvalidOperationException( string.Format( "The expression '{0}' refers to itself.", expression ) );
+                throw new InvalidOperationException( "Recursive property reference in the expression " + expression + "." );
 
-            StringBuilder result = new StringBuilder( expression.Length );
+            return propertyReference.Replace( expression, m => this.Evaluate( this.Properties[m.Groups["name"].Value] ?? "", depth + 1 ) );
+        }
 
-            for ( int i = 0; i < expression.Length; i++ )
-            {
-                char c = expression[i];
-
-                if ( ( c == '{' || c == '}' ) && i + 1 < expression.Length && expression[i + 1] == c )
-                {
-                    result.Append( c );
-                    i++;
-                }
-                else if ( c == '{' && i + 1 < expression.Length && expression[i + 1] == '$' )
-                {
-                    int end = expression.IndexOf( '}', i );
-                    if ( end < 0 )
-                        throw new FormatException( string.Format( "The expression '{0}' has no closing brace.", expression ) );
-
-                    string name = expression.Substring( i + 2, end - i - 2 );
-                    ProjectProperty property = this.Properties.GetProperty( name );
-                    if ( property != null )
-                    {
-                        // Values given in project files are expressions themselves; values given by the host are not.
-                        result.Append( property.IsExpression ? this.Evaluate( property.Value, depth + 1 ) : property.Value );
-                    }
-
-                    i = end;
-                }
-                else
-                {
-                    result.Append( c );
-                }
-            }
-
-            return result.ToString();
+        public string EvaluateExpression( string expression )
+        {
+            return this.Evaluate( expression );
         }
 
         /// <summary>
-        /// Builds the project: reads its files, finds its input and loads it, then runs its tasks. Returns
-        /// <c>false</c> when a step failed (it has written an error message).
+        /// Adds a task to the project, to run in its phase.
         /// </summary>
-        internal bool Execute()
+        public void AddTask( Task task, TaskPhase phase )
         {
-            using ( HostingTrace.Project?.Activity( "Project" ) )
-            {
-                if ( !this.LoadConfiguration() )
-                    return false;
-
-                string input = this.Evaluate( "{$Input}" );
-                if ( string.IsNullOrEmpty( input ) )
-                {
-                    WriteMessage( MessageLocation.Unknown, SeverityType.Error, "ProjectInput", "The project has no input assembly (property Input)." );
-                    return false;
-                }
-
-                this.InputPath = Path.GetFullPath( input );
-                if ( !File.Exists( this.InputPath ) )
-                {
-                    WriteMessage( MessageLocation.Explicit( this.InputPath ), SeverityType.Error, "ProjectInput",
-                                  string.Format( "The input assembly \"{0}\" does not exist.", this.InputPath ) );
-                    return false;
-                }
-
-                HostingTrace.Project?.WriteLine( "Handing the input assembly {{{0}}} to the loading step.", this.InputPath );
-
-                if ( !this.LoadModule( this.InputPath ) )
-                    return false;
-
-                foreach ( Task task in this.Tasks )
-                {
-                    HostingTrace.Project?.WriteLine( "Executing the task {{{0}}}.", task );
-
-                    if ( !task.Execute() )
-                        return false;
-                }
-
-                return true;
-            }
+            task.InitializeTask( this, phase );
+            this.tasks.Add( task );
         }
 
-        /// <summary>
-        /// The loading step proper: reads the input assembly into the engine's code model and sets
-        /// <paramref name="loaded"/> (to <c>false</c> after writing an error). Implemented where the code model is.
-        /// </summary>
-        partial void LoadModuleCore( string path, ref bool? loaded );
-
-        /// <summary>
-        /// The loading step. Without the code model in this build of the engine, it reports that the assembly can't
-        /// be loaded.
-        /// </summary>
-        private bool LoadModule( string path )
+        public void AddService<T>( T service ) where T : class, IService
         {
-            bool? loaded = null;
-            this.LoadModuleCore( path, ref loaded );
-
-            if ( loaded.HasValue )
-                return loaded.Value;
-
-            WriteMessage( MessageLocation.Explicit( path ), SeverityType.Error, "ProjectLoad",
-                          string.Format( "Cannot load the assembly \"{0}\": the code model that reads assemblies is not part of this build of the engine.",
-                                         path ) );
-            return false;
+            this.services[typeof(T)] = service;
         }
 
-        /// <summary>
-        /// Reads the project files (with the files they use) and sets the project's properties: those of the files
-        /// first, then those of the invocation, which take precedence.
-        /// </summary>
-        private bool LoadConfiguration()
+        public T GetService<T>( bool throwIfMissing = true ) where T : class, IService
         {
-            foreach ( string projectFile in this.ProjectConfigurationFiles )
-            {
-                if ( string.Equals( projectFile, defaultProjectName, StringComparison.OrdinalIgnoreCase ) )
-                    continue;
+            if ( this.services.TryGetValue( typeof(T), out IService service ) )
+                return (T) service;
 
-                // A project file may be given as "path;name": the name selects a project of a solution-wide build.
-                int semicolon = projectFile.LastIndexOf( ';' );
-                string path = semicolon < 0 ? projectFile : projectFile.Substring( 0, semicolon );
+            if ( throwIfMissing )
+                throw new InvalidOperationException( "The project has no service " + typeof(T).FullName + "." );
 
-                if ( !this.LoadProjectFile( Path.GetFullPath( path ) ) )
-                    return false;
-            }
-
-            this.Properties.Merge( this.invocation.InvocationParameters.Properties );
-            this.AddIns.AddRange( this.invocation.InvocationParameters.AddIns );
-
-            return true;
+            return null;
         }
 
-        private bool LoadProjectFile( string path )
+        public T GetServiceChecked<T>() where T : class, IService
         {
-            if ( !this.loadedProjectFiles.Add( path ) )
-                return true;
-
-            HostingTrace.Project?.WriteLine( "Reading the project file {{{0}}}.", path );
-
-            XDocument document;
-            try
-            {
-                document = XDocument.Load( path, LoadOptions.SetLineInfo );
-            }
-            catch ( Exception e ) when ( e is IOException || e is UnauthorizedAccessException || e is XmlException )
-            {
-                WriteMessage( MessageLocation.Explicit( path ), SeverityType.Error, "ProjectFile",
-                              string.Format( "Cannot read the project file \"{0}\": {1}", path, e.Message ) );
-                return false;
-            }
-
-            XNamespace ns = ConfigurationNamespace;
-            XElement root = document.Root;
-            if ( root == null || root.Name != ns + "Project" )
-            {
-                WriteMessage( MessageLocation.Explicit( path ), SeverityType.Error, "ProjectFile",
-                              string.Format( "The file \"{0}\" is not a project file (no Project element in {1}).", path, ConfigurationNamespace ) );
-                return false;
-            }
-
-            string directory = Path.GetDirectoryName( path );
-
-            foreach ( XElement element in root.Elements() )
-            {
-                if ( element.Name == ns + "Property" )
-                {
-                    string name = (string) element.Attribute( "Name" );
-                    if ( string.IsNullOrEmpty( name ) )
-                    {
-                        WriteMessage( GetLocation( path, element ), SeverityType.Error, "ProjectFile", "A Property element has no Name." );
-                        return false;
-                    }
-
-                    this.Properties.SetValue( name, (string) element.Attribute( "Value" ) ?? "", GetLocation( path, element ), true );
-                }
-                else if ( element.Name == ns + "Using" )
-                {
-                    string file = (string) element.Attribute( "File" ) ?? (string) element.Attribute( "PlugInFile" );
-                    if ( string.IsNullOrEmpty( file ) )
-                        continue;
-
-                    string usedPath = Path.GetFullPath( Path.Combine( directory, this.Evaluate( file ) ) );
-
-                    if ( IsProjectFile( usedPath ) )
-                    {
-                        if ( !this.LoadProjectFile( usedPath ) )
-                            return false;
-                    }
-                    else
-                    {
-                        this.AddIns.Add( usedPath );
-                    }
-                }
-            }
-
-            return true;
+            return this.GetService<T>( false );
         }
 
-        private static bool IsProjectFile( string path )
+        public Assembly GetTargetAssembly( bool throwIfMissing )
         {
-            string extension = Path.GetExtension( path );
-            return string.Equals( extension, ".config", StringComparison.OrdinalIgnoreCase ) ||
-                   string.Equals( extension, ".psproj", StringComparison.OrdinalIgnoreCase );
-        }
+            if ( throwIfMissing )
+                throw new InvalidOperationException( "The target assembly is not loaded." );
 
-        private static MessageLocation GetLocation( string path, XObject element )
-        {
-            IXmlLineInfo lineInfo = element;
-            return lineInfo.HasLineInfo()
-                ? MessageLocation.Explicit( path, lineInfo.LineNumber, lineInfo.LinePosition )
-                : MessageLocation.Explicit( path );
-        }
-
-        private static void WriteMessage( MessageLocation location, SeverityType severity, string messageId, string text )
-        {
-            MessageSource.MessageSink?.Write( new Message( location, severity, messageId, text, null, "PostSharp.Compiler.Engine", null ) );
+            return null;
         }
 
         public void Dispose()
         {
-            foreach ( Task task in this.tasks )
-                task.Dispose();
+            foreach ( IDisposable disposable in this.tasks.OfType<IDisposable>().Concat( this.services.Values.OfType<IDisposable>() ) )
+                disposable.Dispose();
 
             this.tasks.Clear();
+            this.services.Clear();
+        }
+
+        private sealed class HostingMessages : MessageDispenser
+        {
+            public HostingMessages() : base( "PSH" )
+            {
+            }
+
+            protected override string GetMessage( int number )
+            {
+                switch ( number )
+                {
+                    case 1:
+                        return "The assembly {0} cannot be loaded: the engine's code model is not part of this build.";
+
+                    case 2:
+                        return "No input assembly: give it on the command line or set the property Input.";
+
+                    case 3:
+                        return "The file {0} is not a project file: its root must be the element Project of the namespace {1}.";
+
+                    case 4:
+                        return "A property of the project file {0} has no name.";
+
+                    case 5:
+                        return "Cannot read the project file {0}: {1}";
+
+                    case 6:
+                        return "The input assembly {0} does not exist.";
+
+                    default:
+                        return null;
+                }
+            }
         }
     }
 }

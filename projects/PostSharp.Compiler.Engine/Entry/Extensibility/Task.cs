@@ -1,69 +1,54 @@
-using System;
-
 namespace PostSharp.Sdk.Extensibility
 {
     /// <summary>
-    /// Phase of a project in which a task runs; the tasks of a phase run before those of the next one.
+    /// The phases of a project, in the order they run: the input assembly is loaded, analysed, transformed, and the
+    /// output is generated.
     /// </summary>
     public enum TaskPhase
     {
+        Load,
         Analyze,
         Transform,
-        CustomTransform,
         Generate
     }
 
     /// <summary>
-    /// A unit of work of a <see cref="Project"/>: a task runs (<see cref="Execute"/>) in its phase; a task that
-    /// implements a service interface is also the project's service of that kind (<see cref="Project.GetService{T}"/>).
+    /// A step of a project (a task type of the configuration), run in its phase.
     /// </summary>
-    public abstract class Task : MarshalByRefObject, IDisposable
+    public abstract class Task
     {
         /// <summary>
-        /// Gets the project the task belongs to.
+        /// Gets the project that runs the task.
         /// </summary>
-        public Project Project { get; private set; }
+        public Project Project { get; internal set; }
+
+        public TaskPhase Phase { get; internal set; }
 
         /// <summary>
-        /// Gets the name under which the task was added to its project.
+        /// Gets or sets whether the task is skipped.
         /// </summary>
-        public string TaskName { get; private set; }
+        public bool Disabled { get; set; }
 
-        /// <summary>
-        /// Gets the phase in which the task runs.
-        /// </summary>
-        public TaskPhase Phase { get; private set; }
-
-        internal void Attach( Project project, string taskName, TaskPhase phase )
+        internal void InitializeTask( Project project, TaskPhase phase )
         {
             this.Project = project;
-            this.TaskName = taskName;
             this.Phase = phase;
             this.Initialize();
         }
 
         /// <summary>
-        /// Called when the task joins its project, before any task runs.
+        /// Prepares the task once its project is set.
         /// </summary>
         protected virtual void Initialize()
         {
         }
 
         /// <summary>
-        /// Does the task's work; returns <c>false</c> when it failed (it has then written an error message).
+        /// Runs the task; <c>false</c> stops the project.
         /// </summary>
-        public virtual bool Execute() => true;
-
-        public void Dispose()
+        public virtual bool Execute()
         {
-            this.Dispose( true );
-            GC.SuppressFinalize( this );
+            return true;
         }
-
-        protected virtual void Dispose( bool disposing )
-        {
-        }
-
-        public override string ToString() => this.TaskName ?? this.GetType().Name;
     }
 }

@@ -1,22 +1,21 @@
 using System;
 using PostSharp.Extensibility;
-using PostSharp.Sdk;
 using PostSharp.Sdk.Extensibility;
+using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.User;
+using PostSharp.Sdk.Utilities;
 
 namespace PostSharp.Hosting
 {
     /// <summary>
-    /// Entry into the engine: a host creates one (<see cref="CreateInstance"/>) with its settings and hands it the
-    /// projects to build (<see cref="InvokeProject"/>); the messages of the builds go to the settings' messenger.
+    /// The engine's entry: one per application domain, it runs projects (<see cref="InvokeProject"/>) with the
+    /// messenger, licences and metrics of its settings.
     /// </summary>
     public sealed class PostSharpObject : MarshalByRefObject, IDisposable
     {
-        [ThreadStatic]
-        private static PostSharpObject current;
+        private static PostSharpObject instance;
 
         private readonly PostSharpObjectSettings settings;
-        private readonly MetricCollection metrics = new MetricCollection();
         private bool disposed;
 
         private PostSharpObject( PostSharpObjectSettings settings )
@@ -25,26 +24,43 @@ namespace PostSharp.Hosting
         }
 
         /// <summary>
-        /// Creates the engine's entry object of the current thread.
+        /// Creates the engine object of this application domain and routes every message to the settings' messenger.
         /// </summary>
         public static PostSharpObject CreateInstance( PostSharpObjectSettings settings )
         {
             if ( settings == null )
                 throw new ArgumentNullException( nameof(settings) );
 
-            HostingTrace.PostSharpObject?.WriteLine( "Creating the PostSharpObject." );
+            if ( instance != null )
+                throw new InvalidOperationException( "An engine object already exists in this application domain." );
 
-            settings.Messenger.DisabledMessages = settings.DisabledMessages;
-            settings.Messenger.EscalatedMessages = settings.EscalatedMessages;
+            if ( settings.SharedLicenseManager == null )
+                throw new InvalidOperationException( "The engine object needs the licence manager of the host." );
 
-            current = new PostSharpObject( settings );
-            return current;
+            Messenger messenger = settings.Messenger;
+            messenger.DisabledMessages = settings.DisabledMessages;
+            messenger.EscalatedMessages = settings.EscalatedMessages;
+            Messenger.Current = messenger;
+            MessageSource.MessageSink = messenger;
+
+            if ( settings.CollectMetrics )
+            {
+                Metrics.ClearAll();
+                Metrics.CompilerUsage.Initialize();
+            }
+
+            HostingTrace.PostSharpObject?.WriteLine( "Engine object created." );
+
+            return instance = new PostSharpObject( settings );
         }
 
         /// <summary>
-        /// Gets the entry object of the current thread, or <c>null</c>.
+        /// Gets the engine object of this application domain, or <c>null</c>.
         /// </summary>
-        public static PostSharpObject GetInstance() => current;
+        public static PostSharpObject GetInstance()
+        {
+            return instance;
+        }
 
         /// <summary>
         /// Gets the project being built, or <c>null</c> between builds.
@@ -52,67 +68,67 @@ namespace PostSharp.Hosting
         public Project CurrentProject { get; private set; }
 
         /// <summary>
-        /// Builds a project. The outcome is in the messages: a failed build has written at least one error. With
-        /// <see cref="PostSharpObjectSettings.ReportExceptions"/>, an exception of the build is written as an error and
-        /// ends the build with a <see cref="MessageException"/>.
+        /// Builds a project: reads its project files and properties, then runs its phases. Errors are reported through
+        /// the messenger.
         /// </summary>
-        public void InvokeProject( ProjectInvocation projectInvocation )
+        public void InvokeProject( ProjectInvocation invocation )
         {
-            if ( projectInvocation == null )
-                throw new ArgumentNullException( nameof(projectInvocation) );
-
             if ( this.disposed )
                 throw new ObjectDisposedException( nameof(PostSharpObject) );
 
-            IMessageSink previousSink = MessageSource.MessageSink;
-            MessageSource.MessageSink = this.settings.Messenger;
+            HostingTrace.PostSharpObject?.WriteLine( "Invoking the project {0}.", string.Join( ";", invocation.InvocationParameters.ProjectConfigurationFiles ) );
 
-            Project project = new Project( projectInvocation );
-            this.CurrentProject = project;
-            PostSharpEnvironment.CurrentProject = project;
-
-            IDisposable measure = EarlyBenchmark.PostSharpObject?.Measure( "InvokeProject" );
-
-            try
+            using ( EarlyBenchmark.PostSharpObject?.Measure( "InvokeProject" ) )
+            using ( Project project = new Project( invocation.InvocationParameters ) )
             {
-                bool success = project.Execute();
-                HostingTrace.PostSharpObject?.WriteLine( "The project {0}.", success ? "succeeded" : "failed" );
-            }
-            catch ( Exception e ) when ( this.settings.ReportExceptions && !( e is MessageException ) )
-            {
-                // The exception becomes an error of the build, which ends it.
-                Message message = new Message( MessageLocation.Unknown, SeverityType.Error, "UnhandledException",
-                                               string.Format( "Unhandled exception ({0}): {1}", ApplicationInfo.HostVersion, e.Message ), null,
-                                               "PostSharp.Compiler.Engine", e );
-                this.settings.Messenger.Write( message );
-                throw new MessageException( message );
-            }
-            finally
-            {
-                if ( this.settings.CollectMetrics )
-                    this.metrics.Add( new MetricString( "Project.Input", project.InputPath ?? "" ) );
+                this.CurrentProject = project;
+                PostSharpEnvironment.CurrentProject = project;
 
-                PostSharpEnvironment.CurrentProject = null;
-                this.CurrentProject = null;
-                project.Dispose();
-                MessageSource.MessageSink = previousSink;
-
-                // Measured after the project is gone, so that the measure has no project as context.
-                measure?.Dispose();
+                try
+                {
+                    if ( project.Load() )
+                        project.Execute();
+                }
+                catch ( Exception e ) when ( this.settings.ReportExceptions && !( e is MessageException ) )
+                {
+                    ExceptionPackagerHelper.ReportException( e );
+                    throw;
+                }
+                finally
+                {
+                    PostSharpEnvironment.CurrentProject = null;
+                    this.CurrentProject = null;
+                }
             }
         }
 
         /// <summary>
-        /// Gets the usage metrics collected by the builds (when <see cref="PostSharpObjectSettings.CollectMetrics"/>).
+        /// Gets the usage metrics collected by the builds (when the settings asked for them).
         /// </summary>
-        public MetricCollection GetMetrics() => this.metrics;
+        public MetricCollection GetMetrics()
+        {
+            return Metrics.CompilerUsage.Items;
+        }
 
         public void Dispose()
         {
+            if ( this.disposed )
+                return;
+
             this.disposed = true;
 
-            if ( current == this )
-                current = null;
+            if ( instance == this )
+                instance = null;
+
+            if ( MessageSource.MessageSink == this.settings.Messenger )
+                MessageSource.MessageSink = null;
+
+            HostingTrace.PostSharpObject?.WriteLine( "Engine object disposed." );
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
         }
     }
 }

@@ -6,8 +6,8 @@ using PostSharp.Sdk.Extensibility.Licensing;
 namespace PostSharp.Hosting
 {
     /// <summary>
-    /// Settings of a <see cref="PostSharpObject"/>: the messenger that receives the messages of its builds, the
-    /// licence manager shared with the host, the messages to drop or raise to errors, and whether to collect metrics.
+    /// Settings of a <see cref="PostSharpObject"/>: where messages go and how they are filtered, the licences, and
+    /// whether exceptions and usage metrics are reported.
     /// </summary>
     [Serializable]
     public sealed class PostSharpObjectSettings
@@ -19,14 +19,10 @@ namespace PostSharp.Hosting
 
         public Messenger Messenger { get; }
 
-        /// <summary>
-        /// Gets or sets the user licence manager that the host shares with the engine.
-        /// </summary>
         public SharedUserLicenseManager SharedLicenseManager { get; set; }
 
         /// <summary>
-        /// Gets or sets whether exceptions that end a build are reported (to the exception packager) before they
-        /// are passed to the host.
+        /// Gets or sets whether unexpected exceptions of a build are reported (<see cref="Sdk.Utilities.ExceptionPackagerHelper"/>).
         /// </summary>
         public bool ReportExceptions { get; set; }
 
@@ -36,13 +32,10 @@ namespace PostSharp.Hosting
         public Set<string> DisabledMessages { get; } = new Set<string>( StringComparer.OrdinalIgnoreCase );
 
         /// <summary>
-        /// Gets the identifiers of the warnings that are reported as errors (<c>*</c> for every warning).
+        /// Gets the identifiers of the warnings reported as errors (<c>*</c> for all).
         /// </summary>
         public Set<string> EscalatedMessages { get; } = new Set<string>( StringComparer.OrdinalIgnoreCase );
 
-        /// <summary>
-        /// Gets or sets whether the builds collect usage metrics (<see cref="PostSharpObject.GetMetrics"/>).
-        /// </summary>
         public bool CollectMetrics { get; set; }
     }
 }

@@ -1,117 +1,74 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using PostSharp.Extensibility;
-using PostSharp.Sdk.Utilities;
+using PostSharp.Platform;
+using PostSharp.Sdk.User;
 
 namespace PostSharp.Sdk.Extensibility.Licensing
 {
     /// <summary>
-    /// The licence manager of the current process: gathers the user's licences (from the command line, the project or
-    /// the registry through the <see cref="CurrentSharedManager"/>) and tells the host about licence problems through
-    /// <see cref="LicenseMessageEmitted"/> and <see cref="LicenseRequired"/>. A host initializes it once
-    /// (<see cref="InitializeDirect{T}"/>) before it builds.
+    /// The licence manager of the current application domain. The host creates it once (<see cref="InitializeDirect{T}"/>
+    /// in the primary domain, <see cref="InitializeLocalOnly{T}"/> in child domains) before it runs a project; the
+    /// program refuses to run when it is not initialized. It loads the user's licence strings (command line, then
+    /// registry) into the shared manager. No licence is ever verified here: this build holds no verification key, and
+    /// licence servers cannot be reached, so a feature that asks for a licence finds none.
     /// </summary>
-    /// <remarks>
-    /// Licence keys are signed by the vendor; the classes that read and check a key of this line and the vendor's
-    /// public key are in no part of the source, so a key that is not a licence-server URL or one of the manager's own
-    /// words (<c>none</c>, <c>clear</c>, <c>anonymous</c>, <c>(Evaluation)</c>) can't be read and is reported
-    /// (PS0301).
-    /// </remarks>
     public class LocalUserLicenseManager : MarshalByRefObject
     {
-        internal const string EvaluationLicenseString = "(Evaluation)";
-
         private static LocalUserLicenseManager instance;
+        private static readonly MessageSource messageSource = new MessageSource( "PostSharp.Licensing", new NoTextDispenser() );
+        private static readonly Regex licenseKeyShape = new Regex( @"^[0-9]+-[A-Z2-7]+$", RegexOptions.IgnoreCase );
 
-        private readonly object sync = new object();
-        private readonly List<LicenseConfiguration> userLicenses = new List<LicenseConfiguration>();
-        private readonly List<string> auditableLicenses = new List<string>();
-        private bool licensesLookedForInRegistry;
-        private EventHandler<LicenseEventArgs> licenseMessageEmittedClients;
+        private bool licenseLookedForInRegistry;
+        private RegistryMonitor registryMonitor;
 
         public static bool IsInitialized => instance != null;
 
-        /// <summary>
-        /// Gets the licence manager of the process; throws if no host initialized it.
-        /// </summary>
-        public static LocalUserLicenseManager Instance =>
-            instance ?? throw new InvalidOperationException( "The license manager is not initialized." );
+        public static LocalUserLicenseManager Instance
+            => instance ?? throw new InvalidOperationException( "The license manager is not initialized." );
 
-        /// <summary>
-        /// Gets the manager of the licences registered for the user and the machine.
-        /// </summary>
         public SharedUserLicenseManager CurrentSharedManager { get; private set; }
 
         /// <summary>
-        /// Initializes the licence manager of a process that reads the registry itself.
+        /// Raised with a message for the user about the licences.
+        /// </summary>
+        public event EventHandler<LicenseEventArgs> LicenseMessageEmitted;
+
+        /// <summary>
+        /// Raised when a feature requires a licence that the user does not have.
+        /// </summary>
+        public event EventHandler LicenseRequired;
+
+        /// <summary>
+        /// Creates the manager of the primary application domain, with a new shared manager.
         /// </summary>
         public static void InitializeDirect<T>() where T : LocalUserLicenseManager, new()
         {
-            InitializeLocalOnly<T>( new SharedUserLicenseManager() );
+            instance = new T { CurrentSharedManager = new SharedUserLicenseManager() };
         }
 
         /// <summary>
-        /// Initializes the licence manager of an application domain whose user licences are read by another one.
+        /// Creates the manager of a child application domain, on the shared manager of the primary domain.
         /// </summary>
         public static void InitializeLocalOnly<T>( SharedUserLicenseManager sharedManager ) where T : LocalUserLicenseManager, new()
         {
-            instance = new T { CurrentSharedManager = sharedManager ?? throw new ArgumentNullException( nameof(sharedManager) ) };
+            instance = new T { CurrentSharedManager = sharedManager };
         }
 
         /// <summary>
-        /// Gets the licences the manager knows of: those given to it and, unless keys were given, the registered ones.
-        /// </summary>
-        public IList<LicenseConfiguration> UserLicenses
-        {
-            get
-            {
-                lock ( this.sync )
-                {
-                    return this.userLicenses.ToArray();
-                }
-            }
-        }
-
-        /// <summary>
-        /// Gets the licences that the builds of this process used and that are to be audited.
-        /// </summary>
-        public IList<string> AuditableLicenses
-        {
-            get
-            {
-                lock ( this.sync )
-                {
-                    return this.auditableLicenses.ToArray();
-                }
-            }
-        }
-
-        /// <summary>
-        /// Raised with every message of the licence manager to the user.
-        /// </summary>
-        internal event EventHandler<LicenseEventArgs> LicenseMessageEmitted
-        {
-            add => this.licenseMessageEmittedClients += value;
-            remove => this.licenseMessageEmittedClients -= value;
-        }
-
-        /// <summary>
-        /// Raised when a build needs a licence that the user does not have.
-        /// </summary>
-        internal event EventHandler LicenseRequired;
-
-        /// <summary>
-        /// Adds licences given as strings (<paramref name="licenseStrings"/>, for instance <c>/L:</c> on the command
-        /// line): keys replace the registered licences; <c>none</c> or <c>clear</c> drops the licences given so far.
-        /// Without strings, the registered licences are used. Keys that can't be read are reported to
-        /// <paramref name="messageSink"/>.
+        /// Loads licence strings: the given ones, or (when none is given) those registered for the current user and
+        /// for all users. <c>none</c> and <c>clear</c> forget the loaded licences. A string that has the shape of
+        /// neither a licence key nor a licence-server address is reported (PS0301) and skipped.
         /// </summary>
         public void LoadUserLicenses( string[] licenseStrings, LicenseSource source, string sourceDescription, IMessageSink messageSink )
         {
             messageSink = messageSink ?? MessageSource.MessageSink;
+            SharedUserLicenseManager shared = this.CurrentSharedManager;
 
-            lock ( this.sync )
+            lock ( shared.Sync )
             {
                 bool readRegistry = true;
 
@@ -120,142 +77,173 @@ namespace PostSharp.Sdk.Extensibility.Licensing
                     foreach ( string rawLicenseString in licenseStrings )
                     {
                         string licenseString = CleanLicenseString( rawLicenseString );
-                        if ( string.IsNullOrEmpty( licenseString ) )
-                            continue;
-
                         readRegistry = false;
 
-                        if ( this.userLicenses.Any( l => string.Equals( l.LicenseString, licenseString, StringComparison.OrdinalIgnoreCase ) ) )
+                        if ( string.IsNullOrEmpty( licenseString ) ||
+                             shared.UserLicenses.Any( l => string.Equals( l.LicenseString, licenseString, StringComparison.OrdinalIgnoreCase ) ) )
                             continue;
 
                         switch ( licenseString.ToLowerInvariant() )
                         {
                             case "none":
                             case "clear":
-                                this.userLicenses.Clear();
+                                shared.UserLicenses.Clear();
                                 continue;
                         }
 
-                        LicenseConfiguration license = ParseLicenseString( licenseString, source, sourceDescription );
+                        UserLicense license = ParseLicenseString( rawLicenseString, licenseString, source, sourceDescription );
                         if ( license == null )
                         {
-                            CommonTrace.Licensing?.WriteLine( "Cannot read the license key given by {0}.", sourceDescription );
-                            messageSink?.Write( LicensingMessageSource.Instance.CreateMessage( MessageLocation.Unknown, SeverityType.Warning, "PS0301", null,
-                                                                                                 rawLicenseString ) );
+                            messageSink?.Write( messageSource.CreateMessage( MessageLocation.Unknown, SeverityType.Warning, "PS0301", null, rawLicenseString ) );
                         }
                         else
                         {
-                            this.userLicenses.Add( license );
+                            CommonTrace.Licensing?.WriteLine( "Loaded the license {0} from {1}.", licenseString, sourceDescription );
+                            shared.UserLicenses.Add( license );
                         }
                     }
                 }
 
-                if ( readRegistry && !this.licensesLookedForInRegistry )
+                if ( readRegistry && !this.licenseLookedForInRegistry )
                 {
-                    this.licensesLookedForInRegistry = true;
-                    this.userLicenses.AddRange( this.CurrentSharedManager.UserLicenses );
+                    this.licenseLookedForInRegistry = true;
+                    this.LoadLicensesFromRegistry( false );
+                    this.LoadLicensesFromRegistry( true );
                 }
             }
         }
 
         /// <summary>
-        /// Gets the licence reported with the usage metrics: none, since no licence of this line can be checked.
+        /// Gets the licences whose use must be audited (none of the loaded ones, since none is verified).
         /// </summary>
-        public ReportedLicense GetReportedLicense() => new ReportedLicense( "None", "None" );
+        public IList<string> AuditableLicenses => new List<string>();
 
         /// <summary>
-        /// Tells the host about a licence problem.
+        /// Gets the product and licence type to report in usage metrics.
         /// </summary>
-        internal void EmitLicenseMessage( LicenseMessage licenseMessage )
+        public ReportedLicense GetReportedLicense()
         {
-            if ( licenseMessage == null || licenseMessage.Severity == SeverityType.None || this.licenseMessageEmittedClients == null )
-                return;
+            return ProcessUtilities.IsCurrentProcessUnattended
+                ? new ReportedLicense( "None", "Unattended" )
+                : new ReportedLicense( "None", "None" );
+        }
 
-            LicenseEventArgs eventArgs = new LicenseEventArgs( licenseMessage );
+        /// <summary>
+        /// Reloads the registered licences when the registry key of the user's licences changes (the pipe server
+        /// lives long; the user may register a licence meanwhile).
+        /// </summary>
+        public void StartMonitorRegistry()
+        {
+            if ( this.registryMonitor == null )
+                this.registryMonitor = new RegistryMonitor( this );
+        }
 
-            foreach ( EventHandler<LicenseEventArgs> handler in this.licenseMessageEmittedClients.GetInvocationList() )
+        private void LoadLicensesFromRegistry( bool allUsers )
+        {
+            LicenseSource source = allUsers ? LicenseSource.AllUsersRegistry : LicenseSource.CurrentUserRegistry;
+
+            try
             {
-                try
+                using ( IRegistryKey key = UserSettings.OpenRegistryKey( allUsers, false ) )
                 {
-                    handler( this, eventArgs );
+                    if ( key == null )
+                        return;
+
+                    List<string> strings = new List<string>();
+                    strings.Add( key.GetValue( "LicenseKey", null ) as string );
+
+                    using ( IRegistryKey licenseKeys = UserSettings.OpenRegistryKey( allUsers, false, "LicenseKeys" ) )
+                    {
+                        if ( licenseKeys != null )
+                        {
+                            foreach ( string name in licenseKeys.GetValueNames() )
+                                strings.Add( licenseKeys.GetValue( name, null ) as string );
+                        }
+                    }
+
+                    foreach ( string raw in strings )
+                    {
+                        string licenseString = CleanLicenseString( raw );
+                        UserLicense license = string.IsNullOrEmpty( licenseString ) ? null : ParseLicenseString( raw, licenseString, source, source.ToString() );
+                        if ( license != null && !this.CurrentSharedManager.UserLicenses.Any( l => l.LicenseString == license.LicenseString ) )
+                            this.CurrentSharedManager.UserLicenses.Add( license );
+                    }
                 }
-                catch
-                {
-                    // A failing client does not get further messages.
-                    this.licenseMessageEmittedClients -= handler;
-                }
+            }
+            catch ( SystemException e )
+            {
+                CommonTrace.Licensing?.WriteLine( "Cannot read the registered licenses: {0}", e.Message );
             }
         }
 
-        /// <summary>
-        /// Tells the host that a build needs a licence that the user does not have.
-        /// </summary>
-        internal void OnLicenseRequired() => this.LicenseRequired?.Invoke( this, EventArgs.Empty );
-
-        internal static string CleanLicenseString( string licenseString ) => licenseString?.Trim();
-
-        /// <summary>
-        /// Reads a licence string, or gives <c>null</c> when it is no licence the manager can read.
-        /// </summary>
-        internal static LicenseConfiguration ParseLicenseString( string licenseString, LicenseSource source, string sourceDescription )
+        private static UserLicense ParseLicenseString( string rawLicenseString, string licenseString, LicenseSource source, string sourceDescription )
         {
-            licenseString = CleanLicenseString( licenseString );
+            string trimmed = rawLicenseString.Trim();
+            if ( Uri.TryCreate( trimmed, UriKind.Absolute, out Uri uri ) && ( uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps ) )
+                return new UserLicense( trimmed, source, sourceDescription, true );
 
-            if ( string.IsNullOrEmpty( licenseString ) )
+            return licenseKeyShape.IsMatch( licenseString ) ? new UserLicense( licenseString, source, sourceDescription, false ) : null;
+        }
+
+        /// <summary>
+        /// Removes the characters that are no part of a licence key (spaces, line breaks, quotes).
+        /// </summary>
+        private static string CleanLicenseString( string s )
+        {
+            if ( s == null )
                 return null;
 
-            if ( IsLicenseServerUrl( licenseString ) )
-                return new LicenseConfiguration( licenseString, source, sourceDescription, true );
-
-            if ( string.Equals( licenseString, "anonymous", StringComparison.OrdinalIgnoreCase ) ||
-                 licenseString == EvaluationLicenseString )
+            StringBuilder builder = new StringBuilder( s.Length );
+            foreach ( char c in s )
             {
-                return new LicenseConfiguration( licenseString, LicenseSource.Internal, sourceDescription, false );
+                if ( !char.IsWhiteSpace( c ) && c != '"' && c != '\'' )
+                    builder.Append( c );
             }
 
+            return builder.ToString();
+        }
+
+        public override object InitializeLifetimeService()
+        {
             return null;
         }
 
-        /// <summary>
-        /// Tells whether a licence string is the URL of a licence server (HTTP or HTTPS, without query).
-        /// </summary>
-        public static bool IsLicenseServerUrl( string licenseString )
+        private sealed class NoTextDispenser : IMessageDispenser
         {
-            if ( !Uri.TryCreate( licenseString, UriKind.Absolute, out Uri uri ) )
-                return false;
-
-            return ( uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps ) && string.IsNullOrEmpty( uri.Query );
-        }
-    }
-
-    /// <summary>
-    /// The licence reported with the usage metrics.
-    /// </summary>
-    [Serializable]
-    public sealed class ReportedLicense
-    {
-        public ReportedLicense( string licensedProduct, string licenseType )
-        {
-            this.LicensedProduct = licensedProduct;
-            this.LicenseType = licenseType;
-        }
-
-        public string LicensedProduct { get; }
-
-        public string LicenseType { get; }
-    }
-
-    /// <summary>
-    /// Source of the licence manager's messages. Their texts stand in a resource that no part holds; without a text,
-    /// a message reads as its identifier and arguments.
-    /// </summary>
-    internal static class LicensingMessageSource
-    {
-        public static readonly MessageSource Instance = new MessageSource( "PostSharp.Licensing", new Dispenser() );
-
-        private sealed class Dispenser : IMessageDispenser
-        {
+            // The texts of the licensing messages are not in this build: a message says its identifier and arguments.
             public string GetMessage( string key ) => null;
+        }
+
+        /// <summary>
+        /// Polls the time stamp that the settings tools write when the registered licences change.
+        /// </summary>
+        private sealed class RegistryMonitor
+        {
+            private readonly LocalUserLicenseManager owner;
+            private readonly System.Threading.Timer timer;
+            private DateTime lastTimestamp;
+
+            public RegistryMonitor( LocalUserLicenseManager owner )
+            {
+                this.owner = owner;
+                this.lastTimestamp = UserSettings.LicensesChangedTime;
+                this.timer = new System.Threading.Timer( this.OnTimer, null, TimeSpan.FromSeconds( 5 ), TimeSpan.FromSeconds( 5 ) );
+            }
+
+            private void OnTimer( object state )
+            {
+                DateTime timestamp = UserSettings.LicensesChangedTime;
+                if ( timestamp == this.lastTimestamp )
+                    return;
+
+                this.lastTimestamp = timestamp;
+                lock ( this.owner.CurrentSharedManager.Sync )
+                {
+                    this.owner.CurrentSharedManager.UserLicenses.Clear();
+                    this.owner.LoadLicensesFromRegistry( false );
+                    this.owner.LoadLicensesFromRegistry( true );
+                }
+            }
         }
     }
 }

@@ -1,92 +1,50 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using Microsoft.Win32;
-using PostSharp.Sdk.User;
 
 namespace PostSharp.Sdk.Extensibility.Licensing
 {
     /// <summary>
-    /// The licences registered for the current user and for the machine (registry values <c>LicenseKey</c> and the
-    /// key <c>LicenseKeys</c> under <see cref="UserSettings.UserRegistryKeyName"/>), shared by the hosts of a
-    /// process and its application domains.
+    /// The user licences of the process, shared by reference between its application domains (the primary domain
+    /// holds it; child domains reach it through the host service container).
     /// </summary>
-    public class SharedUserLicenseManager : MarshalByRefObject
+    public sealed class SharedUserLicenseManager : MarshalByRefObject
     {
-        private readonly object sync = new object();
-        private List<LicenseConfiguration> userLicenses;
+        private readonly List<UserLicense> userLicenses = new List<UserLicense>();
 
         /// <summary>
-        /// Gets the registered licences, read from the registry on first use.
+        /// Gets the licence strings loaded so far (none is verified here: verification happens when a feature asks
+        /// for a licence).
         /// </summary>
-        public IList<LicenseConfiguration> UserLicenses
-        {
-            get
-            {
-                lock ( this.sync )
-                {
-                    if ( this.userLicenses == null )
-                        this.userLicenses = ReadRegisteredLicenses();
+        public IList<UserLicense> UserLicenses => this.userLicenses;
 
-                    return new ReadOnlyCollection<LicenseConfiguration>( this.userLicenses );
-                }
-            }
+        internal object Sync { get; } = new object();
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// A licence string as the user gave it, with where it came from.
+    /// </summary>
+    [Serializable]
+    public sealed class UserLicense
+    {
+        public UserLicense( string licenseString, LicenseSource source, string sourceDescription, bool isLicenseServer )
+        {
+            this.LicenseString = licenseString;
+            this.Source = source;
+            this.SourceDescription = sourceDescription;
+            this.IsLicenseServer = isLicenseServer;
         }
 
-        /// <summary>
-        /// Forgets the licences read so far; the next read goes to the registry again.
-        /// </summary>
-        public void Reload()
-        {
-            lock ( this.sync )
-            {
-                this.userLicenses = null;
-            }
-        }
+        public string LicenseString { get; }
 
-        private static List<LicenseConfiguration> ReadRegisteredLicenses()
-        {
-            List<LicenseConfiguration> licenses = new List<LicenseConfiguration>();
-            ReadRegisteredLicenses( false, licenses );
-            ReadRegisteredLicenses( true, licenses );
-            return licenses;
-        }
+        public LicenseSource Source { get; }
 
-        private static void ReadRegisteredLicenses( bool allUsers, List<LicenseConfiguration> licenses )
-        {
-            LicenseSource source = allUsers ? LicenseSource.AllUsersRegistry : LicenseSource.CurrentUserRegistry;
-            string sourceDescription = allUsers ? "registry (all users)" : "registry (current user)";
+        public string SourceDescription { get; }
 
-            try
-            {
-                using ( RegistryKey key = UserSettings.OpenRegistryKey( allUsers ) )
-                {
-                    if ( key == null )
-                        return;
-
-                    Add( key.GetValue( "LicenseKey", null ) as string );
-
-                    using ( RegistryKey licenseKeys = key.OpenSubKey( "LicenseKeys" ) )
-                    {
-                        if ( licenseKeys == null )
-                            return;
-
-                        foreach ( string name in licenseKeys.GetValueNames() )
-                            Add( licenseKeys.GetValue( name, null ) as string );
-                    }
-                }
-            }
-            catch ( SystemException e )
-            {
-                CommonTrace.Licensing?.WriteLine( "Cannot read the licences of the {0}: {1}", sourceDescription, e.Message );
-            }
-
-            void Add( string licenseString )
-            {
-                LicenseConfiguration license = LocalUserLicenseManager.ParseLicenseString( licenseString, source, sourceDescription );
-                if ( license != null && !licenses.Exists( l => string.Equals( l.LicenseString, license.LicenseString, StringComparison.OrdinalIgnoreCase ) ) )
-                    licenses.Add( license );
-            }
-        }
+        public bool IsLicenseServer { get; }
     }
 }

@@ -7,15 +7,15 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using PostSharp.Platform;
-using PostSharp.Platform.Utilities;
 
 namespace PostSharp.Sdk.User
 {
     /// <summary>
-    /// Settings of the current user that the engine and its hosts read and keep between builds: licence keys, the
-    /// reporting choices, when the user was last prompted, where the settings programs are. They are kept in the
-    /// registry of the current user (and, for licences, of the machine) under <see cref="UserRegistryKeyName"/>;
-    /// Mono keeps an emulated registry in files (<c>MONO_REGISTRY_PATH</c>).
+    /// Settings of the current user and machine that the engine, its hosts and the settings programs read and write:
+    /// values under the product's registry key (<see cref="UserRegistryKeyName"/> in HKCU,
+    /// <see cref="LocalMachineRegistryKeyName"/> in HKLM), the folders of the upload queue, and the settings programs.
+    /// A value that cannot be read gives its default, and one that cannot be written is dropped (with a trace);
+    /// <see cref="OpenRegistryKey"/> itself lets access errors through, so that its callers can ask for elevation.
     /// </summary>
     public static class UserSettings
     {
@@ -23,277 +23,328 @@ namespace PostSharp.Sdk.User
 
         public const string LocalMachineRegistryKeyName = @"SOFTWARE\BrineMex\PostSharp 3";
 
-        private const string uiProgramFileName = "PostSharp.Settings.UI.exe";
         private const string cliProgramFileName = "PostSharp.Settings.exe";
+        private const string uiProgramFileName = "PostSharp.Settings.UI.exe";
 
         private static string[] programPaths = new string[0];
 
         public static bool IsWindows => RuntimeInformation.IsOSPlatform( OSPlatform.Windows );
 
         /// <summary>
-        /// Opens the settings key of the user (or, with <paramref name="allUsers"/>, of the machine). Opened for
-        /// writing, the key is created if missing; opened for reading, a missing key gives <c>null</c>.
+        /// Opens the settings key of the user (or, with <paramref name="allUsers"/>, of the machine), or its
+        /// <paramref name="subKey"/>. Opened for writing, the key is created if missing; opened for reading, a missing
+        /// key gives <c>null</c>.
         /// </summary>
-        /// <remarks>
-        /// On a platform without a registry (.NET on Linux or macOS), gives <c>null</c>: the settings keep their defaults
-        /// and changes are not kept.
-        /// </remarks>
-        public static RegistryKey OpenRegistryKey( bool allUsers = false, bool writable = false )
+        public static IRegistryKey OpenRegistryKey( bool allUsers = false, bool writable = false, string subKey = null )
         {
-            RegistryKey hive;
-            try
-            {
-                hive = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
-            }
-            catch ( PlatformNotSupportedException )
-            {
-                return null;
-            }
+            return UserRegistryKey.Create( OpenKey( allUsers, writable, subKey ) );
+        }
 
-            if ( hive == null )
-                return null;
-
+        private static RegistryKey OpenKey( bool allUsers, bool writable, string subKey )
+        {
+            RegistryKey hive = allUsers ? Registry.LocalMachine : Registry.CurrentUser;
             string name = allUsers ? LocalMachineRegistryKeyName : UserRegistryKeyName;
+            if ( subKey != null )
+            {
+                name += @"\" + subKey;
+            }
 
             return writable ? hive.CreateSubKey( name ) : hive.OpenSubKey( name );
         }
 
         /// <summary>
-        /// Reads a value of any registry key (of the machine with <paramref name="allUsers"/>), or
-        /// <paramref name="defaultValue"/>.
+        /// Reads a value of any registry key of the current user or of the machine.
         /// </summary>
         public static object GetRegistryValue( bool allUsers, string keyName, string valueName, object defaultValue )
         {
             try
             {
-                using ( RegistryKey key = ( allUsers ? Registry.LocalMachine : Registry.CurrentUser )?.OpenSubKey( keyName ) )
+                using ( RegistryKey key = ( allUsers ? Registry.LocalMachine : Registry.CurrentUser ).OpenSubKey( keyName, false ) )
                 {
                     return key?.GetValue( valueName, defaultValue ) ?? defaultValue;
                 }
             }
-            catch ( PlatformNotSupportedException )
+            catch ( SystemException )
             {
                 return defaultValue;
             }
         }
 
-        private static object GetValue( string name )
+        /// <summary>
+        /// Reads a date written by <see cref="RegistryKeyExtensions.SetValueDateTime"/>; <c>false</c> if the key or value
+        /// is missing or holds no date.
+        /// </summary>
+        public static bool TryGetDateTimeFromRegistry( IRegistryKey key, string name, out DateTime value )
+        {
+            return key.TryGetValueDateTime( name, out value );
+        }
+
+        private static object GetValue( string name, object defaultValue )
         {
             try
             {
-                using ( RegistryKey key = OpenRegistryKey() )
+                using ( RegistryKey key = OpenKey( false, false, null ) )
                 {
-                    return key?.GetValue( name );
+                    return key?.GetValue( name, defaultValue ) ?? defaultValue;
                 }
             }
-            catch ( Exception e ) when ( e is IOException || e is UnauthorizedAccessException || e is System.Security.SecurityException )
+            catch ( SystemException )
             {
-                return null;
+                return defaultValue;
             }
         }
 
-        private static void SetValue( string name, object value, RegistryValueKind kind )
+        private static void SetValue( string name, object value )
         {
-            using ( RegistryKey key = OpenRegistryKey( false, true ) )
+            try
             {
-                key?.SetValue( name, value, kind );
+                using ( RegistryKey key = OpenKey( false, true, null ) )
+                {
+                    key.SetValue( name, value );
+                }
+            }
+            catch ( SystemException e )
+            {
+                CommonTrace.UserSettings?.WriteLine( "Cannot write the registry value {0}: {1}", name, e.Message );
             }
         }
 
-        private static bool GetBool( string name, bool defaultValue ) => GetValue( name ) is int value ? value != 0 : defaultValue;
+        private static bool GetBoolean( string name, bool defaultValue ) => GetValue( name, defaultValue ? 1 : 0 ) is int i ? i != 0 : defaultValue;
 
-        private static DateTime GetDateTime( string name ) =>
-            GetValue( name ) is long ticks && ticks >= DateTime.MinValue.Ticks && ticks <= DateTime.MaxValue.Ticks ? new DateTime( ticks ) : DateTime.MinValue;
+        private static DateTime GetDateTime( string name )
+        {
+            return GetValue( name, null ) is string s &&
+                   DateTime.TryParse( s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime value )
+                ? value
+                : DateTime.MinValue;
+        }
 
-        private static void SetDateTime( string name, DateTime value ) => SetValue( name, value.Ticks, RegistryValueKind.QWord );
+        private static void SetDateTime( string name, DateTime value ) => SetValue( name, value.ToString( "o", CultureInfo.InvariantCulture ) );
+
+        private static ReportingAction GetReportingAction( string name )
+        {
+            return GetValue( name, null ) is int value && Enum.IsDefined( typeof(ReportingAction), value ) ? (ReportingAction) value : ReportingAction.Ask;
+        }
 
         /// <summary>
-        /// Gets the current date and time, from the registered <see cref="IDateTimeProvider"/> when there is one.
+        /// Gets the current time (from the date service of the platform layer when one is registered, so that tests
+        /// can move it).
         /// </summary>
         public static DateTime GetCurrentDateTime()
         {
-            IDateTimeProvider provider = SystemServiceLocator.GetService<IDateTimeProvider>( false );
-            return provider?.GetCurrentDateTime() ?? DateTime.Now;
+            return SystemServiceLocator.GetService<IDateTimeProvider>( false )?.GetCurrentDateTime() ?? DateTime.Now;
         }
-
-        public static bool IsPrerelease => ApplicationInfo.IsPrerelease;
-
-        /// <summary>
-        /// Whether licence messages are not shown (value <c>LicenseMessagesDisabled</c>).
-        /// </summary>
-        public static bool LicenseMessagesDisabled => GetBool( nameof(LicenseMessagesDisabled), false );
-
-        /// <summary>
-        /// Whether no program may show a window or prompt: set for the process by <c>__POSTSHARP_DISABLE_UI</c>, for
-        /// the user by the value <c>DisableAnyUserInterface</c>.
-        /// </summary>
-        public static bool DisableAnyUserInterface =>
-            ( bool.TryParse( Environment.GetEnvironmentVariable( "__POSTSHARP_DISABLE_UI" ), out bool disabled ) && disabled ) ||
-            GetBool( nameof(DisableAnyUserInterface), false );
-
-        /// <summary>Whether usage data are sent (value <c>UsageReportingAction</c>).</summary>
-        public static ReportingAction UsageReportingAction => GetReportingAction( nameof(UsageReportingAction) );
 
         /// <summary>Whether error reports are sent (value <c>ErrorReportingAction</c>).</summary>
-        public static ReportingAction ErrorReportingAction => GetReportingAction( nameof(ErrorReportingAction) );
-
-        private static ReportingAction GetReportingAction( string name ) =>
-            GetValue( name ) is int value && Enum.IsDefined( typeof(ReportingAction), value ) ? (ReportingAction) value : ReportingAction.Ask;
-
-        /// <summary>
-        /// Counts a build of today (values <c>BuildCountDate</c>, <c>BuildCount</c>) and returns today's count.
-        /// </summary>
-        public static int IncrementBuildCountToday()
+        public static ReportingAction ErrorReportingAction
         {
-            DateTime today = GetCurrentDateTime().Date;
-            int count = GetDateTime( "BuildCountDate" ) == today && GetValue( "BuildCount" ) is int previous ? previous + 1 : 1;
-            SetDateTime( "BuildCountDate", today );
-            SetValue( "BuildCount", count, RegistryValueKind.DWord );
-            return count;
+            get => GetReportingAction( nameof(ErrorReportingAction) );
+            set => SetValue( nameof(ErrorReportingAction), (int) value );
         }
 
+        /// <summary>Whether usage data (the customer experience improvement program) is sent (value <c>UsageReportingAction</c>).</summary>
+        public static ReportingAction UsageReportingAction
+        {
+            get => GetReportingAction( nameof(UsageReportingAction) );
+            set => SetValue( nameof(UsageReportingAction), (int) value );
+        }
+
+        /// <summary>The e-mail address sent with reports; empty if the user gave none.</summary>
+        public static string Email
+        {
+            get => GetValue( nameof(Email), null ) as string ?? "";
+            set => SetValue( nameof(Email), value ?? "" );
+        }
+
+        public static bool LicenseMessagesDisabled => GetBoolean( "LicenseMessagesDisabled", false );
+
         /// <summary>
-        /// Anonymous identifier of this user on this device, created on first use (value <c>DeviceId</c>).
+        /// Gets the identifier of this device, created on first use.
         /// </summary>
         public static string DeviceId
         {
             get
             {
-                if ( GetValue( nameof(DeviceId) ) is string id && id.Length > 0 )
+                if ( GetValue( "DeviceId", null ) is string id )
                     return id;
 
                 id = Guid.NewGuid().ToString();
-                SetValue( nameof(DeviceId), id, RegistryValueKind.String );
+                SetValue( "DeviceId", id );
                 return id;
             }
         }
 
         /// <summary>
-        /// Of the licences that a build used, gives those not yet reported today, and records them as reported
-        /// (key <c>LicenseAudit</c>, one value per licence).
+        /// Counts the builds of the current day and returns the new count.
+        /// </summary>
+        public static int IncrementBuildCountToday()
+        {
+            DateTime today = GetCurrentDateTime().Date;
+            int count = GetDateTime( "BuildCountDate" ) == today && GetValue( "BuildCount", 0 ) is int c ? c : 0;
+            count++;
+            SetDateTime( "BuildCountDate", today );
+            SetValue( "BuildCount", count );
+            return count;
+        }
+
+        /// <summary>
+        /// Gets the licences of <paramref name="licenses"/> that have not been reported today, and marks them reported.
         /// </summary>
         public static IList<string> GetLicensesToReport( IEnumerable<string> licenses )
         {
-            List<string> toReport = new List<string>();
+            List<string> result = new List<string>();
             DateTime today = GetCurrentDateTime().Date;
 
-            using ( RegistryKey settingsKey = OpenRegistryKey( false, true ) )
-            using ( RegistryKey key = settingsKey?.CreateSubKey( "LicenseAudit" ) )
+            foreach ( string license in licenses )
             {
-                foreach ( string license in licenses.Distinct() )
+                string name = "LicenseAudit-" + license;
+                if ( GetDateTime( name ) != today )
                 {
-                    string name = license.GetStringHash();
-                    if ( key?.GetValue( name ) is long ticks && new DateTime( ticks ).Date == today )
-                        continue;
-
-                    key?.SetValue( name, today.Ticks, RegistryValueKind.QWord );
-                    toReport.Add( license );
+                    result.Add( license );
+                    SetDateTime( name, today );
                 }
             }
 
-            return toReport;
+            return result;
         }
 
-        /// <summary>The latest version of the Visual Studio extension that started (value <c>LatestStartedVsxVersion</c>).</summary>
-        public static Version LatestStartedVsxVersion =>
-            GetValue( nameof(LatestStartedVsxVersion) ) is string text && Version.TryParse( text, out Version version ) ? version : null;
+        public static Version LatestStartedVsxVersion
+            => GetValue( "LatestStartedVsxVersion", null ) is string s && Version.TryParse( s, out Version v ) ? v : null;
 
-        /// <summary>Whether the user may be asked to install the Visual Studio extension (value <c>InstallVsxAskQuestion</c>).</summary>
-        public static bool InstallVsxAskQuestion => GetBool( nameof(InstallVsxAskQuestion), true );
+        public static bool DisableAnyUserInterface => ProcessUtilities.IsCurrentProcessUnattended || GetBoolean( "DisableAnyUserInterface", false );
+
+        public static bool InstallVsxAskQuestion => GetBoolean( "InstallVsxAskQuestion", true );
 
         public static DateTime InstallVsxLastQuestion
         {
-            get => GetDateTime( nameof(InstallVsxLastQuestion) );
-            set => SetDateTime( nameof(InstallVsxLastQuestion), value );
+            get => GetDateTime( "InstallVsxLastQuestion" );
+            set => SetDateTime( "InstallVsxLastQuestion", value );
         }
 
-        /// <summary>When an installed Visual Studio extension was last seen (value <c>VsxDetectedTime</c>).</summary>
-        public static DateTime VsxDetectedTime => GetDateTime( nameof(VsxDetectedTime) );
+        public static DateTime VsxDetectedTime => GetDateTime( "VsxDetectedTime" );
+
+        /// <summary>
+        /// Whether the welcome page of the Visual Studio extension was shown (value <c>VsxWelcomePageDisplayed</c>);
+        /// the setup sets it so that an update doesn't show it again.
+        /// </summary>
+        public static bool VsxWelcomePageDisplayed
+        {
+            get => GetBoolean( nameof(VsxWelcomePageDisplayed), false );
+            set => SetValue( nameof(VsxWelcomePageDisplayed), value ? 1 : 0 );
+        }
 
         public static DateTime LastPrepareToolTime
         {
-            get => GetDateTime( nameof(LastPrepareToolTime) );
-            set => SetDateTime( nameof(LastPrepareToolTime), value );
+            get => GetDateTime( "LastPrepareToolTime" );
+            set => SetDateTime( "LastPrepareToolTime", value );
         }
 
         public static DateTime LastLicenseExpirationMessageTime
         {
-            get => GetDateTime( nameof(LastLicenseExpirationMessageTime) );
-            set => SetDateTime( nameof(LastLicenseExpirationMessageTime), value );
+            get => GetDateTime( "LastLicenseExpirationMessageTime" );
+            set => SetDateTime( "LastLicenseExpirationMessageTime", value );
         }
 
         public static DateTime LastUploadTime
         {
-            get => GetDateTime( nameof(LastUploadTime) );
-            set => SetDateTime( nameof(LastUploadTime), value );
+            get => GetDateTime( "LastUploadTime" );
+            set => SetDateTime( "LastUploadTime", value );
+        }
+
+        /// <summary>
+        /// Gets or sets the time the registered licences last changed (set by the licence registration, watched by the
+        /// licence manager of a long-lived compiler process).
+        /// </summary>
+        public static DateTime LicensesChangedTime
+        {
+            get => GetDateTime( "LicensesChangedTime" );
+            set => SetDateTime( "LicensesChangedTime", value );
         }
 
         /// <summary>The per-user data directory of the product.</summary>
         public static string LocalApplicationDataDirectory =>
             Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "PostSharp" );
 
-        /// <summary>The directory where usage and licence-audit reports wait to be sent by the settings program.</summary>
+        /// <summary>
+        /// Gets the folder where usage, error and licence-audit records wait until the upload manager sends them.
+        /// </summary>
         public static string UploadQueueDirectory => Path.Combine( LocalApplicationDataDirectory, "UploadQueue" );
 
         /// <summary>
-        /// Tells in which directories the settings programs are; the first that holds a program is used.
+        /// Where the upload manager sends report packages (value <c>UploadUrl</c>); <c>null</c> if not set, in which
+        /// case packages wait in the queue.
+        /// </summary>
+        public static string UploadUrl => GetValue( nameof(UploadUrl), null ) as string;
+
+        /// <summary>
+        /// Tells in which directories the settings programs (<c>PostSharp.Settings.exe</c>,
+        /// <c>PostSharp.Settings.UI.exe</c>) are; the first that holds a program is used, then the directory of the
+        /// engine.
         /// </summary>
         public static void SetPostSharpProgramPaths( params string[] directories )
         {
             programPaths = directories?.Where( d => d != null ).ToArray() ?? new string[0];
         }
 
-        private static string FindProgram( string fileName ) =>
-            programPaths.Select( d => Path.Combine( d, fileName ) ).FirstOrDefault( File.Exists );
+        /// <summary>The path of the settings window program, or <c>null</c> if no program directory holds it.</summary>
+        public static string UiProgramPath => FindProgram( uiProgramFileName );
 
-        /// <summary>
-        /// Starts the settings window program; with <paramref name="blockingChildProcess"/>, waits for it to end.
-        /// Returns <c>null</c> if the program can't be found or started.
-        /// </summary>
-        public static Process StartUiProgram( string arguments, bool blockingChildProcess ) =>
-            StartProgram( FindProgram( uiProgramFileName ), arguments, blockingChildProcess );
+        /// <summary>The path of the settings command-line program, or <c>null</c> if no program directory holds it.</summary>
+        public static string CliProgramPath => FindProgram( cliProgramFileName );
 
-        /// <summary>
-        /// Starts the settings command-line program (without a window unless <paramref name="showWindow"/>).
-        /// </summary>
-        public static Process StartCliProgram( string arguments, bool blockingChildProcess, bool showWindow, bool lowPriority )
+        private static string FindProgram( string fileName )
         {
-            Process process = StartProgram( FindProgram( cliProgramFileName ), arguments, false, !showWindow );
-            if ( process != null )
-            {
-                if ( lowPriority )
-                {
-                    try
-                    {
-                        process.PriorityClass = ProcessPriorityClass.BelowNormal;
-                    }
-                    catch ( InvalidOperationException )
-                    {
-                        // The process has already ended.
-                    }
-                }
-
-                if ( blockingChildProcess )
-                    process.WaitForExit();
-            }
-
-            return process;
+            return programPaths.Concat( new[] { ApplicationInfo.BaseDirectory } )
+                               .Where( d => !string.IsNullOrEmpty( d ) )
+                               .Select( d => Path.Combine( d, fileName ) )
+                               .FirstOrDefault( File.Exists );
         }
 
-        private static Process StartProgram( string path, string arguments, bool wait, bool noWindow = false )
+        /// <summary>
+        /// Starts the settings window program with <paramref name="arguments"/>; with
+        /// <paramref name="blockingChildProcess"/>, waits for it to end. Returns the process, or <c>null</c> if the
+        /// program can't be found or started.
+        /// </summary>
+        public static Process StartUiProgram( string arguments, bool blockingChildProcess )
         {
-            if ( path == null )
+            return StartProgram( UiProgramPath, arguments, false, blockingChildProcess, false );
+        }
+
+        /// <summary>
+        /// Starts the settings command-line program, elevated if asked; <c>null</c> when it cannot be started.
+        /// </summary>
+        public static Process StartCliProgram( string arguments, bool elevated, bool wait, bool hidden )
+        {
+            return StartProgram( CliProgramPath, arguments, elevated, wait, hidden );
+        }
+
+        // The settings programs are Windows programs: they are started only there.
+        private static Process StartProgram( string path, string arguments, bool elevated, bool wait, bool hidden )
+        {
+            if ( path == null || !IsWindows )
+            {
+                CommonTrace.UserSettings?.WriteLine( "Cannot start the settings program {0} {1}: it is not available.", path, arguments );
                 return null;
+            }
+
+            ProcessStartInfo startInfo = new ProcessStartInfo( path, arguments )
+            {
+                UseShellExecute = elevated,
+                Verb = elevated ? "runas" : null,
+                WindowStyle = hidden ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal
+            };
 
             try
             {
-                Process process = Process.Start( new ProcessStartInfo( path, arguments ) { UseShellExecute = false, CreateNoWindow = noWindow } );
+                Process process = Process.Start( startInfo );
                 if ( wait )
+                {
                     process?.WaitForExit();
+                }
 
                 return process;
             }
-            catch ( Exception e ) when ( e is System.ComponentModel.Win32Exception || e is IOException )
+            catch ( SystemException e )
             {
                 CommonTrace.UserSettings?.WriteLine( "Cannot start {0}: {1}", path, e.Message );
                 return null;

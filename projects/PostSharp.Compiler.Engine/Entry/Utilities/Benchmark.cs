@@ -9,312 +9,219 @@ using PostSharp.Extensibility.BuildTimeLogging;
 namespace PostSharp.Sdk.Utilities
 {
     /// <summary>
-    /// A benchmark category: times the intervals measured under it while the category is enabled
-    /// (<see cref="BenchmarkManager.Initialize"/>, <c>/B:</c> on the command line).
+    /// Measures the time spent in one part of the build (a category such as <c>Program</c>), in total and per named
+    /// step (<see cref="Measure"/>). Code keeps a benchmark only for the enabled categories
+    /// (<see cref="WhenBenchmarkEnabled"/>) and calls it with <c>?.</c>.
     /// </summary>
     public sealed class Benchmark
     {
         private static readonly object sync = new object();
-        private static readonly Dictionary<string, Benchmark> instances = new Dictionary<string, Benchmark>( StringComparer.OrdinalIgnoreCase );
-        private static readonly List<KeyValuePair<string, Action<Benchmark>>> waiting = new List<KeyValuePair<string, Action<Benchmark>>>();
+        private static readonly Dictionary<string, Benchmark> benchmarks = new Dictionary<string, Benchmark>( StringComparer.OrdinalIgnoreCase );
+        private static readonly Dictionary<string, List<Action<Benchmark>>> waiting = new Dictionary<string, List<Action<Benchmark>>>( StringComparer.OrdinalIgnoreCase );
 
         private readonly Stopwatch total = new Stopwatch();
+        private readonly Dictionary<string, TimeSpan> steps = new Dictionary<string, TimeSpan>( StringComparer.Ordinal );
 
-        private Benchmark( string name )
+        private Benchmark( string category )
         {
-            this.Name = name;
+            this.Category = category;
         }
 
-        public string Name { get; }
-
-        internal bool IsEnabled => BenchmarkManager.IsCategoryEnabled( this.Name );
+        public string Category { get; }
 
         /// <summary>
-        /// Gets the benchmark of a category (it measures only while the category is enabled).
+        /// Gets whether the category was enabled by <see cref="BenchmarkManager.Initialize"/> (early benchmarks
+        /// measure from the start and are reported only when their category is enabled).
         /// </summary>
-        public static Benchmark GetInstance( string name )
+        public bool IsReported { get; private set; }
+
+        public TimeSpan Total => this.total.Elapsed;
+
+        /// <summary>
+        /// Gives the benchmark of a category to <paramref name="action"/> as soon as the category is enabled, or at
+        /// once when <paramref name="early"/> (for the steps that run before the command line is read).
+        /// </summary>
+        public static void WhenBenchmarkEnabled( string category, Action<Benchmark> action, bool early )
         {
+            Benchmark benchmark;
+
             lock ( sync )
             {
-                if ( !instances.TryGetValue( name, out Benchmark benchmark ) )
+                if ( !benchmarks.TryGetValue( category, out benchmark ) )
                 {
-                    benchmark = new Benchmark( name );
-                    instances.Add( name, benchmark );
+                    if ( early )
+                    {
+                        benchmark = new Benchmark( category );
+                        benchmarks.Add( category, benchmark );
+                    }
+                    else
+                    {
+                        if ( !waiting.TryGetValue( category, out List<Action<Benchmark>> actions ) )
+                            waiting.Add( category, actions = new List<Action<Benchmark>>() );
+
+                        actions.Add( action );
+                        return;
+                    }
                 }
-
-                return benchmark;
             }
+
+            action( benchmark );
         }
 
-        /// <summary>
-        /// Calls <paramref name="action"/> with the benchmark of a category once the category is enabled (at once when
-        /// it already is). With <paramref name="keep"/>, the call is also made when the category is enabled again later.
-        /// </summary>
-        public static void WhenBenchmarkEnabled( string name, Action<Benchmark> action, bool keep )
+        internal static void Enable( ICollection<string> categories )
         {
-            if ( BenchmarkManager.IsCategoryEnabled( name ) )
-            {
-                action( GetInstance( name ) );
-
-                if ( !keep )
-                    return;
-            }
+            List<KeyValuePair<Benchmark, List<Action<Benchmark>>>> callbacks = new List<KeyValuePair<Benchmark, List<Action<Benchmark>>>>();
+            bool all = categories.Contains( "all" );
 
             lock ( sync )
             {
-                waiting.Add( new KeyValuePair<string, Action<Benchmark>>( name, action ) );
+                foreach ( Benchmark benchmark in benchmarks.Values )
+                    benchmark.IsReported = all || categories.Contains( benchmark.Category );
+
+                foreach ( string category in all ? waiting.Keys.ToList() : categories.Where( waiting.ContainsKey ).ToList() )
+                {
+                    Benchmark benchmark = new Benchmark( category ) { IsReported = true };
+                    benchmarks.Add( category, benchmark );
+                    callbacks.Add( new KeyValuePair<Benchmark, List<Action<Benchmark>>>( benchmark, waiting[category] ) );
+                    waiting.Remove( category );
+                }
+            }
+
+            foreach ( KeyValuePair<Benchmark, List<Action<Benchmark>>> callback in callbacks )
+            {
+                foreach ( Action<Benchmark> action in callback.Value )
+                    action( callback.Key );
             }
         }
 
-        internal static void OnCategoriesEnabled()
+        internal static IList<Benchmark> GetReported()
         {
-            KeyValuePair<string, Action<Benchmark>>[] callbacks;
             lock ( sync )
             {
-                callbacks = waiting.Where( w => BenchmarkManager.IsCategoryEnabled( w.Key ) ).ToArray();
-            }
-
-            foreach ( KeyValuePair<string, Action<Benchmark>> callback in callbacks )
-                callback.Value( GetInstance( callback.Key ) );
-        }
-
-        internal static Benchmark[] GetInstances()
-        {
-            lock ( sync )
-            {
-                return instances.Values.ToArray();
+                return benchmarks.Values.Where( b => b.IsReported ).ToList();
             }
         }
 
-        /// <summary>
-        /// Starts timing the whole category.
-        /// </summary>
         public void Begin()
         {
-            if ( this.IsEnabled )
-                this.total.Start();
+            this.total.Start();
+        }
+
+        public void End()
+        {
+            this.total.Stop();
         }
 
         /// <summary>
-        /// Stops timing the whole category and records the time.
+        /// Measures a step until the returned object is disposed.
         /// </summary>
-        public void End()
+        public IDisposable Measure( string step )
         {
-            if ( this.total.IsRunning )
+            return new Scope( this, BenchmarkManager.GetContext() + step );
+        }
+
+        internal IEnumerable<KeyValuePair<string, TimeSpan>> Steps
+        {
+            get
             {
-                this.total.Stop();
-                BenchmarkManager.Record( this.Name, null, null, this.total.Elapsed );
+                lock ( this.steps )
+                {
+                    return this.steps.ToList();
+                }
             }
         }
 
-        /// <summary>
-        /// Times an interval of the category until the returned object is disposed; <c>null</c> when the category
-        /// is not enabled.
-        /// </summary>
-        public IDisposable Measure( string name, string details = null )
+        private void Add( string step, TimeSpan elapsed )
         {
-            if ( !this.IsEnabled )
-                return null;
-
-            return new Interval( this.Name, name, details );
+            lock ( this.steps )
+            {
+                this.steps.TryGetValue( step, out TimeSpan sum );
+                this.steps[step] = sum + elapsed;
+            }
         }
 
-        private sealed class Interval : IDisposable
+        private sealed class Scope : IDisposable
         {
-            private readonly string category;
-            private readonly string name;
-            private readonly string details;
+            private readonly Benchmark benchmark;
+            private readonly string step;
             private readonly Stopwatch stopwatch = Stopwatch.StartNew();
 
-            public Interval( string category, string name, string details )
+            public Scope( Benchmark benchmark, string step )
             {
-                this.category = category;
-                this.name = name;
-                this.details = details;
+                this.benchmark = benchmark;
+                this.step = step;
             }
 
             public void Dispose()
             {
-                if ( this.stopwatch.IsRunning )
-                {
-                    this.stopwatch.Stop();
-                    BenchmarkManager.Record( this.category, this.name, this.details, this.stopwatch.Elapsed );
-                }
+                this.benchmark.Add( this.step, this.stopwatch.Elapsed );
             }
         }
     }
 
     /// <summary>
-    /// Keeps the enabled benchmark categories and the measured times, and prints or writes them at the end of a
-    /// build. A host sets <see cref="Current"/> to give the measurements their context (the module being built).
+    /// Enables the benchmark categories chosen on the command line (<c>/B:category</c>, <c>all</c> for all) and
+    /// reports their figures. The host installs a manager (<see cref="Current"/>) that labels measures with the
+    /// project being built.
     /// </summary>
     public abstract class BenchmarkManager
     {
-        private static readonly object sync = new object();
-        private static readonly HashSet<string> categories = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
-        private static readonly List<Measurement> records = new List<Measurement>();
-        private static readonly Dictionary<string, Stopwatch> openIntervals = new Dictionary<string, Stopwatch>();
-        private static string label;
+        private static BuildTimeLogger logger;
 
         public static BenchmarkManager Current { get; set; }
 
-        /// <summary>
-        /// Gets a text that names the context of the measurements (for instance, the module being built).
-        /// </summary>
+        public static void Initialize( ICollection<string> categories, string benchmarkInput )
+        {
+            BuildTimeLogger.WhenLoggerEnabled( "Benchmark", l => logger = l );
+            Benchmark.Enable( categories );
+
+            if ( benchmarkInput != null )
+                logger?.WriteLine( "Benchmark input: {0}", benchmarkInput );
+        }
+
         protected abstract string GetContextString();
 
-        /// <summary>
-        /// Tells whether the current context is to be measured.
-        /// </summary>
         protected abstract bool IsBenchmarkEnabled();
 
-        /// <summary>
-        /// Enables benchmark categories (<c>all</c> enables every category); <paramref name="benchmarkLabel"/> names the
-        /// run in the results.
-        /// </summary>
-        public static void Initialize( IEnumerable<string> enabledCategories, string benchmarkLabel )
-        {
-            lock ( sync )
-            {
-                foreach ( string category in enabledCategories )
-                    categories.Add( category );
-
-                label = benchmarkLabel;
-            }
-
-            Benchmark.OnCategoriesEnabled();
-        }
-
-        internal static bool IsCategoryEnabled( string category )
-        {
-            lock ( sync )
-            {
-                return categories.Contains( category ) || categories.Contains( "all" );
-            }
-        }
-
-        /// <summary>
-        /// Starts timing an interval named by its four parts; <see cref="End(string,string,string,string)"/> with the same
-        /// parts records it.
-        /// </summary>
-        public static void Begin( string category, string subcategory = null, string description = null, string additionalInformation = null )
-        {
-            if ( !IsCategoryEnabled( category ) )
-                return;
-
-            lock ( sync )
-            {
-                openIntervals[GetKey( category, subcategory, description, additionalInformation )] = Stopwatch.StartNew();
-            }
-        }
-
-        public static void End( string category, string subcategory = null, string description = null, string additionalInformation = null )
-        {
-            Stopwatch stopwatch;
-            string key = GetKey( category, subcategory, description, additionalInformation );
-
-            lock ( sync )
-            {
-                if ( !openIntervals.TryGetValue( key, out stopwatch ) )
-                    return;
-
-                openIntervals.Remove( key );
-            }
-
-            stopwatch.Stop();
-            Record( category, subcategory, JoinDetails( description, additionalInformation ), stopwatch.Elapsed );
-        }
-
-        private static string GetKey( string category, string subcategory, string description, string additionalInformation ) =>
-            string.Join( "\u0001", category, subcategory, description, additionalInformation );
-
-        private static string JoinDetails( string description, string additionalInformation ) =>
-            additionalInformation == null ? description : description + " " + additionalInformation;
-
-        internal static void Record( string category, string name, string details, TimeSpan elapsed )
+        internal static string GetContext()
         {
             BenchmarkManager current = Current;
-            if ( current != null && !current.IsBenchmarkEnabled() )
-                return;
+            if ( current == null || !current.IsBenchmarkEnabled() )
+                return "";
 
-            Measurement record = new Measurement( category, name, details, current?.GetContextString(), elapsed );
+            string context = current.GetContextString();
+            return string.IsNullOrEmpty( context ) ? "" : context + ": ";
+        }
 
-            lock ( sync )
+        private static IEnumerable<string> GetLines()
+        {
+            foreach ( Benchmark benchmark in Benchmark.GetReported() )
             {
-                records.Add( record );
+                yield return string.Format( CultureInfo.InvariantCulture, "{0};total;{1:0}", benchmark.Category, benchmark.Total.TotalMilliseconds );
+
+                foreach ( KeyValuePair<string, TimeSpan> step in benchmark.Steps )
+                    yield return string.Format( CultureInfo.InvariantCulture, "{0};{1};{2:0}", benchmark.Category, step.Key, step.Value.TotalMilliseconds );
             }
         }
 
         /// <summary>
-        /// Writes the totals per category and interval to the <c>benchmark</c> trace category.
+        /// Writes the figures to the <c>Benchmark</c> trace category.
         /// </summary>
         public static void PrintResults()
         {
-            BuildTimeLogger logger = BuildTimeLogger.GetLogger( "benchmark" );
             if ( logger == null )
                 return;
 
-            foreach ( string line in GetSummary() )
+            foreach ( string line in GetLines() )
                 logger.WriteLine( line );
         }
 
         /// <summary>
-        /// Writes every measured interval, then the totals, to a file (tab-separated).
+        /// Writes the figures to a file, one <c>category;step;milliseconds</c> line each.
         /// </summary>
         public static void WriteToFile( string path )
         {
-            Measurement[] snapshot;
-            lock ( sync )
-            {
-                snapshot = records.ToArray();
-            }
-
-            using ( StreamWriter writer = new StreamWriter( path, false ) )
-            {
-                if ( label != null )
-                    writer.WriteLine( "# " + label );
-
-                foreach ( Measurement record in snapshot )
-                {
-                    writer.WriteLine( string.Join( "\t", record.Category, record.Name, record.Details, record.Context,
-                                                   record.Elapsed.TotalMilliseconds.ToString( "0.###", CultureInfo.InvariantCulture ) ) );
-                }
-
-                foreach ( string line in GetSummary() )
-                    writer.WriteLine( "# " + line );
-            }
-        }
-
-        private static IEnumerable<string> GetSummary()
-        {
-            Measurement[] snapshot;
-            lock ( sync )
-            {
-                snapshot = records.ToArray();
-            }
-
-            return snapshot.GroupBy( r => r.Category + ( r.Name == null ? "" : "." + r.Name ) )
-                           .OrderBy( g => g.Key, StringComparer.Ordinal )
-                           .Select( g => string.Format( CultureInfo.InvariantCulture, "{0}: {1} x, {2:0.###} ms", g.Key, g.Count(),
-                                                        g.Sum( r => r.Elapsed.TotalMilliseconds ) ) );
-        }
-
-        private sealed class Measurement
-        {
-            public Measurement( string category, string name, string details, string context, TimeSpan elapsed )
-            {
-                this.Category = category;
-                this.Name = name;
-                this.Details = details;
-                this.Context = context;
-                this.Elapsed = elapsed;
-            }
-
-            public string Category { get; }
-            public string Name { get; }
-            public string Details { get; }
-            public string Context { get; }
-            public TimeSpan Elapsed { get; }
+            File.WriteAllLines( path, GetLines() );
         }
     }
 }
