@@ -50,7 +50,6 @@ namespace PostSharp.Sdk.User
 		public readonly MetricSet UsedFeatures = new MetricSet("UsedFeatures");
 		public readonly MetricSet ErrorCodes = new MetricSet("ErrorCodes");
 		public readonly MetricString ReportedLicenseType = new MetricString("ReportedLicenseType");
-		public readonly MetricString ReportedLicensedProduct = new MetricString("ReportedLicensedProduct");
 
 		public static readonly Metrics CompilerUsage = new Metrics(MetricsEventKind.CompilerUsage);
 		public static readonly Metrics VisualStudioUsage = new Metrics(MetricsEventKind.VisualStudioUsage);

@@ -22,7 +22,7 @@ namespace PostSharp.Hosting
         public SharedUserLicenseManager SharedLicenseManager { get; set; }
 
         /// <summary>
-        /// Gets or sets whether unexpected exceptions of a build are reported (<see cref="Sdk.Utilities.ExceptionPackagerHelper"/>).
+        /// Gets or sets whether unexpected exceptions of a build are reported (<see cref="ExceptionPackagerHelper"/>).
         /// </summary>
         public bool ReportExceptions { get; set; }
 

@@ -3,10 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using PostSharp.Extensibility;
 using PostSharp.Platform;
+using PostSharp.Sdk;
 using PostSharp.Sdk.User;
 
-namespace PostSharp.Sdk.Utilities
+namespace PostSharp
 {
+    // In the namespace that all their callers see: 101's Program, 103's pipe server (PostSharp.Compiler.Hosting.NetFramework)
+    // and the older hosts (PostSharp.Hosting).
+
     /// <summary>
     /// How many builds may run at the same time on this machine (the size of the machine-wide semaphore that the
     /// hosts take before they build).
@@ -40,6 +44,10 @@ namespace PostSharp.Sdk.Utilities
         }
     }
 
+}
+
+namespace PostSharp.Sdk.Utilities
+{
     /// <summary>
     /// Paths of files relative to a project.
     /// </summary>
