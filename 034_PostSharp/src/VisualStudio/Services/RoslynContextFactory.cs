@@ -33,6 +33,7 @@ using PostSharp.VisualStudio.Package.Tasks;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.VisualStudio.Text.Classification;
 using PostSharp.Settings.Recommendations;
+using JetBrains.Annotations;
 
 namespace PostSharp.VisualStudio.Services
 {
@@ -338,7 +339,7 @@ namespace PostSharp.VisualStudio.Services
         /// <param name="documentInfo">Optional parameter to avoid fetching the document info from Roslyn.</param>
         /// <returns></returns>
         public RoslynContext Create(Document document, SemanticModel semanticModel, SyntaxNode syntaxRoot, Location caretLocation,
-            QuickActionEvaluationCache cache, PsDocumentInfo documentInfo = null)
+            QuickActionEvaluationCache cache = null, PsDocumentInfo documentInfo = null)
         {
             var declaringNode = this.GetDeclaringNode(syntaxRoot, caretLocation);
             if (declaringNode == null)
@@ -420,7 +421,7 @@ namespace PostSharp.VisualStudio.Services
 
         private ISymbol GetSymbol(SemanticModel semanticModel, SyntaxNode declaringNode)
         {
-            var declaringSymbol = declaringNode.GetLanguageAdapter().ToSymbol(declaringNode, semanticModel);
+            var declaringSymbol = RoslynLanguageService.GetLanguageAdapter(declaringNode).ToSymbol(declaringNode, semanticModel);
             if (declaringSymbol == null)
             {
                 TraceUtility.TraceInformation("  no symbol");
@@ -500,7 +501,7 @@ namespace PostSharp.VisualStudio.Services
             }
 
 
-            var declaringNode = syntaxNode.GetLanguageAdapter().GetDeclaringNode(syntaxNode);
+            var declaringNode = RoslynLanguageService.GetLanguageAdapter(syntaxNode).GetDeclaringNode(syntaxNode);
             if (declaringNode == null)
             {
                 TraceUtility.TraceInformation("  no usable declaring node");

@@ -1,7 +1,6 @@
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.QuickActions;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Threading;
@@ -10,7 +9,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions
 {
   [Immutable]
-  internal sealed class AddAspectAction : SelectActionAction
+  internal sealed partial class AddAspectAction : SelectActionAction
   {
     [Child( ItemsRelationship = RelationshipKind.Reference )]
     private ImmutableArray<IQuickActionInstance> actions;
@@ -21,7 +20,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions
     }
 
     [Immutable]
-    private class DiagnosticActionRule : QuickActionRule
+    private partial class DiagnosticActionRule : QuickActionRule
     {
     }
   }
