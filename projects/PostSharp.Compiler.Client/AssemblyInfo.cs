@@ -3,3 +3,6 @@ using System.Runtime.CompilerServices;
 // The MSBuild tasks use the client's internal helpers (logger extensions, pipe client).
 [assembly: InternalsVisibleTo("PostSharp.MSBuild")]
 [assembly: InternalsVisibleTo("dotnet-compile-postsharp")]
+
+// The pipe server of the compiler host serves the same protocol (packets, endpoints, pipe stream).
+[assembly: InternalsVisibleTo("PostSharp.Compiler.Hosting")]

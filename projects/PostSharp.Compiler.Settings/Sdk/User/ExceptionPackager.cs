@@ -30,7 +30,7 @@ namespace PostSharp.Sdk.User
         /// <summary>Queues a report of the exception, as the engine's packager does.</summary>
         public static void ReportException( Exception exception )
         {
-            PostSharp.Sdk.Utilities.ExceptionPackagerHelper.ReportException( exception );
+            PostSharp.ExceptionPackagerHelper.ReportException( exception );
         }
     }
 }
