@@ -59,7 +59,7 @@ namespace PostSharp.Compiler.Hosting.Tests
 
             string input = Path.Combine( this.directory, "obj", "Debug", "net10.0", "PostSharp", "Before-PostSharp", "Lib.dll" );
             Assert.NotEqual( 0, exitCode );
-            Assert.Contains( "error : " + input + ": error PSH001: The assembly " + input + " cannot be loaded", output );
+            Assert.Contains( "error : " + input + ": error PSH007: The module Lib.dll was read from " + input, output );
         }
     }
 }

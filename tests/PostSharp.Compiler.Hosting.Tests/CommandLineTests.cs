@@ -80,13 +80,24 @@ namespace PostSharp.Compiler.Hosting.Tests
             // The licence manager read the licence string, which has the shape of no key.
             Assert.Contains( "warning PS0301", output );
 
+            // The code model read the module; no task weaves and writes it.
             string input = Path.Combine( this.directory, "Lib.dll" );
-            Assert.Contains( input + ": error PSH001: The assembly " + input + " cannot be loaded: the engine's code model is not part of this build.", output );
+            Assert.Contains( input + ": error PSH007: The module PostSharp.dll was read from " + input + ", but no task weaves and writes it", output );
             Assert.Contains( "complete -- 1 errors, 1 warnings", output );
         }
 
+        [Fact]
+        public void AFileThatIsNoAssemblyStopsAtLoading()
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Bad.dll" ), "not an assembly" );
+
+            Assert.Equal( 1, this.Run( "/nologo Bad.dll", out string output ) );
+            string input = Path.Combine( this.directory, "Bad.dll" );
+            Assert.Contains( input + ": error PSH001: The assembly " + input + " cannot be loaded: The file '" + input + "' is not a .NET module", output );
+        }
+
         [Theory]
-        [InlineData( "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property Name='Input' Value='{$Folder}/Lib.dll'/></Project>", 1, "error PSH001" )]
+        [InlineData( "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property Name='Input' Value='{$Folder}/Lib.dll'/></Project>", 1, "error PSH007" )]
         [InlineData( "<Project><Property Name='Input' Value='Lib.dll'/></Project>", 1, "error PSH003" )]
         [InlineData( "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property/></Project>", 1, "error PSH004" )]
         [InlineData( "<Project", 1, "error PSH005" )]
@@ -106,9 +117,9 @@ namespace PostSharp.Compiler.Hosting.Tests
         }
 
         [Theory]
-        [InlineData( "/u /E:PSH001", 0, "[Expected Error] The assembly" )]
+        [InlineData( "/u /E:PSH007", 0, "[Expected Error] The module" )]
         [InlineData( "/u /E:PS9999", 14, "Message PS9999 was expected but not received." )]
-        [InlineData( "/u", 13, "error PSH001" )]
+        [InlineData( "/u", 13, "error PSH007" )]
         public void ExpectedMessagesDecideTheExitCode( string arguments, int exitCode, string text )
         {
             Assert.Equal( exitCode, this.Run( "/nologo Lib.dll " + arguments, out string output ) );
@@ -138,7 +149,7 @@ namespace PostSharp.Compiler.Hosting.Tests
                     process.WaitForExit();
 
                     Assert.Contains( "waited", rest );
-                    Assert.Contains( "error PSH001", errors.Result );
+                    Assert.Contains( "error PSH007", errors.Result );
                     Assert.Equal( 1, process.ExitCode );
                 }
 

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using PostSharp.Extensibility;
 using PostSharp.Hosting;
+using PostSharp.Sdk.CodeModel;
 
 namespace PostSharp.Sdk.Extensibility
 {
@@ -51,6 +52,18 @@ namespace PostSharp.Sdk.Extensibility
         /// Gets the assembly being built, loaded for reflection; <c>null</c> until the code model has read it.
         /// </summary>
         public Assembly TargetAssembly => null;
+
+        /// <summary>
+        /// Gets the module being built: the input assembly's manifest module, which the loading step reads into the
+        /// code model; <c>null</c> before.
+        /// </summary>
+        public ModuleDeclaration Module { get; private set; }
+
+        /// <summary>
+        /// Gets the domain of the code model into which the loading step reads the input assembly and the assemblies
+        /// it references; <c>null</c> before.
+        /// </summary>
+        public Domain Domain { get; private set; }
 
         /// <summary>
         /// Reads the project files and merges the invocation's properties. Reports the files that cannot be read.
@@ -140,6 +153,13 @@ namespace PostSharp.Sdk.Extensibility
                 if ( phase == TaskPhase.Load && !this.LoadModule( input ) )
                     return false;
 
+                if ( phase == TaskPhase.Load && this.tasks.Count == 0 )
+                {
+                    // No task weaves or writes the module: the engine's weaver and module writer are not in this build.
+                    messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH007", this.Module.Name, input );
+                    return false;
+                }
+
                 foreach ( Task task in this.tasks.Where( t => t.Phase == phase && !t.Disabled ) )
                 {
                     if ( !task.Execute() )
@@ -152,13 +172,29 @@ namespace PostSharp.Sdk.Extensibility
 
         /// <summary>
         /// The loading step: the input assembly goes to the engine's code model, which reads it into a module of the
-        /// project's domain. This build has no code model yet, so the build stops here.
+        /// project's domain.
         /// </summary>
         private bool LoadModule( string input )
         {
             CoreTrace.ProjectLoader?.WriteLine( "Loading the assembly {0}.", input );
-            messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH001", input );
-            return false;
+
+            this.Domain = new Domain();
+            try
+            {
+                this.Module = this.Domain.LoadAssembly( input ).ManifestModule;
+            }
+            catch ( AssemblyLoadException e )
+            {
+                messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH001", input, e.Message );
+                return false;
+            }
+            catch ( BadImageFormatException e )
+            {
+                messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH001", input, e.Message );
+                return false;
+            }
+
+            return true;
         }
 
         /// <summary>
@@ -231,6 +267,7 @@ namespace PostSharp.Sdk.Extensibility
 
             this.tasks.Clear();
             this.services.Clear();
+            this.Domain?.Dispose();
         }
 
         private sealed class HostingMessages : MessageDispenser
@@ -244,7 +281,7 @@ namespace PostSharp.Sdk.Extensibility
                 switch ( number )
                 {
                     case 1:
-                        return "The assembly {0} cannot be loaded: the engine's code model is not part of this build.";
+                        return "The assembly {0} cannot be loaded: {1}";
 
                     case 2:
                         return "No input assembly: give it on the command line or set the property Input.";
@@ -260,6 +297,9 @@ namespace PostSharp.Sdk.Extensibility
 
                     case 6:
                         return "The input assembly {0} does not exist.";
+
+                    case 7:
+                        return "The module {0} was read from {1}, but no task weaves and writes it: the engine's weaver and module writer are not part of this build.";
 
                     default:
                         return null;
