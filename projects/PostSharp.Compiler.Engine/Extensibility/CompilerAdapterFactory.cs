@@ -4,7 +4,8 @@ namespace PostSharp.Sdk.Extensibility.Compilers
 {
     /// <summary>
     /// Chooses the compiler adapter of a module from the language that produced it (<see cref="BaseCompilerAdapter.DetectLanguage"/>):
-    /// the project registers it as its <see cref="ICompilerAdapterService"/> once the module is loaded.
+    /// the project registers it as its <see cref="ICompilerAdapterService"/> and <see cref="ISemanticInfoService"/> once the
+    /// module is loaded.
     /// </summary>
     internal static class CompilerAdapterFactory
     {

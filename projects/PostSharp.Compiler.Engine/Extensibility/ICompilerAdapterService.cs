@@ -8,9 +8,9 @@ namespace PostSharp.Sdk.Extensibility.Compilers
     /// <summary>
     /// What the engine knows of the conventions of the compiler that produced the module: state machines, backing
     /// fields, names of lambdas and local functions, kinds of parameters. Implemented by <see cref="BaseCompilerAdapter"/>
-    /// and its C#, Visual Basic and unknown-language adapters.
+    /// and its C#, Visual Basic and unknown-language adapters, which also give the semantics of declarations.
     /// </summary>
-    public interface ICompilerAdapterService : IService
+    public interface ICompilerAdapterService : ISemanticInfoService
     {
         /// <summary>
         /// Gets the state machine that implements a method (from its public method or its <c>MoveNext</c> method);
