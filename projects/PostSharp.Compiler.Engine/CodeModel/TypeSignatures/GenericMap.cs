@@ -11,7 +11,7 @@ namespace PostSharp.Sdk.CodeModel
     /// the method arguments of a generic method instance. A parameter that the map does not bind maps to itself, so
     /// <see cref="Empty"/> (and <see cref="GetIdentity"/>) change nothing.
     /// </summary>
-    public readonly struct GenericMap : IEquatable<GenericMap>
+    public partial struct GenericMap : IEquatable<GenericMap>
     {
         private static readonly ITypeSignature[] noTypes = new ITypeSignature[0];
 

@@ -12,7 +12,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
     /// the first method parameter), bound through a <see cref="GenericMap"/>. One instance per module, kind and ordinal
     /// (<see cref="GetInstance"/>).
     /// </summary>
-    public sealed class GenericParameterTypeSignature : TypeSignature, IGenericParameter
+    public sealed partial class GenericParameterTypeSignature : TypeSignature, IGenericParameter
     {
         private readonly ModuleDeclaration module;
 

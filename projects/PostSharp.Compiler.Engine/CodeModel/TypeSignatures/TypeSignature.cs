@@ -48,6 +48,75 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
 
         public abstract ITypeSignature MapGenericArguments( GenericMap genericMap );
 
+        /// <summary>
+        /// Gets the signature of a runtime type that no declaration stands for: an intrinsic (unless
+        /// <see cref="BindingOptions.DisallowIntrinsicSubstitution"/>), an array, a pointer, a generic instance or a generic
+        /// parameter. Named types (and the parts of constructed ones) are looked up with
+        /// <see cref="ModuleDeclaration.FindType(Type, BindingOptions)"/>. Returns <c>null</c> for a named type or when a
+        /// part is not found.
+        /// </summary>
+        public static ITypeSignature ConstructType( ModuleDeclaration module, Type type, BindingOptions bindingOptions )
+        {
+            if ( type.IsGenericParameter )
+            {
+                return GenericParameterTypeSignature.GetInstance( module, type.GenericParameterPosition,
+                                                                  type.DeclaringMethod != null ? GenericParameterKind.Method : GenericParameterKind.Type );
+            }
+
+            if ( type.HasElementType )
+            {
+                ITypeSignature elementType = module.FindType( type.GetElementType(), bindingOptions & ~BindingOptions.RequireGenericMask );
+                if ( elementType == null )
+                {
+                    return null;
+                }
+
+                if ( type.IsByRef )
+                {
+                    return new PointerTypeSignature( elementType, true );
+                }
+
+                if ( type.IsPointer )
+                {
+                    return new PointerTypeSignature( elementType, false );
+                }
+
+                // T[] is a vector; T[*] and T[,] are arrays with dimensions.
+                return type == type.GetElementType().MakeArrayType()
+                    ? new ArrayTypeSignature( elementType )
+                    : new ArrayTypeSignature( elementType, new ArrayDimension[type.GetArrayRank()] );
+            }
+
+            if ( type.IsGenericType && !type.IsGenericTypeDefinition )
+            {
+                if ( !( module.FindType( type.GetGenericTypeDefinition(), bindingOptions & ~BindingOptions.RequireGenericMask ) is INamedType definition ) )
+                {
+                    return null;
+                }
+
+                Type[] runtimeArguments = type.GetGenericArguments();
+                ITypeSignature[] arguments = new ITypeSignature[runtimeArguments.Length];
+                for ( int i = 0; i < arguments.Length; i++ )
+                {
+                    arguments[i] = module.FindType( runtimeArguments[i], bindingOptions & ~BindingOptions.RequireGenericMask );
+                    if ( arguments[i] == null )
+                    {
+                        return null;
+                    }
+                }
+
+                return new GenericTypeInstanceTypeSignature( definition, arguments );
+            }
+
+            if ( ( bindingOptions & BindingOptions.DisallowIntrinsicSubstitution ) == 0 &&
+                 IntrinsicTypeSignature.TryConvertTypeNameToIntrinsicType( type.FullName, out IntrinsicType intrinsicType ) )
+            {
+                return IntrinsicTypeSignature.GetInstance( intrinsicType, module );
+            }
+
+            return null;
+        }
+
         #region Visit, generic
 
         public virtual void Visit( string role, Visitor<ITypeSignature> visitor )
