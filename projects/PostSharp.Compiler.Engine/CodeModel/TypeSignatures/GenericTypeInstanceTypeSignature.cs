@@ -73,13 +73,11 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
 
         public override void Visit( string role, Visitor<ITypeSignature> visitor )
         {
-            visitor( this, role, this.GenericDefinition );
-            this.GenericDefinition.Visit( role, visitor );
+            VisitChild( this, this.GenericDefinition, role, visitor );
 
             foreach ( ITypeSignature argument in this.genericArguments )
             {
-                visitor( this, role, argument );
-                argument.Visit( role, visitor );
+                VisitChild( this, argument, role, visitor );
             }
         }
 

@@ -24,13 +24,11 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
 
         public override void Visit( string role, Visitor<ITypeSignature> visitor )
         {
-            visitor( this, role, this.Signature.ReturnType );
-            this.Signature.ReturnType.Visit( role, visitor );
+            VisitChild( this, this.Signature.ReturnType, role, visitor );
 
             foreach ( ITypeSignature parameterType in this.Signature.ParameterTypes )
             {
-                visitor( this, role, parameterType );
-                parameterType.Visit( role, visitor );
+                VisitChild( this, parameterType, role, visitor );
             }
         }
 

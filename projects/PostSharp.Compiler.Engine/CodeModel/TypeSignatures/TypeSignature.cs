@@ -123,8 +123,21 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         {
             if ( this.elementType != null )
             {
-                visitor( this, role, this.elementType );
-                this.elementType.Visit( role, visitor );
+                VisitChild( this, this.elementType, role, visitor );
+            }
+        }
+
+        /// <summary>
+        /// Reports a type that a signature holds, then the types that it holds in turn; a named type (definition or
+        /// reference) holds no other.
+        /// </summary>
+        internal static void VisitChild( IVisitable<ITypeSignature> owner, ITypeSignature child, string role, Visitor<ITypeSignature> visitor )
+        {
+            visitor( owner, role, child );
+
+            if ( !( child is INamedType ) )
+            {
+                child.Visit( role, visitor );
             }
         }
 
