@@ -1,4 +1,5 @@
 using System;
+using PostSharp.Reflection;
 
 namespace PostSharp.CodeModel
 {

@@ -173,7 +173,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 return -1;
             }
 
-            int distance = ((ITypeSignatureInternal) arrayType).GetAssignmentDistance( baseType, genericMap, options, genericConstraintCollector,
+            int distance = ((ITypeSignatureInternal) (ITypeSignature) arrayType).GetAssignmentDistance( baseType, genericMap, options, genericConstraintCollector,
                                                                                       out derivedGenericMap );
             return distance < 0 ? -1 : distance + 1;
         }

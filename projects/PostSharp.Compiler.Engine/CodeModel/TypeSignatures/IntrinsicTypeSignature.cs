@@ -372,7 +372,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 return -1;
             }
 
-            return ((ITypeSignatureInternal) typeDefinition).GetAssignmentDistance( baseType, genericMap, options, genericConstraintCollector,
+            return ((ITypeSignatureInternal) (ITypeSignature) typeDefinition).GetAssignmentDistance( baseType, genericMap, options, genericConstraintCollector,
                                                                                    out derivedGenericMap );
         }
 
