@@ -250,9 +250,9 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 throw new BadImageFormatException( $"The type token {token} of a signature has no declaration in the module." );
             }
 
-            if ( isValueType.HasValue )
+            if ( isValueType.HasValue && type is ITypeSignatureInternal internalType )
             {
-                ((ITypeSignatureInternal) type).SetIsValueType( isValueType.Value );
+                internalType.SetIsValueType( isValueType.Value );
             }
 
             return type;

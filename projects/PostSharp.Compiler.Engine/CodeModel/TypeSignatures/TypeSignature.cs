@@ -18,7 +18,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         /// </summary>
         public static readonly ITypeSignature Sentinel = new IntrinsicTypeSignature( IntrinsicType.Null, null );
 
-        private readonly ITypeSignatureInternal elementType;
+        private readonly ITypeSignature elementType;
 
         internal TypeSignature()
         {
@@ -26,7 +26,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
 
         internal TypeSignature( ITypeSignature elementType )
         {
-            this.elementType = (ITypeSignatureInternal) elementType ?? throw new ArgumentNullException( nameof(elementType) );
+            this.elementType = elementType ?? throw new ArgumentNullException( nameof(elementType) );
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         /// </summary>
         public ITypeSignature ElementType => this.elementType;
 
-        internal ITypeSignatureInternal InternalElementType => this.elementType;
+        internal ITypeSignatureInternal InternalElementType => (ITypeSignatureInternal) this.elementType;
 
         public virtual ModuleDeclaration Module => this.elementType?.Module;
 
@@ -246,7 +246,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 return rightSignature.Equals( left, options );
             }
 
-            return ((ITypeSignatureInternal) left).Equals( right, options );
+            return left is ITypeSignatureInternal internalLeft ? internalLeft.Equals( right, options ) : left.Equals( right );
         }
 
         internal static int CombineHashCodes( int a, int b )
