@@ -236,6 +236,11 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 right = rightSpec.Signature;
             }
 
+            if ( left == null || right == null )
+            {
+                return ReferenceEquals( left, right );
+            }
+
             if ( left is TypeSignature leftSignature )
             {
                 return leftSignature.Equals( right, options );
