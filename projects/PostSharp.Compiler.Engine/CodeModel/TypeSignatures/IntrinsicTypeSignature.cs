@@ -395,6 +395,14 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 return;
             }
 
+            if ( ( options & ReflectionNameOptions.UseAssemblyName ) != 0 && this.module != null &&
+                 this.module.FindType( systemType, BindingOptions.DisallowIntrinsicSubstitution | BindingOptions.DontThrowException ) is INamedType namedType )
+            {
+                // Assembly-qualified: named as the core library type that the module references.
+                namedType.WriteReflectionName( stringBuilder, options, mapper );
+                return;
+            }
+
             if ( ( options & ReflectionNameOptions.SkipNamespace ) != 0 )
             {
                 stringBuilder.Append( systemType.Name );
@@ -404,7 +412,6 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 stringBuilder.Append( systemType.FullName );
             }
 
-            // The core library resolves intrinsic names without an assembly name.
         }
 
         internal override void Write( BufferWriter bufferWriter, ModuleWriter moduleWriter )
