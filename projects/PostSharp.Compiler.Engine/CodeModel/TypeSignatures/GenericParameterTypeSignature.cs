@@ -106,7 +106,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         /// <summary>
         /// Hash of a generic parameter (reference or declaration) of the given kind and ordinal.
         /// </summary>
-        internal static int GetCanonicalHashCode( GenericParameterKind kind, int ordinal ) => CombineHashCodes( 0x13 + (int) kind, ordinal );
+        internal static int GetCanonicalHashCode( GenericParameterKind kind, int ordinal ) => ( (int) kind << 16 ) ^ ordinal;
 
         internal override int GetAssignmentDistance( ITypeSignature baseType, GenericMap genericMap, IsAssignableToOptions options,
                                                      GenericConstraintCollector genericConstraintCollector, out GenericMap derivedGenericMap )
