@@ -8,15 +8,14 @@ using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using PostSharp.Reflection;
-using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 
 namespace PostSharp.Compiler.Engine.Tests
 {
-    // A method body of this assembly, read through the module reader into blocks and sequences, rewritten through the
-    // instruction writer, and encoded again gives the same IL bytes, exception regions and locals.
+    // A method body of this assembly, read by the module reader into blocks and sequences when first asked for, rewritten
+    // through the instruction writer, and encoded again gives the same IL bytes, exception regions and locals.
     public class MethodBodyTests
     {
         public MethodBodyTests()
@@ -129,8 +128,8 @@ namespace PostSharp.Compiler.Engine.Tests
             using Domain domain = new Domain();
             ModuleDeclaration module = domain.LoadAssembly( typeof(MethodBodyTests).Assembly.Location ).ManifestModule;
             MethodDefDeclaration method = (MethodDefDeclaration) module.GetDeclaration( new MetadataToken( (uint) sample.MetadataToken ) );
-            byte[] data = module.ModuleReader.GetMethodBodyBytes( method, out int offset );
-            MethodBodyDeclaration body = MethodBodyReader.ReadMethodBody( method, data, offset, module.ModuleReader );
+            MethodBodyDeclaration body = method.MethodBody;
+            Assert.Same( method, body.Method );
 
             // Each try block is followed by the blocks of its handlers (a filter before its handler), in the order of the handlers.
             InstructionBlock[] tryBlocks = FindBlocks( body.RootInstructionBlock ).Where( b => b.HasExceptionHandlers ).ToArray();

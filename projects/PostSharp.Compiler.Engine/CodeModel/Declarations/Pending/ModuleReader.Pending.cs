@@ -97,7 +97,8 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Reads the body of a method (called when the body is first asked for).
         /// </summary>
-        internal MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration method ) => null;
+        internal MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration method )
+            => Binary.MethodBodyReader.ReadMethodBody( method, this.GetMethodBodyBytes( method, out int offset ), offset, this );
 
         /// <summary>
         /// Named and primitive types only: the primitive types become references to the core library.
