@@ -93,7 +93,8 @@ namespace PostSharp.Sdk.Binary
             List<Clause> clauses = new List<Clause>();
             while ( moreSections )
             {
-                position = ( position + 3 ) & ~3;
+                // Sections start on a 4-byte boundary of the body (whose fat header is itself aligned).
+                position = this.bodyOffset + ( ( position - this.bodyOffset + 3 ) & ~3 );
                 byte kind = bytes[position];
                 bool fat = ( kind & sectionFatFormat ) != 0;
                 int sectionSize = fat ? bytes[position + 1] | ( bytes[position + 2] << 8 ) | ( bytes[position + 3] << 16 ) : bytes[position + 1];
