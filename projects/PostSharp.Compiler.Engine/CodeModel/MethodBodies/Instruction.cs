@@ -446,7 +446,8 @@ namespace PostSharp.Sdk.CodeModel
                     else if ( resolved is ITypeSignature type )
                         writer.EmitInstructionType( code, type );
                     else
-                        throw new InvalidOperationException( string.Format( "The operand of the {0} instruction cannot be resolved.", code ) );
+                        throw new InvalidOperationException( string.Format( "The operand of the {0} instruction is no method, field or type: {1}.", code,
+                                                                            resolved?.GetType().Name ?? "null" ) );
                     break;
             }
         }
