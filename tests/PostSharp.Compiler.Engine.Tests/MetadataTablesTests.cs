@@ -8,6 +8,7 @@ using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Binary.Metadata;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 using SrmMetadataReader = System.Reflection.Metadata.MetadataReader;
 
@@ -18,6 +19,13 @@ namespace PostSharp.Compiler.Engine.Tests
     public class MetadataTablesTests
     {
         private static readonly string path = typeof(MetadataTablesTests).Assembly.Location;
+
+        public MetadataTablesTests()
+        {
+            // Modules read into the code model need the licence manager that the host starts first.
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
 
         [Fact]
         public void ReadsTheTablesOfThisAssembly()
@@ -70,7 +78,8 @@ namespace PostSharp.Compiler.Engine.Tests
 
             tables.TypeDefMethodListColumn.GetValueRange( typeRow, out var firstMethod, out var lastMethod );
             Assert.Equal( srmType.GetMethods().Count, lastMethod.Index - firstMethod.Index + 1 );
-            Assert.Equal( nameof(this.ReadsTheTablesOfThisAssembly), tables.MethodNameColumn.GetValue( tables.MethodTable.GetRow( firstMethod ) ) );
+            Assert.Equal( ".ctor", tables.MethodNameColumn.GetValue( tables.MethodTable.GetRow( firstMethod ) ) );
+            Assert.Equal( nameof(this.ReadsTheTablesOfThisAssembly), tables.MethodNameColumn.GetValue( tables.MethodTable.GetRow( firstMethod.Index + 1 ) ) );
         }
 
         // The writer fills wide tables in declaration order and compresses them with Copy: tables with a primary key
@@ -210,6 +219,31 @@ namespace PostSharp.Compiler.Engine.Tests
             public bool HasPdbStream => false;
 
             public void WritePdbMetadataStream( SegmentedBufferWriter mainWriter ) { }
+        }
+
+        // A module's unmanaged resources come from the resource section of its image (here the version information
+        // the compiler puts in every assembly), and go to a .res file through 100's resource-file writer.
+        [Fact]
+        public void UnmanagedResourcesOfAModule()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( path ).ManifestModule;
+
+            var version = Assert.Single( module.UnmanagedResources, r => r.Type.IsId && r.Type.Id == 16 );
+            Assert.Equal( new UnmanagedResourceName( 1 ), version.Name );
+            byte[] data = ( (RawUnmanagedResource) version ).Data;
+            Assert.Contains( "VS_VERSION_INFO", System.Text.Encoding.Unicode.GetString( data ) );
+
+            using var stream = new MemoryStream();
+            UnmanagedResourceFileWriter.WriteResources( module.UnmanagedResources, stream );
+            byte[] file = stream.ToArray();
+
+            // The empty header entry of a .res file (32 bytes), then the version resource: its size and type #16.
+            Assert.Equal( 0, BitConverter.ToInt32( file, 0 ) );
+            Assert.Equal( 32, BitConverter.ToInt32( file, 4 ) );
+            Assert.Equal( data.Length, BitConverter.ToInt32( file, 32 ) );
+            Assert.Equal( 0xFFFF, BitConverter.ToUInt16( file, 40 ) );
+            Assert.Equal( 16, BitConverter.ToUInt16( file, 42 ) );
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using PostSharp.Sdk.Binary.NativeStructures;
@@ -16,12 +17,14 @@ namespace PostSharp.Sdk.Binary
         private const uint peSignature = 0x00004550;
         private const int clrDirectoryIndex = 14;
         private const int debugDirectoryIndex = 6;
+        private const int resourceDirectoryIndex = 2;
         private const uint embeddedPdbSignature = 0x4244504D; // "MPDB"
 
         private readonly byte* baseAddress;
         private readonly long size;
         private readonly SectionHeader* sections;
         private readonly int sectionCount;
+        private DataDirectory resourceDirectory;
 
         private PeReader( FileImage image, long size, SectionHeader* sections, int sectionCount )
         {
@@ -187,6 +190,11 @@ namespace PostSharp.Sdk.Binary
             reader.MetadataReader = metadataReader;
             reader.ImageProperties = properties;
 
+            if ( directoryCount > resourceDirectoryIndex )
+            {
+                reader.resourceDirectory = directories[resourceDirectoryIndex];
+            }
+
             if ( directoryCount > debugDirectoryIndex && directories[debugDirectoryIndex].Size > 0 )
             {
                 var debug = directories[debugDirectoryIndex];
@@ -235,6 +243,90 @@ namespace PostSharp.Sdk.Binary
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Reads the unmanaged (Win32) resources of the resource section: the three levels of its directory (type,
+        /// name, language), each leaf a resource whose bytes are copied.
+        /// </summary>
+        public List<UnmanagedResource> ReadUnmanagedResources()
+        {
+            var resources = new List<UnmanagedResource>();
+            var section = (ResourceDirectory*) this.GetAddress( this.resourceDirectory.Rva, this.resourceDirectory.Size );
+            if ( section == null || this.resourceDirectory.Size == 0 )
+            {
+                return resources;
+            }
+
+            foreach ( var (type, typeDirectoryAddress, _) in GetEntries( section, section ) )
+            {
+                var typeDirectory = (ResourceDirectory*) typeDirectoryAddress;
+                if ( typeDirectory == null )
+                {
+                    continue;
+                }
+
+                var version = new Version( typeDirectory->MajorVersion, typeDirectory->MinorVersion );
+
+                foreach ( var (name, nameDirectoryAddress, _) in GetEntries( section, typeDirectory ) )
+                {
+                    var nameDirectory = (ResourceDirectory*) nameDirectoryAddress;
+                    if ( nameDirectory == null )
+                    {
+                        continue;
+                    }
+
+                    foreach ( var (language, _, dataAddress) in GetEntries( section, nameDirectory ) )
+                    {
+                        var data = (ResourceData*) dataAddress;
+                        if ( data == null )
+                        {
+                            continue;
+                        }
+
+                        byte* bytes = this.GetAddress( data->OffsetToData, data->Size );
+                        var content = new byte[data->Size];
+                        for ( int i = 0; i < content.Length; i++ )
+                        {
+                            content[i] = bytes[i];
+                        }
+
+                        resources.Add( new RawUnmanagedResource( name, type, (int) data->CodePage, language.Id, version, 0, content ) );
+                    }
+                }
+            }
+
+            return resources;
+        }
+
+        /// <summary>
+        /// Gets the entries of a resource directory: their names, and the address of the subdirectory or of the data
+        /// entry each points to (the other one zero).
+        /// </summary>
+        private static List<(UnmanagedResourceName Name, IntPtr Directory, IntPtr Data)> GetEntries( ResourceDirectory* section, ResourceDirectory* directory )
+        {
+            var entries = new List<(UnmanagedResourceName, IntPtr, IntPtr)>();
+            var entry = (ResourceDirectoryEntry*) ( directory + 1 );
+            int count = directory->NumberOfNamedEntries + directory->NumberOfIdEntries;
+
+            for ( int i = 0; i < count; i++, entry++ )
+            {
+                UnmanagedResourceName name;
+                if ( entry->IsName )
+                {
+                    byte* nameAddress = (byte*) section + ( entry->NameOrId & 0x7FFFFFFF );
+                    name = new UnmanagedResourceName( new string( (char*) ( nameAddress + 2 ), 0, *(ushort*) nameAddress ) );
+                }
+                else
+                {
+                    name = new UnmanagedResourceName( entry->Id );
+                }
+
+                byte* target = (byte*) section + entry->Offset;
+                entries.Add( entry->IsDirectory ? (name, (IntPtr) target, IntPtr.Zero) : (name, IntPtr.Zero, (IntPtr) target) );
+            }
+
+            return entries;
         }
 
         /// <summary>

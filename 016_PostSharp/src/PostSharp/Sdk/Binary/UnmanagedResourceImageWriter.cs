@@ -4,6 +4,7 @@ using System.Linq;
 using PostSharp.Sdk.CodeModel;
 using System.IO;
 using PostSharp.Sdk.Binary.NativeStructures;
+using PostSharp.Sdk.Buffers;
 
 namespace PostSharp.Sdk.Binary
 {
@@ -20,9 +21,9 @@ namespace PostSharp.Sdk.Binary
         private const uint magic = 0;
         private const uint timestamp = 0;
 
-        private readonly ImageWriter imageWriter;
+        private readonly PeWriter imageWriter;
         private readonly uint resourceSectionRVA;
-        private readonly ManagedBufferWriter mainWriter;
+        private readonly SegmentedBufferWriter mainWriter;
 
         private ResourceDirectory* resourceSection;
         private int resourceSectionOffset;
@@ -30,7 +31,7 @@ namespace PostSharp.Sdk.Binary
         private ResourceDirectory* nextResourceDirectory;
         private ResourceData* nextResourceData;
 
-        public UnmanagedResourceImageWriter( ImageWriter imageWriter, ManagedBufferWriter mainWriter, uint resourceSectionRVA )
+        public UnmanagedResourceImageWriter( PeWriter imageWriter, SegmentedBufferWriter mainWriter, uint resourceSectionRVA )
         {
             this.imageWriter = imageWriter;
             this.mainWriter = mainWriter;
@@ -43,7 +44,7 @@ namespace PostSharp.Sdk.Binary
             // Directory path = (res.Type, res.Version), res.Name
             ClassifyingTreeItem<UnmanagedResource> root = new ClassifyingTreeItem<UnmanagedResource>( null );
             foreach (UnmanagedResource resource in imageWriter.Module.UnmanagedResources)
-                root.Classify( resource, 0, r => new PostSharp.Sdk.Utilities.Tuple<UnmanagedResourceName, Version>( r.Type, r.Version ), r => r.Name );
+                root.Classify( resource, 0, r => new Tuple<UnmanagedResourceName, Version>( r.Type, r.Version ), r => r.Name );
 
             int resourceCount = imageWriter.Module.UnmanagedResources.Count;
             int subdirectoryCount = 0;
@@ -82,17 +83,17 @@ namespace PostSharp.Sdk.Binary
 
             // Types are ordered by their name key so the emitted entries come out in a stable
             // order.
-            foreach ( ClassifyingTreeItem<UnmanagedResource> resourceTypeItem in root.Children.Values.OrderBy( item => ( (PostSharp.Sdk.Utilities.Tuple<UnmanagedResourceName, Version>) item.Key ).A ) )
+            foreach ( ClassifyingTreeItem<UnmanagedResource> resourceTypeItem in root.Children.Values.OrderBy( item => ( (Tuple<UnmanagedResourceName, Version>) item.Key ).Item1 ) )
             {
-                PostSharp.Sdk.Utilities.Tuple<UnmanagedResourceName, Version> key = (PostSharp.Sdk.Utilities.Tuple<UnmanagedResourceName, Version>) resourceTypeItem.Key;
-                Version version = key.B;
+                Tuple<UnmanagedResourceName, Version> key = (Tuple<UnmanagedResourceName, Version>) resourceTypeItem.Key;
+                Version version = key.Item2;
                 ResourceDirectory* typeDirectory;
                 ResourceDirectoryEntry* nextLanguageDirectoryEntry;
 
                 this.WriteResourceDirectory(
                     resourceSection,
                     resourceTypeItem,
-                    key.A,
+                    key.Item1,
                     version,
                     ref nextDirectoryEntry,
                     out typeDirectory,
