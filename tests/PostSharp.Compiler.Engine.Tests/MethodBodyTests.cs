@@ -123,7 +123,7 @@ namespace PostSharp.Compiler.Engine.Tests
         {
             MethodInfo sample = typeof(MethodBodyTests).GetMethod( methodName, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance );
             using PEReader peReader = new PEReader( File.OpenRead( typeof(MethodBodyTests).Assembly.Location ) );
-            MetadataReader metadata = peReader.GetMetadataReader();
+            System.Reflection.Metadata.MetadataReader metadata = peReader.GetMetadataReader();
             MethodDefinition definition = metadata.GetMethodDefinition( (MethodDefinitionHandle) MetadataTokens.Handle( sample.MetadataToken ) );
             MethodBodyBlock original = peReader.GetMethodBody( definition.RelativeVirtualAddress );
 
