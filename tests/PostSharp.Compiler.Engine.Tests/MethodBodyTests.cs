@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using OperandType = System.Reflection.Emit.OperandType;
+using MetadataReader = System.Reflection.Metadata.MetadataReader;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
