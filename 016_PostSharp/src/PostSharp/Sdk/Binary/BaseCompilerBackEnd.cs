@@ -53,7 +53,7 @@ namespace PostSharp.Sdk.Binary
                 writer.Close();
                 File.Delete(fileName);
 
-                CoreTrace.CompileTask.WriteLine("The file {{{0}}} is writable.", fileName);
+                CoreTrace.CompileTask?.WriteLine("The file {{{0}}} is writable.", fileName);
             }
             catch (SystemException ex)
             {
