@@ -311,3 +311,24 @@ namespace PostSharp.Sdk.CodeModel.MarshalTypes
             => HashCodeHelper.CombineHashCodes( (int) MarshalTypeTag.CustomMarshaler, ( this.MarshalerTypeName ?? "" ).GetHashCode() );
     }
 }
+
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// Compares marshalling descriptors by value, so that the module writer stores each distinct descriptor once.
+    /// </summary>
+    public sealed class MarshalTypeComparer : System.Collections.Generic.IEqualityComparer<MarshalType>
+    {
+        private static readonly MarshalTypeComparer instance = new MarshalTypeComparer();
+
+        private MarshalTypeComparer()
+        {
+        }
+
+        public static MarshalTypeComparer GetInstance() => instance;
+
+        public bool Equals( MarshalType x, MarshalType y ) => ReferenceEquals( x, y ) || ( x != null && y != null && x.Equals( y ) );
+
+        public int GetHashCode( MarshalType obj ) => obj.GetCanonicalHashCode();
+    }
+}

@@ -3,6 +3,7 @@ using System.IO;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.AspectWeaver;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Tasks;
 using PostSharp.Sdk.Utilities;
 
@@ -77,7 +78,7 @@ namespace PostSharp.Sdk.Binary
             }
             catch (SystemException ex)
             {
-                CoreMessageSource.Instance.Write(SeverityType.Fatal, "PS0019", new object[] { this.CompileTask.TaskType.Name, directory, ex.Message });
+                CoreMessageSource.Instance.Write(SeverityType.Fatal, "PS0019", new object[] { this.CompileTask.GetType().Name, directory, ex.Message });
             }
         }
     }
