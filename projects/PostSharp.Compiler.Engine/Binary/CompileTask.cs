@@ -99,8 +99,10 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 }
             }
 
+            // Symbols are written through the writer of the module's symbol reader: a module read without symbols is
+            // written without them.
             var options = new PeWriterOptions(
-                emitDebuggingInfo: this.EmitDebuggingInfo,
+                emitDebuggingInfo: this.EmitDebuggingInfo && this.Project.Module.DebugReader != null,
                 disableDebuggingExtensions: this.DebuggerExtensionsDisabled,
                 optimizeForSize: this.OptimizationMode != CompileOptimizationMode.None,
                 deterministic: this.Deterministic );

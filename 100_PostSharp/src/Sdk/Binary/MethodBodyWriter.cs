@@ -10,6 +10,7 @@ using PostSharp.Sdk.Binary.NativeStructures;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.Buffers;
 using System.Security.Cryptography;
+using ExceptionHandlingClauseOptions = System.Reflection.ExceptionHandlingClauseOptions;
 
 namespace PostSharp.Sdk.Binary
 {

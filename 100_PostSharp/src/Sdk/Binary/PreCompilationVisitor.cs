@@ -5,7 +5,7 @@ namespace PostSharp.Sdk.Binary
     /// <summary>
     /// Executes operations on the module before binary generation.
     /// </summary>
-    internal class PreCompilationVisitor
+    internal partial class PreCompilationVisitor
     {
         private readonly int[] tableSizes;
 
@@ -24,6 +24,8 @@ namespace PostSharp.Sdk.Binary
             {
                 this.tableSizes[i] = module.Tables.GetTableSize( TokenTypeHelper.FromOrdinal( i ) );
             }
+
+            this.RequireOwnedRows( module );
         }
 
         /// <summary>

@@ -17,5 +17,6 @@ namespace PostSharp.Sdk.CodeModel
         EnableJitCompileTracking = 0x8000,  
 
         DisableJitCompileOptimizer = 0x4000,// Temporarily disable JIT compiler optimizations
+        EnableJitCompileOptimizerObsolete = DisableJitCompileOptimizer,
     }
 }

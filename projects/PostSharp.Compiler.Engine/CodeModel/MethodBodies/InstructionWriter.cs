@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.CodeModel
     /// Receives instructions one by one: the writer into instruction sequences (<see cref="InstructionWriter"/>),
     /// the binary and text writers of the binary layer, and translating writers derive from it.
     /// </summary>
-    public abstract class BaseInstructionWriter
+    public abstract partial class BaseInstructionWriter
     {
         private readonly MethodBodyDeclaration methodBody;
 

@@ -34,6 +34,7 @@ namespace PostSharp.Sdk.Extensibility
         internal Project( ProjectInvocationParameters invocationParameters )
         {
             this.invocationParameters = invocationParameters;
+            this.AddCompileTask();
         }
 
         /// <summary>

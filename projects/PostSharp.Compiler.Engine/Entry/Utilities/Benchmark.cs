@@ -13,7 +13,7 @@ namespace PostSharp.Sdk.Utilities
     /// step (<see cref="Measure"/>). Code keeps a benchmark only for the enabled categories
     /// (<see cref="WhenBenchmarkEnabled"/>) and calls it with <c>?.</c>.
     /// </summary>
-    public sealed class Benchmark
+    public sealed partial class Benchmark
     {
         private static readonly object sync = new object();
         private static readonly Dictionary<string, Benchmark> benchmarks = new Dictionary<string, Benchmark>( StringComparer.OrdinalIgnoreCase );
