@@ -5,7 +5,7 @@ namespace PostSharp.Sdk.Binary
     /// <summary>
     /// Executes operations on the module before binary generation.
     /// </summary>
-    internal partial class PreCompilationVisitor
+    internal class PreCompilationVisitor
     {
         private readonly int[] tableSizes;
 
@@ -24,8 +24,6 @@ namespace PostSharp.Sdk.Binary
             {
                 this.tableSizes[i] = module.Tables.GetTableSize( TokenTypeHelper.FromOrdinal( i ) );
             }
-
-            this.RequireOwnedRows( module );
         }
 
         /// <summary>

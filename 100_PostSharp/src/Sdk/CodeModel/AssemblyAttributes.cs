@@ -34,7 +34,6 @@ namespace PostSharp.Sdk.CodeModel
         PlatformSpecified = 0x0080,
 
         DisableJITCompileOptimizer = 0x4000,
-        EnableJitCompileOptimizer = DisableJITCompileOptimizer,
 
         EnableJITCompileTracking = 0x8000,
     }

@@ -17,6 +17,5 @@ namespace PostSharp.Sdk.CodeModel
         EnableJitCompileTracking = 0x8000,  
 
         DisableJitCompileOptimizer = 0x4000,// Temporarily disable JIT compiler optimizations
-        EnableJitCompileOptimizerObsolete = DisableJitCompileOptimizer,
     }
 }
