@@ -17,69 +17,80 @@ namespace PostSharp.Compiler.Engine.Tests
         private const string program = @"
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 
-interface IShape { double Area { get; } }
-
-struct Square : IShape
+[AttributeUsage( AttributeTargets.All )]
+class NoteAttribute : Attribute
 {
-    private readonly double side;
-    public Square( double side ) { this.side = side; }
-    public double Area { get { return side * side; } }
+    public NoteAttribute( string text ) { Text = text; }
+    public string Text;
+    public int Level { get; set; }
+    public Type Kind;
 }
 
-abstract class Animal
+enum Color : byte { Red = 1, Green = 2, Blue = 4 }
+
+[StructLayout( LayoutKind.Explicit, Size = 16 )]
+struct Overlay { [FieldOffset( 0 )] public long L; [FieldOffset( 0 )] public int I; }
+
+class Box<T> where T : new()
 {
-    public abstract string Speak();
-    public override string ToString() { return GetType().Name + "" says "" + Speak(); }
+    public static int Count;
+    static Box() { Count = 10; }
+    public T Value = new T();
+    public event EventHandler Changed;
+    public void Set( T value ) { Value = value; Changed?.Invoke( this, EventArgs.Empty ); }
 }
 
-sealed class Dog : Animal { public override string Speak() { return ""woof""; } }
+class Counter { public int N; }
 
 static class Program
 {
     private static readonly int[] primes = { 2, 3, 5, 7, 11, 13, 17, 19 };
-    private static int counter;
+    private const decimal price = 12.5m;
 
     static T Max<T>( List<T> items ) where T : IComparable<T>
     {
         T best = items[0];
-        foreach ( T item in items )
-            if ( item.CompareTo( best ) > 0 ) best = item;
+        foreach ( T item in items ) if ( item.CompareTo( best ) > 0 ) best = item;
         return best;
     }
 
-    static IEnumerable<int> Evens( int limit )
-    {
-        for ( int i = 0; i < limit; i += 2 ) yield return i;
-    }
+    static IEnumerable<int> Evens( int limit ) { for ( int i = 0; i < limit; i += 2 ) yield return i; }
 
+    static string Pad( string s = ""<"", params int[] values ) { return s + values.Sum(); }
+
+    [DllImport( ""libc"" )] static extern int getpid();
+
+    [Note( ""main"", Level = 3, Kind = typeof( Program ) )]
     static int Main( string[] args )
     {
-        int sum = 0;
-        foreach ( int p in primes ) sum += p;
-        Console.WriteLine( ""sum of primes: "" + sum );
-        Console.WriteLine( new Dog() );
-        Console.WriteLine( ""max: "" + Max( new List<string> { ""pear"", ""apple"", ""quince"" } ) );
-        Console.WriteLine( ""area: "" + new Square( 1.5 ).Area );
-        Console.WriteLine( ""evens: "" + string.Join( "","", Evens( 9 ) ) );
-        try
+        Console.WriteLine( ""primes "" + primes.Sum() + "" max "" + Max( new List<string> { ""pear"", ""quince"", ""apple"" } ) );
+        Console.WriteLine( ""evens "" + string.Join( "","", Evens( 9 ).Where( i => i > 0 ).Select( i => i * 10 ) ) );
+        int fired = 0;
+        Box<Counter> box = new Box<Counter>();
+        box.Changed += ( s, e ) => fired++;
+        box.Set( new Counter { N = 7 } );
+        Console.WriteLine( ""event "" + fired + "" "" + box.Value.N + "" "" + Box<Counter>.Count + "" "" + ( Color.Green | Color.Blue ) + "" "" + price * 2 );
+        Overlay overlay = new Overlay { L = 0x100000002 };
+        Console.WriteLine( ""overlay "" + overlay.I + "" "" + Marshal.SizeOf( typeof( Overlay ) ) + "" "" + ( getpid() > 0 ) + "" "" + Pad( values: new[] { 1, 2 } ) );
+        NoteAttribute note = (NoteAttribute) typeof( Program ).GetMethod( ""Main"", BindingFlags.NonPublic | BindingFlags.Static ).GetCustomAttributes( false )[0];
+        Console.WriteLine( ""attribute "" + note.Text + "" "" + note.Level + "" "" + note.Kind.Name );
+        try { throw new InvalidOperationException( ""boom"" ); }
+        catch ( InvalidOperationException e ) when ( e.Message.Length > 0 ) { Console.WriteLine( ""caught "" + e.Message ); }
+        finally { Console.WriteLine( ""finally"" ); }
+        switch ( args.Length > 0 ? args[0] : ""beta"" )
         {
-            counter++;
-            throw new InvalidOperationException( ""boom"" );
-        }
-        catch ( InvalidOperationException e ) when ( e.Message.Length > 0 )
-        {
-            Console.WriteLine( ""caught "" + e.Message );
-        }
-        finally
-        {
-            Console.WriteLine( ""finally "" + counter );
-        }
-        switch ( args.Length )
-        {
-            case 0: Console.WriteLine( ""no args"" ); break;
-            case 1: Console.WriteLine( ""one arg"" ); break;
-            default: Console.WriteLine( ""args"" ); break;
+            case ""alpha"": Console.WriteLine( ""A"" ); break;
+            case ""beta"": Console.WriteLine( ""B"" ); break;
+            case ""gamma"": Console.WriteLine( ""G"" ); break;
+            case ""delta"": Console.WriteLine( ""D"" ); break;
+            case ""epsilon"": Console.WriteLine( ""E"" ); break;
+            case ""zeta"": Console.WriteLine( ""Z"" ); break;
+            case ""eta"": Console.WriteLine( ""H"" ); break;
+            default: Console.WriteLine( ""?"" ); break;
         }
         return 3;
     }
