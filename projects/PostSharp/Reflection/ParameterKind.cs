@@ -10,6 +10,18 @@ namespace PostSharp.Reflection
         ByRefOut,
         ByRefInOut,
         ReturnValue,
-        ReturnRef
+        ReturnRef,
+
+        // Other names of the same kinds, used by the weaver's compiler adapters and transformations.
+        RegularParameter = Value,
+        RefParameter = ByRefInOut,
+        Ref = ByRefInOut,
+        ByRef = ByRefInOut,
+        In = ByRefIn,
+        OutParameter = ByRefOut,
+        RegularReturnValue = ReturnValue,
+        Return = ReturnValue,
+        RefReturnValue = ReturnRef,
+        ByRefReturn = ReturnRef
     }
 }

@@ -14,6 +14,7 @@ namespace PostSharp.Reflection
         // Other names of the same kinds, used by the weaver and the caching aspects.
         Asynchronous = Async,
         AsynchronousIterator = AsyncIterator,
-        AsyncTask = Async
+        AsyncTask = Async,
+        AsyncMethod = Async
     }
 }

@@ -295,7 +295,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         protected override bool RequiresEmitOrdering => false;
     }
 
-    public sealed class CustomAttributeDeclarationCollection : TokenOrderedDeclarationCollection<CustomAttributeDeclaration>
+    public sealed partial class CustomAttributeDeclarationCollection : TokenOrderedDeclarationCollection<CustomAttributeDeclaration>
     {
         internal CustomAttributeDeclarationCollection( Declaration parent, string role ) : base( parent, role )
         {
