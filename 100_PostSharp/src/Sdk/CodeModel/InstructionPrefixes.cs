@@ -17,6 +17,7 @@ namespace PostSharp.Sdk.CodeModel
         Volatile = 4,
         Tail = 8,
         Constrained = 16,
-        ReadOnly = 32
+        ReadOnly = 32,
+        All = UnalignedMask | Volatile | Tail | Constrained | ReadOnly
     }
 }

@@ -9,7 +9,7 @@ namespace PostSharp.Sdk.CodeModel
     /// original IL keep their raw operands (local and argument ordinals, relative branch offsets, metadata tokens)
     /// and resolve tokens and branch targets on demand.
     /// </summary>
-    public sealed class Instruction
+    public sealed partial class Instruction
     {
         private const int noOffset = -1;
 

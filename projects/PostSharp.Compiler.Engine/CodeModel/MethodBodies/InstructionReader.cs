@@ -7,7 +7,7 @@ namespace PostSharp.Sdk.CodeModel
     /// Reads the instructions of the sequences of a method body. The reader enters blocks (their lexical scope gives
     /// the local variable symbols) and sequences, then reads instruction by instruction.
     /// </summary>
-    public sealed class InstructionReader : IDisposable
+    public sealed partial class InstructionReader : IDisposable
     {
         private readonly bool attachToBlocks;
         private readonly Stack<InstructionBlock> blocks = new Stack<InstructionBlock>();
