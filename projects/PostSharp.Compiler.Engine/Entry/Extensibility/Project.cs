@@ -194,6 +194,8 @@ namespace PostSharp.Sdk.Extensibility
                 return false;
             }
 
+            this.OnModuleLoaded();
+
             return true;
         }
 
