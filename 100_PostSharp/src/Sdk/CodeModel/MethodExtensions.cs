@@ -64,7 +64,7 @@ namespace PostSharp.Sdk.CodeModel
         public static GenericMethodReference FindOverride(
             this IMethod method,
             TypeDefDeclaration typeDef,
-            bool inherit)
+            bool inherit = true)
         {
             ModuleDeclaration module = method.Module;
             TypeDefDeclaration overridingTypeDef = typeDef;

@@ -333,7 +333,7 @@ namespace PostSharp.Sdk.Extensibility
         {
             if ( codeElement is GenericMemberReference memberReference )
             {
-                declaration = memberReference.Member;
+                declaration = (MetadataDeclaration) memberReference.Member;
                 named = declaration as IWriteReflectionName;
                 return;
             }
