@@ -21,6 +21,12 @@ namespace PostSharp.Sdk.CodeModel
 
         public Version Version { get; set; }
 
+        /// <summary>
+        /// Gets or sets the name to write in place of <see cref="NamedMetadataDeclaration.Name"/> (the name under which
+        /// the assembly is known in the code model stays), or <c>null</c>.
+        /// </summary>
+        public string OverwrittenName { get; set; }
+
         public string Culture { get; set; }
 
         /// <summary>
@@ -114,7 +120,7 @@ namespace PostSharp.Sdk.CodeModel
     {
         public AssemblyManifestDeclaration()
         {
-            this.ManifestResources = new ManifestResourceDeclarationCollection( this, "manifestResources" );
+            this.Resources = new ManifestResourceDeclarationCollection( this, "resources" );
             this.ExportedTypes = new ExportedTypeDeclarationCollection( this, "exportedTypes" );
         }
 
@@ -122,7 +128,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public AssemblyAttributes Attributes { get; set; }
 
-        public ManifestResourceDeclarationCollection ManifestResources { get; }
+        public ManifestResourceDeclarationCollection Resources { get; }
 
         public ExportedTypeDeclarationCollection ExportedTypes { get; }
 
@@ -138,7 +144,7 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A reference of a module to an assembly; the type references it scopes are its <see cref="TypeRefs"/>.
     /// </summary>
-    public sealed partial class AssemblyRefDeclaration : AssemblyNameDeclaration, IAssembly, IAssemblyDeclaration, ITypeRefResolutionScope
+    public sealed partial class AssemblyRefDeclaration : AssemblyNameDeclaration, IAssembly, IAssemblyDeclaration, ITypeRefResolutionScope, IManifestResourceImplementation
     {
         public AssemblyRefDeclaration()
         {
@@ -209,14 +215,15 @@ namespace PostSharp.Sdk.CodeModel
         public byte[] ContentBytes { get; set; }
 
         /// <summary>
-        /// Gets or sets the assembly that holds a resource that is not embedded.
+        /// Gets or sets where a resource that is not embedded stands: an assembly reference or a file of the assembly
+        /// (<c>null</c> for an embedded resource).
         /// </summary>
-        public AssemblyRefDeclaration ImplementationAssembly { get; set; }
+        public IManifestResourceImplementation Implementation { get; set; }
 
         /// <summary>
-        /// Gets or sets the name of the file that holds a resource that is not embedded.
+        /// Gets or sets the offset of the resource in the file given by <see cref="Implementation"/>.
         /// </summary>
-        public string ImplementationFileName { get; set; }
+        public int FileOffset { get; set; }
 
         public bool IsPublic => (this.Attributes & ManifestResourceAttributes.VisibilityMask) == ManifestResourceAttributes.Public;
 
@@ -232,7 +239,7 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A type that the assembly exports from another module or forwards to another assembly.
     /// </summary>
-    public sealed partial class ExportedTypeDeclaration : NamedMetadataDeclaration, ITypeDeclaration
+    public sealed partial class ExportedTypeDeclaration : NamedMetadataDeclaration, ITypeDeclaration, IManifestResourceImplementation
     {
         private readonly System.Collections.Generic.List<ITypeDeclaration> nestedTypes = new System.Collections.Generic.List<ITypeDeclaration>();
 
@@ -266,5 +273,37 @@ namespace PostSharp.Sdk.CodeModel
 
         internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
             => this.GetTypeDefinition()?.GetSystemType( genericTypeArguments, genericMethodArguments, bindingOptions );
+    }
+
+    /// <summary>
+    /// Where a manifest resource that is not embedded in the module stands (an assembly reference, a file of the assembly
+    /// or an exported type).
+    /// </summary>
+    public interface IManifestResourceImplementation : IMetadataDeclaration
+    {
+    }
+
+    /// <summary>
+    /// A file of a multi-file assembly (a row of the File table).
+    /// </summary>
+    public sealed partial class ManifestFileDeclaration : NamedMetadataDeclaration, IManifestResourceImplementation
+    {
+        /// <summary>
+        /// Gets or sets whether the file is a module with metadata (otherwise a plain resource file).
+        /// </summary>
+        public bool HasMetadata { get; set; }
+
+        /// <summary>
+        /// Gets or sets the hash of the file's content.
+        /// </summary>
+        public byte[] Hash { get; set; }
+
+        public override IType ParentType => null;
+
+        public override IMember ParentMember => null;
+
+        public override TokenType GetTokenType() => TokenType.File;
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions ) => null;
     }
 }

@@ -148,6 +148,10 @@ namespace PostSharp.Sdk.CodeModel
         public override string ToString() => this.MemberName == null ? this.Ordinal + ": " + this.Value : this.MemberName + " = " + this.Value;
     }
 
+}
+
+namespace PostSharp.Sdk.CodeModel.Collections
+{
     /// <summary>
     /// The arguments of a custom attribute.
     /// </summary>

@@ -16,9 +16,9 @@ namespace PostSharp.Sdk.CodeModel
         public ITypeSignature FieldType { get; set; }
 
         /// <summary>
-        /// Gets or sets the offset of the field in an explicit layout (<c>null</c> when none).
+        /// Gets or sets the offset of the field in an explicit layout (-1 when none).
         /// </summary>
-        public int? Offset { get; set; }
+        public int Offset { get; set; } = -1;
 
         /// <summary>
         /// Gets or sets the literal value of a constant field, or <c>null</c>.
@@ -26,14 +26,14 @@ namespace PostSharp.Sdk.CodeModel
         public SerializedValue LiteralValue { get; set; }
 
         /// <summary>
-        /// Gets or sets the initial data of a field mapped to a data section (its bytes), or <c>null</c>.
+        /// Gets or sets the initial data of a field mapped to a data section (a field with an RVA), or <c>null</c>.
         /// </summary>
-        public byte[] InitialValue { get; set; }
+        public DataSectionDeclaration InitialValue { get; set; }
 
         /// <summary>
-        /// Gets or sets the marshalling descriptor (its blob), or <c>null</c>.
+        /// Gets or sets how the field is marshalled to native code, or <c>null</c>.
         /// </summary>
-        public byte[] MarshalDescriptor { get; set; }
+        public MarshalType MarshalType { get; set; }
 
         public TypeDefDeclaration DeclaringType => this.Parent as TypeDefDeclaration;
 
@@ -127,9 +127,9 @@ namespace PostSharp.Sdk.CodeModel
         public SerializedValue DefaultValue { get; set; }
 
         /// <summary>
-        /// Gets or sets the marshalling descriptor (its blob), or <c>null</c>.
+        /// Gets or sets how the parameter is marshalled to native code, or <c>null</c>.
         /// </summary>
-        public byte[] MarshalDescriptor { get; set; }
+        public MarshalType MarshalType { get; set; }
 
         /// <summary>
         /// Gets the method of the parameter.

@@ -393,11 +393,11 @@ namespace PostSharp.Sdk.CodeModel
                 field.LiteralValue = this.ReadConstant( definition.GetDefaultValue() );
 
             if ( !definition.GetMarshallingDescriptor().IsNil )
-                field.MarshalDescriptor = this.GetBlob( definition.GetMarshallingDescriptor() );
+                field.MarshalType = this.ReadMarshalType( definition.GetMarshallingDescriptor() );
 
             int rva = definition.GetRelativeVirtualAddress();
             if ( rva != 0 && field.FieldType?.GetValueSize() is int size && size > 0 )
-                field.InitialValue = this.ReadData( rva, size );
+                field.InitialValue = new DataSectionDeclaration( this.GetDataSectionKind( rva ), this.ReadData( rva, size ) );
 
             return field;
         }
@@ -455,7 +455,7 @@ namespace PostSharp.Sdk.CodeModel
                 if ( !row.GetDefaultValue().IsNil )
                     parameter.DefaultValue = this.ReadConstant( row.GetDefaultValue() );
                 if ( !row.GetMarshallingDescriptor().IsNil )
-                    parameter.MarshalDescriptor = this.GetBlob( row.GetMarshallingDescriptor() );
+                    parameter.MarshalType = this.ReadMarshalType( row.GetMarshallingDescriptor() );
 
                 this.Register( parameter, handle );
             }
@@ -469,7 +469,11 @@ namespace PostSharp.Sdk.CodeModel
             PropertyDeclaration property = new PropertyDeclaration { Name = this.GetString( definition.Name ), Attributes = definition.Attributes };
             this.Register( property, handle );
 
-            property.PropertyType = this.ReadPropertyType( definition.Signature );
+            MethodSignatureParts signature = this.ReadMethodSignature( definition.Signature );
+            property.PropertyType = signature.ReturnType;
+            property.CallingConvention = signature.CallingConvention & ~CallingConvention.CallingConventionMask;
+            foreach ( ITypeSignature parameterType in signature.ParameterTypes )
+                property.ParameterTypes.Add( parameterType );
             if ( !definition.GetDefaultValue().IsNil )
                 property.DefaultValue = this.ReadConstant( definition.GetDefaultValue() );
 
@@ -636,6 +640,23 @@ namespace PostSharp.Sdk.CodeModel
             return this.Register( declaration, handle );
         }
 
+        /// <summary>
+        /// Gets the declaration of a file of the assembly, made when first named.
+        /// </summary>
+        private ManifestFileDeclaration GetFile( AssemblyFileHandle handle )
+        {
+            ManifestFileDeclaration file = this.Get<ManifestFileDeclaration>( handle );
+            if ( file == null )
+            {
+                AssemblyFile row = this.metadata.GetAssemblyFile( handle );
+                file = this.Register(
+                    new ManifestFileDeclaration { Name = this.GetString( row.Name ), HasMetadata = row.ContainsMetadata, Hash = this.GetBlob( row.HashValue ) },
+                    handle );
+            }
+
+            return file;
+        }
+
         private void ReadManifestResources()
         {
             if ( this.module.AssemblyManifest == null )
@@ -652,17 +673,19 @@ namespace PostSharp.Sdk.CodeModel
                 switch ( resource.Implementation.IsNil ? HandleKind.ModuleDefinition : resource.Implementation.Kind )
                 {
                     case HandleKind.AssemblyReference:
-                        declaration.ImplementationAssembly = this.Get<AssemblyRefDeclaration>( resource.Implementation );
+                        declaration.Implementation = this.Get<AssemblyRefDeclaration>( resource.Implementation );
+                        declaration.FileOffset = (int) resource.Offset;
                         break;
                     case HandleKind.AssemblyFile:
-                        declaration.ImplementationFileName = this.GetString( this.metadata.GetAssemblyFile( (AssemblyFileHandle) resource.Implementation ).Name );
+                        declaration.Implementation = this.GetFile( (AssemblyFileHandle) resource.Implementation );
+                        declaration.FileOffset = (int) resource.Offset;
                         break;
                     default:
                         declaration.ContentBytes = this.ReadResource( resource.Offset );
                         break;
                 }
 
-                this.module.AssemblyManifest.ManifestResources.Add( this.Register( declaration, handle ) );
+                this.module.AssemblyManifest.Resources.Add( this.Register( declaration, handle ) );
             }
         }
 

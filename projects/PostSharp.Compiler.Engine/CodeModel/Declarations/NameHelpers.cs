@@ -6,6 +6,8 @@ namespace PostSharp.Sdk
     internal static class HashCodeHelper
     {
         public static int CombineHashCodes( int h1, int h2 ) => ((h1 << 5) + h1) ^ h2;
+
+        public static void CombineHashCodes( ref int hashCode, int value ) => hashCode = CombineHashCodes( hashCode, value );
     }
 }
 

@@ -361,6 +361,11 @@ namespace PostSharp.Sdk.CodeModel
 
         public StandaloneSignatureKind SignatureKind { get; }
 
+        /// <summary>
+        /// Writes the signature as IL text.
+        /// </summary>
+        internal abstract void WriteILReference( PostSharp.Sdk.Binary.ILWriter writer, GenericMap genericMap, WriteTypeReferenceOptions options );
+
         public override IType ParentType => null;
 
         public override IMember ParentMember => null;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
+using PostSharp.Sdk.CodeModel.Collections;
 
 namespace PostSharp.Sdk.CodeModel
 {
@@ -14,6 +15,7 @@ namespace PostSharp.Sdk.CodeModel
     //   ReadMethodSignature      -> SignatureReader.ReadMethodSignature( module, metadata.GetBlobReader( blob ) )
     //   ReadMethodSpecArguments  -> SignatureReader.ReadMethodSpecSignature( module, metadata.GetBlobReader( blob ) )
     //   ReadLocalVariableTypes   -> SignatureReader.ReadLocalVariableSignature( module, metadata.GetBlobReader( blob ) )
+    //   DecodeNamedArguments     -> the named-argument part of SerializationReader.ReadCustomAttribute, after a compressed count
     //   ReadMethodBody           -> MethodBodyReader.ReadMethodBody( method, GetMethodBodyBytes( method, out int offset ), offset, this )
     //                               (and ModuleReader implements IMethodBodyTokenResolver with ModuleReader.Bodies.cs)
     public sealed partial class ModuleReader
@@ -91,6 +93,13 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         internal void DecodeCustomAttribute( CustomAttributeDeclaration attribute, MemberValuePairCollection constructorArguments,
                                              MemberValuePairCollection namedArguments )
+        {
+        }
+
+        /// <summary>
+        /// Decodes the named arguments of a permission attribute (their count, then each as in a custom attribute).
+        /// </summary>
+        internal void DecodeNamedArguments( byte[] blob, MemberValuePairCollection namedArguments )
         {
         }
 

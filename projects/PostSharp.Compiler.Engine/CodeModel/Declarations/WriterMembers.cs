@@ -1,0 +1,494 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using PostSharp.Sdk.Binary;
+using PostSharp.Sdk.Buffers;
+using PostSharp.Sdk.CodeModel.Collections;
+
+// The members of the declarations that the module writer (100's ModuleWriter, PeWriter, SerializationUtil) reads, and
+// the reader's part of them.
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// The initial data of a field mapped to a data section (a field with an RVA): the bytes and the section they go to.
+    /// </summary>
+    public sealed class DataSectionDeclaration
+    {
+        public DataSectionDeclaration( DataSectionKind sectionKind, byte[] value )
+        {
+            this.SectionKind = sectionKind;
+            this.Value = value;
+        }
+
+        public DataSectionKind SectionKind { get; set; }
+
+        public byte[] Value { get; set; }
+    }
+
+    public abstract partial class MetadataDeclaration
+    {
+        /// <summary>
+        /// Gets or sets whether the declaration is written only where something references it.
+        /// </summary>
+        internal bool InternalIsWeaklyReferenced
+        {
+            get => this.IsWeaklyReferenced();
+            set => this.SetWeaklyReferenced( value );
+        }
+    }
+
+    public sealed partial class PropertyDeclaration : IMethodSignature
+    {
+        private CallingConvention? callingConvention;
+
+        /// <summary>
+        /// Gets the types of the parameters of an indexed property.
+        /// </summary>
+        public IList<ITypeSignature> ParameterTypes { get; } = new List<ITypeSignature>();
+
+        /// <summary>
+        /// Gets or sets the calling convention of the property signature (<see cref="CallingConvention.HasThis"/> for an
+        /// instance property); when not set, it follows the static-ness of the accessors.
+        /// </summary>
+        public CallingConvention CallingConvention
+        {
+            get
+            {
+                if ( this.callingConvention.HasValue )
+                    return this.callingConvention.Value;
+
+                MethodDefDeclaration accessor = this.Getter ?? this.Setter;
+                return accessor != null && !accessor.IsStatic ? CallingConvention.HasThis : CallingConvention.Default;
+            }
+            set => this.callingConvention = value;
+        }
+
+        int IMethodSignature.ParameterCount => this.ParameterTypes.Count;
+
+        ITypeSignature IMethodSignature.GetParameterType( int index ) => this.ParameterTypes[index];
+
+        ITypeSignature IMethodSignature.ReturnType => this.PropertyType;
+
+        int IMethodSignature.GenericParameterCount => 0;
+
+        public bool ReferencesAnyGenericArgument()
+            => (this.PropertyType != null && this.PropertyType.ContainsGenericArguments()) ||
+               this.ParameterTypes.Any( type => type != null && type.ContainsGenericArguments() );
+
+        IMethodSignature IMethodSignature.MapGenericArguments( GenericMap genericMap ) => DeclarationSignatures.MapMethodSignature( this, genericMap );
+
+        IMethodSignature IMethodSignature.TranslateMethodSignature( ModuleDeclaration targetModule ) => DeclarationSignatures.TranslateMethodSignature( this, targetModule );
+
+        bool IEquatable<IMethodSignature>.Equals( IMethodSignature other )
+            => other != null && MemberLookup.SignatureMatches( this, other, BindingOptions.RespectCallingConvention );
+    }
+
+    public sealed partial class MethodSpecDeclaration
+    {
+        /// <summary>
+        /// Gets or sets the calling convention of the instantiation signature.
+        /// </summary>
+        public CallingConvention CallingConvention { get; set; } = CallingConvention.GenericInstance;
+    }
+
+    public abstract partial class MemberRefDeclaration
+    {
+        /// <summary>
+        /// Gets the type or module reference the member reference is resolved in (the Class column).
+        /// </summary>
+        public IMemberRefResolutionScope ResolutionScope => this.DeclaringEntity;
+    }
+
+    public sealed partial class ManifestResourceDeclaration
+    {
+        /// <summary>
+        /// Gets or sets a function opening the content of an embedded resource (when set, it takes precedence over
+        /// <see cref="ContentBytes"/>).
+        /// </summary>
+        public Func<Stream> ContentStreamProvider { get; set; }
+
+        /// <summary>
+        /// Gets the action that writes the content of an embedded resource into the resources of the module being
+        /// written (the writer prefixes it with its length).
+        /// </summary>
+        internal Action<SegmentedBufferWriter> WriteAction => this.WriteContent;
+
+        private void WriteContent( SegmentedBufferWriter writer )
+        {
+            if ( this.ContentStreamProvider == null )
+            {
+                writer.WriteBytes( this.ContentBytes ?? Array.Empty<byte>() );
+                return;
+            }
+
+            using ( Stream stream = this.ContentStreamProvider() )
+            {
+                byte[] buffer = new byte[81920];
+                int read;
+                while ( (read = stream.Read( buffer, 0, buffer.Length )) > 0 )
+                {
+                    writer.WriteBytes( buffer, 0, read );
+                }
+            }
+        }
+    }
+
+    public sealed partial class ExportedTypeDeclaration
+    {
+        private IManifestResourceImplementation implementation;
+
+        /// <summary>
+        /// Gets or sets where the type stands: the exported type that declares it, the assembly it is forwarded to, or
+        /// the file of the assembly that defines it.
+        /// </summary>
+        public IManifestResourceImplementation Implementation
+        {
+            get => this.implementation ?? (IManifestResourceImplementation) this.DeclaringExportedType ?? this.ForwardedTo;
+            set => this.implementation = value;
+        }
+    }
+
+    public sealed partial class CustomAttributeDeclaration
+    {
+        /// <summary>
+        /// Gets the declaration the attribute is set on.
+        /// </summary>
+        public new MetadataDeclaration Parent => (MetadataDeclaration) base.Parent;
+
+        /// <summary>
+        /// Gets the value blob the attribute was read with, or a null buffer for an attribute made in the code model.
+        /// </summary>
+        internal NativeBuffer OriginalSerialization
+        {
+            get
+            {
+                if ( this.Blob == null )
+                    return NativeBuffer.Null;
+
+                ManagedBuffer buffer = new ManagedBuffer( this.Blob );
+                return new NativeBuffer( buffer.Address, buffer.Length, buffer );
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the attribute is a pseudo custom attribute: it is stored in the flags or tables of the
+        /// declaration it is set on (see <see cref="ModuleDeclaration.ProcessPseudoCustomAttributes"/>), not as an
+        /// attribute row.
+        /// </summary>
+        public bool IsPseudoCustomAttribute { get; set; }
+    }
+
+    public sealed partial class PermissionSetDeclaration
+    {
+        private string xml;
+        private PermissionDeclarationCollection attributes;
+
+        /// <summary>
+        /// Gets the declaration the permission set is set on.
+        /// </summary>
+        public new MetadataDeclaration Parent => (MetadataDeclaration) base.Parent;
+
+        /// <summary>
+        /// Gets or sets the permission set in its XML form (the format of .NET 1.x), or <c>null</c> when it is given as
+        /// permission attributes.
+        /// </summary>
+        public string Xml
+        {
+            get
+            {
+                this.DecodeBlob();
+                return this.xml;
+            }
+            set
+            {
+                this.DecodeBlob();
+                this.xml = value;
+            }
+        }
+
+        /// <summary>
+        /// Gets the permission attributes of the set (when it is not given in XML).
+        /// </summary>
+        public PermissionDeclarationCollection Attributes
+        {
+            get
+            {
+                this.DecodeBlob();
+                return this.attributes;
+            }
+        }
+
+        /// <summary>
+        /// Decodes the blob read from the file, once: an XML set starts with '&lt;' (in UTF-16), a set of attributes with
+        /// '.' followed by the count of attributes, each with its type name and the blob of its named arguments.
+        /// </summary>
+        private unsafe void DecodeBlob()
+        {
+            if ( this.attributes != null )
+                return;
+
+            this.attributes = new PermissionDeclarationCollection();
+            byte[] blob = this.Blob;
+            if ( blob == null || blob.Length == 0 )
+                return;
+
+            if ( blob[0] != (byte) '.' )
+            {
+                this.xml = System.Text.Encoding.Unicode.GetString( blob ).TrimEnd( '\0' );
+                return;
+            }
+
+            fixed ( byte* bytes = blob )
+            {
+                BufferReader reader = new BufferReader( bytes, blob.Length );
+                reader.ReadByte();
+                int count = (int) reader.ReadCompressedUInt32();
+                for ( int i = 0; i < count; i++ )
+                {
+                    string typeName = reader.ReadPrefixedString();
+                    byte[] properties = new byte[(int) reader.ReadCompressedUInt32()];
+                    fixed ( byte* target = properties )
+                    {
+                        reader.ReadBytes( target, properties.Length );
+                    }
+
+                    this.attributes.Add( new PermissionDeclaration( this.FindPermissionType( typeName ), typeName, properties, this.Module ) );
+                }
+            }
+        }
+
+        private ITypeSignature FindPermissionType( string typeName )
+        {
+            try
+            {
+                return typeName == null ? null : this.Module?.FindType( typeName, BindingOptions.DontThrowException );
+            }
+            catch ( Exception e ) when ( e is FileLoadException || e is FileNotFoundException || e is ArgumentException )
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A security attribute of a permission set: its type and the properties it sets.
+    /// </summary>
+    public sealed class PermissionDeclaration
+    {
+        private readonly byte[] propertiesBlob;
+        private readonly ModuleDeclaration module;
+        private MemberValuePairCollection properties;
+
+        public PermissionDeclaration( ITypeSignature type )
+        {
+            this.Type = type;
+            this.properties = new MemberValuePairCollection();
+        }
+
+        internal PermissionDeclaration( ITypeSignature type, string typeName, byte[] propertiesBlob, ModuleDeclaration module )
+        {
+            this.Type = type;
+            this.TypeName = typeName;
+            this.propertiesBlob = propertiesBlob;
+            this.module = module;
+        }
+
+        /// <summary>
+        /// Gets the type of the security attribute (<c>null</c> when the name read from the file names no type that
+        /// can be found; see <see cref="TypeName"/>).
+        /// </summary>
+        public ITypeSignature Type { get; }
+
+        /// <summary>
+        /// Gets the assembly-qualified name of the attribute type as read from the file.
+        /// </summary>
+        public string TypeName { get; }
+
+        /// <summary>
+        /// Gets the properties (and fields) that the attribute sets; read from the file, they are decoded when first asked
+        /// for.
+        /// </summary>
+        public MemberValuePairCollection Properties
+        {
+            get
+            {
+                if ( this.properties == null )
+                {
+                    this.properties = new MemberValuePairCollection();
+                    this.module?.ModuleReader?.DecodeNamedArguments( this.propertiesBlob, this.properties );
+                }
+
+                return this.properties;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The permission attributes of a <see cref="PermissionSetDeclaration"/>.
+    /// </summary>
+    public sealed class PermissionDeclarationCollection : List<PermissionDeclaration>
+    {
+    }
+
+    public sealed partial class ModuleDeclaration
+    {
+        /// <summary>
+        /// Gets the initial data of the fields of the module that are mapped to a data section.
+        /// </summary>
+        public IEnumerable<DataSectionDeclaration> Data
+            => this.Tables.GetDeclarations( TokenType.FieldDef ).OfType<FieldDefDeclaration>().Where( f => f.InitialValue != null ).Select( f => f.InitialValue );
+
+        /// <summary>
+        /// Gives a type signature the form it takes in this module: a type that belongs to another module is translated
+        /// into a reference of this one.
+        /// </summary>
+        public ITypeSignature FixType( ITypeSignature type )
+        {
+            if ( type == null || type.Module == this )
+                return type;
+
+            return type.TranslateType( this );
+        }
+
+        /// <summary>
+        /// Applies the attributes of the module that the metadata stores as flags rather than as attribute rows (pseudo
+        /// custom attributes without arguments: <c>Serializable</c>, <c>NonSerialized</c>, <c>ComImport</c>,
+        /// <c>PreserveSig</c>, <c>In</c>, <c>Out</c>, <c>Optional</c>, <c>SpecialName</c>) to the declarations that carry
+        /// them, and marks them so that the writer emits no row for them.
+        /// </summary>
+        public void ProcessPseudoCustomAttributes()
+        {
+            foreach ( CustomAttributeDeclaration attribute in this.Tables.GetDeclarations( TokenType.CustomAttribute ).OfType<CustomAttributeDeclaration>() )
+            {
+                if ( attribute.IsPseudoCustomAttribute || !(attribute.Constructor?.DeclaringType is INamedType attributeType) )
+                    continue;
+
+                attribute.IsPseudoCustomAttribute = ApplyPseudoCustomAttribute( attributeType.Name, attribute.Parent );
+            }
+        }
+
+        private static bool ApplyPseudoCustomAttribute( string attributeTypeName, MetadataDeclaration target )
+        {
+            switch ( attributeTypeName )
+            {
+                case "System.SerializableAttribute" when target is TypeDefDeclaration type:
+                    type.Attributes |= TypeAttributes.Serializable;
+                    return true;
+                case "System.Runtime.InteropServices.ComImportAttribute" when target is TypeDefDeclaration type:
+                    type.Attributes |= TypeAttributes.Import;
+                    return true;
+                case "System.NonSerializedAttribute" when target is FieldDefDeclaration field:
+                    field.Attributes |= FieldAttributes.NotSerialized;
+                    return true;
+                case "System.Runtime.InteropServices.PreserveSigAttribute" when target is MethodDefDeclaration method:
+                    method.ImplementationAttributes |= MethodImplAttributes.PreserveSig;
+                    return true;
+                case "System.Runtime.InteropServices.InAttribute" when target is ParameterDeclaration parameter:
+                    parameter.Attributes |= ParameterAttributes.In;
+                    return true;
+                case "System.Runtime.InteropServices.OutAttribute" when target is ParameterDeclaration parameter:
+                    parameter.Attributes |= ParameterAttributes.Out;
+                    return true;
+                case "System.Runtime.InteropServices.OptionalAttribute" when target is ParameterDeclaration parameter:
+                    parameter.Attributes |= ParameterAttributes.Optional;
+                    return true;
+                case "System.Runtime.CompilerServices.SpecialNameAttribute":
+                    switch ( target )
+                    {
+                        case TypeDefDeclaration type:
+                            type.Attributes |= TypeAttributes.SpecialName;
+                            return true;
+                        case MethodDefDeclaration method:
+                            method.Attributes |= MethodAttributes.SpecialName;
+                            return true;
+                        case FieldDefDeclaration field:
+                            field.Attributes |= FieldAttributes.SpecialName;
+                            return true;
+                        case PropertyDeclaration property:
+                            property.Attributes |= PropertyAttributes.SpecialName;
+                            return true;
+                        case EventDeclaration @event:
+                            @event.Attributes |= EventAttributes.SpecialName;
+                            return true;
+                        default:
+                            return false;
+                    }
+
+                default:
+                    return false;
+            }
+        }
+    }
+
+    public sealed partial class ModuleReader
+    {
+        /// <summary>
+        /// Reads a marshalling descriptor (FieldMarshal row) into a <see cref="MarshalType"/>.
+        /// </summary>
+        private unsafe MarshalType ReadMarshalType( BlobHandle handle )
+        {
+            byte[] blob = this.GetBlob( handle );
+            if ( blob == null || blob.Length == 0 )
+                return null;
+
+            fixed ( byte* bytes = blob )
+            {
+                BufferReader reader = new BufferReader( bytes, blob.Length );
+                return MarshalType.Read( ref reader );
+            }
+        }
+
+        /// <summary>
+        /// Gets the kind of the section that holds the data at a relative virtual address: code (<c>.text</c>), thread
+        /// local storage or plain data.
+        /// </summary>
+        private DataSectionKind GetDataSectionKind( int rva )
+        {
+            foreach ( SectionHeader section in this.peReader.PEHeaders.SectionHeaders )
+            {
+                if ( rva < section.VirtualAddress || rva >= section.VirtualAddress + Math.Max( section.VirtualSize, section.SizeOfRawData ) )
+                    continue;
+
+                if ( (section.SectionCharacteristics & SectionCharacteristics.ContainsCode) != 0 )
+                    return DataSectionKind.Text;
+
+                return section.Name == ".tls" ? DataSectionKind.ThreadLocalStorage : DataSectionKind.Data;
+            }
+
+            return DataSectionKind.Default;
+        }
+    }
+
+    /// <summary>
+    /// Reads the strings of marshal blobs (<c>SerString</c>: a compressed length, then UTF-8; 0xFF for a null string).
+    /// </summary>
+    internal static class MarshalBlobReaderExtensions
+    {
+        public static unsafe string ReadPrefixedString( this ref BufferReader reader )
+        {
+            if ( reader.IsAtEnd )
+                return null;
+
+            BufferReader peek = reader;
+            if ( peek.ReadByte() == 0xFF )
+            {
+                reader.ReadByte();
+                return null;
+            }
+
+            int length = (int) reader.ReadCompressedUInt32();
+            byte[] bytes = new byte[length];
+            fixed ( byte* target = bytes )
+            {
+                reader.ReadBytes( target, length );
+            }
+
+            return System.Text.Encoding.UTF8.GetString( bytes );
+        }
+    }
+}
