@@ -255,7 +255,9 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public ExportedTypeDeclaration DeclaringExportedType { get; set; }
 
-        public System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> NestedTypes => this.nestedTypes;
+        public NestedExportedTypeCollection NestedTypes => new NestedExportedTypeCollection( this.nestedTypes );
+
+        System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> ITypeDeclaration.NestedTypes => this.nestedTypes;
 
         internal void AddNestedType( ExportedTypeDeclaration nested ) => this.nestedTypes.Add( nested );
 
@@ -305,5 +307,30 @@ namespace PostSharp.Sdk.CodeModel
         public override TokenType GetTokenType() => TokenType.File;
 
         internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions ) => null;
+    }
+
+    /// <summary>
+    /// The exported types nested in an exported type.
+    /// </summary>
+    public readonly struct NestedExportedTypeCollection : System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration>
+    {
+        private readonly System.Collections.Generic.List<ITypeDeclaration> types;
+
+        internal NestedExportedTypeCollection( System.Collections.Generic.List<ITypeDeclaration> types )
+        {
+            this.types = types;
+        }
+
+        public int Count => this.types.Count;
+
+        /// <summary>
+        /// Enumerates the nested types in the order they are to be written (their token order).
+        /// </summary>
+        public System.Collections.Generic.IEnumerable<ExportedTypeDeclaration> GetByEmitOrder()
+            => System.Linq.Enumerable.OrderBy( System.Linq.Enumerable.OfType<ExportedTypeDeclaration>( this.types ), t => t.MetadataToken.Value );
+
+        public System.Collections.Generic.IEnumerator<ITypeDeclaration> GetEnumerator() => this.types.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.GetEnumerator();
     }
 }

@@ -492,3 +492,91 @@ namespace PostSharp.Sdk.CodeModel
         }
     }
 }
+
+namespace PostSharp.Sdk.CodeModel.Binding
+{
+    /// <summary>
+    /// Compares marshal types by what they describe (the module writer shares the blob of equal ones).
+    /// </summary>
+    public sealed class MarshalTypeComparer : IEqualityComparer<MarshalType>
+    {
+        private static readonly MarshalTypeComparer instance = new MarshalTypeComparer();
+
+        public static MarshalTypeComparer GetInstance() => instance;
+
+        public bool Equals( MarshalType x, MarshalType y )
+        {
+            if ( ReferenceEquals( x, y ) )
+                return true;
+
+            return x != null && y != null && x.Equals( y );
+        }
+
+        public int GetHashCode( MarshalType obj ) => obj.GetCanonicalHashCode();
+    }
+
+    /// <summary>
+    /// Compares permission sets by their serialization (the module writer shares the blob of equal ones): the XML text,
+    /// or the permission attributes, each by its type name and the properties it sets.
+    /// </summary>
+    internal sealed class PermissionSetSerializationComparer : IEqualityComparer<PermissionSetDeclaration>
+    {
+        public bool Equals( PermissionSetDeclaration x, PermissionSetDeclaration y )
+        {
+            if ( ReferenceEquals( x, y ) )
+                return true;
+
+            if ( x == null || y == null || x.Xml != y.Xml )
+                return false;
+
+            if ( x.Xml != null )
+                return true;
+
+            if ( x.Attributes.Count != y.Attributes.Count )
+                return false;
+
+            for ( int i = 0; i < x.Attributes.Count; i++ )
+            {
+                PermissionDeclaration a = x.Attributes[i], b = y.Attributes[i];
+                if ( GetTypeName( a ) != GetTypeName( b ) || a.Properties.Count != b.Properties.Count )
+                    return false;
+
+                for ( int j = 0; j < a.Properties.Count; j++ )
+                {
+                    if ( a.Properties[j].MemberKind != b.Properties[j].MemberKind || a.Properties[j].MemberName != b.Properties[j].MemberName ||
+                         !Equals( a.Properties[j].Value, b.Properties[j].Value ) )
+                        return false;
+                }
+            }
+
+            return true;
+        }
+
+        public int GetHashCode( PermissionSetDeclaration obj )
+        {
+            if ( obj.Xml != null )
+                return StringComparer.Ordinal.GetHashCode( obj.Xml );
+
+            int hashCode = obj.Attributes.Count;
+            foreach ( PermissionDeclaration permission in obj.Attributes )
+            {
+                HashCodeHelper.CombineHashCodes( ref hashCode, StringComparer.Ordinal.GetHashCode( GetTypeName( permission ) ?? "" ) );
+                HashCodeHelper.CombineHashCodes( ref hashCode, permission.Properties.Count );
+            }
+
+            return hashCode;
+        }
+
+        private static string GetTypeName( PermissionDeclaration permission )
+        {
+            if ( permission.Type is IWriteReflectionName named )
+            {
+                System.Text.StringBuilder builder = new System.Text.StringBuilder();
+                named.WriteReflectionName( builder, ReflectionNameOptions.SerializedValueOptions );
+                return builder.ToString();
+            }
+
+            return permission.TypeName;
+        }
+    }
+}

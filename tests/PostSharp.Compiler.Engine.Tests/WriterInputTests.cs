@@ -1,0 +1,61 @@
+using System.Linq;
+using System.Runtime.InteropServices;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.MarshalTypes;
+using PostSharp.Sdk.Extensibility.Licensing;
+using Xunit;
+
+namespace PostSharp.Compiler.Engine.Tests
+{
+    // What the module writer takes from a module read from a file, beyond its types and methods: the data of fields
+    // mapped to a section, marshalling descriptors, the native resources and the signatures of indexed properties.
+    public class WriterInputTests
+    {
+        private static readonly int[] initialData = { 3, 1, 4, 1, 5, 9, 2, 6 };
+
+        public WriterInputTests()
+        {
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
+
+        private sealed class Native
+        {
+            [MarshalAs( UnmanagedType.ByValTStr, SizeConst = 16 )]
+            internal string fixedName;
+
+            [DllImport( "libc" )]
+            internal static extern int puts( [MarshalAs( UnmanagedType.LPStr )] string text, [MarshalAs( UnmanagedType.LPArray, SizeParamIndex = 2 )] int[] values, int count );
+
+            internal int this[ string key, long index ] => key.Length + (int) index + initialData.Length;
+        }
+
+        [Fact]
+        public void ReadsFieldDataMarshallingResourcesAndPropertySignatures()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(WriterInputTests).Assembly.Location ).ManifestModule;
+            TypeDefDeclaration native = module.FindTypeDefinition( typeof(Native).FullName );
+
+            // The array initializer's bytes stand in a field with an RVA, in the code section.
+            byte[] expected = initialData.SelectMany( System.BitConverter.GetBytes ).ToArray();
+            DataSectionDeclaration data = module.Data.Single( d => d.Value.SequenceEqual( expected ) );
+            Assert.Equal( DataSectionKind.Text, data.SectionKind );
+
+            FixedStringMarshalType fixedString = Assert.IsType<FixedStringMarshalType>( native.Fields.GetByName( "fixedName" ).MarshalType );
+            Assert.Equal( 16, fixedString.Size );
+
+            MethodDefDeclaration puts = native.Methods.GetOneByName( "puts" );
+            Assert.Equal( UnmanagedType.LPStr, Assert.IsType<IntrinsicMarshalType>( puts.Parameters[0].MarshalType ).UnmanagedType );
+            ArrayMarshalType array = Assert.IsType<ArrayMarshalType>( puts.Parameters[1].MarshalType );
+            Assert.Equal( 2, array.ArraySizeParameterIndex );
+
+            // The compiler's version resource (type 16) is read from the resource section.
+            Assert.Contains( module.UnmanagedResources, r => r.Type.IsId && r.Type.Id == 16 );
+
+            IMethodSignature indexer = native.Properties.Single();
+            Assert.Equal( PostSharp.Sdk.CodeModel.CallingConvention.HasThis, indexer.CallingConvention );
+            Assert.Equal( new[] { "System.String", "System.Int64" }, Enumerable.Range( 0, indexer.ParameterCount ).Select( i => indexer.GetParameterType( i ).GetReflectionName() ) );
+        }
+    }
+}
