@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PostSharp.Sdk.CodeModel
 {
@@ -50,6 +51,24 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         public void AddTransientDeclaration( MetadataDeclaration declaration ) => this.transient.Add( declaration );
+
+        /// <summary>
+        /// Gives the weakly referenced declarations that have none a token of their table (they stay weakly referenced:
+        /// the writer emits them only where something references them), so that the writer's token map covers them.
+        /// </summary>
+        internal void AssignTransientTokens()
+        {
+            foreach ( MetadataDeclaration declaration in this.transient.ToArray() )
+            {
+                if ( !declaration.MetadataToken.IsNull )
+                    continue;
+
+                TokenType tokenType = declaration.GetTokenType();
+                List<MetadataDeclaration> table = this.GetTable( tokenType );
+                table.Add( declaration );
+                declaration.SetMetadataTokenCore( new MetadataToken( tokenType, table.Count - 1 ), false );
+            }
+        }
 
         public void RemoveTransientDeclaration( MetadataDeclaration declaration ) => this.transient.Remove( declaration );
 

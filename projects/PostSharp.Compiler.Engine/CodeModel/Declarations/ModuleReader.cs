@@ -109,6 +109,7 @@ namespace PostSharp.Sdk.CodeModel
             this.ReadMethodSpecs();
             this.ReadCustomAttributes();
             this.ReadManifestResources();
+            this.ReadGenericParameterConstraints();
 
             int entryPoint = this.peReader.PEHeaders.CorHeader.EntryPointTokenOrRelativeVirtualAddress;
             if ( entryPoint != 0 && (this.peReader.PEHeaders.CorHeader.Flags & CorFlags.NativeEntryPoint) == 0 )
@@ -349,6 +350,12 @@ namespace PostSharp.Sdk.CodeModel
                 this.ReadPermissions( definition.GetDeclarativeSecurityAttributes(), typeDef.PermissionSets );
             }
         }
+
+        /// <summary>
+        /// Reads the constraints of the generic parameters (in <c>Writing/</c>, which joins the build with the module
+        /// writer: the constraint declarations are 100's, over the writer's internal signature interface).
+        /// </summary>
+        partial void ReadGenericParameterConstraints();
 
         private void ReadGenericParameters( GenericParameterHandleCollection handles, GenericParameterDeclarationCollection target, GenericParameterKind kind )
         {

@@ -356,6 +356,43 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
+        /// Turns the references to the .NET types that project Windows Runtime types (<c>System.Uri</c> for
+        /// <c>Windows.Foundation.Uri</c>, …) back into references to the Windows Runtime types, in the module's Windows
+        /// Runtime assembly reference, as a Windows Runtime metadata file names them.
+        /// </summary>
+        public void ResolveWinRtProjections()
+        {
+            AssemblyRefDeclaration windowsRuntime = this.AssemblyRefs.ToArray()
+                                                        .FirstOrDefault( a => (a.Attributes & AssemblyRefAttributes.WindowsRuntime) != 0 );
+            if ( windowsRuntime == null )
+                return;
+
+            Dictionary<string, string> projections = new Dictionary<string, string>();
+            foreach ( KeyValuePair<string, string> mapping in WinRtTypeNameConverter.Mappings )
+            {
+                projections[mapping.Value.Replace( " ", "" )] = mapping.Key;
+            }
+
+            foreach ( AssemblyRefDeclaration assemblyRef in this.AssemblyRefs.ToArray() )
+            {
+                if ( assemblyRef == windowsRuntime || (assemblyRef.Attributes & AssemblyRefAttributes.WindowsRuntime) != 0 )
+                    continue;
+
+                foreach ( TypeRefDeclaration typeRef in assemblyRef.TypeRefs.ToArray() )
+                {
+                    // A reference the Windows Runtime assembly already holds under that name is left as it is.
+                    if ( !projections.TryGetValue( typeRef.Name + "," + assemblyRef.Name, out string windowsRuntimeName ) ||
+                         windowsRuntime.TypeRefs.GetByName( windowsRuntimeName ) != null )
+                        continue;
+
+                    assemblyRef.TypeRefs.Remove( typeRef );
+                    typeRef.Name = windowsRuntimeName;
+                    windowsRuntime.TypeRefs.Add( typeRef );
+                }
+            }
+        }
+
+        /// <summary>
         /// Applies the attributes of the module that the metadata stores as flags rather than as attribute rows (pseudo
         /// custom attributes without arguments: <c>Serializable</c>, <c>NonSerialized</c>, <c>ComImport</c>,
         /// <c>PreserveSig</c>, <c>In</c>, <c>Out</c>, <c>Optional</c>, <c>SpecialName</c>) to the declarations that carry
