@@ -27,7 +27,7 @@ namespace PostSharp.Compiler.Engine.Tests
             [DllImport( "libc" )]
             internal static extern int puts( [MarshalAs( UnmanagedType.LPStr )] string text, [MarshalAs( UnmanagedType.LPArray, SizeParamIndex = 2 )] int[] values, int count );
 
-            internal int this[ string key, long index ] => key.Length + (int) index + initialData.Length;
+            internal int this[ string key, long index ] => key.Length + (int) index + Enumerable.Repeat( 0, initialData.Length ).Count();
         }
 
         [Fact]
@@ -52,6 +52,12 @@ namespace PostSharp.Compiler.Engine.Tests
 
             // The compiler's version resource (type 16) is read from the resource section.
             Assert.Contains( module.UnmanagedResources, r => r.Type.IsId && r.Type.Id == 16 );
+
+            // A generic method instance (Enumerable.Repeat<int>, which the indexer calls) is a
+            // method of its own: named by its generic method, with the signature bound to its arguments' count.
+            IMethod repeat = module.Tables.GetDeclarations( TokenType.MethodSpec ).OfType<IMethod>().First( m => m.Name == "Repeat" );
+            Assert.Equal( "Repeat", repeat.GetMethodDefinition().Name );
+            Assert.Equal( 2, repeat.ParameterCount );
 
             IMethodSignature indexer = native.Properties.Single();
             Assert.Equal( PostSharp.Sdk.CodeModel.CallingConvention.HasThis, indexer.CallingConvention );

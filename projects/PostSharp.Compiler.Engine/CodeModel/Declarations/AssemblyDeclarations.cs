@@ -183,14 +183,34 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A reference to another module of the same assembly (or to a native library of P/Invoke methods).
     /// </summary>
-    public sealed partial class ModuleRefDeclaration : NamedMetadataDeclaration, ITypeRefResolutionScope
+    public sealed partial class ModuleRefDeclaration : NamedMetadataDeclaration, ITypeRefResolutionScope, IMemberRefResolutionScope
     {
         public ModuleRefDeclaration()
         {
             this.TypeRefs = new TypeRefDeclarationCollection( this, "typeRefs" );
+            this.FieldRefs = new FieldRefDeclarationCollection( this, "fieldRefs" );
+            this.MethodRefs = new MethodRefDeclarationCollection( this, "methodRefs" );
         }
 
         public TypeRefDeclarationCollection TypeRefs { get; }
+
+        /// <summary>
+        /// Gets the references to global fields of the module.
+        /// </summary>
+        public FieldRefDeclarationCollection FieldRefs { get; }
+
+        /// <summary>
+        /// Gets the references to global methods of the module.
+        /// </summary>
+        public MethodRefDeclarationCollection MethodRefs { get; }
+
+        public bool ContainsGenericArguments() => false;
+
+        public GenericMap GetGenericContext( GenericContextOptions options = GenericContextOptions.None ) => DeclarationSignatures.EmptyMap;
+
+        public bool IsGenericDefinition => false;
+
+        public bool IsGenericInstance => false;
 
         public override IType ParentType => null;
 

@@ -555,6 +555,9 @@ namespace PostSharp.Sdk.CodeModel
                         case TypeDefDeclaration typeDef:
                             typeDef.FieldRefs.Add( fieldRef );
                             break;
+                        case ModuleRefDeclaration moduleRef:
+                            moduleRef.FieldRefs.Add( fieldRef );
+                            break;
                     }
                 }
                 else
@@ -577,6 +580,9 @@ namespace PostSharp.Sdk.CodeModel
                             break;
                         case TypeDefDeclaration typeDef:
                             typeDef.MethodRefs.Add( methodRef );
+                            break;
+                        case ModuleRefDeclaration moduleRef:
+                            moduleRef.MethodRefs.Add( methodRef );
                             break;
                         case MethodDefDeclaration varargMethod when varargMethod.DeclaringType != null:
                             varargMethod.DeclaringType.MethodRefs.Add( methodRef );

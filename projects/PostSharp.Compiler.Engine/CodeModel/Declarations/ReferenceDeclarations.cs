@@ -225,7 +225,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the definition of the generic method the specification instantiates.
         /// </summary>
         public MethodDefDeclaration GetMethodDefinition( BindingOptions bindingOptions = BindingOptions.Default )
-            => this.GenericMethod?.GetMethodDefinition( bindingOptions ) ?? MemberLookup.NotFound<MethodDefDeclaration>( bindingOptions, "method", "method specification", this.Parent );
+            => (this.Parent as IMethod)?.GetMethodDefinition( bindingOptions ) ?? MemberLookup.NotFound<MethodDefDeclaration>( bindingOptions, "method", "method specification", this.Parent );
 
         public override IType ParentType => (this.Parent as IMember)?.DeclaringType;
 
@@ -235,7 +235,7 @@ namespace PostSharp.Sdk.CodeModel
 
         internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
         {
-            MethodInfo method = this.GenericMethod?.GetSystemMethod( genericTypeArguments, genericMethodArguments, bindingOptions ) as MethodInfo;
+            MethodInfo method = (this.Parent as IMethod)?.GetSystemMethod( genericTypeArguments, genericMethodArguments, bindingOptions ) as MethodInfo;
             if ( method == null )
                 return null;
 

@@ -33,7 +33,7 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Gets the resolution scope (the parent).
         /// </summary>
-        public IMetadataDeclaration ResolutionScope => this.Parent as IMetadataDeclaration;
+        public ITypeRefResolutionScope ResolutionScope => this.Parent as ITypeRefResolutionScope;
 
         /// <summary>
         /// Gets the type reference that declares the current one, or <c>null</c>.

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
+using PostSharp.Reflection;
 using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel.Collections;
@@ -88,12 +89,134 @@ namespace PostSharp.Sdk.CodeModel
             => other != null && MemberLookup.SignatureMatches( this, other, BindingOptions.RespectCallingConvention );
     }
 
-    public sealed partial class MethodSpecDeclaration
+    /// <summary>
+    /// A method specification is the generic method it instantiates with its generic arguments: an <see cref="IMethod"/>
+    /// whose signature is the method's, bound to the arguments (IL operands and attribute constructors name it so).
+    /// </summary>
+    public sealed partial class MethodSpecDeclaration : IMethod
     {
         /// <summary>
-        /// Gets or sets the calling convention of the instantiation signature.
+        /// Gets or sets the calling convention of the instantiation signature (the MethodSpec blob's).
         /// </summary>
         public CallingConvention CallingConvention { get; set; } = CallingConvention.GenericInstance;
+
+        private IMethod Method => this.Parent as IMethod;
+
+        public string Name => this.Method?.Name;
+
+        public IType DeclaringType => this.Method?.DeclaringType;
+
+        public bool IsStatic => this.Method?.IsStatic ?? false;
+
+        public Visibility Visibility => this.Method?.Visibility ?? Visibility.Public;
+
+        public MethodAttributes Attributes => this.Method?.Attributes ?? 0;
+
+        public bool IsVirtual => (this.Attributes & MethodAttributes.Virtual) != 0;
+
+        public bool IsAbstract => (this.Attributes & MethodAttributes.Abstract) != 0;
+
+        public bool IsSealed => (this.Attributes & MethodAttributes.Final) != 0;
+
+        public bool IsNew => (this.Attributes & MethodAttributes.NewSlot) != 0;
+
+        CallingConvention IMethodSignature.CallingConvention => this.Method?.CallingConvention ?? CallingConvention.Default;
+
+        public int ParameterCount => this.Method?.ParameterCount ?? 0;
+
+        public ITypeSignature GetParameterType( int index ) => this.Method.GetParameterType( index )?.MapGenericArguments( this.GetGenericContext() );
+
+        public ITypeSignature ReturnType => this.Method?.ReturnType?.MapGenericArguments( this.GetGenericContext() );
+
+        public int GenericParameterCount => this.Method?.GenericParameterCount ?? 0;
+
+        public bool IsGenericDefinition => false;
+
+        public bool IsGenericInstance => true;
+
+        public bool ContainsGenericArguments()
+            => this.GenericArguments.Any( argument => argument.ContainsGenericArguments() ) || (this.DeclaringType?.ContainsGenericArguments() ?? false);
+
+        /// <summary>
+        /// Gets the generic context of the instance: the one of its declaring type, with the method's arguments.
+        /// </summary>
+        public GenericMap GetGenericContext( GenericContextOptions options = GenericContextOptions.None )
+            => DeclarationSignatures.GetMethodInstanceMap( this.Module, this.DeclaringType?.GetGenericContext( options ) ?? DeclarationSignatures.EmptyMap,
+                                                           this.GenericArguments );
+
+        public bool ReferencesAnyGenericArgument()
+        {
+            if ( this.ReturnType != null && this.ReturnType.ContainsGenericArguments() )
+                return true;
+
+            for ( int i = 0; i < this.ParameterCount; i++ )
+            {
+                if ( this.GetParameterType( i )?.ContainsGenericArguments() == true )
+                    return true;
+            }
+
+            return false;
+        }
+
+        public IMethodSignature MapGenericArguments( GenericMap genericMap ) => DeclarationSignatures.MapMethodSignature( this, genericMap );
+
+        public IMethodSignature TranslateMethodSignature( ModuleDeclaration targetModule ) => DeclarationSignatures.TranslateMethodSignature( this, targetModule );
+
+        public bool Equals( IMethodSignature other ) => other != null && MemberLookup.SignatureMatches( this, other, BindingOptions.RespectCallingConvention );
+
+        public bool Equals( IMethod other )
+        {
+            if ( ReferenceEquals( this, other ) )
+                return true;
+
+            if ( !(other is MethodSpecDeclaration spec) || spec.GenericArguments.Count != this.GenericArguments.Count || this.Method == null ||
+                 !this.Method.Equals( spec.Method ) )
+                return false;
+
+            for ( int i = 0; i < this.GenericArguments.Count; i++ )
+            {
+                if ( !MemberLookup.TypeMatches( this.GenericArguments[i], spec.GenericArguments[i] ) )
+                    return false;
+            }
+
+            return true;
+        }
+
+        MethodDefDeclaration IMethod.GetMethodDefinition() => this.GetMethodDefinition( BindingOptions.Default );
+
+        public IGenericMethodDefinition GetGenericMethod() => this.GenericMethod ?? this.GetMethodDefinition( BindingOptions.DontThrowException );
+
+        public MethodBase GetSystemMethod( Type[] genericTypeArguments, Type[] genericMethodArguments )
+            => this.GetSystemMethod( genericTypeArguments, genericMethodArguments, BindingOptions.Default );
+
+        public MethodBase GetSystemMethod( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
+            => (MethodBase) this.GetReflectionObjectImpl( genericTypeArguments, genericMethodArguments, bindingOptions );
+
+        public IMethod TranslateMethod( ModuleDeclaration targetModule )
+            => targetModule == this.Module ? this : DeclarationSignatures.TranslateMethodInstance( targetModule, this, BindingOptions.Default );
+
+        internal override IModuleElement TranslateImpl( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
+
+        public void WriteReflectionName( System.Text.StringBuilder stringBuilder, ReflectionNameOptions options )
+            => this.WriteReflectionName( stringBuilder, options, NameMapper.Default );
+
+        /// <summary>
+        /// Writes the name of the method followed by its generic arguments (<c>Method&lt;A,B&gt;</c>).
+        /// </summary>
+        public void WriteReflectionName( System.Text.StringBuilder stringBuilder, ReflectionNameOptions options, NameMapper mapper )
+        {
+            this.Method?.WriteReflectionName( stringBuilder, options, mapper );
+            stringBuilder.Append( '<' );
+            for ( int i = 0; i < this.GenericArguments.Count; i++ )
+            {
+                if ( i > 0 )
+                    stringBuilder.Append( ',' );
+
+                this.GenericArguments[i].WriteReflectionName( stringBuilder, options, mapper );
+            }
+
+            stringBuilder.Append( '>' );
+        }
     }
 
     public abstract partial class MemberRefDeclaration

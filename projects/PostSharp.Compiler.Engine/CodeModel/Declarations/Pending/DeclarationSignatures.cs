@@ -21,6 +21,11 @@ namespace PostSharp.Sdk.CodeModel
                                                  GenericParameterDeclarationCollection methodParameters )
             => default;
 
+        /// <summary>
+        /// The generic context of a method instance: <c>new GenericMap( module, typeMap, methodArguments )</c>.
+        /// </summary>
+        public static GenericMap GetMethodInstanceMap( ModuleDeclaration module, GenericMap typeMap, IList<ITypeSignature> methodArguments ) => default;
+
         public static IType GetGenericTypeInstance( TypeDefDeclaration type, GenericMap genericMap )
             => throw new BindingException( string.Format( pending, "instantiate the type " + type ) );
 

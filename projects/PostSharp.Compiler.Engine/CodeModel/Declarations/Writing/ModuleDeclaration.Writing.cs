@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
 using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.CodeModel.Collections;
@@ -48,8 +49,8 @@ namespace PostSharp.Sdk.CodeModel
     {
         partial void ReadGenericParameterConstraints()
         {
-            foreach ( GenericParameterConstraintHandle handle in Enumerable.Range( 1, this.metadata.GetTableRowCount( System.Reflection.Metadata.Ecma335.TableIndex.GenericParamConstraint ) )
-                                                                       .Select( System.Reflection.Metadata.Ecma335.MetadataTokens.GenericParameterConstraintHandle ) )
+            foreach ( GenericParameterConstraintHandle handle in Enumerable.Range( 1, this.metadata.GetTableRowCount( TableIndex.GenericParamConstraint ) )
+                                                                       .Select( MetadataTokens.GenericParameterConstraintHandle ) )
             {
                 GenericParameterConstraint row = this.metadata.GetGenericParameterConstraint( handle );
                 GenericParameterDeclaration parameter = this.Get<GenericParameterDeclaration>( row.Parameter );
