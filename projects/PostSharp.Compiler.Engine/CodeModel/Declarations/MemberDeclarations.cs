@@ -304,7 +304,7 @@ namespace PostSharp.Sdk.CodeModel
     /// </summary>
     public sealed partial class InterfaceImplementationDeclaration : MetadataDeclaration
     {
-        public ITypeSignature ImplementedInterface { get; set; }
+        public IType ImplementedInterface { get; set; }
 
         public TypeDefDeclaration DeclaringType => this.Parent as TypeDefDeclaration;
 

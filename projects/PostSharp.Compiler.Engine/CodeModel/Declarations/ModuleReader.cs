@@ -326,13 +326,13 @@ namespace PostSharp.Sdk.CodeModel
             {
                 TypeDefinition definition = this.metadata.GetTypeDefinition( handle );
                 TypeDefDeclaration typeDef = this.Get<TypeDefDeclaration>( handle );
-                typeDef.BaseType = this.Get<ITypeSignature>( definition.BaseType );
+                typeDef.BaseType = this.Get<IType>( definition.BaseType );
 
                 foreach ( InterfaceImplementationHandle implementationHandle in definition.GetInterfaceImplementations() )
                 {
                     InterfaceImplementation implementation = this.metadata.GetInterfaceImplementation( implementationHandle );
                     typeDef.InterfaceImplementations.Add(
-                        this.Register( new InterfaceImplementationDeclaration { ImplementedInterface = this.Get<ITypeSignature>( implementation.Interface ) },
+                        this.Register( new InterfaceImplementationDeclaration { ImplementedInterface = this.Get<IType>( implementation.Interface ) },
                                        implementationHandle ) );
                 }
 

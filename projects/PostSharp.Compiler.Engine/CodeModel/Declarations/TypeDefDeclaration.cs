@@ -14,7 +14,7 @@ namespace PostSharp.Sdk.CodeModel
     public sealed partial class TypeDefDeclaration : NamedMetadataDeclaration, IType, INamedType, IGenericTypeDefinition, IGenericDefinitionDefinition,
                                                       ITypeContainer, IMemberRefResolutionScope, ISecurable, IRemovable, ITypeDeclaration
     {
-        private ITypeSignature baseType;
+        private IType baseType;
 
         public TypeDefDeclaration()
         {
@@ -43,7 +43,7 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Gets or sets the base type (<c>null</c> for <c>System.Object</c> and interfaces).
         /// </summary>
-        public ITypeSignature BaseType
+        public IType BaseType
         {
             get => this.baseType;
             set => this.baseType = value;

@@ -214,7 +214,9 @@ namespace PostSharp.Sdk.CodeModel.Collections
         /// </summary>
         public InterfaceImplementationDeclaration Add( ITypeSignature implementedInterface )
         {
-            InterfaceImplementationDeclaration implementation = new InterfaceImplementationDeclaration { ImplementedInterface = implementedInterface };
+            // A constructed interface (a generic instance) is named through its type specification in the module.
+            IType interfaceType = implementedInterface as IType ?? ((IModuleElement) this.Owner).Module?.GetType( implementedInterface );
+            InterfaceImplementationDeclaration implementation = new InterfaceImplementationDeclaration { ImplementedInterface = interfaceType };
             this.Add( implementation );
             return implementation;
         }
