@@ -15,7 +15,6 @@ namespace PostSharp.Sdk.CodeModel
     //   ReadMethodSignature      -> SignatureReader.ReadMethodSignature( module, metadata.GetBlobReader( blob ) )
     //   ReadMethodSpecArguments  -> SignatureReader.ReadMethodSpecSignature( module, metadata.GetBlobReader( blob ) )
     //   ReadLocalVariableTypes   -> SignatureReader.ReadLocalVariableSignature( module, metadata.GetBlobReader( blob ) )
-    //   DecodeNamedArguments     -> the named-argument part of SerializationReader.ReadCustomAttribute, after a compressed count
     //   ReadMethodBody           -> MethodBodyReader.ReadMethodBody( method, GetMethodBodyBytes( method, out int offset ), offset, this )
     //                               (and ModuleReader implements IMethodBodyTokenResolver with ModuleReader.Bodies.cs)
     public sealed partial class ModuleReader
@@ -93,13 +92,6 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         internal void DecodeCustomAttribute( CustomAttributeDeclaration attribute, MemberValuePairCollection constructorArguments,
                                              MemberValuePairCollection namedArguments )
-        {
-        }
-
-        /// <summary>
-        /// Decodes the named arguments of a permission attribute (their count, then each as in a custom attribute).
-        /// </summary>
-        internal void DecodeNamedArguments( byte[] blob, MemberValuePairCollection namedArguments )
         {
         }
 

@@ -3,6 +3,9 @@ using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Binary.Debug;
+using PostSharp.Sdk.Buffers;
+using PostSharp.Sdk.CodeModel.SerializationTypes;
+using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.CodeModel.Collections;
 
 namespace PostSharp.Sdk.CodeModel
@@ -47,6 +50,28 @@ namespace PostSharp.Sdk.CodeModel
 
     public sealed partial class ModuleReader
     {
+        partial void ReadNamedArguments( byte[] blob, MemberValuePairCollection namedArguments )
+        {
+            if ( blob == null || blob.Length == 0 )
+                return;
+
+            unsafe
+            {
+                fixed ( byte* bytes = blob )
+                {
+                    BufferReader buffer = new BufferReader( bytes, blob.Length );
+                    int count = (int) buffer.ReadCompressedUInt32();
+                    for ( int i = 0; i < count; i++ )
+                    {
+                        MemberKind memberKind = (CorElementType) buffer.ReadByte() == CorElementType.Field ? MemberKind.Field : MemberKind.Property;
+                        SerializationType type = SerializationType.ReadType( this.module, ref buffer );
+                        string name = SerializationStrings.ReadSerString( ref buffer );
+                        namedArguments.Add( new MemberValuePair( memberKind, i, name, new SerializedValue( type, type.ReadValue( ref buffer ) ) ) );
+                    }
+                }
+            }
+        }
+
         partial void ReadGenericParameterConstraints()
         {
             foreach ( GenericParameterConstraintHandle handle in Enumerable.Range( 1, this.metadata.GetTableRowCount( TableIndex.GenericParamConstraint ) )
