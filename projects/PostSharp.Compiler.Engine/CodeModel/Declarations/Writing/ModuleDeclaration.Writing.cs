@@ -5,7 +5,6 @@ using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Binary.Debug;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel.SerializationTypes;
-using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.CodeModel.Collections;
 
 namespace PostSharp.Sdk.CodeModel
@@ -63,7 +62,7 @@ namespace PostSharp.Sdk.CodeModel
                     int count = (int) buffer.ReadCompressedUInt32();
                     for ( int i = 0; i < count; i++ )
                     {
-                        MemberKind memberKind = (CorElementType) buffer.ReadByte() == CorElementType.Field ? MemberKind.Field : MemberKind.Property;
+                        MemberKind memberKind = buffer.ReadByte() == 0x53 /* FIELD; 0x54 is PROPERTY */ ? MemberKind.Field : MemberKind.Property;
                         SerializationType type = SerializationType.ReadType( this.module, ref buffer );
                         string name = SerializationStrings.ReadSerString( ref buffer );
                         namedArguments.Add( new MemberValuePair( memberKind, i, name, new SerializedValue( type, type.ReadValue( ref buffer ) ) ) );
