@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using PostSharp.Sdk.CodeModel;
@@ -28,6 +29,10 @@ namespace PostSharp.Compiler.Engine.Tests
             internal static extern int puts( [MarshalAs( UnmanagedType.LPStr )] string text, [MarshalAs( UnmanagedType.LPArray, SizeParamIndex = 2 )] int[] values, int count );
 
             internal int this[ string key, long index ] => key.Length + (int) index + Enumerable.Repeat( 0, initialData.Length ).Count();
+
+            internal static int Count( int first, __arglist ) => first + new ArgIterator( __arglist ).GetRemainingCount();
+
+            internal static int CallCount() => Count( 1, __arglist( 2, "three" ) );
         }
 
         [Fact]
@@ -58,6 +63,12 @@ namespace PostSharp.Compiler.Engine.Tests
             IMethod repeat = module.Tables.GetDeclarations( TokenType.MethodSpec ).OfType<IMethod>().First( m => m.Name == "Repeat" );
             Assert.Equal( "Repeat", repeat.GetMethodDefinition().Name );
             Assert.Equal( 2, repeat.ParameterCount );
+
+            // The call site with a variable argument list references the method it calls (its MemberRef's class).
+            MethodDefDeclaration count = native.Methods.GetOneByName( "Count" );
+            MethodRefDeclaration varargCall = (MethodRefDeclaration) Assert.Single( count.MethodRefs );
+            Assert.Same( count, varargCall.GetMethodDefinition() );
+            Assert.Equal( 3, varargCall.ParameterCount );
 
             IMethodSignature indexer = native.Properties.Single();
             Assert.Equal( PostSharp.Sdk.CodeModel.CallingConvention.HasThis, indexer.CallingConvention );

@@ -584,8 +584,8 @@ namespace PostSharp.Sdk.CodeModel
                         case ModuleRefDeclaration moduleRef:
                             moduleRef.MethodRefs.Add( methodRef );
                             break;
-                        case MethodDefDeclaration varargMethod when varargMethod.DeclaringType != null:
-                            varargMethod.DeclaringType.MethodRefs.Add( methodRef );
+                        case MethodDefDeclaration varargMethod:
+                            varargMethod.MethodRefs.Add( methodRef );
                             break;
                     }
                 }

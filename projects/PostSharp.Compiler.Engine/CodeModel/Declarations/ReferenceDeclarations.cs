@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public IMemberRefResolutionScope DeclaringEntity => this.Parent as IMemberRefResolutionScope;
 
-        public IType DeclaringType => this.Parent as IType;
+        public IType DeclaringType => this.Parent as IType ?? (this.Parent as MethodDefDeclaration)?.DeclaringType;
 
         public override IType ParentType => this.DeclaringType;
 
@@ -131,6 +131,10 @@ namespace PostSharp.Sdk.CodeModel
         {
             if ( this.resolved != null )
                 return this.resolved;
+
+            // A reference for a call site with a variable argument list is scoped by the method it calls.
+            if ( this.Parent is MethodDefDeclaration varargMethod )
+                return this.resolved = varargMethod;
 
             TypeDefDeclaration typeDef = this.DeclaringType?.GetTypeDefinition( bindingOptions | BindingOptions.DontThrowException );
             if ( typeDef != null )

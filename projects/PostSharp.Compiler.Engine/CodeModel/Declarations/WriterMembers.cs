@@ -219,6 +219,26 @@ namespace PostSharp.Sdk.CodeModel
         }
     }
 
+    /// <summary>
+    /// A method definition scopes the references that call it with a variable argument list (the MemberRef rows whose
+    /// class is the method).
+    /// </summary>
+    public sealed partial class MethodDefDeclaration : IMemberRefResolutionScope
+    {
+        private FieldRefDeclarationCollection fieldRefs;
+        private MethodRefDeclarationCollection methodRefs;
+
+        /// <summary>
+        /// Gets the field references the method scopes (none: a field reference names a type or module).
+        /// </summary>
+        public FieldRefDeclarationCollection FieldRefs => this.fieldRefs ??= new FieldRefDeclarationCollection( this, "fieldRefs" );
+
+        /// <summary>
+        /// Gets the references to the method made for its call sites with a variable argument list.
+        /// </summary>
+        public MethodRefDeclarationCollection MethodRefs => this.methodRefs ??= new MethodRefDeclarationCollection( this, "methodRefs" );
+    }
+
     public abstract partial class MemberRefDeclaration
     {
         /// <summary>
