@@ -74,5 +74,22 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.Equal( PostSharp.Sdk.CodeModel.CallingConvention.HasThis, indexer.CallingConvention );
             Assert.Equal( new[] { "System.String", "System.Int64" }, Enumerable.Range( 0, indexer.ParameterCount ).Select( i => indexer.GetParameterType( i ).GetReflectionName() ) );
         }
+
+        [Fact]
+        public void ForwardedNestedTypesStandUnderTheTypeThatDeclaresThem()
+        {
+            // The netstandard facade forwards its types, nested ones included, to the implementation assemblies.
+            string facade = System.IO.Path.Combine( System.IO.Path.GetDirectoryName( typeof(object).Assembly.Location ), "Facades", "netstandard.dll" );
+            using Domain domain = new Domain();
+            AssemblyManifestDeclaration manifest = domain.LoadAssembly( facade ).ManifestModule.AssemblyManifest;
+
+            ExportedTypeDeclaration list = manifest.ExportedTypes.GetByName( "System.Collections.Generic.List`1" );
+            ExportedTypeDeclaration enumerator = manifest.FindExportedType( "System.Collections.Generic.List`1+Enumerator" );
+            Assert.Same( list, enumerator.Implementation );
+            Assert.Equal( "Enumerator", enumerator.Name );
+            Assert.Contains( enumerator, list.NestedTypes.GetByEmitOrder() );
+            Assert.Null( manifest.ExportedTypes.GetByName( "Enumerator" ) );
+            Assert.Equal( "System.Collections.Generic.List`1+Enumerator", enumerator.GetTypeDefinition().GetReflectionName() );
+        }
     }
 }

@@ -132,6 +132,19 @@ namespace PostSharp.Sdk.CodeModel
 
         public ExportedTypeDeclarationCollection ExportedTypes { get; }
 
+        /// <summary>
+        /// Finds an exported type by its full name (<c>Ns.Outer+Inner</c> for a nested one), or <c>null</c>.
+        /// </summary>
+        public ExportedTypeDeclaration FindExportedType( string fullName )
+        {
+            string[] parts = fullName.Split( '+' );
+            ExportedTypeDeclaration exported = this.ExportedTypes.GetByName( parts[0] );
+            for ( int i = 1; i < parts.Length && exported != null; i++ )
+                exported = exported.NestedTypes.GetByName( parts[i] );
+
+            return exported;
+        }
+
         public override TokenType GetTokenType() => TokenType.Assembly;
 
         public IAssemblyDeclaration TranslateAssembly( ModuleDeclaration targetModule )
@@ -261,7 +274,10 @@ namespace PostSharp.Sdk.CodeModel
     /// </summary>
     public sealed partial class ExportedTypeDeclaration : NamedMetadataDeclaration, ITypeDeclaration, IManifestResourceImplementation
     {
-        private readonly System.Collections.Generic.List<ITypeDeclaration> nestedTypes = new System.Collections.Generic.List<ITypeDeclaration>();
+        public ExportedTypeDeclaration()
+        {
+            this.NestedTypes = new ExportedTypeDeclarationCollection( this, "nestedTypes" );
+        }
 
         public TypeAttributes Attributes { get; set; }
 
@@ -271,21 +287,31 @@ namespace PostSharp.Sdk.CodeModel
         public AssemblyRefDeclaration ForwardedTo { get; set; }
 
         /// <summary>
-        /// Gets or sets the exported type that declares the current one.
+        /// Gets the exported type that declares the current one (its parent), or <c>null</c>.
         /// </summary>
-        public ExportedTypeDeclaration DeclaringExportedType { get; set; }
+        public ExportedTypeDeclaration DeclaringExportedType => this.Parent as ExportedTypeDeclaration;
 
-        public NestedExportedTypeCollection NestedTypes => new NestedExportedTypeCollection( this.nestedTypes );
+        /// <summary>
+        /// Gets the exported types nested in the current one (the name of a nested type is its simple name, as the
+        /// ExportedType table holds it).
+        /// </summary>
+        public ExportedTypeDeclarationCollection NestedTypes { get; }
 
-        System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> ITypeDeclaration.NestedTypes => this.nestedTypes;
+        System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> ITypeDeclaration.NestedTypes => this.NestedTypes;
 
-        internal void AddNestedType( ExportedTypeDeclaration nested ) => this.nestedTypes.Add( nested );
+        // The nested types are read with the manifest's exported types, not on their own.
+        internal override bool IsDeeplyLoaded() => false;
+
+        /// <summary>
+        /// Gets the full name of the type (<c>Ns.Outer+Inner</c> for a nested type).
+        /// </summary>
+        public string FullName => this.DeclaringExportedType != null ? this.DeclaringExportedType.FullName + "+" + this.Name : this.Name;
 
         /// <summary>
         /// Gets the definition of the type in the assembly it is forwarded to.
         /// </summary>
         public TypeDefDeclaration GetTypeDefinition()
-            => this.ForwardedTo?.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( this.Name, BindingOptions.DontThrowException );
+            => this.ForwardedTo?.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( this.FullName, BindingOptions.DontThrowException );
 
         public override IType ParentType => null;
 
@@ -329,28 +355,4 @@ namespace PostSharp.Sdk.CodeModel
         internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions ) => null;
     }
 
-    /// <summary>
-    /// The exported types nested in an exported type.
-    /// </summary>
-    public readonly struct NestedExportedTypeCollection : System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration>
-    {
-        private readonly System.Collections.Generic.List<ITypeDeclaration> types;
-
-        internal NestedExportedTypeCollection( System.Collections.Generic.List<ITypeDeclaration> types )
-        {
-            this.types = types;
-        }
-
-        public int Count => this.types.Count;
-
-        /// <summary>
-        /// Enumerates the nested types in the order they are to be written (their token order).
-        /// </summary>
-        public System.Collections.Generic.IEnumerable<ExportedTypeDeclaration> GetByEmitOrder()
-            => System.Linq.Enumerable.OrderBy( System.Linq.Enumerable.OfType<ExportedTypeDeclaration>( this.types ), t => t.MetadataToken.Value );
-
-        public System.Collections.Generic.IEnumerator<ITypeDeclaration> GetEnumerator() => this.types.GetEnumerator();
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.GetEnumerator();
-    }
 }

@@ -731,13 +731,16 @@ namespace PostSharp.Sdk.CodeModel
             {
                 case HandleKind.ExportedType:
                     ExportedTypeDeclaration declaringType = this.ReadExportedType( (ExportedTypeHandle) exported.Implementation, exportedTypes );
-                    declaration.DeclaringExportedType = declaringType;
                     declaration.ForwardedTo = declaringType.ForwardedTo;
-                    declaration.Name = declaringType.Name + "+" + name;
-                    declaringType.AddNestedType( declaration );
-                    break;
+                    declaration.Name = string.IsNullOrEmpty( ns ) ? name : ns + "." + name;
+                    declaringType.NestedTypes.Add( declaration );
+                    return declaration;
                 case HandleKind.AssemblyReference:
                     declaration.ForwardedTo = this.Get<AssemblyRefDeclaration>( exported.Implementation );
+                    declaration.Name = string.IsNullOrEmpty( ns ) ? name : ns + "." + name;
+                    break;
+                case HandleKind.AssemblyFile:
+                    declaration.Implementation = this.GetFile( (AssemblyFileHandle) exported.Implementation );
                     declaration.Name = string.IsNullOrEmpty( ns ) ? name : ns + "." + name;
                     break;
                 default:

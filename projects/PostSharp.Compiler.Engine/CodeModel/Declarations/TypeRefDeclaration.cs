@@ -135,7 +135,7 @@ namespace PostSharp.Sdk.CodeModel
                 return typeDef;
 
             // A type forwarded to another assembly.
-            ExportedTypeDeclaration exported = assembly.ManifestModule.AssemblyManifest?.ExportedTypes.GetByName( typeName );
+            ExportedTypeDeclaration exported = assembly.ManifestModule.AssemblyManifest?.FindExportedType( typeName );
             return exported?.ForwardedTo != null
                 ? ResolveInAssembly( exported.ForwardedTo.GetAssemblyEnvelope( bindingOptions | BindingOptions.DontThrowException ), typeName, bindingOptions )
                 : null;
