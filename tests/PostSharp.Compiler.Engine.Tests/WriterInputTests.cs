@@ -91,5 +91,37 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.Null( manifest.ExportedTypes.GetByName( "Enumerator" ) );
             Assert.Equal( "System.Collections.Generic.List`1+Enumerator", enumerator.GetTypeDefinition().GetReflectionName() );
         }
+
+        [Fact]
+        public void PreparingForTheWriterAppliesPseudoAttributesAndWindowsRuntimeNames()
+        {
+            ModuleDeclaration module = new ModuleDeclaration();
+            AssemblyRefDeclaration windows = new AssemblyRefDeclaration { Name = "Windows", Attributes = AssemblyRefAttributes.WindowsRuntime };
+            AssemblyRefDeclaration runtime = new AssemblyRefDeclaration { Name = "System.Runtime" };
+            module.AssemblyRefs.Add( windows );
+            module.AssemblyRefs.Add( runtime );
+
+            // [Serializable] made in the code model is stored as the type's flag, not as an attribute row.
+            TypeRefDeclaration serializable = new TypeRefDeclaration { Name = "System.SerializableAttribute" };
+            runtime.TypeRefs.Add( serializable );
+            MethodRefDeclaration constructor = new MethodRefDeclaration { Name = ".ctor", CallingConvention = PostSharp.Sdk.CodeModel.CallingConvention.HasThis };
+            serializable.MethodRefs.Add( constructor );
+            TypeDefDeclaration type = new TypeDefDeclaration { Name = "Ns.Data" };
+            module.Types.Add( type );
+            CustomAttributeDeclaration attribute = new CustomAttributeDeclaration( constructor );
+            type.CustomAttributes.Add( attribute );
+
+            module.ProcessPseudoCustomAttributes();
+            Assert.True( attribute.IsPseudoCustomAttribute );
+            Assert.Equal( System.Reflection.TypeAttributes.Serializable, type.Attributes & System.Reflection.TypeAttributes.Serializable );
+
+            // A reference to the .NET projection of a Windows Runtime type goes back to the Windows Runtime type.
+            TypeRefDeclaration uri = new TypeRefDeclaration { Name = "System.Uri" };
+            runtime.TypeRefs.Add( uri );
+            module.ResolveWinRtProjections();
+            Assert.Equal( "Windows.Foundation.Uri", uri.Name );
+            Assert.Same( windows, uri.ResolutionScope );
+            Assert.Same( serializable, runtime.TypeRefs.GetByName( "System.SerializableAttribute" ) );
+        }
     }
 }
