@@ -269,14 +269,17 @@ namespace PostSharp.Sdk.CodeModel
                 return;
             }
 
-            using ( Stream stream = this.ContentStreamProvider() )
+            // The provider may hand out the same stream each time (the module can be written more than once): it is read
+            // from its start and left open.
+            Stream stream = this.ContentStreamProvider();
+            if ( stream.CanSeek )
+                stream.Position = 0;
+
+            byte[] buffer = new byte[81920];
+            int read;
+            while ( (read = stream.Read( buffer, 0, buffer.Length )) > 0 )
             {
-                byte[] buffer = new byte[81920];
-                int read;
-                while ( (read = stream.Read( buffer, 0, buffer.Length )) > 0 )
-                {
-                    writer.WriteBytes( buffer, 0, read );
-                }
+                writer.WriteBytes( buffer, 0, read );
             }
         }
     }
