@@ -48,7 +48,7 @@ namespace PostSharp.Sdk.CodeModel
                 if ( field.MarshalType != null )
                     visitor.RequireMetadataTable( MetadataTableOrdinal.FieldMarshal, 1 );
                 if ( field.InitialValue != null )
-                    visitor.RequireMetadataTable( MetadataTableOrdinal.FieldRVA, 1 );
+                    visitor.RequireMetadataTable( MetadataTableOrdinal.FieldRva, 1 );
                 if ( field.LiteralValue != null )
                     visitor.RequireMetadataTable( MetadataTableOrdinal.Constant, 1 );
             }
