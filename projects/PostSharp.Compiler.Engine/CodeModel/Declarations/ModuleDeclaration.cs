@@ -40,6 +40,9 @@ namespace PostSharp.Sdk.CodeModel
             this.ImageProperties = imageProperties;
             this.Module = this;
             this.SetMetadataTokenCore( new MetadataToken( TokenType.Module, 0 ), false );
+
+            // The module is the one row of its table (the writer maps it like the other declarations).
+            this.Tables.AddReadDeclaration( this );
             this.Types = new TypeDefDeclarationCollection( this, "types" );
             this.TypeRefs = new TypeRefDeclarationCollection( this, "typeRefs" );
             this.TypeSpecs = new TypeSpecDeclarationCollection( this, "typeSpecs" );
