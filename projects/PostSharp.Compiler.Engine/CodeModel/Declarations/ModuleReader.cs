@@ -109,6 +109,7 @@ namespace PostSharp.Sdk.CodeModel
             this.ReadMethodSpecs();
             this.ReadCustomAttributes();
             this.ReadManifestResources();
+            this.ReadGenericParameterConstraints();
 
             int entryPoint = this.peReader.PEHeaders.CorHeader.EntryPointTokenOrRelativeVirtualAddress;
             if ( entryPoint != 0 && (this.peReader.PEHeaders.CorHeader.Flags & CorFlags.NativeEntryPoint) == 0 )
@@ -325,13 +326,13 @@ namespace PostSharp.Sdk.CodeModel
             {
                 TypeDefinition definition = this.metadata.GetTypeDefinition( handle );
                 TypeDefDeclaration typeDef = this.Get<TypeDefDeclaration>( handle );
-                typeDef.BaseType = this.Get<ITypeSignature>( definition.BaseType );
+                typeDef.BaseType = this.Get<IType>( definition.BaseType );
 
                 foreach ( InterfaceImplementationHandle implementationHandle in definition.GetInterfaceImplementations() )
                 {
                     InterfaceImplementation implementation = this.metadata.GetInterfaceImplementation( implementationHandle );
                     typeDef.InterfaceImplementations.Add(
-                        this.Register( new InterfaceImplementationDeclaration { ImplementedInterface = this.Get<ITypeSignature>( implementation.Interface ) },
+                        this.Register( new InterfaceImplementationDeclaration { ImplementedInterface = this.Get<IType>( implementation.Interface ) },
                                        implementationHandle ) );
                 }
 
@@ -349,6 +350,12 @@ namespace PostSharp.Sdk.CodeModel
                 this.ReadPermissions( definition.GetDeclarativeSecurityAttributes(), typeDef.PermissionSets );
             }
         }
+
+        /// <summary>
+        /// Reads the constraints of the generic parameters (in <c>Writing/</c>, which joins the build with the module
+        /// writer: the constraint declarations are 100's, over the writer's internal signature interface).
+        /// </summary>
+        partial void ReadGenericParameterConstraints();
 
         private void ReadGenericParameters( GenericParameterHandleCollection handles, GenericParameterDeclarationCollection target, GenericParameterKind kind )
         {
@@ -393,11 +400,11 @@ namespace PostSharp.Sdk.CodeModel
                 field.LiteralValue = this.ReadConstant( definition.GetDefaultValue() );
 
             if ( !definition.GetMarshallingDescriptor().IsNil )
-                field.MarshalDescriptor = this.GetBlob( definition.GetMarshallingDescriptor() );
+                field.MarshalType = this.ReadMarshalType( definition.GetMarshallingDescriptor() );
 
             int rva = definition.GetRelativeVirtualAddress();
             if ( rva != 0 && field.FieldType?.GetValueSize() is int size && size > 0 )
-                field.InitialValue = this.ReadData( rva, size );
+                field.InitialValue = new DataSectionDeclaration( this.GetDataSectionKind( rva ), this.ReadData( rva, size ) );
 
             return field;
         }
@@ -455,7 +462,7 @@ namespace PostSharp.Sdk.CodeModel
                 if ( !row.GetDefaultValue().IsNil )
                     parameter.DefaultValue = this.ReadConstant( row.GetDefaultValue() );
                 if ( !row.GetMarshallingDescriptor().IsNil )
-                    parameter.MarshalDescriptor = this.GetBlob( row.GetMarshallingDescriptor() );
+                    parameter.MarshalType = this.ReadMarshalType( row.GetMarshallingDescriptor() );
 
                 this.Register( parameter, handle );
             }
@@ -469,7 +476,11 @@ namespace PostSharp.Sdk.CodeModel
             PropertyDeclaration property = new PropertyDeclaration { Name = this.GetString( definition.Name ), Attributes = definition.Attributes };
             this.Register( property, handle );
 
-            property.PropertyType = this.ReadPropertyType( definition.Signature );
+            MethodSignatureParts signature = this.ReadMethodSignature( definition.Signature );
+            property.PropertyType = signature.ReturnType;
+            property.CallingConvention = signature.CallingConvention & ~CallingConvention.CallingConventionMask;
+            foreach ( ITypeSignature parameterType in signature.ParameterTypes )
+                property.ParameterTypes.Add( parameterType );
             if ( !definition.GetDefaultValue().IsNil )
                 property.DefaultValue = this.ReadConstant( definition.GetDefaultValue() );
 
@@ -544,6 +555,9 @@ namespace PostSharp.Sdk.CodeModel
                         case TypeDefDeclaration typeDef:
                             typeDef.FieldRefs.Add( fieldRef );
                             break;
+                        case ModuleRefDeclaration moduleRef:
+                            moduleRef.FieldRefs.Add( fieldRef );
+                            break;
                     }
                 }
                 else
@@ -567,8 +581,11 @@ namespace PostSharp.Sdk.CodeModel
                         case TypeDefDeclaration typeDef:
                             typeDef.MethodRefs.Add( methodRef );
                             break;
-                        case MethodDefDeclaration varargMethod when varargMethod.DeclaringType != null:
-                            varargMethod.DeclaringType.MethodRefs.Add( methodRef );
+                        case ModuleRefDeclaration moduleRef:
+                            moduleRef.MethodRefs.Add( methodRef );
+                            break;
+                        case MethodDefDeclaration varargMethod:
+                            varargMethod.MethodRefs.Add( methodRef );
                             break;
                     }
                 }
@@ -636,6 +653,23 @@ namespace PostSharp.Sdk.CodeModel
             return this.Register( declaration, handle );
         }
 
+        /// <summary>
+        /// Gets the declaration of a file of the assembly, made when first named.
+        /// </summary>
+        private ManifestFileDeclaration GetFile( AssemblyFileHandle handle )
+        {
+            ManifestFileDeclaration file = this.Get<ManifestFileDeclaration>( handle );
+            if ( file == null )
+            {
+                AssemblyFile row = this.metadata.GetAssemblyFile( handle );
+                file = this.Register(
+                    new ManifestFileDeclaration { Name = this.GetString( row.Name ), HasMetadata = row.ContainsMetadata, Hash = this.GetBlob( row.HashValue ) },
+                    handle );
+            }
+
+            return file;
+        }
+
         private void ReadManifestResources()
         {
             if ( this.module.AssemblyManifest == null )
@@ -652,17 +686,19 @@ namespace PostSharp.Sdk.CodeModel
                 switch ( resource.Implementation.IsNil ? HandleKind.ModuleDefinition : resource.Implementation.Kind )
                 {
                     case HandleKind.AssemblyReference:
-                        declaration.ImplementationAssembly = this.Get<AssemblyRefDeclaration>( resource.Implementation );
+                        declaration.Implementation = this.Get<AssemblyRefDeclaration>( resource.Implementation );
+                        declaration.FileOffset = (int) resource.Offset;
                         break;
                     case HandleKind.AssemblyFile:
-                        declaration.ImplementationFileName = this.GetString( this.metadata.GetAssemblyFile( (AssemblyFileHandle) resource.Implementation ).Name );
+                        declaration.Implementation = this.GetFile( (AssemblyFileHandle) resource.Implementation );
+                        declaration.FileOffset = (int) resource.Offset;
                         break;
                     default:
                         declaration.ContentBytes = this.ReadResource( resource.Offset );
                         break;
                 }
 
-                this.module.AssemblyManifest.ManifestResources.Add( this.Register( declaration, handle ) );
+                this.module.AssemblyManifest.Resources.Add( this.Register( declaration, handle ) );
             }
         }
 
@@ -695,13 +731,16 @@ namespace PostSharp.Sdk.CodeModel
             {
                 case HandleKind.ExportedType:
                     ExportedTypeDeclaration declaringType = this.ReadExportedType( (ExportedTypeHandle) exported.Implementation, exportedTypes );
-                    declaration.DeclaringExportedType = declaringType;
                     declaration.ForwardedTo = declaringType.ForwardedTo;
-                    declaration.Name = declaringType.Name + "+" + name;
-                    declaringType.AddNestedType( declaration );
-                    break;
+                    declaration.Name = string.IsNullOrEmpty( ns ) ? name : ns + "." + name;
+                    declaringType.NestedTypes.Add( declaration );
+                    return declaration;
                 case HandleKind.AssemblyReference:
                     declaration.ForwardedTo = this.Get<AssemblyRefDeclaration>( exported.Implementation );
+                    declaration.Name = string.IsNullOrEmpty( ns ) ? name : ns + "." + name;
+                    break;
+                case HandleKind.AssemblyFile:
+                    declaration.Implementation = this.GetFile( (AssemblyFileHandle) exported.Implementation );
                     declaration.Name = string.IsNullOrEmpty( ns ) ? name : ns + "." + name;
                     break;
                 default:

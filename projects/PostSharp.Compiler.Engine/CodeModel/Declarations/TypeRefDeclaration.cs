@@ -33,7 +33,7 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Gets the resolution scope (the parent).
         /// </summary>
-        public IMetadataDeclaration ResolutionScope => this.Parent as IMetadataDeclaration;
+        public ITypeRefResolutionScope ResolutionScope => this.Parent as ITypeRefResolutionScope;
 
         /// <summary>
         /// Gets the type reference that declares the current one, or <c>null</c>.
@@ -135,7 +135,7 @@ namespace PostSharp.Sdk.CodeModel
                 return typeDef;
 
             // A type forwarded to another assembly.
-            ExportedTypeDeclaration exported = assembly.ManifestModule.AssemblyManifest?.ExportedTypes.GetByName( typeName );
+            ExportedTypeDeclaration exported = assembly.ManifestModule.AssemblyManifest?.FindExportedType( typeName );
             return exported?.ForwardedTo != null
                 ? ResolveInAssembly( exported.ForwardedTo.GetAssemblyEnvelope( bindingOptions | BindingOptions.DontThrowException ), typeName, bindingOptions )
                 : null;
