@@ -266,7 +266,8 @@ namespace PostSharp.Sdk.CodeModel
                     continue;
                 }
 
-                if ( !(parameterType is INamedType namedType) || NamedTypeHelper.GetRuntimeName( namedType ) != expected.FullName )
+                if ( !(parameterType is INamedType || parameterType.TypeSignatureElementKind == TypeSignatureElementKind.Intrinsic) ||
+                     parameterType.GetReflectionName() != expected.FullName )
                     return false;
             }
 
