@@ -402,7 +402,7 @@ namespace PostSharp.Sdk.Binary
 
             if ( this.Options.ApplyWinRtProjections )
             {
-                assemblyAttributes &= ~AssemblyAttributes.EnableJitCompileOptimizer;
+                assemblyAttributes &= ~AssemblyAttributes.DisableJITCompileOptimizer;
             }
 
             MetadataToken assemblyToken = this.mapping.MapDeclaration( assemblyManifest );
@@ -1265,7 +1265,7 @@ namespace PostSharp.Sdk.Binary
 
             if ( this.Options.ApplyWinRtProjections )
             {
-                assemblyRefAttributes &= ~AssemblyRefAttributes.EnableJitCompileOptimizerObsolete;
+                assemblyRefAttributes &= ~AssemblyRefAttributes.DisableJitCompileOptimizer;
             }
 
             MetadataRow row = this.tables.AssemblyRefTable.GetRow( token );
