@@ -40,17 +40,6 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
-        /// Decodes the named arguments of a permission attribute (their count, then each as in a custom attribute).
-        /// </summary>
-        internal unsafe void DecodeNamedArguments( byte[] blob, MemberValuePairCollection namedArguments )
-        {
-            fixed ( byte* bytes = blob )
-            {
-                SerializationReader.ReadPermissionNamedArguments( this.module, new BlobReader( bytes, blob.Length ), namedArguments );
-            }
-        }
-
-        /// <summary>
         /// Reads the body of a method (called when the body is first asked for).
         /// </summary>
         internal MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration method )

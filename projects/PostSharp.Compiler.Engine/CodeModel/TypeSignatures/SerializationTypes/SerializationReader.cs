@@ -39,21 +39,7 @@ namespace PostSharp.Sdk.CodeModel.SerializationTypes
                 constructorArguments.Add( new MemberValuePair( MemberKind.Parameter, i, null, new SerializedValue( type, type.ReadValue( ref buffer ) ) ) );
             }
 
-            ReadNamedArguments( module, ref buffer, buffer.ReadUInt16(), namedArguments );
-        }
-
-        /// <summary>
-        /// Decodes the named arguments of a permission attribute in a permission set (their compressed count, then each
-        /// as in a custom attribute blob).
-        /// </summary>
-        public static unsafe void ReadPermissionNamedArguments( ModuleDeclaration module, BlobReader blob, MemberValuePairCollection namedArguments )
-        {
-            BufferReader buffer = new BufferReader( blob.CurrentPointer, blob.RemainingBytes );
-            ReadNamedArguments( module, ref buffer, buffer.ReadCompressedInt32(), namedArguments );
-        }
-
-        private static void ReadNamedArguments( ModuleDeclaration module, ref BufferReader buffer, int namedCount, MemberValuePairCollection namedArguments )
-        {
+            int namedCount = buffer.ReadUInt16();
             for ( int i = 0; i < namedCount; i++ )
             {
                 MemberKind memberKind;
