@@ -85,5 +85,25 @@ namespace PostSharp.Compiler.Engine.Tests
 
             Assert.Equal( 2, attributeCount );
         }
+
+        [Fact]
+        public void NamedTypesActAsSignatures()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(SignatureTests).Assembly.Location ).ManifestModule;
+
+            // A reference to a primitive of the core library is written as its element type.
+            PostSharp.Sdk.Buffers.SegmentedBufferWriter writer = new PostSharp.Sdk.Buffers.SegmentedBufferWriter();
+            foreach ( Type type in new[] { typeof(int), typeof(string), typeof(object) } )
+                ((ITypeSignatureInternal) module.FindType( type )).Write( writer, null );
+            Assert.Equal( new byte[] { 0x08, 0x0e, 0x1c }, writer.ToArray() );
+
+            // A reference equals the intrinsic it names and is assigned through the base types and interfaces of its definition.
+            ITypeSignature stringRef = module.FindType( typeof(string) );
+            Assert.True( ((ITypeSignatureInternal) stringRef).Equals( module.Cache.GetIntrinsic( IntrinsicType.String ), BindingOptions.Default ) );
+            Assert.Equal( 1, stringRef.GetAssignmentDistance( module.Cache.GetIntrinsic( IntrinsicType.Object ) ) );
+            Assert.True( stringRef.IsAssignableTo( module.FindType( typeof(IComparable) ) ) );
+            Assert.False( module.FindType( typeof(SignatureTests) ).IsAssignableTo( stringRef ) );
+        }
     }
 }
