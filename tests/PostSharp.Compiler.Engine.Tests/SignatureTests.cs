@@ -105,5 +105,19 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.True( stringRef.IsAssignableTo( module.FindType( typeof(IComparable) ) ) );
             Assert.False( module.FindType( typeof(SignatureTests) ).IsAssignableTo( stringRef ) );
         }
+
+        [Fact]
+        public void GenericMethodInstancesAreSpecificationsOfTheModule()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(SignatureTests).Assembly.Location ).ManifestModule;
+            MethodInfo pair = typeof(SignatureTests).GetMethod( nameof(Pair), BindingFlags.Static | BindingFlags.NonPublic );
+
+            IMethod instance = module.FindMethod( pair.MakeGenericMethod( typeof(double) ) );
+            Assert.IsType<MethodSpecDeclaration>( instance );
+            Assert.Same( instance, module.FindMethod( pair.MakeGenericMethod( typeof(double) ) ) );
+            Assert.NotSame( instance, module.FindMethod( pair.MakeGenericMethod( typeof(string) ) ) );
+            Assert.Equal( typeof(KeyValuePair<double, int[]>[]), instance.ReturnType.GetSystemType( null, null ) );
+        }
     }
 }

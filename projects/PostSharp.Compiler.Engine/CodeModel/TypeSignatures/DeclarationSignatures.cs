@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
@@ -7,14 +8,11 @@ using PostSharp.Sdk.CodeModel.TypeSignatures;
 namespace PostSharp.Sdk.CodeModel
 {
     /// <summary>
-    /// The points where the declarations call the signature classes (generic maps, generic instances, constructed types,
-    /// serialized values). Generic method instances wait for a method specification that is an <see cref="IMethod"/>:
-    /// until then, what needs one reports a <see cref="BindingException"/>.
+    /// The points where the declarations call the signature classes (generic maps, type and method instances, constructed
+    /// types, serialized values).
     /// </summary>
     internal static class DeclarationSignatures
     {
-        private const string pending = "Generic method instances are not in this build yet: cannot {0}.";
-
         public static GenericMap EmptyMap => GenericMap.Empty;
 
         public static GenericMap GetIdentityMap( ModuleDeclaration module, GenericParameterDeclarationCollection typeParameters,
@@ -33,11 +31,81 @@ namespace PostSharp.Sdk.CodeModel
                 ? type.Module.TypeSpecs.GetBySignature( new GenericTypeInstanceTypeSignature( type, genericMap.GetGenericTypeParameters() ) )
                 : type;
 
+        /// <summary>
+        /// Gets the instance of a generic method with <paramref name="genericArguments"/>, in its declaring type bound to its
+        /// own generic parameters.
+        /// </summary>
         public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, IList<ITypeSignature> genericArguments )
-            => throw new BindingException( string.Format( pending, "instantiate the method " + method ) );
+            => GetGenericMethodInstance( method, new GenericMap( method.Module, method.DeclaringType?.GetGenericContext() ?? GenericMap.Empty, genericArguments ) );
 
+        /// <summary>
+        /// Gets the method bound by <paramref name="genericMap"/>: a method of a generic type is referenced in the type
+        /// instance (a method reference of a type specification), a generic method is instantiated (a method
+        /// specification); the references and specifications are those of the module, created when missing.
+        /// </summary>
         public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, GenericMap genericMap )
-            => throw new BindingException( string.Format( pending, "instantiate the method " + method ) );
+        {
+            ModuleDeclaration module = method.Module;
+            IMethod genericMethod = method;
+
+            if ( method.DeclaringType != null && method.DeclaringType.IsGenericDefinition )
+            {
+                genericMethod = module.GetMethodReference( GetGenericTypeInstance( method.DeclaringType, genericMap ), method, BindingOptions.Default );
+            }
+
+            if ( !method.IsGenericDefinition )
+            {
+                return genericMethod;
+            }
+
+            IList<ITypeSignature> arguments = genericMap.GenericMethodParameterCount > 0
+                ? genericMap.GetGenericMethodParameters()
+                : module.Cache.GetGenericParameterArray( method.GenericParameters.Count, GenericParameterKind.Method );
+
+            return GetMethodSpecification( genericMethod, arguments, BindingOptions.Default );
+        }
+
+        /// <summary>
+        /// Gets the specification of a generic method (definition or reference) with the given arguments, created when the
+        /// method has none with equal arguments.
+        /// </summary>
+        private static IMethod GetMethodSpecification( IMethod genericMethod, IList<ITypeSignature> arguments, BindingOptions bindingOptions )
+        {
+            MethodSpecDeclarationCollection specifications = genericMethod switch
+            {
+                MethodDefDeclaration methodDef => methodDef.MethodSpecs,
+                MethodRefDeclaration methodRef => methodRef.MethodSpecs,
+                _ => null
+            };
+
+            if ( specifications == null )
+            {
+                return MemberLookup.NotFound<IMethod>( bindingOptions, "generic method", genericMethod?.Name, genericMethod?.DeclaringType );
+            }
+
+            foreach ( MethodSpecDeclaration existing in specifications )
+            {
+                if ( existing.GenericArguments.Count == arguments.Count &&
+                     existing.GenericArguments.Zip( arguments, ( left, right ) => TypeSignature.TypeEquals( left, right, BindingOptions.Default ) ).All( equal => equal ) )
+                {
+                    return existing;
+                }
+            }
+
+            if ( ( bindingOptions & BindingOptions.OnlyExisting ) != 0 )
+            {
+                return MemberLookup.NotFound<IMethod>( bindingOptions, "generic method instance", genericMethod.Name, genericMethod.DeclaringType );
+            }
+
+            MethodSpecDeclaration specification = new MethodSpecDeclaration();
+            foreach ( ITypeSignature argument in arguments )
+            {
+                specification.GenericArguments.Add( argument );
+            }
+
+            specifications.Add( specification );
+            return specification;
+        }
 
         public static IMethodSignature MapMethodSignature( IMethodSignature signature, GenericMap genericMap )
             => signature.ReferencesAnyGenericArgument() ? new MethodSignature( signature ).MapGenericArguments( genericMap ) : signature;
@@ -60,10 +128,52 @@ namespace PostSharp.Sdk.CodeModel
         public static ITypeSignature FindConstructedType( ModuleDeclaration module, Type type, BindingOptions bindingOptions )
             => TypeSignature.ConstructType( module, type, bindingOptions ) ?? MemberLookup.NotFound<ITypeSignature>( bindingOptions, "type", type.FullName, module );
 
+        /// <summary>
+        /// Gets the instance of a generic method of the runtime (<c>M&lt;int&gt;</c>) in the module: the specification of the
+        /// module's generic method with the module's types for the arguments.
+        /// </summary>
         public static IMethod FindMethodInstance( ModuleDeclaration module, MethodBase method, BindingOptions bindingOptions )
-            => (bindingOptions & BindingOptions.DontThrowException) != 0 ? null : throw new BindingException( string.Format( pending, "find the method " + method ) );
+        {
+            IMethod genericMethod = module.FindMethod( ( (MethodInfo) method ).GetGenericMethodDefinition(), bindingOptions );
+            if ( genericMethod == null )
+            {
+                return null;
+            }
 
+            Type[] runtimeArguments = method.GetGenericArguments();
+            ITypeSignature[] arguments = new ITypeSignature[runtimeArguments.Length];
+            for ( int i = 0; i < arguments.Length; i++ )
+            {
+                arguments[i] = module.FindType( runtimeArguments[i], bindingOptions );
+                if ( arguments[i] == null )
+                {
+                    return null;
+                }
+            }
+
+            return GetMethodSpecification( genericMethod, arguments, bindingOptions );
+        }
+
+        /// <summary>
+        /// Gets the instance of a generic method of another module in the module: the module's generic method with the
+        /// arguments translated.
+        /// </summary>
         public static IMethod TranslateMethodInstance( ModuleDeclaration module, IMethod method, BindingOptions bindingOptions )
-            => (bindingOptions & BindingOptions.DontThrowException) != 0 ? null : throw new BindingException( string.Format( pending, "translate the method " + method ) );
+        {
+            IMethod genericMethod = module.FindMethod( method.GetGenericMethod(), bindingOptions );
+            if ( genericMethod == null || !( method is MethodSpecDeclaration specification ) )
+            {
+                return genericMethod;
+            }
+
+            IList<ITypeSignature> arguments = specification.GenericArguments;
+            ITypeSignature[] translated = new ITypeSignature[arguments.Count];
+            for ( int i = 0; i < translated.Length; i++ )
+            {
+                translated[i] = arguments[i].TranslateType( module );
+            }
+
+            return GetMethodSpecification( genericMethod, translated, bindingOptions );
+        }
     }
 }
