@@ -21,6 +21,12 @@ namespace PostSharp.Sdk.CodeModel
 
         public Version Version { get; set; }
 
+        /// <summary>
+        /// Gets or sets the name to write in place of <see cref="NamedMetadataDeclaration.Name"/> (the name under which
+        /// the assembly is known in the code model stays), or <c>null</c>.
+        /// </summary>
+        public string OverwrittenName { get; set; }
+
         public string Culture { get; set; }
 
         /// <summary>
@@ -114,7 +120,7 @@ namespace PostSharp.Sdk.CodeModel
     {
         public AssemblyManifestDeclaration()
         {
-            this.ManifestResources = new ManifestResourceDeclarationCollection( this, "manifestResources" );
+            this.Resources = new ManifestResourceDeclarationCollection( this, "resources" );
             this.ExportedTypes = new ExportedTypeDeclarationCollection( this, "exportedTypes" );
         }
 
@@ -122,9 +128,22 @@ namespace PostSharp.Sdk.CodeModel
 
         public AssemblyAttributes Attributes { get; set; }
 
-        public ManifestResourceDeclarationCollection ManifestResources { get; }
+        public ManifestResourceDeclarationCollection Resources { get; }
 
         public ExportedTypeDeclarationCollection ExportedTypes { get; }
+
+        /// <summary>
+        /// Finds an exported type by its full name (<c>Ns.Outer+Inner</c> for a nested one), or <c>null</c>.
+        /// </summary>
+        public ExportedTypeDeclaration FindExportedType( string fullName )
+        {
+            string[] parts = fullName.Split( '+' );
+            ExportedTypeDeclaration exported = this.ExportedTypes.GetByName( parts[0] );
+            for ( int i = 1; i < parts.Length && exported != null; i++ )
+                exported = exported.NestedTypes.GetByName( parts[i] );
+
+            return exported;
+        }
 
         public override TokenType GetTokenType() => TokenType.Assembly;
 
@@ -138,7 +157,7 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A reference of a module to an assembly; the type references it scopes are its <see cref="TypeRefs"/>.
     /// </summary>
-    public sealed partial class AssemblyRefDeclaration : AssemblyNameDeclaration, IAssembly, IAssemblyDeclaration, ITypeRefResolutionScope
+    public sealed partial class AssemblyRefDeclaration : AssemblyNameDeclaration, IAssembly, IAssemblyDeclaration, ITypeRefResolutionScope, IManifestResourceImplementation
     {
         public AssemblyRefDeclaration()
         {
@@ -177,14 +196,34 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A reference to another module of the same assembly (or to a native library of P/Invoke methods).
     /// </summary>
-    public sealed partial class ModuleRefDeclaration : NamedMetadataDeclaration, ITypeRefResolutionScope
+    public sealed partial class ModuleRefDeclaration : NamedMetadataDeclaration, ITypeRefResolutionScope, IMemberRefResolutionScope
     {
         public ModuleRefDeclaration()
         {
             this.TypeRefs = new TypeRefDeclarationCollection( this, "typeRefs" );
+            this.FieldRefs = new FieldRefDeclarationCollection( this, "fieldRefs" );
+            this.MethodRefs = new MethodRefDeclarationCollection( this, "methodRefs" );
         }
 
         public TypeRefDeclarationCollection TypeRefs { get; }
+
+        /// <summary>
+        /// Gets the references to global fields of the module.
+        /// </summary>
+        public FieldRefDeclarationCollection FieldRefs { get; }
+
+        /// <summary>
+        /// Gets the references to global methods of the module.
+        /// </summary>
+        public MethodRefDeclarationCollection MethodRefs { get; }
+
+        public bool ContainsGenericArguments() => false;
+
+        public GenericMap GetGenericContext( GenericContextOptions options = GenericContextOptions.None ) => DeclarationSignatures.EmptyMap;
+
+        public bool IsGenericDefinition => false;
+
+        public bool IsGenericInstance => false;
 
         public override IType ParentType => null;
 
@@ -209,14 +248,15 @@ namespace PostSharp.Sdk.CodeModel
         public byte[] ContentBytes { get; set; }
 
         /// <summary>
-        /// Gets or sets the assembly that holds a resource that is not embedded.
+        /// Gets or sets where a resource that is not embedded stands: an assembly reference or a file of the assembly
+        /// (<c>null</c> for an embedded resource).
         /// </summary>
-        public AssemblyRefDeclaration ImplementationAssembly { get; set; }
+        public IManifestResourceImplementation Implementation { get; set; }
 
         /// <summary>
-        /// Gets or sets the name of the file that holds a resource that is not embedded.
+        /// Gets or sets the offset of the resource in the file given by <see cref="Implementation"/>.
         /// </summary>
-        public string ImplementationFileName { get; set; }
+        public int FileOffset { get; set; }
 
         public bool IsPublic => (this.Attributes & ManifestResourceAttributes.VisibilityMask) == ManifestResourceAttributes.Public;
 
@@ -232,9 +272,12 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A type that the assembly exports from another module or forwards to another assembly.
     /// </summary>
-    public sealed partial class ExportedTypeDeclaration : NamedMetadataDeclaration, ITypeDeclaration
+    public sealed partial class ExportedTypeDeclaration : NamedMetadataDeclaration, ITypeDeclaration, IManifestResourceImplementation
     {
-        private readonly System.Collections.Generic.List<ITypeDeclaration> nestedTypes = new System.Collections.Generic.List<ITypeDeclaration>();
+        public ExportedTypeDeclaration()
+        {
+            this.NestedTypes = new ExportedTypeDeclarationCollection( this, "nestedTypes" );
+        }
 
         public TypeAttributes Attributes { get; set; }
 
@@ -244,19 +287,31 @@ namespace PostSharp.Sdk.CodeModel
         public AssemblyRefDeclaration ForwardedTo { get; set; }
 
         /// <summary>
-        /// Gets or sets the exported type that declares the current one.
+        /// Gets the exported type that declares the current one (its parent), or <c>null</c>.
         /// </summary>
-        public ExportedTypeDeclaration DeclaringExportedType { get; set; }
+        public ExportedTypeDeclaration DeclaringExportedType => this.Parent as ExportedTypeDeclaration;
 
-        public System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> NestedTypes => this.nestedTypes;
+        /// <summary>
+        /// Gets the exported types nested in the current one (the name of a nested type is its simple name, as the
+        /// ExportedType table holds it).
+        /// </summary>
+        public ExportedTypeDeclarationCollection NestedTypes { get; }
 
-        internal void AddNestedType( ExportedTypeDeclaration nested ) => this.nestedTypes.Add( nested );
+        System.Collections.Generic.IReadOnlyCollection<ITypeDeclaration> ITypeDeclaration.NestedTypes => this.NestedTypes;
+
+        // The nested types are read with the manifest's exported types, not on their own.
+        internal override bool IsDeeplyLoaded() => false;
+
+        /// <summary>
+        /// Gets the full name of the type (<c>Ns.Outer+Inner</c> for a nested type).
+        /// </summary>
+        public string FullName => this.DeclaringExportedType != null ? this.DeclaringExportedType.FullName + "+" + this.Name : this.Name;
 
         /// <summary>
         /// Gets the definition of the type in the assembly it is forwarded to.
         /// </summary>
         public TypeDefDeclaration GetTypeDefinition()
-            => this.ForwardedTo?.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( this.Name, BindingOptions.DontThrowException );
+            => this.ForwardedTo?.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( this.FullName, BindingOptions.DontThrowException );
 
         public override IType ParentType => null;
 
@@ -267,4 +322,37 @@ namespace PostSharp.Sdk.CodeModel
         internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
             => this.GetTypeDefinition()?.GetSystemType( genericTypeArguments, genericMethodArguments, bindingOptions );
     }
+
+    /// <summary>
+    /// Where a manifest resource that is not embedded in the module stands (an assembly reference, a file of the assembly
+    /// or an exported type).
+    /// </summary>
+    public interface IManifestResourceImplementation : IMetadataDeclaration
+    {
+    }
+
+    /// <summary>
+    /// A file of a multi-file assembly (a row of the File table).
+    /// </summary>
+    public sealed partial class ManifestFileDeclaration : NamedMetadataDeclaration, IManifestResourceImplementation
+    {
+        /// <summary>
+        /// Gets or sets whether the file is a module with metadata (otherwise a plain resource file).
+        /// </summary>
+        public bool HasMetadata { get; set; }
+
+        /// <summary>
+        /// Gets or sets the hash of the file's content.
+        /// </summary>
+        public byte[] Hash { get; set; }
+
+        public override IType ParentType => null;
+
+        public override IMember ParentMember => null;
+
+        public override TokenType GetTokenType() => TokenType.File;
+
+        internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions ) => null;
+    }
+
 }

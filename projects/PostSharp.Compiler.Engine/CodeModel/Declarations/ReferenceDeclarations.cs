@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public IMemberRefResolutionScope DeclaringEntity => this.Parent as IMemberRefResolutionScope;
 
-        public IType DeclaringType => this.Parent as IType;
+        public IType DeclaringType => this.Parent as IType ?? (this.Parent as MethodDefDeclaration)?.DeclaringType;
 
         public override IType ParentType => this.DeclaringType;
 
@@ -132,6 +132,10 @@ namespace PostSharp.Sdk.CodeModel
             if ( this.resolved != null )
                 return this.resolved;
 
+            // A reference for a call site with a variable argument list is scoped by the method it calls.
+            if ( this.Parent is MethodDefDeclaration varargMethod )
+                return this.resolved = varargMethod;
+
             TypeDefDeclaration typeDef = this.DeclaringType?.GetTypeDefinition( bindingOptions | BindingOptions.DontThrowException );
             if ( typeDef != null )
             {
@@ -225,7 +229,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the definition of the generic method the specification instantiates.
         /// </summary>
         public MethodDefDeclaration GetMethodDefinition( BindingOptions bindingOptions = BindingOptions.Default )
-            => this.GenericMethod?.GetMethodDefinition( bindingOptions ) ?? MemberLookup.NotFound<MethodDefDeclaration>( bindingOptions, "method", "method specification", this.Parent );
+            => (this.Parent as IMethod)?.GetMethodDefinition( bindingOptions ) ?? MemberLookup.NotFound<MethodDefDeclaration>( bindingOptions, "method", "method specification", this.Parent );
 
         public override IType ParentType => (this.Parent as IMember)?.DeclaringType;
 
@@ -235,7 +239,7 @@ namespace PostSharp.Sdk.CodeModel
 
         internal override object GetReflectionObjectImpl( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions )
         {
-            MethodInfo method = this.GenericMethod?.GetSystemMethod( genericTypeArguments, genericMethodArguments, bindingOptions ) as MethodInfo;
+            MethodInfo method = (this.Parent as IMethod)?.GetSystemMethod( genericTypeArguments, genericMethodArguments, bindingOptions ) as MethodInfo;
             if ( method == null )
                 return null;
 
@@ -360,6 +364,11 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         public StandaloneSignatureKind SignatureKind { get; }
+
+        /// <summary>
+        /// Writes the signature as IL text.
+        /// </summary>
+        internal abstract void WriteILReference( PostSharp.Sdk.Binary.ILWriter writer, GenericMap genericMap, WriteTypeReferenceOptions options );
 
         public override IType ParentType => null;
 

@@ -195,6 +195,8 @@ namespace PostSharp.Sdk.Extensibility
                 return false;
             }
 
+            this.OnModuleLoaded();
+
             return true;
         }
 
