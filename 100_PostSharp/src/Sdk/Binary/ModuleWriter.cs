@@ -1013,8 +1013,12 @@ namespace PostSharp.Sdk.Binary
                 writer.WriteByte( (byte)methodSignature.GenericParameterCount );
             }
 
-            // Write number of parameters.
-            writer.WriteCompressedUInt32( methodSignature.ParameterCount );
+            MethodSignature methodSignature2 = methodSignature as MethodSignature;
+            bool hasVariableParameters = methodSignature2 != null && (methodSignature2.CallingConvention & CallingConvention.CallingConventionMask) == CallingConvention.VarArg;
+            int sentinelPosition = (methodSignature as MethodRefDeclaration)?.VariableParametersStart ?? -1;
+
+            // Write number of parameters (the variable ones included).
+            writer.WriteCompressedUInt32( methodSignature.ParameterCount + (hasVariableParameters ? methodSignature2.VariableParameterTypes.Count : 0) );
 
             // Write return type.
             ((ITypeSignatureInternal)methodSignature.ReturnType).Write( writer, this );
@@ -1022,12 +1026,17 @@ namespace PostSharp.Sdk.Binary
             // Write parameters.
             for ( int i = 0; i < methodSignature.ParameterCount; i++ )
             {
+                if ( i == sentinelPosition )
+                {
+                    writer.Reserve( 1 );
+                    writer.WriteByte( (byte)SignatureTypeCode.Sentinel );
+                }
+
                 ((ITypeSignatureInternal)methodSignature.GetParameterType( i )).Write( writer, this );
             }
 
             // Write variable parameters  
-            MethodSignature methodSignature2 = methodSignature as MethodSignature;
-            if ( methodSignature2 != null && (methodSignature2.CallingConvention & CallingConvention.CallingConventionMask) == CallingConvention.VarArg )
+            if ( hasVariableParameters )
             {
                 writer.WriteByte( (byte)SignatureTypeCode.Sentinel );
                 foreach ( ITypeSignatureInternal t in methodSignature2.VariableParameterTypes )

@@ -423,7 +423,7 @@ namespace PostSharp.Sdk.CodeModel
             this.Register( method, handle );
             this.ReadGenericParameters( definition.GetGenericParameters(), method.GenericParameters, GenericParameterKind.Method );
 
-            MethodSignatureParts signature = this.ReadMethodSignature( definition.Signature );
+            MethodSignature signature = this.ReadMethodSignature( definition.Signature );
             method.CallingConvention = signature.CallingConvention;
 
             // The rows of the Param table give names and attributes; a parameter without a row has none.
@@ -476,7 +476,7 @@ namespace PostSharp.Sdk.CodeModel
             PropertyDeclaration property = new PropertyDeclaration { Name = this.GetString( definition.Name ), Attributes = definition.Attributes };
             this.Register( property, handle );
 
-            MethodSignatureParts signature = this.ReadMethodSignature( definition.Signature );
+            MethodSignature signature = this.ReadMethodSignature( definition.Signature );
             property.PropertyType = signature.ReturnType;
             property.CallingConvention = signature.CallingConvention & ~CallingConvention.CallingConventionMask;
             foreach ( ITypeSignature parameterType in signature.ParameterTypes )
@@ -563,12 +563,20 @@ namespace PostSharp.Sdk.CodeModel
                 else
                 {
                     MethodRefDeclaration methodRef = this.Register( new MethodRefDeclaration { Name = name }, handle );
-                    MethodSignatureParts signature = this.ReadMethodSignature( reference.Signature );
+                    MethodSignature signature = this.ReadMethodSignature( reference.Signature );
                     methodRef.CallingConvention = signature.CallingConvention;
                     methodRef.ReturnType = signature.ReturnType;
                     methodRef.GenericParameterCount = signature.GenericParameterCount;
                     foreach ( ITypeSignature parameterType in signature.ParameterTypes )
                         methodRef.ParameterTypes.Add( parameterType );
+
+                    // A call site with a variable argument list: its variable parameters follow the fixed ones.
+                    if ( signature.VariableParameterTypes.Count > 0 )
+                    {
+                        methodRef.VariableParametersStart = methodRef.ParameterTypes.Count;
+                        foreach ( ITypeSignature parameterType in signature.VariableParameterTypes )
+                            methodRef.ParameterTypes.Add( parameterType );
+                    }
 
                     switch ( parent )
                     {

@@ -69,7 +69,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the specification of a generic method (definition or reference) with the given arguments, created when the
         /// method has none with equal arguments.
         /// </summary>
-        private static IMethod GetMethodSpecification( IMethod genericMethod, IList<ITypeSignature> arguments, BindingOptions bindingOptions )
+        internal static IMethod GetMethodSpecification( IMethod genericMethod, IList<ITypeSignature> arguments, BindingOptions bindingOptions )
         {
             MethodSpecDeclarationCollection specifications = genericMethod switch
             {
