@@ -6,7 +6,7 @@ namespace PostSharp.Sdk.Extensibility
     {
         partial void AddCompileTask()
         {
-            this.AddTask( new CompileTask(), TaskPhase.Generate );
+            this.AddTask( new CompileTask { TakesProjectProperties = true }, TaskPhase.Generate );
         }
     }
 }
