@@ -156,5 +156,45 @@ static class Program
                 Directory.Delete( directory, true );
             }
         }
+
+        [Fact]
+        public void StrongNamedProgramIsSignedWithItsKey()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-signing-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( directory );
+
+            try
+            {
+                string key = Path.Combine( directory, "key.snk" );
+                string source = Path.Combine( directory, "Signed.cs" );
+                string input = Path.Combine( directory, "Signed.exe" );
+                string output = Path.Combine( directory, "out", "Signed.exe" );
+                File.WriteAllText( source, "static class Program { static void Main() { System.Console.WriteLine( typeof( Program ).Assembly.FullName ); } }" );
+
+                Assert.Equal( 0, Run( "sn", "-q -k \"" + key + "\"" ).ExitCode );
+                var compiler = Run( "mcs", "-keyfile:\"" + key + "\" -out:\"" + input + "\" \"" + source + "\"" );
+                Assert.True( compiler.ExitCode == 0, compiler.Output );
+
+                ProjectInvocationParameters parameters = new ProjectInvocationParameters( new[] { "default" } );
+                parameters.Properties["Input"] = input;
+                parameters.Properties["Output"] = output;
+                parameters.Properties["SignAssembly"] = "true";
+                parameters.Properties["PrivateKeyLocation"] = key;
+
+                using ( Project project = new Project( parameters ) )
+                {
+                    Assert.True( project.Load() );
+                    Assert.True( project.Execute() );
+                }
+
+                var verification = Run( "sn", "-q -v \"" + output + "\"" );
+                Assert.True( verification.ExitCode == 0, verification.Output );
+                Assert.Equal( Run( "mono", "\"" + input + "\"" ), Run( "mono", "\"" + output + "\"" ) );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
+        }
     }
 }
