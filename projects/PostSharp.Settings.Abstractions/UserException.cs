@@ -1,6 +1,6 @@
 using System;
 
-namespace PostSharp.Settings
+namespace PostSharp.Settings.Abstractions
 {
     /// <summary>
     /// A documented error whose message is meant for the user: the settings programs show (or print) its message

@@ -22,10 +22,10 @@ namespace PostSharp.Sdk.User
 
         /// <summary>
         /// Tells whether an exception is a fault worth a report: not a cancellation, and not an error of the user's
-        /// (a <see cref="PostSharp.Settings.UserException"/>), which the program shows instead.
+        /// (a <see cref="PostSharp.Settings.Abstractions.UserException"/>), which the program shows instead.
         /// </summary>
         public static bool ShouldReportException( Exception exception )
-            => !(exception is OperationCanceledException) && !(exception is PostSharp.Settings.UserException);
+            => !(exception is OperationCanceledException) && !(exception is PostSharp.Settings.Abstractions.UserException);
 
         /// <summary>Queues a report of the exception, as the engine's packager does.</summary>
         public static void ReportException( Exception exception )
