@@ -38,11 +38,16 @@ namespace PostSharp.Sdk.CodeModel
             if ( a.Equals( b ) || b.Equals( a ) )
                 return true;
 
+            // An intrinsic (int, string…) and the core library's type seen as a definition or a reference.
+            if ( (a.TypeSignatureElementKind == TypeSignatureElementKind.Intrinsic && IsNamed( b )) ||
+                 (b.TypeSignatureElementKind == TypeSignatureElementKind.Intrinsic && IsNamed( a )) )
+                return string.Equals( a.GetReflectionName(), b.GetReflectionName(), StringComparison.Ordinal );
+
             // The same type seen from two modules (a definition and a reference to it).
-            return a.TypeSignatureElementKind is TypeSignatureElementKind.TypeDef or TypeSignatureElementKind.TypeRef &&
-                   b.TypeSignatureElementKind is TypeSignatureElementKind.TypeDef or TypeSignatureElementKind.TypeRef &&
-                   string.Equals( GetQualifiedName( a ), GetQualifiedName( b ), StringComparison.Ordinal );
+            return IsNamed( a ) && IsNamed( b ) && string.Equals( GetQualifiedName( a ), GetQualifiedName( b ), StringComparison.Ordinal );
         }
+
+        private static bool IsNamed( ITypeSignature type ) => type.TypeSignatureElementKind is TypeSignatureElementKind.TypeDef or TypeSignatureElementKind.TypeRef;
 
         /// <summary>
         /// Name of a named type with the simple name of its assembly (<c>Ns.Outer+Inner, Assembly</c>).
