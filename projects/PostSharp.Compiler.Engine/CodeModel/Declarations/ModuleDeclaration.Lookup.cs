@@ -266,7 +266,11 @@ namespace PostSharp.Sdk.CodeModel
                     continue;
                 }
 
-                if ( !(parameterType is INamedType namedType) || NamedTypeHelper.GetRuntimeName( namedType ) != expected.FullName )
+                // A named type, or an intrinsic (int, string…) named as the core library's type.
+                string name = parameterType is INamedType namedType ? NamedTypeHelper.GetRuntimeName( namedType )
+                    : parameterType.TypeSignatureElementKind == TypeSignatureElementKind.Intrinsic ? parameterType.GetReflectionName()
+                    : null;
+                if ( name != expected.FullName )
                     return false;
             }
 
