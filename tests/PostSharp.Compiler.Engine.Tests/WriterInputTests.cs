@@ -63,6 +63,8 @@ namespace PostSharp.Compiler.Engine.Tests
             IMethod repeat = module.Tables.GetDeclarations( TokenType.MethodSpec ).OfType<IMethod>().First( m => m.Name == "Repeat" );
             Assert.Equal( "Repeat", repeat.GetMethodDefinition().Name );
             Assert.Equal( 2, repeat.ParameterCount );
+            MethodSpecDeclaration repeatSpec = (MethodSpecDeclaration) repeat;
+            Assert.Same( repeat, repeatSpec.GenericMethod.GetGenericInstance( repeatSpec.GenericArguments, BindingOptions.Default ) );
 
             // The call site with a variable argument list references the method it calls (its MemberRef's class).
             MethodDefDeclaration count = native.Methods.GetOneByName( "Count" );

@@ -182,7 +182,7 @@ namespace PostSharp.Sdk.CodeModel
                 : DeclarationSignatures.EmptyMap;
 
         public IMethod GetGenericInstance( IList<ITypeSignature> genericArguments, BindingOptions bindingOptions )
-            => DeclarationSignatures.GetGenericMethodInstance( this, genericArguments );
+            => MethodInstances.GetGenericInstance( this, genericArguments );
 
         public IMethod GetGenericInstance( GenericMap genericMap ) => DeclarationSignatures.GetGenericMethodInstance( this, genericMap );
 

@@ -48,7 +48,7 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// A reference to a method: its name, its declaring type and its signature.
     /// </summary>
-    public sealed partial class MethodRefDeclaration : MemberRefDeclaration, IMethod
+    public sealed partial class MethodRefDeclaration : MemberRefDeclaration, IMethod, IGenericMethodDefinition
     {
         private readonly List<ITypeSignature> parameterTypes = new List<ITypeSignature>();
         private MethodDefDeclaration resolved;

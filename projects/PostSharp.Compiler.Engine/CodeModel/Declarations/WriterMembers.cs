@@ -219,6 +219,53 @@ namespace PostSharp.Sdk.CodeModel
         }
     }
 
+    public sealed partial class MethodRefDeclaration
+    {
+        /// <summary>
+        /// Gets a generic parameter of the referenced method (from its definition).
+        /// </summary>
+        public IGenericParameter GetGenericParameter( int ordinal ) => this.GetMethodDefinition( BindingOptions.DontThrowException )?.GetGenericParameter( ordinal );
+
+        public IMethod GetGenericInstance( IList<ITypeSignature> genericArguments, BindingOptions bindingOptions )
+            => MethodInstances.GetGenericInstance( this, genericArguments );
+
+        public IMethod GetGenericInstance( GenericMap genericMap ) => DeclarationSignatures.GetGenericMethodInstance( this, genericMap );
+    }
+
+    /// <summary>
+    /// The instances of a generic method (definition or reference) are its method specifications.
+    /// </summary>
+    internal static class MethodInstances
+    {
+        /// <summary>
+        /// Gets the specification of the method with these arguments, made (weakly referenced: written where used) when
+        /// the method has none yet.
+        /// </summary>
+        public static IMethod GetGenericInstance( IGenericMethodDefinition method, IList<ITypeSignature> genericArguments )
+        {
+            foreach ( MethodSpecDeclaration existing in method.MethodSpecs )
+            {
+                if ( existing.GenericArguments.Count != genericArguments.Count )
+                    continue;
+
+                bool same = true;
+                for ( int i = 0; i < genericArguments.Count && same; i++ )
+                    same = MemberLookup.TypeMatches( existing.GenericArguments[i], genericArguments[i] );
+
+                if ( same )
+                    return existing;
+            }
+
+            MethodSpecDeclaration instance = new MethodSpecDeclaration();
+            foreach ( ITypeSignature argument in genericArguments )
+                instance.GenericArguments.Add( argument );
+
+            instance.InternalIsWeaklyReferenced = true;
+            method.MethodSpecs.Add( instance );
+            return instance;
+        }
+    }
+
     /// <summary>
     /// A method definition scopes the references that call it with a variable argument list (the MemberRef rows whose
     /// class is the method).

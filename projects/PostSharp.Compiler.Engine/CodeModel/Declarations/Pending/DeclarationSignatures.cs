@@ -29,10 +29,7 @@ namespace PostSharp.Sdk.CodeModel
         public static IType GetGenericTypeInstance( TypeDefDeclaration type, GenericMap genericMap )
             => throw new BindingException( string.Format( pending, "instantiate the type " + type ) );
 
-        public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, IList<ITypeSignature> genericArguments )
-            => throw new BindingException( string.Format( pending, "instantiate the method " + method ) );
-
-        public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, GenericMap genericMap )
+        public static IMethod GetGenericMethodInstance( IGenericMethodDefinition method, GenericMap genericMap )
             => throw new BindingException( string.Format( pending, "instantiate the method " + method ) );
 
         public static IMethodSignature MapMethodSignature( IMethodSignature signature, GenericMap genericMap )
