@@ -55,6 +55,12 @@ namespace PostSharp.Compiler.Engine.Tests
             ArrayMarshalType array = Assert.IsType<ArrayMarshalType>( puts.Parameters[1].MarshalType );
             Assert.Equal( 2, array.ArraySizeParameterIndex );
 
+            // An assembly compiled with unsafe code requests SkipVerification: a permission set of attributes.
+            PermissionSetDeclaration request = Assert.Single( module.AssemblyManifest.PermissionSets.ToArray() );
+            Assert.Null( request.Xml );
+            PermissionDeclaration permission = Assert.Single( request.Attributes );
+            Assert.Equal( "System.Security.Permissions.SecurityPermissionAttribute", permission.Type.GetReflectionName() );
+
             // The compiler's version resource (type 16) is read from the resource section.
             Assert.Contains( module.UnmanagedResources, r => r.Type.IsId && r.Type.Id == 16 );
 

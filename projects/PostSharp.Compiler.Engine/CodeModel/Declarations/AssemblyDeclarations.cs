@@ -122,7 +122,13 @@ namespace PostSharp.Sdk.CodeModel
         {
             this.Resources = new ManifestResourceDeclarationCollection( this, "resources" );
             this.ExportedTypes = new ExportedTypeDeclarationCollection( this, "exportedTypes" );
+            this.PermissionSets = new PermissionSetDeclarationCollection( this, "permissionSets" );
         }
+
+        /// <summary>
+        /// Gets the permission sets the assembly requests (declarative security on the assembly).
+        /// </summary>
+        public PermissionSetDeclarationCollection PermissionSets { get; }
 
         public System.Configuration.Assemblies.AssemblyHashAlgorithm HashAlgorithm { get; set; }
 

@@ -167,6 +167,7 @@ namespace PostSharp.Sdk.CodeModel
 
             this.Register( manifest, EntityHandle.AssemblyDefinition );
             this.module.AssemblyManifest = manifest;
+            this.ReadPermissions( assembly.GetDeclarativeSecurityAttributes(), manifest.PermissionSets );
         }
 
         private void ReadAssemblyRefs()
