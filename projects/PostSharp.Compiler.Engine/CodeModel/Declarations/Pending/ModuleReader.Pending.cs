@@ -6,42 +6,13 @@ using PostSharp.Sdk.CodeModel.Collections;
 
 namespace PostSharp.Sdk.CodeModel
 {
-    // PENDING (sig, body): the call points of the module reader into the signature reader of the "sig" helper and into
-    // the method-body reader of the "body" helper. Until their code is in main, this local adapter decodes only the
-    // signatures made of named types (through the decoder of System.Reflection.Metadata), leaves constants and attribute
-    // values undecoded and reads no method body. When their code lands, each method here becomes one call:
-    //   ReadFieldSignature       -> SignatureReader.ReadFieldSignature( module, metadata.GetBlobReader( blob ) )
-    //   ReadTypeSpecSignature    -> SignatureReader.ReadTypeSpecSignature( module, metadata.GetBlobReader( blob ) )
-    //   ReadMethodSignature      -> SignatureReader.ReadMethodSignature( module, metadata.GetBlobReader( blob ) )
-    //   ReadMethodSpecArguments  -> SignatureReader.ReadMethodSpecSignature( module, metadata.GetBlobReader( blob ) )
-    //   ReadLocalVariableTypes   -> SignatureReader.ReadLocalVariableSignature( module, metadata.GetBlobReader( blob ) )
-    //   ReadMethodBody           -> MethodBodyReader.ReadMethodBody( method, GetMethodBodyBytes( method, out int offset ), offset, this )
-    //                               (and ModuleReader implements IMethodBodyTokenResolver with ModuleReader.Bodies.cs)
+    // PENDING (sig): the module reader's calls into the signature reader while the signature classes are out of the
+    // build. This local adapter decodes only the signatures made of named types (through the decoder of
+    // System.Reflection.Metadata) and leaves constants and attribute values undecoded. Writing/ModuleReader.Signatures.cs
+    // holds the same methods over the signature classes (SignatureReader, SerializationReader); it joins the build with
+    // the writer and the signatures, and this file goes then (see Writing/Writing.props).
     public sealed partial class ModuleReader
     {
-        /// <summary>
-        /// The parts of a decoded method signature.
-        /// </summary>
-        internal readonly struct MethodSignatureParts
-        {
-            public MethodSignatureParts( CallingConvention callingConvention, ITypeSignature returnType, IList<ITypeSignature> parameterTypes,
-                                         int genericParameterCount )
-            {
-                this.CallingConvention = callingConvention;
-                this.ReturnType = returnType;
-                this.ParameterTypes = parameterTypes;
-                this.GenericParameterCount = genericParameterCount;
-            }
-
-            public CallingConvention CallingConvention { get; }
-
-            public ITypeSignature ReturnType { get; }
-
-            public IList<ITypeSignature> ParameterTypes { get; }
-
-            public int GenericParameterCount { get; }
-        }
-
         private NamedTypeProvider typeProvider;
 
         private NamedTypeProvider TypeProvider => this.typeProvider ??= new NamedTypeProvider( this.module );
@@ -56,12 +27,6 @@ namespace PostSharp.Sdk.CodeModel
         {
             BlobReader reader = this.metadata.GetBlobReader( blob );
             return new SignatureDecoder<ITypeSignature, object>( this.TypeProvider, this.metadata, null ).DecodeType( ref reader );
-        }
-
-        private ITypeSignature ReadPropertyType( BlobHandle blob )
-        {
-            BlobReader reader = this.metadata.GetBlobReader( blob );
-            return new SignatureDecoder<ITypeSignature, object>( this.TypeProvider, this.metadata, null ).DecodeMethodSignature( ref reader ).ReturnType;
         }
 
         private MethodSignatureParts ReadMethodSignature( BlobHandle blob )
@@ -94,12 +59,6 @@ namespace PostSharp.Sdk.CodeModel
                                              MemberValuePairCollection namedArguments )
         {
         }
-
-        /// <summary>
-        /// Reads the body of a method (called when the body is first asked for).
-        /// </summary>
-        internal MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration method )
-            => Binary.MethodBodyReader.ReadMethodBody( method, this.GetMethodBodyBytes( method, out int offset ), offset, this );
 
         /// <summary>
         /// Named and primitive types only: the primitive types become references to the core library.
