@@ -107,9 +107,9 @@ namespace PostSharp.Sdk.CodeModel
             this.ReadTypeMembers();
             this.ReadMemberRefs();
             this.ReadMethodSpecs();
+            this.ReadGenericParameterConstraints();
             this.ReadCustomAttributes();
             this.ReadManifestResources();
-            this.ReadGenericParameterConstraints();
 
             int entryPoint = this.peReader.PEHeaders.CorHeader.EntryPointTokenOrRelativeVirtualAddress;
             if ( entryPoint != 0 && (this.peReader.PEHeaders.CorHeader.Flags & CorFlags.NativeEntryPoint) == 0 )
