@@ -266,11 +266,8 @@ namespace PostSharp.Sdk.CodeModel
                     continue;
                 }
 
-                // A named type, or an intrinsic (int, string…) named as the core library's type.
-                string name = parameterType is INamedType namedType ? NamedTypeHelper.GetRuntimeName( namedType )
-                    : parameterType.TypeSignatureElementKind == TypeSignatureElementKind.Intrinsic ? parameterType.GetReflectionName()
-                    : null;
-                if ( name != expected.FullName )
+                if ( !(parameterType is INamedType || parameterType.TypeSignatureElementKind == TypeSignatureElementKind.Intrinsic) ||
+                     parameterType.GetReflectionName() != expected.FullName )
                     return false;
             }
 

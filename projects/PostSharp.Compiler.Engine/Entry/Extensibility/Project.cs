@@ -34,6 +34,7 @@ namespace PostSharp.Sdk.Extensibility
         internal Project( ProjectInvocationParameters invocationParameters )
         {
             this.invocationParameters = invocationParameters;
+            this.AddCompileTask();
         }
 
         /// <summary>
@@ -193,6 +194,8 @@ namespace PostSharp.Sdk.Extensibility
                 messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH001", input, e.Message );
                 return false;
             }
+
+            this.OnModuleLoaded();
 
             return true;
         }

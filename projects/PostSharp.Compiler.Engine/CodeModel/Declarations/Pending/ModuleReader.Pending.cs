@@ -8,11 +8,40 @@ namespace PostSharp.Sdk.CodeModel
 {
     // PENDING (sig): the module reader's calls into the signature reader while the signature classes are out of the
     // build. This local adapter decodes only the signatures made of named types (through the decoder of
-    // System.Reflection.Metadata) and leaves constants and attribute values undecoded. Writing/ModuleReader.Signatures.cs
-    // holds the same methods over the signature classes (SignatureReader, SerializationReader); it joins the build with
-    // the writer and the signatures, and this file goes then (see Writing/Writing.props).
+    // System.Reflection.Metadata) and leaves constants and attribute values undecoded; the method-body call is the real
+    // one. TypeSignatures/ModuleReader.Signatures.cs holds them over the signature classes and takes the place of this
+    // file when the signatures join (see TypeSignatures/TypeSignatures.props).
     public sealed partial class ModuleReader
     {
+        /// <summary>
+        /// The parts of a decoded method signature.
+        /// </summary>
+        internal readonly struct MethodSignatureParts
+        {
+            public MethodSignatureParts( CallingConvention callingConvention, ITypeSignature returnType, IList<ITypeSignature> parameterTypes,
+                                         int genericParameterCount )
+            {
+                this.CallingConvention = callingConvention;
+                this.ReturnType = returnType;
+                this.ParameterTypes = parameterTypes;
+                this.GenericParameterCount = genericParameterCount;
+            }
+
+            public CallingConvention CallingConvention { get; }
+
+            public ITypeSignature ReturnType { get; }
+
+            public IList<ITypeSignature> ParameterTypes { get; }
+
+            public int GenericParameterCount { get; }
+        }
+
+        /// <summary>
+        /// Reads the body of a method (called when the body is first asked for).
+        /// </summary>
+        internal MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration method )
+            => Binary.MethodBodyReader.ReadMethodBody( method, this.GetMethodBodyBytes( method, out int offset ), offset, this );
+
         private NamedTypeProvider typeProvider;
 
         private NamedTypeProvider TypeProvider => this.typeProvider ??= new NamedTypeProvider( this.module );

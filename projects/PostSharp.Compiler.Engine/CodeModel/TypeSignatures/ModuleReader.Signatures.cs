@@ -1,30 +1,21 @@
 using System.Collections.Generic;
 using System.Reflection.Metadata;
+using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.CodeModel.SerializationTypes;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 
 namespace PostSharp.Sdk.CodeModel
 {
-    // The module reader's calls into the signature classes (they replace Pending/ModuleReader.Pending.cs when the
-    // signatures and the writer join the build).
+    // The call points of the module reader into the signature reader (signature, constant and custom-attribute blobs)
+    // and into the method-body reader.
     public sealed partial class ModuleReader
     {
         private ITypeSignature ReadFieldSignature( BlobHandle blob ) => SignatureReader.ReadFieldSignature( this.module, this.metadata.GetBlobReader( blob ) );
 
         private ITypeSignature ReadTypeSpecSignature( BlobHandle blob ) => SignatureReader.ReadTypeSpecSignature( this.module, this.metadata.GetBlobReader( blob ) );
 
-        /// <summary>
-        /// Reads a method (or property) signature; the types of a variable argument list follow the fixed parameters, as a
-        /// call site passes them.
-        /// </summary>
-        private MethodSignatureParts ReadMethodSignature( BlobHandle blob )
-        {
-            MethodSignature signature = SignatureReader.ReadMethodSignature( this.module, this.metadata.GetBlobReader( blob ) );
-            List<ITypeSignature> parameterTypes = new List<ITypeSignature>( signature.ParameterTypes );
-            parameterTypes.AddRange( signature.VariableParameterTypes );
-            return new MethodSignatureParts( signature.CallingConvention, signature.ReturnType, parameterTypes, signature.GenericParameterCount );
-        }
+        private MethodSignature ReadMethodSignature( BlobHandle blob ) => SignatureReader.ReadMethodSignature( this.module, this.metadata.GetBlobReader( blob ) );
 
         private IList<ITypeSignature> ReadMethodSpecArguments( BlobHandle blob )
             => SignatureReader.ReadMethodSpecSignature( this.module, this.metadata.GetBlobReader( blob ) );
@@ -41,13 +32,20 @@ namespace PostSharp.Sdk.CodeModel
         internal unsafe void DecodeCustomAttribute( CustomAttributeDeclaration attribute, MemberValuePairCollection constructorArguments,
                                                     MemberValuePairCollection namedArguments )
         {
-            if ( attribute.Blob == null || attribute.Constructor == null )
-                return;
-
-            fixed ( byte* bytes = attribute.Blob )
+            byte[] blob = attribute.Blob;
+            fixed ( byte* bytes = blob )
             {
-                SerializationReader.ReadCustomAttribute( attribute.Constructor, new BlobReader( bytes, attribute.Blob.Length ), constructorArguments, namedArguments );
+                SerializationReader.ReadCustomAttribute( attribute.Constructor, new BlobReader( bytes, blob.Length ), constructorArguments, namedArguments );
             }
+        }
+
+        /// <summary>
+        /// Reads the body of a method (called when the body is first asked for).
+        /// </summary>
+        internal MethodBodyDeclaration ReadMethodBody( MethodDefDeclaration method )
+        {
+            byte[] bytes = this.GetMethodBodyBytes( method, out int offset );
+            return MethodBodyReader.ReadMethodBody( method, bytes, offset, this );
         }
     }
 }
