@@ -313,7 +313,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets (or creates) the reference of this module to a method definition of another module, in a declaring type
         /// of this module.
         /// </summary>
-        private IMethod GetMethodReference( IType declaringType, MethodDefDeclaration definition, BindingOptions bindingOptions )
+        internal IMethod GetMethodReference( IType declaringType, MethodDefDeclaration definition, BindingOptions bindingOptions )
         {
             Collections.MethodRefDeclarationCollection methodRefs = declaringType switch
             {
