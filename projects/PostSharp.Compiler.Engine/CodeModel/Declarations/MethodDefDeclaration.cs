@@ -182,7 +182,7 @@ namespace PostSharp.Sdk.CodeModel
                 : DeclarationSignatures.EmptyMap;
 
         public IMethod GetGenericInstance( IList<ITypeSignature> genericArguments, BindingOptions bindingOptions )
-            => MethodInstances.GetGenericInstance( this, genericArguments );
+            => this.MethodSpecs.GetGenericInstance( genericArguments, true );
 
         public IMethod GetGenericInstance( GenericMap genericMap ) => DeclarationSignatures.GetGenericMethodInstance( this, genericMap );
 

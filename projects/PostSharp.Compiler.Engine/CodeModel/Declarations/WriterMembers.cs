@@ -227,43 +227,9 @@ namespace PostSharp.Sdk.CodeModel
         public IGenericParameter GetGenericParameter( int ordinal ) => this.GetMethodDefinition( BindingOptions.DontThrowException )?.GetGenericParameter( ordinal );
 
         public IMethod GetGenericInstance( IList<ITypeSignature> genericArguments, BindingOptions bindingOptions )
-            => MethodInstances.GetGenericInstance( this, genericArguments );
+            => this.MethodSpecs.GetGenericInstance( genericArguments, true );
 
         public IMethod GetGenericInstance( GenericMap genericMap ) => DeclarationSignatures.GetGenericMethodInstance( this, genericMap );
-    }
-
-    /// <summary>
-    /// The instances of a generic method (definition or reference) are its method specifications.
-    /// </summary>
-    internal static class MethodInstances
-    {
-        /// <summary>
-        /// Gets the specification of the method with these arguments, made (weakly referenced: written where used) when
-        /// the method has none yet.
-        /// </summary>
-        public static IMethod GetGenericInstance( IGenericMethodDefinition method, IList<ITypeSignature> genericArguments )
-        {
-            foreach ( MethodSpecDeclaration existing in method.MethodSpecs )
-            {
-                if ( existing.GenericArguments.Count != genericArguments.Count )
-                    continue;
-
-                bool same = true;
-                for ( int i = 0; i < genericArguments.Count && same; i++ )
-                    same = MemberLookup.TypeMatches( existing.GenericArguments[i], genericArguments[i] );
-
-                if ( same )
-                    return existing;
-            }
-
-            MethodSpecDeclaration instance = new MethodSpecDeclaration();
-            foreach ( ITypeSignature argument in genericArguments )
-                instance.GenericArguments.Add( argument );
-
-            instance.InternalIsWeaklyReferenced = true;
-            method.MethodSpecs.Add( instance );
-            return instance;
-        }
     }
 
     /// <summary>

@@ -277,6 +277,37 @@ namespace PostSharp.Sdk.CodeModel.Collections
         }
 
         protected override bool RequiresEmitOrdering => false;
+
+        /// <summary>
+        /// Gets the specification of the generic method with these arguments; when it has none and
+        /// <paramref name="create"/> is set, makes one (weakly referenced: written where something uses it).
+        /// </summary>
+        public MethodSpecDeclaration GetGenericInstance( IList<ITypeSignature> genericArguments, bool create )
+        {
+            foreach ( MethodSpecDeclaration existing in this )
+            {
+                if ( existing.GenericArguments.Count != genericArguments.Count )
+                    continue;
+
+                bool same = true;
+                for ( int i = 0; i < genericArguments.Count && same; i++ )
+                    same = MemberLookup.TypeMatches( existing.GenericArguments[i], genericArguments[i] );
+
+                if ( same )
+                    return existing;
+            }
+
+            if ( !create )
+                return null;
+
+            MethodSpecDeclaration instance = new MethodSpecDeclaration();
+            foreach ( ITypeSignature argument in genericArguments )
+                instance.GenericArguments.Add( argument );
+
+            instance.InternalIsWeaklyReferenced = true;
+            this.Add( instance );
+            return instance;
+        }
     }
 
     public sealed class PermissionSetDeclarationCollection : TokenOrderedDeclarationCollection<PermissionSetDeclaration>
