@@ -667,34 +667,6 @@ namespace PostSharp.Sdk.CodeModel
             return DataSectionKind.Default;
         }
     }
-
-    /// <summary>
-    /// Reads the strings of marshal blobs (<c>SerString</c>: a compressed length, then UTF-8; 0xFF for a null string).
-    /// </summary>
-    internal static class MarshalBlobReaderExtensions
-    {
-        public static unsafe string ReadPrefixedString( this ref BufferReader reader )
-        {
-            if ( reader.IsAtEnd )
-                return null;
-
-            BufferReader peek = reader;
-            if ( peek.ReadByte() == 0xFF )
-            {
-                reader.ReadByte();
-                return null;
-            }
-
-            int length = (int) reader.ReadCompressedUInt32();
-            byte[] bytes = new byte[length];
-            fixed ( byte* target = bytes )
-            {
-                reader.ReadBytes( target, length );
-            }
-
-            return System.Text.Encoding.UTF8.GetString( bytes );
-        }
-    }
 }
 
 namespace PostSharp.Sdk.CodeModel.Binding
