@@ -82,7 +82,8 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 }
             }
 
-            List<string> names = path.ConvertAll( t => QuoteIdentifier( t.Name ) );
+            // A nested type is named by its simple name after its declaring type's.
+            List<string> names = path.ConvertAll( t => QuoteIdentifier( t == path[0] ? t.Name : t.Name.Substring( t.Name.LastIndexOf( '+' ) + 1 ) ) );
             writer.WriteKeyword( scope + string.Join( "/", names ) );
         }
 
@@ -106,7 +107,8 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
 
         /// <summary>
         /// Compares a named type with any type signature: a signature class (intrinsic, generic instance …) decides by its
-        /// own rule, a type specification by its signature, a declaration by the named type's equality.
+        /// own rule, a type specification by its signature, a declaration by the named types' equality (the same type
+        /// seen from two modules matches by its qualified name).
         /// </summary>
         public static bool Equals( ITypeSignature type, ITypeSignature reference, BindingOptions options )
         {
@@ -130,7 +132,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
                 return signature.Equals( type, options );
             }
 
-            return type.Equals( reference );
+            return MemberLookup.TypeMatches( type, reference );
         }
 
         /// <summary>
