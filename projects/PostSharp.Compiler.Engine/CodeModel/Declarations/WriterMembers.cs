@@ -219,6 +219,19 @@ namespace PostSharp.Sdk.CodeModel
         }
     }
 
+    public sealed partial class MethodRefDeclaration
+    {
+        /// <summary>
+        /// Gets a generic parameter of the referenced method (from its definition).
+        /// </summary>
+        public IGenericParameter GetGenericParameter( int ordinal ) => this.GetMethodDefinition( BindingOptions.DontThrowException )?.GetGenericParameter( ordinal );
+
+        public IMethod GetGenericInstance( IList<ITypeSignature> genericArguments, BindingOptions bindingOptions )
+            => this.MethodSpecs.GetGenericInstance( genericArguments, true );
+
+        public IMethod GetGenericInstance( GenericMap genericMap ) => DeclarationSignatures.GetGenericMethodInstance( this, genericMap );
+    }
+
     /// <summary>
     /// A method definition scopes the references that call it with a variable argument list (the MemberRef rows whose
     /// class is the method).
@@ -652,34 +665,6 @@ namespace PostSharp.Sdk.CodeModel
             }
 
             return DataSectionKind.Default;
-        }
-    }
-
-    /// <summary>
-    /// Reads the strings of marshal blobs (<c>SerString</c>: a compressed length, then UTF-8; 0xFF for a null string).
-    /// </summary>
-    internal static class MarshalBlobReaderExtensions
-    {
-        public static unsafe string ReadPrefixedString( this ref BufferReader reader )
-        {
-            if ( reader.IsAtEnd )
-                return null;
-
-            BufferReader peek = reader;
-            if ( peek.ReadByte() == 0xFF )
-            {
-                reader.ReadByte();
-                return null;
-            }
-
-            int length = (int) reader.ReadCompressedUInt32();
-            byte[] bytes = new byte[length];
-            fixed ( byte* target = bytes )
-            {
-                reader.ReadBytes( target, length );
-            }
-
-            return System.Text.Encoding.UTF8.GetString( bytes );
         }
     }
 }

@@ -43,6 +43,11 @@ namespace PostSharp.Sdk.CodeModel
         /// instance (a method reference of a type specification), a generic method is instantiated (a method
         /// specification); the references and specifications are those of the module, created when missing.
         /// </summary>
+        public static IMethod GetGenericMethodInstance( IGenericMethodDefinition method, GenericMap genericMap )
+            => method is MethodDefDeclaration definition
+                ? GetGenericMethodInstance( definition, genericMap )
+                : method.GetGenericInstance( genericMap.GetGenericMethodParameters(), BindingOptions.Default );
+
         public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, GenericMap genericMap )
         {
             ModuleDeclaration module = method.Module;
@@ -69,7 +74,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the specification of a generic method (definition or reference) with the given arguments, created when the
         /// method has none with equal arguments.
         /// </summary>
-        internal static IMethod GetMethodSpecification( IMethod genericMethod, IList<ITypeSignature> arguments, BindingOptions bindingOptions )
+        private static IMethod GetMethodSpecification( IMethod genericMethod, IList<ITypeSignature> arguments, BindingOptions bindingOptions )
         {
             MethodSpecDeclarationCollection specifications = genericMethod switch
             {
