@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using PostSharp.Platform;
 using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Extensibility;
@@ -195,6 +196,44 @@ static class Program
             {
                 Directory.Delete( directory, true );
             }
+        }
+
+        // A library compiled by Roslyn keeps every custom attribute on its parent, including those on interface
+        // implementations and generic parameter constraints (nullable annotations), whose rows the writer maps.
+        [Fact]
+        public void LibraryKeepsItsCustomAttributes()
+        {
+            string input = typeof(System.Collections.Immutable.ImmutableArray).Assembly.Location;
+            string output = Path.Combine( Path.GetTempPath(), "engine-library-" + Guid.NewGuid().ToString( "N" ), Path.GetFileName( input ) );
+
+            try
+            {
+                ProjectInvocationParameters parameters = new ProjectInvocationParameters( new[] { "default" } );
+                parameters.Properties["Input"] = input;
+                parameters.Properties["Output"] = output;
+
+                using ( Project project = new Project( parameters ) )
+                {
+                    Assert.True( project.Load() );
+                    Assert.True( project.Execute() );
+                }
+
+                Assert.Equal( CountCustomAttributesByParent( input ), CountCustomAttributesByParent( output ) );
+            }
+            finally
+            {
+                Directory.Delete( Path.GetDirectoryName( output ), true );
+            }
+        }
+
+        private static string CountCustomAttributesByParent( string file )
+        {
+            using FileStream stream = File.OpenRead( file );
+            using System.Reflection.PortableExecutable.PEReader reader = new System.Reflection.PortableExecutable.PEReader( stream );
+            System.Reflection.Metadata.MetadataReader metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader( reader );
+
+            return string.Join( ",", metadata.CustomAttributes.Select( h => metadata.GetCustomAttribute( h ).Parent.Kind )
+                                             .GroupBy( k => k ).OrderBy( g => g.Key ).Select( g => g.Key + "=" + g.Count() ) );
         }
     }
 }

@@ -624,7 +624,8 @@ namespace PostSharp.Sdk.Binary
 
         private void WriteInterfaceImplementation( InterfaceImplementationDeclaration interfaceImplementation, MetadataToken parentToken )
         {
-            MetadataRow row = this.tables.InterfaceImplTable.AllocRow();
+            // Mapped like the other declarations, so that the custom attributes of the implementation find its row.
+            MetadataRow row = this.tables.InterfaceImplTable.GetRow( this.mapping.MapDeclaration( interfaceImplementation ) );
             this.tables.InterfaceImplClassColumn.SetValue( row, parentToken );
             this.tables.InterfaceImplInterfaceColumn.SetValue( row, this.GetMappedType( interfaceImplementation.ImplementedInterface ) );
         }
@@ -647,7 +648,7 @@ namespace PostSharp.Sdk.Binary
 
         private void WriteGenericParameterConstraint( GenericParameterConstraintDeclaration genericParameterConstraint, MetadataToken parentToken )
         {
-            MetadataRow row = this.tables.GenericParamConstraintTable.AllocRow();
+            MetadataRow row = this.tables.GenericParamConstraintTable.GetRow( this.mapping.MapDeclaration( genericParameterConstraint ) );
 
             this.tables.GenericParamConstraintOwnerColumn.SetValue( row, parentToken );
             this.tables.GenericParamConstraintConstraintColumn.SetValue( row, this.GetMappedType( (IType)genericParameterConstraint.ConstraintType ) );
