@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using PostSharp.CodeModel;
-using PostSharp.CodeModel.Helpers;
 using PostSharp.Extensibility;
-using PostSharp.Extensibility.Errors;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.CodeWeaver;
 using PostSharp.Sdk.Collections;
@@ -221,7 +219,7 @@ namespace PostSharp.Sdk.CodeModel
                 if ( method.IsGenericDefinition )
                 {
                     retValue = genericMethod.MethodSpecs.GetGenericInstance(
-                        module.Cache.GetGenericParameterArray( method.GenericParameterCount, GenericParameterKind.Method ),
+                        module.Cache.GetGenericParameterArray( ( (IGenericDefinition) method ).GenericParameterCount, GenericParameterKind.Method ),
                         true );
                 }
                 else
