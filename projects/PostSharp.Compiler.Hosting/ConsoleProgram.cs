@@ -5,6 +5,7 @@ using PostSharp.Platform;
 using PostSharp.Platform.NetStandard20;
 using PostSharp.Platform.NetFramework;
 using PostSharp.Sdk;
+using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Extensibility.Licensing;
 
 namespace PostSharp.Hosting
@@ -44,6 +45,10 @@ namespace PostSharp.Hosting
                 }
 
                 NetFrameworkDefaultPlatformServices.Initialize();
+
+                // The PE writer signs through the strong-name service; Mono and .NET have no native strong-name
+                // interface, so the engine's managed one does it.
+                SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
                 LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
             }
         }

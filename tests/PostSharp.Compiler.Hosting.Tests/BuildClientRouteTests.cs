@@ -8,7 +8,7 @@ namespace PostSharp.Compiler.Hosting.Tests
     /// <summary>
     /// The build client's .NET route: an SDK project that imports the MSBuild tasks' targets file, with a tools folder
     /// holding the .NET build of the command-line host, is built with `dotnet build`; the client starts the host with
-    /// `dotnet exec`.
+    /// `dotnet exec`, and the host writes the built assembly in place of the compiler's.
     /// </summary>
     public class BuildClientRouteTests : IDisposable
     {
@@ -20,7 +20,7 @@ namespace PostSharp.Compiler.Hosting.Tests
         public void Dispose() => Directory.Delete( this.directory, true );
 
         [Fact]
-        public void TheBuildClientStartsTheHostWhichReportsThroughTheBuild()
+        public void TheBuildClientStartsTheHostWhichWritesTheBuiltAssembly()
         {
             string tools = Path.Combine( this.directory, "tools", "netcoreapp2.1" );
             string hostOutput = Path.Combine( root, "projects", "PostSharp.Compiler.Hosting.CommandLine", "bin", configuration, "net8.0" );
@@ -31,9 +31,9 @@ namespace PostSharp.Compiler.Hosting.Tests
 
             string targets = Path.Combine( root, "projects", "PostSharp.MSBuild", "bin", configuration, "net8.0", "PostSharp.targets" );
             File.WriteAllText( Path.Combine( this.directory, "Lib.csproj" ),
-                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>" +
+                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net10.0</TargetFramework><OutputType>Exe</OutputType></PropertyGroup>" +
                                "<Import Project='" + targets + "' /></Project>" );
-            File.WriteAllText( Path.Combine( this.directory, "C.cs" ), "public class C { }" );
+            File.WriteAllText( Path.Combine( this.directory, "C.cs" ), "public static class C { public static void Main() { System.Console.WriteLine( \"hello \" + 6 * 7 ); } }" );
 
             ProcessStartInfo startInfo = new ProcessStartInfo( "dotnet",
                                                                "build Lib.csproj -nologo -nodeReuse:false -p:PostSharpToolsDirectory=tools -p:PostSharpReadyToRunDisabled=True " +
@@ -57,9 +57,22 @@ namespace PostSharp.Compiler.Hosting.Tests
                 exitCode = process.ExitCode;
             }
 
-            string input = Path.Combine( this.directory, "obj", "Debug", "net10.0", "PostSharp", "Before-PostSharp", "Lib.dll" );
-            Assert.NotEqual( 0, exitCode );
-            Assert.Contains( "error : " + input + ": error PSH007: The module Lib.dll was read from " + input, output );
+            Assert.True( exitCode == 0, output );
+
+            // The compiler's assembly was kept as the host's input; the host wrote the one the build goes on with.
+            string obj = Path.Combine( this.directory, "obj", "Debug", "net10.0" );
+            byte[] input = File.ReadAllBytes( Path.Combine( obj, "PostSharp", "Before-PostSharp", "Lib.dll" ) );
+            Assert.NotEqual( input, File.ReadAllBytes( Path.Combine( obj, "Lib.dll" ) ) );
+
+            startInfo = new ProcessStartInfo( "dotnet", "\"" + Path.Combine( this.directory, "bin", "Debug", "net10.0", "Lib.dll" ) + "\"" )
+            {
+                UseShellExecute = false, RedirectStandardOutput = true
+            };
+            using ( Process process = Process.Start( startInfo ) )
+            {
+                Assert.Equal( "hello 42", process.StandardOutput.ReadToEnd().Trim() );
+                process.WaitForExit();
+            }
         }
     }
 }

@@ -15,6 +15,27 @@ namespace PostSharp.Compiler.Hosting.Tests
     /// </summary>
     public class CommandLineTests : IDisposable
     {
+        // A small program for the round trip: compiled with Mono's C# compiler, read and written back by the host.
+        private const string program = @"
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+static class Program
+{
+    static int Main()
+    {
+        List<int> squares = new List<int>();
+        for ( int i = 1; i <= 5; i++ ) squares.Add( i * i );
+        Console.WriteLine( ""odd squares "" + squares.Where( s => s % 2 == 1 ).Sum() );
+        try { throw new InvalidOperationException( ""boom"" ); }
+        catch ( InvalidOperationException e ) { Console.WriteLine( ""caught "" + e.Message ); }
+        finally { Console.WriteLine( ""finally"" ); }
+        return 3;
+    }
+}
+";
+
         private readonly string directory = Path.Combine( Path.GetTempPath(), "pshost-" + Guid.NewGuid().ToString( "N" ) );
 
         public CommandLineTests()
@@ -53,6 +74,22 @@ namespace PostSharp.Compiler.Hosting.Tests
             }
         }
 
+        private int RunProcess( string fileName, string arguments, out string output )
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo( fileName, arguments )
+            {
+                WorkingDirectory = this.directory, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+
+            using ( Process process = Process.Start( startInfo ) )
+            {
+                var errors = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + errors.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
         [Fact]
         public void WithoutArgumentsItPrintsTheUsage()
         {
@@ -73,16 +110,30 @@ namespace PostSharp.Compiler.Hosting.Tests
         }
 
         [Fact]
-        public void AnAssemblyGoesThroughLicenceCheckAndCommandLineToTheEngineWhichStopsAtLoading()
+        public void AnAssemblyIsReadAndWrittenBackToTheOutputAndRunsLikeTheOriginal()
+        {
+            string source = Path.Combine( this.directory, "Program.cs" );
+            File.WriteAllText( source, program );
+            Assert.Equal( 0, RunProcess( "mcs", "-debug- -out:Program.exe Program.cs", out string compilerOutput ) );
+
+            Assert.True( this.Run( "Program.exe /P:Output=out/Program.exe", out string output ) == 0, output );
+            Assert.Contains( "complete -- 0 errors, 0 warnings", output );
+
+            Assert.Equal( 3, RunProcess( "mono", "Program.exe", out string expected ) );
+            Assert.Equal( 3, RunProcess( "mono", "out/Program.exe", out string actual ) );
+            Assert.Equal( expected, actual );
+        }
+
+        [Fact]
+        public void AnAssemblyWithoutOutputGoesThroughLicenceCheckAndCommandLineToTheCompileTaskWhichAsksForIt()
         {
             Assert.Equal( 1, this.Run( "Lib.dll /L:garbage", out string output ) );
 
             // The licence manager read the licence string, which has the shape of no key.
             Assert.Contains( "warning PS0301", output );
 
-            // The code model read the module; no task weaves and writes it.
-            string input = Path.Combine( this.directory, "Lib.dll" );
-            Assert.Contains( input + ": error PSH007: The module PostSharp.dll was read from " + input + ", but no task weaves and writes it", output );
+            // The code model read the module; the compile task has no file to write it to.
+            Assert.Contains( "error PSH101: The expression {$Output} is empty, but a value is required.", output );
             Assert.Contains( "complete -- 1 errors, 1 warnings", output );
         }
 
@@ -97,7 +148,7 @@ namespace PostSharp.Compiler.Hosting.Tests
         }
 
         [Theory]
-        [InlineData( "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property Name='Input' Value='{$Folder}/Lib.dll'/></Project>", 1, "error PSH007" )]
+        [InlineData( "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property Name='Input' Value='{$Folder}/Lib.dll'/></Project>", 1, "error PSH101" )]
         [InlineData( "<Project><Property Name='Input' Value='Lib.dll'/></Project>", 1, "error PSH003" )]
         [InlineData( "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property/></Project>", 1, "error PSH004" )]
         [InlineData( "<Project", 1, "error PSH005" )]
@@ -117,9 +168,9 @@ namespace PostSharp.Compiler.Hosting.Tests
         }
 
         [Theory]
-        [InlineData( "/u /E:PSH007", 0, "[Expected Error] The module" )]
+        [InlineData( "/u /E:PSH101", 0, "[Expected Error] The expression {$Output} is empty" )]
         [InlineData( "/u /E:PS9999", 14, "Message PS9999 was expected but not received." )]
-        [InlineData( "/u", 13, "error PSH007" )]
+        [InlineData( "/u", 13, "error PSH101" )]
         public void ExpectedMessagesDecideTheExitCode( string arguments, int exitCode, string text )
         {
             Assert.Equal( exitCode, this.Run( "/nologo Lib.dll " + arguments, out string output ) );
@@ -134,27 +185,35 @@ namespace PostSharp.Compiler.Hosting.Tests
 
             using ( ISystemSemaphore semaphore = SystemServiceLocator.GetService<ISystemSemaphoreProvider>().Get( slots, slots, "PostSharp", out _ ) )
             {
-                for ( int i = 0; i < slots; i++ )
-                    Assert.True( semaphore.WaitOne( 60000 ) );
-
-                using ( Process process = this.Start( "/nologo Lib.dll" ) )
+                // The slots are machine-wide: the ones taken are given back whatever the outcome.
+                int taken = 0;
+                try
                 {
-                    var errors = process.StandardError.ReadToEndAsync();
-                    string firstLine = process.StandardOutput.ReadLine();
-                    Assert.Equal( "All CPU cores are busy. Waiting for a CPU core to be available.", firstLine );
-                    Assert.False( process.HasExited );
+                    for ( ; taken < slots; taken++ )
+                        Assert.True( semaphore.WaitOne( 60000 ) );
 
-                    semaphore.Release();
-                    string rest = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
+                    using ( Process process = this.Start( "/nologo Lib.dll" ) )
+                    {
+                        var errors = process.StandardError.ReadToEndAsync();
+                        string firstLine = process.StandardOutput.ReadLine();
+                        Assert.Equal( "All CPU cores are busy. Waiting for a CPU core to be available.", firstLine );
+                        Assert.False( process.HasExited );
 
-                    Assert.Contains( "waited", rest );
-                    Assert.Contains( "error PSH007", errors.Result );
-                    Assert.Equal( 1, process.ExitCode );
+                        semaphore.Release();
+                        taken--;
+                        string rest = process.StandardOutput.ReadToEnd();
+                        process.WaitForExit();
+
+                        Assert.Contains( "waited", rest );
+                        Assert.Contains( "error PSH101", errors.Result );
+                        Assert.Equal( 1, process.ExitCode );
+                    }
                 }
-
-                for ( int i = 0; i < slots - 1; i++ )
-                    semaphore.Release();
+                finally
+                {
+                    for ( ; taken > 0; taken-- )
+                        semaphore.Release();
+                }
             }
         }
     }

@@ -102,7 +102,10 @@ namespace PostSharp.Sdk.Extensibility.Tasks
 
             if ( string.IsNullOrEmpty( this.TargetFile ) )
             {
-                this.TargetFile = this.Project.Evaluate( "{$Output}" );
+                // As the default project's compile task: the output is required, and its absence is reported.
+                this.TargetFile = this.Project.Evaluate( "{$Output}", true );
+                if ( this.TargetFile == null )
+                    return false;
             }
 
             if ( !CreateDirectory( Path.GetDirectoryName( Path.GetFullPath( this.TargetFile ) ) ) ||

@@ -154,13 +154,6 @@ namespace PostSharp.Sdk.Extensibility
                 if ( phase == TaskPhase.Load && !this.LoadModule( input ) )
                     return false;
 
-                if ( phase == TaskPhase.Load && this.tasks.Count == 0 )
-                {
-                    // No task weaves or writes the module: the engine's weaver and module writer are not in this build.
-                    messageSource.Write( MessageLocation.Explicit( input ), SeverityType.Error, "PSH007", this.Module.Name, input );
-                    return false;
-                }
-
                 foreach ( Task task in this.tasks.Where( t => t.Phase == phase && !t.Disabled ) )
                 {
                     if ( !task.Execute() )
@@ -300,9 +293,6 @@ namespace PostSharp.Sdk.Extensibility
 
                     case 6:
                         return "The input assembly {0} does not exist.";
-
-                    case 7:
-                        return "The module {0} was read from {1}, but no task weaves and writes it: the engine's weaver and module writer are not part of this build.";
 
                     default:
                         return null;
