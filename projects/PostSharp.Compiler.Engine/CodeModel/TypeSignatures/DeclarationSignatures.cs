@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
@@ -32,84 +31,44 @@ namespace PostSharp.Sdk.CodeModel
                 : type;
 
         /// <summary>
-        /// Gets the instance of a generic method with <paramref name="genericArguments"/>, in its declaring type bound to its
-        /// own generic parameters.
-        /// </summary>
-        public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, IList<ITypeSignature> genericArguments )
-            => GetGenericMethodInstance( method, new GenericMap( method.Module, method.DeclaringType?.GetGenericContext() ?? GenericMap.Empty, genericArguments ) );
-
-        /// <summary>
         /// Gets the method bound by <paramref name="genericMap"/>: a method of a generic type is referenced in the type
         /// instance (a method reference of a type specification), a generic method is instantiated (a method
-        /// specification); the references and specifications are those of the module, created when missing.
+        /// specification, <see cref="MethodSpecDeclarationCollection.GetGenericInstance"/>); the references and
+        /// specifications are those of the module, made when missing.
         /// </summary>
         public static IMethod GetGenericMethodInstance( IGenericMethodDefinition method, GenericMap genericMap )
-            => method is MethodDefDeclaration definition
-                ? GetGenericMethodInstance( definition, genericMap )
-                : method.GetGenericInstance( genericMap.GetGenericMethodParameters(), BindingOptions.Default );
-
-        public static IMethod GetGenericMethodInstance( MethodDefDeclaration method, GenericMap genericMap )
         {
-            ModuleDeclaration module = method.Module;
-            IMethod genericMethod = method;
+            IGenericMethodDefinition genericMethod = method;
 
-            if ( method.DeclaringType != null && method.DeclaringType.IsGenericDefinition )
+            if ( method is MethodDefDeclaration methodDef && methodDef.DeclaringType != null && methodDef.DeclaringType.IsGenericDefinition )
             {
-                genericMethod = module.GetMethodReference( GetGenericTypeInstance( method.DeclaringType, genericMap ), method, BindingOptions.Default );
+                genericMethod = (IGenericMethodDefinition) methodDef.Module.GetMethodReference(
+                    GetGenericTypeInstance( methodDef.DeclaringType, genericMap ), methodDef, BindingOptions.Default );
             }
 
-            if ( !method.IsGenericDefinition )
+            int genericParameterCount = ( (IMethodSignature) method ).GenericParameterCount;
+            if ( genericParameterCount == 0 )
             {
                 return genericMethod;
             }
 
             IList<ITypeSignature> arguments = genericMap.GenericMethodParameterCount > 0
                 ? genericMap.GetGenericMethodParameters()
-                : module.Cache.GetGenericParameterArray( method.GenericParameters.Count, GenericParameterKind.Method );
+                : method.Module.Cache.GetGenericParameterArray( genericParameterCount, GenericParameterKind.Method );
 
-            return GetMethodSpecification( genericMethod, arguments, BindingOptions.Default );
+            return genericMethod.MethodSpecs.GetGenericInstance( arguments, true );
         }
 
         /// <summary>
-        /// Gets the specification of a generic method (definition or reference) with the given arguments, created when the
-        /// method has none with equal arguments.
+        /// Gets the specification of a generic method (definition or reference) with the given arguments, made unless
+        /// the options ask only for an existing one.
         /// </summary>
         private static IMethod GetMethodSpecification( IMethod genericMethod, IList<ITypeSignature> arguments, BindingOptions bindingOptions )
         {
-            MethodSpecDeclarationCollection specifications = genericMethod switch
-            {
-                MethodDefDeclaration methodDef => methodDef.MethodSpecs,
-                MethodRefDeclaration methodRef => methodRef.MethodSpecs,
-                _ => null
-            };
+            MethodSpecDeclaration specification = ( genericMethod as IGenericMethodDefinition )?.MethodSpecs
+                .GetGenericInstance( arguments, ( bindingOptions & BindingOptions.OnlyExisting ) == 0 );
 
-            if ( specifications == null )
-            {
-                return MemberLookup.NotFound<IMethod>( bindingOptions, "generic method", genericMethod?.Name, genericMethod?.DeclaringType );
-            }
-
-            foreach ( MethodSpecDeclaration existing in specifications )
-            {
-                if ( existing.GenericArguments.Count == arguments.Count &&
-                     existing.GenericArguments.Zip( arguments, ( left, right ) => TypeSignature.TypeEquals( left, right, BindingOptions.Default ) ).All( equal => equal ) )
-                {
-                    return existing;
-                }
-            }
-
-            if ( ( bindingOptions & BindingOptions.OnlyExisting ) != 0 )
-            {
-                return MemberLookup.NotFound<IMethod>( bindingOptions, "generic method instance", genericMethod.Name, genericMethod.DeclaringType );
-            }
-
-            MethodSpecDeclaration specification = new MethodSpecDeclaration();
-            foreach ( ITypeSignature argument in arguments )
-            {
-                specification.GenericArguments.Add( argument );
-            }
-
-            specifications.Add( specification );
-            return specification;
+            return specification ?? MemberLookup.NotFound<IMethod>( bindingOptions, "generic method instance", genericMethod.Name, genericMethod.DeclaringType );
         }
 
         public static IMethodSignature MapMethodSignature( IMethodSignature signature, GenericMap genericMap )
