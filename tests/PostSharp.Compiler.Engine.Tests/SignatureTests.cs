@@ -118,6 +118,13 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.Same( instance, module.FindMethod( pair.MakeGenericMethod( typeof(double) ) ) );
             Assert.NotSame( instance, module.FindMethod( pair.MakeGenericMethod( typeof(string) ) ) );
             Assert.Equal( typeof(KeyValuePair<double, int[]>[]), instance.ReturnType.GetSystemType( null, null ) );
+
+            // A method of a constructed type is its definition's method referenced in the type instance; its generic method
+            // is instantiated there.
+            IMethod add = module.FindMethod( typeof(List<int>).GetMethod( nameof(List<int>.Add) ) );
+            Assert.Equal( "System.Int32", add.GetParameterType( 0 ).MapGenericArguments( add.GetGenericContext() ).GetReflectionName() );
+            IMethod convert = module.FindMethod( typeof(List<int>).GetMethod( nameof(List<int>.ConvertAll) ).MakeGenericMethod( typeof(string) ) );
+            Assert.Equal( "System.Collections.Generic.List`1<System.String>", convert.ReturnType.GetReflectionName() );
         }
     }
 }

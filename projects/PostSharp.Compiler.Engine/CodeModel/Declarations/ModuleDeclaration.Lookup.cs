@@ -236,6 +236,10 @@ namespace PostSharp.Sdk.CodeModel
 
         private MethodDefDeclaration FindDefinitionOf( TypeDefDeclaration typeDef, MethodBase method )
         {
+            // A method of a constructed generic type is matched as its generic type declares it.
+            if ( method.DeclaringType is { IsGenericType: true, IsGenericTypeDefinition: false } )
+                method = MethodBase.GetMethodFromHandle( method.MethodHandle, method.DeclaringType.GetGenericTypeDefinition().TypeHandle );
+
             foreach ( MethodDefDeclaration candidate in typeDef.Methods.GetByName( method.Name ) )
             {
                 if ( this.ParametersMatch( candidate, method ) )
