@@ -4,7 +4,7 @@ namespace PostSharp.Sdk.Extensibility
 {
     public sealed partial class Project
     {
-        partial void AddCompileTask()
+        private void AddCompileTask()
         {
             this.AddTask( new CompileTask { TakesProjectProperties = true }, TaskPhase.Generate );
         }

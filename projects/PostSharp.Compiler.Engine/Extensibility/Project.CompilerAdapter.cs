@@ -7,7 +7,7 @@ namespace PostSharp.Sdk.Extensibility
     // message formatter and transformations ask for.
     public sealed partial class Project
     {
-        partial void OnModuleLoaded()
+        private void OnModuleLoaded()
         {
             BaseCompilerAdapter adapter = CompilerAdapterFactory.GetCompilerAdapter( this.Module );
             this.AddService<ICompilerAdapterService>( adapter );

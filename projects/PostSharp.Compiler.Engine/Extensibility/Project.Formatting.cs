@@ -11,12 +11,6 @@ namespace PostSharp.Sdk.Extensibility
     // project variables) calls.
     public sealed partial class Project
     {
-        /// <summary>
-        /// Called by the loading step once the module is read: registers the services given by the module's compiler
-        /// adapter (Project.CompilerAdapter.cs, built with 100's adapters).
-        /// </summary>
-        partial void OnModuleLoaded();
-
         private static readonly MessageSource expressionMessageSource = new MessageSource( "PostSharp.Hosting.Expressions", new ExpressionMessages() );
 
         /// <summary>

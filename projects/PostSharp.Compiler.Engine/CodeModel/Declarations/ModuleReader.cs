@@ -352,12 +352,6 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
-        /// <summary>
-        /// Reads the constraints of the generic parameters (in <c>Writing/</c>, which joins the build with the module
-        /// writer: the constraint declarations are 100's, over the writer's internal signature interface).
-        /// </summary>
-        partial void ReadGenericParameterConstraints();
-
         private void ReadGenericParameters( GenericParameterHandleCollection handles, GenericParameterDeclarationCollection target, GenericParameterKind kind )
         {
             foreach ( GenericParameterHandle handle in handles )

@@ -625,11 +625,9 @@ namespace PostSharp.Sdk.CodeModel
     {
         /// <summary>
         /// Decodes the properties of a permission attribute: their count, then each named argument as in a custom
-        /// attribute (written in <c>Writing/</c> over the serialization types, which join the build with the writer).
+        /// attribute (in <c>Writing/</c>, over the serialization types).
         /// </summary>
         internal void DecodeNamedArguments( byte[] blob, MemberValuePairCollection namedArguments ) => this.ReadNamedArguments( blob, namedArguments );
-
-        partial void ReadNamedArguments( byte[] blob, MemberValuePairCollection namedArguments );
 
         /// <summary>
         /// Reads a marshalling descriptor (FieldMarshal row) into a <see cref="MarshalType"/>.

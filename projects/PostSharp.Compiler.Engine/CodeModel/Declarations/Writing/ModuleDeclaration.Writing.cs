@@ -108,7 +108,7 @@ namespace PostSharp.Sdk.CodeModel
 
     public sealed partial class ModuleReader
     {
-        partial void ReadNamedArguments( byte[] blob, MemberValuePairCollection namedArguments )
+        private void ReadNamedArguments( byte[] blob, MemberValuePairCollection namedArguments )
         {
             if ( blob == null || blob.Length == 0 )
                 return;
@@ -130,7 +130,7 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
-        partial void ReadGenericParameterConstraints()
+        private void ReadGenericParameterConstraints()
         {
             foreach ( GenericParameterConstraintHandle handle in Enumerable.Range( 1, this.metadata.GetTableRowCount( TableIndex.GenericParamConstraint ) )
                                                                        .Select( MetadataTokens.GenericParameterConstraintHandle ) )
