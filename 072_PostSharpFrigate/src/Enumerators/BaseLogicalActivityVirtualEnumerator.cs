@@ -58,16 +58,17 @@ namespace PostSharp.Frigate.Enumerators
 
         public override ActivityModel FindNextLogicalSibling( ActivityModel activity )
         {
+            if ( activity.LogicalActivity == this.CurrentRootLogicalActivity )
+            {
+                // If it is the current root, there is no sibling.
+                return ActivityModel.Null;
+            }
+
             if ( activity.ActivityKind.IsAsyncContextSegment() )
             {
                 // If the method activity was in fact a segment...
 
                 var asyncMethodActivity = activity.LogicalActivity;
-                if ( asyncMethodActivity == this.CurrentRootLogicalActivity )
-                {
-                    // If it is the current root, there is no sibling.
-                    return ActivityModel.Null;
-                }
 
                 if ( activity == asyncMethodActivity.FirstChild && activity != asyncMethodActivity.LastChild && asyncMethodActivity.ExecutionMode == ActivityExecutionMode.Sequential )
                 {
@@ -109,6 +110,12 @@ namespace PostSharp.Frigate.Enumerators
 
         public override ActivityModel FindPreviousLogicalSibling( ActivityModel activity )
         {
+            if ( activity.LogicalActivity == this.CurrentRootLogicalActivity )
+            {
+                // We never go beyond the current root.
+                return ActivityModel.Null;
+            }
+
             // Prev sibling may be additionally limited by the threads
             var prevSibling = base.FindPreviousLogicalSibling( activity );
             if ( !prevSibling.IsNull )

@@ -2,25 +2,28 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.Caching;
-using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.Enumerators;
+using PostSharp.Frigate.Enumerators.NodeMapping;
+using PostSharp.Frigate.FileFormat;
+using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
-using PostSharp.Frigate.Viewer.Framework;
+using PostSharp.Frigate.Viewer.Navigation;
 using PostSharp.Patterns.Diagnostics;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
     // Represents a (read-only) list of Activities.
-    public abstract class ActivityListViewModel : IList<ActivityViewModel>, IList, IActivityVirtualExpandState
+    public abstract class ActivityListViewModel : IList<ActivityViewModel>, IList, IActivityVirtualExpandState, INodeMapper
     {
-        private static readonly Logger logger = Logger.GetLogger( "Frigate" );
+        private static readonly Logger logger = Logger.GetLogger( "Frigate", typeof(ActivityListViewModel) );
 
-        public abstract string Description { get; }
+        public virtual string Description { get; protected set; }
 
-        public abstract string Caption { get; }
+        public virtual string Caption { get; protected set; }
 
         #region Navigation
 
-        protected abstract int GetRootsCount();
+        protected virtual int GetRootsCount() => this.scrollingEnumerator.RootsCount;
 
         protected abstract ActivityVirtualEnumerator CreateEnumerator();
 
@@ -28,9 +31,10 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         #region List management with the root provider callback
 
-        protected ActivityListViewModel( ITabFactory tabFactory )
+        protected ActivityListViewModel( INavigationController navigationController )
         {
-            this.TabFactory = tabFactory;
+            this.NavigationController = navigationController;
+            this.expandState = new ActivityVirtualExpandState( this );
         }
 
         protected void Initialize()
@@ -46,20 +50,17 @@ namespace PostSharp.Frigate.Viewer.Activities
             this.itemZero = null;
         }
 
-        private unsafe ActivityViewModel CreateViewModelForCurrentNode( ActivityVirtualEnumerator enumerator )
+        private ActivityViewModel CreateViewModelForCurrentNode( ActivityVirtualEnumerator enumerator )
         {
             var node = new ActivityNode(
                 enumerator.Current, enumerator.Parent,
                 enumerator.CurrentIndex, enumerator.CurrentDepth,
-                this.GetChildrenCount( enumerator.Current ) );
+                enumerator.GetChildrenCount( enumerator.Current ) );
 
-            switch ( enumerator.Current.Activity->ActivityKind )
+            switch ( enumerator.Current.ActivityKind )
             {
-                case ActivityKind.AsyncMethodInstance:
+                case ActivityKind.AsyncMethodSegment:
                     return new AsyncMethodSegmentViewModel( this, ref node );
-
-                case ActivityKind.AwaitMarker:
-                    return this.CreateAwaitNodeViewModel( ref node );
 
                 default:
                     if ( !enumerator.Current.WaitDependencyExtension.IsNull )
@@ -74,15 +75,13 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         }
 
-        protected abstract ActivityViewModel CreateAwaitNodeViewModel( ref ActivityNode node );
-
         protected virtual ActivityViewModel CreateDefaultNodeViewModel( ref ActivityNode node )
         {
             return new ActivityViewModel( this, ref node );
         }
 
 
-        public ITabFactory TabFactory { get; }
+        public INavigationController NavigationController { get; }
 
 
        
@@ -104,7 +103,7 @@ namespace PostSharp.Frigate.Viewer.Activities
             return this.GetEnumerator();
         }
 
-        public int Count => this.rootsCount + this.expandedChildrenCount;
+        public int Count => this.rootsCount + this.expandState.ExpandedChildrenCount;
 
         public bool IsReadOnly => true;
 
@@ -112,11 +111,10 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         private ActivityViewModel itemZero;
         private const int cacheCapacity = 500;
-        private readonly Dictionary<ActivityAddress, ExpandedNode> expandedNodes = new Dictionary<ActivityAddress, ExpandedNode>();
+        private readonly ActivityVirtualExpandState expandState;
         private ActivityVirtualEnumerator scrollingEnumerator;
         private readonly MemoryCache cache = new MemoryCache( "ActivityListViewModel" );
         private int rootsCount;
-        private int expandedChildrenCount;
 
         public ActivityViewModel this[int index]
         {
@@ -203,7 +201,7 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         #endregion
 
-        public bool IsExpanded( ActivityAddress node ) => this.expandedNodes.ContainsKey( node );
+        public bool IsExpanded( ActivityModel node ) => this.expandState.IsExpanded( node );
 
         public int FindParent( int index )
         {
@@ -213,12 +211,17 @@ namespace PostSharp.Frigate.Viewer.Activities
                 return -1;
             }
 
-            if ( !this.scrollingEnumerator.MoveToParent())
+            // Walk back to the row of the logical parent.
+            var parent = this.scrollingEnumerator.Parent;
+            while ( !parent.IsNull && this.scrollingEnumerator.MovePrevious() )
             {
-                return -1;
+                if ( this.scrollingEnumerator.Current == parent )
+                {
+                    return this.scrollingEnumerator.CurrentIndex;
+                }
             }
 
-            return this.scrollingEnumerator.CurrentIndex;
+            return -1;
         }
 
         public int FindNextParent( int index )
@@ -229,101 +232,33 @@ namespace PostSharp.Frigate.Viewer.Activities
                 return -1;
             }
 
-            if ( !this.scrollingEnumerator.MoveToNextParent() )
+            // Walk forward to the first row that is no longer under the parent of the item.
+            int depth = this.scrollingEnumerator.CurrentDepth;
+            while ( this.scrollingEnumerator.MoveNext() )
             {
-                return -1;
+                if ( this.scrollingEnumerator.CurrentDepth < depth )
+                {
+                    return this.scrollingEnumerator.CurrentIndex;
+                }
             }
 
-            return this.scrollingEnumerator.CurrentIndex;
-        }
-
-     
-        protected virtual unsafe int GetChildrenCount( ActivityAddress node )
-        {
-            if ( node.Activity->ExecutionMode == ActivityExecutionMode.AsyncOnly )
-            {
-                return 0;
-            }
-
-
-            int logicalChildrenCount = node.Activity->LogicalChildrenCount;
-            if ( logicalChildrenCount == 0 )
-            {
-                return node.Activity->ChildrenCount;
-            }
-            else
-            {
-                return logicalChildrenCount;
-            }
+            return -1;
         }
 
         public void Expand( ActivityViewModel activity )
         {
             logger.Write( LogLevel.Info, "Expanding node {Index}.", activity.Index );
 
-            this.Expand( activity.Index, activity.Node, activity.ParentNode );
-        }
-
-        private class ExpandedNode
-        {
-            public ExpandedNode Parent { get; }
-
-            public ActivityAddress Node { get; }
-
-            public int ChildrenCount { get; }
-
-            public Dictionary<ActivityAddress, ExpandedNode> ExpandedChildren { get; } = new Dictionary<ActivityAddress, ExpandedNode>();
-
-            public ExpandedNode( ActivityAddress node, int childrenCount, ExpandedNode parent )
-            {
-                this.ChildrenCount = childrenCount;
-                this.Parent = parent;
-                this.Node = node;
-            }
-        }
-
-        public void Expand( int index, ActivityAddress activity, ActivityAddress parent )
-        {
-            if ( this.IsExpanded( activity ) )
-            {
-                return;
-            }
-
-            int childrenCount = this.GetChildrenCount( activity );
-
-
-            this.expandedChildrenCount += childrenCount;
-
-            ExpandedNode parentExpanedNode = null;
-            if ( !parent.IsNull )
-            {
-                this.expandedNodes.TryGetValue( parent, out parentExpanedNode );
-            }
-
-            var expandedNode = new ExpandedNode( activity, childrenCount, parentExpanedNode );
-
-            this.expandedNodes.Add( activity, expandedNode );
-            if ( parentExpanedNode != null )
-            {
-                parentExpanedNode.ExpandedChildren.Add( activity, expandedNode );
-            }
-
-            if ( this.scrollingEnumerator.CurrentIndex > index )
-            {
-                this.scrollingEnumerator.CurrentIndex += childrenCount;
-            }
+            this.scrollingEnumerator.Expand( activity.Node, activity.Index );
 
             this.InvalidateCache();
-
         }
 
-
-        public int FindActivity( ActivityAddress gotoActivity )
+        public int FindActivity( ActivityModel gotoActivity )
         {
-            this.expandedNodes.Clear();
-            this.expandedChildrenCount = 0;
-
             this.scrollingEnumerator.MoveTo( gotoActivity );
+
+            this.InvalidateCache();
 
             return this.scrollingEnumerator.CurrentIndex;
         }
@@ -337,68 +272,25 @@ namespace PostSharp.Frigate.Viewer.Activities
 
             logger.Write( LogLevel.Info, "Collapsing node {Index}.", activity.Index );
 
-            ExpandedNode node;
-            if ( !this.expandedNodes.TryGetValue( activity.Node, out node ) )
-            {
-                return;
-            }
-
-            int removeChildrenCount = this.CountExpandedNodesRecursive( node );
-
-            // Move back to the top of the node.
-            if ( this.scrollingEnumerator.CurrentIndex > activity.Index )
-            {
-                if ( this.scrollingEnumerator.CurrentIndex <= activity.Index + removeChildrenCount )
-                {
-                    this.scrollingEnumerator.MoveTo( activity.Index );
-                }
-                else
-                {
-                    this.scrollingEnumerator.CurrentIndex -= removeChildrenCount;
-                }
-            }
-
-            this.Collapse( node );
-
-            if ( node.Parent != null )
-            {
-                node.Parent.ExpandedChildren.Remove( activity.Node );
-            }
-
-            if ( this.expandedChildrenCount < removeChildrenCount )
-            {
-                throw new AssertionFailedException();
-            }
-
-            this.expandedChildrenCount -= removeChildrenCount;
+            this.scrollingEnumerator.Collapse( activity.Node, activity.Index );
 
             this.InvalidateCache();
-
-
         }
 
-        private int CountExpandedNodesRecursive( ExpandedNode node )
-        {
-            int total = node.ChildrenCount;
-            foreach (var child in node.ExpandedChildren.Values)
-            {
-                total += this.CountExpandedNodesRecursive(child);
-            }
+        int? IActivityVirtualExpandState.Expand( ActivityModel activity, ActivityModel parent, int childrenCount )
+            => this.expandState.Expand( activity, parent, childrenCount );
 
-            return total;
-        }
+        int? IActivityVirtualExpandState.Collapse( ActivityModel activity ) => this.expandState.Collapse( activity );
 
-        private void Collapse( ExpandedNode expandedNode )
-        {
-            this.expandedNodes.Remove( expandedNode.Node );
+        void IActivityVirtualExpandState.Clear() => this.expandState.Clear();
 
-            foreach ( var child in expandedNode.ExpandedChildren.Values )
-            {
-                this.Collapse( child );
-            }
+        protected virtual ActivityModel GetLogicalNode( ActivityModel node ) => node;
 
-            
-        }
+        protected virtual ActivityModel GetPhysicalNode( ActivityModel node ) => node;
+
+        ActivityModel INodeMapper.GetLogicalNode( ActivityModel node ) => this.GetLogicalNode( node );
+
+        ActivityModel INodeMapper.GetPhysicalNode( ActivityModel node ) => this.GetPhysicalNode( node );
 
 
         #region MyRegion

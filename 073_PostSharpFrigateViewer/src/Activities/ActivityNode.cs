@@ -1,17 +1,17 @@
 using System;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.FileFormat.Model;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
 	public struct ActivityNode
 	{
-		public ActivityAddress Node { get;  }
-		public ActivityAddress ParentNode { get;  }
+		public ActivityModel Node { get;  }
+		public ActivityModel ParentNode { get;  }
 		public int Index { get;  }
 		public int Depth { get;  }
 		public int ChildrenCount { get; }
 
-		public ActivityNode( ActivityAddress node, ActivityAddress parentNode, int index, int depth, int childrenCount )
+		public ActivityNode( ActivityModel node, ActivityModel parentNode, int index, int depth, int childrenCount )
 		{
 			this.Node = node;
 			this.ParentNode = parentNode;

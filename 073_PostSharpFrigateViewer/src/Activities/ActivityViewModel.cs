@@ -4,8 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
@@ -19,9 +20,11 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         public int DisplayIndex => this.Index + 1;
 
+        public int Depth => this.depth;
+
         public Brush Color { get; protected set; } = Brushes.Black;
 
-        public unsafe ActivityViewModel( ActivityListViewModel parentList, ref ActivityNode node )
+        public ActivityViewModel( ActivityListViewModel parentList, ref ActivityNode node )
         {
             this.ParentList = parentList;
             this.depth = node.Depth;
@@ -33,14 +36,13 @@ namespace PostSharp.Frigate.Viewer.Activities
                 this.ChildrenCount = node.ChildrenCount;
             }
 
-            switch ( this.Node.Activity->Status )
+            switch ( this.Node.Status )
             {
                 case ActivityStatus.Failed:
-                case ActivityStatus.Aborted:
                     this.Color = Brushes.Red;
                     break;
 
-                case ActivityStatus.Incomplete:
+                case ActivityStatus.InProgress:
                     this.Color = Brushes.DarkOrange;
                     break;
 
@@ -50,13 +52,13 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        public ActivityAddress Node { get; }
+        public ActivityModel Node { get; }
 
-        public ActivityAddress ParentNode { get; }
+        public ActivityModel ParentNode { get; }
 
         public int? ChildrenCount { get; }
 
-        private unsafe bool ShowAsParallel => this.Node.Activity->ExecutionMode == ActivityExecutionMode.Parallel && this.depth > 0;
+        private bool ShowAsParallel => this.Node.ExecutionMode == ActivityExecutionMode.Parallel && this.depth > 0;
 
         public Visibility ExpanderVisibility => this.ChildrenCount > 0 ? Visibility.Visible : Visibility.Hidden;
 
@@ -81,19 +83,19 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        public int? ThreadId => this.Node.GetThreadId();
+        public int? ThreadId => this.Node.ThreadId;
 
-        public unsafe ActivityKind ActivityKind => this.Node.Activity->ActivityKind;
+        public ActivityKind ActivityKind => this.Node.ActivityKind;
 
-        public unsafe ActivityStatus Status => this.Node.Activity->Status;
+        public ActivityStatus Status => this.Node.Status;
 
         public virtual TextBlock Description
         {
             get
             {
-                if ( this.ActivityKind == ActivityKind.Root )
+                if ( this.ActivityKind == ActivityKind.Thread )
                 {
-                    return this.GetOutcome();
+                    return this.GetOutcome( false );
                 }
                 else
                 {
@@ -102,31 +104,38 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        private unsafe TextBlock GetDescription()
+        private TextBlock GetDescription()
         {
-            var description = this.Node.Description ?? this.Node.Activity->ActivityKind.ToString();
+            var description = this.Node.Description.ToString() ?? this.Node.ActivityKind.ToString();
 
             return CreateTextBlock( new Run( description ) );
         }
 
-        protected unsafe TextBlock FormatWaitDependency( RecordAddress<WaitDependencyExtensionRecord> waitDependencyExtensionAddress )
+        protected TextBlock FormatWaitDependency( WaitDependencyModel waitDependency )
         {
             var result = this.CreateTextBlock();
 
             result.Inlines.Add( this.ActivityKind switch
             {
-                ActivityKind.AwaitTask => "Awaiting for ",
+                ActivityKind.AsyncMethod => "Awaiting for ",
                 _ => "Waiting for "
             } );
 
-            var waitDependencyExtension = (WaitDependencyExtensionRecord*) waitDependencyExtensionAddress.Record;
-            var waitDependencyAddress = waitDependencyExtensionAddress.Page.GetRecordAddress( waitDependencyExtension->WaitDependency.Rva );
-
-            this.FormatWaitDependency( waitDependencyAddress, result );
+            this.FormatWaitDependency( waitDependency, result );
 
             result.Inlines.Add( "." );
 
             return result;
+        }
+
+        /// <summary>
+        /// A text block for the outcome: wrapped when <paramref name="detailed"/> (the details pane), else on one line.
+        /// </summary>
+        protected TextBlock CreateTextBlock( bool detailed )
+        {
+            var textBlock = this.CreateTextBlock();
+            textBlock.TextWrapping = detailed ? TextWrapping.Wrap : TextWrapping.NoWrap;
+            return textBlock;
         }
 
         protected TextBlock CreateTextBlock( params Inline[] inlines )
@@ -136,28 +145,23 @@ namespace PostSharp.Frigate.Viewer.Activities
             return textBlock;
         }
 
-        private unsafe void FormatWaitDependency( RecordAddress waitDependencyAddress, TextBlock textBlock )
+        private void FormatWaitDependency( WaitDependencyModel waitDependency, TextBlock textBlock )
         {
-            if ( waitDependencyAddress.IsNull )
+            if ( waitDependency.IsNull )
             {
                 textBlock.Inlines.Add( "null" );
                 return;
             }
 
-            var recordKind = waitDependencyAddress.Header->RecordKind;
-
-            void OnClick( object sender, RoutedEventArgs args )
-            {
-                this.ParentList.TabFactory.OpenLogicalView( (ActivityAddress) (RecordAddress<ActivityRecord>) waitDependencyAddress );
-            }
+            var recordKind = ( (IModel) waitDependency ).Address.RecordKind;
 
             switch ( recordKind )
             {
                 case RecordKind.Activity:
                     {
-                        var activityAddress = (ActivityAddress) waitDependencyAddress;
-                        var shortDescription = activityAddress.GetShortDescription();
-                        var description = activityAddress.Description;
+                        var activity = waitDependency.AsActivity;
+                        var shortDescription = activity.GetShortDescription();
+                        var description = activity.Description.ToString();
                         var hyperlink = new Hyperlink( new Run( shortDescription ) );
 
                         if ( description != shortDescription )
@@ -165,15 +169,16 @@ namespace PostSharp.Frigate.Viewer.Activities
                             hyperlink.ToolTip = description;
                         }
 
-                        hyperlink.Click += OnClick;
+                        hyperlink.Click += ( sender, args ) => this.ParentList.NavigationController.CurrentState = NavigationState.CreateLogicalView( activity );
                         textBlock.Inlines.Add( hyperlink );
 
                         break;
                     }
 
+                case RecordKind.String:
                 case RecordKind.Utf16String:
                     {
-                        var text = waitDependencyAddress.Page.ReadString( (RecordReference<Utf16StringRecord>) (RecordAddress<Utf16StringRecord>) waitDependencyAddress );
+                        var text = waitDependency.AsString.ToString();
 
                         if ( !string.IsNullOrEmpty( text ) )
                         {
@@ -186,7 +191,7 @@ namespace PostSharp.Frigate.Viewer.Activities
                 case RecordKind.WaitAny:
                 case RecordKind.WaitAll:
                     {
-                        var waitAll = (WaitAllRecord*) waitDependencyAddress.Record;
+                        var waitAll = waitDependency.AsWaitAll.Children;
 
                         if ( recordKind == RecordKind.WaitAny )
                         {
@@ -197,27 +202,25 @@ namespace PostSharp.Frigate.Viewer.Activities
                             textBlock.Inlines.Add( "all of " );
                         }
 
-                        if ( waitAll->Count > 5 )
+                        if ( waitAll.Count > 5 )
                         {
-                            var hyperlink = new Hyperlink( new Run( $"{waitAll->Count} tasks" ) );
-                            hyperlink.Click += ( sender, args ) => this.OnManyTasksClicked( hyperlink, waitDependencyAddress );
+                            var hyperlink = new Hyperlink( new Run( $"{waitAll.Count} tasks" ) );
+                            hyperlink.Click += ( sender, args ) => this.OnManyTasksClicked( hyperlink, waitDependency );
 
                             textBlock.Inlines.Add( hyperlink );
                         }
                         else
                         {
                             textBlock.Inlines.Add( "{" );
-                            var records = (RecordReference*) ( waitAll + 1 );
 
-                            for ( var i = 0; i < waitAll->Count; i++ )
+                            for ( var i = 0; i < waitAll.Count; i++ )
                             {
                                 if ( i > 0 )
                                 {
                                     textBlock.Inlines.Add( ", " );
                                 }
 
-                                this.FormatWaitDependency( waitDependencyAddress.Page.GetRecordAddress( records->Rva ), textBlock );
-                                records++;
+                                this.FormatWaitDependency( waitAll[i], textBlock );
                             }
 
                             textBlock.Inlines.Add( "}" );
@@ -226,9 +229,8 @@ namespace PostSharp.Frigate.Viewer.Activities
                         break;
                     }
 
-                case RecordKind.ActivityCorrelationExtension:
-                    var correlation = (ActivityCorrelationExtensionRecord*) waitDependencyAddress.Record;
-                    this.FormatWaitDependency( waitDependencyAddress.Page.GetRecordAddress<ActivityRecord>( correlation->Child ), textBlock );
+                case RecordKind.ActivityCorrelation:
+                    this.FormatWaitDependency( new WaitDependencyModel( ( (IModel) waitDependency.AsActivityCorrelation.Child ).Address ), textBlock );
 
                     break;
 
@@ -238,7 +240,7 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        private unsafe void OnManyTasksClicked( Hyperlink hyperlink, RecordAddress waitDependencyAddress )
+        private void OnManyTasksClicked( Hyperlink hyperlink, WaitDependencyModel waitDependency )
         {
             var contextMenu = new ContextMenu
             {
@@ -246,13 +248,12 @@ namespace PostSharp.Frigate.Viewer.Activities
                 IsOpen = true
             };
 
-            var waitAll = (WaitAllRecord*) waitDependencyAddress.Record;
-            var records = (RecordReference*) ( waitAll + 1 );
+            var waitAll = waitDependency.AsWaitAll.Children;
 
-            for ( var i = 0; i < waitAll->Count; i++ )
+            for ( var i = 0; i < waitAll.Count; i++ )
             {
                 var textBlock = this.CreateTextBlock();
-                this.FormatWaitDependency( waitDependencyAddress.Page.GetRecordAddress( records->Rva ), textBlock );
+                this.FormatWaitDependency( waitAll[i], textBlock );
                 foreach ( var inline in textBlock.Inlines )
                 {
                     if ( inline is Hyperlink inlineHyperlink )
@@ -262,20 +263,19 @@ namespace PostSharp.Frigate.Viewer.Activities
                 }
 
                 contextMenu.Items.Add( textBlock );
-                records++;
             }
 
             hyperlink.ContextMenu = contextMenu;
         }
 
-        public virtual bool HasOutcome => this.ActivityKind != ActivityKind.Root;
+        public virtual bool HasOutcome => this.ActivityKind != ActivityKind.Thread;
 
         public virtual TextBlock Outcome =>
-            this.ActivityKind == ActivityKind.Root
+            this.ActivityKind == ActivityKind.Thread
                 ? null
-                : this.GetOutcome();
+                : this.GetOutcome( false );
 
-        private unsafe TextBlock GetOutcome()
+        protected virtual TextBlock GetOutcome( bool detailed )
         {
             if ( this.ShowAsParallel )
             {
@@ -283,7 +283,7 @@ namespace PostSharp.Frigate.Viewer.Activities
 
                 result.Inlines.Add( "Executing " );
                 var hyperlink = new Hyperlink( new Run( "in parallel" ) );
-                hyperlink.Click += ( sender, args ) => this.ParentList.TabFactory.OpenLogicalView( this.Node );
+                hyperlink.Click += ( sender, args ) => this.ParentList.NavigationController.CurrentState = NavigationState.CreateLogicalView( this.Node );
                 result.Inlines.Add( hyperlink );
                 result.Inlines.Add( "." );
 
@@ -301,27 +301,25 @@ namespace PostSharp.Frigate.Viewer.Activities
                 {
                     var text = this.CreateTextBlock();
 
-                    var outcomeText = this.Node.Address.Page.ReadString( this.Node.Activity->Outcome );
+                    var outcomeText = this.Node.Outcome.ToString();
 
                     if ( string.IsNullOrEmpty( outcomeText ) )
                     {
-                        outcomeText = this.Node.Activity->Status.ToString();
+                        outcomeText = this.Node.Status.ToString();
                     }
 
                     text.Inlines.Add( new Run( outcomeText ) );
 
-                    var correlationAddress = this.Node.ActivityCorrelationExtension;
+                    var correlation = this.Node.ActivityCorrelationExtension;
 
-                    if ( !correlationAddress.IsNull)
+                    if ( !correlation.IsNull)
                     {
-                        var correlation = (ActivityCorrelationExtensionRecord*) correlationAddress.Record;
-
-                        if ( !correlation->Child.IsNull)
+                        if ( !correlation.Child.IsNull)
                         {
                             text.Inlines.Add( " See " );
-                            var correlatedActivity = (ActivityAddress) this.Node.Page.GetRecordAddress<ActivityRecord>( correlation->Child );
-                            var hyperlink = new Hyperlink( new Run( correlatedActivity.Description  ) );
-                            hyperlink.Click += ( sender, args ) => this.ParentList.TabFactory.OpenLogicalView(correlatedActivity );
+                            var correlatedActivity = correlation.Child;
+                            var hyperlink = new Hyperlink( new Run( correlatedActivity.Description.ToString()  ) );
+                            hyperlink.Click += ( sender, args ) => this.ParentList.NavigationController.CurrentState = NavigationState.CreateLogicalView(correlatedActivity );
                             text.Inlines.Add( hyperlink );
                             text.Inlines.Add( "." );
                         }
@@ -332,7 +330,7 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        public virtual unsafe float? ExecutionTime => this.Node.Activity->ExecutionTime;
+        public virtual float? ExecutionTime => this.Node.ExecutionTime;
 
 
         public string FormattedExecutionTime
@@ -363,21 +361,21 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        public unsafe string TypeName => this.Node.Address.Page.ReadString( this.Node.Activity->SourceInfo.TypeName );
+        public string TypeName => this.Node.TypeName.ToString();
 
-        public unsafe string MethodName => this.Node.Address.Page.ReadString( this.Node.Activity->SourceInfo.MethodName );
+        public string MethodName => this.Node.MethodName.ToString();
 
-        public unsafe string SourceUri => this.Node.Address.Page.ReadString( this.Node.Activity->SourceInfo.SourceUri );
+        public string SourceUri => this.Node.SourceInfo.SourceUri.ToString();
 
-        public unsafe short LineNumber => this.Node.Activity->SourceInfo.LineNumber;
+        public short LineNumber => this.Node.SourceInfo.LineNumber;
 
-        public unsafe short ColumnNumber => this.Node.Activity->SourceInfo.ColumnNumber;
+        public short ColumnNumber => this.Node.SourceInfo.ColumnNumber;
 
         public long Rva
         {
             get
             {
-                return this.Node.Address.Rva;
+                return this.Node.Id;
             }
         }
 
@@ -403,6 +401,6 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        public unsafe ActivityExecutionMode ExecutionMode => this.Node.Activity->ExecutionMode;
+        public ActivityExecutionMode ExecutionMode => this.Node.ExecutionMode;
     }
 }

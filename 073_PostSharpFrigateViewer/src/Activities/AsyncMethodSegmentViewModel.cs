@@ -1,19 +1,18 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.FileFormat.Model;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
     internal class AsyncMethodSegmentViewModel : ActivityViewModel
     {
-        public unsafe AsyncMethodSegmentViewModel( ActivityListViewModel parentList, ref ActivityNode node )
+        public AsyncMethodSegmentViewModel( ActivityListViewModel parentList, ref ActivityNode node )
             : base( parentList, ref node )
         {
             this.parentMethod = node.Node.Parent;
-            this.isFirst = this.parentMethod.Activity->FirstChild.Rva == node.Node.Address.Rva;
-            this.isLast = this.parentMethod.Activity->LastChild.Rva == node.Node.Address.Rva;
+            this.isFirst = this.parentMethod.FirstChild == node.Node;
+            this.isLast = this.parentMethod.LastChild == node.Node;
         }
 
         public override TextBlock Description
@@ -22,16 +21,16 @@ namespace PostSharp.Frigate.Viewer.Activities
             {
                 if (this.isFirst)
                 {
-                    return this.CreateTextBlock(new Run(this.parentMethod.Description));
+                    return this.CreateTextBlock(new Run(this.parentMethod.Description.ToString()));
                 }
-                var text = new TextBlock { Inlines = { this.parentMethod.Description } };
+                var text = new TextBlock { Inlines = { this.parentMethod.Description.ToString() } };
                 var run = new Run(this.isLast ? " (last)" : " (continued)") {Foreground = SystemColors.GrayTextBrush};
                 text.Inlines.Add(run);
                 return text;
             }
         }
 
-        private ActivityAddress parentMethod;
+        private ActivityModel parentMethod;
         private readonly bool isFirst;
         private readonly bool isLast;
     }

@@ -5,58 +5,53 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.FileFormat.Model;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
     public class ExceptionViewModel
     {
-        private readonly RecordAddress<ExceptionRecord> exceptionAddress;
-        private readonly unsafe ExceptionRecord* exceptionRecord;
+        private readonly ExceptionModel exception;
         private readonly INavigationController navigationController;
 
         public List<ExceptionViewModel> InnerExceptions { get; } = new List<ExceptionViewModel>();
 
         public List<StackFrameViewModel> StackFrames { get; } = new List<StackFrameViewModel>();
 
-        public unsafe ExceptionViewModel( INavigationController navigationController, RecordAddress<ExceptionRecord> exceptionAddress )
+        public ExceptionViewModel( INavigationController navigationController, ExceptionModel exception )
         {
-            this.exceptionAddress = exceptionAddress;
-            this.exceptionRecord = (ExceptionRecord*) exceptionAddress.Record;
+            this.exception = exception;
             this.navigationController = navigationController;
 
-            this.InnerExceptions = new List<ExceptionViewModel>( (int) this.exceptionRecord->InnerExceptionsCount );
-            for (int i = 0; i < this.exceptionRecord->InnerExceptionsCount; i++)
+            var innerExceptions = exception.InnerExceptions;
+            this.InnerExceptions = new List<ExceptionViewModel>( innerExceptions.Count );
+            for (int i = 0; i < innerExceptions.Count; i++)
             {
-                this.InnerExceptions.Add(
-                    new ExceptionViewModel(
-                        this.navigationController,
-                        exceptionAddress.Page.GetRecordAddress<ExceptionRecord>( ExceptionRecord.GetInnerException( this.exceptionRecord, i ) ) ) );
+                this.InnerExceptions.Add( new ExceptionViewModel( this.navigationController, innerExceptions[i] ) );
             }
 
-            this.StackFrames = new List<StackFrameViewModel>( (int) this.exceptionRecord->StackFramesCount );
-            for (int i = 0; i < this.exceptionRecord->StackFramesCount; i++)
+            var stackFrames = exception.StackFrames;
+            this.StackFrames = new List<StackFrameViewModel>( stackFrames.Count );
+            for (int i = 0; i < stackFrames.Count; i++)
             {
-                this.StackFrames.Add(
-                    new StackFrameViewModel(
-                        exceptionAddress.Page.GetRecordAddress<StackFrameRecord>( ExceptionRecord.GetStackFrame( this.exceptionRecord, i ) ) ) );
+                this.StackFrames.Add( new StackFrameViewModel( stackFrames[i] ) );
             }
         }
 
-        public unsafe string ExceptionType => this.exceptionAddress.Page.ReadString( this.exceptionRecord->ExceptionType );
+        public string ExceptionType => this.exception.ExceptionType.ToString();
 
-        public unsafe string Message => this.exceptionAddress.Page.ReadString( this.exceptionRecord->Message );
+        public string Message => this.exception.Message.ToString();
 
-        public unsafe string Source => this.exceptionAddress.Page.ReadString( this.exceptionRecord->Source );
+        public string Source => this.exception.Source.ToString();
 
         static readonly Regex stackFrameRegex = new Regex( @"(?<method>.*)( in (?<file>)\:line (?<line>\d+))?" );
 
-        public unsafe StackPanel StackTrace
+        public StackPanel StackTrace
         {
             get
             {
-                var parts = this.exceptionAddress.Page.ReadString(this.exceptionRecord->StackTrace).Split(new[]{'\n', '\r'});
+                var parts = (this.exception.StackTrace.ToString() ?? "").Split(new[]{'\n', '\r'});
 
                 StackPanel stackPanel = new StackPanel();
 
@@ -123,7 +118,7 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        public unsafe int HResult => this.exceptionRecord->HResult;
+        public int HResult => this.exception.HResult;
 
         public string InnerExceptionsLabel => (this.InnerExceptions.Count > 1) ? "Inner Exceptions" : "Inner Exception";
 

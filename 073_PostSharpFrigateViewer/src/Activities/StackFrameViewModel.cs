@@ -1,19 +1,16 @@
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.FileFormat.Model;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
     public class StackFrameViewModel
     {
-        private readonly RecordAddress<StackFrameRecord> stackFrameAddress;
-        private readonly unsafe StackFrameRecord* stackFrameRecord;
+        private readonly StackFrameModel stackFrame;
 
-        public unsafe StackFrameViewModel( RecordAddress<StackFrameRecord> stackFrameAddress )
+        public StackFrameViewModel( StackFrameModel stackFrame )
         {
-            this.stackFrameAddress = stackFrameAddress;
-            this.stackFrameRecord = (StackFrameRecord*) stackFrameAddress.Record;
+            this.stackFrame = stackFrame;
         }
 
-        public unsafe string Description => this.stackFrameAddress.Page.ReadString( this.stackFrameRecord->MethodSignature );
+        public string Description => this.stackFrame.MethodSignature.ToString();
     }
 }

@@ -3,21 +3,23 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities
 {
     public partial class ActivityListView : UserControl
     {
         private readonly ActivityListViewModel activityListViewModel;
-        private readonly ITabFactory tabFactory;
+        private readonly INavigationController tabFactory;
 
         public ActivityListView()
         {       
             this.InitializeComponent();
         }
 
-        public ActivityListView( ActivityListViewModel activityListViewModel, ITabFactory tabFactory )
+        public ActivityListView( ActivityListViewModel activityListViewModel, INavigationController tabFactory )
             : this()
         {
             this.tabFactory = tabFactory;
@@ -115,13 +117,10 @@ namespace PostSharp.Frigate.Viewer.Activities
             }
         }
 
-        private unsafe void OnOpenThreadViewClicked( object sender, RoutedEventArgs e )
+        private void OnOpenThreadViewClicked( object sender, RoutedEventArgs e )
         {
             ActivityViewModel activity = GetActivityOfContextMenuItem( (MenuItem) sender );
-            ThreadSegmentRecord* segmentRecord = (ThreadSegmentRecord*) activity.Node.ThreadSegment.Record;
-            this.tabFactory.OpenThreadView(
-                activity.Node.Page.GetRecordAddress<ThreadRecord>( segmentRecord->ThreadInfo ),
-                activity.Node );
+            this.tabFactory.CurrentState = NavigationState.CreateThreadView( activity.Node );
         }
 
         private static ActivityViewModel GetActivityOfContextMenuItem( MenuItem menuItem )
@@ -129,20 +128,11 @@ namespace PostSharp.Frigate.Viewer.Activities
             return (ActivityViewModel) ( (DataGridRow) ( (ContextMenu) menuItem.Parent ).PlacementTarget ).DataContext;
         }
 
-        private unsafe void OnOpenLogicalViewClicked( object sender, RoutedEventArgs e )
+        private void OnOpenLogicalViewClicked( object sender, RoutedEventArgs e )
         {
             ActivityViewModel activity = GetActivityOfContextMenuItem( (MenuItem) sender );
-            ActivityAddress flow = activity.Node;
 
-            ActivityAddress summaryActivity = flow;
-
-            if (activity.Node.Activity->ActivityKind == ActivityKind.ExecutionFlow)
-            {
-                summaryActivity = flow.Parent;
-                flow = flow.FirstChild;
-            }
-
-            this.tabFactory.OpenLogicalView( summaryActivity, flow );
+            this.tabFactory.CurrentState = NavigationState.CreateLogicalView( activity.Node.LogicalActivity );
         }
 
         private void DataGrid_OnColumnReordering( object sender, DataGridColumnReorderingEventArgs e )

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows.Documents;
-using PostSharp.Frigate.FileFormat.Access;
 using PostSharp.Frigate.FileFormat.Structure;
 
 namespace PostSharp.Frigate.Viewer.Activities
@@ -16,7 +15,7 @@ namespace PostSharp.Frigate.Viewer.Activities
         {
             get
             {
-                RecordAddress<WaitDependencyExtensionRecord> address = this.Node.WaitDependencyExtension;
+                var address = this.Node.WaitDependencyExtension;
                 if (!address.IsNull)
                 {
                     return this.FormatWaitDependency(address);
@@ -30,7 +29,7 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         public override TextBlock Outcome
         {
-            get { return this.CreateTextBlock( new Run( this.Node.Outcome ) ); }
+            get { return this.CreateTextBlock( new Run( this.Node.Outcome.ToString() ) ); }
         }
     }
 }

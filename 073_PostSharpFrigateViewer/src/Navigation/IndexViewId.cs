@@ -9,7 +9,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.Frigate.Viewer.Navigation
 {
     [Immutable]
-    public class IndexViewId : IViewId
+    public partial class IndexViewId : IViewId
     {
         public IndexModel Index { get; }
 

@@ -8,7 +8,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.Frigate.Viewer.Navigation
 {
     [Immutable]
-    public class LogicalViewId : IViewId
+    public partial class LogicalViewId : IViewId
     {
         public ActivityModel RootActivity { get; }
 

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Threads
 {
@@ -16,7 +15,7 @@ namespace PostSharp.Frigate.Viewer.Threads
         {
             var selectedThread = (ThreadViewModel) this.dataGrid.SelectedItem;
             var list = (LogFileViewModel) this.DataContext;
-            list.NavigationController.OpenThreadView( selectedThread.ThreadAddress, default(ActivityAddress) );
+            list.NavigationController.CurrentState = NavigationState.CreateThreadView( selectedThread.Thread );
         }
     }
 }

@@ -1,41 +1,38 @@
-using PostSharp.Frigate.FileFormat.Access;
+using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
 
 namespace PostSharp.Frigate.Viewer.Threads
 {
     public class ThreadViewModel
     {
-        private readonly unsafe ThreadRecord* threadRecord;
+        public ThreadModel Thread { get; }
 
-        public RecordAddress<ThreadRecord> ThreadAddress { get; }
-
-        public unsafe ThreadViewModel( RecordAddress<ThreadRecord> threadAddress )
+        public ThreadViewModel( ThreadModel thread )
         {
-            this.ThreadAddress = threadAddress;
-            this.threadRecord = (ThreadRecord*) threadAddress.Record;
+            this.Thread = thread;
         }
 
-        public string Name => this.ThreadAddress.GetName();
+        public string Name => this.Thread.Name.ToString();
 
-        public unsafe int ManagedThreadId => this.threadRecord->ManagedThreadId;
+        public int ManagedThreadId => this.Thread.ManagedThreadId;
 
-        public unsafe string Attributes
+        public string Attributes
         {
             get
             {
                 string result = null;
 
-                if ((this.threadRecord->ThreadAttributes & ThreadAttributes.BACKGROUND) != 0)
+                if ((this.Thread.ThreadAttributes & ThreadAttributes.Background) != 0)
                 {
                     Append( ref result, "Background" );
                 }
 
-                if ((this.threadRecord->ThreadAttributes & ThreadAttributes.MTA) != 0)
+                if ((this.Thread.ThreadAttributes & ThreadAttributes.MTA) != 0)
                 {
                     Append( ref result, "MTA" );
                 }
 
-                if ((this.threadRecord->ThreadAttributes & ThreadAttributes.STA) != 0)
+                if ((this.Thread.ThreadAttributes & ThreadAttributes.STA) != 0)
                 {
                     Append( ref result, "STA" );
                 }

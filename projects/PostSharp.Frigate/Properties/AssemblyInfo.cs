@@ -4,3 +4,4 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo( "PostSharp.Patterns.Diagnostics.Backends.Frigate" )]
 [assembly: InternalsVisibleTo( "PostSharp.Frigate.Viewer" )]
 [assembly: InternalsVisibleTo( "PostSharp.Frigate.Tests" )]
+[assembly: InternalsVisibleTo( "PostSharp.Frigate.Viewer.Tests" )]

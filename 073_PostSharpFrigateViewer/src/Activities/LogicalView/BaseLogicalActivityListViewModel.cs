@@ -1,4 +1,6 @@
+using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities.LogicalView
 {
@@ -8,12 +10,12 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
         {
         }
 
-        protected override ActivityAddress GetLogicalNode( ActivityAddress node )
+        protected override ActivityModel GetLogicalNode( ActivityModel node )
         {
             return node.LogicalActivity;
         }
 
-        protected override ActivityAddress GetPhysicalNode( ActivityAddress node )
+        protected override ActivityModel GetPhysicalNode( ActivityModel node )
         {
             // The 'default' activity is the physical node. If it's not a default node, then the
             // physical node is the first segment.
@@ -26,11 +28,6 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
             {
                 return node;
             }
-        }
-
-        protected override ActivityViewModel CreateAwaitNodeViewModel( ref ActivityNode node )
-        {
-            return new LogicalViewAwaitActivityViewModel( this, ref node );
         }
 
         protected override ActivityViewModel CreateDefaultNodeViewModel( ref ActivityNode node )

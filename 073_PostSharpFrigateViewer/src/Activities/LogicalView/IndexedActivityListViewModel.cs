@@ -1,17 +1,19 @@
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Enumerators;
+using PostSharp.Frigate.FileFormat.Model;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities.LogicalView
 {
     class IndexedActivityListViewModel : BaseLogicalActivityListViewModel
     {
-        private readonly RecordAddress<IndexRecord> indexAddress;
+        private readonly IndexModel indexAddress;
 
-        public IndexedActivityListViewModel(RecordAddress<IndexRecord> index, INavigationController tabFactory) : base(tabFactory)
+        public IndexedActivityListViewModel(IndexViewId index, INavigationController tabFactory) : base(tabFactory)
         {
             // The address has to be stored before Initialize runs, because Initialize can reach
             // CreateEnumerator, which reads it.
-            this.indexAddress = index;
+            this.indexAddress = index.Index;
+            this.Description = index.Index.Name.ToString();
             Initialize();
         }
 

@@ -1,42 +1,22 @@
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Enumerators;
+using PostSharp.Frigate.FileFormat.Model;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities.LogicalView
 {
-    internal class LogicalActivityListViewModel : ActivityListViewModel
+    internal class LogicalActivityListViewModel : BaseLogicalActivityListViewModel
     {
-        private readonly ActivityAddress rootActivity;
+        private readonly ActivityModel rootActivity;
 
-        public LogicalActivityListViewModel( ActivityAddress rootActivity, ITabFactory tabFactory )
+        public LogicalActivityListViewModel( LogicalViewId viewId, INavigationController tabFactory )
             : base( tabFactory )
         {
-            this.rootActivity = rootActivity;
+            this.rootActivity = viewId.RootActivity;
 
             this.Initialize();
-            this.Caption = rootActivity.GetShortDescription();
-            this.Description = rootActivity.Description;
+            this.Caption = this.rootActivity.GetShortDescription();
+            this.Description = this.rootActivity.Description.ToString();
 
-        }
-
-        protected override unsafe int GetChildrenCount( ActivityAddress node )
-        {
-            if ( node == this.rootActivity )
-            {
-                // For the root node, we take into account LogicalChildrenCount.
-                var logicalChildrenCount = node.Activity->LogicalChildrenCount;
-
-                if ( logicalChildrenCount > 0 )
-                {
-                    return logicalChildrenCount;
-                }
-            }
-
-            return base.GetChildrenCount( node );
-        }
-
-        protected override ActivityViewModel CreateAwaitNodeViewModel( ref ActivityNode node )
-        {
-            return new LogicalViewAwaitActivityViewModel( this, ref node );
         }
 
         protected override int GetRootsCount() => 1;
@@ -46,8 +26,5 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
             return new LogicalActivityVirtualEnumerator( this, this.rootActivity );
         }
 
-        public override string Description { get; }
-
-        public override string Caption { get; }
     }
 }

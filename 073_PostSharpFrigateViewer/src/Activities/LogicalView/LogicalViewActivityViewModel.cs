@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using System.Windows.Documents;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities.LogicalView
 {
@@ -15,7 +16,7 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
         /// <summary>
         /// A root activity has depth zero, so it is never linked to a logical view of itself.
         /// </summary>
-        private bool ShowAsParallel => this.ExecutionMode == ActivityExecutionMode.AsParallel && this.Depth > 0;
+        private bool ShowAsParallel => this.ExecutionMode == ActivityExecutionMode.Parallel && this.Depth > 0;
 
         protected override TextBlock GetOutcome(bool detailed)
         {
@@ -29,7 +30,7 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
                     {
                         // The activity's node becomes the root of the new logical view, and no
                         // goto activity is given.
-                        this.ParentList.NavigationController.OpenLogicalView(this.Node);
+                        this.ParentList.NavigationController.CurrentState = NavigationState.CreateLogicalView(this.Node);
                     };
 
                 textBlock.Inlines.Add(hyperlink);

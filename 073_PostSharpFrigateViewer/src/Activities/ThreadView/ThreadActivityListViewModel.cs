@@ -1,43 +1,27 @@
-using PostSharp.Frigate.FileFormat.Access;
-using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Frigate.Enumerators;
+using PostSharp.Frigate.FileFormat.Model;
+using PostSharp.Frigate.Viewer.Navigation;
 
 namespace PostSharp.Frigate.Viewer.Activities.ThreadView
 {
     internal class ThreadActivityListViewModel : ActivityListViewModel
     {
-        private readonly RecordAddress<ThreadRecord> threadRecordAddress;
-        private unsafe readonly ThreadRecord* threadRecord;
+        private readonly ThreadModel thread;
 
-        public override string Description { get; }
-
-        public override string Caption { get; }
-
-        protected override unsafe int GetChildrenCount( ActivityAddress node )
+        public ThreadActivityListViewModel( ThreadViewId viewId, INavigationController navigationController )
+            : base( navigationController )
         {
-            if ( node.Activity->ActivityKind == ActivityKind.Await )
-            {
-                var firstChild = (ActivityAddress) node.Page.GetRecordAddress<ActivityRecord>( node.Activity->NextSibling );
-                return firstChild.Activity->ChildrenCount;
-            }
-            else
-            {
-                return node.Activity->ChildrenCount;
-            }
+            this.thread = viewId.Thread;
+
+            this.Initialize();
+            this.Caption = $"Thread {this.thread.ManagedThreadId}";
+            this.Description = this.thread.Name.ToString() ?? this.Caption;
         }
 
-        protected override ActivityViewModel CreateAwaitNodeViewModel( ref ActivityNode node )
-        {
-            return new ThreadViewAwaitActivityViewModel( this, ref node );
-        }
-
-        protected override unsafe int GetRootsCount()
-        {
-            return (int) this.threadRecord->ThreadSegmentCount;
-        }
 
         protected override ActivityVirtualEnumerator CreateEnumerator()
         {
-            return new ThreadActivityVirtualEnumerator( this, this.threadRecordAddress );
+            return new ThreadActivityVirtualEnumerator( this, this.thread );
         }
     }
 }
