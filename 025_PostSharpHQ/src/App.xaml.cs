@@ -61,7 +61,8 @@ namespace PostSharp.HQ
                 var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(assemblyPath);
                 // Uses the assembly's file version resource, not its assembly version.
                 var version = new Version(versionInfo.FileMajorPart, versionInfo.FileMinorPart, versionInfo.FileBuildPart, versionInfo.FilePrivatePart);
-                PostSharp.Sdk.User.ExceptionPackager.ReportException(exception, "PostSharp 2.1", version, PostSharp.Sdk.ApplicationInfo.Build);
+                PostSharp.Sdk.User.ExceptionPackager.SetApplicationInfo("PostSharp 2.1", version, PostSharp.Sdk.ApplicationInfo.Build);
+                PostSharp.Sdk.User.ExceptionPackager.ReportException(exception);
             }
         }
     }

@@ -264,7 +264,7 @@ namespace PostSharp.HQ
                     if (match.Success)
                     {
                         string hash = match.Groups["hash"].Value;
-                        UserSettings.TryChangeIssueStatus(hash, ReportingStatus.ReportAccepted);
+                        UploadManager.TryChangeIssueStatus(hash, ReportingStatus.ReportAccepted);
                     }
 
                     // Report.
@@ -343,8 +343,8 @@ namespace PostSharp.HQ
 
         static void Disable()
         {
-            UserSettings.ErrorReportingAction = ReportingAction.Deny;
-            UserSettings.UsageReportingAction = ReportingAction.Deny;
+            UserSettings.ErrorReportingAction = ReportingAction.No;
+            UserSettings.UsageReportingAction = ReportingAction.No;
             UserSettings.Email = "";
 
         }

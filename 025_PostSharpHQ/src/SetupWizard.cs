@@ -19,7 +19,6 @@ using PostSharp.HQ.Ceip;
 using PostSharp.Sdk;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.User;
-using CryptoUtilities = PostSharp.Sdk.Extensibility.Licensing.CryptoUtilities;
 using License = PostSharp.Sdk.Extensibility.Licensing.License;
 using UserLicenseManager = PostSharp.Sdk.Extensibility.Licensing.UserLicenseManager;
 
@@ -175,7 +174,7 @@ namespace PostSharp.HQ
 
             var licenseManager = MainWindow.LicenseView.LicenseManager;
 
-            if ( licenseManager != null && licenseManager.UserLicense != null && licenseManager.UserLicense.LicenseType == LicenseType.Starter )
+            if ( licenseManager != null && licenseManager.UserLicense != null && licenseManager.UserLicense.LicenseType == LicenseType.Community )
             {
                 this.requestStarterLicenseButton.Visibility = Visibility.Hidden;
             }
@@ -202,14 +201,14 @@ namespace PostSharp.HQ
 
                 case SetupWizardFlow.InstallVsx:
                     this.wizard.SelectedPage = this.vsxActionPage;
-                    this.installVsxAction = VsxInstaller.GetSuggestedAction( canUpdate: true, skipRegistryCheck: false );
+                    this.installVsxAction = VsxInstaller.GetSuggestedAction( ignoreLastCheck: true, ignoreUserSettings: true );
                     break;
 
                 case SetupWizardFlow.FirstSetup:
 
                     this.needLicense = currentLicenseKey == null;
 
-                    this.installVsxAction = VsxInstaller.GetSuggestedAction( canUpdate: true, skipRegistryCheck: false );
+                    this.installVsxAction = VsxInstaller.GetSuggestedAction( ignoreLastCheck: true, ignoreUserSettings: true );
 
                     if ( !this.needLicense )
                     {
@@ -219,13 +218,13 @@ namespace PostSharp.HQ
 
                     switch ( this.installVsxAction )
                     {
-                        case VsxInstallerAction.UpToDate:
+                        case VsxInstallerAction.None:
 
                             this.installVsxTextBlock.Foreground = Brushes.Gray;
                             this.installVsxMarkTextBlock.Text = "û";
                             break;
 
-                        case VsxInstallerAction.Update:
+                        case VsxInstallerAction.Upgrade:
                             this.installVsxTextBlock.Text = "Update the Visual Studio extension.";
                             break;
                     }
@@ -364,7 +363,7 @@ namespace PostSharp.HQ
             inlines.Add( licenseConditionsSentence );
             string licenseType;
 
-            if ( license.LicenseType == LicenseType.Free )
+            if ( license.LicenseType == LicenseType.Community )
             {
                 licenseType = "Community License";
             }
@@ -416,7 +415,7 @@ namespace PostSharp.HQ
                 // Check validity
                 this.data.License = License.Deserialize( this.licenseKeyTextBox.Text );
 
-                if ( this.data.License == null || !PostSharp.Sdk.Extensibility.Licensing.CryptoUtilities.VerifyLicenseSignature( this.data.License ) )
+                if ( this.data.License == null || !this.data.License.VerifySignature() )
                 {
                     this.licenseKeyInvalidPanel.Visibility = Visibility.Visible;
                     e.Cancel = true;
@@ -434,10 +433,10 @@ namespace PostSharp.HQ
                 // If this is a standard license, we meter it.
                 switch ( this.data.License.LicenseType )
                 {
-                    case LicenseType.Professional:
-                    case LicenseType.Starter:
-                    case LicenseType.Complete:
-                    case LicenseType.Trial:
+                    case LicenseType.Commercial:
+                    case LicenseType.Community:
+                    case LicenseType.Corporate:
+                    case LicenseType.Evaluation:
                         if ( this.data.License.LicenseId > 0 )
                         {
                             e.Cancel = true;
@@ -454,7 +453,7 @@ namespace PostSharp.HQ
             }
             else if ( e.OldSelectedPage == this.startPage )
             {
-                if ( this.installVsxAction != VsxInstallerAction.UpToDate )
+                if ( this.installVsxAction != VsxInstallerAction.None )
                 {
                     e.NewSelectedPage = this.vsxActionPage;
                 }
@@ -502,8 +501,8 @@ namespace PostSharp.HQ
                 var starterLicense = new License
                                          {
                                              Licensee = string.Format( "{0} {1}", this.data.Evaluation.Name.FirstName, this.data.Evaluation.Name.LastName ),
-                                             LicenseType = LicenseType.Starter,
-                                             Product = LicensedProduct.Standard,
+                                             LicenseType = LicenseType.Community,
+                                             Product = LicensedProduct.PostSharp20,
                                              LicenseGuid = Guid.NewGuid()
                                          };
 
@@ -656,7 +655,7 @@ namespace PostSharp.HQ
 
         private void SetupStartEvaluationWorkflow()
         {
-            this.SetLicenseConditions( new License { LicenseType = LicenseType.Trial } );
+            this.SetLicenseConditions( new License { LicenseType = LicenseType.Evaluation } );
             try
             {
                 this.data.Evaluation = UserInfo.GetUserInfo();
@@ -682,7 +681,7 @@ namespace PostSharp.HQ
         private void NoLicenseButton_OnClick( object sender, RoutedEventArgs routedEventArgs )
         {
             var currentLicense = MainWindow.LicenseView.LicenseManager.UserLicense;
-            if ( currentLicense == null || currentLicense.LicenseType == LicenseType.Trial )
+            if ( currentLicense == null || currentLicense.LicenseType == LicenseType.Evaluation )
             {
                 this.wizard.SelectedPage = this.licenseAgreementPage;
                 this.licenseConditionsTextBox.Inlines.Set( licenseConditionsSentence,
@@ -708,7 +707,7 @@ namespace PostSharp.HQ
 
         private bool CheckVsxInstallation()
         {
-            if ( VsxInstaller.GetSuggestedAction( canUpdate: true, skipRegistryCheck: true ) == VsxInstallerAction.UpToDate )
+            if ( VsxInstaller.GetSuggestedAction( ignoreLastCheck: true, ignoreUserSettings: true ) == VsxInstallerAction.None )
             {
                 this.SetError( "The Visual Studio Extension is already installed." );
                 return false;
@@ -805,7 +804,7 @@ namespace PostSharp.HQ
 
         private void NoButton_OnClick( object sender, RoutedEventArgs routedEventArgs )
         {
-            UserSettings.InstallVsxAction = false;
+            using ( var key = UserSettings.OpenRegistryKey( false, true ) ) key.SetDWordValue( "InstallVsxAskQuestion", 0 );
             this.Close();
         }
 
@@ -894,7 +893,7 @@ namespace PostSharp.HQ
 
         private void GetLicenseKeyButton_OnClick( object sender, RoutedEventArgs routedEventArgs )
         {
-            UserSettings.OpenWebBrowser( Links.CompareEditions, "hq", "setup" );
+            Process.Start( Links.CompareEditions );
             this.wizard.SelectedPage = this.finishPage;
         }
 

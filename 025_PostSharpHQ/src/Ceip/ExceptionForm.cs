@@ -51,10 +51,10 @@ namespace PostSharp.HQ.Ceip
 
             switch ( User.UserSettings.ErrorReportingAction )
             {
-                case User.ReportingAction.Allow:
+                case User.ReportingAction.Yes:
                     report = true;
                     break;
-                case User.ReportingAction.Deny:
+                case User.ReportingAction.No:
                     report = false;
                     break;
                 case User.ReportingAction.Ask:
@@ -75,7 +75,7 @@ namespace PostSharp.HQ.Ceip
                     if (exceptionForm.rememberCheckBox.Checked)
                     {
 
-                        User.UserSettings.ErrorReportingAction = report ? User.ReportingAction.Allow : User.ReportingAction.Deny;
+                        User.UserSettings.ErrorReportingAction = report ? User.ReportingAction.Yes : User.ReportingAction.No;
                     }
 
                     if (report)

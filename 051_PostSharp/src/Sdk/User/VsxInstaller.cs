@@ -94,10 +94,8 @@ namespace PostSharp.Sdk.User
             {
                 if (!ignoreUserSettings)
                 {                    
-                    var action = UserSettings.InstallVsxAction;
-                    // Nullable setting. Only an explicit false stops here; null, meaning no answer
-                    // yet, falls through.
-                    if (!action.GetValueOrDefault() && action != null)
+                    // Only an explicit "do not install" stops here; no answer yet falls through.
+                    if (!UserSettings.InstallVsxAskQuestion)
                     {
                         return VsxInstallerAction.None;
                     }
@@ -105,7 +103,7 @@ namespace PostSharp.Sdk.User
 
                 if (!ignoreLastCheck)
                 {
-                    var installVsxLastCheck = UserSettings.InstallVsxLastCheck;
+                    var installVsxLastCheck = UserSettings.GetRegistryValue(false, UserSettings.UserRegistryKeyName, "InstallVsxLastCheck", null) is string lastCheck && DateTime.TryParse(lastCheck, out var lastCheckTime) ? lastCheckTime : DateTime.MinValue;
                     // Throttle: with a last check at 10:00:00, calls before 10:01:00 return None.
                     // This method reads the timestamp but does not update it.
                     if (installVsxLastCheck.AddMinutes(1) > DateTime.Now)
@@ -130,7 +128,7 @@ namespace PostSharp.Sdk.User
                 }
 
                 // With a global installation, this per-user path suggests nothing.
-                if (ApplicationInfo.IsInstalled)
+                if (UserSettings.OpenRegistryKey(allUsers: true) != null)
                 {
                     if (trace != null)
                     {
@@ -182,7 +180,7 @@ namespace PostSharp.Sdk.User
                 // The time is stored only when an action is suggested, which starts the four-hour
                 // window.
                 UserSettings.InstallVsxLastQuestion = DateTime.Now;
-                UserSettings.StartUserProgram("/vsx");
+                UserSettings.StartUiProgram("/vsx", false);
             }
         }
 

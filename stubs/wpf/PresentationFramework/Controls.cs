@@ -1,0 +1,84 @@
+// Stands in for WPF's PresentationFramework (not on Mono): the window and control classes that a program's entry
+// point names (window classes built on them, their named parts), so that its console commands run; they hold
+// their properties and do nothing else (no window opens).
+namespace System.Windows
+{
+    public class FrameworkElement
+    {
+        public object DataContext { get; set; }
+
+        public object ToolTip { get; set; }
+
+        public Visibility Visibility { get; set; }
+
+        public bool IsEnabled { get; set; } = true;
+    }
+
+    public class Window : Controls.ContentControl
+    {
+        public string Title { get; set; }
+
+        public bool ShowInTaskbar { get; set; }
+
+        public Window Owner { get; set; }
+
+        public bool? DialogResult { get; set; }
+
+        public void Close()
+        {
+        }
+    }
+}
+
+namespace System.Windows.Controls
+{
+    public class Control : FrameworkElement
+    {
+    }
+
+    public class ContentControl : Control
+    {
+        public object Content { get; set; }
+    }
+
+    public class UserControl : ContentControl
+    {
+    }
+
+    public class ItemsControl : Control
+    {
+    }
+
+    public class Button : ContentControl
+    {
+    }
+
+    public class CheckBox : ContentControl
+    {
+        public bool? IsChecked { get; set; }
+    }
+
+    public class TextBox : Control
+    {
+        public string Text { get; set; }
+    }
+
+    public class Panel : FrameworkElement
+    {
+    }
+
+    public class StackPanel : Panel
+    {
+    }
+
+    public class WrapPanel : Panel
+    {
+    }
+}
+
+namespace System.Windows.Documents
+{
+    public class FlowDocument
+    {
+    }
+}
