@@ -264,7 +264,7 @@ namespace PostSharp.HQ
                     if (match.Success)
                     {
                         string hash = match.Groups["hash"].Value;
-                        UploadManager.TryChangeIssueStatus(hash, ReportingStatus.ReportAccepted);
+                        UserSettings.TryChangeIssueStatus(hash, ReportingStatus.MustSend);
                     }
 
                     // Report.

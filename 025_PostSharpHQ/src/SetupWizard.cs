@@ -804,7 +804,7 @@ namespace PostSharp.HQ
 
         private void NoButton_OnClick( object sender, RoutedEventArgs routedEventArgs )
         {
-            using ( var key = UserSettings.OpenRegistryKey( false, true ) ) key.SetDWordValue( "InstallVsxAskQuestion", 0 );
+            UserSettings.SetInstallVsxAskQuestion( false );
             this.Close();
         }
 

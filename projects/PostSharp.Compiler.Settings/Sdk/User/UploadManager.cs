@@ -32,45 +32,23 @@ namespace PostSharp.Sdk.User
         /// package, then sends every package of the queue; a package that was sent is deleted, one that could not
         /// be sent waits for the next maintenance.
         /// </summary>
-        /// <summary>Puts a text file of the given name into the user's upload queue.</summary>
-        public void EnqueueContent( string fileName, string content )
-        {
-            Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
-            File.WriteAllText( Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( fileName ) ), content );
-        }
-
-        /// <summary>Copies a file into the user's upload queue, or moves it there when <paramref name="move"/>.</summary>
+        /// <summary>
+        /// Puts a file into the queue (moved when <paramref name="move"/>, else copied); <see cref="PerformMaintenance"/>
+        /// packs and sends it.
+        /// </summary>
         public void EnqueueFile( string path, bool move )
         {
             Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
             string target = Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( path ) );
+
             if ( move )
             {
+                File.Delete( target );
                 File.Move( path, target );
             }
             else
             {
                 File.Copy( path, target, true );
-            }
-        }
-
-        /// <summary>
-        /// Records what became of the report of an issue (value <paramref name="issueHash"/> of the user's
-        /// <c>Issues</c> settings key); false if the settings could not be written.
-        /// </summary>
-        public static bool TryChangeIssueStatus( string issueHash, ReportingStatus status )
-        {
-            try
-            {
-                using ( var key = UserSettings.OpenRegistryKey( false, true, "Issues" ) )
-                {
-                    key.SetDWordValue( issueHash, (int) status );
-                    return true;
-                }
-            }
-            catch ( Exception e ) when ( e is UnauthorizedAccessException || e is IOException || e is System.Security.SecurityException )
-            {
-                return false;
             }
         }
 
@@ -227,6 +205,13 @@ namespace PostSharp.Sdk.User
                     File.Copy( file, Path.Combine( workingDirectory, Path.GetFileName( dayDirectory ) + "-" + Path.GetFileName( file ) ), true );
                 }
             }
+        }
+
+        /// <summary>Puts a text file of the given name into the queue (the e-mail address given with a report).</summary>
+        public void EnqueueContent( string fileName, string content )
+        {
+            Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
+            File.WriteAllText( Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( fileName ) ), content );
         }
     }
 }
