@@ -8,6 +8,7 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Interop;
+using PostSharp.HQ.Convert;
 
 namespace PostSharp.Convert
 {
@@ -306,7 +307,7 @@ namespace PostSharp.Convert
             {
                 try
                 {
-                    bool changed = converter.ProcessProject( project.Path, prepareForSourceControl );
+                    bool changed = converter.ProcessProject( project.Path, prepareForSourceControl, false );
                     project.Status = ProjectStatus.Completed;
                     // A project that needed no edit still counts as a success, so it is skipped on
                     // the next Start.

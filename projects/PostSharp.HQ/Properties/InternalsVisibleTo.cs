@@ -2,3 +2,7 @@ using System.Runtime.CompilerServices;
 
 // The converter is internal; its tests call it as the program's /convert and /remove commands do.
 [assembly: InternalsVisibleTo( "PostSharp.HQ.Tests" )]
+
+// The converter window (071) and the old settings windows (123) convert projects with the same converter and entries.
+[assembly: InternalsVisibleTo( "PostSharp.Convert" )]
+[assembly: InternalsVisibleTo( "PostSharp.UI" )]
