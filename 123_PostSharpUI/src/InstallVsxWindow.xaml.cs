@@ -79,7 +79,7 @@ namespace PostSharp.UI
 
         private void NoButton_OnClick(object sender, RoutedEventArgs routedEventArgs)
         {
-            UserSettings.InstallVsxAction = false;
+            UserSettings.SetInstallVsxAskQuestion( false );
             this.Close();
         }
 

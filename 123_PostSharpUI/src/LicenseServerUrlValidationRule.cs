@@ -10,7 +10,7 @@ namespace PostSharp.UI
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
             string error;
-            if (LicenseManager.IsLicenseServerUrl((string)value, out error))
+            if (UserLicenseManager.IsLicenseServerUrl((string)value, out error))
             {
                 return ValidationResult.ValidResult;
             }

@@ -9,9 +9,9 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility.Licensing;
-using PostSharp.Sdk.Licensing.Validation2;
 using PostSharp.Sdk.Utilities;
-using PostSharp.UI.DiagnosticConsole;
+using PostSharp.DiagnosticConsole;
+using Links = PostSharp.HQ.Links;
 using Run = System.Windows.Documents.Run;
 using User = PostSharp.Sdk.User;
 using PostSharp.UI.Ceip;
@@ -30,7 +30,7 @@ namespace PostSharp.UI
     /// </summary>
     public partial class MainWindow : Window
     {
-        private LicenseManager licenseManager;
+        private UserLicenseManager licenseManager;
 
         [DllImport( "Wininet.dll" )]
     private static extern bool InternetSetCookie(string lpszUrl, string lpszCookieName, string lpszCookieData);
@@ -41,7 +41,7 @@ namespace PostSharp.UI
 
             this.disableNewVersionMessageCheckBox.IsChecked = User.UserSettings.UpdateMessageDisabled;
             this.disableExpirationMessageCheckBox.IsChecked = User.UserSettings.LicenseMessagesDisabled;
-            if (!ApplicationInfo.IsInstalled)
+            if (User.UserSettings.OpenRegistryKey(allUsers: true) == null)
             {
                 this.productInstalledTextBlock.Text = "PostSharp is not installed on this machine.";
                 this.fixMsbuildIntegrationTextBlock.Visibility = Visibility.Collapsed;
@@ -137,13 +137,13 @@ namespace PostSharp.UI
 
         void UpdateLicenseInformation()
         {
-            this.licenseManager = new LicenseManager();
+            this.licenseManager = new UserLicenseManager();
             this.licenseManager.LoadUserLicense(null);
 
             this.getLicenseHyperlink.Inlines.Set("Get a license");
             this.registerLicenseHyperlink.Inlines.Set("Register a license");
 
-            this.tryProEditionTextBlock.Visibility = ( this.licenseManager.UserLicense == null ||  this.licenseManager.UserLicense.LicenseType != LicenseType.EvaluationPeriod )
+            this.tryProEditionTextBlock.Visibility = ( this.licenseManager.UserLicense == null ||  this.licenseManager.UserLicense.LicenseType != LicenseType.Evaluation )
                                                          && this.licenseManager.IsEvaluationModeAvailable
                                                          ? Visibility.Visible
                                                          : Visibility.Collapsed;
@@ -154,7 +154,7 @@ namespace PostSharp.UI
                 licenseTextBlock.Inlines.Set("No license is currently registered.");
                 this.licensingExpander.IsExpanded = true;
             }
-            else if (this.licenseManager.UserLicense.LicenseType == LicenseType.EvaluationPeriod)
+            else if (this.licenseManager.UserLicense.LicenseType == LicenseType.Evaluation)
             {
                 this.licenseTextBlock.Inlines.Set(
                     "Your ",
@@ -169,13 +169,13 @@ namespace PostSharp.UI
                 this.getLicenseHyperlink.Inlines.Set("Get another license");
                 this.registerLicenseHyperlink.Inlines.Set("Register another license");
 
-                if (this.licenseManager.UserLicense.LicenseType == LicenseType.Free)
+                if (this.licenseManager.UserLicense.LicenseType == LicenseType.Community)
                 {
                     this.getLicenseHyperlink.Inlines.Set("Get a ", new Bold(new Run("Pro")), " license");
                     licenseTextBlock.Inlines.Set("You are using the ", new Bold(new Run("Starter Edition")), ". You can upgrade to the Professional Edition at any time.");
                         
                 }
-                else if(this.licenseManager.UserLicense.LicenseType == LicenseType.KatamariMode)
+                else if(this.licenseManager.UserLicense.LicenseType == LicenseType.HappyMonday)
                 {
                     this.getLicenseHyperlink.Inlines.Set("Get a ", new Bold(new Run("Pro")), " license");
                     licenseTextBlock.Inlines.Set(new Bold(new Run("Happy Monday!")), " As every monday, you can enjoy all the features of the Professional Edition for free.");
@@ -222,7 +222,7 @@ namespace PostSharp.UI
         private void RegisterLicenseHyperlink_OnClick(object sender, RoutedEventArgs e)
         {
 
-            new RegisterLicenseWindow() { Owner = this }.ShowDialog();
+            new PostSharp.HQ.SetupWizard( PostSharp.HQ.SetupWizardFlow.RegisterLicense ) { Owner = this }.ShowDialog();
             UpdateLicenseInformation();
         }
 
@@ -284,7 +284,7 @@ namespace PostSharp.UI
 
         private void DisableExpirationMessageCheckBox_OnClick(object sender, RoutedEventArgs e)
         {
-            User.UserSettings.LicenseMessagesDisabled = this.disableExpirationMessageCheckBox.IsChecked.Value;
+            User.UserSettings.SetLicenseMessagesDisabled( this.disableExpirationMessageCheckBox.IsChecked.Value );
         }
 
         private void DisableNewVersionMessageCheckBox_OnClick(object sender, RoutedEventArgs e)

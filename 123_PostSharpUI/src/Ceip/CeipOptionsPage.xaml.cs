@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using PostSharp.Sdk.User;
+using Links = PostSharp.HQ.Links;
 
 namespace PostSharp.UI.Ceip
 {
@@ -12,11 +13,11 @@ namespace PostSharp.UI.Ceip
 
             switch (UserSettings.UsageReportingAction)
             {
-                case ReportingAction.Auto:
+                case ReportingAction.Yes:
                     this.yesRadioButton.IsChecked = true;
                     break;
 
-                case ReportingAction.Never:
+                case ReportingAction.No:
                     this.noRadioButton.IsChecked = true;
                     break;
             }
@@ -36,11 +37,11 @@ namespace PostSharp.UI.Ceip
         {
             if (this.noRadioButton.IsChecked.Value)
             {
-                UserSettings.UsageReportingAction = ReportingAction.Never;
+                UserSettings.UsageReportingAction = ReportingAction.No;
             }
             else if (this.yesRadioButton.IsChecked.Value)
             {
-                UserSettings.UsageReportingAction = ReportingAction.Auto;
+                UserSettings.UsageReportingAction = ReportingAction.Yes;
             }
         }
 

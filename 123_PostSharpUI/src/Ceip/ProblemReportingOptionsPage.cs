@@ -17,11 +17,11 @@ namespace PostSharp.UI.Ceip
                     this.askAlwaysRadioButton.IsChecked = true;
                     break;
 
-                case ReportingAction.Auto:
+                case ReportingAction.Yes:
                     this.autoRadioButton.IsChecked = true;
                     break;
 
-                case ReportingAction.Never:
+                case ReportingAction.No:
                     this.neverRadioButton.IsChecked = true;
                     break;
 
@@ -44,12 +44,12 @@ namespace PostSharp.UI.Ceip
             }
             else if (this.autoRadioButton.IsChecked.Value)
             {
-                UserSettings.ErrorReportingAction = ReportingAction.Auto;
+                UserSettings.ErrorReportingAction = ReportingAction.Yes;
                 this.emailCheckBox.IsEnabled = true;
             }
             else if (this.neverRadioButton.IsChecked.Value)
             {
-                UserSettings.ErrorReportingAction = ReportingAction.Never;
+                UserSettings.ErrorReportingAction = ReportingAction.No;
                 this.emailCheckBox.IsChecked = false;
                 this.emailCheckBox.IsEnabled = false;
             }

@@ -12,6 +12,9 @@ using Forms = System.Windows.Forms;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Interop;
+using PostSharp.Convert;
+using PostSharp.HQ;
+using PostSharp.HQ.Convert;
 
 namespace PostSharp.UI.Convert
 {

@@ -1,6 +1,6 @@
 // Stands in for WPF's PresentationFramework (not on Mono): the window and control classes that a program's entry
 // point names (window classes built on them, their named parts), so that its console commands run; they hold
-// their properties and do nothing else (no window opens).
+// their properties and do nothing else (no window opens); and the validation rule base, whose rules compute without a window.
 namespace System.Windows
 {
     public class FrameworkElement
@@ -80,5 +80,28 @@ namespace System.Windows.Documents
 {
     public class FlowDocument
     {
+    }
+}
+
+namespace System.Windows.Controls
+{
+    public abstract class ValidationRule
+    {
+        public abstract ValidationResult Validate( object value, Globalization.CultureInfo cultureInfo );
+    }
+
+    public class ValidationResult
+    {
+        public ValidationResult( bool isValid, object errorContent )
+        {
+            this.IsValid = isValid;
+            this.ErrorContent = errorContent;
+        }
+
+        public bool IsValid { get; }
+
+        public object ErrorContent { get; }
+
+        public static ValidationResult ValidResult { get; } = new ValidationResult( true, null );
     }
 }
