@@ -35,6 +35,16 @@ PostSharp.Licensing.exe Register {License}
                     StartEvaluation();
                     break;
 
+                case "register":
+                    if ( args.Length < 2 )
+                    {
+                        Usage();
+                        return 1;
+                    }
+
+                    UserLicenseManager.RegisterLicense( args[1], false );
+                    break;
+
             }
 
             return 0;

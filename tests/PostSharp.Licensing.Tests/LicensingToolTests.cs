@@ -90,5 +90,16 @@ namespace PostSharp.Licensing.Tests
             Assert.Equal( "Cannot open evaluation mode.", this.Run( "StartEvaluation" ) );
             Assert.Equal( "Cannot initialize the license manager.", this.Run( "Display" ) );
         }
+
+        [Fact]
+        public void ARegisteredMadeUpKeyIsStoredAndRefused()
+        {
+            const string key = "12-ABCDEFGHJKLMNPQRSTUVWXYZ234567ABCDEFGH";
+            this.Run( "Register", key );
+
+            string values = Directory.GetFiles( Path.Combine( this.profile, "home" ), "values.xml", SearchOption.AllDirectories ).Single();
+            Assert.Equal( key, XDocument.Load( values ).Root.Elements( "value" ).Single( e => (string) e.Attribute( "name" ) == "LicenseKey" ).Value );
+            Assert.Equal( "Cannot initialize the license manager.", this.Run( "Display" ) );
+        }
     }
 }
