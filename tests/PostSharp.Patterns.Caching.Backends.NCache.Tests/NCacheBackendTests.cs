@@ -4,6 +4,7 @@ using System.Threading;
 using Alachisoft.NCache.Web.Caching;
 using PostSharp.Patterns.Caching.API;
 using PostSharp.Patterns.Caching.API.Dependencies;
+using PostSharp.Patterns.Caching.Serializers;
 using Xunit;
 using CacheItem = PostSharp.Patterns.Caching.API.CacheItem;
 
@@ -87,6 +88,44 @@ namespace PostSharp.Patterns.Caching.Backends.NCache.Tests
             Assert.Throws<InvalidOperationException>( () => this.backend.SetItem(
                 Item( "a", 1 ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromMinutes( 1 ), Priority = CacheItemPriority.NotRemovable } ) );
             Assert.False( this.backend.ContainsKey( "a" ) );
+        }
+
+        // A backend that stores its values as bytes, through the backend's serialization hooks; values go in and out
+        // through the newer backend API (the …Core methods), which stores the value itself.
+        private sealed class SerializingBackend : NCacheBackend
+        {
+            private readonly ISerializer serializer;
+
+            public SerializingBackend( ISerializer serializer ) : base( Alachisoft.NCache.Web.Caching.NCache.InitializeCache( Guid.NewGuid().ToString( "N" ) ) )
+                => this.serializer = serializer;
+
+            protected override object Serialize( object value ) => this.serializer.Serialize( value );
+
+            protected override object Deserialize( object value ) => this.serializer.Deserialize( (byte[]) value );
+
+            public void Store( string key, object value ) => this.SetItemCore( key, new Implementation.CacheItem( value ) );
+
+            public object Read( string key ) => this.GetItemCore( key, false ).Value;
+        }
+
+        public static IEnumerable<object[]> Serializers => new[]
+        {
+            new object[] { new PortableSerializer() },
+            new object[] { new BinarySerializer() },
+            new object[] { new DataContractSerializer() },
+            new object[] { new JsonCachingSerializer() }
+        };
+
+        [Theory]
+        [MemberData( nameof(Serializers) )]
+        public void ValueComesBackThroughEachSerializer( ISerializer serializer )
+        {
+            using ( var serializing = new SerializingBackend( serializer ) )
+            {
+                serializing.Store( "orders", new[] { "first order", "second order" } );
+
+                Assert.Equal( new[] { "first order", "second order" }, serializing.Read( "orders" ) );
+            }
         }
     }
 }
