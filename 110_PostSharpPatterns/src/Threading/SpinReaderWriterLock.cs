@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using PostSharp.Patterns.Utilities;
+using PostSharp.Patterns.Threading.Primitives;
 
 namespace PostSharp.Patterns.Threading
 {

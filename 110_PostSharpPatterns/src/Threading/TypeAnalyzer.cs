@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using PostSharp.Patterns.Utilities;
+using PostSharp.Reflection;
 using PostSharp.Patterns.Threading.Primitives;
 
 namespace PostSharp.Patterns.Threading

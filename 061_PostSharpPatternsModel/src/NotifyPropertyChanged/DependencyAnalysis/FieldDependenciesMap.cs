@@ -17,11 +17,11 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.DependencyAnalysis
                 // Copy-on-write
                 var oldValue = fieldDependentProperties;
                 var newValue = oldValue != null ? new Dictionary<DeclarationIdentifier, List<PropertyPath>>(oldValue) : new Dictionary<DeclarationIdentifier, List<PropertyPath>>();
-                foreach (var (key, value) in newValues)
+                foreach (var pair in newValues)
                 {
-                    if (!newValue.ContainsKey(key))
+                    if (!newValue.ContainsKey(pair.Key))
                     {
-                        newValue.Add(key, value);
+                        newValue.Add(pair.Key, pair.Value);
                     }
                 }
 

@@ -9,7 +9,7 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.DependencyAnalysis
 
     public static bool IsImmutable( this Type type )
     {
-      var typeCode = type.GetTypeCode();
+      var typeCode = Type.GetTypeCode( type );
 
       if (typeCode >= TypeCode.Boolean && typeCode <= TypeCode.String)
       {
