@@ -7,7 +7,7 @@ namespace PostSharp.Sdk.CodeModel
     /// block, its filter block (for a filter) and the caught type (for a catch). The handler and filter blocks are
     /// siblings that follow the try block, as in the IL stream.
     /// </summary>
-    public sealed class ExceptionHandler
+    public sealed partial class ExceptionHandler
     {
         internal ExceptionHandler( ExceptionHandlingClauseOptions options, InstructionBlock handlerBlock, InstructionBlock filterBlock,
                                    ITypeSignature catchType )

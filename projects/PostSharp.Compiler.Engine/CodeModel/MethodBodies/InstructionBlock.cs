@@ -11,7 +11,7 @@ namespace PostSharp.Sdk.CodeModel
     /// is a lexical scope (local variable and constant symbols) and may be protected (it has exception handlers,
     /// whose handler and filter blocks are its following siblings).
     /// </summary>
-    public sealed class InstructionBlock : IDebugLocalScopeMembers
+    public sealed partial class InstructionBlock : IDebugLocalScopeMembers
     {
         private List<LocalVariableSymbol> localVariableSymbols;
         private List<LocalConstantSymbol> localConstantSymbols;

@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.CodeModel
     /// assembly refers to its range of the original IL until it is rewritten; a sequence written by an
     /// <see cref="InstructionWriter"/> holds its instructions.
     /// </summary>
-    public sealed class InstructionSequence
+    public sealed partial class InstructionSequence
     {
         /// <summary>The instructions, or <c>null</c> while the sequence is the original IL range.</summary>
         internal List<Instruction> Instructions;

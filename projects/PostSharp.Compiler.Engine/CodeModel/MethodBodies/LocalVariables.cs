@@ -27,7 +27,7 @@ namespace PostSharp.Sdk.CodeModel
     /// A named view of a <see cref="LocalVariableDeclaration"/> inside an <see cref="InstructionBlock"/> (its
     /// lexical scope).
     /// </summary>
-    public sealed class LocalVariableSymbol : ICustomDebuggingInformationOwner, IDebugLocalVariable
+    public sealed partial class LocalVariableSymbol : ICustomDebuggingInformationOwner, IDebugLocalVariable
     {
         public LocalVariableSymbol( LocalVariableDeclaration localVariable, string name )
         {

@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.CodeDom.Compiler;
 using System.IO;
 using PostSharp.Reflection.MethodBody;
 

@@ -9,7 +9,7 @@ using PostSharp.Reflection.MethodBody;
 
 namespace PostSharp.Sdk.CodeModel.Syntax
 {
-    public sealed class SyntaxInstructionBlock : IBlockExpression
+    public sealed class SyntaxInstructionBlock : IBlockExpression, IReadOnlyLinkedList<IExceptionHandler>
     {
         private readonly SyntaxMethodBody methodBody;
         private readonly IMethodBodyElement parentElement;
@@ -114,7 +114,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
         IReadOnlyLinkedList<IExceptionHandler> IBlockExpression.ExceptionHandlers => this;
 
-        IList<ILocalVariable> IBlockExpression.LocalVariables => this.instructionBlock.LocalVariableSymbols;
+        IList<ILocalVariable> IBlockExpression.LocalVariables => ((IBlockExpression) this.instructionBlock).LocalVariables;
 
         ILinkedListNode<IExpression> IReadOnlyLinkedList<IExpression>.First => (ILinkedListNode<IExpression>)this.FirstChildInstructionBlock ?? this.FirstInstructionSequence;
 

@@ -1,0 +1,153 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using PostSharp.Reflection.MethodBody;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Syntax;
+using PostSharp.Sdk.Extensibility.Licensing;
+using Xunit;
+
+namespace PostSharp.Compiler.Engine.Tests
+{
+    // The syntax layer: a method of a program compiled at test time is read by the syntax service into the expression
+    // tree (the evaluation stack resolved into expressions, the blocks, the exception handler and its variable), and the
+    // tree says what the program does when it runs.
+    public class SyntaxTests
+    {
+        private const string program = @"
+using System;
+
+class Program
+{
+    static int Compute( int n )
+    {
+        int total = 0;
+        for ( int i = 0; i < n; i++ )
+            total += i;
+
+        try
+        {
+            if ( total > 5 )
+                throw new InvalidOperationException( ""big"" );
+        }
+        catch ( InvalidOperationException e )
+        {
+            Console.WriteLine( e.Message );
+            total = -total;
+        }
+
+        return total;
+    }
+
+    static void Main() { Console.WriteLine( Compute( 4 ) ); }
+}
+";
+
+        public SyntaxTests()
+        {
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
+
+        private sealed class Collector : MethodBodyVisitor
+        {
+            public readonly List<IMethodBodyElement> Elements = new List<IMethodBodyElement>();
+
+            public override object VisitSyntaxElement( IMethodBodyElement element )
+            {
+                if ( element != null )
+                    this.Elements.Add( element );
+
+                return base.VisitSyntaxElement( element );
+            }
+        }
+
+        [Fact]
+        public void MethodBodyIsReadIntoTheExpressionTree()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-syntax-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( directory );
+
+            try
+            {
+                string source = Path.Combine( directory, "Program.cs" );
+                string assembly = Path.Combine( directory, "Program.exe" );
+                File.WriteAllText( source, program );
+                Assert.Equal( 0, Run( "mcs", "-debug- -out:\"" + assembly + "\" \"" + source + "\"" ).ExitCode );
+                Assert.Equal( "big\n-6\n", Run( "mono", "\"" + assembly + "\"" ).Output.Replace( "\r", "" ) );
+
+                using Domain domain = new Domain();
+                ModuleDeclaration module = domain.LoadAssembly( assembly ).ManifestModule;
+                MethodDefDeclaration compute = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( "Compute" );
+
+                SyntaxService service = new SyntaxService( module );
+                SyntaxMethodBody body = service.GetMethodBody( compute, MethodBodyAbstractionLevel.Syntax );
+                Assert.Same( body, service.GetMethodBody( compute, MethodBodyAbstractionLevel.Syntax ) );
+
+                Collector collector = new Collector();
+                collector.VisitMethodBody( body );
+                string text = Format( body );
+
+                // The throw of the try block: a new exception built with the constant message.
+                INewObjectExpression newObject = collector.Elements.OfType<INewObjectExpression>().Single();
+                Assert.Equal( typeof(InvalidOperationException), newObject.Constructor.DeclaringType );
+                Assert.Equal( "big", ( (IConstantExpression) newObject.Arguments.Single() ).Value );
+
+                // The catch handler: its type, and the call that prints the message of the caught exception (stored from
+                // the handler's variable into the local 'e').
+                IExceptionHandler handler = collector.Elements.OfType<IBlockExpression>().Select( b => b.ExceptionHandlers.First?.Value )
+                                                     .Single( h => h != null );
+                Assert.Equal( ExceptionHandlerKind.Catch, handler.ExceptionHandlerKind );
+                Assert.Equal( typeof(InvalidOperationException), handler.ExceptionType );
+
+                IMethodCallExpression writeLine = collector.Elements.OfType<IMethodCallExpression>().Single( c => c.Method.Name == "WriteLine" );
+                IMethodCallExpression getMessage = (IMethodCallExpression) writeLine.Arguments.Single();
+                Assert.Equal( "get_Message", getMessage.Method.Name );
+                IBinaryExpression storeException = (IBinaryExpression) ( (ILocalVariableExpression) getMessage.Instance ).GetPossibleAssignments().Single();
+                Assert.Same( handler.HandlerLocalVariable, ( (ILocalVariableExpression) storeException.Right ).LocalVariable );
+
+                // Each expression hangs from the element that holds it, up to a statement of a sequence.
+                IMethodBodyElement parent = getMessage.ParentElement;
+                Assert.Same( writeLine, parent );
+                Assert.Equal( MethodBodyElementKind.Statement, parent.ParentElement.MethodBodyElementKind );
+                Assert.IsAssignableFrom<ISequenceExpression>( parent.ParentElement.ParentElement );
+
+                // The value returned: the variable 'total', given by its initialization, the loop's additions and the
+                // negation in the handler.
+                IUnaryExpression @return = collector.Elements.OfType<IUnaryExpression>().Single( u => u.MethodBodyElementKind == MethodBodyElementKind.Return );
+                ILocalVariableExpression returned = (ILocalVariableExpression) @return.Value;
+                IList<IExpression> assignments = returned.GetPossibleAssignments();
+                Assert.True( assignments.Count >= 3, text );
+                Assert.Contains( assignments, a => ( (IBinaryExpression) a ).Right is IConstantExpression constant && Equals( constant.Value, 0 ) );
+                Assert.Contains( assignments, a => ( (IBinaryExpression) a ).Right.MethodBodyElementKind == MethodBodyElementKind.Negate );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
+        }
+
+        private static string Format( IMethodBody body )
+        {
+            StringWriter writer = new StringWriter();
+            new MethodBodyFormatter( new IndentedTextWriter( writer ) ).VisitMethodBody( body );
+            return writer.ToString();
+        }
+
+        private static (int ExitCode, string Output) Run( string fileName, string arguments )
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo( fileName, arguments )
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+
+            using Process process = Process.Start( startInfo );
+            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+    }
+}
