@@ -42,7 +42,9 @@ class Program
         return total;
     }
 
-    static void Main() { Console.WriteLine( Compute( 4 ) ); }
+    static bool Same( Program p, Program q ) { if ( p == q ) return true; return false; }
+
+    static void Main() { Console.WriteLine( Compute( 4 ) ); Console.WriteLine( Same( null, null ) ); }
 }
 ";
 
@@ -77,7 +79,7 @@ class Program
                 string assembly = Path.Combine( directory, "Program.exe" );
                 File.WriteAllText( source, program );
                 Assert.Equal( 0, Run( "mcs", "-debug- -out:\"" + assembly + "\" \"" + source + "\"" ).ExitCode );
-                Assert.Equal( "big\n-6\n", Run( "mono", "\"" + assembly + "\"" ).Output.Replace( "\r", "" ) );
+                Assert.Equal( "big\n-6\nTrue\n", Run( "mono", "\"" + assembly + "\"" ).Output.Replace( "\r", "" ) );
 
                 using Domain domain = new Domain();
                 ModuleDeclaration module = domain.LoadAssembly( assembly ).ManifestModule;
@@ -90,6 +92,10 @@ class Program
                 Collector collector = new Collector();
                 collector.VisitMethodBody( body );
                 string text = Format( body );
+
+                // A branch on references that are not equal (bne.un, whose operands are read as unsigned) is read too.
+                MethodDefDeclaration same = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( "Same" );
+                Assert.NotNull( service.GetMethodBody( same, MethodBodyAbstractionLevel.Syntax ) );
 
                 // The throw of the try block: a new exception built with the constant message.
                 INewObjectExpression newObject = collector.Elements.OfType<INewObjectExpression>().Single();

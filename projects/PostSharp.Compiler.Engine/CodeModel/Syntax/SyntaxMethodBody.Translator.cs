@@ -1482,7 +1482,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
                 IType type = naked as IType;
 
-                return type == null ? null : EnumHelper.GetUnderlyingType( type );
+                return type == null || !naked.IsEnum() ? null : EnumHelper.GetUnderlyingType( type );
             }
 
 
