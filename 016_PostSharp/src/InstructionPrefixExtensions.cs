@@ -1,4 +1,4 @@
-using PostSharp.Reflection.Syntax;
+using PostSharp.Reflection.MethodBody;
 using PostSharp.Sdk.CodeModel;
 
 /// <summary>
