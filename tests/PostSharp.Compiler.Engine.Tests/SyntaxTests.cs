@@ -44,7 +44,13 @@ class Program
 
     static bool Same( Program p, Program q ) { if ( p == q ) return true; return false; }
 
-    static void Main() { Console.WriteLine( Compute( 4 ) ); Console.WriteLine( Same( null, null ) ); }
+    static int Filtered( int x )
+    {
+        try { if ( x > 0 ) throw new Exception( ""a"" ); return 0; }
+        catch ( Exception e ) when ( e.Message == ""a"" ) { return 1; }
+    }
+
+    static void Main() { Console.WriteLine( Compute( 4 ) ); Console.WriteLine( Same( null, null ) ); Console.WriteLine( Filtered( 1 ) ); }
 }
 ";
 
@@ -79,7 +85,7 @@ class Program
                 string assembly = Path.Combine( directory, "Program.exe" );
                 File.WriteAllText( source, program );
                 Assert.Equal( 0, Run( "mcs", "-debug- -out:\"" + assembly + "\" \"" + source + "\"" ).ExitCode );
-                Assert.Equal( "big\n-6\nTrue\n", Run( "mono", "\"" + assembly + "\"" ).Output.Replace( "\r", "" ) );
+                Assert.Equal( "big\n-6\nTrue\n1\n", Run( "mono", "\"" + assembly + "\"" ).Output.Replace( "\r", "" ) );
 
                 using Domain domain = new Domain();
                 ModuleDeclaration module = domain.LoadAssembly( assembly ).ManifestModule;
@@ -129,6 +135,20 @@ class Program
                 Assert.True( assignments.Count >= 3, text );
                 Assert.Contains( assignments, a => ( (IBinaryExpression) a ).Right is IConstantExpression constant && Equals( constant.Value, 0 ) );
                 Assert.Contains( assignments, a => ( (IBinaryExpression) a ).Right.MethodBodyElementKind == MethodBodyElementKind.Negate );
+
+                // A filtered handler: the filter block and the handler block each start with the exception in a
+                // variable of their own.
+                MethodDefDeclaration filtered = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( "Filtered" );
+                Collector filteredCollector = new Collector();
+                filteredCollector.VisitMethodBody( service.GetMethodBody( filtered, MethodBodyAbstractionLevel.Syntax ) );
+                IExceptionHandler filter = filteredCollector.Elements.OfType<IBlockExpression>().Select( b => b.ExceptionHandlers.First?.Value )
+                                                            .Single( h => h != null );
+                Assert.Equal( ExceptionHandlerKind.Filter, filter.FilterBlock.ExceptionHandlerKind );
+                Assert.NotNull( filter.FilterLocalVariable );
+                Assert.NotSame( filter.HandlerLocalVariable, filter.FilterLocalVariable );
+                Collector filterBlock = new Collector();
+                filterBlock.VisitSyntaxElement( filter.FilterBlock );
+                Assert.Contains( filterBlock.Elements.OfType<ILocalVariableExpression>(), v => v.LocalVariable == filter.FilterLocalVariable );
             }
             finally
             {
