@@ -57,8 +57,6 @@ namespace PostSharp.Collections
             this.head = head;
         }
 
-        public bool IsEmpty => this.head == null;
-
         public IEnumerator<T> GetEnumerator() => (this.head ?? new T[0]).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();

@@ -55,10 +55,6 @@ namespace PostSharp.Reflection.MethodBody
         Switch,
         Return,
         Throw,
-        Rethrow,
-        Leave,
-        EndFinally,
-        EndFilter,
 
         // Leaves.
         ConstantExpression,
@@ -69,8 +65,7 @@ namespace PostSharp.Reflection.MethodBody
         LocalVariable = Variable,
         VariableReference,
         FieldExpression,
-        MetadataExpression,
-        Token = MetadataExpression,
+        Token,
         MethodPointerExpression,
         SizeOf,
         DefaultValue,
@@ -97,7 +92,6 @@ namespace PostSharp.Reflection.MethodBody
         IsInstance,
         Box,
         Unbox,
-        UnboxAny,
         ArrayLength,
         MakeRefAny,
         RefAnyType,
