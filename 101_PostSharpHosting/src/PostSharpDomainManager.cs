@@ -8,8 +8,11 @@ using System.Security.Policy;
 using PostSharp.Extensibility;
 using PostSharp.Sdk;
 using PostSharp.Constraints;
-using PostSharp.Hosting.DotNet;
+using PostSharp.Compiler.Hosting.NetFramework;
+using PostSharp.Platform;
+using PostSharp.Platform.NetFramework;
 using PostSharp.Sdk.Binary;
+using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Licensing;
@@ -23,10 +26,13 @@ namespace PostSharp.Hosting
     /// </summary>
     [Obfuscation(Exclude = true)]
     [Internal]
-    public class PostSharpDomainManager : AppDomainManager, IPostSharpDomainManager
+    public partial class PostSharpDomainManager : AppDomainManager, IPostSharpDomainManager
     {
         private IntPtr platformMutexHandle;
-        public static PostSharpDomainManager Current { get; private set; }
+        private static PostSharpDomainManager current;
+
+        // A domain that no host gave this manager (Mono takes no application-domain manager) gets one on first use.
+        public static PostSharpDomainManager Current => current ?? CreateForDomain();
         private readonly HostSecurityManager hostSecurityManager = new PostSharpSecurityManager();
         private bool isPrimaryDomain;
 
@@ -43,7 +49,7 @@ namespace PostSharp.Hosting
 
         public PostSharpDomainManager()
         {
-            Current = this;
+            current = this;
         }
 
         public override HostSecurityManager HostSecurityManager => this.hostSecurityManager;
@@ -68,7 +74,7 @@ namespace PostSharp.Hosting
             var info = new InitializationInfo(
                 Marshal.GetIUnknownForObject( this.Host ),
                 this.platformMutexHandle,
-                HostServiceContainer.Current,
+                LocalUserLicenseManager.Instance.CurrentSharedManager,
                 this.getClrIdentityManagerFunctionPointer,
                 appDomainInfo.ConfigurationFile ?? this.hostConfigurationFile,
                 ProcessUtilities.IsCurrentProcessUnattended );
@@ -84,10 +90,11 @@ namespace PostSharp.Hosting
 
         private void AppDomainOnDomainUnload( object sender, EventArgs eventArgs )
         {
-            if ( Platform.HasCurrent )
+            // The platform's services of the domain: the assembly cache clears the host's file redirections.
+            IAssemblyCacheService assemblyCache;
+            if ( SystemServiceLocator.TryGetService( out assemblyCache ) )
             {
-                Platform.Current.Uninitialize();
-                Platform.Current.Dispose();
+                ( assemblyCache as IDisposable )?.Dispose();
             }
         }
 
@@ -104,8 +111,7 @@ namespace PostSharp.Hosting
                 this.Host = host;
 
                 // The unnamed mutex is created once, in the primary domain. Its raw handle is
-                // handed to every child domain as PlatformLock.Handle, so all domains share one
-                // lock.
+                // handed to every child domain.
                 this.platformMutexHandle = CreateMutex( IntPtr.Zero, false, null );
                 if ( this.platformMutexHandle == IntPtr.Zero )
                 {
@@ -113,14 +119,13 @@ namespace PostSharp.Hosting
                 }
 
 
-                // This order matters. The platform comes first, and HostServiceContainer must be
-                // initialized before any CreateDomain call, because that call passes
-                // HostServiceContainer.Current to the new domain.
+                // This order matters. The platform comes first, and the licence manager must be
+                // initialized before any CreateDomain call, because that call passes its shared
+                // manager to the new domain.
                 InitializePlatform( getClrIdentityManagerFunctionPointer, hostConfigurationFile );
                 
-                LocalUserLicenseManager.InitializeDirect<LocalLicenseManager>();
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
 
-                HostServiceContainer.Initialize();
                 
             }
             catch ( Exception e )
@@ -133,19 +138,17 @@ namespace PostSharp.Hosting
 
         private static void InitializePlatform( IntPtr getClrIdentityManagerFunctionPointer, string hostConfigurationFile )
         {
-            NativeDotNetPlatform nativePlatform;
             var clrMajorVersion = Environment.Version.Major;
             // Only CLR 4 is supported. Any other major version throws.
-            if ( clrMajorVersion == 4 )
-            {
-                nativePlatform = new NativeDotNet40Platform( getClrIdentityManagerFunctionPointer, hostConfigurationFile );
-            }
-            else
+            if ( clrMajorVersion != 4 )
             {
                 throw new SystemException( string.Format( "Invalid CLR version: {0}.", Environment.Version ) );
             }
 
-            Platform.SetPlatform( nativePlatform );
+            // The platform is the set of system services that the host registers (the newest line has no platform object).
+            NetFrameworkDefaultSystemServices.Initialize();
+            NetFrameworkDefaultPlatformServices.Initialize();
+            SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
         }
 
         public void Uninitialize()
@@ -165,7 +168,7 @@ namespace PostSharp.Hosting
 
                 if (server)
                 {
-                    var server2 = new PipeServer(TimeSpan.FromMinutes(15));
+                    var server2 = new PipeServer(new PipeServerOptions { Timeout = TimeSpan.FromMinutes(15), Actuator = new AppDomainActuator() });
                     server2.Start();
                     return 0;
                 }
@@ -203,15 +206,15 @@ namespace PostSharp.Hosting
         {
             *assemblyPath = '\0';
 
-            var nativePlatform = (NativeDotNetPlatform) Platform.Current;
-            // Returns not found when no domain exists yet.
-            if ( nativePlatform.Domain == null )
+            // The domain is the current project's; returns not found when no domain exists yet.
+            var domain = ((Project) PostSharpEnvironment.CurrentProject)?.Domain;
+            if ( domain == null )
             {
                 return false;
             }
 
-            var path = nativePlatform.Domain.AssemblyLocator.FindAssembly( AssemblyNameWrapper.GetWrapper( assemblyName ), AssemblyLoadContext.ReflectionOnly );
-            if ( path == null )
+            string path;
+            if ( !domain.AssemblyLocator.FindAssembly( AssemblyNameAdapter.Of( new AssemblyName( assemblyName ) ), out path ) )
             {
                 return false;
             }
@@ -236,15 +239,7 @@ namespace PostSharp.Hosting
         {
             LocalAllocFileImage fileImage;
 
-            var project = (Project) PostSharpEnvironment.CurrentProject;
-            if ( project != null )
-            {
-                fileImage = project.ClrImageLoader.GetFileImage( path );
-            }
-            else
-            {
-                fileImage = new LocalAllocFileImage( path );
-            }
+            fileImage = new LocalAllocFileImage( path );
             address = fileImage.BaseAddress;
             size = fileImage.Size;
             // Releases the wrapper but keeps the memory, so address stays valid for the caller.
@@ -253,16 +248,16 @@ namespace PostSharp.Hosting
 
         void IPostSharpDomainManager.Trace(string message)
         {
-            AssemblyLoadHelper.WriteLine("(ClrHost) " + message);
+            HostingTrace.PipeServer?.WriteLine("(ClrHost) " + message);
         }
 
         private static void OnUnhandledException( object sender, UnhandledExceptionEventArgs e )
         {
             // Delegates to the running program if one exists. Otherwise the exception is reported
             // directly.
-            if ( Program.Current != null )
+            if ( Compiler.Hosting.Program.Current != null )
             {
-                Program.Current.OnUnhandledException( (Exception) e.ExceptionObject );
+                Compiler.Hosting.Program.Current.OnUnhandledException( (Exception) e.ExceptionObject );
                 return;
             }
 
@@ -287,14 +282,14 @@ namespace PostSharp.Hosting
             private readonly string hostConfigurationFile;
             private readonly IntPtr hostHandle;
             private readonly IntPtr platformMutexHandle;
-            private readonly HostServiceContainer hostServiceProvider;
+            private readonly SharedUserLicenseManager sharedLicenseManager;
             private readonly bool isProcessUnattended;
 
-            public InitializationInfo( IntPtr hostHandle, IntPtr platformMutexHandle, HostServiceContainer hostServiceProvider, IntPtr getClrIdentityManagerFunctionPointer, string hostConfigurationFile, bool isProcessUnattended )
+            public InitializationInfo( IntPtr hostHandle, IntPtr platformMutexHandle, SharedUserLicenseManager sharedLicenseManager, IntPtr getClrIdentityManagerFunctionPointer, string hostConfigurationFile, bool isProcessUnattended )
             {
                 this.hostHandle = hostHandle;
                 this.platformMutexHandle = platformMutexHandle;
-                this.hostServiceProvider = hostServiceProvider;
+                this.sharedLicenseManager = sharedLicenseManager;
                 this.getClrIdentityManagerFunctionPointer = getClrIdentityManagerFunctionPointer;
                 this.hostConfigurationFile = hostConfigurationFile;
                 this.isProcessUnattended = isProcessUnattended;
@@ -310,12 +305,9 @@ namespace PostSharp.Hosting
                 
                 AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 
-                PlatformLock.Handle = this.platformMutexHandle;
-
-                HostServiceProvider.Initialize( this.hostServiceProvider );
                 // Child domains use a local-only license manager backed by the shared manager from
                 // the container. The primary domain initializes directly.
-                LocalUserLicenseManager.InitializeLocalOnly<LocalLicenseManager>( (SharedUserLicenseManager) this.hostServiceProvider.GetService(typeof (SharedUserLicenseManager)) );
+                LocalUserLicenseManager.InitializeLocalOnly<LocalUserLicenseManager>( this.sharedLicenseManager );
 
                 // Copies the creating process's unattended flag so the child domain behaves the
                 // same.

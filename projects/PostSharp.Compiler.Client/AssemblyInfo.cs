@@ -6,3 +6,6 @@ using System.Runtime.CompilerServices;
 
 // The pipe server of the compiler host serves the same protocol (packets, endpoints, pipe stream).
 [assembly: InternalsVisibleTo("PostSharp.Compiler.Hosting")]
+
+// The hosting tests write the pipe server's requests and read its packets.
+[assembly: InternalsVisibleTo("PostSharp.Compiler.Hosting.Tests")]

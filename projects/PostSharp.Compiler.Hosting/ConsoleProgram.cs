@@ -25,7 +25,7 @@ namespace PostSharp.Hosting
             InitializeHost();
         }
 
-        private static void InitializeHost()
+        internal static void InitializeHost()
         {
             lock ( initializationSync )
             {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Globalization;
 using System.Runtime.InteropServices;
 
@@ -7,6 +8,21 @@ namespace PostSharp.Compiler.Client.Pipe
     // The pipe server's side of an endpoint; the rest of the class is in the part file.
     internal sealed partial class PipeEndpoint
     {
+        /// <summary>
+        /// An endpoint over a stream that is no named pipe (a client in the same process, where named pipes cannot be
+        /// had: Mono on Linux). It always has its client.
+        /// </summary>
+        public static PipeEndpoint GetFromStream( Stream transport )
+        {
+            return new PipeEndpoint( transport );
+        }
+
+        private PipeEndpoint( Stream transport )
+        {
+            this.reader = new BinaryReader( transport );
+            this.writer = new BinaryWriter( transport );
+        }
+
         /// <summary>
         /// Checks that the process at the other end of the pipe (<paramref name="peerMode"/>: the client when called by
         /// the server) runs as the same user as this process; otherwise says why in <paramref name="error"/>.

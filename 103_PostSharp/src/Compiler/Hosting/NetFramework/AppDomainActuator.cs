@@ -1,6 +1,7 @@
 using System;
 using PostSharp.Compiler;
 using PostSharp.Compiler.Client.Pipe;
+using PostSharp.Hosting;
 using PostSharp.Sdk;
 using PostSharp.Sdk.Extensibility;
 

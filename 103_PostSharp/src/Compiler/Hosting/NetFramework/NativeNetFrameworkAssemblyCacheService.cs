@@ -2,6 +2,7 @@ using System;
 using System.Text;
 
 using PostSharp.Extensibility;
+using PostSharp.Hosting;
 using PostSharp.Platform.NetFramework;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;

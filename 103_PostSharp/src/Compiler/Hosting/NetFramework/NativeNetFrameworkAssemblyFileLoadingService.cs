@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Security;
+using PostSharp.Hosting;
 using PostSharp.Platform.Neutral;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Binding;

@@ -25,7 +25,7 @@ namespace PostSharp.Compiler.Client.Pipe
 
         public bool HasClient
         {
-            get { return this.stream.HasClient; }
+            get { return this.stream == null || this.stream.HasClient; }
         }
 
         public bool Listen( ThreadStart readyAction )
