@@ -421,8 +421,11 @@ namespace PostSharp.MSBuild.NetCore
                 // global.json pins the probe build to the same SDK version this object was given.
                 File.WriteAllText(crossgenGlobalJsonFilePath, "{ \"sdk\": { \"version\" : \"" + this.sdkVersion.ToNormalizedString() + "\" } }");
 
-                if (!ToolInvocationHelper.InvokeTool(this.buildClient.Logger, "dotnet", $"msbuild {Path.GetFileName(crossgenProjectFilePath)} /t:GetCrossGenPath /p:CrossgenPathOutput={crossgenPathOutputFilePath}", Path.GetDirectoryName(crossgenProjectFilePath), default))
+                // A probe the SDK cannot run (its ReadyToRun tasks take other parameters) leaves native images off.
+                if (!ToolInvocationHelper.InvokeTool(this.buildClient.Logger, "dotnet", $"msbuild {Path.GetFileName(crossgenProjectFilePath)} /t:GetCrossGenPath /p:CrossgenPathOutput={crossgenPathOutputFilePath}", Path.GetDirectoryName(crossgenProjectFilePath), out int probeExitCode, out string probeOutput)
+                    || probeExitCode != 0)
                 {
+                    buildClient.Logger.LogDiagnosticWarning("Native images won't be used because crossgen was not found: {0}", probeOutput);
                     crossgenPath = null;
                     clrjitPath = null;
                     return false;

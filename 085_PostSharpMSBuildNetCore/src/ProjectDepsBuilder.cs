@@ -151,7 +151,7 @@ namespace PostSharp.MSBuild.NetCore
                 }
 
                 var assetsFile = this.DeserializeAssetsFile(this.buildClient.ProjectAssetsFile);
-                if (assetsFile == null || assetsFile.Version != 3)
+                if (assetsFile == null || (assetsFile.Version != 3 && assetsFile.Version != 4))
                 {
                     this.buildClient.Logger.LogError(
                         $"Unable to deserialize project assets file (file version if exists: {assetsFile?.Version}).");

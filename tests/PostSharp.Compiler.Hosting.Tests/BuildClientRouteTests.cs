@@ -6,9 +6,10 @@ using Xunit;
 namespace PostSharp.Compiler.Hosting.Tests
 {
     /// <summary>
-    /// The build client's .NET route: an SDK project that imports the MSBuild tasks' targets file, with a tools folder
-    /// holding the .NET build of the command-line host, is built with `dotnet build`; the client starts the host with
-    /// `dotnet exec`, and the host writes the built assembly in place of the compiler's.
+    /// The build client's .NET route as a new user takes it: an SDK project (net48) that imports the MSBuild tasks'
+    /// targets file, and sets nothing else, is built with `dotnet build`; the client restores the compiler's
+    /// dependencies, builds its deps file from the project's assets file, starts the host that the build laid out beside
+    /// the targets with `dotnet exec`, and the host writes the built assembly in place of the compiler's.
     /// </summary>
     public class BuildClientRouteTests : IDisposable
     {
@@ -22,22 +23,15 @@ namespace PostSharp.Compiler.Hosting.Tests
         [Fact]
         public void TheBuildClientStartsTheHostWhichWritesTheBuiltAssembly()
         {
-            string tools = Path.Combine( this.directory, "tools", "netcoreapp2.1" );
-            string hostOutput = Path.Combine( root, "projects", "PostSharp.Compiler.Hosting.CommandLine", "bin", configuration, "net8.0" );
-            Directory.CreateDirectory( tools );
-
-            foreach ( string file in Directory.GetFiles( hostOutput ) )
-                File.Copy( file, Path.Combine( tools, Path.GetFileName( file ) ) );
-
+            Directory.CreateDirectory( this.directory );
             string targets = Path.Combine( root, "projects", "PostSharp.MSBuild", "bin", configuration, "net8.0", "PostSharp.targets" );
             File.WriteAllText( Path.Combine( this.directory, "Lib.csproj" ),
-                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net10.0</TargetFramework><OutputType>Exe</OutputType></PropertyGroup>" +
+                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net48</TargetFramework><OutputType>Exe</OutputType></PropertyGroup>" +
                                "<Import Project='" + targets + "' /></Project>" );
             File.WriteAllText( Path.Combine( this.directory, "C.cs" ), "public static class C { public static void Main() { System.Console.WriteLine( \"hello \" + 6 * 7 ); } }" );
 
             ProcessStartInfo startInfo = new ProcessStartInfo( "dotnet",
-                                                               "build Lib.csproj -nologo -nodeReuse:false -p:PostSharpToolsDirectory=tools -p:PostSharpReadyToRunDisabled=True " +
-                                                               "-p:PostSharpDependencyRestoreDisabled=True -p:PostSharpNoProjectAssetsFile=True" )
+                                                               "build Lib.csproj -nologo -nodeReuse:false" )
             {
                 WorkingDirectory = this.directory,
                 UseShellExecute = false,
@@ -60,11 +54,11 @@ namespace PostSharp.Compiler.Hosting.Tests
             Assert.True( exitCode == 0, output );
 
             // The compiler's assembly was kept as the host's input; the host wrote the one the build goes on with.
-            string obj = Path.Combine( this.directory, "obj", "Debug", "net10.0" );
-            byte[] input = File.ReadAllBytes( Path.Combine( obj, "PostSharp", "Before-PostSharp", "Lib.dll" ) );
-            Assert.NotEqual( input, File.ReadAllBytes( Path.Combine( obj, "Lib.dll" ) ) );
+            string obj = Path.Combine( this.directory, "obj", "Debug", "net48" );
+            byte[] input = File.ReadAllBytes( Path.Combine( obj, "PostSharp", "Before-PostSharp", "Lib.exe" ) );
+            Assert.NotEqual( input, File.ReadAllBytes( Path.Combine( obj, "Lib.exe" ) ) );
 
-            startInfo = new ProcessStartInfo( "dotnet", "\"" + Path.Combine( this.directory, "bin", "Debug", "net10.0", "Lib.dll" ) + "\"" )
+            startInfo = new ProcessStartInfo( "mono", "\"" + Path.Combine( this.directory, "bin", "Debug", "net48", "Lib.exe" ) + "\"" )
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             };

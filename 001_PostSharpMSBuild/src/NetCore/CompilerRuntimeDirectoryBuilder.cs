@@ -52,8 +52,8 @@ namespace PostSharp.MSBuild.NetCore
                 if ( originalCompilerFilePath.EndsWith( ".dll", StringComparison.OrdinalIgnoreCase )
                      || originalCompilerFilePath.EndsWith( ".pdb", StringComparison.OrdinalIgnoreCase ) )
                 {
-                    if ( originalCompilerFilePath.IndexOf( "PostSharp.MSBuild", StringComparison.OrdinalIgnoreCase ) == -1
-                         && originalCompilerFilePath.IndexOf( "PostSharp.Analyzers", StringComparison.OrdinalIgnoreCase ) == -1 ) // do nothing for
+                    if ( Path.GetFileName( originalCompilerFilePath ).IndexOf( "PostSharp.MSBuild", StringComparison.OrdinalIgnoreCase ) == -1
+                         && Path.GetFileName( originalCompilerFilePath ).IndexOf( "PostSharp.Analyzers", StringComparison.OrdinalIgnoreCase ) == -1 ) // do nothing for
                                                                                                                                   // our assemblies
                                                                                                                                   // as MSBuild
                                                                                                                                   // will do it
