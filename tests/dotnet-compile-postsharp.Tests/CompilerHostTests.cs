@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection.Metadata;
-using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -18,6 +16,12 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli.Tests
         private static (int ExitCode, string Output) Run( string directory, params string[] arguments )
         {
             var startInfo = new ProcessStartInfo( "dotnet" ) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+            // As on a machine without Windows' folder variables: the client falls back to the temporary folder.
+            foreach ( var variable in new[] { "PROGRAMDATA", "LOCALAPPDATA", "TEMP" } )
+            {
+                startInfo.Environment.Remove( variable );
+            }
+
             startInfo.ArgumentList.Add( program );
             foreach ( var argument in arguments )
             {
@@ -38,33 +42,59 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli.Tests
             return directory;
         }
 
-        [Fact]
-        public void CompilesProjectAndStartsTheHost()
+        private static string NewProject( string configuration )
         {
             var directory = NewDirectory();
-            File.WriteAllText( Path.Combine( directory, "C.cs" ), "public class C { }" );
-            var references = Directory.GetFiles( RuntimeEnvironment.GetRuntimeDirectory(), "System.Runtime.dll" )
-                .Concat( Directory.GetFiles( RuntimeEnvironment.GetRuntimeDirectory(), "System.Private.CoreLib.dll" ) );
+            File.WriteAllText( Path.Combine( directory, "C.cs" ), "public static class C { public static void Main() { System.Console.WriteLine( \"hello \" + 6 * 7 ); } }" );
+            var references = new[] { "System.Runtime.dll", "System.Console.dll", "System.Private.CoreLib.dll" }
+                .Select( r => Path.Combine( RuntimeEnvironment.GetRuntimeDirectory(), r ) );
             File.WriteAllLines( Path.Combine( directory, "compile.rsp" ),
-                new[] { $"--temp-output:{directory}/obj/", $"--out:{directory}/bin/Lib.dll", "--target-framework:.NETCoreApp,Version=v8.0" }
+                new[] { $"--temp-output:{directory}/obj/", $"--out:{directory}/bin/Lib.dll", "--target-framework:.NETCoreApp,Version=v8.0", "--emit-entry-point:true" }
                     .Concat( references.Select( r => "--reference:" + r ) )
                     .Append( "C.cs" ) );
             Directory.CreateDirectory( Path.Combine( directory, "bin" ) );
-            File.WriteAllText( Path.Combine( directory, "dotnet-compile-postsharp.cfg" ), "/ToolDirectory:tools\n/Host:Native\n" );
-            Directory.CreateDirectory( Path.Combine( directory, "tools", "bin.Release" ) );
-            File.WriteAllText( Path.Combine( directory, "tools", "bin.Release", "PostSharp.Compiler.Engine.dll" ), "" );
+            File.WriteAllText( Path.Combine( directory, "dotnet-compile-postsharp.cfg" ), configuration );
+            return directory;
+        }
+
+        [Fact]
+        public void CompilesTheProjectAndTheManagedHostWritesTheAssemblyBack()
+        {
+            // The host that the build lays out beside the program; no /Host: off Windows is the managed host.
+            var directory = NewProject( "/ToolDirectory:" + Path.Combine( Path.GetDirectoryName( program )!, "tools" ) + "\n" );
 
             var (exitCode, output) = Run( directory, "@compile.rsp" );
 
-            // The C# compiler's output was moved aside for the weaver; the host it then starts does not exist yet.
-            using ( var reader = new PEReader( File.OpenRead( Path.Combine( directory, "obj", "Before-PostSharp", "Lib.dll" ) ) ) )
+            Assert.True( exitCode == 0, output );
+            Assert.Contains( "complete -- 0 errors, 0 warnings", output );
+
+            // The C# compiler's output was moved aside for the host, which wrote the assembly back in its place.
+            var input = File.ReadAllBytes( Path.Combine( directory, "obj", "Before-PostSharp", "Lib.dll" ) );
+            Assert.NotEqual( input, File.ReadAllBytes( Path.Combine( directory, "bin", "Lib.dll" ) ) );
+            File.WriteAllText( Path.Combine( directory, "bin", "Lib.runtimeconfig.json" ),
+                "{ \"runtimeOptions\": { \"tfm\": \"net8.0\", \"rollForward\": \"Major\", \"framework\": { \"name\": \"Microsoft.NETCore.App\", \"version\": \"8.0.0\" } } }" );
+            var startInfo = new ProcessStartInfo( "dotnet", Path.Combine( directory, "bin", "Lib.dll" ) ) { RedirectStandardOutput = true };
+            using ( var process = Process.Start( startInfo )! )
             {
-                var metadata = reader.GetMetadataReader();
-                Assert.Contains( metadata.TypeDefinitions, t => metadata.GetString( metadata.GetTypeDefinition( t ).Name ) == "C" );
+                Assert.Equal( "hello 42", process.StandardOutput.ReadToEnd().Trim() );
+                process.WaitForExit();
             }
 
+            // The per-machine folder of the client falls back to the temporary folder, not to a folder named C:\TEMP here.
+            Assert.False( Directory.Exists( Path.Combine( directory, "C:\\TEMP" ) ) );
+        }
+
+        [Theory]
+        [InlineData( "Native" )]
+        [InlineData( "PipeServer" )]
+        public void TheNativeHostsAreWindowsOnly( string host )
+        {
+            var directory = NewProject( "/ToolDirectory:" + Path.Combine( Path.GetDirectoryName( program )!, "tools" ) + "\n/Host:" + host + "\n" );
+
+            var (exitCode, output) = Run( directory, "@compile.rsp" );
+
             Assert.Equal( 1, exitCode );
-            Assert.Contains( "error : Cannot start the process \"" + Path.Combine( directory, "tools", "bin.Release", "postsharp-net40-x86-native.exe" ), output );
+            Assert.Contains( "error : The host " + host + " is a native Windows program; on this system use the managed host (/Host:Managed).", output );
         }
 
         [Theory]

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
@@ -334,7 +335,15 @@ namespace PostSharp.Compiler.Client
                     return false;
             }
 
-            if (this.Host == default(HostKind)) this.Host = HostKind.PipeServer;
+            // The pipe server and the native host are native Windows programs; elsewhere the managed host runs.
+            bool isWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+            if (this.Host == default(HostKind)) this.Host = isWindows ? HostKind.PipeServer : HostKind.Managed;
+
+            if (!isWindows && (this.Host == HostKind.PipeServer || this.Host == HostKind.Native))
+            {
+                this.logger.LogError("The host {0} is a native Windows program; on this system use the managed host (/Host:Managed).", this.Host);
+                return false;
+            }
 
             if (!this.Properties.ContainsKey("ProgramDataDirectory") && this.ProgramDataDirectory != null)
                 Properties["ProgramDataDirectory"] = this.ProgramDataDirectory;
@@ -517,7 +526,9 @@ namespace PostSharp.Compiler.Client
             if (this.DisableReflection)
                 args.Add("/NoReflection");
 
-            if (this.DisableSystemBindingPolicies)
+            // The managed host (the command line of the newest line) applies no system binding policies and takes no
+            // switch for them.
+            if (this.DisableSystemBindingPolicies && this.Host != HostKind.Managed)
                 args.Add("/NoSystemBindingPolicies");
 
             if (this.mustInstallVsix)

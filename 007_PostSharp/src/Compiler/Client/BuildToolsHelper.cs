@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using PostSharp.Sdk.Utilities;
 
@@ -175,14 +176,16 @@ namespace PostSharp.Compiler.Client
         {
             string toolNamePrefix;
             string toolNameSuffix;
-            // For example, Managed with "4.0-x86" gives "postsharp-net40-x86-cil.exe", and
+            // For example, Native with "4.0-x86" gives "postsharp-net40-x86-native.exe", and
             // PipeServer with "4.0-X64" gives "postsharp-net40-x64-srv.exe".
             switch (host)
             {
                 case HostKind.Managed:
-                    toolNamePrefix = "postsharp-";
-                    toolNameSuffix = "-cil";
-                    break;
+                    // The managed host is the command-line host that this build makes (its .NET build's program,
+                    // for either platform).
+                    return RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                        ? "PostSharp.Compiler.Hosting.CommandLine.exe"
+                        : "PostSharp.Compiler.Hosting.CommandLine";
 
                 case HostKind.Native:
                     toolNamePrefix = "postsharp-";

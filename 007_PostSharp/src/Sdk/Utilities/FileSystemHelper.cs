@@ -17,7 +17,7 @@ namespace PostSharp.Sdk.Utilities
                 Environment.GetEnvironmentVariable( "PROGRAMDATA" ) ??
                 Environment.GetEnvironmentVariable( "LOCALAPPDATA" ) ??
                 Environment.GetEnvironmentVariable( "TEMP" ) ??
-                "C:\\TEMP",
+                Path.GetTempPath(),
                 "PostSharp" );
         }
 

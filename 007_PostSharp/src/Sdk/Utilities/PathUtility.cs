@@ -9,7 +9,7 @@ namespace PostSharp.Sdk.Utilities
         {
             return Path.Combine( Environment.GetEnvironmentVariable( "PROGRAMDATA" ) ??
                                  Environment.GetEnvironmentVariable( "LOCALAPPDATA" ) ??
-                                 Environment.GetEnvironmentVariable( "TEMP" ) ?? @"C:\TEMP", "PostSharp" );
+                                 Environment.GetEnvironmentVariable( "TEMP" ) ?? Path.GetTempPath(), "PostSharp" );
         }
 
         public static string GetTempDirectory()
