@@ -305,8 +305,8 @@ namespace PostSharp.Hosting
                 
                 AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 
-                // Child domains use a local-only license manager backed by the shared manager from
-                // the container. The primary domain initializes directly.
+                // Child domains use a local-only license manager backed by the shared manager of
+                // the primary domain. The primary domain initializes directly.
                 LocalUserLicenseManager.InitializeLocalOnly<LocalUserLicenseManager>( this.sharedLicenseManager );
 
                 // Copies the creating process's unattended flag so the child domain behaves the
