@@ -8,5 +8,7 @@ namespace PostSharp.Settings.Abstractions
     public interface IExceptionPackager
     {
         void ReportException( Exception exception, AbstractExceptionReportingKind reportKind = AbstractExceptionReportingKind.AskDeveloper );
+
+        bool ShouldReportException( Exception exception );
     }
 }

@@ -10,5 +10,11 @@ namespace PostSharp.Settings.Abstractions
         IExceptionPackager ExceptionPackager { get; }
 
         IApplicationInfo ApplicationInfo { get; }
+
+        IUserSettings UserSettings { get; }
+
+        IWebLinks WebLinks { get; }
+
+        ILicenseManager LicenseManager { get; }
     }
 }

@@ -32,5 +32,20 @@ namespace PostSharp.Sdk.User
         {
             PostSharp.ExceptionPackagerHelper.ReportException( exception );
         }
+
+        /// <summary>Queues a report of the exception; the settings programs say why it is reported.</summary>
+        public static void ReportException( Exception exception, ExceptionReportingKind reportingKind )
+        {
+            ReportException( exception );
+        }
+    }
+
+    /// <summary>Why an exception is reported (the settings programs' choices).</summary>
+    public enum ExceptionReportingKind
+    {
+        Exception,
+        PerformanceProblem,
+        ForcedSubmission,
+        AskDeveloper
     }
 }

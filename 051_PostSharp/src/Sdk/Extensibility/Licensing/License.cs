@@ -13,7 +13,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
   /// its payload.
   /// </summary>
   [Serializable, IgnoreWarning( "BK008" )]
-  public sealed class License
+  public partial class License
   {
     #region Enums
 

@@ -22,6 +22,16 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         /// <summary>
         /// A valid Community licence on a Monday (see <see cref="UserLicenseManager.LoadUserLicense"/>).
         /// </summary>
-        HappyMonday
+        HappyMonday,
+
+        // The licence types of the 2026 line that the settings programs name (121). No part gives their byte values;
+        // these follow the 2.x values.
+        Free,
+        EducationOrUser,
+        OpenSource,
+        Startup,
+        AcademicOrDevelopment,
+        Benefits,
+        IdeCommunity
     }
 }

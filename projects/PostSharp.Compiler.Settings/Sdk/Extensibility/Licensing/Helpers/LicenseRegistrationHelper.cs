@@ -4,6 +4,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
+using PostSharp.Extensibility;
 using PostSharp.Platform;
 using PostSharp.Sdk.User;
 
@@ -21,6 +22,9 @@ namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
     public static class LicenseRegistrationHelper
     {
         private const string licenseKeysKeyName = "LicenseKeys";
+
+        // The key where the licence manager (051) keeps the evaluation start date (value "Evaluation").
+        private const string evaluationKeyName = @"Software\BrineMex\PostSharp 2.0";
 
         /// <summary>
         /// Registers <paramref name="licenseKey"/>. Returns <c>false</c> if the key is refused; throws
@@ -118,6 +122,37 @@ namespace PostSharp.Sdk.Extensibility.Licensing.Helpers
 
             return found;
         }
+
+        // The evaluation period and the licence-server notices of the 2026 settings programs (121's registration
+        // manager) are those of the licence manager (051): its evaluation start date, its metering request.
+
+        public static EvaluationPeriodStatus GetEvaluationPeriodStatus()
+        {
+            if ( UserLicenseManager.TryOpenEvaluationMode( false, true ) != null )
+            {
+                return EvaluationPeriodStatus.Open;
+            }
+
+            using ( RegistryKey key = Registry.CurrentUser.OpenSubKey( evaluationKeyName ) )
+            {
+                return key?.GetValue( "Evaluation" ) == null ? EvaluationPeriodStatus.New : EvaluationPeriodStatus.Closed;
+            }
+        }
+
+        /// <summary>Opens (unless <paramref name="dry"/>) or reads the evaluation period; <c>false</c> when it can't be opened.</summary>
+        public static bool TryOpenEvaluationMode( bool dry, out License license )
+        {
+            license = UserLicenseManager.TryOpenEvaluationMode( true, dry );
+            return license != null;
+        }
+
+        public static void CloseEvaluationMode() => UserLicenseManager.CloseEvaluationMode();
+
+        /// <summary>Closes the compiler's server processes so that they load the new licences; <c>true</c> when one could not be closed.</summary>
+        public static bool ClosePostSharpProcesses() => !UserLicenseManager.ClosePostSharpProcesses();
+
+        public static bool NotifyLicenseRegistration( License license, bool dry, out string message, out SeverityType messageSeverity )
+            => UserLicenseManager.NotifyLicenseRegistration( license, dry, out message, out messageSeverity );
 
         public static long GetCurrentUserHash()
         {
