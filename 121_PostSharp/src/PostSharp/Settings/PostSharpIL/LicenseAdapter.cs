@@ -1,12 +1,10 @@
 using PostSharp.Aspects.Internals;
 using PostSharp.Constraints;
 using PostSharp.Patterns.Diagnostics;
-using PostSharp.Patterns.Diagnostics.Backends.Tracing;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Abstractions;
 using PostSharp.Sdk.Extensibility.Licensing;
-using PostSharp.Settings.Licensing;
 using System;
 
 namespace PostSharp.Settings.PostSharpIL

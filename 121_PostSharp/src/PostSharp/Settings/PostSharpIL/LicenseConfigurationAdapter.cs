@@ -1,6 +1,5 @@
 using PostSharp.Settings.Abstractions;
 using PostSharp.Sdk.Extensibility.Licensing;
-using PostSharp.Settings.Licensing;
 
 namespace PostSharp.Settings.PostSharpIL
 {

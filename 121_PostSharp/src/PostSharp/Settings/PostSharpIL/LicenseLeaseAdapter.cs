@@ -16,7 +16,7 @@ namespace PostSharp.Settings.PostSharpIL
 
     public string LicenseString => this.Underlying.LicenseString;
 
-    protected LicenseLeaseAdapter(Sdk.Extensibility.Licensing.LicenseLease underlying)
+    public LicenseLeaseAdapter(Sdk.Extensibility.Licensing.LicenseLease underlying)
     {
       this.Underlying = underlying;
     }

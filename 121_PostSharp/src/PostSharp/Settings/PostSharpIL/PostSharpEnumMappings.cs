@@ -10,11 +10,11 @@ namespace PostSharp.Settings.PostSharpIL
     {
       switch ( reportingAction )
       {
-        case ReportingAction.SilentAccept:
+        case ReportingAction.Yes:
           return AbstractReportingAction.SilentAccept;
-        case ReportingAction.SilentIgnore:
+        case ReportingAction.No:
           return AbstractReportingAction.SilentIgnore;
-        case ReportingAction.Prompt:
+        case ReportingAction.Ask:
           return AbstractReportingAction.Prompt;
       }
 
@@ -26,11 +26,11 @@ namespace PostSharp.Settings.PostSharpIL
       switch ( reportingAction )
       {
         case AbstractReportingAction.SilentAccept:
-          return ReportingAction.SilentAccept;
+          return ReportingAction.Yes;
         case AbstractReportingAction.SilentIgnore:
-          return ReportingAction.SilentIgnore;
+          return ReportingAction.No;
         case AbstractReportingAction.Prompt:
-          return ReportingAction.Prompt;
+          return ReportingAction.Ask;
         case AbstractReportingAction.Default:
           throw new NotSupportedException();
         default:

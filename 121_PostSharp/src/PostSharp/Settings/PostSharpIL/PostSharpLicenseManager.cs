@@ -14,7 +14,7 @@ namespace PostSharp.Settings.PostSharpIL
 
     ISettingsServices ILicenseManager.Settings => Settings;
 
-    internal SharedUserLicenseManager? UnderlyingManager { get; private set; }
+    internal SettingsLicenseManager? UnderlyingManager { get; private set; }
 
     public event EventHandler<EventArgs>? Changed;
 
@@ -31,7 +31,7 @@ namespace PostSharp.Settings.PostSharpIL
     private void InitializeUnderlyingManager()
     {
       this.UninitializeUnderlyingManager();
-      this.UnderlyingManager = new SharedUserLicenseManager( true );
+      this.UnderlyingManager = new SettingsLicenseManager( true );
       this.UnderlyingManager.Changed += this.OnUnderlyingManagerChanged;
       this.UnderlyingManager.LoadUserLicenses();
     }

@@ -1,6 +1,6 @@
 using PostSharp.Extensibility;
 using PostSharp.Settings.Abstractions;
-using PostSharp.Settings.PostSharpIL.Ceip;
+using PostSharp.Settings.Ceip;
 
 namespace PostSharp.Settings.PostSharpIL
 {

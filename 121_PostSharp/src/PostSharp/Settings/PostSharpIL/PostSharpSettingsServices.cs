@@ -2,7 +2,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Platform;
 using PostSharp.Platform.NetFramework;
 using PostSharp.Settings.Abstractions;
-using PostSharp.Settings.PostSharpIL.Ceip;
 using PostSharp.Settings.PostSharpIL.Services;
 using PostSharp.Sdk.User;
 using System.Windows;
