@@ -174,6 +174,7 @@ namespace PostSharp.Settings.Abstractions
 
     public enum ProductFamily
     {
+        None,
         PostSharp
     }
 

@@ -11,12 +11,14 @@ namespace PostSharp.Settings.Licensing
     {
         readonly Action<ActionView> _action;
 
-        public ActionView(Action<ActionView> action)
+        public ActionView(Action<ActionView> action, ILicenseRegistrationManager licenseManager, string title)
         {
             _action = action;
+            this.LicenseManager = licenseManager;
+            this.Title = title;
         }
 
-        public ILicenseRegistrationManager LicenseManager { get; } = AbstractionServices.LicenseRegistrationManager;
+        public ILicenseRegistrationManager LicenseManager { get; }
 
         public string Title { get; set; }
 

@@ -36,7 +36,7 @@ namespace PostSharp.Settings.Licensing {
 		public async Task BranchToNoLicenseAsync( IWizardController controller )
 			=> await controller.EndSequenceAsync();
 
-		public bool CanStartEvaluation => this.licenseManager.GetEvaluationPeriodStatus() != EvaluationPeriodStatus.NotAvailable;
+		public bool CanStartEvaluation => this.licenseManager.GetEvaluationPeriodStatus() != AbstractEvaluationPeriodStatus.Closed;
 
 		public bool CanRegisterLicenseServer => this.licenseManager.SupportsLicenseServer;
 

@@ -187,7 +187,7 @@ internal class LicenseView
             var ownerWindow = Window.GetWindow( this.parentControl );
 
             var wizardProcess = new ProgressProcess(
-                new UnregisterLicenseTask( this.licenseConfiguration ) );
+                new ProgressTaskCollection( new UnregisterLicenseTask( this.licenseConfiguration ) ) );
 
             var window = WizardWindowFactory.CreateWizardWindow( this.licenseConfiguration.Manager.Branding, wizardProcess );
             window.Title = "Unregister a license";

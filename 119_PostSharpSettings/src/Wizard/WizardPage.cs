@@ -13,7 +13,7 @@ using PostSharp.Settings.Wizard;
 namespace PostSharp.Settings.Wizard
 {
     [NotifyPropertyChanged, ThreadAffine]
-    public class WizardPage : UserControl, IWizardPart, IWizardLabel, IDispatcherObject
+    public partial class WizardPage : UserControl, IWizardPart, IWizardLabel, IDispatcherObject
     {
         private bool isLabelVisible = true;
 

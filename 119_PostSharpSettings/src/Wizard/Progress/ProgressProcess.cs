@@ -14,7 +14,7 @@ namespace PostSharp.Settings.Wizard.Progress
     [ThreadAffine]
     public class ProgressProcess : IWizardProcess, IProgressTaskProvider
     {
-        [Child( ItemsRelationship = RelationshipKind.Ownership )]
+        [Child( ItemsRelationship = RelationshipKind.Child )]
         private ImmutableArray<IProgressTask> tasks;
 
         [Reference]
@@ -59,7 +59,7 @@ namespace PostSharp.Settings.Wizard.Progress
             return await taskProvider.GetTasksAsync( acceptCache, cancellationToken );
         }
 
-        protected ProgressProcess( [NotNull] IProgressTaskProvider taskProvider, bool includeDonePage = false, bool includeSummaryPage = false )
+        public ProgressProcess( [NotNull] IProgressTaskProvider taskProvider, bool includeDonePage = false, bool includeSummaryPage = false )
         {
             this.includeDonePage = includeDonePage;
             this.includeSummaryPage = includeSummaryPage;
