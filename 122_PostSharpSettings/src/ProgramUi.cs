@@ -14,7 +14,6 @@ using PostSharp.Settings.Ceip;
 using PostSharp.Settings.ErrorHandling;
 using PostSharp.Settings.Licensing;
 using PostSharp.Settings.PostSharpIL;
-using PostSharp.Settings.PostSharpIL.Ceip;
 using PostSharp.Settings.Profiling;
 using PostSharp.Settings.Wizard;
 using System;
@@ -286,7 +285,6 @@ namespace PostSharp.Settings
         }
 
 
-        [Pure]
         void OnAppExiting()
         {
             // Signal cancellation to in progress operations (for example, ListRepositories).

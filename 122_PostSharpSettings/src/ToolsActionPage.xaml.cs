@@ -15,7 +15,7 @@ namespace PostSharp.Settings
 
         private void OnNeverAskClick( object sender, System.Windows.RoutedEventArgs e )
         {
-            Sdk.User.UserSettings.InstallVsxAskQuestion = false;
+            Sdk.User.UserSettings.SetInstallVsxAskQuestion( false );
             this.Controller.GoToNextPageAsync();
         }
 

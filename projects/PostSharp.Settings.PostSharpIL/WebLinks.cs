@@ -1,6 +1,6 @@
 using PostSharp.Settings.Abstractions;
 
-namespace PostSharp.Settings
+namespace PostSharp.Settings.PostSharpIL
 {
     /// <summary>
     /// The vendor's web pages that the settings programs open. Declared in no part (the 6.x lines read them from a

@@ -65,11 +65,18 @@ namespace PostSharp.Settings.Wizard.Progress
     public partial class MessagePage
     {
         public MessagePage( IWizardController controller, string message, System.Drawing.Icon icon )
+            : this( controller, message, icon, false )
+        {
+        }
+
+        /// <summary>A message page, the last of the wizard when <paramref name="isFinal"/>; no image without <paramref name="icon"/>.</summary>
+        public MessagePage( IWizardController controller, string message, System.Drawing.Icon icon, bool isFinal )
             : base( controller )
         {
             this.Message = message;
-            this.Image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon( icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions() );
+            this.Image = icon == null ? null : System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon( icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions() );
             this.Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap };
+            this.IsFinal = isFinal;
         }
     }
 }

@@ -32,6 +32,26 @@ namespace PostSharp.Sdk.User
         /// package, then sends every package of the queue; a package that was sent is deleted, one that could not
         /// be sent waits for the next maintenance.
         /// </summary>
+        /// <summary>
+        /// Puts a file into the queue (moved when <paramref name="move"/>, else copied); <see cref="PerformMaintenance"/>
+        /// packs and sends it.
+        /// </summary>
+        public void EnqueueFile( string path, bool move )
+        {
+            Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
+            string target = Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( path ) );
+
+            if ( move )
+            {
+                File.Delete( target );
+                File.Move( path, target );
+            }
+            else
+            {
+                File.Copy( path, target, true );
+            }
+        }
+
         public void PerformMaintenance( string queueDirectory = null )
         {
             queueDirectory = queueDirectory ?? UserSettings.UploadQueueDirectory;
