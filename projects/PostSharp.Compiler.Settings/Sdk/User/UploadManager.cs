@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using PostSharp.Sdk.User.PerUsageLicensing;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -21,11 +22,8 @@ namespace PostSharp.Sdk.User
         private const string packageExtension = ".psf";
 
         // Layout of the per-usage data: <root>/PerUsageAudit/v<algorithm version>/<yyyy-MM-dd>/*.psbin (034).
-        private const string perUsageDirectoryName = "PerUsageAudit";
-        private const string perUsageAlgorithmDirectoryName = "v1";
         private const string perUsageDateFormat = "yyyy-MM-dd";
         private const string perUsageFileExtension = ".psbin";
-        private const int perUsageAllowedOfflineDays = 7;
 
         /// <summary>
         /// Packs the files waiting in <paramref name="queueDirectory"/> (by default the user's upload queue) into a
@@ -178,32 +176,25 @@ namespace PostSharp.Sdk.User
         }
 
         /// <summary>
-        /// Copies the per-usage data files of the days to report (the week up to <paramref name="currentDate"/>) from
-        /// the data directory <paramref name="sourceDirectory"/> (its <c>PerUsageAudit/v1/yyyy-MM-dd/*.psbin</c>) into
-        /// <paramref name="workingDirectory"/>, named by their day, ready to be packed.
+        /// Reads the per-usage data of the days to report (the week up to <paramref name="currentDate"/>) from the data
+        /// directory <paramref name="sourceDirectory"/> (its <c>PerUsageAudit/v1/yyyy-MM-dd/*.psbin</c>, as the compiler's
+        /// audit writes them) and writes them, as one collection, into <paramref name="workingDirectory"/>
+        /// (<c>type-hashes-yyyy-MM-dd.psbin</c>), ready to be packed. Nothing is written when there is no data.
         /// </summary>
         public void PrepareTypeHashesForUpload( DateTime currentDate, string sourceDirectory, string workingDirectory )
         {
-            string dataDirectory = Path.Combine( sourceDirectory, perUsageDirectoryName, perUsageAlgorithmDirectoryName );
             Directory.CreateDirectory( workingDirectory );
-            if ( !Directory.Exists( dataDirectory ) )
+
+            IList<PerUsageData> dailyData = PerUsageDataFileManager.GetDailyPerUsageData( sourceDirectory, currentDate );
+            if ( dailyData.Count == 0 )
             {
                 return;
             }
 
-            foreach ( string dayDirectory in Directory.GetDirectories( dataDirectory ) )
+            string path = Path.Combine( workingDirectory, "type-hashes-" + currentDate.ToString( perUsageDateFormat, CultureInfo.InvariantCulture ) + perUsageFileExtension );
+            using ( var writer = new BinaryWriter( File.Create( path ) ) )
             {
-                if ( !DateTime.TryParseExact( Path.GetFileName( dayDirectory ), perUsageDateFormat, CultureInfo.InvariantCulture,
-                                              DateTimeStyles.None, out DateTime date ) ||
-                     date > currentDate.Date || date <= currentDate.Date.AddDays( -perUsageAllowedOfflineDays ) )
-                {
-                    continue;
-                }
-
-                foreach ( string file in Directory.GetFiles( dayDirectory, "*" + perUsageFileExtension ) )
-                {
-                    File.Copy( file, Path.Combine( workingDirectory, Path.GetFileName( dayDirectory ) + "-" + Path.GetFileName( file ) ), true );
-                }
+                new PerUsageDataCollection( dailyData ).Write( writer );
             }
         }
     }
