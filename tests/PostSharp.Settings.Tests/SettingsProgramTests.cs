@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using PostSharp.Sdk.User.PerUsageLicensing;
 using Xunit;
 
 namespace PostSharp.Settings.Tests
@@ -213,6 +214,48 @@ namespace PostSharp.Settings.Tests
             Assert.Equal( 0, this.Run( out _, "/upload" ) );
 
             Assert.EndsWith( ".psf", Assert.Single( Directory.GetFiles( this.UploadQueue ) ) );
+        }
+
+        // The per-usage data of the week that the compiler's audit wrote (one day in the week, one older) goes, read and
+        // written again as one collection, into the package of /prepare-type-hashes; the working copy is deleted.
+        [Fact]
+        public void PrepareTypeHashesPacksTheWeeksPerUsageData()
+        {
+            string source = Path.Combine( this.profile, "data" );
+            string target = Path.Combine( this.profile, "work" );
+            var licenseIds = new LicenseIdSet( new PerUsageLicenseMapping() ).WithLicense( 1234 );
+
+            PerUsageData WriteDay( DateTime day, int linesOfCode )
+            {
+                var data = new PerUsageData( new Dictionary<string, PerUsageTypeData> { ["Shop.Orders.OrderService"] = new PerUsageTypeData( linesOfCode, licenseIds ) },
+                                             new HashSet<string> { "1234-LICENSE" }, day );
+                string directory = Path.Combine( source, "PerUsageAudit", "v1", day.ToString( "yyyy-MM-dd" ) );
+                Directory.CreateDirectory( directory );
+                using ( var writer = new BinaryWriter( File.Create( Path.Combine( directory, "build.psbin" ) ) ) )
+                {
+                    data.Write( writer );
+                }
+
+                return data;
+            }
+
+            PerUsageData written = WriteDay( new DateTime( 2026, 12, 14, 0, 0, 0, DateTimeKind.Utc ), 42 );
+            WriteDay( new DateTime( 2026, 12, 1, 0, 0, 0, DateTimeKind.Utc ), 7 );
+
+            Assert.Equal( 0, this.Run( out _, "/prepare-type-hashes", "2026-12-16", source, target ) );
+
+            Assert.Equal( new[] { "package.psf" }, Directory.GetFiles( target ).Select( Path.GetFileName ) );
+            using ( ZipArchive package = ZipFile.OpenRead( Path.Combine( target, "package.psf" ) ) )
+            using ( var reader = new BinaryReader( package.Entries.Single( e => e.Name == "type-hashes-2026-12-16.psbin" ).Open() ) )
+            {
+                PerUsageData read = PerUsageDataCollection.Read( reader ).DailyData.Single();
+                Assert.Equal( written.Date, read.Date );
+                Assert.Equal( new[] { "1234-LICENSE" }, read.UsedLicenses );
+                var allocation = read.LicenseAllocations.Single();
+                Assert.Equal( written.LicenseAllocations.Keys.Single(), allocation.Key );
+                Assert.Equal( 42, allocation.Value.LinesOfCode );
+                Assert.Equal( new[] { 1234 }, allocation.Value.LicenseIds.GetLicenseIds() );
+            }
         }
 
         private static int FreePort()
