@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
+using PostSharp.Sdk.Extensibility.Licensing.Helpers;
 using PostSharp.Settings.Abstractions;
 using PostSharp.Settings.Licensing;
 using PostSharp.Settings.PostSharpIL;
@@ -20,7 +22,8 @@ namespace PostSharp.Settings.UI.Tests
         }
 
         // The licence page with no licence, then after a made-up key: the key does not parse, the registration process
-        // refuses it, and the page still shows no licence.
+        // refuses it, and the page still shows no licence. A licence server registered as the command line registers it
+        // is listed (the page reads the licences through the compiler's licence manager).
         [Fact]
         public void TheLicensePageRefusesAMadeUpKey()
         {
@@ -42,6 +45,19 @@ namespace PostSharp.Settings.UI.Tests
             view.Update();
             Assert.Empty( view.Licenses );
             Assert.Equal( "You haven't registered any license key.", view.IntroductionText );
+
+            const string server = "http://127.0.0.1:9/license-server";
+            Assert.True( LicenseRegistrationHelper.RegisterLicense( server, false ) );
+            try
+            {
+                view.Update();
+                Assert.Equal( "License Server Subscription", view.Licenses.Single().Title );
+                Assert.Contains( new KeyValuePair<string, string>( "URL", server ), view.Licenses.Single().Items );
+            }
+            finally
+            {
+                LicenseRegistrationHelper.UnregisterLicense( server );
+            }
         }
 
         // The choice of the CEIP check box of the licence agreement (On / Off) and of the telemetry page (Auto / Never)
