@@ -46,6 +46,25 @@ namespace PostSharp.Patterns.Diagnostics
             }
         }
 
+        /// <summary>
+        /// Creates a profile of a given name with the default options (the build-time configuration adds one where
+        /// a project's configuration names a profile it does not have yet).
+        /// </summary>
+        public static LoggingProfile CreateDefault( string name ) => new LoggingProfile( name );
+
+        /// <summary>
+        /// Takes the options of a profile of the same name from a configuration that overrides this one.
+        /// </summary>
+        internal void Merge( LoggingProfile overridingProfile )
+        {
+            this.DefaultOptions = overridingProfile.DefaultOptions;
+            this.ExceptionOptions = overridingProfile.ExceptionOptions;
+            this.IncludeExecutionTime = overridingProfile.IncludeExecutionTime;
+            this.ExecutionTimeThreshold = overridingProfile.ExecutionTimeThreshold;
+            this.IncludeAwaitedTask = overridingProfile.IncludeAwaitedTask;
+            this.IncludeSourceLineInfo = overridingProfile.IncludeSourceLineInfo;
+        }
+
         public override string ToString() => "LoggingProfile " + this.Name;
     }
 

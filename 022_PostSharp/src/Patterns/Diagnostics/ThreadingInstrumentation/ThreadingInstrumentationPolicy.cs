@@ -26,7 +26,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
     [RequirePostSharp( "PostSharp.Patterns.Diagnostics.Weaver", null ), Serializer( typeof( Serializer ) ), LinesOfCodeAvoided( 0 )]
     public sealed class ThreadingInstrumentationPolicy : AssemblyLevelAspect, IAspectProvider
     {
-        private static readonly LogSource logSource = LoggerFactoryExtensions.GetLogSource( LogSourceFactory.ForRole3( "Trace" ), typeof(ThreadingInstrumentationPolicy) );
+        private static readonly LogSource logSource = LogSource.Get( typeof(ThreadingInstrumentationPolicy), LoggingRoles.Tracing );
         private static readonly OpenActivityOptions waitActivityOptions = new OpenActivityOptions { Kind = LogActivityKind.Wait };
         private static readonly OpenActivityOptions initiatorActivityOptions = new OpenActivityOptions { Kind = LogActivityKind.TaskLauncher };
         private static readonly OpenActivityOptions taskActivityOptions = new OpenActivityOptions { Kind = LogActivityKind.Task };
@@ -137,7 +137,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
 
                 LogLevelSource logSourceValue = logSource.Default;
                 string messageType = "ThreadPool." + args.Method.Name;
-                using ( LogActivity<SemanticMessage<MethodInfo>> activity = logSourceValue.OpenActivity( Semantic( messageType, ( "Method", callback.GetMethodInfo() ) ), initiatorActivityOptions, dynamicCallerInfo ) )
+                using ( LogActivity<SemanticMessage<MethodInfo>> activity = logSourceValue.OpenActivity( Semantic( messageType, ( "Method", callback.GetMethodInfo() ) ), initiatorActivityOptions, ref dynamicCallerInfo ) )
                 {
                     CorrelationCookie correlationCookie;
 
@@ -158,7 +158,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                     void ChildAction( object state )
                     {
                         LogLevelSource l = logSource.Default;
-                        using ( LogActivity<SemanticMessage<MethodInfo>> taskActivity = l.OpenActivity( Semantic( "Execute", ( "Method", callback.GetMethodInfo() ) ), taskActivityOptions, dynamicCallerInfo ) )
+                        using ( LogActivity<SemanticMessage<MethodInfo>> taskActivity = l.OpenActivity( Semantic( "Execute", ( "Method", callback.GetMethodInfo() ) ), taskActivityOptions, ref dynamicCallerInfo ) )
                         {
                             try {
                                 taskActivity.Context.SetCorrelation(correlationCookie);
@@ -219,7 +219,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 CallerInfo dynamicCallerInfo = CallerInfo.GetDynamic( 1 );
 
                 LogLevelSource logSourceValue = logSource.Default;
-                using ( LogActivity<SemanticMessage> activity = logSourceValue.OpenActivity( Semantic( "Task.Wait" ), waitActivityOptions, dynamicCallerInfo ) )
+                using ( LogActivity<SemanticMessage> activity = logSourceValue.OpenActivity( Semantic( "Task.Wait" ), waitActivityOptions, ref dynamicCallerInfo ) )
                 {
                     try {
                         activity.Context.SetWaitDependency( args.Instance );
@@ -286,7 +286,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 args.Arguments[0] = tasks;
 
                 LogLevelSource logSourceValue = logSource.Default;
-                using ( LogActivity<SemanticMessage<int>> activity = logSourceValue.OpenActivity( Semantic( "Task.WaitAny", ( "TaskCount", tasks.Length ) ), waitActivityOptions, dynamicCallerInfo ) )
+                using ( LogActivity<SemanticMessage<int>> activity = logSourceValue.OpenActivity( Semantic( "Task.WaitAny", ( "TaskCount", tasks.Length ) ), waitActivityOptions, ref dynamicCallerInfo ) )
                 {
                     try {
                         activity.Context.SetWaitDependency( TaskInfo.ForWhenAny( tasks ) );
@@ -321,7 +321,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 args.Arguments[0] = tasks;
 
                 LogLevelSource logSourceValue = logSource.Default;
-                using ( LogActivity<SemanticMessage<int>> activity = logSourceValue.OpenActivity( Semantic( "Task.WaitAll", ("TaskCount", tasks.Length)), waitActivityOptions, dynamicCallerInfo ) )
+                using ( LogActivity<SemanticMessage<int>> activity = logSourceValue.OpenActivity( Semantic( "Task.WaitAll", ("TaskCount", tasks.Length)), waitActivityOptions, ref dynamicCallerInfo ) )
                 {
                     try
                     {
@@ -461,7 +461,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 CallerInfo dynamicCallerInfo = CallerInfo.GetDynamic( 1 );
 
                 LogLevelSource logSourceValue = logSource.Default;
-                using ( LogActivity<SemanticMessage<MethodInfo>> activity = logSourceValue.OpenActivity( Semantic( "Task.Run", ("Method", action.GetMethodInfo())), initiatorActivityOptions, dynamicCallerInfo ) )
+                using ( LogActivity<SemanticMessage<MethodInfo>> activity = logSourceValue.OpenActivity( Semantic( "Task.Run", ("Method", action.GetMethodInfo())), initiatorActivityOptions, ref dynamicCallerInfo ) )
                 {
                     CorrelationCookie correlationCookie;
 
@@ -488,7 +488,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                     void ChildAction()
                     {
                         LogLevelSource l = logSource.Default;
-                        using ( LogActivity<SemanticMessage<MethodInfo>> taskActivity = l.OpenActivity( Semantic( "Execute", ("Delegate", action.GetMethodInfo())), taskActivityOptions, dynamicCallerInfo ) )
+                        using ( LogActivity<SemanticMessage<MethodInfo>> taskActivity = l.OpenActivity( Semantic( "Execute", ("Delegate", action.GetMethodInfo())), taskActivityOptions, ref dynamicCallerInfo ) )
                         {
                             try
                             {
@@ -520,7 +520,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 using ( var activity = logSourceValue.OpenActivity(
                     Semantic( "Task.Run", ( "Method", (MethodInfo) action.GetMethodInfo() ) ),
                     initiatorActivityOptions,
-                    dynamicCallerInfo ) )
+                    ref dynamicCallerInfo ) )
                 {
                     CorrelationCookie correlationCookie;
 
@@ -549,7 +549,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                         using ( LogActivity<SemanticMessage<MethodInfo>> taskActivity = logSource.Default.OpenActivity(
                             Semantic( "Execute", ( "Method", (MethodInfo) action.GetMethodInfo() ) ),
                             taskActivityOptions,
-                            dynamicCallerInfo ) )
+                            ref dynamicCallerInfo ) )
                         {
                             try
                             {
@@ -584,7 +584,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 using ( var activity = logSourceValue.OpenActivity(
                     Semantic( "Task.Run", ( "Method", (MethodInfo) function.GetMethodInfo() ) ),
                     initiatorActivityOptions,
-                    dynamicCallerInfo ) )
+                    ref dynamicCallerInfo ) )
                 {
                     try
                     {
@@ -613,7 +613,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 using var taskActivity = logSource.Default.OpenActivity(
                         Semantic( "Execute", ( "Method", (MethodInfo)function.GetMethodInfo() ) ),
                         taskActivityOptions,
-                        callerInfo );
+                        ref callerInfo );
                 try
                 {
                     taskActivity.Context.SetCorrelation(correlationCookie);
@@ -641,7 +641,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 using ( var activity = logSourceValue.OpenActivity(
                     Semantic( "Task.Run", ( "Method", (MethodInfo) function.GetMethodInfo() ) ),
                     initiatorActivityOptions,
-                    dynamicCallerInfo ) )
+                    ref dynamicCallerInfo ) )
                 {
                     try
                     {
@@ -670,7 +670,7 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
                 using var taskActivity = logSource.Debug.OpenActivity(
                         Semantic( "Execute", ( "Method", (MethodInfo)function.GetMethodInfo() ) ),
                         taskActivityOptions,
-                        callerInfo );
+                        ref callerInfo );
                 try
                 {
                     taskActivity.Context.SetCorrelation( correlationCookie );
