@@ -1,0 +1,98 @@
+using System.Linq;
+using PostSharp.Aspects;
+using PostSharp.Aspects.Internals;
+using PostSharp.Patterns.Caching.Backends.AspNetCache;
+using PostSharp.Patterns.Caching.ConfigurationModel;
+using PostSharp.Patterns.Caching.KeyBuilders;
+using Xunit;
+
+namespace PostSharp.Patterns.Caching.Tests
+{
+    public class CacheAspectTests
+    {
+        public sealed class Customer
+        {
+        }
+
+        public sealed class Repository
+        {
+            public int Calls;
+
+            public string GetOrders( Customer customer )
+            {
+                this.Calls++;
+                CacheController.Context.AddObjectDependency( customer );
+                return "orders #" + this.Calls;
+            }
+
+            public void UpdateOrders( Customer customer )
+            {
+            }
+        }
+
+        // The binding classes that the weaver generates for the two methods.
+        private sealed class GetOrdersBinding : MethodBinding<string>
+        {
+            public static readonly GetOrdersBinding Singleton = new GetOrdersBinding();
+
+            public override string Invoke( ref object instance, Arguments arguments, object aspectArgs )
+                => ( (Repository) instance ).GetOrders( ( (Arguments<Customer>) arguments ).Arg0 );
+        }
+
+        private sealed class UpdateOrdersBinding : MethodBinding
+        {
+            public static readonly UpdateOrdersBinding Singleton = new UpdateOrdersBinding();
+
+            public override void Invoke( ref object instance, Arguments arguments, object aspectArgs )
+                => ( (Repository) instance ).UpdateOrders( ( (Arguments<Customer>) arguments ).Arg0 );
+        }
+
+        [Fact]
+        public void CachedResultIsReturnedUntilAMethodInvalidatesIt()
+        {
+            CacheConfiguration.KeyBuilder = new StringCacheKeyBuilder();
+            CacheConfiguration.Backend = new AspNetCacheBackend();
+            if ( CacheProfileConfigurationCollection.Instance.Default == null )
+            {
+                CacheProfileConfigurationCollection.Instance.Add( new CacheProfileConfiguration { Name = CacheProfileConfiguration.DefaultName, Enabled = true } );
+            }
+
+            var getOrders = typeof(Repository).GetMethod( nameof(Repository.GetOrders) );
+            var updateOrders = typeof(Repository).GetMethod( nameof(Repository.UpdateOrders) );
+
+            // What the weaver does at build time with [CacheResult] on GetOrders.
+            var attribute = new CacheResultAttribute();
+            Assert.True( attribute.CompileTimeValidate( getOrders ) );
+            attribute.CompileTimeInitialize( getOrders, null );
+            var cacheAspect = (IMethodInterceptionAspect) attribute.ProvideAspects( getOrders ).Single().Aspect;
+            var invalidationConfiguration = new CacheInvalidationConfiguration();
+            invalidationConfiguration.AssignProfileNameByTarget( updateOrders );
+            var invalidateAspect = new InvalidateCacheByMethodAspect( invalidationConfiguration, InvalidateCacheByMethodAspect.DependencyKind.Parameter, 0 );
+
+            var repository = new Repository();
+            var customer = new Customer();
+
+            string CallGetOrders()
+            {
+                var args = new MethodInterceptionArgsImpl<string>( repository, new Arguments<Customer> { Arg0 = customer } )
+                           {
+                               TypedBinding = GetOrdersBinding.Singleton, Method = getOrders
+                           };
+                cacheAspect.OnInvoke( args );
+                return args.TypedReturnValue;
+            }
+
+            Assert.Equal( "orders #1", CallGetOrders() );
+            Assert.Equal( "orders #1", CallGetOrders() );
+            Assert.Equal( 1, repository.Calls );
+
+            invalidateAspect.OnInvoke( new MethodInterceptionArgsImpl( repository, new Arguments<Customer> { Arg0 = customer } )
+                                       {
+                                           TypedBinding = UpdateOrdersBinding.Singleton, Method = updateOrders
+                                       } );
+
+            Assert.Equal( "orders #2", CallGetOrders() );
+            Assert.Equal( 2, repository.Calls );
+        }
+    }
+}
