@@ -20,7 +20,7 @@ namespace PostSharp.Patterns.Model
       
       if ( ! InpcMemberAnalysis.HasOnlyIntrinsicOrObjectParameters( method ) )
       {
-        ModelMessageSource.Instance.Write( method, SeverityType.Error, "DOM004", ReflectionHelpers.FullName ( method ) );
+        ModelMessageSource.Instance.Write( method, SeverityType.Error, "DOM004", PostSharp.Reflection.ReflectionApiWrapper.FullName ( method ) );
         return false;
       }
 
