@@ -1,4 +1,8 @@
+using System;
+using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.Patterns.Diagnostics.Backends.Console;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Internals;
 using PostSharp.Patterns.Diagnostics.ThreadingInstrumentation;
@@ -6,8 +10,10 @@ using Xunit;
 
 namespace PostSharp.Patterns.Diagnostics.Tests
 {
-    public class LoggingAspectTests
+    public class LoggingAspectTests : IDisposable
     {
+        public void Dispose() => LoggingServices.DefaultBackend = null;
+
         public class Worker
         {
             public Task<int> ComputeAsync( int x ) => Task.FromResult( x * 2 );
@@ -38,6 +44,52 @@ namespace PostSharp.Patterns.Diagnostics.Tests
             var info = TaskInfoRegistry.GetTaskInfo( task );
             Assert.Equal( TaskInfoKind.Method, info.Kind );
             Assert.Same( method, info.Method );
+        }
+    
+        // The binding class that the weaver generates for ThreadPool.QueueUserWorkItem(WaitCallback).
+        private sealed class QueueBinding : MethodBinding<bool>
+        {
+            public static readonly QueueBinding Singleton = new QueueBinding();
+
+            public override bool Invoke( ref object instance, Arguments arguments, object aspectArgs )
+                => ThreadPool.QueueUserWorkItem( ( (Arguments<WaitCallback>) arguments ).Arg0 );
+        }
+
+        [Fact]
+        public void ThreadingPolicy_LogsAQueuedWorkItemAndItsExecution()
+        {
+            var output = new StringWriter();
+            string text;
+            var oldOut = System.Console.Out;
+            System.Console.SetOut( output );
+
+            try
+            {
+                LoggingServices.DefaultBackend = new ConsoleLoggingBackend { Options = { Theme = ConsoleThemes.None } };
+                var done = new ManualResetEventSlim();
+                var args = new MethodInterceptionArgsImpl<bool>( null, new Arguments<WaitCallback> { Arg0 = _ => done.Set() } )
+                           {
+                               TypedBinding = QueueBinding.Singleton,
+                               Method = typeof(ThreadPool).GetMethod( nameof(ThreadPool.QueueUserWorkItem), new[] { typeof(WaitCallback) } )
+                           };
+
+                ThreadingInstrumentationPolicy.ThreadPoolEnhancements.QueueUserWorkItem( args );
+
+                Assert.True( args.TypedReturnValue );
+                Assert.True( done.Wait( 5000 ) );
+
+                // The Execute activity closes after the callback returns.
+                SpinWait.SpinUntil( () => output.ToString().Contains( "Execute(" ) && output.ToString().Contains( ") | Succeeded." ), 5000 );
+            }
+            finally
+            {
+                System.Console.SetOut( oldOut );
+                text = output.ToString();
+            }
+
+            // The queuing call and the work item each run in an activity of their own.
+            Assert.Matches( @"ThreadPool\.QueueUserWorkItem\(Method = \{[^\n]*\}\) \| Succeeded: Enqueued\.", text );
+            Assert.Matches( @"ThreadingInstrumentationPolicy\.Execute\(Method = \{[^\n]*\}\) \| Succeeded\.", text );
         }
     }
 }

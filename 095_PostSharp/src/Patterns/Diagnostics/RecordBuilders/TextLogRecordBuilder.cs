@@ -370,6 +370,7 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
                     if (options.Name != null)
                     {
                         this.AppendDelimiterConditional();
+                        this.AppendCommaConditional();
                         this.AppendSemanticParameter(SemanticParameterKind.ActivityOutcome, "ActivityOutcome", options.Name);
 
                         this.RequirePunctuation(':');
