@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Internals;
 using PostSharp.Patterns.Caching.Backends.AspNetCache;
@@ -8,6 +9,7 @@ using Xunit;
 
 namespace PostSharp.Patterns.Caching.Tests
 {
+    [Collection( "CacheConfiguration" )]
     public class CacheAspectTests
     {
         public sealed class Customer
@@ -28,6 +30,12 @@ namespace PostSharp.Patterns.Caching.Tests
             public void UpdateOrders( Customer customer )
             {
             }
+
+            public async Task<int> CountOrdersAsync( Customer customer )
+            {
+                await Task.Yield();
+                return ++this.Calls;
+            }
         }
 
         // The binding classes that the weaver generates for the two methods.
@@ -47,8 +55,7 @@ namespace PostSharp.Patterns.Caching.Tests
                 => ( (Repository) instance ).UpdateOrders( ( (Arguments<Customer>) arguments ).Arg0 );
         }
 
-        [Fact]
-        public void CachedResultIsReturnedUntilAMethodInvalidatesIt()
+        private static void Configure()
         {
             CacheConfiguration.KeyBuilder = new StringCacheKeyBuilder();
             CacheConfiguration.Backend = new AspNetCacheBackend();
@@ -56,6 +63,47 @@ namespace PostSharp.Patterns.Caching.Tests
             {
                 CacheProfileConfigurationCollection.Instance.Add( new CacheProfileConfiguration { Name = CacheProfileConfiguration.DefaultName, Enabled = true } );
             }
+        }
+
+        private sealed class CountOrdersBinding : MethodBinding<Task<int>>
+        {
+            public static readonly CountOrdersBinding Singleton = new CountOrdersBinding();
+
+            public override Task<int> Invoke( ref object instance, Arguments arguments, object aspectArgs )
+                => ( (Repository) instance ).CountOrdersAsync( ( (Arguments<Customer>) arguments ).Arg0 );
+        }
+
+        [Fact]
+        public void AsyncMethodGetsATaskOfTheCachedResult()
+        {
+            Configure();
+            var method = typeof(Repository).GetMethod( nameof(Repository.CountOrdersAsync) );
+            var attribute = new CacheResultAttribute();
+            attribute.CompileTimeInitialize( method, null );
+            var aspect = (IMethodInterceptionAspect) attribute.ProvideAspects( method ).Single().Aspect;
+            Assert.IsType<CacheResultAspect<int>>( aspect );
+            var repository = new Repository();
+            var customer = new Customer();
+
+            int Call()
+            {
+                var args = new MethodInterceptionArgsImpl<Task<int>>( repository, new Arguments<Customer> { Arg0 = customer } )
+                           {
+                               TypedBinding = CountOrdersBinding.Singleton, Method = method
+                           };
+                aspect.OnInvoke( args );
+                return args.TypedReturnValue.Result;
+            }
+
+            Assert.Equal( 1, Call() );
+            Assert.Equal( 1, Call() );
+            Assert.Equal( 1, repository.Calls );
+        }
+
+        [Fact]
+        public void CachedResultIsReturnedUntilAMethodInvalidatesIt()
+        {
+            Configure();
 
             var getOrders = typeof(Repository).GetMethod( nameof(Repository.GetOrders) );
             var updateOrders = typeof(Repository).GetMethod( nameof(Repository.UpdateOrders) );

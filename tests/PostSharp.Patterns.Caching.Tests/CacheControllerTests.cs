@@ -9,6 +9,8 @@ using Xunit;
 
 namespace PostSharp.Patterns.Caching.Tests
 {
+    // The caching configuration is static: the classes that set it run one after the other.
+    [Collection( "CacheConfiguration" )]
     public class CacheControllerTests
     {
         // A program's own broker: it keeps what it is asked to publish.
