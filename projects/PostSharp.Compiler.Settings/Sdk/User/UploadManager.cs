@@ -197,5 +197,12 @@ namespace PostSharp.Sdk.User
                 new PerUsageDataCollection( dailyData ).Write( writer );
             }
         }
+
+        /// <summary>Puts a text file of the given name into the queue (the e-mail address given with a report).</summary>
+        public void EnqueueContent( string fileName, string content )
+        {
+            Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
+            File.WriteAllText( Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( fileName ) ), content );
+        }
     }
 }
