@@ -33,7 +33,6 @@ using PostSharp.VisualStudio.Package.Tasks;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.VisualStudio.Text.Classification;
 using PostSharp.Settings.Recommendations;
-using JetBrains.Annotations;
 
 namespace PostSharp.VisualStudio.Services
 {
