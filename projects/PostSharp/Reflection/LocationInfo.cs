@@ -50,6 +50,11 @@ namespace PostSharp.Reflection
         public ParameterInfo ParameterInfo => this.parameterInfo;
 
         /// <summary>
+        /// Gets the field or property (for a parameter, its method).
+        /// </summary>
+        public MemberInfo MemberInfo => (MemberInfo) this.fieldInfo ?? (MemberInfo) this.propertyInfo ?? this.parameterInfo.Member;
+
+        /// <summary>
         /// Gets the <see cref="FieldInfo"/>, <see cref="PropertyInfo"/> or <see cref="ParameterInfo"/>.
         /// </summary>
         public object UnderlyingReflectionObject => (object) this.fieldInfo ?? (object) this.propertyInfo ?? this.parameterInfo;

@@ -21,7 +21,7 @@ namespace PostSharp.VisualStudio.Services.Configuration
     /// Implements the <see cref="IOptions"/> interface.
     /// </summary>
     [Synchronized]
-    internal abstract class Options : AsyncInitializedObject, IOptions
+    internal abstract partial class Options : AsyncInitializedObject, IOptions
     {
         private IOptionsService optionsService;
         /// <summary>
@@ -55,6 +55,8 @@ namespace PostSharp.VisualStudio.Services.Configuration
                     }
                 }
             }
+
+            this.ReadProperties();
 
             return Task.CompletedTask;
         }
@@ -107,6 +109,7 @@ namespace PostSharp.VisualStudio.Services.Configuration
             var key = this.OptionsService.RegistryKey.OpenSubKey(this.registryKeyName, true)
 #pragma warning restore VSTHRD010
                       ?? this.OptionsService.RegistryKey.CreateSubKey(this.registryKeyName);
+            this.WriteProperties();
             if (key != null)
             {
                 foreach (var item in this.Values)
@@ -122,6 +125,7 @@ namespace PostSharp.VisualStudio.Services.Configuration
                 this.Values = null;
                 this.peer.Values = newPeerValues;
                 this.Values = new AdvisableDictionary<string, string>(this.peer.Values);
+                this.peer.ReadProperties();
 
                 this.RaiseChanged();
                 this.peer.RaiseChanged();
