@@ -83,7 +83,7 @@ namespace Shop
             this.provider = new QuickActionProvider( new IQuickActionRule[] { new NotNullRule() }, this.evaluator, default );
         }
 
-        private async Task<(RoslynContext Context, List<IQuickAction> Actions)> GetActionsAsync<TSyntax>( string name )
+        private async Task<(RoslynContext Context, List<IQuickAction> Actions)> GetActionsAsync<TSyntax>( string name, QuickActionProvider provider = null )
             where TSyntax : SyntaxNode
         {
             var solution = new PsSolutionInfo( null );
@@ -98,7 +98,7 @@ namespace Shop
             using ( var cache = new QuickActionEvaluationCache( nameof(QuickActionTests) ) )
             {
                 var context = new RoslynContextFactory().CreateContext( symbol, node, semanticModel, this.document, project, cache );
-                return (context, await this.provider.GetActionsAsync( this.evaluator, context, null, CancellationToken.None ));
+                return (context, await ( provider ?? this.provider ).GetActionsAsync( this.evaluator, context, null, CancellationToken.None ));
             }
         }
 
@@ -141,6 +141,19 @@ namespace Shop
         {
             Assert.Single( ( await this.GetActionsAsync<ParameterSyntax>( "address" ) ).Actions );
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order" ) ).Actions );
+        }
+
+        // The product's catalogue: the number contracts are offered on a numeric location, not on a string one.
+        [Fact]
+        public async Task CatalogueOffersTheNumberContractsOnNumbersOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Domain.NumberContractQuickActionDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var actions = ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions;
+            Assert.Equal( new[] { "PostSharp.Patterns.Contracts.LessThanAttribute", "PostSharp.Patterns.Contracts.GreaterThanAttribute" },
+                          actions.Cast<CustomAttributeQuickAction>().Select( a => a.AttributeFullName ) );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 {
-    public class LocationTypeFilter : StringFilterBase
+    public partial class LocationTypeFilter : StringFilterBase
     {
         public ISet<string> Types { get { return this.strings; } }
         public override QuickActionFilterKind Kind

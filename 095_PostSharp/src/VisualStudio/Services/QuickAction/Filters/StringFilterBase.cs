@@ -8,7 +8,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
     /// Base for filters that compare the current source symbol with a string.
     /// </summary>
     [Immutable]
-    public  abstract class StringFilterBase : CachableQuickActionFilter
+    public  abstract partial class StringFilterBase : CachableQuickActionFilter
     {
         [Child]
         protected AdvisableHashSet<string> strings { get; private set; }

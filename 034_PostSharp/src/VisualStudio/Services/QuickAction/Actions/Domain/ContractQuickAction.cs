@@ -9,7 +9,7 @@ using PostSharp.Settings.Utilities.ValueTaskConversion;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal abstract class ContractQuickAction : CustomAttributeQuickAction
+    internal abstract partial class ContractQuickAction : CustomAttributeQuickAction
     {
     }
 }

@@ -5,7 +5,7 @@ using Roslyn.Utilities;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    public abstract class ContractQuickActionDiagnosticActionRule : CustomAttributeQuickActionRule
+    public abstract partial class ContractQuickActionDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         private static readonly string[] customAttributes =
         {

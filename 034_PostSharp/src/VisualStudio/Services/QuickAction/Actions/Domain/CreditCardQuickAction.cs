@@ -7,7 +7,7 @@ using PostSharp.Settings.Utilities.ValueTaskConversion;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal class CreditCardQuickAction : ContractQuickAction
+    internal partial class CreditCardQuickAction : ContractQuickAction
     {
     }
 }

@@ -9,7 +9,7 @@ using PostSharp.Settings.Utilities.ValueTaskConversion;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal class NotEmptyQuickAction : ContractQuickAction
+    internal partial class NotEmptyQuickAction : ContractQuickAction
     {
         [Immutable]
         private class Instance : CustomAttributeQuickActionInstance

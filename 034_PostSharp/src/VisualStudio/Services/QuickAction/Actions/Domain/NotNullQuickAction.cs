@@ -7,7 +7,7 @@ using PostSharp.Settings.Utilities.ValueTaskConversion;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal class NotNullQuickAction : ContractQuickAction
+    internal partial class NotNullQuickAction : ContractQuickAction
     {
     }
 }

@@ -5,7 +5,7 @@ using Roslyn.Utilities;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    public class NumberContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
+    public partial class NumberContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
     {
         private static readonly string[] eligibleTypes =
         {

@@ -8,7 +8,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [PostSharp.Patterns.Threading.Immutable]
-    public class RequiredContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
+    public partial class RequiredContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
     {
     }
 }

@@ -4,7 +4,7 @@ using PostSharp.VisualStudio.Services.Language;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    public class StringContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
+    public partial class StringContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
     {
     }
 }
