@@ -47,6 +47,15 @@ namespace PostSharp.Patterns.Collections
         }
 
         /// <summary>
+        /// Initializes an empty <see cref="AdvisableDictionary{TKey,TValue}"/> with a capacity and a key comparer.
+        /// </summary>
+        public AdvisableDictionary( int capacity, IEqualityComparer<TKey> comparer )
+        {
+            this.items = new Dictionary<TKey, TValue>( capacity, comparer );
+            this.host = new AdviceHost( this, new Implementation( this ) );
+        }
+
+        /// <summary>
         /// Initializes an <see cref="AdvisableDictionary{TKey,TValue}"/> that holds the items of <paramref name="dictionary"/>.
         /// </summary>
         public AdvisableDictionary( IDictionary<TKey, TValue> dictionary )

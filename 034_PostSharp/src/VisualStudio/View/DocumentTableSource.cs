@@ -6,11 +6,13 @@ namespace PostSharp.VisualStudio.View
     using Microsoft.VisualStudio.Shell.Interop;
     using Microsoft.VisualStudio.TextManager.Interop;
     using PostSharp.Patterns.Collections;
+    using PostSharp.Extensibility;
     using PostSharp.Patterns.Contracts;
     using PostSharp.Patterns.Diagnostics;
     using PostSharp.Patterns.Model;
     using PostSharp.Patterns.Threading;
     using PostSharp.Settings;
+    using PostSharp.Settings.ErrorHandling;
     using PostSharp.VisualStudio.Model.Code;
     using PostSharp.VisualStudio.Model.ProjectSystem;
     using PostSharp.VisualStudio.Services;
