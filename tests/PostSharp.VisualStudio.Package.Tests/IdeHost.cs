@@ -6,6 +6,8 @@ using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Host.Mef;
+using Microsoft.CodeAnalysis.Text;
+using System.IO;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -99,6 +101,13 @@ namespace PostSharp.VisualStudio.Package.Tests
             }, typeof(IVsBrowseObject) );
         }
 
+        /// <summary>The editor's buffer of a source text (the IDE's WPF text view cannot exist here).</summary>
+        public static Microsoft.VisualStudio.Text.ITextBuffer CreateTextBuffer( string text )
+        {
+            var snapshot = HostObject<Microsoft.VisualStudio.Text.ITextSnapshot>.Create( call => call.MethodName == "get_Length" ? text.Length : (object) null );
+            return HostObject<Microsoft.VisualStudio.Text.ITextBuffer>.Create( call => call.MethodName == "get_CurrentSnapshot" ? snapshot : null );
+        }
+
         /// <summary>The IDE's Roslyn workspace, on the default host services.</summary>
         public sealed class Workspace : VisualStudioWorkspace
         {
@@ -109,6 +118,23 @@ namespace PostSharp.VisualStudio.Package.Tests
             public override bool TryGoToDefinition( ISymbol symbol, Microsoft.CodeAnalysis.Project project, CancellationToken cancellationToken ) => false;
 
             public override IVsHierarchy GetHierarchy( ProjectId projectId ) => null;
+
+            /// <summary>Loads a C# project of one source file, as the IDE loads the projects of the solution.</summary>
+            public void AddProject( string projectFilePath, string sourceFilePath, string code )
+            {
+                var projectId = ProjectId.CreateNewId();
+                this.OnSolutionAdded( SolutionInfo.Create( SolutionId.CreateNewId(), VersionStamp.Create(), projects: new[]
+                {
+                    ProjectInfo.Create( projectId, VersionStamp.Create(), "Shop", "Shop", LanguageNames.CSharp, projectFilePath,
+                                        metadataReferences: new[] { MetadataReference.CreateFromFile( typeof(object).Assembly.Location ) },
+                                        documents: new[]
+                                        {
+                                            DocumentInfo.Create( DocumentId.CreateNewId( projectId ), Path.GetFileName( sourceFilePath ),
+                                                                 loader: TextLoader.From( TextAndVersion.Create( SourceText.From( code ), VersionStamp.Create() ) ),
+                                                                 filePath: sourceFilePath )
+                                        } )
+                } ) );
+            }
         }
     }
 

@@ -21,7 +21,7 @@ namespace PostSharp.VisualStudio.View.Markers
 {
     [SafeAsyncInitializedObject]
     [Immutable]
-    internal sealed class EnhancedSpanProvider : AsyncInitializedObject
+    internal sealed partial class EnhancedSpanProvider : AsyncInitializedObject
     {
         private readonly QuietPeriodTimer layoutChangedTimer;
         private readonly QuietPeriodTimer bufferChangedTimer;
@@ -107,7 +107,7 @@ namespace PostSharp.VisualStudio.View.Markers
 
         private async Task<ImmutableDictionary<ITrackingSpan, EnhancedCodeElement>> GetEnhancedSpansImplAsync(ITextSnapshot textSnapshot, CancellationToken cancellationToken)
         {
-            var enhancedCodeElements = await this.CodeParsingService.GetEnhancedCodeElementsAsync(this.view, cancellationToken);
+            var enhancedCodeElements = await this.CodeParsingService.GetEnhancedCodeElementsAsync(this.document, cancellationToken);
             if (enhancedCodeElements == null)
             {
                 return null;

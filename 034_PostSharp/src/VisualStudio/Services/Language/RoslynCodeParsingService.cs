@@ -19,7 +19,7 @@ using PostSharp.VisualStudio.Model.ProjectSystem;
 namespace PostSharp.VisualStudio.Services.Language
 {
     [Immutable]
-    public class RoslynCodeParsingService : AsyncInitializedObject, ICodeParsingService 
+    public partial class RoslynCodeParsingService : AsyncInitializedObject, ICodeParsingService 
     {
         [Reference]
         private IWorkspaceService modelService;
