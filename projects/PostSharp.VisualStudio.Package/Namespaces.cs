@@ -68,3 +68,4 @@ namespace PostSharp.Settings.Ceip { }
 namespace PostSharp.VisualStudio.Services.ToolWindow.Common { }
 namespace PostSharp.VisualStudio.View.LearningHub { }
 namespace PostSharp.Sdk.Extensibility.Compilers { }
+namespace PostSharp.VisualStudio.View.Colorizing { }

@@ -9,7 +9,6 @@ using PostSharp.VisualStudio.View.Markers;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using InitializationCompletedEventArgs = PostSharp.VisualStudio.Services.InitializationCompletedEventArgs;
 using ITextView = Microsoft.VisualStudio.Text.Editor.ITextView;
 
 
@@ -57,8 +56,11 @@ namespace PostSharp.VisualStudio.View.QuickInfo
                 return (null, null);
             }
 
-            object content =
-                await this.QuickInfoContentProvider.GetQuickInfoContentAsync(elem, dismissAction, cancellationToken);
+            var content = new QuickInfoStackPanel();
+            foreach (var item in await this.QuickInfoContentProvider.GetQuickInfoContentAsync(elem, dismissAction, true, cancellationToken))
+            {
+                content.Children.Add((System.Windows.UIElement) item);
+            }
 
             return (trackingSpan, content);
         }

@@ -12,7 +12,6 @@ using PostSharp.VisualStudio.View.Markers;
 using PostSharp.VisualStudio.View.QuickInfo;
 using System.Collections.Generic;
 using System.Threading;
-using InitializationCompletedEventArgs = PostSharp.VisualStudio.Services.InitializationCompletedEventArgs;
 
 
 namespace PostSharp.VisualStudio.View.QuickInfo
