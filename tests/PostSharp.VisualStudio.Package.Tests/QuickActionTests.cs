@@ -40,6 +40,7 @@ namespace Shop
         public int Quantity { get; set; }
         [PostSharp.Patterns.Contracts.NotNull] public string Note { get; set; }
         public void Ship( string address ) { }
+        public decimal Total() { return 0; }
     }
 
     [PostSharp.Patterns.Contracts.NotNull]
@@ -154,6 +155,18 @@ namespace Shop
             Assert.Equal( new[] { "PostSharp.Patterns.Contracts.LessThanAttribute", "PostSharp.Patterns.Contracts.GreaterThanAttribute" },
                           actions.Cast<CustomAttributeQuickAction>().Select( a => a.AttributeFullName ) );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
+        }
+
+        // Caching: offered on a method that returns a value, not on a void one.
+        [Fact]
+        public async Task CatalogueOffersCachingOnMethodsThatReturnAValue()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Caching.CacheActionDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Total", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Patterns.Caching.CacheAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Ship", catalogue ) ).Actions );
         }
     }
 }
