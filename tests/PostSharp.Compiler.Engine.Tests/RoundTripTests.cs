@@ -103,6 +103,10 @@ static class Program
             if ( !LocalUserLicenseManager.IsInitialized )
                 LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
 
+            // The system services a host registers (the engine's application information reads them).
+            if ( !SystemServiceLocator.TryGetService( out IRegistryService _ ) )
+                PostSharp.Platform.NetFramework.NetFrameworkDefaultSystemServices.Initialize();
+
             // What a host registers on a runtime without the native strong-name interface.
             if ( !SystemServiceLocator.TryGetService( out IStrongNameService _ ) )
                 SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );

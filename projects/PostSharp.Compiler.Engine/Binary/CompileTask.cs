@@ -65,41 +65,8 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             }
         }
 
-        /// <summary>
-        /// Gets or sets whether the task takes its settings from the project's properties when it runs (the project's own
-        /// compile task, as 100's <c>DefaultProjectData.CreateCompileTask</c> configures it: output file, intermediate
-        /// directory, strong-name key, optimization mode, determinism, debug type).
-        /// </summary>
-        internal bool TakesProjectProperties { get; set; }
-
-        private void ApplyProjectProperties()
-        {
-            this.IntermediateDirectory = this.GetProperty( "IntermediateDirectory" );
-            this.CleanIntermediate = this.GetBooleanProperty( "CleanIntermediate" );
-            this.SignAssembly = this.GetBooleanProperty( "SignAssembly" );
-            this.DelaySign = this.GetBooleanProperty( "DelaySign" );
-            this.PrivateKeyLocation = this.GetProperty( "PrivateKeyLocation" );
-            this.PrivateKeyContainer = this.GetProperty( "PrivateKeyContainer" );
-            this.OptimizationMode = Enum.TryParse( this.GetProperty( "OptimizationMode" ), true, out CompileOptimizationMode mode ) ? mode : CompileOptimizationMode.Default;
-            this.Deterministic = this.GetBooleanProperty( "Deterministic" );
-            this.EmitDebuggingInfo = !string.Equals( this.GetProperty( "DebugType" )?.Trim(), "none", StringComparison.OrdinalIgnoreCase );
-        }
-
-        private string GetProperty( string name )
-        {
-            string value = this.Project.Evaluate( "{$" + name + "}" );
-            return string.IsNullOrEmpty( value ) ? null : value;
-        }
-
-        private bool GetBooleanProperty( string name ) => bool.TryParse( this.GetProperty( name ), out bool value ) && value;
-
         public override bool Execute()
         {
-            if ( this.TakesProjectProperties )
-            {
-                this.ApplyProjectProperties();
-            }
-
             if ( string.IsNullOrEmpty( this.TargetFile ) )
             {
                 // As the default project's compile task: the output is required, and its absence is reported.

@@ -8,6 +8,8 @@ using System.Xml;
 using PostSharp.Extensibility;
 using PostSharp.Hosting;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility.Configuration;
+using PostSharp.Sdk.Extensibility.Tasks;
 
 namespace PostSharp.Sdk.Extensibility
 {
@@ -16,15 +18,24 @@ namespace PostSharp.Sdk.Extensibility
     /// tasks, run phase by phase. While it runs it is the <see cref="PostSharpEnvironment.CurrentProject"/>.
     /// The first phase hands the input assembly to the engine's code model, which reads it.
     /// </summary>
-    public sealed partial class Project : IProject, IDisposable
+    /// <summary>
+    /// One build of one assembly, configured as 100's configuration layer describes it: the engine's application
+    /// configuration, the default project (<see cref="DefaultProjectData"/>) and the project files of the invocation
+    /// layered over it (read by <see cref="XmlConfigurationManager"/>), the plug-ins they use, that the invocation adds (<c>/A:</c>) or
+    /// that <see cref="AutoDetectTask"/> finds. It holds their properties, services and tasks, and runs the tasks phase
+    /// by phase, each after the task types it depends on. While it runs it is the
+    /// <see cref="PostSharpEnvironment.CurrentProject"/>. The first phase hands the input assembly to the engine's code
+    /// model, which reads it.
+    /// </summary>
+    public sealed partial class Project : IProject, IExpressionEvaluator, IDisposable
     {
         /// <summary>
         /// Namespace of the XML elements of project files.
         /// </summary>
-        public const string ConfigurationNamespace = "http://schemas.postsharp.org/1.0/configuration";
+        public const string ConfigurationNamespace = XmlConfigurationManager.ConfigurationNamespace;
 
         private static readonly Regex propertyReference = new Regex( @"\{\$(?<name>[\w.]+)\}" );
-        private static readonly MessageSource messageSource = new MessageSource( "PostSharp.Hosting", new HostingMessages() );
+        private static readonly MessageSource messageSource = ConfigurationMessageSource.Instance;
 
         private readonly ProjectInvocationParameters invocationParameters;
         private readonly Dictionary<Type, IService> services = new Dictionary<Type, IService>();
@@ -34,7 +45,6 @@ namespace PostSharp.Sdk.Extensibility
         internal Project( ProjectInvocationParameters invocationParameters )
         {
             this.invocationParameters = invocationParameters;
-            this.AddCompileTask();
         }
 
         /// <summary>
@@ -67,67 +77,54 @@ namespace PostSharp.Sdk.Extensibility
         public Domain Domain { get; private set; }
 
         /// <summary>
-        /// Reads the project files and merges the invocation's properties. Reports the files that cannot be read.
+        /// Reads the configurations (the engine's, the default project, the project files, the plug-ins they use and the invocation's add-ins) and merges the invocation's properties. Reports
+        /// what cannot be read or found.
         /// </summary>
         internal bool Load()
         {
+            List<ProjectConfiguration> projects = new List<ProjectConfiguration>();
             bool success = true;
 
             foreach ( string file in this.invocationParameters.ProjectConfigurationFiles )
             {
                 if ( string.Equals( file, "default", StringComparison.OrdinalIgnoreCase ) )
+                {
+                    projects.Add( DefaultProjectData.GetDefaultProjectConfiguration() );
                     continue;
+                }
 
                 // A project file may be followed by ';' and more text (the project name); the file is the first part.
                 int semiColon = file.LastIndexOf( ';' );
-                success &= this.LoadProjectFile( semiColon < 0 ? file : file.Substring( 0, semiColon ) );
+                ProjectConfiguration project = XmlConfigurationManager.Deserialize<ProjectConfiguration>( semiColon < 0 ? file : file.Substring( 0, semiColon ) );
+                if ( project == null )
+                    success = false;
+                else
+                    projects.Add( project );
             }
+
+            if ( !success )
+                return false;
+
+            // The project files are layered over the default project (the build client's file, which overrides it,
+            // gives properties only).
+            if ( !projects.Contains( DefaultProjectData.GetDefaultProjectConfiguration() ) )
+                projects.Insert( 0, DefaultProjectData.GetDefaultProjectConfiguration() );
+
+            this.AddConfiguration( EngineTaskTypes.GetApplicationConfiguration() );
+
+            foreach ( ProjectConfiguration project in projects )
+                this.AddConfiguration( project );
 
             this.Properties.Merge( this.invocationParameters.Properties );
+            this.propertiesMerged = true;
+
+            foreach ( string addIn in this.AddIns ?? Enumerable.Empty<string>() )
+                success &= this.LoadPlugIn( addIn, MessageLocation.Unknown );
+
+            foreach ( BaseConfiguration configuration in this.configurations.ToList() )
+                success &= this.AddUsedPlugIns( configuration );
 
             return success;
-        }
-
-        private bool LoadProjectFile( string path )
-        {
-            CoreTrace.ProjectLoader?.WriteLine( "Loading the project file {0}.", path );
-
-            try
-            {
-                XmlDocument document = new XmlDocument();
-                document.Load( path );
-
-                XmlElement root = document.DocumentElement;
-                if ( root == null || root.LocalName != "Project" || root.NamespaceURI != ConfigurationNamespace )
-                {
-                    messageSource.Write( MessageLocation.Explicit( path ), SeverityType.Error, "PSH003", path, ConfigurationNamespace );
-                    return false;
-                }
-
-                foreach ( XmlElement element in root.ChildNodes.OfType<XmlElement>().Where( e => e.LocalName == "Property" && e.NamespaceURI == ConfigurationNamespace ) )
-                {
-                    string name = element.GetAttribute( "Name" );
-                    if ( name.Length == 0 )
-                    {
-                        messageSource.Write( MessageLocation.Explicit( path ), SeverityType.Error, "PSH004", path );
-                        return false;
-                    }
-
-                    this.Properties.SetValue( name, element.GetAttribute( "Value" ), MessageLocation.Explicit( path ) );
-                }
-
-                return true;
-            }
-            catch ( XmlException e )
-            {
-                messageSource.Write( MessageLocation.Explicit( path, e.LineNumber, e.LinePosition ), SeverityType.Error, "PSH005", path, e.Message );
-                return false;
-            }
-            catch ( IOException e )
-            {
-                messageSource.Write( MessageLocation.Explicit( path ), SeverityType.Error, "PSH005", path, e.Message );
-                return false;
-            }
         }
 
         /// <summary>
@@ -149,14 +146,35 @@ namespace PostSharp.Sdk.Extensibility
                 return false;
             }
 
+            if ( !this.LoadModule( input ) )
+                return false;
+
+            // The tasks of the configurations are created once the module is read, then prepared.
+            foreach ( BaseConfiguration configuration in this.configurations.ToList() )
+            {
+                if ( !this.AddConfiguredTasks( configuration ) )
+                    return false;
+            }
+
+            foreach ( Task task in this.tasks.ToList() )
+                task.InitializeTask( this );
+
+            this.moduleLoaded = true;
+
             foreach ( TaskPhase phase in new[] { TaskPhase.Load, TaskPhase.Analyze, TaskPhase.Transform, TaskPhase.Generate } )
             {
-                if ( phase == TaskPhase.Load && !this.LoadModule( input ) )
-                    return false;
-
-                foreach ( Task task in this.tasks.Where( t => t.Phase == phase && !t.Disabled ) )
+                // A task may add others (AutoDetect, by the plug-ins it loads): the order is computed again after each.
+                Task next;
+                while ( ( next = this.GetOrderedTasks().FirstOrDefault( t => t.HasPhase && t.Phase == phase && !t.Executed ) ) != null )
                 {
-                    if ( !task.Execute() )
+                    next.Executed = true;
+
+                    if ( next.Disabled )
+                        continue;
+
+                    CoreTrace.ProjectLoader?.WriteLine( "Executing the task {0}.", next.TaskTypeName );
+
+                    if ( !next.Execute() )
                         return false;
                 }
             }
@@ -223,8 +241,9 @@ namespace PostSharp.Sdk.Extensibility
         /// </summary>
         public void AddTask( Task task, TaskPhase phase )
         {
-            task.InitializeTask( this, phase );
-            this.tasks.Add( task );
+            task.Phase = phase;
+            task.HasPhase = true;
+            this.AddTaskInstance( task );
         }
 
         public void AddService<T>( T service ) where T : class, IService
@@ -234,7 +253,7 @@ namespace PostSharp.Sdk.Extensibility
 
         public T GetService<T>( bool throwIfMissing = true ) where T : class, IService
         {
-            if ( this.services.TryGetValue( typeof(T), out IService service ) )
+            if ( this.services.TryGetValue( typeof(T), out IService service ) || this.AutoIncludeService( typeof(T), out service ) )
                 return (T) service;
 
             if ( throwIfMissing )
@@ -264,40 +283,6 @@ namespace PostSharp.Sdk.Extensibility
             this.tasks.Clear();
             this.services.Clear();
             this.Domain?.Dispose();
-        }
-
-        private sealed class HostingMessages : MessageDispenser
-        {
-            public HostingMessages() : base( "PSH" )
-            {
-            }
-
-            protected override string GetMessage( int number )
-            {
-                switch ( number )
-                {
-                    case 1:
-                        return "The assembly {0} cannot be loaded: {1}";
-
-                    case 2:
-                        return "No input assembly: give it on the command line or set the property Input.";
-
-                    case 3:
-                        return "The file {0} is not a project file: its root must be the element Project of the namespace {1}.";
-
-                    case 4:
-                        return "A property of the project file {0} has no name.";
-
-                    case 5:
-                        return "Cannot read the project file {0}: {1}";
-
-                    case 6:
-                        return "The input assembly {0} does not exist.";
-
-                    default:
-                        return null;
-                }
-            }
         }
     }
 }

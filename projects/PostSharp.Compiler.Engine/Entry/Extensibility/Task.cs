@@ -13,7 +13,8 @@ namespace PostSharp.Sdk.Extensibility
     }
 
     /// <summary>
-    /// A step of a project (a task type of the configuration), run in its phase.
+    /// A step of a project (a task type of the configuration), run in its phase; a task of a type without a phase
+    /// only serves the others (the services it exports).
     /// </summary>
     public abstract class Task
     {
@@ -25,19 +26,38 @@ namespace PostSharp.Sdk.Extensibility
         public TaskPhase Phase { get; internal set; }
 
         /// <summary>
+        /// Gets whether the task runs in a phase (<see cref="Phase"/>).
+        /// </summary>
+        internal bool HasPhase { get; set; }
+
+        /// <summary>
+        /// Gets the name of the task type.
+        /// </summary>
+        public string TaskTypeName { get; internal set; }
+
+        internal Configuration.TaskTypeConfiguration TaskType { get; set; }
+
+        internal bool Initialized { get; private set; }
+
+        internal bool Executed { get; set; }
+
+        /// <summary>
         /// Gets or sets whether the task is skipped.
         /// </summary>
         public bool Disabled { get; set; }
 
-        internal void InitializeTask( Project project, TaskPhase phase )
+        internal void InitializeTask( Project project )
         {
+            if ( this.Initialized )
+                return;
+
             this.Project = project;
-            this.Phase = phase;
+            this.Initialized = true;
             this.Initialize();
         }
 
         /// <summary>
-        /// Prepares the task once its project is set.
+        /// Prepares the task once its project is set and the module is loaded.
         /// </summary>
         protected virtual void Initialize()
         {

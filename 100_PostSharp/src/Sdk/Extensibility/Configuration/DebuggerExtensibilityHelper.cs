@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
         {
             bool disabled = false;
 
-            if ( evaluator.TryEvaluateEnum( "{$DebuggerExtensionsMode}", typeof(DebuggerExtensionsMode), out var modeValue ) )
+            if ( evaluator.TryEvaluateEnum( "{$DebuggerExtensionsMode}", typeof(DebuggerExtensionsMode), out object modeValue ) )
             {
                 switch ( (DebuggerExtensionsMode)modeValue )
                 {

@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using PostSharp.Extensibility;
+using PostSharp.Sdk.Extensibility.Tasks;
+
+namespace PostSharp.Sdk.Extensibility.Configuration
+{
+    /// <summary>
+    /// The application configuration of the engine that this build runs: the task types of 100's
+    /// <c>ApplicationConfigurationData</c> whose classes build (that file stays out until the weaver's tasks it names
+    /// build; its entries are copied here with their phases, dependencies and services), its plug-in directory and
+    /// search path.
+    /// </summary>
+    internal static class EngineTaskTypes
+    {
+        private static ApplicationConfiguration instance;
+
+        public static ApplicationConfiguration GetApplicationConfiguration()
+        {
+            return instance ?? ( instance = GetApplicationConfigurationImpl() );
+        }
+
+        private static ApplicationConfiguration GetApplicationConfigurationImpl()
+        {
+            ApplicationConfiguration configuration =
+                new ApplicationConfiguration
+                {
+                    Properties =
+                        new PropertyConfigurationCollection
+                        {
+                            new PropertyConfiguration( "PlugInDirectory", System.IO.Path.Combine( "{$RootDirectory}", "..", "PlugIns" ) )
+                        },
+                    SearchPath =
+                        new SearchPathConfigurationCollection
+                        {
+                            new SearchPathConfiguration( "{$PlugInDirectory}" ),
+                            new SearchPathConfiguration( "{$UserPlugInDirectory}" ),
+                            new SearchPathConfiguration { Path = "{$ResolvedReferences}", PathKind = SearchPathKind.File },
+                        },
+                    TaskTypes =
+                        new TaskTypeConfigurationCollection
+                        {
+                            new TaskTypeConfiguration(
+                                "Compile",
+                                project => new CompileTask { DebuggerExtensionsDisabled = DebuggerExtensibilityHelper.EvaluateDebuggerExtensibilityDisabled( project ) },
+                                TaskPhase.Generate ),
+
+                            new TaskTypeConfiguration( "AutoDetect", project => new AutoDetectTask(), TaskPhase.Analyze ),
+
+                            new TaskTypeConfiguration( "IndexGenericInstances", project => new IndexGenericInstancesTask(), TaskPhase.Analyze )
+                            {
+                                ExportedServices = new List<System.Type> { typeof(IIndexGenericInstancesService) }
+                            },
+
+                            new TaskTypeConfiguration( "MethodUsageIndexService", project => new IndexMethodUsageServiceImpl() )
+                            {
+                                AutoInclude = true,
+                                Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "IndexGenericInstances" ) },
+                                ExportedServices = new List<System.Type> { typeof(IIndexMethodUsageService) }
+                            },
+
+                            new TaskTypeConfiguration( "WriteWeavingSymbols", project => new WeavingSymbols.WriteWeavingSymbolsTask(), TaskPhase.Generate )
+                            {
+                                ExportedServices = new List<System.Type> { typeof(IWeavingSymbolsService) }
+                            },
+                        }
+                };
+
+            configuration.Initialize( System.IO.Path.Combine( ApplicationInfo.BaseDirectory, "PostSharp.Compiler.Engine.dll" ) );
+
+            return configuration;
+        }
+    }
+}
