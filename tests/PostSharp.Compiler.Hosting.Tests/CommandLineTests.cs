@@ -160,6 +160,38 @@ static class Program
             Assert.Contains( message, output );
         }
 
+        // A project file layered over the default project: a property that a task's attribute reads, and a task type
+        // whose class is in a plug-in assembly beside it; the task runs, then the default project's compile task.
+        [Fact]
+        public void AProjectFileAddsAPropertyAndATaskTypeThatTheProjectRuns()
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ), program );
+            Assert.Equal( 0, RunProcess( "mcs", "-debug- -out:Program.exe Program.cs", out _ ) );
+            File.WriteAllText( Path.Combine( this.directory, "NoteTask.cs" ),
+                               "public class NoteTask : PostSharp.Sdk.Extensibility.Task { public string Text { get; set; } " +
+                               "public override bool Execute() { System.IO.File.WriteAllText( \"note.txt\", Text + \" \" + Project.Module.Name ); return true; } }" );
+            string engine = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Compiler.Engine.dll" );
+            Assert.Equal( 0, RunProcess( "mcs", "-t:library -r:\"" + engine + "\" -r:Lib.dll -out:NoteTask.dll NoteTask.cs", out string compilerOutput ) );
+            File.WriteAllText( Path.Combine( this.directory, "Program.psproj" ),
+                               "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property Name='NoteText' Value='built {$Output}'/>" +
+                               "<TaskType Name='Note' Implementation='NoteTask, NoteTask' Phase='Analyze'/><Tasks><Note Text='{$NoteText}'/></Tasks></Project>" );
+
+            Assert.True( this.Run( "/nologo Program.exe Program.psproj /P:Output=out/Program.exe", out string output ) == 0, output + compilerOutput );
+            Assert.Equal( "built out/Program.exe Program.exe", File.ReadAllText( Path.Combine( this.directory, "note.txt" ) ) );
+            Assert.Equal( 3, RunProcess( "mono", "out/Program.exe", out _ ) );
+        }
+
+        [Theory]
+        [InlineData( "Lib.dll Lib.psproj", "Lib.psproj(1,2): error PSH008: The task type Unknown is not defined by any configuration or plug-in." )]
+        [InlineData( "Lib.dll /A:Nowhere", "error PSH010: The plug-in Nowhere cannot be found in the plug-in directories and the search path." )]
+        public void AnUnknownTaskTypeOrAddInStopsTheBuild( string arguments, string error )
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Lib.psproj" ), "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Tasks><Unknown/></Tasks></Project>" );
+
+            Assert.Equal( 1, this.Run( "/nologo " + arguments + " /P:Output=out/Lib.dll", out string output ) );
+            Assert.Contains( error, output );
+        }
+
         [Fact]
         public void AMissingProjectFileStopsTheBuild()
         {
