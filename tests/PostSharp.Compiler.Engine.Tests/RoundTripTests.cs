@@ -202,6 +202,53 @@ static class Program
             }
         }
 
+        // A program compiled for the .NET Framework that calls a .NET Standard 2.0 library (compiled against the
+        // reference assemblies of the standard, so its references go to netstandard): the program is written back and
+        // runs beside the library like the original.
+        [Fact]
+        public void ProgramReferencingANetStandardLibraryRunsLikeTheOriginal()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-netstandard-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( Path.Combine( directory, "out" ) );
+
+            try
+            {
+                string netStandard = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "netstandard2.0" );
+                string facade = Path.Combine( Path.GetDirectoryName( typeof(object).Assembly.Location ), "Facades", "netstandard.dll" );
+                File.WriteAllText( Path.Combine( directory, "Lib.cs" ),
+                                   "using System.Linq; public class Greeter { public string Greet( System.Collections.Generic.IEnumerable<string> names ) " +
+                                   "=> \"hello \" + string.Join( \",\", names.Select( n => n.ToUpperInvariant() ) ); }" );
+                File.WriteAllText( Path.Combine( directory, "App.cs" ),
+                                   "static class Program { static int Main() { System.Console.WriteLine( new Greeter().Greet( new[] { \"a\", \"b\" } ) ); return 5; } }" );
+
+                var library = Run( "mcs", "-nostdlib -noconfig -t:library -r:\"" + Path.Combine( netStandard, "netstandard.dll" ) + "\" -out:\"" +
+                                          Path.Combine( directory, "Lib.dll" ) + "\" \"" + Path.Combine( directory, "Lib.cs" ) + "\"" );
+                Assert.True( library.ExitCode == 0, library.Output );
+                var program = Run( "mcs", "-r:\"" + Path.Combine( directory, "Lib.dll" ) + "\" -r:\"" + facade + "\" -out:\"" + Path.Combine( directory, "App.exe" ) +
+                                          "\" \"" + Path.Combine( directory, "App.cs" ) + "\"" );
+                Assert.True( program.ExitCode == 0, program.Output );
+                File.Copy( Path.Combine( directory, "Lib.dll" ), Path.Combine( directory, "out", "Lib.dll" ) );
+
+                ProjectInvocationParameters parameters = new ProjectInvocationParameters( new[] { "default" } );
+                parameters.Properties["Input"] = Path.Combine( directory, "App.exe" );
+                parameters.Properties["Output"] = Path.Combine( directory, "out", "App.exe" );
+
+                using ( Project project = new Project( parameters ) )
+                {
+                    Assert.True( project.Load() );
+                    Assert.True( project.Execute() );
+                }
+
+                var expected = Run( "mono", "\"" + Path.Combine( directory, "App.exe" ) + "\"" );
+                Assert.Equal( ( 5, "hello A,B" ), ( expected.ExitCode, expected.Output.Trim() ) );
+                Assert.Equal( expected, Run( "mono", "\"" + Path.Combine( directory, "out", "App.exe" ) + "\"" ) );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
+        }
+
         // A library compiled by Roslyn keeps every custom attribute on its parent, including those on interface
         // implementations and generic parameter constraints (nullable annotations), whose rows the writer maps.
         [Fact]

@@ -193,6 +193,16 @@ static class Program
         }
 
         [Fact]
+        public void WithWriteWeavingSymbolsTheSymbolFileIsWritten()
+        {
+            Assert.True( this.Run( "/nologo Lib.dll /P:Output=out/Lib.dll /P:WriteWeavingSymbols=true /P:SymbolFile=out/Lib.pssym", out string output ) == 0, output );
+
+            System.Xml.Linq.XElement symbols = System.Xml.Linq.XDocument.Load( Path.Combine( this.directory, "out", "Lib.pssym" ) ).Root;
+            Assert.Equal( "WeavingSymbols", symbols.Name.LocalName );
+            Assert.StartsWith( "PostSharp, Version=", (string) symbols.Attribute( "Assembly" ) );
+        }
+
+        [Fact]
         public void AMissingProjectFileStopsTheBuild()
         {
             Assert.Equal( 1, this.Run( "/nologo Lib.dll /X:Missing.psproj", out string output ) );
