@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using PostSharp.Platform;
 using PostSharp.Platform.NetFramework;
@@ -190,6 +191,32 @@ static class Program
 
             Assert.Equal( 1, this.Run( "/nologo " + arguments + " /P:Output=out/Lib.dll", out string output ) );
             Assert.Contains( error, output );
+        }
+
+        // A program compiled by Roslyn with a portable PDB is written with a portable PDB: under mono --debug, the stack
+        // trace of an exception names the same files and lines as the original's.
+        [Fact]
+        public void AProgramWithAPortablePdbIsWrittenWithItsPdb()
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Trace.cs" ),
+                               "static class Program {\n static void Fail( int depth ) {\n  if ( depth == 0 )\n   throw new System.InvalidOperationException();\n" +
+                               "  Fail( depth - 1 );\n }\n static int Main() {\n  try { Fail( 2 ); }\n  catch ( System.Exception e ) { System.Console.WriteLine( e.StackTrace ); }\n" +
+                               "  return 4;\n }\n}\n" );
+
+            // The C# compiler of the newest .NET SDK of the machine, against Mono's core library.
+            Assert.Equal( 0, RunProcess( "dotnet", "--list-sdks", out string sdks ) );
+            string sdk = sdks.Split( new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries ).Last().Trim();
+            string csc = Path.Combine( sdk.Substring( sdk.IndexOf( '[' ) + 1 ).TrimEnd( ']' ), sdk.Substring( 0, sdk.IndexOf( ' ' ) ), "Roslyn", "bincore", "csc.dll" );
+            Assert.True( RunProcess( "dotnet", "\"" + csc + "\" -nologo -noconfig -nostdlib -r:\"" + typeof(object).Assembly.Location + "\" -debug:portable -out:Trace.exe Trace.cs",
+                                     out string compilerOutput ) == 0, compilerOutput );
+
+            Assert.True( this.Run( "/nologo Trace.exe /P:Output=out/Trace.exe", out string output ) == 0, output );
+            Assert.True( File.Exists( Path.Combine( this.directory, "out", "Trace.pdb" ) ) );
+
+            Assert.Equal( 4, RunProcess( "mono", "--debug Trace.exe", out string expected ) );
+            Assert.Equal( 4, RunProcess( "mono", "--debug out/Trace.exe", out string actual ) );
+            Assert.Contains( Path.Combine( this.directory, "Trace.cs" ) + ":", expected );
+            Assert.Equal( expected, actual );
         }
 
         [Fact]

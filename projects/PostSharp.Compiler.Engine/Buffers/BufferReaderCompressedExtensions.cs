@@ -5,6 +5,18 @@ namespace PostSharp.Sdk.Buffers
     /// </summary>
     internal static class BufferReaderCompressedExtensions
     {
+        /// <summary>
+        /// Reads a Guid (16 bytes, the layout of <see cref="System.Guid.ToByteArray"/>).
+        /// </summary>
+        public static void ReadGuid( this ref BufferReader reader, out System.Guid guid )
+        {
+            byte[] bytes = new byte[16];
+            for ( int i = 0; i < bytes.Length; i++ )
+                bytes[i] = reader.ReadByte();
+
+            guid = new System.Guid( bytes );
+        }
+
         public static uint ReadCompressedUInt32( this ref BufferReader reader )
         {
             byte first = reader.ReadByte();

@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.CodeModel
     /// A metadata token: the table in the high byte, the one-based row id in the low three bytes
     /// (zero for a null token).
     /// </summary>
-    public readonly struct MetadataToken : IEquatable<MetadataToken>, IComparable<MetadataToken>
+    public struct MetadataToken : IEquatable<MetadataToken>, IComparable<MetadataToken>
     {
         private const uint rowMask = 0x00FFFFFF;
 
@@ -28,7 +28,17 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>The raw token value.</summary>
-        public uint Value { get; }
+        public uint Value { get; private set; }
+
+        /// <summary>
+        /// Moves the token to the next row of its table (the portable-PDB reader walks row lists this way).
+        /// </summary>
+        public void Increment() => this.Value++;
+
+        /// <summary>
+        /// Determines whether the token's row is at most the row of <paramref name="other"/> (same table).
+        /// </summary>
+        public bool IsSmallerOrEqualThan( MetadataToken other ) => this.Value <= other.Value;
 
         public TokenType TokenType => (TokenType) ( this.Value & ~rowMask );
 

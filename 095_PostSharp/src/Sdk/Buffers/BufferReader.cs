@@ -40,7 +40,7 @@ namespace PostSharp.Sdk.Buffers
 
         }
 
-        public unsafe long Offset { get { return this.cursor - this.start; } }
+        public unsafe long Offset { get { return this.cursor - this.start; } set { this.cursor = this.start + value; } }
 
         public unsafe long Size { get { return this.end - this.start; } }
 

@@ -1,6 +1,4 @@
 using PostSharp.Common.Buffers;
-using PostSharp.CompilerServices;
-using PostSharp.Constants;
 using PostSharp.Extensibility.BuildTimeLogging;
 using PostSharp.Reflection;
 using PostSharp.Sdk.Binary;
@@ -9,9 +7,7 @@ using PostSharp.Sdk.Binary.NativeStructures;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
-using PostSharp.Sdk.CodeModel.Verification;
 using PostSharp.Sdk.Collections;
-using PostSharp.SerializationExcludedConstants;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -20,8 +16,6 @@ using System.Linq;
 using System.Text;
 using PostSharp.CodeModel;
 using PostSharp.Sdk.Binary.Metadata;
-using PostSharp.Sdk.CodeModel.Decompiler.CSharp;
-using PostSharp.Sdk.Helpers;
 
 namespace PostSharp.Platform.PortablePdb
 {

@@ -7,8 +7,9 @@ namespace PostSharp.Sdk.CodeModel
     public sealed partial class ModuleReader : IMethodBodyTokenResolver
     {
         /// <summary>
-        /// The module reader reads no symbol file: bodies come without sequence points and lexical scopes.
+        /// Gets the symbols of a method from the module's debug reader (its portable PDB), if the module has one: bodies
+        /// come with their sequence points and lexical scopes.
         /// </summary>
-        IDebugMethod IMethodBodyTokenResolver.GetDebugMethod( MethodDefDeclaration method ) => null;
+        IDebugMethod IMethodBodyTokenResolver.GetDebugMethod( MethodDefDeclaration method ) => this.module.DebugReader?.GetMethod( method.MetadataToken );
     }
 }

@@ -206,6 +206,10 @@ namespace PostSharp.Sdk.Extensibility
                 return false;
             }
 
+            // The symbols of the module (its portable PDB), which the method bodies are read with and the compile task
+            // writes again.
+            this.Module.DebugReader = PostSharp.Platform.PortablePdb.PortablePdbSymbols.GetDebugReader( this.Module );
+
             this.OnModuleLoaded();
 
             return true;

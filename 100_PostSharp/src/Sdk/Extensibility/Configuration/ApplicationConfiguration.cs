@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.Collections;
-using PostSharp.Sdk.CodeModel.Syntax;
 using PostSharp.Sdk.Extensibility.Tasks;
 using PostSharp.Sdk.Serialization;
 
