@@ -6,10 +6,10 @@ using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal sealed class NotifyPropertyChangedActionDiagnosticActionRule : CustomAttributeQuickActionRule
+    internal sealed partial class NotifyPropertyChangedActionDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         [Immutable]
-        private sealed class NotifyPropertyChangedAction : CustomAttributeQuickAction
+        private sealed partial class NotifyPropertyChangedAction : CustomAttributeQuickAction
         {
             public override void PopulateAssistantTasks(AssistantContent assistantContent)
             {
