@@ -32,8 +32,19 @@ namespace PostSharp.VisualStudio.Package.Tests
     public sealed class NotNullAttribute : System.Attribute { }
 }
 
+namespace PostSharp.Patterns.Threading
+{
+    public sealed class ReaderWriterSynchronizedAttribute : System.Attribute { }
+}
+
 namespace Shop
 {
+    [PostSharp.Patterns.Threading.ReaderWriterSynchronized]
+    public class Account
+    {
+        public void Deposit( int amount ) { }
+    }
+
     public class Order
     {
         public string Customer { get; set; }
@@ -155,6 +166,19 @@ namespace Shop
             Assert.Equal( new[] { "PostSharp.Patterns.Contracts.LessThanAttribute", "PostSharp.Patterns.Contracts.GreaterThanAttribute" },
                           actions.Cast<CustomAttributeQuickAction>().Select( a => a.AttributeFullName ) );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
+        }
+
+        // The lock rule (THR016): its three lock attributes on a method of a reader-writer synchronized class, none on
+        // a method of another class.
+        [Fact]
+        public async Task CatalogueOffersLocksOnMethodsOfSynchronizedClassesOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Threading.LockActionDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var actions = ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Deposit", catalogue ) ).Actions;
+            Assert.Equal( new[] { "Acquire a reader lock", "Acquire a writer lock", "Acquire an upgradeable reader lock" }, actions.Select( a => a.Caption ) );
+            Assert.Empty( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Ship", catalogue ) ).Actions );
         }
 
         // Caching: offered on a method that returns a value, not on a void one.

@@ -6,7 +6,7 @@ using PostSharp.VisualStudio.Services.QuickAction;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 {
     [Immutable]
-    internal sealed class LockActionDiagnosticActionRule : CustomAttributeQuickActionRule, IQuickActionDiagnostic
+    internal sealed partial class LockActionDiagnosticActionRule : CustomAttributeQuickActionRule, IQuickActionDiagnostic
     {
         public SeverityType Severity => SeverityType.Error;
 
@@ -22,7 +22,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 
         [Immutable]
         [HasOnInstanceConstructed]
-        private class LockAction : CustomAttributeQuickAction
+        private partial class LockAction : CustomAttributeQuickAction
         {
         }
     }
