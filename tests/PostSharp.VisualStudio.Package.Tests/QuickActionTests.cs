@@ -163,7 +163,8 @@ namespace Shop
                                                      this.evaluator, default );
 
             var actions = ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions;
-            Assert.Equal( new[] { "PostSharp.Patterns.Contracts.LessThanAttribute", "PostSharp.Patterns.Contracts.GreaterThanAttribute" },
+            Assert.Equal( new[] { "LessThan", "StrictlyLessThan", "GreaterThan", "StrictlyGreaterThan", "Positive", "StrictlyPositive", "Negative", "StrictlyNegative" }
+                              .Select( n => "PostSharp.Patterns.Contracts." + n + "Attribute" ),
                           actions.Cast<CustomAttributeQuickAction>().Select( a => a.AttributeFullName ) );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
         }

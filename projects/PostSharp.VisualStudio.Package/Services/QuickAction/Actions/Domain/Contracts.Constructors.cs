@@ -8,7 +8,9 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
     // and 068's copies (PopulateActions) that 034 holds; the contracts apply to locations (fields, properties,
     // parameters), the targets of the contracts library's location contracts; the filters are those the fields of
     // the rules name (the contract attributes of the base, the eligible types of the number rule) and 068's
-    // LocationTypeFilter on them; the captions are 095's where it has one, else the contract's own name.
+    // LocationTypeFilter on them; the captions are 095's where it has one, else written from the contract's name.
+    // The actions that 034 does not hold are 095's (phone, URL, positive, strictly less, strictly negative) and
+    // 068's (negative, strictly greater); 068's range action stays out (its file declares a second ContractQuickAction).
 
     public abstract partial class ContractQuickActionDiagnosticActionRule
     {
@@ -50,6 +52,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
             {
                 this.AddAction( new CreditCardQuickAction( this ) );
                 this.AddAction( new EmailAddressQuickAction( this ) );
+                this.AddAction( new PhoneQuickAction( this ) );
+                this.AddAction( new UrlQuickAction( this ) );
             }
         }
     }
@@ -68,7 +72,13 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         {
             this.AddFilter( new LocationTypeFilter( eligibleTypes ) );
             this.AddAction( new LessThanQuickAction( this ) );
+            this.AddAction( new Contracts.StrictlyLessThanQuickAction( this ) );
             this.AddAction( new GreaterThanQuickAction( this ) );
+            this.AddAction( new Contracts.StrictlyGreaterThanQuickAction( this ) );
+            this.AddAction( new PositiveQuickAction( this ) );
+            this.AddAction( new StrictlyPositiveQuickAction( this ) );
+            this.AddAction( new Contracts.NegativeQuickAction( this ) );
+            this.AddAction( new Contracts.StrictlyNegativeQuickAction( this ) );
         }
     }
 
@@ -115,9 +125,68 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         }
     }
 
+    internal partial class PhoneQuickAction
+    {
+        public PhoneQuickAction( QuickActionRule rule ) : base( rule, "Require a phone number", "Phone" )
+        {
+        }
+    }
+
+    internal partial class UrlQuickAction
+    {
+        public UrlQuickAction( QuickActionRule rule ) : base( rule, "Require a URL", "Url" )
+        {
+        }
+    }
+
+    internal partial class PositiveQuickAction
+    {
+        public PositiveQuickAction( QuickActionRule rule ) : base( rule, "Require a positive value", "Positive" )
+        {
+        }
+    }
+
+    internal partial class StrictlyPositiveQuickAction
+    {
+        public StrictlyPositiveQuickAction( QuickActionRule rule ) : base( rule, "Require a strictly positive value", "StrictlyPositive" )
+        {
+        }
+    }
+
     internal partial class LessThanQuickAction
     {
         public LessThanQuickAction( QuickActionRule rule ) : base( rule, "Require a value less than a bound", "LessThan" )
+        {
+        }
+    }
+}
+
+namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
+{
+    internal partial class StrictlyLessThanQuickAction
+    {
+        public StrictlyLessThanQuickAction( QuickActionRule rule ) : base( rule, "Require a value strictly less than a bound", "StrictlyLessThan" )
+        {
+        }
+    }
+
+    partial class StrictlyGreaterThanQuickAction
+    {
+        public StrictlyGreaterThanQuickAction( QuickActionRule rule ) : base( rule, "Require a value strictly greater than a bound", "StrictlyGreaterThan" )
+        {
+        }
+    }
+
+    internal partial class NegativeQuickAction
+    {
+        public NegativeQuickAction( QuickActionRule rule ) : base( rule, "Require a negative value", "Negative" )
+        {
+        }
+    }
+
+    internal partial class StrictlyNegativeQuickAction
+    {
+        public StrictlyNegativeQuickAction( QuickActionRule rule ) : base( rule, "Require a strictly negative value", "StrictlyNegative" )
         {
         }
     }

@@ -3,7 +3,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
     /// <summary>
     /// Adds no members, so it behaves exactly as ContractQuickAction does.
     /// </summary>
-    internal class NegativeQuickAction : ContractQuickAction
+    internal partial class NegativeQuickAction : ContractQuickAction
     {
     }
 }

@@ -1,5 +1,4 @@
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.Services.QuickAction.Common;
 using PostSharp.Patterns.Contracts;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
@@ -8,5 +7,5 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
     /// Adds nothing to ContractQuickAction; all behavior is inherited.
     /// </summary>
     [Freezable]
-    class StrictlyGreaterThanQuickAction : ContractQuickAction { }
+    partial class StrictlyGreaterThanQuickAction : ContractQuickAction { }
 }

@@ -8,7 +8,7 @@ using PostSharp.Patterns.Utilities;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
-    internal class PhoneQuickAction : ContractQuickAction
+    internal partial class PhoneQuickAction : ContractQuickAction
     {
     }
 }

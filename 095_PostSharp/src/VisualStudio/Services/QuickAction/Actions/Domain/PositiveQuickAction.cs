@@ -8,7 +8,7 @@ using PostSharp.Patterns.Utilities;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
-    internal class PositiveQuickAction : ContractQuickAction
+    internal partial class PositiveQuickAction : ContractQuickAction
     {
     }
 }

@@ -1,7 +1,7 @@
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [PostSharp.Patterns.Threading.Freezable]
-    internal class StrictlyPositiveQuickAction : ContractQuickAction
+    internal partial class StrictlyPositiveQuickAction : ContractQuickAction
     {
     }
 }

@@ -1,7 +1,7 @@
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [PostSharp.Patterns.Threading.Freezable]
-    internal class UrlQuickAction : ContractQuickAction
+    internal partial class UrlQuickAction : ContractQuickAction
     {
     }
 }

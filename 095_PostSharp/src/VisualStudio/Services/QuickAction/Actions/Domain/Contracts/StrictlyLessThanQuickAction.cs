@@ -3,7 +3,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
 {
     [Freezable]
-    internal class StrictlyLessThanQuickAction : ContractQuickAction
+    internal partial class StrictlyLessThanQuickAction : ContractQuickAction
     {
     }
 }

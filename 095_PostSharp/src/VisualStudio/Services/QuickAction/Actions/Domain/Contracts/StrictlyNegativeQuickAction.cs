@@ -3,7 +3,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain.Contracts
 {
     [Freezable]
-    internal class StrictlyNegativeQuickAction : ContractQuickAction
+    internal partial class StrictlyNegativeQuickAction : ContractQuickAction
     {
     }
 }
