@@ -69,3 +69,6 @@ namespace PostSharp.VisualStudio.Services.ToolWindow.Common { }
 namespace PostSharp.VisualStudio.View.LearningHub { }
 namespace PostSharp.Sdk.Extensibility.Compilers { }
 namespace PostSharp.VisualStudio.View.Colorizing { }
+namespace PostSharp.VisualStudio.Services.RemotingInProcess { }
+namespace PostSharp.VisualStudio.Services.Hosting { }
+namespace PostSharp.VisualStudio.Model.ProjectSystem.MsBuild { }

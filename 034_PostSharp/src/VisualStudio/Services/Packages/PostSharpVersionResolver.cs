@@ -30,7 +30,7 @@ namespace PostSharp.VisualStudio.Services.Packages
             await this.solution.WhenAvailableAsync(cancellationToken);
 
             // Check the installed PostSharp version if any.
-            var postSharpVersionInSolution = project.DteProject.GetMatchingLibraryReferenceVersion(PackageSpec.PostSharp30Package);
+            var postSharpVersionInSolution = project.DteProject.GetMatchingLibraryReferenceVersion(DependencySpec.PostSharpLibrary);
 
             if (postSharpVersionInSolution != null && postSharpVersionInSolution < targetPackage.MinVersion)
             {
@@ -73,7 +73,7 @@ namespace PostSharp.VisualStudio.Services.Packages
 
                 if (IsValidProject(project))
                 {
-                    Version v = project.GetMatchingLibraryReferenceVersion(PackageSpec.PostSharp30Package);
+                    Version v = project.GetMatchingLibraryReferenceVersion(DependencySpec.PostSharpLibrary);
 
                     if (v != null)
                     {

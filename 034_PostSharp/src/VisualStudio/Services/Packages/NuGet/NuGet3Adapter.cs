@@ -13,6 +13,7 @@ using PostSharp.Sdk;
 using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.Services.Packages.NuGet.Bridge3;
+using PostSharp.VisualStudio.Services.Packages.NuGet.Bridge;
 
 namespace PostSharp.VisualStudio.Services.Packages.NuGet
 {
@@ -105,7 +106,7 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet
                     throw new UserException(string.Format("Package {0} cannot be found.", package.Name));
                 }
 
-                this.Nuget2PackageInstaller.InstallPackage( null, project.DteProject, package.Name, version.ToString(), false );
+                this.Nuget2PackageInstaller.InstallPackage( null, project.DteProject, package.Name, version.ToString(), false, false );
             }
             catch (AggregateException e)
             {
