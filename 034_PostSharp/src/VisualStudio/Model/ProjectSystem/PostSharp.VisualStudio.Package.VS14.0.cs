@@ -190,7 +190,7 @@ namespace PostSharp.VisualStudio.Model.ProjectSystem
       if (frame.GetProperty((int)__VSFPROPID.VSFPROPID_Caption, out var captionAsObject) == VSConstants.S_OK)
       {
         string caption = captionAsObject as string;
-        if (caption == null || languageService.IsSourceCodeFileCaptionSupported(caption))
+        if (caption == null || !languageService.IsSourceCodeFileCaptionSupported(caption))
           return null;
 
         object documentView;
