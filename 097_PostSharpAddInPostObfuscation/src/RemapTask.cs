@@ -26,7 +26,7 @@ namespace PostSharp.AddIn.PostObfuscation
             if ( !base.Execute() ) return false;
 
             
-            this.originalDomain = new Domain( true );
+            this.originalDomain = new Domain();
             this.originalDomain.AssemblyLocator.DefaultOptions = this.Project.Domain.AssemblyLocator.DefaultOptions;
             this.originalDomain.AssemblyLocator.AddDirectories(
                 this.UnobfuscatedSearchPath.Split(new char[]{';',','}, System.StringSplitOptions.RemoveEmptyEntries)
@@ -114,7 +114,7 @@ namespace PostSharp.AddIn.PostObfuscation
                 IMethodSignature methodSignature = obfuscatedMember as IMethodSignature;
                 if ( methodSignature != null && methodSignature.ParameterCount > 0 )
                 {
-                    signature = obfuscatedMember.GetReflectionName( ReflectionNameOptions.UseBracketsForGenerics );
+                    signature = obfuscatedMember.GetReflectionName( ReflectionNameOptions.SquareGenericBrackets );
                 }
 
                 writer.SetEntry( i, obfuscatedMember.Name, signature );
@@ -128,7 +128,7 @@ namespace PostSharp.AddIn.PostObfuscation
 
         private IMember FindOriginalMember( TokenType tokenType, string type, string name, string signature )
         {
-            TypeDefDeclaration declaringType = this.originalDomain.FindTypeDefinition( type, BindingOptions.RequireReflectionName );
+            TypeDefDeclaration declaringType = this.originalDomain.FindTypeDefinition( type, BindingOptions.Default );
 
             if ( declaringType == null )
             {
@@ -140,7 +140,7 @@ namespace PostSharp.AddIn.PostObfuscation
             {
                 case TokenType.MethodDef:
 
-                    return declaringType.Methods.GetMethod( name, BindingOptions.RequireReflectionName,
+                    return declaringType.Methods.GetMethod( name, BindingOptions.Default,
                                                             delegate( IMethod m )
                                                                 {
                                                                     if (signature == null && m.ParameterCount == 0)
@@ -148,7 +148,7 @@ namespace PostSharp.AddIn.PostObfuscation
 
                                                                     return
                                                                         signature ==
-                                                                        m.GetReflectionName( ReflectionNameOptions.UseBracketsForGenerics );
+                                                                        m.GetReflectionName( ReflectionNameOptions.SquareGenericBrackets );
                                                                 } );
 
                 case TokenType.FieldDef:
@@ -158,10 +158,10 @@ namespace PostSharp.AddIn.PostObfuscation
                     return declaringType.Properties.GetProperty( name, 
                         delegate( PropertyDeclaration p )
                                                                      {
-                                                                         if (signature == null && p.Parameters.Count == 0)
+                                                                         if (signature == null && ((IMethodSignature) p).ParameterCount == 0)
                                                                              return true;
                                                                          return signature ==
-                                                                                p.GetReflectionName( ReflectionNameOptions.UseBracketsForGenerics );
+                                                                                p.GetReflectionName( ReflectionNameOptions.SquareGenericBrackets );
                                                                      } );
                                                                     
 

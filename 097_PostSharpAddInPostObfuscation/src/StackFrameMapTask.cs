@@ -36,7 +36,7 @@ namespace PostSharp.AddIn.PostObfuscation
 
             System.Collections.Generic.IEnumerator<MetadataDeclaration> enumerator = module.GetDeclarationEnumerator(TokenType.MethodDef);
 
-            Domain obfuscatedDomain = new Domain( false );
+            Domain obfuscatedDomain = new Domain();
             obfuscatedDomain.AssemblyLocator.LocatingAssembly += this.AssemblyLocatorOnLocatingAssembly;
 
             using (StreamWriter writer = new StreamWriter( this.OutputFile, true, Encoding.UTF8))
