@@ -94,6 +94,25 @@ static class Program { static void Main() { System.Console.WriteLine( new a().b(
             Assert.Contains( "Demo.Greeter.Hello(System.Int32 count) : a.c(System.Int32 count)", frames );
         }
 
+        // Refused: an obfuscator of kind Other without its class, a table that is not the build's.
+        [Theory]
+        [InlineData( "Obfuscator='Other'", "error PSDF09" )]
+        [InlineData( "Obfuscator='Dotfuscator'", "error PSDF01: The resource PostSharp.MemberNameTable.1 has an invalid header." )]
+        public void TheRemapTaskRefusesWhatItCannotMap( string obfuscator, string error )
+        {
+            File.WriteAllText( Path.Combine( this.directory, "obf/Program.cs" ), obfuscated );
+            File.WriteAllText( Path.Combine( this.directory, "map.xml" ), map );
+            File.WriteAllBytes( Path.Combine( this.directory, "table.bin" ), new byte[8] );
+            Assert.Equal( 0, RunProcess( "mcs", "-out:obf/Program.exe -resource:table.bin,PostSharp.MemberNameTable.1 obf/Program.cs", out _ ) );
+            File.WriteAllText( Path.Combine( this.directory, "Remap.psproj" ),
+                               "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Tasks><PostObfuscationRemap DotfuscatorMapFiles='map.xml' " +
+                               obfuscator + " UnobfuscatedSearchPath='orig'/></Tasks></Project>" );
+
+            string plugIn = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.AddIn.PostObfuscation.psplugin" );
+            Assert.Equal( 1, this.Run( "obf/Program.exe Remap.psproj /A:\"" + plugIn + "\" /P:Output=out/Program.exe", out string output ) );
+            Assert.Contains( error, output );
+        }
+
         // The table as the build writes it: header (signature, count), name entries, info entries, then the strings.
         private static byte[] BuildTimeTable( params (string Name, string Signature, uint Hint)[] members )
         {
