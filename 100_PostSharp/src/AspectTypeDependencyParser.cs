@@ -4,7 +4,7 @@ using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectWeaver;
 using PostSharp.Sdk.AspectWeaver.Dependencies;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.User.Metrics.CompilerUsage;
+using static PostSharp.Sdk.User.Metrics;
 
 internal class AspectTypeDependencyParser : AspectDependencyAttributeParser
 {
@@ -22,7 +22,7 @@ internal class AspectTypeDependencyParser : AspectDependencyAttributeParser
     /// </summary>
     protected override AspectDependencyCondition ParseCondition( AspectDependencyAttribute att, ModuleDeclaration declaringModule )
     {
-        UsedFeatures.Set.AddIfAbsent( "AspectTypeDependency" );
+        CompilerUsage.UsedFeatures.Set.AddIfAbsent( "AspectTypeDependency" );
         return new AspectTypeDependencyCondition( declaringModule.FindType( ((AspectTypeDependencyAttribute) att).AspectType ) );
     }
 }

@@ -25,7 +25,7 @@ using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.Extensibility.Tasks;
 using PostSharp.Sdk.Serialization;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.Utilities;
 using PostSharp.Sdk.WeavingSymbols;
 

@@ -12,7 +12,7 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.User.ErrorManagement;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.Utilities;
 
 #endregion

@@ -1,6 +1,6 @@
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 
 namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers;
 

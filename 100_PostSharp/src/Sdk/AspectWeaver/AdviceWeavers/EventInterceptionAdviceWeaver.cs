@@ -12,7 +12,7 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.WeavingSymbols;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Aspects.Advices;
 
 namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers

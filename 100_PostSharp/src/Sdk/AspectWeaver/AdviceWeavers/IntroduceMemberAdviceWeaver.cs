@@ -7,7 +7,7 @@ using PostSharp.Reflection;
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Collections;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 
 namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 {

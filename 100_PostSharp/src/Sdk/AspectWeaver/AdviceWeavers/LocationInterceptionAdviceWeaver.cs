@@ -8,7 +8,7 @@ using PostSharp.Sdk.AspectWeaver.AdviceAnalyzers;
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Collections;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.WeavingSymbols;
 
 namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers

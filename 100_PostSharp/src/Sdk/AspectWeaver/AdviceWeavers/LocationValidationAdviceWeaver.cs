@@ -5,7 +5,7 @@ using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility.Compilers;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.Utilities;
 using System.Collections.Generic;
 

@@ -7,7 +7,7 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility.Compilers;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using System;
 using System.Threading.Tasks;
 using PostSharp.Extensibility;

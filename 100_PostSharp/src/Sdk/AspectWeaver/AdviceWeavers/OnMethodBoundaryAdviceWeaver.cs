@@ -12,7 +12,7 @@ using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Tasks;
 using PostSharp.Sdk.Serialization;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using System;
 
 namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers

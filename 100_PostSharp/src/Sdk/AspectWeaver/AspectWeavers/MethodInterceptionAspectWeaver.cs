@@ -11,7 +11,7 @@ using PostSharp.Sdk.CodeWeaver;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.Utilities;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.Extensibility.AssetIndex;
 using PostSharp.Aspects.Internals;
 

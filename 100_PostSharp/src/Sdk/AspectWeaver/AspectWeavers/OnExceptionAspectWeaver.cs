@@ -9,7 +9,7 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.Utilities;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.Extensibility.AssetIndex;
 
 namespace PostSharp.Sdk.AspectWeaver.AspectWeavers

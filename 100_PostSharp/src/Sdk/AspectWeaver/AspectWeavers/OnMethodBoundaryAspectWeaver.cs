@@ -10,7 +10,7 @@ using PostSharp.Sdk.AspectWeaver.SemanticAdvising;
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility.Compilers;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 
 #endregion
 

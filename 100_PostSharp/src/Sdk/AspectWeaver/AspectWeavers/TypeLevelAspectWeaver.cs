@@ -7,7 +7,7 @@ using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 
 #endregion
 

@@ -8,7 +8,7 @@ using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.AspectInfrastructure;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 
 namespace PostSharp.Sdk.AspectWeaver.PointcutEngines
 {
