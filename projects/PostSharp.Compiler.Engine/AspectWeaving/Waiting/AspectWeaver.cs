@@ -1,0 +1,217 @@
+using System;
+using PostSharp.Aspects.Configuration;
+using PostSharp.Extensibility;
+using PostSharp.Sdk.AspectInfrastructure;
+using PostSharp.Sdk.AspectWeaver.Transformations;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Collections;
+using PostSharp.Sdk.Extensibility;
+using PostSharp.Sdk.Extensibility.Compilers;
+using PostSharp.Sdk.Extensibility.Tasks.CountLinesOfCode;
+using PostSharp.Sdk.Utilities;
+using static PostSharp.Sdk.User.Metrics;
+
+namespace PostSharp.Sdk.AspectWeaver
+{
+    /// <summary>
+    /// Weaves the aspects of one type (bound to the aspect type by an <see cref="AspectWeaverPlugIn"/>): one weaver per
+    /// aspect type and kind of target, initialized by the <see cref="AspectWeaverTask"/>, creates the
+    /// <see cref="AspectWeaverInstance"/> of each aspect applied to an element.
+    /// </summary>
+    public abstract class AspectWeaver
+    {
+        private readonly Set<string> waivedEffects = new Set<string>();
+
+        protected AspectWeaver( AspectConfigurationAttribute defaultConfiguration, ReflectionObjectBuilder reflectionObjectBuilder, MulticastTargets validTargets )
+        {
+            this.DefaultConfiguration = defaultConfiguration;
+            this.ReflectionObjectBuilder = reflectionObjectBuilder;
+            this.ValidTargets = validTargets;
+            this.RequiresRuntimeInstance = true;
+            this.RequiresRuntimeReflectionObject = true;
+            this.Dependencies = new AspectDependencyCollection();
+            this.TypeLevelDependencies = new AspectDependencyCollection();
+        }
+
+        /// <summary>
+        /// The configuration that applies where neither the aspect nor its instance gives one.
+        /// </summary>
+        public AspectConfigurationAttribute DefaultConfiguration { get; }
+
+        /// <summary>
+        /// Builds the runtime reflection object of the target (a <c>MethodBase</c>, a <c>Type</c>, a <c>LocationInfo</c>…).
+        /// </summary>
+        public ReflectionObjectBuilder ReflectionObjectBuilder { get; }
+
+        /// <summary>
+        /// The kinds of element to which the aspect applies.
+        /// </summary>
+        public MulticastTargets ValidTargets { get; }
+
+        public AspectWeaverTask AspectWeaverTask { get; private set; }
+
+        public AspectInfrastructureTask AspectInfrastructureTask { get; private set; }
+
+        public ModuleDeclaration Module { get; private set; }
+
+        public ICompilerAdapterService CompilerAdapterService { get; private set; }
+
+        /// <summary>
+        /// The aspect type.
+        /// </summary>
+        public TypeDefDeclaration AspectType { get; private set; }
+
+        /// <summary>
+        /// The kind of element on which the aspects of this weaver stand.
+        /// </summary>
+        public TokenType TargetKind { get; private set; }
+
+        /// <summary>
+        /// Whether the aspect has an instance at run time (a field of the implementation type).
+        /// </summary>
+        public bool RequiresRuntimeInstance { get; protected set; }
+
+        /// <summary>
+        /// Whether the advices receive the runtime reflection object of the target.
+        /// </summary>
+        public bool RequiresRuntimeReflectionObject { get; protected set; }
+
+        /// <summary>
+        /// Whether an aspect of this kind may stand on aspects (an aspect type as target).
+        /// </summary>
+        public bool CanTargetAspects { get; protected set; }
+
+        /// <summary>
+        /// <b>false</b> when the weaver could not be initialized: its aspects are skipped.
+        /// </summary>
+        public bool IsValid { get; private set; }
+
+        /// <summary>
+        /// Whether the use of features is not recorded (usage metrics off).
+        /// </summary>
+        public bool ImplementationMetricsDisabled => !CompilerUsage.Enabled;
+
+        /// <summary>
+        /// The dependencies declared on the aspect type (custom attributes of aspect dependencies).
+        /// </summary>
+        public AspectDependencyCollection Dependencies { get; }
+
+        /// <summary>
+        /// The dependencies declared on the aspect type for the target type of the aspect.
+        /// </summary>
+        public AspectDependencyCollection TypeLevelDependencies { get; }
+
+        /// <summary>
+        /// The lines of code that an aspect of this weaver saves at each target besides its advices.
+        /// </summary>
+        protected internal int LinesOfCodeAvoidedImplicitBase { get; set; }
+
+        internal void Initialize( AspectWeaverTask task, TypeDefDeclaration aspectType, TokenType targetKind )
+        {
+            this.AspectWeaverTask = task;
+            this.AspectInfrastructureTask = task.AspectInfrastructureTask;
+            this.Module = task.Project.Module;
+            this.CompilerAdapterService = task.Project.GetService<ICompilerAdapterService>( false );
+            this.AspectType = aspectType;
+            this.TargetKind = targetKind;
+
+            task.LoadAspectDependencies( aspectType, this.Dependencies, this.TypeLevelDependencies );
+            task.LoadWaivedEffects( aspectType, this.waivedEffects );
+
+            this.Initialize();
+
+            this.IsValid = true;
+        }
+
+        /// <summary>
+        /// Initializes the weaver once its task and aspect type are known (advices, transformations).
+        /// </summary>
+        protected virtual void Initialize()
+        {
+        }
+
+        /// <summary>
+        /// Removes from the transformation the effects that the aspect type waives (<c>[WaiveAspectEffect]</c>; <c>*</c>
+        /// waives all).
+        /// </summary>
+        protected void ApplyWaivedEffects( AspectWeaverTransformation transformation )
+        {
+            if ( this.waivedEffects.Contains( "*" ) )
+            {
+                transformation.Effects.Clear();
+                return;
+            }
+
+            foreach ( string effect in this.waivedEffects )
+            {
+                transformation.Effects.Remove( effect );
+            }
+        }
+
+        public string GetAspectDisplayName() => this.AspectType.Name;
+
+        /// <summary>
+        /// Whether an aspect instance may be woven: its target is of a kind this weaver weaves.
+        /// </summary>
+        public virtual bool ValidateAspectInstance( AspectInstanceInfo aspectInstanceInfo ) => true;
+
+        public AspectWeaverInstance GetInstance( AspectInstanceInfo aspectInstanceInfo ) => this.CreateAspectWeaverInstance( aspectInstanceInfo );
+
+        protected abstract AspectWeaverInstance CreateAspectWeaverInstance( AspectInstanceInfo aspectInstanceInfo );
+
+        /// <summary>
+        /// The method of the aspect interface that initializes an aspect at run time (<c>RuntimeInitialize</c>), or
+        /// <b>null</b>.
+        /// </summary>
+        internal virtual MethodDefDeclaration GetRuntimeInitializeMethod() => null;
+
+        /// <summary>
+        /// Registers the initialization of an instance-scoped aspect in the constructors of its target type.
+        /// </summary>
+        internal void PopulateTypeInitializationManager( AspectWeaverInstance aspectWeaverInstance )
+        {
+            this.AspectInfrastructureTask.TypeInitializationManager.RegisterClient(
+                (TypeDefDeclaration) aspectWeaverInstance.TargetElement.ParentType,
+                new AspectInitializationClient( aspectWeaverInstance ),
+                TypeInitializationClientScopes.Instance );
+        }
+
+        /// <summary>
+        /// The lines of code that an advice saves each time it is applied.
+        /// </summary>
+        public int GetImplicitLinesOfCodeAvoidedByAdvice( IMethod adviceMethod )
+        {
+            MethodDefDeclaration methodDef = adviceMethod.GetMethodDefinition( BindingOptions.DontThrowException );
+            CountLinesOfCodeTask countTask = this.AspectWeaverTask.Project.GetTask<CountLinesOfCodeTask>( false );
+
+            return methodDef == null || countTask == null ? 0 : countTask.GetImplicitSavings( methodDef );
+        }
+
+        /// <summary>
+        /// Runs code of the aspect (user code) at build time; an exception is given the location as context.
+        /// </summary>
+        public void ExecuteUserCode( object location, Action action )
+        {
+            this.ExecuteUserCode<object>( location, () =>
+            {
+                action();
+                return null;
+            } );
+        }
+
+        public T ExecuteUserCode<T>( object location, Func<T> func )
+        {
+            try
+            {
+                return func();
+            }
+            catch
+            {
+                ExceptionContext.Push( "Executing the code of aspect {{{0}}} at {{{1}}}.", this.AspectType, location is MessageLocation messageLocation ? messageLocation : MessageLocation.Of( location ) );
+                throw;
+            }
+        }
+
+        public override string ToString() => this.GetType().Name + " for " + this.AspectType;
+    }
+}

@@ -1,0 +1,346 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using PostSharp.Aspects;
+using PostSharp.Aspects.Advices;
+using PostSharp.Aspects.Configuration;
+using PostSharp.Extensibility;
+using PostSharp.Sdk.AspectInfrastructure;
+using PostSharp.Reflection;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Collections;
+using PostSharp.Sdk.WeavingSymbols;
+
+namespace PostSharp.Sdk.AspectWeaver
+{
+    /// <summary>
+    /// An aspect applied to one element, as its <see cref="AspectWeaver"/> weaves it: created by
+    /// <see cref="AspectWeaver.GetInstance"/>, then (by the aspect weaver task) initialized, validated, prepared
+    /// (runtime fields in the implementation type) and asked for its transformations.
+    /// </summary>
+    public abstract class AspectWeaverInstance : ITaggable
+    {
+        private readonly Dictionary<TagId, object> tags = new Dictionary<TagId, object>();
+        private AspectTargetTypeInfo targetTypeInfo;
+        private AspectConfiguration aspectConfiguration;
+        private bool aspectConfigurationRead;
+        private int linesOfCodeAvoided;
+        private List<AspectDependency> dependencies;
+        private List<AspectDependency> typeLevelDependencies;
+
+        protected AspectWeaverInstance( AspectWeaver aspectWeaver, AspectInstanceInfo aspectInstanceInfo )
+        {
+            this.AspectWeaver = aspectWeaver;
+            this.AspectInstanceInfo = aspectInstanceInfo;
+            this.TargetElement = aspectInstanceInfo.TargetElement;
+            this.Aspect = aspectInstanceInfo.Aspect;
+            this.RequiresRuntimeInstance = aspectWeaver.RequiresRuntimeInstance;
+            this.linesOfCodeAvoided = aspectWeaver.LinesOfCodeAvoidedImplicitBase;
+
+            // The build-time reflection object of the target, passed to the aspect's build-time methods.
+            this.TargetReflectionObject = this.TargetElement.GetReflectionObjectImpl( null, null, BindingOptions.Default );
+        }
+
+        public AspectWeaver AspectWeaver { get; }
+
+        public AspectInstanceInfo AspectInstanceInfo { get; }
+
+        public MetadataDeclaration TargetElement { get; }
+
+        public object TargetReflectionObject { get; }
+
+        /// <summary>
+        /// The aspect (its build-time instance).
+        /// </summary>
+        public IAspect Aspect { get; }
+
+        public ITypeSignature AspectType => this.AspectInstanceInfo.AspectType;
+
+        /// <summary>
+        /// The custom attribute that constructs the aspect, or <b>null</b> for an aspect given as an object.
+        /// </summary>
+        public IAnnotationValue AspectConstruction => this.AspectInstanceInfo.AspectConstruction;
+
+        /// <summary>
+        /// Rank of the instance among the aspects of the module (names of the runtime fields, ordering of equal aspects).
+        /// </summary>
+        public int Index { get; private set; }
+
+        public SymAspectInstance SymAspectInstance { get; private set; }
+
+        internal AspectSerializationData SerializationData { get; set; }
+
+        public AspectRuntimeInstanceField AspectRuntimeInstanceField { get; set; }
+
+        /// <summary>
+        /// The field holding the runtime reflection object of the target, when the weaver requires it.
+        /// </summary>
+        public FieldDefDeclaration RuntimeReflectionObjectField { get; private set; }
+
+        /// <summary>
+        /// The type that holds the runtime fields of the aspect (given by <see cref="Prepare"/>).
+        /// </summary>
+        public TypeDefDeclaration AspectImplementationType { get; private set; }
+
+        public bool RequiresRuntimeInstance { get; protected set; }
+
+        /// <summary>
+        /// Whether the aspect has an instance per instance of the target's type.
+        /// </summary>
+        public bool IsInstanceScoped
+            => this.Aspect is IInstanceScopedAspect && this.TargetElement switch
+            {
+                TypeDefDeclaration type => (type.Attributes & (TypeAttributes.Abstract | TypeAttributes.Sealed)) != (TypeAttributes.Abstract | TypeAttributes.Sealed),
+                IMember member => !IsStatic( member ),
+                _ => false
+            };
+
+        /// <summary>
+        /// The priority of the aspect (its configuration, else 0); orders aspects that no dependency orders.
+        /// </summary>
+        public int Priority => this.GetConfigurationValue<AspectConfiguration, int>( c => c.AspectPriority, this.AspectWeaver.DefaultConfiguration?.AspectPriority ?? 0 );
+
+        public IList<AspectDependency> Dependencies => this.dependencies ?? (this.dependencies = new List<AspectDependency>( this.AspectWeaver.Dependencies ));
+
+        public IList<AspectDependency> TypeLevelDependencies
+            => this.typeLevelDependencies ?? (this.typeLevelDependencies = new List<AspectDependency>( this.AspectWeaver.TypeLevelDependencies ));
+
+        private static bool IsStatic( IMember member )
+            => member switch
+            {
+                IMethod method => method.IsStatic,
+                FieldDefDeclaration field => field.IsStatic,
+                PropertyDeclaration property => property.IsStatic,
+                EventDeclaration @event => @event.IsStatic,
+                _ => false
+            };
+
+        internal void Initialize( int index, SymAspectInstance symAspectInstance )
+        {
+            this.Index = index;
+            this.SymAspectInstance = symAspectInstance;
+            this.OnInitialized();
+        }
+
+        protected virtual void OnInitialized()
+        {
+        }
+
+        /// <summary>
+        /// Runs the build-time initialization of the aspect; the level classes call the aspect's
+        /// <c>CompileTimeInitialize</c>.
+        /// </summary>
+        public virtual void InitializeAspect()
+        {
+        }
+
+        /// <summary>
+        /// Runs the aspect's <c>CompileTimeValidate</c>; <b>false</b> skips the instance.
+        /// </summary>
+        public virtual bool Validate()
+        {
+            if ( this.Aspect is IValidableAnnotation validable )
+            {
+                bool valid = true;
+                this.AspectWeaver.ExecuteUserCode( this.AspectWeaver.AspectType, () => valid = validable.CompileTimeValidate( this.TargetReflectionObject ) );
+                return valid;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Whether a type used by the target can be woven (a type of a reference assembly not loaded cannot).
+        /// </summary>
+        protected bool ValidateTargetTypeSignature( ITypeSignature type )
+        {
+            if ( type == null )
+            {
+                return true;
+            }
+
+            if ( type.ContainsGenericArguments() )
+            {
+                return true;
+            }
+
+            return type.GetTypeDefinition( BindingOptions.DontThrowException ) != null || type.BelongsToClassification( TypeClassifications.Intrinsic );
+        }
+
+        /// <summary>
+        /// Adds the advices that the aspect provides at build time (dynamic advising); <b>false</b> on error.
+        /// </summary>
+        public virtual bool PopulateDynamicAdvices() => true;
+
+        /// <summary>
+        /// Prepares the runtime infrastructure of the instance in the implementation type of its target type.
+        /// </summary>
+        internal virtual void Prepare( InstructionWriter instructionWriter, AspectTargetTypeInfo targetTypeInfo )
+        {
+            this.targetTypeInfo = targetTypeInfo;
+            this.AspectImplementationType = targetTypeInfo.ImplementationType;
+
+            if ( this.AspectWeaver.RequiresRuntimeReflectionObject )
+            {
+                this.RuntimeReflectionObjectField = this.GetRuntimeReflectionObjectField( this.AspectWeaver.ReflectionObjectBuilder, this.TargetElement, this.TargetElement.ParentType );
+            }
+        }
+
+        /// <summary>
+        /// The static field that holds the runtime reflection object of a declaration (made once per declaration in the
+        /// implementation type), or <b>null</b> when the object cannot be cached.
+        /// </summary>
+        public FieldDefDeclaration GetRuntimeReflectionObjectField( ReflectionObjectBuilder builder, MetadataDeclaration declaration, object parentDeclaration )
+            => this.targetTypeInfo.ReflectionObjectCache.GetOrAddField( builder, declaration, parentDeclaration, this.AspectImplementationType );
+
+        /// <summary>
+        /// Whether the runtime instance is initialized at run time (<c>RuntimeInitialize</c> of the aspect, given the
+        /// reflection object of the target).
+        /// </summary>
+        public bool RequiresRuntimeInstanceInitialization => this.AspectWeaver.GetRuntimeInitializeMethod() != null && this.RuntimeReflectionObjectField != null;
+
+        /// <summary>
+        /// Emits the call of <c>RuntimeInitialize</c> on the runtime instance of the aspect.
+        /// </summary>
+        public void EmitRuntimeInitialization( InstructionWriter writer, InstructionBlock block )
+        {
+            InstructionSequence sequence = block.AddInstructionSequence( null, NodePosition.After, null );
+            writer.AttachInstructionSequence( sequence );
+            writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+            writer.EmitInstructionField( OpCodeNumber.Ldsfld, this.AspectRuntimeInstanceField.PrototypeField );
+            writer.EmitInstructionField( OpCodeNumber.Ldsfld, this.RuntimeReflectionObjectField );
+            writer.EmitInstructionMethod( OpCodeNumber.Callvirt, this.TargetElement.Module.FindMethod( this.AspectWeaver.GetRuntimeInitializeMethod(), BindingOptions.Default ) );
+            writer.DetachInstructionSequence();
+        }
+
+        /// <summary>
+        /// Emits the construction of the aspect from its custom attribute (constructor arguments, then the named fields
+        /// and properties) into the prototype field.
+        /// </summary>
+        public void EmitAspectConstruction( InstructionWriter writer )
+        {
+            IAnnotationValue construction = this.AspectConstruction;
+            ModuleDeclaration module = this.TargetElement.Module;
+            IMethod constructor = (IMethod) construction.Constructor.Translate( module );
+
+            foreach ( MemberValuePair argument in construction.ConstructorArguments )
+            {
+                argument.Value.EmitLoadValue( writer );
+            }
+
+            writer.EmitInstructionMethod( OpCodeNumber.Newobj, constructor );
+
+            TypeDefDeclaration aspectTypeDef = constructor.DeclaringType.GetTypeDefinition();
+
+            foreach ( MemberValuePair namedArgument in construction.NamedArguments )
+            {
+                writer.EmitInstruction( OpCodeNumber.Dup );
+                namedArgument.Value.EmitLoadValue( writer );
+
+                if ( namedArgument.MemberKind == MemberKind.Field )
+                {
+                    writer.EmitInstructionField( OpCodeNumber.Stfld, module.FindField( aspectTypeDef.FindField( namedArgument.MemberName ).Field, BindingOptions.Default ) );
+                }
+                else
+                {
+                    IMethod setter = aspectTypeDef.FindProperty( namedArgument.MemberName ).Property.Setter;
+                    writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( setter, BindingOptions.Default ) );
+                }
+            }
+
+            writer.EmitInstructionField( OpCodeNumber.Stsfld, this.AspectRuntimeInstanceField.PrototypeField );
+        }
+
+        /// <summary>
+        /// Asks the aspect (an <see cref="IAspectProvider"/>) for the aspects it provides.
+        /// </summary>
+        public virtual IEnumerable<AspectInstance> ProvideAspects()
+        {
+            if ( this.Aspect is IAspectProvider provider )
+            {
+                IEnumerable<AspectInstance> aspects = null;
+                this.AspectWeaver.ExecuteUserCode( this.AspectWeaver.AspectType, () => aspects = provider.ProvideAspects( this.TargetReflectionObject ) );
+                return aspects;
+            }
+
+            return null;
+        }
+
+        public abstract void ProvideAspectTransformations( AspectWeaverTransformationAdder adder );
+
+        /// <summary>
+        /// The type of the serializer that stores the aspect into the woven assembly (from the configuration).
+        /// </summary>
+        public virtual Type GetSerializerType()
+            => this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType ) ?? this.AspectWeaver.DefaultConfiguration?.SerializerType;
+
+        /// <summary>
+        /// The configuration of the aspect: the one given with the instance (by an aspect provider), else the one the
+        /// aspect gives for its target (<see cref="IAspectBuildSemantics.GetAspectConfiguration"/>).
+        /// </summary>
+        private AspectConfiguration AspectConfiguration
+        {
+            get
+            {
+                if ( !this.aspectConfigurationRead )
+                {
+                    this.aspectConfigurationRead = true;
+                    this.aspectConfiguration = this.AspectInstanceInfo.AspectConfiguration;
+
+                    if ( this.aspectConfiguration == null && this.Aspect is IAspectBuildSemantics buildSemantics )
+                    {
+                        this.AspectWeaver.ExecuteUserCode( this.AspectWeaver.AspectType,
+                                                           () => this.aspectConfiguration = buildSemantics.GetAspectConfiguration( this.TargetReflectionObject ) );
+                    }
+                }
+
+                return this.aspectConfiguration;
+            }
+        }
+
+        /// <summary>
+        /// Reads a value of the aspect's configuration (<b>null</b> where the configuration gives none).
+        /// </summary>
+        public TValue GetConfigurationObject<TConfiguration, TValue>( Func<TConfiguration, TValue> getter )
+            where TConfiguration : AspectConfiguration
+            where TValue : class
+            => this.AspectConfiguration is TConfiguration configuration ? getter( configuration ) : null;
+
+        /// <summary>
+        /// Reads a value of the aspect's configuration, or <paramref name="defaultValue"/> where it gives none.
+        /// </summary>
+        public TValue GetConfigurationValue<TConfiguration, TValue>( Func<TConfiguration, TValue?> getter, TValue defaultValue )
+            where TConfiguration : AspectConfiguration
+            where TValue : struct
+            => (this.AspectConfiguration is TConfiguration configuration ? getter( configuration ) : null) ?? defaultValue;
+
+        /// <summary>
+        /// What to do where the aspect cannot be woven: the named argument <c>UnsupportedTargetAction</c> of the
+        /// aspect's custom attribute, else <see cref="UnsupportedTargetAction.Default"/>.
+        /// </summary>
+        public UnsupportedTargetAction GetUnsupportedTargetAction()
+        {
+            MemberValuePair argument = this.AspectConstruction?.NamedArguments["UnsupportedTargetAction"];
+            return argument == null ? UnsupportedTargetAction.Default : (UnsupportedTargetAction) Convert.ToInt32( argument.Value.Value );
+        }
+
+        /// <summary>
+        /// The weaving-symbol attributes of the join points that the instance adds (the lines of code it saves).
+        /// </summary>
+        public SymJoinPointAttributes GetWeavingSymbolAttributes() => new SymJoinPointAttributes { LinesOfCodeAvoided = this.linesOfCodeAvoided };
+
+        /// <summary>
+        /// Counts the lines of code that an advice of the aspect saves at this target.
+        /// </summary>
+        protected void IncrementLinesOfCodeAvoided( IMethod adviceMethod )
+        {
+            this.linesOfCodeAvoided += this.AspectWeaver.GetImplicitLinesOfCodeAvoidedByAdvice( adviceMethod );
+        }
+
+        public T GetTag<T>( TagId tagId ) => this.tags.TryGetValue( tagId, out object value ) ? (T) value : default;
+
+        public void SetTag<T>( TagId tagId, T value ) => this.tags[tagId] = value;
+
+        public override string ToString() => string.Format( "{0} on {1} ({2})", this.AspectWeaver.GetAspectDisplayName(), this.TargetElement, this.Index );
+    }
+}
