@@ -150,7 +150,8 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         /// <summary>
-        /// Whether a type used by the target can be woven (a type of a reference assembly not loaded cannot).
+        /// Whether a type that the target uses (return, parameter or location type) can be woven: not a ref struct
+        /// (error LA0190).
         /// </summary>
         protected bool ValidateTargetTypeSignature( ITypeSignature type )
         {
@@ -159,12 +160,15 @@ namespace PostSharp.Sdk.AspectWeaver
                 return true;
             }
 
-            if ( type.ContainsGenericArguments() )
+            ITypeSignature nakedType = type.GetNakedType( TypeNakingOptions.IgnoreManagedPointers );
+
+            if ( this.AspectWeaver.CompilerAdapterService != null && this.AspectWeaver.CompilerAdapterService.IsByRefLikeType( nakedType ) )
             {
-                return true;
+                AspectWeaverMessageSource.Instance.Write( this.TargetElement, SeverityType.Error, "LA0190", this.AspectWeaver.GetAspectDisplayName(), this.TargetElement, nakedType );
+                return false;
             }
 
-            return type.GetTypeDefinition( BindingOptions.DontThrowException ) != null || type.BelongsToClassification( TypeClassifications.Intrinsic );
+            return true;
         }
 
         /// <summary>
@@ -243,7 +247,7 @@ namespace PostSharp.Sdk.AspectWeaver
                 }
                 else
                 {
-                    IMethod setter = aspectTypeDef.FindProperty( namedArgument.MemberName ).Property.Setter;
+                    IMethod setter = aspectTypeDef.FindProperty( namedArgument.MemberName ).Setter;
                     writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( setter, BindingOptions.Default ) );
                 }
             }

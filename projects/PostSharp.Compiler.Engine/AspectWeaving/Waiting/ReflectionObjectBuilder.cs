@@ -249,12 +249,12 @@ namespace PostSharp.Sdk.AspectWeaver
             public override bool IsCacheable( MetadataDeclaration declaration, object parentDeclaration ) => true;
 
             /// <summary>
-            /// <c>typeof(&lt;Module&gt;).Assembly</c>: the module type (first type of the module) stands for the assembly.
+            /// <c>typeof(&lt;Module&gt;).Assembly</c>: the module type stands for the assembly.
             /// </summary>
             public override void EmitLoadRuntimeReflectionObject( MetadataDeclaration declaration, object parentDeclaration, InstructionWriter writer )
             {
                 ModuleDeclaration module = writer.MethodBody.Module;
-                EmitLoadType( module.Types[0], writer );
+                EmitLoadType( module.Types.GetByName( "<Module>" ), writer );
                 writer.EmitInstructionMethod( OpCodeNumber.Callvirt, FindMethod( module, typeof(System.Type).GetProperty( nameof(System.Type.Assembly) ).GetGetMethod() ) );
             }
         }
