@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using PostSharp.Sdk.User.PerUsageLicensing;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -21,17 +22,34 @@ namespace PostSharp.Sdk.User
         private const string packageExtension = ".psf";
 
         // Layout of the per-usage data: <root>/PerUsageAudit/v<algorithm version>/<yyyy-MM-dd>/*.psbin (034).
-        private const string perUsageDirectoryName = "PerUsageAudit";
-        private const string perUsageAlgorithmDirectoryName = "v1";
         private const string perUsageDateFormat = "yyyy-MM-dd";
         private const string perUsageFileExtension = ".psbin";
-        private const int perUsageAllowedOfflineDays = 7;
 
         /// <summary>
         /// Packs the files waiting in <paramref name="queueDirectory"/> (by default the user's upload queue) into a
         /// package, then sends every package of the queue; a package that was sent is deleted, one that could not
         /// be sent waits for the next maintenance.
         /// </summary>
+        /// <summary>
+        /// Puts a file into the queue (moved when <paramref name="move"/>, else copied); <see cref="PerformMaintenance"/>
+        /// packs and sends it.
+        /// </summary>
+        public void EnqueueFile( string path, bool move )
+        {
+            Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
+            string target = Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( path ) );
+
+            if ( move )
+            {
+                File.Delete( target );
+                File.Move( path, target );
+            }
+            else
+            {
+                File.Copy( path, target, true );
+            }
+        }
+
         public void PerformMaintenance( string queueDirectory = null )
         {
             queueDirectory = queueDirectory ?? UserSettings.UploadQueueDirectory;
@@ -158,33 +176,33 @@ namespace PostSharp.Sdk.User
         }
 
         /// <summary>
-        /// Copies the per-usage data files of the days to report (the week up to <paramref name="currentDate"/>) from
-        /// the data directory <paramref name="sourceDirectory"/> (its <c>PerUsageAudit/v1/yyyy-MM-dd/*.psbin</c>) into
-        /// <paramref name="workingDirectory"/>, named by their day, ready to be packed.
+        /// Reads the per-usage data of the days to report (the week up to <paramref name="currentDate"/>) from the data
+        /// directory <paramref name="sourceDirectory"/> (its <c>PerUsageAudit/v1/yyyy-MM-dd/*.psbin</c>, as the compiler's
+        /// audit writes them) and writes them, as one collection, into <paramref name="workingDirectory"/>
+        /// (<c>type-hashes-yyyy-MM-dd.psbin</c>), ready to be packed. Nothing is written when there is no data.
         /// </summary>
         public void PrepareTypeHashesForUpload( DateTime currentDate, string sourceDirectory, string workingDirectory )
         {
-            string dataDirectory = Path.Combine( sourceDirectory, perUsageDirectoryName, perUsageAlgorithmDirectoryName );
             Directory.CreateDirectory( workingDirectory );
-            if ( !Directory.Exists( dataDirectory ) )
+
+            IList<PerUsageData> dailyData = PerUsageDataFileManager.GetDailyPerUsageData( sourceDirectory, currentDate );
+            if ( dailyData.Count == 0 )
             {
                 return;
             }
 
-            foreach ( string dayDirectory in Directory.GetDirectories( dataDirectory ) )
+            string path = Path.Combine( workingDirectory, "type-hashes-" + currentDate.ToString( perUsageDateFormat, CultureInfo.InvariantCulture ) + perUsageFileExtension );
+            using ( var writer = new BinaryWriter( File.Create( path ) ) )
             {
-                if ( !DateTime.TryParseExact( Path.GetFileName( dayDirectory ), perUsageDateFormat, CultureInfo.InvariantCulture,
-                                              DateTimeStyles.None, out DateTime date ) ||
-                     date > currentDate.Date || date <= currentDate.Date.AddDays( -perUsageAllowedOfflineDays ) )
-                {
-                    continue;
-                }
-
-                foreach ( string file in Directory.GetFiles( dayDirectory, "*" + perUsageFileExtension ) )
-                {
-                    File.Copy( file, Path.Combine( workingDirectory, Path.GetFileName( dayDirectory ) + "-" + Path.GetFileName( file ) ), true );
-                }
+                new PerUsageDataCollection( dailyData ).Write( writer );
             }
+        }
+
+        /// <summary>Puts a text file of the given name into the queue (the e-mail address given with a report).</summary>
+        public void EnqueueContent( string fileName, string content )
+        {
+            Directory.CreateDirectory( UserSettings.UploadQueueDirectory );
+            File.WriteAllText( Path.Combine( UserSettings.UploadQueueDirectory, Path.GetFileName( fileName ) ), content );
         }
     }
 }
