@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using PostSharp.Aspects.Dependencies;
 using PostSharp.Sdk.AspectInfrastructure;
+using PostSharp.Sdk.AspectWeaver.Dependencies;
 using PostSharp.Sdk.CodeModel;
 
 namespace PostSharp.Sdk.AspectWeaver
@@ -89,26 +90,9 @@ namespace PostSharp.Sdk.AspectWeaver
                 this.AfterMarker = new AspectWeaverInstanceMarker( aspectWeaverInstance, "After", target );
 
                 // A transformation comes after the Before marker and before the After marker.
-                this.BeforeDependency = new AspectDependency( AspectDependencyAction.Order, AspectDependencyPosition.After, new MarkerCondition( this.BeforeMarker ) );
-                this.AfterDependency = new AspectDependency( AspectDependencyAction.Order, AspectDependencyPosition.Before, new MarkerCondition( this.AfterMarker ) );
+                this.BeforeDependency = new AspectDependency( AspectDependencyAction.Order, AspectDependencyPosition.After, new ExplicitAspectDependencyCondition( this.BeforeMarker ) );
+                this.AfterDependency = new AspectDependency( AspectDependencyAction.Order, AspectDependencyPosition.Before, new ExplicitAspectDependencyCondition( this.AfterMarker ) );
             }
-        }
-
-        /// <summary>
-        /// Matches one marker.
-        /// </summary>
-        private sealed class MarkerCondition : AspectDependencyCondition
-        {
-            private readonly AspectWeaverInstanceMarker marker;
-
-            public MarkerCondition( AspectWeaverInstanceMarker marker )
-            {
-                this.marker = marker;
-            }
-
-            public override bool Match( IAspectDependencyObject left, IAspectDependencyObject right ) => right == this.marker;
-
-            public override string FormatCondition( IAspectDependencyObject right ) => this.marker.GetDisplayName();
         }
     }
 }

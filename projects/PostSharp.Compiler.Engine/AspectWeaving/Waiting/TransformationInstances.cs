@@ -1,23 +1,7 @@
-using System;
-using PostSharp.Extensibility;
 using PostSharp.Sdk.CodeModel;
 
 namespace PostSharp.Sdk.AspectInfrastructure
 {
-    /// <summary>
-    /// A transformation applied by a <see cref="TransformationPipeline"/> to an element.
-    /// </summary>
-    public interface ITransformationInstance
-    {
-    }
-
-    /// <summary>
-    /// A transformation that takes part in the ordering of transformations on an element.
-    /// </summary>
-    public interface IDependencyTransformationInstance : ITransformationInstance, IAspectDependencyObject
-    {
-    }
-
     /// <summary>
     /// A transformation that rewrites the body of a method (in the block the context gives).
     /// </summary>
@@ -26,39 +10,5 @@ namespace PostSharp.Sdk.AspectInfrastructure
         void Implement( MethodBodyTransformationContext context );
 
         MethodBodyTransformationOptions GetOptions( MetadataDeclaration originalTargetElement, MethodSemantics semantic );
-    }
-
-    /// <summary>
-    /// A transformation that changes the structure of the module (members, types) and not a method body.
-    /// </summary>
-    public interface IStructuralTransformationInstance : ITransformationInstance
-    {
-        void Implement( TransformationContext context );
-    }
-
-    /// <summary>
-    /// A transformation that applies to the semantics (getter, setter, adder…) it names.
-    /// </summary>
-    public interface IExtendedSemanticsTransformationInstance : ITransformationInstance
-    {
-        MethodSemantics SupportedSemantics { get; }
-    }
-
-    /// <summary>
-    /// What a method-body transformation requires of the pipeline.
-    /// </summary>
-    [Flags]
-    public enum MethodBodyTransformationOptions
-    {
-        None = 0,
-        CreateMethodBody = 1,
-        CreateBranch = 2,
-        StateMachineAware = 4,
-        YieldResumeAware = 8,
-        UseBindingType = 16,
-        RequiresAsyncCallId = 32,
-        RequiresAwaitedMethod = 64,
-        RequiresAwaitedTask = 128,
-        RequiresCustomAwaiter = 256
     }
 }

@@ -83,7 +83,7 @@ namespace PostSharp.Aspects.Advices
     /// <summary>
     /// Pointcut of an advice that selects the target element of the aspect itself.
     /// </summary>
-    public sealed class SelfPointcutAttribute : Pointcut
+    public sealed class SelfPointcut : Pointcut
     {
     }
 }
