@@ -60,6 +60,28 @@ namespace PostSharp.Settings.UI.Tests
             }
         }
 
+        // The licence-server page's "next" as the page runs it: the process tests the address the user typed; an address
+        // that is no licence-server URL, or a server that does not answer, goes to the page's error callback, and the
+        // address is not taken as tested (so "next" tests it again).
+        [Fact]
+        public void TheLicenseServerPageReportsAServerThatDoesNotAnswer()
+        {
+            ILicenseRegistrationManager manager = SettingsServices.Instance.LicenseManager.RegistrationManagers.Single();
+            var process = new RegisterLicenseProcess( manager, LicenseProcessFlow.RegisterLicenseServer, LicenseRegistrationProcessCustomizations.Empty, true );
+
+            foreach ( string url in new[] { "not a url", "http://127.0.0.1:9/license-server" } )
+            {
+                process.LicenseServerUrl = url;
+                string error = null;
+                process.TestLicenseServerAsync( license => Assert.Fail( "The server was accepted." ), message => error = message );
+
+                Assert.False( string.IsNullOrEmpty( error ) );
+                Assert.EndsWith( ".", error );
+                Assert.Null( process.LastTestedLicenseServer );
+                Assert.Null( process.License );
+            }
+        }
+
         // The choice of the CEIP check box of the licence agreement (On / Off) and of the telemetry page (Auto / Never)
         // is written to the user settings that the compiler and the command line read, and announced to the page.
         [Fact]

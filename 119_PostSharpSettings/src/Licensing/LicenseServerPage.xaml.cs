@@ -100,7 +100,7 @@ namespace PostSharp.Settings.Licensing
 
 
         [Dispatched]
-        [@Log( AttributeExclude = true )]
+        [Log( AttributeExclude = true )]
         private void OnTestLicenseServerAsyncError( string message )
         {
             this.licenseServerWaitPanel.Visibility = Visibility.Collapsed;

@@ -62,6 +62,19 @@ namespace PostSharp.Settings.Licensing
         }
     }
 
+    public partial class LicenseServerPage
+    {
+        public LicenseServerPage( IWizardController controller, RegisterLicenseProcess process )
+            : base( controller )
+        {
+            this.process = process;
+            this.InitializeComponent();
+            this.DataContext = process;
+            this.Label = "License Server";
+            this.Caption = "Enter the URL of your license server.";
+        }
+    }
+
     public partial class LicenseErrorPage
     {
         public LicenseErrorPage( IWizardController controller, string errorMessage )

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Model;
 using PostSharp.Settings.Abstractions;
@@ -105,8 +106,9 @@ namespace PostSharp.Settings.Licensing
                     break;
 
                 case LicenseProcessFlow.RegisterLicenseServer:
-                    // 119's licence-server page applies the [Log] aspect, which comes with the weaving (see the README).
-                    throw new NotSupportedException( "The license-server page is not part of this build." );
+                    parts.Add( new LicenseServerPage( controller, this ) );
+                    parts.Add( new ConsentPage( controller, this ) );
+                    break;
 
                 case LicenseProcessFlow.RegisterFreeEdition:
                     parts.Add( new ConsentPage( controller, this ) );
@@ -121,23 +123,30 @@ namespace PostSharp.Settings.Licensing
             return Task.FromResult( parts.ToArray() );
         }
 
-        /// <summary>Tests <see cref="LicenseServerUrl"/>; on success, <see cref="License"/> is the server's licence.</summary>
-        public bool TestLicenseServer( out string errorMessage )
+        /// <summary>Opens the licence server's address in the browser (the page's "test" link).</summary>
+        public void TestLicenseServer()
         {
-            this.LastTestedLicenseServer = this.LicenseServerUrl;
+            Process.Start( this.LicenseServerUrl );
+        }
 
-            if ( !this.LicenseManager.IsLicenseServerUrl( this.LicenseServerUrl, out errorMessage ) )
+        /// <summary>
+        /// Asks the licence server at <see cref="LicenseServerUrl"/> for a lease: <paramref name="successCallback"/> with the
+        /// server's licence, else <paramref name="errorCallback"/> with the reason. It runs on the caller's thread (no part
+        /// holds the [Background] aspect that 095's copy applies; the page's callbacks are then on the UI thread).
+        /// </summary>
+        public void TestLicenseServerAsync( Action<ILicense> successCallback, Action<string> errorCallback )
+        {
+            if ( this.LicenseManager.IsLicenseServerUrl( this.LicenseServerUrl, out string errorMessage ) &&
+                 this.LicenseManager.TestLicenseServer( this.LicenseServerUrl, out errorMessage, out ILicense license ) )
             {
-                return false;
+                this.LastTestedLicenseServer = this.LicenseServerUrl;
+                successCallback.Invoke( license );
             }
-
-            if ( !this.LicenseManager.TestLicenseServer( this.LicenseServerUrl, out errorMessage, out ILicense license ) )
+            else
             {
-                return false;
+                this.LastTestedLicenseServer = null;
+                errorCallback.Invoke( errorMessage.Trim().TrimEnd( '.' ) + "." );
             }
-
-            this.License = license;
-            return true;
         }
 
         /// <summary>
