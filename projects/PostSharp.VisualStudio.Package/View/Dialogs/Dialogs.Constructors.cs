@@ -15,7 +15,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
             : this()
         {
             var processList = new List<IWizardProcess>( processes );
-            this.Loaded += async ( sender, args ) => await this.control.InitializeAsync( processList );
+            this.Loaded += async ( sender, args ) => await this.control.InitializeAsync( null, processList );
         }
 
         public VsWizardWindow( params IWizardProcess[] processes )
