@@ -2,8 +2,9 @@ namespace PostSharp.Settings.Licensing
 {
     public enum LicenseProcessFlow
     {        
-        EnterKey,
+        RegisterLicenseKey,
+        RegisterLicenseServer,
         StartTrial,
-        StartEssentials
+        RegisterFreeEdition
     }
 }

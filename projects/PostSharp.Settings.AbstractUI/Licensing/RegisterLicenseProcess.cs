@@ -10,18 +10,8 @@ namespace PostSharp.Settings.Licensing
 {
     // The licence registration process of the 2026 settings programs and what it needs, which no part declares
     // (094/095 hold older processes, on another licence manager): written from its callers (119's licence process,
-    // licence pages and licence-agreement control) and from the registration manager's contract.
-
-    /// <summary>
-    /// What the licence action page offers: enter a key, name a licence server, use the free edition, start the trial.
-    /// </summary>
-    public enum LicenseProcessFlow
-    {
-        RegisterLicenseKey,
-        RegisterLicenseServer,
-        RegisterFreeEdition,
-        StartTrial
-    }
+    // licence pages and licence-agreement control) and from the registration manager's contract. Its flows are 122's
+    // LicenseProcessFlow.
 
     /// <summary>
     /// Pages that a product family adds to the free-edition registration.
