@@ -1,6 +1,6 @@
 using System;
 
-namespace PostSharp.VisualStudio.Debugging.Server
+namespace PostSharp.VisualStudio.Debugging.Common.Reflection
 {
     [Serializable]
     public struct SequencePoint : IEquatable<SequencePoint>

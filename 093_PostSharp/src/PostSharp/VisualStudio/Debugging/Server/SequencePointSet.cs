@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
-namespace PostSharp.VisualStudio.Debugging.Server
+namespace PostSharp.VisualStudio.Debugging.Common.Reflection
 {
     /// <summary>
     /// A set of points sorted by IL offset.

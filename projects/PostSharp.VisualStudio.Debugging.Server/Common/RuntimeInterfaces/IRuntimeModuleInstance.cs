@@ -1,0 +1,12 @@
+namespace PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces
+{
+    /// <summary>
+    /// A module loaded in an application domain of a runtime instance.
+    /// </summary>
+    internal interface IRuntimeModuleInstance
+    {
+        IRuntimeInstance RuntimeInstance { get; }
+
+        IRuntimeAppDomain AppDomain { get; }
+    }
+}
