@@ -1,15 +1,23 @@
-using System;
+using PostSharp.VisualStudio.Debugging.Server;
 
 namespace PostSharp.VisualStudio.Debugging.Common.Diagnostics
 {
     /// <summary>
-    /// The extension's trace. <see cref="Current"/> is <c>null</c> (tracing off) unless the environment variable
-    /// <c>POSTSHARP_DEBUGGER_TRACE</c> is set; messages go to <see cref="System.Diagnostics.Trace"/>.
+    /// The extension's trace. <see cref="Current"/> is <c>null</c> (tracing off) unless
+    /// <see cref="DebuggerTraceSettings.IsEnabled"/> was set before its first use; messages go to
+    /// <see cref="System.Diagnostics.Trace"/>.
     /// </summary>
     internal class DebuggerTrace
     {
-        public static readonly DebuggerTrace Current =
-            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("POSTSHARP_DEBUGGER_TRACE")) ? null : new DebuggerTrace();
+        public static readonly DebuggerTrace Current;
+
+        static DebuggerTrace()
+        {
+            if (DebuggerTraceSettings.IsEnabled)
+            {
+                Current = new DebuggerTrace();
+            }
+        }
 
         public void Info(string text)
         {
