@@ -1,19 +1,15 @@
-#region Using
-
-using PostSharp.Reflection.Syntax;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using PostSharp.Sdk.Extensibility;
+using PostSharp.Reflection.MethodBody;
 using PostSharp.Sdk.CodeModel.Helpers;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
-using PostSharp.Reflection;
 
-#endregion
+// The builder of the syntax tree: 100 declares the tree's classes (the expressions, sequences, blocks, handlers) and
+// calls SyntaxMethodBody without declaring it; this is the 4.x line's builder (016) fitted to them.
 
 namespace PostSharp.Sdk.CodeModel.Syntax
 {
-    public sealed partial class SyntaxMethodBody : ISyntaxMethodBody, ISyntaxElement
+    public sealed partial class SyntaxMethodBody : IMethodBody, IMethodBodyElement
     {
         private static readonly InstructionTranslator InitializeStackVisitorInstance = new InstructionTranslator();
 
@@ -23,6 +19,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         private SyntaxInstructionBlock[] syntaxInstructionBlocks;
         private readonly List<StackVariable> stackVariables = new List<StackVariable>();
         private readonly MethodBodyDeclaration methodBody;
+        private InstructionReader reader;
+        private readonly Dictionary<int, LocalVariableSymbol> namelessLocalVariableSymbols = new Dictionary<int, LocalVariableSymbol>();
 #pragma warning disable 169
 
         private ModuleDeclaration module; //copy from method
@@ -64,7 +62,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         {
             if (this.systemMethod == null)
             {
-                this.systemMethod = this.method.GetSystemMethod(null, null);
+                this.systemMethod = this.method.GetSystemMethod(null, null, BindingOptions.Default);
                 if (this.systemMethod.IsGenericMethod)
                     this.systemMethodGenericArgument = this.systemMethod.GetGenericArguments();
                 if (this.systemMethod.DeclaringType != null && this.systemMethod.DeclaringType.IsGenericType)
@@ -131,12 +129,29 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 if (!expression.CanReorder)
                 {
                     StackVariable variable = this.CreateVariable(expression.ReturnType);
-                    Expression variableExpression = new StackVariableExpression(this, variable);
-                    instructionSequence.AppendExpression(new BinaryExpression(this, SyntaxElementKind.Assignment, this.module.Cache.GetIntrinsic(IntrinsicType.Void), variableExpression, expression));
-                    instructionSequence.SetLocalVariableExpression(variable, expression);
+                    Expression variableExpression = new StackVariableExpression(this, variable, null);
+                    instructionSequence.AppendExpression(new BinaryExpression(this, MethodBodyElementKind.Assign, this.module.Cache.GetIntrinsic(IntrinsicType.Void), variableExpression, expression));
+                    instructionSequence.AddAssignment(variable, expression);
                     this.stack[i] = new StackVariableExpression(this, variable, expression);
                 }
             }
+        }
+
+        /// <summary>
+        /// The symbol of a local variable where the instruction stands; a variable that no scope names gets one nameless
+        /// symbol for the whole body, so that all its uses are the same variable.
+        /// </summary>
+        private LocalVariableSymbol GetLocalVariableSymbol(int ordinal)
+        {
+            LocalVariableSymbol symbol = this.reader.GetLocalVariableSymbol(ordinal);
+
+            if (symbol == null && !this.namelessLocalVariableSymbols.TryGetValue(ordinal, out symbol))
+            {
+                symbol = this.reader.GetLocalVariableSymbol(ordinal, true);
+                this.namelessLocalVariableSymbols.Add(ordinal, symbol);
+            }
+
+            return symbol;
         }
 
         private StackVariable CreateVariable(ITypeSignature type)
@@ -150,27 +165,27 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         {
             SyntaxInstructionSequence syntaxSequence = this.GetSyntaxSequence(sequence);
 
-            if (syntaxSequence.GetStackVariables() != null)
+            if (syntaxSequence.InputStack != null)
             {
-                if (syntaxSequence.GetStackVariables().Length != this.stack.Count)
+                if (syntaxSequence.InputStack.Length != this.stack.Count)
                     throw new AssertionFailedException();
 
-                return syntaxSequence.GetStackVariables();
+                return syntaxSequence.InputStack;
             }
 
             int stackSize = this.stack.Count;
 
             if (stackSize > 0)
             {
-                syntaxSequence.SetStackVariables(new StackVariable[stackSize]);
+                syntaxSequence.InputStack = new StackVariable[stackSize];
 
                 for (int i = 0; i < stackSize; i++)
                 {
-                    syntaxSequence.GetStackVariables()[i] = this.CreateVariable(this.stack[i].ReturnType);
+                    syntaxSequence.InputStack[i] = this.CreateVariable(this.stack[i].ReturnType);
                 }
             }
 
-            return syntaxSequence.GetStackVariables();
+            return syntaxSequence.InputStack;
         }
 
         private void AssignStackVariables(InstructionSequence sequence, SyntaxInstructionSequence syntaxSequence, bool reorder = false)
@@ -185,15 +200,15 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
                     if (reorder)
                     {
-                        value = value.CloneForReorder();
+                        value = value.Clone();
                     }
 
-                    syntaxSequence.AppendExpression(new BinaryExpression(this, SyntaxElementKind.Assignment, this.module.Cache.GetIntrinsic(IntrinsicType.Void), new StackVariableExpression(this, escapedInstructions[i]), value));
+                    syntaxSequence.AppendExpression(new BinaryExpression(this, MethodBodyElementKind.Assign, this.module.Cache.GetIntrinsic(IntrinsicType.Void), new StackVariableExpression(this, escapedInstructions[i], null), value));
                 }
             }
         }
 
-        internal void Translate()
+        internal void Initialize()
         {
             this.module = this.method.Module;
             this.genericMap = this.method.GetGenericContext(GenericContextOptions.ResolveGenericParameterDefinitions);
@@ -211,7 +226,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             this.waitingForProcessingInstructionSequences.Enqueue(firstInstructionSequence);
 
             // Create syntax instruction blocks and sequences.
-            this.methodBody.Visit(new IMethodBodyVisitor[] { new BlockBuildingVisitor(this) }, MethodBodyVisitLevel.Sequence);
+            this.BuildBlocks();
 
 
             // Initialize parameters.
@@ -220,8 +235,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
             if (!this.method.IsStatic)
             {
-                ITypeSignature thisPointerType = this.method.DeclaringType.BelongsToClassification(TypeClassifications.ValueType) ? (ITypeSignature) new PointerTypeSignature(this.method.DeclaringType, true) : this.method.DeclaringType;
-                parameters[0] = new ZeroaryExpression(this, SyntaxElementKind.This, thisPointerType);
+                ITypeSignature thisPointerType = this.method.DeclaringType.IsValueType() ? (ITypeSignature) new PointerTypeSignature(this.method.DeclaringType, true) : this.method.DeclaringType;
+                parameters[0] = new ZeroaryExpression(this, MethodBodyElementKind.This, thisPointerType);
             }
 
             for (int i = 0; i < this.method.Parameters.Count; i++)
@@ -230,7 +245,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
             // Read syntax tree.
-            InstructionReader reader = new InstructionReader(this.methodBody, true);
+            InstructionReader reader = this.reader = this.methodBody.CreateInstructionReader();
             this.SetStackState(firstInstructionSequence);
 
             while (this.waitingForProcessingInstructionSequences.Count > 0)
@@ -238,18 +253,18 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 InstructionSequence instructionSequence = this.waitingForProcessingInstructionSequences.Dequeue();
                 SyntaxInstructionSequence syntaxSequence = this.GetSyntaxSequence(instructionSequence);
 
-                if (!syntaxSequence.GetIsFlagged())
+                if (!syntaxSequence.Analyzed)
                 {
-                    syntaxSequence.SetIsFlagged(true);
+                    syntaxSequence.Analyzed = true;
 
                     // Clear stack.
                     this.stack.Clear();
 
-                    if (syntaxSequence.GetStackVariables() != null)
+                    if (syntaxSequence.InputStack != null)
                     {
-                        foreach (StackVariable v in syntaxSequence.GetStackVariables())
+                        foreach (StackVariable v in syntaxSequence.InputStack)
                         {
-                            this.stack.Add(new StackVariableExpression(this, v));
+                            this.stack.Add(new StackVariableExpression(this, v, null));
                         }
                     }
 
@@ -266,7 +281,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                             throw new AssertionFailedException($"Instruction not expected after branching instruction.");
 
                         // Set stack expressions for instructions to use
-                        InitializeStackVisitorInstance.Dispatch(reader.CurrentInstruction, context);
+                        InitializeStackVisitorInstance.Execute(reader.CurrentInstruction, context);
                         OpCodeInfo opCodeInfo = reader.CurrentInstruction.OpCodeInfo;
 
                         switch (opCodeInfo.FlowControl)
@@ -286,10 +301,10 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                                 // Set stack state for next instruction.
                                 if (reader.CurrentInstruction.OpCodeNumber == OpCodeNumber.Switch)
                                 {
-                                    for (int i = 0; i < reader.CurrentInstruction.SwitchOperandTargetCount; i++)
+                                    for (int i = 0; i < reader.CurrentInstruction.GetSwitchTargetsOperand().Length; i++)
                                     {
-                                        this.SetStackState(instructionSequence, reader.CurrentInstruction.GetSwitchOperandTarget(i));
-                                        this.IncludeSequenceToProcess(reader.CurrentInstruction.GetSwitchOperandTarget(i));
+                                        this.SetStackState(instructionSequence, reader.CurrentInstruction.GetSwitchTargetsOperand()[i]);
+                                        this.IncludeSequenceToProcess(reader.CurrentInstruction.GetSwitchTargetsOperand()[i]);
                                     }
                                 }
                                 else
@@ -382,13 +397,13 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         {
             SyntaxInstructionSequence syntaxSequence = this.GetSyntaxSequence(sequence);
 
-            if (!syntaxSequence.GetIsFlagged())
+            if (!syntaxSequence.Analyzed)
             {
                 this.waitingForProcessingInstructionSequences.Enqueue(sequence);
             }
         }
 
-        global::System.Reflection.MethodBase ISyntaxMethodBody.Method
+        global::System.Reflection.MethodBase IMethodBody.Method
         {
             get
             {
@@ -396,7 +411,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
         }
 
-        IBlockExpression ISyntaxMethodBody.RootBlock
+        IBlockExpression IMethodBody.RootBlock
         {
             get
             {
@@ -404,7 +419,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
         }
 
-        ISyntaxMethodBody ISyntaxElement.ParentMethodBody
+        IMethodBody IMethodBodyElement.ParentMethodBody
         {
             get
             {
@@ -412,7 +427,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
         }
 
-        ISyntaxElement ISyntaxElement.ParentElement
+        IMethodBodyElement IMethodBodyElement.ParentElement
         {
             get
             {
@@ -420,33 +435,41 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
         }
 
-        SyntaxElementKind ISyntaxElement.SyntaxElementKind
+        MethodBodyElementKind IMethodBodyElement.MethodBodyElementKind
         {
             get
             {
-                return SyntaxElementKind.MethodBody;
+                return MethodBodyElementKind.MethodBody;
             }
         }
 
-        private sealed class ElementStackVisitor : SyntaxTreeVisitor
+        /// <summary>
+        /// Sets the parent of each expression to the element that holds it.
+        /// </summary>
+        private sealed class ElementStackVisitor : MethodBodyVisitor
         {
-            private readonly Stack<ISyntaxElement> parents = new Stack<ISyntaxElement>();
+            private readonly Stack<IMethodBodyElement> parents = new Stack<IMethodBodyElement>();
 
-            public override object VisitMethodBody(ISyntaxMethodBody syntaxMethodBody)
+            public override object VisitMethodBody(IMethodBody syntaxMethodBody)
             {
-                this.parents.Push(syntaxMethodBody);
+                this.parents.Push((IMethodBodyElement) syntaxMethodBody);
                 base.VisitMethodBody(syntaxMethodBody);
                 this.parents.Pop();
                 return null;
             }
 
-            public override object VisitSyntaxElement(ISyntaxElement syntaxElement)
+            public override object VisitSyntaxElement(IMethodBodyElement syntaxElement)
             {
-                IParentedElement impl = syntaxElement as IParentedElement;
-                if (impl != null)
+                if (syntaxElement == null)
                 {
-                    impl.SetParentElement(this.parents.Peek());
+                    return null;
                 }
+
+                if (syntaxElement is Expression expression && expression.ParentElement == null)
+                {
+                    ((IMethodBodyElementInternal) expression).SetParent(this.parents.Peek());
+                }
+
                 this.parents.Push(syntaxElement);
                 base.VisitSyntaxElement(syntaxElement);
                 this.parents.Pop();
@@ -454,7 +477,11 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
         }
 
-        private sealed class GotoLinkVisitor : SyntaxTreeVisitor
+        /// <summary>
+        /// Links a conditional branch (the sequence holding the goto of a conditional) with the sequence that holds the
+        /// condition and with the target of the goto.
+        /// </summary>
+        private sealed class GotoLinkVisitor : MethodBodyVisitor
         {
             private readonly SyntaxMethodBody methodBody;
 
@@ -465,11 +492,11 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
             public override object VisitGotoExpression(IGotoExpression gotoExpression)
             {
-                SyntaxInstructionSequence parent = this.GetParentSyntaxInstructionSequence(gotoExpression);
+                SyntaxInstructionSequence parent = GetParentSyntaxInstructionSequence(gotoExpression);
 
-                if (parent.ParentElement is ConditionalExpression)
+                if (parent?.ParentElement is ConditionalExpression)
                 {
-                    var syntaxConditionalExpression = this.GetParentSyntaxInstructionSequence((ConditionalExpression)parent.ParentElement);
+                    var syntaxConditionalExpression = GetParentSyntaxInstructionSequence((Expression)parent.ParentElement);
                     var target = this.methodBody.GetSyntaxSequence((InstructionSequence)gotoExpression.Target);
 
                     syntaxConditionalExpression.AddSuccessor(parent);
@@ -479,15 +506,14 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                     target.AddPredecessor(parent);
                 }
 
-
                 return base.VisitGotoExpression(gotoExpression);
             }
 
-            private SyntaxInstructionSequence GetParentSyntaxInstructionSequence(IExpression element)
+            private static SyntaxInstructionSequence GetParentSyntaxInstructionSequence(IExpression element)
             {
                 while (element != null && !(element is SyntaxInstructionSequence))
                 {
-                    element = ((ISyntaxElement)element).ParentElement as IExpression;
+                    element = ((Expression)element).ParentElement as IExpression;
                 }
 
                 return element as SyntaxInstructionSequence;

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using System.Reflection.Emit;
-using PostSharp.Reflection.Syntax;
+using PostSharp.Reflection.MethodBody;
 using PostSharp.Sdk.CodeModel.Helpers;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 
@@ -9,14 +9,14 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 {
     public sealed partial class SyntaxMethodBody
     {
-        private sealed partial class InstructionTranslator : InstructionDispatcher<InstructionContext>
+        private sealed partial class InstructionTranslator : OpCodeActionDispatcher<InstructionContext>
         {
-            public override void VisitNop( Instruction instruction, InstructionContext context )
+            public override void Handle_Nop( Instruction instruction, InstructionContext context )
             {
             }
 
 
-            public override void VisitLdarg( Instruction instruction, InstructionContext context, int index )
+            public override void Handle_Ldarg( Instruction instruction, InstructionContext context, int index )
             {
                 context.methodBody.Push( GetArgument( context, index ) );
             }
@@ -31,11 +31,11 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                     index++;
                 }
 
-                return context.arguments[index].CloneForReorder();
+                return context.arguments[index].Clone();
             }
 
 
-            public override void VisitLdloc( Instruction instruction, InstructionContext context, int index )
+            public override void Handle_Ldloc( Instruction instruction, InstructionContext context, int index )
             {
                 context.methodBody.Push( GetLocalVariable( instruction, context, index ) );
             }
@@ -43,12 +43,12 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
             private static LocalVariableExpression GetLocalVariable( Instruction instruction, InstructionContext context, int index )
             {
-                LocalVariableSymbol symbol = instruction.GetLocalVariableSymbol( index );
-                return new LocalVariableExpression( context.methodBody, symbol, context.currentSequence.GetLocalVariableExpression( symbol ) );
+                LocalVariableSymbol symbol = context.methodBody.GetLocalVariableSymbol( index );
+                return new LocalVariableExpression( context.methodBody, symbol, context.currentSequence.GetAssignedValue( symbol ) );
             }
 
 
-            public override void VisitStloc( Instruction instruction, InstructionContext context, int index )
+            public override void Handle_Stloc( Instruction instruction, InstructionContext context, int index )
             {
                 Expression value = context.methodBody.Pop();
                 AppendAssignment( context, GetLocalVariable( instruction, context, index ), value );
@@ -64,19 +64,19 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
             private static void AppendAssignment( InstructionContext context, Expression target, Expression value )
             {
-                AppendStatement( context, new BinaryExpression( context.methodBody, SyntaxElementKind.Assignment,
+                AppendStatement( context, new BinaryExpression( context.methodBody, MethodBodyElementKind.Assign,
                                                                 context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Void ), target, value ) );
 
                 ILocalVariableExpression localVariableExpression = target as ILocalVariableExpression;
 
                 if ( localVariableExpression != null )
                 {
-                    context.currentSequence.SetLocalVariableExpression( localVariableExpression.LocalVariable, value );
+                    context.currentSequence.AddAssignment( localVariableExpression.LocalVariable, value );
                 }
             }
 
 
-            public override void VisitLdarga( Instruction instruction, InstructionContext context, int index )
+            public override void Handle_Ldarga( Instruction instruction, InstructionContext context, int index )
             {
                 Expression argument = GetArgument( context, index );
                 context.methodBody.Push( CreateAddressOf( instruction, argument ) );
@@ -85,56 +85,56 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
             private static UnaryExpression CreateAddressOf( Instruction instruction, Expression expression )
             {
-                return new AddressOfExpression( expression.GetMethodBody(), new PointerTypeSignature( expression.ReturnType, true ), expression,
-                                                InstructionPrefixExtensions.IsReadOnly( instruction.InstructionPrefixes ) );
+                return new AddressOfExpression( expression.ParentMethodBody, new PointerTypeSignature( expression.ReturnType, true ), expression,
+                                                InstructionPrefixExtensions.IsReadOnly( instruction.Prefixes ) );
             }
 
 
-            public override void VisitStarg( Instruction instruction, InstructionContext context, int index )
+            public override void Handle_Starg( Instruction instruction, InstructionContext context, int index )
             {
                 Expression value = context.methodBody.Pop();
                 AppendAssignment( context, GetArgument( context, index ), value );
             }
 
 
-            public override void VisitLdloca( Instruction instruction, InstructionContext context, int index )
+            public override void Handle_Ldloca( Instruction instruction, InstructionContext context, int index )
             {
                 Expression localVariable = GetLocalVariable( instruction, context, index );
                 context.methodBody.Push( CreateAddressOf( instruction, localVariable ) );
             }
 
 
-            public override void VisitLdnull( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldnull( Instruction instruction, InstructionContext context )
             {
-                context.methodBody.Push( context.methodBody.nullExpression.CloneForReorder() );
+                context.methodBody.Push( context.methodBody.nullExpression.Clone() );
             }
 
 
-            public override void VisitLdcI4( Instruction instruction, InstructionContext context, int value )
+            public override void Handle_Ldc_I4( Instruction instruction, InstructionContext context, int value )
             {
                 context.methodBody.Push( new ConstantExpression( context.methodBody, context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Int32 ), value ) );
             }
 
 
-            public override void VisitLdcI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldc_I8( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new ConstantExpression( context.methodBody, context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Int64 ), instruction.Int64Operand ) );
             }
 
 
-            public override void VisitLdcR4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldc_R4( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new ConstantExpression( context.methodBody, context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Single ), instruction.SingleOperand ) );
             }
 
 
-            public override void VisitLdcR8( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldc_R8( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new ConstantExpression( context.methodBody, context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Double ), instruction.DoubleOperand ) );
             }
 
 
-            public override void VisitDup( Instruction instruction, InstructionContext context )
+            public override void Handle_Dup( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 StackVariable variable = context.methodBody.CreateVariable( value.ReturnType );
@@ -144,7 +144,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitPop( Instruction instruction, InstructionContext context )
+            public override void Handle_Pop( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
 
@@ -155,7 +155,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitCall( Instruction instruction, InstructionContext context )
+            public override void Handle_Call( Instruction instruction, InstructionContext context )
             {
                 IMethod method = instruction.MethodOperand;
                 Expression instance;
@@ -178,10 +178,10 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 MethodCallExpression methodCall = new MethodCallExpression( context.methodBody, method, instance, new ExpressionCollection( arguments ),
                                                                             method.ReturnType,
                                                                             instruction.OpCodeNumber == OpCodeNumber.Callvirt,
-                                                                            ( instruction.InstructionPrefixes & InstructionPrefixes.Tail ) != 0,
-                                                                            instruction.ConstrainedType );
+                                                                            ( instruction.Prefixes & InstructionPrefixes.Tail ) != 0,
+                                                                            ( instruction.Prefixes & InstructionPrefixes.Constrained ) != 0 ? instruction.PrefixTypeOperand : null );
 
-                if ( IntrinsicTypeSignature.Is( method.ReturnType, IntrinsicType.Void ) )
+                if ( method.ReturnType.IsIntrinsic( IntrinsicType.Void ) )
                 {
                     AppendStatement( context, methodCall );
                     return;
@@ -191,11 +191,11 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitRet( Instruction instruction, InstructionContext context )
+            public override void Handle_Ret( Instruction instruction, InstructionContext context )
             {
                 Expression value;
 
-                if ( !IntrinsicTypeSignature.Is( context.methodBody.methodBody.Method.ReturnParameter.ParameterType, IntrinsicType.Void ) )
+                if ( !context.methodBody.methodBody.Method.ReturnParameter.ParameterType.IsIntrinsic( IntrinsicType.Void ) )
                 {
                     value = context.methodBody.Pop();
                 }
@@ -204,12 +204,12 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                     value = null;
                 }
 
-                AppendStatement( context, new UnaryExpression( context.methodBody, SyntaxElementKind.Return,
+                AppendStatement( context, new UnaryExpression( context.methodBody, MethodBodyElementKind.Return,
                                                                context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Void ), value ) );
             }
 
 
-            public override void VisitBr( Instruction instruction, InstructionContext context )
+            public override void Handle_Br( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.AssignStackVariables( instruction.BranchTargetOperand, context.currentSequence, false );
                 context.currentSequence.AppendExpression( new GotoExpression( context.methodBody, instruction.BranchTargetOperand ) );
@@ -217,7 +217,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            private void AppendComparisonBranch( Instruction instruction, InstructionContext context, SyntaxElementKind kind, Sign sign )
+            private void AppendComparisonBranch( Instruction instruction, InstructionContext context, MethodBodyElementKind kind, Sign sign )
             {
                 Expression right = GetTransformedExpression( context, context.methodBody.Pop(), sign );
                 Expression left = GetTransformedExpression( context, context.methodBody.Pop(), sign );
@@ -227,7 +227,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            private static void PushBinary( InstructionContext context, SyntaxElementKind kind, Sign sign = Sign.None, ITypeSignature resultType = null )
+            private static void PushBinary( InstructionContext context, MethodBodyElementKind kind, Sign sign = Sign.None, ITypeSignature resultType = null )
             {
                 Expression right = GetTransformedExpression( context, context.methodBody.Pop(), sign );
                 Expression left = GetTransformedExpression( context, context.methodBody.Pop(), sign );
@@ -236,11 +236,11 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 {
                     switch ( kind )
                     {
-                        case SyntaxElementKind.Add:
-                        case SyntaxElementKind.AddChecked:
-                        case SyntaxElementKind.Subtract:
-                        case SyntaxElementKind.SubtractChecked:
-                            if ( right.ReturnType.BelongsToClassification( TypeClassifications.Pointer ) )
+                        case MethodBodyElementKind.Add:
+                        case MethodBodyElementKind.AddChecked:
+                        case MethodBodyElementKind.Subtract:
+                        case MethodBodyElementKind.SubtractChecked:
+                            if ( right.ReturnType.IsPointer() )
                             {
                                 resultType = right.ReturnType;
                             }
@@ -252,7 +252,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            private static void PushUnary( InstructionContext context, SyntaxElementKind kind, Sign sign )
+            private static void PushUnary( InstructionContext context, MethodBodyElementKind kind, Sign sign )
             {
                 Expression operand = GetTransformedExpression( context, context.methodBody.Pop(), sign );
                 context.methodBody.Push( new UnaryExpression( context.methodBody, kind, operand.ReturnType, operand ) );
@@ -269,91 +269,91 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitBrfalse( Instruction instruction, InstructionContext context )
+            public override void Handle_Brfalse( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 AppendConditionalGoto( instruction.BranchTargetOperand, context,
-                                       new UnaryExpression( context.methodBody, SyntaxElementKind.Not, context.methodBody.booleanType, value ) );
+                                       new UnaryExpression( context.methodBody, MethodBodyElementKind.Not, context.methodBody.booleanType, value ) );
             }
 
 
-            public override void VisitBrtrue( Instruction instruction, InstructionContext context )
+            public override void Handle_Brtrue( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 AppendConditionalGoto( instruction.BranchTargetOperand, context, value );
             }
 
 
-            public override void VisitBeq( Instruction instruction, InstructionContext context )
+            public override void Handle_Beq( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.Equal, Sign.None );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.Equal, Sign.None );
             }
 
 
-            public override void VisitBge( Instruction instruction, InstructionContext context )
+            public override void Handle_Bge( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.GreaterThanOrEqual, Sign.Signed );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.GreaterThanOrEqual, Sign.Signed );
             }
 
 
-            public override void VisitBgt( Instruction instruction, InstructionContext context )
+            public override void Handle_Bgt( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.GreaterThan, Sign.Signed );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.GreaterThan, Sign.Signed );
             }
 
 
-            public override void VisitBle( Instruction instruction, InstructionContext context )
+            public override void Handle_Ble( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.LessThanOrEqual, Sign.Signed );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.LessThanOrEqual, Sign.Signed );
             }
 
 
-            public override void VisitBlt( Instruction instruction, InstructionContext context )
+            public override void Handle_Blt( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.LessThan, Sign.Signed );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.LessThan, Sign.Signed );
             }
 
 
-            public override void VisitBneUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Bne_Un( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.NotEqual, Sign.Unsigned );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.NotEqual, Sign.Unsigned );
             }
 
 
-            public override void VisitBgeUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Bge_Un( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.GreaterThanOrEqual, Sign.Unsigned );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.GreaterThanOrEqual, Sign.Unsigned );
             }
 
 
-            public override void VisitBgtUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Bgt_Un( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.GreaterThan, Sign.Unsigned );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.GreaterThan, Sign.Unsigned );
             }
 
 
-            public override void VisitBleUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Ble_Un( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.LessThanOrEqual, Sign.Unsigned );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.LessThanOrEqual, Sign.Unsigned );
             }
 
 
-            public override void VisitBltUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Blt_Un( Instruction instruction, InstructionContext context )
             {
-                this.AppendComparisonBranch( instruction, context, SyntaxElementKind.LessThan, Sign.Unsigned );
+                this.AppendComparisonBranch( instruction, context, MethodBodyElementKind.LessThan, Sign.Unsigned );
             }
 
 
-            public override void VisitSwitch( Instruction instruction, InstructionContext context )
+            public override void Handle_Switch( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                SyntaxInstructionSequence[] cases = new SyntaxInstructionSequence[instruction.SwitchOperandTargetCount];
+                SyntaxInstructionSequence[] cases = new SyntaxInstructionSequence[instruction.GetSwitchTargetsOperand().Length];
                 context.methodBody.MakeExpressionUnreorderable( context.currentSequence );
 
                 for ( int i = 0; i < cases.Length; i++ )
                 {
                     SyntaxInstructionSequence caseSequence = new SyntaxInstructionSequence( context.methodBody, context.currentSequence, (InstructionSequence) null );
-                    InstructionSequence target = instruction.GetSwitchOperandTarget( i );
+                    InstructionSequence target = instruction.GetSwitchTargetsOperand()[i];
                     context.methodBody.AssignStackVariables( target, caseSequence, true );
                     caseSequence.AppendExpression( new GotoExpression( context.methodBody, target ) );
                     cases[i] = caseSequence;
@@ -366,71 +366,71 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             private void PushLoadIndirect( InstructionContext context, IntrinsicType type, Instruction instruction )
             {
                 Expression address = context.methodBody.Pop();
-                context.methodBody.Push( CreateValueOf( address, context.methodBody.module.Cache.GetIntrinsic( type ), instruction.InstructionPrefixes ) );
+                context.methodBody.Push( CreateValueOf( address, context.methodBody.module.Cache.GetIntrinsic( type ), instruction.Prefixes ) );
             }
 
 
-            public override void VisitLdindI1( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_I1( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.SByte, instruction );
             }
 
 
-            public override void VisitLdindU1( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_U1( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.Byte, instruction );
             }
 
 
-            public override void VisitLdindI2( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_I2( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.Int16, instruction );
             }
 
 
-            public override void VisitLdindU2( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_U2( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.UInt16, instruction );
             }
 
 
-            public override void VisitLdindI4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_I4( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.Int32, instruction );
             }
 
 
-            public override void VisitLdindU4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_U4( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.UInt32, instruction );
             }
 
 
-            public override void VisitLdindI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_I8( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.Int64, instruction );
             }
 
 
-            public override void VisitLdindI( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_I( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.IntPtr, instruction );
             }
 
 
-            public override void VisitLdindR4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_R4( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.Single, instruction );
             }
 
 
-            public override void VisitLdindR8( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_R8( Instruction instruction, InstructionContext context )
             {
                 this.PushLoadIndirect( context, IntrinsicType.Double, instruction );
             }
 
 
-            public override void VisitLdindRef( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldind_Ref( Instruction instruction, InstructionContext context )
             {
                 Expression address = context.methodBody.Pop();
                 PointerTypeSignature pointerType = address.ReturnType as PointerTypeSignature;
@@ -441,13 +441,13 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 }
 
                 Expression value = new ValueOfExpression( context.methodBody, pointerType.ElementType, address,
-                                                          InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                          InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) );
+                                                          InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                          InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) );
                 context.methodBody.Push( value );
             }
 
 
-            public override void VisitStindRef( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_Ref( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 Expression address = context.methodBody.Pop();
@@ -459,8 +459,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 }
 
                 Expression target = new ValueOfExpression( context.methodBody, pointerType.ElementType, address,
-                                                           InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                           InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) );
+                                                           InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                           InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) );
                 AppendAssignment( context, target, value );
             }
 
@@ -477,8 +477,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 }
 
                 Expression target = new ValueOfExpression( context.methodBody, pointerType.ElementType, address,
-                                                           InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                           InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) );
+                                                           InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                           InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) );
 
                 IntrinsicTypeSignature elementType = GetUnderlyingType( pointerType.ElementType );
 
@@ -491,129 +491,129 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitStindI1( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_I1( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.SByte );
             }
 
 
-            public override void VisitStindI2( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_I2( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.Int16 );
             }
 
 
-            public override void VisitStindI4( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_I4( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.Int32 );
             }
 
 
-            public override void VisitStindI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_I8( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.Int64 );
             }
 
 
-            public override void VisitStindR4( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_R4( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.Single );
             }
 
 
-            public override void VisitStindR8( Instruction instruction, InstructionContext context )
+            public override void Handle_Stind_R8( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.Double );
             }
 
 
-            public override void VisitAdd( Instruction instruction, InstructionContext context )
+            public override void Handle_Add( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Add, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.Add, Sign.Signed, null );
             }
 
 
-            public override void VisitSub( Instruction instruction, InstructionContext context )
+            public override void Handle_Sub( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Subtract, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.Subtract, Sign.Signed, null );
             }
 
 
-            public override void VisitMul( Instruction instruction, InstructionContext context )
+            public override void Handle_Mul( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Multiply, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.Multiply, Sign.Signed, null );
             }
 
 
-            public override void VisitDiv( Instruction instruction, InstructionContext context )
+            public override void Handle_Div( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Divide, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.Divide, Sign.Signed, null );
             }
 
 
-            public override void VisitDivUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Div_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Divide, Sign.Unsigned, null );
+                PushBinary( context, MethodBodyElementKind.Divide, Sign.Unsigned, null );
             }
 
 
-            public override void VisitRem( Instruction instruction, InstructionContext context )
+            public override void Handle_Rem( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Modulo, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.Modulo, Sign.Signed, null );
             }
 
 
-            public override void VisitRemUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Rem_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Modulo, Sign.Unsigned, null );
+                PushBinary( context, MethodBodyElementKind.Modulo, Sign.Unsigned, null );
             }
 
 
-            public override void VisitAnd( Instruction instruction, InstructionContext context )
+            public override void Handle_And( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.And, Sign.None, null );
+                PushBinary( context, MethodBodyElementKind.And, Sign.None, null );
             }
 
 
-            public override void VisitOr( Instruction instruction, InstructionContext context )
+            public override void Handle_Or( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Or, Sign.None, null );
+                PushBinary( context, MethodBodyElementKind.Or, Sign.None, null );
             }
 
 
-            public override void VisitXor( Instruction instruction, InstructionContext context )
+            public override void Handle_Xor( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.ExclusiveOr, Sign.None, null );
+                PushBinary( context, MethodBodyElementKind.ExclusiveOr, Sign.None, null );
             }
 
 
-            public override void VisitShl( Instruction instruction, InstructionContext context )
+            public override void Handle_Shl( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.LeftShift, Sign.None, null );
+                PushBinary( context, MethodBodyElementKind.LeftShift, Sign.None, null );
             }
 
 
-            public override void VisitShr( Instruction instruction, InstructionContext context )
+            public override void Handle_Shr( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.RightShift, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.RightShift, Sign.Signed, null );
             }
 
 
-            public override void VisitShrUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Shr_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.RightShift, Sign.Unsigned, null );
+                PushBinary( context, MethodBodyElementKind.RightShift, Sign.Unsigned, null );
             }
 
 
-            public override void VisitNeg( Instruction instruction, InstructionContext context )
+            public override void Handle_Neg( Instruction instruction, InstructionContext context )
             {
-                PushUnary( context, SyntaxElementKind.Negate, Sign.Signed );
+                PushUnary( context, MethodBodyElementKind.Negate, Sign.Signed );
             }
 
 
-            public override void VisitNot( Instruction instruction, InstructionContext context )
+            public override void Handle_Not( Instruction instruction, InstructionContext context )
             {
-                PushUnary( context, SyntaxElementKind.Not, Sign.None );
+                PushUnary( context, MethodBodyElementKind.Not, Sign.None );
             }
 
 
@@ -624,84 +624,84 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitConvI1( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_I1( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.SByte, Sign.None, false );
             }
 
 
-            public override void VisitConvI2( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_I2( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int16, Sign.None, false );
             }
 
 
-            public override void VisitConvI4( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_I4( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int32, Sign.None, false );
             }
 
 
-            public override void VisitConvI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_I8( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int64, Sign.None, false );
             }
 
 
-            public override void VisitConvR4( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_R4( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Single, Sign.None, false );
             }
 
 
-            public override void VisitConvR8( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_R8( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Double, Sign.None, false );
             }
 
 
-            public override void VisitConvU4( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_U4( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt32, Sign.None, false );
             }
 
 
-            public override void VisitConvU8( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_U8( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt64, Sign.None, false );
             }
 
 
-            public override void VisitCallvirt( Instruction instruction, InstructionContext context )
+            public override void Handle_Callvirt( Instruction instruction, InstructionContext context )
             {
-                this.VisitCall( instruction, context );
+                this.Handle_Call( instruction, context );
             }
 
 
-            public override void VisitCpobj( Instruction instruction, InstructionContext context )
+            public override void Handle_Cpobj( Instruction instruction, InstructionContext context )
             {
                 Expression source = context.methodBody.Pop();
                 Expression destination = context.methodBody.Pop();
-                AppendAssignment( context, CreateValueOf( destination, instruction.TypeOperand, instruction.InstructionPrefixes ),
-                                  CreateValueOf( source, instruction.TypeOperand, instruction.InstructionPrefixes ) );
+                AppendAssignment( context, CreateValueOf( destination, instruction.TypeOperand, instruction.Prefixes ),
+                                  CreateValueOf( source, instruction.TypeOperand, instruction.Prefixes ) );
             }
 
 
-            public override void VisitLdobj( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldobj( Instruction instruction, InstructionContext context )
             {
                 Expression address = context.methodBody.Pop();
-                context.methodBody.Push( CreateValueOf( address, instruction.TypeOperand, instruction.InstructionPrefixes ) );
+                context.methodBody.Push( CreateValueOf( address, instruction.TypeOperand, instruction.Prefixes ) );
             }
 
 
-            public override void VisitLdstr( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldstr( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new ConstantExpression( context.methodBody, context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.String ),
                                                                  instruction.StringOperand.ToString() ) );
             }
 
 
-            public override void VisitNewobj( Instruction instruction, InstructionContext context )
+            public override void Handle_Newobj( Instruction instruction, InstructionContext context )
             {
                 IMethod constructor = instruction.MethodOperand;
                 Expression[] arguments = new Expression[constructor.ParameterCount];
@@ -716,105 +716,105 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
 
 
-            public override void VisitCastclass( Instruction instruction, InstructionContext context )
+            public override void Handle_Castclass( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.Cast, instruction.TypeOperand, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.Cast, instruction.TypeOperand, value ) );
             }
 
 
-            public override void VisitIsinst( Instruction instruction, InstructionContext context )
+            public override void Handle_Isinst( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.IsInstance, instruction.TypeOperand, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.IsInstance, instruction.TypeOperand, value ) );
             }
 
 
-            public override void VisitConvRUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_R_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Single, Sign.Unsigned, false );
             }
 
 
-            public override void VisitUnbox( Instruction instruction, InstructionContext context )
+            public override void Handle_Unbox( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.Unbox, instruction.TypeOperand, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.Unbox, instruction.TypeOperand, value ) );
             }
 
 
-            public override void VisitThrow( Instruction instruction, InstructionContext context )
+            public override void Handle_Throw( Instruction instruction, InstructionContext context )
             {
                 Expression exception = context.methodBody.Pop();
-                AppendStatement( context, new UnaryExpression( context.methodBody, SyntaxElementKind.Throw,
+                AppendStatement( context, new UnaryExpression( context.methodBody, MethodBodyElementKind.Throw,
                                                                context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Void ), exception ) );
             }
 
 
-            public override void VisitLdfld( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldfld( Instruction instruction, InstructionContext context )
             {
                 Expression instance = context.methodBody.Pop();
                 context.methodBody.Push( new FieldExpression( context.methodBody, instruction.FieldOperand, instance,
-                                                              InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                              InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) ) );
+                                                              InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                              InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ) );
             }
 
 
-            public override void VisitLdflda( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldflda( Instruction instruction, InstructionContext context )
             {
                 Expression instance = context.methodBody.Pop();
                 context.methodBody.Push( new AddressOfExpression( context.methodBody, new PointerTypeSignature( instruction.FieldOperand.FieldType, true ),
                                                                   new FieldExpression( context.methodBody, instruction.FieldOperand, instance, false, default( AddressAlignment ) ),
-                                                                  InstructionPrefixExtensions.IsReadOnly( instruction.InstructionPrefixes ) ) );
+                                                                  InstructionPrefixExtensions.IsReadOnly( instruction.Prefixes ) ) );
             }
 
 
-            public override void VisitStfld( Instruction instruction, InstructionContext context )
+            public override void Handle_Stfld( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 Expression instance = context.methodBody.Pop();
                 AppendAssignment( context, new FieldExpression( context.methodBody, instruction.FieldOperand, instance,
-                                                                InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                                InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) ), value );
+                                                                InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                                InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ), value );
             }
 
 
-            public override void VisitLdsfld( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldsfld( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new FieldExpression( context.methodBody, instruction.FieldOperand, null,
-                                                              InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                              InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) ) );
+                                                              InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                              InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ) );
             }
 
 
-            public override void VisitLdsflda( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldsflda( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new AddressOfExpression( context.methodBody, new PointerTypeSignature( instruction.FieldOperand.FieldType, true ),
                                                                   new FieldExpression( context.methodBody, instruction.FieldOperand, null, false, default( AddressAlignment ) ),
-                                                                  InstructionPrefixExtensions.IsReadOnly( instruction.InstructionPrefixes ) ) );
+                                                                  InstructionPrefixExtensions.IsReadOnly( instruction.Prefixes ) ) );
             }
 
 
-            public override void VisitStsfld( Instruction instruction, InstructionContext context )
+            public override void Handle_Stsfld( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 AppendAssignment( context, new FieldExpression( context.methodBody, instruction.FieldOperand, null,
-                                                                InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                                InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) ), value );
+                                                                InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                                InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ), value );
             }
 
 
-            public override void VisitStobj( Instruction instruction, InstructionContext context )
+            public override void Handle_Stobj( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 Expression address = context.methodBody.Pop();
-                AppendAssignment( context, CreateValueOf( address, instruction.TypeOperand, instruction.InstructionPrefixes ), value );
+                AppendAssignment( context, CreateValueOf( address, instruction.TypeOperand, instruction.Prefixes ), value );
             }
 
 
             private static Expression CreateValueOf( Expression address, ITypeSignature type, InstructionPrefixes prefixes )
             {
-                ITypeSignature addressType = address.ReturnType.GetNakedType( TypeNakingOptions.IgnoreAll );
+                ITypeSignature addressType = address.ReturnType.GetNakedType( TypeNakingOptions.IgnoreModifiers );
                 PointerTypeSignature pointerType = addressType as PointerTypeSignature;
                 bool isManaged;
 
@@ -837,109 +837,109 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
                 if ( pointerType == null || !TypeSignatureExtensions.IsAssignableTo( pointerType.ElementType, type ) )
                 {
-                    address = new UnaryExpression( address.GetMethodBody(), SyntaxElementKind.Cast, new PointerTypeSignature( type, isManaged ), address );
+                    address = new UnaryExpression( address.ParentMethodBody, MethodBodyElementKind.Cast, new PointerTypeSignature( type, isManaged ), address );
                 }
 
-                return new ValueOfExpression( address.GetMethodBody(), type, address,
+                return new ValueOfExpression( address.ParentMethodBody, type, address,
                                               InstructionPrefixExtensions.IsVolatile( prefixes ),
                                               InstructionPrefixExtensions.GetAddressAlignment( prefixes ) );
             }
 
 
-            public override void VisitConvOvfI1Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I1_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.SByte, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfI2Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I2_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int16, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfI4Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I4_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int32, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfI8Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I8_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int64, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfU1Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U1_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Byte, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfU2Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U2_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt16, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfU4Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U4_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt32, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfU8Un( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U8_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt64, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfIUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.IntPtr, Sign.Unsigned, true );
             }
 
 
-            public override void VisitConvOvfUUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U_Un( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UIntPtr, Sign.Unsigned, true );
             }
 
 
-            public override void VisitBox( Instruction instruction, InstructionContext context )
+            public override void Handle_Box( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.Box, instruction.TypeOperand, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.Box, instruction.TypeOperand, value ) );
             }
 
 
-            public override void VisitNewarr( Instruction instruction, InstructionContext context )
+            public override void Handle_Newarr( Instruction instruction, InstructionContext context )
             {
                 Expression length = context.methodBody.Pop();
                 context.methodBody.Push( new NewArrayExpression( length, instruction.TypeOperand ) );
             }
 
 
-            public override void VisitLdlen( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldlen( Instruction instruction, InstructionContext context )
             {
                 Expression array = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.ArrayLength,
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.ArrayLength,
                                                               context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Int32 ), array ) );
             }
 
 
-            public override void VisitLdelema( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelema( Instruction instruction, InstructionContext context )
             {
                 Expression index = context.methodBody.Pop();
                 Expression array = context.methodBody.Pop();
-                ArrayTypeSignature arrayType = array.ReturnType.GetNakedType( TypeNakingOptions.IgnoreAll ) as ArrayTypeSignature;
+                ArrayTypeSignature arrayType = array.ReturnType.GetNakedType( TypeNakingOptions.IgnoreModifiers ) as ArrayTypeSignature;
 
                 if ( arrayType == null )
                 {
                     throw new ArgumentOutOfRangeException();
                 }
 
-                context.methodBody.Push( CreateAddressOf( instruction, new BinaryExpression( context.methodBody, SyntaxElementKind.ArrayElement, arrayType.ElementType, array, index ) ) );
+                context.methodBody.Push( CreateAddressOf( instruction, new BinaryExpression( context.methodBody, MethodBodyElementKind.ArrayElement, arrayType.ElementType, array, index ) ) );
             }
 
 
@@ -947,78 +947,78 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             {
                 Expression index = context.methodBody.Pop();
                 Expression array = context.methodBody.Pop();
-                ArrayTypeSignature arrayType = array.ReturnType.GetNakedType( TypeNakingOptions.IgnoreAll ) as ArrayTypeSignature;
+                ArrayTypeSignature arrayType = array.ReturnType.GetNakedType( TypeNakingOptions.IgnoreModifiers ) as ArrayTypeSignature;
 
                 if ( arrayType == null )
                 {
                     throw new ArgumentOutOfRangeException();
                 }
 
-                context.methodBody.Push( new BinaryExpression( context.methodBody, SyntaxElementKind.ArrayElement, arrayType.ElementType, array, index ) );
+                context.methodBody.Push( new BinaryExpression( context.methodBody, MethodBodyElementKind.ArrayElement, arrayType.ElementType, array, index ) );
             }
 
 
-            public override void VisitLdelemI1( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_I1( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemU1( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_U1( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemI2( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_I2( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemU2( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_U2( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemI4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_I4( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemU4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_U4( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_I8( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemI( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_I( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemR4( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_R4( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemR8( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_R8( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
 
 
-            public override void VisitLdelemRef( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem_Ref( Instruction instruction, InstructionContext context )
             {
                 PushArrayElement( context );
             }
@@ -1029,378 +1029,378 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 Expression value = context.methodBody.Pop();
                 Expression index = context.methodBody.Pop();
                 Expression array = context.methodBody.Pop();
-                ArrayTypeSignature arrayType = array.ReturnType.GetNakedType( TypeNakingOptions.IgnoreAll ) as ArrayTypeSignature;
+                ArrayTypeSignature arrayType = array.ReturnType.GetNakedType( TypeNakingOptions.IgnoreModifiers ) as ArrayTypeSignature;
 
                 if ( arrayType == null )
                 {
                     throw new ArgumentOutOfRangeException();
                 }
 
-                AppendAssignment( context, new BinaryExpression( context.methodBody, SyntaxElementKind.ArrayElement, arrayType.ElementType, array, index ), value );
+                AppendAssignment( context, new BinaryExpression( context.methodBody, MethodBodyElementKind.ArrayElement, arrayType.ElementType, array, index ), value );
             }
 
 
-            public override void VisitStelemI( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_I( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemI1( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_I1( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemI2( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_I2( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemI4( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_I4( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_I8( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemR4( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_R4( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemR8( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_R8( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitStelemRef( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem_Ref( Instruction instruction, InstructionContext context )
             {
                 AppendArrayElementStore( context );
             }
 
 
-            public override void VisitLdelem( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldelem( Instruction instruction, InstructionContext context )
             {
                 Expression index = context.methodBody.Pop();
                 Expression array = context.methodBody.Pop();
-                context.methodBody.Push( new BinaryExpression( context.methodBody, SyntaxElementKind.ArrayElement, instruction.TypeOperand, array, index ) );
+                context.methodBody.Push( new BinaryExpression( context.methodBody, MethodBodyElementKind.ArrayElement, instruction.TypeOperand, array, index ) );
             }
 
 
-            public override void VisitStelem( Instruction instruction, InstructionContext context )
+            public override void Handle_Stelem( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
                 Expression index = context.methodBody.Pop();
                 Expression array = context.methodBody.Pop();
-                AppendAssignment( context, new BinaryExpression( context.methodBody, SyntaxElementKind.ArrayElement, instruction.TypeOperand, array, index ), value );
+                AppendAssignment( context, new BinaryExpression( context.methodBody, MethodBodyElementKind.ArrayElement, instruction.TypeOperand, array, index ), value );
             }
 
 
-            public override void VisitUnboxAny( Instruction instruction, InstructionContext context )
+            public override void Handle_Unbox_Any( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.Unbox, instruction.TypeOperand, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.Unbox, instruction.TypeOperand, value ) );
             }
 
 
-            public override void VisitConvOvfI1( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I1( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.SByte, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfU1( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U1( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Byte, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfI2( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I2( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int16, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfU2( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U2( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt16, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfI4( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I4( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int32, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfU4( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U4( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt32, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfI8( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I8( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Int64, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfU8( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U8( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt64, Sign.Signed, true );
             }
 
 
-            public override void VisitRefanyval( Instruction instruction, InstructionContext context )
+            public override void Handle_Refanyval( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.RefAnyValue, instruction.TypeOperand, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.RefAnyValue, instruction.TypeOperand, value ) );
             }
 
 
-            public override void VisitCkfinite( Instruction instruction, InstructionContext context )
+            public override void Handle_Ckfinite( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.CheckFinite, value.ReturnType, value ) );
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.CheckFinite, value.ReturnType, value ) );
             }
 
 
-            public override void VisitMkrefany( Instruction instruction, InstructionContext context )
+            public override void Handle_Mkrefany( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.MakeRefAny,
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.MakeRefAny,
                                                               context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.TypedReference ), value ) );
             }
 
 
-            public override void VisitLdtoken( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldtoken( Instruction instruction, InstructionContext context )
             {
-                context.methodBody.Push( new MetadataExpression( context.methodBody, instruction.DeclarationOperand, SyntaxElementKind.Token,
+                context.methodBody.Push( new MetadataExpression( context.methodBody, (MetadataDeclaration) instruction.Operand, MethodBodyElementKind.Token,
                                                                  context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.IntPtr ) ) );
             }
 
 
-            public override void VisitConvU2( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_U2( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UInt16, Sign.None, false );
             }
 
 
-            public override void VisitConvU1( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_U1( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.Byte, Sign.None, false );
             }
 
 
-            public override void VisitConvI( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_I( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.IntPtr, Sign.None, false );
             }
 
 
-            public override void VisitConvOvfI( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_I( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.IntPtr, Sign.Signed, true );
             }
 
 
-            public override void VisitConvOvfU( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_Ovf_U( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UIntPtr, Sign.Signed, true );
             }
 
 
-            public override void VisitAddOvf( Instruction instruction, InstructionContext context )
+            public override void Handle_Add_Ovf( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.AddChecked, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.AddChecked, Sign.Signed, null );
             }
 
 
-            public override void VisitAddOvfUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Add_Ovf_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.AddChecked, Sign.Unsigned, null );
+                PushBinary( context, MethodBodyElementKind.AddChecked, Sign.Unsigned, null );
             }
 
 
-            public override void VisitMulOvf( Instruction instruction, InstructionContext context )
+            public override void Handle_Mul_Ovf( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.MultiplyChecked, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.MultiplyChecked, Sign.Signed, null );
             }
 
 
-            public override void VisitMulOvfUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Mul_Ovf_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.MultiplyChecked, Sign.Unsigned, null );
+                PushBinary( context, MethodBodyElementKind.MultiplyChecked, Sign.Unsigned, null );
             }
 
 
-            public override void VisitSubOvf( Instruction instruction, InstructionContext context )
+            public override void Handle_Sub_Ovf( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.SubtractChecked, Sign.Signed, null );
+                PushBinary( context, MethodBodyElementKind.SubtractChecked, Sign.Signed, null );
             }
 
 
-            public override void VisitSubOvfUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Sub_Ovf_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.SubtractChecked, Sign.Unsigned, null );
+                PushBinary( context, MethodBodyElementKind.SubtractChecked, Sign.Unsigned, null );
             }
 
 
-            public override void VisitEndfinally( Instruction instruction, InstructionContext context )
-            {
-            }
-
-
-            public override void VisitLeave( Instruction instruction, InstructionContext context )
-            {
-                this.VisitBr( instruction, context );
-            }
-
-
-            public override void VisitLeaveS( Instruction instruction, InstructionContext context )
+            public override void Handle_Endfinally( Instruction instruction, InstructionContext context )
             {
             }
 
 
-            public override void VisitStindI( Instruction instruction, InstructionContext context )
+            public override void Handle_Leave( Instruction instruction, InstructionContext context )
+            {
+                this.Handle_Br( instruction, context );
+            }
+
+
+            public override void Handle_Leave_S( Instruction instruction, InstructionContext context )
+            {
+            }
+
+
+            public override void Handle_Stind_I( Instruction instruction, InstructionContext context )
             {
                 AppendStoreIndirect( context, instruction, IntrinsicType.IntPtr );
             }
 
 
-            public override void VisitConvU( Instruction instruction, InstructionContext context )
+            public override void Handle_Conv_U( Instruction instruction, InstructionContext context )
             {
                 this.PushConversion( context, IntrinsicType.UIntPtr, Sign.None, false );
             }
 
 
-            public override void VisitArglist( Instruction instruction, InstructionContext context )
+            public override void Handle_Arglist( Instruction instruction, InstructionContext context )
             {
-                context.methodBody.Push( new ZeroaryExpression( context.methodBody, SyntaxElementKind.ArgumentList,
+                context.methodBody.Push( new ZeroaryExpression( context.methodBody, MethodBodyElementKind.ArgumentList,
                                                                 context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.IntPtr ) ) );
             }
 
 
-            public override void VisitCeq( Instruction instruction, InstructionContext context )
+            public override void Handle_Ceq( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.Equal, Sign.None, context.methodBody.booleanType );
+                PushBinary( context, MethodBodyElementKind.Equal, Sign.None, context.methodBody.booleanType );
             }
 
 
-            public override void VisitCgt( Instruction instruction, InstructionContext context )
+            public override void Handle_Cgt( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.GreaterThan, Sign.Signed, context.methodBody.booleanType );
+                PushBinary( context, MethodBodyElementKind.GreaterThan, Sign.Signed, context.methodBody.booleanType );
             }
 
 
-            public override void VisitCgtUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Cgt_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.GreaterThan, Sign.Unsigned, context.methodBody.booleanType );
+                PushBinary( context, MethodBodyElementKind.GreaterThan, Sign.Unsigned, context.methodBody.booleanType );
             }
 
 
-            public override void VisitClt( Instruction instruction, InstructionContext context )
+            public override void Handle_Clt( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.LessThan, Sign.Signed, context.methodBody.booleanType );
+                PushBinary( context, MethodBodyElementKind.LessThan, Sign.Signed, context.methodBody.booleanType );
             }
 
 
-            public override void VisitCltUn( Instruction instruction, InstructionContext context )
+            public override void Handle_Clt_Un( Instruction instruction, InstructionContext context )
             {
-                PushBinary( context, SyntaxElementKind.LessThan, Sign.Unsigned, context.methodBody.booleanType );
+                PushBinary( context, MethodBodyElementKind.LessThan, Sign.Unsigned, context.methodBody.booleanType );
             }
 
 
-            public override void VisitLdftn( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldftn( Instruction instruction, InstructionContext context )
             {
                 context.methodBody.Push( new MethodPointerExpression( context.methodBody, instruction.MethodOperand, null ) );
             }
 
 
-            public override void VisitLdvirtftn( Instruction instruction, InstructionContext context )
+            public override void Handle_Ldvirtftn( Instruction instruction, InstructionContext context )
             {
                 Expression instance = context.methodBody.Pop();
                 context.methodBody.Push( new MethodPointerExpression( context.methodBody, instruction.MethodOperand, instance ) );
             }
 
 
-            public override void VisitLocalloc( Instruction instruction, InstructionContext context )
+            public override void Handle_Localloc( Instruction instruction, InstructionContext context )
             {
                 Expression size = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.LocalAllocate,
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.LocalAllocate,
                                                               context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.IntPtr ), size ) );
             }
 
 
-            public override void VisitEndfilter( Instruction instruction, InstructionContext context )
+            public override void Handle_Endfilter( Instruction instruction, InstructionContext context )
             {
             }
 
 
-            public override void VisitInitobj( Instruction instruction, InstructionContext context )
+            public override void Handle_Initobj( Instruction instruction, InstructionContext context )
             {
                 Expression address = context.methodBody.Pop();
-                AppendAssignment( context, CreateValueOf( address, instruction.TypeOperand, instruction.InstructionPrefixes ),
-                                  new MetadataExpression( context.methodBody, (MetadataDeclaration) instruction.TypeOperand, SyntaxElementKind.DefaultValue,
+                AppendAssignment( context, CreateValueOf( address, instruction.TypeOperand, instruction.Prefixes ),
+                                  new MetadataExpression( context.methodBody, (MetadataDeclaration) instruction.TypeOperand, MethodBodyElementKind.DefaultValue,
                                                           instruction.TypeOperand ) );
             }
 
 
-            public override void VisitCpblk( Instruction instruction, InstructionContext context )
+            public override void Handle_Cpblk( Instruction instruction, InstructionContext context )
             {
                 Expression size = context.methodBody.Pop();
                 Expression source = context.methodBody.Pop();
                 Expression destination = context.methodBody.Pop();
                 AppendStatement( context, new CopyBufferExpression( source, size, destination,
-                                                                    InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                                    InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) ) );
+                                                                    InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                                    InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ) );
             }
 
 
-            public override void VisitInitblk( Instruction instruction, InstructionContext context )
+            public override void Handle_Initblk( Instruction instruction, InstructionContext context )
             {
                 Expression size = context.methodBody.Pop();
                 Expression value = context.methodBody.Pop();
                 AppendStatement( context, new InitBufferExpression( size, value,
-                                                                    InstructionPrefixExtensions.IsVolatile( instruction.InstructionPrefixes ),
-                                                                    InstructionPrefixExtensions.GetAddressAlignment( instruction.InstructionPrefixes ) ) );
+                                                                    InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
+                                                                    InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ) );
             }
 
 
-            public override void VisitRethrow( Instruction instruction, InstructionContext context )
+            public override void Handle_Rethrow( Instruction instruction, InstructionContext context )
             {
-                AppendStatement( context, new UnaryExpression( context.methodBody, SyntaxElementKind.Throw,
+                AppendStatement( context, new UnaryExpression( context.methodBody, MethodBodyElementKind.Throw,
                                                                context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Void ), null ) );
             }
 
 
-            public override void VisitSizeof( Instruction instruction, InstructionContext context )
+            public override void Handle_Sizeof( Instruction instruction, InstructionContext context )
             {
-                context.methodBody.Push( new MetadataExpression( context.methodBody, (MetadataDeclaration) instruction.TypeOperand, SyntaxElementKind.SizeOf,
+                context.methodBody.Push( new MetadataExpression( context.methodBody, (MetadataDeclaration) instruction.TypeOperand, MethodBodyElementKind.SizeOf,
                                                                  context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.Int32 ) ) );
             }
 
 
-            public override void VisitRefanytype( Instruction instruction, InstructionContext context )
+            public override void Handle_Refanytype( Instruction instruction, InstructionContext context )
             {
                 Expression value = context.methodBody.Pop();
-                context.methodBody.Push( new UnaryExpression( context.methodBody, SyntaxElementKind.RefAnyType,
+                context.methodBody.Push( new UnaryExpression( context.methodBody, MethodBodyElementKind.RefAnyType,
                                                               context.methodBody.module.Cache.GetIntrinsic( IntrinsicType.IntPtr ), value ) );
             }
 
 
             private static Expression Convert( InstructionContext context, Expression value, IntrinsicType type, bool checkOverflow = false )
             {
-                return new UnaryExpression( context.methodBody, checkOverflow ? SyntaxElementKind.ConvertChecked : SyntaxElementKind.Convert,
+                return new UnaryExpression( context.methodBody, checkOverflow ? MethodBodyElementKind.ConvertChecked : MethodBodyElementKind.Convert,
                                             context.methodBody.module.Cache.GetIntrinsic( type ), value );
             }
 
@@ -1472,7 +1472,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
             private static IntrinsicTypeSignature GetUnderlyingType( ITypeSignature typeSignature )
             {
-                ITypeSignature naked = typeSignature.GetNakedType( TypeNakingOptions.IgnoreAll );
+                ITypeSignature naked = typeSignature.GetNakedType( TypeNakingOptions.IgnoreModifiers );
 
 
                 IntrinsicTypeSignature intrinsicType = naked as IntrinsicTypeSignature;
@@ -1482,7 +1482,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
                 IType type = naked as IType;
 
-                return type == null ? null : EnumHelper.GetUnderlyingType( type );
+                return type == null || !naked.IsEnum() ? null : EnumHelper.GetUnderlyingType( type );
             }
 
 
@@ -1525,6 +1525,17 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                     return argument;
                 }
             }
+        }
+
+
+        /// <summary>
+        /// How the operands of an operator that exists in a signed and an unsigned form are to be read.
+        /// </summary>
+        private enum Sign
+        {
+            None,
+            Signed,
+            Unsigned
         }
 
 
