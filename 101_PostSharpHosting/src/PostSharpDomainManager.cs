@@ -214,7 +214,7 @@ namespace PostSharp.Hosting
             }
 
             string path;
-            if ( !domain.AssemblyLocator.FindAssembly( AssemblyNameAdapter.Of( new AssemblyName( assemblyName ) ), out path ) )
+            if ( !domain.AssemblyLocator.FindAssembly( AssemblyNameWrapper.GetWrapper( assemblyName ), out path ) )
             {
                 return false;
             }

@@ -8,5 +8,7 @@ namespace PostSharp.Sdk.Collections
     public static class FastStringComparer
     {
         public static readonly StringComparer Instance = StringComparer.Ordinal;
+
+        public static int GetHashCode( string s ) => Instance.GetHashCode( s );
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using PostSharp.Extensibility;
 
 namespace PostSharp.Reflection
 {
@@ -18,5 +19,10 @@ namespace PostSharp.Reflection
         byte[] GetPublicKey();
 
         byte[] GetPublicKeyToken();
+
+        /// <summary>
+        /// Gets the context in which the name is bound.
+        /// </summary>
+        BindingContext BindingContext { get; }
     }
 }

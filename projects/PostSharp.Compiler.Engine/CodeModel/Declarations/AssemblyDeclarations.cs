@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel.Collections;
 
@@ -61,6 +62,11 @@ namespace PostSharp.Sdk.CodeModel
             this.publicKey = null;
             this.publicKeyToken = token;
         }
+
+        /// <summary>
+        /// Gets the binding context of the domain that holds the name.
+        /// </summary>
+        public BindingContext BindingContext => this.Domain?.BindingContext ?? BindingContext.Default;
 
         /// <summary>
         /// Gets the display name (<c>Name, Version=…, Culture=…, PublicKeyToken=…</c>).

@@ -45,6 +45,11 @@ namespace PostSharp.Sdk.CodeModel
 
         public string FullName => this.Manifest?.FullName ?? this.Name;
 
+        /// <summary>
+        /// Gets the binding context of the domain that read the assembly.
+        /// </summary>
+        public PostSharp.Extensibility.BindingContext BindingContext => this.Domain?.BindingContext ?? PostSharp.Extensibility.BindingContext.Default;
+
         public Version Version => this.Manifest?.Version;
 
         public string Culture => this.Manifest?.Culture;

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
+using PostSharp.Extensibility;
 using PostSharp.Reflection;
+using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.CodeModel.Collections;
 
 namespace PostSharp.Sdk.CodeModel
@@ -22,6 +24,7 @@ namespace PostSharp.Sdk.CodeModel
             this.ReflectionLoadOptions = reflectionLoadOptions;
             this.Assemblies = new AssemblyEnvelopeCollection( this, "assemblies" );
             this.AssemblyLocator = new AssemblyLocator( this );
+            this.AssemblyMapper = new AssemblyMapper( BindingContextConfiguration.CreateForFramework( this.BindingContext ) );
             if ( defaultDomain == null )
                 defaultDomain = this;
         }
@@ -42,6 +45,17 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the locator that finds assembly files by name.
         /// </summary>
         public AssemblyLocator AssemblyLocator { get; }
+
+        /// <summary>
+        /// Gets the context in which the domain binds the names of assemblies: the reference assemblies of the program.
+        /// </summary>
+        public BindingContext BindingContext => BindingContext.Reference;
+
+        /// <summary>
+        /// Gets the mapper that resolves a referenced assembly name to the one the domain binds (facades, <c>netstandard</c>
+        /// and <c>System.Runtime</c> to the framework's assemblies) before the locator looks for its file.
+        /// </summary>
+        public AssemblyMapper AssemblyMapper { get; }
 
         internal DomainCache Cache { get; } = new DomainCache();
 
@@ -86,6 +100,8 @@ namespace PostSharp.Sdk.CodeModel
         public AssemblyEnvelope GetAssembly( IAssemblyName assemblyName, BindingOptions bindingOptions = BindingOptions.Default,
                                              LoadAssemblyOptions loadOptions = LoadAssemblyOptions.None )
         {
+            assemblyName = this.AssemblyMapper.ResolveAssembly( assemblyName );
+
             AssemblyEnvelope loaded = this.FindAssembly( assemblyName );
             if ( loaded != null || (bindingOptions & BindingOptions.OnlyExisting) != 0 )
                 return loaded;
@@ -122,7 +138,7 @@ namespace PostSharp.Sdk.CodeModel
             if ( type.IsGenericType && !type.IsGenericTypeDefinition )
                 type = type.GetGenericTypeDefinition();
 
-            AssemblyEnvelope assembly = this.GetAssembly( AssemblyNameAdapter.Of( type.Assembly.GetName() ), bindingOptions );
+            AssemblyEnvelope assembly = this.GetAssembly( AssemblyNameWrapper.GetWrapper( type.Assembly.GetName() ), bindingOptions );
             return assembly?.GetTypeDefinition( type.FullName, bindingOptions );
         }
 
@@ -138,34 +154,5 @@ namespace PostSharp.Sdk.CodeModel
             if ( defaultDomain == this )
                 defaultDomain = null;
         }
-    }
-
-    /// <summary>
-    /// A <see cref="System.Reflection.AssemblyName"/> seen as an <see cref="IAssemblyName"/>.
-    /// </summary>
-    internal sealed class AssemblyNameAdapter : IAssemblyName
-    {
-        private readonly AssemblyName name;
-
-        private AssemblyNameAdapter( AssemblyName name )
-        {
-            this.name = name;
-        }
-
-        public static IAssemblyName Of( AssemblyName name ) => new AssemblyNameAdapter( name );
-
-        public string Name => this.name.Name;
-
-        public string FullName => this.name.FullName;
-
-        public Version Version => this.name.Version;
-
-        public string Culture => this.name.CultureName;
-
-        public byte[] GetPublicKey() => this.name.GetPublicKey();
-
-        public byte[] GetPublicKeyToken() => this.name.GetPublicKeyToken();
-
-        public override string ToString() => this.FullName;
     }
 }

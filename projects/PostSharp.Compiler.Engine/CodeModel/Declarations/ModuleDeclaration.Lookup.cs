@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using PostSharp.Reflection;
+using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.Collections;
 
 namespace PostSharp.Sdk.CodeModel
@@ -104,7 +105,7 @@ namespace PostSharp.Sdk.CodeModel
                 return coreType ?? MemberLookup.NotFound<INamedType>( bindingOptions, "type", typeName, "the core library" );
             }
 
-            return this.FindNamedTypeIn( AssemblyNameAdapter.Of( new AssemblyName( assemblyName ) ), typeName, bindingOptions );
+            return this.FindNamedTypeIn( AssemblyNameWrapper.GetWrapper( new AssemblyName( assemblyName ) ), typeName, bindingOptions );
         }
 
         /// <summary>
@@ -129,7 +130,7 @@ namespace PostSharp.Sdk.CodeModel
                     coreLibrary = assemblyRef;
             }
 
-            coreLibrary ??= this.FindAssemblyRef( AssemblyNameAdapter.Of( typeof(object).Assembly.GetName() ), true );
+            coreLibrary ??= this.FindAssemblyRef( AssemblyNameWrapper.GetWrapper( typeof(object).Assembly.GetName() ), true );
             if ( mustExist && coreLibrary.TypeRefs.GetByName( typeName ) == null &&
                  coreLibrary.GetAssemblyEnvelope( BindingOptions.DontThrowException )?.GetTypeDefinition( typeName, BindingOptions.DontThrowException ) == null )
                 return null;
@@ -149,7 +150,7 @@ namespace PostSharp.Sdk.CodeModel
             if ( type.Assembly == typeof(object).Assembly && !this.IsMscorlib )
                 return this.FindCoreType( type.FullName, true ) ?? MemberLookup.NotFound<ITypeSignature>( bindingOptions, "type", type.FullName, this );
 
-            return this.FindNamedTypeIn( AssemblyNameAdapter.Of( type.Assembly.GetName() ), type.FullName, bindingOptions );
+            return this.FindNamedTypeIn( AssemblyNameWrapper.GetWrapper( type.Assembly.GetName() ), type.FullName, bindingOptions );
         }
 
         /// <summary>
@@ -162,7 +163,7 @@ namespace PostSharp.Sdk.CodeModel
             if ( comma >= 0 )
             {
                 AssemblyName assemblyName = new AssemblyName( typeName.Substring( comma + 1 ).Trim() );
-                return this.FindNamedTypeIn( AssemblyNameAdapter.Of( assemblyName ), typeName.Substring( 0, comma ).Trim(), bindingOptions );
+                return this.FindNamedTypeIn( AssemblyNameWrapper.GetWrapper( assemblyName ), typeName.Substring( 0, comma ).Trim(), bindingOptions );
             }
 
             INamedType own = this.FindTypeDefinition( typeName );
@@ -172,7 +173,7 @@ namespace PostSharp.Sdk.CodeModel
             AssemblyName coreLibrary = typeof(object).Assembly.GetName();
             Type coreType = typeof(object).Assembly.GetType( typeName, false );
             if ( coreType != null )
-                return this.FindNamedTypeIn( AssemblyNameAdapter.Of( coreLibrary ), typeName, bindingOptions );
+                return this.FindNamedTypeIn( AssemblyNameWrapper.GetWrapper( coreLibrary ), typeName, bindingOptions );
 
             return MemberLookup.NotFound<ITypeSignature>( bindingOptions, "type", typeName, this );
         }

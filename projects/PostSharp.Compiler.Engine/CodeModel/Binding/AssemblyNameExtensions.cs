@@ -1,0 +1,67 @@
+using System;
+using System.Reflection;
+using System.Text;
+using PostSharp.Extensibility;
+using PostSharp.Reflection;
+
+namespace PostSharp.Sdk.CodeModel
+{
+    /// <summary>
+    /// Names and binding contexts of <see cref="IAssemblyName"/>s.
+    /// </summary>
+    public static class AssemblyNameExtensions
+    {
+        /// <summary>
+        /// Gets the same name in another binding context (the name itself when it is already in that context).
+        /// </summary>
+        public static IAssemblyName SetBindingContext( this IAssemblyName assemblyName, BindingContext bindingContext )
+        {
+            if ( assemblyName.BindingContext == bindingContext )
+                return assemblyName;
+
+            return AssemblyNameWrapper.GetWrapper( ToAssemblyName( assemblyName ), bindingContext, false );
+        }
+
+        /// <summary>
+        /// Gets the display name: name, version, culture and public key token.
+        /// </summary>
+        public static string GetFullName( this IAssemblyName assemblyName )
+        {
+            StringBuilder builder = new StringBuilder( assemblyName.Name );
+            if ( assemblyName.Version != null )
+                builder.Append( ", Version=" ).Append( assemblyName.Version );
+            builder.Append( ", Culture=" ).Append( string.IsNullOrEmpty( assemblyName.Culture ) ? "neutral" : assemblyName.Culture );
+            builder.Append( ", PublicKeyToken=" );
+            byte[] token = assemblyName.GetPublicKeyToken();
+            if ( token == null || token.Length == 0 )
+            {
+                builder.Append( "null" );
+            }
+            else
+            {
+                foreach ( byte b in token )
+                    builder.Append( b.ToString( "x2" ) );
+            }
+
+            return builder.ToString();
+        }
+
+        /// <summary>
+        /// Gets the identity that the binder compares: the display name.
+        /// </summary>
+        public static string GetBindingIdentity( this IAssemblyName assemblyName ) => assemblyName.GetFullName();
+
+        /// <summary>
+        /// Gets the name as written in a reference.
+        /// </summary>
+        public static string GetReferenceName( this IAssemblyName assemblyName ) => assemblyName.GetFullName();
+
+        private static AssemblyName ToAssemblyName( IAssemblyName assemblyName )
+        {
+            AssemblyName result = new AssemblyName( assemblyName.Name ) { Version = assemblyName.Version, CultureName = assemblyName.Culture ?? "" };
+            byte[] token = assemblyName.GetPublicKeyToken();
+            result.SetPublicKeyToken( token ?? Array.Empty<byte>() );
+            return result;
+        }
+    }
+}
