@@ -1,5 +1,4 @@
 using System;
-using PostSharp.Extensibility;
 
 namespace PostSharp.Reflection
 {
@@ -24,5 +23,20 @@ namespace PostSharp.Reflection
         /// Gets the context in which the name is bound.
         /// </summary>
         BindingContext BindingContext { get; }
+
+        /// <summary>
+        /// Gets the processor architecture that the name requests.
+        /// </summary>
+        AssemblyProcessorArchitecture ProcessorArchitecture { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the name may bind to an assembly of another publisher (retargetable).
+        /// </summary>
+        bool IsRetargetable { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the name has a public key token.
+        /// </summary>
+        bool IsStronglyNamed { get; }
     }
 }

@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.CodeModel
     /// <summary>
     /// Describes an assembly by name alone. Only the public key token is kept, never the full key.
     /// </summary>
-    public class StandaloneAssemblyName : IAssemblyName, ICacheable
+    public partial class StandaloneAssemblyName : IAssemblyName, ICacheable
     {
         private readonly string name;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.Collections;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Text;
-using PostSharp.Extensibility;
 using PostSharp.Reflection;
 
 namespace PostSharp.Sdk.CodeModel

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using PostSharp.Extensibility;
 using PostSharp.Reflection;
 
 namespace PostSharp.Sdk.CodeModel
@@ -45,6 +44,12 @@ namespace PostSharp.Sdk.CodeModel
         public string Culture => this.name.CultureName;
 
         public BindingContext BindingContext { get; }
+
+        public AssemblyProcessorArchitecture ProcessorArchitecture => (AssemblyProcessorArchitecture) this.name.ProcessorArchitecture;
+
+        public bool IsRetargetable => (this.name.Flags & AssemblyNameFlags.Retargetable) != 0;
+
+        public bool IsStronglyNamed => this.GetPublicKeyToken() is { Length: > 0 };
 
         public byte[] GetPublicKey() => this.name.GetPublicKey();
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using PostSharp.Extensibility;
 using PostSharp.Reflection;
 
 namespace PostSharp.Sdk.CodeModel.Binding

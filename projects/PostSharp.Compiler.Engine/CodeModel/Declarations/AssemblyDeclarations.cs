@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
-using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel.Collections;
 
@@ -67,6 +66,15 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the binding context of the domain that holds the name.
         /// </summary>
         public BindingContext BindingContext => this.Domain?.BindingContext ?? BindingContext.Default;
+
+        // The flags of the row (AssemblyAttributes or AssemblyRefAttributes, which share the retargetable and platform bits).
+        internal abstract int GetAttributeFlags();
+
+        public AssemblyProcessorArchitecture ProcessorArchitecture => (AssemblyProcessorArchitecture) ((this.GetAttributeFlags() & 0x70) >> 4);
+
+        public bool IsRetargetable => (this.GetAttributeFlags() & 0x100) != 0;
+
+        public bool IsStronglyNamed => this.GetPublicKeyToken() is { Length: > 0 };
 
         /// <summary>
         /// Gets the display name (<c>Name, Version=…, Culture=…, PublicKeyToken=…</c>).
@@ -140,6 +148,8 @@ namespace PostSharp.Sdk.CodeModel
 
         public AssemblyAttributes Attributes { get; set; }
 
+        internal override int GetAttributeFlags() => (int) this.Attributes;
+
         public ManifestResourceDeclarationCollection Resources { get; }
 
         public ExportedTypeDeclarationCollection ExportedTypes { get; }
@@ -179,6 +189,8 @@ namespace PostSharp.Sdk.CodeModel
         public TypeRefDeclarationCollection TypeRefs { get; }
 
         public AssemblyRefAttributes Attributes { get; set; }
+
+        internal override int GetAttributeFlags() => (int) this.Attributes;
 
         /// <summary>
         /// Gets or sets the hash of the referenced file (rarely set).

@@ -48,7 +48,13 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Gets the binding context of the domain that read the assembly.
         /// </summary>
-        public PostSharp.Extensibility.BindingContext BindingContext => this.Domain?.BindingContext ?? PostSharp.Extensibility.BindingContext.Default;
+        public AssemblyProcessorArchitecture ProcessorArchitecture => this.Manifest?.ProcessorArchitecture ?? AssemblyProcessorArchitecture.None;
+
+        public bool IsRetargetable => this.Manifest?.IsRetargetable ?? false;
+
+        public bool IsStronglyNamed => this.Manifest?.IsStronglyNamed ?? false;
+
+        public PostSharp.BindingContext BindingContext => this.Domain?.BindingContext ?? PostSharp.BindingContext.Default;
 
         public Version Version => this.Manifest?.Version;
 

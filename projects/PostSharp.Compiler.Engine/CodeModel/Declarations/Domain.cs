@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.CodeModel.Collections;

@@ -1,4 +1,4 @@
-namespace PostSharp.Extensibility
+namespace PostSharp
 {
     /// <summary>
     /// The context in which an assembly name is bound: the same name can designate a reference assembly at build time
