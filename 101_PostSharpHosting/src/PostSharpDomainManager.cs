@@ -149,6 +149,7 @@ namespace PostSharp.Hosting
             NetFrameworkDefaultSystemServices.Initialize();
             NetFrameworkDefaultPlatformServices.Initialize();
             SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
+            SystemServiceLocator.SetService<IAssemblyCacheService>( new NativeNetFrameworkAssemblyCacheService( Current ), true );
         }
 
         public void Uninitialize()
@@ -304,6 +305,8 @@ namespace PostSharp.Hosting
                 InitializePlatform( getClrIdentityManagerFunctionPointer, hostConfigurationFile );
                 
                 AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+
+                PlatformLock.Handle = this.platformMutexHandle;
 
                 // Child domains use a local-only license manager backed by the shared manager of
                 // the primary domain. The primary domain initializes directly.

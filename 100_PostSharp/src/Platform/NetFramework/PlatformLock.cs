@@ -32,7 +32,7 @@ internal sealed class PlatformLock : CriticalFinalizerObject, IDisposable
         }
 
         // Waits with no timeout. Any result other than zero, including an abandoned mutex, throws.
-        if ( Handle != nint.Zero && WaitForSingleObject( Handle, -1 ) != 0 )
+        if ( Handle != 0 && WaitForSingleObject( Handle, -1 ) != 0 )
         {
             throw new Win32Exception( "Cannot acquire the platform lock." );
         }
@@ -46,7 +46,7 @@ internal sealed class PlatformLock : CriticalFinalizerObject, IDisposable
     {
         if ( this.disposed ) return;
 
-        if ( Handle != nint.Zero )
+        if ( Handle != 0 )
         {
             var released = ReleaseMutex( Handle );
             if ( !released )

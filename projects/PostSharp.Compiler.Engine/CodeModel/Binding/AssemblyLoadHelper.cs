@@ -16,6 +16,9 @@ namespace PostSharp.Sdk.CodeModel.Binding
         [ThreadStatic]
         private static AssemblyMatchResult lastExceptionReason;
 
+        [ThreadStatic]
+        private static int indent;
+
         /// <summary>
         /// Gets or sets the reason why the last assembly did not match.
         /// </summary>
@@ -28,7 +31,18 @@ namespace PostSharp.Sdk.CodeModel.Binding
         public static void WriteLine( string format, params object[] args )
         {
             log ??= new StringBuilder();
+            log.Append( ' ', 2 * indent );
             log.AppendLine( args == null || args.Length == 0 ? format : string.Format( CultureInfo.InvariantCulture, format, args ) );
+        }
+
+        /// <summary>
+        /// Writes a line and indents the lines written until the returned object is disposed.
+        /// </summary>
+        public static IDisposable Activity( string format, params object[] args )
+        {
+            WriteLine( format, args );
+            indent++;
+            return new ActivityCookie();
         }
 
         public static string GetLog() => log?.ToString() ?? "";
@@ -37,6 +51,19 @@ namespace PostSharp.Sdk.CodeModel.Binding
         {
             log?.Clear();
             lastExceptionReason = default;
+        }
+
+        private sealed class ActivityCookie : IDisposable
+        {
+            private bool disposed;
+
+            public void Dispose()
+            {
+                if ( !this.disposed && indent > 0 )
+                    indent--;
+
+                this.disposed = true;
+            }
         }
     }
 }

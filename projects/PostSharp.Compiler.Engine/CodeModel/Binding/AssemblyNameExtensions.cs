@@ -22,6 +22,34 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
+        /// Gets the same name with another processor architecture (the name itself when it already has it).
+        /// </summary>
+        public static IAssemblyName SetProcessorArchitecture( this IAssemblyName assemblyName, AssemblyProcessorArchitecture processorArchitecture )
+        {
+            if ( assemblyName.ProcessorArchitecture == processorArchitecture )
+                return assemblyName;
+
+            AssemblyName result = ToAssemblyName( assemblyName );
+            result.ProcessorArchitecture = (ProcessorArchitecture) processorArchitecture;
+            return AssemblyNameWrapper.GetWrapper( result, assemblyName.BindingContext, false );
+        }
+
+        /// <summary>
+        /// Gets the value of <c>processorArchitecture=</c> in a display name.
+        /// </summary>
+        public static string ToAssemblyNameString( this AssemblyProcessorArchitecture processorArchitecture )
+            => processorArchitecture switch
+            {
+                AssemblyProcessorArchitecture.MSIL => "MSIL",
+                AssemblyProcessorArchitecture.X86 => "x86",
+                AssemblyProcessorArchitecture.IA64 => "IA64",
+                AssemblyProcessorArchitecture.Amd64 => "AMD64",
+                AssemblyProcessorArchitecture.Arm => "ARM",
+                AssemblyProcessorArchitecture.Arm64 => "ARM64",
+                _ => "None"
+            };
+
+        /// <summary>
         /// Gets the display name: name, version, culture and public key token.
         /// </summary>
         public static string GetFullName( this IAssemblyName assemblyName )
@@ -60,6 +88,10 @@ namespace PostSharp.Sdk.CodeModel
             AssemblyName result = new AssemblyName( assemblyName.Name ) { Version = assemblyName.Version, CultureName = assemblyName.Culture ?? "" };
             byte[] token = assemblyName.GetPublicKeyToken();
             result.SetPublicKeyToken( token ?? Array.Empty<byte>() );
+            if ( assemblyName.IsRetargetable )
+                result.Flags |= AssemblyNameFlags.Retargetable;
+            if ( assemblyName.ProcessorArchitecture <= AssemblyProcessorArchitecture.Arm )
+                result.ProcessorArchitecture = (ProcessorArchitecture) assemblyName.ProcessorArchitecture;
             return result;
         }
     }
