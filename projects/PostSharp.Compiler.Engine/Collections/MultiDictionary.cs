@@ -90,6 +90,8 @@ namespace PostSharp.Sdk.Collections
 
         public IEnumerable<TValue> GetValuesByKey( TKey key ) => this.GetArrayByKey( key );
 
+        public IEnumerable<TValue> GetByKey( TKey key ) => this.GetArrayByKey( key );
+
         public IEnumerator<TValue> GetEnumeratorByKey( TKey key ) => ((IEnumerable<TValue>) this.GetArrayByKey( key )).GetEnumerator();
 
         public bool TryGetFirstValue( TKey key, out TValue value )
