@@ -149,6 +149,7 @@ namespace PostSharp.Hosting
             NetFrameworkDefaultSystemServices.Initialize();
             NetFrameworkDefaultPlatformServices.Initialize();
             SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
+            SystemServiceLocator.SetService<IAssemblyCacheService>( new NativeNetFrameworkAssemblyCacheService( Current ), true );
         }
 
         public void Uninitialize()
@@ -214,7 +215,7 @@ namespace PostSharp.Hosting
             }
 
             string path;
-            if ( !domain.AssemblyLocator.FindAssembly( AssemblyNameAdapter.Of( new AssemblyName( assemblyName ) ), out path ) )
+            if ( !domain.AssemblyLocator.FindAssembly( AssemblyNameWrapper.GetWrapper( assemblyName ), out path ) )
             {
                 return false;
             }
@@ -304,6 +305,8 @@ namespace PostSharp.Hosting
                 InitializePlatform( getClrIdentityManagerFunctionPointer, hostConfigurationFile );
                 
                 AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+
+                PlatformLock.Handle = this.platformMutexHandle;
 
                 // Child domains use a local-only license manager backed by the shared manager of
                 // the primary domain. The primary domain initializes directly.

@@ -45,6 +45,17 @@ namespace PostSharp.Sdk.CodeModel
 
         public string FullName => this.Manifest?.FullName ?? this.Name;
 
+        /// <summary>
+        /// Gets the binding context of the domain that read the assembly.
+        /// </summary>
+        public AssemblyProcessorArchitecture ProcessorArchitecture => this.Manifest?.ProcessorArchitecture ?? AssemblyProcessorArchitecture.None;
+
+        public bool IsRetargetable => this.Manifest?.IsRetargetable ?? false;
+
+        public bool IsStronglyNamed => this.Manifest?.IsStronglyNamed ?? false;
+
+        public PostSharp.BindingContext BindingContext => this.Domain?.BindingContext ?? PostSharp.BindingContext.Default;
+
         public Version Version => this.Manifest?.Version;
 
         public string Culture => this.Manifest?.Culture;
