@@ -1,5 +1,5 @@
-// Stands in for WPF's PresentationCore (not on Mono): brushes, routed events and the text enumerations, as plain
-// values with no rendering.
+// Stands in for WPF's PresentationCore (not on Mono): brushes, images, routed events, the element base and the text
+// enumerations, as plain values with no rendering.
 namespace System.Windows.Media
 {
     public abstract class Brush
@@ -16,6 +16,10 @@ namespace System.Windows.Media
         public string Name { get; }
 
         public override string ToString() => this.Name;
+    }
+
+    public abstract class ImageSource
+    {
     }
 
     public static class Brushes
@@ -63,4 +67,11 @@ namespace System.Windows
     }
 
     public delegate void RoutedEventHandler( object sender, RoutedEventArgs e );
+
+    public class UIElement
+    {
+        public Visibility Visibility { get; set; }
+
+        public bool IsEnabled { get; set; } = true;
+    }
 }

@@ -1,17 +1,14 @@
 // Stands in for WPF's PresentationFramework (not on Mono): the window and control classes that a program's entry
-// point names (window classes built on them, their named parts), so that its console commands run; they hold
-// their properties and do nothing else (no window opens); and the validation rule base, whose rules compute without a window.
+// point and view models name (window classes built on them, their named parts), so that its console commands run;
+// they hold their properties and do nothing else (no window opens; a dialog is never shown and reports no choice:
+// ShowDialog gives false); and the validation rule base, whose rules compute without a window.
 namespace System.Windows
 {
-    public class FrameworkElement
+    public class FrameworkElement : UIElement
     {
         public object DataContext { get; set; }
 
         public object ToolTip { get; set; }
-
-        public Visibility Visibility { get; set; }
-
-        public bool IsEnabled { get; set; } = true;
     }
 
     public class Window : Controls.ContentControl
@@ -24,9 +21,19 @@ namespace System.Windows
 
         public bool? DialogResult { get; set; }
 
+        public bool? ShowDialog() => false;
+
+        public void Show()
+        {
+        }
+
         public void Close()
         {
         }
+    }
+
+    public class Application
+    {
     }
 }
 
@@ -53,9 +60,12 @@ namespace System.Windows.Controls
     {
     }
 
-    public class CheckBox : ContentControl
+    public class CheckBox : Primitives.ToggleButton
     {
-        public bool? IsChecked { get; set; }
+    }
+
+    public class RadioButton : Primitives.ToggleButton
+    {
     }
 
     public class TextBox : Control
@@ -76,9 +86,24 @@ namespace System.Windows.Controls
     }
 }
 
+namespace System.Windows.Controls.Primitives
+{
+    public class ToggleButton : ContentControl
+    {
+        public bool? IsChecked { get; set; }
+    }
+}
+
 namespace System.Windows.Documents
 {
     public class FlowDocument
+    {
+    }
+}
+
+namespace System.Windows.Markup
+{
+    public interface IStyleConnector
     {
     }
 }

@@ -127,7 +127,7 @@ namespace System.Windows.Documents
 
 namespace System.Windows.Controls
 {
-    public class TextBlock
+    public class TextBlock : FrameworkElement
     {
         public TextBlock()
         {

@@ -67,20 +67,6 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// Pointcut of an advice that selects, among the methods called by the target, those named
-    /// <see cref="MemberName"/>.
-    /// </summary>
-    public sealed class MatchPointcutAttribute : Pointcut
-    {
-        public MatchPointcutAttribute( string memberName )
-        {
-            this.MemberName = memberName;
-        }
-
-        public string MemberName { get; }
-    }
-
-    /// <summary>
     /// Pointcut of an advice that selects the target element of the aspect itself.
     /// </summary>
     public sealed class SelfPointcut : Pointcut
