@@ -107,6 +107,11 @@ namespace PostSharp.Patterns.Threading
         }
 
         /// <summary>
+        /// Gets a value telling whether no work item is queued or running.
+        /// </summary>
+        public bool IsQueueEmpty => this.queue.IsEmpty && Volatile.Read( ref this.isProcessing ) == 0;
+
+        /// <summary>
         /// Called on the actor's thread each time the dispatcher has run every work item of its queue.
         /// </summary>
         protected virtual void OnQueueEmpty()

@@ -1,8 +1,12 @@
 using System;
+using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell.Interop;
+using PostSharp.VisualStudio.Model.ProjectSystem;
 
 namespace PostSharp.VisualStudio.Services.DataSources
 {
-    // The refresh that the quiet-period timer starts: SolutionWatcher.4 (034) holds it.
+    // The refresh that the quiet-period timer starts, and the project of a hierarchy that SolutionWatcher.4 (034)
+    // synchronises (in no part; written as .5 finds or creates it).
     internal sealed partial class SolutionWatcher
     {
         partial void WireRefresh() => this.quietPeriodTimer.Tick += this.OnQuietPeriodElapsed;
@@ -10,6 +14,20 @@ namespace PostSharp.VisualStudio.Services.DataSources
         private async void OnQuietPeriodElapsed( object sender, EventArgs e )
         {
             await this.RefreshAndProfileAsync();
+        }
+
+        private async Task<PsProjectInfo> LoadProjectInfoAsync( IVsHierarchy projectVsHierarchy )
+        {
+            var projectInfo = this.Solution.Projects[new PsProjectId( projectVsHierarchy )];
+
+            if ( projectInfo == null )
+            {
+                projectInfo = await PsProjectInfo.CreateAsync( projectVsHierarchy, this.Solution );
+                projectInfo.Watcher = new ProjectWatcher( projectInfo, this );
+                this.Solution.Projects.AddAndSignal( projectInfo );
+            }
+
+            return projectInfo;
         }
     }
 }

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.DataSources
 {
     [ThreadAffine]
-    internal class ProjectWatcher : IDisposable, IVsSharedAssetsProjectEvents, IVsHierarchyEvents
+    internal partial class ProjectWatcher : IDisposable, IVsSharedAssetsProjectEvents, IVsHierarchyEvents
     {
         [Child]
         private EventsCookie adviseSharedAssetsProjectEventsCookie;

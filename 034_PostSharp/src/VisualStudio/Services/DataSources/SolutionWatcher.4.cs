@@ -5,7 +5,6 @@ using PostSharp.Settings;
 using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.Services.ResolvedAssemblyReferences;
-using PostSharp.VisualStudio.Services.Settings;
 using PostSharp.VisualStudio.Services.SymbolReferences;
 using PostSharp.VisualStudio.Utils;
 using PostSharp.VisualStudio.Utils.ProjectSystem;
@@ -117,7 +116,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
             var changesCount = 0;
 
-            foreach (var projectVsHierarchy in this.vsSolution!.GetProjects())
+            foreach (var projectVsHierarchy in this.vsSolution!.GetAllProjects())
             {
                 var projectInfo = await this.LoadProjectInfoAsync(projectVsHierarchy);
                 var projectId = projectInfo.Id;
@@ -145,8 +144,8 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 }
 
                 // Add one target per target framework.
-                await RegisterTargetAsync( TargetFrameworkNames.Combined );
-                if ( projectInfo.IsPostSharpSdkProject )
+                if ( !projectInfo.IsMultiTargeting && !projectInfo.IsShared ) await RegisterTargetAsync( null );
+                if ( projectInfo.IsMultiTargeting )
                     foreach ( var targetFramework in projectInfo.TargetFrameworks)
                     {
                         await RegisterTargetAsync( targetFramework );
