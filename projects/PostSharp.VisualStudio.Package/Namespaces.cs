@@ -72,3 +72,4 @@ namespace PostSharp.VisualStudio.View.Colorizing { }
 namespace PostSharp.VisualStudio.Services.RemotingInProcess { }
 namespace PostSharp.VisualStudio.Services.Hosting { }
 namespace PostSharp.VisualStudio.Model.ProjectSystem.MsBuild { }
+namespace PostSharp.VisualStudio.Model.Licensing { }

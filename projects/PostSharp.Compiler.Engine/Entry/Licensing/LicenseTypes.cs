@@ -12,7 +12,10 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         Programmatic,
         CommandLine,
         CurrentUserRegistry,
-        AllUsersRegistry
+        AllUsersRegistry,
+
+        // A project file or postsharp.config (the IDE extension's licence scan, 034).
+        Configuration
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Settings;
 using PostSharp.VisualStudio.Model.ProjectSystem;
@@ -21,12 +20,12 @@ namespace PostSharp.VisualStudio.Services.Licencing
 {
     [NotifyPropertyChanged]
     [ReaderWriterSynchronized]
-    internal sealed class LicensingService : AsyncInitializedObject, ILicensingService
+    internal sealed partial class LicensingService : AsyncInitializedObject, ILicensingService
     {
         
         // ReSharper disable once NotNullMemberIsNotInitialized
         [Reference] private IWorkspaceService workspace;
-        [Reference] private SharedUserLicenseManager licenseManager;
+        [Reference] private SettingsLicenseManager licenseManager;
 
         private bool isEvaluation;
 
@@ -73,7 +72,7 @@ namespace PostSharp.VisualStudio.Services.Licencing
 
         private void Initialize()
         {
-            this.licenseManager = new SharedUserLicenseManager();
+            this.licenseManager = new SettingsLicenseManager( true );
             this.licenseManager.LoadUserLicenses();
 
             this.ScanRegistry();
@@ -176,7 +175,7 @@ namespace PostSharp.VisualStudio.Services.Licencing
                 foreach (LicenseConfiguration license in licenseManager.UserLicenses)
                 {
                     if (license.License != null && license.License.Product == LicensedProduct.PostSharp30 &&
-                        ((CoreLicense)license.License).LicenseType == LicenseType.Evaluation)
+                        license.License.LicenseType == LicenseType.Evaluation)
                     {
                         IsEvaluation = true;
                         break;

@@ -72,6 +72,22 @@ namespace PostSharp.Sdk.Extensibility.Licensing
                                                        .ToList();
         }
 
+        /// <summary>
+        /// Adds the licence strings of a configuration (a project file, a <c>postsharp.config</c>) to the loaded ones.
+        /// </summary>
+        public void LoadUserLicenses( string[] licenseStrings, LicenseSource source, string sourceDescription, IMessageSink messageSink )
+        {
+            foreach ( string licenseString in licenseStrings.Select( s => s?.Trim() ).Where( s => !string.IsNullOrEmpty( s ) ) )
+            {
+                if ( this.userLicenses.All( l => !string.Equals( l.LicenseString, licenseString, StringComparison.OrdinalIgnoreCase ) ) )
+                {
+                    bool isUrl = licenseString.StartsWith( "http://", StringComparison.OrdinalIgnoreCase ) ||
+                                 licenseString.StartsWith( "https://", StringComparison.OrdinalIgnoreCase );
+                    this.userLicenses.Add( new LicenseConfiguration( licenseString, isUrl, source ) );
+                }
+            }
+        }
+
         public ReportedLicense GetReportedLicense()
         {
             this.LoadUserLicenses();

@@ -16,6 +16,9 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         Caching,
         Model,
         Serialization,
-        All
+        All,
+
+        // The product of the 3.x to 6.x lines, as the IDE extension's licence scan (034) names it.
+        PostSharp30
     }
 }
