@@ -125,6 +125,22 @@ namespace PostSharp.VisualStudio.Package.Tests
         }
 
         [Fact]
+        public async Task MetricsCountTheLinesAvoidedLessTheAspectsOwn()
+        {
+            // The metrics window's row of a project: lines avoided in the assembly, less the lines of the aspects.
+            File.WriteAllText( this.symbolFile, Symbols.Replace( "PostSharpLinesOfCode='14'", "PostSharpLinesOfCode='2'" ) );
+            var solution = new PsSolutionInfo( null );
+            var target = await this.OpenProjectAsync( solution );
+
+            await RefreshAsync( solution );
+
+            var row = new PostSharp.VisualStudio.View.Metrics.ProjectViewModel( target );
+            Assert.Equal( 4d, row.LinesOfCodeAvoided );
+            Assert.Equal( 120d, row.TotalLinesOfCode );
+            Assert.Equal( 4d / 124d, row.LinesOfCodeSavedRatio );
+        }
+
+        [Fact]
         public async Task ReloadsWhenTheWeaverRewritesTheFile()
         {
             File.WriteAllText( this.symbolFile, Symbols );

@@ -6,7 +6,7 @@ using PostSharp.VisualStudio.Model.ProjectSystem;
 namespace PostSharp.VisualStudio.View.Metrics
 {
     [Immutable]
-    public class ProjectViewModel : AbstractProjectViewModel
+    public partial class ProjectViewModel : AbstractProjectViewModel
     {
         [Reference] private readonly PsProjectTargetInfo project;
 

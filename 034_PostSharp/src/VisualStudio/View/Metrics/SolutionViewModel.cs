@@ -5,7 +5,7 @@ using PostSharp.VisualStudio.Model.ProjectSystem;
 namespace PostSharp.VisualStudio.View.Metrics
 {
     [Immutable]
-    public class SolutionViewModel : AbstractProjectViewModel
+    public partial class SolutionViewModel : AbstractProjectViewModel
     {
         private readonly double linesOfCodeAvoided;
         private readonly double totalLinesOfCode;
