@@ -3,6 +3,9 @@ using System.Collections.Specialized;
 using PostSharp.Patterns.Collections;
 using Xunit;
 
+// Mono's test host can crash when test classes load the model library's aspect classes in parallel.
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.Patterns.Model.Tests
 {
     public class AdvisableCollectionTests
