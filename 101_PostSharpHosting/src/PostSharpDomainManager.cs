@@ -146,9 +146,19 @@ namespace PostSharp.Hosting
             }
 
             // The platform is the set of system services that the host registers (the newest line has no platform object).
-            NetFrameworkDefaultSystemServices.Initialize();
-            NetFrameworkDefaultPlatformServices.Initialize();
-            SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
+            // The .NET Framework signs through its runtime's strong-name interface; Mono has none, and the engine's
+            // managed service signs there.
+            if ( Type.GetType( "Mono.Runtime" ) == null )
+            {
+                NetFrameworkDefaultHostingSystemServices.Initialize();
+            }
+            else
+            {
+                NetFrameworkDefaultSystemServices.Initialize();
+                NetFrameworkDefaultPlatformServices.Initialize();
+                SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
+            }
+
             SystemServiceLocator.SetService<IAssemblyCacheService>( new NativeNetFrameworkAssemblyCacheService( Current ), true );
         }
 

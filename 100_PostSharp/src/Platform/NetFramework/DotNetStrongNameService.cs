@@ -1,6 +1,6 @@
 using PostSharp.Extensibility;
 using PostSharp.Extensibility.BuildTimeLogging;
-using PostSharp.Extensibility.Tasks;
+using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel;

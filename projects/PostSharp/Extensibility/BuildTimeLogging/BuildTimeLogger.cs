@@ -115,6 +115,19 @@ namespace PostSharp.Extensibility.BuildTimeLogging
             return new ActivityScope( this, name );
         }
 
+        /// <summary>
+        /// Same as <see cref="Activity(string)"/>, the activity's name formatted from its arguments.
+        /// </summary>
+        public IDisposable Activity<T1>( string format, T1 arg1 )
+        {
+            return this.Activity( string.Format( CultureInfo.InvariantCulture, format, arg1 ) );
+        }
+
+        public IDisposable Activity<T1, T2>( string format, T1 arg1, T2 arg2 )
+        {
+            return this.Activity( string.Format( CultureInfo.InvariantCulture, format, arg1, arg2 ) );
+        }
+
         private sealed class ActivityScope : IDisposable
         {
             private readonly BuildTimeLogger logger;
