@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using PostSharp.Patterns.Collections;
 using Xunit;
 
-// Mono's test host can crash when test classes load the model library's aspect classes in parallel.
+// One class at a time, as the runtime and IDE tests: Mono's test host crashed once with them in parallel, under load.
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
 namespace PostSharp.Patterns.Model.Tests
