@@ -1,0 +1,498 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using PostSharp.Reflection;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility;
+using PostSharp.Sdk.Utilities;
+
+namespace PostSharp.Sdk.CodeWeaver
+{
+    /// <summary>
+    /// Weaves advices into the method bodies of a module (declared in no part; written from its callers: the aspect
+    /// infrastructure task, the type-initialization manager, the method-call pipeline, the aspect weaver task, and 016's
+    /// weaver task). Advices are registered at join points of methods (entry, successful exit, call sites) or of types
+    /// (static constructor, instance constructors); <see cref="Weave"/> gives each advice a block of its own at each join
+    /// point, in the order of <see cref="AdviceComparer"/>.
+    /// </summary>
+    public sealed class Weaver : IDisposable
+    {
+        private const JoinPointKinds entryKinds = JoinPointKinds.BeforeMethodBody | JoinPointKinds.BeforeStaticConstructor |
+                                                  JoinPointKinds.BeforeInstanceConstructor;
+
+        private const JoinPointKinds callSiteKinds = JoinPointKinds.InsteadOfCall | JoinPointKinds.InsteadOfInlineCall | JoinPointKinds.AfterCall;
+
+        private readonly List<IWeaverClient> clients = new List<IWeaverClient>();
+        private readonly HashSet<MethodDefDeclaration> ignoredMethods = new HashSet<MethodDefDeclaration>();
+        private readonly Dictionary<MethodDefDeclaration, List<Registration>> methodAdvices = new Dictionary<MethodDefDeclaration, List<Registration>>();
+        private readonly List<Registration> moduleAdvices = new List<Registration>();
+        private readonly Dictionary<TypeDefDeclaration, List<AdviceJoinPointKindsPair>> typeAdvices = new Dictionary<TypeDefDeclaration, List<AdviceJoinPointKindsPair>>();
+        private InstructionWriter writer = new InstructionWriter();
+
+        public Weaver( Project project )
+        {
+            this.Project = project;
+        }
+
+        public Project Project { get; }
+
+        public ModuleDeclaration Module => this.Project.Module;
+
+        /// <summary>
+        /// Adds an advice to the methods of <paramref name="methods"/> (every method of the module when <c>null</c>), at the
+        /// join points of <paramref name="joinPointKinds"/>; the call-site kinds take the calls to the methods of
+        /// <paramref name="operands"/> (any call when <c>null</c>).
+        /// </summary>
+        public void AddMethodLevelAdvice( IAdvice advice, IEnumerable<MethodDefDeclaration> methods, JoinPointKinds joinPointKinds,
+                                          IEnumerable<MetadataDeclaration> operands )
+        {
+            Registration registration = new Registration( new AdviceJoinPointKindsPair( advice, joinPointKinds ), operands );
+
+            if ( methods == null )
+            {
+                this.moduleAdvices.Add( registration );
+                return;
+            }
+
+            foreach ( MethodDefDeclaration method in methods )
+                GetList( this.methodAdvices, method ).Add( registration );
+        }
+
+        /// <summary>Adds an advice to the constructors of the types of <paramref name="types"/>.</summary>
+        public void AddTypeLevelAdvice( IAdvice advice, JoinPointKinds joinPointKinds, IEnumerable<TypeDefDeclaration> types )
+        {
+            foreach ( TypeDefDeclaration type in types )
+                GetList( this.typeAdvices, type ).Add( new AdviceJoinPointKindsPair( advice, joinPointKinds ) );
+        }
+
+        /// <summary>Registers an object that adds its advices when the weaving starts.</summary>
+        internal void RegisterClient( IWeaverClient client ) => this.clients.Add( client );
+
+        /// <summary>Keeps a method out of the weaving (a method that the weaving itself generated).</summary>
+        public void IgnoreMethod( MethodDefDeclaration method ) => this.ignoredMethods.Add( method );
+
+        public void Weave()
+        {
+            foreach ( IWeaverClient client in this.clients )
+                client.ProvisionAdvices( this );
+
+            this.clients.Clear();
+
+            foreach ( KeyValuePair<TypeDefDeclaration, List<AdviceJoinPointKindsPair>> pair in this.typeAdvices )
+                this.ProvisionTypeLevelAdvices( pair.Key, pair.Value );
+
+            this.typeAdvices.Clear();
+
+            List<MethodDefDeclaration> methods = new List<MethodDefDeclaration>();
+            HashSet<MethodDefDeclaration> seen = new HashSet<MethodDefDeclaration>();
+
+            if ( this.moduleAdvices.Count > 0 )
+            {
+                IEnumerator<MetadataDeclaration> enumerator = this.Module.GetDeclarationEnumerator( TokenType.MethodDef );
+                while ( enumerator.MoveNext() )
+                {
+                    MethodDefDeclaration method = (MethodDefDeclaration) enumerator.Current;
+                    if ( seen.Add( method ) )
+                        methods.Add( method );
+                }
+            }
+
+            foreach ( MethodDefDeclaration method in this.methodAdvices.Keys )
+            {
+                if ( seen.Add( method ) )
+                    methods.Add( method );
+            }
+
+            foreach ( MethodDefDeclaration method in methods )
+            {
+                if ( this.ignoredMethods.Contains( method ) || !method.HasBody )
+                    continue;
+
+                List<Registration> registrations = new List<Registration>( this.moduleAdvices );
+                if ( this.methodAdvices.TryGetValue( method, out List<Registration> own ) )
+                    registrations.AddRange( own );
+
+                this.WeaveMethod( method, registrations.OrderBy( r => r.Pair, AdviceComparer.Instance ).ToList() );
+            }
+
+            this.methodAdvices.Clear();
+            this.moduleAdvices.Clear();
+        }
+
+        public void Dispose()
+        {
+            this.writer?.Dispose();
+            this.writer = null;
+        }
+
+        #region Type-level advices
+
+        private void ProvisionTypeLevelAdvices( TypeDefDeclaration type, List<AdviceJoinPointKindsPair> advices )
+        {
+            List<AdviceJoinPointKindsPair> staticAdvices = advices.Where( a => (a.Kinds & JoinPointKinds.BeforeStaticConstructor) != 0 ).ToList();
+            if ( staticAdvices.Count > 0 )
+            {
+                MethodDefDeclaration staticConstructor = GetStaticConstructor( type );
+
+                if ( !staticAdvices.All( a => a.Advice is not IBeforeStaticConstructorAdvice staticAdvice || staticAdvice.IsBeforeFieldInitSupported ) )
+                    type.Attributes &= ~TypeAttributes.BeforeFieldInit;
+
+                foreach ( AdviceJoinPointKindsPair advice in staticAdvices )
+                    this.AddMethodLevelAdvice( advice.Advice, new[] { staticConstructor }, JoinPointKinds.BeforeStaticConstructor, null );
+            }
+
+            const JoinPointKinds instanceKinds = JoinPointKinds.BeforeInstanceConstructor | JoinPointKinds.AfterInstanceInitialization;
+            if ( !advices.Any( a => (a.Kinds & instanceKinds) != 0 ) )
+                return;
+
+            foreach ( MethodDefDeclaration constructor in type.Methods.Cast<MethodDefDeclaration>().Where( m => m.Name == ".ctor" && !m.IsStatic ).ToList() )
+            {
+                foreach ( AdviceJoinPointKindsPair advice in advices )
+                {
+                    if ( (advice.Kinds & instanceKinds) != 0 )
+                        this.AddMethodLevelAdvice( advice.Advice, new[] { constructor }, advice.Kinds & instanceKinds, null );
+                }
+            }
+        }
+
+        private static MethodDefDeclaration GetStaticConstructor( TypeDefDeclaration type )
+        {
+            MethodDefDeclaration staticConstructor = type.Methods.GetOneByName( ".cctor" );
+            if ( staticConstructor != null )
+                return staticConstructor;
+
+            staticConstructor = new MethodDefDeclaration
+            {
+                Name = ".cctor",
+                Attributes = MethodAttributes.SpecialName | MethodAttributes.RTSpecialName | MethodAttributes.Static | MethodAttributes.Private
+            };
+            type.Methods.Add( staticConstructor );
+
+            staticConstructor.MethodBody.RootInstructionBlock = staticConstructor.MethodBody.CreateInstructionBlock();
+            InstructionSequence sequence = staticConstructor.MethodBody.RootInstructionBlock.AddInstructionSequence();
+
+            using ( InstructionWriter writer = InstructionWriter.GetInstance() )
+            {
+                writer.AttachInstructionSequence( sequence );
+                writer.EmitInstruction( OpCodeNumber.Ret );
+                writer.DetachInstructionSequence();
+            }
+
+            return staticConstructor;
+        }
+
+        #endregion
+
+        #region Method bodies
+
+        private void WeaveMethod( MethodDefDeclaration method, List<Registration> registrations )
+        {
+            using ( InstructionReader reader = method.MethodBody.CreateInstructionReader() )
+            {
+                // Call sites first, so that the code of the other advices is not taken for the method's own calls.
+                if ( registrations.Any( r => (r.Pair.Kinds & callSiteKinds) != 0 ) )
+                    this.WeaveCallSites( method, reader, registrations );
+
+                if ( registrations.Any( r => (r.Pair.Kinds & JoinPointKinds.AfterInstanceInitialization) != 0 ) )
+                    this.WeaveAfterInstanceInitialization( method, reader, registrations );
+
+                List<(IAdvice Advice, WeavingContext Context)> entry = this.GetAdvices( method, reader, registrations, entryKinds, null );
+                if ( entry.Count > 0 )
+                    this.WeaveEntry( method, entry );
+
+                List<(IAdvice Advice, WeavingContext Context)> success =
+                    this.GetAdvices( method, reader, registrations, JoinPointKinds.AfterMethodBodySuccess, null );
+                if ( success.Count > 0 )
+                    this.WeaveSuccess( method, reader, success );
+            }
+        }
+
+        /// <summary>The advices of <paramref name="kinds"/> that require to be woven at a join point, with their contexts.</summary>
+        private List<(IAdvice Advice, WeavingContext Context)> GetAdvices( MethodDefDeclaration method, InstructionReader reader,
+                                                                          IEnumerable<Registration> registrations, JoinPointKinds kinds,
+                                                                          Instruction instruction )
+        {
+            List<(IAdvice, WeavingContext)> advices = new List<(IAdvice, WeavingContext)>();
+
+            foreach ( Registration registration in registrations )
+            {
+                JoinPointKinds matched = registration.Pair.Kinds & kinds;
+                for ( int bit = 1; matched != 0; bit <<= 1 )
+                {
+                    JoinPointKinds kind = (JoinPointKinds) bit;
+                    if ( (matched & kind) == 0 )
+                        continue;
+
+                    matched &= ~kind;
+
+                    WeavingContext context = new WeavingContext
+                    {
+                        Weaver = this,
+                        Method = method,
+                        JoinPoint = new JoinPoint( kind, instruction ),
+                        InstructionReader = reader,
+                        InstructionWriter = this.writer
+                    };
+
+                    if ( registration.Pair.Advice.RequiresWeave( context ) )
+                        advices.Add( (registration.Pair.Advice, context) );
+                }
+            }
+
+            return advices;
+        }
+
+        private static void Weave( IEnumerable<(IAdvice Advice, WeavingContext Context)> advices, InstructionBlock parent,
+                                   NodePosition position, InstructionBlock referenceBlock )
+        {
+            foreach ( (IAdvice advice, WeavingContext context) in advices )
+            {
+                InstructionBlock block = parent.AddChildBlock( null, position, referenceBlock );
+                block.Comment = context.JoinPoint.JoinPointKind.ToString();
+                advice.Weave( context, block );
+
+                if ( position == NodePosition.After )
+                    referenceBlock = block;
+            }
+        }
+
+        /// <summary>The root block, nested into a new root when it holds sequences or handlers, so that blocks can be put beside it.</summary>
+        private static InstructionBlock GetContainerRoot( MethodBodyDeclaration body )
+        {
+            InstructionBlock root = body.RootInstructionBlock;
+            return root.HasInstructionSequences || root.HasExceptionHandlers ? root.Nest() : root;
+        }
+
+        private void WeaveEntry( MethodDefDeclaration method, List<(IAdvice Advice, WeavingContext Context)> advices )
+        {
+            InstructionBlock root = GetContainerRoot( method.MethodBody );
+            InstructionBlock first = root.FirstChildBlock;
+
+            if ( first != null )
+                Weave( advices, root, NodePosition.Before, first );
+            else
+                Weave( advices, root, NodePosition.After, null );
+        }
+
+        /// <summary>
+        /// Redirects the returns of the body to a point after it, where the advices are woven; the return value waits in a
+        /// local variable.
+        /// </summary>
+        private void WeaveSuccess( MethodDefDeclaration method, InstructionReader reader, List<(IAdvice Advice, WeavingContext Context)> advices )
+        {
+            MethodBodyDeclaration body = method.MethodBody;
+            InstructionBlock principal = body.RootInstructionBlock;
+            InstructionBlock root = principal.Nest();
+
+            ITypeSignature returnType = method.ReturnParameter?.ParameterType;
+            LocalVariableSymbol returnValue = returnType == null || returnType.IsIntrinsic( IntrinsicType.Void )
+                                                  ? null
+                                                  : root.DefineLocalVariable( returnType, DebuggerSpecialNames.GetReturnValueVariableName( method.Domain ) );
+
+            InstructionSequence returnTarget = root.AddChildBlock().AddInstructionSequence();
+            returnTarget.Comment = "Return target";
+            this.writer.AttachInstructionSequence( returnTarget );
+            this.writer.DetachInstructionSequence( false );
+
+            new WeavingHelper( method.Module ).RewriteBranchingInstructions( reader, this.writer, principal, returnTarget, returnValue, true, null );
+
+            Weave( advices, root, NodePosition.After, returnTarget.ParentInstructionBlock );
+
+            InstructionSequence returnSequence = root.AddChildBlock().AddInstructionSequence();
+            this.writer.AttachInstructionSequence( returnSequence );
+            this.writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+            if ( returnValue != null )
+                this.writer.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, returnValue );
+            this.writer.EmitInstruction( OpCodeNumber.Ret );
+            this.writer.DetachInstructionSequence();
+        }
+
+        private void WeaveCallSites( MethodDefDeclaration method, InstructionReader reader, List<Registration> registrations )
+        {
+            this.VisitCalls( method, reader, instruction =>
+            {
+                IMethod callee = instruction.MethodOperand;
+                return registrations.Where( r => (r.Pair.Kinds & callSiteKinds) != 0 && r.Matches( callee ) );
+            }, callSiteKinds, false );
+        }
+
+        /// <summary>Weaves after the call of a base constructor of an instance constructor that has one.</summary>
+        private void WeaveAfterInstanceInitialization( MethodDefDeclaration method, InstructionReader reader, List<Registration> registrations )
+        {
+            TypeDefDeclaration type = method.DeclaringType;
+            TypeDefDeclaration baseType = type.BaseTypeDef;
+            if ( baseType == null )
+                return;
+
+            this.VisitCalls( method, reader, instruction =>
+            {
+                IMethod callee = instruction.MethodOperand;
+                if ( instruction.OpCodeNumber != OpCodeNumber.Call || callee.Name != ".ctor" )
+                    return null;
+
+                TypeDefDeclaration calleeType = callee.DeclaringType.GetTypeDefinition( BindingOptions.DontThrowException );
+                if ( calleeType == type )
+                    return Enumerable.Empty<Registration>(); // CallThis: the other constructor initializes.
+
+                return calleeType == baseType ? registrations : null;
+            }, JoinPointKinds.AfterInstanceInitialization, true );
+        }
+
+        /// <summary>
+        /// Visits the calls of the body; where <paramref name="getRegistrations"/> gives advices that require weaving, the
+        /// call is cut out of its sequence and the advices are woven in blocks around it (in place of it for the
+        /// instead-of kinds). With <paramref name="firstOnly"/>, the visit stops at the first call that
+        /// <paramref name="getRegistrations"/> does not answer with <c>null</c>.
+        /// </summary>
+        private void VisitCalls( MethodDefDeclaration method, InstructionReader reader, Func<Instruction, IEnumerable<Registration>> getRegistrations,
+                                 JoinPointKinds kinds, bool firstOnly )
+        {
+            List<InstructionSequence> sequences = new List<InstructionSequence>();
+            CollectSequences( method.MethodBody.RootInstructionBlock, sequences );
+
+            for ( int i = 0; i < sequences.Count; i++ )
+            {
+                InstructionSequence sequence = sequences[i];
+                reader.JumpToInstructionBlock( sequence.ParentInstructionBlock );
+                reader.EnterInstructionSequence( sequence );
+
+                while ( reader.ReadInstruction() )
+                {
+                    Instruction instruction = reader.CurrentInstruction;
+                    if ( instruction.OpCodeNumber != OpCodeNumber.Call && instruction.OpCodeNumber != OpCodeNumber.Callvirt &&
+                         instruction.OpCodeNumber != OpCodeNumber.Newobj )
+                        continue;
+
+                    IEnumerable<Registration> candidates = getRegistrations( instruction );
+                    if ( candidates == null )
+                        continue;
+
+                    List<(IAdvice Advice, WeavingContext Context)> advices = this.GetAdvices( method, reader, candidates, kinds, instruction );
+
+                    if ( advices.Count > 0 )
+                    {
+                        sequence.SplitAroundReaderPosition( reader, out InstructionSequence callSequence, out InstructionSequence after );
+                        InstructionBlock callBlock = Partition( sequence.ParentInstructionBlock, callSequence );
+
+                        Weave( advices.Where( a => a.Context.JoinPoint.JoinPointKind != JoinPointKinds.AfterCall &&
+                                                   a.Context.JoinPoint.JoinPointKind != JoinPointKinds.AfterInstanceInitialization ),
+                               callBlock.ParentBlock, NodePosition.Before, callBlock );
+                        Weave( advices.Where( a => a.Context.JoinPoint.JoinPointKind == JoinPointKinds.AfterCall ||
+                                                   a.Context.JoinPoint.JoinPointKind == JoinPointKinds.AfterInstanceInitialization ),
+                               callBlock.ParentBlock, NodePosition.After, callBlock );
+
+                        if ( advices.Any( a => (a.Context.JoinPoint.JoinPointKind & (JoinPointKinds.InsteadOfCall | JoinPointKinds.InsteadOfInlineCall)) != 0 ) )
+                            callBlock.Detach();
+
+                        reader.LeaveInstructionSequence();
+
+                        // The rest of the sequence is visited next.
+                        if ( !firstOnly )
+                            sequences.Insert( i + 1, after );
+                        else
+                            return;
+
+                        break;
+                    }
+
+                    if ( firstOnly )
+                        return;
+                }
+
+                reader.LeaveInstructionSequence();
+            }
+        }
+
+        private static void CollectSequences( InstructionBlock block, List<InstructionSequence> sequences )
+        {
+            for ( InstructionSequence sequence = block.FirstInstructionSequence; sequence != null; sequence = sequence.NextSiblingSequence )
+                sequences.Add( sequence );
+
+            for ( InstructionBlock child = block.FirstChildBlock; child != null; child = child.NextSiblingBlock )
+                CollectSequences( child, sequences );
+        }
+
+        /// <summary>
+        /// Moves the sequences of <paramref name="block"/> into child blocks: those before <paramref name="sequence"/>, the
+        /// sequence alone, and those after it; returns the block of the sequence.
+        /// </summary>
+        private static InstructionBlock Partition( InstructionBlock block, InstructionSequence sequence )
+        {
+            List<InstructionSequence> before = new List<InstructionSequence>();
+            List<InstructionSequence> after = new List<InstructionSequence>();
+            bool isAfter = false;
+
+            for ( InstructionSequence s = block.FirstInstructionSequence; s != null; s = s.NextSiblingSequence )
+            {
+                if ( s == sequence )
+                    isAfter = true;
+                else
+                    ( isAfter ? after : before ).Add( s );
+            }
+
+            foreach ( InstructionSequence s in before.Concat( after ).Append( sequence ) )
+                s.Detach();
+
+            if ( before.Count > 0 )
+                MoveInto( block.AddChildBlock(), before );
+
+            InstructionBlock sequenceBlock = block.AddChildBlock();
+            sequenceBlock.AddInstructionSequence( sequence );
+
+            if ( after.Count > 0 )
+                MoveInto( block.AddChildBlock(), after );
+
+            return sequenceBlock;
+        }
+
+        private static void MoveInto( InstructionBlock block, List<InstructionSequence> sequences )
+        {
+            foreach ( InstructionSequence sequence in sequences )
+                block.AddInstructionSequence( sequence );
+        }
+
+        #endregion
+
+        private static List<TValue> GetList<TKey, TValue>( Dictionary<TKey, List<TValue>> dictionary, TKey key )
+        {
+            if ( !dictionary.TryGetValue( key, out List<TValue> list ) )
+            {
+                list = new List<TValue>();
+                dictionary.Add( key, list );
+            }
+
+            return list;
+        }
+
+        /// <summary>An advice with its join-point kinds, and for the call-site kinds the methods whose calls it takes.</summary>
+        private sealed class Registration
+        {
+            private readonly HashSet<MethodDefDeclaration> operandDefinitions;
+            private readonly HashSet<object> operands;
+
+            public Registration( AdviceJoinPointKindsPair pair, IEnumerable<MetadataDeclaration> operands )
+            {
+                this.Pair = pair;
+
+                if ( operands != null )
+                {
+                    this.operands = new HashSet<object>( operands );
+                    this.operandDefinitions = new HashSet<MethodDefDeclaration>(
+                        this.operands.OfType<IMethod>().Select( m => m.GetMethodDefinition( BindingOptions.DontThrowException ) ).Where( m => m != null ) );
+                }
+            }
+
+            public AdviceJoinPointKindsPair Pair { get; }
+
+            public bool Matches( IMethod callee )
+            {
+                if ( this.operands == null || this.operands.Contains( callee ) )
+                    return true;
+
+                MethodDefDeclaration definition = callee.GetMethodDefinition( BindingOptions.DontThrowException );
+                return definition != null && this.operandDefinitions.Contains( definition );
+            }
+        }
+    }
+}

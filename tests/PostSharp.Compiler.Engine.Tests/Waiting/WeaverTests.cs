@@ -1,0 +1,138 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using PostSharp.Platform;
+using PostSharp.Sdk.Binary;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeWeaver;
+using PostSharp.Sdk.Extensibility;
+using PostSharp.Sdk.Extensibility.Licensing;
+using Xunit;
+
+namespace PostSharp.Compiler.Engine.Tests
+{
+    // The code weaver on a program compiled at test time: advices woven at the entry, at the successful exit (two
+    // returns) and in place of a call of one method, written back by the project's compile task and run under Mono.
+    public class WeaverTests
+    {
+        private const string program = @"
+using System;
+static class Program
+{
+    static int Twice( int x ) { return x * 2; }
+    static int Thrice( int x ) { return x * 3; }
+    static int Sign( int x )
+    {
+        if ( x < 0 ) return -1;
+        Console.WriteLine( ""body "" + Twice( x ) );
+        return 1;
+    }
+    static void Main() { Console.WriteLine( ""result "" + Sign( -5 ) + "" "" + Sign( 4 ) + "" "" + Twice( 1 ) ); }
+}
+";
+
+        public WeaverTests()
+        {
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+
+            if ( !SystemServiceLocator.TryGetService( out IStrongNameService _ ) )
+                SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
+        }
+
+        private sealed class CallAdvice : IAdvice
+        {
+            private readonly IMethod method;
+            private readonly string text;
+
+            public CallAdvice( IMethod method, string text )
+            {
+                this.method = method;
+                this.text = text;
+            }
+
+            public int Priority => 0;
+
+            public bool RequiresWeave( WeavingContext context ) => true;
+
+            public void Weave( WeavingContext context, InstructionBlock block )
+            {
+                InstructionWriter writer = context.InstructionWriter;
+                writer.AttachInstructionSequence( block.AddInstructionSequence() );
+                if ( this.text != null )
+                    writer.EmitInstructionString( OpCodeNumber.Ldstr, this.text + " " + context.JoinPoint.JoinPointKind );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, this.method );
+                writer.DetachInstructionSequence();
+            }
+        }
+
+        // Weaves in the transform phase, between the loading of the module and the compile task.
+        private sealed class WeaveTask : Task
+        {
+            public override bool Execute()
+            {
+                ModuleDeclaration module = this.Project.Module;
+                TypeDefDeclaration programType = (TypeDefDeclaration) module.FindType( "Program" );
+                MethodDefDeclaration sign = programType.Methods.GetOneByName( "Sign" );
+                IMethod writeLine = module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(string) } ) );
+
+                using ( Weaver weaver = new Weaver( this.Project ) )
+                {
+                    weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "advice" ), new[] { sign },
+                                                 JoinPointKinds.BeforeMethodBody | JoinPointKinds.AfterMethodBodySuccess, null );
+                    weaver.AddMethodLevelAdvice( new CallAdvice( programType.Methods.GetOneByName( "Thrice" ), null ), new[] { sign },
+                                                 JoinPointKinds.InsteadOfCall, new[] { programType.Methods.GetOneByName( "Twice" ) } );
+                    weaver.Weave();
+                }
+
+                return true;
+            }
+        }
+
+        private static (int ExitCode, string Output) Run( string fileName, string arguments )
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo( fileName, arguments ) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using Process process = Process.Start( startInfo );
+            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output.Replace( "\r", "" ));
+        }
+
+        [Fact]
+        public void AdvicesRunAtEntrySuccessAndInPlaceOfCall()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-weaver-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( directory );
+
+            try
+            {
+                string source = Path.Combine( directory, "Program.cs" );
+                string input = Path.Combine( directory, "Program.exe" );
+                string output = Path.Combine( directory, "out", "Program.exe" );
+                File.WriteAllText( source, program );
+                var compiler = Run( "mcs", "-debug- -out:\"" + input + "\" \"" + source + "\"" );
+                Assert.True( compiler.ExitCode == 0, compiler.Output );
+
+                ProjectInvocationParameters parameters = new ProjectInvocationParameters( new[] { "default" } );
+                parameters.Properties["Input"] = input;
+                parameters.Properties["Output"] = output;
+
+                using ( Project project = new Project( parameters ) )
+                {
+                    Assert.True( project.Load() );
+                    project.AddTask( new WeaveTask(), TaskPhase.Transform );
+                    Assert.True( project.Execute() );
+
+                }
+
+                Assert.Equal( (0, "advice BeforeMethodBody\nadvice AfterMethodBodySuccess\nadvice BeforeMethodBody\nbody 12\n" +
+                                  "advice AfterMethodBodySuccess\nresult -1 1 2\n"),
+                              Run( "mono", "\"" + output + "\"" ) );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
+        }
+    }
+}
