@@ -12,22 +12,30 @@ using Xunit;
 namespace PostSharp.Compiler.Engine.Tests
 {
     // The code weaver on a program compiled at test time: advices woven at the entry, at the successful exit (two
-    // returns) and in place of a call of one method, written back by the project's compile task and run under Mono.
+    // returns), in place of a call of one method, into the constructors of a type (the static one created), and into the accessors of an encapsulated field (whose reads and
+    // writes go through them), written back by the project's compile task and run under Mono.
     public class WeaverTests
     {
         private const string program = @"
 using System;
+class Point { public Point() { Console.WriteLine( ""ctor"" ); } }
 static class Program
 {
     static int Twice( int x ) { return x * 2; }
     static int Thrice( int x ) { return x * 3; }
+    static int count = 5;
     static int Sign( int x )
     {
         if ( x < 0 ) return -1;
         Console.WriteLine( ""body "" + Twice( x ) );
         return 1;
     }
-    static void Main() { Console.WriteLine( ""result "" + Sign( -5 ) + "" "" + Sign( 4 ) + "" "" + Twice( 1 ) ); }
+    static void Main()
+    {
+        new Point();
+        count++;
+        Console.WriteLine( ""result "" + Sign( -5 ) + "" "" + Sign( 4 ) + "" "" + Twice( 1 ) + "" "" + count );
+    }
 }
 ";
 
@@ -82,6 +90,12 @@ static class Program
                                                  JoinPointKinds.BeforeMethodBody | JoinPointKinds.AfterMethodBodySuccess, null );
                     weaver.AddMethodLevelAdvice( new CallAdvice( programType.Methods.GetOneByName( "Thrice" ), null ), new[] { sign },
                                                  JoinPointKinds.InsteadOfCall, new[] { programType.Methods.GetOneByName( "Twice" ) } );
+                    FieldEncapsulation count = weaver.EncapsulateField( programType.Fields.GetByName( "count" ), true );
+                    weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "get" ), new[] { count.GetMethod }, JoinPointKinds.BeforeMethodBody, null );
+                    weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "set" ), new[] { count.SetMethod }, JoinPointKinds.BeforeMethodBody, null );
+                    weaver.AddTypeLevelAdvice( new CallAdvice( writeLine, "point" ),
+                                               JoinPointKinds.BeforeStaticConstructor | JoinPointKinds.BeforeInstanceConstructor |
+                                               JoinPointKinds.AfterInstanceInitialization, new[] { (TypeDefDeclaration) module.FindType( "Point" ) } );
                     weaver.Weave();
                 }
 
@@ -99,7 +113,7 @@ static class Program
         }
 
         [Fact]
-        public void AdvicesRunAtEntrySuccessAndInPlaceOfCall()
+        public void AdvicesRunAtTheirJoinPoints()
         {
             string directory = Path.Combine( Path.GetTempPath(), "engine-weaver-" + Guid.NewGuid().ToString( "N" ) );
             Directory.CreateDirectory( directory );
@@ -125,8 +139,10 @@ static class Program
 
                 }
 
-                Assert.Equal( (0, "advice BeforeMethodBody\nadvice AfterMethodBodySuccess\nadvice BeforeMethodBody\nbody 12\n" +
-                                  "advice AfterMethodBodySuccess\nresult -1 1 2\n"),
+                Assert.Equal( (0, "set BeforeMethodBody\npoint BeforeStaticConstructor\npoint BeforeInstanceConstructor\n" +
+                                  "point AfterInstanceInitialization\nctor\nget BeforeMethodBody\nset BeforeMethodBody\n" +
+                                  "advice BeforeMethodBody\nadvice AfterMethodBodySuccess\nadvice BeforeMethodBody\nbody 12\n" +
+                                  "advice AfterMethodBodySuccess\nget BeforeMethodBody\nresult -1 1 2 6\n"),
                               Run( "mono", "\"" + output + "\"" ) );
             }
             finally

@@ -28,6 +28,8 @@ namespace PostSharp.Sdk.CodeWeaver
         private readonly Dictionary<MethodDefDeclaration, List<Registration>> methodAdvices = new Dictionary<MethodDefDeclaration, List<Registration>>();
         private readonly List<Registration> moduleAdvices = new List<Registration>();
         private readonly Dictionary<TypeDefDeclaration, List<AdviceJoinPointKindsPair>> typeAdvices = new Dictionary<TypeDefDeclaration, List<AdviceJoinPointKindsPair>>();
+        private readonly Dictionary<FieldDefDeclaration, FieldEncapsulation> encapsulations = new Dictionary<FieldDefDeclaration, FieldEncapsulation>();
+        private readonly Dictionary<FieldDefDeclaration, FieldEncapsulation> redirectedFields = new Dictionary<FieldDefDeclaration, FieldEncapsulation>();
         private InstructionWriter writer = new InstructionWriter();
 
         public Weaver( Project project )
@@ -72,12 +74,163 @@ namespace PostSharp.Sdk.CodeWeaver
         /// <summary>Keeps a method out of the weaving (a method that the weaving itself generated).</summary>
         public void IgnoreMethod( MethodDefDeclaration method ) => this.ignoredMethods.Add( method );
 
+        /// <summary>
+        /// Encapsulates a field: the field becomes private storage, read and written by accessors of its visibility (and,
+        /// with <paramref name="createProperty"/>, by a property of its name); when the weaving runs, the reads and
+        /// writes of the field in the module go through the accessors.
+        /// </summary>
+        public FieldEncapsulation EncapsulateField( FieldDefDeclaration field, bool createProperty )
+        {
+            if ( this.encapsulations.TryGetValue( field, out FieldEncapsulation encapsulation ) )
+                return encapsulation;
+
+            MethodAttributes attributes = (MethodAttributes) (field.Attributes & FieldAttributes.FieldAccessMask) | MethodAttributes.HideBySig |
+                                          MethodAttributes.SpecialName | (field.IsStatic ? MethodAttributes.Static : 0);
+
+            MethodDefDeclaration getter = CreateAccessor( field, "get_" + field.Name, attributes, false );
+            MethodDefDeclaration setter = CreateAccessor( field, "set_" + field.Name, attributes, true );
+
+            field.Attributes = (field.Attributes & ~(FieldAttributes.FieldAccessMask | FieldAttributes.InitOnly)) | FieldAttributes.Private;
+
+            encapsulation = new FieldEncapsulation( field, getter, setter );
+
+            if ( createProperty )
+            {
+                PropertyDeclaration property = new PropertyDeclaration
+                {
+                    Name = field.Name,
+                    PropertyType = field.FieldType,
+                    CallingConvention = field.IsStatic ? CallingConvention.Default : CallingConvention.HasThis
+                };
+                field.DeclaringType.Properties.Add( property );
+                property.Members.Add( new MethodSemanticDeclaration( MethodSemantics.Getter, getter ) );
+                property.Members.Add( new MethodSemanticDeclaration( MethodSemantics.Setter, setter ) );
+                encapsulation.Property = property;
+            }
+
+            this.encapsulations.Add( field, encapsulation );
+            this.redirectedFields[field] = encapsulation;
+            return encapsulation;
+        }
+
+        /// <summary>
+        /// Prepares a property whose accessors are to be enhanced: a property without setter gets one that writes its
+        /// backing field, and the writes of the backing field in the module go through the setter when the weaving runs.
+        /// </summary>
+        public void FixUpProperty( PropertyDeclaration property )
+        {
+            MethodDefDeclaration getter = property.Getter;
+            FieldDefDeclaration backingField = getter != null && getter.HasBody ? FindBackingField( getter ) : null;
+            if ( backingField == null || this.redirectedFields.ContainsKey( backingField ) )
+                return;
+
+            MethodDefDeclaration setter = property.Setter;
+            if ( setter == null )
+            {
+                MethodAttributes attributes = MethodAttributes.Private | MethodAttributes.HideBySig | MethodAttributes.SpecialName |
+                                              (getter.Attributes & MethodAttributes.Static);
+                setter = CreateAccessor( backingField, "set_" + property.Name, attributes, true );
+                property.Members.Add( new MethodSemanticDeclaration( MethodSemantics.Setter, setter ) );
+            }
+
+            backingField.Attributes &= ~FieldAttributes.InitOnly;
+
+            // Only the writes are redirected: the reads keep the field.
+            this.redirectedFields.Add( backingField, new FieldEncapsulation( backingField, null, setter ) );
+        }
+
+        /// <summary>The field that a getter returns (<c>ldarg.0; ldfld</c> or <c>ldsfld</c>, then <c>ret</c>).</summary>
+        private static FieldDefDeclaration FindBackingField( MethodDefDeclaration getter )
+        {
+            List<InstructionSequence> sequences = new List<InstructionSequence>();
+            CollectSequences( getter.MethodBody.RootInstructionBlock, sequences );
+
+            using ( InstructionReader reader = getter.MethodBody.CreateInstructionReader() )
+            {
+                foreach ( InstructionSequence sequence in sequences )
+                {
+                    reader.JumpToInstructionBlock( sequence.ParentInstructionBlock );
+                    reader.EnterInstructionSequence( sequence );
+
+                    while ( reader.ReadInstruction() )
+                    {
+                        Instruction instruction = reader.CurrentInstruction;
+                        if ( instruction.OpCodeNumber == OpCodeNumber.Ldfld || instruction.OpCodeNumber == OpCodeNumber.Ldsfld )
+                        {
+                            FieldDefDeclaration field = instruction.FieldOperand.GetFieldDefinition( BindingOptions.DontThrowException );
+                            return field != null && field.DeclaringType == getter.DeclaringType ? field : null;
+                        }
+                    }
+
+                    reader.LeaveInstructionSequence();
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>A getter (<c>ldfld</c>, <c>ret</c>) or a setter (<c>stfld</c>, <c>ret</c>) of a field, added to its type.</summary>
+        private static MethodDefDeclaration CreateAccessor( FieldDefDeclaration field, string name, MethodAttributes attributes, bool isSetter )
+        {
+            ModuleDeclaration module = field.Module;
+            MethodDefDeclaration accessor = new MethodDefDeclaration
+            {
+                Name = name,
+                Attributes = attributes,
+                CallingConvention = field.IsStatic ? CallingConvention.Default : CallingConvention.HasThis
+            };
+            field.DeclaringType.Methods.Add( accessor );
+
+            if ( isSetter )
+            {
+                accessor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( module.Cache.GetIntrinsic( IntrinsicType.Void ) );
+                accessor.Parameters.Add( new ParameterDeclaration( 0, "value", field.FieldType ) );
+            }
+            else
+            {
+                accessor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( field.FieldType );
+            }
+
+            IField fieldInstance = field.GetCanonicalGenericInstance();
+
+            accessor.MethodBody = new MethodBodyDeclaration();
+            accessor.MethodBody.RootInstructionBlock = accessor.MethodBody.CreateInstructionBlock();
+            InstructionSequence sequence = accessor.MethodBody.RootInstructionBlock.AddInstructionSequence();
+
+            using ( InstructionWriter writer = InstructionWriter.GetInstance() )
+            {
+                writer.AttachInstructionSequence( sequence );
+                writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+
+                if ( !field.IsStatic )
+                    writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+
+                if ( isSetter )
+                {
+                    writer.EmitInstructionParameter( OpCodeNumber.Ldarg, accessor.Parameters[0] );
+                    writer.EmitInstructionField( field.IsStatic ? OpCodeNumber.Stsfld : OpCodeNumber.Stfld, fieldInstance );
+                }
+                else
+                {
+                    writer.EmitInstructionField( field.IsStatic ? OpCodeNumber.Ldsfld : OpCodeNumber.Ldfld, fieldInstance );
+                }
+
+                writer.EmitInstruction( OpCodeNumber.Ret );
+                writer.DetachInstructionSequence();
+            }
+
+            return accessor;
+        }
+
         public void Weave()
         {
             foreach ( IWeaverClient client in this.clients )
                 client.ProvisionAdvices( this );
 
             this.clients.Clear();
+
+            if ( this.redirectedFields.Count > 0 )
+                this.RedirectFieldAccesses();
 
             foreach ( KeyValuePair<TypeDefDeclaration, List<AdviceJoinPointKindsPair>> pair in this.typeAdvices )
                 this.ProvisionTypeLevelAdvices( pair.Key, pair.Value );
@@ -126,6 +279,111 @@ namespace PostSharp.Sdk.CodeWeaver
             this.writer = null;
         }
 
+        /// <summary>
+        /// Replaces the reads and writes of the encapsulated fields, in every method of the module but their accessors, by
+        /// calls of the accessors (the address of a field stays taken from the field).
+        /// </summary>
+        private void RedirectFieldAccesses()
+        {
+            HashSet<MethodDefDeclaration> accessors = new HashSet<MethodDefDeclaration>(
+                this.redirectedFields.Values.SelectMany( e => new[] { e.GetMethod, e.SetMethod } ).Where( m => m != null ) );
+
+            IEnumerator<MetadataDeclaration> enumerator = this.Module.GetDeclarationEnumerator( TokenType.MethodDef );
+            List<MethodDefDeclaration> methods = new List<MethodDefDeclaration>();
+            while ( enumerator.MoveNext() )
+                methods.Add( (MethodDefDeclaration) enumerator.Current );
+
+            foreach ( MethodDefDeclaration method in methods )
+            {
+                if ( !method.HasBody || accessors.Contains( method ) || this.ignoredMethods.Contains( method ) )
+                    continue;
+
+                List<InstructionSequence> sequences = new List<InstructionSequence>();
+                CollectSequences( method.MethodBody.RootInstructionBlock, sequences );
+
+                using ( InstructionReader reader = method.MethodBody.CreateInstructionReader() )
+                {
+                    foreach ( InstructionSequence sequence in sequences )
+                    {
+                        if ( !this.HasRedirectedAccess( reader, sequence ) )
+                            continue;
+
+                        reader.JumpToInstructionBlock( sequence.ParentInstructionBlock );
+                        reader.EnterInstructionSequence( sequence );
+                        this.writer.AttachInstructionSequence( sequence );
+
+                        while ( reader.ReadInstruction() )
+                        {
+                            Instruction instruction = reader.CurrentInstruction;
+                            IMethod accessor = this.GetRedirection( instruction );
+
+                            if ( accessor == null )
+                            {
+                                instruction.Write( this.writer );
+                            }
+                            else
+                            {
+                                if ( instruction.SymbolSequencePoint != null )
+                                    this.writer.EmitSymbolSequencePoint( instruction.SymbolSequencePoint );
+
+                                this.writer.EmitInstructionMethod( OpCodeNumber.Call, accessor );
+                            }
+                        }
+
+                        this.writer.DetachInstructionSequence( false );
+                        reader.LeaveInstructionSequence();
+                    }
+                }
+            }
+
+            this.redirectedFields.Clear();
+        }
+
+        private bool HasRedirectedAccess( InstructionReader reader, InstructionSequence sequence )
+        {
+            reader.JumpToInstructionBlock( sequence.ParentInstructionBlock );
+            reader.EnterInstructionSequence( sequence );
+
+            bool found = false;
+            while ( !found && reader.ReadInstruction() )
+                found = this.GetRedirection( reader.CurrentInstruction ) != null;
+
+            reader.LeaveInstructionSequence();
+            return found;
+        }
+
+        /// <summary>The accessor that replaces an instruction reading or writing an encapsulated field, or <c>null</c>.</summary>
+        private IMethod GetRedirection( Instruction instruction )
+        {
+            bool isRead;
+            switch ( instruction.OpCodeNumber )
+            {
+                case OpCodeNumber.Ldfld:
+                case OpCodeNumber.Ldsfld:
+                    isRead = true;
+                    break;
+
+                case OpCodeNumber.Stfld:
+                case OpCodeNumber.Stsfld:
+                    isRead = false;
+                    break;
+
+                default:
+                    return null;
+            }
+
+            IField field = instruction.FieldOperand;
+            FieldDefDeclaration fieldDef = field.GetFieldDefinition( BindingOptions.DontThrowException );
+            if ( fieldDef == null || !this.redirectedFields.TryGetValue( fieldDef, out FieldEncapsulation encapsulation ) )
+                return null;
+
+            MethodDefDeclaration accessor = isRead ? encapsulation.GetMethod : encapsulation.SetMethod;
+            if ( accessor == null )
+                return null;
+
+            return fieldDef.DeclaringType.IsGenericDefinition ? accessor.GetGenericInstance( field.GetGenericContext( GenericContextOptions.None ) ) : accessor;
+        }
+
         #region Type-level advices
 
         private void ProvisionTypeLevelAdvices( TypeDefDeclaration type, List<AdviceJoinPointKindsPair> advices )
@@ -168,7 +426,9 @@ namespace PostSharp.Sdk.CodeWeaver
                 Attributes = MethodAttributes.SpecialName | MethodAttributes.RTSpecialName | MethodAttributes.Static | MethodAttributes.Private
             };
             type.Methods.Add( staticConstructor );
+            staticConstructor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( type.Module.Cache.GetIntrinsic( IntrinsicType.Void ) );
 
+            staticConstructor.MethodBody = new MethodBodyDeclaration();
             staticConstructor.MethodBody.RootInstructionBlock = staticConstructor.MethodBody.CreateInstructionBlock();
             InstructionSequence sequence = staticConstructor.MethodBody.RootInstructionBlock.AddInstructionSequence();
 
