@@ -56,6 +56,15 @@ namespace PostSharp.Sdk.CodeWeaver
                 this.RewriteBranchingInstructions( reader, writer, child, returnBranchTarget, returnValueVariable, useLeave, mapBranchTarget );
         }
 
+        /// <summary>
+        /// Rewrites every <c>ret</c> of <paramref name="block"/> and of its child blocks into a branch (<c>leave</c> with
+        /// <paramref name="useLeave"/>) to <paramref name="returnBranchTarget"/>, after storing the return value into
+        /// <paramref name="returnValueVariable"/> when that is set; the branches keep their targets.
+        /// </summary>
+        public void RedirectReturnInstructions( InstructionReader reader, InstructionWriter writer, InstructionBlock block,
+                                                InstructionSequence returnBranchTarget, LocalVariableSymbol returnValueVariable, bool useLeave )
+            => this.RewriteBranchingInstructions( reader, writer, block, returnBranchTarget, returnValueVariable, useLeave, null );
+
         private void RewriteInstruction( Instruction instruction, InstructionWriter writer, InstructionSequence returnBranchTarget,
                                          LocalVariableSymbol returnValueVariable, bool useLeave, Func<InstructionSequence, InstructionSequence> mapBranchTarget )
         {

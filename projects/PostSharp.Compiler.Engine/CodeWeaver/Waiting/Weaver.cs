@@ -555,7 +555,7 @@ namespace PostSharp.Sdk.CodeWeaver
             this.writer.AttachInstructionSequence( returnTarget );
             this.writer.DetachInstructionSequence( false );
 
-            new WeavingHelper( method.Module ).RewriteBranchingInstructions( reader, this.writer, principal, returnTarget, returnValue, true, null );
+            new WeavingHelper( method.Module ).RedirectReturnInstructions( reader, this.writer, principal, returnTarget, returnValue, true );
 
             Weave( advices, root, NodePosition.After, returnTarget.ParentInstructionBlock );
 
