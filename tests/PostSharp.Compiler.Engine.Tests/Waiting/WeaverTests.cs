@@ -18,7 +18,8 @@ namespace PostSharp.Compiler.Engine.Tests
     {
         private const string program = @"
 using System;
-class Point { public Point() { Console.WriteLine( ""ctor"" ); } }
+class Shape { public Shape() { Console.WriteLine( ""shape"" ); } }
+class Point : Shape { public Point() { Console.WriteLine( ""ctor"" ); } }
 static class Program
 {
     static int Twice( int x ) { return x * 2; }
@@ -74,31 +75,16 @@ static class Program
             }
         }
 
-        // Weaves in the transform phase, between the loading of the module and the compile task.
-        private sealed class WeaveTask : Task
+        // Transforms the module in the transform phase, between the loading of the module and the compile task.
+        private sealed class TransformTask : Task
         {
+            private readonly Action<Project> transform;
+
+            public TransformTask( Action<Project> transform ) => this.transform = transform;
+
             public override bool Execute()
             {
-                ModuleDeclaration module = this.Project.Module;
-                TypeDefDeclaration programType = (TypeDefDeclaration) module.FindType( "Program" );
-                MethodDefDeclaration sign = programType.Methods.GetOneByName( "Sign" );
-                IMethod writeLine = module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(string) } ) );
-
-                using ( Weaver weaver = new Weaver( this.Project ) )
-                {
-                    weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "advice" ), new[] { sign },
-                                                 JoinPointKinds.BeforeMethodBody | JoinPointKinds.AfterMethodBodySuccess, null );
-                    weaver.AddMethodLevelAdvice( new CallAdvice( programType.Methods.GetOneByName( "Thrice" ), null ), new[] { sign },
-                                                 JoinPointKinds.InsteadOfCall, new[] { programType.Methods.GetOneByName( "Twice" ) } );
-                    FieldEncapsulation count = weaver.EncapsulateField( programType.Fields.GetByName( "count" ), true );
-                    weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "get" ), new[] { count.GetMethod }, JoinPointKinds.BeforeMethodBody, null );
-                    weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "set" ), new[] { count.SetMethod }, JoinPointKinds.BeforeMethodBody, null );
-                    weaver.AddTypeLevelAdvice( new CallAdvice( writeLine, "point" ),
-                                               JoinPointKinds.BeforeStaticConstructor | JoinPointKinds.BeforeInstanceConstructor |
-                                               JoinPointKinds.AfterInstanceInitialization, new[] { (TypeDefDeclaration) module.FindType( "Point" ) } );
-                    weaver.Weave();
-                }
-
+                this.transform( this.Project );
                 return true;
             }
         }
@@ -112,8 +98,8 @@ static class Program
             return (process.ExitCode, output.Replace( "\r", "" ));
         }
 
-        [Fact]
-        public void AdvicesRunAtTheirJoinPoints()
+        // Compiles the program, transforms it and runs the written program.
+        private static (int ExitCode, string Output) TransformAndRun( Action<Project> transform )
         {
             string directory = Path.Combine( Path.GetTempPath(), "engine-weaver-" + Guid.NewGuid().ToString( "N" ) );
             Directory.CreateDirectory( directory );
@@ -134,21 +120,86 @@ static class Program
                 using ( Project project = new Project( parameters ) )
                 {
                     Assert.True( project.Load() );
-                    project.AddTask( new WeaveTask(), TaskPhase.Transform );
+                    project.AddTask( new TransformTask( transform ), TaskPhase.Transform );
                     Assert.True( project.Execute() );
-
                 }
 
-                Assert.Equal( (0, "set BeforeMethodBody\npoint BeforeStaticConstructor\npoint BeforeInstanceConstructor\n" +
-                                  "point AfterInstanceInitialization\nctor\nget BeforeMethodBody\nset BeforeMethodBody\n" +
-                                  "advice BeforeMethodBody\nadvice AfterMethodBodySuccess\nadvice BeforeMethodBody\nbody 12\n" +
-                                  "advice AfterMethodBodySuccess\nget BeforeMethodBody\nresult -1 1 2 6\n"),
-                              Run( "mono", "\"" + output + "\"" ) );
+                return Run( "mono", "\"" + output + "\"" );
             }
             finally
             {
                 Directory.Delete( directory, true );
             }
+        }
+
+        private static IMethod WriteLine( ModuleDeclaration module ) => module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(string) } ) );
+
+        [Fact]
+        public void AdvicesRunAtTheirJoinPoints()
+        {
+            var result = TransformAndRun( project =>
+            {
+                ModuleDeclaration module = project.Module;
+                TypeDefDeclaration programType = (TypeDefDeclaration) module.FindType( "Program" );
+                MethodDefDeclaration sign = programType.Methods.GetOneByName( "Sign" );
+                IMethod writeLine = WriteLine( module );
+
+                using Weaver weaver = new Weaver( project );
+                weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "advice" ), new[] { sign },
+                                             JoinPointKinds.BeforeMethodBody | JoinPointKinds.AfterMethodBodySuccess, null );
+                weaver.AddMethodLevelAdvice( new CallAdvice( programType.Methods.GetOneByName( "Thrice" ), null ), new[] { sign },
+                                             JoinPointKinds.InsteadOfCall, new[] { programType.Methods.GetOneByName( "Twice" ) } );
+                FieldEncapsulation count = weaver.EncapsulateField( programType.Fields.GetByName( "count" ), true );
+                weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "get" ), new[] { count.GetMethod }, JoinPointKinds.BeforeMethodBody, null );
+                weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "set" ), new[] { count.SetMethod }, JoinPointKinds.BeforeMethodBody, null );
+                weaver.AddTypeLevelAdvice( new CallAdvice( writeLine, "point" ),
+                                           JoinPointKinds.BeforeStaticConstructor | JoinPointKinds.BeforeInstanceConstructor |
+                                           JoinPointKinds.AfterInstanceInitialization, new[] { (TypeDefDeclaration) module.FindType( "Point" ) } );
+                weaver.Weave();
+            } );
+
+            Assert.Equal( (0, "set BeforeMethodBody\npoint BeforeStaticConstructor\npoint BeforeInstanceConstructor\nshape\n" +
+                              "point AfterInstanceInitialization\nctor\nget BeforeMethodBody\nset BeforeMethodBody\n" +
+                              "advice BeforeMethodBody\nadvice AfterMethodBodySuccess\nadvice BeforeMethodBody\nbody 12\n" +
+                              "advice AfterMethodBodySuccess\nget BeforeMethodBody\nresult -1 1 2 6\n"), result );
+        }
+
+        // A constructor's body restructured: the entry block follows the base constructor call, the principal block is
+        // wrapped in a finally, the leave block takes the returns.
+        [Fact]
+        public void ConstructorEntryFollowsTheBaseConstructorCall()
+        {
+            ConstructorType type = ConstructorType.Default;
+
+            var result = TransformAndRun( project =>
+            {
+                MethodDefDeclaration constructor = ( (TypeDefDeclaration) project.Module.FindType( "Point" ) ).Methods.GetOneByName( ".ctor" );
+                IMethod writeLine = WriteLine( project.Module );
+
+                using InstructionWriter writer = InstructionWriter.GetInstance();
+                var restructured = (IConstructorBodyRestructureResult) constructor.CreateMethodBodyRestructurer(
+                    MethodBodyRestructureOptions.ChangeReturnInstructions | MethodBodyRestructureOptions.UseLeave |
+                    MethodBodyRestructureOptions.CreateEntryBlock | MethodBodyRestructureOptions.CreateLeaveBlock ).Restructure( writer );
+                Assert.True( restructured.Success );
+                type = restructured.ConstructorType;
+
+                writer.AttachInstructionSequence( restructured.EntryBlock.AddInstructionSequence() );
+                writer.EmitInstructionString( OpCodeNumber.Ldstr, "entry" );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, writeLine );
+                writer.DetachInstructionSequence();
+
+                InstructionBlock finallyBlock = constructor.MethodBody.CreateInstructionBlock();
+                restructured.PrincipalBlock.AddExceptionHandlerFinally( finallyBlock );
+                writer.AttachInstructionSequence( finallyBlock.AddInstructionSequence() );
+                writer.EmitInstructionString( OpCodeNumber.Ldstr, "finally" );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, writeLine );
+                writer.EmitInstruction( OpCodeNumber.Endfinally );
+                writer.DetachInstructionSequence();
+            } );
+
+            Assert.Equal( ConstructorType.CallBase, type );
+            Assert.Equal( 0, result.ExitCode );
+            Assert.StartsWith( "shape\nentry\nctor\nfinally\n", result.Output );
         }
     }
 }
