@@ -503,18 +503,24 @@ namespace PostSharp.Sdk.CodeWeaver
             return advices;
         }
 
-        private static void Weave( IEnumerable<(IAdvice Advice, WeavingContext Context)> advices, InstructionBlock parent,
-                                   NodePosition position, InstructionBlock referenceBlock )
+        /// <summary>Weaves each advice into a new block, placed in <paramref name="parent"/>; returns the blocks.</summary>
+        private static List<InstructionBlock> Weave( IEnumerable<(IAdvice Advice, WeavingContext Context)> advices, InstructionBlock parent,
+                                                     NodePosition position, InstructionBlock referenceBlock )
         {
+            List<InstructionBlock> blocks = new List<InstructionBlock>();
+
             foreach ( (IAdvice advice, WeavingContext context) in advices )
             {
                 InstructionBlock block = parent.AddChildBlock( null, position, referenceBlock );
                 block.Comment = context.JoinPoint.JoinPointKind.ToString();
                 advice.Weave( context, block );
+                blocks.Add( block );
 
                 if ( position == NodePosition.After )
                     referenceBlock = block;
             }
+
+            return blocks;
         }
 
         /// <summary>The root block, nested into a new root when it holds sequences or handlers, so that blocks can be put beside it.</summary>
@@ -635,14 +641,16 @@ namespace PostSharp.Sdk.CodeWeaver
                         sequence.SplitAroundReaderPosition( reader, out InstructionSequence callSequence, out InstructionSequence after );
                         InstructionBlock callBlock = Partition( sequence.ParentInstructionBlock, callSequence );
 
-                        Weave( advices.Where( a => a.Context.JoinPoint.JoinPointKind != JoinPointKinds.AfterCall &&
-                                                   a.Context.JoinPoint.JoinPointKind != JoinPointKinds.AfterInstanceInitialization ),
-                               callBlock.ParentBlock, NodePosition.Before, callBlock );
+                        List<InstructionBlock> insteadBlocks =
+                            Weave( advices.Where( a => a.Context.JoinPoint.JoinPointKind != JoinPointKinds.AfterCall &&
+                                                       a.Context.JoinPoint.JoinPointKind != JoinPointKinds.AfterInstanceInitialization ),
+                                   callBlock.ParentBlock, NodePosition.Before, callBlock );
                         Weave( advices.Where( a => a.Context.JoinPoint.JoinPointKind == JoinPointKinds.AfterCall ||
                                                    a.Context.JoinPoint.JoinPointKind == JoinPointKinds.AfterInstanceInitialization ),
                                callBlock.ParentBlock, NodePosition.After, callBlock );
 
-                        if ( advices.Any( a => (a.Context.JoinPoint.JoinPointKind & (JoinPointKinds.InsteadOfCall | JoinPointKinds.InsteadOfInlineCall)) != 0 ) )
+                        // An instead-of advice that wrote nothing leaves the call in place.
+                        if ( insteadBlocks.Any( HasInstructions ) )
                             callBlock.Detach();
 
                         reader.LeaveInstructionSequence();
@@ -662,6 +670,14 @@ namespace PostSharp.Sdk.CodeWeaver
 
                 reader.LeaveInstructionSequence();
             }
+        }
+
+        /// <summary>Whether a block or its descendants hold an instruction.</summary>
+        private static bool HasInstructions( InstructionBlock block )
+        {
+            List<InstructionSequence> sequences = new List<InstructionSequence>();
+            CollectSequences( block, sequences );
+            return sequences.Any( s => !s.IsEmpty );
         }
 
         private static void CollectSequences( InstructionBlock block, List<InstructionSequence> sequences )
