@@ -13,13 +13,14 @@ namespace PostSharp.Compiler.Engine.Tests
 {
     // The code weaver on a program compiled at test time: advices woven at the entry, at the successful exit (two
     // returns), in place of a call of one method, into the constructors of a type (the static one created), and into the accessors of an encapsulated field (whose reads and
-    // writes go through them), written back by the project's compile task and run under Mono.
+    // writes go through them) and of a getter-only property given a setter, written back by the project's compile task
+    // and run under Mono.
     public class WeaverTests
     {
         private const string program = @"
 using System;
 class Shape { public Shape() { Console.WriteLine( ""shape"" ); } }
-class Point : Shape { public Point() { Console.WriteLine( ""ctor"" ); } }
+class Point : Shape { public int X { get; } public Point() { X = 3; Console.WriteLine( ""ctor"" ); } }
 static class Program
 {
     static int Twice( int x ) { return x * 2; }
@@ -33,9 +34,9 @@ static class Program
     }
     static void Main()
     {
-        new Point();
+        Point point = new Point();
         count++;
-        Console.WriteLine( ""result "" + Sign( -5 ) + "" "" + Sign( 4 ) + "" "" + Twice( 1 ) + "" "" + count );
+        Console.WriteLine( ""result "" + Sign( -5 ) + "" "" + Sign( 4 ) + "" "" + Twice( 1 ) + "" "" + count + "" "" + point.X );
     }
 }
 ";
@@ -152,6 +153,9 @@ static class Program
                 FieldEncapsulation count = weaver.EncapsulateField( programType.Fields.GetByName( "count" ), true );
                 weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "get" ), new[] { count.GetMethod }, JoinPointKinds.BeforeMethodBody, null );
                 weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "set" ), new[] { count.SetMethod }, JoinPointKinds.BeforeMethodBody, null );
+                PropertyDeclaration x = ( (TypeDefDeclaration) module.FindType( "Point" ) ).Properties.GetOneByName( "X" );
+                weaver.FixUpProperty( x );
+                weaver.AddMethodLevelAdvice( new CallAdvice( writeLine, "x" ), new[] { x.Setter }, JoinPointKinds.BeforeMethodBody, null );
                 weaver.AddTypeLevelAdvice( new CallAdvice( writeLine, "point" ),
                                            JoinPointKinds.BeforeStaticConstructor | JoinPointKinds.BeforeInstanceConstructor |
                                            JoinPointKinds.AfterInstanceInitialization, new[] { (TypeDefDeclaration) module.FindType( "Point" ) } );
@@ -159,9 +163,9 @@ static class Program
             } );
 
             Assert.Equal( (0, "set BeforeMethodBody\npoint BeforeStaticConstructor\npoint BeforeInstanceConstructor\nshape\n" +
-                              "point AfterInstanceInitialization\nctor\nget BeforeMethodBody\nset BeforeMethodBody\n" +
+                              "point AfterInstanceInitialization\nx BeforeMethodBody\nctor\nget BeforeMethodBody\nset BeforeMethodBody\n" +
                               "advice BeforeMethodBody\nadvice AfterMethodBodySuccess\nadvice BeforeMethodBody\nbody 12\n" +
-                              "advice AfterMethodBodySuccess\nget BeforeMethodBody\nresult -1 1 2 6\n"), result );
+                              "advice AfterMethodBodySuccess\nget BeforeMethodBody\nresult -1 1 2 6 3\n"), result );
         }
 
         // A constructor's body restructured: the entry block follows the base constructor call, the principal block is
