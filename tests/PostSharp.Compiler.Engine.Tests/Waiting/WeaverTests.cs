@@ -12,9 +12,9 @@ using Xunit;
 namespace PostSharp.Compiler.Engine.Tests
 {
     // The code weaver on a program compiled at test time: advices woven at the entry, at the successful exit (two
-    // returns), in place of a call of one method, into the constructors of a type (the static one created), and into the accessors of an encapsulated field (whose reads and
-    // writes go through them) and of a getter-only property given a setter, written back by the project's compile task
-    // and run under Mono.
+    // returns), in place of a call of one method, into the constructors of a type (the static one created), and into the
+    // accessors of an encapsulated field (whose reads and writes go through them) and of a getter-only property given a
+    // setter; the program is written back by the project's compile task and run under Mono.
     public class WeaverTests
     {
         private const string program = @"
