@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using PostSharp.Platform;
 using PostSharp.Platform.NetFramework;
@@ -158,6 +159,74 @@ static class Program
 
             Assert.Equal( exitCode, this.Run( "/nologo Lib.psproj \"/P:Folder=" + this.directory + "\"", out string output ) );
             Assert.Contains( message, output );
+        }
+
+        // A project file layered over the default project: a property that a task's attribute reads, and a task type
+        // whose class is in a plug-in assembly beside it; the task runs, then the default project's compile task.
+        [Fact]
+        public void AProjectFileAddsAPropertyAndATaskTypeThatTheProjectRuns()
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ), program );
+            Assert.Equal( 0, RunProcess( "mcs", "-debug- -out:Program.exe Program.cs", out _ ) );
+            File.WriteAllText( Path.Combine( this.directory, "NoteTask.cs" ),
+                               "public class NoteTask : PostSharp.Sdk.Extensibility.Task { public string Text { get; set; } " +
+                               "public override bool Execute() { System.IO.File.WriteAllText( \"note.txt\", Text + \" \" + Project.Module.Name ); return true; } }" );
+            string engine = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Compiler.Engine.dll" );
+            Assert.Equal( 0, RunProcess( "mcs", "-t:library -r:\"" + engine + "\" -r:Lib.dll -out:NoteTask.dll NoteTask.cs", out string compilerOutput ) );
+            File.WriteAllText( Path.Combine( this.directory, "Program.psproj" ),
+                               "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Property Name='NoteText' Value='built {$Output}'/>" +
+                               "<TaskType Name='Note' Implementation='NoteTask, NoteTask' Phase='Analyze'/><Tasks><Note Text='{$NoteText}'/></Tasks></Project>" );
+
+            Assert.True( this.Run( "/nologo Program.exe Program.psproj /P:Output=out/Program.exe", out string output ) == 0, output + compilerOutput );
+            Assert.Equal( "built out/Program.exe Program.exe", File.ReadAllText( Path.Combine( this.directory, "note.txt" ) ) );
+            Assert.Equal( 3, RunProcess( "mono", "out/Program.exe", out _ ) );
+        }
+
+        [Theory]
+        [InlineData( "Lib.dll Lib.psproj", "Lib.psproj(1,2): error PSH008: The task type Unknown is not defined by any configuration or plug-in." )]
+        [InlineData( "Lib.dll /A:Nowhere", "error PSH010: The plug-in Nowhere cannot be found in the plug-in directories and the search path." )]
+        public void AnUnknownTaskTypeOrAddInStopsTheBuild( string arguments, string error )
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Lib.psproj" ), "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Tasks><Unknown/></Tasks></Project>" );
+
+            Assert.Equal( 1, this.Run( "/nologo " + arguments + " /P:Output=out/Lib.dll", out string output ) );
+            Assert.Contains( error, output );
+        }
+
+        // A program compiled by Roslyn with a portable PDB is written with a portable PDB: under mono --debug, the stack
+        // trace of an exception names the same files and lines as the original's.
+        [Fact]
+        public void AProgramWithAPortablePdbIsWrittenWithItsPdb()
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Trace.cs" ),
+                               "static class Program {\n static void Fail( int depth ) {\n  if ( depth == 0 )\n   throw new System.InvalidOperationException();\n" +
+                               "  Fail( depth - 1 );\n }\n static int Main() {\n  try { Fail( 2 ); }\n  catch ( System.Exception e ) { System.Console.WriteLine( e.StackTrace ); }\n" +
+                               "  return 4;\n }\n}\n" );
+
+            // The C# compiler of the newest .NET SDK of the machine, against Mono's core library.
+            Assert.Equal( 0, RunProcess( "dotnet", "--list-sdks", out string sdks ) );
+            string sdk = sdks.Split( new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries ).Last().Trim();
+            string csc = Path.Combine( sdk.Substring( sdk.IndexOf( '[' ) + 1 ).TrimEnd( ']' ), sdk.Substring( 0, sdk.IndexOf( ' ' ) ), "Roslyn", "bincore", "csc.dll" );
+            Assert.True( RunProcess( "dotnet", "\"" + csc + "\" -nologo -noconfig -nostdlib -r:\"" + typeof(object).Assembly.Location + "\" -debug:portable -out:Trace.exe Trace.cs",
+                                     out string compilerOutput ) == 0, compilerOutput );
+
+            Assert.True( this.Run( "/nologo Trace.exe /P:Output=out/Trace.exe", out string output ) == 0, output );
+            Assert.True( File.Exists( Path.Combine( this.directory, "out", "Trace.pdb" ) ) );
+
+            Assert.Equal( 4, RunProcess( "mono", "--debug Trace.exe", out string expected ) );
+            Assert.Equal( 4, RunProcess( "mono", "--debug out/Trace.exe", out string actual ) );
+            Assert.Contains( Path.Combine( this.directory, "Trace.cs" ) + ":", expected );
+            Assert.Equal( expected, actual );
+        }
+
+        [Fact]
+        public void WithWriteWeavingSymbolsTheSymbolFileIsWritten()
+        {
+            Assert.True( this.Run( "/nologo Lib.dll /P:Output=out/Lib.dll /P:WriteWeavingSymbols=true /P:SymbolFile=out/Lib.pssym", out string output ) == 0, output );
+
+            System.Xml.Linq.XElement symbols = System.Xml.Linq.XDocument.Load( Path.Combine( this.directory, "out", "Lib.pssym" ) ).Root;
+            Assert.Equal( "WeavingSymbols", symbols.Name.LocalName );
+            Assert.StartsWith( "PostSharp, Version=", (string) symbols.Attribute( "Assembly" ) );
         }
 
         [Fact]
