@@ -266,6 +266,14 @@ namespace PostSharp.Sdk.Extensibility
             return null;
         }
 
+        /// <summary>
+        /// Every service and task of the project that implements <typeparamref name="T"/>.
+        /// </summary>
+        public IEnumerable<T> GetServices<T>() where T : class, IService
+        {
+            return this.services.Values.Cast<object>().Concat( this.tasks ).OfType<T>().Distinct();
+        }
+
         public T GetServiceChecked<T>() where T : class, IService
         {
             return this.GetService<T>( false );

@@ -58,6 +58,12 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 ExportedServices = new List<System.Type> { typeof(IIndexMethodUsageService) }
                             },
 
+                            new TaskTypeConfiguration( "TypeHierarchyAnalysis", project => new TypeHierarchyTask() )
+                            {
+                                AutoInclude = true,
+                                ExportedServices = new List<System.Type> { typeof(ITypeHierarchyService) }
+                            },
+
                             new TaskTypeConfiguration( "WriteWeavingSymbols", project => new WeavingSymbols.WriteWeavingSymbolsTask(), TaskPhase.Generate )
                             {
                                 ExportedServices = new List<System.Type> { typeof(IWeavingSymbolsService) }
