@@ -45,6 +45,19 @@ namespace PostSharp.Sdk.Extensibility.Tasks
     }
 
     /// <summary>
+    /// Service of the debugger extensibility task: records the methods that the weaving moves, binds or wraps, so
+    /// that the debugger steps over the code of aspects.
+    /// </summary>
+    public interface IDebuggerExtensibilityService : IService
+    {
+        void SetBindingMethod( MethodDefDeclaration sourceMethod, MethodDefDeclaration bindingMethod );
+
+        void MoveMethodBody( MethodDefDeclaration sourceMethod, MethodDefDeclaration targetMethod );
+
+        void WrapTrampolineWithFinally( MethodDefDeclaration method );
+    }
+
+    /// <summary>
     /// The lines of code of each type of the module (task type "CountLinesOfCode").
     /// </summary>
     public interface IGetLinesOfCodePerTypeService : IService
