@@ -46,6 +46,9 @@ static class Program
             if ( !LocalUserLicenseManager.IsInitialized )
                 LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
 
+            if ( !SystemServiceLocator.TryGetService( out IRegistryService _ ) )
+                PostSharp.Platform.NetFramework.NetFrameworkDefaultSystemServices.Initialize();
+
             if ( !SystemServiceLocator.TryGetService( out IStrongNameService _ ) )
                 SystemServiceLocator.SetService<IStrongNameService>( new ManagedStrongNameService(), true );
         }

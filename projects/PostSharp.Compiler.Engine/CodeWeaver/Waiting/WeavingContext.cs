@@ -1,0 +1,32 @@
+using PostSharp.Sdk.CodeModel;
+
+namespace PostSharp.Sdk.CodeWeaver
+{
+    /// <summary>
+    /// What an advice is given where the <see cref="Weaver"/> weaves it (declared in no part; the members are those that
+    /// the Weaver sets and 100's advices read). Not built yet: the type falls to the weaving layer, which may declare it
+    /// instead; 100's type-initialization manager also reads a <c>StackTypeStatus</c> (stack types at a call site),
+    /// whose type no part declares.
+    /// </summary>
+    public sealed class WeavingContext
+    {
+        internal WeavingContext()
+        {
+        }
+
+        /// <summary>The weaver that weaves the advice.</summary>
+        public Weaver Weaver { get; internal set; }
+
+        /// <summary>The method into which the advice is woven.</summary>
+        public MethodDefDeclaration Method { get; internal set; }
+
+        /// <summary>The join point (kind, and the instruction of a call site).</summary>
+        public JoinPoint JoinPoint { get; internal set; }
+
+        /// <summary>A reader of the method body, on the instruction of a call-site join point.</summary>
+        public InstructionReader InstructionReader { get; internal set; }
+
+        /// <summary>The writer with which the advice writes its instructions.</summary>
+        public InstructionWriter InstructionWriter { get; internal set; }
+    }
+}
