@@ -49,3 +49,16 @@ namespace PostSharp.Sdk.TypeSystem { }
 namespace PostSharp.Sdk.User.ErrorManagement { }
 namespace PostSharp.Sdk.WeavingSymbols { }
 namespace PostSharp.Sdk.WeavingSymbols.Collections { }
+namespace PostSharp.Sdk.CodeModel.Annotations { }
+
+namespace PostSharp.Sdk.CodeModel.Helpers
+{
+    /// <summary>
+    /// The syntax of an async state-machine type, which 100's aspect infrastructure task names in a using alias only
+    /// (no member of it is called).
+    /// </summary>
+    public interface IAsyncStateMachineTypeSyntax
+    {
+    }
+}
+namespace PostSharp.Sdk.CodeModel.Visitors { }

@@ -45,6 +45,11 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>Zero-based row index in the table.</summary>
         public int Index => (int) ( this.Value & rowMask ) - 1;
 
+        /// <summary>
+        /// Gets the ordinal of the token's table (<see cref="MetadataTableOrdinal"/>).
+        /// </summary>
+        public int TableIndex => this.TokenType.ToOrdinalInt32();
+
         /// <summary>One-based row id, as stored in metadata columns.</summary>
         public int GetRowId() => (int) ( this.Value & rowMask );
 

@@ -48,3 +48,21 @@ namespace PostSharp
         }
     }
 }
+
+namespace PostSharp.Sdk.Extensibility.Licensing
+{
+    /// <summary>
+    /// Loggers of the licensing checks and of the lines of code that the licence counts.
+    /// </summary>
+    [Obfuscation( Exclude = true )]
+    internal static class LicensingTrace
+    {
+        internal static BuildTimeLogger Licensing, LinesOfCode;
+
+        static LicensingTrace()
+        {
+            BuildTimeLogger.WhenLoggerEnabled( "Licensing", l => Licensing = l );
+            BuildTimeLogger.WhenLoggerEnabled( "LinesOfCode", l => LinesOfCode = l );
+        }
+    }
+}

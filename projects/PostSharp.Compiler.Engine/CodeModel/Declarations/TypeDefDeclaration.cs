@@ -114,6 +114,11 @@ namespace PostSharp.Sdk.CodeModel
 
         public bool IsStatic => this.IsAbstract && this.IsSealed;
 
+        /// <summary>
+        /// Gets whether the type is the module's special type <c>&lt;Module&gt;</c> (the holder of global members).
+        /// </summary>
+        public bool IsModuleSpecialType => this.Name == "<Module>" && this.DeclaringType == null;
+
         public Visibility Visibility => NamedTypeHelper.GetVisibility( this.Attributes );
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System;
+
 namespace PostSharp.Sdk.Extensibility
 {
     /// <summary>
@@ -16,7 +18,7 @@ namespace PostSharp.Sdk.Extensibility
     /// A step of a project (a task type of the configuration), run in its phase; a task of a type without a phase
     /// only serves the others (the services it exports).
     /// </summary>
-    public abstract class Task
+    public abstract class Task : IDisposable
     {
         /// <summary>
         /// Gets the project that runs the task.
@@ -69,6 +71,19 @@ namespace PostSharp.Sdk.Extensibility
         public virtual bool Execute()
         {
             return true;
+        }
+
+        /// <summary>
+        /// Releases what the task holds; the project disposes its tasks when it is disposed.
+        /// </summary>
+        public void Dispose()
+        {
+            this.Dispose( true );
+            GC.SuppressFinalize( this );
+        }
+
+        protected virtual void Dispose( bool disposing )
+        {
         }
     }
 }

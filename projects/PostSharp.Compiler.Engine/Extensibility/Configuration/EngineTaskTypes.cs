@@ -64,8 +64,11 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 ExportedServices = new List<System.Type> { typeof(ITypeHierarchyService) }
                             },
 
+                            new TaskTypeConfiguration( "CountLinesOfCode", project => new Tasks.CountLinesOfCode.CountLinesOfCodeTask(), TaskPhase.Analyze ),
+
                             new TaskTypeConfiguration( "WriteWeavingSymbols", project => new WeavingSymbols.WriteWeavingSymbolsTask(), TaskPhase.Generate )
                             {
+                                Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "CountLinesOfCode" ) },
                                 ExportedServices = new List<System.Type> { typeof(IWeavingSymbolsService) }
                             },
                         }

@@ -17,7 +17,7 @@ using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.Extensibility.SymbolLocationDb;
 using PostSharp.Sdk.Extensibility.Tasks;
-using PostSharp.Sdk.User.Metrics;
+using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.WeavingSymbols;
 
 namespace PostSharp.Sdk.Extensibility.Tasks.CountLinesOfCode
