@@ -47,5 +47,20 @@ namespace PostSharp.Compiler.Engine.Tests
                 Assert.Equal( 0, lines[closure] );
             Assert.NotEmpty( withLambda.Types );
         }
+
+        // The counter's store finds a removed declaration in the table it wrote it to.
+        [Fact]
+        public void DirectoryRemovesWhatItStored()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(LinesOfCodeTests).Assembly.Location ).ManifestModule;
+            TypeDefDeclaration empty = (TypeDefDeclaration) module.FindType( typeof(Empty) );
+            MetadataDeclarationDirectory<string> directory = new MetadataDeclarationDirectory<string>( module );
+
+            directory[empty] = "x";
+
+            Assert.True( directory.Remove( empty ) );
+            Assert.False( directory.ContainsKey( empty ) );
+        }
     }
 }

@@ -44,7 +44,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         public bool Remove(MetadataDeclaration key)
         {
-            int tableIndex = (int)key.GetTokenType();
+            int tableIndex = key.MetadataToken.TableIndex;
             int tokenIndex = key.MetadataToken.Index;
 
             ExtensibleArray<T> table = this.tables[tableIndex];
