@@ -58,8 +58,17 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 ExportedServices = new List<System.Type> { typeof(IIndexMethodUsageService) }
                             },
 
+                            new TaskTypeConfiguration( "TypeHierarchyAnalysis", project => new TypeHierarchyTask() )
+                            {
+                                AutoInclude = true,
+                                ExportedServices = new List<System.Type> { typeof(ITypeHierarchyService) }
+                            },
+
+                            new TaskTypeConfiguration( "CountLinesOfCode", project => new Tasks.CountLinesOfCode.CountLinesOfCodeTask(), TaskPhase.Analyze ),
+
                             new TaskTypeConfiguration( "WriteWeavingSymbols", project => new WeavingSymbols.WriteWeavingSymbolsTask(), TaskPhase.Generate )
                             {
+                                Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "CountLinesOfCode" ) },
                                 ExportedServices = new List<System.Type> { typeof(IWeavingSymbolsService) }
                             },
                         }
