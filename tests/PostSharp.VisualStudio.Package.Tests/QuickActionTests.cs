@@ -54,6 +54,8 @@ namespace Shop
         public decimal Total() { return 0; }
     }
 
+    internal class Ledger { }
+
     [PostSharp.Patterns.Contracts.NotNull]
     public class Invoice
     {
@@ -192,6 +194,19 @@ namespace Shop
             var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Total", catalogue ) ).Actions );
             Assert.Equal( "PostSharp.Patterns.Caching.CacheAttribute", action.AttributeFullName );
             Assert.Empty( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Ship", catalogue ) ).Actions );
+        }
+
+        // Architecture (095's rules on 034's base, which adds the actions its rules populate): the internal constraint
+        // on a public class, not on an internal one.
+        [Fact]
+        public async Task CatalogueOffersTheInternalConstraintOnPublicTypesOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Architecture.InternalConstraintActionDiagnostic() },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Constraints.InternalAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Ledger", catalogue ) ).Actions );
         }
     }
 }

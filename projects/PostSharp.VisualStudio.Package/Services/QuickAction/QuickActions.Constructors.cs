@@ -40,6 +40,22 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             : base( acceptableProjects, acceptableTargets, acceptableAttributes )
         {
             this.Package = package;
+
+            var actions = new List<IQuickAction>();
+            this.PopulateActions( actions );
+
+            foreach ( var action in actions )
+            {
+                this.AddAction( action );
+            }
+        }
+
+        /// <summary>
+        /// The actions of the rule, for the rules of 095 that give them this way (034's rules add theirs in their
+        /// constructors).
+        /// </summary>
+        protected virtual void PopulateActions( IList<IQuickAction> quickActions )
+        {
         }
     }
 

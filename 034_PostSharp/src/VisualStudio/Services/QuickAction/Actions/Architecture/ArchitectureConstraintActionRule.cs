@@ -3,7 +3,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
 {
     [Immutable]
-    public abstract class ArchitectureConstraintActionRule : CustomAttributeQuickActionRule
+    public abstract partial class ArchitectureConstraintActionRule : CustomAttributeQuickActionRule
     {
     }
 }

@@ -2,25 +2,18 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using PostSharp.CodeModel;
 using PostSharp.Extensibility;
-using PostSharp.Extensibility.Caching;
-using PostSharp.Extensibility.ComponentModel;
-using PostSharp.Extensibility.Tasks;
-using PostSharp.Extensibility.Utilities;
 using PostSharp.Patterns.Caching;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Diagnostics;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Reflection;
-using PostSharp.VisualStudio.Context;
-using PostSharp.VisualStudio.CustomAttribute;
 using PostSharp.VisualStudio.Utils;
-using ThreadingOptions = PostSharp.Patterns.Threading.ThreadingOptions;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
 {
 	[Export(typeof (IQuickActionRule))]
-	internal sealed class ComponentInternalConstraintActionDiagnostic : ArchitectureConstraintRule
+	internal sealed partial class ComponentInternalConstraintActionDiagnostic : ArchitectureConstraintActionRule
 	{
 		protected override void PopulateActions( IList<IQuickAction> quickActions )
 		{
@@ -28,7 +21,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
 		}
 
 		[Freezable]
-		private class ComponentInternalConstraintAction : CustomAttributeQuickAction
+		private partial class ComponentInternalConstraintAction : CustomAttributeQuickAction
 		{
 		}
 	}

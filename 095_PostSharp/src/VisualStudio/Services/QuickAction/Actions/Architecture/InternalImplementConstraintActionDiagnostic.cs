@@ -5,10 +5,10 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
 {
 	[Export(typeof(IQuickActionRule))]
-	internal sealed class InternalImplementConstraintActionDiagnostic : ArchitectureConstraintRule
+	internal sealed partial class InternalImplementConstraintActionDiagnostic : ArchitectureConstraintActionRule
 	{
 		[Freezable]
-		private class InternalImplementConstraintAction : CustomAttributeQuickAction
+		private partial class InternalImplementConstraintAction : CustomAttributeQuickAction
 		{
 		}
 

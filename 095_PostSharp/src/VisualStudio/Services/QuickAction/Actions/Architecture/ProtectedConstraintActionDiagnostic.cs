@@ -5,12 +5,12 @@ using System.ComponentModel.Composition;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
 {
     [Export( typeof(IQuickActionRule) )]
-    internal sealed class ProtectedConstraintActionDiagnostic : ArchitectureConstraintRule
+    internal sealed partial class ProtectedConstraintActionDiagnostic : ArchitectureConstraintActionRule
     {
         protected override void PopulateActions( IList<IQuickAction> quickActions ) => quickActions.Add( new ProtectedConstraintAction(this) );
 
         [Freezable]
-        private class  ProtectedConstraintAction : CustomAttributeQuickAction
+        private partial class ProtectedConstraintAction : CustomAttributeQuickAction
         {
         }
     }
