@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 {
-    public class BaseTypeFilter : CachableQuickActionFilter
+    public partial class BaseTypeFilter : CachableQuickActionFilter
     {
         public override QuickActionFilterKind Kind
         {

@@ -17,11 +17,6 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 
                 assistantContent.DocumentationArticles.Add(new DocumentationArticle("threading-articles-basics", "Detecting thread safety issues." ));
             }
-
-            public override IShortcut GetShortcut()
-            {
-                return null;
-            }
         }
     }
 }

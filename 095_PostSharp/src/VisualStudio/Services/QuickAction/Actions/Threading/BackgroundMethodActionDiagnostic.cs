@@ -7,7 +7,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 {
     [Export(typeof(IQuickActionRule))]
-    internal sealed class BackgroundMethodActionDiagnostic : CustomAttributeQuickActionRule
+    internal sealed partial class BackgroundMethodActionDiagnostic : CustomAttributeQuickActionRule
     {
         protected override void PopulateActions(IList<IQuickAction> quickActions)
         {
@@ -15,6 +15,6 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
         }
 
         [Freezable]
-        sealed class BackgroundMethodAction : CustomAttributeQuickAction { }
+        sealed partial class BackgroundMethodAction : CustomAttributeQuickAction { }
     }
 }

@@ -8,7 +8,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 {
     [Export(typeof(IQuickActionRule))]
-    internal class DeadlockDetectionActionDiagnostic : CustomAttributeQuickActionRule
+    internal partial class DeadlockDetectionActionDiagnostic : CustomAttributeQuickActionRule
     {
         protected override void PopulateActions(IList<IQuickAction> quickActions)
         {
@@ -16,6 +16,6 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
         }
 
         [Freezable]
-        internal class DeadlockDetectionAction : CustomAttributeQuickAction { }
+        internal partial class DeadlockDetectionAction : CustomAttributeQuickAction { }
     }
 }

@@ -8,7 +8,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 {
     [Export(typeof(IQuickActionRule))]
-    internal class DispatchedActionDiagnostic : CustomAttributeQuickActionRule
+    internal partial class DispatchedActionDiagnostic : CustomAttributeQuickActionRule
     {
         protected override void PopulateActions(IList<IQuickAction> quickActions)
         {
@@ -16,6 +16,6 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
         }
 
         [Freezable]
-        private class DispatchedAction : CustomAttributeQuickAction { }
+        private partial class DispatchedAction : CustomAttributeQuickAction { }
     }
 }
