@@ -165,7 +165,7 @@ namespace Shop
                                                      this.evaluator, default );
 
             var actions = ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions;
-            Assert.Equal( new[] { "LessThan", "StrictlyLessThan", "GreaterThan", "StrictlyGreaterThan", "Positive", "StrictlyPositive", "Negative", "StrictlyNegative" }
+            Assert.Equal( new[] { "LessThan", "StrictlyLessThan", "GreaterThan", "StrictlyGreaterThan", "Range", "Positive", "StrictlyPositive", "Negative", "StrictlyNegative" }
                               .Select( n => "PostSharp.Patterns.Contracts." + n + "Attribute" ),
                           actions.Cast<CustomAttributeQuickAction>().Select( a => a.AttributeFullName ) );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
@@ -207,6 +207,20 @@ namespace Shop
             var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue ) ).Actions );
             Assert.Equal( "PostSharp.Constraints.InternalAttribute", action.AttributeFullName );
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Ledger", catalogue ) ).Actions );
+        }
+
+        // The required contract (095's action, ported to the asynchronous instances): on a string, its instance says
+        // that whitespace is refused too; none on a value type.
+        [Fact]
+        public async Task CatalogueOffersTheRequiredContractWithTheStringCaption()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Domain.RequiredContractQuickActionDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var (context, actions) = await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue );
+            var required = actions.Cast<CustomAttributeQuickAction>().Single( a => a.AttributeShortName == "Required" );
+            Assert.Equal( "Require a non-null and non-whitespace value", ( await required.CreateInstanceAsync( context, CancellationToken.None ) ).Caption );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions );
         }
     }
 }

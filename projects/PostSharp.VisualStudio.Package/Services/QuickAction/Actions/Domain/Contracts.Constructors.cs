@@ -10,7 +10,9 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
     // the rules name (the contract attributes of the base, the eligible types of the number rule) and 068's
     // LocationTypeFilter on them; the captions are 095's where it has one, else written from the contract's name.
     // The actions that 034 does not hold are 095's (phone, URL, positive, strictly less, strictly negative) and
-    // 068's (negative, strictly greater); 068's range action stays out (its file declares a second ContractQuickAction).
+    // 068's (negative, strictly greater); the required action (095's: its caption and description say what the contract
+    // checks on a string and on another reference) and the range action are 095's (068's range file declares a second
+    // ContractQuickAction).
 
     public abstract partial class ContractQuickActionDiagnosticActionRule
     {
@@ -31,6 +33,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         {
             this.AddFilter( new ReferenceTypeLocationFilter() );
             this.AddAction( new NotNullQuickAction( this ) );
+            this.AddAction( new RequiredQuickAction( this ) );
         }
     }
 
@@ -75,6 +78,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
             this.AddAction( new Contracts.StrictlyLessThanQuickAction( this ) );
             this.AddAction( new GreaterThanQuickAction( this ) );
             this.AddAction( new Contracts.StrictlyGreaterThanQuickAction( this ) );
+            this.AddAction( new RangeQuickAction( this ) );
             this.AddAction( new PositiveQuickAction( this ) );
             this.AddAction( new StrictlyPositiveQuickAction( this ) );
             this.AddAction( new Contracts.NegativeQuickAction( this ) );
@@ -87,6 +91,20 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         protected ContractQuickAction( QuickActionRule rule, string caption, string contractName )
             : base( rule, caption, "PostSharp.Patterns.Contracts." + contractName + "Attribute" )
         {
+        }
+    }
+
+    internal partial class RequiredQuickAction
+    {
+        public RequiredQuickAction( QuickActionRule rule ) : base( rule, "Require a value", "Required" )
+        {
+        }
+
+        private partial class Instance
+        {
+            public Instance( CustomAttributeQuickAction parent, QuickActionContext context ) : base( parent, context )
+            {
+            }
         }
     }
 
@@ -206,6 +224,20 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
     public partial class LocationTypeFilter
     {
         public LocationTypeFilter( params string[] types ) : base( types )
+        {
+        }
+    }
+}
+
+namespace PostSharp.VisualStudio.Services.QuickAction
+{
+    using PostSharp.VisualStudio.Services.QuickAction.Actions.Domain;
+
+    // 095's range action (in the quick-action namespace, as its file has it): the contract's bounds are the
+    // attribute's arguments, which the user writes, as with the less/greater-than actions.
+    internal partial class RangeQuickAction
+    {
+        public RangeQuickAction( QuickActionRule rule ) : base( rule, "Require a value in a range", "Range" )
         {
         }
     }

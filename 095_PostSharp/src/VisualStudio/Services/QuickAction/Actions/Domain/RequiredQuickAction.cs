@@ -5,21 +5,21 @@ using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Patterns.Utilities;
-using PostSharp.VisualStudio.Services.ContractInference.Domain;
-using PostSharp.VisualStudio.Services.ContractInference.Offline.Domain;
-using PostSharp.VisualStudio.Services.ContractInference.Shared;
+using System.Threading;
+using System.Threading.Tasks;
+using PostSharp.Settings.Utilities.ValueTaskConversion;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
-    internal class RequiredQuickAction : ContractQuickAction
+    internal partial class RequiredQuickAction : ContractQuickAction
     {
-        public override IQuickActionInstance CreateInstance( QuickActionContext context )
+        public override ValueTask<IQuickActionInstance> CreateInstanceAsync( QuickActionContext context, CancellationToken cancellationToken )
         {
-            return new Instance( this, context );
+            return new Instance( this, context ).ToValueTask<IQuickActionInstance>();
         }
 
         [Immutable]
-        private class Instance : CustomAttributeQuickActionInstance
+        private partial class Instance : CustomAttributeQuickActionInstance
         {
             public override string Caption
             {
