@@ -37,8 +37,18 @@ namespace PostSharp.Patterns.Threading
     public sealed class ReaderWriterSynchronizedAttribute : System.Attribute { }
 }
 
+namespace System.Windows
+{
+    public class DependencyObject { }
+}
+
 namespace Shop
 {
+    public class Gauge : System.Windows.DependencyObject
+    {
+        public double Level { get; set; }
+    }
+
     [PostSharp.Patterns.Threading.ReaderWriterSynchronized]
     public class Account
     {
@@ -221,6 +231,19 @@ namespace Shop
             var required = actions.Cast<CustomAttributeQuickAction>().Single( a => a.AttributeShortName == "Required" );
             Assert.Equal( "Require a non-null and non-whitespace value", ( await required.CreateInstanceAsync( context, CancellationToken.None ) ).Caption );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions );
+        }
+
+        // XAML: the dependency property on a property of a DependencyObject (its declaring type's base type), none on a
+        // property of another class.
+        [Fact]
+        public async Task CatalogueOffersDependencyPropertiesOnDependencyObjectsOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Xaml.DependencyPropertyDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Level", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Patterns.Xaml.DependencyPropertyAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
         }
     }
 }

@@ -4,10 +4,10 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Xaml
     using PostSharp.VisualStudio.Services.Assistant;
 
     [Immutable]
-    public class DependencyPropertyDiagnosticActionRule : CustomAttributeQuickActionRule
+    public partial class DependencyPropertyDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         [Immutable]
-        private class Action : CustomAttributeQuickAction
+        private partial class Action : CustomAttributeQuickAction
         {
             public override void PopulateAssistantTasks(AssistantContent assistantContent)
             {
