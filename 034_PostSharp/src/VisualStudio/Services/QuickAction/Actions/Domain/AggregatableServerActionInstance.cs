@@ -16,13 +16,13 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal class ChildAction : MemberRelationshipAction
+    internal partial class ChildAction : MemberRelationshipAction
     {
     }
 
 
     [Immutable]
-    internal abstract class MemberRelationshipAction : CustomAttributeQuickAction
+    internal abstract partial class MemberRelationshipAction : CustomAttributeQuickAction
     {
     }
 

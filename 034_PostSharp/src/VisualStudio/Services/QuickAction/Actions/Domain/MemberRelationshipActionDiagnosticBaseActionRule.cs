@@ -9,7 +9,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [PostSharp.Patterns.Threading.Immutable]
-    internal abstract class MemberRelationshipActionDiagnosticBaseActionRule : CustomAttributeQuickActionRule, IQuickActionDiagnostic
+    internal abstract partial class MemberRelationshipActionDiagnosticBaseActionRule : CustomAttributeQuickActionRule, IQuickActionDiagnostic
     {
         public static readonly string[] LegacyAggregatableAttributes = new string[]
 			{

@@ -4,7 +4,7 @@ using PostSharp.VisualStudio.Services.QuickAction.Actions.Controls;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal class ParentAction : MemberRelationshipAction
+    internal partial class ParentAction : MemberRelationshipAction
     {
     }
 }
