@@ -37,6 +37,11 @@ namespace PostSharp.Patterns.Threading
     public sealed class ReaderWriterSynchronizedAttribute : System.Attribute { }
 }
 
+namespace PostSharp.Patterns.Model
+{
+    public sealed class DisposableAttribute : System.Attribute { }
+}
+
 namespace System.Windows
 {
     public class DependencyObject { }
@@ -65,6 +70,9 @@ namespace Shop
     }
 
     internal class Ledger { }
+
+    [PostSharp.Patterns.Model.Disposable]
+    public class Crate { }
 
     [PostSharp.Patterns.Contracts.NotNull]
     public class Invoice
@@ -244,6 +252,20 @@ namespace Shop
             var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Level", catalogue ) ).Actions );
             Assert.Equal( "PostSharp.Patterns.Xaml.DependencyPropertyAttribute", action.AttributeFullName );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
+        }
+
+        // Model: "make aggregatable" on a class without any aggregatable attribute, none on a class that has the one of
+        // another aggregatable rule (the rules give their attributes to it).
+        [Fact]
+        public async Task CatalogueOffersAggregatableOnClassesWithoutAnAggregatableAttribute()
+        {
+            var disposable = new Services.QuickAction.Actions.Domain.DisposableActionDiagnosticActionRule();
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Domain.ActionRuleAggregatableActionDiagnosticActionRule( new[] { disposable } ) },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Patterns.Model.AggregatableAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Crate", catalogue ) ).Actions );
         }
     }
 }

@@ -59,3 +59,24 @@ namespace PostSharp.VisualStudio.View.Dialogs.Packages
         }
     }
 }
+
+namespace PostSharp.VisualStudio.View.Dialogs.Model
+{
+    using PostSharp.Settings.Wizard;
+
+    /// <summary>
+    /// The page (095's) where the user gives the relationship of each reference field of the type that gets an
+    /// aggregatable aspect; its grid edits the fields of the process's state, which the action instance reads.
+    /// </summary>
+    public partial class AggregatableFieldsPage
+    {
+        public AggregatableFieldsPage( IWizardController controller, AggregatableClientProcess process )
+            : base( controller )
+        {
+            this.InitializeComponent();
+            this.Label = "Relationships";
+            this.Caption = "Specify the relationship of each field";
+            this.grid.ItemsSource = process.State.Members;
+        }
+    }
+}

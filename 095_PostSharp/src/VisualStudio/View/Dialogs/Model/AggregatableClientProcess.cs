@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Windows;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
@@ -21,15 +22,15 @@ namespace PostSharp.VisualStudio.View.Dialogs.Model
         [Reference]
         public AggregatableClientActionInstanceState State { get; private set; }
 
-        public virtual IWizardPart[] GetParts(IWizardController controller)
+        public virtual Task<IWizardPart[]> GetPartsAsync(IWizardController controller)
         {
             if (this.State.Members.Count > 0)
             {
-                return new IWizardPart[] { new AggregatableFieldsPage(controller, this) };
+                return Task.FromResult(new IWizardPart[] { new AggregatableFieldsPage(controller, this) });
             }
             else
             {
-                return new IWizardPart[0];
+                return Task.FromResult(new IWizardPart[0]);
             }
         }
     }

@@ -8,7 +8,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
     using PostSharp.Settings.Utilities.ValueTaskConversion;
 
     [Immutable]
-    internal sealed class ActionRuleAggregatableActionDiagnosticActionRule : CustomAttributeQuickActionRule
+    internal sealed partial class ActionRuleAggregatableActionDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         [Child]
         public IList<string> AggregatableAttributes { get; private set; }
@@ -17,7 +17,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         private IReadOnlyList<AggregatableAttributeQuickActionDiagnosticActionRule> aggregatableAttributeProviders { get; set; }
 
         [Immutable]
-        private sealed class AggregatableAction : CustomAttributeQuickAction
+        private sealed partial class AggregatableAction : CustomAttributeQuickAction
         {
             public override ValueTask<IQuickActionInstance> CreateInstanceAsync(QuickActionContext context, CancellationToken cancellationToken)
             {

@@ -7,7 +7,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
     [HasOnInstanceConstructed]
-    abstract class AggregatableAttributeQuickActionDiagnosticActionRule : CustomAttributeQuickActionRule
+    abstract partial class AggregatableAttributeQuickActionDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         internal void PopulateAggregatabe(IList<string> attributes)
         {
@@ -16,7 +16,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
                 var attribute = action as CustomAttributeQuickAction;
                 if (attribute != null)
                 { 
-                    attributes.Add(attribute.AttributeShortName);
+                    attributes.Add(attribute.AttributeFullName);
                 }
             }
         }

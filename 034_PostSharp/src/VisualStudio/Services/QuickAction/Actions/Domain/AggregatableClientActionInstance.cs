@@ -77,7 +77,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
                     new AttributeDescription(attributeName,
                         metadata,
                         null,
-                        containingNamespaces: ImmutableList.Create("PostSharp.Patterns.Model")),
+                        imports: ImmutableList.Create("PostSharp.Patterns.Model")),
                     member.CodeElement)
 
                     .CreateRewriterAsync(cancellationToken);

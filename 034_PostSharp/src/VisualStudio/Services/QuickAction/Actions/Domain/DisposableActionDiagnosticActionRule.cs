@@ -12,10 +12,10 @@ using DebuggerStepThroughAttribute = System.Diagnostics.DebuggerStepThroughAttri
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal sealed class DisposableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
+    internal sealed partial class DisposableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
         [Immutable]
-        private sealed class DisposableAction : CustomAttributeQuickAction
+        private sealed partial class DisposableAction : CustomAttributeQuickAction
         {
             public override ValueTask<IQuickActionInstance>
                 CreateInstanceAsync(QuickActionContext context, System.Threading.CancellationToken cancellationToken)

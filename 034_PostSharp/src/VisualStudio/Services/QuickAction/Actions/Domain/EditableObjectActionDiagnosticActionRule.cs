@@ -12,10 +12,10 @@ using DebuggerStepThroughAttribute = System.Diagnostics.DebuggerStepThroughAttri
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal sealed class EditableObjectActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
+    internal sealed partial class EditableObjectActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
         [Immutable]
-        private sealed class EditableObjectAction : CustomAttributeQuickAction
+        private sealed partial class EditableObjectAction : CustomAttributeQuickAction
         {
             public override ValueTask<IQuickActionInstance>
                 CreateInstanceAsync(QuickActionContext context, System.Threading.CancellationToken cancellationToken)

@@ -8,10 +8,10 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
 {
     [Immutable]
-    internal sealed class RecordableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
+    internal sealed partial class RecordableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
         [Immutable]
-        private sealed class RecordableAction : CustomAttributeQuickAction
+        private sealed partial class RecordableAction : CustomAttributeQuickAction
         {
             public override void PopulateAssistantTasks(AssistantContent assistantContent)
             {

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 {
-  internal class ApplyThreadingModelAction : SelectActionAction
+  internal partial class ApplyThreadingModelAction : SelectActionAction
   {
     protected override async ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync( QuickActionContext context, CancellationToken cancellationToken )
     {

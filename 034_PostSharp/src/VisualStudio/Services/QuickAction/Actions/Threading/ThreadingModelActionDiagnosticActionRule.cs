@@ -11,11 +11,11 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Threading
 {
     [Immutable]
-    internal sealed class ThreadingModelActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
+    internal sealed partial class ThreadingModelActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
         [Immutable]
         [HasOnInstanceConstructed]
-        private class ThreadingModelAction : CustomAttributeQuickAction
+        private partial class ThreadingModelAction : CustomAttributeQuickAction
         {
             [Reference]
             private readonly DependencySpec package;
