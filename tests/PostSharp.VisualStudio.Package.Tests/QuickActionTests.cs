@@ -40,6 +40,7 @@ namespace PostSharp.Patterns.Threading
 namespace PostSharp.Patterns.Model
 {
     public sealed class DisposableAttribute : System.Attribute { }
+    public sealed class ChildAttribute : System.Attribute { }
 }
 
 namespace System.Windows
@@ -72,7 +73,11 @@ namespace Shop
     internal class Ledger { }
 
     [PostSharp.Patterns.Model.Disposable]
-    public class Crate { }
+    public class Crate
+    {
+        [PostSharp.Patterns.Model.Child] public System.Collections.Generic.List<Order> Orders { get; set; }
+        [PostSharp.Patterns.Model.Child] public Order Last { get; set; }
+    }
 
     [PostSharp.Patterns.Contracts.NotNull]
     public class Invoice
@@ -266,6 +271,17 @@ namespace Shop
             var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue ) ).Actions );
             Assert.Equal( "PostSharp.Patterns.Model.AggregatableAttribute", action.AttributeFullName );
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Crate", catalogue ) ).Actions );
+        }
+
+        // The child-field type rule (COM008): offered on a [Child] list, not on a [Child] of another type.
+        [Fact]
+        public async Task CatalogueOffersTheChildFieldTypeChangeOnChildCollectionsOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new ChildFieldTypeRuleActionRule( default ) }, this.evaluator, default );
+
+            var action = Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Orders", catalogue ) ).Actions );
+            Assert.Equal( "Change type to AdvisableCollection or AdvisableDictionary", action.Caption );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Last", catalogue ) ).Actions );
         }
     }
 }

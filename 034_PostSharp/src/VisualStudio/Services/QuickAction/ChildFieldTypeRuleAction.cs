@@ -11,9 +11,9 @@ using PostSharp.VisualStudio.Services.Locator;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [Immutable]
-    internal class ChildFieldTypeRuleActionRule : QuickActionRule, IQuickActionDiagnostic
+    internal partial class ChildFieldTypeRuleActionRule : QuickActionRule, IQuickActionDiagnostic
     {
-        private AsyncRef<ILanguageService>? languageAdapterFactory;
+        private AsyncRef<ILanguageService> languageAdapterFactory;
 
         public string Id
             => "COM008";
@@ -32,7 +32,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             => new object[] { context.CodeElement!.DisplayName };
 
         [Immutable]
-        private class ChildFieldTypeRuleAction : QuickAction
+        private partial class ChildFieldTypeRuleAction : QuickAction
         {
             [Reference]
             private readonly ChildFieldTypeRuleActionRule parent;
