@@ -37,8 +37,24 @@ namespace PostSharp.Patterns.Threading
     public sealed class ReaderWriterSynchronizedAttribute : System.Attribute { }
 }
 
+namespace PostSharp.Patterns.Model
+{
+    public sealed class DisposableAttribute : System.Attribute { }
+    public sealed class ChildAttribute : System.Attribute { }
+}
+
+namespace System.Windows
+{
+    public class DependencyObject { }
+}
+
 namespace Shop
 {
+    public class Gauge : System.Windows.DependencyObject
+    {
+        public double Level { get; set; }
+    }
+
     [PostSharp.Patterns.Threading.ReaderWriterSynchronized]
     public class Account
     {
@@ -52,6 +68,15 @@ namespace Shop
         [PostSharp.Patterns.Contracts.NotNull] public string Note { get; set; }
         public void Ship( string address ) { }
         public decimal Total() { return 0; }
+    }
+
+    internal class Ledger { }
+
+    [PostSharp.Patterns.Model.Disposable]
+    public class Crate
+    {
+        [PostSharp.Patterns.Model.Child] public System.Collections.Generic.List<Order> Orders { get; set; }
+        [PostSharp.Patterns.Model.Child] public Order Last { get; set; }
     }
 
     [PostSharp.Patterns.Contracts.NotNull]
@@ -163,7 +188,7 @@ namespace Shop
                                                      this.evaluator, default );
 
             var actions = ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions;
-            Assert.Equal( new[] { "LessThan", "StrictlyLessThan", "GreaterThan", "StrictlyGreaterThan", "Positive", "StrictlyPositive", "Negative", "StrictlyNegative" }
+            Assert.Equal( new[] { "LessThan", "StrictlyLessThan", "GreaterThan", "StrictlyGreaterThan", "Range", "Positive", "StrictlyPositive", "Negative", "StrictlyNegative" }
                               .Select( n => "PostSharp.Patterns.Contracts." + n + "Attribute" ),
                           actions.Cast<CustomAttributeQuickAction>().Select( a => a.AttributeFullName ) );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
@@ -192,6 +217,71 @@ namespace Shop
             var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Total", catalogue ) ).Actions );
             Assert.Equal( "PostSharp.Patterns.Caching.CacheAttribute", action.AttributeFullName );
             Assert.Empty( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Ship", catalogue ) ).Actions );
+        }
+
+        // Architecture (095's rules on 034's base, which adds the actions its rules populate): the internal constraint
+        // on a public class, not on an internal one.
+        [Fact]
+        public async Task CatalogueOffersTheInternalConstraintOnPublicTypesOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Architecture.InternalConstraintActionDiagnostic() },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Constraints.InternalAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Ledger", catalogue ) ).Actions );
+        }
+
+        // The required contract (095's action, ported to the asynchronous instances): on a string, its instance says
+        // that whitespace is refused too; none on a value type.
+        [Fact]
+        public async Task CatalogueOffersTheRequiredContractWithTheStringCaption()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Domain.RequiredContractQuickActionDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var (context, actions) = await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue );
+            var required = actions.Cast<CustomAttributeQuickAction>().Single( a => a.AttributeShortName == "Required" );
+            Assert.Equal( "Require a non-null and non-whitespace value", ( await required.CreateInstanceAsync( context, CancellationToken.None ) ).Caption );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Quantity", catalogue ) ).Actions );
+        }
+
+        // XAML: the dependency property on a property of a DependencyObject (its declaring type's base type), none on a
+        // property of another class.
+        [Fact]
+        public async Task CatalogueOffersDependencyPropertiesOnDependencyObjectsOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Xaml.DependencyPropertyDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Level", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Patterns.Xaml.DependencyPropertyAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
+        }
+
+        // Model: "make aggregatable" on a class without any aggregatable attribute, none on a class that has the one of
+        // another aggregatable rule (the rules give their attributes to it).
+        [Fact]
+        public async Task CatalogueOffersAggregatableOnClassesWithoutAnAggregatableAttribute()
+        {
+            var disposable = new Services.QuickAction.Actions.Domain.DisposableActionDiagnosticActionRule();
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Domain.ActionRuleAggregatableActionDiagnosticActionRule( new[] { disposable } ) },
+                                                     this.evaluator, default );
+
+            var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue ) ).Actions );
+            Assert.Equal( "PostSharp.Patterns.Model.AggregatableAttribute", action.AttributeFullName );
+            Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Crate", catalogue ) ).Actions );
+        }
+
+        // The child-field type rule (COM008): offered on a [Child] list, not on a [Child] of another type.
+        [Fact]
+        public async Task CatalogueOffersTheChildFieldTypeChangeOnChildCollectionsOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new ChildFieldTypeRuleActionRule( default ) }, this.evaluator, default );
+
+            var action = Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Orders", catalogue ) ).Actions );
+            Assert.Equal( "Change type to AdvisableCollection or AdvisableDictionary", action.Caption );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Last", catalogue ) ).Actions );
         }
     }
 }
