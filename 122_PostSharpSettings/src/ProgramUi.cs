@@ -285,6 +285,7 @@ namespace PostSharp.Settings
         }
 
 
+        [Pure]
         void OnAppExiting()
         {
             // Signal cancellation to in progress operations (for example, ListRepositories).
