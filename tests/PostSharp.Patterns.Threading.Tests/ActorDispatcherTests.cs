@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Threading;
 using Xunit;
 
+// One class at a time, as the runtime, model and IDE tests: Mono's test host crashed once with them in parallel.
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.Patterns.Threading.Tests
 {
     public class ActorDispatcherTests
