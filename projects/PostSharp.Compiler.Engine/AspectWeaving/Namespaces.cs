@@ -62,3 +62,7 @@ namespace PostSharp.Sdk.CodeModel.Helpers
     }
 }
 namespace PostSharp.Sdk.CodeModel.Visitors { }
+namespace PostSharp.Introspection { }
+namespace PostSharp.Sdk.AspectLoader { }
+namespace PostSharp.Sdk.AspectInfrastructure.CompileTime { }
+namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines.TemplateInfrastructure.ControlFlow.Pipeline { }

@@ -233,7 +233,8 @@ namespace PostSharp.Sdk.AspectWeaver
                         break;
 
                     default:
-                        throw new ReflectionObjectBuilderException( string.Format( "Cannot build a LocationInfo for {0}.", declaration ) );
+                        // 100 throws its ReflectionObjectBuilderException here; it stands in the left-out AspectSerializationTask.cs.
+                        throw new InvalidOperationException( string.Format( "Cannot build a LocationInfo for {0}.", declaration ) );
                 }
 
                 writer.EmitInstructionMethod( OpCodeNumber.Newobj,
