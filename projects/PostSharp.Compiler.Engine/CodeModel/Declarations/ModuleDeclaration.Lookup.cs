@@ -303,15 +303,15 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Gets the first method of a name of a type (of this module), or <c>null</c>.
         /// </summary>
-        public IMethod FindMethod( INamedType type, string methodName, BindingOptions bindingOptions = BindingOptions.Default )
+        public IGenericMethodDefinition FindMethod( INamedType type, string methodName, BindingOptions bindingOptions = BindingOptions.Default )
         {
             if ( type is TypeDefDeclaration typeDef && typeDef.Module == this )
-                return typeDef.Methods.GetOneByName( methodName ) ?? MemberLookup.NotFound<IMethod>( bindingOptions, "method", methodName, typeDef );
+                return typeDef.Methods.GetOneByName( methodName ) ?? MemberLookup.NotFound<IGenericMethodDefinition>( bindingOptions, "method", methodName, typeDef );
 
             MethodDefDeclaration definition = type.GetTypeDefinition( bindingOptions )?.Methods.GetOneByName( methodName );
             return definition != null
-                ? this.GetMethodReference( this.GetType( this.FindType( type, bindingOptions ) ), definition, bindingOptions )
-                : MemberLookup.NotFound<IMethod>( bindingOptions, "method", methodName, type );
+                ? (IGenericMethodDefinition) this.GetMethodReference( this.GetType( this.FindType( type, bindingOptions ) ), definition, bindingOptions )
+                : MemberLookup.NotFound<IGenericMethodDefinition>( bindingOptions, "method", methodName, type );
         }
 
         /// <summary>
