@@ -315,6 +315,39 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
+        /// Gets the first method of a name of a type given by its signature (a type reference or definition), or <c>null</c>.
+        /// </summary>
+        public IGenericMethodDefinition FindMethod( ITypeSignature type, string methodName, BindingOptions bindingOptions = BindingOptions.Default )
+            => this.FindMethod( (INamedType) type, methodName, bindingOptions );
+
+        /// <summary>
+        /// Gets the method of a name and a number of parameters of a type (the first of them), or <c>null</c>.
+        /// </summary>
+        public IGenericMethodDefinition FindMethod( ITypeSignature type, string methodName, int parameterCount, BindingOptions bindingOptions = BindingOptions.Default )
+        {
+            TypeDefDeclaration typeDef = type.GetTypeDefinition( bindingOptions );
+            MethodDefDeclaration definition = null;
+            if ( typeDef != null )
+            {
+                foreach ( MethodDefDeclaration candidate in typeDef.Methods.GetByName( methodName ) )
+                {
+                    if ( candidate.Parameters.Count == parameterCount )
+                    {
+                        definition = candidate;
+                        break;
+                    }
+                }
+            }
+
+            if ( definition == null )
+                return MemberLookup.NotFound<IGenericMethodDefinition>( bindingOptions, "method", methodName, type );
+
+            return typeDef.Module == this
+                ? definition
+                : (IGenericMethodDefinition) this.GetMethodReference( this.GetType( this.FindType( type, bindingOptions ) ), definition, bindingOptions );
+        }
+
+        /// <summary>
         /// Gets (or creates) the reference of this module to a method definition of another module, in a declaring type
         /// of this module.
         /// </summary>
