@@ -3,12 +3,9 @@ using System.Diagnostics;
 namespace PostSharp.Aspects
 {
     [DebuggerNonUserCode, DebuggerStepThrough]
-    public abstract class LocationInterceptionArgs : AdviceArgs, ILocationInterceptionArgs
+    public abstract class LocationInterceptionArgs : LocationLevelAdviceArgs, ILocationInterceptionArgs
     {
         private Arguments indexerArguments;
-        private Reflection.LocationInfo _location;
-        private string _locationName;
-        private string _locationFullName;
 
         /// <summary>
         /// The getter is hidden from the debugger, as are every other accessor here, so stepping
@@ -46,30 +43,6 @@ namespace PostSharp.Aspects
             get { return this.indexerArguments; }
             [DebuggerHidden]
             private set { this.indexerArguments = value; }
-        }
-
-        public Reflection.LocationInfo Location
-        {
-            [DebuggerHidden]
-            get { return this._location; }
-            [DebuggerHidden]
-            set { this._location = value; }
-        }
-
-        public string LocationName
-        {
-            [DebuggerHidden]
-            get { return this._locationName; }
-            [DebuggerHidden]
-            set { this._locationName = value; }
-        }
-
-        public string LocationFullName
-        {
-            [DebuggerHidden]
-            get { return this._locationFullName; }
-            [DebuggerHidden]
-            set { this._locationFullName = value; }
         }
     }
 }

@@ -6,6 +6,7 @@ namespace PostSharp.Customization { }
 namespace PostSharp.Extensibility.Implementation { }
 namespace PostSharp.Implementation.DependencyAnalysis { }
 namespace PostSharp.Reflection.Collections { }
+namespace PostSharp.Sdk.Analysis { }
 namespace PostSharp.Sdk.AspectInfrastructure.AcessorCodeGeneration { }
 namespace PostSharp.Sdk.AspectInfrastructure.AspectCollection { }
 namespace PostSharp.Sdk.AspectInfrastructure.Pointcuts { }
@@ -27,6 +28,7 @@ namespace PostSharp.Sdk.AspectWeaver.Symbols { }
 namespace PostSharp.Sdk.AspectWeaver.TypeBuilder { }
 namespace PostSharp.Sdk.AspectWeaver.Validation { }
 namespace PostSharp.Sdk.AspectWeaver.z_Old_ { }
+namespace PostSharp.Sdk.Aspects.Serialization { }
 namespace PostSharp.Sdk.Binary.MethodBodies { }
 namespace PostSharp.Sdk.Binary.PrimitiveTypes { }
 namespace PostSharp.Sdk.Binary.Tokens { }

@@ -13,7 +13,7 @@ namespace PostSharp.Sdk.Collections
         /// </summary>
         internal sealed class Header
         {
-            public readonly List<TValue> Values = new List<TValue>( 2 );
+            public readonly List<TValue> Items = new List<TValue>( 2 );
         }
 
         private readonly IEqualityComparer<TKey> comparer;
@@ -53,7 +53,7 @@ namespace PostSharp.Sdk.Collections
                 this.Implementation.Add( key, header );
             }
 
-            header.Values.Add( value );
+            header.Items.Add( value );
             this.count++;
         }
 
@@ -81,11 +81,11 @@ namespace PostSharp.Sdk.Collections
 
         public IEnumerable<TValue> this[ TKey key ] => this.GetArrayByKey( key );
 
-        public int GetCountByKey( TKey key ) => this.InternalTryGetValue( key, out Header header ) ? header.Values.Count : 0;
+        public int GetCountByKey( TKey key ) => this.InternalTryGetValue( key, out Header header ) ? header.Items.Count : 0;
 
         public TValue[] GetArrayByKey( TKey key )
         {
-            return this.InternalTryGetValue( key, out Header header ) ? header.Values.ToArray() : new TValue[0];
+            return this.InternalTryGetValue( key, out Header header ) ? header.Items.ToArray() : new TValue[0];
         }
 
         public IEnumerable<TValue> GetValuesByKey( TKey key ) => this.GetArrayByKey( key );
@@ -96,9 +96,9 @@ namespace PostSharp.Sdk.Collections
 
         public bool TryGetFirstValue( TKey key, out TValue value )
         {
-            if ( this.InternalTryGetValue( key, out Header header ) && header.Values.Count > 0 )
+            if ( this.InternalTryGetValue( key, out Header header ) && header.Items.Count > 0 )
             {
-                value = header.Values[0];
+                value = header.Items[0];
                 return true;
             }
 
@@ -108,13 +108,13 @@ namespace PostSharp.Sdk.Collections
 
         public bool Remove( TKey key, TValue value )
         {
-            if ( !this.InternalTryGetValue( key, out Header header ) || !header.Values.Remove( value ) )
+            if ( !this.InternalTryGetValue( key, out Header header ) || !header.Items.Remove( value ) )
             {
                 return false;
             }
 
             this.count--;
-            if ( header.Values.Count == 0 )
+            if ( header.Items.Count == 0 )
             {
                 this.Implementation.Remove( key );
             }
@@ -131,7 +131,7 @@ namespace PostSharp.Sdk.Collections
                 return false;
             }
 
-            this.count -= header.Values.Count;
+            this.count -= header.Items.Count;
             this.Implementation.Remove( key );
             return true;
         }
@@ -144,7 +144,7 @@ namespace PostSharp.Sdk.Collections
 
         public bool Contains( KeyValuePair<TKey, TValue> item )
         {
-            return this.InternalTryGetValue( item.Key, out Header header ) && header.Values.Contains( item.Value );
+            return this.InternalTryGetValue( item.Key, out Header header ) && header.Items.Contains( item.Value );
         }
 
         public void CopyTo( KeyValuePair<TKey, TValue>[] array, int arrayIndex )
@@ -163,7 +163,7 @@ namespace PostSharp.Sdk.Collections
         {
             foreach ( KeyValuePair<TKey, Header> entry in this.Implementation )
             {
-                foreach ( TValue value in entry.Value.Values )
+                foreach ( TValue value in entry.Value.Items )
                 {
                     yield return new KeyValuePair<TKey, TValue>( entry.Key, value );
                 }

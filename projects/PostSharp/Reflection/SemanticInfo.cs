@@ -84,5 +84,51 @@ namespace PostSharp.Reflection
         /// a language feature).
         /// </summary>
         public bool IsSelectable => ( this.Flags & DeclarationFlags.InternalImplementation ) == 0;
+
+        /// <summary>
+        /// Gets the kind of the declaration as messages name it ("an async state machine type", "a local function"...).
+        /// </summary>
+        public string DisplayName
+        {
+            get
+            {
+                switch ( this.Semantic )
+                {
+                    case Semantics.UserType: return "a type";
+                    case Semantics.UserField: return "a field";
+                    case Semantics.UserProperty: return "a property";
+                    case Semantics.UserEvent: return "an event";
+                    case Semantics.UserMethod: return "a method";
+                    case Semantics.UserParameter: return "a parameter";
+                    case Semantics.Constructor: return "a constructor";
+                    case Semantics.StaticConstructor: return "a static constructor";
+                    case Semantics.Getter: return "a property getter";
+                    case Semantics.Setter: return "a property setter";
+                    case Semantics.EventAdder: return "an event adder";
+                    case Semantics.EventRemover: return "an event remover";
+                    case Semantics.EventRaiser: return "an event raiser";
+                    case Semantics.UserDefinedOperator: return "a user-defined operator";
+                    case Semantics.OtherSpecialMethod: return "a special method";
+                    case Semantics.AsyncStateMachineType: return "an async state machine type";
+                    case Semantics.IteratorStateMachineType: return "an iterator state machine type";
+                    case Semantics.GeneralCompilerGenerated: return "a compiler-generated declaration";
+                    case Semantics.VisualBasicClassCompilerGenerated: return "a compiler-generated Visual Basic class";
+                    case Semantics.AnonymousTypeCapture: return "a field of an anonymous type";
+                    case Semantics.AnonymousFunction: return "an anonymous function";
+                    case Semantics.LocalFunction: return "a local function";
+                    case Semantics.CompilerGeneratedMemberInCompilerGeneratedType: return "a member of a compiler-generated type";
+                    case Semantics.AutomaticPropertyBackingField: return "the backing field of an automatic property";
+                    case Semantics.EventBackingField: return "the backing field of an event";
+                    case Semantics.InvariantFlag: return "an invariant flag";
+                    case Semantics.CompilerGeneratedField: return "a compiler-generated field";
+                    case Semantics.CompilerGeneratedProperty: return "a compiler-generated property";
+                    case Semantics.CompilerGeneratedEvent: return "a compiler-generated event";
+                    case Semantics.CompilerGeneratedMethod: return "a compiler-generated method";
+                    case Semantics.CompilerGeneratedConstructor: return "a compiler-generated constructor";
+                    case Semantics.CompilerGeneratedParameter: return "a compiler-generated parameter";
+                    default: return "a declaration";
+                }
+            }
+        }
     }
 }

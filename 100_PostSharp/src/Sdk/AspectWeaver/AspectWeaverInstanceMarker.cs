@@ -96,5 +96,5 @@ internal sealed class AspectWeaverInstanceMarker :
         return this.AspectWeaverInstance == otherMarker.AspectWeaverInstance;
     }
 
-    public MethodSemantics SupportedSemantics => MethodSemantics.All;
+    public MethodSemantics SupportedSemantics => ExtendedMethodSemantics.All;
 }

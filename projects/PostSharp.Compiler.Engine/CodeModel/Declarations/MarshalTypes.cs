@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Buffers;
+using PostSharp.Sdk.CodeModel.Binding;
 
 namespace PostSharp.Sdk.CodeModel.MarshalTypes
 {

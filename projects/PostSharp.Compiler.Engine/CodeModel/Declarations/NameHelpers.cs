@@ -1,4 +1,4 @@
-namespace PostSharp.Sdk
+namespace PostSharp.Sdk.CodeModel.Binding
 {
     /// <summary>
     /// Combines hash codes.

@@ -237,6 +237,18 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
+        /// <summary>Calls <paramref name="instructionAction"/> on each instruction of the body, block by block, until it returns false.</summary>
+        public void ForEachInstruction( Func<InstructionReader, bool> instructionAction )
+        {
+            if ( this.RootInstructionBlock == null )
+                return;
+
+            using ( InstructionReader reader = this.CreateInstructionReader() )
+            {
+                this.RootInstructionBlock.ForEachInstruction( reader, instructionAction );
+            }
+        }
+
         #endregion
 
         internal object ResolveToken( MetadataToken token ) => this.GetResolver().ResolveToken( token, this.Method );

@@ -124,6 +124,42 @@ namespace PostSharp.Sdk.CodeModel.Binding
     }
 
     /// <summary>
+    /// Compares methods by name and by the definition they resolve to (a method and a reference to it, seen from any
+    /// module), else by signature; the hash code takes the name and the parameter types.
+    /// </summary>
+    public sealed class MethodComparer : IEqualityComparer<IMethod>
+    {
+        private static readonly MethodComparer instance = new MethodComparer();
+
+        private MethodComparer()
+        {
+        }
+
+        public static MethodComparer GetInstance() => instance;
+
+        public bool Equals( IMethod x, IMethod y )
+        {
+            if ( x == null || y == null )
+            {
+                return ReferenceEquals( x, y );
+            }
+
+            return x.DefinitionMatchesReference( y, BindingOptions.BindingEqualityOptions );
+        }
+
+        public int GetHashCode( IMethod obj )
+        {
+            int hashCode = TypeSignature.CombineHashCodes( obj.Name.GetHashCode(), obj.ParameterCount );
+            for ( int i = 0; i < obj.ParameterCount; i++ )
+            {
+                hashCode = TypeSignature.CombineHashCodes( hashCode, obj.GetParameterType( i ).GetCanonicalHashCode() );
+            }
+
+            return hashCode;
+        }
+    }
+
+    /// <summary>
     /// Compares generic maps argument by argument.
     /// </summary>
     public sealed class GenericMapComparer : IEqualityComparer<GenericMap>, IEqualityComparer

@@ -29,6 +29,16 @@ namespace PostSharp.Aspects.Advices
         /// Gets the member of the aspect class that the advice is made of.
         /// </summary>
         public MemberInfo AspectMember { get; }
+
+        /// <summary>
+        /// Gets or sets the description of the advice, shown with the code it enhances.
+        /// </summary>
+        public string Description { get; set; }
+
+        /// <summary>
+        /// Gets or sets the number of lines of code the advice avoids writing by hand (<c>null</c>: the weaver estimates it).
+        /// </summary>
+        public int? LinesOfCodeAvoided { get; set; }
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ namespace PostSharp.Sdk.AspectWeaver
       if (method.IsVirtual
         && !method.IsSealed
         && !method.DeclaringType.IsSealed
-        && method.GetTag(adviceAnalyzerErrorTagId) == null )
+        && method.GetTag<object>(adviceAnalyzerErrorTagId) == null )
       {
         SdkMessages.Messages.Write( method, SeverityType.Warning, "LA0039", method );
         method.SetTag(adviceAnalyzerErrorTagId, "LA0039");
@@ -315,7 +315,7 @@ namespace PostSharp.Sdk.AspectWeaver
       
       long optimizations;
 
-      long? cachedOptimizations = (long?) method.GetTag( adviceAnalyzerOptimizationsTagId );
+      long? cachedOptimizations = method.GetTag<long?>( adviceAnalyzerOptimizationsTagId );
 
       if ( cachedOptimizations.HasValue )
       {

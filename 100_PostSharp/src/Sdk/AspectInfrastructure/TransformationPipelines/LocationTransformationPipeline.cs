@@ -48,7 +48,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                     if (extendedSemantics != null)
                     {
                         needsSetter |= extendedSemantics.SupportedSemantics.Has( MethodSemantics.Setter );
-                        needsInitializer |= extendedSemantics.SupportedSemantics.Has( MethodSemantics.AfterInstanceInitialize );
+                        needsInitializer |= extendedSemantics.SupportedSemantics.Has( ExtendedMethodSemantics.OnInstanceInitialized );
                     }
                 }
                 else
@@ -164,7 +164,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
 
                         ITransformationInstance[] additionalTransformations;
 
-                        if (semantic == MethodSemantics.AfterInstanceInitialize)
+                        if (semantic == ExtendedMethodSemantics.OnInstanceInitialized)
                         {
                             additionalTransformations = implementationTransformations;
                         }
