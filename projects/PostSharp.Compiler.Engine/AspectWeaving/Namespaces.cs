@@ -28,7 +28,6 @@ namespace PostSharp.Sdk.AspectWeaver.Symbols { }
 namespace PostSharp.Sdk.AspectWeaver.TypeBuilder { }
 namespace PostSharp.Sdk.AspectWeaver.Validation { }
 namespace PostSharp.Sdk.AspectWeaver.z_Old_ { }
-namespace PostSharp.Sdk.Aspects.Serialization { }
 namespace PostSharp.Sdk.Binary.MethodBodies { }
 namespace PostSharp.Sdk.Binary.PrimitiveTypes { }
 namespace PostSharp.Sdk.Binary.Tokens { }

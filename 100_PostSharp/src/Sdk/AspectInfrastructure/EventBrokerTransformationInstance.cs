@@ -5,7 +5,6 @@ using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.AspectInfrastructure.Dependencies;
 using PostSharp.Sdk.AspectWeaver.Transformations;
-using PostSharp.Sdk.Aspects.Serialization;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.CodeModel.Helpers;

@@ -313,7 +313,7 @@ namespace PostSharp.Sdk.AspectWeaver
         /// <summary>
         /// Reads a value of the aspect's configuration, or <paramref name="defaultValue"/> where it gives none.
         /// </summary>
-        public TValue GetConfigurationValue<TConfiguration, TValue>( Func<TConfiguration, TValue?> getter, TValue defaultValue )
+        public TValue GetConfigurationValue<TConfiguration, TValue>( Func<TConfiguration, TValue?> getter, TValue defaultValue = default )
             where TConfiguration : AspectConfiguration
             where TValue : struct
             => (this.AspectConfiguration is TConfiguration configuration ? getter( configuration ) : null) ?? defaultValue;

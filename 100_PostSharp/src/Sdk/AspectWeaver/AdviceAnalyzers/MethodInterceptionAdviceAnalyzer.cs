@@ -12,12 +12,10 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceAnalyzers
     internal class MethodInterceptionAdviceAnalyzer : AdviceAnalyzer
     {
         private static readonly AdviceAnalyzerFlags flags = new AdviceAnalyzerFlags(
-            AdviceAnalyzerFlags.AspectBase.FromAspect,
-            AdviceAnalyzerFlags.ContextType.MethodExecutionArgsType,   
-#pragma warning disable CS0618 // Access to obsolete members should be avoided
-            AdviceAnalyzerFlags.SourceOfBooleanOverride.Property | AdviceAnalyzerFlags.SourceOfBooleanOverride.Attribute,   
-#pragma warning restore CS0618 // Access to obsolete members should be avoided
-            AdviceAnalyzerFlags.SourceOfBooleanOverride.Attribute,
+            (long)(Aspects.Internals.MethodInterceptionAdviceOptimizations.LoadOriginalArguments | Aspects.Internals.MethodInterceptionAdviceOptimizations.LoadOriginalMethod),
+            (long)Aspects.Internals.MethodInterceptionAdviceOptimizations.IgnoreEventArgs,
+            (long)Aspects.Internals.MethodInterceptionAdviceOptimizations.All,
+            (long)Aspects.Internals.MethodInterceptionAdviceOptimizations.NonOverridden,
             typeof(Aspects.Internals.MethodInterceptionAdviceOptimizationAttribute));   
 
         public MethodInterceptionAdviceAnalyzer()
@@ -38,10 +36,10 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceAnalyzers
 
             this.MethodExecutionLookups.Add(
                 (IMethod)module.FindMethod(methodInterceptionArgsType, "get_Method"),
-                MethodExecutionLookup.Method);
+                (long)Aspects.Internals.MethodInterceptionAdviceOptimizations.LoadOriginalArguments);
             this.MethodExecutionLookups.Add(
                 (IMethod)module.FindMethod(adviceArgs, "get_DeclarationIdentifier"),
-                MethodExecutionLookup.ContextDeclarationIdentifier);
+                (long)Aspects.Internals.MethodInterceptionAdviceOptimizations.LoadOriginalMethod);
 
             // Constructor of custom attribute .
             INamedType attributeType = (INamedType)module.Cache.GetType(

@@ -131,7 +131,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceParameterBindings
             public Assets(ModuleDeclaration module)
             {
                 this.OnMethodBoundaryAdviceType = module.FindType(typeof(OnMethodBoundaryAdvice));
-                this.TaskType = module.FindType(typeof(Task));
+                this.TaskType = module.FindType(typeof(System.Threading.Tasks.Task));
 
                 this.AsyncTaskMethodBuilderType = (INamedType)module.FindType(typeof(AsyncTaskMethodBuilder), BindingOptions.DontThrowException);
 

@@ -118,7 +118,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceParameterBindings
             }
         }
 
-        public override AdviceParameterBindingGroup CreateGroup( z_Old_.AdviceGroup adviceGroup )
+        public override AdviceParameterBindingGroup CreateGroup( AdviceGroup adviceGroup )
         {
             return new Group(this, adviceGroup );
         }

@@ -25,14 +25,14 @@ namespace PostSharp.Sdk.AspectWeaver.Dependencies
         public sealed override bool Match( IAspectDependencyObject left, IAspectDependencyObject right )
         {
             // Only objects that expose an aspect weaver can match; anything else yields false.
-            IAspectImplementationInfo rightAspectWeaver = right as IAspectImplementationInfo;
+            IAspectInstanceAwareDependencyObject rightAspectWeaver = right as IAspectInstanceAwareDependencyObject;
             if (rightAspectWeaver == null)
                 return false;
 
             // The right aspect's type is translated into the module of the configured type before
             // the test, so both types are compared within one module. Derived aspect types match
             // as well as the exact type.
-            return rightAspectWeaver.AspectWeaver.AspectType.Translate(this.aspectType.Module).IsAssignableTo(this.aspectType );
+            return rightAspectWeaver.AspectWeaverInstance.AspectWeaver.AspectType.Translate(this.aspectType.Module).IsAssignableTo(this.aspectType );
 
 
         }
