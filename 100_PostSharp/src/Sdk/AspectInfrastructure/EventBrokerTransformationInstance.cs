@@ -122,7 +122,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 : base(underlying.Task, underlying.MethodMappingInformation)
             {
                 if (this.Module != underlying.Module)
-                    throw new ModuleMismatchException();
+                    throw new Binary.Exceptions.ModuleMismatchException();
 
                 this.underlying = underlying;
                 this.parent = parent;
@@ -308,7 +308,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                             byRefTemporaries = new LocalVariableSymbol[this.delegateInvokeMethod.ParameterCount];
 
                         LocalVariableSymbol parameterTemporary =
-                            this.invokeHandlerMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(parameterType, argVariableName);
+                            this.invokeHandlerMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(parameterType, argVariableName.Value);
 
                         byRefTemporaries[i] = parameterTemporary;
 
@@ -422,7 +422,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 RedirectInfo transform = this.CreateSubscribeMethod(writer, context.MethodMapping, context.MethodSemantic);
 
                 if (transform != null)
-                    context.AddRedirection(transform.InstructionBlock, transform.LeaveBranchTarget, transform.MethodMapping);
+                    context.AddRedirection(transform.InstructionBlock, transform.LeaveBranchTarget, transform.MethodMapping, context.ReturnValueVariable);
                 else
                     context.TerminatePipeline();
             }

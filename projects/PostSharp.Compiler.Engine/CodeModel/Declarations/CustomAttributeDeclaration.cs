@@ -9,7 +9,7 @@ namespace PostSharp.Sdk.CodeModel
     /// A custom attribute on a declaration: its constructor and its arguments. An attribute read from a file keeps its
     /// value blob; the arguments are decoded from it when first asked for.
     /// </summary>
-    public sealed partial class CustomAttributeDeclaration : MetadataDeclaration, IAnnotationValue, IAnnotationInstance
+    public sealed partial class CustomAttributeDeclaration : MetadataDeclaration, IAnnotationValue, IAnnotationInstance, ICloneableModuleElement
     {
         private MemberValuePairCollection constructorArguments;
         private MemberValuePairCollection namedArguments;
@@ -96,6 +96,8 @@ namespace PostSharp.Sdk.CodeModel
                 clone.NamedArguments.Add( pair.Clone( module ) );
             return clone;
         }
+
+        ICloneableModuleElement ICloneableModuleElement.Clone( ModuleDeclaration targetModule ) => this.Clone( targetModule );
 
         /// <summary>
         /// Drops the value blob the attribute was read with, after its arguments changed (the writer serializes them

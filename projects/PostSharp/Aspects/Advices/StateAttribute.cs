@@ -14,6 +14,12 @@ namespace PostSharp.Aspects.Advices
         }
 
         public StateScope Scope { get; }
+
+        /// <summary>
+        /// Gets or sets the name of the shared value (by default the name of the parameter): parameters of the same
+        /// name share one value.
+        /// </summary>
+        public string SlotName { get; set; }
     }
 
     /// <summary>
