@@ -247,7 +247,7 @@ namespace PostSharp.Sdk.AspectWeaver
                 }
                 else
                 {
-                    IMethod setter = aspectTypeDef.FindProperty( namedArgument.MemberName ).Setter;
+                    IMethod setter = aspectTypeDef.FindProperty( namedArgument.MemberName ).Property.Setter;
                     writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( setter, BindingOptions.Default ) );
                 }
             }

@@ -82,7 +82,9 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public MetadataDeclaration TargetElement => this.Parent as MetadataDeclaration;
 
-        public IAnnotationValue Translate( ModuleDeclaration module ) => module == this.Module ? this : this.Clone( module );
+        public CustomAttributeDeclaration Translate( ModuleDeclaration module ) => module == this.Module ? this : this.Clone( module );
+
+        IAnnotationValue IAnnotationValue.Translate( ModuleDeclaration module ) => this.Translate( module );
 
         /// <summary>
         /// Copies the attribute (constructor and arguments) for a declaration of a module.

@@ -19,7 +19,14 @@ namespace PostSharp.Sdk.CodeModel
 
         /// <inheritdoc />
         [Browsable( false )]
-        public Element Parent => this.parent;
+        public Element Parent
+        {
+            get => this.parent;
+
+            // Gives a parent without a collection or role (a declaration that stands on its own beside the elements of a
+            // module, as a delegate signature).
+            internal set => this.SetParent( value, null );
+        }
 
         /// <summary>
         /// Gets the role of the current element in its parent (the name of the child collection holding it).

@@ -159,6 +159,13 @@ namespace PostSharp.Sdk.CodeModel
 
         public void WriteReflectionName( StringBuilder stringBuilder, ReflectionNameOptions options, NameMapper mapper )
             => stringBuilder.Append( (mapper ?? NameMapper.Default).GetName( this, options ) );
+
+        /// <summary>
+        /// Writes the name of the parameter as seen from <paramref name="declaringMethod"/>, a reference to its method
+        /// in another module (the name of a parameter does not depend on the method it is seen from).
+        /// </summary>
+        public void WriteReflectionName( StringBuilder stringBuilder, ReflectionNameOptions options, NameMapper mapper, IMethod declaringMethod )
+            => this.WriteReflectionName( stringBuilder, options, mapper );
     }
 
     /// <summary>
@@ -175,6 +182,11 @@ namespace PostSharp.Sdk.CodeModel
         /// Gets the accessors of the group.
         /// </summary>
         public MethodSemanticDeclarationCollection Members { get; }
+
+        /// <summary>
+        /// Gets the type that declares the property or event.
+        /// </summary>
+        public new TypeDefDeclaration Parent => base.Parent as TypeDefDeclaration;
 
         public TypeDefDeclaration DeclaringType => this.Parent as TypeDefDeclaration;
 
@@ -289,7 +301,16 @@ namespace PostSharp.Sdk.CodeModel
             this.Method = method;
         }
 
+        private CustomAttributeDeclarationCollection customAttributes;
+
         public MethodSemantics Semantic { get; set; }
+
+        /// <summary>
+        /// Gets the custom attributes bound to the accessor in its property or event (metadata has no row for them: the
+        /// collection of an accessor read from a module is empty; the introductions copy it).
+        /// </summary>
+        public CustomAttributeDeclarationCollection CustomAttributes
+            => this.customAttributes ??= new CustomAttributeDeclarationCollection( this, "customAttributes" );
 
         public MethodDefDeclaration Method { get; set; }
 

@@ -8,6 +8,12 @@ namespace PostSharp.Sdk.CodeModel
         private CustomAttributeDeclarationCollection customAttributes;
 
         /// <summary>
+        /// Gets the name of a named declaration (type, member, parameter, generic parameter, assembly, module), or
+        /// <c>null</c> for a declaration that has none.
+        /// </summary>
+        public string Name => (this as PostSharp.Sdk.Collections.INamed)?.Name;
+
+        /// <summary>
         /// Files the declaration under its new token in the module's token map (when the token changes outside the
         /// map's own numbering).
         /// </summary>

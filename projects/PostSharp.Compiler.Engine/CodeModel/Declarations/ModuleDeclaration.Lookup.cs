@@ -179,6 +179,12 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
+        /// Gets the type of this module of a type name in an assembly.
+        /// </summary>
+        public ITypeSignature FindType( AssemblyQualifiedTypeName typeName, BindingOptions bindingOptions = BindingOptions.Default )
+            => this.FindNamedTypeIn( typeName.AssemblyName, typeName.TypeName, bindingOptions );
+
+        /// <summary>
         /// Gets the type of this module that stands for a type signature of another module.
         /// </summary>
         public ITypeSignature FindType( ITypeSignature type, BindingOptions bindingOptions = BindingOptions.Default )

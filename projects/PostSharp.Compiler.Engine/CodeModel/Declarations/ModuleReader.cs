@@ -475,7 +475,7 @@ namespace PostSharp.Sdk.CodeModel
             property.PropertyType = signature.ReturnType;
             property.CallingConvention = signature.CallingConvention & ~CallingConvention.CallingConventionMask;
             foreach ( ITypeSignature parameterType in signature.ParameterTypes )
-                property.ParameterTypes.Add( parameterType );
+                property.Parameters.Add( parameterType );
             if ( !definition.GetDefaultValue().IsNil )
                 property.DefaultValue = this.ReadConstant( definition.GetDefaultValue() );
 

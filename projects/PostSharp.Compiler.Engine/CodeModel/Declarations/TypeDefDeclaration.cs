@@ -253,36 +253,6 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
-        /// Gets a property of the type by name and, when given, by the types of its index parameters; <c>null</c> when none.
-        /// </summary>
-        public PropertyDeclaration FindProperty( string name, IList<ITypeSignature> parameterTypes = null )
-        {
-            foreach ( PropertyDeclaration property in this.Properties.GetByName( name ) )
-            {
-                if ( parameterTypes == null )
-                    return property;
-
-                MethodDefDeclaration getter = property.Getter;
-                MethodDefDeclaration setter = property.Setter;
-                int count = getter != null ? getter.Parameters.Count : setter != null ? setter.Parameters.Count - 1 : 0;
-                if ( count != parameterTypes.Count )
-                    continue;
-
-                bool matches = true;
-                for ( int i = 0; i < count && matches; i++ )
-                {
-                    ITypeSignature parameterType = (getter ?? setter).Parameters[i].ParameterType;
-                    matches = MemberLookup.TypeMatches( parameterType, parameterTypes[i] );
-                }
-
-                if ( matches )
-                    return property;
-            }
-
-            return null;
-        }
-
-        /// <summary>
         /// Removes the type from its parent.
         /// </summary>
         public void Remove()

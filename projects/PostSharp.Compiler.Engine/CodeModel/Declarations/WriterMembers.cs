@@ -50,7 +50,7 @@ namespace PostSharp.Sdk.CodeModel
         /// <summary>
         /// Gets the types of the parameters of an indexed property.
         /// </summary>
-        public IList<ITypeSignature> ParameterTypes { get; } = new List<ITypeSignature>();
+        public List<ITypeSignature> Parameters { get; } = new List<ITypeSignature>();
 
         /// <summary>
         /// Gets or sets the calling convention of the property signature (<see cref="CallingConvention.HasThis"/> for an
@@ -69,9 +69,9 @@ namespace PostSharp.Sdk.CodeModel
             set => this.callingConvention = value;
         }
 
-        int IMethodSignature.ParameterCount => this.ParameterTypes.Count;
+        int IMethodSignature.ParameterCount => this.Parameters.Count;
 
-        ITypeSignature IMethodSignature.GetParameterType( int index ) => this.ParameterTypes[index];
+        ITypeSignature IMethodSignature.GetParameterType( int index ) => this.Parameters[index];
 
         ITypeSignature IMethodSignature.ReturnType => this.PropertyType;
 
@@ -79,7 +79,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public bool ReferencesAnyGenericArgument()
             => (this.PropertyType != null && this.PropertyType.ContainsGenericArguments()) ||
-               this.ParameterTypes.Any( type => type != null && type.ContainsGenericArguments() );
+               this.Parameters.Any( type => type != null && type.ContainsGenericArguments() );
 
         IMethodSignature IMethodSignature.MapGenericArguments( GenericMap genericMap ) => DeclarationSignatures.MapMethodSignature( this, genericMap );
 

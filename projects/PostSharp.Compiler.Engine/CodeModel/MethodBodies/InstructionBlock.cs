@@ -209,7 +209,7 @@ namespace PostSharp.Sdk.CodeModel
         /// Adds a sequence to the block. A sequence that is in a block is moved.
         /// </summary>
         public InstructionSequence AddInstructionSequence( InstructionSequence sequence = null, NodePosition position = NodePosition.After,
-                                                           InstructionSequence referenceSequence = null )
+                                                           InstructionSequence relatedInstructionSequence = null )
         {
             if ( sequence == null )
                 sequence = this.MethodBody.CreateInstructionSequence();
@@ -219,20 +219,20 @@ namespace PostSharp.Sdk.CodeModel
             if ( this.HasChildrenBlocks )
                 throw new InvalidOperationException( "A block that has child blocks cannot have instruction sequences." );
 
-            if ( referenceSequence != null && referenceSequence.ParentInstructionBlock != this )
-                throw new ArgumentException( "The reference sequence is not in this block.", nameof(referenceSequence) );
+            if ( relatedInstructionSequence != null && relatedInstructionSequence.ParentInstructionBlock != this )
+                throw new ArgumentException( "The reference sequence is not in this block.", nameof(relatedInstructionSequence) );
 
             sequence.Detach();
 
             InstructionSequence previous, next;
             if ( position == NodePosition.After )
             {
-                previous = referenceSequence ?? this.LastInstructionSequence;
+                previous = relatedInstructionSequence ?? this.LastInstructionSequence;
                 next = previous?.NextSiblingSequence;
             }
             else
             {
-                next = referenceSequence ?? this.FirstInstructionSequence;
+                next = relatedInstructionSequence ?? this.FirstInstructionSequence;
                 previous = next?.PreviousSiblingSequence;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Text;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 
@@ -36,11 +37,11 @@ namespace PostSharp.Sdk.CodeModel
         /// Takes the type arguments of <paramref name="genericTypeMap"/> and binds the method arguments to
         /// <paramref name="genericMethodArguments"/>.
         /// </summary>
-        public GenericMap( ModuleDeclaration module, GenericMap genericTypeMap, IList<ITypeSignature> genericMethodArguments )
+        public GenericMap( ModuleDeclaration module, GenericMap genericTypeMap, IEnumerable<ITypeSignature> genericMethodArguments )
         {
             this.Module = module;
             this.typeArguments = genericTypeMap.typeArguments ?? noTypes;
-            this.methodArguments = ToArray( genericMethodArguments );
+            this.methodArguments = ToArray( genericMethodArguments as IList<ITypeSignature> ?? genericMethodArguments?.ToList() );
             this.flags = this.typeArguments.Length + this.methodArguments.Length > 0 ? GenericMapFlags.NonEmpty : GenericMapFlags.None;
         }
 

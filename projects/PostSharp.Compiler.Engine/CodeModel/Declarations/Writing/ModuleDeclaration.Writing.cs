@@ -154,7 +154,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
     /// <summary>
     /// The type constraints of a generic parameter.
     /// </summary>
-    public sealed class GenericParameterConstraintDeclarationCollection : TokenOrderedDeclarationCollection<GenericParameterConstraintDeclaration>
+    public sealed partial class GenericParameterConstraintDeclarationCollection : TokenOrderedDeclarationCollection<GenericParameterConstraintDeclaration>
     {
         internal GenericParameterConstraintDeclarationCollection( Declaration parent, string role ) : base( parent, role )
         {
