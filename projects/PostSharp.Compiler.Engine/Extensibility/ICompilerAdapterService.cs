@@ -48,3 +48,15 @@ namespace PostSharp.Sdk.Extensibility.Compilers
         bool IsByRefLikeType( ITypeSignature type );
     }
 }
+
+namespace PostSharp.Sdk.Extensibility.Compilers
+{
+    public static class CompilerAdapterServiceExtensions
+    {
+        /// <summary>
+        /// Determines whether a property is an automatic property of the compiler (it has a backing field).
+        /// </summary>
+        public static bool IsAutoImplementedProperty( this ICompilerAdapterService compilerAdapterService, PropertyDeclaration property )
+            => compilerAdapterService.GetBackingField( property ) != null;
+    }
+}

@@ -28,25 +28,7 @@ namespace PostSharp.Aspects
 
         internal override bool CompileTimeValidateCore( object target )
         {
-            return this.CompileTimeValidate( target as LocationInfo ?? ToLocationInfo( target ) );
-        }
-
-        private static LocationInfo ToLocationInfo( object target )
-        {
-            switch ( target )
-            {
-                case System.Reflection.FieldInfo field:
-                    return new LocationInfo( field );
-
-                case System.Reflection.PropertyInfo property:
-                    return new LocationInfo( property );
-
-                case System.Reflection.ParameterInfo parameter:
-                    return new LocationInfo( parameter );
-
-                default:
-                    return null;
-            }
+            return this.CompileTimeValidate( LocationInfo.ToLocationInfo( target ) );
         }
     }
 }

@@ -29,6 +29,31 @@ namespace PostSharp.Reflection
             this.parameterInfo = parameterInfo ?? throw new ArgumentNullException( nameof(parameterInfo) );
         }
 
+        /// <summary>
+        /// Gets the location of a field, property or parameter (a location given as such is returned as it is);
+        /// <c>null</c> for another object.
+        /// </summary>
+        public static LocationInfo ToLocationInfo( object reflectionObject )
+        {
+            switch ( reflectionObject )
+            {
+                case LocationInfo location:
+                    return location;
+
+                case FieldInfo field:
+                    return new LocationInfo( field );
+
+                case PropertyInfo property:
+                    return new LocationInfo( property );
+
+                case ParameterInfo parameter:
+                    return new LocationInfo( parameter );
+
+                default:
+                    return null;
+            }
+        }
+
         public LocationKind LocationKind
         {
             get

@@ -167,5 +167,32 @@ namespace PostSharp.Sdk.CodeModel.Collections
         /// Gets the argument of a member name, or <c>null</c>.
         /// </summary>
         public MemberValuePair this[ string memberName ] => this.FirstOrDefault( p => p.MemberName == memberName );
+
+        /// <summary>
+        /// Gets the value of the argument of a member name in its serialized form (an <see cref="ITypeSignature"/> for a
+        /// type), or the default value of <typeparamref name="T"/> when the argument is not given.
+        /// </summary>
+        public T GetValue<T>( string memberName )
+        {
+            MemberValuePair pair = this[memberName];
+            return pair?.Value == null ? default : (T) pair.Value.Value;
+        }
+
+        /// <summary>
+        /// Gets the value of the argument of a member name as the runtime object it stands for, or the default value of
+        /// <typeparamref name="T"/> when the argument is not given.
+        /// </summary>
+        public T GetRuntimeValue<T>( string memberName )
+        {
+            MemberValuePair pair = this[memberName];
+            if ( pair?.Value == null )
+                return default;
+
+            object value = pair.Value.GetRuntimeValue();
+            if ( value != null && !(value is T) && typeof(T).IsEnum )
+                value = Enum.ToObject( typeof(T), value );
+
+            return (T) value;
+        }
     }
 }

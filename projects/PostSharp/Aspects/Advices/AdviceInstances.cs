@@ -32,7 +32,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// Introduces a method of the aspect class into the target type (like <see cref="IntroduceMember"/>).
+    /// Introduces a method of the aspect class into the target type (like <see cref="IntroduceMemberAttribute"/>).
     /// </summary>
     public sealed class IntroduceMethodAdviceInstance : AdviceInstance, IIntroduceMemberAdviceProperties
     {

@@ -39,6 +39,10 @@ namespace PostSharp.Aspects.Advices
     /// <summary>On a parameter of an advice method: the name of the target declaration.</summary>
     public sealed class DeclarationNameAttribute : AdviceParameterAttribute
     {
+        /// <summary>
+        /// Gets or sets whether the name of a member is preceded by the name of its declaring type.
+        /// </summary>
+        public bool IncludeTypeName { get; set; }
     }
 
     /// <summary>On a parameter of an advice method: the <see cref="FlowBehavior"/> the advice sets.</summary>

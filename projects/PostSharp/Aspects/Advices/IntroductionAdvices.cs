@@ -7,7 +7,7 @@ namespace PostSharp.Aspects.Advices
     /// Introduces the member of the aspect class that carries it into the target type.
     /// </summary>
     [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Event, AllowMultiple = false, Inherited = true )]
-    public sealed class IntroduceMember : Advice, IIntroduceMemberAdviceProperties
+    public sealed class IntroduceMemberAttribute : Advice, IIntroduceMemberAdviceProperties
     {
         public Visibility Visibility { get; set; } = Visibility.Public;
 
@@ -17,7 +17,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// What the weaver reads from an <see cref="IntroduceMember"/> advice (or an
+    /// What the weaver reads from an <see cref="IntroduceMemberAttribute"/> advice (or an
     /// <see cref="IntroduceMethodAdviceInstance"/>).
     /// </summary>
     public interface IIntroduceMemberAdviceProperties

@@ -105,7 +105,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     foreach (ITypeSignature inheritedInterface in spec.InheritedInterfaces)
                     {
                         builder.Length = 0;
-                        GenericContext mapping = ((IGeneric)aspectWeaverInstance.TargetElement.ParentType).GetGenericContext(GenericContextOptions.None);
+                        GenericMap mapping = ((IGeneric)aspectWeaverInstance.TargetElement.ParentType).GetGenericContext(GenericContextOptions.None);
                         inheritedInterface.MapGenericArguments(mapping.Translate(inheritedInterface.Module)).WriteReflectionName(builder, ReflectionNameOptions.SymFile);
                         string effect = StandardEffects.GetInterfaceIntroductionEffect(builder.ToString());
                         if (effects.AddIfAbsent(effect))

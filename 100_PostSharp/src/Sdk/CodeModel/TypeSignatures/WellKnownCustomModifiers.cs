@@ -52,7 +52,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         }
 
 
-        public static bool HasInParameterCustomModifier( ITypeSignature typeSignature )
+        public static bool HasInParameterCustomModifier( this ITypeSignature typeSignature )
         {
             // Only the outermost wrapper is checked, so an in-modifier beneath another modifier is
             // not detected.
@@ -60,7 +60,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         }
 
 
-        public static CustomModifierTypeSignature AddInParameterCustomModifier( ITypeSignature typeSignature )
+        public static CustomModifierTypeSignature AddInParameterCustomModifier( this ITypeSignature typeSignature )
         {
             ModuleDeclaration module = typeSignature.Module;
 
