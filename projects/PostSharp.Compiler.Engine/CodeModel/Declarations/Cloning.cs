@@ -106,11 +106,12 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         /// <summary>
         /// Adds copies of constraints of another generic parameter, their types translated into the module of the
-        /// generic parameter of this collection and mapped by <paramref name="genericMap"/>.
+        /// generic parameter of this collection (of the map, while the parameter has no parent yet) and mapped by
+        /// <paramref name="genericMap"/>.
         /// </summary>
         public void AddRangeCloned( ICollection<GenericParameterConstraintDeclaration> constraints, GenericMap genericMap )
         {
-            ModuleDeclaration module = ((Declaration) this.Owner).Module;
+            ModuleDeclaration module = ((Declaration) this.Owner).Module ?? genericMap.Module;
             foreach ( GenericParameterConstraintDeclaration constraint in constraints )
             {
                 this.Add( constraint.ConstraintType.TranslateType( module ).MapGenericArguments( genericMap ) );
