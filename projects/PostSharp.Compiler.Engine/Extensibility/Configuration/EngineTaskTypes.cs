@@ -10,7 +10,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
     /// build; its entries are copied here with their phases, dependencies and services), its plug-in directory and
     /// search path.
     /// </summary>
-    internal static class EngineTaskTypes
+    internal static partial class EngineTaskTypes
     {
         private static ApplicationConfiguration instance;
 
@@ -44,7 +44,34 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 project => new CompileTask { DebuggerExtensionsDisabled = DebuggerExtensibilityHelper.EvaluateDebuggerExtensibilityDisabled( project ) },
                                 TaskPhase.Generate ),
 
-                            new TaskTypeConfiguration( "AutoDetect", project => new AutoDetectTask(), TaskPhase.Analyze ),
+                            new TaskTypeConfiguration( "MulticastAttribute", project => new MulticastAttributeTask(), TaskPhase.Analyze )
+                            {
+                                Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "AnnotationRepository" ) },
+                                ExportedServices = new List<System.Type> { typeof(IMulticastAttributeService) }
+                            },
+
+                            new TaskTypeConfiguration( "AnnotationRepository", project => new AnnotationRepositoryTask(), TaskPhase.Analyze )
+                            {
+                                Dependencies =
+                                    new DependencyConfigurationCollection
+                                    {
+                                        new DependencyConfiguration( "ModuleAnnotationProvider" ),
+                                        new DependencyConfiguration( "IndexGenericInstances" )
+                                    },
+                                ExportedServices = new List<System.Type> { typeof(IAnnotationRepositoryService) }
+                            },
+
+                            new TaskTypeConfiguration( "AutoDetect", project => new AutoDetectTask(), TaskPhase.Analyze )
+                            {
+                                Dependencies =
+                                    new DependencyConfigurationCollection
+                                    {
+                                        new DependencyConfiguration( "AnnotationRepository" ),
+                                        new DependencyConfiguration( "MulticastAttribute" )
+                                    }
+                            },
+
+                            new TaskTypeConfiguration( "ModuleAnnotationProvider", project => new ModuleAnnotationProvider() ),
 
                             new TaskTypeConfiguration( "IndexGenericInstances", project => new IndexGenericInstancesTask(), TaskPhase.Analyze )
                             {
@@ -74,9 +101,16 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                         }
                 };
 
+            AddWeavingTaskTypes( configuration.TaskTypes );
+
             configuration.Initialize( System.IO.Path.Combine( ApplicationInfo.BaseDirectory, "PostSharp.Compiler.Engine.dll" ) );
 
             return configuration;
         }
+
+        /// <summary>
+        /// Adds the task types of the aspect weaver (written with the weaving layer, which joins the build as one).
+        /// </summary>
+        static partial void AddWeavingTaskTypes( TaskTypeConfigurationCollection taskTypes );
     }
 }
