@@ -102,6 +102,10 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                 };
 
             AddWeavingTaskTypes( configuration.TaskTypes );
+            AddDebuggerExtensibilityTaskType( configuration.TaskTypes );
+            AddPortableSerializerTaskType( configuration.TaskTypes );
+            AddAspectSerializationTaskType( configuration.TaskTypes );
+            AddRemoveTaskType( configuration.TaskTypes );
 
             configuration.Initialize( System.IO.Path.Combine( ApplicationInfo.BaseDirectory, "PostSharp.Compiler.Engine.dll" ) );
 
@@ -112,5 +116,15 @@ namespace PostSharp.Sdk.Extensibility.Configuration
         /// Adds the task types of the aspect weaver (written with the weaving layer, which joins the build as one).
         /// </summary>
         static partial void AddWeavingTaskTypes( TaskTypeConfigurationCollection taskTypes );
+
+        // The task types of the weaving layer whose classes may stay out on their own, each in its file (they add the
+        // dependencies that name them to the entries above).
+        static partial void AddDebuggerExtensibilityTaskType( TaskTypeConfigurationCollection taskTypes );
+
+        static partial void AddPortableSerializerTaskType( TaskTypeConfigurationCollection taskTypes );
+
+        static partial void AddAspectSerializationTaskType( TaskTypeConfigurationCollection taskTypes );
+
+        static partial void AddRemoveTaskType( TaskTypeConfigurationCollection taskTypes );
     }
 }

@@ -9,8 +9,10 @@ namespace PostSharp.Sdk.Extensibility.Tasks
     /// Reads the <see cref="RequirePostSharpAttribute"/> custom attributes of the assembly being built and of the
     /// assemblies it references, and has the project load the plug-in each names and add the task (part) it names.
     /// The aspect weaver calls <see cref="ProcessRequirePostSharpAttribute"/> for the attributes of aspect types.
+    /// With the weaving layer, the attributes of the types of the module's annotations are read too
+    /// (<see cref="ProcessAnnotationTypes"/>).
     /// </summary>
-    public sealed class AutoDetectTask : Task
+    public sealed partial class AutoDetectTask : Task
     {
         private readonly HashSet<string> processed = new HashSet<string>();
 
@@ -29,8 +31,15 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 success &= this.ProcessAssembly( assembly.ManifestModule.AssemblyManifest.CustomAttributes, false );
             }
 
+            this.ProcessAnnotationTypes( ref success );
+
             return success;
         }
+
+        /// <summary>
+        /// Processes the <see cref="RequirePostSharpAttribute"/> attributes of the types of the module's annotations.
+        /// </summary>
+        partial void ProcessAnnotationTypes( ref bool success );
 
         private bool ProcessAssembly( IEnumerable<CustomAttributeDeclaration> customAttributes, bool immediate )
         {
