@@ -15,7 +15,7 @@ internal class MulticastPointcutEngine : IPointcutEngine
 
     public bool Initialize( AspectWeaver aspectWeaver, IAnnotationInstance annotation, AdviceInfo adviceInfo, MulticastTargets multicastTargets, MulticastAttributes multicastAttributes )
     {
-        if ( !aspectWeaver.ShouldOptimizeGetTypeOf() )
+        if ( !aspectWeaver.ImplementationMetricsDisabled )
             CompilerUsage.UsedFeatures.Set.AddIfAbsent( "MulticastPointcut" );
 
         this.comparer = aspectWeaver.Module.Cache.GetItem( () => new MulticastComparerHolder( aspectWeaver.AspectInfrastructureTask.Project ) );

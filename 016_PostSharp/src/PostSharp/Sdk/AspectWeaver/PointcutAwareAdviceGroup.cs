@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility.Tasks;
@@ -23,7 +24,7 @@ namespace PostSharp.Sdk.AspectWeaver
             ModuleDeclaration module = parent.AspectWeaver.Module;
             this.cache = module.Cache.GetItem( () => new MulticastComparerHolder( module ) );
             this.validTargets = validTargets;
-            this.validTargetsAttributes = MulticastAttributeTask.SwapParentChildMulticastAttributes(
+            this.validTargetsAttributes = MulticastAttributeTask.StronglyConstrainedAttributes(
                 MulticastAttributes.All, validTargetsAttributes );
         }
 
@@ -39,7 +40,7 @@ namespace PostSharp.Sdk.AspectWeaver
                 if (attributeType.IsAssignableTo(attributeType.Module.FindType(typeof(Pointcut))))
                 {
                     IPointcutEngine pointcutEngine =
-                        this.AdviceWeaver.AspectWeaver.AspectWeaverTask.PointcutEngines.Get( attributeType.GetTypeDefinition() );
+                        this.AdviceWeaver.AspectWeaver.AspectWeaverTask.PlugInManager.GetSelectionEngine( attributeType.GetTypeDefinition() );
 
                     if (pointcutEngine == null)
                     {
@@ -50,10 +51,9 @@ namespace PostSharp.Sdk.AspectWeaver
                             attributeType, this.MasterAdvice.TargetElement
                             );
                     }
-                    else
+                    else if (pointcutEngine.Initialize(this.AdviceWeaver.AspectWeaver, customAttribute, this.MasterAdvice, this.validTargets,
+                                                       this.validTargetsAttributes))
                     {
-                        pointcutEngine.Initialize(this.AdviceWeaver.AspectWeaver, customAttribute, this.validTargets,
-                                                  this.validTargetsAttributes);
                         this.pointcutEngines.Add(pointcutEngine);
                     }
                 }
@@ -73,7 +73,7 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         protected virtual bool ValidateTarget(AspectWeaverInstance aspectWeaverInstance,
-                                              MetadataDeclaration target)
+                                              MetadataDeclaration target, MulticastTargets validTargets, MulticastAttributes validAttributes)
         {
             if ( this.targetMustBeInstance && aspectWeaverInstance.IsInstanceScoped )
             {
@@ -89,15 +89,13 @@ namespace PostSharp.Sdk.AspectWeaver
                 }
             }
 
-            MulticastAttributes validAttributes = this.validTargetsAttributes;
-
             MethodDefDeclaration targetAsMethod = target as MethodDefDeclaration;
             if (targetAsMethod != null)
             {
                 switch (targetAsMethod.Name)
                 {
                     case ".ctor":
-                        if ((this.validTargets & MulticastTargets.InstanceConstructor) == 0)
+                        if ((validTargets & MulticastTargets.InstanceConstructor) == 0)
                         {
                             SdkMessages.Messages.Write(
                                 this.MasterAdvice.TargetElement,
@@ -108,7 +106,7 @@ namespace PostSharp.Sdk.AspectWeaver
                         break;
 
                     case ".cctor":
-                        if ((this.validTargets & MulticastTargets.StaticConstructor) == 0)
+                        if ((validTargets & MulticastTargets.StaticConstructor) == 0)
                         {
                             SdkMessages.Messages.Write(
                                 this.MasterAdvice.TargetElement,
@@ -119,7 +117,7 @@ namespace PostSharp.Sdk.AspectWeaver
                         break;
 
                     default:
-                        if ((this.validTargets & MulticastTargets.Method) == 0)
+                        if ((validTargets & MulticastTargets.Method) == 0)
                         {
                             SdkMessages.Messages.Write(
                                 this.MasterAdvice.TargetElement,
@@ -130,7 +128,7 @@ namespace PostSharp.Sdk.AspectWeaver
                         break;
                 }
 
-                if (!this.cache.AttributesComparer.CompareMethodAttributes(validAttributes, targetAsMethod, true))
+                if (!this.cache.AttributesComparer.CompareMethodAttributes(validAttributes, targetAsMethod, true).IsSuccessful)
                 {
                     SdkMessages.Messages.Write(
                         this.MasterAdvice.TargetElement,
@@ -146,7 +144,7 @@ namespace PostSharp.Sdk.AspectWeaver
 
                 if (targetAsField != null)
                 {
-                    if ((this.validTargets & MulticastTargets.Field) == 0)
+                    if ((validTargets & MulticastTargets.Field) == 0)
                     {
                         SdkMessages.Messages.Write(
                             this.MasterAdvice.TargetElement,
@@ -155,7 +153,7 @@ namespace PostSharp.Sdk.AspectWeaver
                         return false;
                     }
 
-                    if (!this.cache.AttributesComparer.CompareFieldAttributes(validAttributes, targetAsField))
+                    if (!this.cache.AttributesComparer.CompareFieldAttributes(validAttributes, targetAsField).IsSuccessful)
                     {
                         SdkMessages.Messages.Write(
                             this.MasterAdvice.TargetElement,
@@ -170,7 +168,7 @@ namespace PostSharp.Sdk.AspectWeaver
 
                     if (targetAsProperty != null)
                     {
-                        if ((this.validTargets & MulticastTargets.Property) == 0)
+                        if ((validTargets & MulticastTargets.Property) == 0)
                         {
                             SdkMessages.Messages.Write(
                                 this.MasterAdvice.TargetElement,
@@ -179,7 +177,7 @@ namespace PostSharp.Sdk.AspectWeaver
                             return false;
                         }
 
-                        if (!this.cache.AttributesComparer.ComparePropertyAttributes(validAttributes, targetAsProperty))
+                        if (!this.cache.AttributesComparer.ComparePropertyAttributes(validAttributes, targetAsProperty).IsSuccessful)
                         {
                             SdkMessages.Messages.Write(
                                 this.MasterAdvice.TargetElement,
@@ -194,7 +192,7 @@ namespace PostSharp.Sdk.AspectWeaver
 
                         if (targetAsEvent != null)
                         {
-                            if ((this.validTargets & MulticastTargets.Event) == 0)
+                            if ((validTargets & MulticastTargets.Event) == 0)
                             {
                                 SdkMessages.Messages.Write(
                                     this.MasterAdvice.TargetElement,
@@ -203,7 +201,7 @@ namespace PostSharp.Sdk.AspectWeaver
                                 return false;
                             }
 
-                            if (!this.cache.AttributesComparer.CompareEventAttributes(validAttributes, targetAsEvent))
+                            if (!this.cache.AttributesComparer.CompareEventAttributes(validAttributes, targetAsEvent).IsSuccessful)
                             {
                                 SdkMessages.Messages.Write(
                                     this.MasterAdvice.TargetElement,
@@ -217,7 +215,7 @@ namespace PostSharp.Sdk.AspectWeaver
                             ParameterDeclaration targetAsParameter = target as ParameterDeclaration;
                             if (targetAsParameter != null)
                             {
-                                if ((this.validTargets & MulticastTargets.Parameter) == 0)
+                                if ((validTargets & MulticastTargets.Parameter) == 0)
                                 {
                                     SdkMessages.Messages.Write(
                                         this.MasterAdvice.TargetElement,
@@ -226,7 +224,7 @@ namespace PostSharp.Sdk.AspectWeaver
                                     return false;
                                 }
 
-                                if (!this.cache.AttributesComparer.CompareParameterAttributes(validAttributes, targetAsParameter))
+                                if (!this.cache.AttributesComparer.CompareParameterAttributes(validAttributes, targetAsParameter).IsSuccessful)
                                 {
                                     SdkMessages.Messages.Write(
                                         this.MasterAdvice.TargetElement,
@@ -243,9 +241,10 @@ namespace PostSharp.Sdk.AspectWeaver
             return true;
         }
 
-        protected virtual IEnumerable<MetadataDeclaration> EvaluatePointcuts(AspectWeaverInstance aspectWeaverInstance)
+        protected virtual IEnumerable<PointcutMatch> EvaluatePointcuts(AspectWeaverInstance aspectWeaverInstance)
         {
-            Set<MetadataDeclaration> candidates = new Set<MetadataDeclaration>();
+            Set<MetadataDeclaration> targets = new Set<MetadataDeclaration>();
+            List<PointcutMatch> candidates = new List<PointcutMatch>();
 
             if (this.pointcutEngines.Count == 0)
             {
@@ -258,10 +257,11 @@ namespace PostSharp.Sdk.AspectWeaver
             {
                 foreach (IPointcutEngine pointcutEngine in this.pointcutEngines)
                 {
-                    foreach (MetadataDeclaration metadata in pointcutEngine.EvaluatePointcut(aspectWeaverInstance))
+                    foreach (PointcutMatch match in pointcutEngine.EvaluatePointcut(aspectWeaverInstance))
                     {
-                        if( this.ValidateTarget(aspectWeaverInstance, metadata) )
-                            candidates.AddIfAbsent(metadata);
+                        if( this.ValidateTarget(aspectWeaverInstance, match.TargetDeclaration, this.validTargets, this.validTargetsAttributes) &&
+                            targets.AddIfAbsent(match.TargetDeclaration) )
+                            candidates.Add(match);
                     }
                 }
             }
@@ -270,9 +270,9 @@ namespace PostSharp.Sdk.AspectWeaver
 
         public override void ProvideTransformations(AspectWeaverInstance aspectWeaverInstance, AspectWeaverTransformationAdder adder)
         {
-            foreach (MetadataDeclaration target in this.EvaluatePointcuts(aspectWeaverInstance))
+            foreach (PointcutMatch target in this.EvaluatePointcuts(aspectWeaverInstance))
             {
-                IMethod targetAsMethod = target as IMethod;
+                IMethod targetAsMethod = target.TargetDeclaration as IMethod;
 
                 // Hack to avoid module initializers.
                 if (targetAsMethod != null && targetAsMethod.Name == "InitializeAspects") continue;
@@ -282,8 +282,16 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         protected abstract void ProvideTransformations(AspectWeaverInstance aspectWeaverInstance,
-                                              MetadataDeclaration targetElement,
+                                              PointcutMatch pointcutMatch,
                                               AspectWeaverTransformationAdder adder);
+
+        /// <summary>
+        /// Gets what the master advice asks for when a target cannot be advised.
+        /// </summary>
+        protected UnsupportedTargetAction GetUnsupportedTargetAction()
+        {
+            return this.MasterAdvice.Annotation.Value.NamedArguments.GetRuntimeValue<UnsupportedTargetAction>("UnsupportedTargetAction");
+        }
 
         #region Caching
 

@@ -20,9 +20,27 @@ namespace PostSharp.Sdk.Extensibility.Tasks
         {
         }
 
+        /// <summary>
+        /// Creates the comparer of a module.
+        /// </summary>
+        public MulticastAttributesComparer( ModuleDeclaration module )
+        {
+        }
+
         public MulticastMatch CompareMethodAttributes( MulticastAttributes acceptableAttributes, MethodDefDeclaration candidateMethod )
         {
-            return CompareMemberAttributes( MulticastAttributeTask.CompleteAttributes( acceptableAttributes ), candidateMethod.Attributes, candidateMethod );
+            return this.CompareMethodAttributes( acceptableAttributes, candidateMethod, false );
+        }
+
+        /// <param name="includeAnyGeneration">Whether compiler-generated and user methods match alike, whatever the
+        /// generation asked for.</param>
+        public MulticastMatch CompareMethodAttributes( MulticastAttributes acceptableAttributes, MethodDefDeclaration candidateMethod, bool includeAnyGeneration )
+        {
+            MulticastAttributes acceptable = MulticastAttributeTask.CompleteAttributes( acceptableAttributes );
+            if ( includeAnyGeneration )
+                acceptable |= MulticastAttributes.AnyGeneration;
+
+            return CompareMemberAttributes( acceptable, candidateMethod.Attributes, candidateMethod );
         }
 
         public MulticastMatch ComparePropertyAttributes( MulticastAttributes acceptableAttributes, PropertyDeclaration candidateProperty )
