@@ -17,7 +17,8 @@ namespace PostSharp.Compiler.Engine.Tests
 {
     // Multicasting: a library compiled at test time against the runtime library, with a multicast attribute on the
     // assembly (types by wildcard, an exclusion of higher priority) and on a type (members by wildcard); the project's
-    // annotation repository gives the attribute on the methods it selects and on no other element.
+    // annotation repository gives the attribute on the methods it selects and on no other element (nor on the
+    // compiler's closure).
     public class MulticastTests
     {
         private const string library = @"
@@ -42,7 +43,7 @@ namespace App.Services
     {
         public int Count { get; set; }
         public void GetAll() { }
-        public void Put() { }
+        public void Put() { System.Action action = () => { }; action(); }
     }
 
     public class SecretStore

@@ -54,6 +54,8 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 this.AddCandidates( annotation, annotationType, candidates );
             }
 
+            this.AddInheritedAnnotations( module, multicastAttributeType, annotations, candidates );
+
             // Per element and attribute type, the instances are applied by priority, then from the outermost element
             // (assembly, type, member, parameter) to the innermost, then in the order they were found.
             foreach ( IGrouping<(MetadataDeclaration, TypeDefDeclaration), Candidate> group in candidates.GroupBy( c => (c.Target, c.AttributeType) ) )
@@ -85,6 +87,54 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             repository.SetAnnotations( annotations );
             return true;
         }
+
+        /// <summary>
+        /// Gives the types of the module the custom attributes of their base types of other modules that are marked with
+        /// <see cref="HasInheritedAttribute"/>: a multicast attribute whose inheritance is not <c>None</c> is multicast
+        /// from the derived type; another attribute is given on the derived type.
+        /// </summary>
+        private void AddInheritedAnnotations( ModuleDeclaration module, ITypeSignature multicastAttributeType, List<IAnnotationInstance> annotations,
+                                              List<Candidate> candidates )
+        {
+            IEnumerator<MetadataDeclaration> types = module.GetDeclarationEnumerator( TokenType.TypeDef );
+            while ( types.MoveNext() )
+            {
+                TypeDefDeclaration type = (TypeDefDeclaration) types.Current;
+
+                for ( TypeDefDeclaration baseType = type.BaseTypeDef; baseType != null; baseType = baseType.BaseTypeDef )
+                {
+                    if ( baseType.Module == module || baseType.Module.IsMscorlib || !HasInheritedAttributes( baseType ) )
+                        continue;
+
+                    foreach ( CustomAttributeDeclaration attribute in baseType.CustomAttributes )
+                    {
+                        TypeDefDeclaration attributeType = AnnotationRepositoryTask.GetAnnotationType( attribute );
+                        if ( attributeType == null || IsHasInheritedAttribute( attributeType ) )
+                            continue;
+
+                        MulticastAnnotationInstance inherited = new MulticastAnnotationInstance( attribute, type, attribute );
+
+                        if ( !attributeType.IsDerivedFrom( multicastAttributeType ) )
+                            annotations.Add( inherited );
+                        else if ( GetNamedArgument( attribute, "AttributeInheritance", this.GetUsage( attributeType ).Inheritance ) != MulticastInheritance.None )
+                            this.AddCandidates( inherited, attributeType, candidates );
+                    }
+                }
+            }
+        }
+
+        private static bool HasInheritedAttributes( TypeDefDeclaration type )
+        {
+            foreach ( CustomAttributeDeclaration attribute in type.CustomAttributes )
+            {
+                if ( attribute.Constructor?.DeclaringType is INamedType attributeType && IsHasInheritedAttribute( attributeType ) )
+                    return true;
+            }
+
+            return false;
+        }
+
+        private static bool IsHasInheritedAttribute( INamedType type ) => NamedTypeHelper.GetRuntimeName( type ) == typeof(HasInheritedAttribute).FullName;
 
         private void AddCandidates( IAnnotationInstance annotation, TypeDefDeclaration annotationType, List<Candidate> candidates )
         {
@@ -454,14 +504,16 @@ namespace PostSharp.Sdk.Extensibility.Tasks
         #region Attributes and wildcards
 
         /// <summary>
-        /// Fills each group of characteristics in which no bit is set (meaning "any") with all the bits of the group.
+        /// Fills each group of characteristics in which no bit is set (meaning "any") with all the bits of the group;
+        /// a generation left unset means the user's code: the compiler's closures and state machines are selected only
+        /// when asked for.
         /// </summary>
         public static MulticastAttributes CompleteAttributes( MulticastAttributes attributes )
         {
             foreach ( MulticastAttributes group in attributeGroups )
             {
                 if ( (attributes & group) == 0 )
-                    attributes |= group;
+                    attributes |= group == MulticastAttributes.AnyGeneration ? MulticastAttributes.UserGenerated : group;
             }
 
             return attributes;
