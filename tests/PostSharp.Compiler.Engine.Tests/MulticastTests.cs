@@ -11,8 +11,6 @@ using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.Extensibility.Tasks;
 using Xunit;
 
-[assembly: CollectionBehavior( DisableTestParallelization = true )]
-
 namespace PostSharp.Compiler.Engine.Tests
 {
     // Multicasting: a library compiled at test time against the runtime library, with a multicast attribute on the
