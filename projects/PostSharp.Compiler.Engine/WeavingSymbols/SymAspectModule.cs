@@ -95,10 +95,13 @@ namespace PostSharp.Sdk.WeavingSymbols
         /// <summary>
         /// Gets the usage that an annotation (a custom attribute, or an annotation made from XML) stands for; when it
         /// has none and <paramref name="create"/> is set, a custom attribute gets one, with its type and itself as
-        /// origin.
+        /// origin. An instance of a multicast attribute on an element it selects stands for the usage of the attribute.
         /// </summary>
         public SymAspectUsage GetSymAspectUsage( IAnnotationInstance annotation, bool create )
         {
+            if ( annotation is Extensibility.Tasks.MulticastAnnotationInstance multicastInstance )
+                return this.GetSymAspectUsage( multicastInstance.Origin, create );
+
             if ( this.usagesByAnnotation.TryGetValue( annotation, out SymAspectUsage usage ) || !create )
                 return usage;
 
