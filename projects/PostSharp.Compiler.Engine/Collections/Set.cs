@@ -37,6 +37,11 @@ namespace PostSharp.Sdk.Collections
 
         public new bool Add( T item ) => base.Add( item );
 
+        /// <summary>
+        /// Adds an item unless the set holds it already; <c>true</c> when it was added.
+        /// </summary>
+        public bool AddIfAbsent( T item ) => base.Add( item );
+
         public T[] ToArray()
         {
             T[] array = new T[this.Count];

@@ -129,7 +129,7 @@ namespace PostSharp.Sdk.Serialization
             }
         }
 
-        protected override AspectWeaverInstance CreateAspectWeaverInstance( AspectInstanceInfo aspectInstanceInfo )
+        protected override PostSharp.Sdk.AspectWeaver.AspectWeaverInstance CreateAspectWeaverInstance( AspectInstanceInfo aspectInstanceInfo )
         {
             return new AspectWeaverInstance( this, aspectInstanceInfo );
         }
