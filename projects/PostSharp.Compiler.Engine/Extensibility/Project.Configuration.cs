@@ -278,6 +278,8 @@ namespace PostSharp.Sdk.Extensibility
 
             if ( this.moduleLoaded )
                 task.InitializeTask( this );
+
+            this.taskCollection?.OnTaskAdded( task );
         }
 
         private bool AutoIncludeService( Type serviceType, out IService service )

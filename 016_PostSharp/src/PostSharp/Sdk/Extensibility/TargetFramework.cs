@@ -4,7 +4,7 @@ using PostSharp.Extensibility;
 namespace PostSharp.Sdk.Extensibility
 {
     /// <inheritdoc/>
-    public class TargetFramework : ITargetFramework
+    public partial class TargetFramework : ITargetFramework
     {
         private bool tailCallUnsupported;
 
@@ -50,10 +50,10 @@ namespace PostSharp.Sdk.Extensibility
             return new TargetFramework(
                 String.Format(
                     ".NETFramework,v{0}.{1}",
-                    ApplicationInfo.ClrVersion.Major,
-                    ApplicationInfo.ClrVersion.Minor),
+                    Environment.Version.Major,
+                    Environment.Version.Minor),
                 ".NETFramework",
-                ApplicationInfo.ClrVersion,
+                Environment.Version,
                 null);
         }
     }
