@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using PostSharp.Sdk.CodeModel.TypeSignatures;
 
 namespace PostSharp.Sdk.CodeModel
 {
@@ -12,5 +13,21 @@ namespace PostSharp.Sdk.CodeModel
         public IMethod MethodBaseGetMethodFromHandle2()
             => this.module.FindMethod( typeof(MethodBase).GetMethod( nameof(MethodBase.GetMethodFromHandle), new[] { typeof(RuntimeMethodHandle), typeof(RuntimeTypeHandle) } ),
                                        BindingOptions.Default );
+
+        /// <summary>
+        /// Gets the signature of the intrinsic that a reflection type (<c>typeof(void)</c>, <c>typeof(int)</c> …) stands for.
+        /// </summary>
+        public IntrinsicTypeSignature GetIntrinsic( Type type )
+        {
+            if ( !IntrinsicTypeSignature.TryConvertTypeNameToIntrinsicType( type.FullName, out IntrinsicType intrinsicType ) )
+                throw new ArgumentException( "The type " + type.FullName + " is not an intrinsic.", nameof(type) );
+
+            return this.GetIntrinsic( intrinsicType );
+        }
+
+        /// <summary>
+        /// Gets the type of an assembly-qualified type name (<c>System.Object, mscorlib</c>) in the module.
+        /// </summary>
+        public ITypeSignature GetType( string typeName ) => this.module.FindType( typeName, BindingOptions.Default );
     }
 }

@@ -53,6 +53,11 @@ namespace PostSharp.Aspects
         public Type AspectType { get; }
 
         /// <summary>
+        /// Gets the name of the aspect type (from the construction when the type is not loaded).
+        /// </summary>
+        public string AspectTypeName => this.AspectType?.FullName ?? this.AspectConstruction?.TypeName;
+
+        /// <summary>
         /// Gets or sets whether tools show the aspect as applied on its own rather than as provided by another aspect.
         /// </summary>
         public bool RepresentAsStandalone { get; set; }

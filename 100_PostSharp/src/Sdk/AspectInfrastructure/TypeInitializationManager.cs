@@ -147,7 +147,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             this.codeWeaver = new Weaver(project);
 
-            this.onDeserializingAttributeType = module.FindType(typeof(OnDeserializingAttribute), BindingOptions.DontThrowException);
+            this.onDeserializingAttributeType = (IType)module.FindType(typeof(OnDeserializingAttribute), BindingOptions.DontThrowException);
             if (this.onDeserializingAttributeType == null)
             {
                 return;
@@ -158,7 +158,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 new MethodSignature(module, CallingConvention.HasThis, module.Cache.GetIntrinsic(IntrinsicType.Void), null, 0),
                 BindingOptions.Default);
 
-            this.streamingContextType = module.FindType(typeof(StreamingContext), BindingOptions.DontThrowException);
+            this.streamingContextType = (IType)module.FindType(typeof(StreamingContext), BindingOptions.DontThrowException);
         }
 
 
@@ -1654,9 +1654,9 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             public Assets(ModuleDeclaration module)
             {
-                this.DataContractType = module.FindType(typeof(DataContractAttribute), BindingOptions.DontThrowException);
-                this.SerializationInfoType = module.FindType(typeof(SerializationInfo), BindingOptions.OnlyExisting | BindingOptions.DontThrowException);
-                this.StreamingContextType = module.FindType(typeof(StreamingContext), BindingOptions.OnlyExisting | BindingOptions.DontThrowException);
+                this.DataContractType = (IType)module.FindType(typeof(DataContractAttribute), BindingOptions.DontThrowException);
+                this.SerializationInfoType = (IType)module.FindType(typeof(SerializationInfo), BindingOptions.OnlyExisting | BindingOptions.DontThrowException);
+                this.StreamingContextType = (IType)module.FindType(typeof(StreamingContext), BindingOptions.OnlyExisting | BindingOptions.DontThrowException);
             }
         }
 

@@ -9,7 +9,6 @@ using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Dependencies;
 using static PostSharp.CoreBenchmark;
-using static PostSharp.CoreTrace;
 using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.AspectInfrastructure;

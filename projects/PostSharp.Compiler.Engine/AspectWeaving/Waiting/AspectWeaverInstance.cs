@@ -8,6 +8,7 @@ using PostSharp.Extensibility;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.CodeModel.Collections;
 using PostSharp.Sdk.WeavingSymbols;
 
@@ -18,7 +19,7 @@ namespace PostSharp.Sdk.AspectWeaver
     /// <see cref="AspectWeaver.GetInstance"/>, then (by the aspect weaver task) initialized, validated, prepared
     /// (runtime fields in the implementation type) and asked for its transformations.
     /// </summary>
-    public abstract class AspectWeaverInstance : ITaggable
+    public abstract class AspectWeaverInstance : ITaggable, IAspectInstance
     {
         private readonly Dictionary<TagId, object> tags = new Dictionary<TagId, object>();
         private AspectTargetTypeInfo targetTypeInfo;
@@ -271,6 +272,22 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         public abstract void ProvideAspectTransformations( AspectWeaverTransformationAdder adder );
+
+        /// <summary>
+        /// Adds the transformations of the instance to the aspect infrastructure, between the instance's markers;
+        /// <c>true</c> (the visit of the aspects goes on).
+        /// </summary>
+        public bool ProvideAspectTransformations()
+        {
+            this.ProvideAspectTransformations( new AspectWeaverTransformationAdder( this ) );
+            return true;
+        }
+
+        AspectConfiguration IAspectInstance.AspectConfiguration => this.AspectConfiguration;
+
+        ObjectConstruction IAspectInstance.AspectConstruction => AnnotationValue.ToObjectConstruction( this.AspectConstruction, null );
+
+        Type IAspectInstance.AspectType => this.AspectType.GetSystemType( null, null );
 
         /// <summary>
         /// The type of the serializer that stores the aspect into the woven assembly (from the configuration).
