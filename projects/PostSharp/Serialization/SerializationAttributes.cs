@@ -5,10 +5,11 @@ namespace PostSharp.Serialization
     /// <summary>
     /// Makes a type serializable by the <see cref="PortableFormatter"/>: the weaver generates a nested
     /// <c>Serializer</c> class (a <see cref="ReferenceTypeSerializer"/> or <see cref="ValueTypeSerializer{T}"/>) that
-    /// writes and reads its fields, except those marked <see cref="PNonSerializedAttribute"/>.
+    /// writes and reads its fields, except those marked <see cref="PNonSerializedAttribute"/>. It is an aspect: the
+    /// weaver's portable serializer plug-in weaves it.
     /// </summary>
     [AttributeUsage( AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = false, Inherited = false )]
-    public sealed class PSerializableAttribute : Attribute
+    public sealed class PSerializableAttribute : Attribute, PostSharp.Aspects.IAspect
     {
     }
 

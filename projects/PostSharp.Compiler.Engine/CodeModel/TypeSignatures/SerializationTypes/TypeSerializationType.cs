@@ -16,6 +16,11 @@ namespace PostSharp.Sdk.CodeModel.SerializationTypes
         {
         }
 
+        /// <summary>
+        /// Gets the serialization type of <c>System.Type</c> values in a module.
+        /// </summary>
+        public static TypeSerializationType GetInstance( ModuleDeclaration module ) => new TypeSerializationType( module );
+
         public override ITypeSignature TypeSignature => this.Module.FindType( typeof(Type), BindingOptions.Default );
 
         internal override CorElementType CorElementType => CorElementType.SystemType;
