@@ -495,12 +495,34 @@ namespace PostSharp.Sdk.CodeWeaver
                         InstructionWriter = this.writer
                     };
 
+                    if ( instruction != null && registration.Pair.Advice is IAdviceRequiringStackStatus stackStatusAdvice &&
+                         stackStatusAdvice.RequiresStackStatus( method ) )
+                        context.StackTypeStatus = GetStackTypeStatus( method, reader.CurrentInstructionSequence, reader.CurrentInstructionIndex );
+
                     if ( registration.Pair.Advice.RequiresWeave( context ) )
                         advices.Add( (registration.Pair.Advice, context) );
                 }
             }
 
             return advices;
+        }
+
+        /// <summary>
+        /// The stack types before an instruction (given by its sequence and index): the body is read from the start up to
+        /// the instruction by a <see cref="StackTypeStatusTracker"/>.
+        /// </summary>
+        private static StackTypeStatusTracker GetStackTypeStatus( MethodDefDeclaration method, InstructionSequence sequence, int instructionIndex )
+        {
+            StackTypeStatusTracker tracker = new StackTypeStatusTracker( method.MethodBody );
+
+            using ( InstructionReader reader = method.MethodBody.CreateInstructionReader() )
+            {
+                InstructionReaderExtensions.VisitBlockRecursive( method.MethodBody.RootInstructionBlock, reader, MethodBodyVisitLevel.Default,
+                                                                 new IMethodBodyVisitor[] { tracker },
+                                                                 r => r.CurrentInstructionSequence != sequence || r.CurrentInstructionIndex != instructionIndex );
+            }
+
+            return tracker;
         }
 
         /// <summary>Weaves each advice into a new block, placed in <paramref name="parent"/>; returns the blocks.</summary>

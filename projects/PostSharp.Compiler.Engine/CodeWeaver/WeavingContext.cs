@@ -4,9 +4,7 @@ namespace PostSharp.Sdk.CodeWeaver
 {
     /// <summary>
     /// What an advice is given where the <see cref="Weaver"/> weaves it (declared in no part; the members are those that
-    /// the Weaver sets and 100's advices read). Not built yet: the type falls to the weaving layer, which may declare it
-    /// instead; 100's type-initialization manager also reads a <c>StackTypeStatus</c> (stack types at a call site),
-    /// whose type no part declares.
+    /// the Weaver sets and 100's advices read).
     /// </summary>
     public sealed class WeavingContext
     {
@@ -28,5 +26,11 @@ namespace PostSharp.Sdk.CodeWeaver
 
         /// <summary>The writer with which the advice writes its instructions.</summary>
         public InstructionWriter InstructionWriter { get; internal set; }
+
+        /// <summary>
+        /// The types on the evaluation stack before the instruction of a call-site join point (<c>GetAt(0)</c> is the top),
+        /// for an <see cref="IAdviceRequiringStackStatus"/> that requires them in the method; <c>null</c> otherwise.
+        /// </summary>
+        public StackTypeStatusTracker StackTypeStatus { get; internal set; }
     }
 }
