@@ -18,7 +18,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using DeclarationHelper = PostSharp.Sdk.CodeModel.Helpers.DeclarationHelper;
 
 namespace PostSharp.Sdk.AspectWeaver
 {
