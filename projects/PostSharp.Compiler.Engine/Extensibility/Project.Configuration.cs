@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -273,6 +274,8 @@ namespace PostSharp.Sdk.Extensibility
                 {
                     if ( serviceType.IsInstanceOfType( task ) )
                         this.services[serviceType] = (IService) task;
+                    else if ( GetProvidedService( task, serviceType ) is IService providedService )
+                        this.services[serviceType] = providedService;
                 }
             }
 
@@ -280,6 +283,22 @@ namespace PostSharp.Sdk.Extensibility
                 task.InitializeTask( this );
 
             this.taskCollection?.OnTaskAdded( task );
+        }
+
+        /// <summary>
+        /// The service of a type that a task supplies as an <see cref="IServiceProvider{T}"/>, or <c>null</c>.
+        /// </summary>
+        private static object GetProvidedService( Task task, Type serviceType )
+        {
+            if ( !typeof(IService).IsAssignableFrom( serviceType ) || serviceType.IsValueType )
+                return null;
+
+            Type providerType = typeof(IServiceProvider<>).MakeGenericType( serviceType );
+            if ( !providerType.IsInstanceOfType( task ) )
+                return null;
+
+            IEnumerable services = (IEnumerable) providerType.GetMethod( nameof(IServiceProvider<IService>.GetServices) ).Invoke( task, null );
+            return services?.Cast<object>().FirstOrDefault();
         }
 
         private bool AutoIncludeService( Type serviceType, out IService service )
@@ -297,7 +316,7 @@ namespace PostSharp.Sdk.Extensibility
         /// Gets the task of a given class; <c>null</c> (or an exception when <paramref name="throwIfMissing"/>) when the
         /// project has none.
         /// </summary>
-        public T GetTask<T>( bool throwIfMissing ) where T : Task
+        public T GetTask<T>( bool throwIfMissing = true ) where T : Task
         {
             T task = this.tasks.OfType<T>().FirstOrDefault();
             if ( task == null && throwIfMissing )

@@ -54,6 +54,46 @@ namespace PostSharp.Sdk.AspectWeaver
                    !(declaration is MethodDefDeclaration { GenericParameters.Count: > 0 });
         }
 
+        /// <summary>
+        /// The builder of the reflection objects of a reflection type (<see cref="System.Type"/>,
+        /// <see cref="System.Reflection.MethodBase"/>, <see cref="System.Reflection.FieldInfo"/>,
+        /// <see cref="System.Reflection.EventInfo"/>, <see cref="PostSharp.Reflection.LocationInfo"/>,
+        /// <see cref="System.Reflection.Assembly"/>).
+        /// </summary>
+        public static ReflectionObjectBuilder GetBuilder( System.Type reflectionType )
+        {
+            if ( typeof(System.Type).IsAssignableFrom( reflectionType ) )
+                return Type;
+
+            if ( typeof(System.Reflection.MethodBase).IsAssignableFrom( reflectionType ) )
+                return MethodBase;
+
+            if ( typeof(System.Reflection.FieldInfo).IsAssignableFrom( reflectionType ) )
+                return FieldInfo;
+
+            if ( typeof(System.Reflection.EventInfo).IsAssignableFrom( reflectionType ) )
+                return EventInfo;
+
+            if ( typeof(PostSharp.Reflection.LocationInfo).IsAssignableFrom( reflectionType ) )
+                return LocationInfo;
+
+            if ( typeof(System.Reflection.Assembly).IsAssignableFrom( reflectionType ) )
+                return Assembly;
+
+            throw new ReflectionObjectBuilderException( string.Format( "Cannot load reflection objects of type {0} at run time.", reflectionType ) );
+        }
+
+        /// <summary>
+        /// Emits the load of a reflection object (of the build-time reflection of the module) at run time.
+        /// </summary>
+        public void EmitLoadRuntimeReflectionObject( object reflectionObject, InstructionWriter writer )
+        {
+            if ( !writer.MethodBody.Module.FindDeclaration( reflectionObject, out MetadataDeclaration declaration, out TokenType _ ) )
+                throw new ReflectionObjectBuilderException( string.Format( "Cannot find the declaration of {0}.", reflectionObject ) );
+
+            this.EmitLoadRuntimeReflectionObject( declaration, null, writer );
+        }
+
         private static IType GetDeclaringType( MetadataDeclaration declaration )
             => declaration is IType type ? type : declaration.ParentType;
 
@@ -233,8 +273,7 @@ namespace PostSharp.Sdk.AspectWeaver
                         break;
 
                     default:
-                        // 100 throws its ReflectionObjectBuilderException here; it stands in the left-out AspectSerializationTask.cs.
-                        throw new InvalidOperationException( string.Format( "Cannot build a LocationInfo for {0}.", declaration ) );
+                        throw new ReflectionObjectBuilderException( string.Format( "Cannot build a LocationInfo for {0}.", declaration ) );
                 }
 
                 writer.EmitInstructionMethod( OpCodeNumber.Newobj,

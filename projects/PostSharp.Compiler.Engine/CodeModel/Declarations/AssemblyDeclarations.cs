@@ -282,7 +282,12 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public int FileOffset { get; set; }
 
-        public bool IsPublic => (this.Attributes & ManifestResourceAttributes.VisibilityMask) == ManifestResourceAttributes.Public;
+        public bool IsPublic
+        {
+            get => (this.Attributes & ManifestResourceAttributes.VisibilityMask) == ManifestResourceAttributes.Public;
+            set => this.Attributes = (this.Attributes & ~ManifestResourceAttributes.VisibilityMask) |
+                                     (value ? ManifestResourceAttributes.Public : ManifestResourceAttributes.Private);
+        }
 
         public override IType ParentType => null;
 

@@ -271,7 +271,9 @@ namespace PostSharp.Sdk.Extensibility
         /// </summary>
         public IEnumerable<T> GetServices<T>() where T : class, IService
         {
-            return this.services.Values.Cast<object>().Concat( this.tasks ).OfType<T>().Distinct();
+            return this.services.Values.Cast<object>().Concat( this.tasks )
+                       .Concat( this.tasks.OfType<IServiceProvider<T>>().SelectMany( provider => provider.GetServices() ) )
+                       .OfType<T>().Distinct();
         }
 
         public T GetServiceChecked<T>() where T : class, IService

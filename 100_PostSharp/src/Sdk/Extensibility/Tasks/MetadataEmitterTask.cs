@@ -8,18 +8,19 @@ using System.Collections.Generic;
 using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Serialization;
-using MetadataDeclarationKind=PostSharp.Sdk.CodeModel.MetadataDeclarationKind;
 
 namespace PostSharp.Sdk.Extensibility.Tasks
 {
     /// <summary>
     /// That interface participates in the implementation of the <see cref="MetadataEmitterTask"/>.
     /// </summary>
-    internal interface IMetadataEmitterService
+    internal interface IMetadataEmitterService : IService, IMetadataEmitter
     {
         int GetMetadataIndex( object metadata );
 
         bool HasItems { get; }
+
+        FieldDefDeclaration InstanceField { get; }
     }
 
     internal sealed class MetadataEmitterTask : Task, IServiceProvider<IMetadataEmitterService>
@@ -140,7 +141,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
 
             staticConstructor.MethodBody.RootInstructionBlock = staticConstructor.MethodBody.CreateInstructionBlock();
 
-            InstructionSequence sequence = staticConstructor.MethodBody.RootInstructionBlock.AddInstructionSequence( (string)null,
+            InstructionSequence sequence = staticConstructor.MethodBody.RootInstructionBlock.AddInstructionSequence( null,
                 NodePosition.After,
                 null );
 
@@ -189,7 +190,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             // Implement the method body.
             method.MethodBody.RootInstructionBlock = method.MethodBody.CreateInstructionBlock();
 
-            InstructionSequence sequence = method.MethodBody.RootInstructionBlock.AddInstructionSequence( (string) null,
+            InstructionSequence sequence = method.MethodBody.RootInstructionBlock.AddInstructionSequence( null,
                                                                                                           NodePosition.After,
                                                                                                           null );
 
@@ -201,7 +202,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 InstructionSequence[] switchSequences = new InstructionSequence[this.metadataIndex.Count + 1];
                 for (int i = 0; i < switchSequences.Length; i++)
                 {
-                    switchSequences[i] = method.MethodBody.RootInstructionBlock.AddInstructionSequence((string)null,
+                    switchSequences[i] = method.MethodBody.RootInstructionBlock.AddInstructionSequence(null,
                                                                                                        NodePosition.After,
                                                                                                        null);
                 }
