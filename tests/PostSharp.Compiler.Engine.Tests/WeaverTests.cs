@@ -208,5 +208,46 @@ static class Program
             Assert.Equal( 0, result.ExitCode );
             Assert.StartsWith( "shape\nentry\nctor\nfinally\n", result.Output );
         }
+
+        // An advice requiring the stack status of a call site: it is given the types on the stack before the call
+        // ("body " then x, in Sign's call of Twice).
+        private sealed class StackStatusAdvice : IAdviceRequiringStackStatus
+        {
+            public ITypeSignature[] Stack;
+
+            public int Priority => 0;
+
+            public bool RequiresStackStatus( MethodDefDeclaration method ) => true;
+
+            public bool RequiresWeave( WeavingContext context )
+            {
+                this.Stack = new[] { context.StackTypeStatus.GetAt( 0 ), context.StackTypeStatus.GetAt( 1 ) };
+                return false;
+            }
+
+            public void Weave( WeavingContext context, InstructionBlock block )
+            {
+            }
+        }
+
+        [Fact]
+        public void CallSiteAdviceGetsTheStackTypes()
+        {
+            StackStatusAdvice advice = new StackStatusAdvice();
+
+            var result = TransformAndRun( project =>
+            {
+                TypeDefDeclaration programType = (TypeDefDeclaration) project.Module.FindType( "Program" );
+
+                using Weaver weaver = new Weaver( project );
+                weaver.AddMethodLevelAdvice( advice, new[] { programType.Methods.GetOneByName( "Sign" ) }, JoinPointKinds.InsteadOfCall,
+                                             new[] { programType.Methods.GetOneByName( "Twice" ) } );
+                weaver.Weave();
+            } );
+
+            Assert.Equal( 0, result.ExitCode );
+            Assert.True( advice.Stack[0].IsIntrinsic( IntrinsicType.Int32 ) );
+            Assert.True( advice.Stack[1].IsIntrinsic( IntrinsicType.String ) );
+        }
     }
 }
