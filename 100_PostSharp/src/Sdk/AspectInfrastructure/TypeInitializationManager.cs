@@ -27,7 +27,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
     /// Requires two services: <see cref="IMulticastAttributeService"/> and <see cref="ITypeHierarchyService"/>.
     /// </para>
     /// </summary>
-    public sealed class TypeInitializationManager : IDisposable
+    public sealed partial class TypeInitializationManager : IDisposable
     {
         /// <summary>
         /// Identifies roles involved in aspect infrastructure.

@@ -8,8 +8,8 @@ namespace PostSharp.Sdk.AspectWeaver
     /// <summary>
     /// Woven instead of each call of <see cref="AspectUtilities.InitializeCurrentAspects"/>: the aspects of the
     /// instance are initialized there, by a call of the type's protected <c>InitializeAspects</c> method (which the
-    /// type-initialization manager implements for types with instance-scoped aspects). In a type without such a method
-    /// nothing is woven and the call stays (it does nothing). The calling method cannot be static (LA0042).
+    /// type-initialization manager implements, here at once, for types with instance-scoped aspects). In a type without
+    /// such a method nothing is woven and the call stays (it does nothing). The calling method cannot be static (LA0042).
     /// </summary>
     internal sealed class InitializeCurrentAspectsAdvice : IAdvice
     {
@@ -50,7 +50,7 @@ namespace PostSharp.Sdk.AspectWeaver
         private IMethod GetInitializeAspectsMethod( WeavingContext context )
         {
             return this.aspectWeaverTask.AspectInfrastructureTask.TypeInitializationManager
-                       .GetInitializeAspectsProtectedMethod( context.Method.DeclaringType );
+                       .ImplementInitializeAspectsProtectedMethod( context.Method.DeclaringType );
         }
     }
 }
