@@ -41,11 +41,6 @@ namespace PostSharp.Sdk.CodeModel
         ICloneableModuleElement ICloneableModuleElement.Clone( ModuleDeclaration targetModule ) => this.Clone( targetModule );
     }
 
-    public sealed partial class CustomAttributeDeclaration : ICloneableModuleElement
-    {
-        ICloneableModuleElement ICloneableModuleElement.Clone( ModuleDeclaration targetModule ) => this.Clone( targetModule );
-    }
-
     public sealed partial class SerializedValue
     {
         /// <summary>
