@@ -277,7 +277,7 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
                         instructionBlock: ifStmtAdvisesInstructionBlock,
                         instructionWriter: instructionWriter,
                         redirection: adviseContext.Redirection,
-                        entryFlagLocal: resumeFlagLocal);
+                        stateMachineResumeFlagStorage: resumeFlagLocal);
                     userAdvices.ImplementOnEntryAdvice(onEntryAdviseContext);
                 }
 
@@ -583,8 +583,8 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
                         instructionBlock: ifStmtAdvisesInstructionBlock,
                         instructionWriter: instructionWriter,
                         redirection: adviseContext.Redirection,
-                        entryFlagLocal: resumeFlagLocal,
-                        exitFlagLocal: exitFlagLocal);
+                        stateMachineResumeFlagStorage: resumeFlagLocal,
+                        stateMachineExitFlagStorage: exitFlagLocal);
                     userAdvices.ImplementOnEntryAdvice(onEntryAdviseContext);
                 }
 

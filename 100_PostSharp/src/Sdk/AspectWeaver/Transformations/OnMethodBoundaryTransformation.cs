@@ -1179,7 +1179,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 						writer.DetachInstructionSequence();
 					}
 
-					adviseContext.Redirection.StateMachineRedirection = new StateMachineRedirection( useTryInstanceVariable: true );
+					adviseContext.Redirection.StateMachineRedirection = new StateMachineRedirection( moveToNextAwaitOnCompletedBranch: true );
 				}
 
 				public void ImplementOnResumeAdvice( MethodBodyWrappingAdviseContext adviseContext )

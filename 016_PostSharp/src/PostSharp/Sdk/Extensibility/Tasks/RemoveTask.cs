@@ -42,7 +42,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
         /// <returns><c>true</c> if <paramref name="declaration"/> is marked for removal, otherwise <c>false</c>.</returns>
         public static bool IsMarkedForRemoval( IRemovable declaration )
         {
-            return declaration.GetTag( TagRemove ) != null;
+            return declaration.GetTag<object>( TagRemove ) != null;
         }
 
 

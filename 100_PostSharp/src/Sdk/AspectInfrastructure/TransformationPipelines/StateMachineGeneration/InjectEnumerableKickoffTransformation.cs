@@ -1,6 +1,7 @@
 using PostSharp.Sdk.AspectInfrastructure.TransformationPipelines.StateMachineGeneration.Iterator;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Collections;
+using PostSharp.Sdk.Extensibility.Compilers;
 using System;
 using System.Collections.Generic;
 
