@@ -348,6 +348,35 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
+        /// Gets the first method of a name of a type whose definition <paramref name="predicate"/> accepts (to tell overloads
+        /// apart), or <c>null</c>.
+        /// </summary>
+        public IGenericMethodDefinition FindMethod( INamedType type, string methodName, Predicate<MethodDefDeclaration> predicate,
+                                                    BindingOptions bindingOptions = BindingOptions.Default )
+        {
+            TypeDefDeclaration typeDef = type.GetTypeDefinition( bindingOptions );
+            MethodDefDeclaration definition = null;
+            if ( typeDef != null )
+            {
+                foreach ( MethodDefDeclaration candidate in typeDef.Methods.GetByName( methodName ) )
+                {
+                    if ( predicate( candidate ) )
+                    {
+                        definition = candidate;
+                        break;
+                    }
+                }
+            }
+
+            if ( definition == null )
+                return MemberLookup.NotFound<IGenericMethodDefinition>( bindingOptions, "method", methodName, type );
+
+            return typeDef.Module == this
+                ? definition
+                : (IGenericMethodDefinition) this.GetMethodReference( this.GetType( this.FindType( type, bindingOptions ) ), definition, bindingOptions );
+        }
+
+        /// <summary>
         /// Gets (or creates) the reference of this module to a method definition of another module, in a declaring type
         /// of this module.
         /// </summary>

@@ -139,7 +139,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                                 fieldDef.FieldType,
                                 DebuggerSpecialNames.GetReturnValueVariableName( fieldDef.Domain ) );
                             writer.EmitInstructionLocalVariable( OpCodeNumber.Ldloc,
-                                (ILocalVariableSymbol) returnVariable );
+                                returnVariable );
                         }
                         else
                         {

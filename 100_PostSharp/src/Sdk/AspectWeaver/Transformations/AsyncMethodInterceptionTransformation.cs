@@ -676,7 +676,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     targetResultType,
                     parent.assets );
 
-                IInstructionBlock rootBlock = method.MethodBody.RootInstructionBlock.AddChildBlock( null, NodePosition.After, null );
+                InstructionBlock rootBlock = method.MethodBody.RootInstructionBlock.AddChildBlock( null, NodePosition.After, null );
                 var typeBindingCallingOriginalMethodBlock =  method.MethodBody.RootInstructionBlock.AddChildBlock( null, NodePosition.After, null );
                 var typeBindingCallingOriginalMethodSequence = typeBindingCallingOriginalMethodBlock.AddInstructionSequence( null, NodePosition.After, null );
 
