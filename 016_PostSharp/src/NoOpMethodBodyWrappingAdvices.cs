@@ -29,6 +29,11 @@ internal sealed class NoOpMethodBodyWrappingAdvices : IStateMachineWrappingAdvic
         get { return null; }
     }
 
+    public ITypeSignature[] ExceptionFilterAdviceTypes
+    {
+        get { return null; }
+    }
+
     public bool HasOnExitAdvice
     {
         get { return false; }
@@ -59,6 +64,11 @@ internal sealed class NoOpMethodBodyWrappingAdvices : IStateMachineWrappingAdvic
     #region Methods
 
     public void ImplementOnExceptionAdvice(MethodBodyWrappingAdviseContext context)
+    {
+        throw new NotSupportedException();
+    }
+
+    public void ImplementOnExceptionFilterAdvice(MethodBodyWrappingAdviseContext context)
     {
         throw new NotSupportedException();
     }

@@ -60,6 +60,8 @@ namespace PostSharp.Sdk.CodeModel
 
         public IField TranslateField( ModuleDeclaration targetModule ) => targetModule == this.Module ? this : targetModule.FindField( this );
 
+        public IField Translate( ModuleDeclaration targetModule ) => this.TranslateField( targetModule );
+
         internal override IModuleElement TranslateImpl( ModuleDeclaration targetModule ) => this.TranslateField( targetModule );
 
         public FieldInfo GetSystemField( Type[] genericTypeArguments, Type[] genericMethodArguments, BindingOptions bindingOptions = BindingOptions.Default )

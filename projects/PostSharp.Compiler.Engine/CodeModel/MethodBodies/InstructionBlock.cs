@@ -125,7 +125,7 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>Moves a block (attached anywhere or detached) into this block.</summary>
-        public void MoveInstructionBlock( InstructionBlock block, NodePosition position, InstructionBlock referenceBlock )
+        public void MoveInstructionBlock( InstructionBlock block, NodePosition position = NodePosition.After, InstructionBlock referenceBlock = null )
         {
             this.AddChildBlock( block, position, referenceBlock );
         }

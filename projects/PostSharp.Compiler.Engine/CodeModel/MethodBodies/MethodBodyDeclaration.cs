@@ -96,7 +96,13 @@ namespace PostSharp.Sdk.CodeModel
 
             this.originalYieldOffsets = yieldOffsets != null ? new HashSet<int>( yieldOffsets ) : null;
             this.originalResumeOffsets = resumeOffsets != null ? new HashSet<int>( resumeOffsets ) : null;
+            this.OriginalAsyncSteppingInfo = yieldOffsets != null
+                ? new AsyncSteppingInfo( new List<int>( yieldOffsets ), new List<int>( resumeOffsets ?? Array.Empty<int>() ) )
+                : null;
         }
+
+        /// <summary>The yield and resume offsets of an async <c>MoveNext</c> as read from the symbols (<c>null</c> without them).</summary>
+        internal AsyncSteppingInfo OriginalAsyncSteppingInfo { get; private set; }
 
         /// <summary>Gives an instruction decoded at an offset of the original IL its symbols.</summary>
         internal void ApplyOriginalSymbols( Instruction instruction, int offset )

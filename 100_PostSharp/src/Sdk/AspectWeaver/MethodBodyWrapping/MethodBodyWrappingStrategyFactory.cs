@@ -658,7 +658,7 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
             {
                 this.userAdvices = userAdvices;
                 this.stateMachineWrappingAdvices = userAdvices as IStateMachineWrappingAdvices
-                                                  ?? StateMachineWrappingNullAdvices.Instance;
+                                                  ?? NoOpMethodBodyWrappingAdvices.Instance;
             }
 
             public ITypeSignature[] ExceptionAdviceTypes

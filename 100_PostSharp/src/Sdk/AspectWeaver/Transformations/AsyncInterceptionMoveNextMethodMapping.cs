@@ -1,3 +1,4 @@
+using System;
 using PostSharp.Aspects.Advices;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.CodeModel;
@@ -14,6 +15,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
         private readonly ITypeSignature instanceType;
         private readonly ITypeSignature valueType;
         private readonly IField instanceField;
+        private readonly IMethodSignature methodSignature;
 
         public AsyncInterceptionMoveNextMethodMapping( MethodMapping baseMethodMapping, TypeDefDeclaration stateMachineTypeDef, 
                                                        GenericMap directGenericMap, FieldDefDeclaration instanceFieldDef) 
@@ -22,6 +24,9 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
             this.stateMachineTypeDef = stateMachineTypeDef;
             this.instanceField = GenericHelper.GetCanonicalGenericInstance( instanceFieldDef );
             this.genericMap = baseMethodMapping.GenericMap.Apply( directGenericMap );
+            this.methodSignature = directGenericMap.IsEmpty
+                ? baseMethodMapping.MethodSignature
+                : baseMethodMapping.MethodSignature.MapGenericArguments( directGenericMap );
 
             if ( !baseMethodMapping.MethodMappingInformation.IsStatic )
             {
@@ -39,6 +44,11 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
         public override GenericMap GenericMap
         {
             get { return this.genericMap; }
+        }
+
+        public override IMethodSignature MethodSignature
+        {
+            get { return this.methodSignature; }
         }
 
         public override ITypeSignature InstanceType
@@ -134,6 +144,30 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         instructionWriter.EmitInstructionType( OpCodeNumber.Castclass, this.parent.InstanceType );
                     }
                 }
+            }
+
+            public override void EmitStoreInstance( bool cast, InstructionWriter writer, Action<InstructionWriter> loadValueAction )
+            {
+                // The field holds the instance boxed: only a value-type instance, changed by the advice, is written back.
+                if ( this.parent.MethodMappingInformation.IsStatic || !this.parent.IsValueType )
+                    return;
+
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                loadValueAction( writer );
+                if ( !cast )
+                    writer.EmitInstructionType( OpCodeNumber.Box, this.parent.InstanceValueType );
+                writer.EmitInstructionField( OpCodeNumber.Stfld, this.parent.instanceField );
+            }
+
+            public override void EmitLoadArgument( int index, InstructionWriter instructionWriter )
+            {
+                // The arguments of the intercepted call are in the advice arguments, not in fields of this state machine.
+                throw new NotSupportedException( "The MoveNext method of the async interception state machine holds no argument." );
+            }
+
+            public override void EmitStoreByRefArgument( int index, Action<InstructionWriter> getValueAction, InstructionWriter instructionWriter )
+            {
+                throw new NotSupportedException( "The MoveNext method of the async interception state machine holds no argument." );
             }
         }
     }
