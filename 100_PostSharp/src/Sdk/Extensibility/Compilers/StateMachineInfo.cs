@@ -16,7 +16,7 @@ using System.Runtime.CompilerServices;
 
 namespace PostSharp.Sdk.Extensibility.Compilers
 {
-    public abstract class StateMachineInfo : IStateMachineInfo
+    public abstract partial class StateMachineInfo : IStateMachineInfo
     {
         private InstructionSequence disposeStateResetSequence;
         private IDictionary<string, FieldDefDeclaration> introducedFields;

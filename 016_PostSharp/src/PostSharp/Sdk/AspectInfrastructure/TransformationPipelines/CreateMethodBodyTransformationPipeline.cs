@@ -43,7 +43,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
 
             // The mapping works on the canonical generic instance, so transformations see the
             // method with its own generic parameters as arguments.
-            MethodMapping methodMapping = new CanonicalMethodMapping(this.Task,
+            CanonicalMethodMapping methodMapping = new CanonicalMethodMapping(this.Task,
                                                                      GenericHelper.GetCanonicalGenericInstance(
                                                                          methodDefDeclaration),
                                                                      methodDefDeclaration.GetGenericContext(
@@ -55,9 +55,9 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
 
                 // The weaver skips this method, since its body is produced here rather than woven
                 // from existing code.
-                Weaver.IgnoreMethod(methodDefDeclaration);
-                Task.WeavingHelper.AddCompilerGeneratedAttribute(methodDefDeclaration.CustomAttributes);
-                Task.WeavingHelper.AddDebuggerNonUserCodeAttribute(methodDefDeclaration.CustomAttributes);
+                this.Task.CodeWeaverInternal.IgnoreMethod(methodDefDeclaration);
+                CodeModel.Helpers.CompilerGeneratedAttributeHelper.AddCompilerGeneratedAttribute(methodDefDeclaration);
+                methodDefDeclaration.CustomAttributes.Add(CodeModel.Helpers.CompilerGeneratedAttributeHelper.GetDebuggerNonUserCodeAttribute(methodDefDeclaration.Module));
 
                 // If we have an abstract classe, we need to make it non-abstract at the moment.
                 if ((methodDefDeclaration.Attributes & MethodAttributes.Abstract) != 0)
@@ -109,7 +109,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                 // Create a local variable to receive the result.
                 LocalVariableSymbol returnValueVariable;
                 // Only a non-void method needs a return variable; a void body is just ret.
-                if ( !TypeSignatures.IntrinsicTypeSignature.Is( methodDefDeclaration.ReturnParameter.ParameterType, IntrinsicType.Void ) )
+                if ( !methodDefDeclaration.ReturnParameter.ParameterType.IsIntrinsic( IntrinsicType.Void ) )
                 {
                     // Locals must be zero-initialized, because the empty body returns the variable
                     // without any store having run.
@@ -118,7 +118,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                     returnValueVariable =
                     rootInstructionBlock.DefineLocalVariable(
                         methodDefDeclaration.ReturnParameter.ParameterType,
-                        DebuggerSpecialNames.ReturnValueVariableName );                    
+                        DebuggerSpecialNames.GetReturnValueVariableName( methodDefDeclaration.Domain ) );                    
                     
                     // The empty body loads the return variable and returns it, giving the default
                     // value until a transformation writes to it.
