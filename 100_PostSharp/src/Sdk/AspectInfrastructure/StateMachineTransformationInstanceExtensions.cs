@@ -7,7 +7,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
         public static MethodBodyTransformationOptions GetOptionsCompatible(
             this IMethodBodyTransformationInstance transformation, 
             MetadataDeclaration originalElement,            
-            MethodSemantics semantic)
+            MethodSemantics semantic = MethodSemantics.None)
         {
             var result = transformation.GetOptions(originalElement, semantic);
             if (transformation is IStateMachineTransformationInstance asyncInstance)
