@@ -87,20 +87,20 @@ namespace PostSharp.Sdk.CodeWeaver
             }
 
             ITypeSignature int32Type = module.Cache.GetIntrinsic( IntrinsicType.Int32 );
-            this.StateMachineFlowVariable = rootBlock.DefineLocalVariable( int32Type, DebuggerSpecialNames.GetVariableSpecialName( "flow", DebuggerSpecialVariableKind.ShortLived ) );
-            this.OnCompletedBranchVariable = rootBlock.DefineLocalVariable( int32Type, DebuggerSpecialNames.GetVariableSpecialName( "onCompletedBranch", DebuggerSpecialVariableKind.ShortLived ) );
+            this.StateMachineFlowVariable = rootBlock.DefineLocalVariable( int32Type, DebuggerSpecialNames.GetVariableSpecialName( module.Domain, "flow", DebuggerSpecialVariableKind.ShortLived ) );
+            this.OnCompletedBranchVariable = rootBlock.DefineLocalVariable( int32Type, DebuggerSpecialNames.GetVariableSpecialName( module.Domain, "onCompletedBranch", DebuggerSpecialVariableKind.ShortLived ) );
             this.StateMachineInstanceVariable = rootBlock.DefineLocalVariable(
                 GenericHelper.GetCanonicalGenericInstance( this.stateMachineInfo.StateMachineType ),
-                DebuggerSpecialNames.GetVariableSpecialName( "stateMachine", DebuggerSpecialVariableKind.ShortLived ) );
+                DebuggerSpecialNames.GetVariableSpecialName( module.Domain, "stateMachine", DebuggerSpecialVariableKind.ShortLived ) );
 
             if ( ( this.options & AsyncMoveNextBodyRestructureOptions.ExposeAwaitedTask ) != 0 )
             {
-                this.AwaitedTaskVariable = rootBlock.DefineLocalVariable( module.Cache.GetType( typeof(Task) ), DebuggerSpecialNames.GetVariableSpecialName( "awaitedTask", DebuggerSpecialVariableKind.ShortLived ) );
+                this.AwaitedTaskVariable = rootBlock.DefineLocalVariable( module.Cache.GetType( typeof(Task) ), DebuggerSpecialNames.GetVariableSpecialName( module.Domain, "awaitedTask", DebuggerSpecialVariableKind.ShortLived ) );
             }
 
             if ( ( this.options & AsyncMoveNextBodyRestructureOptions.ExposeAwaitedMethod ) != 0 )
             {
-                this.AwaitedMethodVariable = rootBlock.DefineLocalVariable( module.Cache.GetType( typeof(MethodBase) ), DebuggerSpecialNames.GetVariableSpecialName( "awaitedMethod", DebuggerSpecialVariableKind.ShortLived ) );
+                this.AwaitedMethodVariable = rootBlock.DefineLocalVariable( module.Cache.GetType( typeof(MethodBase) ), DebuggerSpecialNames.GetVariableSpecialName( module.Domain, "awaitedMethod", DebuggerSpecialVariableKind.ShortLived ) );
             }
 
             using ( InstructionReader reader = new InstructionReader( methodBody, true ) )
@@ -156,7 +156,7 @@ namespace PostSharp.Sdk.CodeWeaver
 
                 if ( this.customAwaitersCount > 0 )
                 {
-                    this.deferredAwaitCallVariable = rootBlock.DefineLocalVariable( int32Type, DebuggerSpecialNames.GetVariableSpecialName( "awaitCall", DebuggerSpecialVariableKind.ShortLived ) );
+                    this.deferredAwaitCallVariable = rootBlock.DefineLocalVariable( int32Type, DebuggerSpecialNames.GetVariableSpecialName( module.Domain, "awaitCall", DebuggerSpecialVariableKind.ShortLived ) );
                 }
 
                 // The awaited task and method are exposed, and the compiler's await calls deferred, before the branches
