@@ -13,14 +13,15 @@ using Xunit;
 
 namespace PostSharp.Compiler.Engine.Tests
 {
-    // The MoveNext of an async method of a program compiled at test time, restructured as the weaving pipeline does for
-    // state-machine-aware advices: code put before and after its principal block runs at each step, and the flow
-    // variable tells a suspension (0) from the completion (1); with an advice awaiter branch (left unused) the
-    // compiler's AwaitUnsafeOnCompleted call is made after the advices, and the awaited method is exposed. The program
-    // is written back and run under Mono.
-    public class AsyncRestructurerTests
+    // Method bodies restructured as the weaving pipeline does before the method-body wrappers weave into them, in programs
+    // compiled at test time, written back and run under Mono: a body wrapped in the exception handlers of the wrappers
+    // (a catch that gives a return value, a finally); the MoveNext of an async method, where code put before and after
+    // its principal block runs at each step and the flow variable tells a suspension (0) from the completion (1), with an
+    // advice awaiter branch (left unused) the compiler's AwaitUnsafeOnCompleted call made after the advices and the
+    // awaited method exposed.
+    public class WrappingTests
     {
-        private const string program = @"
+        private const string asyncProgram = @"
 using System;
 using System.Threading.Tasks;
 static class Program
@@ -36,7 +37,20 @@ static class Program
 }
 ";
 
-        public AsyncRestructurerTests()
+        private const string parseProgram = @"
+using System;
+static class Program
+{
+    static int Parse( string s )
+    {
+        Console.WriteLine( ""body "" + s );
+        return int.Parse( s );
+    }
+    static void Main() { Console.WriteLine( ""r "" + Parse( ""4"" ) ); Console.WriteLine( ""r "" + Parse( ""x"" ) ); }
+}
+";
+
+        public WrappingTests()
         {
             if ( !LocalUserLicenseManager.IsInitialized )
                 LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
@@ -70,12 +84,9 @@ static class Program
             return (process.ExitCode, output.Replace( "\r", "" ));
         }
 
-        [Theory]
-        [InlineData( false, "step\nstart\nflow 0\nstep\nresumed\nflow 1\nresult 3\n" )]
-        [InlineData( true, "step\nstart\nflow 0\nawaited System.Threading.Tasks.Task Delay(Int32)\nstep\nresumed\nflow 1\nawaited \nresult 3\n" )]
-        public void StepsOfAnAsyncMethodRunThroughTheRestructuredMoveNext( bool deferAwait, string expected )
+        private static string CompileTransformAndRun( string program, Action<Project> transform )
         {
-            string directory = Path.Combine( Path.GetTempPath(), "engine-async-" + Guid.NewGuid().ToString( "N" ) );
+            string directory = Path.Combine( Path.GetTempPath(), "engine-wrapping-" + Guid.NewGuid().ToString( "N" ) );
             Directory.CreateDirectory( directory );
 
             try
@@ -94,16 +105,63 @@ static class Program
                 using ( Project project = new Project( parameters ) )
                 {
                     Assert.True( project.Load() );
-                    project.AddTask( new TransformTask( p => Restructure( p, deferAwait ) ), TaskPhase.Transform );
+                    project.AddTask( new TransformTask( transform ), TaskPhase.Transform );
                     Assert.True( project.Execute() );
                 }
 
-                Assert.Equal( (0, expected), Run( "mono", "\"" + output + "\"" ) );
+                var result = Run( "mono", "\"" + output + "\"" );
+                Assert.True( result.ExitCode == 0, result.Output );
+                return result.Output;
             }
             finally
             {
                 Directory.Delete( directory, true );
             }
+        }
+
+        [Fact]
+        public void ExceptionHandlersWrapABody()
+        {
+            string output = CompileTransformAndRun( parseProgram, project =>
+            {
+                ModuleDeclaration module = project.Module;
+                MethodDefDeclaration method = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( "Parse" );
+                IMethod writeLine = module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(string) } ) );
+
+                using InstructionWriter writer = InstructionWriter.GetInstance();
+                IMethodBodyRestructureResult restructured = method.CreateMethodBodyRestructurer(
+                    MethodBodyRestructureOptions.ChangeReturnInstructions | MethodBodyRestructureOptions.UseLeave |
+                    MethodBodyRestructureOptions.CreateLeaveBlock ).Restructure( writer );
+                Assert.True( restructured.Success );
+
+                new WeavingHelper( module ).AddExceptionHandlers( writer, restructured.PrincipalBlock, restructured.ReturnBranchTarget, null,
+                                                                  new[] { module.FindType( typeof(Exception) ) }, true,
+                                                                  out _, out _, out InstructionBlock[] catchBlocks, out InstructionBlock finallyBlock );
+
+                // The catch gives -1 and falls through to the leave of the helper.
+                writer.AttachInstructionSequence( catchBlocks[0].AddInstructionSequence() );
+                writer.EmitInstruction( OpCodeNumber.Pop );
+                writer.EmitInstructionString( OpCodeNumber.Ldstr, "caught" );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, writeLine );
+                writer.EmitInstruction( OpCodeNumber.Ldc_I4_M1 );
+                writer.EmitInstructionLocalVariable( OpCodeNumber.Stloc, restructured.ReturnValueVariable );
+                writer.DetachInstructionSequence();
+
+                writer.AttachInstructionSequence( finallyBlock.AddInstructionSequence() );
+                writer.EmitInstructionString( OpCodeNumber.Ldstr, "exit" );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, writeLine );
+                writer.DetachInstructionSequence();
+            } );
+
+            Assert.Equal( "body 4\nexit\nr 4\nbody x\ncaught\nexit\nr -1\n", output );
+        }
+
+        [Theory]
+        [InlineData( false, "step\nstart\nflow 0\nstep\nresumed\nflow 1\nresult 3\n" )]
+        [InlineData( true, "step\nstart\nflow 0\nawaited System.Threading.Tasks.Task Delay(Int32)\nstep\nresumed\nflow 1\nawaited \nresult 3\n" )]
+        public void StepsOfAnAsyncMethodRunThroughTheRestructuredMoveNext( bool deferAwait, string expected )
+        {
+            Assert.Equal( expected, CompileTransformAndRun( asyncProgram, project => Restructure( project, deferAwait ) ) );
         }
 
         private static void Restructure( Project project, bool deferAwait )
