@@ -274,7 +274,9 @@ namespace PostSharp.Sdk.CodeWeaver
         /// <summary>Whether the method gives a value to <c>SetResult</c> (whose variable is then the return value variable).</summary>
         protected virtual bool IsReturnValueVariableExpected()
         {
-            return !this.stateMachineInfo.AsyncResultType.IsIntrinsic( IntrinsicType.Void );
+            // An async void method has no result type.
+            ITypeSignature resultType = this.stateMachineInfo.AsyncResultType;
+            return resultType != null && !resultType.IsIntrinsic( IntrinsicType.Void );
         }
 
         /// <summary>Gives the completion sequence when the method has none.</summary>
