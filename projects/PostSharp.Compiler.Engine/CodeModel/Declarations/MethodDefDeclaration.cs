@@ -102,6 +102,10 @@ namespace PostSharp.Sdk.CodeModel
 
         private void SetMethodBody( MethodBodyDeclaration value )
         {
+            // The body that the method leaves may be given to another method.
+            if ( (object) this.methodBody is Element previous && !ReferenceEquals( this.methodBody, value ) && previous.Parent == this )
+                previous.ClearParent( false );
+
             this.methodBody = value;
             if ( (object) value is Element element )
                 element.SetParent( this, "methodBody" );

@@ -32,17 +32,17 @@ namespace PostSharp.Sdk.CodeModel.Collections
         }
 
         /// <summary>
-        /// Returns the name unique in this collection, based on the specified format, which must 
-        /// contain a {0} placeholder.
+        /// Returns the name unique in this collection, based on the specified format, which takes a
+        /// {0} placeholder (a name without one gets the number at its end).
         /// </summary>
-        /// <param name="format">Format taking a placeholder <b>{0}</b>.</param>
+        /// <param name="format">Format taking a placeholder <b>{0}</b>, or a name.</param>
         /// <returns>String following the specified format, which is not used in this collection.</returns>
         public string GetUniqueName( string format, int? startIndex = null )
         {
             // Checking for "{0" rather than "{0}" also accepts formatted placeholders such as
-            // "{0:D2}". Without a placeholder, every attempt would give the same name.
+            // "{0:D2}". A name without a placeholder (as the weaver's special names are) is numbered at its end.
             if (!format.Contains( "{0" ))
-                throw new ArgumentException("The 'format' parameter must contain a placeholder");
+                format += "{0}";
 
             // Try with an empty string first.
             string name;
