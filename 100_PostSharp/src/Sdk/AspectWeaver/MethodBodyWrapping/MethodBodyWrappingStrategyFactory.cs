@@ -277,7 +277,7 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
                         instructionBlock: ifStmtAdvisesInstructionBlock,
                         instructionWriter: instructionWriter,
                         redirection: adviseContext.Redirection,
-                        entryFlagLocal: resumeFlagLocal);
+                        stateMachineResumeFlagStorage: resumeFlagLocal);
                     userAdvices.ImplementOnEntryAdvice(onEntryAdviseContext);
                 }
 
@@ -583,8 +583,8 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
                         instructionBlock: ifStmtAdvisesInstructionBlock,
                         instructionWriter: instructionWriter,
                         redirection: adviseContext.Redirection,
-                        entryFlagLocal: resumeFlagLocal,
-                        exitFlagLocal: exitFlagLocal);
+                        stateMachineResumeFlagStorage: resumeFlagLocal,
+                        stateMachineExitFlagStorage: exitFlagLocal);
                     userAdvices.ImplementOnEntryAdvice(onEntryAdviseContext);
                 }
 
@@ -658,7 +658,7 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
             {
                 this.userAdvices = userAdvices;
                 this.stateMachineWrappingAdvices = userAdvices as IStateMachineWrappingAdvices
-                                                  ?? StateMachineWrappingNullAdvices.Instance;
+                                                  ?? NoOpMethodBodyWrappingAdvices.Instance;
             }
 
             public ITypeSignature[] ExceptionAdviceTypes
