@@ -1,5 +1,6 @@
 using System;
 using PostSharp.Sdk.Buffers;
+using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 
 namespace PostSharp.Compiler.Engine.Tests
@@ -8,6 +9,12 @@ namespace PostSharp.Compiler.Engine.Tests
     // writer's segmented buffers and read back by the buffer reader.
     public class BufferTests
     {
+        public BufferTests()
+        {
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
+
         [Theory]
         [InlineData( 3u, "03" )]
         [InlineData( 0x7Fu, "7F" )]
