@@ -160,6 +160,9 @@ namespace PostSharp.Hosting
             }
 
             SystemServiceLocator.SetService<IAssemblyCacheService>( new NativeNetFrameworkAssemblyCacheService( Current ), true );
+            var assemblyLoadingService = new NativeNetFrameworkAssemblyFileLoadingService( Current );
+            SystemServiceLocator.SetService<IAssemblyFileLoadingService>( assemblyLoadingService, true );
+            SystemServiceLocator.SetService<IAssemblyLocationService>( assemblyLoadingService, true );
         }
 
         public void Uninitialize()

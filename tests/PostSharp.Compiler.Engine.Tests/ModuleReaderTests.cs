@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using PostSharp.Compiler.Client;
 using PostSharp.Compiler.Client.Pipe;
 using PostSharp.Compiler.Hosting.NetFramework;
+using PostSharp.Hosting;
+using PostSharp.Reflection;
+using PostSharp.Sdk.CodeModel;
 using Xunit;
 
 namespace PostSharp.Compiler.Hosting.Tests
@@ -98,6 +102,30 @@ namespace PostSharp.Compiler.Hosting.Tests
             Assert.True( ( (PipeEndPacket) packet ).ReturnCode == 0, string.Join( Environment.NewLine, messages ) );
             Assert.Contains( messages, m => m.Contains( "complete -- 0 errors, 0 warnings" ) );
             Assert.Equal( 5, this.Run( "mono", "out/Program.exe", this.directory, out string programOutput ) );
+        }
+
+        [Fact]
+        public void TheNativeFileLoadingServiceLoadsAnAssemblyByNameFromTheFileTheRuntimeLocatorFinds()
+        {
+            string name = "PsLib" + Guid.NewGuid().ToString( "N" );
+            File.WriteAllText( Path.Combine( this.directory, "Lib.cs" ), "namespace Lib { public static class Answer { public static int Get() { return 6 * 7; } } }" );
+            Assert.Equal( 0, this.Run( "mcs", "-t:library -out:" + name + ".dll Lib.cs", this.directory, out string compilerOutput ) );
+
+            Domain createdDomain = Domain.Default == null ? new Domain() : null;
+            try
+            {
+                Domain.Default.RuntimeBindingContext.AssemblyLocator.AddDirectory( this.directory );
+                var service = new NativeNetFrameworkAssemblyFileLoadingService( PostSharpDomainManager.Current );
+
+                Assembly assembly = service.LoadAssemblyFromName( AssemblyNameWrapper.GetWrapper( name, BindingContext.RunTime ) );
+
+                Assert.Equal( 42, assembly.GetType( "Lib.Answer" ).GetMethod( "Get" ).Invoke( null, null ) );
+                Assert.Equal( Path.Combine( this.directory, name + ".dll" ), service.GetAssemblyLocation( assembly ) );
+            }
+            finally
+            {
+                createdDomain?.Dispose();
+            }
         }
     }
 }

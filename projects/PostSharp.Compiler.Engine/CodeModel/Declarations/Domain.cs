@@ -112,7 +112,7 @@ namespace PostSharp.Sdk.CodeModel
                 return null;
 
             throw new AssemblyLoadException( string.Format( "Cannot find the assembly '{0}'.", assemblyName.FullName ?? assemblyName.Name ), null,
-                                             AssemblyLoadExceptionReason.None, assemblyName );
+                                             AssemblyMatchResult.None, assemblyName );
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
+using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.CodeModel.Collections;
 
 namespace PostSharp.Sdk.CodeModel
@@ -59,12 +60,12 @@ namespace PostSharp.Sdk.CodeModel
             catch ( BadImageFormatException e )
             {
                 throw new AssemblyLoadException( string.Format( "The file '{0}' is not a .NET module: {1}", fileName, e.Message ), null,
-                                                 AssemblyLoadExceptionReason.CannotLoadModule, null, e );
+                                                 AssemblyMatchResult.CannotLoadModule, null, e );
             }
 
             if ( !reader.peReader.HasMetadata )
                 throw new AssemblyLoadException( string.Format( "The file '{0}' has no .NET metadata.", fileName ), null,
-                                                 AssemblyLoadExceptionReason.CannotLoadModule, null );
+                                                 AssemblyMatchResult.CannotLoadModule, null );
 
             module.ModuleReader = reader;
             reader.Read();

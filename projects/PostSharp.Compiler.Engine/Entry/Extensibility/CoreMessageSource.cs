@@ -1,6 +1,6 @@
 using PostSharp.Extensibility;
 
-namespace PostSharp.Sdk.Extensibility
+namespace PostSharp
 {
     /// <summary>
     /// Source of the engine's own messages (identifiers <c>PS</c> and a number). Their texts are not in this build:

@@ -8,6 +8,7 @@ using System.Xml;
 using PostSharp.Extensibility;
 using PostSharp.Hosting;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.Extensibility.Configuration;
 using PostSharp.Sdk.Extensibility.Tasks;
 

@@ -7,7 +7,7 @@ using System.IO;
 using System.Runtime.Versioning;
 using NuGet.Versioning;
 #pragma warning disable CA1416
-using PostSharp.EarlyTrace;
+using EarlyTraceSource = PostSharp.EarlyTrace;
 using PostSharp.Extensibility;
 using PostSharp.Extensibility.BuildTimeLogging;
 using PostSharp.Platform;
@@ -17,7 +17,7 @@ using PostSharp.Sdk.Binary.Metadata;
 using PostSharp.Sdk.Buffers;
 using PostSharp.Sdk.CodeModel.Helpers;
 using PostSharp.Sdk.CodeModel.MetadataImplementation;
-using PostSharp.CoreBenchmark;
+using CoreProfileSource = PostSharp.CoreBenchmark;
 using System.Reflection;
 using NuGet.Frameworks;
 using PostSharp.Common.Buffers;

@@ -18,7 +18,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
     public AssemblyLoadException(string message, string log, AssemblyMatchResult reason, IAssemblyName assemblyName, Exception inner)
       : base(GetMessage(message, reason), inner)
     {
-            if (reason != AssemblyMatchResult.Null) {
+            if (reason != AssemblyMatchResult.None) {
                 Reason = reason;
             }
             else {
