@@ -16,7 +16,7 @@ namespace PostSharp.Sdk
     /// information. 
     /// </summary>
     [PublicAPI]
-    public static class ApplicationInfo
+    public static partial class ApplicationInfo
     {
         private static readonly string baseDirectory;
 

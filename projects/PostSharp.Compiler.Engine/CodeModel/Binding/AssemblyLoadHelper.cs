@@ -1,6 +1,9 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
+using PostSharp.Platform;
+using PostSharp.Reflection;
 
 namespace PostSharp.Sdk.CodeModel.Binding
 {
@@ -46,6 +49,28 @@ namespace PostSharp.Sdk.CodeModel.Binding
         }
 
         public static string GetLog() => log?.ToString() ?? "";
+
+        /// <summary>
+        /// Loads an assembly by name through the registered <see cref="IAssemblyFileLoadingService"/>; with
+        /// <see cref="BindingOptions.DontThrowException"/>, an assembly that is not found gives <c>null</c>.
+        /// </summary>
+        public static Assembly LoadAssemblyFromName( IAssemblyName assemblyName, BindingOptions bindingOptions = BindingOptions.Default )
+        {
+            try
+            {
+                return SystemServiceLocator.GetService<IAssemblyFileLoadingService>().LoadAssemblyFromName( assemblyName );
+            }
+            catch ( AssemblyLoadException ) when ( (bindingOptions & BindingOptions.DontThrowException) != 0 )
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Loads an assembly file through the registered <see cref="IAssemblyFileLoadingService"/>.
+        /// </summary>
+        public static Assembly LoadAssemblyFromFile( string fileName )
+            => SystemServiceLocator.GetService<IAssemblyFileLoadingService>().LoadAssemblyFromFile( fileName );
 
         public static void ClearLog()
         {

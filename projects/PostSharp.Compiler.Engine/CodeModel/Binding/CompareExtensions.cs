@@ -8,7 +8,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
         /// <summary>
         /// Determines whether two byte arrays (public keys or tokens) hold the same bytes; <c>null</c> equals an empty array.
         /// </summary>
-        public static bool CompareBytes( byte[] x, byte[] y )
+        public static bool CompareBytes( this byte[] x, byte[] y )
         {
             int xLength = x?.Length ?? 0;
             int yLength = y?.Length ?? 0;

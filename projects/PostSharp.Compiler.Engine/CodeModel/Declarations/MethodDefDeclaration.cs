@@ -203,6 +203,11 @@ namespace PostSharp.Sdk.CodeModel
 
         internal override IModuleElement TranslateImpl( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
 
+        /// <summary>
+        /// Gets the reflection method of the definition itself (generic arguments not bound).
+        /// </summary>
+        public MethodBase GetSystemMethod() => this.GetSystemMethod( null, null, BindingOptions.Default );
+
         public MethodBase GetSystemMethod( Type[] genericTypeArguments, Type[] genericMethodArguments )
             => this.GetSystemMethod( genericTypeArguments, genericMethodArguments, BindingOptions.Default );
 

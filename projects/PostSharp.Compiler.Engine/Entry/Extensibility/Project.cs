@@ -162,7 +162,7 @@ namespace PostSharp.Sdk.Extensibility
 
             this.moduleLoaded = true;
 
-            foreach ( TaskPhase phase in new[] { TaskPhase.Load, TaskPhase.Analyze, TaskPhase.Transform, TaskPhase.Generate } )
+            foreach ( TaskPhase phase in new[] { TaskPhase.Load, TaskPhase.Analyze, TaskPhase.Transform, TaskPhase.CustomTransform, TaskPhase.Generate } )
             {
                 // A task may add others (AutoDetect, by the plug-ins it loads): the order is computed again after each.
                 Task next;

@@ -3,14 +3,15 @@ using System;
 namespace PostSharp.Sdk.Extensibility
 {
     /// <summary>
-    /// The phases of a project, in the order they run: the input assembly is loaded, analysed, transformed, and the
-    /// output is generated.
+    /// The phases of a project, in the order they run: the input assembly is loaded, analysed, transformed (then
+    /// transformed by the custom tasks, the default phase of an exported task), and the output is generated.
     /// </summary>
     public enum TaskPhase
     {
         Load,
         Analyze,
         Transform,
+        CustomTransform,
         Generate
     }
 

@@ -179,6 +179,36 @@ namespace PostSharp.Sdk.Utilities
                 logger?.WriteLine( "Benchmark input: {0}", benchmarkInput );
         }
 
+        [ThreadStatic]
+        private static Dictionary<string, Stack<IDisposable>> intervals;
+
+        /// <summary>
+        /// Begins an interval of the benchmark whose category is the first name (the step: the other names, or the category
+        /// alone), measured until <see cref="End"/> is called with the same names; nothing when the category is not enabled.
+        /// </summary>
+        public static void Begin( params string[] names )
+        {
+            Benchmark benchmark = Benchmark.GetReported().FirstOrDefault( b => string.Equals( b.Category, names[0], StringComparison.OrdinalIgnoreCase ) );
+            if ( benchmark == null )
+                return;
+
+            string key = string.Join( "/", names );
+            intervals ??= new Dictionary<string, Stack<IDisposable>>( StringComparer.Ordinal );
+            if ( !intervals.TryGetValue( key, out Stack<IDisposable> open ) )
+                intervals.Add( key, open = new Stack<IDisposable>() );
+
+            open.Push( benchmark.Measure( names.Length > 1 ? string.Join( "/", names, 1, names.Length - 1 ) : names[0] ) );
+        }
+
+        /// <summary>
+        /// Ends the last interval begun with the same names.
+        /// </summary>
+        public static void End( params string[] names )
+        {
+            if ( intervals != null && intervals.TryGetValue( string.Join( "/", names ), out Stack<IDisposable> open ) && open.Count > 0 )
+                open.Pop().Dispose();
+        }
+
         protected abstract string GetContextString();
 
         protected abstract bool IsBenchmarkEnabled();

@@ -5,6 +5,7 @@ using System.Reflection;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.Utilities;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Binding;
 using PostSharp.Sdk.Diagnostics;
 using AssemblyNameWrapper = PostSharp.Sdk.CodeModel.AssemblyNameWrapper;
 using PostSharp.Hosting;

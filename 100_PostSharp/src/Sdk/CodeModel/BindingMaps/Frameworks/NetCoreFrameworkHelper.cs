@@ -35,7 +35,7 @@ namespace PostSharp.Sdk.CodeModel.BindingMaps.Frameworks
 
         public static bool IsNetCore(XElement frameworkElement)
         {
-            var frameworkName = FrameworkNameReader.GetTargetFrameworkName(frameworkElement);
+            var frameworkName = FrameworkNameReader.PGetFrameworkName(frameworkElement);
             return IsNetCore(frameworkName);
         }
 
