@@ -31,6 +31,12 @@ namespace PostSharp.Sdk.CodeModel.Helpers
         }
 
         /// <summary>
+        /// Gets the version with its four components (an undefined build or revision is 0); <c>null</c> for <c>null</c>.
+        /// </summary>
+        public static Version GetFullySpecifiedVersion( this Version version )
+            => version == null ? null : new Version( version.Major, version.Minor, Math.Max( version.Build, 0 ), Math.Max( version.Revision, 0 ) );
+
+        /// <summary>
         /// Parses a string of hexadecimal digits (a public key token as written in a configuration file); gives <c>null</c>
         /// for an empty string or <c>null</c>.
         /// </summary>
