@@ -72,7 +72,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 {
                     return module.FindMethod((INamedType)module.FindType(typeof(DebuggerBindingMethodAttribute)), ".ctor");
                 });
-            this.defaultEnhancer = new DebuggerEnhancers.DebuggerAspectEnhancer();
+            this.defaultEnhancer = new AspectWeaver.DebuggerEnhancers.DebuggerAspectEnhancer();
             this.defaultEnhancer.Initialize(module);
             this.attributeType = module.FindType(typeof(Attribute));
             this.plugInManager = PlugInManager.Get(this.Project);
