@@ -73,6 +73,13 @@ namespace PostSharp.Aspects
     }
 
     /// <summary>
+    /// Aspect that adds a custom attribute to its target element.
+    /// </summary>
+    public interface ICustomAttributeIntroductionAspect : IAspect
+    {
+    }
+
+    /// <summary>
     /// Aspect that adds a managed resource to the assembly being built.
     /// </summary>
     public interface IManagedResourceIntroductionAspect : IAspect, IAspectBuildSemantics

@@ -9,6 +9,7 @@ using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Collections;
+using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.WeavingSymbols;
 
 namespace PostSharp.Sdk.AspectWeaver
@@ -120,11 +121,20 @@ namespace PostSharp.Sdk.AspectWeaver
             this.Index = index;
             this.SymAspectInstance = symAspectInstance;
             this.OnInitialized();
+
+            LocalLicenseManager.Instance.AddInstanceLicenseRequirement( this.AspectWeaver.AspectWeaverTask.Project, this.GetLicenseRequirements(),
+                                                                        MessageLocation.Of( this.TargetElement ), this.AspectWeaver.GetAspectDisplayName() );
         }
 
         protected virtual void OnInitialized()
         {
         }
+
+        /// <summary>
+        /// Gets the packages that a licence must grant for the instance to be woven (checked by the aspect weaver
+        /// task once all instances are initialized).
+        /// </summary>
+        protected virtual LicensedPackages GetLicenseRequirements() => LicensedPackages.Framework;
 
         /// <summary>
         /// Runs the build-time initialization of the aspect; the level classes call the aspect's

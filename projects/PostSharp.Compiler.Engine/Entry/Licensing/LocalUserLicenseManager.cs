@@ -16,7 +16,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
     /// registry) into the shared manager. No licence is ever verified here: this build holds no verification key, and
     /// licence servers cannot be reached, so a feature that asks for a licence finds none.
     /// </summary>
-    public class LocalUserLicenseManager : MarshalByRefObject
+    public class LocalUserLicenseManager : LocalLicenseManager
     {
         private static LocalUserLicenseManager instance;
         private static readonly MessageSource messageSource = new MessageSource( "PostSharp.Licensing", new NoTextDispenser() );
@@ -41,6 +41,11 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         /// Raised when a feature requires a licence that the user does not have.
         /// </summary>
         public event EventHandler LicenseRequired;
+
+        protected override void OnLicenseRequired()
+        {
+            this.LicenseRequired?.Invoke( this, EventArgs.Empty );
+        }
 
         /// <summary>
         /// Creates the manager of the primary application domain, with a new shared manager.

@@ -98,6 +98,23 @@ namespace PostSharp.Aspects.Advices
     {
     }
 
+    /// <summary>Advice that runs when a field or property of a new object has got its initial value.</summary>
+    public sealed class OnInstanceLocationInitializedAdvice : GroupingAdvice
+    {
+    }
+
+    /// <summary>
+    /// Advice that validates the values assigned to the target field, property or parameter; the advice method
+    /// returns the exception to throw, or <c>null</c>.
+    /// </summary>
+    public sealed class LocationValidationAdvice : Advice
+    {
+        /// <summary>
+        /// Gets or sets the order of the validation among the validations of the same location (lowest first).
+        /// </summary>
+        public int Priority { get; set; }
+    }
+
     /// <summary>Advice that runs instead of adding a handler to the target event.</summary>
     public sealed class OnEventAddHandlerAdvice : GroupingAdvice
     {

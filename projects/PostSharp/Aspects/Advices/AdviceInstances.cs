@@ -72,7 +72,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// Binds a delegate field of the aspect class to a method of the target type (like <see cref="ImportMember"/>).
+    /// Binds a delegate field of the aspect class to a method of the target type (like <see cref="ImportMemberAttribute"/>).
     /// </summary>
     public sealed class ImportMethodAdviceInstance : AdviceInstance, IImportMemberAdviseProperties
     {
@@ -129,7 +129,7 @@ namespace PostSharp.Aspects.Advices
     public delegate void PropertySetter<TValue, TIndex>( TIndex index, TValue value );
 
     /// <summary>
-    /// A property of the target type imported into an aspect by <see cref="ImportMember"/>: woven code builds it
+    /// A property of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>: woven code builds it
     /// from delegates bound to the accessors of the property on the target object.
     /// </summary>
     public sealed class Property<TValue>
@@ -148,7 +148,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// An indexed property of the target type imported into an aspect by <see cref="ImportMember"/>.
+    /// An indexed property of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>.
     /// </summary>
     public sealed class Property<TValue, TIndex>
     {

@@ -26,6 +26,16 @@ namespace PostSharp.Aspects.Advices
     {
     }
 
+    /// <summary>On a parameter of an advice method: the <see cref="PostSharp.Aspects.Arguments"/> of the target method.</summary>
+    public sealed class ArgumentsAttribute : AdviceParameterAttribute
+    {
+    }
+
+    /// <summary>On a parameter of an async boundary advice: the task of the current call of the target method.</summary>
+    public sealed class CurrentTaskAttribute : AdviceParameterAttribute
+    {
+    }
+
     /// <summary>On a parameter of a location advice: the value read or written.</summary>
     public sealed class LocationValueAttribute : AdviceParameterAttribute
     {

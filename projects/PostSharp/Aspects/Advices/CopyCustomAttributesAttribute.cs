@@ -25,7 +25,7 @@ namespace PostSharp.Aspects.Advices
     /// aspect member onto the introduced one.
     /// </summary>
     [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Event, AllowMultiple = true, Inherited = true )]
-    public sealed class CopyCustomAttributesAttribute : Attribute
+    public sealed class CopyCustomAttributesAttribute : Advice
     {
         public CopyCustomAttributesAttribute( Type attributeType )
         {

@@ -46,7 +46,7 @@ namespace PostSharp.Aspects.Advices
     /// Makes the target type implement an interface, which the aspect implements on its behalf.
     /// </summary>
     [AttributeUsage( AttributeTargets.Class, AllowMultiple = true, Inherited = true )]
-    public sealed class IntroduceInterfaceAttribute : Attribute
+    public sealed class IntroduceInterfaceAttribute : Advice
     {
         public IntroduceInterfaceAttribute( Type interfaceType )
         {
@@ -75,7 +75,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// What the weaver reads from an <see cref="ImportMember"/> advice.
+    /// What the weaver reads from an <see cref="ImportMemberAttribute"/> advice.
     /// </summary>
     public interface IImportMemberAdviseProperties
     {
@@ -94,9 +94,9 @@ namespace PostSharp.Aspects.Advices
     /// <c>Event&lt;T&gt;</c>) to a member of the target type.
     /// </summary>
     [AttributeUsage( AttributeTargets.Field, AllowMultiple = false, Inherited = true )]
-    public sealed class ImportMember : Advice, IImportMemberAdviseProperties
+    public sealed class ImportMemberAttribute : Advice, IImportMemberAdviseProperties
     {
-        public ImportMember( string memberName )
+        public ImportMemberAttribute( string memberName )
         {
             this.MemberName = memberName;
         }

@@ -148,9 +148,10 @@ namespace PostSharp.Aspects.Dependencies
     /// Says that the aspect class carrying it plays a role (see <see cref="StandardRoles"/>).
     /// </summary>
     [AttributeUsage( AttributeTargets.Class, AllowMultiple = true, Inherited = true )]
-    public sealed class ProvideAspectRoleAttribute : Attribute
+    public sealed class ProvideAspectRoleAttribute : AspectDependencyAttribute
     {
         public ProvideAspectRoleAttribute( string aspectRole )
+            : base( AspectDependencyAction.None )
         {
             this.AspectRole = aspectRole;
         }

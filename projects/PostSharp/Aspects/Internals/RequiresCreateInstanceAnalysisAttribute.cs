@@ -6,7 +6,7 @@ namespace PostSharp.Aspects.Internals
     /// Put on a CreateInstance method: the weaver analyses the body of its overrides to leave out what they don't use.
     /// </summary>
     [AttributeUsage( AttributeTargets.Method | AttributeTargets.Class, AllowMultiple = false, Inherited = true )]
-    public sealed class RequiresCreateInstanceAnalysisAttribute : Attribute
+    public sealed class RequiresCreateInstanceAnalysisAttribute : RequiresAdviceAnalysisAttribute
     {
     }
 }

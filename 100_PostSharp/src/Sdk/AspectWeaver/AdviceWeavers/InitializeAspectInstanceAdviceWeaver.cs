@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Dependencies;

@@ -6,6 +6,7 @@ using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.AspectWeaver.AdviceAnalyzers;
 using PostSharp.Sdk.AspectWeaver.Transformations;
+using AdviceInstance = PostSharp.Sdk.AspectWeaver.Transformations.AdviceInstance;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Collections;
 using static PostSharp.Sdk.User.Metrics;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectInfrastructure.Dependencies;
 using PostSharp.Sdk.AspectWeaver.AdviceParameterBindings;

@@ -11,6 +11,7 @@ using PostSharp.Aspects.Configuration;
 using PostSharp.Aspects.Internals;
 using PostSharp.Sdk.AspectWeaver.AdviceAnalyzers;
 using PostSharp.Sdk.AspectWeaver.Transformations;
+using AdviceInstance = PostSharp.Sdk.AspectWeaver.Transformations.AdviceInstance;
 
 namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
 {
