@@ -132,16 +132,16 @@ namespace PostSharp.Aspects.Dependencies
         public AdviceDependencyAttribute( AspectDependencyAction action, string adviceMethod )
             : base( action )
         {
-            this.AdviceMethod = adviceMethod;
+            this.AdviceMethodName = adviceMethod;
         }
 
         public AdviceDependencyAttribute( AspectDependencyAction action, AspectDependencyPosition position, string adviceMethod )
             : base( action, position )
         {
-            this.AdviceMethod = adviceMethod;
+            this.AdviceMethodName = adviceMethod;
         }
 
-        public string AdviceMethod { get; }
+        public string AdviceMethodName { get; }
     }
 
     /// <summary>
@@ -153,10 +153,10 @@ namespace PostSharp.Aspects.Dependencies
         public ProvideAspectRoleAttribute( string aspectRole )
             : base( AspectDependencyAction.None )
         {
-            this.AspectRole = aspectRole;
+            this.Role = aspectRole;
         }
 
-        public string AspectRole { get; }
+        public string Role { get; }
     }
 
     /// <summary>

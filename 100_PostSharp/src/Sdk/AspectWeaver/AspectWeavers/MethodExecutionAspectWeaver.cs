@@ -8,6 +8,7 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeWeaver;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Licensing;
+using StateMachineKind = PostSharp.Reflection.StateMachineKind;
 using PostSharp.Sdk.Utilities;
 using PostSharp.Aspects.Configuration;
 using PostSharp.Aspects.Internals;

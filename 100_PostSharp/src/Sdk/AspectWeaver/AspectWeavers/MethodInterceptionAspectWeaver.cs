@@ -10,6 +10,7 @@ using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeWeaver;
 using PostSharp.Sdk.Extensibility.Compilers;
 using PostSharp.Sdk.Extensibility.Licensing;
+using StateMachineKind = PostSharp.Reflection.StateMachineKind;
 using PostSharp.Sdk.Utilities;
 using static PostSharp.Sdk.User.Metrics;
 using PostSharp.Sdk.Extensibility.AssetIndex;

@@ -104,7 +104,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                                                                                                                                methodDef,
                                                                                                                                this.GetUnsupportedTargetAction(),
                                                                                                                                true );
-                if ( transformationKind2 == StateMachineTransformationKind2.None )
+                if ( transformationKind2 == StateMachineTransformationKind2.DoNotTransform )
                 {
                     return;
                 }

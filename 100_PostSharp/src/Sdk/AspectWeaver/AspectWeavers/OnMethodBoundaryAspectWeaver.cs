@@ -124,7 +124,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                     this.applyToStateMachine, this.stateMachineInfo, targetMethod, this.GetUnsupportedTargetAction(),
                     !this.parent.advices.OnYield.IsActive && !this.parent.advices.OnResume.IsActive);
 
-                if (transformationKind == StateMachineTransformationKind2.None)
+                if (transformationKind == StateMachineTransformationKind2.DoNotTransform)
                 {
                     return;
                 }
@@ -134,7 +134,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
 
                 if (transformationKind == StateMachineTransformationKind2.ModifyExistingStateMachine)
                 {
-                    adder.Add(this.TargetElement, this.parent.stateMachineMarkerTransformation.CreateInstance(this, transformationInstance));
+                    adder.Add(this.TargetElement, this.parent.stateMachineMarkerTransformation.CreateInstance(this, (IMethodBodyTransformationInstance) transformationInstance));
                 }
 
                 adder.Add(this.TargetElement, transformationInstance);

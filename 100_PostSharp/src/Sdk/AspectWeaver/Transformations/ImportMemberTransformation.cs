@@ -22,7 +22,7 @@ using PostSharp.Sdk.Utilities;
    protected readonly IMemberFinder MemberFinder;
    protected readonly ITypeSignature FieldType;
 
-   public abstract override AspectWeaverTransformationInstance CreateInstance(
+   public abstract AspectWeaverTransformationInstance CreateInstance(
     AspectWeaverInstance aspectWeaverInstance );
 
    protected ImportMemberTransformation(
