@@ -64,6 +64,11 @@ namespace PostSharp.Sdk.CodeModel
         public ITypeSignature GetFieldType( ITypeSignature type ) => this.GetMemberType( type );
 
         /// <summary>
+        /// Gets the field as a field of <paramref name="type"/> (an instance of its declaring type or of a derived type).
+        /// </summary>
+        public IField GetInstance( ITypeSignature type ) => this.GetInstance( type.Module, type.GetGenericContext( GenericContextOptions.None ) );
+
+        /// <summary>
         /// Gets the field in <paramref name="module"/>, as a field of the generic instance of its declaring type that
         /// this reference's map, applied to <paramref name="genericMap"/>, gives.
         /// </summary>

@@ -162,4 +162,28 @@ namespace PostSharp.Aspects.Advices
 
         public PropertySetter<TValue, TIndex> Set { get; }
     }
+
+    /// <summary>
+    /// Adds a handler to, or removes it from, an event of the target type imported into an aspect.
+    /// </summary>
+    public delegate void EventAccessor<TDelegate>( TDelegate handler );
+
+    /// <summary>
+    /// An event of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>: woven code builds it
+    /// from delegates bound to the accessors of the event on the target object.
+    /// </summary>
+    public sealed class Event<TDelegate>
+    {
+        public Event( EventAccessor<TDelegate> adder, EventAccessor<TDelegate> remover )
+        {
+            this.Add = adder;
+            this.Remove = remover;
+        }
+
+        /// <summary>Gets the accessor that adds a handler, or <c>null</c> when the event has none visible.</summary>
+        public EventAccessor<TDelegate> Add { get; }
+
+        /// <summary>Gets the accessor that removes a handler, or <c>null</c> when the event has none visible.</summary>
+        public EventAccessor<TDelegate> Remove { get; }
+    }
 }

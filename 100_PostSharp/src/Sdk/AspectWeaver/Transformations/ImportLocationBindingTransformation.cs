@@ -134,7 +134,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                         methodsByField.Add(field, addToCollectionMethod);
 
-                        AspectInfrastructureTask.TypeInitializationManager.RegisterClient(targetType,
+                        this.Transformation.AspectInfrastructureTask.TypeInitializationManager.RegisterClient(targetType,
                                                                                           new
                                                                                               InstantiateLocationBindingCollectionInitializationClient
                                                                                               (
@@ -147,7 +147,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 }
 
                 // Emit the dependency initialization client for initializing the binding collection
-                AspectInfrastructureTask.TypeInitializationManager.RegisterClient(targetType,
+                this.Transformation.AspectInfrastructureTask.TypeInitializationManager.RegisterClient(targetType,
                                                                                   new ImportLocationBindingInitializationClient
                                                                                       (parent.AspectField,
                                                                                        AspectWeaverInstance,

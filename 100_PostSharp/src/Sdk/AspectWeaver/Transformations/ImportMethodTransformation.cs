@@ -11,7 +11,6 @@ using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.AspectWeaver.Dependencies;
-using DotNetNames = PostSharp.Sdk.CodeModel.DotNetNames;
 using MethodExtensions = PostSharp.Sdk.CodeModel.MethodExtensions;
 #if PS_FULL
 using PostSharp.Sdk.Utilities;

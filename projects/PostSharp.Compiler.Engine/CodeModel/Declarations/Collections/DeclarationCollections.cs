@@ -258,6 +258,11 @@ namespace PostSharp.Sdk.CodeModel.Collections
             return null;
         }
 
+        /// <summary>
+        /// Determines whether the collection has a method of the given semantic.
+        /// </summary>
+        public bool Contains( MethodSemantics semantic ) => this.GetBySemantic( semantic ) != null;
+
         public MethodSemanticDeclaration GetByMethod( MethodDefDeclaration method )
         {
             foreach ( MethodSemanticDeclaration member in this )
