@@ -1,5 +1,6 @@
 using System;
 using PostSharp.Aspects.Advices;
+using PostSharp.Reflection;
 
 namespace PostSharp.Aspects.Configuration
 {
@@ -115,5 +116,13 @@ namespace PostSharp.Aspects.Configuration
         public string Name { get; }
 
         public Func<byte[]> DataProvider { get; }
+    }
+
+    /// <summary>
+    /// Configuration of a <see cref="CustomAttributeIntroductionAspect"/>: the custom attribute to add to the target.
+    /// </summary>
+    public sealed class CustomAttributeIntroductionAspectConfiguration : AspectConfiguration
+    {
+        public ObjectConstruction ObjectConstruction { get; set; }
     }
 }
