@@ -6,6 +6,7 @@ using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectInfrastructure.Dependencies;
 using PostSharp.Sdk.AspectWeaver.Dependencies;
 using PostSharp.Sdk.AspectWeaver.JoinPoints.ConstructionJoinPoints;
+using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.InstructionBlocks;

@@ -1,4 +1,6 @@
+using System;
 using PostSharp.Aspects;
+using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.AspectWeaver.LaosReflection;
 using PostSharp.Sdk.AspectWeaver.Transformations;

@@ -5,6 +5,7 @@ using PostSharp.Sdk.AspectWeaver.AdviceParameterBindings;
 using PostSharp.Sdk.AspectWeaver.Dependencies;
 using PostSharp.Sdk.AspectWeaver.JoinPoints;
 using PostSharp.Sdk.AspectWeaver.JoinPoints.ConstructionJoinPoints;
+using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Helpers;

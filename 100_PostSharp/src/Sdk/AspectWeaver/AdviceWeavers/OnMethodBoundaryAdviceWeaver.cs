@@ -296,7 +296,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
                     this.GetUnsupportedTargetAction(),
                     !this.advices.OnYield.IsActive && !this.advices.OnResume.IsActive);
 
-                if ( stateMachineTransformKind == StateMachineTransformationKind2.NoOp )
+                if ( stateMachineTransformKind == StateMachineTransformationKind2.DoNotTransform )
                     return;
 
                 var transformationInstance = this.transformation.CreateInstance( aspectWeaverInstance, null,
@@ -304,7 +304,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 
                 if ( stateMachineTransformKind == StateMachineTransformationKind2.ModifyExistingStateMachine )
                 {
-                    var stateMachineTransformation = this.stateMachineMarkerTransformation.CreateInstance( aspectWeaverInstance, transformationInstance );
+                    var stateMachineTransformation = this.stateMachineMarkerTransformation.CreateInstance( aspectWeaverInstance, (PostSharp.Sdk.AspectInfrastructure.IMethodBodyTransformationInstance) transformationInstance );
                     adder.Add( pointcutMatch.TargetDeclaration, stateMachineTransformation );
                 }                
 
