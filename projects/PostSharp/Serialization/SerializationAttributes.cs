@@ -8,7 +8,7 @@ namespace PostSharp.Serialization
     /// writes and reads its fields, except those marked <see cref="PNonSerializedAttribute"/>.
     /// </summary>
     [AttributeUsage( AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = false, Inherited = false )]
-    public sealed class PSerializableAttribute : Attribute
+    public sealed class PSerializableAttribute : Attribute, PostSharp.Aspects.IAspect
     {
     }
 
