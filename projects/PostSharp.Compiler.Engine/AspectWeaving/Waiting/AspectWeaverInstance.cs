@@ -121,9 +121,6 @@ namespace PostSharp.Sdk.AspectWeaver
             this.Index = index;
             this.SymAspectInstance = symAspectInstance;
             this.OnInitialized();
-
-            LocalLicenseManager.Instance.AddInstanceLicenseRequirement( this.AspectWeaver.AspectWeaverTask.Project, this.GetLicenseRequirements(),
-                                                                        MessageLocation.Of( this.TargetElement ), this.AspectWeaver.GetAspectDisplayName() );
         }
 
         protected virtual void OnInitialized()
@@ -132,7 +129,7 @@ namespace PostSharp.Sdk.AspectWeaver
 
         /// <summary>
         /// Gets the packages that a licence must grant for the instance to be woven (checked by the aspect weaver
-        /// task once all instances are initialized).
+        /// task once all instances are prepared).
         /// </summary>
         protected virtual LicensedPackages GetLicenseRequirements() => LicensedPackages.Framework;
 
@@ -191,6 +188,10 @@ namespace PostSharp.Sdk.AspectWeaver
         /// </summary>
         internal virtual void Prepare( InstructionWriter instructionWriter, AspectTargetTypeInfo targetTypeInfo )
         {
+            // The instance is woven: the licence it requires is checked with the others at the end of the aspect discovery.
+            LocalLicenseManager.Instance.AddInstanceLicenseRequirement( this.AspectWeaver.AspectWeaverTask.Project, this.GetLicenseRequirements(),
+                                                                        MessageLocation.Of( this.TargetElement ), this.AspectWeaver.GetAspectDisplayName() );
+
             this.targetTypeInfo = targetTypeInfo;
             this.AspectImplementationType = targetTypeInfo.ImplementationType;
 
