@@ -10,6 +10,7 @@ using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.CodeModel.Collections;
+using PostSharp.Sdk.Extensibility.Licensing;
 using PostSharp.Sdk.WeavingSymbols;
 
 namespace PostSharp.Sdk.AspectWeaver
@@ -128,6 +129,12 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         /// <summary>
+        /// Gets the packages that a licence must grant for the instance to be woven (checked by the aspect weaver
+        /// task once all instances are prepared).
+        /// </summary>
+        protected virtual LicensedPackages GetLicenseRequirements() => LicensedPackages.Framework;
+
+        /// <summary>
         /// Runs the build-time initialization of the aspect; the level classes call the aspect's
         /// <c>CompileTimeInitialize</c>.
         /// </summary>
@@ -182,6 +189,10 @@ namespace PostSharp.Sdk.AspectWeaver
         /// </summary>
         internal virtual void Prepare( InstructionWriter instructionWriter, AspectTargetTypeInfo targetTypeInfo )
         {
+            // The instance is woven: the licence it requires is checked with the others at the end of the aspect discovery.
+            LocalLicenseManager.Instance.AddInstanceLicenseRequirement( this.AspectWeaver.AspectWeaverTask.Project, this.GetLicenseRequirements(),
+                                                                        MessageLocation.Of( this.TargetElement ), this.AspectWeaver.GetAspectDisplayName() );
+
             this.targetTypeInfo = targetTypeInfo;
             this.AspectImplementationType = targetTypeInfo.ImplementationType;
 

@@ -82,7 +82,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// Binds a delegate field of the aspect class to a method of the target type (like <see cref="ImportMember"/>).
+    /// Binds a delegate field of the aspect class to a method of the target type (like <see cref="ImportMemberAttribute"/>).
     /// </summary>
     public sealed class ImportMethodAdviceInstance : AdviceInstance, IImportMemberAdviseProperties
     {
@@ -139,7 +139,7 @@ namespace PostSharp.Aspects.Advices
     public delegate void PropertySetter<TValue, TIndex>( TIndex index, TValue value );
 
     /// <summary>
-    /// A property of the target type imported into an aspect by <see cref="ImportMember"/>: woven code builds it
+    /// A property of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>: woven code builds it
     /// from delegates bound to the accessors of the property on the target object.
     /// </summary>
     public sealed class Property<TValue>
@@ -158,7 +158,7 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// An indexed property of the target type imported into an aspect by <see cref="ImportMember"/>.
+    /// An indexed property of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>.
     /// </summary>
     public sealed class Property<TValue, TIndex>
     {
@@ -171,5 +171,29 @@ namespace PostSharp.Aspects.Advices
         public PropertyGetter<TValue, TIndex> Get { get; }
 
         public PropertySetter<TValue, TIndex> Set { get; }
+    }
+
+    /// <summary>
+    /// Adds a handler to, or removes it from, an event of the target type imported into an aspect.
+    /// </summary>
+    public delegate void EventAccessor<TDelegate>( TDelegate handler );
+
+    /// <summary>
+    /// An event of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>: woven code builds it
+    /// from delegates bound to the accessors of the event on the target object.
+    /// </summary>
+    public sealed class Event<TDelegate>
+    {
+        public Event( EventAccessor<TDelegate> adder, EventAccessor<TDelegate> remover )
+        {
+            this.Add = adder;
+            this.Remove = remover;
+        }
+
+        /// <summary>Gets the accessor that adds a handler, or <c>null</c> when the event has none visible.</summary>
+        public EventAccessor<TDelegate> Add { get; }
+
+        /// <summary>Gets the accessor that removes a handler, or <c>null</c> when the event has none visible.</summary>
+        public EventAccessor<TDelegate> Remove { get; }
     }
 }

@@ -132,30 +132,31 @@ namespace PostSharp.Aspects.Dependencies
         public AdviceDependencyAttribute( AspectDependencyAction action, string adviceMethod )
             : base( action )
         {
-            this.AdviceMethod = adviceMethod;
+            this.AdviceMethodName = adviceMethod;
         }
 
         public AdviceDependencyAttribute( AspectDependencyAction action, AspectDependencyPosition position, string adviceMethod )
             : base( action, position )
         {
-            this.AdviceMethod = adviceMethod;
+            this.AdviceMethodName = adviceMethod;
         }
 
-        public string AdviceMethod { get; }
+        public string AdviceMethodName { get; }
     }
 
     /// <summary>
     /// Says that the aspect class carrying it plays a role (see <see cref="StandardRoles"/>).
     /// </summary>
     [AttributeUsage( AttributeTargets.Class, AllowMultiple = true, Inherited = true )]
-    public sealed class ProvideAspectRoleAttribute : Attribute
+    public sealed class ProvideAspectRoleAttribute : AspectDependencyAttribute
     {
         public ProvideAspectRoleAttribute( string aspectRole )
+            : base( AspectDependencyAction.None )
         {
-            this.AspectRole = aspectRole;
+            this.Role = aspectRole;
         }
 
-        public string AspectRole { get; }
+        public string Role { get; }
     }
 
     /// <summary>

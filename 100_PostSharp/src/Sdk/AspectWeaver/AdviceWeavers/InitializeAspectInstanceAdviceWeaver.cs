@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Dependencies;
@@ -5,6 +6,8 @@ using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectInfrastructure.Dependencies;
 using PostSharp.Sdk.AspectWeaver.Dependencies;
 using PostSharp.Sdk.AspectWeaver.JoinPoints.ConstructionJoinPoints;
+using PostSharp.Extensibility;
+using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.InstructionBlocks;
 using PostSharp.Sdk.CodeModel.TypeSignatures;

@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectInfrastructure.Dependencies;
 using PostSharp.Sdk.AspectWeaver.AdviceParameterBindings;
 using PostSharp.Sdk.AspectWeaver.Dependencies;
 using PostSharp.Sdk.AspectWeaver.JoinPoints;
 using PostSharp.Sdk.AspectWeaver.JoinPoints.ConstructionJoinPoints;
+using PostSharp.Extensibility;
+using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Helpers;
 using PostSharp.Sdk.CodeModel.TypeSignatures;
