@@ -15,6 +15,9 @@ namespace PostSharp.Reflection
         Asynchronous = Async,
         AsynchronousIterator = AsyncIterator,
         AsyncTask = Async,
-        AsyncMethod = Async
+        AsyncMethod = Async,
+        AsyncMethodBuilder = Async,
+        AsyncMethodUsingAsyncTaskMethodBuilder = Async,
+        CompilerAsync = Async
     }
 }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 
 namespace PostSharp.Sdk.AspectInfrastructure
@@ -26,6 +27,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
         private MethodMappingInformation(MethodDefDeclaration prototypeMethodDef, bool isStatic, int ignoredFirstParameters)
         {
             this.IsStatic = isStatic;
+            this.IsRefReturn = prototypeMethodDef.ReturnParameter != null && prototypeMethodDef.ReturnParameter.ParameterType.IsByRef();
 
             this.parameterNames = new string[prototypeMethodDef.Parameters.Count - ignoredFirstParameters];
             this.parameterIndividualInfos = new byte[prototypeMethodDef.Parameters.Count - ignoredFirstParameters];
@@ -67,6 +69,27 @@ namespace PostSharp.Sdk.AspectInfrastructure
         {
             return this.parameterIndividualInfos[index] != 0;
         }
+
+        /// <summary>
+        /// Gets the kind of a given parameter: by value, 'out' or 'ref'.
+        /// </summary>
+        public ParameterKind GetParameterKind(int index)
+        {
+            switch (this.parameterIndividualInfos[index])
+            {
+                case 1:
+                    return ParameterKind.ByRefOut;
+                case 2:
+                    return ParameterKind.ByRefInOut;
+                default:
+                    return ParameterKind.Value;
+            }
+        }
+
+        /// <summary>
+        /// Gets a value indicating whether the method returns by reference.
+        /// </summary>
+        public bool IsRefReturn { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether there is at least one by-ref parameter.

@@ -238,9 +238,9 @@ namespace PostSharp.Sdk.AspectInfrastructure
         {
             #pragma warning disable 618
 
-            ILocalStorage localStorage = LocalVariableStorage.CreateStorage(local);
+            ILocalStorage localStorage = LocalVariableStorage.Convert(local);
             this.EmitStoreContextItemIntoLocal(methodMappingContextItem, instructionWriter, ref localStorage, out mayBeNull);
-            local = LocalVariableStorage.GetLocalVariable(localStorage);
+            local = LocalVariableStorage.Convert(localStorage);
             
             #pragma warning restore 618
         }
@@ -258,7 +258,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
         {
             #pragma warning disable 618
 
-            LocalVariableSymbol localVariable = LocalVariableStorage.GetLocalVariable(local);
+            LocalVariableSymbol localVariable = LocalVariableStorage.Convert(local);
             this.EmitStoreContextItemIntoLocal(methodMappingContextItem, instructionWriter, ref localVariable, out mayBeNull);
             local = new LocalVariableStorage(localVariable);
             
@@ -279,7 +279,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
         {
             bool mayBeNull;
             this.EmitStoreContextItemIntoLocal(methodMappingContextItem, instructionWriter, ref contextLocal, out mayBeNull);
-            var contextVariable = LocalVariableStorage.GetLocalVariable(contextLocal);
+            var contextVariable = LocalVariableStorage.Convert(contextLocal);
 
             if (mayBeNull)
             {
@@ -352,12 +352,12 @@ namespace PostSharp.Sdk.AspectInfrastructure
         {
             #pragma warning disable 618
 
-            ILocalStorage adaptedLocal = LocalVariableStorage.CreateStorage(contextItemLocal);
+            ILocalStorage adaptedLocal = LocalVariableStorage.Convert(contextItemLocal);
 
             this.EmitStoreContextItemIntoLocalConditional(methodMappingContextItem, ref adaptedLocal, contextItemType, instructionWriter,
-                                                          LocalVariableStorage.CreateStoreAction(loadContextItemAction),
-                                                          LocalVariableStorage.CreateStoreAction(emitIfLoadedFromContextAction));
-            contextItemLocal = LocalVariableStorage.GetLocalVariable(adaptedLocal);
+                                                          LocalVariableStorage.Convert(loadContextItemAction),
+                                                          LocalVariableStorage.Convert(emitIfLoadedFromContextAction));
+            contextItemLocal = LocalVariableStorage.Convert(adaptedLocal);
 
             #pragma warning restore 618
         }
@@ -428,7 +428,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                         emitIfLoadedFromContextActionStart ?? loadContextItemStart);
 
 
-                    var loadedFromContextVariable = LocalVariableStorage.GetLocalVariable(loadedFromContextLocal);
+                    var loadedFromContextVariable = LocalVariableStorage.Convert(loadedFromContextLocal);
 
                     instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, loadedFromContextVariable );
 
