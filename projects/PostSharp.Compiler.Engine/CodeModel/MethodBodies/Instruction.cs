@@ -53,6 +53,14 @@ namespace PostSharp.Sdk.CodeModel
 
         public SymbolSequencePoint SymbolSequencePoint { get; internal set; }
 
+        /// <summary>
+        /// Gets the symbol sequence point of the instruction or, when it has none, the last one before it (in the
+        /// original IL, or in what the writer wrote before it into its sequence).
+        /// </summary>
+        public SymbolSequencePoint LastSymbolSequencePoint => this.SymbolSequencePoint ?? this.PrecedingSymbolSequencePoint;
+
+        internal SymbolSequencePoint PrecedingSymbolSequencePoint { get; set; }
+
         internal bool IsAsyncYieldPoint { get; set; }
 
         internal bool IsAsyncResumePoint { get; set; }

@@ -87,6 +87,7 @@ namespace PostSharp.Sdk.CodeModel
         private SymbolSequencePoint pendingSequencePoint;
         private bool pendingYieldPoint;
         private bool pendingResumePoint;
+        private SymbolSequencePoint lastSequencePoint;
 
         /// <summary>A writer of the current thread, to be disposed after use (it then serves the next caller).</summary>
         public static InstructionWriter GetInstance()
@@ -115,6 +116,7 @@ namespace PostSharp.Sdk.CodeModel
 
             this.CurrentInstructionSequence = sequence ?? throw new ArgumentNullException( nameof(sequence) );
             this.instructions = new List<Instruction>();
+            this.lastSequencePoint = null;
         }
 
         /// <summary>
@@ -162,6 +164,8 @@ namespace PostSharp.Sdk.CodeModel
 
             Instruction instruction = Instruction.Create( this.MethodBody, code, this.pendingPrefixes, this.pendingPrefixType, number, real, operand );
             instruction.SymbolSequencePoint = this.pendingSequencePoint;
+            instruction.PrecedingSymbolSequencePoint = this.lastSequencePoint;
+            this.lastSequencePoint = this.pendingSequencePoint ?? this.lastSequencePoint;
             instruction.IsAsyncYieldPoint = this.pendingYieldPoint;
             instruction.IsAsyncResumePoint = this.pendingResumePoint;
             this.instructions.Add( instruction );

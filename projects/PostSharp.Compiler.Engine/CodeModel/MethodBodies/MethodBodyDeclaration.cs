@@ -77,6 +77,7 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         private Dictionary<int, SymbolSequencePoint> originalSequencePointsByOffset;
+        private int[] originalSequencePointOffsets;
         private HashSet<int> originalYieldOffsets, originalResumeOffsets;
 
         /// <summary>Sets the symbols of the original IL, which the instructions decoded from it then carry.</summary>
@@ -92,6 +93,10 @@ namespace PostSharp.Sdk.CodeModel
                     if ( !this.originalSequencePointsByOffset.ContainsKey( sequencePoint.Offset ) )
                         this.originalSequencePointsByOffset.Add( sequencePoint.Offset, sequencePoint );
                 }
+
+                this.originalSequencePointOffsets = new int[this.originalSequencePointsByOffset.Count];
+                this.originalSequencePointsByOffset.Keys.CopyTo( this.originalSequencePointOffsets, 0 );
+                Array.Sort( this.originalSequencePointOffsets );
             }
 
             this.originalYieldOffsets = yieldOffsets != null ? new HashSet<int>( yieldOffsets ) : null;
@@ -103,6 +108,15 @@ namespace PostSharp.Sdk.CodeModel
         {
             if ( this.originalSequencePointsByOffset != null && this.originalSequencePointsByOffset.TryGetValue( offset, out SymbolSequencePoint sequencePoint ) )
                 instruction.SymbolSequencePoint = sequencePoint;
+
+            if ( this.originalSequencePointOffsets != null )
+            {
+                // The last sequence point before the offset.
+                int index = Array.BinarySearch( this.originalSequencePointOffsets, offset );
+                int preceding = ( index >= 0 ? index : ~index ) - 1;
+                if ( preceding >= 0 )
+                    instruction.PrecedingSymbolSequencePoint = this.originalSequencePointsByOffset[this.originalSequencePointOffsets[preceding]];
+            }
 
             if ( this.originalYieldOffsets != null && this.originalYieldOffsets.Contains( offset ) )
                 instruction.IsAsyncYieldPoint = true;

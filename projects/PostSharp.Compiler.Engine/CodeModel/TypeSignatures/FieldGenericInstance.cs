@@ -10,5 +10,19 @@ namespace PostSharp.Sdk.CodeModel
         {
             return GenericHelper.GetFieldGenericInstance( field, genericMap );
         }
+
+        /// <summary>
+        /// Gets the field of the instance of its declaring type parameterized by the type's own generic parameters (the
+        /// field itself when the type is not generic), in the module of <paramref name="field"/>.
+        /// </summary>
+        public static IField GetCanonicalGenericInstance( this IField field )
+        {
+            if ( field is FieldDefDeclaration fieldDef )
+            {
+                return GenericHelper.GetCanonicalGenericInstance( fieldDef );
+            }
+
+            return GenericHelper.GetCanonicalGenericInstance( field.GetFieldDefinition() ).TranslateField( field.Module );
+        }
     }
 }

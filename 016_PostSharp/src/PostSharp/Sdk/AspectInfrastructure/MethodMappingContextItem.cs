@@ -5,7 +5,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
     /// <summary>
     /// List of strings that can be supplied to the <see cref="M:PostSharp.Sdk.AspectInfrastructure.ParameterPack.SetItem(PostSharp.Sdk.AspectInfrastructure.MethodMappingContextItem,System.Object)"/> method.
     /// </summary>
-    public struct MethodMappingContextItem : IEquatable<MethodMappingContextItem>
+    public partial struct MethodMappingContextItem : IEquatable<MethodMappingContextItem>
     {
         private readonly string name;
 

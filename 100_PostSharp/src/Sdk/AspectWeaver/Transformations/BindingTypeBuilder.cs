@@ -143,7 +143,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     constructor.MethodBody.RootInstructionBlock.AddInstructionSequence( null,
                                                                                         NodePosition.After );
                 writer.AttachInstructionSequence( constructorSequence );
-                writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+                writer.EmitSymbolSequencePoint( PostSharp.Reflection.SymbolSequencePoint.Hidden );
                 writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
                 writer.EmitInstructionMethod( OpCodeNumber.Call, baseCtor );
                 writer.EmitInstruction( OpCodeNumber.Ret );
@@ -174,7 +174,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                 InstructionSequence staticConstructorSequence = this.AddStaticConstructorSequence();
                 writer.AttachInstructionSequence( staticConstructorSequence );
-                writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+                writer.EmitSymbolSequencePoint( PostSharp.Reflection.SymbolSequencePoint.Hidden );
                 writer.EmitInstructionMethod( OpCodeNumber.Newobj,
                                               GenericHelper.GetCanonicalGenericInstance(
                                                   (IGenericMethodDefinition) constructor ) );
