@@ -60,7 +60,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
             public Assets( ModuleDeclaration module )
             {
-                this.ExceptionType = module.FindType( typeof (Exception), BindingOptions.Default );
+                this.ExceptionType = (IType) module.FindType( typeof (Exception), BindingOptions.Default );
             }
 
         }

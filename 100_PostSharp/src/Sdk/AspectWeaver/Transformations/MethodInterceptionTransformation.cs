@@ -357,7 +357,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         oldBindingVariable = currentBlock.DefineLocalVariable(bindingClassType,
                             DebuggerSpecialNames.GetDeclarationSpecialName(
                                 $"oldBinding",
-                                declaration: null,
+                                displayName: null,
                                 kind: DebuggerSpecialDeclarationKind.Other));
 
                         var onInvokeMethodInstance = targetMethod.GetGenericInstance(context.MethodMapping.GenericMap.Translate(targetMethod.Module));
@@ -374,7 +374,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                             oldBindingVariable,
                             constructorMethod!,
                             bindingField,
-                            bindingType.SingletonField.GetGenericInstance(bindingType.BindingToCalledGenericMap)
+                            bindingType.SingletonField.GetGenericInstance(bindingType.BindingToCalledGenericMap),
+                            null
                         );
                     }
 

@@ -101,7 +101,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
             public void Implement(StateMachineInfo stateMachineInfo)
             {
                 // If the advice requires async call detection, then add a field to the state machine.
-                if ((this.stateMachineTransformationInstance.GetOptionsCompatible(stateMachineInfo.PublicMethod) & MethodBodyTransformationOptions.RequiresAsyncCallId) != 0 && stateMachineInfo.Kind == StateMachineKind.Async)
+                if ((this.stateMachineTransformationInstance.GetOptionsCompatible(stateMachineInfo.PublicMethod, MethodSemantics.None) & MethodBodyTransformationOptions.RequiresAsyncCallId) != 0 && stateMachineInfo.Kind == StateMachineKind.Async)
                 {
                     TypeDefDeclaration stateMachineType = stateMachineInfo.StateMachineType;
 
