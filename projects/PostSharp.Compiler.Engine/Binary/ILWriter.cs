@@ -31,6 +31,10 @@ namespace PostSharp.Sdk.Binary
             this.writer = writer;
         }
 
+        public void Flush() => this.writer.Flush();
+
+        public void Dispose() => this.writer.Dispose();
+
         /// <summary>
         /// Gets or sets the indentation level of the lines to come.
         /// </summary>
@@ -205,6 +209,8 @@ namespace PostSharp.Sdk.Binary
             => text.IndexOfAny( new[] { '.', 'E', 'e' } ) >= 0 ? text : text + ".";
 
         public void WriteQuotedString( string value ) => this.WriteQuotedString( value, WriteStringOptions.None );
+
+        public void WriteQuotedString( LiteralString value, WriteStringOptions options ) => this.WriteQuotedString( value.Value, options );
 
         /// <summary>
         /// Writes a string between quotes (single, or double with <see cref="WriteStringOptions.DoubleQuoted"/>), with

@@ -8,6 +8,9 @@ namespace PostSharp.Sdk.CodeModel
     public enum TypeClassifications
     {
         None = 0,
+
+        // No classification found yet: where 100's TypeClassificationHelpers.Merge starts.
+        Unknown = None,
         Interface = 2,
         Class = 4,
         Struct = 8,

@@ -6,6 +6,7 @@ using PostSharp.Extensibility;
 using PostSharp.Reflection;
 using PostSharp.Reflection.MethodBody;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.Symbols;
 using PostSharp.Sdk.Utilities;
 using System.Reflection;
 using ExceptionHandler = PostSharp.Sdk.CodeModel.ExceptionHandler;
