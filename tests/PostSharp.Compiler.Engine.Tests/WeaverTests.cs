@@ -208,5 +208,46 @@ static class Program
             Assert.Equal( 0, result.ExitCode );
             Assert.StartsWith( "shape\nentry\nctor\nfinally\n", result.Output );
         }
+
+        // A value converted to object and back by the instruction writer, whose type operands (here an intrinsic) become
+        // TypeSpecs of the module before it is written.
+        private sealed class ConvertAdvice : IAdvice
+        {
+            public int Priority => 0;
+
+            public bool RequiresWeave( WeavingContext context ) => true;
+
+            public void Weave( WeavingContext context, InstructionBlock block )
+            {
+                ModuleDeclaration module = context.Method.Module;
+                ITypeSignature intType = module.Cache.GetIntrinsic( IntrinsicType.Int32 );
+                InstructionWriter writer = context.InstructionWriter;
+                writer.AttachInstructionSequence( block.AddInstructionSequence() );
+                writer.EmitInstructionInt32( OpCodeNumber.Ldc_I4, 41 );
+                writer.EmitConvertToObject( intType );
+                writer.EmitConvertFromObject( intType );
+                writer.EmitInstruction( OpCodeNumber.Ldc_I4_1 );
+                writer.EmitInstruction( OpCodeNumber.Add );
+                writer.EmitConvertToObject( intType );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(object) } ) ) );
+                writer.DetachInstructionSequence();
+            }
+        }
+
+        [Fact]
+        public void ValueConvertedToObjectAndBackRuns()
+        {
+            var result = TransformAndRun( project =>
+            {
+                MethodDefDeclaration main = ( (TypeDefDeclaration) project.Module.FindType( "Program" ) ).Methods.GetOneByName( "Main" );
+
+                using Weaver weaver = new Weaver( project );
+                weaver.AddMethodLevelAdvice( new ConvertAdvice(), new[] { main }, JoinPointKinds.BeforeMethodBody, null );
+                weaver.Weave();
+            } );
+
+            Assert.Equal( 0, result.ExitCode );
+            Assert.StartsWith( "42\nshape\n", result.Output );
+        }
     }
 }

@@ -180,8 +180,13 @@ namespace PostSharp.Sdk.CodeModel
                 throw new ArgumentOutOfRangeException( nameof(prefix) );
 
             this.pendingPrefixes |= InstructionPrefixes.Constrained;
-            this.pendingPrefixType = type;
+            this.pendingPrefixType = this.GetTypeOperand( type );
         }
+
+        // A type operand that is a signature (an intrinsic, a generic instance, an array …) is given as the module's
+        // TypeSpec of it, created now: the writer of the module sizes its tables before it writes the bodies.
+        private ITypeSignature GetTypeOperand( ITypeSignature type )
+            => type is TypeSignatures.TypeSignature signature ? this.MethodBody.Module.TypeSpecs.GetBySignature( signature ) : type;
 
         public override void EmitInstruction( OpCodeNumber code ) => this.Add( code );
 
@@ -203,7 +208,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public override void EmitInstructionMethod( OpCodeNumber code, IMethod method ) => this.Add( code, operand: method );
 
-        public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) => this.Add( code, operand: type );
+        public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) => this.Add( code, operand: this.GetTypeOperand( type ) );
 
         public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter )
         {
