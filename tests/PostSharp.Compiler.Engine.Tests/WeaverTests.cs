@@ -209,8 +209,8 @@ static class Program
             Assert.StartsWith( "shape\nentry\nctor\nfinally\n", result.Output );
         }
 
-        // A value converted to object and back by the instruction writer, whose type operands (here an intrinsic) become
-        // TypeSpecs of the module before it is written.
+        // A value converted to object and back by the instruction writer, whose type operands become TypeSpecs of the module
+        // before it is written (an intrinsic) or the class a boxed type stands for (an array of objects).
         private sealed class ConvertAdvice : IAdvice
         {
             public int Priority => 0;
@@ -230,6 +230,9 @@ static class Program
                 writer.EmitInstruction( OpCodeNumber.Add );
                 writer.EmitConvertToObject( intType );
                 writer.EmitInstructionMethod( OpCodeNumber.Call, module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(object) } ) ) );
+                writer.EmitInstruction( OpCodeNumber.Ldc_I4_1 );
+                writer.EmitInstructionType( OpCodeNumber.Newarr, module.Cache.GetIntrinsicBoxedType( IntrinsicType.Object ) );
+                writer.EmitInstructionMethod( OpCodeNumber.Call, module.FindMethod( typeof(Console).GetMethod( "WriteLine", new[] { typeof(object) } ) ) );
                 writer.DetachInstructionSequence();
             }
         }
@@ -247,7 +250,7 @@ static class Program
             } );
 
             Assert.Equal( 0, result.ExitCode );
-            Assert.StartsWith( "42\nshape\n", result.Output );
+            Assert.StartsWith( "42\nSystem.Object[]\nshape\n", result.Output );
         }
     }
 }

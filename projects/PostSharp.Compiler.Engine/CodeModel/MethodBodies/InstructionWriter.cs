@@ -184,9 +184,21 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         // A type operand that is a signature (an intrinsic, a generic instance, an array …) is given as the module's
-        // TypeSpec of it, created now: the writer of the module sizes its tables before it writes the bodies.
+        // TypeSpec of it, created now: the writer of the module sizes its tables before it writes the bodies. A boxed type
+        // stands for its class (a boxed intrinsic for the runtime type of the intrinsic, e.g. System.Object).
         private ITypeSignature GetTypeOperand( ITypeSignature type )
-            => type is TypeSignatures.TypeSignature signature ? this.MethodBody.Module.TypeSpecs.GetBySignature( signature ) : type;
+        {
+            ModuleDeclaration module = this.MethodBody.Module;
+
+            if ( type is TypeSignatures.BoxedTypeSignature boxed )
+            {
+                type = boxed.ElementType is TypeSignatures.IntrinsicTypeSignature intrinsic
+                    ? module.Cache.GetType( TypeSignatures.IntrinsicTypeSignature.GetSystemType( intrinsic.IntrinsicType ) )
+                    : boxed.ElementType;
+            }
+
+            return type is TypeSignatures.TypeSignature signature ? module.TypeSpecs.GetBySignature( signature ) : type;
+        }
 
         public override void EmitInstruction( OpCodeNumber code ) => this.Add( code );
 
