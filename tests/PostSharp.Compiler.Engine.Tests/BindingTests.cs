@@ -4,12 +4,19 @@ using System.Reflection;
 using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeModel.Binding;
+using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 
 namespace PostSharp.Compiler.Engine.Tests
 {
     public class BindingTests
     {
+        public BindingTests()
+        {
+            if ( !LocalUserLicenseManager.IsInitialized )
+                LocalUserLicenseManager.InitializeDirect<LocalUserLicenseManager>();
+        }
+
         // The domain binds the facades that a library built for .NET Standard or .NET Core references (netstandard,
         // System.Runtime of any version) to the framework's assemblies of the same public key token; another token stays.
         [Fact]

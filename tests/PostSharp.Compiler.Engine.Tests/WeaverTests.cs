@@ -9,6 +9,9 @@ using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 
+// The test classes initialize the process's system services; they run one at a time.
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.Compiler.Engine.Tests
 {
     // The code weaver on a program compiled at test time: advices woven at the entry, at the successful exit (two
