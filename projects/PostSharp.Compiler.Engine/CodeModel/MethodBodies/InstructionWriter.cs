@@ -87,6 +87,7 @@ namespace PostSharp.Sdk.CodeModel
         private SymbolSequencePoint pendingSequencePoint;
         private bool pendingYieldPoint;
         private bool pendingResumePoint;
+        private SymbolSequencePoint lastSequencePoint;
 
         /// <summary>A writer of the current thread, to be disposed after use (it then serves the next caller).</summary>
         public static InstructionWriter GetInstance()
@@ -115,6 +116,7 @@ namespace PostSharp.Sdk.CodeModel
 
             this.CurrentInstructionSequence = sequence ?? throw new ArgumentNullException( nameof(sequence) );
             this.instructions = new List<Instruction>();
+            this.lastSequencePoint = null;
         }
 
         /// <summary>
@@ -162,6 +164,8 @@ namespace PostSharp.Sdk.CodeModel
 
             Instruction instruction = Instruction.Create( this.MethodBody, code, this.pendingPrefixes, this.pendingPrefixType, number, real, operand );
             instruction.SymbolSequencePoint = this.pendingSequencePoint;
+            instruction.PrecedingSymbolSequencePoint = this.lastSequencePoint;
+            this.lastSequencePoint = this.pendingSequencePoint ?? this.lastSequencePoint;
             instruction.IsAsyncYieldPoint = this.pendingYieldPoint;
             instruction.IsAsyncResumePoint = this.pendingResumePoint;
             this.instructions.Add( instruction );
@@ -176,7 +180,24 @@ namespace PostSharp.Sdk.CodeModel
                 throw new ArgumentOutOfRangeException( nameof(prefix) );
 
             this.pendingPrefixes |= InstructionPrefixes.Constrained;
-            this.pendingPrefixType = type;
+            this.pendingPrefixType = this.GetTypeOperand( type );
+        }
+
+        // A type operand that is a signature (an intrinsic, a generic instance, an array …) is given as the module's
+        // TypeSpec of it, created now: the writer of the module sizes its tables before it writes the bodies. A boxed type
+        // stands for its class (a boxed intrinsic for the runtime type of the intrinsic, e.g. System.Object).
+        private ITypeSignature GetTypeOperand( ITypeSignature type )
+        {
+            ModuleDeclaration module = this.MethodBody.Module;
+
+            if ( type is TypeSignatures.BoxedTypeSignature boxed )
+            {
+                type = boxed.ElementType is TypeSignatures.IntrinsicTypeSignature intrinsic
+                    ? module.Cache.GetType( TypeSignatures.IntrinsicTypeSignature.GetSystemType( intrinsic.IntrinsicType ) )
+                    : boxed.ElementType;
+            }
+
+            return type is TypeSignatures.TypeSignature signature ? module.TypeSpecs.GetBySignature( signature ) : type;
         }
 
         public override void EmitInstruction( OpCodeNumber code ) => this.Add( code );
@@ -199,7 +220,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public override void EmitInstructionMethod( OpCodeNumber code, IMethod method ) => this.Add( code, operand: method );
 
-        public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) => this.Add( code, operand: type );
+        public override void EmitInstructionType( OpCodeNumber code, ITypeSignature type ) => this.Add( code, operand: this.GetTypeOperand( type ) );
 
         public override void EmitInstructionParameter( OpCodeNumber code, ParameterDeclaration parameter )
         {
