@@ -57,22 +57,6 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
             return instance;
         }
 
-        /// <summary>
-        /// Gets the instance, in <paramref name="module"/>, of the intrinsic type that a serialization code stands for (016's
-        /// method mapping writer calls it under this name).
-        /// </summary>
-        public static IntrinsicTypeSignature jmw( SerializationCode code, ModuleDeclaration module )
-        {
-            switch ( code )
-            {
-                case SerializationCode.Boolean:
-                    return GetInstance( IntrinsicType.Boolean, module );
-
-                default:
-                    throw new ArgumentOutOfRangeException( nameof(code) );
-            }
-        }
-
         public IntrinsicType IntrinsicType { get; }
 
         public override ModuleDeclaration Module => this.module;

@@ -284,7 +284,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
             if (mayBeNull)
             {
                 var variable = instructionWriter.CurrentInstructionSequence.ParentInstructionBlock.DefineLocalVariable(
-                    IntrinsicTypeSignature.jmw(SerializationCode.Boolean, instructionWriter.MethodBody.Module),
+                    IntrinsicTypeSignature.GetInstance(IntrinsicType.Boolean, instructionWriter.MethodBody.Module),
                     DebuggerSpecialNames.GetVariableSpecialName("loadedFromContext", DebuggerSpecialVariableKind.ShortLived));
 
                 // Caclulate |loadedFromContext = (contextItemVariable == null) == false
