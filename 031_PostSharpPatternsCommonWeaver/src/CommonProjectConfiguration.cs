@@ -1,5 +1,6 @@
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility;
+using PostSharp.Patterns.Diagnostics.Weaver.Logging;
 using PostSharp.Sdk.Extensibility.Configuration;
 
 namespace PostSharp.Patterns.Common.Weaver

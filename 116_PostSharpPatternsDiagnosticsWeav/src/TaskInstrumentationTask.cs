@@ -75,7 +75,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
                 writer.AttachInstructionSequence(instructionSequence);
 
                 writer.EmitInstruction(OpCodeNumber.Dup);
-                ReflectionObjectBuilder.MethodBase.EmitLoadRuntimeReflectionObject(context.InstructionReader.CurrentInstruction.MethodOperand, null, writer);
+                ReflectionObjectBuilder.MethodBase.EmitLoadRuntimeReflectionObject((MetadataDeclaration) context.InstructionReader.CurrentInstruction.MethodOperand, null, writer);
                 writer.EmitInstructionType(OpCodeNumber.Castclass, this.methodInfoType);
                 writer.EmitInstructionMethod(OpCodeNumber.Call, this.trackTaskMethod);                
 

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using PostSharp.Patterns.Diagnostics.Backends.Xml.Filters;
 using PostSharp.Patterns.Diagnostics.Custom;
 using PostSharp.Sdk;
-using PostSharp.Sdk.AspectWeaver.ReflectionObjectBuilder;
+using static PostSharp.Sdk.AspectWeaver.ReflectionObjectBuilder;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.CodeWeaver;
 using PostSharp.Sdk.Collections;
@@ -22,8 +22,8 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
         public override bool Execute()
         {
             ModuleDeclaration module = this.Project.Module;
-            ITypeSignature taskType = module.FindType(typeof(System.Threading.Tasks.Task), BindingOptions.DoNotThrowIfNotFound);
-            TypeDefDeclaration taskGenericType = module.FindType(typeof(Task<>), BindingOptions.DoNotThrowIfNotFound).GetTypeDefinition();
+            ITypeSignature taskType = module.FindType(typeof(System.Threading.Tasks.Task), BindingOptions.DontThrowException);
+            TypeDefDeclaration taskGenericType = module.FindType(typeof(Task<>), BindingOptions.DontThrowException).GetTypeDefinition();
 
             if (taskGenericType == null || taskType == null)
             {
@@ -89,7 +89,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
                 writer.AttachInstructionSequence(instructionSequence);
                 writer.EmitInstruction(OpCodeNumber.Dup);
 
-                PostSharp.Sdk.AspectWeaver.ReflectionObjectBuilder.MethodBase.EmitLoadRuntimeReflectionObject(context.InstructionReader.CurrentInstruction.MethodOperand, null, writer);
+                PostSharp.Sdk.AspectWeaver.ReflectionObjectBuilder.MethodBase.EmitLoadRuntimeReflectionObject((MetadataDeclaration) context.InstructionReader.CurrentInstruction.MethodOperand, null, writer);
 
                 writer.EmitInstructionType(OpCodeNumber.Castclass, this.methodInfoType);
                 writer.EmitInstructionMethod(OpCodeNumber.Call, this.trackTaskMethod);

@@ -102,7 +102,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
 
                 // Registration makes the manager call Emit, which places the call to Initialize in
                 // the module initializer.
-                this.typeInitializationManager.RegisterClient( this, TypeInitializationClientScopes.ModuleInitializer );
+                this.typeInitializationManager.RegisterClient( this, TypeInitializationClientScopes.Module );
             }
             else
             {

@@ -42,22 +42,22 @@ namespace PostSharp.Sdk.CodeWeaver
         public ModuleDeclaration Module => this.Project.Module;
 
         /// <summary>
-        /// Adds an advice to the methods of <paramref name="methods"/> (every method of the module when <c>null</c>), at the
-        /// join points of <paramref name="joinPointKinds"/>; the call-site kinds take the calls to the methods of
-        /// <paramref name="operands"/> (any call when <c>null</c>).
+        /// Adds an advice to the methods of <paramref name="pointcut"/> (every method of the module when <c>null</c>), at the
+        /// join points of <paramref name="kinds"/>; the call-site kinds take the calls to the methods of
+        /// <paramref name="targetElements"/> (any call when <c>null</c>).
         /// </summary>
-        public void AddMethodLevelAdvice( IAdvice advice, IEnumerable<MethodDefDeclaration> methods, JoinPointKinds joinPointKinds,
-                                          IEnumerable<MetadataDeclaration> operands )
+        public void AddMethodLevelAdvice( IAdvice advice, IEnumerable<MethodDefDeclaration> pointcut, JoinPointKinds kinds,
+                                          IEnumerable<MetadataDeclaration> targetElements )
         {
-            Registration registration = new Registration( new AdviceJoinPointKindsPair( advice, joinPointKinds ), operands );
+            Registration registration = new Registration( new AdviceJoinPointKindsPair( advice, kinds ), targetElements );
 
-            if ( methods == null )
+            if ( pointcut == null )
             {
                 this.moduleAdvices.Add( registration );
                 return;
             }
 
-            foreach ( MethodDefDeclaration method in methods )
+            foreach ( MethodDefDeclaration method in pointcut )
                 GetList( this.methodAdvices, method ).Add( registration );
         }
 

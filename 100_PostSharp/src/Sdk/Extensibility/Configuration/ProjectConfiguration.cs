@@ -6,7 +6,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
     [Serializable]
     [XmlRoot("Project", Namespace=XmlConfigurationManager.ConfigurationNamespace)]
 
-    public sealed class ProjectConfiguration : BaseConfiguration
+    public sealed partial class ProjectConfiguration : BaseConfiguration
     {
         public ProjectConfiguration()
         {
