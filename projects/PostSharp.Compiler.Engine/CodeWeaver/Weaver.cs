@@ -466,6 +466,10 @@ namespace PostSharp.Sdk.CodeWeaver
                 if ( success.Count > 0 )
                     this.WeaveSuccess( method, reader, success );
             }
+
+            // The advices' code may need a deeper stack than the original body: the stack depth is computed again when
+            // the body is written.
+            method.MethodBody.MaxStack = -1;
         }
 
         /// <summary>The advices of <paramref name="kinds"/> that require to be woven at a join point, with their contexts.</summary>

@@ -218,7 +218,21 @@ namespace PostSharp.Sdk.AspectWeaver
                 => module.Cache.GetType( typeof(System.Reflection.MethodBase) );
 
             public override void EmitLoadRuntimeReflectionObject( MetadataDeclaration declaration, object parentDeclaration, InstructionWriter writer )
-                => EmitLoadMethod( (MethodDefDeclaration) declaration, parentDeclaration, writer );
+            {
+                if ( declaration is MethodDefDeclaration method )
+                {
+                    EmitLoadMethod( method, parentDeclaration, writer );
+                    return;
+                }
+
+                // A method reference (the operand of a call): loaded with the type that declares it.
+                IMethod reference = (IMethod) declaration;
+                writer.EmitInstructionMethod( OpCodeNumber.Ldtoken, reference );
+                writer.EmitInstructionType( OpCodeNumber.Ldtoken, parentDeclaration as ITypeSignature ?? reference.DeclaringType );
+                writer.EmitInstructionMethod( OpCodeNumber.Call,
+                                              FindMethod( writer.MethodBody.Module, typeof(System.Reflection.MethodBase).GetMethod( nameof(System.Reflection.MethodBase.GetMethodFromHandle),
+                                                                                                                                   new[] { typeof(RuntimeMethodHandle), typeof(RuntimeTypeHandle) } ) ) );
+            }
         }
 
         private sealed class FieldInfoBuilder : ReflectionObjectBuilder

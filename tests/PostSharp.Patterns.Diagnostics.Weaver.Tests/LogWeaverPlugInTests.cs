@@ -1,0 +1,130 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace PostSharp.Patterns.Diagnostics.Weaver.Tests
+{
+    /// <summary>
+    /// The command-line host, under Mono, on programs using the logging library's attributes: the engine finds the
+    /// plug-in that their <c>[RequirePostSharp]</c> names in the plug-in directory and creates the task of the part named.
+    /// </summary>
+    public class LogWeaverPlugInTests : IDisposable
+    {
+        private const string taskProgram = @"
+using System;
+using System.Threading.Tasks;
+using PostSharp.Patterns.Diagnostics;
+
+[assembly: TaskInstrumentationPolicy]
+
+static class Program
+{
+    static int Main()
+    {
+        Task task = Task.Delay( 1 );
+        task.Wait();
+        Console.WriteLine( ""started by "" + TaskInstrumentationHelper.GetMethodOfTask( task )?.Name );
+        return 0;
+    }
+}
+";
+
+        private const string logProgram = @"
+using System;
+using PostSharp.Patterns.Diagnostics;
+
+[Log]
+static class Calculator
+{
+    public static int Add( int a, int b ) { return a + b; }
+}
+
+static class Program
+{
+    static int Main() { Console.WriteLine( Calculator.Add( 2, 3 ) ); return 0; }
+}
+";
+
+        private static readonly string[] references = { "PostSharp.dll", "PostSharp.Patterns.Common.dll", "PostSharp.Patterns.Diagnostics.dll" };
+
+        private readonly string directory = Path.Combine( Path.GetTempPath(), "pslog-" + Guid.NewGuid().ToString( "N" ) );
+
+        public LogWeaverPlugInTests()
+        {
+            Directory.CreateDirectory( Path.Combine( this.directory, "home" ) );
+            Directory.CreateDirectory( Path.Combine( this.directory, "machine" ) );
+
+            foreach ( string reference in references )
+                File.Copy( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, reference ), Path.Combine( this.directory, reference ) );
+        }
+
+        public void Dispose() => Directory.Delete( this.directory, true );
+
+        private int Run( string fileName, string arguments, out string output )
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo( fileName, arguments )
+            {
+                WorkingDirectory = this.directory, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            startInfo.EnvironmentVariables["HOME"] = Path.Combine( this.directory, "home" );
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine( this.directory, "machine" );
+
+            using ( Process process = Process.Start( startInfo ) )
+            {
+                var errors = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + errors.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        private int Compile( string source, out string output )
+        {
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ), source );
+            return this.Run( "mcs", "-debug- -out:Program.exe -r:" + string.Join( " -r:", references ) + " Program.cs", out output );
+        }
+
+        private int Weave( bool withPlugInDirectory, out string output )
+        {
+            string host = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Compiler.Hosting.CommandLine.exe" );
+            string arguments = "\"" + host + "\" /nologo Program.exe /P:Output=out/Program.exe";
+            if ( withPlugInDirectory )
+                arguments += " \"/P:PlugInDirectory=" + AppDomain.CurrentDomain.BaseDirectory.TrimEnd( '/' ) + "\"";
+
+            return this.Run( "mono", arguments, out output );
+        }
+
+        // [TaskInstrumentationPolicy] on the assembly names the plug-in and its task TaskInstrumentation: the task makes
+        // each task returned by a call to another assembly known to TaskInstrumentationHelper with the method called.
+        [Fact]
+        public void TheTaskInstrumentationPolicyWeavesTheCallsReturningTasks()
+        {
+            Assert.True( this.Compile( taskProgram, out string compilerOutput ) == 0, compilerOutput );
+
+            Assert.Equal( 1, this.Weave( false, out string output ) );
+            Assert.Contains( "error PSH010: The plug-in PostSharp.Patterns.Diagnostics.Weaver cannot be found", output );
+
+            Assert.True( this.Weave( true, out output ) == 0, output );
+            foreach ( string reference in references )
+                File.Copy( Path.Combine( this.directory, reference ), Path.Combine( this.directory, "out", reference ) );
+            Assert.Equal( 0, this.Run( "mono", "out/Program.exe", out output ) );
+            Assert.Equal( "started by Delay", output.Trim() );
+        }
+
+        // [Log] names the plug-in and its part PostSharp.Patterns.Diagnostics through ILogAspect: the plug-in is found
+        // and its aspect-weaver plug-in task created; the weave stops at the licence check (no licence verifies here).
+        [Fact]
+        public void TheEngineLoadsThePlugInThatLogNames()
+        {
+            Assert.True( this.Compile( logProgram, out string compilerOutput ) == 0, compilerOutput );
+
+            this.Weave( false, out string output );
+            Assert.Contains( "error PSH010: The plug-in PostSharp.Patterns.Diagnostics.Weaver cannot be found", output );
+
+            this.Weave( true, out output );
+            Assert.DoesNotContain( "PSH010", output );
+            Assert.DoesNotContain( "PSH011", output );
+        }
+    }
+}
