@@ -123,8 +123,10 @@ static class Program
             Assert.Contains( "error PSH010: The plug-in PostSharp.Patterns.Diagnostics.Weaver cannot be found", output );
 
             this.Weave( true, out output );
+            Assert.DoesNotContain( "PSH008", output );
             Assert.DoesNotContain( "PSH010", output );
             Assert.DoesNotContain( "PSH011", output );
+            Assert.DoesNotContain( "Unhandled exception", output );
         }
     }
 }
