@@ -73,3 +73,15 @@ namespace PostSharp.VisualStudio.Services.RemotingInProcess { }
 namespace PostSharp.VisualStudio.Services.Hosting { }
 namespace PostSharp.VisualStudio.Model.ProjectSystem.MsBuild { }
 namespace PostSharp.VisualStudio.Model.Licensing { }
+namespace PostSharp.Patterns.Common { }
+namespace PostSharp.Patterns.Diagnostics.Backends.MicrosoftDiagnostics { }
+namespace PostSharp.VisualStudio.Options { }
+namespace PostSharp.VisualStudio.Configuration { }
+namespace PostSharp.VisualStudio.Resources { }
+namespace PostSharp.Sdk.Diagnostics { }
+namespace PostSharp.Settings.Messaging { }
+namespace PostSharp.VisualStudio.Services.ProjectSystem.Evaluation { }
+namespace PostSharp.VisualStudio.Services.ProjectSystem.PropertyStorage { }
+namespace PostSharp.VisualStudio.View.Theming { }
+namespace PostSharp.VisualStudio.ViewModel { }
+namespace PostSharp.VisualStudio.View.Forms { }

@@ -18,5 +18,9 @@ namespace PostSharp.VisualStudio.View.PropertyPages
         /// registrations.
         /// </summary>
         public const string Guid = "DD6B15C8-CFBA-4B35-B3EE-6D135DF7E94D";
+
+        public MainPropertyPage() : base( new MainPropertyPane() )
+        {
+        }
     }
 }

@@ -5,6 +5,7 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Settings.Utilities;
+using PostSharp.Settings.ErrorHandling;
 
 namespace PostSharp.VisualStudio.Package
 {

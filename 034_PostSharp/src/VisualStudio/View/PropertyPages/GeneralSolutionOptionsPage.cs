@@ -14,5 +14,8 @@ namespace PostSharp.VisualStudio.View.PropertyPages
     [ComVisible( true )]
     internal class GeneralSolutionOptionsPage : SolutionOptionPage
     {
+        public GeneralSolutionOptionsPage() : base( new GeneralSolutionOptionsPane() )
+        {
+        }
     }
 }

@@ -103,7 +103,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
 
         private void helpLinkLabel_LinkClicked( object sender, LinkLabelLinkClickedEventArgs e )
         {
-            PostSharp.Settings.WebBrowser.OpenUrl( Links.SolutionWideHelp, WebBrowserCampaigns.SolutionProperties );
+            WebBrowser.OpenUrl( Links.SolutionWideHelp, WebBrowserCampaigns.SolutionProperties );
         }
 
         private void OnDebuggingExtensionsRadioButtonCheckedChanged( object sender, EventArgs e )
@@ -113,7 +113,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
 
         private void debuggingExtensionLinkLabel_LinkClicked( object sender, LinkLabelLinkClickedEventArgs e )
         {
-            PostSharp.Settings.WebBrowser.OpenUrl( Links.DebuggingExtensions, WebBrowserCampaigns.SolutionProperties );
+            WebBrowser.OpenUrl( Links.DebuggingExtensions, WebBrowserCampaigns.SolutionProperties );
         }
     }
 }

@@ -10,6 +10,7 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Sdk.Diagnostics;
 using PostSharp.Sdk.Extensibility;
+using Task = System.Threading.Tasks.Task;
 using PostSharp.Settings.Messaging;
 using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services;
@@ -569,15 +570,15 @@ namespace PostSharp.VisualStudio.View.PropertyPages
             postsharp21ImportedProperty = new ProjectProperty(
                 "PostSharp21Imported",
                 ProjectPropertyStorage.Default,
-                valueIsLocked: true);
+                configurationIndependent: true);
             postsharp30ImportedProperty = new ProjectProperty(
                 "PostSharp30Imported",
                 ProjectPropertyStorage.Default,
-                valueIsLocked: true);
+                configurationIndependent: true);
             postsharp20ImportedProperty = new ProjectProperty(
                 "PostSharp20Imported",
                 ProjectPropertyStorage.Default,
-                valueIsLocked: true);
+                configurationIndependent: true);
             propertiesProperty = new ProjectProperty(
                 "PostSharpProperties",
                 ProjectPropertyStorage.Default,

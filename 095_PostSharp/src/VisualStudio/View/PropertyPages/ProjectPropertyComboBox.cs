@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.Post;
+using PostSharp.Settings.ErrorHandling;
 
 
 namespace PostSharp.VisualStudio.View.PropertyPages
@@ -49,11 +49,11 @@ namespace PostSharp.VisualStudio.View.PropertyPages
             }
             catch ( Exception exception )
             {
-                ExceptionServices.Handle( exception );
+                ExceptionHandler.OnException( exception );
             }
         }
 
-        public void SetValue( ProjectPropertyValue value, bool hasMultipleConfiguration )
+        public void SetInitialValue( ProjectPropertyValue value, bool hasMultipleConfiguration )
         {
             this.TransformItems();
 
@@ -73,7 +73,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
                 return;
             }
 
-            if ( value.Status == ProjectPropertyStatus.Inherited )
+            if ( value.Status == ProjectPropertyStatus.Default )
             {
                 var property = this.FindItem( value.Value );
                 var defaultProperty = (Item)this.Items[0];

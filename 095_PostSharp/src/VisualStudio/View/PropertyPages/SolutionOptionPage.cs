@@ -71,7 +71,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
             }
 
             this.initializing = true;
-            this.pane.LoadOptions();
+            _ = this.pane.LoadOptionsAsync();
             this.initializing = false;
 
             this.SetDirty(false);

@@ -9,8 +9,9 @@ namespace PostSharp.VisualStudio.View.PropertyPages
     {
         public string Title { get; set; }
 
-        public virtual void LoadOptions()
+        public virtual System.Threading.Tasks.ValueTask LoadOptionsAsync()
         {
+            return default;
         }
 
         public virtual void SaveOptions()

@@ -89,7 +89,7 @@ namespace PostSharp.VisualStudio.View.Options.CodeActions
                             if (child.AnyChangeMade)
                                 this.quickActionVisibilityManager.Value.SetVisibility(child.Object.QuickAction,
                                     child.IsFeatured
-                                        ? QuickActionVisibility.IdeFeatured
+                                        ? QuickActionVisibility.Featured
                                         : QuickActionVisibility.Hidden);
                         }
                     }

@@ -47,7 +47,7 @@ namespace PostSharp.VisualStudio.View.Options.General
             this.debuggingOptions.Save();
         }
 
-        protected DebuggingOptionsViewModel(IDebuggerOptions debuggerOptions)
+        public DebuggingOptionsViewModel(IDebuggerOptions debuggerOptions)
         {
             debuggerOptions.Changed += (sender, e) => { LoadProperties(); };
             // Reads and writes go through the editable object, not the one passed in.
