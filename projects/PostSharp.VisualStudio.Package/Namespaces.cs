@@ -85,3 +85,5 @@ namespace PostSharp.VisualStudio.Services.ProjectSystem.PropertyStorage { }
 namespace PostSharp.VisualStudio.View.Theming { }
 namespace PostSharp.VisualStudio.ViewModel { }
 namespace PostSharp.VisualStudio.View.Forms { }
+namespace PostSharp.CodeWeaver { }
+namespace PostSharp.Patterns.ComponentModel { }

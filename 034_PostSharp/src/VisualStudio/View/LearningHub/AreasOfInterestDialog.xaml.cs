@@ -59,7 +59,7 @@ namespace PostSharp.VisualStudio.View.LearningHub
          await this.LicensingService.WhenAvailableAsync();
          this.DataContext = this;
 
-         this.Options = (await this.readOnlyOptions.GetValueAsync()).GetEditable();
+         this.Options = (ILearningHubOptions) (await this.readOnlyOptions.GetValueAsync()).GetEditable();
          this.IsEnabled = true;
      }
 

@@ -15,7 +15,7 @@ namespace PostSharp.VisualStudio.View.LearningHub
         public string Name { get; private set; }
         public AdvisableCollection<LearningItemViewModel> Items => items;
 
-        protected LearningItemCategoryViewModel(LearningItemCategory category, string name)
+        public LearningItemCategoryViewModel(LearningItemCategory category, string name)
         {
             Category = category;
             Name = name;

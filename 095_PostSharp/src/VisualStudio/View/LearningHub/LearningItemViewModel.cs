@@ -82,7 +82,7 @@ namespace PostSharp.VisualStudio.View.LearningHub
 
         [Child] public AdvisableHashSet<string> Qualifiers { get; private set; }
 
-        protected LearningItemViewModel(LearningHubViewModel learningHub, XmlElement source, int originalScore)
+        public LearningItemViewModel(LearningHubViewModel learningHub, XmlElement source, int originalScore)
         {
             this.Qualifiers = new AdvisableHashSet<string>();
 
