@@ -87,3 +87,4 @@ namespace PostSharp.VisualStudio.ViewModel { }
 namespace PostSharp.VisualStudio.View.Forms { }
 namespace PostSharp.CodeWeaver { }
 namespace PostSharp.Patterns.ComponentModel { }
+namespace PostSharp.VisualStudio.View.ProjectTree { }

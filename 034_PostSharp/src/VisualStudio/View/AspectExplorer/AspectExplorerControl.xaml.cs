@@ -207,7 +207,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
         private bool areAspectsAvailable;
         
         [SafeForDependencyAnalysis]
-        public ICollection<DeclarationInfo> SelectedDeclarations => this.SelectedNode?.Declarations 
+        public ICollection<DeclarationInfo> SelectedDeclarations => (ICollection<DeclarationInfo>) this.SelectedNode?.Declarations 
                                                                     ?? Array.Empty<DeclarationInfo>();
 
 

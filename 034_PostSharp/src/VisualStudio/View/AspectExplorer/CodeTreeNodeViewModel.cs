@@ -13,7 +13,7 @@ using System.Linq;
 namespace PostSharp.VisualStudio.View.AspectExplorer
 {
     [Freezable]
-    internal sealed class CodeTreeNodeViewModel
+    internal sealed partial class CodeTreeNodeViewModel
     {
         public string Id { get; }
         public string Name { get; }
@@ -65,7 +65,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
         public CodeTreeNodeViewModel Parent { get; private set; }
 
 
-        protected CodeTreeNodeViewModel(
+        public CodeTreeNodeViewModel(
             ImageMoniker icon,
             string name,
             IComparer<CodeTreeNodeViewModel> childrenSorter,

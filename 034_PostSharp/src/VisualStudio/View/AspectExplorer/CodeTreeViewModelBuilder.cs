@@ -29,7 +29,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
         [Reference]
         private readonly ILanguageService languageService;
 
-        protected CodeTreeViewModelBuilder(
+        public CodeTreeViewModelBuilder(
             PsSolutionInfo solution,
             ILanguageService languageService,
             CodeGrouping grouping,
@@ -342,7 +342,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
             if ( type != null || ( containingType != null && this.groupByType ) )
             {
                 // Type.
-                string typeName = GetRelativeName( languageAdapter.GetClassViewName( containingType ), node );
+                string typeName = GetRelativeName( languageAdapter.GetClassViewName( containingType, ClassViewNameOptions.None ), node );
                 node = this.GetOrCreateNode( node, typeName, () => new CodeTreeNodeViewModel( ImageMonikers.Class, typeName, this.childrenSorter, DeclarationKind.Type ), containingType );
 
 
@@ -386,7 +386,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
                 parentTreeNode = await this.GetMemberNodeAsync( parentTreeNode, ( (AccessorDeclarationInfo) member ).ParentMember, cancellationToken );
             }
 
-            string memberName = GetRelativeName( languageAdapter.GetClassViewName( member ), parentTreeNode );
+            string memberName = GetRelativeName( languageAdapter.GetClassViewName( member, ClassViewNameOptions.None ), parentTreeNode );
             return this.GetOrCreateNode(
                 parentTreeNode,
                 memberName,

@@ -57,7 +57,13 @@ namespace PostSharp.VisualStudio.Model.Code
 
         TypeParameter,
 
-        Any
+        Any,
+
+        Generic,
+
+        Project,
+
+        Xml
 
     }
 

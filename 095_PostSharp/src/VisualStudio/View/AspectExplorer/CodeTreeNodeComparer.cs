@@ -10,7 +10,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
     using PostSharp.VisualStudio.Services.Configuration;
 
     [Immutable]
-    internal class CodeTreeNodeComparer : IComparer, IComparer<CodeTreeNode>
+    internal class CodeTreeNodeComparer : IComparer, IComparer<CodeTreeNodeViewModel>
     {
         private static readonly ImmutableDictionary<DeclarationKind, int> priorities;
 
@@ -44,15 +44,10 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
             this.sortOrder = sortOrder;
         }
 
-        private static int GetPriorityByKind(DeclarationInfo declarationInfo)
+        private static int GetPriorityByKind(DeclarationKind kind)
         {
-            if (declarationInfo == null)
-            {
-                return 0;
-            }
-
             int priority;
-            if (!priorities.TryGetValue(declarationInfo.Kind, out priority))
+            if (!priorities.TryGetValue(kind, out priority))
             {
                 priority = 10;
             }
@@ -62,24 +57,24 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
 
         public int Compare(object x, object y)
         {
-            return this.Compare((CodeTreeNode)x, (CodeTreeNode)y);
+            return this.Compare((CodeTreeNodeViewModel)x, (CodeTreeNodeViewModel)y);
         }
 
-        public int Compare(CodeTreeNode x, CodeTreeNode y)
+        public int Compare(CodeTreeNodeViewModel x, CodeTreeNodeViewModel y)
         {
             var result = 0;
 
             var sortOrder = this.sortOrder;
             if (sortOrder == CodeSortOrder.ByObjectType)
             {
-                result = GetPriorityByKind(x.Declaration).CompareTo(GetPriorityByKind(y.Declaration));
+                result = GetPriorityByKind(x.Kind).CompareTo(GetPriorityByKind(y.Kind));
             }
 
             if (result != 0)
             {
                 return result;
             }
-            return x.Text.CompareTo(y.Text);
+            return x.Name.CompareTo(y.Name);
         }
     }
 }
