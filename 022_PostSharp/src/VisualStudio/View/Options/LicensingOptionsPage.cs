@@ -14,7 +14,7 @@ namespace PostSharp.VisualStudio.View.Options
         public const string Name = "License";
         public LicensingControl TypedChild => (LicensingControl)Child;
 
-        protected override UserControl CreateWpfControl => new LicensingControl {  Background= Brushes.Transparent, TileBrush=SystemParameters.HighContrast? SystemColors.WindowBrush : new SolidColorBrush( Color.FromRgb( 255,255,255 )) };
+        protected override UserControl CreateWpfControl => new IdeLicensingControl {  Background= Brushes.Transparent, TileBrush=SystemParameters.HighContrast? SystemColors.WindowBrush : new SolidColorBrush( Color.FromRgb( 255,255,255 )) };
 
         protected override void OnActivated()
         {
