@@ -29,7 +29,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 
             var module = this.AspectWeaver.Module;
             this.locationInterceptionArgsType = module.Cache.GetItem(() => module.FindType(typeof(LocationInterceptionArgs)));
-            this.locationInitializationArgsType = module.Cache.GetItem(() => module.FindType(typeof(LocationInitializationArgs)));
+            this.locationInitializationArgsType = module.Cache.GetItem(() => module.FindType(typeof(OnInstanceLocationInitializedArgs)));
             this.onInstanceLocationInitializedAdvice = module.Cache.GetItem(() => module.FindType(typeof(OnInstanceLocationInitializedAdvice)));
             this.voidType = module.Cache.GetIntrinsic(IntrinsicType.Void);
 

@@ -67,7 +67,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
 
             if ((optimizations & LocationInterceptionAdviceOptimizations.UseEmptyImplementation) == 0)
             {
-                advice = new AdviceInstance(overrideMethod, (int)optimizations);
+                advice = new AdviceInstance(overrideMethod, (int)optimizations, null, true);
             }
             else
             {

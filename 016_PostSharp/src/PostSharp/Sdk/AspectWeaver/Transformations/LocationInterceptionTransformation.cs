@@ -13,6 +13,7 @@ using PostSharp.Reflection;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Utilities;
+using PostSharp.Sdk.WeavingSymbols;
 using Arguments = PostSharp.Aspects.Arguments;
 using PostSharp.Aspects;
 
@@ -32,9 +33,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
         private readonly Assets assets;
         private readonly LocationInterceptionAdviceArgsBuilder adviceArgsBuilder;
 
-        public LocationInterceptionTransformation( AspectWeaver parentAspectWeaver, GenericMethodReference getHandler,
-                                                   LocationInterceptionAdviceOptimizations getAdviceOpt, GenericMethodReference setHandler,
-                                                   LocationInterceptionAdviceOptimizations setAdviceOpt ) : base(parentAspectWeaver)
+        public LocationInterceptionTransformation( AspectWeaver parentAspectWeaver, ref LocationInterceptionAdvices advices ) : base(parentAspectWeaver)
         
         {
             ModuleDeclaration module = AspectInfrastructureTask.Project.Module;
@@ -42,10 +41,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
             // done once per module and shared by every transformation.
             this.assets = module.Cache.GetItem<Assets>( () => new Assets( module ) );
 
-            this.setAdviceOpt = setAdviceOpt;
-            this.setHandler = setHandler;
-            this.getAdviceOpt = getAdviceOpt;
-            this.getHandler = getHandler;
+            this.setAdviceOpt = (LocationInterceptionAdviceOptimizations) advices.Set.LegacyParameterOptimizations;
+            this.setHandler = advices.Set.Method;
+            this.getAdviceOpt = (LocationInterceptionAdviceOptimizations) advices.Get.LegacyParameterOptimizations;
+            this.getHandler = advices.Get.Method;
             this.Effects.Add( "ChangeControlFlow" );
             this.Effects.Add( "Custom" );
             this.adviceArgsBuilder = new LocationInterceptionAdviceArgsBuilder( this.AspectWeaverTask );
@@ -73,9 +72,9 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
         private static void AddHandlerDisplayName(StringBuilder stringBuilder, LocationInterceptionAdviceOptimizations opt, GenericMethodReference method, ref bool comma)
         {
-             // Handlers marked NoOp are left out of the display name; the comma flag is shared so
+             // Handlers marked IgnoreAdvice are left out of the display name; the comma flag is shared so
              // separators appear only between listed names.
-             if ((opt & LocationInterceptionAdviceOptimizations.NoOp) == 0)
+             if ((opt & LocationInterceptionAdviceOptimizations.IgnoreAdvice) == 0)
              {
                  if (comma)
                      stringBuilder.Append( ", " );
@@ -85,9 +84,17 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
              }
         }
 
-        public AspectWeaverTransformationInstance CreateInstance(AspectWeaverInstance aspectWeaverInstance, IMember targetLocation)
+        public AspectWeaverTransformationInstance CreateInstance(AspectWeaverInstance aspectWeaverInstance, IMember targetLocation, FieldDefDeclaration backingField)
         {
-            return new LocationInterceptionTransformationInstance(this, targetLocation, aspectWeaverInstance);
+            SymJoinPointAttributes symAttributes = aspectWeaverInstance.GetWeavingSymbolAttributes();
+            return new LocationInterceptionTransformationInstance(this, targetLocation, aspectWeaverInstance, symAttributes, symAttributes);
+        }
+
+        public AspectWeaverTransformationInstance CreateInstance(AspectWeaverInstance aspectWeaverInstance, IMember targetLocation, FieldDefDeclaration backingField,
+                                                                 SymJoinPointAttributes getterSymAttributes, SymJoinPointAttributes setterSymAttributes,
+                                                                 SymJoinPointAttributes initializedSymAttributes)
+        {
+            return new LocationInterceptionTransformationInstance(this, targetLocation, aspectWeaverInstance, getterSymAttributes, setterSymAttributes);
         }
 
         #endregion
@@ -154,19 +161,15 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
         private class Assets
         {
-            public readonly IGenericMethodDefinition LocationBindingConstructor;
             public readonly IGenericTypeDefinition LocationBindingType;
             public readonly IGenericMethodDefinition LocationInterceptionArgsImplConstructor;
             public readonly IField LocationInterceptionArgsImplTypedBindingField;
             public readonly IField LocationInterceptionArgsImplValueField;
             public readonly IMethod LocationInterceptionArgsGetLocationMethod;
-            public readonly IMethod LocationInterceptionArgsSetLocationNameMethod;
-            public readonly IMethod LocationInterceptionArgsSetLocationFullNameMethod;
 
             public Assets( ModuleDeclaration module )
             {
                 this.LocationBindingType = (IGenericTypeDefinition) module.FindType( typeof(LocationBinding<>) );
-                this.LocationBindingConstructor = module.FindMethod( this.LocationBindingType, ".ctor" );
 
                 IGenericTypeDefinition locationInterceptionArgsImplType =
                     (IGenericTypeDefinition) module.FindType( typeof(LocationInterceptionArgsImpl<>) );
@@ -177,15 +180,13 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 // breaks this lookup.
                 this.LocationInterceptionArgsImplValueField = module.FindField( locationInterceptionArgsImplType, "TypedValue" );
 
-                this.LocationInterceptionArgsSetLocationNameMethod = module.FindMethod( module.FindType( typeof(LocationInterceptionArgs) ), "set_LocationName" );
-                this.LocationInterceptionArgsSetLocationFullNameMethod = module.FindMethod( module.FindType( typeof(LocationInterceptionArgs) ), "set_LocationFullName" );
-                this.LocationInterceptionArgsGetLocationMethod = module.FindMethod( module.FindType( typeof(LocationInterceptionArgs) ), "get_Location" );
+                this.LocationInterceptionArgsGetLocationMethod = module.FindMethod( module.FindType( typeof(LocationLevelAdviceArgs) ), "get_Location" );
             }
         }
 
         #region Instance Class
 
-        private class LocationInterceptionTransformationInstance : InterceptionTransformationInstance
+        private class LocationInterceptionTransformationInstance : InterceptionTransformationInstance, IExtendedSemanticsTransformationInstance
         {
             private readonly LocationInterceptionTransformation parent;
             private readonly IMember targetLocation;
@@ -194,14 +195,19 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
             private readonly ITypeSignature abstractBindingType;
             private readonly IField bindingField;
             private readonly IMethod handlerArgumentConstructor;
-            private BindingTypeInfo bindingTypeInfo;
+            private readonly SymJoinPointAttributes getterSymAttributes;
+            private readonly SymJoinPointAttributes setterSymAttributes;
+            private LocationBindingTypeBuilder bindingTypeInfo;
 
             /// <inheritdoc/>
-            public LocationInterceptionTransformationInstance( LocationInterceptionTransformation parent, IMember targetLocation, AspectWeaverInstance aspectWeaverInstance )
+            public LocationInterceptionTransformationInstance( LocationInterceptionTransformation parent, IMember targetLocation, AspectWeaverInstance aspectWeaverInstance,
+                                                               SymJoinPointAttributes getterSymAttributes, SymJoinPointAttributes setterSymAttributes )
                 : base( parent, aspectWeaverInstance )
             {
                 this.parent = parent;
                 this.targetLocation = targetLocation;
+                this.getterSymAttributes = getterSymAttributes;
+                this.setterSymAttributes = setterSymAttributes;
                 PropertyDeclaration targetProperty;
                 FieldDefDeclaration targetField;
                 // A location is either a property or a field; anything that is not a property is
@@ -228,11 +234,28 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                 // One generic map over the location type instantiates the binding type, the typed
                 // binding field and the args constructor, so all three agree on the value type.
-                this.abstractBindingTypeGenericMap = new GenericMap(genericArguments, null);
+                this.abstractBindingTypeGenericMap = new GenericMap(targetLocation.Module, genericArguments, null);
                 this.abstractBindingType = this.parent.assets.LocationBindingType.GetGenericInstance(this.abstractBindingTypeGenericMap);
                 this.bindingField = this.parent.assets.LocationInterceptionArgsImplTypedBindingField.GetGenericInstance(this.abstractBindingTypeGenericMap);
                 this.handlerArgumentConstructor = this.parent.assets.LocationInterceptionArgsImplConstructor.GetGenericInstance(this.abstractBindingTypeGenericMap);
            }
+
+            /// <summary>
+            /// The getter and the setter whose advice is not ignored: the location pipeline adds a setter to a property
+            /// that has none when the setter is intercepted.
+            /// </summary>
+            public MethodSemantics SupportedSemantics
+            {
+                get
+                {
+                    MethodSemantics semantics = MethodSemantics.None;
+                    if ( (this.parent.getAdviceOpt & LocationInterceptionAdviceOptimizations.IgnoreAdvice) == 0 )
+                        semantics |= MethodSemantics.Getter;
+                    if ( (this.parent.setAdviceOpt & LocationInterceptionAdviceOptimizations.IgnoreAdvice) == 0 )
+                        semantics |= MethodSemantics.Setter;
+                    return semantics;
+                }
+            }
 
             /// <inheritdoc/>
             public override MethodBodyTransformationOptions GetOptions( MetadataDeclaration originalTargetElement, MethodSemantics semantic )
@@ -257,9 +280,9 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         throw ExceptionHelper.CreateInvalidEnumerationValueException( semantic, "semantic" );
                 }
 
-                // A NoOp advice needs a branch to the original body instead of the interception
+                // An ignored advice (IgnoreAdvice) needs a branch to the original body instead of the interception
                 // code emitted by Implement.
-                if ( (opt & LocationInterceptionAdviceOptimizations.NoOp) != 0 )
+                if ( (opt & LocationInterceptionAdviceOptimizations.IgnoreAdvice) != 0 )
                     options |= MethodBodyTransformationOptions.CreateBranch;
 
 
@@ -274,7 +297,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                 MethodMapping methodMapping = context.MethodMapping;
 
-                using (InstructionWriter instructionWriter = new InstructionWriter())
+                using (InstructionWriter instructionWriter = InstructionWriter.GetInstance())
                 {
                     // The binding type is created once per instance and shared by the getter and
                     // setter bodies implemented later.
@@ -340,9 +363,9 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         context.AddRedirection( redirection );
                     }
 
-                    // With NoOp the advice does nothing, so an empty redirection is registered and
+                    // With IgnoreAdvice the advice does nothing, so an empty redirection is registered and
                     // no args object or handler call is emitted.
-                    if ( (optimizations & LocationInterceptionAdviceOptimizations.NoOp) != 0 )
+                    if ( (optimizations & LocationInterceptionAdviceOptimizations.IgnoreAdvice) != 0 )
                     {
                         context.AddRedirection( new MethodBodyTransformationRedirection() );
                         return;
@@ -355,7 +378,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                     // add the source symbol.
                     if ( context.MustAddSymJoinPoint )
-                        AddSymJoinPoint( context.OriginalTargetElement, context.MethodSemantic, context.Ordinal );
+                        AddSymJoinPoint( context.OriginalTargetElement, context.MethodSemantic, context.Ordinal,
+                                         context.MethodSemantic == MethodSemantics.Getter ? this.getterSymAttributes : this.setterSymAttributes );
 
                     // Create try/finally.
                     InstructionBlock eventDispatchBlock, handlerInvocationWrapperBody, handlerInvocationWrapperFinallyBody, handlerInvocationWrapperEndBlock;
@@ -391,10 +415,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     MethodMappingWriter mappingWriter = methodMapping.CreateWriter();
 
                     // declare the args local
-                    LocalVariableSymbol eventArgsVariable = null;
+                    ILocalStorage eventArgsVariable = null;
                     // Holds the binding that was in the args object before this call, so the
                     // finally block can put it back after the handler returns.
-                    LocalVariableSymbol oldBindingVariable = context.InstructionBlock.DefineLocalVariable( this.abstractBindingType, DebuggerSpecialNames.GetVariableSpecialName( "oldBinding", DebuggerSpecialVariableKind.ShortLived ) );
+                    LocalVariableSymbol oldBindingVariable = context.InstructionBlock.DefineLocalVariable( this.abstractBindingType, DebuggerSpecialNames.GetVariableSpecialName( context.InstructionBlock.Domain, "oldBinding", DebuggerSpecialVariableKind.ShortLived ) );
 
                     // Emit the code to initialize the args object.
                     this.parent.adviceArgsBuilder.EmitStoreAdviceArgsToLocal( this.AspectWeaverInstance, 
@@ -402,18 +426,20 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         argumentsWriter, 
                         mappingWriter, 
                         redirectInfo != null ? redirectInfo.MethodMapping : null, 
-                        (optimizations & LocationInterceptionAdviceOptimizations.NoArgsDescription) == 0,
+                        (optimizations & LocationInterceptionAdviceOptimizations.IgnoreGetLocation) == 0,
+                        (optimizations & LocationInterceptionAdviceOptimizations.IgnoreGetDeclarationIdentifier) == 0,
                         targetProperty,
+                        (MetadataDeclaration) this.targetLocation,
                         targetProperty.DeclaringType.GetGenericInstance( methodMapping.GenericMap ), 
                         ref eventArgsVariable, 
                         oldBindingVariable, 
                         handlerArgumentConstructor, this.bindingField,
-                        this.bindingTypeInfo.SingletonField.GetGenericInstance(this.bindingTypeInfo.CurrentToBindingGenericMap) );
+                        this.bindingTypeInfo.SingletonField.GetGenericInstance(this.bindingTypeInfo.BindingToCalledGenericMap) );
 
                     // For setters, set the event args value too.
                     if ( context.MethodSemantic == MethodSemantics.Setter )
                     {
-                        instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, eventArgsVariable );
+                        eventArgsVariable.EmitLoad( instructionWriter );
 
                         mappingWriter.EmitLoadArgument( methodMapping.MethodSignature.ParameterCount - 1, instructionWriter );
 
@@ -421,25 +447,14 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         instructionWriter.EmitInstructionField( OpCodeNumber.Stfld, this.parent.assets.LocationInterceptionArgsImplValueField.GetGenericInstance( this.abstractBindingTypeGenericMap ) );
                     }
 
-                    // Set the locationName
-                    if ((optimizations & LocationInterceptionAdviceOptimizations.NoLocationName) == 0)
-                    {
-                        instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, eventArgsVariable);
-                        instructionWriter.EmitInstructionString(OpCodeNumber.Ldstr, (LiteralString)targetProperty.Name);
-                        instructionWriter.EmitInstructionMethod(OpCodeNumber.Call, this.parent.assets.LocationInterceptionArgsSetLocationNameMethod);                        
-                    }
-
-                    // Set the locationFullName
-                    if ( (optimizations & LocationInterceptionAdviceOptimizations.NoLocationFullName) == 0 )
-                    {
-                        instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, eventArgsVariable );
-                        instructionWriter.EmitInstructionString( OpCodeNumber.Ldstr, (LiteralString) (targetProperty.DeclaringType.GetReflectionName() + "." + targetProperty.Name) );
-                        instructionWriter.EmitInstructionMethod( OpCodeNumber.Call, this.parent.assets.LocationInterceptionArgsSetLocationFullNameMethod );
-                    }
+                    // Set the locationName and the locationFullName
+                    this.parent.adviceArgsBuilder.EmitSetLocationProperties( this.AspectWeaverInstance, instructionWriter, eventArgsVariable, targetProperty, false,
+                                                                            (optimizations & LocationInterceptionAdviceOptimizations.IgnoreGetLocationFullName) == 0,
+                                                                            (optimizations & LocationInterceptionAdviceOptimizations.IgnoreGetLocationName) == 0 );
 
                     // Both branches of the semantic switch may leave handler null when no handler
                     // reference was given; from here on a handler is required to emit the call.
-                    ExceptionHelper.AssumeNotNull( handler );
+                    Assertion.AssumeNotNull( handler );
 
                     instructionWriter.DetachInstructionSequence();
 
@@ -449,7 +464,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                     // Call handler.
                     this.AspectWeaverInstance.AspectRuntimeInstanceField.EmitLoadField( instructionWriter, mappingWriter );
-                    instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, eventArgsVariable );
+                    eventArgsVariable.EmitLoad( instructionWriter );
 
 
                     // A sealed handler can be called directly; otherwise callvirt is used so
@@ -459,7 +474,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     // Copy the value back to the retval.
                     if (context.MethodSemantic == MethodSemantics.Getter)
                     {
-                        instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, eventArgsVariable);
+                        eventArgsVariable.EmitLoad( instructionWriter );
                         instructionWriter.EmitInstructionField(OpCodeNumber.Ldfld, this.parent.assets.LocationInterceptionArgsImplValueField.GetGenericInstance(this.abstractBindingTypeGenericMap));
                         instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Stloc, context.ReturnValueVariable);
                     }
@@ -482,13 +497,13 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         if ( methodMapping.MethodMappingInformation.HasByRefParameter )
                         {
                             // Copy +ref back from local variables to arguments that are specified as byref.
-                            argumentsWriter.EmitStoreByRefArguments( mappingWriter, instructionWriter );
+                            argumentsWriter.EmitRestoreOutputArguments( mappingWriter, instructionWriter );
                         }
 
                         // Restore the old binding in the event args.
                         if (hasEventArgAdvice)
                         {
-                            instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, eventArgsVariable );
+                            eventArgsVariable.EmitLoad( instructionWriter );
                             instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, oldBindingVariable);
                             instructionWriter.EmitInstructionField(OpCodeNumber.Stfld, this.bindingField );
                         }
@@ -501,73 +516,24 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 }
             }
 
-            private BindingTypeInfo CreateBindingType(MethodBodyTransformationContext context, PropertyDeclaration targetProperty)
+            private LocationBindingTypeBuilder CreateBindingType(MethodBodyTransformationContext context, PropertyDeclaration targetProperty)
             {
-                return this.CreateBindingType( context, targetProperty.Name, parent.assets.LocationBindingConstructor, new GenericMap( new[] { this.locationType }, null ) );
+                return LocationBindingTypeBuilder.CreateLocationBindingType( this.AspectWeaverInstance, context, targetProperty.Name,
+                                                                             new GenericMap( targetProperty.Module, new[] { this.locationType }, null ), targetProperty );
             }
 
-            private RedirectInfo ImplementBindingHandler(BindingTypeInfo bindingTypeInfo, MethodSemantics semantic,
+            private RedirectInfo ImplementBindingHandler(LocationBindingTypeBuilder bindingTypeInfo, MethodSemantics semantic,
                                                          InstructionWriter instructionWriter, MethodMapping methodMapping, 
                                                          ITypeSignature aspectArgsType)
             {
-                TypeDefDeclaration bindingType = bindingTypeInfo.Type;
-                
-                // Create method definition.
-                string defName = semantic == MethodSemantics.Getter ? "GetValue" : "SetValue";
-
-                // A binding type gets only one GetValue and one SetValue; when it already exists,
-                // no new redirection is produced and null tells Implement to stop the pipeline for
-                // this body.
-                if (bindingType.Methods.GetOneByName(defName) != null)
+                // Create method definition. A binding type gets only one GetValue and one SetValue; when it already exists,
+                // no new redirection is produced and null tells Implement to stop the pipeline for this body.
+                ITypeSignature bindingLocationType = this.locationType.MapGenericArguments( bindingTypeInfo.CurrentToBindingGenericMap );
+                MethodDefDeclaration method = bindingTypeInfo.CreateHandlerMethod( semantic, bindingLocationType );
+                if ( method == null )
                     return null;
 
-
-                ModuleDeclaration module = bindingType.Module;
-                // The GetValue and SetValue overrides are virtual instance methods with
-                // protected-or-internal style family access.
-                MethodDefDeclaration method = new MethodDefDeclaration
-                                                  {
-                                                      Attributes =
-                                                          MethodAttributes.FamANDAssem | MethodAttributes.Family |
-                                                          MethodAttributes.Virtual | MethodAttributes.HideBySig,
-                                                      Name = defName,
-                                                      CallingConvention = CallingConvention.HasThis
-                                                  };
-                bindingType.Methods.Add( method );
-
-                // The instance is passed as a managed reference to object so the binding can reach
-                // the target through it.
-                ParameterDeclaration instanceParameter =
-                    new ParameterDeclaration( 0, "instance",
-                                              new PointerTypeSignature( module.Cache.GetIntrinsic( IntrinsicType.Object ), true ) );
-                method.Parameters.Add( instanceParameter );
-
-                ParameterDeclaration indexParameter = new ParameterDeclaration( 1, "index", module.Cache.GetType( typeof(Arguments) ) );
-                method.Parameters.Add( indexParameter );
-
-                ParameterDeclaration valueParameter, aspectArgsParameter;
-
-
-                if (semantic == MethodSemantics.Setter)
-                {
-                    // Setter has a value parameter of the location type.
-                    valueParameter = new ParameterDeclaration( 2, "value", this.locationType );
-                    method.Parameters.Add( valueParameter );
-
-                    aspectArgsParameter = new ParameterDeclaration(3, "aspectArgs", module.Cache.GetIntrinsic(IntrinsicType.Object));
-                    method.Parameters.Add(aspectArgsParameter);
-                    
-                    // Setter return void
-                    method.ReturnParameter = ParameterDeclaration.CreateReturnParameter( module.Cache.GetIntrinsic( IntrinsicType.Void ) );
-                }
-                else
-                {
-                    aspectArgsParameter = new ParameterDeclaration(2, "aspectArgs", module.Cache.GetIntrinsic(IntrinsicType.Object));
-                    method.Parameters.Add(aspectArgsParameter);
-
-                    // Getter returns the property/return type.
-                    method.ReturnParameter = ParameterDeclaration.CreateReturnParameter( this.locationType );
-                }
+                ModuleDeclaration module = method.Module;
 
                 // Create the method body.
                 method.MethodBody = new MethodBodyDeclaration();
@@ -610,7 +576,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 {
                     // The getter body only returns this local; the original accessor code is
                     // redirected into the branching block before it.
-                    returnVariable = method.MethodBody.RootInstructionBlock.DefineLocalVariable( this.locationType, DebuggerSpecialNames.ReturnValueVariableName );
+                    returnVariable = method.MethodBody.RootInstructionBlock.DefineLocalVariable( bindingLocationType, DebuggerSpecialNames.GetReturnValueVariableName( module.Domain ) );
                     instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, returnVariable );
                 }
                 else
