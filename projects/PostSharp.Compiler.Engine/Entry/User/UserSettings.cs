@@ -175,6 +175,32 @@ namespace PostSharp.Sdk.User
         }
 
         /// <summary>
+        /// Forgets the identifier of this device; the next read of <see cref="DeviceId"/> creates a new one.
+        /// </summary>
+        public static void ResetDeviceId()
+        {
+            try
+            {
+                using ( RegistryKey key = OpenKey( false, true, null ) )
+                {
+                    key?.DeleteValue( "DeviceId", false );
+                }
+            }
+            catch ( SystemException e )
+            {
+                CommonTrace.UserSettings?.WriteLine( "Cannot delete the registry value DeviceId: {0}", e.Message );
+            }
+        }
+
+        /// <summary>
+        /// Reads the settings again (another process may have changed them). Every property reads the registry, so
+        /// nothing is kept to read again.
+        /// </summary>
+        public static void Refresh()
+        {
+        }
+
+        /// <summary>
         /// Counts the builds of the current day and returns the new count.
         /// </summary>
         public static int IncrementBuildCountToday()
