@@ -13,18 +13,12 @@ namespace PostSharp.VisualStudio.View.Metrics
         [Reference]
         private MetricsControl control;
 
-        public override System.Windows.Forms.IWin32Window Window
-        {
-            get { return this.control; }
-        }
-
         protected override void Dispose( bool disposing )
         {
             base.Dispose( disposing );
 
             if ( disposing && this.control != null )
             {
-                this.control.Dispose();
                 this.control = null;
             }
         }
@@ -37,18 +31,7 @@ namespace PostSharp.VisualStudio.View.Metrics
             this.Caption = "PostSharp Metrics";
 
             this.control = new MetricsControl();
-        }
-
-        protected override void Initialize()
-        {
-            base.Initialize();
-
-            GlobalServiceProvider.AddInitializeAction( this.OnPackageInitialized );
-        }
-
-        private void OnPackageInitialized( System.ComponentModel.Composition.ICompositionService compositionService )
-        {
-            this.control.Initialize( compositionService );
+            this.Content = this.control;
         }
     }
 }
