@@ -232,6 +232,29 @@ namespace Shop
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Ledger", catalogue ) ).Actions );
         }
 
+        // The "add architecture constraint" group (034's rule, 068's caption): on a public class its dialog offers the
+        // constraints that apply there; on an internal class, where none applies, it has no instance.
+        [Fact]
+        public async Task CatalogueGroupsTheArchitectureConstraintsThatApply()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[]
+                                                     {
+                                                         new Services.QuickAction.Actions.Architecture.InternalConstraintActionDiagnostic(),
+                                                         new Services.QuickAction.Actions.Architecture.AddConstraintActionDiagnosticActionRule( this.evaluator )
+                                                     },
+                                                     this.evaluator, default );
+
+            var (context, actions) = await this.GetActionsAsync<ClassDeclarationSyntax>( "Order", catalogue );
+            var group = Assert.Single( actions, a => a.IsGroup );
+            Assert.Equal( "Add architecture constraint", group.Caption );
+            var instance = (SelectActionActionInstance) await group.CreateInstanceAsync( context, CancellationToken.None );
+            var constraint = (CustomAttributeQuickAction) Assert.Single( instance.Children ).QuickAction;
+            Assert.Equal( "PostSharp.Constraints.InternalAttribute", constraint.AttributeFullName );
+
+            var (ledger, ledgerActions) = await this.GetActionsAsync<ClassDeclarationSyntax>( "Ledger", catalogue );
+            Assert.Null( await Assert.Single( ledgerActions ).CreateInstanceAsync( ledger, CancellationToken.None ) );
+        }
+
         // The required contract (095's action, ported to the asynchronous instances): on a string, its instance says
         // that whitespace is refused too; none on a value type.
         [Fact]

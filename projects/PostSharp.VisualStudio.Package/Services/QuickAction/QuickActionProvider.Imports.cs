@@ -21,6 +21,9 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             foreach ( var rule in this.Rules )
             {
                 rule.AcceptableTargets.EnumerateTargets( t => this.quickActionsPerTarget.Add( t, rule ) );
+
+                // The "add architecture constraint" group imports the provider that holds it.
+                ( rule as Actions.Architecture.AddConstraintActionDiagnosticActionRule )?.ImportQuickActionProvider( this );
             }
         }
     }

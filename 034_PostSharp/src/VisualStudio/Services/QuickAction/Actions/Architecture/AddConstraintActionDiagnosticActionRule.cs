@@ -11,7 +11,7 @@ using VSLangProj;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
 {
     [Immutable]
-    internal sealed class AddConstraintActionDiagnosticActionRule : QuickActionRule
+    internal sealed partial class AddConstraintActionDiagnosticActionRule : QuickActionRule
     {
         [Reference] 
         private QuickActionProvider quickActionProvider;
@@ -19,7 +19,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
         private IQuickActionContextFilterEvaluator quickActionContextEvaluator;
 
         [Immutable]
-        private class AddConstraintAction : SelectActionAction
+        private partial class AddConstraintAction : SelectActionAction
         {
             protected override async ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync(
                 QuickActionContext context,
