@@ -8,7 +8,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [NotifyPropertyChanged]
     [ReaderWriterSynchronized]
-    public sealed class MulticastOptions
+    public sealed partial class MulticastOptions
     {
         private bool includeStruct = true;
         private string contextNamespace;

@@ -10,10 +10,10 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions
     namespace Diagnostics
     {
         [Immutable]
-        internal sealed class LogActionDiagnosticActionRule : CustomAttributeQuickActionRule
+        internal sealed partial class LogActionDiagnosticActionRule : CustomAttributeQuickActionRule
         {
             [Immutable]
-            private sealed class LogAction : CustomAttributeQuickAction
+            private sealed partial class LogAction : CustomAttributeQuickAction
             {
                 public override System.Threading.Tasks.ValueTask<IQuickActionInstance> CreateInstanceAsync( QuickActionContext context, System.Threading.CancellationToken cancellationToken )
                 {
@@ -48,7 +48,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions
                     this.SetMulticastOptions( state.MulticastOptions, properties );
                 }
 
-                if (this.Context.ContextKind == ActionContextKind.Project &&
+                if (this.Context.ContextKind == QuickActionContextKind.Project &&
                     state.SelectedProfile.ProfileName != "Default" &&
                     state.SelectedProfile.ProfileName != "Exceptions")
                 {

@@ -28,8 +28,8 @@ namespace PostSharp.VisualStudio.View.Dialogs.Multicast
             var parts = new List<IWizardPart>();
             switch (this.context.ContextKind)
             {
-                case QuickActionContextKind.None:
-                case QuickActionContextKind.Add:
+                case QuickActionContextKind.Solution:
+                case QuickActionContextKind.Project:
                     parts.Add( new MulticastTypePage( controller, this.model ) );
                     parts.Add( new MulticastMethodPage( controller, this.model ) );
                     break;

@@ -6,7 +6,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Wizard;
 using PostSharp.VisualStudio.Services.QuickAction;
-using ProjectSystem.Utilities;
 
 namespace PostSharp.VisualStudio.View.Dialogs.Multicast
 {
@@ -18,15 +17,20 @@ namespace PostSharp.VisualStudio.View.Dialogs.Multicast
     [ThreadAffine]
     public partial class MulticastMethodPage : WizardPage
     {
-        public MulticastMethodPage()
+        public MulticastMethodPage( IWizardController controller, MulticastOptions options ) : base( controller )
         {
+            this.options = options;
             this.InitializeComponent();
+            this.WizardModeChanged( this, EventArgs.Empty );
         }
+
+        [Reference]
+        private readonly MulticastOptions options;
 
         [OnParentChanged]
         private void WizardModeChanged(object sender, EventArgs e)
         {
-            var model = (MulticastOptions) this.Parent;
+            var model = this.options;
             model.PropertyChanged += (s, a) =>
             {
                 this.NextButtonEnabled = model.IncludeAnyMethodVisibility && 

@@ -33,7 +33,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics
             var extensibilityActionWizardProcess = new LogWizardProcess(this);
             
             return customActionWizardProcess != null
-                ? new CompositeProgressProcess(customActionWizardProcess, extensibilityActionWizardProcess): extensibilityActionWizardProcess;
+                ? new CompositeProgressProcess(new[] {customActionWizardProcess, extensibilityActionWizardProcess}): extensibilityActionWizardProcess;
         }
     }
 }
