@@ -232,6 +232,27 @@ namespace Shop
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Ledger", catalogue ) ).Actions );
         }
 
+        // Logging (034's rule, 068's targets): offered on a method, not on a property; its instance writes [Log], or
+        // [LogException] when the dialog's profile is "Exceptions".
+        [Fact]
+        public async Task CatalogueOffersLoggingOnMethodsWithTheProfilesAttribute()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Diagnostics.LogActionDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var (context, actions) = await this.GetActionsAsync<MethodDeclarationSyntax>( "Ship", catalogue );
+            var action = Assert.Single( actions );
+            Assert.Equal( "Add logging", action.Caption );
+            Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
+
+            var instance = (Services.QuickAction.Actions.Diagnostics.LogActionInstance) await action.CreateInstanceAsync( context, CancellationToken.None );
+            Assert.Equal( "Log", instance.AttributeShortName );
+            Assert.Contains( "PostSharp.Extensibility", instance.GetImports() );
+
+            instance.State.SelectedProfile = new Services.QuickAction.Actions.Diagnostics.LogProfileModel { ProfileName = "Exceptions" };
+            Assert.Equal( "LogException", instance.AttributeShortName );
+        }
+
         // The "add architecture constraint" group (034's rule, 068's caption): on a public class its dialog offers the
         // constraints that apply there; on an internal class, where none applies, it has no instance.
         [Fact]
