@@ -5,7 +5,7 @@ using PostSharp.VisualStudio.Services.Assistant;
 
 // ReSharper disable CheckNamespace
 
-namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
+namespace PostSharp.VisualStudio.View.Assistant
 {
     [Immutable]
     public abstract class AssistantItemViewModel
@@ -18,7 +18,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
     }
 
     [Immutable]
-    public abstract class AssistantItemViewModel<T> : AssistantItemViewModel
+    public abstract partial class AssistantItemViewModel<T> : AssistantItemViewModel
         where T : AssistantItem
     {
         /// <summary>

@@ -2,13 +2,13 @@ using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.Assistant;
 
-namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
+namespace PostSharp.VisualStudio.View.Assistant
 {
     /// <summary>
     /// Adds no members; it only fixes the item type for the generic base.
     /// </summary>
     [Immutable]
-    public class OtherAssistantItemViewModel : AssistantItemViewModel<OtherAssistantItem>
+    public partial class OtherAssistantItemViewModel : AssistantItemViewModel<OtherAssistantItem>
     {
     }
 }

@@ -6,7 +6,6 @@ using Microsoft.VisualStudio.Threading;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.Assistant;
-using PostSharp.VisualStudio.Services.Locator.Extensions;
 using Microsoft.VisualStudio.Language.Intellisense;
 using System;
 using System.Threading;

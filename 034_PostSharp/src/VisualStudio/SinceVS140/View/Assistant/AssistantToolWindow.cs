@@ -6,7 +6,7 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using Microsoft.VisualStudio.Shell;
 
-namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
+namespace PostSharp.VisualStudio.View.Assistant
 {
     /// <summary>
     /// The shell identifies this tool window type by this GUID, so changing it creates a separate
@@ -24,12 +24,8 @@ namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
             this.BitmapIndex = 0;
             this.Caption = "PostSharp Assistant";
             this.control = new AssistantControl();
+            this.Content = this.control;
         }
-
-        /// <summary>
-        /// The shell hosts the Windows Forms control as the window.
-        /// </summary>
-        public override System.Windows.Forms.IWin32Window Window => this.Control;
 
         public AssistantControl Control => this.control;
 
@@ -39,8 +35,6 @@ namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
 
             if (disposing && this.Control != null)
             {
-                this.Control.Dispose();
-                // Clearing the field makes a repeated Dispose skip disposing the control again.
                 this.control = null;
             }
         }
