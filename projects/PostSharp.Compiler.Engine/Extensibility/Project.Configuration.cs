@@ -187,7 +187,8 @@ namespace PostSharp.Sdk.Extensibility
             if ( element != null && !this.SetTaskProperties( task, element ) )
                 return null;
 
-            this.AddTaskInstance( task );
+            // The task is initialized once the tasks it requires are in (its Initialize reads their services).
+            this.AddTaskInstance( task, false );
 
             if ( taskType != null )
             {
@@ -197,6 +198,9 @@ namespace PostSharp.Sdk.Extensibility
                         return null;
                 }
             }
+
+            if ( this.moduleLoaded )
+                task.InitializeTask( this );
 
             return task;
         }
@@ -264,7 +268,7 @@ namespace PostSharp.Sdk.Extensibility
             return true;
         }
 
-        private void AddTaskInstance( Task task )
+        private void AddTaskInstance( Task task, bool initialize = true )
         {
             this.tasks.Add( task );
 
@@ -279,7 +283,7 @@ namespace PostSharp.Sdk.Extensibility
                 }
             }
 
-            if ( this.moduleLoaded )
+            if ( this.moduleLoaded && initialize )
                 task.InitializeTask( this );
 
             this.taskCollection?.OnTaskAdded( task );

@@ -1,8 +1,7 @@
 namespace PostSharp.Sdk.Extensibility.Configuration
 {
-    // The task type "AspectWeaver.Serialization" of 100's ApplicationConfigurationData (the aspects serialized at build
-    // time), and the weaver's dependency on it. Its dependency on "MetadataEmitter" is left out: 100's
-    // MetadataEmitterTask waits for the code model's MetadataDeclarationKind, in no part.
+    // The task types "AspectWeaver.Serialization" (the aspects serialized at build time) and "MetadataEmitter" (whose
+    // service it reads) of 100's ApplicationConfigurationData, and the weaver's dependency on the first.
     internal static partial class EngineTaskTypes
     {
         static partial void AddAspectSerializationTaskType( TaskTypeConfigurationCollection taskTypes )
@@ -14,8 +13,16 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                         new DependencyConfigurationCollection
                         {
                             new DependencyConfiguration( "AspectInfrastructure" ),
-                            new DependencyConfiguration( "AspectInfrastructure.TypeInitialization", true ) { Position = DependencyPosition.After }
+                            new DependencyConfiguration( "AspectInfrastructure.TypeInitialization", true ) { Position = DependencyPosition.After },
+                            new DependencyConfiguration( "MetadataEmitter" )
                         }
+                } );
+
+            taskTypes.Add(
+                new TaskTypeConfiguration( "MetadataEmitter", project => new Tasks.MetadataEmitterTask(), TaskPhase.Generate )
+                {
+                    Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "Compile" ) { Position = DependencyPosition.After } },
+                    ExportedServices = new System.Collections.Generic.List<System.Type> { typeof(Tasks.IMetadataEmitterService) }
                 } );
 
             AddDependency( taskTypes, "AspectWeaver", new DependencyConfiguration( "AspectWeaver.Serialization", true ) { Position = DependencyPosition.After } );
