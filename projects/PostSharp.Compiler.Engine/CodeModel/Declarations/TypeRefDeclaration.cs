@@ -10,7 +10,7 @@ namespace PostSharp.Sdk.CodeModel
     /// A reference to a type of another module or assembly. Its parent is its resolution scope (an assembly reference,
     /// a module reference, the module, or the type reference that declares it).
     /// </summary>
-    public sealed partial class TypeRefDeclaration : NamedMetadataDeclaration, IType, INamedType, IMemberRefResolutionScope, ITypeRefResolutionScope
+    public sealed partial class TypeRefDeclaration : NamedMetadataDeclaration, IType, INamedType, IGenericTypeDefinition, IMemberRefResolutionScope, ITypeRefResolutionScope
     {
         private TypeDefDeclaration resolved;
 
@@ -141,13 +141,26 @@ namespace PostSharp.Sdk.CodeModel
                 : null;
         }
 
-        public bool IsGenericDefinition => false;
+        // A reference to a generic type is a generic definition, with the generic parameters of the type it points to.
+        public int GenericParameterCount => this.GetTypeDefinition( BindingOptions.DontThrowException )?.GenericParameters.Count ?? 0;
+
+        public IGenericParameter GetGenericParameter( int ordinal ) => this.Module.Cache.GetGenericParameter( ordinal, GenericParameterKind.Type );
+
+        public bool IsGenericDefinition => this.GenericParameterCount > 0;
 
         public bool IsGenericInstance => false;
 
         public bool ContainsGenericArguments() => false;
 
-        public GenericMap GetGenericContext( GenericContextOptions options = GenericContextOptions.None ) => DeclarationSignatures.EmptyMap;
+        public GenericMap GetGenericContext( GenericContextOptions options = GenericContextOptions.None )
+            => this.IsGenericDefinition
+                ? new GenericMap( this.Module, this.Module.Cache.GetGenericParameterArray( this.GenericParameterCount, GenericParameterKind.Type ), null )
+                : DeclarationSignatures.EmptyMap;
+
+        public IType GetGenericInstance( GenericMap genericMap )
+            => this.IsGenericDefinition
+                ? this.Module.TypeSpecs.GetBySignature( new TypeSignatures.GenericTypeInstanceTypeSignature( this, genericMap.GetGenericTypeParameters() ) )
+                : this;
 
         public int? GetValueSize() => this.GetTypeDefinition( BindingOptions.DontThrowException )?.GetValueSize();
 
