@@ -78,7 +78,7 @@ namespace PostSharp.Sdk.CodeModel
 
         /// <summary>
         /// Gets or sets the body of the method; a method read from a file gets its body from the module's reader when
-        /// first asked for.
+        /// first asked for, another method whose attributes allow a body an empty body.
         /// </summary>
         public MethodBodyDeclaration MethodBody
         {
@@ -89,6 +89,8 @@ namespace PostSharp.Sdk.CodeModel
                     this.methodBodyLoaded = true;
                     if ( this.BodyRva != 0 && this.Module?.ModuleReader != null )
                         this.SetMethodBody( this.Module.ModuleReader.ReadMethodBody( this ) );
+                    else if ( this.BodyRva == 0 && this.MayHaveBody )
+                        this.SetMethodBody( new MethodBodyDeclaration() );
                 }
 
                 return this.methodBody;

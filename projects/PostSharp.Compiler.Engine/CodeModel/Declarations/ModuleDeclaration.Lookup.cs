@@ -449,6 +449,10 @@ namespace PostSharp.Sdk.CodeModel
             if ( type is TypeDefDeclaration typeDef && typeDef.Module == this )
                 return typeDef.Fields.GetByName( fieldName ) ?? MemberLookup.NotFound<IField>( bindingOptions, "field", fieldName, typeDef );
 
+            // A type of another module is referenced from this one (as FindMethod does).
+            if ( type is TypeDefDeclaration foreignTypeDef )
+                type = this.GetType( this.FindType( foreignTypeDef, bindingOptions ) );
+
             Collections.FieldRefDeclarationCollection fieldRefs = type switch
             {
                 TypeRefDeclaration typeRef => typeRef.FieldRefs,

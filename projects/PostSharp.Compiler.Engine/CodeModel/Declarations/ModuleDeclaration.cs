@@ -223,7 +223,16 @@ namespace PostSharp.Sdk.CodeModel
         /// Enumerates the declarations of one table of the module.
         /// </summary>
         public IEnumerator<MetadataDeclaration> GetDeclarationEnumerator( TokenType tokenType )
-            => this.Tables.GetDeclarations( tokenType ).GetEnumerator();
+        {
+            // The events of a type, and their custom attributes, are read when the type's events are first read.
+            if ( tokenType == TokenType.Event || tokenType == TokenType.CustomAttribute )
+            {
+                foreach ( MetadataDeclaration type in this.Tables.GetDeclarations( TokenType.TypeDef ) )
+                    _ = ((TypeDefDeclaration) type).Events.Count;
+            }
+
+            return this.Tables.GetDeclarations( tokenType ).GetEnumerator();
+        }
 
         public override IType ParentType => null;
 

@@ -268,7 +268,7 @@ namespace PostSharp.Sdk.CodeModel
             }
         }
 
-        public override IType ParentType => this.DeclaringType;
+        public override IType ParentType => this; // A type is its own parent type (type-level aspects are told so).
 
         public override IMember ParentMember => this.DeclaringType;
 

@@ -175,6 +175,10 @@ namespace PostSharp.Sdk.CodeModel.Collections
                     return field;
             }
 
+            // A field that the module does not reference yet: bound to the type's definition, then referenced.
+            if ( (bindingOptions & BindingOptions.OnlyExisting) == 0 && this.Owner is IType owner )
+                return owner.Module.FindField( owner, name, bindingOptions );
+
             return MemberLookup.NotFound<IField>( bindingOptions, "field", name, this.Owner );
         }
 
