@@ -54,8 +54,8 @@ namespace PostSharp.Sdk.Extensibility.Tasks
 
         public IEnumerator<IAnnotationInstance> GetAnnotationsOfType( Type type, bool includeDerivedTypes, bool deep )
         {
-            ITypeSignature typeSignature = this.Project.Module.FindType( type, BindingOptions.OnlyExisting | BindingOptions.DontThrowException );
-            TypeDefDeclaration typeDef = typeSignature?.GetTypeDefinition( BindingOptions.DontThrowException );
+            // Found in the domain: the module may reference only types derived from it.
+            TypeDefDeclaration typeDef = this.Project.Module.Domain?.FindTypeDefinition( type, BindingOptions.DontThrowException );
 
             if ( typeDef == null )
                 return ((IEnumerable<IAnnotationInstance>) Array.Empty<IAnnotationInstance>()).GetEnumerator();

@@ -33,7 +33,8 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             ModuleDeclaration module = this.Project.Module;
             AnnotationRepositoryTask repository = this.Project.GetTask<AnnotationRepositoryTask>( true );
 
-            ITypeSignature multicastAttributeType = module.FindType( typeof(MulticastAttribute), BindingOptions.OnlyExisting | BindingOptions.DontThrowException );
+            // Found in the domain: a module that uses aspects references their types, seldom MulticastAttribute itself.
+            ITypeSignature multicastAttributeType = module.Domain?.FindTypeDefinition( typeof(MulticastAttribute), BindingOptions.DontThrowException );
             if ( multicastAttributeType == null )
                 return true;
 
