@@ -125,6 +125,24 @@ static class Program
             Assert.Equal( expected, actual );
         }
 
+        // A program with an OnMethodBoundaryAspect: AutoDetect brings in the aspect weaver (the runtime's IAspect requires
+        // it), which finds the aspect, prepares it with the weaver of method-execution aspects (which asks for Essentials)
+        // and stops at the licence check, as no licence is verified in this build: nothing is written.
+        [Fact]
+        public void AnAspectIsFoundAndWovenUpToTheLicenceCheck()
+        {
+            File.Copy( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.dll" ), Path.Combine( this.directory, "PostSharp.dll" ) );
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ),
+                               "[System.Serializable] public class TraceAttribute : PostSharp.Aspects.OnMethodBoundaryAspect {\n" +
+                               " public override void OnEntry( PostSharp.Aspects.MethodExecutionArgs args ) { System.Console.WriteLine( \"entry\" ); } }\n" +
+                               "static class Program {\n [Trace] static int Square( int x ) { return x * x; }\n static int Main() { return Square( 2 ); } }\n" );
+            Assert.Equal( 0, RunProcess( "mcs", "-debug- -r:PostSharp.dll -out:Program.exe Program.cs", out string compilerOutput ) );
+
+            Assert.True( this.Run( "/nologo Program.exe /P:Output=out/Program.exe", out string output ) == 1, output + compilerOutput );
+            Assert.Contains( "error PS0302: TraceAttribute requires a licence for Essentials", output );
+            Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
+        }
+
         [Fact]
         public void AnAssemblyWithoutOutputGoesThroughLicenceCheckAndCommandLineToTheCompileTaskWhichAsksForIt()
         {
