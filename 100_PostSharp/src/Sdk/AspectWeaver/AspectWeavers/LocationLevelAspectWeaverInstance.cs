@@ -19,7 +19,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
             AspectInstanceInfo aspectInstanceInfo)
             : base(aspectWeaver, aspectInstanceInfo)
         {
-            this.TargetReflectionLocation = (LocationInfo) this.TargetReflectionObject;
+            this.TargetReflectionLocation = LocationInfo.ToLocationInfo(this.TargetReflectionObject);
         }
 
         #endregion
