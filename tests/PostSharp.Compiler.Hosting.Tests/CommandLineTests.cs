@@ -125,21 +125,26 @@ static class Program
             Assert.Equal( expected, actual );
         }
 
-        // A program with an OnMethodBoundaryAspect: AutoDetect brings in the aspect weaver (the runtime's IAspect requires
-        // it), which finds the aspect, prepares it with the weaver of method-execution aspects (which asks for Essentials)
-        // and stops at the licence check, as no licence is verified in this build: nothing is written.
-        [Fact]
-        public void AnAspectIsFoundAndWovenUpToTheLicenceCheck()
+        // A program with an aspect: AutoDetect brings in the aspect weaver (the runtime's IAspect requires it), which finds
+        // the aspect (on a method, multicast from the assembly, on an event, on a property, on a type alone), prepares it
+        // with its weaver (method-execution aspects ask for Essentials, the others for Framework) and stops at the licence
+        // check, as no licence is verified in this build: nothing is written.
+        [Theory]
+        [InlineData( "OnMethodBoundaryAspect", "", "[A] static int Square( int x ) { return x * x; }", "Essentials" )]
+        [InlineData( "OnMethodBoundaryAspect", "[assembly: A( AttributeTargetTypes = \"Program\", AttributeTargetMembers = \"Sq*\" )]", "static int Square( int x ) { return x * x; }", "Essentials" )]
+        [InlineData( "EventInterceptionAspect", "", "[A] static event System.EventHandler Changed;", "Framework" )]
+        [InlineData( "LocationInterceptionAspect", "", "[A] static int Value { get; set; }", "Framework" )]
+        [InlineData( "InstanceLevelAspect", "[A] class Alone { }", "", "Framework" )]
+        public void AnAspectIsFoundAndWovenUpToTheLicenceCheck( string aspectBase, string assemblyAttribute, string target, string package )
         {
             File.Copy( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.dll" ), Path.Combine( this.directory, "PostSharp.dll" ) );
             File.WriteAllText( Path.Combine( this.directory, "Program.cs" ),
-                               "[System.Serializable] public class TraceAttribute : PostSharp.Aspects.OnMethodBoundaryAspect {\n" +
-                               " public override void OnEntry( PostSharp.Aspects.MethodExecutionArgs args ) { System.Console.WriteLine( \"entry\" ); } }\n" +
-                               "static class Program {\n [Trace] static int Square( int x ) { return x * x; }\n static int Main() { return Square( 2 ); } }\n" );
+                               assemblyAttribute + "\n[System.Serializable] public class A : PostSharp.Aspects." + aspectBase + " { }\n" +
+                               "static class Program {\n " + target + "\n static int Main() { return 0; } }\n" );
             Assert.Equal( 0, RunProcess( "mcs", "-debug- -r:PostSharp.dll -out:Program.exe Program.cs", out string compilerOutput ) );
 
             Assert.True( this.Run( "/nologo Program.exe /P:Output=out/Program.exe", out string output ) == 1, output + compilerOutput );
-            Assert.Contains( "error PS0302: TraceAttribute requires a licence for Essentials", output );
+            Assert.Contains( "error PS0302: A requires a licence for " + package, output );
             Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
         }
 
