@@ -122,11 +122,9 @@ static class Program
             this.Weave( false, out string output );
             Assert.Contains( "error PSH010: The plug-in PostSharp.Patterns.Diagnostics.Weaver cannot be found", output );
 
-            this.Weave( true, out output );
-            Assert.DoesNotContain( "PSH008", output );
-            Assert.DoesNotContain( "PSH010", output );
-            Assert.DoesNotContain( "PSH011", output );
-            Assert.DoesNotContain( "Unhandled exception", output );
+            Assert.Equal( 1, this.Weave( true, out output ) );
+            Assert.DoesNotContain( "PSH0", output );
+            Assert.Contains( "error PS0302: PostSharp.Patterns.Diagnostics.LogAttribute requires a licence", output );
         }
     }
 }
