@@ -126,25 +126,34 @@ static class Program
         }
 
         // A program with an aspect: AutoDetect brings in the aspect weaver (the runtime's IAspect requires it), which finds
-        // the aspect (on a method, multicast from the assembly, on an event, on a property, on a type alone), prepares it
-        // with its weaver (method-execution aspects ask for Essentials, the others for Framework) and stops at the licence
-        // check, as no licence is verified in this build: nothing is written.
+        // the aspect (on a method, multicast from the assembly, on an event, on a property, on a type alone, a composition
+        // aspect, a managed resource given by an aspect provider), prepares it with its weaver (method-execution aspects ask
+        // for Essentials, the others for Framework) and stops at the licence check, as no licence is verified in this build:
+        // nothing is written.
         [Theory]
         [InlineData( "OnMethodBoundaryAspect", "", "[A] static int Square( int x ) { return x * x; }", "Essentials" )]
         [InlineData( "OnMethodBoundaryAspect", "[assembly: A( AttributeTargetTypes = \"Program\", AttributeTargetMembers = \"Sq*\" )]", "static int Square( int x ) { return x * x; }", "Essentials" )]
         [InlineData( "EventInterceptionAspect", "", "[A] static event System.EventHandler Changed;", "Framework" )]
         [InlineData( "LocationInterceptionAspect", "", "[A] static int Value { get; set; }", "Framework" )]
         [InlineData( "InstanceLevelAspect", "[A] class Alone { }", "", "Framework" )]
-        public void AnAspectIsFoundAndWovenUpToTheLicenceCheck( string aspectBase, string assemblyAttribute, string target, string package )
+        [InlineData( "CompositionAspect", "[A] class Composed { }", "", "Framework",
+                     "public override object CreateImplementationObject( PostSharp.Aspects.AdviceArgs args ) { return null; } " +
+                     "protected override System.Type[] GetPublicInterfaces( System.Type type ) { return new[] { typeof(System.IDisposable) }; }" )]
+        [InlineData( "AssemblyLevelAspect, PostSharp.Aspects.IAspectProvider", "[assembly: A]", "", "Framework",
+                     "public System.Collections.Generic.IEnumerable<PostSharp.Aspects.AspectInstance> ProvideAspects( object target ) { " +
+                     "yield return new PostSharp.Aspects.AspectInstance( target, new PostSharp.Aspects.ManagedResourceIntroductionAspect( \"Files\", new byte[] { 1 } ) ); }",
+                     "PostSharp.Aspects.ManagedResourceIntroductionAspect" )]
+        public void AnAspectIsFoundAndWovenUpToTheLicenceCheck( string aspectBase, string assemblyAttribute, string target, string package,
+                                                                 string members = "", string aspectName = "A" )
         {
             File.Copy( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.dll" ), Path.Combine( this.directory, "PostSharp.dll" ) );
             File.WriteAllText( Path.Combine( this.directory, "Program.cs" ),
-                               assemblyAttribute + "\n[System.Serializable] public class A : PostSharp.Aspects." + aspectBase + " { }\n" +
+                               assemblyAttribute + "\n[System.Serializable] public class A : PostSharp.Aspects." + aspectBase + " { " + members + " }\n" +
                                "static class Program {\n " + target + "\n static int Main() { return 0; } }\n" );
             Assert.Equal( 0, RunProcess( "mcs", "-debug- -r:PostSharp.dll -out:Program.exe Program.cs", out string compilerOutput ) );
 
             Assert.True( this.Run( "/nologo Program.exe /P:Output=out/Program.exe", out string output ) == 1, output + compilerOutput );
-            Assert.Contains( "error PS0302: A requires a licence for " + package, output );
+            Assert.Contains( "error PS0302: " + aspectName + " requires a licence for " + package, output );
             Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
         }
 

@@ -476,7 +476,7 @@ namespace PostSharp.Sdk.CodeModel
 
         /// <summary>
         /// Finds the declaration of this module that stands for a reflection object (type, method, constructor, field,
-        /// property, event, parameter).
+        /// property, event, parameter, this module's assembly).
         /// </summary>
         public bool FindDeclaration( object reflectionObject, out MetadataDeclaration declaration, out TokenType tokenType )
             => this.FindDeclaration( reflectionObject, false, out declaration, out tokenType );
@@ -505,6 +505,9 @@ namespace PostSharp.Sdk.CodeModel
                 case ParameterInfo parameter:
                     if ( this.FindMethod( (MethodBase) parameter.Member, options ) is MethodDefDeclaration methodDef )
                         declaration = parameter.Position < 0 ? methodDef.ReturnParameter : methodDef.Parameters[parameter.Position];
+                    break;
+                case Assembly assembly:
+                    declaration = assembly == this.AssemblyEnvelope?.GetSystemAssembly( options ) ? this.AssemblyManifest : null;
                     break;
             }
 
