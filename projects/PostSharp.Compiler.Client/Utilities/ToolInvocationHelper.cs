@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace PostSharp.Compiler.Client
@@ -9,10 +10,12 @@ namespace PostSharp.Compiler.Client
     /// <summary>
     /// Runs a tool (the compiler host, the .NET CLI, the unzipper) and passes its output to an <see cref="ILogger"/>:
     /// standard output line by line through <see cref="ILogger.LogMessageFromText"/> (so that lines in the canonical
-    /// error format become errors and warnings), standard error as errors.
+    /// error format become errors and warnings), standard error likewise when a line is in that format, else as an error.
     /// </summary>
     internal static class ToolInvocationHelper
     {
+        private static readonly Regex canonicalMessage = new Regex( @"^(.*: )?(error|warning)( [^: ]+)?\s*:" );
+
         /// <summary>
         /// Runs the tool and returns <c>true</c> if it started and exited with code 0.
         /// </summary>
@@ -145,6 +148,11 @@ namespace PostSharp.Compiler.Client
                         if ( capturedOutput != null )
                         {
                             capturedOutput.AppendLine( e.Data );
+                        }
+                        else if ( canonicalMessage.IsMatch( e.Data ) )
+                        {
+                            // A message of the tool ("[origin: ]error|warning CODE: text") keeps its kind and code.
+                            logger.LogMessageFromText( e.Data );
                         }
                         else
                         {

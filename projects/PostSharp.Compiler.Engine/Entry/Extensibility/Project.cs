@@ -192,6 +192,11 @@ namespace PostSharp.Sdk.Extensibility
             CoreTrace.ProjectLoader?.WriteLine( "Loading the assembly {0}.", input );
 
             this.Domain = new Domain();
+
+            // The project's references (the build client's ProjectReference items) are found in their directories.
+            this.Domain.AssemblyLocator.AddDirectories( this.configurations.SelectMany( c => c.Items )
+                                                            .Where( i => i.Name == "ProjectReference" && File.Exists( i.Value ) )
+                                                            .Select( i => Path.GetDirectoryName( Path.GetFullPath( i.Value ) ) ) );
             try
             {
                 this.Module = this.Domain.LoadAssembly( input ).ManifestModule;
