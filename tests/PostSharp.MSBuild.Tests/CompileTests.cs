@@ -38,6 +38,30 @@ namespace PostSharp.MSBuild.Tests
             Assert.Contains( $"error : The application to execute does not exist: '{intermediate}/PostSharp.Compiler.Hosting.CommandLine.dll'", build.Output );
         }
 
+        // A net48 program with an aspect, built with the host laid out beside the targets: the weaver finds the aspect
+        // and stops the build with its error (no licence verifies in this build), logged as an MSBuild error with its code.
+        [Theory]
+        [InlineData( "", "error PS0302: A requires a licence for Essentials" )]
+        [InlineData( "public override bool CompileTimeValidate( System.Reflection.MethodBase method ) { PostSharp.Extensibility.Message.Write( " +
+                     "PostSharp.Extensibility.MessageLocation.Of( method ), PostSharp.Extensibility.SeverityType.Error, \"MY001\", \"A cannot go on {0}.\", method.Name ); return false; }",
+                     "error MY001: A cannot go on Main." )]
+        public void AnAspectIsWovenInTheBuildUpToItsError( string aspectBody, string error )
+        {
+            var build = new MSBuildRunner();
+            build.Write( "App.csproj", $@"<Project Sdk='Microsoft.NET.Sdk'>
+  <PropertyGroup><TargetFramework>net48</TargetFramework><OutputType>Exe</OutputType></PropertyGroup>
+  <ItemGroup><Reference Include='{MSBuildRunner.RuntimeLibrary}' /></ItemGroup>
+  <Import Project='{MSBuildRunner.TargetsFile}' />
+</Project>" );
+            build.Write( "Program.cs", "[System.Serializable] public class A : PostSharp.Aspects.OnMethodBoundaryAspect { " + aspectBody + " }\n" +
+                                       "static class Program { [A] static int Main() { return 0; } }" );
+
+            Assert.NotEqual( 0, build.Run( "build App.csproj" ) );
+
+            Assert.Contains( ": " + error, build.Output );
+            Assert.False( File.Exists( build.PathOf( "bin/Debug/net48/App.exe" ) ) );
+        }
+
         [Fact]
         public void CompileStepWithoutToolsNamesTheMissingHost()
         {

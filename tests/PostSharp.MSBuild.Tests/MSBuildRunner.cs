@@ -13,6 +13,9 @@ namespace PostSharp.MSBuild.Tests
             AppContext.BaseDirectory, "..", "..", "..", "..", "..", "projects", "PostSharp.MSBuild", "bin",
             new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net8.0", "PostSharp.targets" ) );
 
+        public static readonly string RuntimeLibrary = Path.GetFullPath( Path.Combine( TargetsFile, "..", "..", "..", "..", "..",
+            "PostSharp", "bin", new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net48", "PostSharp.dll" ) );
+
         public MSBuildRunner()
         {
             this.Directory = Path.Combine( Path.GetTempPath(), "psmsb-" + Guid.NewGuid().ToString( "N" ) );
