@@ -7,7 +7,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.Patterns.Threading.SchedulingStrategies;
 using PostSharp.Settings.Ceip;
 using PostSharp.VisualStudio.Common;
 using PostSharp.VisualStudio.Interop;

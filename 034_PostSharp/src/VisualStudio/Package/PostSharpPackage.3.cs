@@ -12,9 +12,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Sdk.User;
 using PostSharp.VisualStudio.Model.ProjectSystem;
-using PostSharp.VisualStudio.Services.EditorAssistant;
-using PostSharp.VisualStudio.Services.LearningHub;
-using PostSharp.VisualStudio.Services.Metrics;
 using PostSharp.VisualStudio.Utils;
 using PostSharp.VisualStudio.View.Assistant;
 using PostSharp.VisualStudio.View.LearningHub;
@@ -27,14 +24,11 @@ using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using PostSharp.VisualStudio.Services.Configuration;
-using PostSharp.VisualStudio.Services.Licensing;
 using PostSharp.VisualStudio.Services.Packages;
 using PostSharp.VisualStudio.Services.QuickAction;
 using PostSharp.VisualStudio.View;
 using Task = System.Threading.Tasks.Task;
-using PostSharp.VisualStudio.Utils.SolutionOverview;
 using PostSharp.VisualStudio.View.AspectExplorer;
-using PostSharp.VisualStudio.Services.ErrorReporting;
 
 namespace PostSharp.VisualStudio.Package
 {
@@ -61,12 +55,6 @@ namespace PostSharp.VisualStudio.Package
             }
         }
 
-        private async Task AddPolicyActionImplAsync(QuickActionContext context)
-        {
-            await this.services.AddCommonLicenseSilentService.Run(context, LicensingConstants.InstallPolicyBootstrapMessage,
-                                                this.services.AddBootstrapPostSharpService.AddPolicyToCurrentlySelectedProject);
-        }
-
         private PsDocumentInfo GetActiveDocumentInfo()
         {
             if (string.IsNullOrEmpty(dte.GetActiveDocumentFullName()))
@@ -91,17 +79,6 @@ namespace PostSharp.VisualStudio.Package
             // We want to start the task, and we don't have to handle it.
             this.AddAspectActionAsync();
 #pragma warning restore 4014
-        }
-
-        private async Task AddAspectActionAsync()
-        {
-            var context = this.services.QuickActionContextFactory.CreateForActiveDocument();
-
-            if (context == null)
-                return;
-
-            // QuickActionContext will guide us to the preferred project (main project)
-            await this.services.AddCommonLicenseSilentService.Run(context, GetPreferredAssemblyLicensingMessage(context.DocumentInfo.PrimaryProject), AddAspectCommand);
         }
 
         private void QueryStatusForAddAspectAction(object sender, EventArgs e)
@@ -222,36 +199,6 @@ namespace PostSharp.VisualStudio.Package
             return Marshal.GetTypedObjectForIUnknown(pHierarchy, typeof(IVsHierarchy)) as IVsHierarchy;
         }
 
-        private async void OnSolutionOpened(object sender, EventArgs e)
-        {
-            try
-            {
-                var options = this.services.LearningHubOptions;
-
-                // Show items if required.
-                TraceUtility.TraceInformation("Solution opened. Checking if we should open the Learning toolbox.");
-                if (this.learningToolWindowOpenedOnce)
-                {
-                    TraceUtility.TraceInformation("Do not open the learning toolbox because it was already opened in this session.");
-                }
-                else
-                {
-                    TraceUtility.TraceInformation("AutoDisplayLearnToolWindowUser={0}, licenseManager", UserSettings.AutoDisplayLearnToolWindowUser);
-                    if (UserSettings.AutoDisplayLearnToolWindowUser || (options.OpenOnStartup && this.services.LicensingService.IsEvaluation))
-                    {
-                        TraceUtility.TraceInformation("Opening the Learning Path tool window.");
-                        UserSettings.AutoDisplayLearnToolWindowUser = false;
-                        await this.ShowLearningHubToolWindowAsync();
-                        this.learningToolWindowOpenedOnce = true;
-                    }
-                }
-            }
-            catch (Exception exception)
-            {
-                PostSharpPackage.PostTelemetry(exception);
-            }
-        }
-
         private void StartOpenLearningToolWindow()
         {
             var options = this.services.LearningHubOptions;
@@ -349,7 +296,7 @@ namespace PostSharp.VisualStudio.Package
         }
 
 
-        public void AddTask(Microsoft.VisualStudio.Shell.Task task)
+        public void AddTask(Microsoft.VisualStudio.Shell.TaskListItem task)
             => this.AddTaskImpl(task);
     }
 }

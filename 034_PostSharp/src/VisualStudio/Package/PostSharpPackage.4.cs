@@ -4,22 +4,10 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Threading;
 using Microsoft.Win32;
-using PostSharp.Platform.Vsix;
 using PostSharp.Settings;
-using PostSharp.Settings.Oem;
-using PostSharp.Settings.Vsix;
-using PostSharp.VisualStudio.Logic;
-using PostSharp.VisualStudio.Logic.Api;
 using PostSharp.VisualStudio.Model;
-using PostSharp.VisualStudio.Model.LanguageService;
-using PostSharp.VisualStudio.Modifications.Dialogs;
-using PostSharp.VisualStudio.Modifications.Vsix.Dialogs;
-using PostSharp.VisualStudio.Modifications.Vsix.Services;
-using PostSharp.VisualStudio.Modifications.Vsix.ToolWindows;
-using PostSharp.VisualStudio.Package.EventArguments;
-using PostSharp.VisualStudio.Package.Metrics;
-using PostSharp.VisualStudio.Package.View;
 using PostSharp.VisualStudio.Services;
+using PostSharp.VisualStudio.Package.View;
 using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.View.Assistant;
 using PostSharp.VisualStudio.View.AspectExplorer;
@@ -40,7 +28,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using TaskStatus = Microsoft.VisualStudio.Shell.Task;
+using TaskStatus = Microsoft.VisualStudio.Shell.TaskListItem;
 
 namespace PostSharp.VisualStudio.Package
 {

@@ -18,7 +18,7 @@ namespace PostSharp.VisualStudio.Package
 
             this.initializing = true;
 
-            if (!await this.OnIdeInitializedDelayedCoreAsync())
+            if (!await this.InitializePackageAsync())
             {
                 TraceUtility.TraceError("PostSharpPackage delayed initialization failed.");
             }
@@ -39,7 +39,7 @@ namespace PostSharp.VisualStudio.Package
                 this.serviceProvider = serviceProvider;
             }
 
-            public void OnShowUserViewableException(object sender, ShowUserViewableExceptionEventArgs args)
+            public void OnShowUserViewableException(object sender, ShowExceptionEventArgs args)
             {
                 VsShellUtilities.ShowMessageBox(this.serviceProvider, args.Exception.Message, "PostSharp",
                     OLEMSGICON.OLEMSGICON_WARNING, OLEMSGBUTTON.OLEMSGBUTTON_OK,
