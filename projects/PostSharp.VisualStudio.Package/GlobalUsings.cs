@@ -12,3 +12,6 @@ global using PostSharp.VisualStudio.Services.Language.VisualBasic;
 // The quick actions name the settings library's main-thread monitoring aspect [MainThreadPerformance]; the settings
 // library declares it as MainThreadPerformanceMonitorAspect.
 global using MainThreadPerformanceAttribute = PostSharp.Settings.Profiling.MainThreadPerformanceMonitorAspect;
+// The package's line (034) names the settings library's ExceptionHandler and ShowExceptionEventArgs from
+// PostSharp.Settings; the settings library keeps them in PostSharp.Settings.ErrorHandling.
+global using PostSharp.Settings.ErrorHandling;

@@ -24,6 +24,7 @@ using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using PostSharp.VisualStudio.Services.Configuration;
+using PostSharp.VisualStudio.Services.Licensing;
 using PostSharp.VisualStudio.Services.Packages;
 using PostSharp.VisualStudio.Services.QuickAction;
 using PostSharp.VisualStudio.View;
@@ -105,22 +106,6 @@ namespace PostSharp.VisualStudio.Package
                 PostSharpPackage.PostTelemetry(exception);
             }
         }
-
-        private async void AddPostSharpToProjectAction(object sender, EventArgs e)
-        {
-            try
-            {
-                var quickActionContext = this.services.QuickActionContextFactory.CreateFromSelectedProject();
-                await this.services.AddCommonLicenseSilentService.Run(quickActionContext, LicensingConstants.InstallBasePostSharpMessage,
-                    this.services.AddPostSharpService.AddPostSharpToProject);
-            }
-            catch (Exception exception)
-            {
-                PostSharpPackage.PostTelemetry(exception);
-            }
-        }
-
-
 
         private void QueryStatusForAddPostSharpToProjectAction(object sender, EventArgs e)
         {
@@ -252,7 +237,7 @@ namespace PostSharp.VisualStudio.Package
                                             (quickActionContext) =>
                                             {
                                                 WindowPane pane = this.FindToolWindow(typeof(AspectExplorerToolWindow), 0, true);
-                                                return AspectExplorerToolWindow.ShowAspectExplorerToolWindow(pane, solutionFilePath: quickActionContext.DocumentInfo.Project.Solution.Identity);
+                                                return AspectExplorerToolWindow.ShowAspectExplorerToolWindow(pane, solutionFilePath: quickActionContext.Solution.DteSolution.FullName);
                                             });
             }
             catch (Exception exception)
@@ -271,7 +256,7 @@ namespace PostSharp.VisualStudio.Package
                                             (quickActionContext) =>
                                             {
                                                 WindowPane pane = this.FindToolWindow(typeof(MetricsToolWindow), 0, true);
-                                                return MetricsToolWindow.ShowMetricsToolWindow(pane, solutionFilePath: quickActionContext.DocumentInfo.Project.Solution.Identity);
+                                                return MetricsToolWindow.ShowMetricsToolWindow(pane, solutionFilePath: quickActionContext.Solution.DteSolution.FullName);
                                             });
             }
             catch (Exception exception)
@@ -282,7 +267,7 @@ namespace PostSharp.VisualStudio.Package
 
         int IVsShellPropertyEvents.OnShellPropertyChange(int propid, object var)
         {
-            if (VSConstants.VSSPROPID.VSSPROPID_Zombie == (VSConstants.VSSPROPID)propid)
+            if (__VSSPROPID.VSSPROPID_Zombie == (__VSSPROPID)propid)
             {
                 if (!(bool)var)
                 {
@@ -297,6 +282,6 @@ namespace PostSharp.VisualStudio.Package
 
 
         public void AddTask(Microsoft.VisualStudio.Shell.TaskListItem task)
-            => this.AddTaskImpl(task);
+            => this.AddTask2(task);
     }
 }

@@ -47,12 +47,12 @@ namespace PostSharp.VisualStudio.Package
 
         private AsyncRef<ToolWindowManager> GetToolWindowManagerRef()
         {
-            return this.toolWindowManagerRef;
+            return this.toolWindowManager;
         }
 
         private void SetToolWindowManagerRef( AsyncRef<ToolWindowManager> value )
         {
-            this.toolWindowManagerRef = value;
+            this.toolWindowManager = value;
         }
 
         [PostSharp.Patterns.Model.Child]
@@ -182,20 +182,6 @@ namespace PostSharp.VisualStudio.Package
                 }
                 else { timer.TraceDeep( "Disposing of disposable extension services has been skipped" ); }
                 timer.TraceDeep( "Disposing of disposable extension services has completed" );
-                
-                if ( toolWindowManagerRef != null )
-                {
-                    // We can Dispose before the task ends, because the managers will be Disposed while setting results
-                    timer.TraceDeep( "Disposing of ToolWindowManager ..." );
-                    ToolWindowManager?.Dispose();
-                    timer.TraceDeep( "Disposing of ToolWindowManager has completed" );
-                }
-                else { timer.TraceDeep( "Disposing of ToolWindowManager has been skipped" ); }
-
-                // Uninitialize AssistHelper
-                timer.TraceDeep( "Uninitializing AssistHelper ..." );
-                AssistHelper.UnInitialization();
-                timer.TraceDeep( "Uninitializing AssistHelper has completed" );
             }
         }
 

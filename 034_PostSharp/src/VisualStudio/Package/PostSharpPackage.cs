@@ -82,7 +82,7 @@ namespace PostSharp.VisualStudio.Package
         [Reference]
         private Microsoft.VisualStudio.Shell.IAsyncServiceProvider asyncServiceProvider;
 
-        private CancellationToken DisposalToken
+        internal CancellationToken DisposalToken
         {
             get { return CancellationToken.None; }
         }
@@ -183,7 +183,7 @@ namespace PostSharp.VisualStudio.Package
         }
 
         [Reference]
-        private OleMenuCommand learnPostSharpMenuItem;
+        private MenuCommand learnPostSharpMenuItem;
         private bool learningToolWindowOpenedOnce;
 
         private void InitializeTraceListener()
@@ -267,77 +267,13 @@ namespace PostSharp.VisualStudio.Package
 
             var sw = Stopwatch.StartNew();
 
-            var componentModel = this.container;
-            var hostObject = componentModel.GetService<IHostObject>();
-            await hostObject.InitializeAsync();
-
             sw.Stop();
             TraceUtility.TraceInformation("Done initializing services, elapsed: {0}, total: {1}", TimeSpan.FromMilliseconds(sw.ElapsedMilliseconds), TimeSpan.FromTicks(TimeSpan.TicksPerMillisecond * sw.ElapsedMilliseconds));
 
             TraceDiagnosticInformation();
-            packageUtils.InitializeTaskExecutionManager();
-            packageUtils.InitializeMessageList();
-            ExceptionHandler.ErrorStreamWriter = messageList;
-            InitializeTraceListener();
             this.ideInitState = new IdeInitializationState();
-            TaskProvider = new TaskProvider(this);
 
-            toolWindowManager = new AsyncRef<ToolWindowManager>(() => new ToolWindowManager(this));
-
-            await KnownChangeTypes.Instance.Initialize(changeType => { Trace.WriteLine("Task: " + changeType.DisplayName); });
-            packageUtils.InitializeFolderManager();
-
-            TraceUtility.TraceInformation("Initializing auto-start services...");
-            this.StartAutoStartServices();
-            TraceUtility.TraceInformation("All auto-start services are ready.");
-            try
-            {
-                if (UserToAdminHelper.IsProcessAnAdmin())
-                {
-                    if (UpdateHelpers.IsUpdateInProcess())
-                    {
-                        messageList.PushMessage(MessageType.Warning,
-                            PostSharpResources.RebuildAfterUpdateWarning.FormatInvariant(
-                                ExceptionHandler.LogFileLocation));
-                    }
-
-                    this.RemoveBrokenDebuggerExtensions();
-                }
-            }
-            catch (Exception ex)
-            {
-                ErrorHandler.TraceHandleException(ex, PostSharpResources.LegacyEnvironmentError,
-                    false, false);
-            }
-            var generalPage = ((PostSharpGeneralOptionsPage)services.GeneralOptionsPage);
-            if (generalPage.OpenLearningTabAutomatically)
-            {
-                ToolWindowManager manager = toolWindowManager;
-                var toolWindow = manager.FindToolWindow(typeof(PostSharp.VisualStudio.View.LearningHub.LearningHubToolWindow), 0);
-                if (toolWindow is PostSharp.VisualStudio.View.LearningHub.LearningHubToolWindow propertyPages)
-                {
-                    var frame = (IVsWindowFrame)toolWindow.Frame;
-
-                    bool isVisible;
-
-                    var isVisibleHr = frame.IsVisible(out int visibilityInt);
-
-                    if (isVisibleHr == VSConstants.S_OK)
-                    {
-                        isVisible = visibilityInt != 0;
-                    }
-                    else
-                    {
-                        isVisible = false;
-                    }
-
-                    if (!isVisible)
-                    {
-                        learningToolWindowOpenedOnce = true;   
-                        manager.ShowToolWindow<PostSharp.VisualStudio.View.LearningHub.LearningHubToolWindow>();
-                    }
-                }
-            }
+            toolWindowManager = new AsyncRef<ToolWindowManager>(Task.FromResult(new ToolWindowManager()), false);
         }
 
         private void OnOpenDocumentationCommand(object sender, EventArgs e)

@@ -8,7 +8,7 @@ using System.ComponentModel.Design;
 namespace PostSharp.VisualStudio.View.AspectExplorer
 {
     [ThreadAffine]
-    public sealed class AspectExplorerOptionsMenuCommand : DynamicMenuCommandBase
+    public sealed partial class AspectExplorerOptionsMenuCommand : DynamicMenuCommandBase
     {
         private readonly ExecuteCommandHandler executeCommandHandler;
         private readonly GetCommandStatusHandler getCommandStatusCallback;

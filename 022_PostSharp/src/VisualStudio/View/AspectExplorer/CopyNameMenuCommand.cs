@@ -9,7 +9,7 @@ using PostSharp.VisualStudio.View.MenuCommands;
 namespace PostSharp.VisualStudio.View.AspectExplorer
 {
     [ThreadAffine]
-    public sealed class CopyNameMenuCommand : StaticMenuCommandBase
+    public sealed partial class CopyNameMenuCommand : StaticMenuCommandBase
     {
         private class ImportedServices : AsyncInitializedObject
         {

@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 namespace PostSharp.VisualStudio.View.AspectExplorer
 {
     [ThreadAffine]
-    public sealed class NavigateMenuCommand : StaticMenuCommandBase
+    public sealed partial class NavigateMenuCommand : StaticMenuCommandBase
     {
         private readonly AspectExplorerControl control;
 

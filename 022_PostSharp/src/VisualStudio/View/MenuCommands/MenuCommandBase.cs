@@ -7,7 +7,7 @@ namespace PostSharp.VisualStudio.View.MenuCommands
    using System.ComponentModel.Design;
 
     [ThreadAffine]
-    public abstract class MenuCommandBase : IAttachable
+    public abstract partial class MenuCommandBase : IAttachable
     {
         protected readonly MenuCommand menuCommand;
 

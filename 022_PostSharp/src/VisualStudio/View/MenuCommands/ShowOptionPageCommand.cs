@@ -1,5 +1,4 @@
 using Microsoft.VisualStudio.Shell;
-using PostSharp.Patterns.Aop;
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Threading;
 using PostSharp.Serialization;
@@ -10,7 +9,7 @@ using PostSharp.VisualStudio.Package;
 namespace PostSharp.VisualStudio.View.MenuCommands
 {
     [ThreadAffine]
-    public sealed class ShowOptionPageCommand<TOptionPage> : StaticMenuCommandBase
+    public sealed partial class ShowOptionPageCommand<TOptionPage> : StaticMenuCommandBase
         where TOptionPage : UIElementDialogPage
     {
         protected override void OnInvoked(object sender, EventArgs e)

@@ -6,7 +6,7 @@ namespace PostSharp.VisualStudio.View.MenuCommands
     using System.ComponentModel.Design;
 
     [ThreadAffine]
-    public sealed class StartUiProgramMenuCommand : StaticMenuCommandBase
+    public sealed partial class StartUiProgramMenuCommand : StaticMenuCommandBase
     {
         readonly string arguments;
         readonly bool startWithElevation;

@@ -1,0 +1,1 @@
+namespace PostSharp.VisualStudio.View.Options { public class CompiledImagesOptionsPage : Microsoft.VisualStudio.Shell.DialogPage { } }
