@@ -5,6 +5,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Threading;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Services;
 using PostSharp.VisualStudio.Services.Locator;
 using System.Runtime.InteropServices;
 using System.Threading;
