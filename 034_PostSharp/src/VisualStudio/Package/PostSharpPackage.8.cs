@@ -28,7 +28,6 @@ using PostSharp.VisualStudio.View.Options;
 using PostSharp.VisualStudio.View.Options.General;
 using PostSharp.VisualStudio.View.PropertyPages;
 using Task = System.Threading.Tasks.Task;
-using ErrorHandler = PostSharp.VisualStudio.Diagnostics.ErrorHandler;
 
 namespace PostSharp.VisualStudio.Package
 {
