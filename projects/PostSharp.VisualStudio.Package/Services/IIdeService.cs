@@ -8,7 +8,7 @@ namespace PostSharp.VisualStudio.Services
     /// <summary>
     /// The IDE's shell as the package's views and services reach it: its context menus, its options pages, its
     /// installed packages. In no part; written from its callers (the Aspect Explorer's control, the options service)
-    /// and its implementation (034's <c>IdeService</c>, which waits with the package class).
+    /// and its implementation (034's <c>IdeService</c>).
     /// </summary>
     public interface IIdeService
     {
