@@ -12,9 +12,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Sdk.User;
 using PostSharp.VisualStudio.Model.ProjectSystem;
-using PostSharp.VisualStudio.Services.EditorAssistant;
-using PostSharp.VisualStudio.Services.LearningHub;
-using PostSharp.VisualStudio.Services.Metrics;
 using PostSharp.VisualStudio.Utils;
 using PostSharp.VisualStudio.View.Assistant;
 using PostSharp.VisualStudio.View.LearningHub;
@@ -32,9 +29,7 @@ using PostSharp.VisualStudio.Services.Packages;
 using PostSharp.VisualStudio.Services.QuickAction;
 using PostSharp.VisualStudio.View;
 using Task = System.Threading.Tasks.Task;
-using PostSharp.VisualStudio.Utils.SolutionOverview;
 using PostSharp.VisualStudio.View.AspectExplorer;
-using PostSharp.VisualStudio.Services.ErrorReporting;
 
 namespace PostSharp.VisualStudio.Package
 {
@@ -59,12 +54,6 @@ namespace PostSharp.VisualStudio.Package
             {
                 PostSharpPackage.PostTelemetry(exception);
             }
-        }
-
-        private async Task AddPolicyActionImplAsync(QuickActionContext context)
-        {
-            await this.services.AddCommonLicenseSilentService.Run(context, LicensingConstants.InstallPolicyBootstrapMessage,
-                                                this.services.AddBootstrapPostSharpService.AddPolicyToCurrentlySelectedProject);
         }
 
         private PsDocumentInfo GetActiveDocumentInfo()
@@ -93,17 +82,6 @@ namespace PostSharp.VisualStudio.Package
 #pragma warning restore 4014
         }
 
-        private async Task AddAspectActionAsync()
-        {
-            var context = this.services.QuickActionContextFactory.CreateForActiveDocument();
-
-            if (context == null)
-                return;
-
-            // QuickActionContext will guide us to the preferred project (main project)
-            await this.services.AddCommonLicenseSilentService.Run(context, GetPreferredAssemblyLicensingMessage(context.DocumentInfo.PrimaryProject), AddAspectCommand);
-        }
-
         private void QueryStatusForAddAspectAction(object sender, EventArgs e)
         {
             try
@@ -128,22 +106,6 @@ namespace PostSharp.VisualStudio.Package
                 PostSharpPackage.PostTelemetry(exception);
             }
         }
-
-        private async void AddPostSharpToProjectAction(object sender, EventArgs e)
-        {
-            try
-            {
-                var quickActionContext = this.services.QuickActionContextFactory.CreateFromSelectedProject();
-                await this.services.AddCommonLicenseSilentService.Run(quickActionContext, LicensingConstants.InstallBasePostSharpMessage,
-                    this.services.AddPostSharpService.AddPostSharpToProject);
-            }
-            catch (Exception exception)
-            {
-                PostSharpPackage.PostTelemetry(exception);
-            }
-        }
-
-
 
         private void QueryStatusForAddPostSharpToProjectAction(object sender, EventArgs e)
         {
@@ -222,36 +184,6 @@ namespace PostSharp.VisualStudio.Package
             return Marshal.GetTypedObjectForIUnknown(pHierarchy, typeof(IVsHierarchy)) as IVsHierarchy;
         }
 
-        private async void OnSolutionOpened(object sender, EventArgs e)
-        {
-            try
-            {
-                var options = this.services.LearningHubOptions;
-
-                // Show items if required.
-                TraceUtility.TraceInformation("Solution opened. Checking if we should open the Learning toolbox.");
-                if (this.learningToolWindowOpenedOnce)
-                {
-                    TraceUtility.TraceInformation("Do not open the learning toolbox because it was already opened in this session.");
-                }
-                else
-                {
-                    TraceUtility.TraceInformation("AutoDisplayLearnToolWindowUser={0}, licenseManager", UserSettings.AutoDisplayLearnToolWindowUser);
-                    if (UserSettings.AutoDisplayLearnToolWindowUser || (options.OpenOnStartup && this.services.LicensingService.IsEvaluation))
-                    {
-                        TraceUtility.TraceInformation("Opening the Learning Path tool window.");
-                        UserSettings.AutoDisplayLearnToolWindowUser = false;
-                        await this.ShowLearningHubToolWindowAsync();
-                        this.learningToolWindowOpenedOnce = true;
-                    }
-                }
-            }
-            catch (Exception exception)
-            {
-                PostSharpPackage.PostTelemetry(exception);
-            }
-        }
-
         private void StartOpenLearningToolWindow()
         {
             var options = this.services.LearningHubOptions;
@@ -305,7 +237,7 @@ namespace PostSharp.VisualStudio.Package
                                             (quickActionContext) =>
                                             {
                                                 WindowPane pane = this.FindToolWindow(typeof(AspectExplorerToolWindow), 0, true);
-                                                return AspectExplorerToolWindow.ShowAspectExplorerToolWindow(pane, solutionFilePath: quickActionContext.DocumentInfo.Project.Solution.Identity);
+                                                return AspectExplorerToolWindow.ShowAspectExplorerToolWindow(pane, solutionFilePath: quickActionContext.Solution.DteSolution.FullName);
                                             });
             }
             catch (Exception exception)
@@ -324,7 +256,7 @@ namespace PostSharp.VisualStudio.Package
                                             (quickActionContext) =>
                                             {
                                                 WindowPane pane = this.FindToolWindow(typeof(MetricsToolWindow), 0, true);
-                                                return MetricsToolWindow.ShowMetricsToolWindow(pane, solutionFilePath: quickActionContext.DocumentInfo.Project.Solution.Identity);
+                                                return MetricsToolWindow.ShowMetricsToolWindow(pane, solutionFilePath: quickActionContext.Solution.DteSolution.FullName);
                                             });
             }
             catch (Exception exception)
@@ -335,7 +267,7 @@ namespace PostSharp.VisualStudio.Package
 
         int IVsShellPropertyEvents.OnShellPropertyChange(int propid, object var)
         {
-            if (VSConstants.VSSPROPID.VSSPROPID_Zombie == (VSConstants.VSSPROPID)propid)
+            if (__VSSPROPID.VSSPROPID_Zombie == (__VSSPROPID)propid)
             {
                 if (!(bool)var)
                 {
@@ -349,7 +281,7 @@ namespace PostSharp.VisualStudio.Package
         }
 
 
-        public void AddTask(Microsoft.VisualStudio.Shell.Task task)
-            => this.AddTaskImpl(task);
+        public void AddTask(Microsoft.VisualStudio.Shell.TaskListItem task)
+            => this.AddTask2(task);
     }
 }

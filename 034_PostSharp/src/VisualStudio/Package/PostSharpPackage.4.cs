@@ -4,22 +4,10 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Threading;
 using Microsoft.Win32;
-using PostSharp.Platform.Vsix;
 using PostSharp.Settings;
-using PostSharp.Settings.Oem;
-using PostSharp.Settings.Vsix;
-using PostSharp.VisualStudio.Logic;
-using PostSharp.VisualStudio.Logic.Api;
 using PostSharp.VisualStudio.Model;
-using PostSharp.VisualStudio.Model.LanguageService;
-using PostSharp.VisualStudio.Modifications.Dialogs;
-using PostSharp.VisualStudio.Modifications.Vsix.Dialogs;
-using PostSharp.VisualStudio.Modifications.Vsix.Services;
-using PostSharp.VisualStudio.Modifications.Vsix.ToolWindows;
-using PostSharp.VisualStudio.Package.EventArguments;
-using PostSharp.VisualStudio.Package.Metrics;
-using PostSharp.VisualStudio.Package.View;
 using PostSharp.VisualStudio.Services;
+using PostSharp.VisualStudio.Package.View;
 using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.View.Assistant;
 using PostSharp.VisualStudio.View.AspectExplorer;
@@ -40,7 +28,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using TaskStatus = Microsoft.VisualStudio.Shell.Task;
+using TaskStatus = Microsoft.VisualStudio.Shell.TaskListItem;
 
 namespace PostSharp.VisualStudio.Package
 {
@@ -59,12 +47,12 @@ namespace PostSharp.VisualStudio.Package
 
         private AsyncRef<ToolWindowManager> GetToolWindowManagerRef()
         {
-            return this.toolWindowManagerRef;
+            return this.toolWindowManager;
         }
 
         private void SetToolWindowManagerRef( AsyncRef<ToolWindowManager> value )
         {
-            this.toolWindowManagerRef = value;
+            this.toolWindowManager = value;
         }
 
         [PostSharp.Patterns.Model.Child]
@@ -194,20 +182,6 @@ namespace PostSharp.VisualStudio.Package
                 }
                 else { timer.TraceDeep( "Disposing of disposable extension services has been skipped" ); }
                 timer.TraceDeep( "Disposing of disposable extension services has completed" );
-                
-                if ( toolWindowManagerRef != null )
-                {
-                    // We can Dispose before the task ends, because the managers will be Disposed while setting results
-                    timer.TraceDeep( "Disposing of ToolWindowManager ..." );
-                    ToolWindowManager?.Dispose();
-                    timer.TraceDeep( "Disposing of ToolWindowManager has completed" );
-                }
-                else { timer.TraceDeep( "Disposing of ToolWindowManager has been skipped" ); }
-
-                // Uninitialize AssistHelper
-                timer.TraceDeep( "Uninitializing AssistHelper ..." );
-                AssistHelper.UnInitialization();
-                timer.TraceDeep( "Uninitializing AssistHelper has completed" );
             }
         }
 

@@ -15,9 +15,7 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Settings.Ceip;
-using PostSharp.VisualStudio.Constants;
 using PostSharp.VisualStudio.Diagnostics;
-using PostSharp.VisualStudio.NuGet;
 using PostSharp.VisualStudio.Package.View;
 using PostSharp.VisualStudio.Resources;
 using PostSharp.VisualStudio.Services;
@@ -30,7 +28,6 @@ using PostSharp.VisualStudio.View.Options;
 using PostSharp.VisualStudio.View.Options.General;
 using PostSharp.VisualStudio.View.PropertyPages;
 using Task = System.Threading.Tasks.Task;
-using ErrorHandler = PostSharp.VisualStudio.Diagnostics.ErrorHandler;
 
 namespace PostSharp.VisualStudio.Package
 {
@@ -58,8 +55,6 @@ namespace PostSharp.VisualStudio.Package
         Window = "{B1E99781-AB81-11D0-B683-00AA00A3EE26}", MultiInstances = false)]
     [Microsoft.VisualStudio.Shell.ProvideOptionPage(typeof(ProblemReportingOptionsPage), "PostSharp", "Error Reporting",
         0, 0, false)]
-    [Microsoft.VisualStudio.Shell.ProvideOptionPage(typeof(CompiledImagesOptionsPage), "PostSharp", "Compiled Images", 0,
-        0, false)]
     [Microsoft.VisualStudio.Shell.InstalledProductRegistration("#110",
         "#112",
         "6.7.7.0", IconResourceID = 400)]
@@ -176,7 +171,7 @@ namespace PostSharp.VisualStudio.Package
                 var projectAddCommand = MenuUtils.CreateMenuCommand(
                     GuidList.guidDynamicMenuDevelopmentCmdSet,
                     14u,
-                    this.AddPostSharpToProjectAction,
+                    (s, e) => this.AddPostSharpToProjectAction(),
                     this.QueryStatusForAddPostSharpToProjectAction);
                 service.AddCommand(projectAddCommand);
 
