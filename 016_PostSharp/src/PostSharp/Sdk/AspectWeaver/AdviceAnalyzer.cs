@@ -337,7 +337,7 @@ namespace PostSharp.Sdk.AspectWeaver
 
       if ( existingAttributeEnumerator.MoveNext() )
       {
-        return (int) existingAttributeEnumerator.Current.ConstructorArguments[0].Value.Value;
+        return Convert.ToInt64( existingAttributeEnumerator.Current.ConstructorArguments[0].Value.Value );
       }
 
       if ( warning )
