@@ -58,7 +58,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                         new DependencyConfiguration( "ModuleAnnotationProvider" ),
                                         new DependencyConfiguration( "IndexGenericInstances" )
                                     },
-                                ExportedServices = new List<System.Type> { typeof(IAnnotationRepositoryService) }
+                                ExportedServices = new List<System.Type> { typeof(IAnnotationRepositoryService), typeof(PostSharp.Reflection.IAnnotationRepositoryReflectionService) }
                             },
 
                             new TaskTypeConfiguration( "AutoDetect", project => new AutoDetectTask(), TaskPhase.Analyze )
@@ -89,6 +89,12 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                             {
                                 AutoInclude = true,
                                 ExportedServices = new List<System.Type> { typeof(ITypeHierarchyService) }
+                            },
+
+                            new TaskTypeConfiguration( "ReflectionHelperService", project => new ReflectionHelperService() )
+                            {
+                                AutoInclude = true,
+                                ExportedServices = new List<System.Type> { typeof(PostSharp.Reflection.IReflectionHelperService) }
                             },
 
                             new TaskTypeConfiguration( "CountLinesOfCode", project => new Tasks.CountLinesOfCode.CountLinesOfCodeTask(), TaskPhase.Analyze ),

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PostSharp.Extensibility;
+using PostSharp.Reflection;
 using PostSharp.Sdk.CodeModel;
 
 namespace PostSharp.Sdk.Extensibility.Tasks
@@ -18,7 +19,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
     /// annotations that the <see cref="IAnnotationProvider"/> tasks give), found by type. The task type
     /// "MulticastAttribute" replaces the multicast attributes by their instances on the elements they select.
     /// </summary>
-    public sealed class AnnotationRepositoryTask : Task, IAnnotationRepositoryService
+    public sealed class AnnotationRepositoryTask : Task, IAnnotationRepositoryService, IAnnotationRepositoryReflectionService
     {
         private List<IAnnotationInstance> annotations = new List<IAnnotationInstance>();
         private Dictionary<TypeDefDeclaration, List<IAnnotationInstance>> annotationsByType;
@@ -79,6 +80,47 @@ namespace PostSharp.Sdk.Extensibility.Tasks
 
             return result.GetEnumerator();
         }
+
+        // The annotations as the runtime library's ReflectionSearch gives them to an aspect's build-time code: the
+        // element and the attribute as reflection objects.
+        IEnumerable<CustomAttributeInstance> IAnnotationRepositoryReflectionService.GetAnnotationsOfType( Type attributeType, bool includeDerivedTypes )
+        {
+            List<CustomAttributeInstance> result = new List<CustomAttributeInstance>();
+            IEnumerator<IAnnotationInstance> enumerator = this.GetAnnotationsOfType( attributeType, includeDerivedTypes, true );
+            while ( enumerator.MoveNext() )
+                result.Add( ToCustomAttributeInstance( enumerator.Current, enumerator.Current.TargetElement.GetReflectionObjectImpl( null, null, BindingOptions.Default ) ) );
+
+            return result;
+        }
+
+        IEnumerable<CustomAttributeInstance> IAnnotationRepositoryReflectionService.GetAnnotationsOnTarget( object target, ReflectionSearchOptions options )
+        {
+            List<CustomAttributeInstance> result = new List<CustomAttributeInstance>();
+            bool hierarchy = ( options & ( ReflectionSearchOptions.Inherited | ReflectionSearchOptions.FlattenHierarchy ) ) != 0;
+
+            for ( object element = target; element != null; element = hierarchy ? ( element as Type )?.BaseType : null )
+            {
+                if ( this.Project.Module.FindDeclaration( element, out MetadataDeclaration declaration, out TokenType tokenType ) &&
+                     declaration.Module == this.Project.Module )
+                {
+                    foreach ( IAnnotationInstance annotation in this.annotations )
+                    {
+                        if ( annotation.TargetElement == declaration )
+                            result.Add( ToCustomAttributeInstance( annotation, element ) );
+                    }
+                }
+                else if ( element is System.Reflection.ICustomAttributeProvider provider )
+                {
+                    foreach ( Attribute attribute in provider.GetCustomAttributes( false ) )
+                        result.Add( new CustomAttributeInstance( element, attribute, null ) );
+                }
+            }
+
+            return result;
+        }
+
+        private static CustomAttributeInstance ToCustomAttributeInstance( IAnnotationInstance annotation, object target )
+            => new CustomAttributeInstance( target, annotation.Value.ConstructRuntimeObject() as Attribute, AnnotationValue.ToObjectConstruction( annotation.Value, null ) );
 
         private static bool TypeMatches( TypeDefDeclaration annotationType, TypeDefDeclaration type, bool includeDerivedTypes, bool deep )
         {
