@@ -157,6 +157,60 @@ static class Program
             Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
         }
 
+        // A program using the aspects of a library: the aspects' build-time code (CompileTimeValidate, CompileTimeInitialize,
+        // IAspectProvider, which asks the weaver's reflection services) runs, and the weave stops at the licence check.
+        [Theory]
+        [InlineData( "PostSharp.Patterns.Caching",
+                     "[System.Serializable] public class Invalidates : PostSharp.Aspects.MethodLevelAspect, PostSharp.Aspects.IAspectProvider {\n" +
+                     " public System.Collections.Generic.IEnumerable<PostSharp.Aspects.AspectInstance> ProvideAspects( object target ) {\n" +
+                     "  var configuration = new PostSharp.Patterns.Caching.ConfigurationModel.CacheInvalidationConfiguration();\n" +
+                     "  configuration.AssignProfileNameByTarget( target );\n" +
+                     "  yield return new PostSharp.Aspects.AspectInstance( target, new PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect(\n" +
+                     "   configuration, PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect.DependencyKind.Parameter, 0 ) ); } }\n" +
+                     "public class Calc { [PostSharp.Patterns.Caching.CacheResult] public int Square( int x ) { return x * x; }\n" +
+                     " [Invalidates] public void Update( object x ) { } }",
+                     "PostSharp.Patterns.Caching.CacheResultAspect`1 requires a licence for Essentials",
+                     "PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect requires a licence for Essentials" )]
+        [InlineData( "PostSharp.Patterns.Threading",
+                     "[PostSharp.Patterns.Threading.ReaderWriterSynchronized] public class Counter { int n;\n" +
+                     " [PostSharp.Patterns.Threading.Reader] public int Get() { return n; } [PostSharp.Patterns.Threading.Writer] public void Inc() { n++; } }\n" +
+                     "[PostSharp.Patterns.Threading.ThreadAffine] public class Affine { public int N; }\n" +
+                     "[PostSharp.Patterns.Threading.Immutable] public class Point { public readonly int X; public Point( int x ) { X = x; } }",
+                     "PostSharp.Patterns.Threading.ReaderWriterSynchronizedAttribute requires a licence for Framework",
+                     "PostSharp.Patterns.Threading.ImmutableAttribute requires a licence for Framework" )]
+        [InlineData( "PostSharp.Patterns.Model",
+                     "[PostSharp.Patterns.Model.Aggregatable] public class Folder { [PostSharp.Patterns.Model.Child] public Document Document { get; set; } }\n" +
+                     "[PostSharp.Patterns.Recording.Recordable] public class Document { public string Title { get; set; } }",
+                     "PostSharp.Patterns.Model.AggregatableAttribute requires a licence for Framework",
+                     "PostSharp.Patterns.Recording.RecordableAttribute requires a licence for Framework" )]
+        [InlineData( "TorvoLin.Aspects",
+                     "public class Service { [TorvoLin.Aspects.Authorized( \"admin\" )] public void Run() { } [TorvoLin.Aspects.RunOnThreadPool] public void Post() { } }",
+                     "TorvoLin.Aspects.AuthorizedAttribute requires a licence for Essentials",
+                     "TorvoLin.Aspects.RunOnThreadPoolAttribute requires a licence for Essentials" )]
+        [InlineData( "PostSharp.Laos",
+                     "[System.Serializable] public class Trace : PostSharp.Laos.OnMethodBoundaryAspect {\n" +
+                     " public override void OnEntry( PostSharp.Laos.MethodExecutionEventArgs e ) { System.Console.WriteLine( \"entry\" ); } }\n" +
+                     "public class Service { [Trace] public void Run() { } }",
+                     "Trace requires a licence for Essentials", "Trace requires a licence for Essentials" )]
+        public void TheAspectsOfALibraryAreWovenUpToTheLicenceCheck( string library, string source, string error1, string error2 )
+        {
+            foreach ( string file in Directory.GetFiles( AppDomain.CurrentDomain.BaseDirectory, "*.dll" ) )
+            {
+                string name = Path.GetFileName( file );
+                if ( !name.StartsWith( "PostSharp.Compiler" ) && !name.StartsWith( "xunit" ) && !File.Exists( Path.Combine( this.directory, name ) ) )
+                    File.Copy( file, Path.Combine( this.directory, name ) );
+            }
+
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ), source + "\nstatic class Program { static int Main() { return 0; } }\n" );
+            Assert.True( RunProcess( "mcs", "-debug- -r:PostSharp.dll -r:PostSharp.Patterns.Common.dll -r:PostSharp.Patterns.Model.dll -r:WindowsBase -r:" + library +
+                                            ".dll -out:Program.exe Program.cs", out string compilerOutput ) == 0, compilerOutput );
+
+            Assert.True( this.Run( "/nologo Program.exe /P:Output=out/Program.exe", out string output ) == 1, output );
+            Assert.Contains( "error PS0302: " + error1, output );
+            Assert.Contains( "error PS0302: " + error2, output );
+            Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
+        }
+
         [Fact]
         public void AnAssemblyWithoutOutputGoesThroughLicenceCheckAndCommandLineToTheCompileTaskWhichAsksForIt()
         {
