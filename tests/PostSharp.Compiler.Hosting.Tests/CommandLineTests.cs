@@ -180,9 +180,11 @@ static class Program
                      "PostSharp.Patterns.Threading.ImmutableAttribute requires a licence for Framework" )]
         [InlineData( "PostSharp.Patterns.Model",
                      "[PostSharp.Patterns.Model.Aggregatable] public class Folder { [PostSharp.Patterns.Model.Child] public Document Document { get; set; } }\n" +
-                     "[PostSharp.Patterns.Recording.Recordable] public class Document { public string Title { get; set; } }",
+                     "[PostSharp.Patterns.Recording.Recordable] public class Document { public string Title { get; set; } }\n" +
+                     "[PostSharp.Patterns.Model.Disposable] public class Owner { [PostSharp.Patterns.Model.Child] public Owner Inner { get; set; } }",
                      "PostSharp.Patterns.Model.AggregatableAttribute requires a licence for Framework",
-                     "PostSharp.Patterns.Recording.RecordableAttribute requires a licence for Framework" )]
+                     "PostSharp.Patterns.Recording.RecordableAttribute requires a licence for Framework",
+                     "PostSharp.Patterns.Model.DisposableAttribute requires a licence for Framework" )]
         [InlineData( "TorvoLin.Aspects",
                      "public class Service { [TorvoLin.Aspects.Authorized( \"admin\" )] public void Run() { } [TorvoLin.Aspects.RunOnThreadPool] public void Post() { } }",
                      "TorvoLin.Aspects.AuthorizedAttribute requires a licence for Essentials",
@@ -191,8 +193,8 @@ static class Program
                      "[System.Serializable] public class Trace : PostSharp.Laos.OnMethodBoundaryAspect {\n" +
                      " public override void OnEntry( PostSharp.Laos.MethodExecutionEventArgs e ) { System.Console.WriteLine( \"entry\" ); } }\n" +
                      "public class Service { [Trace] public void Run() { } }",
-                     "Trace requires a licence for Essentials", "Trace requires a licence for Essentials" )]
-        public void TheAspectsOfALibraryAreWovenUpToTheLicenceCheck( string library, string source, string error1, string error2 )
+                     "Trace requires a licence for Essentials" )]
+        public void TheAspectsOfALibraryAreWovenUpToTheLicenceCheck( string library, string source, params string[] errors )
         {
             foreach ( string file in Directory.GetFiles( AppDomain.CurrentDomain.BaseDirectory, "*.dll" ) )
             {
@@ -206,8 +208,8 @@ static class Program
                                             ".dll -out:Program.exe Program.cs", out string compilerOutput ) == 0, compilerOutput );
 
             Assert.True( this.Run( "/nologo Program.exe /P:Output=out/Program.exe", out string output ) == 1, output );
-            Assert.Contains( "error PS0302: " + error1, output );
-            Assert.Contains( "error PS0302: " + error2, output );
+            foreach ( string error in errors )
+                Assert.Contains( "error PS0302: " + error, output );
             Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
         }
 

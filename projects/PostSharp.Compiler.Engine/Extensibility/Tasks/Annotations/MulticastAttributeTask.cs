@@ -442,8 +442,8 @@ namespace PostSharp.Sdk.Extensibility.Tasks
         }
 
         /// <summary>
-        /// Gets the <see cref="MulticastAttributeUsageAttribute"/> of an attribute type, or of its nearest base type
-        /// that has one.
+        /// Gets the <see cref="MulticastAttributeUsageAttribute"/> of an attribute type, each value from the type or from
+        /// its nearest base type that sets it.
         /// </summary>
         private Usage GetUsage( TypeDefDeclaration attributeType )
         {
@@ -451,6 +451,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 return usage;
 
             usage = new Usage();
+            HashSet<string> found = new HashSet<string>();
 
             for ( TypeDefDeclaration cursor = attributeType; cursor != null; cursor = cursor.BaseTypeDef )
             {
@@ -461,14 +462,19 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                 if ( attribute == null )
                     continue;
 
-                if ( attribute.ConstructorArguments.Count > 0 )
+                // Each value comes from the nearest type that sets it: a usage that only sets Inheritance keeps the
+                // targets of its base's usage.
+                if ( attribute.ConstructorArguments.Count > 0 && found.Add( "ValidOn" ) )
                     usage.ValidOn = (MulticastTargets) Convert.ToInt64( attribute.ConstructorArguments[0].Value.GetRuntimeValue() );
 
-                usage.AllowMultiple = GetNamedArgument( attribute, "AllowMultiple", false );
-                usage.Inheritance = GetNamedArgument( attribute, "Inheritance", MulticastInheritance.None );
-                usage.TargetTypeAttributes = GetNamedArgument( attribute, "TargetTypeAttributes", MulticastAttributes.Default );
-                usage.TargetMemberAttributes = GetNamedArgument( attribute, "TargetMemberAttributes", MulticastAttributes.Default );
-                break;
+                if ( attribute.NamedArguments["AllowMultiple"] != null && found.Add( "AllowMultiple" ) )
+                    usage.AllowMultiple = GetNamedArgument( attribute, "AllowMultiple", false );
+                if ( attribute.NamedArguments["Inheritance"] != null && found.Add( "Inheritance" ) )
+                    usage.Inheritance = GetNamedArgument( attribute, "Inheritance", MulticastInheritance.None );
+                if ( attribute.NamedArguments["TargetTypeAttributes"] != null && found.Add( "TargetTypeAttributes" ) )
+                    usage.TargetTypeAttributes = GetNamedArgument( attribute, "TargetTypeAttributes", MulticastAttributes.Default );
+                if ( attribute.NamedArguments["TargetMemberAttributes"] != null && found.Add( "TargetMemberAttributes" ) )
+                    usage.TargetMemberAttributes = GetNamedArgument( attribute, "TargetMemberAttributes", MulticastAttributes.Default );
             }
 
             this.usages.Add( attributeType, usage );
