@@ -10,9 +10,9 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.HQ.Wizard
 {
     [ThreadAffine]
-    internal class WizardSequence : IWizardController
+    internal class WizardSequence : IWizardController, IWizardPart
     {
-        [Child( ItemsRelationship = RelationshipKind.Composition )]
+        [Child( ItemsRelationship = RelationshipKind.Child )]
         AdvisableCollection<IWizardPart> parts = new AdvisableCollection<IWizardPart>();
 
         [Child]
@@ -29,6 +29,18 @@ namespace PostSharp.HQ.Wizard
         public WizardSequence( [Required] IWizardController controller )
         {
             this.Controller = controller;
+        }
+
+        public WizardSequence( [Required] IWizardController controller, IEnumerable<IWizardProcess> processes )
+            : this( controller )
+        {
+            if ( processes != null )
+            {
+                foreach ( IWizardProcess process in processes )
+                {
+                    this.AppendProcess( process );
+                }
+            }
         }
 
         void AppendProcess( IWizardProcess process )
