@@ -1,0 +1,2 @@
+// Namespaces that 105's files import and that no part fills.
+namespace PostSharp.HQ.Wizard.Settings { }
