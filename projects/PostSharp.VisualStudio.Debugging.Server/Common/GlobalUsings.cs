@@ -1,2 +1,6 @@
 // The step-over behaviour an aspect method declares is the runtime library's enum.
 global using PostSharp.Aspects.Internals;
+// 093's engine wrappers and metadata helpers name the older Server.RuntimeInterfaces/Server.Reflection namespaces; the
+// interfaces they implement and read are the shared ones of Common (one copy; 093's RuntimeThreadState stays out).
+global using PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces;
+global using PostSharp.VisualStudio.Debugging.Common.Reflection;
