@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         /// <summary>
         /// Gets the packages that the verified licences of the user grant: none, since no licence is verified.
         /// </summary>
-        protected virtual LicensedPackages GetLicensedPackages() => LicensedPackages.None;
+        private LicensedPackages GetLicensedPackages() => LicensedPackages.None;
 
         /// <summary>
         /// Raised (by the derived manager) when a feature requires a licence that the user does not have.
