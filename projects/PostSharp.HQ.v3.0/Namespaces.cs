@@ -1,2 +1,3 @@
 // Namespaces that 105's files import and that no part fills.
 namespace PostSharp.HQ.Wizard.Settings { }
+namespace PostSharp.HQ.Wizard.Controls { }

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using PostSharp.HQ.Wizard.Exception;
 
 namespace PostSharp.HQ.Wizard.Progress
 {

@@ -22,7 +22,7 @@ namespace PostSharp.HQ.Wizard.Progress
 		[Reference]
 		private readonly IProgressProcess progressProcess;
 
-		[Child(ItemsRelationship = RelationshipKind.Owned)]
+		[Child(ItemsRelationship = RelationshipKind.Child)]
 		private System.Collections.Immutable.ImmutableArray<IProgressTask> tasks;
 
 		private readonly bool includeDonePage;

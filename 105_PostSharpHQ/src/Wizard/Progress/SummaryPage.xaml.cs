@@ -21,10 +21,10 @@ namespace PostSharp.HQ.Wizard.Progress
         [Reference]
         private readonly IProgressTaskProvider taskProvider;
 	    
-	    [Child( ItemsRelationship = RelationshipKind.Composition )]
+	    [Child( ItemsRelationship = RelationshipKind.Child )]
         private ImmutableList<IProgressTask> tasks;
 
-        [Child( ItemsRelationship = RelationshipKind.Composition )]
+        [Child( ItemsRelationship = RelationshipKind.Child )]
 	    private ImmutableList<SummaryLink> summaryLinks;
         
 
