@@ -56,7 +56,10 @@ namespace PostSharp.Sdk.Extensibility.Tasks
 
         void WrapTrampolineWithFinally( MethodDefDeclaration method );
     }
+}
 
+namespace PostSharp.Sdk.Extensibility.Tasks.CountLinesOfCode
+{
     /// <summary>
     /// The lines of code of each type of the module (task type "CountLinesOfCode").
     /// </summary>
