@@ -30,5 +30,14 @@ namespace Microsoft.VisualStudio.Debugger.Clr
         int GetCustomAttributeByName( uint tkObj, string szName, out void* ppData, out int pcbData );
 
         int GetTypeSpecFromToken( uint typespec, out byte* ppvSig, out int pcbSig );
+
+        int EnumCustomAttributes( ref uint phEnum, uint tk, uint tkType, uint* rCustomAttributes, uint cMax, out uint pcCustomAttributes );
+
+        int GetCustomAttributeProps( uint cv, out uint ptkObj, out uint ptkType, out void* ppBlob, out uint pcbSize );
+
+        int GetMemberRefProps( uint mr, out uint ptk, StringBuilder szMember, uint cchMember, out uint pchMember, out byte* ppvSigBlob,
+                               out uint pbSig );
+
+        int GetTypeRefProps( uint tr, out uint ptkResolutionScope, StringBuilder szName, uint cchName, out uint pchName );
     }
 }
