@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Win32;
+using PostSharp.Platform;
 
 using PostSharp.Sdk;
 using PostSharp.Sdk.User;
@@ -24,7 +24,7 @@ namespace PostSharp.HQ.CompiledImages
         /// <returns>List of version names.</returns>
         public static IList<string> GetCompiledImageVersions()
         {
-            RegistryKey key = UserSettings.OpenRegistryKey(true, false, compiledImagesRegistryKeyName);
+            IRegistryKey key = UserSettings.OpenRegistryKey(true, false, compiledImagesRegistryKeyName);
             if (key == null)
                 return new string[0];
 
@@ -42,7 +42,7 @@ namespace PostSharp.HQ.CompiledImages
         /// <returns>List of compiled images.</returns>
         public static IList<CompiledAssembly> GetCompiledImageAssemblyNames(string version)
         {
-            RegistryKey key = UserSettings.OpenRegistryKey(true, false, compiledImagesRegistryKeyName + "\\" + version);
+            IRegistryKey key = UserSettings.OpenRegistryKey(true, false, compiledImagesRegistryKeyName + "\\" + version);
             if (key == null)
                 return new CompiledAssembly[0];
 
@@ -66,7 +66,7 @@ namespace PostSharp.HQ.CompiledImages
         /// <param name="version">Version to remove.</param>
         public static void RemoveCompiledImageVersion(string version)
         {
-            using (RegistryKey key = UserSettings.OpenRegistryKey( true, true, compiledImagesRegistryKeyName))
+            using (IRegistryKey key = UserSettings.OpenRegistryKey( true, true, compiledImagesRegistryKeyName))
             {
                 if (key.GetSubKeyNames().Contains(version))
                     key.DeleteSubKey(version);
@@ -80,13 +80,13 @@ namespace PostSharp.HQ.CompiledImages
         /// <param name="assemblies">List of assemblies.</param>
         public static void AddCompiledImageVersion(string version, IEnumerable<CompiledAssembly> assemblies)
         {
-            using (RegistryKey key = UserSettings.OpenRegistryKey(true, true, compiledImagesRegistryKeyName + "\\" + version))
+            using (IRegistryKey key = UserSettings.OpenRegistryKey(true, true, compiledImagesRegistryKeyName + "\\" + version))
             {
                 foreach (var assemblyName in key.GetValueNames())
-                    key.DeleteValue(assemblyName);
+                    key.DeleteValue(assemblyName, false);
 
                 foreach (CompiledAssembly assembly in assemblies)
-                    key.SetValue(assembly.Name, (int) assembly.Options);
+                    key.SetDWordValue(assembly.Name, (int) assembly.Options);
             }
         }
     }
