@@ -9,7 +9,7 @@ namespace PostSharp.HQ.Licensing
   [ReaderWriterSynchronized]
   public class FeatureSet : AdvisableDictionary<string, bool>
   {
-    protected FeatureSet(string[] items)
+    protected FeatureSet(params string[] items)
     {
       foreach (var item in items)
         this.Add(item, false);
