@@ -3,7 +3,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.Settings
 {
   [ReaderWriterSynchronized]
-  internal class UserName
+  public class UserName
   {
     public UserName()
     {
