@@ -10,13 +10,13 @@ using PostSharp.Patterns.Model;
 namespace PostSharp.HQ.CommonTasks
 {
     [NotifyPropertyChanged]
-    public class DownloadFileTask : IProgressTask
+    public partial class DownloadFileTask : IProgressTask
     {
         private readonly string fileName;
         [Reference] private readonly Uri fileUri;
         private readonly string targetFullName;
 
-        protected DownloadFileTask( Uri uri, string targetFullName, [Optional] string fileName )
+        public DownloadFileTask( Uri uri, string targetFullName, [Optional] string fileName )
         {
             this.fileUri = uri;
             this.fileName = fileName ?? Path.GetFileName( uri.AbsolutePath.Replace( '/', '\\' ) );
