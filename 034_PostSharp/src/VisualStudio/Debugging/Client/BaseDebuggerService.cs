@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Debugging.Client
 {
     [AsyncInitializedObjectAspect]
-    internal abstract class BaseDebuggerService : AsyncInitializedObject
+    internal abstract partial class BaseDebuggerService : AsyncInitializedObject
     {
         static readonly Guid debuggerPaneGuid = Guid.Parse("{A14ABBE5-E4C7-4BA8-9776-DFB438E9BBC3}");
         static readonly string debuggerPaneTitle = "PostSharp Debugger Diagnostics";

@@ -16,11 +16,11 @@ namespace PostSharp.VisualStudio.Debugging.Client
 
         public readonly bool DebuggerTraceWindow;
 
-        public CachedDebuggerOptions( IOptionsService options, ISolutionOptions solutionOptions )
+        public CachedDebuggerOptions( IAdvancedOptions advancedOptions, IDebuggerOptions debuggerOptions, ISolutionOptions solutionOptions )
         {
-            this.DebuggerTraceWindow = options.AdvancedOptions.DiagnosticWindow;
-            this.StepOverAspects = options.DebuggerOptions.StepOverAspects;
-            this.FilterCallStack = options.DebuggerOptions.FilterCallStack;
+            this.DebuggerTraceWindow = advancedOptions.LogEnabled;
+            this.StepOverAspects = debuggerOptions.StepOverAspects;
+            this.FilterCallStack = debuggerOptions.FilterCallStack;
             this.DebuggerExtensionsDisabled = solutionOptions.DebuggerExtensionsMode ==
                                               DebuggerExtensionsMode.Disabled;
         }
