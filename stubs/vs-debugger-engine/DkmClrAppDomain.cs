@@ -2,7 +2,7 @@
 // NuGet does not serve: an application domain of a CLR runtime instance. The extension only keys its wrapper on it.
 namespace Microsoft.VisualStudio.Debugger.Clr
 {
-    public class DkmClrAppDomain
+    public partial class DkmClrAppDomain
     {
     }
 }

@@ -1,8 +1,12 @@
 // Stands in for Microsoft.VisualStudio.Debugger.DkmProcess and DkmEngineSettings of the IDE debugger's engine API
-// (Concord), which NuGet does not serve: the debugged process and the engine's settings for it. Only what the code uses.
+// (Concord), which NuGet does not serve: the debugged process, the engine's settings for it, and (in place of the
+// engine's component chain) the components above and below that its custom messages reach. Only what the code uses.
+using System;
+using Microsoft.VisualStudio.Debugger.DefaultPort;
+
 namespace Microsoft.VisualStudio.Debugger
 {
-    public class DkmProcess
+    public partial class DkmProcess : DkmDataContainer
     {
         public DkmProcess( DkmEngineSettings engineSettings )
         {
@@ -10,6 +14,28 @@ namespace Microsoft.VisualStudio.Debugger
         }
 
         public DkmEngineSettings EngineSettings { get; }
+
+        public Guid UniqueId { get; } = Guid.NewGuid();
+
+        public DkmTransportConnection Connection { get; set; } = new DkmTransportConnection();
+
+        public DkmProcessLivePart LivePart { get; set; }
+
+        public bool IsUnloaded { get; set; }
+
+        public Func<DkmCustomMessage, DkmCustomMessage> HigherComponent { get; set; }
+
+        public Func<DkmCustomMessage, DkmCustomMessage> LowerComponent { get; set; }
+    }
+
+    public class DkmProcessLivePart
+    {
+        public DkmProcessLivePart( int id )
+        {
+            this.Id = id;
+        }
+
+        public int Id { get; }
     }
 
     public class DkmEngineSettings

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
-using PostSharp.Sdk.User;
+using Metalama.Backstage.Telemetry;
 
 namespace PostSharp.VisualStudio.Debugging.Server
 {
@@ -20,6 +20,13 @@ namespace PostSharp.VisualStudio.Debugging.Server
                 this.ExceptionType = ex.GetType().FullName;
                 this.StackTrace = ex.StackTrace;
             }
+        }
+
+        public ExceptionNotification(string description, string exceptionType, string stackTrace)
+        {
+            this.Description = description;
+            this.ExceptionType = exceptionType;
+            this.StackTrace = stackTrace;
         }
 
         public string StackTrace { get; private set; }
