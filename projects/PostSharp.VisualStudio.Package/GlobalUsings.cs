@@ -15,3 +15,8 @@ global using MainThreadPerformanceAttribute = PostSharp.Settings.Profiling.MainT
 // The package's line (034) names the settings library's ExceptionHandler and ShowExceptionEventArgs from
 // PostSharp.Settings; the settings library keeps them in PostSharp.Settings.ErrorHandling.
 global using PostSharp.Settings.ErrorHandling;
+// The debugger client (034 Debugging/Client) names the debugger extension's older Server.RuntimeInterfaces and
+// Server.Reflection namespaces; the interfaces it reads are the shared ones of Debugging.Common (093, built in the
+// extension's assembly).
+global using PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces;
+global using PostSharp.VisualStudio.Debugging.Common.Reflection;

@@ -26,7 +26,7 @@ namespace PostSharp.VisualStudio.Debugging.Client
             }
             catch ( Exception e ) when ( !(e is OperationCanceledException ) )
             {
-                PostSharp.Settings.ExceptionHandler.OnException( e );
+                PostSharp.Settings.ErrorHandling.ExceptionHandler.OnException( e );
                 return null;
             }
         }
