@@ -22,6 +22,16 @@ namespace PostSharp.VisualStudio.Debugging.Server.Tests
             public IRuntimeInstance RuntimeInstance => this;
             public IRuntimeAppDomain AppDomain => this;
             public IRuntimeModuleInstance RuntimeModuleInstance => this;
+            public IRuntimeProcess Process => null;
+            public string Name => "Program.dll";
+            public bool IsUnloaded => false;
+            public IReflectionProvider ReflectionProvider => null;
+            public IRuntimeModuleInstance[] FindModulesByName(string searchKey) => new IRuntimeModuleInstance[0];
+            public IReflectedType FindTypeDef(string fullName) => null;
+            public IMetadataImport GetMetadataImport() => null;
+            public IReflectedType GetTypeDef(int token) => null;
+            public IReflectedField GetFieldDef(int token) => null;
+            public IReflectedMethod GetMethodDef(int token) => null;
 
             public IRuntimeBreakpoint CreateBreakpoint(IRuntimeThread thread, IRuntimeModuleInstance moduleInstance, DkmClrMethodId methodId,
                 int nativeOffset, int ilOffset, DkmDataItem dataItem)
@@ -52,7 +62,12 @@ namespace PostSharp.VisualStudio.Debugging.Server.Tests
             public SequencePointSet SequencePoints { get; set; }
             public DebuggerStepOverAspectBehavior StepOverAspectBehavior { get; set; }
             public IReflectedMethod TargetMethod { get; set; }
-            public IEnumerable<IReflectedMethod> BindingMethods { get; set; }
+            public IReadOnlyList<IReflectedMethod> BindingMethods { get; set; }
+            public string Name => null;
+            public IReflectedMethod SourceMethod => null;
+            public bool IsAspectMethod => false;
+            public bool IsAspectGeneratedCode => false;
+            public bool IsAsyncMoveNextMethod => false;
             public bool IsAsyncKickOffMethod { get; set; }
             public IReflectedMethod AsyncKickOffMethod => null;
             public IReflectedMethod AsyncMoveNextMethod => null;

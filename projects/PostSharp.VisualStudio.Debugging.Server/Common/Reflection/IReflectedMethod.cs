@@ -12,6 +12,25 @@ namespace PostSharp.VisualStudio.Debugging.Common.Reflection
 
         IReflectedModule DeclaringModule { get; }
 
+        string Name { get; }
+
+        /// <summary>
+        /// The method of the source code that the weaver moved into this one (<c>[DebuggerSourceMethod]</c>), or <c>null</c>.
+        /// </summary>
+        IReflectedMethod SourceMethod { get; }
+
+        /// <summary>
+        /// Whether the method is an aspect's (<c>[DebuggerAspectMethod]</c>), or the state machine of such an async method.
+        /// </summary>
+        bool IsAspectMethod { get; }
+
+        /// <summary>
+        /// Whether the weaver generated the method or its type (<c>[DebuggerAspectGeneratedCode]</c>).
+        /// </summary>
+        bool IsAspectGeneratedCode { get; }
+
+        bool IsAsyncMoveNextMethod { get; }
+
         /// <summary>
         /// The method's sequence points; the weaver marks its own code with special line numbers (0xFEEFxx).
         /// </summary>
@@ -30,7 +49,7 @@ namespace PostSharp.VisualStudio.Debugging.Common.Reflection
         /// <summary>
         /// The binding methods through which the aspect calls the target, or <c>null</c>.
         /// </summary>
-        IEnumerable<IReflectedMethod> BindingMethods { get; }
+        IReadOnlyList<IReflectedMethod> BindingMethods { get; }
 
         bool IsAsyncKickOffMethod { get; }
 

@@ -13,5 +13,12 @@ namespace PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces
         /// </summary>
         IRuntimeBreakpoint CreateBreakpoint(IRuntimeThread thread, IRuntimeModuleInstance moduleInstance, DkmClrMethodId methodId,
             int nativeOffset, int ilOffset, DkmDataItem dataItem);
+
+        IRuntimeProcess Process { get; }
+
+        /// <summary>
+        /// The modules of a file name (e.g. <c>mscorlib.dll</c>) loaded in the runtime instance.
+        /// </summary>
+        IRuntimeModuleInstance[] FindModulesByName(string searchKey);
     }
 }

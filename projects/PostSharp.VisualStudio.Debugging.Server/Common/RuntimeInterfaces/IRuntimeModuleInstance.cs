@@ -8,5 +8,9 @@ namespace PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces
         IRuntimeInstance RuntimeInstance { get; }
 
         IRuntimeAppDomain AppDomain { get; }
+
+        string Name { get; }
+
+        bool IsUnloaded { get; }
     }
 }
