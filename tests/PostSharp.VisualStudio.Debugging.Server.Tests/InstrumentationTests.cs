@@ -64,6 +64,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.Tests
             public IReflectedMethod TargetMethod { get; set; }
             public IReadOnlyList<IReflectedMethod> BindingMethods { get; set; }
             public string Name => null;
+            public string FullName => null;
             public IReflectedMethod SourceMethod => null;
             public bool IsAspectMethod => false;
             public bool IsAspectGeneratedCode => false;

@@ -15,6 +15,11 @@ namespace PostSharp.VisualStudio.Debugging.Common.Reflection
         string Name { get; }
 
         /// <summary>
+        /// The method's name after its declaring type's full name.
+        /// </summary>
+        string FullName { get; }
+
+        /// <summary>
         /// The method of the source code that the weaver moved into this one (<c>[DebuggerSourceMethod]</c>), or <c>null</c>.
         /// </summary>
         IReflectedMethod SourceMethod { get; }
