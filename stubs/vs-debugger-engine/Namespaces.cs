@@ -23,3 +23,7 @@ namespace Microsoft.VisualStudio.Debugger.Constants
 namespace Dia2Lib
 {
 }
+
+namespace Microsoft.VisualStudio.Debugger.Clr.NativeVarInfo
+{
+}
