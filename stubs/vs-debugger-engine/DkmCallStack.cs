@@ -32,7 +32,7 @@ namespace Microsoft.VisualStudio.Debugger.CallStack
         public string Description { get; }
 
         public DkmStackFrame Format( DkmInspectionSession inspectionSession, DkmFrameFormatOptions options )
-            => new DkmStackFrame( this.Description );
+            => DkmStackFrame.Create( this, options, default, this.Description, null, null );
     }
 
     public partial class DkmStackFrame

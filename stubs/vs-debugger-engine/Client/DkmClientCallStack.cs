@@ -56,21 +56,37 @@ namespace Microsoft.VisualStudio.Debugger.CallStack
         public ReadOnlyCollection<DkmStackWalkFrameAnnotation> Annotations { get; set; }
     }
 
-    public partial class DkmStackFrame
+    public partial class DkmStackWalkFrame
     {
+        /// <summary>
+        /// For a formatted frame made from its name alone.
+        /// </summary>
+        protected DkmStackWalkFrame()
+        {
+        }
+    }
+
+    /// <summary>
+    /// A walked frame as the engine's formatter shows it (name, return type, source position).
+    /// </summary>
+    public partial class DkmStackFrame : DkmStackWalkFrame
+    {
+        private DkmStackFrame( DkmStackWalkFrame stackWalkFrame, string frameName )
+            : base( stackWalkFrame.Thread, stackWalkFrame.InstructionAddress, stackWalkFrame.FrameBase, stackWalkFrame.Description )
+        {
+            this.FrameName = frameName;
+            this.FrameSize = stackWalkFrame.FrameSize;
+            this.Flags = stackWalkFrame.Flags;
+            this.Registers = stackWalkFrame.Registers;
+            this.Annotations = stackWalkFrame.Annotations;
+        }
+
         public static DkmStackFrame Create( DkmStackWalkFrame stackWalkFrame, DkmFrameFormatOptions formatOptions, DkmCompilerId compilerId,
                                             string frameName, string returnType, DkmSourcePosition sourcePosition )
-            => new DkmStackFrame( frameName )
+            => new DkmStackFrame( stackWalkFrame, frameName )
             {
-                StackWalkFrame = stackWalkFrame, CompilerId = compilerId, ReturnType = returnType, SourcePosition = sourcePosition
+                CompilerId = compilerId, ReturnType = returnType, SourcePosition = sourcePosition
             };
-
-        /// <summary>
-        /// The walked frame this frame shows.
-        /// </summary>
-        public DkmStackWalkFrame StackWalkFrame { get; private set; }
-
-        public DkmInstructionAddress InstructionAddress => this.StackWalkFrame?.InstructionAddress;
 
         public DkmCompilerId CompilerId { get; private set; }
 
@@ -90,16 +106,6 @@ namespace Microsoft.VisualStudio.Debugger.CallStack
     /// An annotation of a frame, which the client only passes on.
     /// </summary>
     public class DkmStackWalkFrameAnnotation
-    {
-    }
-}
-
-namespace Microsoft.VisualStudio.Debugger.Evaluation
-{
-    /// <summary>
-    /// The compiler (vendor and language) of a frame's code, which the client only passes on.
-    /// </summary>
-    public struct DkmCompilerId
     {
     }
 }
