@@ -31,6 +31,17 @@ namespace Microsoft.VisualStudio.Debugger.Clr
 
         public ICorDebugThread GetCorThread( DkmThread thread ) => this.CorThreads.TryGetValue( thread, out var corThread ) ? corThread : null;
 
+        /// <summary>
+        /// The CorDebug frames of the threads' frames, by thread and frame base.
+        /// </summary>
+        public Dictionary<(DkmThread Thread, ulong FrameBase), ICorDebugFrame> CorFrames { get; } = new Dictionary<(DkmThread Thread, ulong FrameBase), ICorDebugFrame>();
+
+        /// <summary>
+        /// The CorDebug frame of a thread at a frame base, queried for an interface (<paramref name="iid"/>).
+        /// </summary>
+        public object GetCorFrame( DkmThread thread, ulong frameBase, Guid iid )
+            => this.CorFrames.TryGetValue( (thread, frameBase), out var frame ) ? frame : throw new DkmException( DkmExceptionCode.E_FAIL );
+
         public DkmClrAppDomain FindAppDomain( int id ) => this.AppDomains.FirstOrDefault( d => d.Id == id );
 
         public DkmModuleInstance[] FindModulesByName( string name )
@@ -80,24 +91,5 @@ namespace Microsoft.VisualStudio.Debugger.Clr
         public uint NativeOffset { get; }
 
         public uint ILOffset { get; }
-    }
-}
-
-namespace Microsoft.VisualStudio.CorDebugInterop
-{
-    // CorDebug's COM interfaces (cordebug.h) as plain interfaces: only the members the extension calls, with their real
-    // parameters (HRESULT results); not COM imports.
-    public interface ICorDebugProcess
-    {
-    }
-
-    public interface ICorDebugThread
-    {
-        int GetAppDomain( out ICorDebugAppDomain ppAppDomain );
-    }
-
-    public interface ICorDebugAppDomain
-    {
-        int GetID( out uint pId );
     }
 }

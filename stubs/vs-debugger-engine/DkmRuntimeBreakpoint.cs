@@ -40,6 +40,7 @@ namespace Microsoft.VisualStudio.Debugger.Breakpoints
                                                               bool isUserBreakpoint, DkmDataItem dataItem )
         {
             var breakpoint = new DkmRuntimeInstructionBreakpoint( sourceId, thread, instructionAddress );
+            instructionAddress.RuntimeInstance.Breakpoints.Add( breakpoint );
 
             if ( dataItem != null )
             {

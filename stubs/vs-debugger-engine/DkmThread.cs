@@ -48,9 +48,14 @@ namespace Microsoft.VisualStudio.Debugger
         }
 
         public DkmProcess Process { get; }
+
+        /// <summary>
+        /// The breakpoints created in the runtime, as the engine keeps them.
+        /// </summary>
+        public System.Collections.Generic.List<Breakpoints.DkmRuntimeBreakpoint> Breakpoints { get; } = new System.Collections.Generic.List<Breakpoints.DkmRuntimeBreakpoint>();
     }
 
-    public partial class DkmModuleInstance
+    public partial class DkmModuleInstance : DkmDataContainer
     {
         public DkmModuleInstance( DkmRuntimeInstance runtimeInstance, string fullName )
         {

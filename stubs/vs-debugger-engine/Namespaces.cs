@@ -27,3 +27,11 @@ namespace Dia2Lib
 namespace Microsoft.VisualStudio.Debugger.Clr.NativeVarInfo
 {
 }
+
+namespace Microsoft.VisualStudio.Debugger.CustomRuntimes
+{
+}
+
+namespace Microsoft.VisualStudio.Debugger.Exceptions
+{
+}

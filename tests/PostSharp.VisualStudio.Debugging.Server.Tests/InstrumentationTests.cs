@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.VisualStudio.CorDebugInterop;
 using Microsoft.VisualStudio.Debugger;
 using Microsoft.VisualStudio.Debugger.Clr;
+using Microsoft.VisualStudio.Debugger.Stepping;
 using PostSharp.Aspects.Internals;
 using PostSharp.VisualStudio.Debugging.Common.Reflection;
 using PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces;
@@ -32,6 +34,12 @@ namespace PostSharp.VisualStudio.Debugging.Server.Tests
             public IReflectedType GetTypeDef(int token) => null;
             public IReflectedField GetFieldDef(int token) => null;
             public IReflectedMethod GetMethodDef(int token) => null;
+            public bool EnsureDebuggerInteropClassLoaded(IRuntimeThread thread) => false;
+            public ICorDebugProcess GetCorProcess() => null;
+            public StackFrame? GetTopStackFrame(IReflectionProvider reflectionProvider) => null;
+            public IRuntimeStepper NewStep(IRuntimeInstance runtimeInstance, DkmStepKind stepKind, DkmStepUnit stepUnit) => null;
+            public RuntimeThreadState CaptureThreadState(IReflectionProvider reflectionProvider, IRuntimeInstance runtimeInstance) => default;
+            public IRuntimeStepper GetActiveStepper() => null;
 
             public IRuntimeBreakpoint CreateBreakpoint(IRuntimeThread thread, IRuntimeModuleInstance moduleInstance, DkmClrMethodId methodId,
                 int nativeOffset, int ilOffset, DkmDataItem dataItem)

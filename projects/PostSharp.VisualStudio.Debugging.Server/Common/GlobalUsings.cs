@@ -8,3 +8,12 @@ global using PostSharp.VisualStudio.Debugging.Common.Reflection;
 // importing the shared namespaces that hold them.
 global using PostSharp.VisualStudio.Debugging.Common.Diagnostics;
 global using PostSharp.VisualStudio.Debugging.Common.ExceptionTracking;
+// 093's stepper service imports the shared Common.Messaging and Common.DkmWrappers namespaces; the message helper and
+// the engine wrappers it calls stand in 093's Server.Messaging and Server.DkmWrappers.
+global using PostSharp.VisualStudio.Debugging.Server.Messaging;
+global using PostSharp.VisualStudio.Debugging.Server.DkmWrappers;
+// 093's thread wrapper names the stack and async frames without a namespace (the older Server.StackFrame/AsyncFrame
+// stay out); they are the shared ones of Common.Stack.
+global using PostSharp.VisualStudio.Debugging.Common.Stack;
+// The stepper service reads 093's StepperData (Server.RuntimeInterfaces) under the shared namespace it imports.
+global using PostSharp.VisualStudio.Debugging.Server.RuntimeInterfaces;

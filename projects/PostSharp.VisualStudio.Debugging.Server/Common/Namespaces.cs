@@ -8,3 +8,8 @@ namespace PostSharp.VisualStudio.Debugging.Common.CorDebug
 namespace PostSharp.VisualStudio.Debugging.Common.DkmWrappers
 {
 }
+
+// 093's DebuggerExtension imports a Server.Configuration namespace of which it uses no type.
+namespace PostSharp.VisualStudio.Debugging.Server.Configuration
+{
+}

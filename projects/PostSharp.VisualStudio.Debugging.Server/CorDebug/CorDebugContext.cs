@@ -7,7 +7,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.CorDebug
     /// What the CorDebug wrappers of one stop share: the metadata reader, the debugged process and the thread of the stop
     /// where the caller has one (written from its callers, which pass these three; no part holds it).
     /// </summary>
-    internal sealed class CorDebugContext
+    internal sealed partial class CorDebugContext
     {
         public CorDebugContext( IReflectionProvider reflectionProvider, ICorDebugProcess process, ICorDebugThread thread )
         {

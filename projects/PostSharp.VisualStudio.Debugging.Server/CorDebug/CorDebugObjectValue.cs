@@ -6,7 +6,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.CorDebug
     /// Wrapper around <see cref="ICorDebugObjectValue"/> (written from its callers, as 093's array and box wrappers are;
     /// no part holds it).
     /// </summary>
-    internal struct CorDebugObjectValue
+    internal partial struct CorDebugObjectValue
     {
         private ICorDebugObjectValue rawValue;
         private CorDebugContext context;

@@ -5,7 +5,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.CorDebug
     /// <summary>
     /// Wrapper around <see cref="ICorDebugValue"/> (written from its callers, as 093's array and box wrappers are; no part holds it).
     /// </summary>
-    internal struct CorDebugValue
+    internal partial struct CorDebugValue
     {
         private ICorDebugValue rawValue;
         private CorDebugContext context;

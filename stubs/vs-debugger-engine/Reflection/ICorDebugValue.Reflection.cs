@@ -3,11 +3,11 @@
 // with their real parameters (HRESULT results); not COM imports. The runtime's debugging API implements them.
 namespace Microsoft.VisualStudio.CorDebugInterop
 {
-    public interface ICorDebugValue
+    public partial interface ICorDebugValue
     {
     }
 
-    public interface ICorDebugObjectValue : ICorDebugValue
+    public partial interface ICorDebugObjectValue : ICorDebugValue
     {
     }
 

@@ -1,3 +1,4 @@
+using Microsoft.VisualStudio.CorDebugInterop;
 using Microsoft.VisualStudio.Debugger;
 using Microsoft.VisualStudio.Debugger.Clr;
 
@@ -20,5 +21,12 @@ namespace PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces
         /// The modules of a file name (e.g. <c>mscorlib.dll</c>) loaded in the runtime instance.
         /// </summary>
         IRuntimeModuleInstance[] FindModulesByName(string searchKey);
+
+        /// <summary>
+        /// Makes sure the runtime library's debugger interop class is loaded in the debuggee (as seen from a thread).
+        /// </summary>
+        bool EnsureDebuggerInteropClassLoaded(IRuntimeThread thread);
+
+        ICorDebugProcess GetCorProcess();
     }
 }

@@ -28,6 +28,11 @@ namespace PostSharp.VisualStudio.Debugging.Common.Stack
         public int ILOffset { get; }
 
         /// <summary>
+        /// The IL offset under the name the stepper service reads it by.
+        /// </summary>
+        public int IlOffset => this.ILOffset;
+
+        /// <summary>
         /// The native code offset, or <c>-1</c> if unknown.
         /// </summary>
         public int NativeOffset { get; }

@@ -25,7 +25,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
         private static ConditionalWeakTable<IRuntimeInstance, IReflectionProvider> reflectionProviders = new ConditionalWeakTable<IRuntimeInstance, IReflectionProvider>();
         private static ConditionalWeakTable<IRuntimeInstance, IInstrumentationProvider> instrumentationProviders = new ConditionalWeakTable<IRuntimeInstance, IInstrumentationProvider>();
 
-        internal static IReflectionProvider GetReflectionProvider(IRuntimeInstance runtimeInstance)
+        internal static IReflectionProvider GetReflectionProvider(this IRuntimeInstance runtimeInstance)
         {
             return reflectionProviders.GetValue(runtimeInstance, x => new ReflectionProvider(x));
         }

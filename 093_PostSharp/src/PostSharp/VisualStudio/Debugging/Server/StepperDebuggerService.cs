@@ -120,7 +120,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
 
       if (runtimeInstance == null) return; // It is a CLR-1 module.
       DebuggerTrace.Current?.Info( $"    This is thread {thread}." );
-      var reflectionProvider = ReflectionProviderFactory.GetReflectionProvider( runtimeInstance );
+      var reflectionProvider = DebuggerExtension.GetReflectionProvider( runtimeInstance );
       var instrumentationProvider = InstrumentationProviderFactory.GetInstrumentationProvider( runtimeInstance );
       var stepOverAspect = this.IsStepOverAspectEnabled;
       var isPostSharpBreakpoint = breakpoint.SourceId == DebuggerExtensionIds.SourceId;
@@ -374,7 +374,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
       }
       
       DebuggerTrace.Current?.Info($"    This is thread {thread}.");
-      var reflectionProvider = ReflectionProviderFactory.GetReflectionProvider( runtimeInstance);
+      var reflectionProvider = DebuggerExtension.GetReflectionProvider( runtimeInstance);
       var instrumentationProvider = InstrumentationProviderFactory.GetInstrumentationProvider( runtimeInstance );
       var threadState = thread.CaptureThreadState( reflectionProvider, runtimeInstance );
 
@@ -420,7 +420,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
 
         if ( stepperState != null && stepperState.Method == topFrame.Method )
         {
-          var position = stepperState.Method.SequencePoints.GetActiveSequencePoint( stepperState.IlOffset );
+          var position = stepperState.Method.SequencePoints.GetActiveSequencePoint( stepperState.ILOffset );
 
           // This is our stepper, and we used to be in the same statement as when it was started, pass to cause another step.
           if ( position.Equals( sequencePoint ) )

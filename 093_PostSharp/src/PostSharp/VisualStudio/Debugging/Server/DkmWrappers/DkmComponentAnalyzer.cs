@@ -9,7 +9,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.DkmWrappers
     {
         private static ConcurrentDictionary<Guid, DkmComponentType> componentTypeCache = new ConcurrentDictionary<Guid, DkmComponentType>();
 
-        public static DkmComponentType GetComponentType( RuntimeInterfaces.IRuntimeInstance runtimeInstance )
+        public static DkmComponentType GetComponentType( IRuntimeInstance runtimeInstance )
         {
             var clrRuntimeInstance = ((DkmClrRuntimeInstanceWrapper) runtimeInstance).DkmClrRuntimeInstance;
             

@@ -37,7 +37,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.DkmWrappers
 
         public int NativeOffset => (int?)(this.DkmRuntimeInstructionBreakpoint.InstructionAddress as DkmClrInstructionAddress)?.NativeOffset ?? -1;
         
-        public int ILOffset => (int?)(this.DkmRuntimeInstructionBreakpoint.InstructionAddress as DkmClrInstructionAddress)?.ILOffset ?? -1;
+        public int IlOffset => (int?)(this.DkmRuntimeInstructionBreakpoint.InstructionAddress as DkmClrInstructionAddress)?.ILOffset ?? -1;
 
         public DkmRuntimeInstructionBreakpointWrapper(DkmRuntimeInstructionBreakpoint breakpoint)
         {
@@ -63,7 +63,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.DkmWrappers
             IReflectedModule module = reflectionProvider.GetModule(this.ModuleInstance);
 
             return string.Format("[Offset={0}; Method={1}",
-                this.ILOffset,
+                this.IlOffset,
                 module.GetMethodDef(this.MethodId?.Token ?? 0));
         }
     }
