@@ -17,6 +17,7 @@ global using MainThreadPerformanceAttribute = PostSharp.Settings.Profiling.MainT
 global using PostSharp.Settings.ErrorHandling;
 // The debugger client (034 Debugging/Client) names the debugger extension's older Server.RuntimeInterfaces and
 // Server.Reflection namespaces; the interfaces it reads are the shared ones of Debugging.Common (093, built in the
-// extension's assembly).
+// extension's assembly), and its trace is the shared one of Debugging.Common.
 global using PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces;
 global using PostSharp.VisualStudio.Debugging.Common.Reflection;
+global using PostSharp.VisualStudio.Debugging.Common.Diagnostics;

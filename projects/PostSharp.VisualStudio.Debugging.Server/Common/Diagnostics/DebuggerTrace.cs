@@ -46,5 +46,13 @@ namespace PostSharp.VisualStudio.Debugging.Common.Diagnostics
         {
             System.Diagnostics.Trace.WriteLine(contextComponent == null ? text : contextComponent + ": " + text, "PostSharp debugger");
         }
+
+        /// <summary>
+        /// A failure (the IDE-side call-stack filter reports the exceptions it catches).
+        /// </summary>
+        public void Error(string text)
+        {
+            System.Diagnostics.Trace.TraceError(contextComponent == null ? text : contextComponent + ": " + text);
+        }
     }
 }

@@ -19,7 +19,7 @@ using PostSharp.VisualStudio.Services;
 namespace PostSharp.VisualStudio.Debugging.Client
 {
     [SafeAsyncInitializedObject]
-    internal class CallStackFilterDebuggerService : BaseDebuggerService, IDkmCallStackFilter
+    internal partial class CallStackFilterDebuggerService : BaseDebuggerService, IDkmCallStackFilter
     {
         private static readonly DkmStackWalkFrame[] hideFrame = new DkmStackWalkFrame[0];
 
@@ -44,7 +44,7 @@ namespace PostSharp.VisualStudio.Debugging.Client
 
         // This must be immutable.
         [Freezable]
-        private class StackFrameFilterData
+        private partial class StackFrameFilterData
         {
             public StackFrameTransformation Transformation;
 
