@@ -17,7 +17,8 @@ global using MainThreadPerformanceAttribute = PostSharp.Settings.Profiling.MainT
 global using PostSharp.Settings.ErrorHandling;
 // The debugger client (034 Debugging/Client) names the debugger extension's older Server.RuntimeInterfaces and
 // Server.Reflection namespaces; the interfaces it reads are the shared ones of Debugging.Common (093, built in the
-// extension's assembly), and its trace is the shared one of Debugging.Common.
+// extension's assembly), and its trace and stepper options are the shared ones of Debugging.Common.
+global using PostSharp.VisualStudio.Debugging.Common;
 global using PostSharp.VisualStudio.Debugging.Common.RuntimeInterfaces;
 global using PostSharp.VisualStudio.Debugging.Common.Reflection;
 global using PostSharp.VisualStudio.Debugging.Common.Diagnostics;

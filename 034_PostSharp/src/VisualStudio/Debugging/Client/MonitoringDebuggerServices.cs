@@ -47,7 +47,7 @@ namespace PostSharp.VisualStudio.Debugging.Client
             }
             if (this.DebuggerOptions.DebuggerExtensionsDisabled)
             {
-                options |= StepperOptions.DebuggerExtensionDisabled;
+                options |= StepperOptions.DisableDebuggerExtensions;
             }
 
             if ( this.DebuggerOptions.DebuggerTraceWindow )

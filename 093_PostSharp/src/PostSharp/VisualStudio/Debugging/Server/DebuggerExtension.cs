@@ -16,7 +16,7 @@ using System.Runtime.InteropServices;
 
 namespace PostSharp.VisualStudio.Debugging.Server
 {
-    public static class DebuggerExtension
+    public static partial class DebuggerExtension
     {
         public static readonly Guid SourceId = new Guid("2d57b3e3-7f5d-4f7b-8f8a-e085a7cd4dac");
         public static readonly Guid MonitorExtensionComponentId = Guid.Parse("f0b29009-1800-40b5-a7ed-1485b17f7828");
