@@ -88,3 +88,5 @@ namespace PostSharp.VisualStudio.View.Forms { }
 namespace PostSharp.CodeWeaver { }
 namespace PostSharp.Patterns.ComponentModel { }
 namespace PostSharp.VisualStudio.View.ProjectTree { }
+namespace PostSharp.CommandLine { }
+namespace PostSharp.Extensibility.Utilities { }

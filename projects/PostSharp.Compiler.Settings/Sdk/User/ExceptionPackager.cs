@@ -38,6 +38,33 @@ namespace PostSharp.Sdk.User
         {
             ReportException( exception );
         }
+
+        /// <summary>
+        /// Queues a report of the exception as the adapter describes it (type, XML description, stack trace): the IDE
+        /// reports so an exception that the debugger extension caught in the debugged process.
+        /// </summary>
+        public static void ReportException( Exception exception, IExceptionAdapter adapter )
+        {
+            ReportException( new AdaptedException( exception, adapter ) );
+        }
+
+        private sealed class AdaptedException : Exception
+        {
+            private readonly string text;
+
+            public AdaptedException( Exception exception, IExceptionAdapter adapter ) : base( exception.Message, exception )
+            {
+                var description = new System.Text.StringBuilder();
+                using ( var writer = System.Xml.XmlWriter.Create( description, new System.Xml.XmlWriterSettings { ConformanceLevel = System.Xml.ConformanceLevel.Fragment } ) )
+                {
+                    adapter.WriteException( writer, exception );
+                }
+
+                this.text = adapter.GetTypeFullName( exception ) + Environment.NewLine + description + Environment.NewLine + adapter.GetStackTrace( exception );
+            }
+
+            public override string ToString() => this.text;
+        }
     }
 
     /// <summary>Why an exception is reported (the settings programs' choices).</summary>
