@@ -43,10 +43,6 @@ namespace Microsoft.VisualStudio.Debugger
 
         public void Suppress() => this.IsSuppressed = true;
     }
-
-    public partial class DkmEventDescriptor
-    {
-    }
 }
 
 namespace Microsoft.VisualStudio.Debugger.ComponentInterfaces

@@ -19,23 +19,9 @@ namespace Microsoft.VisualStudio.Debugger
 
         public DkmTransportConnection Connection { get; set; } = new DkmTransportConnection();
 
-        public DkmProcessLivePart LivePart { get; set; }
-
-        public bool IsUnloaded { get; set; }
-
         public Func<DkmCustomMessage, DkmCustomMessage> HigherComponent { get; set; }
 
         public Func<DkmCustomMessage, DkmCustomMessage> LowerComponent { get; set; }
-    }
-
-    public class DkmProcessLivePart
-    {
-        public DkmProcessLivePart( int id )
-        {
-            this.Id = id;
-        }
-
-        public int Id { get; }
     }
 
     public class DkmEngineSettings

@@ -59,8 +59,6 @@ namespace Microsoft.VisualStudio.Debugger.Stepping
 
         public bool IsUnloaded { get; private set; }
 
-        public bool IsComplete { get; private set; }
-
         public DkmRuntimeInstance GetControllingRuntimeInstance() => this.StartingAddress.RuntimeInstance;
 
         public void Enable( bool canStepIntoSameThread )
@@ -73,7 +71,6 @@ namespace Microsoft.VisualStudio.Debugger.Stepping
 
         public void OnStepComplete( DkmThread thread, bool hasException )
         {
-            this.IsComplete = true;
             thread.steppers.Remove( this );
         }
 

@@ -20,8 +20,6 @@ namespace Microsoft.VisualStudio.Debugger
 
         public bool IsCanceled { get; private set; }
 
-        public void Cancel() => this.IsCanceled = true;
-
         internal void Add( Action item ) => this.items.Enqueue( item );
 
         public void Execute()
