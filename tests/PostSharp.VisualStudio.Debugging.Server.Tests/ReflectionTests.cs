@@ -11,7 +11,6 @@ using Microsoft.VisualStudio.Debugger.Clr;
 using PostSharp.Aspects.Internals;
 using PostSharp.VisualStudio.Debugging.Common.Reflection;
 using PostSharp.VisualStudio.Debugging.Server.DkmWrappers;
-using PostSharp.VisualStudio.Debugging.Server.Reflection;
 using Xunit;
 
 namespace PostSharp.VisualStudio.Debugging.Server.Tests
@@ -88,7 +87,7 @@ namespace Sample
             var runtimeInstance = new DkmClrRuntimeInstance( new DkmProcess( new DkmEngineSettings( false ) ) );
             var moduleInstance = new DkmClrModuleInstance( runtimeInstance, null, path, Guid.NewGuid() );
             runtimeInstance.Modules.Add( moduleInstance );
-            var provider = new ReflectionProvider( DkmClrRuntimeInstanceWrapper.Get( runtimeInstance ) );
+            var provider = DkmClrRuntimeInstanceWrapper.Get( runtimeInstance ).GetReflectionProvider();
             return provider.GetModule( DkmClrModuleInstanceWrapper.Get( moduleInstance ) );
         }
 
