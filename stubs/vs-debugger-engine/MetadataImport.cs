@@ -279,7 +279,8 @@ namespace Microsoft.VisualStudio.Debugger.Clr
             return CopyName( this.GetFullName( typeRef.Namespace, typeRef.Name ), szName, cchName, out pchName );
         }
 
-        // A HCORENUM: the first call (handle 0) lists the tokens and opens the enumeration; each call takes up to cMax of them.
+        // A HCORENUM: the first call (handle 0) lists the tokens and opens the enumeration; each call takes up to cMax of
+        // them. The callers never close an enumeration (CloseEnum), so the reader forgets it once it is exhausted.
         private int Enumerate( ref uint phEnum, Func<IEnumerable<uint>> list, uint* tokens, uint cMax, out uint count )
         {
             if ( phEnum == 0 )
@@ -294,6 +295,11 @@ namespace Microsoft.VisualStudio.Debugger.Clr
                 while ( count < cMax && queue.Count > 0 )
                 {
                     tokens[count++] = queue.Dequeue();
+                }
+
+                if ( count == 0 )
+                {
+                    this.enumerations.Remove( phEnum );
                 }
             }
 
