@@ -1,7 +1,8 @@
-// Stands in for what the IDE-side debugger client's symbol service uses of the IDE debugger's engine API (Concord, not
-// served), beside DkmProcess.cs, DkmThread.cs and DkmClr.cs: the runtimes of a process, the modules of a CLR runtime,
-// and a module's symbols (DkmModule), whose reader the engine hands out by interface. Data holders: the host (a test)
-// sets what the engine would report. Only what the client uses.
+// Stands in for what the IDE-side debugger client's process monitor and symbol service use of the IDE debugger's engine
+// API (Concord, not served), beside DkmProcess.cs, DkmThread.cs and DkmClr.cs: the runtimes of a process and whether it
+// has ended, the event of a process notification, the modules of a CLR runtime, and a module's symbols (DkmModule),
+// whose reader the engine hands out by interface. Data holders: the host (a test) sets what the engine would report.
+// Only what the client uses.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,15 @@ namespace Microsoft.VisualStudio.Debugger
         public List<DkmRuntimeInstance> RuntimeInstances { get; } = new List<DkmRuntimeInstance>();
 
         public DkmRuntimeInstance[] GetRuntimeInstances() => this.RuntimeInstances.ToArray();
+
+        public bool IsUnloaded { get; set; }
+    }
+
+    /// <summary>
+    /// The event of a notification (process start or exit), which the client only receives.
+    /// </summary>
+    public partial class DkmEventDescriptor
+    {
     }
 
     /// <summary>
