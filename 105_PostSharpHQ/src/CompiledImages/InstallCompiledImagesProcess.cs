@@ -5,7 +5,6 @@ using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Threading;
 using PostSharp.Sdk;
-using PostSharp.Sdk.Extensibility;
 using PostSharp.HQ.Annotations;
 using PostSharp.HQ.Wizard;
 using System.Diagnostics;
@@ -14,7 +13,7 @@ using PostSharp.HQ.Wizard.Progress;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
-using PostSharp.HQ.Utilities;
+using PostSharp.Settings.Utilities;
 
 namespace PostSharp.HQ.CompiledImages
 {

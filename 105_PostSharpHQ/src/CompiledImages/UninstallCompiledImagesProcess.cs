@@ -15,7 +15,7 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Sdk;
 using PostSharp.Sdk.User;
 using PostSharp.Sdk.Utilities;
-using PostSharp.HQ.Utilities;
+using PostSharp.Settings.Utilities;
 
 namespace PostSharp.HQ.CompiledImages
 {
@@ -45,6 +45,8 @@ namespace PostSharp.HQ.CompiledImages
             {
                 this.version = version;
             }
+
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
             public string Caption
                 => $"Uninstalling compiled images for PostSharp {this.version}";

@@ -55,6 +55,8 @@ namespace PostSharp.VisualStudio.Package
         Window = "{B1E99781-AB81-11D0-B683-00AA00A3EE26}", MultiInstances = false)]
     [Microsoft.VisualStudio.Shell.ProvideOptionPage(typeof(ProblemReportingOptionsPage), "PostSharp", "Error Reporting",
         0, 0, false)]
+    [Microsoft.VisualStudio.Shell.ProvideOptionPage(typeof(CompiledImagesOptionsPage), "PostSharp", "Compiled Images", 0,
+        0, false)]
     [Microsoft.VisualStudio.Shell.InstalledProductRegistration("#110",
         "#112",
         "6.7.7.0", IconResourceID = 400)]

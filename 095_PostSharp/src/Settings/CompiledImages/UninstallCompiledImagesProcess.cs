@@ -18,11 +18,11 @@ namespace PostSharp.Settings.CompiledImages
             this.version = version;
         }
 
-        public IWizardPart[] GetParts( IWizardController controller )
+        public async Task<IWizardPart[]> GetPartsAsync( IWizardController controller )
         {
             return new[]
             {
-                new ProgressProcess( new[] { new UninstallCompiledImagesTask( this.version ) }, true, true ).ToWizardPart( controller )
+                await new ProgressProcess( new ProgressTaskCollection( new UninstallCompiledImagesTask( this.version ) ), true, true ).ToWizardPartAsync( controller )
             };
         }
 
@@ -40,7 +40,7 @@ namespace PostSharp.Settings.CompiledImages
 
             public bool IsLongRunning => true;
 
-            public async Task Execute( IProgressTaskObserver observer, CancellationToken cancellationToken )
+            public async Task ExecuteAsync( IProgressTaskObserver observer, CancellationToken cancellationToken )
             {
                 System.Diagnostics.Process uninstallProcess;
 

@@ -26,6 +26,9 @@ namespace PostSharp.Sdk.User
         private const string cliProgramFileName = "PostSharp.Settings.exe";
         private const string uiProgramFileName = "PostSharp.Settings.UI.exe";
 
+        // The HQ program of the 3.x line, which its own processes start again ("user program").
+        private const string userProgramFileName = "PostSharp.HQ.v3.0.exe";
+
         private static string[] programPaths = new string[0];
 
         public static bool IsWindows => RuntimeInformation.IsOSPlatform( OSPlatform.Windows );
@@ -265,6 +268,23 @@ namespace PostSharp.Sdk.User
             set => SetDateTime( "LastPrepareToolTime", value );
         }
 
+        /// <summary>
+        /// Whether the settings programs offer to install the compiled (native) images of the compiler (value
+        /// <c>AskInstallCompiledImages</c>); the "never ask" answer clears it.
+        /// </summary>
+        public static bool AskInstallCompiledImages
+        {
+            get => GetBoolean( nameof(AskInstallCompiledImages), true );
+            set => SetValue( nameof(AskInstallCompiledImages), value ? 1 : 0 );
+        }
+
+        /// <summary>When the user last answered "ask later" to the installation of the compiled images.</summary>
+        public static DateTime LastInstallCompiledImagesQuestionTime
+        {
+            get => GetDateTime( nameof(LastInstallCompiledImagesQuestionTime) );
+            set => SetDateTime( nameof(LastInstallCompiledImagesQuestionTime), value );
+        }
+
         public static DateTime LastLicenseExpirationMessageTime
         {
             get => GetDateTime( "LastLicenseExpirationMessageTime" );
@@ -342,6 +362,16 @@ namespace PostSharp.Sdk.User
         public static Process StartCliProgram( string arguments, bool elevated, bool wait, bool hidden )
         {
             return StartProgram( CliProgramPath, arguments, elevated, wait, hidden );
+        }
+
+        /// <summary>
+        /// Starts the HQ program of the 3.x line (<c>PostSharp.HQ.v3.0.exe</c>, found as the settings programs are) with
+        /// <paramref name="arguments"/>; with <paramref name="wait"/>, waits for it to end. Returns the process, or
+        /// <c>null</c> if the program can't be found or started.
+        /// </summary>
+        public static Process StartUserProgram( string arguments, bool wait )
+        {
+            return StartProgram( FindProgram( userProgramFileName ), arguments, false, wait, false );
         }
 
         // The settings programs are Windows programs: they are started only there.

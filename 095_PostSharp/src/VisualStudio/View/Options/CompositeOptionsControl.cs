@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 namespace PostSharp.VisualStudio.View.Options
 {
-    [SafeForDependencyAnalysis]
     [ThreadAffine]
     public class CompositeOptionsControl : OptionsControl
     {

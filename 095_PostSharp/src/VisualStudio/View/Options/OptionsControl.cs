@@ -5,7 +5,6 @@ using PostSharp.Patterns.Threading;
 
 namespace PostSharp.VisualStudio.View.Options
 {
-    [SafeForDependencyAnalysis]
     [ThreadAffine]
     public class OptionsControl : UserControl
     {

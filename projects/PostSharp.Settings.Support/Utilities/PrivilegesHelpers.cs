@@ -2,8 +2,9 @@ using System.Security.Principal;
 
 namespace PostSharp.Settings.Utilities
 {
-    // In no part; written from its callers (the package's utilities ask whether the IDE runs as an administrator).
-    internal static class PrivilegesHelpers
+    // In no part; written from its callers (the package's utilities ask whether the IDE runs as an administrator; the
+    // compiled-images manager whether it may install into the GAC or must start the command line elevated).
+    public static class PrivilegesHelpers
     {
         public static bool IsUserAnAdmin()
         {

@@ -1,1 +1,0 @@
-namespace PostSharp.VisualStudio.View.Options { public class CompiledImagesOptionsPage : Microsoft.VisualStudio.Shell.DialogPage { } }
