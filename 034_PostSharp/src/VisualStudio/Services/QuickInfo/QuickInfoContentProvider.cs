@@ -29,6 +29,7 @@ using Path = System.IO.Path;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Drawing.Color;
 using FontFamily = System.Windows.Media.FontFamily;
+using TextSelection = EnvDTE.TextSelection;
 using PostSharp.Settings;
 using PostSharp.Settings.Ceip;
 
@@ -160,7 +161,7 @@ namespace PostSharp.VisualStudio.Services.QuickInfo
             }
             catch (Exception ex)
             {
-                this.OnException( ex );
+                ExceptionHandler.OnException( ex );
             }
         }
 
