@@ -8,7 +8,7 @@ namespace PostSharp.HQ
 {
     [NotifyPropertyChanged]
     [ThreadAffine]
-    internal partial class InstallToolsActionPage
+    public partial class InstallToolsActionPage
     {
         [Reference] private readonly InstallToolsProcess process;
 
@@ -28,7 +28,7 @@ namespace PostSharp.HQ
 
         private void NeverAsk_OnClick( object sender, RoutedEventArgs e )
         {
-            UserSettings.InstallVsxAskQuestion = false;
+            UserSettings.SetInstallVsxAskQuestion( false );
             this.Controller.GoToNextPage();
         }
 

@@ -1,3 +1,7 @@
 // Namespaces that 105's files import and that no part fills.
 namespace PostSharp.HQ.Wizard.Settings { }
 namespace PostSharp.HQ.Wizard.Controls { }
+namespace PostSharp.HQ.Utilities { }
+namespace PostSharp.HQ.Licensing.Properties { }
+namespace PostSharp.HQ.UI.Views.Common.FormattedText.Structures { }
+namespace PostSharp.Compiler.Settings.Composition { }

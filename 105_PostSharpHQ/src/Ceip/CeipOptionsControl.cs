@@ -5,7 +5,7 @@ using System.Windows.Markup;
 using PostSharp.Patterns.Threading;
 using PostSharp.Sdk.User;
 using HqLinks = PostSharp.HQ.Links;
-using HqWebBrowser = PostSharp.HQ.WebBrowser;
+using HqWebBrowser = PostSharp.Settings.Utilities.WebBrowser;
 
 namespace PostSharp.HQ.Ceip
 {
@@ -18,11 +18,11 @@ namespace PostSharp.HQ.Ceip
 
       switch ( UserSettings.UsageReportingAction )
       {
-        case ReportingAction.Always:
+        case ReportingAction.Yes:
           this.yesRadioButton.IsChecked = true;
           break;
 
-        case ReportingAction.Never:
+        case ReportingAction.No:
           this.noRadioButton.IsChecked = true;
           break;
       }
@@ -58,11 +58,11 @@ namespace PostSharp.HQ.Ceip
     {
       if ( this.noRadioButton.IsChecked.Value )
       {
-        UserSettings.UsageReportingAction = ReportingAction.Never;
+        UserSettings.UsageReportingAction = ReportingAction.No;
       }
       else if ( this.yesRadioButton.IsChecked.Value )
       {
-        UserSettings.UsageReportingAction = ReportingAction.Always;
+        UserSettings.UsageReportingAction = ReportingAction.Yes;
       }
     }
 

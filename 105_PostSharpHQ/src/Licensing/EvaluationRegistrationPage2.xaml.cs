@@ -22,7 +22,7 @@ namespace PostSharp.HQ.Licensing
         {
             if (this.registrationForm.Validate())
             {
-                this.process.License = new CoreLicense
+                this.process.License = new CoreLicense( LicensedProduct.Ultimate )
                 {
                     LicenseType = LicenseType.Evaluation,
                 };

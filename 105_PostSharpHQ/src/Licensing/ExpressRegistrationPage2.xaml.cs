@@ -22,9 +22,9 @@ namespace PostSharp.HQ.Licensing
         {
             if (this.registrationForm.Validate())
             {
-                this.process.License = new CoreLicense
+                this.process.License = new CoreLicense( LicensedProduct.Community )
                 {
-                    LicenseType = LicenseType.Express,
+                    LicenseType = LicenseType.Community,
                     LicenseGuid = Guid.NewGuid(),
                     Licensee = $"{this.process.RegistrationForm.Name.FirstName} {this.process.RegistrationForm.Name.LastName}",
                 };

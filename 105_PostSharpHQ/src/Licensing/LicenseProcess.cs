@@ -31,7 +31,7 @@ namespace PostSharp.HQ.Licensing
 
         public bool CanStartEvaluation
         {
-            get { return EvaluationLicenseHelper.GetEvaluationPeriodStatus() != EvaluationPeriodStatus.NoEvaluationSupport; }
+            get { return EvaluationLicenseHelper.GetEvaluationPeriodStatus() != Sdk.Extensibility.Licensing.EvaluationPeriodStatus.Closed; }
         }
 
         public void BranchToEvaluation( IWizardController controller)

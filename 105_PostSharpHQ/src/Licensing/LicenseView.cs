@@ -55,7 +55,7 @@ namespace PostSharp.HQ.Licensing
             }
         }
 
-        protected LicenseView( LicenseConfiguration license, LicenseManagerView parent )
+        public LicenseView( LicenseConfiguration license, LicenseManagerView parent )
         {
             this.license = license;
             this.parent = parent;
@@ -97,7 +97,7 @@ namespace PostSharp.HQ.Licensing
 
                 switch ( this.license.Source )
                 {
-                    case LicenseSource.UserProfile:
+                    case LicenseSource.CurrentUserRegistry:
 
                         if ( description.Length > 0 )
                         {
@@ -107,7 +107,7 @@ namespace PostSharp.HQ.Licensing
                         description.Append( "The license is installed on the current computer for the current user only." );
                         break;
 
-                    case LicenseSource.MachineProfile:
+                    case LicenseSource.AllUsersRegistry:
                         if ( description.Length > 0 )
                         {
                             description.Append( ' ' );

@@ -39,6 +39,8 @@ namespace PostSharp.HQ.Licensing
 
         public bool IsLongRunning { get { return true; } }
 
+        public event PropertyChangedEventHandler PropertyChanged;
+
         public async Task Execute(IProgressTaskObserver observer, CancellationToken cancellationToken)
         {
             if (this.license.License != null && this.license.License.IsEvaluationLicense() && this.license.License.LicenseId == 0)
@@ -46,7 +48,7 @@ namespace PostSharp.HQ.Licensing
                 // We need to close evaluation because the "EvaluationLicenseName" registry key is protected by an ACL.
                 EvaluationLicenseHelper.CloseEvaluationMode();
             }
-            else if (this.license.Source == LicenseSource.MachineRegistry)
+            else if (this.license.Source == LicenseSource.AllUsersRegistry)
             {
                 bool needsElevation = !IsUserAnAdmin();
 

@@ -7,7 +7,7 @@ namespace PostSharp.HQ.Vsx
 {
     [NotifyPropertyChanged]
     [ThreadAffine]
-    internal partial class ManualDownloadPage
+    public partial class ManualDownloadPage
     {
         public ManualDownloadPage( IWizardController controller, bool isFinal )
             : base( controller, isFinal )

@@ -88,6 +88,13 @@ namespace PostSharp.HQ.Wizard
             }
         }
 
+        // The tools page hides the Back button where it starts the wizard; the wizard shows Back when it is enabled.
+        public bool IsBackButtonVisible
+        {
+            get { return this.BackButtonEnabled; }
+            set { this.BackButtonEnabled = value; }
+        }
+
         public virtual bool IsPartVisible => true;
 
         public virtual bool IsLabelVisible => this.label != null;

@@ -3,10 +3,10 @@ namespace PostSharp.HQ.Wizard
     // 105's window (WizardWindow.g.cs) has only its parameterless constructor; Main opens it on a process.
     public partial class WizardWindow
     {
-        public WizardWindow( IWizardProcess process )
+        public WizardWindow( params IWizardProcess[] processes )
             : this()
         {
-            this.wizard.Initialize( new[] { process } );
+            this.wizard.Initialize( processes );
         }
     }
 }

@@ -6,3 +6,6 @@ using System.Runtime.CompilerServices;
 // The converter window (071) and the old settings windows (123) convert projects with the same converter and entries.
 [assembly: InternalsVisibleTo( "PostSharp.Convert" )]
 [assembly: InternalsVisibleTo( "PostSharp.UI" )]
+
+// The HQ program of the 3.x line (105) reads the same link table.
+[assembly: InternalsVisibleTo( "PostSharp.HQ.v3.0" )]
