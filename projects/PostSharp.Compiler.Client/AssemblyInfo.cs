@@ -9,3 +9,6 @@ using System.Runtime.CompilerServices;
 
 // The hosting tests write the pipe server's requests and read its packets.
 [assembly: InternalsVisibleTo("PostSharp.Compiler.Hosting.Tests")]
+
+// The HQ program of the 3.x line (105) implements the extension repository with the package records of its extension installer.
+[assembly: InternalsVisibleTo("PostSharp.HQ.v3.0")]

@@ -5,3 +5,4 @@ namespace PostSharp.HQ.Utilities { }
 namespace PostSharp.HQ.Licensing.Properties { }
 namespace PostSharp.HQ.UI.Views.Common.FormattedText.Structures { }
 namespace PostSharp.Compiler.Settings.Composition { }
+namespace PostSharp.HQ.Net.Messages { }

@@ -12,11 +12,11 @@ namespace PostSharp.HQ.Roslyn
         public string Caption { get { return "Finishing installation"; } }
         public bool IsLongRunning { get { return false; } }
 
-        public void Execute()
+        public System.Threading.Tasks.Task Execute( IProgressTaskObserver observer, System.Threading.CancellationToken cancellationToken )
         {
 
             UserSettings.IsRoslynInstalled = true;
-
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public bool CanCancel { get { return false; } }

@@ -18,12 +18,12 @@ namespace PostSharp.HQ.Roslyn
         public string Caption { get { return "Preparing installation"; } }
         public bool IsLongRunning { get { return false; } }
 
-        public void Execute()
+        public System.Threading.Tasks.Task Execute( IProgressTaskObserver observer, System.Threading.CancellationToken cancellationToken )
         {
 
             if ( !Directory.Exists( targetPath ))
                 Directory.CreateDirectory(targetPath);
-            
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public bool CanCancel { get { return false; } }
