@@ -681,7 +681,11 @@ namespace PostSharp.Sdk.Extensibility.Licensing
 
             foreach ( Process process in processes )
             {
-                if ( process.ProcessName.StartsWith( "postsharp.srv", StringComparison.OrdinalIgnoreCase ) )
+                // A process that exits while the list is read has no name any more (and is not one to close).
+                string processName;
+                try { processName = process.ProcessName; } catch ( InvalidOperationException ) { continue; }
+
+                if ( processName.StartsWith( "postsharp.srv", StringComparison.OrdinalIgnoreCase ) )
                 {
                     try
                     {
