@@ -70,6 +70,9 @@ namespace PostSharp.HQ.Licensing
             this.InitializeComponent();
             this.Label = "Areas of Interest";
             this.Caption = "Tell us what you are interested in.";
+
+            // The control reads and saves the user's set of areas; the page's own context is the process.
+            this.control.DataContext = process.RegistrationForm.AreasOfInterest;
         }
     }
 
