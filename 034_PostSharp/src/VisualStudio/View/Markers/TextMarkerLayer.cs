@@ -71,7 +71,7 @@ namespace PostSharp.VisualStudio.View.Markers
             }
         }
 
-        protected TextMarkerLayer( [Required] PsDocumentInfo document )
+        public TextMarkerLayer( [Required] PsDocumentInfo document )
         {
             this.view = document.WpfTextView.Value;
             this.enhancedSpanProvider = new EnhancedSpanProvider(document);
