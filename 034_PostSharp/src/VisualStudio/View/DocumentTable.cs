@@ -20,7 +20,7 @@ namespace PostSharp.VisualStudio.View
     /// is readonly.
     /// </summary>
     [ReaderWriterSynchronized]
-    internal class DocumentTable : AsyncInitializedObject, IDocumentTable
+    internal partial class DocumentTable : AsyncInitializedObject, IDocumentTable
     {
         [Child( ItemsRelationship = RelationshipKind.Reference )]
         private AdvisableDictionary<string, PsDocumentInfo> documents;

@@ -25,7 +25,7 @@ namespace PostSharp.VisualStudio.View
     [HasInherited]
     [ThreadAffine]
     [ExplicitException]
-    internal class DocumentTableSource : AsyncInitializedObject, IVsRunningDocTableEvents, IVsTrackProjectDocumentsEvents2
+    internal partial class DocumentTableSource : AsyncInitializedObject, IVsRunningDocTableEvents, IVsTrackProjectDocumentsEvents2
     {
         [Child(ItemsRelationship = RelationshipKind.Reference)] 
         private AdvisableDictionary<uint, PsDocumentInfo> documents;
