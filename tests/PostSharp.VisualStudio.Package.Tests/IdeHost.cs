@@ -105,7 +105,8 @@ namespace PostSharp.VisualStudio.Package.Tests
         public static Microsoft.VisualStudio.Text.ITextBuffer CreateTextBuffer( string text )
         {
             var snapshot = HostObject<Microsoft.VisualStudio.Text.ITextSnapshot>.Create( call => call.MethodName == "get_Length" ? text.Length : (object) null );
-            return HostObject<Microsoft.VisualStudio.Text.ITextBuffer>.Create( call => call.MethodName == "get_CurrentSnapshot" ? snapshot : null );
+            var properties = new Microsoft.VisualStudio.Utilities.PropertyCollection();
+            return HostObject<Microsoft.VisualStudio.Text.ITextBuffer>.Create( call => call.MethodName == "get_CurrentSnapshot" ? snapshot : call.MethodName == "get_Properties" ? properties : null );
         }
 
         /// <summary>The IDE's Roslyn workspace, on the default host services.</summary>

@@ -32,8 +32,17 @@ namespace System.Windows
         }
     }
 
-    public class Application
+    // The IDE SDK's thread helper takes the main thread from the application's dispatcher: the dispatcher of the
+    // thread that created the application (Mono's dispatcher object finds it, WPF's creates it).
+    public class Application : Threading.DispatcherObject
     {
+        public Application()
+        {
+            Current ??= this;
+            _ = Threading.Dispatcher.CurrentDispatcher;
+        }
+
+        public static Application Current { get; private set; }
     }
 }
 

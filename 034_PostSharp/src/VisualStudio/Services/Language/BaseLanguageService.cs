@@ -127,7 +127,7 @@ namespace PostSharp.VisualStudio.Services.Language
             caption = caption.TrimEnd('*');
 
             return this.SupportedSourceCodeFileExtensions.Any(
-                x => caption.EndsWith(x, StringComparison.InvariantCultureIgnoreCase));
+                x => caption.EndsWith(x.TrimStart('*'), StringComparison.InvariantCultureIgnoreCase));
         }
     }
 }
