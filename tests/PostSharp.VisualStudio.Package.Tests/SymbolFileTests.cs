@@ -204,6 +204,62 @@ namespace PostSharp.VisualStudio.Package.Tests
             Assert.Equal( 5, place.Declaration.TotalLinesOfCodeAvoided );
         }
 
+        // The tooltip of an enhanced method: the content the quick-info source shows, as the IDE's editor asks it of
+        // the content provider, read as text (title, then each aspect's line and its advice's description).
+        [Fact]
+        public async Task TooltipListsTheAspectsOfAMethod()
+        {
+            const string code = "namespace Shop\n{\n    public class OrderService\n    {\n        public void Place( int quantity ) { }\n    }\n}\n";
+            File.WriteAllText( this.symbolFile, Symbols );
+            var solution = new PsSolutionInfo( null );
+            var target = await this.OpenProjectAsync( solution );
+            await RefreshAsync( solution );
+            target.Project.ActiveSharedProjectId = target.Project.Id;
+            target.Project.ActiveMultiTargetingTargetId = target.Id;
+            var sourceFile = Path.Combine( this.directory, "OrderService.cs" );
+            var workspace = new IdeHost.Workspace();
+            workspace.AddProject( this.msBuildProject.FullPath, sourceFile, code );
+            var parser = new Services.Language.RoslynCodeParsingService( HostObject<Services.IWorkspaceService>.Create( call => call.MethodName == "get_Solution" ? solution : null ), workspace );
+            var elements = await parser.GetEnhancedCodeElementsAsync( new OpenDocument( IdeHost.CreateTextBuffer( code ), target.Project, sourceFile ), default );
+            var place = elements.Single( e => e.Declaration.Kind == Model.Code.DeclarationKind.Method );
+
+            var provider = new Services.QuickInfo.QuickInfoContentProvider(
+                HostObject<Services.Language.IGoToDeclarationService>.Create( call => true ),
+                HostObject<Services.Language.ILanguageService>.Create( call => Services.Language.CSharp.CSharpLanguageAdapter.Instance ),
+                HostObject<Services.Configuration.IEditorOptions>.Create( call => true ),
+                HostObject<Microsoft.VisualStudio.Shell.Interop.IVsUIShell2>.Create( call =>
+                {
+                    call.Out[1] = 0u;
+                    return 0;
+                } ),
+                null );
+            var content = await provider.GetQuickInfoContentAsync( place, () => { }, true, default );
+
+            Assert.Equal( new[]
+                          {
+                              "You saved 5 lines of code on this method thanks to PostSharp:",
+                              "LogAttribute.OnEntry(MethodExecutionArgs) aspect (provided by the Log aspect) enhances the method (saving 3 lines of code).",
+                              "Logs the call (saving 2 lines of code).",
+                          },
+                          content.SelectMany( TextOf ) );
+        }
+
+        private static IEnumerable<string> TextOf( object element )
+        {
+            switch ( element )
+            {
+                case System.Windows.Controls.Panel panel:
+                    return panel.Children.Cast<object>().SelectMany( TextOf );
+                case System.Windows.Controls.TextBlock textBlock:
+                    return new[] { textBlock.Text ?? string.Concat( textBlock.Inlines.Select( InlineText ) ) };
+                default:
+                    return Enumerable.Empty<string>();
+            }
+        }
+
+        private static string InlineText( System.Windows.Documents.Inline inline )
+            => inline is System.Windows.Documents.Span span ? string.Concat( span.Inlines.Select( InlineText ) ) : ((System.Windows.Documents.Run) inline).Text;
+
         public void Dispose()
         {
             this.targets.ForEach( t => t.Watcher.Dispose() );

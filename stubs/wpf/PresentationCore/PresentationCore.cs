@@ -6,7 +6,7 @@ namespace System.Windows.Media
     {
     }
 
-    public sealed class SolidColorBrush : Brush
+    public sealed partial class SolidColorBrush : Brush
     {
         public SolidColorBrush( string name )
         {
@@ -68,7 +68,7 @@ namespace System.Windows
 
     public delegate void RoutedEventHandler( object sender, RoutedEventArgs e );
 
-    public class UIElement
+    public class UIElement : DependencyObject
     {
         public Visibility Visibility { get; set; }
 

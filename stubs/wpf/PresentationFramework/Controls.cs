@@ -4,7 +4,7 @@
 // ShowDialog gives false); and the validation rule base, whose rules compute without a window.
 namespace System.Windows
 {
-    public class FrameworkElement : UIElement
+    public partial class FrameworkElement : UIElement
     {
         public object DataContext { get; set; }
 
@@ -32,7 +32,7 @@ namespace System.Windows
         }
     }
 
-    public class Application
+    public partial class Application
     {
     }
 }
@@ -73,11 +73,11 @@ namespace System.Windows.Controls
         public string Text { get; set; }
     }
 
-    public class Panel : FrameworkElement
+    public partial class Panel : FrameworkElement
     {
     }
 
-    public class StackPanel : Panel
+    public partial class StackPanel : Panel
     {
     }
 

@@ -39,7 +39,7 @@ namespace System.Windows
 
 namespace System.Windows.Documents
 {
-    public abstract class TextElement : FrameworkContentElement
+    public abstract partial class TextElement : FrameworkContentElement
     {
         public Brush Foreground { get; set; }
     }
@@ -127,7 +127,7 @@ namespace System.Windows.Documents
 
 namespace System.Windows.Controls
 {
-    public class TextBlock : FrameworkElement
+    public partial class TextBlock : FrameworkElement
     {
         public TextBlock()
         {

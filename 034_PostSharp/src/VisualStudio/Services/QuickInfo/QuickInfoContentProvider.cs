@@ -36,7 +36,7 @@ using PostSharp.Settings.Ceip;
 namespace PostSharp.VisualStudio.Services.QuickInfo
 {
     [Immutable]
-    internal class QuickInfoContentProvider : AsyncInitializedObject, IQuickInfoContentProvider
+    internal partial class QuickInfoContentProvider : AsyncInitializedObject, IQuickInfoContentProvider
     {
 #pragma warning disable CS0169, CS0649
         [Reference]
