@@ -10,14 +10,10 @@ namespace System.Windows
         }
 
         internal int Weight { get; }
-
-        public override string ToString() => this.Weight.ToString();
     }
 
     public static class FontWeights
     {
-        public static FontWeight Normal => new FontWeight( 400 );
-
         public static FontWeight Bold => new FontWeight( 700 );
     }
 }
@@ -32,8 +28,6 @@ namespace System.Windows.Media
         }
 
         public string Source { get; }
-
-        public override string ToString() => this.Source;
     }
 
     public struct Color
@@ -75,10 +69,6 @@ namespace System.Windows.Media.Imaging
 {
     public class BitmapImage : ImageSource
     {
-        public BitmapImage()
-        {
-        }
-
         public BitmapImage( Uri uriSource )
         {
             this.UriSource = uriSource;

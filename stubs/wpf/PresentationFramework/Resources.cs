@@ -20,8 +20,6 @@ namespace System.Windows
             get => this.items.TryGetValue( key, out var value ) ? value : null;
             set => this.items[key] = value;
         }
-
-        public int Count => this.items.Count;
     }
 
     public partial class Application
