@@ -4,7 +4,7 @@
 // ShowDialog gives false); and the validation rule base, whose rules compute without a window.
 namespace System.Windows
 {
-    public class FrameworkElement : UIElement
+    public partial class FrameworkElement : UIElement
     {
         public object DataContext { get; set; }
 
@@ -34,7 +34,7 @@ namespace System.Windows
 
     // The IDE SDK's thread helper takes the main thread from the application's dispatcher: the dispatcher of the
     // thread that created the application (Mono's dispatcher object finds it, WPF's creates it).
-    public class Application : Threading.DispatcherObject
+    public partial class Application : Threading.DispatcherObject
     {
         public Application()
         {
@@ -82,11 +82,11 @@ namespace System.Windows.Controls
         public string Text { get; set; }
     }
 
-    public class Panel : FrameworkElement
+    public partial class Panel : FrameworkElement
     {
     }
 
-    public class StackPanel : Panel
+    public partial class StackPanel : Panel
     {
     }
 
