@@ -135,6 +135,9 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                     return new CSharpAddCustomAttributeCodeEnhancer(addCustomAttributeSpec);
                 case ChangeChildFieldTypeEnhancementSpec changeChildFieldTypeEnhancementSpec:
                     return new CSharpChildFieldTypeEnhancer( changeChildFieldTypeEnhancementSpec );
+                case AddCommandSpec addCommandSpec:
+                    VisualStudioWorkspace workspace = await workspaceService.GetValueAsync();
+                    return new CSharpAddCommandEnhancer( addCommandSpec, workspace );
             }
 
             throw new AssertionFailedException();

@@ -21,10 +21,10 @@ using PostSharp.VisualStudio.Services.Assistant;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Xaml
 {
     [Immutable]
-    public class CommandDiagnosticActionRule : QuickActionRule
+    public partial class CommandDiagnosticActionRule : QuickActionRule
     {
         [Immutable]
-        private class CommandAction : QuickAction
+        private partial class CommandAction : QuickAction
         {
             public override System.Version RequiredVersion => PackageSpec.Xaml50Package.MinVersion;
 
@@ -43,7 +43,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Xaml
         }
 
         [Immutable]
-        private class CommandActionInstance : QuickActionInstance, IPreviewableQuickActionInstance
+        private partial class CommandActionInstance : QuickActionInstance, IPreviewableQuickActionInstance
         {
             [Reference]
             private IPackageService packageService;
