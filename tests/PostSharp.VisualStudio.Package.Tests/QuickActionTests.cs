@@ -68,6 +68,7 @@ namespace Shop
         [PostSharp.Patterns.Contracts.NotNull] public string Note { get; set; }
         public void Ship( string address ) { }
         public decimal Total() { return 0; }
+        public void Cancel() { }
     }
 
     internal class Ledger { }
@@ -301,6 +302,31 @@ namespace Shop
             var action = (CustomAttributeQuickAction) Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Level", catalogue ) ).Actions );
             Assert.Equal( "PostSharp.Patterns.Xaml.DependencyPropertyAttribute", action.AttributeFullName );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer", catalogue ) ).Actions );
+        }
+
+        // XAML: the command on a void method (with or without its Can property), none on a method that returns a value;
+        // the C# enhancer of the second action adds the method's [Command] property, its Can property and
+        // [NotifyPropertyChanged] on the class.
+        [Fact]
+        public async Task CatalogueOffersCommandsOnVoidMethodsOnly()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Xaml.CommandDiagnosticActionRule() },
+                                                     this.evaluator, default );
+
+            var (context, actions) = await this.GetActionsAsync<MethodDeclarationSyntax>( "Cancel", catalogue );
+            Assert.Equal( new[] { "Add command", "Add command with CanExecute property" }, actions.Select( a => a.Caption ) );
+            Assert.Empty( ( await this.GetActionsAsync<MethodDeclarationSyntax>( "Total", catalogue ) ).Actions );
+
+            using ( var ideWorkspace = new IdeHost.Workspace() )
+            {
+                var rewriter = new Services.Language.CSharp.CSharpAddCommandEnhancer( new AddCommandSpec( true, true, context.CodeElement ), ideWorkspace );
+                var solution = await rewriter.RewriteAsync( this.workspace.CurrentSolution, CancellationToken.None );
+
+                var text = ( await solution.GetDocument( this.document.Id ).GetTextAsync() ).ToString();
+                Assert.Contains( "using PostSharp.Patterns.Xaml;", text );
+                Assert.Matches( @"\[Command\]\s*public ICommand CancelCommand \{ get; private set; \}\s*public bool CanCancel \{ get; set; \}\s*public void Cancel\(\)", text );
+                Assert.Matches( @"\[NotifyPropertyChanged\]\s*public class Order", text );
+            }
         }
 
         // Model: "make aggregatable" on a class without any aggregatable attribute, none on a class that has the one of

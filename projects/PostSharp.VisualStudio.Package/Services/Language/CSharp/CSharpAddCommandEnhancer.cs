@@ -43,7 +43,10 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
             var type = (TypeDeclarationSyntax) method.Parent;
             var name = method.Identifier.ValueText;
 
-            var members = new List<MemberDeclarationSyntax> { CreateMember( $"[Command] public ICommand {name}Command {{ get; private set; }}" ) };
+            var commandProperty = CreateMember( $"public ICommand {name}Command {{ get; private set; }}" )
+                .AddAttributeLists( SyntaxFactory.AttributeList( SyntaxFactory.SingletonSeparatedList( SyntaxFactory.Attribute( SyntaxFactory.IdentifierName( "Command" ) ) ) )
+                                                 .WithTrailingTrivia( SyntaxFactory.ElasticLineFeed ) );
+            var members = new List<MemberDeclarationSyntax> { commandProperty };
             var namespaces = new List<string> { "System.Windows.Input", "PostSharp.Patterns.Xaml" };
 
             if ( this.Specification.AddCanExecuteProperty )
@@ -80,7 +83,8 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
 
         private static MemberDeclarationSyntax CreateMember( string code )
             => SyntaxFactory.ParseMemberDeclaration( code )
-                            .WithTrailingTrivia( SyntaxFactory.ElasticCarriageReturnLineFeed )
+                            .WithLeadingTrivia( SyntaxFactory.ElasticMarker )
+                            .WithTrailingTrivia( SyntaxFactory.ElasticLineFeed )
                             .WithAdditionalAnnotations( Formatter.Annotation );
     }
 }
