@@ -42,6 +42,7 @@ namespace PostSharp.VisualStudio.Package
             }
 
             this.componentModelCachePath = new Lazy<string>( this.GetComponentModelCachePath );
+            this.services = new ImportedServices();
             this.InitializePropertyPages();
         }
 

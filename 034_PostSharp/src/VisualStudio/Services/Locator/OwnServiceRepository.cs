@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.Locator
 {
     [Serializer(typeof(Serializer))]
-    public class OwnServiceRepository
+    public partial class OwnServiceRepository
     {
         public class Serializer : ReferenceTypeSerializer
         {
@@ -60,8 +60,8 @@ namespace PostSharp.VisualStudio.Services.Locator
             }
             else
             {
-                // Unwoven, no aspect brings the build-time catalogue: the services are registered at run time.
-                RunTimeInstance = new OwnServiceRepository() { Catalogue = OwnServiceRepositoryAspect.Instance?.Catalogue ?? new Dictionary<Type, List<Type>>() };
+                // Unwoven, no aspect brings the build-time catalogue: the catalogue of [OwnExport] is written beside the class.
+                RunTimeInstance = new OwnServiceRepository() { Catalogue = OwnServiceRepositoryAspect.Instance?.Catalogue ?? CreateOwnCatalogue() };
             }
         }
 
