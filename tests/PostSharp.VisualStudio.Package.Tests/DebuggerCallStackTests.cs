@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -69,7 +70,8 @@ namespace Bank
         {
             foreach ( var contract in new[] { typeof(IDebuggerOptions), typeof(IAdvancedOptions), typeof(ISolutionOptions) } )
             {
-                OwnServiceRepository.RunTimeInstance.RegisterService( contract, typeof(TestOptions) );
+                // In place of the catalogue's options, which need the IDE's registry and solution.
+                OwnServiceRepository.RunTimeInstance.Catalogue[contract] = new List<Type> { typeof(TestOptions) };
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using PostSharp.VisualStudio.Services;
@@ -26,7 +27,8 @@ namespace PostSharp.VisualStudio.Package.Tests
 
         static OptionsTests()
         {
-            OwnServiceRepository.RunTimeInstance.RegisterService( typeof(IOptionsService), typeof(TestOptionsService) );
+            // In place of the catalogue's options service, which reads the IDE's registry root.
+            OwnServiceRepository.RunTimeInstance.Catalogue[typeof(IOptionsService)] = new List<Type> { typeof(TestOptionsService) };
         }
 
         [Fact]

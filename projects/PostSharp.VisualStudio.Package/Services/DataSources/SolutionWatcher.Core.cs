@@ -16,7 +16,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
     // change events into one refresh, and its start, which creates the solution and subscribes to the IDE's solution,
     // build and project events. The IDE's services come from its global service provider (the import aspects that
     // set them are not woven here); the publishing service is the package's own, which the package's service
-    // repository (woven) gives.
+    // repository gives.
     internal sealed partial class SolutionWatcher
     {
         private bool isInitialized;
@@ -61,6 +61,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
             this.solutionBuildManager ??= (IVsSolutionBuildManager5) services.GetService( typeof(SVsSolutionBuildManager) );
             this.workspace ??= ( (Microsoft.VisualStudio.ComponentModelHost.IComponentModel) services.GetService( typeof(Microsoft.VisualStudio.ComponentModelHost.SComponentModel) ) )
                 ?.GetService<VisualStudioWorkspace>();
+            this.publishingService ??= (IWorkspacePublishingService) Locator.OwnServiceRepository.RunTimeInstance.GetService( typeof(IWorkspacePublishingService) );
 
             this.solutionParserActor = new SolutionParserActor();
             this.solutionParserActor.QueueEmpty += this.OnActorQueueEmpty;
