@@ -10,7 +10,12 @@ using PostSharp.VisualStudio.Services.Licencing;
 using PostSharp.VisualStudio.Services.Packages;
 using PostSharp.VisualStudio.Services.Packages.NuGet;
 using PostSharp.VisualStudio.Services.QuickAction;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Caching;
 using PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Domain;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Threading;
+using PostSharp.VisualStudio.Services.QuickAction.Actions.Xaml;
 using PostSharp.VisualStudio.Services.QuickInfo;
 using PostSharp.VisualStudio.Services.SolutionOptions;
 using PostSharp.VisualStudio.View;
@@ -69,6 +74,34 @@ namespace PostSharp.VisualStudio.Services.Locator
             Export( typeof(AssistantService), typeof(IAssistantService) );
             Export( typeof(AssistantVisibilityManager), typeof(IAssistantVisibilityManager) );
             Export( typeof(QuickInfoContentProvider), typeof(IQuickInfoContentProvider) );
+
+            // The quick-action catalogue's rules (the provider, the analyzer and the code fixes import them all); the
+            // aggregatable ones also under their base, which the "make aggregatable" rule imports.
+            foreach ( var rule in new[]
+                      {
+                          typeof(NumberContractQuickActionDiagnosticActionRule), typeof(StringContractQuickActionDiagnosticActionRule),
+                          typeof(NotEmptyContractQuickActionDiagnosticActionRule), typeof(RequiredContractQuickActionDiagnosticActionRule),
+                          typeof(CacheActionDiagnosticActionRule), typeof(LogActionDiagnosticActionRule),
+                          typeof(NotifyPropertyChangedActionDiagnosticActionRule), typeof(MemberRelationshipActionDiagnosticActionRule),
+                          typeof(ActionRuleAggregatableActionDiagnosticActionRule), typeof(ChildFieldTypeRuleActionRule),
+                          typeof(LockActionDiagnosticActionRule), typeof(ThreadSafetyPolicyActionRule), typeof(BackgroundMethodActionDiagnostic),
+                          typeof(DispatchedActionDiagnostic), typeof(DeadlockDetectionActionDiagnostic),
+                          typeof(AddConstraintActionDiagnosticActionRule), typeof(InternalConstraintActionDiagnostic),
+                          typeof(ComponentInternalConstraintActionDiagnostic), typeof(InternalImplementConstraintActionDiagnostic),
+                          typeof(ProtectedConstraintActionDiagnostic), typeof(DependencyPropertyDiagnosticActionRule)
+                      } )
+            {
+                Export( rule, typeof(IQuickActionRule) );
+            }
+
+            foreach ( var rule in new[]
+                      {
+                          typeof(ThreadingModelActionDiagnosticActionRule), typeof(DisposableActionDiagnosticActionRule),
+                          typeof(EditableObjectActionDiagnosticActionRule), typeof(RecordableActionDiagnosticActionRule)
+                      } )
+            {
+                Export( rule, typeof(IQuickActionRule), typeof(AggregatableAttributeQuickActionDiagnosticActionRule) );
+            }
 
             return repository.Catalogue;
         }

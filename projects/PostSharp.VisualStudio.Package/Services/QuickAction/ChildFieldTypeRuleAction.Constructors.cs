@@ -16,6 +16,11 @@ namespace PostSharp.VisualStudio.Services.QuickAction
     // no package (it rewrites the member's type), so it requires no version.
     internal partial class ChildFieldTypeRuleActionRule
     {
+        // Created by the package's service repository: the language service is the repository's.
+        public ChildFieldTypeRuleActionRule() : this( AsyncRef<ILanguageService>.Service<ILanguageService>() )
+        {
+        }
+
         public ChildFieldTypeRuleActionRule( AsyncRef<ILanguageService> languageAdapterFactory )
             : base( PackageCompatibilitySet.ModelPackage, MulticastTargets.Field | MulticastTargets.Property, MulticastAttributes.Instance )
         {

@@ -221,6 +221,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         {
             // Initialize our mapping dictionary
             this.quickActionsPerTarget = new MultiDictionary<MulticastTargets, IQuickActionRule>();
+            this.ImportServices();
 
             foreach ( var rule in this.Rules )
             {

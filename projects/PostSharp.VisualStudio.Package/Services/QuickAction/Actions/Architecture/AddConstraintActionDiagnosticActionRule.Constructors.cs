@@ -1,4 +1,5 @@
 using PostSharp.Extensibility;
+using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.View.Dialogs;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
@@ -10,6 +11,12 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Architecture
     // hands itself over once it exists (QuickActionProvider.Imports.cs).
     internal sealed partial class AddConstraintActionDiagnosticActionRule
     {
+        // Created by the package's service repository: the evaluator is the repository's.
+        public AddConstraintActionDiagnosticActionRule()
+            : this( (IQuickActionContextFilterEvaluator) OwnServiceRepository.RunTimeInstance.GetService( typeof(IQuickActionContextFilterEvaluator) ) )
+        {
+        }
+
         public AddConstraintActionDiagnosticActionRule( IQuickActionContextFilterEvaluator quickActionContextEvaluator )
             : base( null, MulticastTargets.AnyType | MulticastTargets.AnyMember, MulticastAttributes.Default )
         {

@@ -1,4 +1,6 @@
+using System.Linq;
 using PostSharp.Extensibility;
+using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.Services.Packages;
 using PostSharp.VisualStudio.Services.QuickAction.Filters;
 using PostSharp.VisualStudio.Services.TargetFramework;
@@ -89,6 +91,13 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
     // set is taken in the constructor).
     internal sealed partial class ActionRuleAggregatableActionDiagnosticActionRule
     {
+        // Created by the package's service repository: the aggregatable rules are the repository's.
+        public ActionRuleAggregatableActionDiagnosticActionRule()
+            : this( OwnServiceRepository.RunTimeInstance.GetServices( typeof(AggregatableAttributeQuickActionDiagnosticActionRule) )
+                                        .Cast<AggregatableAttributeQuickActionDiagnosticActionRule>().ToList() )
+        {
+        }
+
         public ActionRuleAggregatableActionDiagnosticActionRule( IReadOnlyList<AggregatableAttributeQuickActionDiagnosticActionRule> aggregatableAttributeProviders )
             : base( null, MulticastTargets.Class, MulticastAttributes.Instance, DependencySpec.ModelPatternsPackage )
         {
