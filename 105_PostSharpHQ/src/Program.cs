@@ -526,8 +526,8 @@ namespace PostSharp.HQ
 
         private void Disable()
         {
-            UserSettings.ErrorReportingAction = ReportingAction.Disable;
-            UserSettings.UsageReportingAction = ReportingAction.Disable;
+            UserSettings.ErrorReportingAction = ReportingAction.No;
+            UserSettings.UsageReportingAction = ReportingAction.No;
             UserSettings.Email = "";
         }
 

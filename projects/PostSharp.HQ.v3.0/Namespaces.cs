@@ -6,3 +6,6 @@ namespace PostSharp.HQ.Licensing.Properties { }
 namespace PostSharp.HQ.UI.Views.Common.FormattedText.Structures { }
 namespace PostSharp.Compiler.Settings.Composition { }
 namespace PostSharp.HQ.Net.Messages { }
+namespace PostSharp.HQ.UserInterface { }
+namespace PostSharp.UserInterface { }
+namespace PostSharp.UserInterface.Licensing { }

@@ -7,5 +7,6 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo( "PostSharp.Convert" )]
 [assembly: InternalsVisibleTo( "PostSharp.UI" )]
 
-// The HQ program of the 3.x line (105) reads the same link table.
+// The HQ program of the 3.x-4.3 line (105) reads the same link table and opens this program's splash screen, which it
+// calls by the same full name.
 [assembly: InternalsVisibleTo( "PostSharp.HQ.v3.0" )]

@@ -7,7 +7,10 @@ namespace PostSharp.Sdk.User
     public enum ReportingStatus
     {
         /// <summary>The user agreed to send the report.</summary>
-        MustSend
+        MustSend,
+
+        /// <summary>The HQ program of the 3.x-4.3 line (105) records it on an issue whose report the user sent.</summary>
+        Ignored
     }
 }
 
@@ -43,6 +46,15 @@ namespace PostSharp.Settings
             {
                 get => GetInt( "NuGetWelcomePageDisplayed", 0 ) != 0;
                 set => SetInt( "NuGetWelcomePageDisplayed", value ? 1 : 0 );
+            }
+
+            /// <summary>Records where the HQ program of the 3.x-4.3 line (105) is (string value <c>PostSharpHqPath</c>).</summary>
+            public static void SetPostSharpHqPath( string path )
+            {
+                using ( IRegistryKey key = UserSettings.OpenRegistryKey( false, true ) )
+                {
+                    ((UserRegistryKey) key).SetValue( "PostSharpHqPath", path );
+                }
             }
 
             /// <summary>Sets what <see cref="UserSettings.InstallVsxAskQuestion"/> reads.</summary>
