@@ -16,12 +16,13 @@ namespace PostSharp.HQ.Tests
 
         public void Dispose() => Directory.Delete( this.profile, true );
 
-        // Starts PostSharp.HQ.exe under Mono on a fresh profile; /q keeps it from allocating a console.
-        private int Run( out string output, string arguments )
+        // Starts PostSharp.HQ.exe (or 105's program of the 3.x-4.3 line) under Mono on a fresh profile; /q keeps it from
+        // allocating a console.
+        private int Run( out string output, string arguments, string program = "PostSharp.HQ.exe" )
         {
             var startInfo = new ProcessStartInfo( "mono" )
             {
-                Arguments = "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.HQ.exe" ) + "\" " + arguments,
+                Arguments = "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, program ) + "\" " + arguments,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
@@ -45,6 +46,16 @@ namespace PostSharp.HQ.Tests
             }
         }
 
+        // The licences registered for all users (values of the LicenseKeys key of the machine's settings).
+        private string[] AllUsersLicenses
+        {
+            get
+            {
+                var file = Path.Combine( this.profile, "LocalMachine", "software", "brinemex", "postsharp 3", "licensekeys", "values.xml" );
+                return File.Exists( file ) ? XDocument.Load( file ).Root.Elements( "value" ).Select( v => v.Value ).ToArray() : new string[0];
+            }
+        }
+
         [Fact]
         public void ConsoleCommandsSetTheReportingChoicesAndAWrongCommandLinePrintsTheUsage()
         {
@@ -56,6 +67,22 @@ namespace PostSharp.HQ.Tests
 
             Assert.Equal( 0, this.Run( out _, "/q /reset" ) );
             Assert.Equal( ("0", "0"), (this.UserSettings["ErrorReportingAction"], this.UserSettings["UsageReportingAction"]) );
+        }
+
+        [Fact]
+        public void TheV3ProgramRegistersALicenseServerForAllUsersRefusesAMadeUpKeyAndPrintsItsUsage()
+        {
+            const string program = "PostSharp.HQ.v3.0.exe", server = "http://localhost:9/ls";
+
+            Assert.Equal( 1, this.Run( out string usage, "/q /register-all", program ) );
+            Assert.Contains( "PostSharp.HQ.exe /unregister-all <license>", usage );
+
+            Assert.Equal( 0, this.Run( out _, "/q /register-all " + server, program ) );
+            Assert.Equal( 0, this.Run( out _, "/q /register-all AAAA-BBBB-CCCC", program ) );
+            Assert.Equal( new[] { server }, this.AllUsersLicenses );
+
+            Assert.Equal( 0, this.Run( out _, "/q /unregister-all " + server, program ) );
+            Assert.Empty( this.AllUsersLicenses );
         }
     }
 }
