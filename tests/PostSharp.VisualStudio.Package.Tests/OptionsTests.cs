@@ -18,6 +18,9 @@ namespace PostSharp.VisualStudio.Package.Tests
         {
             public static readonly string KeyName = @"Software\PostSharpTests\" + Guid.NewGuid().ToString( "N" );
 
+            // Initialized once constructed, as the options the service hands out wait for it.
+            public TestOptionsService() => this.BeginInitialize();
+
             public void ShowGeneralOptionsPage() => throw new NotSupportedException();
 
             public void ShowLicensingOptionsPage() => throw new NotSupportedException();

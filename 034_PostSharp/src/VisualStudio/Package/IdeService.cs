@@ -15,7 +15,7 @@ using System.Windows;
 namespace PostSharp.VisualStudio.Package
 {
     [ThreadAffine]
-    class IdeService : IThreadAffineService, IIdeService
+    partial class IdeService : IThreadAffineService, IIdeService
     {
         [Reference]
         [NonSerialized]

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services
 {
   [Immutable]
-  internal class AddAspectService : IAddAspectService
+  internal partial class AddAspectService : IAddAspectService
   {
     [Reference]
     private QuickActionProvider quickActionProvider;

@@ -9,7 +9,7 @@ namespace PostSharp.VisualStudio.Services
 {
 
     [Synchronized]
-    internal sealed class BuildEventsObserver : AsyncInitializedObject, IAsyncAutoStartService, IVsUpdateSolutionEvents, IDisposable
+    internal sealed partial class BuildEventsObserver : AsyncInitializedObject, IAsyncAutoStartService, IVsUpdateSolutionEvents, IDisposable
     {
         private uint buildSolutionEventsCookie;
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using PostSharp.Patterns.Collections;
 using PostSharp.VisualStudio.Services.Locator;
 
@@ -27,8 +28,23 @@ namespace PostSharp.VisualStudio.Services.Configuration
             this.OptionsService = (IOptionsService) OwnServiceRepository.RunTimeInstance?.GetService( typeof(IOptionsService) );
 
             // What [AsyncInitializedObjectAspect] does once the instance is constructed (the option classes have no
-            // constructor of their own).
-            this.BeginInitialize();
+            // constructor of their own), once the imported options service is initialized, as the import waits for it.
+            _ = this.InitializeAfterOptionsServiceAsync();
+        }
+
+        private async Task InitializeAfterOptionsServiceAsync()
+        {
+            try
+            {
+                if ( this.OptionsService is IAsyncInitializedService optionsService )
+                {
+                    await optionsService.WhenInitializedAsync();
+                }
+            }
+            finally
+            {
+                this.BeginInitialize();
+            }
         }
 
         internal IDisposable AcquireWriteLock()

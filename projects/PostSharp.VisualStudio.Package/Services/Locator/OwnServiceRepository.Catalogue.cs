@@ -45,7 +45,7 @@ namespace PostSharp.VisualStudio.Services.Locator
             Export( typeof(WorkspaceService), typeof(IWorkspaceService), typeof(IWorkspacePublishingService) );
             Export( typeof(SolutionWatcher), typeof(IAsyncAutoStartService) );
             Export( typeof(SolutionOptions.SolutionOptions), typeof(ISolutionOptions), typeof(IAsyncAutoStartService) );
-            Export( typeof(BuildEventsObserver), typeof(IAsyncAutoStartService) );
+            Export( typeof(BuildEventsObserver), typeof(IAsyncAutoStartService), typeof(BuildEventsObserver) );
             Export( typeof(TextMarkerManager), typeof(IAsyncAutoStartService) );
             Export( typeof(MetricsPersistenceService), typeof(IAutoStartService) );
             Export( typeof(OptionsService), typeof(IOptionsService) );

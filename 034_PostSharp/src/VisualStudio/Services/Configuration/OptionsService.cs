@@ -20,7 +20,7 @@ using PostSharp.VisualStudio.View.Options.General;
 namespace PostSharp.VisualStudio.Services.Configuration
 {
     [Freezable]
-    internal class OptionsService : AsyncInitializedObject, IOptionsService
+    internal partial class OptionsService : AsyncInitializedObject, IOptionsService
     {
         #region Services
 

@@ -22,7 +22,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Services.Language
 {
   [Immutable]
-  internal class RoslynLanguageService : BaseLanguageService
+  internal partial class RoslynLanguageService : BaseLanguageService
   {
     [Child] private AdvisableDictionary<Guid, ILanguageAdapter> languageAdaptersByGuid;
 

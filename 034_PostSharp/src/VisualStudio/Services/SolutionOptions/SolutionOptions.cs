@@ -16,7 +16,7 @@ namespace PostSharp.VisualStudio.Services.SolutionOptions
 {
     [Synchronized]
     [HasInherited]
-    class SolutionOptions : AsyncInitializedObject, ISolutionOptions, IAsyncAutoStartService, IDisposable
+    partial class SolutionOptions : AsyncInitializedObject, ISolutionOptions, IAsyncAutoStartService, IDisposable
     {
         [Reference] private BuildEventsObserver buildEventsObserver;
         [Reference] private DTE2 dte;
