@@ -13,7 +13,7 @@ using PostSharp.Settings;
 namespace PostSharp.VisualStudio.Services
 {
     [Immutable]
-    internal class Vs14GoToDeclarationService : IGoToDeclarationService
+    internal partial class Vs14GoToDeclarationService : IGoToDeclarationService
     {
         private AsyncRef<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace> workspace;
 

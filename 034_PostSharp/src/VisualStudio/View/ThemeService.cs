@@ -25,7 +25,7 @@ namespace PostSharp.VisualStudio.View
     using PostSharp.VisualStudio.Services.Locator;
     using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
-    internal class ThemeService : AsyncInitializedObject, IThemeService
+    internal partial class ThemeService : AsyncInitializedObject, IThemeService
     {
         [Reference] private Font designTimeFont;
 
