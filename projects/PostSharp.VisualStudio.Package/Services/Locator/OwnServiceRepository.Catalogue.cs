@@ -66,6 +66,7 @@ namespace PostSharp.VisualStudio.Services.Locator
             Export( typeof(AddPostSharpService), typeof(IAddPostSharpService) );
             Export( typeof(PackageService), typeof(IPackageService) );
             Export( typeof(NuGetService), typeof(INuGetService) );
+            Export( typeof(NuGet3Adapter), typeof(INugetAdapter) );
             Export( typeof(DocumentTable), typeof(IDocumentTable) );
             Export( typeof(Vs14GoToDeclarationService), typeof(IGoToDeclarationService) );
             Export( typeof(IdeService), typeof(IIdeService) );

@@ -15,7 +15,7 @@ using Task = System.Threading.Tasks.Task;
 namespace PostSharp.VisualStudio.Package.View
 {
     [ThreadAffine]
-    public class ToolWindowManager : IThreadAffineService
+    public partial class ToolWindowManager : IThreadAffineService
     {
         private AsyncRef<IThemeService> themeService;
 

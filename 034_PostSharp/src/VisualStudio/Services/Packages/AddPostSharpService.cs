@@ -16,7 +16,7 @@ namespace PostSharp.VisualStudio.Services.Packages
 {
     [Export(typeof(IAddPostSharpInteropService))]
     [Immutable]
-    public class AddPostSharpService : IAddPostSharpService, IAddPostSharpInteropService
+    public partial class AddPostSharpService : IAddPostSharpService, IAddPostSharpInteropService
     {
         [Reference] private IPackageService packageService;
         private IWorkspaceService workspaceService;

@@ -17,7 +17,7 @@ using PostSharp.VisualStudio.Utils;
 namespace PostSharp.VisualStudio.Services.Packages
 {
     [ThreadAffine]
-    internal sealed class PostSharpVersionResolver 
+    internal sealed partial class PostSharpVersionResolver 
     {
         [Import]
         private AsyncRef<IVsSolution> solution { get; set; }

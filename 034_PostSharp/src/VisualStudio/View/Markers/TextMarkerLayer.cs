@@ -18,7 +18,7 @@ using System.Windows.Shapes;
 namespace PostSharp.VisualStudio.View.Markers
 {
     [ThreadAffine]
-    internal class TextMarkerLayer : IDisposable
+    internal partial class TextMarkerLayer : IDisposable
     {
         [Reference]
         private CancellationTokenSource previousTaskCancellationSource;
@@ -75,6 +75,7 @@ namespace PostSharp.VisualStudio.View.Markers
         {
             this.view = document.WpfTextView.Value;
             this.enhancedSpanProvider = new EnhancedSpanProvider(document);
+            this.ImportOutliningManagerService();
 
             this.enhancedSpanProvider.Changed += this.OnSpansChanged;
         }

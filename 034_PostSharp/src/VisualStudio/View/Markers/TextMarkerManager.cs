@@ -15,7 +15,7 @@ namespace PostSharp.VisualStudio.View.Markers
 {
     [ThreadAffine]
     [Aggregatable]
-    internal sealed class TextMarkerManager : AsyncInitializedObject, IAsyncAutoStartService
+    internal sealed partial class TextMarkerManager : AsyncInitializedObject, IAsyncAutoStartService
     {
         // Indexed by IVsWindowFrame because some documents are not yet ready at load time
         // and the IVsWindowFrame seems the most stable object.

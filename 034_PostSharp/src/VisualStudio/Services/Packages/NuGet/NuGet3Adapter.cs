@@ -18,7 +18,7 @@ using PostSharp.VisualStudio.Services.Packages.NuGet.Bridge;
 namespace PostSharp.VisualStudio.Services.Packages.NuGet
 {
     [Synchronized]
-    internal class NuGet3Adapter : AsyncInitializedObject, INugetAdapter
+    internal partial class NuGet3Adapter : AsyncInitializedObject, INugetAdapter
     {
         private readonly bool allowPrereleaseVersions;
 

@@ -23,7 +23,7 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet
 {
     [ThreadAffine]
     [AsyncInitializedObjectAspect]
-    internal sealed class NuGetService : AsyncInitializedObject, INuGetService
+    internal sealed partial class NuGetService : AsyncInitializedObject, INuGetService
     {
         [Reference]
         private INugetAdapter currentNugetAdapter;
