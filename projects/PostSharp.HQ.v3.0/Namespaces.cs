@@ -9,3 +9,9 @@ namespace PostSharp.HQ.Net.Messages { }
 namespace PostSharp.HQ.UserInterface { }
 namespace PostSharp.UserInterface { }
 namespace PostSharp.UserInterface.Licensing { }
+namespace PostSharp.HQ.Annotations { }
+namespace PostSharp.HQ.Properties { }
+namespace PostSharp.HQ.CompiledImages.Properties { }
+namespace PostSharp.HQ.PackageManagement { }
+namespace PostSharp.HQ.PseudoInstaller { }
+namespace PostSharp.Host.Messaging { }

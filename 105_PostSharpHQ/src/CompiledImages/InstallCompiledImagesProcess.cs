@@ -13,7 +13,7 @@ using PostSharp.HQ.Wizard.Progress;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
-using PostSharp.Settings.Utilities;
+using PostSharp.HQ.Utilities;
 
 namespace PostSharp.HQ.CompiledImages
 {

@@ -15,7 +15,7 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Sdk;
 using PostSharp.Sdk.User;
 using PostSharp.Sdk.Utilities;
-using PostSharp.Settings.Utilities;
+using PostSharp.HQ.Utilities;
 
 namespace PostSharp.HQ.CompiledImages
 {

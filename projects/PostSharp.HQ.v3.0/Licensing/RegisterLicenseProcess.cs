@@ -46,8 +46,6 @@ namespace PostSharp.HQ.Licensing
 
         public string LastTestedLicenseServer => this.lastTestedLicenseServer;
 
-        public LicenseManagerView LicenseManagerView => LicenseManagerView.GetInstance();
-
         public IWizardPart[] GetParts( IWizardController controller )
         {
             List<IWizardPart> parts = new List<IWizardPart>();

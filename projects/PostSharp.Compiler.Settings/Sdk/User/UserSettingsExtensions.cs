@@ -48,6 +48,20 @@ namespace PostSharp.Settings
                 set => SetInt( "NuGetWelcomePageDisplayed", value ? 1 : 0 );
             }
 
+            /// <summary>Whether 105's Roslyn installer has installed Roslyn (value <c>IsRoslynInstalled</c>).</summary>
+            public static bool IsRoslynInstalled
+            {
+                get => GetInt( "IsRoslynInstalled", 0 ) != 0;
+                set => SetInt( "IsRoslynInstalled", value ? 1 : 0 );
+            }
+
+            /// <summary>Whether 105's Roslyn installer asks to install Roslyn (value <c>AskInstallRoslyn</c>).</summary>
+            public static bool AskInstallRoslyn
+            {
+                get => GetInt( "AskInstallRoslyn", 1 ) != 0;
+                set => SetInt( "AskInstallRoslyn", value ? 1 : 0 );
+            }
+
             /// <summary>Records where the HQ program of the 3.x-4.3 line (105) is (string value <c>PostSharpHqPath</c>).</summary>
             public static void SetPostSharpHqPath( string path )
             {
