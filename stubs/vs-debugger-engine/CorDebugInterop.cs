@@ -1,7 +1,7 @@
 // CorDebug's COM interfaces (cordebug.h; the IDE debugger's CorDebug interop, Microsoft.VisualStudio.CorDebugInterop, is
-// not served) that the debugger extension's engine wrappers and async stack walk call, beside the value interfaces in
-// Reflection/ICorDebugValue.Reflection.cs: plain interfaces, only the members called, with their real parameters
-// (HRESULT results); not COM imports. The runtime's debugging API implements them.
+// not served) that the debugger extension's engine wrappers, value wrappers (CorDebug/) and async stack walk call: plain
+// interfaces, only the members called, with their real parameters (HRESULT results); not COM imports. The runtime's
+// debugging API implements them.
 using System;
 
 namespace Microsoft.VisualStudio.CorDebugInterop
@@ -75,14 +75,14 @@ namespace Microsoft.VisualStudio.CorDebugInterop
         int Next( uint celt, ICorDebugModule[] values, out uint pceltFetched );
     }
 
-    public partial interface ICorDebugValue
+    public interface ICorDebugValue
     {
         int GetSize( out uint pSize );
 
         int GetAddress( out ulong pAddress );
     }
 
-    public partial interface ICorDebugObjectValue
+    public interface ICorDebugObjectValue : ICorDebugValue
     {
         int GetClass( out ICorDebugClass ppClass );
 
@@ -101,5 +101,17 @@ namespace Microsoft.VisualStudio.CorDebugInterop
         int GetValue( IntPtr pTo );
 
         int SetValue( IntPtr pFrom );
+    }
+
+    public interface ICorDebugArrayValue : ICorDebugValue
+    {
+        int GetCount( out uint pnCount );
+
+        int GetElementAtPosition( uint nPosition, out ICorDebugValue ppValue );
+    }
+
+    public interface ICorDebugBoxValue : ICorDebugValue
+    {
+        int GetObject( out ICorDebugObjectValue ppObject );
     }
 }

@@ -37,11 +37,6 @@ namespace Microsoft.VisualStudio.Debugger.CallStack
 
     public partial class DkmStackFrame
     {
-        public DkmStackFrame( string frameName )
-        {
-            this.FrameName = frameName;
-        }
-
         public string FrameName { get; }
     }
 

@@ -8,10 +8,6 @@ namespace Microsoft.VisualStudio.Debugger.Compose
 {
 }
 
-namespace Microsoft.VisualStudio.Debugger.Symbols
-{
-}
-
 namespace Microsoft.VisualStudio.Debugger.Intervals
 {
 }

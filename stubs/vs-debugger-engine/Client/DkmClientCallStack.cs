@@ -5,7 +5,6 @@
 // Data holders; only what the client uses.
 using System;
 using System.Collections.ObjectModel;
-using Microsoft.VisualStudio.Debugger.Clr;
 using Microsoft.VisualStudio.Debugger.Evaluation;
 using Microsoft.VisualStudio.Debugger.Symbols;
 
@@ -54,16 +53,6 @@ namespace Microsoft.VisualStudio.Debugger.CallStack
         public DkmFrameRegisters Registers { get; set; }
 
         public ReadOnlyCollection<DkmStackWalkFrameAnnotation> Annotations { get; set; }
-    }
-
-    public partial class DkmStackWalkFrame
-    {
-        /// <summary>
-        /// For a formatted frame made from its name alone.
-        /// </summary>
-        protected DkmStackWalkFrame()
-        {
-        }
     }
 
     /// <summary>

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.VisualStudio.Debugger.Clr;
 
 namespace Microsoft.VisualStudio.Debugger
 {
