@@ -109,6 +109,16 @@ namespace PostSharp.VisualStudio.Package.Tests
             return HostObject<Microsoft.VisualStudio.Text.ITextBuffer>.Create( call => call.MethodName == "get_CurrentSnapshot" ? snapshot : call.MethodName == "get_Properties" ? properties : null );
         }
 
+        /// <summary>A document open in the editor, on its buffer.</summary>
+        public sealed class OpenDocument : Model.ProjectSystem.PsDocumentInfo
+        {
+            public OpenDocument( Microsoft.VisualStudio.Text.ITextBuffer buffer, Model.ProjectSystem.PsProjectInfo project, string fileName )
+                : base( HostObject<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>.Create( call => call.MethodName == "GetDocumentBuffer" ? buffer : null ),
+                        null, null, null, null, project, fileName, 1 )
+            {
+            }
+        }
+
         /// <summary>The IDE's Roslyn workspace, on the default host services.</summary>
         public sealed class Workspace : VisualStudioWorkspace
         {

@@ -1,5 +1,3 @@
-using Microsoft.VisualStudio.Editor;
-using PostSharp.VisualStudio.Model.ProjectSystem;
 using PostSharp.VisualStudio.Services;
 using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.View.Markers;
@@ -13,18 +11,10 @@ namespace PostSharp.VisualStudio.Package.Tests
     // workspace's publishing side), the provider's spans are invalidated.
     public sealed class ServiceRepositoryTests
     {
-        private sealed class OpenDocument : PsDocumentInfo
-        {
-            public OpenDocument( string fileName )
-                : base( HostObject<IVsEditorAdaptersFactoryService>.Create( _ => null ), null, null, null, null, null, fileName, 1 )
-            {
-            }
-        }
-
         [Fact]
         public void SpanProviderIsInvalidatedWhenTheWatcherPublishesAnUpdate()
         {
-            var provider = new EnhancedSpanProvider( new OpenDocument( "OrderService.cs" ) );
+            var provider = new EnhancedSpanProvider( new IdeHost.OpenDocument( null, null, "OrderService.cs" ) );
             var invalidations = 0;
             provider.Changed += ( sender, e ) => invalidations++;
 

@@ -165,21 +165,9 @@ namespace PostSharp.VisualStudio.Package.Tests
             Assert.Empty( solution.FindAspectReferences( target.Id, method.FullName ) );
         }
 
-        private sealed class OpenDocument : PsDocumentInfo
+        // The enhanced declarations that the parsing service gives for an open C# document of the loaded project.
+        private async Task<ICollection<Model.Code.EnhancedCodeElement>> GetEnhancedCodeElementsAsync( string code )
         {
-            public OpenDocument( Microsoft.VisualStudio.Text.ITextBuffer buffer, PsProjectInfo project, string fileName )
-                : base( HostObject<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>.Create( call => call.MethodName == "GetDocumentBuffer" ? buffer : null ),
-                        null, null, null, null, project, fileName, 1 )
-            {
-            }
-        }
-
-        // The markers and tooltips of an open C# document: the parsing service gives its enhanced declarations, each
-        // with the range of its name in the editor's buffer (the marker's span) and the aspects that enhance it.
-        [Fact]
-        public async Task FindsTheEnhancedDeclarationsOfAnOpenDocument()
-        {
-            const string code = "namespace Shop\n{\n    public class OrderService\n    {\n        public void Place( int quantity ) { }\n        public void Cancel() { }\n    }\n}\n";
             File.WriteAllText( this.symbolFile, Symbols );
             var solution = new PsSolutionInfo( null );
             var target = await this.OpenProjectAsync( solution );
@@ -193,7 +181,16 @@ namespace PostSharp.VisualStudio.Package.Tests
             var workspaceService = HostObject<Services.IWorkspaceService>.Create( call => call.MethodName == "get_Solution" ? solution : null );
             var parser = new Services.Language.RoslynCodeParsingService( workspaceService, workspace );
 
-            var elements = await parser.GetEnhancedCodeElementsAsync( new OpenDocument( IdeHost.CreateTextBuffer( code ), target.Project, sourceFile ), default );
+            return await parser.GetEnhancedCodeElementsAsync( new IdeHost.OpenDocument( IdeHost.CreateTextBuffer( code ), target.Project, sourceFile ), default );
+        }
+
+        // The markers and tooltips of an open C# document: the parsing service gives its enhanced declarations, each
+        // with the range of its name in the editor's buffer (the marker's span) and the aspects that enhance it.
+        [Fact]
+        public async Task FindsTheEnhancedDeclarationsOfAnOpenDocument()
+        {
+            const string code = "namespace Shop\n{\n    public class OrderService\n    {\n        public void Place( int quantity ) { }\n        public void Cancel() { }\n    }\n}\n";
+            var elements = await this.GetEnhancedCodeElementsAsync( code );
 
             var lines = code.Split( '\n' );
             Assert.Equal( new[] { "OrderService", "Place" },
@@ -210,17 +207,7 @@ namespace PostSharp.VisualStudio.Package.Tests
         public async Task TooltipListsTheAspectsOfAMethod()
         {
             const string code = "namespace Shop\n{\n    public class OrderService\n    {\n        public void Place( int quantity ) { }\n    }\n}\n";
-            File.WriteAllText( this.symbolFile, Symbols );
-            var solution = new PsSolutionInfo( null );
-            var target = await this.OpenProjectAsync( solution );
-            await RefreshAsync( solution );
-            target.Project.ActiveSharedProjectId = target.Project.Id;
-            target.Project.ActiveMultiTargetingTargetId = target.Id;
-            var sourceFile = Path.Combine( this.directory, "OrderService.cs" );
-            var workspace = new IdeHost.Workspace();
-            workspace.AddProject( this.msBuildProject.FullPath, sourceFile, code );
-            var parser = new Services.Language.RoslynCodeParsingService( HostObject<Services.IWorkspaceService>.Create( call => call.MethodName == "get_Solution" ? solution : null ), workspace );
-            var elements = await parser.GetEnhancedCodeElementsAsync( new OpenDocument( IdeHost.CreateTextBuffer( code ), target.Project, sourceFile ), default );
+            var elements = await this.GetEnhancedCodeElementsAsync( code );
             var place = elements.Single( e => e.Declaration.Kind == Model.Code.DeclarationKind.Method );
 
             var provider = new Services.QuickInfo.QuickInfoContentProvider(

@@ -54,10 +54,6 @@ namespace System.Windows.Controls
     {
         private readonly List<UIElement> items = new List<UIElement>();
 
-        public int Count => this.items.Count;
-
-        public UIElement this[ int index ] => this.items[index];
-
         public virtual int Add( UIElement element )
         {
             this.items.Add( element );
@@ -120,10 +116,6 @@ namespace System.Windows.Documents
 
     public class Italic : Span
     {
-        public Italic()
-        {
-        }
-
         public Italic( Inline childInline ) : base( childInline )
         {
         }
