@@ -7,9 +7,8 @@ namespace PostSharp.Sdk.Extensibility.Licensing
 {
     /// <summary>
     /// The licence checks of the weaver, on the licences of the current user (<see cref="LocalUserLicenseManager"/>).
-    /// A requirement is satisfied when the verified licences grant all its packages. No licence is verified in this
-    /// build (the vendor's verification key is in no part), so a requirement of any package finds no licence and the
-    /// check reports its error.
+    /// A requirement is satisfied when the verified licences grant all its packages; otherwise the check reports its
+    /// error.
     /// </summary>
     public abstract class LocalLicenseManager : MarshalByRefObject
     {
@@ -19,9 +18,31 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         public static LocalLicenseManager Instance => LocalUserLicenseManager.Instance;
 
         /// <summary>
-        /// Gets the packages that the verified licences of the user grant: none, since no licence is verified.
+        /// Gets the packages that the verified licences of the user grant.
         /// </summary>
-        private LicensedPackages GetLicensedPackages() => LicensedPackages.None;
+        protected abstract LicensedPackages GetLicensedPackages();
+
+        /// <summary>
+        /// Gets the packages that the features of a licence give: the free edition's aspects (<see cref="LicensedFeatures.BasicFeatures"/>)
+        /// give <see cref="LicensedPackages.Essentials"/>, the professional aspect features the <see cref="LicensedPackages.Framework"/>,
+        /// the SDK the <see cref="LicensedPackages.Constraints"/> (weaver plug-ins of third parties); <see cref="LicensedFeatures.All"/> gives
+        /// every package.
+        /// </summary>
+        protected static LicensedPackages GetLicensedPackages( LicensedFeatures features )
+        {
+            LicensedPackages packages = LicensedPackages.None;
+
+            if ( (features & LicensedFeatures.BasicFeatures) == LicensedFeatures.BasicFeatures )
+                packages |= LicensedPackages.Essentials;
+
+            if ( (features & LicensedFeatures.ProfessionalAspectFeatures) != 0 )
+                packages |= LicensedPackages.Framework;
+
+            if ( (features & LicensedFeatures.Sdk) != 0 )
+                packages |= LicensedPackages.Constraints;
+
+            return packages;
+        }
 
         /// <summary>
         /// Raised (by the derived manager) when a feature requires a licence that the user does not have.

@@ -13,14 +13,18 @@ namespace PostSharp.Sdk.Extensibility.Licensing
     /// The licence manager of the current application domain. The host creates it once (<see cref="InitializeDirect{T}"/>
     /// in the primary domain, <see cref="InitializeLocalOnly{T}"/> in child domains) before it runs a project; the
     /// program refuses to run when it is not initialized. It loads the user's licence strings (command line, then
-    /// registry) into the shared manager. No licence is ever verified here: this build holds no verification key, and
-    /// licence servers cannot be reached, so a feature that asks for a licence finds none.
+    /// registry) into the shared manager, and verifies them with the licensing classes (<see cref="License"/>,
+    /// <see cref="UserLicenseManager"/>) when a feature asks for a licence: the evaluation period that the user opened,
+    /// while it runs, and the keys whose signature and validity dates hold. Licence servers are not asked for a lease.
     /// </summary>
     public class LocalUserLicenseManager : LocalLicenseManager
     {
         private static LocalUserLicenseManager instance;
         private static readonly MessageSource messageSource = new MessageSource( "PostSharp.Licensing", new NoTextDispenser() );
         private static readonly Regex licenseKeyShape = new Regex( @"^[0-9]+-[A-Z2-7]+$", RegexOptions.IgnoreCase );
+
+        // The licence string that the licensing tool registers when the user starts the evaluation period.
+        private const string evaluationLicenseString = "(Evaluation)";
 
         private bool licenseLookedForInRegistry;
         private RegistryMonitor registryMonitor;
@@ -65,8 +69,8 @@ namespace PostSharp.Sdk.Extensibility.Licensing
 
         /// <summary>
         /// Loads licence strings: the given ones, or (when none is given) those registered for the current user and
-        /// for all users. <c>none</c> and <c>clear</c> forget the loaded licences. A string that has the shape of
-        /// neither a licence key nor a licence-server address is reported (PS0301) and skipped.
+        /// for all users. <c>none</c> and <c>clear</c> forget the loaded licences. A string that is neither a licence key,
+        /// nor a licence-server address, nor the evaluation is reported (PS0301) and skipped.
         /// </summary>
         public void LoadUserLicenses( string[] licenseStrings, LicenseSource source, string sourceDescription, IMessageSink messageSink )
         {
@@ -119,7 +123,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         }
 
         /// <summary>
-        /// Gets the licences whose use must be audited (none of the loaded ones, since none is verified).
+        /// Gets the licences whose use must be audited (none of the loaded ones).
         /// </summary>
         public IList<string> AuditableLicenses => new List<string>();
 
@@ -143,6 +147,46 @@ namespace PostSharp.Sdk.Extensibility.Licensing
                 this.registryMonitor = new RegistryMonitor( this );
         }
 
+        protected override LicensedPackages GetLicensedPackages()
+        {
+            LicensedPackages packages = LicensedPackages.None;
+
+            lock ( this.CurrentSharedManager.Sync )
+            {
+                foreach ( UserLicense userLicense in this.CurrentSharedManager.UserLicenses )
+                {
+                    License license = VerifyLicense( userLicense );
+                    if ( license != null )
+                        packages |= GetLicensedPackages( license.LicensedFeatures );
+                }
+            }
+
+            return packages;
+        }
+
+        /// <summary>
+        /// Gets the licence that <paramref name="userLicense"/> stands for, if it holds today: the evaluation while its
+        /// period runs (never opened or extended here), or a key whose signature verifies and whose validity dates
+        /// include today.
+        /// </summary>
+        private static License VerifyLicense( UserLicense userLicense )
+        {
+            if ( userLicense.IsLicenseServer )
+                return null;
+
+            if ( userLicense.LicenseString == evaluationLicenseString )
+                return UserLicenseManager.TryOpenEvaluationMode( false, true );
+
+            License license = License.Deserialize( userLicense.LicenseString );
+            if ( license == null || !license.VerifySignature() || license.ValidFrom > DateTime.Today || license.ValidTo < DateTime.Today )
+            {
+                CommonTrace.Licensing?.WriteLine( "The license {0} does not verify.", userLicense.LicenseString );
+                return null;
+            }
+
+            return license;
+        }
+
         private void LoadLicensesFromRegistry( bool allUsers )
         {
             LicenseSource source = allUsers ? LicenseSource.AllUsersRegistry : LicenseSource.CurrentUserRegistry;
@@ -151,18 +195,21 @@ namespace PostSharp.Sdk.Extensibility.Licensing
             {
                 using ( IRegistryKey key = UserSettings.OpenRegistryKey( allUsers, false ) )
                 {
-                    if ( key == null )
-                        return;
-
+                    // The licence that the licensing tool registered (a key, or the evaluation).
                     List<string> strings = new List<string>();
-                    strings.Add( key.GetValue( "LicenseKey", null ) as string );
+                    strings.Add( allUsers ? UserLicenseManager.AllUsersLicenseKey : UserLicenseManager.CurrentUserLicenseKey );
 
-                    using ( IRegistryKey licenseKeys = UserSettings.OpenRegistryKey( allUsers, false, "LicenseKeys" ) )
+                    if ( key != null )
                     {
-                        if ( licenseKeys != null )
+                        strings.Add( key.GetValue( "LicenseKey", null ) as string );
+
+                        using ( IRegistryKey licenseKeys = UserSettings.OpenRegistryKey( allUsers, false, "LicenseKeys" ) )
                         {
-                            foreach ( string name in licenseKeys.GetValueNames() )
-                                strings.Add( licenseKeys.GetValue( name, null ) as string );
+                            if ( licenseKeys != null )
+                            {
+                                foreach ( string name in licenseKeys.GetValueNames() )
+                                    strings.Add( licenseKeys.GetValue( name, null ) as string );
+                            }
                         }
                     }
 
@@ -186,6 +233,9 @@ namespace PostSharp.Sdk.Extensibility.Licensing
             string trimmed = rawLicenseString.Trim();
             if ( Uri.TryCreate( trimmed, UriKind.Absolute, out Uri uri ) && ( uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps ) )
                 return new UserLicense( trimmed, source, sourceDescription, true );
+
+            if ( licenseString == evaluationLicenseString )
+                return new UserLicense( licenseString, source, sourceDescription, false );
 
             return licenseKeyShape.IsMatch( licenseString ) ? new UserLicense( licenseString, source, sourceDescription, false ) : null;
         }

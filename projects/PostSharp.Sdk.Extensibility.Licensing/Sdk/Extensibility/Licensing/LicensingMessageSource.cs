@@ -35,7 +35,7 @@ namespace PostSharp.Sdk.Extensibility.Licensing
         private sealed class Dispenser : IMessageDispenser
         {
             public string GetMessage( string key )
-                => key == "PS0302" ? "{0} requires a licence for {1}, and no licence grants it (no licence is verified in this build)." : null;
+                => key == "PS0302" ? "{0} requires a licence for {1}, and no licence grants it." : null;
         }
     }
 }
