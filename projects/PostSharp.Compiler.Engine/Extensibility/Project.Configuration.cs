@@ -22,6 +22,7 @@ namespace PostSharp.Sdk.Extensibility
         private readonly List<BaseConfiguration> configurations = new List<BaseConfiguration>();
         private readonly TaskTypeConfigurationDictionary taskTypes = new TaskTypeConfigurationDictionary();
         private readonly HashSet<string> loadedPlugInFiles = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+        private readonly HashSet<ServiceConfiguration> createdServiceConfigurations = new HashSet<ServiceConfiguration>();
         private bool propertiesMerged;
         private bool moduleLoaded;
 
@@ -311,7 +312,32 @@ namespace PostSharp.Sdk.Extensibility
 
             TaskTypeConfiguration taskType = this.taskTypes.Values.FirstOrDefault( t => t.AutoInclude && t.ExportedServices.Contains( serviceType ) );
             if ( taskType == null || this.AddTaskOfType( taskType.Name, null, MessageLocation.Unknown, null ) == null )
-                return false;
+                return this.CreateConfiguredService( serviceType, out service );
+
+            return this.services.TryGetValue( serviceType, out service );
+        }
+
+        /// <summary>
+        /// Creates the first service of the configurations (their <c>Service</c> elements) that implements
+        /// <paramref name="serviceType"/>, once, and adds it under the service interfaces it implements.
+        /// </summary>
+        private bool CreateConfiguredService( Type serviceType, out IService service )
+        {
+            foreach ( ServiceConfiguration configuration in this.configurations.SelectMany( c => c.Services ).ToList() )
+            {
+                if ( configuration.CreateServiceDelegate == null || !this.createdServiceConfigurations.Add( configuration ) )
+                    continue;
+
+                IService created = configuration.CreateServiceDelegate( this );
+                foreach ( Type type in created.GetType().GetInterfaces().Where( i => typeof(IService).IsAssignableFrom( i ) && i != typeof(IService) ) )
+                {
+                    if ( !this.services.ContainsKey( type ) )
+                        this.services[type] = created;
+                }
+
+                if ( this.services.TryGetValue( serviceType, out service ) )
+                    return true;
+            }
 
             return this.services.TryGetValue( serviceType, out service );
         }

@@ -112,6 +112,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
             AddPortableSerializerTaskType( configuration.TaskTypes );
             AddAspectSerializationTaskType( configuration.TaskTypes );
             AddRemoveTaskType( configuration.TaskTypes );
+            AddServices( configuration.Services );
 
             configuration.Initialize( System.IO.Path.Combine( ApplicationInfo.BaseDirectory, "PostSharp.Compiler.Engine.dll" ) );
 
@@ -132,5 +133,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
         static partial void AddAspectSerializationTaskType( TaskTypeConfigurationCollection taskTypes );
 
         static partial void AddRemoveTaskType( TaskTypeConfigurationCollection taskTypes );
+
+        static partial void AddServices( ServiceConfigurationCollection services );
     }
 }

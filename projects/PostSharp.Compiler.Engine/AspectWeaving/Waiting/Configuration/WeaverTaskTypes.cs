@@ -84,6 +84,14 @@ namespace PostSharp.Sdk.Extensibility.Configuration
         }
 
         /// <summary>
+        /// Adds the services of 100's application configuration that are no task's (created when first asked for).
+        /// </summary>
+        static partial void AddServices( ServiceConfigurationCollection services )
+        {
+            services.Add( new ServiceConfiguration( project => new AspectWeaver.MethodBodyWrapping.MethodBodyWrappingStrategyFactory( project ) ) );
+        }
+
+        /// <summary>
         /// Adds a dependency to the task type of a name, when the configuration has it.
         /// </summary>
         private static void AddDependency( TaskTypeConfigurationCollection taskTypes, string taskTypeName, DependencyConfiguration dependency )
