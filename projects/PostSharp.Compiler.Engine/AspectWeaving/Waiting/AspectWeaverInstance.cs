@@ -200,6 +200,14 @@ namespace PostSharp.Sdk.AspectWeaver
             {
                 this.RuntimeReflectionObjectField = this.GetRuntimeReflectionObjectField( this.AspectWeaver.ReflectionObjectBuilder, this.TargetElement, this.TargetElement.ParentType );
             }
+
+            // The runtime instance (the prototype field of the implementation type) is created by the type's static
+            // constructor.
+            if ( this.RequiresRuntimeInstance )
+            {
+                this.AspectWeaver.AspectInfrastructureTask.TypeInitializationManager.RegisterClient(
+                    this.AspectImplementationType, new AspectInitializationClient( this ), TypeInitializationClientScopes.Static );
+            }
         }
 
         /// <summary>

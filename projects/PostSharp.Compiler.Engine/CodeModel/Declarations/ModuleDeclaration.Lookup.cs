@@ -293,7 +293,7 @@ namespace PostSharp.Sdk.CodeModel
             if ( method.Module == this )
                 return method;
 
-            if ( method.IsGenericInstance && method.GetGenericMethod() != method )
+            if ( method is MethodSpecDeclaration )
                 return DeclarationSignatures.TranslateMethodInstance( this, method, bindingOptions );
 
             IType declaringType = this.GetType( this.FindType( method.DeclaringType, bindingOptions ) );

@@ -160,7 +160,11 @@ namespace PostSharp.Sdk.CodeModel
 
         internal override IModuleElement TranslateImpl( ModuleDeclaration targetModule ) => this.TranslateMethod( targetModule );
 
-        public IGenericMethodDefinition GetGenericMethod() => this.GetMethodDefinition( BindingOptions.DontThrowException );
+        /// <summary>
+        /// Gets the generic method: the reference itself, unless it references a method of a generic type instance (then
+        /// the method's definition).
+        /// </summary>
+        public IGenericMethodDefinition GetGenericMethod() => this.IsGenericInstance ? this.GetMethodDefinition( BindingOptions.DontThrowException ) : this;
 
         public MethodBase GetSystemMethod( Type[] genericTypeArguments, Type[] genericMethodArguments )
             => this.GetSystemMethod( genericTypeArguments, genericMethodArguments, BindingOptions.Default );

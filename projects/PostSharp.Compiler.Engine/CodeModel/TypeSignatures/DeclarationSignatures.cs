@@ -45,6 +45,11 @@ namespace PostSharp.Sdk.CodeModel
                 genericMethod = (IGenericMethodDefinition) methodDef.Module.GetMethodReference(
                     GetGenericTypeInstance( methodDef.DeclaringType, genericMap ), methodDef, BindingOptions.Default );
             }
+            else if ( method is MethodRefDeclaration methodRef && methodRef.DeclaringType is TypeRefDeclaration typeRef && typeRef.IsGenericDefinition )
+            {
+                genericMethod = (IGenericMethodDefinition) methodRef.Module.GetMethodReference(
+                    typeRef.GetGenericInstance( genericMap ), methodRef.GetMethodDefinition(), BindingOptions.Default );
+            }
 
             int genericParameterCount = ( (IMethodSignature) method ).GenericParameterCount;
             if ( genericParameterCount == 0 )
