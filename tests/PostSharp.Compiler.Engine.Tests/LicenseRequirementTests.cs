@@ -6,8 +6,8 @@ using Xunit;
 
 namespace PostSharp.Compiler.Engine.Tests
 {
-    // The licence checks of the weaver (third-party plug-ins, aspect instances): no licence is verified in this build, so
-    // a requirement of any package is not satisfied and the check reports PS0302; a requirement of no package is.
+    // The licence checks of the weaver (third-party plug-ins, aspect instances): a requirement of a package that no verified
+    // licence grants is not satisfied and the check reports PS0302; a requirement of no package is.
     public class LicenseRequirementTests
     {
         public LicenseRequirementTests()
@@ -23,10 +23,26 @@ namespace PostSharp.Compiler.Engine.Tests
             public void Write( Message message ) => this.Messages.Add( message );
         }
 
+        // A licence string verifies through 051's licensing classes, and its features give packages: a Community licence
+        // (which needs no signature) the free edition's Essentials; a key that does not verify, or an Anonymous licence,
+        // nothing.
+        [Theory]
+        [InlineData( LicenseType.Community, true )]
+        [InlineData( LicenseType.Anonymous, false )]
+        [InlineData( LicenseType.Commercial, false )]
+        public void AVerifiedLicenceGrantsThePackagesOfItsFeatures( LicenseType licenseType, bool grantsEssentials )
+        {
+            string licenseString = new License { LicenseId = 7, LicenseType = licenseType }.Serialize();
+            LocalUserLicenseManager.Instance.LoadUserLicenses( new[] { "clear", licenseString }, LicenseSource.CommandLine, "test", null );
+
+            Assert.Equal( grantsEssentials, LocalLicenseManager.Instance.IsRequirementSatisfiedByUserLicense( new ListSink(), LicensedPackages.Essentials ) );
+            Assert.False( LocalLicenseManager.Instance.IsRequirementSatisfiedByUserLicense( new ListSink(), LicensedPackages.Framework ) );
+        }
+
         [Fact]
         public void RequirementsFindNoLicence()
         {
-            LocalUserLicenseManager.Instance.LoadUserLicenses( new[] { "1234-ABCDEFGHIJ" }, LicenseSource.CommandLine, "test", null );
+            LocalUserLicenseManager.Instance.LoadUserLicenses( new[] { "clear", "1234-ABCDEFGHIJ" }, LicenseSource.CommandLine, "test", null );
             ListSink sink = new ListSink();
 
             Assert.True( LocalLicenseManager.Instance.IsRequirementSatisfiedByUserLicense( sink, LicensedPackages.None ) );

@@ -128,7 +128,7 @@ static class Program
         // A program with an aspect: AutoDetect brings in the aspect weaver (the runtime's IAspect requires it), which finds
         // the aspect (on a method, multicast from the assembly, on an event, on a property, on a type alone, a composition
         // aspect, a managed resource given by an aspect provider), prepares it with its weaver (method-execution aspects ask
-        // for Essentials, the others for Framework) and stops at the licence check, as no licence is verified in this build:
+        // for Essentials, the others for Framework) and stops at the licence check, as the fresh profile holds no licence:
         // nothing is written.
         [Theory]
         [InlineData( "OnMethodBoundaryAspect", "", "[A] static int Square( int x ) { return x * x; }", "Essentials" )]
