@@ -82,6 +82,13 @@ namespace PostSharp.Compiler.Client
         {
             exitCode = -1;
 
+            // A .NET Framework program (the hosts, the unzipper) is started directly on Windows, and under Mono elsewhere.
+            if ( !RuntimeInformation.IsOSPlatform( OSPlatform.Windows ) && fileName.EndsWith( ".exe", StringComparison.OrdinalIgnoreCase ) )
+            {
+                arguments = "\"" + fileName + "\" " + arguments;
+                fileName = "mono";
+            }
+
             var startInfo = new ProcessStartInfo( fileName, arguments ?? "" )
             {
                 UseShellExecute = false,
