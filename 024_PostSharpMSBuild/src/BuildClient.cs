@@ -475,7 +475,7 @@ namespace PostSharp.MSBuild
                         // 32-bit version can always be launched
                         break;
 
-                    case "" or null:
+                    case "" or null or "ANYCPU":
                         // AnyCpu
                         // We are returning 64-bit version since 32-bit version can always be launched
                         break;

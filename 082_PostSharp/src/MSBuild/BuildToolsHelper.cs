@@ -207,9 +207,13 @@ namespace PostSharp.MSBuild
                     var srv = usePipeServer ? "-srv" : "";
 
                     string platformName;
-                    switch (targetPlatform.ToUpperInvariant())
+                    switch (targetPlatform?.ToUpperInvariant())
                     {
                         case "X64":
+                        case "ANYCPU":
+                        case "":
+                        case null:
+                            // AnyCpu: the client runs the 64-bit tool.
                             platformName = "x64";
                             break;
                         case "X86":
