@@ -7,7 +7,8 @@ namespace PostSharp.Compiler.Hosting.Tests
 {
     /// <summary>
     /// The build client's .NET route as a new user takes it: an SDK project (net48) that imports the MSBuild tasks'
-    /// targets file, and sets nothing else, is built with `dotnet build`; the client restores the compiler's
+    /// targets file, and sets nothing else but the .NET tools (a .NET Framework project takes the .NET Framework tools by
+    /// default), is built with `dotnet build`; the client restores the compiler's
     /// dependencies, builds its deps file from the project's assets file, starts the host that the build laid out beside
     /// the targets with `dotnet exec`, and the host writes the built assembly in place of the compiler's.
     /// </summary>
@@ -26,7 +27,8 @@ namespace PostSharp.Compiler.Hosting.Tests
             Directory.CreateDirectory( this.directory );
             string targets = Path.Combine( root, "projects", "PostSharp.MSBuild", "bin", configuration, "net8.0", "PostSharp.targets" );
             File.WriteAllText( Path.Combine( this.directory, "Lib.csproj" ),
-                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net48</TargetFramework><OutputType>Exe</OutputType></PropertyGroup>" +
+                               "<Project Sdk='Microsoft.NET.Sdk'><PropertyGroup><TargetFramework>net48</TargetFramework><OutputType>Exe</OutputType>" +
+                               "<PostSharpToolsFramework>netcoreapp2.1</PostSharpToolsFramework></PropertyGroup>" +
                                "<Import Project='" + targets + "' /></Project>" );
             File.WriteAllText( Path.Combine( this.directory, "C.cs" ), "public static class C { public static void Main() { System.Console.WriteLine( \"hello \" + 6 * 7 ); } }" );
 

@@ -38,14 +38,9 @@ namespace PostSharp.MSBuild.Tests
             Assert.Contains( $"error : The application to execute does not exist: '{intermediate}/PostSharp.Compiler.Hosting.CommandLine.dll'", build.Output );
         }
 
-        // A net48 program with an aspect, built with the host laid out beside the targets: the weaver finds the aspect
-        // and stops the build with its error (no licence verifies in this build), logged as an MSBuild error with its code.
-        [Theory]
-        [InlineData( "", "error PS0302: A requires a licence for Essentials" )]
-        [InlineData( "public override bool CompileTimeValidate( System.Reflection.MethodBase method ) { PostSharp.Extensibility.Message.Write( " +
-                     "PostSharp.Extensibility.MessageLocation.Of( method ), PostSharp.Extensibility.SeverityType.Error, \"MY001\", \"A cannot go on {0}.\", method.Name ); return false; }",
-                     "error MY001: A cannot go on Main." )]
-        public void AnAspectIsWovenInTheBuildUpToItsError( string aspectBody, string error )
+        // A net48 console program that references the runtime library and holds an aspect; it imports the targets and
+        // sets nothing else, so the client takes the .NET Framework tools laid out beside the targets.
+        private static MSBuildRunner WriteProgram( string aspectBody )
         {
             var build = new MSBuildRunner();
             build.Write( "App.csproj", $@"<Project Sdk='Microsoft.NET.Sdk'>
@@ -54,7 +49,32 @@ namespace PostSharp.MSBuild.Tests
   <Import Project='{MSBuildRunner.TargetsFile}' />
 </Project>" );
             build.Write( "Program.cs", "[System.Serializable] public class A : PostSharp.Aspects.OnMethodBoundaryAspect { " + aspectBody + " }\n" +
-                                       "static class Program { [A] static int Main() { return 0; } }" );
+                                       "static class Program { [A] static int Main() { System.Console.WriteLine( \"body\" ); return 0; } }" );
+            return build;
+        }
+
+        [Fact]
+        public void AnAspectIsWovenInTheBuildUnderTheEvaluation()
+        {
+            var build = WriteProgram( "public override void OnEntry( PostSharp.Aspects.MethodExecutionArgs args ) { System.Console.WriteLine( \"entry \" + args.Method.Name ); }" );
+            Assert.True( build.UseNewProfile( true ) == 0, build.Output );
+
+            Assert.True( build.Run( "build App.csproj" ) == 0, build.Output );
+
+            Assert.True( build.Start( "mono", "bin/Debug/net48/App.exe" ) == 0, build.Output );
+            Assert.Equal( "entry Main\nbody", build.Output.Trim().Replace( "\r", "" ) );
+        }
+
+        // The weaver's errors end the build, logged as MSBuild errors with their code; nothing is written.
+        [Theory]
+        [InlineData( true, "public override bool CompileTimeValidate( System.Reflection.MethodBase method ) { PostSharp.Extensibility.Message.Write( " +
+                           "PostSharp.Extensibility.MessageLocation.Of( method ), PostSharp.Extensibility.SeverityType.Error, \"MY001\", \"A cannot go on {0}.\", method.Name ); return false; }",
+                     "error MY001: A cannot go on Main." )]
+        [InlineData( false, "", "error PS0302: A requires a licence for Essentials" )]
+        public void AnAspectErrorFailsTheBuild( bool startEvaluation, string aspectBody, string error )
+        {
+            var build = WriteProgram( aspectBody );
+            Assert.True( build.UseNewProfile( startEvaluation ) == 0, build.Output );
 
             Assert.NotEqual( 0, build.Run( "build App.csproj" ) );
 

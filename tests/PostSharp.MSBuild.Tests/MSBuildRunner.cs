@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
 namespace PostSharp.MSBuild.Tests
 {
     /// <summary>
-    /// Writes a small project into a fresh directory and builds it with `dotnet msbuild`.
+    /// Writes a small project into a fresh directory and builds it with `dotnet msbuild` (or runs another program there).
     /// </summary>
     internal sealed class MSBuildRunner
     {
@@ -15,6 +16,11 @@ namespace PostSharp.MSBuild.Tests
 
         public static readonly string RuntimeLibrary = Path.GetFullPath( Path.Combine( TargetsFile, "..", "..", "..", "..", "..",
             "PostSharp", "bin", new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net48", "PostSharp.dll" ) );
+
+        public static readonly string LicensingTool = Path.GetFullPath( Path.Combine( TargetsFile, "..", "..", "..", "..", "..",
+            "PostSharp.Licensing", "bin", new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net48", "PostSharp.Licensing.exe" ) );
+
+        private readonly Dictionary<string, string> environment = new Dictionary<string, string>();
 
         public MSBuildRunner()
         {
@@ -46,9 +52,26 @@ namespace PostSharp.MSBuild.Tests
             return this.Run( "msbuild test.proj -t:" + target );
         }
 
-        public int Run( string arguments )
+        /// <summary>
+        /// Runs what follows on a fresh user profile (HOME is Mono's HKEY_CURRENT_USER, MONO_REGISTRY_PATH its
+        /// HKEY_LOCAL_MACHINE; NuGet keeps the machine's package folder), on which the licensing tool starts the
+        /// evaluation if asked; returns the tool's exit code.
+        /// </summary>
+        public int UseNewProfile( bool startEvaluation )
         {
-            var startInfo = new ProcessStartInfo( "dotnet", arguments + " -nologo -v:n -nodeReuse:false" )
+            this.environment["HOME"] = System.IO.Directory.CreateDirectory( this.PathOf( "profile/home" ) ).FullName;
+            this.environment["MONO_REGISTRY_PATH"] = System.IO.Directory.CreateDirectory( this.PathOf( "profile/machine" ) ).FullName;
+            this.environment["NUGET_PACKAGES"] = Environment.GetEnvironmentVariable( "NUGET_PACKAGES" ) ??
+                                                 Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.UserProfile ), ".nuget", "packages" );
+
+            return startEvaluation ? this.Start( "mono", $"\"{LicensingTool}\" StartEvaluation" ) : 0;
+        }
+
+        public int Run( string arguments ) => this.Start( "dotnet", arguments + " -nologo -v:n -nodeReuse:false" );
+
+        public int Start( string fileName, string arguments )
+        {
+            var startInfo = new ProcessStartInfo( fileName, arguments )
             {
                 WorkingDirectory = this.Directory,
                 RedirectStandardOutput = true,
@@ -57,6 +80,10 @@ namespace PostSharp.MSBuild.Tests
             };
             startInfo.Environment["DOTNET_CLI_TELEMETRY_OPTOUT"] = "1";
             startInfo.Environment["MSBUILDDISABLENODEREUSE"] = "1";
+            foreach ( var variable in this.environment )
+            {
+                startInfo.Environment[variable.Key] = variable.Value;
+            }
 
             using var process = Process.Start( startInfo )!;
             var stderr = process.StandardError.ReadToEndAsync();
