@@ -193,10 +193,13 @@ namespace PostSharp.Sdk.Extensibility
 
             this.Domain = new Domain();
 
-            // The project's references (the build client's ProjectReference items) are found in their directories.
+            // The project's references (the build client's ProjectReference items, the files of the property
+            // ResolvedReferences that the 4.3 client passes) are found in their directories.
             this.Domain.AssemblyLocator.AddDirectories( this.configurations.SelectMany( c => c.Items )
                                                             .Where( i => i.Name == "ProjectReference" && File.Exists( i.Value ) )
                                                             .Select( i => Path.GetDirectoryName( Path.GetFullPath( i.Value ) ) ) );
+            this.Domain.AssemblyLocator.AddDirectories( this.GetPathList( "ResolvedReferences" ).Where( File.Exists )
+                                                            .Select( f => Path.GetDirectoryName( Path.GetFullPath( f ) ) ) );
             try
             {
                 this.Module = this.Domain.LoadAssembly( input ).ManifestModule;
