@@ -13,16 +13,29 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli.Tests
             AppContext.BaseDirectory, "..", "..", "..", "..", "..", "projects", "dotnet-compile-postsharp", "bin",
             new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net8.0", "dotnet-compile-postsharp.dll" ) );
 
-        private static (int ExitCode, string Output) Run( string directory, params string[] arguments )
+        private static string Build( string project, string file ) => Path.GetFullPath( Path.Combine( program, "..", "..", "..", "..", "..",
+            project, "bin", new DirectoryInfo( AppContext.BaseDirectory ).Parent!.Name, "net48", file ) );
+
+        private static (int ExitCode, string Output) Run( string directory, params string[] arguments ) =>
+            Start( directory, null, "dotnet", new[] { program }.Concat( arguments ).ToArray() );
+
+        // With a profile folder: on that fresh user profile (HOME is Mono's HKEY_CURRENT_USER, MONO_REGISTRY_PATH its
+        // HKEY_LOCAL_MACHINE).
+        private static (int ExitCode, string Output) Start( string directory, string profile, string fileName, params string[] arguments )
         {
-            var startInfo = new ProcessStartInfo( "dotnet" ) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+            var startInfo = new ProcessStartInfo( fileName ) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
             // As on a machine without Windows' folder variables: the client falls back to the temporary folder.
             foreach ( var variable in new[] { "PROGRAMDATA", "LOCALAPPDATA", "TEMP" } )
             {
                 startInfo.Environment.Remove( variable );
             }
 
-            startInfo.ArgumentList.Add( program );
+            if ( profile != null )
+            {
+                startInfo.Environment["HOME"] = Directory.CreateDirectory( Path.Combine( profile, "home" ) ).FullName;
+                startInfo.Environment["MONO_REGISTRY_PATH"] = Directory.CreateDirectory( Path.Combine( profile, "machine" ) ).FullName;
+            }
+
             foreach ( var argument in arguments )
             {
                 startInfo.ArgumentList.Add( argument );
@@ -58,27 +71,34 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli.Tests
         }
 
         [Fact]
-        public void CompilesTheProjectAndTheManagedHostWritesTheAssemblyBack()
+        public void TheManagedHostWeavesTheAspectOfTheCompiledProgramUnderTheEvaluation()
         {
-            // The host that the build lays out beside the program; no /Host: off Windows is the managed host.
+            // A .NET Framework program with an aspect, against Mono's libraries and the runtime library; the host that the
+            // build lays out beside the program; no /Host: off Windows is the managed host.
             var directory = NewProject( "/ToolDirectory:" + Path.Combine( Path.GetDirectoryName( program )!, "tools" ) + "\n" );
+            var mono = Path.GetDirectoryName( ( Environment.GetEnvironmentVariable( "PATH" ) ?? "" ).Split( ':' ).Select( d => Path.Combine( d, "mono" ) ).First( File.Exists ) )!;
+            File.WriteAllText( Path.Combine( directory, "C.cs" ),
+                "[System.Serializable] public class A : PostSharp.Aspects.OnMethodBoundaryAspect { public override void OnEntry( PostSharp.Aspects.MethodExecutionArgs args ) " +
+                "{ System.Console.WriteLine( \"entry \" + args.Method.Name ); } }\n" +
+                "public static class C { [A] public static void Main() { System.Console.WriteLine( \"hello \" + 6 * 7 ); } }" );
+            File.WriteAllLines( Path.Combine( directory, "compile.rsp" ),
+                new[] { $"--temp-output:{directory}/obj/", $"--out:{directory}/bin/App.exe", "--target-framework:.NETFramework,Version=v4.8", "--emit-entry-point:true",
+                        "--additional-argument:/nostdlib", "--reference:" + Build( "PostSharp", "PostSharp.dll" ) }
+                    .Concat( new[] { "mscorlib", "System", "System.Core" }.Select( r => "--reference:" + Path.Combine( mono, "..", "lib", "mono", "4.5", r + ".dll" ) ) )
+                    .Append( "C.cs" ) );
 
-            var (exitCode, output) = Run( directory, "@compile.rsp" );
+            // The user started the evaluation with the licensing tool on a fresh profile.
+            var profile = Path.Combine( directory, "profile" );
+            var evaluation = Start( directory, profile, "mono", Build( "PostSharp.Licensing", "PostSharp.Licensing.exe" ), "StartEvaluation" );
+            Assert.True( evaluation.ExitCode == 0, evaluation.Output );
+
+            var (exitCode, output) = Start( directory, profile, "dotnet", program, "@compile.rsp" );
 
             Assert.True( exitCode == 0, output );
-            Assert.Contains( "complete -- 0 errors, 0 warnings", output );
-
-            // The C# compiler's output was moved aside for the host, which wrote the assembly back in its place.
-            var input = File.ReadAllBytes( Path.Combine( directory, "obj", "Before-PostSharp", "Lib.dll" ) );
-            Assert.NotEqual( input, File.ReadAllBytes( Path.Combine( directory, "bin", "Lib.dll" ) ) );
-            File.WriteAllText( Path.Combine( directory, "bin", "Lib.runtimeconfig.json" ),
-                "{ \"runtimeOptions\": { \"tfm\": \"net8.0\", \"rollForward\": \"Major\", \"framework\": { \"name\": \"Microsoft.NETCore.App\", \"version\": \"8.0.0\" } } }" );
-            var startInfo = new ProcessStartInfo( "dotnet", Path.Combine( directory, "bin", "Lib.dll" ) ) { RedirectStandardOutput = true };
-            using ( var process = Process.Start( startInfo )! )
-            {
-                Assert.Equal( "hello 42", process.StandardOutput.ReadToEnd().Trim() );
-                process.WaitForExit();
-            }
+            Assert.True( File.Exists( Path.Combine( directory, "obj", "Before-PostSharp", "App.exe" ) ) );
+            File.Copy( Build( "PostSharp", "PostSharp.dll" ), Path.Combine( directory, "bin", "PostSharp.dll" ) );
+            var run = Start( directory, null, "mono", Path.Combine( directory, "bin", "App.exe" ) );
+            Assert.Equal( "entry Main\nhello 42", run.Output.Trim().Replace( "\r", "" ) );
 
             // The per-machine folder of the client falls back to the temporary folder, not to a folder named C:\TEMP here.
             Assert.False( Directory.Exists( Path.Combine( directory, "C:\\TEMP" ) ) );

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using PostSharp.Sdk.Utilities;
 
@@ -181,11 +180,9 @@ namespace PostSharp.Compiler.Client
             switch (host)
             {
                 case HostKind.Managed:
-                    // The managed host is the command-line host that this build makes (its .NET build's program,
+                    // The managed host is the command-line host that this build makes (its .NET Framework program,
                     // for either platform).
-                    return RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                        ? "PostSharp.Compiler.Hosting.CommandLine.exe"
-                        : "PostSharp.Compiler.Hosting.CommandLine";
+                    return "PostSharp.Compiler.Hosting.CommandLine.exe";
 
                 case HostKind.Native:
                     toolNamePrefix = "postsharp-";
