@@ -280,7 +280,8 @@ namespace PostSharp.Sdk.CodeWeaver
         }
 
         /// <summary>
-        /// Replaces the reads and writes of the encapsulated fields, in every method of the module but their accessors, by
+        /// Replaces the reads and writes of the encapsulated fields, in every method of the module but their accessors (and the
+        /// bodies moved out of them), by
         /// calls of the accessors (the address of a field stays taken from the field).
         /// </summary>
         private void RedirectFieldAccesses()
@@ -295,7 +296,8 @@ namespace PostSharp.Sdk.CodeWeaver
 
             foreach ( MethodDefDeclaration method in methods )
             {
-                if ( !method.HasBody || accessors.Contains( method ) || this.ignoredMethods.Contains( method ) )
+                if ( !method.HasBody || accessors.Contains( method ) || accessors.Contains( method.OriginalDeclaration as MethodDefDeclaration ) ||
+                     this.ignoredMethods.Contains( method ) )
                     continue;
 
                 List<InstructionSequence> sequences = new List<InstructionSequence>();
