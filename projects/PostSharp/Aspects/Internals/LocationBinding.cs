@@ -11,9 +11,10 @@ namespace PostSharp.Aspects.Internals
     [DebuggerNonUserCode, DebuggerStepThrough]
     public abstract class LocationBinding<T> : ILocationBinding<T>
     {
-        public abstract T GetValue( ref object instance, Arguments index, object aspectArgs );
+        // The weaver overrides the handlers of the accessors that the location has (a property may have no setter).
+        public virtual T GetValue( ref object instance, Arguments index, object aspectArgs ) => throw new NotSupportedException();
 
-        public abstract void SetValue( ref object instance, Arguments index, T value, object aspectArgs );
+        public virtual void SetValue( ref object instance, Arguments index, T value, object aspectArgs ) => throw new NotSupportedException();
 
         public virtual LocationInfo LocationInfo => null;
 
