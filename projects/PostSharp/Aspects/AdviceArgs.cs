@@ -8,10 +8,10 @@ namespace PostSharp.Aspects
     /// Base class of the arguments that woven code passes to advices.
     /// </summary>
     [DebuggerNonUserCode, DebuggerStepThrough]
-    public abstract class AdviceArgs
+    public class AdviceArgs
     {
         [DebuggerHidden]
-        protected AdviceArgs( object instance )
+        public AdviceArgs( object instance )
         {
             this.Instance = instance;
         }
