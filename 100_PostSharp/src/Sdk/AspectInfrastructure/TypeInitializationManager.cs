@@ -807,6 +807,9 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
                 typeDef.SetTag<MethodDefDeclaration>(memberwiseTagId, memberwiseCloneMethodDef);
 
+                // Its own call of the base MemberwiseClone is not redirected to itself.
+                this.Parent.codeWeaver.IgnoreMethod(memberwiseCloneMethodDef);
+
                 return true;
             }
 
