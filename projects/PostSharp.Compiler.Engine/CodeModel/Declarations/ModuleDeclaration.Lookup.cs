@@ -144,7 +144,10 @@ namespace PostSharp.Sdk.CodeModel
         public ITypeSignature FindType( Type type, BindingOptions bindingOptions = BindingOptions.Default )
         {
             if ( type.HasElementType || type.IsGenericParameter || (type.IsGenericType && !type.IsGenericTypeDefinition) )
-                return DeclarationSignatures.FindConstructedType( this, type, bindingOptions );
+            {
+                ITypeSignature constructed = DeclarationSignatures.FindConstructedType( this, type, bindingOptions );
+                return (bindingOptions & BindingOptions.RequireIType) != 0 ? this.GetType( constructed ) : constructed;
+            }
 
             // A type of the running core library stands for the type of the module's core library.
             if ( type.Assembly == typeof(object).Assembly && !this.IsMscorlib )
