@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using Mono.Cecil;
 using Xunit;
 
 namespace PostSharp.IntegrityChecker.Tests
@@ -23,41 +21,50 @@ namespace PostSharp.IntegrityChecker.Tests
 
         public void Dispose() => Directory.Delete( this.kit, true );
 
-        // What the build-time aspect does: lists the folder with Program.GetFiles and writes the list into the
-        // program's "Files" resource (count, then path and hash of each file).
+        // The build that signs the folder: on a fresh profile where the licensing tool opened the evaluation, the built
+        // checker is woven by the command line with the folder to sign (InjectSignatureAspect writes its list into the
+        // Files resource), and the woven checker is copied into the folder.
         private string SignKit()
         {
-            MethodInfo getFiles = Assembly.LoadFrom( built ).GetType( "PostSharp.IntegrityChecker.Program" )
-                                          .GetMethod( "GetFiles", BindingFlags.Static | BindingFlags.NonPublic );
-            Dictionary<string, string> files = (Dictionary<string, string>) getFiles.Invoke( null, new object[] { this.kit } );
+            string profile = Path.Combine( this.kit + "-profile" );
+            Directory.CreateDirectory( Path.Combine( profile, "home" ) );
+            Directory.CreateDirectory( Path.Combine( profile, "machine" ) );
+            File.Copy( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.dll" ), Path.Combine( this.kit, "PostSharp.dll" ) );
 
-            MemoryStream stream = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter( stream );
-            writer.Write( files.Count );
-            foreach ( KeyValuePair<string, string> pair in files )
+            try
             {
-                writer.Write( pair.Key );
-                writer.Write( pair.Value );
+                Assert.Equal( 0, Run( profile, Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Licensing.exe" ), "StartEvaluation", out _ ) );
+
+                string woven = Path.Combine( profile, "out", "PostSharp.IntegrityChecker.exe" );
+                Assert.True( Run( profile, Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Compiler.Hosting.CommandLine.exe" ),
+                                  "/nologo \"" + built + "\" \"/P:Output=" + woven + "\" \"/P:SignedDirectory=" + this.kit + "\"", out string output ) == 0,
+                             output );
+
+                string signed = Path.Combine( this.kit, "PostSharp.IntegrityChecker.exe" );
+                File.Copy( woven, signed );
+                return signed;
             }
-
-            writer.Flush();
-
-            string signed = Path.Combine( this.kit, "PostSharp.IntegrityChecker.exe" );
-            using ( AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly( built ) )
+            finally
             {
-                assembly.MainModule.Resources.Add( new EmbeddedResource( "Files", Mono.Cecil.ManifestResourceAttributes.Public, stream.ToArray() ) );
-                assembly.Write( signed );
+                Directory.Delete( profile, true );
             }
-
-            return signed;
         }
 
-        private static int Run( string program, out string output )
+        private static int Run( string program, out string output ) => Run( null, program, "", out output );
+
+        // Runs a program under Mono, on a profile (HOME is Mono's HKEY_CURRENT_USER, MONO_REGISTRY_PATH its HKEY_LOCAL_MACHINE).
+        private static int Run( string profile, string program, string arguments, out string output )
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo( "mono", "\"" + program + "\"" )
+            ProcessStartInfo startInfo = new ProcessStartInfo( "mono", "\"" + program + "\" " + arguments )
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
+
+            if ( profile != null )
+            {
+                startInfo.EnvironmentVariables["HOME"] = Path.Combine( profile, "home" );
+                startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine( profile, "machine" );
+            }
 
             using ( Process process = Process.Start( startInfo ) )
             {
