@@ -48,6 +48,11 @@ namespace PostSharp.Sdk.AspectInfrastructure
         RequiresAsyncCallId = 32,
         RequiresAwaitedMethod = 64,
         RequiresAwaitedTask = 128,
-        RequiresCustomAwaiter = 256
+        RequiresCustomAwaiter = 256,
+
+        // Asked by the logging plug-in's method transformation (116); no code of this build reads them.
+        DoNotSubstitute = 512,
+        DoNotCopyToAsyncStateMachine = 1024,
+        DoNotDuplicateFinallyBlocks = 2048
     }
 }

@@ -51,6 +51,10 @@ namespace PostSharp.Sdk.Utilities
     public enum DebuggerSpecialVariableKind
     {
         ShortLived = 0,
-        ReturnValue = 1
+        ReturnValue = 1,
+
+        // The names of the logging plug-in (116) for the short-lived variables of woven code.
+        Default = ShortLived,
+        CodeWeaver = ShortLived
     }
 }

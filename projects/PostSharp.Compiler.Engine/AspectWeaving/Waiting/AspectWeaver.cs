@@ -177,10 +177,19 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         /// <summary>
+        /// Whether the weaver's transformations give the lines of code saved at each join point themselves (in their
+        /// weaving-symbol attributes), so that its advices add no implicit count.
+        /// </summary>
+        protected virtual bool HasLinesOfCodeAvoided() => false;
+
+        /// <summary>
         /// The lines of code that an advice saves each time it is applied.
         /// </summary>
         public int GetImplicitLinesOfCodeAvoidedByAdvice( IMethod adviceMethod )
         {
+            if ( this.HasLinesOfCodeAvoided() )
+                return 0;
+
             MethodDefDeclaration methodDef = adviceMethod.GetMethodDefinition( BindingOptions.DontThrowException );
             CountLinesOfCodeTask countTask = this.AspectWeaverTask.Project.GetTask<CountLinesOfCodeTask>( false );
 

@@ -161,7 +161,7 @@ namespace PostSharp.Sdk.AspectWeaver
         /// Whether a type that the target uses (return, parameter or location type) can be woven: not a ref struct
         /// (error LA0190).
         /// </summary>
-        protected bool ValidateTargetTypeSignature( ITypeSignature type )
+        protected virtual bool ValidateTargetTypeSignature( ITypeSignature type )
         {
             if ( type == null )
             {

@@ -70,7 +70,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
         /// <c>AutoDetect</c>, <c>Compile</c>, <c>WriteWeavingSymbols</c>).
         /// </summary>
         [XmlIgnore]
-        public Dictionary<string, CreateTaskDelegate> TaskFactories { get; } = new Dictionary<string, CreateTaskDelegate>( StringComparer.OrdinalIgnoreCase );
+        public Dictionary<string, CreateTaskDelegate> TaskFactories { get; set; } = new Dictionary<string, CreateTaskDelegate>( StringComparer.OrdinalIgnoreCase );
 
         /// <summary>
         /// Gets the file the configuration was read from (for a configuration built in code, the file of its assembly).
