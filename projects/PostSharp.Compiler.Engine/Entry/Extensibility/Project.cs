@@ -263,7 +263,9 @@ namespace PostSharp.Sdk.Extensibility
 
         public T GetService<T>( bool throwIfMissing = true ) where T : class, IService
         {
-            if ( this.services.TryGetValue( typeof(T), out IService service ) || this.AutoIncludeService( typeof(T), out service ) )
+            // A task of a plug-in's task type serves the service interfaces it implements.
+            if ( this.services.TryGetValue( typeof(T), out IService service ) || this.AutoIncludeService( typeof(T), out service ) ||
+                 ( service = this.tasks.OfType<T>().FirstOrDefault() ) != null )
                 return (T) service;
 
             if ( throwIfMissing )

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 namespace PostSharp.Sdk.Extensibility
 {
@@ -56,8 +57,29 @@ namespace PostSharp.Sdk.Extensibility
 
             this.Project = project;
             this.Initialized = true;
+            this.ImportServices();
             this.Initialize();
         }
+
+        /// <summary>
+        /// Sets the fields marked <see cref="ImportServiceAttribute"/> (of the task's class and its bases) to the
+        /// project's service of their type.
+        /// </summary>
+        private void ImportServices()
+        {
+            for ( Type type = this.GetType(); type != typeof(Task); type = type.BaseType )
+            {
+                foreach ( FieldInfo field in type.GetFields( BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly ) )
+                {
+                    if ( field.IsDefined( typeof(ImportServiceAttribute), false ) )
+                    {
+                        field.SetValue( this, getServiceMethod.MakeGenericMethod( field.FieldType ).Invoke( this.Project, new object[] { true } ) );
+                    }
+                }
+            }
+        }
+
+        private static readonly MethodInfo getServiceMethod = typeof(Project).GetMethod( nameof(Extensibility.Project.GetService) );
 
         /// <summary>
         /// Prepares the task once its project is set and the module is loaded.

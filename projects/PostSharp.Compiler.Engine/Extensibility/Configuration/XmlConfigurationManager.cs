@@ -151,6 +151,9 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                     case 13:
                         return "The expression {0} gives {1}, which is not a value of the type {2}.";
 
+                    case 14:
+                        return "The element {0} cannot be read into an object of the type {1}: {2}";
+
                     default:
                         return null;
                 }
