@@ -36,6 +36,11 @@ namespace PostSharp.Patterns.Diagnostics
             return new LoggingSourceLocalState( source.Backend.GetThreadContext(), source );
         }
 
+        /// <summary>
+        /// Gets the state of the source itself, without its context-local verbosity (see <see cref="GetLocalState"/>).
+        /// </summary>
+        public LoggingSourceLocalState DefaultState => new LoggingSourceLocalState( this.Source.Backend.GetThreadContext(), this.Source );
+
         public LoggingBackend Backend => this.Source.Backend;
 
         public ILoggerFactory3 Factory => LoggingServices.Roles[this.Role];

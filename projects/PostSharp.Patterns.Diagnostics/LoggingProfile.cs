@@ -1,12 +1,15 @@
 using System;
+using PostSharp.Serialization;
 
 namespace PostSharp.Patterns.Diagnostics
 {
     /// <summary>
     /// What is logged of a method: the options of its ordinary records and of its exception records, and whether
     /// execution times, awaited tasks and source positions are written. The weaver gives each logged method the
-    /// profile named by its <c>[Log]</c> attribute.
+    /// profile named by its <c>[Log]</c> attribute; the profiles are written into the woven assembly by the portable
+    /// formatter.
     /// </summary>
+    [PSerializable]
     public class LoggingProfile
     {
         public LoggingProfile()
@@ -38,6 +41,36 @@ namespace PostSharp.Patterns.Diagnostics
 
         public bool IncludeSourceLineInfo { get; set; }
 
+        /// <summary>
+        /// Gets or sets the kinds of records that the woven code writes (the kinds of records of the methods and
+        /// locations; by default all of them).
+        /// </summary>
+        public LogRecordKind EnabledRecordKinds { get; set; } = LogRecordKind.MethodEntry | LogRecordKind.MethodSuccess | LogRecordKind.MethodException |
+                                                                LogRecordKind.MethodOvertime | LogRecordKind.AsyncMethodAwait | LogRecordKind.AsyncMethodResume |
+                                                                LogRecordKind.IteratorYield | LogRecordKind.IteratorMoveNext | LogRecordKind.ValueChanged;
+
+        /// <summary>
+        /// Gets or sets the role whose backend and sources the records of the profile go to (<see cref="LoggingRoles.Tracing"/>
+        /// by default).
+        /// </summary>
+        public string Role { get; set; } = LoggingRoles.Tracing;
+
+        /// <summary>
+        /// Gets or sets whether the woven code asks whether a record is enabled in the current context (its context-local
+        /// verbosity) rather than of the source alone.
+        /// </summary>
+        public bool AllowDynamicEnabling { get; set; }
+
+        /// <summary>
+        /// Gets the backend of the profile's role.
+        /// </summary>
+        public LoggingBackend Backend => LoggingServices.Roles[this.Role].Backend;
+
+        /// <summary>
+        /// Gets the source of a type in the profile's role.
+        /// </summary>
+        public LoggingAbstractSource GetAbstractSource( Type type ) => LoggingServices.Roles[this.Role].GetAbstractSource( type );
+
         internal void Initialize( string name )
         {
             if ( this.Name == null )
@@ -63,6 +96,9 @@ namespace PostSharp.Patterns.Diagnostics
             this.ExecutionTimeThreshold = overridingProfile.ExecutionTimeThreshold;
             this.IncludeAwaitedTask = overridingProfile.IncludeAwaitedTask;
             this.IncludeSourceLineInfo = overridingProfile.IncludeSourceLineInfo;
+            this.EnabledRecordKinds = overridingProfile.EnabledRecordKinds;
+            this.Role = overridingProfile.Role;
+            this.AllowDynamicEnabling = overridingProfile.AllowDynamicEnabling;
         }
 
         public override string ToString() => "LoggingProfile " + this.Name;
@@ -71,6 +107,7 @@ namespace PostSharp.Patterns.Diagnostics
     /// <summary>
     /// Options of the records of a method: their level and what they show of the parameters.
     /// </summary>
+    [PSerializable]
     public class LoggingOptions
     {
         public LogLevel Level { get; set; } = LogLevel.Debug;
@@ -83,6 +120,6 @@ namespace PostSharp.Patterns.Diagnostics
 
         public bool IncludeReturnValue { get; set; } = true;
 
-        public bool IncludeThisArgument { get; set; }
+        public bool IncludeThisValue { get; set; }
     }
 }

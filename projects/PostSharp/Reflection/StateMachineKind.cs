@@ -11,13 +11,14 @@ namespace PostSharp.Reflection
         Async,
         AsyncIterator,
 
-        // Other names of the same kinds, used by the weaver and the caching aspects.
+        // Other names of the same kinds, used by the weaver, the caching aspects and the logging plug-in.
         Asynchronous = Async,
         AsynchronousIterator = AsyncIterator,
         AsyncTask = Async,
         AsyncMethod = Async,
         AsyncMethodBuilder = Async,
         AsyncMethodUsingAsyncTaskMethodBuilder = Async,
-        CompilerAsync = Async
+        CompilerAsync = Async,
+        Enumerator = Iterator
     }
 }
