@@ -23,7 +23,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
         static readonly LoggingProfile exceptionsProfile = new LoggingProfile
         {
             Name = "Exceptions",
-            EnabledRecordKinds = LogRecordKind.ExceptionInfo,
+            EnabledRecordKinds = LogRecordKind.MethodException,
             DefaultOptions = new LoggingOptions
             {
                 Level = LogLevel.None,
@@ -51,7 +51,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
                 IncludeThisValue = true,
                 Level = LogLevel.Info
             },
-            EnabledRecordKinds = LogRecordKind.SourceCode | LogRecordKind.ExceptionInfo,
+            EnabledRecordKinds = LogRecordKind.MethodEntry | LogRecordKind.MethodSuccess | LogRecordKind.MethodException,
         };
 
         public IEnumerable<ProjectResource> GetResources(string sectionName, string sectionNamespace)

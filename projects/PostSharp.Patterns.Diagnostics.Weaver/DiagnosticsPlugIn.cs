@@ -1,3 +1,4 @@
+using PostSharp.Patterns.Diagnostics.Weaver.Logging;
 using PostSharp.Sdk.AspectWeaver;
 
 namespace PostSharp.Patterns.Diagnostics.Weaver
@@ -11,6 +12,14 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
         public DiagnosticsPlugIn()
             : base( StandardPriorities.User )
         {
+        }
+
+        protected override void Initialize()
+        {
+            base.Initialize();
+
+            this.BindAspectWeaver<ILogAspect, MethodLoggingAspectWeaver>();
+            this.BindAspectWeaver<ILogValueAspect, LocationLoggingAspectWeaver>();
         }
     }
 }

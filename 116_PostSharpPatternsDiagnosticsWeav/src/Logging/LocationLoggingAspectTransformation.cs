@@ -232,7 +232,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                     this.EmitCreateLogRecordInfo(
                         instructionWriter,
                         recordVariable,
-                        w => w.EmitInstructionInt32( OpCodeNumber.Ldc_I4, (int) LogRecordKind.Value ),
+                        w => w.EmitInstructionInt32( OpCodeNumber.Ldc_I4, (int) LogRecordKind.ValueChanged ),
                         w =>
                         {
                             w.EmitInstructionField( OpCodeNumber.Ldsfld, this.ProfileField );
@@ -240,7 +240,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                         } );
 
                     LocalVariableSymbol errors = null;
-                    this.EmitLog( instructionWriter, replacement, LogRecordKind.Value, recordVariable, loggingContextLocal, null, profile.DefaultOptions, true, ref errors, ExecutionTimeMode.None, null, null );
+                    this.EmitLog( instructionWriter, replacement, LogRecordKind.ValueChanged, recordVariable, loggingContextLocal, null, profile.DefaultOptions, true, ref errors, ExecutionTimeMode.None, null, null );
 
                     this.oldValueVariable = null;
 

@@ -207,7 +207,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
             {
                 ITypeSignature translatedType = genericParameter.TranslateType(this.Module);
                 
-                return method.GetGenericInstance( new[] { translatedType } );
+                return method.GetGenericInstance( new[] { translatedType }, BindingOptions.Default );
             }
         }
 
@@ -262,9 +262,9 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
 
                 var assets = this.Assets;
 
-                if (logRecordKind == LogRecordKind.ExitWithException || logRecordKind == LogRecordKind.ExitWithSuccess ||
-                    logRecordKind == LogRecordKind.Suspend || logRecordKind == LogRecordKind.SuspendWithSuccess ||
-                    logRecordKind == LogRecordKind.Join)
+                if (logRecordKind == LogRecordKind.MethodException || logRecordKind == LogRecordKind.MethodSuccess ||
+                    logRecordKind == LogRecordKind.AsyncMethodAwait || logRecordKind == LogRecordKind.IteratorYield ||
+                    logRecordKind == LogRecordKind.MethodOvertime)
                 {
                     InstructionSequence nonNullSequence = null;
                     
@@ -278,7 +278,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                         writer.EmitBranchingInstruction( OpCodeNumber.Brfalse, nonNullSequence );
                     }
 
-                    if (logRecordKind == LogRecordKind.Suspend || logRecordKind == LogRecordKind.SuspendWithSuccess)
+                    if (logRecordKind == LogRecordKind.AsyncMethodAwait || logRecordKind == LogRecordKind.IteratorYield)
                     {
                         contextLocal.EmitLoad( writer );
                         writer.EmitInstructionMethod(OpCodeNumber.Callvirt, assets.SuspendMethod);

@@ -46,7 +46,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
             this.configuration.Profiles.Add(new LoggingProfile()
             {
                 Name = "Exceptions",
-                EnabledRecordKinds = LogRecordKind.Exception,
+                EnabledRecordKinds = LogRecordKind.MethodException,
                 DefaultOptions = new LoggingOptions { Level = LogLevel.None },
                 ExceptionOptions = new LoggingOptions { Level = LogLevel.Warning }
             });
@@ -64,7 +64,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
 			                                                                    IncludeThisValue = true,
 			                                                                    Level = LogLevel.Info
 		                                                                    },
-                                                    EnabledRecordKinds = LogRecordKind.Success | LogRecordKind.Exception
+                                                    EnabledRecordKinds = LogRecordKind.MethodSuccess | LogRecordKind.MethodException
 	                                             } );
         }
 

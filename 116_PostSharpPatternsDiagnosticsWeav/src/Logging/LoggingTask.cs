@@ -34,7 +34,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
         public FieldDefDeclaration Field { get; private set; }
     }
 
-    [ExportTask( TaskName = TaskName, Phase = TaskPhase.Transformation, LoadOnlyIfRequired = true )]
+    [ExportTask( TaskName = TaskName, Phase = TaskPhase.Transform, LoadOnlyIfRequired = true )]
     [TaskDependency( "AspectInfrastructure" )]
     public class LoggingTask : Task, ILoggingProfileService, ILoggingLicensingService
     {
@@ -70,8 +70,8 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
 
             // Initialize the configuration with default profiles
             this.configuration.Profiles.Add( new LoggingProfile { Name = "Default", DefaultOptions = new LoggingOptions(), ExceptionOptions = new LoggingOptions { Level = LogLevel.Warning } } );
-            this.configuration.Profiles.Add( new LoggingProfile { Name = "Exceptions", EnabledRecordKinds = LogRecordKind.Exception, DefaultOptions = new LoggingOptions { Level = LogLevel.None }, ExceptionOptions = new LoggingOptions { Level = LogLevel.Warning } } );
-            this.configuration.Profiles.Add( new LoggingProfile { Name = "Audit", Role = "Audit", DefaultOptions = new LoggingOptions { IncludeThisValue = true, Level = LogLevel.Info }, ExceptionOptions = new LoggingOptions { IncludeThisValue = true, Level = LogLevel.Info }, EnabledRecordKinds = LogRecordKind.Entry | LogRecordKind.Exit | LogRecordKind.Exception } );
+            this.configuration.Profiles.Add( new LoggingProfile { Name = "Exceptions", EnabledRecordKinds = LogRecordKind.MethodException, DefaultOptions = new LoggingOptions { Level = LogLevel.None }, ExceptionOptions = new LoggingOptions { Level = LogLevel.Warning } } );
+            this.configuration.Profiles.Add( new LoggingProfile { Name = "Audit", Role = "Audit", DefaultOptions = new LoggingOptions { IncludeThisValue = true, Level = LogLevel.Info }, ExceptionOptions = new LoggingOptions { IncludeThisValue = true, Level = LogLevel.Info }, EnabledRecordKinds = LogRecordKind.MethodEntry | LogRecordKind.MethodSuccess | LogRecordKind.MethodException } );
 
             // Apply global configuration
             {

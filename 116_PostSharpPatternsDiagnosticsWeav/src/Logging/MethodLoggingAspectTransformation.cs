@@ -75,7 +75,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                 this.originalTargetElement = originalTargetElement;
 
                 this.StateMachineTransformationKind = stateMachineInfo.IsSemanticallyAdvisedByDiagnostics()
-                                                          ? StateMachineTransformationKind.Yield
+                                                          ? StateMachineTransformationKind.ModifyStateMachine
                                                           : StateMachineTransformationKind.None;
             }
 
@@ -847,7 +847,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                         return;
                     }
 
-                    writer.EmitInstructionMethod( OpCodeNumber.Call, this.Assets.AsyncContextTaskSetter.GetCanonicalGenericInstance() );
+                    writer.EmitInstructionMethod( OpCodeNumber.Call, ((IGenericMethodDefinition) this.Assets.AsyncContextTaskSetter).GetCanonicalGenericInstance() );
                 }
 
                 private void EmitSetAwaitedTask( InstructionWriter writer )

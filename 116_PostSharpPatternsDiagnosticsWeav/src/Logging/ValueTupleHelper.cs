@@ -12,7 +12,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
         /// argument. A 10-element tuple is a ValueTuple`8 whose Rest has 3 arguments: 7 + 3 = 10.
         /// Anything not a ValueTuple instance gives 0.
         /// </summary>
-        public static int GetTupleSize( ITypeSignature type )
+        public static int GetTupleSize( this ITypeSignature type )
         {
             var nakedType = type.GetNakedType( TypeNakingOptions.IgnoreManagedPointers ) as GenericTypeInstanceTypeSignature;
 
