@@ -97,6 +97,13 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 ExportedServices = new List<System.Type> { typeof(PostSharp.Reflection.IReflectionHelperService) }
                             },
 
+                            // 100's declares the Roslyn resolver here; the built task loads it when it can (else no location resolves).
+                            new TaskTypeConfiguration( "MessageLocationResolver", project => new SourceParser.MessageLocationResolverTask() )
+                            {
+                                AutoInclude = true,
+                                ExportedServices = new List<System.Type> { typeof(PostSharp.Extensibility.IMessageLocationResolver) }
+                            },
+
                             new TaskTypeConfiguration( "CountLinesOfCode", project => new Tasks.CountLinesOfCode.CountLinesOfCodeTask(), TaskPhase.Analyze ),
 
                             new TaskTypeConfiguration( "WriteWeavingSymbols", project => new WeavingSymbols.WriteWeavingSymbolsTask(), TaskPhase.Generate )
