@@ -120,6 +120,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             // We have to create the helper type.
             this.implementationTypeDef = new TypeDefDeclaration();
             this.implementationTypeDef.Attributes = TypeAttributes.Sealed;
+            this.implementationTypeDef.BaseType = module.Cache.GetType( typeof(object) );
             this.implementationTypeDef.Name = ImplementationNameGenerator.GetImplementationTypeName( module, "MetadataDispenser" );
             module.Types.Add( this.implementationTypeDef );
             CompilerGeneratedAttributeHelper.AddAttributes( this.implementationTypeDef );
@@ -138,6 +139,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                                     MethodAttributes.Public;
             staticConstructor.Name = ".cctor";
             this.implementationTypeDef.Methods.Add( staticConstructor );
+            staticConstructor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( this.implementationTypeDef.Module.Cache.GetIntrinsic( IntrinsicType.Void ) );
 
             staticConstructor.MethodBody.RootInstructionBlock = staticConstructor.MethodBody.CreateInstructionBlock();
 
