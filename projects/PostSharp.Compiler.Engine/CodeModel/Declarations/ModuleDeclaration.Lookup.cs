@@ -327,6 +327,13 @@ namespace PostSharp.Sdk.CodeModel
             => this.FindMethod( (INamedType) type, methodName, bindingOptions );
 
         /// <summary>
+        /// Gets the method of a name and a number of parameters of a named type (without this overload, a named type and a
+        /// count would bind to the overload taking binding options).
+        /// </summary>
+        public IGenericMethodDefinition FindMethod( INamedType type, string methodName, int parameterCount, BindingOptions bindingOptions = BindingOptions.Default )
+            => this.FindMethod( (ITypeSignature) type, methodName, parameterCount, bindingOptions );
+
+        /// <summary>
         /// Gets the method of a name and a number of parameters of a type (the first of them), or <c>null</c>.
         /// </summary>
         public IGenericMethodDefinition FindMethod( ITypeSignature type, string methodName, int parameterCount, BindingOptions bindingOptions = BindingOptions.Default )
