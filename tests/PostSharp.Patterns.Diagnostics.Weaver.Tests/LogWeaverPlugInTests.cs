@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace PostSharp.Patterns.Diagnostics.Weaver.Tests
@@ -30,20 +31,29 @@ static class Program
 }
 ";
 
+        // The attribute ({0}) on a class logs its methods through the console backend.
         private const string logProgram = @"
 using System;
 using PostSharp.Patterns.Diagnostics;
+using PostSharp.Patterns.Diagnostics.Backends.Console;
 
-[Log]
-static class Calculator
-{
-    public static int Add( int a, int b ) { return a + b; }
-}
+[{0}]
+class Calculator
+{{
+    public int Add( int a, int b ) {{ return a + b; }}
+    public static void Fail( string what ) {{ throw new InvalidOperationException( what ); }}
+}}
 
 static class Program
-{
-    static int Main() { Console.WriteLine( Calculator.Add( 2, 3 ) ); return 0; }
-}
+{{
+    static int Main()
+    {{
+        LoggingServices.DefaultBackend = new ConsoleLoggingBackend();
+        Console.WriteLine( new Calculator().Add( 2, 3 ) );
+        try {{ Calculator.Fail( ""boom"" ); }} catch ( InvalidOperationException ) {{ Console.WriteLine( ""caught"" ); }}
+        return 0;
+    }}
+}}
 ";
 
         private static readonly string[] references = { "PostSharp.dll", "PostSharp.Patterns.Common.dll", "PostSharp.Patterns.Diagnostics.dll" };
@@ -113,11 +123,12 @@ static class Program
         }
 
         // [Log] names the plug-in and its part PostSharp.Patterns.Diagnostics through ILogAspect: the plug-in is found
-        // and its aspect-weaver plug-in task created; the weave stops at the licence check (no licence verifies here).
+        // and its aspect-weaver plug-in task created; on a profile without an open evaluation the weave stops at the
+        // licence check.
         [Fact]
-        public void TheEngineLoadsThePlugInThatLogNames()
+        public void WithoutEvaluationLogStopsAtTheLicenceCheck()
         {
-            Assert.True( this.Compile( logProgram, out string compilerOutput ) == 0, compilerOutput );
+            Assert.True( this.Compile( string.Format( logProgram, "Log" ), out string compilerOutput ) == 0, compilerOutput );
 
             this.Weave( false, out string output );
             Assert.Contains( "error PSH010: The plug-in PostSharp.Patterns.Diagnostics.Weaver cannot be found", output );
@@ -125,6 +136,33 @@ static class Program
             Assert.Equal( 1, this.Weave( true, out output ) );
             Assert.DoesNotContain( "PSH0", output );
             Assert.Contains( "error PS0302: PostSharp.Patterns.Diagnostics.LogAttribute requires a licence", output );
+        }
+
+        // With the evaluation started by the licensing tool, [Log] logs the entry and success of each method with its
+        // parameters and return value, and the exception; [LogException] (the profile Exceptions) only the exception.
+        [Theory]
+        [InlineData( "Log", "Debug   | Trace  | Calculator..ctor() | Starting.\n" +
+                            "Debug   | Trace  | Calculator..ctor() | Succeeded.\n" +
+                            "Debug   | Trace  | Calculator.Add(a = 2, b = 3) | Starting.\n" +
+                            "Debug   | Trace  | Calculator.Add(a = 2, b = 3) | Succeeded: returnValue = 5.\n" +
+                            "5\n" +
+                            "Debug   | Trace  | Calculator.Fail(what = \"boom\") | Starting.\n" )]
+        [InlineData( "LogException", "5\n" )]
+        public void LoggingAspectsAreWovenAndLogThroughTheConsoleBackend( string attribute, string expectedRecords )
+        {
+            Assert.Equal( 0, this.Run( "mono", "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Licensing.exe" ) + "\" StartEvaluation", out string output ) );
+            Assert.True( this.Compile( string.Format( logProgram, attribute ), out output ) == 0, output );
+
+            Assert.True( this.Weave( true, out output ) == 0, output );
+            foreach ( string reference in references )
+                File.Copy( Path.Combine( this.directory, reference ), Path.Combine( this.directory, "out", reference ) );
+
+            Assert.Equal( 0, this.Run( "mono", "out/Program.exe", out output ) );
+            string[] lines = output.Replace( "\r", "" ).Split( '\n' ).Where( l => l.Length > 0 && !l.StartsWith( "    at " ) ).ToArray();
+            Assert.Equal( expectedRecords +
+                          "Warning | Trace  | Calculator.Fail(what = \"boom\") | Failed: exception = {System.InvalidOperationException}.\n" +
+                          "  System.InvalidOperationException: boom\n" +
+                          "caught", string.Join( "\n", lines ) );
         }
     }
 }
