@@ -91,6 +91,12 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 ExportedServices = new List<System.Type> { typeof(ITypeHierarchyService) }
                             },
 
+                            new TaskTypeConfiguration( "SyntaxService", project => new PostSharp.Sdk.CodeModel.Syntax.SyntaxServiceTask() )
+                            {
+                                AutoInclude = true,
+                                ExportedServices = new List<System.Type> { typeof(PostSharp.Sdk.CodeModel.Syntax.ISyntaxService), typeof(PostSharp.Reflection.MethodBody.IMethodBodyService) }
+                            },
+
                             new TaskTypeConfiguration( "ReflectionHelperService", project => new ReflectionHelperService() )
                             {
                                 AutoInclude = true,
