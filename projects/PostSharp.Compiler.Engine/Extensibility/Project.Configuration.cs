@@ -275,6 +275,9 @@ namespace PostSharp.Sdk.Extensibility
 
             if ( task.TaskType != null )
             {
+                // A task asked for the services it provides knows its project (100's syntax task makes them of its module).
+                task.Project = this;
+
                 foreach ( Type serviceType in task.TaskType.ExportedServices )
                 {
                     if ( serviceType.IsInstanceOfType( task ) )
