@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using PostSharp.Extensibility;
+using PostSharp.Serialization;
 
 namespace PostSharp.Reflection
 {
@@ -9,6 +10,7 @@ namespace PostSharp.Reflection
     /// 32 bits), the row of the declaring type (next 16 bits) and the ordinal of the member in its type (low 16 bits).
     /// </summary>
     [Serializable]
+    [PSerializable]
     public readonly struct DeclarationIdentifier : IEquatable<DeclarationIdentifier>
     {
         private readonly long value;

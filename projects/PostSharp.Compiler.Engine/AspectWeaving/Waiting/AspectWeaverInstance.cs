@@ -4,9 +4,11 @@ using System.Reflection;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Configuration;
+using PostSharp.Aspects.Serialization;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Reflection;
+using PostSharp.Serialization;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.CodeModel.Collections;
@@ -309,10 +311,17 @@ namespace PostSharp.Sdk.AspectWeaver
         Type IAspectInstance.AspectType => this.AspectType.GetSystemType( null, null );
 
         /// <summary>
-        /// The type of the serializer that stores the aspect into the woven assembly (from the configuration).
+        /// The type of the serializer that stores the aspect into the woven assembly (from the configuration), else
+        /// <see cref="PortableAspectSerializer"/> for an aspect class that the portable formatter serializes
+        /// (<c>[PSerializable]</c> or its own <c>[Serializer]</c>).
         /// </summary>
         public virtual Type GetSerializerType()
-            => this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType ) ?? this.AspectWeaver.DefaultConfiguration?.SerializerType;
+            => this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType ) ?? this.AspectWeaver.DefaultConfiguration?.SerializerType ??
+               ( IsPortableSerializable( this.AspectType.GetSystemType( null, null ) ) ? typeof(PortableAspectSerializer) : null );
+
+        private static bool IsPortableSerializable( Type aspectType )
+            => aspectType.IsDefined( typeof(PSerializableAttribute), false ) ||
+               ( (SerializerAttribute) Attribute.GetCustomAttribute( aspectType, typeof(SerializerAttribute), false ) )?.SerializerType != null;
 
         /// <summary>
         /// The configuration of the aspect: the one given with the instance (by an aspect provider), else the one the
