@@ -73,15 +73,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         IMetadataDeclaration IMethodCollection.Parent => (IMetadataDeclaration) this.Owner;
 
         public IMethod GetMethod( string name, IMethodSignature signature, BindingOptions bindingOptions = BindingOptions.Default )
-        {
-            IMethod method = MemberLookup.FindMethod( this.GetByName( name ), signature, bindingOptions | BindingOptions.DontThrowException, name, this.Owner );
-            if ( method != null || (bindingOptions & BindingOptions.OnlyExisting) != 0 || !(this.Owner is IType owner) )
-                return method ?? MemberLookup.NotFound<IMethod>( bindingOptions, "method", name, this.Owner );
-
-            // A method that the module does not reference yet: bound to the type's definition, then referenced.
-            MethodDefDeclaration definition = owner.GetTypeDefinition( bindingOptions )?.Methods.GetMethod( name, signature, bindingOptions | BindingOptions.DontThrowException ) as MethodDefDeclaration;
-            return definition != null ? owner.Module.GetMethodReference( owner, definition, bindingOptions ) : MemberLookup.NotFound<IMethod>( bindingOptions, "method", name, this.Owner );
-        }
+            => MemberLookup.FindMethod( this.GetByName( name ), signature, bindingOptions, name, this.Owner );
 
         IEnumerable<IMethod> IMethodCollection.GetByName( string name ) => this.GetByName( name );
 
