@@ -79,6 +79,7 @@ namespace PostSharp.Sdk.CodeModel
         private T Register<T>( T declaration, EntityHandle handle ) where T : MetadataDeclaration
         {
             declaration.SetMetadataTokenCore( Token( handle ), false );
+            declaration.IsOriginal = true;
             this.module.Tables.AddReadDeclaration( declaration );
             return declaration;
         }
