@@ -114,9 +114,10 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
-        /// Determines whether the method has a body (it is neither abstract, nor runtime-implemented, nor P/Invoke).
+        /// Determines whether the method has a body (it is neither abstract, nor runtime-implemented, nor P/Invoke); a
+        /// method whose body was not asked for yet has the one <see cref="MethodBody"/> reads or creates.
         /// </summary>
-        public bool HasBody => this.MayHaveBody && (this.methodBodyLoaded ? this.methodBody != null : this.BodyRva != 0);
+        public bool HasBody => this.MayHaveBody && (!this.methodBodyLoaded || this.methodBody != null);
 
         /// <summary>
         /// Determines whether the attributes of the method allow a body.
