@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Configuration;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.TypeSignatures;
 using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Compilers;
@@ -21,6 +24,7 @@ namespace PostSharp.Sdk.AspectWeaver
     public abstract class AspectWeaver
     {
         private readonly Set<string> waivedEffects = new Set<string>();
+        private readonly Dictionary<IFactory<AdviceWeaver>, AdviceWeaver> adviceWeavers = new Dictionary<IFactory<AdviceWeaver>, AdviceWeaver>();
 
         protected AspectWeaver( AspectConfigurationAttribute defaultConfiguration, ReflectionObjectBuilder reflectionObjectBuilder, MulticastTargets validTargets )
         {
@@ -102,6 +106,12 @@ namespace PostSharp.Sdk.AspectWeaver
         public AspectDependencyCollection TypeLevelDependencies { get; }
 
         /// <summary>
+        /// The weavers of the advices that the aspect type and its ancestors declare (custom attributes derived from
+        /// <see cref="Advice"/> on the type and its members), one per kind of advice.
+        /// </summary>
+        public ICollection<AdviceWeaver> AdviceWeavers => this.adviceWeavers.Values;
+
+        /// <summary>
         /// The lines of code that an aspect of this weaver saves at each target besides its advices.
         /// </summary>
         protected internal int LinesOfCodeAvoidedImplicitBase { get; set; }
@@ -119,8 +129,75 @@ namespace PostSharp.Sdk.AspectWeaver
             task.LoadWaivedEffects( aspectType, this.waivedEffects );
 
             this.Initialize();
+            this.InitializeAdvices();
 
             this.IsValid = true;
+        }
+
+        /// <summary>
+        /// Gives the advices of the aspect type and its ancestors to their advice weavers (LA0047 where no plug-in weaves
+        /// an advice); the aspect needs a runtime instance or reflection object where one of its advice weavers does.
+        /// </summary>
+        private void InitializeAdvices()
+        {
+            ITypeSignature adviceType = this.Module.FindType( typeof(Advice) );
+            TypeDefDeclaration typeDef = this.AspectType;
+            GenericMap genericContext = typeDef.GetGenericContext();
+
+            while ( typeDef is { Module.IsMscorlib: false } )
+            {
+                List<MetadataDeclaration> declarations = new List<MetadataDeclaration> { typeDef };
+                declarations.AddRange( typeDef.Fields );
+                declarations.AddRange( typeDef.Methods );
+                declarations.AddRange( typeDef.Properties );
+                declarations.AddRange( typeDef.Events );
+
+                foreach ( MetadataDeclaration declaration in declarations )
+                {
+                    foreach ( CustomAttributeDeclaration customAttribute in declaration.CustomAttributes )
+                    {
+                        IType attributeType = (IType) customAttribute.Constructor.DeclaringType;
+                        if ( !attributeType.IsAssignableTo( adviceType.TranslateType( attributeType.Module ) ) )
+                        {
+                            continue;
+                        }
+
+                        IFactory<AdviceWeaver> factory = this.AspectWeaverTask.PlugInManager.GetAdviceWeaverFactory( attributeType );
+                        if ( factory == null )
+                        {
+                            AspectWeaverMessageSource.Instance.Write( declaration, SeverityType.Error, "LA0047", attributeType );
+                            continue;
+                        }
+
+                        if ( !this.adviceWeavers.TryGetValue( factory, out AdviceWeaver adviceWeaver ) )
+                        {
+                            adviceWeaver = factory.Create();
+                            adviceWeaver.Initialize( this );
+                            this.adviceWeavers.Add( factory, adviceWeaver );
+                        }
+
+                        AdviceInfo adviceInfo = new AdviceInfo( customAttribute, genericContext );
+                        adviceInfo.Initialize( this, adviceWeaver.DefaultLinesOfCodeAvoided );
+
+                        if ( adviceWeaver.ValidateAdvice( adviceInfo ) )
+                        {
+                            adviceWeaver.AddAdvice( adviceInfo );
+                        }
+                    }
+                }
+
+                // The advices of the base type are seen through the generic arguments that the derived type gives it.
+                GenericTypeInstanceTypeSignature genericBaseType = typeDef.BaseType?.GetNakedType( TypeNakingOptions.None ) as GenericTypeInstanceTypeSignature;
+                genericContext = genericBaseType?.GetGenericContext( GenericContextOptions.None ) ?? GenericMap.Empty;
+                typeDef = typeDef.BaseTypeDef;
+            }
+
+            foreach ( AdviceWeaver adviceWeaver in this.adviceWeavers.Values )
+            {
+                adviceWeaver.EndAddAdvices();
+                this.RequiresRuntimeInstance |= adviceWeaver.RequiresRuntimeInstance;
+                this.RequiresRuntimeReflectionObject |= adviceWeaver.RequiresRuntimeReflectionObject;
+            }
         }
 
         /// <summary>

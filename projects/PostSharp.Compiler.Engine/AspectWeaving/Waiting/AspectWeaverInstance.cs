@@ -293,12 +293,19 @@ namespace PostSharp.Sdk.AspectWeaver
         public abstract void ProvideAspectTransformations( AspectWeaverTransformationAdder adder );
 
         /// <summary>
-        /// Adds the transformations of the instance to the aspect infrastructure, between the instance's markers;
-        /// <c>true</c> (the visit of the aspects goes on).
+        /// Adds the transformations of the instance, then those of the advices of its aspect type, to the aspect
+        /// infrastructure, between the instance's markers; <c>true</c> (the visit of the aspects goes on).
         /// </summary>
         public bool ProvideAspectTransformations()
         {
-            this.ProvideAspectTransformations( new AspectWeaverTransformationAdder( this ) );
+            AspectWeaverTransformationAdder adder = new AspectWeaverTransformationAdder( this );
+            this.ProvideAspectTransformations( adder );
+
+            foreach ( AdviceWeaver adviceWeaver in this.AspectWeaver.AdviceWeavers )
+            {
+                adviceWeaver.ProvideTransformations( this, adder );
+            }
+
             return true;
         }
 
