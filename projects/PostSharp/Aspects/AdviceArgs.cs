@@ -5,13 +5,14 @@ using PostSharp.Reflection;
 namespace PostSharp.Aspects
 {
     /// <summary>
-    /// Base class of the arguments that woven code passes to advices.
+    /// Base class of the arguments that woven code passes to advices; woven code gives one to
+    /// <see cref="IInstanceScopedAspect.CreateInstance"/> with the object that gets its own aspect instance.
     /// </summary>
     [DebuggerNonUserCode, DebuggerStepThrough]
-    public abstract class AdviceArgs
+    public class AdviceArgs
     {
         [DebuggerHidden]
-        protected AdviceArgs( object instance )
+        public AdviceArgs( object instance )
         {
             this.Instance = instance;
         }

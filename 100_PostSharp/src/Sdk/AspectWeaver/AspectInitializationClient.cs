@@ -87,6 +87,12 @@ namespace PostSharp.Sdk.AspectWeaver
         {
             AspectWeaverInstance aspectInstance = this.AspectWeaverInstance;
 
+            if (scope != TypeInitializationClientScopes.Static)
+            {
+                aspectInstance.EmitInstanceInitialization(writer, block, scope);
+                return;
+            }
+
             InstructionBlock aspectBlock = block.AddChildBlock();
             InstructionSequence aspectSequence = aspectBlock.AddInstructionSequence();
             writer.AttachInstructionSequence(aspectSequence);

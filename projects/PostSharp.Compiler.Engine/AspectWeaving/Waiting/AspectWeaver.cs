@@ -243,14 +243,15 @@ namespace PostSharp.Sdk.AspectWeaver
         internal virtual MethodDefDeclaration GetRuntimeInitializeMethod() => null;
 
         /// <summary>
-        /// Registers the initialization of an instance-scoped aspect in the constructors of its target type.
+        /// Registers the initialization of an instance-scoped aspect in the constructors of its target type: its instance
+        /// made, then (second stage) initialized.
         /// </summary>
         internal void PopulateTypeInitializationManager( AspectWeaverInstance aspectWeaverInstance )
         {
             this.AspectInfrastructureTask.TypeInitializationManager.RegisterClient(
                 (TypeDefDeclaration) aspectWeaverInstance.TargetElement.ParentType,
                 new AspectInitializationClient( aspectWeaverInstance ),
-                TypeInitializationClientScopes.Instance );
+                TypeInitializationClientScopes.Instance | TypeInitializationClientScopes.InstanceStage2 );
         }
 
         /// <summary>

@@ -238,6 +238,40 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         /// <summary>
+        /// Emits, into the initializer of an object, the object's own instance of the instance-scoped aspect, made by
+        /// the prototype (<c>CreateInstance</c>, given the object); in the second stage, once the members are imported
+        /// into it, its <c>RuntimeInitializeInstance</c>.
+        /// </summary>
+        public void EmitInstanceInitialization( InstructionWriter writer, InstructionBlock block, TypeInitializationClientScopes scope )
+        {
+            ModuleDeclaration module = block.MethodBody.Module;
+            INamedType scopedAspectType = (INamedType) module.Cache.GetType( typeof(IInstanceScopedAspect) );
+            IField instanceField = this.AspectRuntimeInstanceField.InstanceFieldCanonicalGenericInstance;
+
+            InstructionSequence sequence = block.AddInstructionSequence( null, NodePosition.After, null );
+            writer.AttachInstructionSequence( sequence );
+            writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+
+            if ( scope == TypeInitializationClientScopes.Instance )
+            {
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                writer.EmitInstructionField( OpCodeNumber.Ldsfld, this.AspectRuntimeInstanceField.PrototypeField );
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                writer.EmitInstructionMethod( OpCodeNumber.Newobj, module.FindMethod( (INamedType) module.Cache.GetType( typeof(AdviceArgs) ), ".ctor" ) );
+                writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( scopedAspectType, nameof(IInstanceScopedAspect.CreateInstance) ) );
+                writer.EmitInstructionType( OpCodeNumber.Castclass, instanceField.FieldType );
+                writer.EmitInstructionField( OpCodeNumber.Stfld, instanceField );
+            }
+            else
+            {
+                this.AspectRuntimeInstanceField.EmitLoadField( writer );
+                writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( scopedAspectType, nameof(IInstanceScopedAspect.RuntimeInitializeInstance) ) );
+            }
+
+            writer.DetachInstructionSequence();
+        }
+
+        /// <summary>
         /// Emits the construction of the aspect from its custom attribute (constructor arguments, then the named fields
         /// and properties) into the prototype field.
         /// </summary>
