@@ -294,7 +294,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                             overriddenMethod.Method.GetTag<object>(IntroduceMemberTransformation.IntroducingAspectWeaverInstanceTag) != this.AspectWeaverInstance)
                         {
                             // Create a method that implements the interface.
-                            MethodDefDeclaration implMethodDef = new MethodDefDeclaration { Name = ancestorInterfaceType + "." + interfaceMethod.Name };
+                            MethodDefDeclaration implMethodDef = new MethodDefDeclaration { Name = ancestorInterfaceType + "." + interfaceMethod.Name, CallingConvention = CallingConvention.HasThis };
                             targetType.Methods.Add(implMethodDef);
                             CompilerGeneratedAttributeHelper.AddAttributes(implMethodDef);
                             implMethodDef.Attributes = MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Private | MethodAttributes.Virtual;
