@@ -725,6 +725,9 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 }
 
                 typeDef.Methods.Add(memberwiseCloneMethodDef);
+
+                // Its own call of the base MemberwiseClone is not redirected to it.
+                this.Parent.codeWeaver.IgnoreMethod(memberwiseCloneMethodDef);
                 memberwiseCloneMethodDef.ReturnParameter = ParameterDeclaration.CreateReturnParameter(cloneMethod.ReturnType);
 
                 bool isValueType = typeDef.IsValueType();
