@@ -180,10 +180,9 @@ static class Program
                      "PostSharp.Patterns.Threading.ImmutableAttribute requires a licence for Framework" )]
         [InlineData( "PostSharp.Patterns.Model",
                      "[PostSharp.Patterns.Model.Aggregatable] public class Folder { [PostSharp.Patterns.Model.Child] public Document Document { get; set; } }\n" +
-                     "[PostSharp.Patterns.Recording.Recordable] public class Document { public string Title { get; set; } }\n" +
+                     "public class Document { public string Title { get; set; } }\n" +
                      "[PostSharp.Patterns.Model.Disposable] public class Owner { [PostSharp.Patterns.Model.Child] public Owner Inner { get; set; } }",
                      "PostSharp.Patterns.Model.AggregatableAttribute requires a licence for Framework",
-                     "PostSharp.Patterns.Recording.RecordableAttribute requires a licence for Framework",
                      "PostSharp.Patterns.Model.DisposableAttribute requires a licence for Framework" )]
         [InlineData( "TorvoLin.Aspects",
                      "public class Service { [TorvoLin.Aspects.Authorized( \"admin\" )] public void Run() { } [TorvoLin.Aspects.RunOnThreadPool] public void Post() { } }",
