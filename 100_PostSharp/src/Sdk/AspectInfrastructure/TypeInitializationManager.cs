@@ -725,9 +725,6 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 }
 
                 typeDef.Methods.Add(memberwiseCloneMethodDef);
-
-                // Its own call of the base MemberwiseClone is not redirected to it.
-                this.Parent.codeWeaver.IgnoreMethod(memberwiseCloneMethodDef);
                 memberwiseCloneMethodDef.ReturnParameter = ParameterDeclaration.CreateReturnParameter(cloneMethod.ReturnType);
 
                 bool isValueType = typeDef.IsValueType();
@@ -809,6 +806,9 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
 
                 typeDef.SetTag<MethodDefDeclaration>(memberwiseTagId, memberwiseCloneMethodDef);
+
+                // Its own call of the base MemberwiseClone is not redirected to itself.
+                this.Parent.codeWeaver.IgnoreMethod(memberwiseCloneMethodDef);
 
                 return true;
             }
