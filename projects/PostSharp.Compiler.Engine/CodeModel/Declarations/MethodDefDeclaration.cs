@@ -114,10 +114,11 @@ namespace PostSharp.Sdk.CodeModel
         }
 
         /// <summary>
-        /// Determines whether the method has a body (it is neither abstract, nor runtime-implemented, nor P/Invoke); a
-        /// method whose body was not asked for yet has the one <see cref="MethodBody"/> reads or creates.
+        /// Determines whether the method has a body (it is neither abstract, nor runtime-implemented, nor P/Invoke); before
+        /// its body is asked for, a method read from a file has one where the file gives it one (not an <c>extern</c>
+        /// method), a new method has one.
         /// </summary>
-        public bool HasBody => this.MayHaveBody && (!this.methodBodyLoaded || this.methodBody != null);
+        public bool HasBody => this.MayHaveBody && (this.methodBodyLoaded ? this.methodBody != null : this.BodyRva != 0 || !this.IsOriginal);
 
         /// <summary>
         /// Determines whether the attributes of the method allow a body.
