@@ -5,7 +5,8 @@ using PostSharp.Reflection;
 namespace PostSharp.Aspects
 {
     /// <summary>
-    /// Base class of the arguments that woven code passes to advices.
+    /// Base class of the arguments that woven code passes to advices; woven code gives one to
+    /// <see cref="IInstanceScopedAspect.CreateInstance"/> with the object that gets its own aspect instance.
     /// </summary>
     [DebuggerNonUserCode, DebuggerStepThrough]
     public class AdviceArgs

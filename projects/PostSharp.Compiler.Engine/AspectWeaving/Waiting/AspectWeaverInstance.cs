@@ -240,6 +240,40 @@ namespace PostSharp.Sdk.AspectWeaver
         }
 
         /// <summary>
+        /// Emits, into the initializer of an object, the object's own instance of the instance-scoped aspect, made by
+        /// the prototype (<c>CreateInstance</c>, given the object); in the second stage, once the members are imported
+        /// into it, its <c>RuntimeInitializeInstance</c>.
+        /// </summary>
+        public void EmitInstanceInitialization( InstructionWriter writer, InstructionBlock block, TypeInitializationClientScopes scope )
+        {
+            ModuleDeclaration module = block.MethodBody.Module;
+            INamedType scopedAspectType = (INamedType) module.Cache.GetType( typeof(IInstanceScopedAspect) );
+            IField instanceField = this.AspectRuntimeInstanceField.InstanceFieldCanonicalGenericInstance;
+
+            InstructionSequence sequence = block.AddInstructionSequence( null, NodePosition.After, null );
+            writer.AttachInstructionSequence( sequence );
+            writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+
+            if ( scope == TypeInitializationClientScopes.Instance )
+            {
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                writer.EmitInstructionField( OpCodeNumber.Ldsfld, this.AspectRuntimeInstanceField.PrototypeField );
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                writer.EmitInstructionMethod( OpCodeNumber.Newobj, module.FindMethod( (INamedType) module.Cache.GetType( typeof(AdviceArgs) ), ".ctor" ) );
+                writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( scopedAspectType, nameof(IInstanceScopedAspect.CreateInstance) ) );
+                writer.EmitInstructionType( OpCodeNumber.Castclass, instanceField.FieldType );
+                writer.EmitInstructionField( OpCodeNumber.Stfld, instanceField );
+            }
+            else
+            {
+                this.AspectRuntimeInstanceField.EmitLoadField( writer );
+                writer.EmitInstructionMethod( OpCodeNumber.Callvirt, module.FindMethod( scopedAspectType, nameof(IInstanceScopedAspect.RuntimeInitializeInstance) ) );
+            }
+
+            writer.DetachInstructionSequence();
+        }
+
+        /// <summary>
         /// Emits the construction of the aspect from its custom attribute (constructor arguments, then the named fields
         /// and properties) into the prototype field.
         /// </summary>
@@ -295,12 +329,19 @@ namespace PostSharp.Sdk.AspectWeaver
         public abstract void ProvideAspectTransformations( AspectWeaverTransformationAdder adder );
 
         /// <summary>
-        /// Adds the transformations of the instance to the aspect infrastructure, between the instance's markers;
-        /// <c>true</c> (the visit of the aspects goes on).
+        /// Adds the transformations of the instance, then those of the advices of its aspect type, to the aspect
+        /// infrastructure, between the instance's markers; <c>true</c> (the visit of the aspects goes on).
         /// </summary>
         public bool ProvideAspectTransformations()
         {
-            this.ProvideAspectTransformations( new AspectWeaverTransformationAdder( this ) );
+            AspectWeaverTransformationAdder adder = new AspectWeaverTransformationAdder( this );
+            this.ProvideAspectTransformations( adder );
+
+            foreach ( AdviceWeaver adviceWeaver in this.AspectWeaver.AdviceWeavers )
+            {
+                adviceWeaver.ProvideTransformations( this, adder );
+            }
+
             return true;
         }
 
