@@ -1,0 +1,49 @@
+using Xunit;
+
+namespace PostSharp.Compiler.Hosting.Tests
+{
+    public partial class WeavingTests
+    {
+        private static readonly string[] modelLibraries = { "PostSharp.Patterns.Common", "PostSharp.Patterns.Model" };
+
+        // [NotifyPropertyChanged]: setting a property raises PropertyChanged (the object as sender) for it and for the
+        // property computed from it; the changes made by a method are raised once, when it returns; a field set to the
+        // value it holds raises nothing with PreventFalsePositives; NotifyPropertyChangedServices finds the aspect.
+        [Fact]
+        public void NotifyPropertyChangedRaisesTheChangesOfAPropertyAndOfThePropertiesComputedFromIt()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using System.ComponentModel;
+using PostSharp.Patterns.Model;
+
+[NotifyPropertyChanged( PreventFalsePositives = true )]
+public class Person
+{
+    private string last;
+    public string First { get; set; }
+    public string Last { get { return this.last; } set { this.last = value; } }
+    public string FullName => this.First + "" "" + this.Last;
+    public void Rename( string first, string last ) { this.First = first; this.Last = last; this.First = first; }
+}
+
+static class Program
+{
+    static int Main()
+    {
+        Person person = new Person();
+        ( (INotifyPropertyChanged) person ).PropertyChanged += ( s, e ) => Console.WriteLine( e.PropertyName + "" "" + ( s == person ) + "" "" + person.FullName );
+        person.First = ""Ann"";
+        person.First = ""Ann"";
+        person.Rename( ""Bob"", ""Smith"" );
+        NotifyPropertyChangedServices.SignalPropertyChanged( person, ""Last"" );
+        return 0;
+    }
+}", modelLibraries );
+
+            Assert.Equal( "First True Ann \nFullName True Ann \n" +
+                          "First True Bob Smith\nFullName True Bob Smith\nLast True Bob Smith\n" +
+                          "Last True Bob Smith\n", output );
+        }
+    }
+}
