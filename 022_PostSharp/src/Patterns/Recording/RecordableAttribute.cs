@@ -32,7 +32,7 @@ namespace PostSharp.Patterns.Recording
     [Metric("UsedFeatures", "PostSharp.Patterns.Recording.Recordable")]
     [IntroduceInterface( typeof( IRecordable ), OverrideAction = InterfaceOverrideAction.Ignore, AncestorOverrideAction = InterfaceOverrideAction.Ignore )]
     [PSerializable]
-    public sealed partial class RecordableAttribute : InstanceLevelAspect, IRecordable, IRecordableController, IAspectProvider, IDynamicInterfaceImplementation
+    public sealed partial class RecordableAttribute : InstanceLevelAspect, IRecordable, IRecordableController, IAspectProvider, IDynamicInterfaceImplementation, IQueryInterface
     {
         #region Fields and properties
 
