@@ -654,8 +654,7 @@ namespace PostSharp.Sdk.CodeWeaver
                 while ( reader.ReadInstruction() )
                 {
                     Instruction instruction = reader.CurrentInstruction;
-                    if ( instruction.OpCodeNumber != OpCodeNumber.Call && instruction.OpCodeNumber != OpCodeNumber.Callvirt &&
-                         instruction.OpCodeNumber != OpCodeNumber.Newobj )
+                    if ( instruction.OpCodeNumber != OpCodeNumber.Call && instruction.OpCodeNumber != OpCodeNumber.Callvirt )
                         continue;
 
                     IEnumerable<Registration> candidates = getRegistrations( instruction );
