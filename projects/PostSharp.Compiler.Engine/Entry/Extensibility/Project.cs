@@ -175,7 +175,8 @@ namespace PostSharp.Sdk.Extensibility
 
                     CoreTrace.ProjectLoader?.WriteLine( "Executing the task {0}.", next.TaskTypeName );
 
-                    if ( !next.Execute() )
+                    // A task that wrote an error stops the build, even when it goes on (the type initialization).
+                    if ( !next.Execute() || Messenger.Current?.ErrorCount > 0 )
                         return false;
                 }
             }
