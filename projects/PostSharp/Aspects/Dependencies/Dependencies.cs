@@ -15,14 +15,15 @@ namespace PostSharp.Aspects.Dependencies
     }
 
     /// <summary>
-    /// Where the other aspect stands relatively to the aspect declaring the dependency.
+    /// Where the other aspect stands relatively to the aspect declaring the dependency. <see cref="Before"/> and
+    /// <see cref="After"/> are opposite numbers: the weaver's dependency resolver turns one into the other by negation.
     /// </summary>
     public enum AspectDependencyPosition
     {
-        Any,
-        Before,
-        After,
-        Same,
+        Any = 0,
+        Before = -1,
+        After = 1,
+        Same = 2,
         Undefined = Any
     }
 
