@@ -4,6 +4,7 @@ using System.Reflection;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Configuration;
+using PostSharp.Aspects.Serialization;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Reflection;
@@ -309,10 +310,20 @@ namespace PostSharp.Sdk.AspectWeaver
         Type IAspectInstance.AspectType => this.AspectType.GetSystemType( null, null );
 
         /// <summary>
-        /// The type of the serializer that stores the aspect into the woven assembly (from the configuration).
+        /// The type of the serializer that stores the aspect into the woven assembly: the one of the configuration (of
+        /// the instance, else the <see cref="AspectConfigurationAttribute"/> of the aspect class, else the weaver's), else
+        /// <see cref="BinaryAspectSerializer"/> for a <c>[Serializable]</c> aspect class; <b>null</b> (the aspect is
+        /// constructed from its custom attribute) for another.
         /// </summary>
         public virtual Type GetSerializerType()
-            => this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType ) ?? this.AspectWeaver.DefaultConfiguration?.SerializerType;
+        {
+            Type aspectType = this.AspectType.GetSystemType( null, null );
+
+            return this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType )
+                   ?? ((AspectConfigurationAttribute) Attribute.GetCustomAttribute( aspectType, typeof(AspectConfigurationAttribute), true ))?.SerializerType
+                   ?? this.AspectWeaver.DefaultConfiguration?.SerializerType
+                   ?? (aspectType.IsSerializable ? typeof(BinaryAspectSerializer) : null);
+        }
 
         /// <summary>
         /// The configuration of the aspect: the one given with the instance (by an aspect provider), else the one the

@@ -98,10 +98,11 @@ namespace PostSharp.Sdk.AspectWeaver
             => declaration is IType type ? type : declaration.ParentType;
 
         /// <summary>
-        /// The declaring type as the code sees it: the given parent, else the canonical instance of the declaring type.
+        /// The declaring type as the code sees it: the given parent, else the canonical instance of the declaring type
+        /// (a type reference or specification is itself).
         /// </summary>
         private static ITypeSignature GetParentType( MetadataDeclaration declaration, object parentDeclaration )
-            => parentDeclaration as ITypeSignature ?? ((TypeDefDeclaration) GetDeclaringType( declaration )).GetCanonicalGenericInstance();
+            => parentDeclaration as ITypeSignature ?? (GetDeclaringType( declaration ) is TypeDefDeclaration typeDef ? typeDef.GetCanonicalGenericInstance() : GetDeclaringType( declaration ));
 
         private static IMethod FindMethod( ModuleDeclaration module, MethodBase method ) => module.FindMethod( method, BindingOptions.Default );
 

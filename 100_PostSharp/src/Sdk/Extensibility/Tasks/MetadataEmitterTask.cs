@@ -121,6 +121,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             this.implementationTypeDef = new TypeDefDeclaration();
             this.implementationTypeDef.Attributes = TypeAttributes.Sealed;
             this.implementationTypeDef.Name = ImplementationNameGenerator.GetImplementationTypeName( module, "MetadataDispenser" );
+            this.implementationTypeDef.BaseType = (IType) module.Cache.GetType( "System.Object, mscorlib" );
             module.Types.Add( this.implementationTypeDef );
             CompilerGeneratedAttributeHelper.AddAttributes( this.implementationTypeDef );
 
@@ -138,6 +139,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                                     MethodAttributes.Public;
             staticConstructor.Name = ".cctor";
             this.implementationTypeDef.Methods.Add( staticConstructor );
+            staticConstructor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( this.Project.Module.Cache.GetIntrinsic( IntrinsicType.Void ) );
 
             staticConstructor.MethodBody.RootInstructionBlock = staticConstructor.MethodBody.CreateInstructionBlock();
 

@@ -89,6 +89,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
         static partial void AddServices( ServiceConfigurationCollection services )
         {
             services.Add( new ServiceConfiguration( project => new AspectWeaver.MethodBodyWrapping.MethodBodyWrappingStrategyFactory( project ) ) );
+            services.Add( new ServiceConfiguration( project => new PostSharp.Sdk.Serialization.MetadataBasedSerializationBinderProvider() ) );
         }
 
         /// <summary>
