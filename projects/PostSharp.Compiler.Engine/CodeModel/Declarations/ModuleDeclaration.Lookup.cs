@@ -144,7 +144,10 @@ namespace PostSharp.Sdk.CodeModel
         public ITypeSignature FindType( Type type, BindingOptions bindingOptions = BindingOptions.Default )
         {
             if ( type.HasElementType || type.IsGenericParameter || (type.IsGenericType && !type.IsGenericTypeDefinition) )
-                return DeclarationSignatures.FindConstructedType( this, type, bindingOptions );
+            {
+                ITypeSignature constructed = DeclarationSignatures.FindConstructedType( this, type, bindingOptions );
+                return (bindingOptions & BindingOptions.RequireIType) != 0 ? this.GetType( constructed ) : constructed;
+            }
 
             // A type of the running core library stands for the type of the module's core library.
             if ( type.Assembly == typeof(object).Assembly && !this.IsMscorlib )
@@ -325,6 +328,13 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public IGenericMethodDefinition FindMethod( ITypeSignature type, string methodName, BindingOptions bindingOptions = BindingOptions.Default )
             => this.FindMethod( (INamedType) type, methodName, bindingOptions );
+
+        /// <summary>
+        /// Gets the method of a name and a number of parameters of a named type (without this overload, a named type and a
+        /// count would bind to the overload taking binding options).
+        /// </summary>
+        public IGenericMethodDefinition FindMethod( INamedType type, string methodName, int parameterCount, BindingOptions bindingOptions = BindingOptions.Default )
+            => this.FindMethod( (ITypeSignature) type, methodName, parameterCount, bindingOptions );
 
         /// <summary>
         /// Gets the method of a name and a number of parameters of a type (the first of them), or <c>null</c>.

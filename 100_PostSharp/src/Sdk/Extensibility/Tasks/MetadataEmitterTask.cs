@@ -120,8 +120,8 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             // We have to create the helper type.
             this.implementationTypeDef = new TypeDefDeclaration();
             this.implementationTypeDef.Attributes = TypeAttributes.Sealed;
+            this.implementationTypeDef.BaseType = module.Cache.GetType( typeof(object) );
             this.implementationTypeDef.Name = ImplementationNameGenerator.GetImplementationTypeName( module, "MetadataDispenser" );
-            this.implementationTypeDef.BaseType = (IType) module.Cache.GetType( "System.Object, mscorlib" );
             module.Types.Add( this.implementationTypeDef );
             CompilerGeneratedAttributeHelper.AddAttributes( this.implementationTypeDef );
 
@@ -139,7 +139,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                                     MethodAttributes.Public;
             staticConstructor.Name = ".cctor";
             this.implementationTypeDef.Methods.Add( staticConstructor );
-            staticConstructor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( this.Project.Module.Cache.GetIntrinsic( IntrinsicType.Void ) );
+            staticConstructor.ReturnParameter = ParameterDeclaration.CreateReturnParameter( this.implementationTypeDef.Module.Cache.GetIntrinsic( IntrinsicType.Void ) );
 
             staticConstructor.MethodBody.RootInstructionBlock = staticConstructor.MethodBody.CreateInstructionBlock();
 
