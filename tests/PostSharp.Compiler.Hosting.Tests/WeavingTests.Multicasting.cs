@@ -38,8 +38,8 @@ static class Program
         }
 
         // Multicasting: an assembly-level attribute on App.Services.* with a higher-priority exclusion of Hidden*, an
-        // aspect provider giving aspect instances (serialized, as [Serializable] aspects are), and an aspect dependency
-        // that puts Inner after Outer although Inner is written first.
+        // aspect provider giving aspect instances (serialized, as [Serializable] aspects are), and an aspect dependency:
+        // Second, applied after First, wraps it (its entry advice runs first), although First is written first.
         [Fact]
         public void AssemblyMulticastExclusionProviderAndDependencyChooseAndOrderTheAspects()
         {
@@ -60,11 +60,11 @@ public class Trace : OnMethodBoundaryAspect
 }
 
 [Serializable]
-public class Outer : OnMethodBoundaryAspect { public override void OnEntry( MethodExecutionArgs args ) { Console.WriteLine( ""outer"" ); } }
+public class First : OnMethodBoundaryAspect { public override void OnEntry( MethodExecutionArgs args ) { Console.WriteLine( ""first"" ); } }
 
 [Serializable]
-[AspectTypeDependency( AspectDependencyAction.Order, AspectDependencyPosition.After, typeof(Outer) )]
-public class Inner : OnMethodBoundaryAspect { public override void OnEntry( MethodExecutionArgs args ) { Console.WriteLine( ""inner"" ); } }
+[AspectTypeDependency( AspectDependencyAction.Order, AspectDependencyPosition.After, typeof(First) )]
+public class Second : OnMethodBoundaryAspect { public override void OnEntry( MethodExecutionArgs args ) { Console.WriteLine( ""second"" ); } }
 
 [Serializable]
 public class ProvideTrace : TypeLevelAspect, IAspectProvider
@@ -86,12 +86,12 @@ namespace App.Services
 
 static class Program
 {
-    [Inner] [Outer] static void Both() { Console.WriteLine( ""both"" ); }
+    [First] [Second] static void Both() { Console.WriteLine( ""both"" ); }
 
     static int Main() { App.Services.Svc.Run(); App.Services.HiddenSvc.Run(); Provided.Go(); Both(); return 0; }
 }" );
 
-            Assert.Equal( "trace Svc.Run\nsvc\nhidden\ntrace Provided.Go\ngo\nouter\ninner\nboth\n", output );
+            Assert.Equal( "trace Svc.Run\nsvc\nhidden\ntrace Provided.Go\ngo\nsecond\nfirst\nboth\n", output );
         }
 
         // The value that CompileTimeInitialize sets is in the aspect serialized at build time.
