@@ -352,13 +352,22 @@ namespace PostSharp.Sdk.AspectWeaver
         Type IAspectInstance.AspectType => this.AspectType.GetSystemType( null, null );
 
         /// <summary>
-        /// The type of the serializer that stores the aspect into the woven assembly (from the configuration), else
+        /// The type of the serializer that stores the aspect into the woven assembly: the one of the configuration (of
+        /// the instance, else the <see cref="AspectConfigurationAttribute"/> of the aspect class, else the weaver's), else
         /// <see cref="PortableAspectSerializer"/> for an aspect class that the portable formatter serializes
-        /// (<c>[PSerializable]</c> or its own <c>[Serializer]</c>).
+        /// (<c>[PSerializable]</c> or its own <c>[Serializer]</c>), <see cref="BinaryAspectSerializer"/> for a
+        /// <c>[Serializable]</c> aspect class; <b>null</b> (the aspect is constructed from its custom attribute) for another.
         /// </summary>
         public virtual Type GetSerializerType()
-            => this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType ) ?? this.AspectWeaver.DefaultConfiguration?.SerializerType ??
-               ( IsPortableSerializable( this.AspectType.GetSystemType( null, null ) ) ? typeof(PortableAspectSerializer) : null );
+        {
+            Type aspectType = this.AspectType.GetSystemType( null, null );
+
+            return this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType )
+                   ?? ((AspectConfigurationAttribute) Attribute.GetCustomAttribute( aspectType, typeof(AspectConfigurationAttribute), true ))?.SerializerType
+                   ?? this.AspectWeaver.DefaultConfiguration?.SerializerType
+                   ?? (IsPortableSerializable( aspectType ) ? typeof(PortableAspectSerializer) : null)
+                   ?? (aspectType.IsSerializable ? typeof(BinaryAspectSerializer) : null);
+        }
 
         private static bool IsPortableSerializable( Type aspectType )
             => aspectType.IsDefined( typeof(PSerializableAttribute), false ) ||
