@@ -10,7 +10,7 @@ namespace PostSharp.Reflection
     /// 32 bits), the row of the declaring type (next 16 bits) and the ordinal of the member in its type (low 16 bits).
     /// </summary>
     [Serializable]
-    [PSerializable]
+    [Serializer( typeof(Serializer) )]
     public readonly struct DeclarationIdentifier : IEquatable<DeclarationIdentifier>
     {
         private readonly long value;
@@ -57,5 +57,17 @@ namespace PostSharp.Reflection
         public static bool operator !=( DeclarationIdentifier left, DeclarationIdentifier right ) => left.value != right.value;
 
         public override string ToString() => "0x" + this.value.ToString( "x16" );
+
+        /// <summary>
+        /// Serializer of the identifier for the <see cref="PortableFormatter"/> (its value).
+        /// </summary>
+        public sealed class Serializer : ValueTypeSerializer<DeclarationIdentifier>
+        {
+            public override void SerializeObject( DeclarationIdentifier value, IArgumentsWriter constructorArguments )
+                => constructorArguments.SetValue( "value", value.value );
+
+            public override DeclarationIdentifier DeserializeObject( IArgumentsReader constructorArguments )
+                => new DeclarationIdentifier( constructorArguments.GetValue<long>( "value" ) );
+        }
     }
 }
