@@ -65,13 +65,14 @@ namespace PostSharp.Aspects.Advices
     }
 
     /// <summary>
-    /// When members are imported relatively to the introductions of the same aspect.
+    /// When members are imported relatively to the introductions of the same aspect: by default after them (the
+    /// member the aspect introduces or overrides), else before them (the member the type had before).
     /// </summary>
     public enum ImportMemberOrder
     {
         Default,
-        BeforeIntroductions = Default,
-        AfterIntroductions
+        AfterIntroductions = Default,
+        BeforeIntroductions
     }
 
     /// <summary>

@@ -36,11 +36,12 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
         }
 
         /// <summary>
-        /// Gets the position of an import relatively to the member introductions of the same aspect.
+        /// Gets the position of an import relatively to the member introductions of the same aspect, as the dependency
+        /// resolver orders structural transformations (it applies an object declared Before another after it).
         /// </summary>
         public static AspectDependencyPosition ToAspectDependencyPosition( this ImportMemberOrder order )
         {
-            return order == ImportMemberOrder.AfterIntroductions ? AspectDependencyPosition.After : AspectDependencyPosition.Before;
+            return order == ImportMemberOrder.AfterIntroductions ? AspectDependencyPosition.Before : AspectDependencyPosition.After;
         }
 
         /// <summary>
