@@ -146,7 +146,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
         {
             derivedGenericMap = genericMap;
 
-            if ( Equals( type, baseType, BindingOptions.Default ) )
+            if ( Equals( type, baseType, BindingOptions.Default ) || TypeSignature.TryConstrainGenericParameter( type, baseType, genericConstraintCollector ) )
             {
                 return 0;
             }

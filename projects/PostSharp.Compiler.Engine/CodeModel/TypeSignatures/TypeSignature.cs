@@ -268,7 +268,24 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
 
         int ITypeSignatureInternal.GetAssignmentDistance( ITypeSignature baseType, GenericMap genericMap, IsAssignableToOptions options,
                                                           GenericConstraintCollector genericConstraintCollector, out GenericMap derivedGenericMap )
-            => this.GetAssignmentDistance( baseType, genericMap, options, genericConstraintCollector, out derivedGenericMap );
+        {
+            if ( TryConstrainGenericParameter( this, baseType, genericConstraintCollector ) )
+            {
+                derivedGenericMap = genericMap;
+                return 0;
+            }
+
+            return this.GetAssignmentDistance( baseType, genericMap, options, genericConstraintCollector, out derivedGenericMap );
+        }
+
+        /// <summary>
+        /// Whether <paramref name="baseType"/> is a generic parameter that the collector (given while the generic
+        /// arguments of a method are inferred, as an advice's from the types its parameters are bound to) now binds to
+        /// <paramref name="type"/>.
+        /// </summary>
+        internal static bool TryConstrainGenericParameter( ITypeSignature type, ITypeSignature baseType, GenericConstraintCollector genericConstraintCollector )
+            => genericConstraintCollector != null && !( type.GetNakedType( TypeNakingOptions.Default ) is IGenericParameter ) &&
+               genericConstraintCollector.TryAddConstraint( baseType, type );
 
         /// <summary>
         /// Default rule: a signature is assignable only to an equal signature (distance 0); any other gives -1.
