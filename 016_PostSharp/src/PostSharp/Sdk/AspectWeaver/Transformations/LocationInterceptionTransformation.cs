@@ -16,6 +16,8 @@ using PostSharp.Sdk.Utilities;
 using PostSharp.Sdk.WeavingSymbols;
 using Arguments = PostSharp.Aspects.Arguments;
 using PostSharp.Aspects;
+using PostSharp.Aspects.Advices;
+using PostSharp.Sdk.AspectWeaver.AdviceParameterBindings;
 
 #endregion
 
@@ -32,10 +34,12 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
         private readonly LocationInterceptionAdviceOptimizations setAdviceOpt;
         private readonly Assets assets;
         private readonly LocationInterceptionAdviceArgsBuilder adviceArgsBuilder;
+        private readonly LocationInterceptionAdvices advices;
 
         public LocationInterceptionTransformation( AspectWeaver parentAspectWeaver, ref LocationInterceptionAdvices advices ) : base(parentAspectWeaver)
         
         {
+            this.advices = advices;
             ModuleDeclaration module = AspectInfrastructureTask.Project.Module;
             // Assets are cached per module, so the reflection lookups of the runtime types are
             // done once per module and shared by every transformation.
@@ -381,6 +385,15 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         AddSymJoinPoint( context.OriginalTargetElement, context.MethodSemantic, context.Ordinal,
                                          context.MethodSemantic == MethodSemantics.Getter ? this.getterSymAttributes : this.setterSymAttributes );
 
+                    // An advice whose parameters are bound ([Binding], [LocationValue], [DeclarationIdentifier]...) is
+                    // called with them instead of the args object.
+                    AdviceInstance advice = context.MethodSemantic == MethodSemantics.Getter ? this.parent.advices.Get : this.parent.advices.Set;
+                    if ( !advice.HasLegacyParameter && advice.AdviceInfo != null && advice.AdviceInfo.HasParameter )
+                    {
+                        this.ImplementBoundParameters( context, advice, targetProperty, effectiveMethodSignature, instructionWriter );
+                        return;
+                    }
+
                     // Create try/finally.
                     InstructionBlock eventDispatchBlock, handlerInvocationWrapperBody, handlerInvocationWrapperFinallyBody, handlerInvocationWrapperEndBlock;
 
@@ -520,6 +533,67 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
             {
                 return LocationBindingTypeBuilder.CreateLocationBindingType( this.AspectWeaverInstance, context, targetProperty.Name,
                                                                              new GenericMap( targetProperty.Module, new[] { this.locationType }, null ), targetProperty );
+            }
+
+            /// <summary>
+            /// Calls an advice whose parameters are bound: the aspect, then each parameter as its binding loads it (the
+            /// location value the setter is given, the location's binding, its identifier...), the advice method
+            /// instantiated for the location.
+            /// </summary>
+            private void ImplementBoundParameters( MethodBodyTransformationContext context, AdviceInstance advice, PropertyDeclaration targetProperty,
+                                                   IMethodSignature effectiveMethodSignature, InstructionWriter instructionWriter )
+            {
+                MethodMapping methodMapping = context.MethodMapping;
+                GenericMethodReference handlerSpec = advice.GetAdviceMethodSpec( this.AspectWeaverInstance, new PointcutMatch( targetProperty ),
+                                                                                 effectiveMethodSignature, this.abstractBindingType );
+
+                InstructionBlock block = context.InstructionBlock.AddChildBlock( null, NodePosition.After, null );
+                block.MethodBody.MaxStack = -1;
+                block.MethodBody.InitLocalVariables = true;
+                instructionWriter.AttachInstructionSequence( block.AddInstructionSequence( null, NodePosition.After, null ) );
+                MethodMappingWriter mappingWriter = methodMapping.CreateWriter();
+
+                AdviceParameterBindingStateBag stateBag = this.parent.advices.AdviceGroup.CreateAdviceParameterBindingInstances();
+                LocationValueAdviceParameterBinding valueBinding = null;
+                foreach ( AdviceParameterBinding parameter in advice.AdviceInfo.GetParameters() )
+                {
+                    if ( parameter is LocationValueAdviceParameterBinding locationValue )
+                    {
+                        valueBinding = locationValue;
+                        valueBinding.Initialize( methodMapping, targetProperty, block.MethodBody, stateBag.GetState<LocationValueAttribute>() );
+
+                        if ( context.MethodSemantic == MethodSemantics.Setter )
+                        {
+                            valueBinding.EmitStoreValue( instructionWriter, stateBag.GetState<LocationValueAttribute>(),
+                                                         w => mappingWriter.EmitLoadArgument( methodMapping.MethodSignature.ParameterCount - 1, w ) );
+                        }
+                    }
+                }
+
+                if ( !handlerSpec.Method.IsStatic )
+                    this.AspectWeaverInstance.AspectRuntimeInstanceField.EmitLoadField( instructionWriter, mappingWriter );
+
+                stateBag.EmitLoadParameters( advice.AdviceInfo,
+                                             new AdviceParameterBindingEmitContext
+                                             {
+                                                 AspectWeaverInstance = this.AspectWeaverInstance,
+                                                 TargetDeclaration = targetProperty,
+                                                 OriginalTargetDeclaration = (MetadataDeclaration) this.targetLocation,
+                                                 InstructionWriter = instructionWriter,
+                                                 MethodMappingWriter = mappingWriter,
+                                                 BindingField = this.bindingTypeInfo.SingletonField.GetGenericInstance( this.bindingTypeInfo.BindingToCalledGenericMap )
+                                             } );
+
+                instructionWriter.EmitInstructionMethod( handlerSpec.Method.GetCallOpCode(), handlerSpec.GetInstance( targetProperty.Module, methodMapping.GenericMap ) );
+
+                // A getter returns the value the advice left in the location value.
+                if ( context.MethodSemantic == MethodSemantics.Getter && valueBinding != null )
+                {
+                    valueBinding.EmitLoadValue( instructionWriter, stateBag.GetState<LocationValueAttribute>() );
+                    instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Stloc, context.ReturnValueVariable );
+                }
+
+                instructionWriter.DetachInstructionSequence();
             }
 
             private RedirectInfo ImplementBindingHandler(LocationBindingTypeBuilder bindingTypeInfo, MethodSemantics semantic,
