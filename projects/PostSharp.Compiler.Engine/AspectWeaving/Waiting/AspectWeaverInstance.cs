@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
@@ -181,10 +182,62 @@ namespace PostSharp.Sdk.AspectWeaver
             return true;
         }
 
+        private readonly List<AdviceWeaver> dynamicAdviceWeavers = new List<AdviceWeaver>();
+
         /// <summary>
-        /// Adds the advices that the aspect provides at build time (dynamic advising); <b>false</b> on error.
+        /// Adds the advices that the aspect provides at build time (dynamic advising: the advice instances of an
+        /// <see cref="IAdviceProvider"/>, each given to the plug-ins' weaver of its kind with the aspect member it names);
+        /// <b>false</b> on error.
         /// </summary>
-        public virtual bool PopulateDynamicAdvices() => true;
+        public virtual bool PopulateDynamicAdvices()
+        {
+            if ( !( this.Aspect is IAdviceProvider provider ) )
+                return true;
+
+            List<AdviceInstance> advices = null;
+            this.AspectWeaver.ExecuteUserCode( this.AspectWeaver.AspectType, () => advices = provider.ProvideAdvices( this.TargetReflectionObject )?.ToList() );
+            if ( advices == null )
+                return true;
+
+            ModuleDeclaration module = this.AspectWeaver.Module;
+            Dictionary<IFactory<AdviceWeaver>, AdviceWeaver> adviceWeavers = new Dictionary<IFactory<AdviceWeaver>, AdviceWeaver>();
+
+            foreach ( AdviceInstance advice in advices )
+            {
+                IType adviceType = (IType) module.FindType( advice.GetType() );
+                IFactory<AdviceWeaver> factory = this.AspectWeaver.AspectWeaverTask.PlugInManager.GetDynamicAdviceWeaverFactory( adviceType );
+                if ( factory == null )
+                {
+                    AspectWeaverMessageSource.Instance.Write( this.TargetElement, SeverityType.Error, "LA0047", adviceType );
+                    return false;
+                }
+
+                if ( !adviceWeavers.TryGetValue( factory, out AdviceWeaver adviceWeaver ) )
+                {
+                    adviceWeaver = factory.Create();
+                    adviceWeaver.Initialize( this.AspectWeaver );
+                    adviceWeavers.Add( factory, adviceWeaver );
+                }
+
+                MetadataDeclaration aspectMember = advice.AspectMember is MethodBase method
+                    ? (MetadataDeclaration) module.FindMethod( method, BindingOptions.Default ).GetMethodDefinition()
+                    : module.FindField( (FieldInfo) advice.AspectMember, BindingOptions.Default ).GetFieldDefinition();
+                AdviceInfo adviceInfo = new AdviceInfo( advice, aspectMember, this.AspectType.GetGenericContext(), module );
+                adviceInfo.Initialize( this.AspectWeaver, adviceWeaver.DefaultLinesOfCodeAvoided );
+
+                if ( adviceWeaver.ValidateAdvice( adviceInfo ) )
+                    adviceWeaver.AddAdvice( adviceInfo );
+            }
+
+            foreach ( AdviceWeaver adviceWeaver in adviceWeavers.Values )
+            {
+                adviceWeaver.EndAddAdvices();
+                this.RequiresRuntimeInstance |= adviceWeaver.RequiresRuntimeInstance;
+                this.dynamicAdviceWeavers.Add( adviceWeaver );
+            }
+
+            return true;
+        }
 
         /// <summary>
         /// Prepares the runtime infrastructure of the instance in the implementation type of its target type.
@@ -337,7 +390,7 @@ namespace PostSharp.Sdk.AspectWeaver
             AspectWeaverTransformationAdder adder = new AspectWeaverTransformationAdder( this );
             this.ProvideAspectTransformations( adder );
 
-            foreach ( AdviceWeaver adviceWeaver in this.AspectWeaver.AdviceWeavers )
+            foreach ( AdviceWeaver adviceWeaver in this.AspectWeaver.AdviceWeavers.Concat( this.dynamicAdviceWeavers ) )
             {
                 adviceWeaver.ProvideTransformations( this, adder );
             }
