@@ -192,7 +192,8 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 
                     switch ( this.location.LocationKind )
                     {
-                        case LocationKind.Field when (memberTypes & ImportKind.Field) != 0:
+                        // The location binding import asks for a property: a field location is bound as a field.
+                        case LocationKind.Field when (memberTypes & (ImportKind.Field | ImportKind.Property)) != 0:
                             FieldDefDeclaration field = typeDef.Fields.GetByName( this.location.Name );
                             return field == null ? null : new GenericFieldReference( field, genericMap );
 
