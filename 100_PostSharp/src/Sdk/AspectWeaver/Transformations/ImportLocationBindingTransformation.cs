@@ -303,7 +303,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 }
             }
 
-            private class InstantiateLocationBindingCollectionInitializationClient : ITypeInitializationClient
+            private class InstantiateLocationBindingCollectionInitializationClient : ITypeInitializationClient, IAspectInstanceAwareDependencyObject
             {
                 private readonly AspectWeaverInstance aspectWeaverInstance;
                 private readonly GenericFieldReference aspectField;
@@ -329,9 +329,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                                                                                         "CreateBindingCollections"),
                                                                                     new ProvideAspectRoleDependency(
                                                                                         "AspectSystemInitialization"),
+                                                                                    // The collection is stored into the aspect instance: after its creation.
                                                                                     new AspectDependency(
                                                                                         AspectDependencyAction.Order,
-                                                                                        AspectDependencyPosition.Before,
+                                                                                        AspectDependencyPosition.After,
                                                                                         new AndDependencyCondition(
                                                                                             new SameAspectInstanceDependencyCondition(),
                                                                                             new AspectRoleDependencyCondition(
@@ -357,6 +358,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 {
                     get { return false; }
                 }
+
+                AspectWeaverInstance IAspectInstanceAwareDependencyObject.AspectWeaverInstance => this.aspectWeaverInstance;
 
                 public void Emit(InstructionWriter writer, InstructionBlock block, TypeInitializationClientScopes scope)
                 {
