@@ -498,7 +498,7 @@ namespace PostSharp.Sdk.CodeModel
             switch ( reflectionObject )
             {
                 case Type type:
-                    declaration = this.FindType( type, options ) as MetadataDeclaration;
+                    declaration = this.FindType( type, options | BindingOptions.RequireIType ) as MetadataDeclaration;
                     break;
                 case MethodBase method:
                     declaration = this.FindMethod( method, options ) as MetadataDeclaration;

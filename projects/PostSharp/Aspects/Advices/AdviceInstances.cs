@@ -140,8 +140,10 @@ namespace PostSharp.Aspects.Advices
 
     /// <summary>
     /// A property of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>: woven code builds it
-    /// from delegates bound to the accessors of the property on the target object.
+    /// from delegates bound to the accessors of the property on the target object. Serializable, as the field that holds
+    /// it is serialized with its aspect at build time (when it is still empty).
     /// </summary>
+    [Serializable]
     public sealed class Property<TValue>
     {
         public Property( PropertyGetter<TValue> getter, PropertySetter<TValue> setter )
@@ -160,6 +162,7 @@ namespace PostSharp.Aspects.Advices
     /// <summary>
     /// An indexed property of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>.
     /// </summary>
+    [Serializable]
     public sealed class Property<TValue, TIndex>
     {
         public Property( PropertyGetter<TValue, TIndex> getter, PropertySetter<TValue, TIndex> setter )
@@ -182,6 +185,7 @@ namespace PostSharp.Aspects.Advices
     /// An event of the target type imported into an aspect by <see cref="ImportMemberAttribute"/>: woven code builds it
     /// from delegates bound to the accessors of the event on the target object.
     /// </summary>
+    [Serializable]
     public sealed class Event<TDelegate>
     {
         public Event( EventAccessor<TDelegate> adder, EventAccessor<TDelegate> remover )
