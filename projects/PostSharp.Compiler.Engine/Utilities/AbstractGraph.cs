@@ -5,9 +5,9 @@ namespace PostSharp.Sdk.Utilities
     /// <summary>
     /// Directed graph over the vertices <c>0</c> to <c>n-1</c>, as the aspect dependency resolver orders dependency
     /// objects: edges added one by one, from the object that comes later to the object it comes after, then a
-    /// breadth-first search from each root that gives every vertex the opposite of its longest distance from the roots
-    /// and its predecessor, and reports a cycle. Sorted by that value, a vertex comes before the vertices whose edges
-    /// lead to it.
+    /// breadth-first search from each root that gives every vertex the number of vertices less its longest distance
+    /// from the roots (1 or more; the resolver takes -1 for "no value yet") and its predecessor, and reports a cycle.
+    /// Sorted by that value, a vertex comes before the vertices whose edges lead to it.
     /// </summary>
     public abstract class AbstractGraph
     {
@@ -55,11 +55,12 @@ namespace PostSharp.Sdk.Utilities
         }
 
         /// <summary>
-        /// Visits the vertices reachable from <paramref name="start"/>, lowering the distance of each to the opposite of
-        /// the length of the longest path from the vertices visited so far, and setting its predecessor on that path.
+        /// Visits the vertices reachable from <paramref name="start"/>, lowering the distance of each to the number of
+        /// vertices less the length of the longest path from the vertices visited so far, and setting its predecessor on
+        /// that path.
         /// </summary>
-        /// <param name="start">Vertex where the search starts (distance 0 unless an earlier search reached it).</param>
-        /// <param name="distances">Distance of each vertex, 0 or below (<see cref="int.MaxValue"/>: not visited); kept across calls.</param>
+        /// <param name="start">Vertex where the search starts (distance <see cref="VertexCount"/> unless an earlier search reached it).</param>
+        /// <param name="distances">Distance of each vertex, 1 to <see cref="VertexCount"/> (<see cref="int.MaxValue"/>: not visited); kept across calls.</param>
         /// <param name="predecessors">Predecessor of each vertex (<see cref="int.MaxValue"/>: none).</param>
         /// <returns>-1 when the reachable vertices form no cycle, else a vertex of a cycle, whose predecessors lead
         /// around the cycle back to it.</returns>
@@ -67,7 +68,7 @@ namespace PostSharp.Sdk.Utilities
         {
             if ( distances[start] == int.MaxValue )
             {
-                distances[start] = 0;
+                distances[start] = this.VertexCount;
             }
 
             Queue<int> queue = new Queue<int>();
@@ -88,7 +89,7 @@ namespace PostSharp.Sdk.Utilities
                     distances[successor] = distance;
                     predecessors[successor] = vertex;
 
-                    if ( -distance >= this.VertexCount )
+                    if ( distance <= 0 )
                     {
                         // No path without a cycle is that long: walking back the predecessors as many steps as there
                         // are vertices ends on the cycle.
