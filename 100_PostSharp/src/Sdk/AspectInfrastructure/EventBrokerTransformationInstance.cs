@@ -796,7 +796,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
         private static readonly AspectDependency[] staticDependencies = new AspectDependency[]
                 {
                     new ProvideAspectRoleDependency("Event Broker"),
-                    new AspectDependency(AspectDependencyAction.Order, AspectDependencyPosition.Before, new TrueDependencyCondition())
+                    new AspectDependency(AspectDependencyAction.Order, AspectDependencyPosition.After, new TrueDependencyCondition())
                 };
 
         bool IAspectDependencyObject.HasEffect(string effect)
