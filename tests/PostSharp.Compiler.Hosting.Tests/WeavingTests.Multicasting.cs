@@ -39,7 +39,7 @@ static class Program
 
         // Multicasting: an assembly-level attribute on App.Services.* with a higher-priority exclusion of Hidden*, an
         // aspect provider giving aspect instances (serialized, as [Serializable] aspects are), and an aspect dependency:
-        // Second, applied after First, wraps it (its entry advice runs first), although First is written first.
+        // Second, declared After First, runs its entry advice after First's, although Second is written first.
         [Fact]
         public void AssemblyMulticastExclusionProviderAndDependencyChooseAndOrderTheAspects()
         {
@@ -86,12 +86,12 @@ namespace App.Services
 
 static class Program
 {
-    [First] [Second] static void Both() { Console.WriteLine( ""both"" ); }
+    [Second] [First] static void Both() { Console.WriteLine( ""both"" ); }
 
     static int Main() { App.Services.Svc.Run(); App.Services.HiddenSvc.Run(); Provided.Go(); Both(); return 0; }
 }" );
 
-            Assert.Equal( "trace Svc.Run\nsvc\nhidden\ntrace Provided.Go\ngo\nsecond\nfirst\nboth\n", output );
+            Assert.Equal( "trace Svc.Run\nsvc\nhidden\ntrace Provided.Go\ngo\nfirst\nsecond\nboth\n", output );
         }
 
         // The value that CompileTimeInitialize sets is in the aspect serialized at build time.
