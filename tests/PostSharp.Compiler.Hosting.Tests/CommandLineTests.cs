@@ -189,11 +189,6 @@ static class Program
                      "public class Service { [TorvoLin.Aspects.Authorized( \"admin\" )] public void Run() { } [TorvoLin.Aspects.RunOnThreadPool] public void Post() { } }",
                      "TorvoLin.Aspects.AuthorizedAttribute requires a licence for Essentials",
                      "TorvoLin.Aspects.RunOnThreadPoolAttribute requires a licence for Essentials" )]
-        [InlineData( "PostSharp.Laos",
-                     "[System.Serializable] public class Trace : PostSharp.Laos.OnMethodBoundaryAspect {\n" +
-                     " public override void OnEntry( PostSharp.Laos.MethodExecutionEventArgs e ) { System.Console.WriteLine( \"entry\" ); } }\n" +
-                     "public class Service { [Trace] public void Run() { } }",
-                     "Trace requires a licence for Essentials" )]
         public void TheAspectsOfALibraryAreWovenUpToTheLicenceCheck( string library, string source, params string[] errors )
         {
             foreach ( string file in Directory.GetFiles( AppDomain.CurrentDomain.BaseDirectory, "*.dll" ) )

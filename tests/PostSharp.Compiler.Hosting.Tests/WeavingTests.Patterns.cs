@@ -1,0 +1,82 @@
+using Xunit;
+
+namespace PostSharp.Compiler.Hosting.Tests
+{
+    public partial class WeavingTests
+    {
+        // 125's sample aspects woven and run: [Authenticated] and [Authorized] refuse a caller whose principal is not
+        // authenticated, resp. not in the role, and let the others through; [RunOnThreadPool] runs its method on a pool
+        // thread.
+        [Fact]
+        public void TheSampleAspectsCheckThePrincipalAndRunOnThePool()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using System.Security.Principal;
+using System.Threading;
+using TorvoLin.Aspects;
+
+static class Program
+{
+    [Authenticated] static void Open() { Console.WriteLine( ""opened"" ); }
+    [Authorized( ""admin"" )] static void Administer() { Console.WriteLine( ""administered"" ); }
+    [RunOnThreadPool] static void Post( ManualResetEvent done ) { Console.WriteLine( ""pool "" + Thread.CurrentThread.IsThreadPoolThread ); done.Set(); }
+
+    static void As( string name, string role, Action action )
+    {
+        Thread.CurrentPrincipal = new GenericPrincipal( new GenericIdentity( name ), new[] { role } );
+        try { action(); } catch ( UnauthorizedAccessException e ) { Console.WriteLine( e.Message ); }
+    }
+
+    static int Main()
+    {
+        As( """", ""admin"", Open );
+        As( ""ann"", ""user"", Open );
+        As( ""ann"", ""user"", Administer );
+        As( ""bob"", ""admin"", Administer );
+        ManualResetEvent done = new ManualResetEvent( false );
+        Post( done );
+        done.WaitOne();
+        return 0;
+    }
+}", "TorvoLin.Aspects" );
+
+            Assert.Equal( "You are unauthorized to use this application.\nopened\n" +
+                          "You are not authorized to use this application.\nadministered\npool True\n", output );
+        }
+
+        // 069's 1.x OnMethodBoundaryAspect woven and run: its 1.x handlers get the method, the arguments and the tag
+        // given at entry; what they change (the return value; on an exception, the flow behaviour) reaches the call.
+        [Fact]
+        public void ALaosMethodBoundaryAspectRunsItsHandlersAroundTheMethod()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using PostSharp.Laos;
+
+[Serializable]
+public class Trace : OnMethodBoundaryAspect
+{
+    public override void OnEntry( MethodExecutionEventArgs e ) { e.MethodExecutionTag = ""tag""; Console.WriteLine( ""entry "" + e.Method.Name + "" "" + string.Join( "","", e.GetReadOnlyArgumentArray() ) ); }
+    public override void OnSuccess( MethodExecutionEventArgs e ) { Console.WriteLine( ""success "" + e.ReturnValue + "" "" + e.MethodExecutionTag ); e.ReturnValue = (int) e.ReturnValue + 1; }
+    public override void OnException( MethodExecutionEventArgs e ) { Console.WriteLine( ""exception "" + e.Exception.Message ); e.ReturnValue = -1; e.FlowBehavior = PostSharp.Aspects.FlowBehavior.Return; }
+    public override void OnExit( MethodExecutionEventArgs e ) { Console.WriteLine( ""exit "" + e.MethodExecutionTag ); }
+}
+
+static class Program
+{
+    [Trace] static int Square( int x ) { if ( x < 0 ) throw new ArgumentException( ""negative"" ); return x * x; }
+
+    static int Main()
+    {
+        Console.WriteLine( Square( 3 ) );
+        Console.WriteLine( Square( -2 ) );
+        return 0;
+    }
+}", "PostSharp.Laos" );
+
+            Assert.Equal( "entry Square 3\nsuccess 9 tag\nexit tag\n10\n" +
+                          "entry Square -2\nexception negative\nexit tag\n-1\n", output );
+        }
+    }
+}
