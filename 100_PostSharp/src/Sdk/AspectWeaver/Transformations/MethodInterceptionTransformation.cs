@@ -570,8 +570,11 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
         public AspectWeaverTransformationInstance CreateInstance(AspectWeaverInstance aspectWeaverInstance,
             SymJoinPointAttributes symJoinPointAttributes)
         {
+            // The advice of a generic aspect class is called on the type of the aspect instance (e.g. CacheResultAspect<object>).
+            GenericMethodReference onInvoke = this.advices.OnInvoke.Method;
+            ModuleDeclaration module = AspectInfrastructureTask.Project.Module;
             return new MethodInterceptionTransformationInstance(this, aspectWeaverInstance, symJoinPointAttributes, 
-                this.advices.OnInvoke.Method);
+                new GenericMethodReference(onInvoke.Method, onInvoke.GenericMap.Translate(module).Apply(aspectWeaverInstance.AspectType.GetGenericContext().Translate(module))));
         }
 
         public AspectWeaverTransformationInstance CreateInstance(AspectWeaverInstance aspectWeaverInstance,
