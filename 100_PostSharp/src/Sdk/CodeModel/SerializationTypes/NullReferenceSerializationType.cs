@@ -92,7 +92,7 @@ internal sealed class NullReferenceSerializationType : SerializationType
 
     public override SerializationType Translate(ModuleDeclaration module)
     {
-        throw new NotImplementedException();
+        return GetInstance(module);
     }
 
     public override int GetCanonicalHashCode()
