@@ -78,6 +78,12 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 string name = handlerMethod.Method.Name;
 
                 GenericMethodReference existingMethod = BindingHelper.FindMethod( targetType, name, method, BindingOptions.Default );
+
+                // A method of an interface that the type implements is no method of the type that the introduced one overrides.
+                if ( existingMethod != null && existingMethod.Method.DeclaringType.IsInterface )
+                {
+                    existingMethod = null;
+                }
                 ignored = false;
                 MethodDefDeclaration existingMethodDef = null;
                 MethodDefDeclaration movedMethodDef = null;
