@@ -1569,6 +1569,12 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             public bool RequiresWeave(WeavingContext context)
             {
+                // Only a constructor's call of a base or sibling constructor goes to the depth constructor; a newobj
+                // keeps the public constructor, which calls the depth constructor and then OnInstanceConstructed.
+                if (context.InstructionReader.CurrentInstruction.OpCodeNumber == OpCodeNumber.Newobj)
+                {
+                    return false;
+                }
 
                 if (!context.InstructionReader.CurrentInstruction.MethodOperand.DeclaringType.IsValueType())
                 {
