@@ -8,6 +8,7 @@ using PostSharp.Aspects.Serialization;
 using PostSharp.Extensibility;
 using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Reflection;
+using PostSharp.Serialization;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.CodeModel.Collections;
@@ -353,7 +354,8 @@ namespace PostSharp.Sdk.AspectWeaver
         /// <summary>
         /// The type of the serializer that stores the aspect into the woven assembly: the one of the configuration (of
         /// the instance, else the <see cref="AspectConfigurationAttribute"/> of the aspect class, else the weaver's), else
-        /// <see cref="BinaryAspectSerializer"/> for a <c>[Serializable]</c> aspect class; <b>null</b> (the aspect is
+        /// <see cref="BinaryAspectSerializer"/> for a <c>[Serializable]</c> aspect class, <see cref="PortableAspectSerializer"/>
+        /// for a <c>[PSerializable]</c> one or one that names its <c>[Serializer]</c>; <b>null</b> (the aspect is
         /// constructed from its custom attribute) for another.
         /// </summary>
         public virtual Type GetSerializerType()
@@ -363,7 +365,9 @@ namespace PostSharp.Sdk.AspectWeaver
             return this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType )
                    ?? ((AspectConfigurationAttribute) Attribute.GetCustomAttribute( aspectType, typeof(AspectConfigurationAttribute), true ))?.SerializerType
                    ?? this.AspectWeaver.DefaultConfiguration?.SerializerType
-                   ?? (aspectType.IsSerializable ? typeof(BinaryAspectSerializer) : null);
+                   ?? (aspectType.IsSerializable ? typeof(BinaryAspectSerializer) : null)
+                   ?? (aspectType.IsDefined( typeof(PSerializableAttribute), false ) || aspectType.IsDefined( typeof(SerializerAttribute), false )
+                           ? typeof(PortableAspectSerializer) : null);
         }
 
         /// <summary>
