@@ -4,6 +4,72 @@ namespace PostSharp.Compiler.Hosting.Tests
 {
     public partial class WeavingTests
     {
+        // [CacheResult] woven and run on the in-memory backend: the second call returns the cached value (an async
+        // method's too, through CacheResultAspect<int>) until a method with the invalidation aspect, which the program's
+        // provider gives, invalidates the value's dependency; the next call recomputes it.
+        [Fact]
+        public void ACachedMethodReturnsItsCachedValueUntilAnInvalidatingMethodRuns()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using PostSharp.Aspects;
+using PostSharp.Patterns.Caching;
+using PostSharp.Patterns.Caching.Backends;
+using PostSharp.Patterns.Caching.ConfigurationModel;
+using PostSharp.Patterns.Caching.KeyBuilders;
+
+[Serializable]
+public class InvalidatesAttribute : MethodLevelAspect, IAspectProvider
+{
+    public IEnumerable<AspectInstance> ProvideAspects( object target )
+    {
+        CacheInvalidationConfiguration configuration = new CacheInvalidationConfiguration();
+        configuration.AssignProfileNameByTarget( target );
+        yield return new AspectInstance( target, new InvalidateCacheByMethodAspect( configuration, InvalidateCacheByMethodAspect.DependencyKind.Parameter, 0 ) );
+    }
+}
+
+public class Customer { public string Name; }
+
+public class Repository
+{
+    int calls;
+
+    [CacheResult] public string GetOrders( Customer customer )
+    {
+        CacheController.Context.AddObjectDependency( customer );
+        return customer.Name + "" #"" + ++this.calls;
+    }
+
+    [CacheResult] public async Task<int> CountAsync( string name ) { await Task.Delay( 1 ); return ++this.calls; }
+
+    [Invalidates] public void UpdateOrders( Customer customer ) { }
+}
+
+static class Program
+{
+    static int Main()
+    {
+        CachingServices.DefaultBackend = new MemoryCachingBackend();
+        CacheConfiguration.Backend = CachingServices.DefaultBackend;
+        CacheConfiguration.KeyBuilder = new StringCacheKeyBuilder();
+        CacheProfileConfigurationCollection.Instance.Add( new CacheProfileConfiguration { Name = CacheProfileConfiguration.DefaultName, Enabled = true } );
+
+        Repository repository = new Repository();
+        Customer ann = new Customer { Name = ""ann"" };
+        Console.WriteLine( repository.GetOrders( ann ) + "" "" + repository.GetOrders( ann ) );
+        repository.UpdateOrders( ann );
+        Console.WriteLine( repository.GetOrders( ann ) );
+        Console.WriteLine( repository.CountAsync( ""a"" ).Result + "" "" + repository.CountAsync( ""a"" ).Result );
+        return 0;
+    }
+}", "PostSharp.Patterns.Caching", "PostSharp.Patterns.Common", "System.Collections.Immutable" );
+
+            Assert.Equal( "ann #1 ann #1\nann #2\n3 3\n", output );
+        }
+
         // 125's sample aspects woven and run: [Authenticated] and [Authorized] refuse a caller whose principal is not
         // authenticated, resp. not in the role, and let the others through; [RunOnThreadPool] runs its method on a pool
         // thread.
