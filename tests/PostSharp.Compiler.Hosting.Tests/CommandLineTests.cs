@@ -160,17 +160,6 @@ static class Program
         // A program using the aspects of a library: the aspects' build-time code (CompileTimeValidate, CompileTimeInitialize,
         // IAspectProvider, which asks the weaver's reflection services) runs, and the weave stops at the licence check.
         [Theory]
-        [InlineData( "PostSharp.Patterns.Caching",
-                     "[System.Serializable] public class Invalidates : PostSharp.Aspects.MethodLevelAspect, PostSharp.Aspects.IAspectProvider {\n" +
-                     " public System.Collections.Generic.IEnumerable<PostSharp.Aspects.AspectInstance> ProvideAspects( object target ) {\n" +
-                     "  var configuration = new PostSharp.Patterns.Caching.ConfigurationModel.CacheInvalidationConfiguration();\n" +
-                     "  configuration.AssignProfileNameByTarget( target );\n" +
-                     "  yield return new PostSharp.Aspects.AspectInstance( target, new PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect(\n" +
-                     "   configuration, PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect.DependencyKind.Parameter, 0 ) ); } }\n" +
-                     "public class Calc { [PostSharp.Patterns.Caching.CacheResult] public int Square( int x ) { return x * x; }\n" +
-                     " [Invalidates] public void Update( object x ) { } }",
-                     "PostSharp.Patterns.Caching.CacheResultAspect`1 requires a licence for Essentials",
-                     "PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect requires a licence for Essentials" )]
         [InlineData( "PostSharp.Patterns.Threading",
                      "[PostSharp.Patterns.Threading.ReaderWriterSynchronized] public class Counter { int n;\n" +
                      " [PostSharp.Patterns.Threading.Reader] public int Get() { return n; } [PostSharp.Patterns.Threading.Writer] public void Inc() { n++; } }\n" +

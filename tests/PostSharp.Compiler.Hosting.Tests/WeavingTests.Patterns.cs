@@ -111,19 +111,23 @@ static class Program
                           "You are not authorized to use this application.\nadministered\npool True\n", output );
         }
 
-        // 069's 1.x OnMethodBoundaryAspect woven and run: its 1.x handlers get the method, the arguments and the tag
-        // given at entry; what they change (the return value; on an exception, the flow behaviour) reaches the call.
+        // 069's 1.x OnMethodBoundaryAspect woven and run: its 1.x build-time hook names the method (the aspect is
+        // serialized at build time); its 1.x handlers get the arguments and the tag given at entry; what they change (the
+        // return value; on an exception, the flow behaviour) reaches the call.
         [Fact]
         public void ALaosMethodBoundaryAspectRunsItsHandlersAroundTheMethod()
         {
             string output = this.WeaveAndRun( @"
 using System;
+using System.Reflection;
 using PostSharp.Laos;
 
 [Serializable]
 public class Trace : OnMethodBoundaryAspect
 {
-    public override void OnEntry( MethodExecutionEventArgs e ) { e.MethodExecutionTag = ""tag""; Console.WriteLine( ""entry "" + e.Method.Name + "" "" + string.Join( "","", e.GetReadOnlyArgumentArray() ) ); }
+    string name;
+    public override void CompileTimeInitialize( MethodBase method ) { this.name = method.DeclaringType.Name + ""."" + method.Name; }
+    public override void OnEntry( MethodExecutionEventArgs e ) { e.MethodExecutionTag = ""tag""; Console.WriteLine( ""entry "" + this.name + "" "" + string.Join( "","", e.GetReadOnlyArgumentArray() ) ); }
     public override void OnSuccess( MethodExecutionEventArgs e ) { Console.WriteLine( ""success "" + e.ReturnValue + "" "" + e.MethodExecutionTag ); e.ReturnValue = (int) e.ReturnValue + 1; }
     public override void OnException( MethodExecutionEventArgs e ) { Console.WriteLine( ""exception "" + e.Exception.Message ); e.ReturnValue = -1; e.FlowBehavior = PostSharp.Aspects.FlowBehavior.Return; }
     public override void OnExit( MethodExecutionEventArgs e ) { Console.WriteLine( ""exit "" + e.MethodExecutionTag ); }
@@ -141,8 +145,8 @@ static class Program
     }
 }", "PostSharp.Laos" );
 
-            Assert.Equal( "entry Square 3\nsuccess 9 tag\nexit tag\n10\n" +
-                          "entry Square -2\nexception negative\nexit tag\n-1\n", output );
+            Assert.Equal( "entry Program.Square 3\nsuccess 9 tag\nexit tag\n10\n" +
+                          "entry Program.Square -2\nexception negative\nexit tag\n-1\n", output );
         }
     }
 }
