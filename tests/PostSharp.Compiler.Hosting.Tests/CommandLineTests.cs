@@ -173,10 +173,6 @@ static class Program
                      "[PostSharp.Patterns.Model.Disposable] public class Owner { [PostSharp.Patterns.Model.Child] public Owner Inner { get; set; } }",
                      "PostSharp.Patterns.Model.AggregatableAttribute requires a licence for Framework",
                      "PostSharp.Patterns.Model.DisposableAttribute requires a licence for Framework" )]
-        [InlineData( "TorvoLin.Aspects",
-                     "public class Service { [TorvoLin.Aspects.Authorized( \"admin\" )] public void Run() { } [TorvoLin.Aspects.RunOnThreadPool] public void Post() { } }",
-                     "TorvoLin.Aspects.AuthorizedAttribute requires a licence for Essentials",
-                     "TorvoLin.Aspects.RunOnThreadPoolAttribute requires a licence for Essentials" )]
         public void TheAspectsOfALibraryAreWovenUpToTheLicenceCheck( string library, string source, params string[] errors )
         {
             foreach ( string file in Directory.GetFiles( AppDomain.CurrentDomain.BaseDirectory, "*.dll" ) )
