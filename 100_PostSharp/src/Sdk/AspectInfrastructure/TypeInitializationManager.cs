@@ -277,10 +277,6 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
                 AspectDependencyResolver.Sort(typeDef, false, ref sortedClients, i);
 
-                // The resolver's order puts an object declared to come after another before it (as the transformation
-                // pipelines take it); the clients are emitted in the reverse, each after those it comes after.
-                Array.Reverse(sortedClients, 0, i);
-
                 if (sortedClients.Length != i)
                 {
                     Array.Resize(ref sortedClients, i);
