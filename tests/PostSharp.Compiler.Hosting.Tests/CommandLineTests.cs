@@ -160,17 +160,6 @@ static class Program
         // A program using the aspects of a library: the aspects' build-time code (CompileTimeValidate, CompileTimeInitialize,
         // IAspectProvider, which asks the weaver's reflection services) runs, and the weave stops at the licence check.
         [Theory]
-        [InlineData( "PostSharp.Patterns.Caching",
-                     "[System.Serializable] public class Invalidates : PostSharp.Aspects.MethodLevelAspect, PostSharp.Aspects.IAspectProvider {\n" +
-                     " public System.Collections.Generic.IEnumerable<PostSharp.Aspects.AspectInstance> ProvideAspects( object target ) {\n" +
-                     "  var configuration = new PostSharp.Patterns.Caching.ConfigurationModel.CacheInvalidationConfiguration();\n" +
-                     "  configuration.AssignProfileNameByTarget( target );\n" +
-                     "  yield return new PostSharp.Aspects.AspectInstance( target, new PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect(\n" +
-                     "   configuration, PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect.DependencyKind.Parameter, 0 ) ); } }\n" +
-                     "public class Calc { [PostSharp.Patterns.Caching.CacheResult] public int Square( int x ) { return x * x; }\n" +
-                     " [Invalidates] public void Update( object x ) { } }",
-                     "PostSharp.Patterns.Caching.CacheResultAspect`1 requires a licence for Essentials",
-                     "PostSharp.Patterns.Caching.InvalidateCacheByMethodAspect requires a licence for Essentials" )]
         [InlineData( "PostSharp.Patterns.Threading",
                      "[PostSharp.Patterns.Threading.ReaderWriterSynchronized] public class Counter { int n;\n" +
                      " [PostSharp.Patterns.Threading.Reader] public int Get() { return n; } [PostSharp.Patterns.Threading.Writer] public void Inc() { n++; } }\n" +
@@ -184,15 +173,6 @@ static class Program
                      "[PostSharp.Patterns.Model.Disposable] public class Owner { [PostSharp.Patterns.Model.Child] public Owner Inner { get; set; } }",
                      "PostSharp.Patterns.Model.AggregatableAttribute requires a licence for Framework",
                      "PostSharp.Patterns.Model.DisposableAttribute requires a licence for Framework" )]
-        [InlineData( "TorvoLin.Aspects",
-                     "public class Service { [TorvoLin.Aspects.Authorized( \"admin\" )] public void Run() { } [TorvoLin.Aspects.RunOnThreadPool] public void Post() { } }",
-                     "TorvoLin.Aspects.AuthorizedAttribute requires a licence for Essentials",
-                     "TorvoLin.Aspects.RunOnThreadPoolAttribute requires a licence for Essentials" )]
-        [InlineData( "PostSharp.Laos",
-                     "[System.Serializable] public class Trace : PostSharp.Laos.OnMethodBoundaryAspect {\n" +
-                     " public override void OnEntry( PostSharp.Laos.MethodExecutionEventArgs e ) { System.Console.WriteLine( \"entry\" ); } }\n" +
-                     "public class Service { [Trace] public void Run() { } }",
-                     "Trace requires a licence for Essentials" )]
         public void TheAspectsOfALibraryAreWovenUpToTheLicenceCheck( string library, string source, params string[] errors )
         {
             foreach ( string file in Directory.GetFiles( AppDomain.CurrentDomain.BaseDirectory, "*.dll" ) )

@@ -654,7 +654,8 @@ namespace PostSharp.Sdk.CodeWeaver
                 while ( reader.ReadInstruction() )
                 {
                     Instruction instruction = reader.CurrentInstruction;
-                    if ( instruction.OpCodeNumber != OpCodeNumber.Call && instruction.OpCodeNumber != OpCodeNumber.Callvirt )
+                    if ( instruction.OpCodeNumber != OpCodeNumber.Call && instruction.OpCodeNumber != OpCodeNumber.Callvirt &&
+                         instruction.OpCodeNumber != OpCodeNumber.Newobj )
                         continue;
 
                     IEnumerable<Registration> candidates = getRegistrations( instruction );

@@ -277,10 +277,6 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
                 AspectDependencyResolver.Sort(typeDef, false, ref sortedClients, i);
 
-                // The resolver's order puts an object declared After another before it: the clients are emitted in the
-                // reverse order, each after those it comes after.
-                Array.Reverse(sortedClients, 0, i);
-
                 if (sortedClients.Length != i)
                 {
                     Array.Resize(ref sortedClients, i);
@@ -1573,6 +1569,12 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             public bool RequiresWeave(WeavingContext context)
             {
+                // Only a constructor's call of a base or sibling constructor goes to the depth constructor; a newobj
+                // keeps the public constructor, which calls the depth constructor and then OnInstanceConstructed.
+                if (context.InstructionReader.CurrentInstruction.OpCodeNumber == OpCodeNumber.Newobj)
+                {
+                    return false;
+                }
 
                 if (!context.InstructionReader.CurrentInstruction.MethodOperand.DeclaringType.IsValueType())
                 {

@@ -407,9 +407,9 @@ namespace PostSharp.Sdk.AspectWeaver
         /// <summary>
         /// The type of the serializer that stores the aspect into the woven assembly: the one of the configuration (of
         /// the instance, else the <see cref="AspectConfigurationAttribute"/> of the aspect class, else the weaver's), else
-        /// <see cref="PortableAspectSerializer"/> for an aspect class that the portable formatter serializes
-        /// (<c>[PSerializable]</c> or its own <c>[Serializer]</c>), <see cref="BinaryAspectSerializer"/> for a
-        /// <c>[Serializable]</c> aspect class; <b>null</b> (the aspect is constructed from its custom attribute) for another.
+        /// <see cref="BinaryAspectSerializer"/> for a <c>[Serializable]</c> aspect class, <see cref="PortableAspectSerializer"/>
+        /// for a <c>[PSerializable]</c> one or one that names its <c>[Serializer]</c>; <b>null</b> (the aspect is
+        /// constructed from its custom attribute) for another.
         /// </summary>
         public virtual Type GetSerializerType()
         {
@@ -418,13 +418,10 @@ namespace PostSharp.Sdk.AspectWeaver
             return this.GetConfigurationObject<AspectConfiguration, Type>( c => c.SerializerType )
                    ?? ((AspectConfigurationAttribute) Attribute.GetCustomAttribute( aspectType, typeof(AspectConfigurationAttribute), true ))?.SerializerType
                    ?? this.AspectWeaver.DefaultConfiguration?.SerializerType
-                   ?? (IsPortableSerializable( aspectType ) ? typeof(PortableAspectSerializer) : null)
-                   ?? (aspectType.IsSerializable ? typeof(BinaryAspectSerializer) : null);
+                   ?? (aspectType.IsSerializable ? typeof(BinaryAspectSerializer) : null)
+                   ?? (aspectType.IsDefined( typeof(PSerializableAttribute), false ) || aspectType.IsDefined( typeof(SerializerAttribute), false )
+                           ? typeof(PortableAspectSerializer) : null);
         }
-
-        private static bool IsPortableSerializable( Type aspectType )
-            => aspectType.IsDefined( typeof(PSerializableAttribute), false ) ||
-               ( (SerializerAttribute) Attribute.GetCustomAttribute( aspectType, typeof(SerializerAttribute), false ) )?.SerializerType != null;
 
         /// <summary>
         /// The configuration of the aspect: the one given with the instance (by an aspect provider), else the one the

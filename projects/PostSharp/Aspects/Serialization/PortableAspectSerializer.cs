@@ -8,8 +8,7 @@ namespace PostSharp.Aspects.Serialization
     /// Stores aspects with the <see cref="PortableFormatter"/>: the serializer of the aspects whose class is
     /// <see cref="PSerializableAttribute">[PSerializable]</see> or names its <see cref="SerializerAttribute">[Serializer]</see>,
     /// unless their configuration names another. At build time the types and members of the woven assembly are written
-    /// as indexes of the metadata emitter; at run time the woven assembly's <see cref="IMetadataDispenser"/> gives them
-    /// back.
+    /// as indexes of the metadata emitter; at run time the woven assembly's <see cref="IMetadataDispenser"/> gives them back.
     /// </summary>
     public sealed class PortableAspectSerializer : AspectSerializer
     {
