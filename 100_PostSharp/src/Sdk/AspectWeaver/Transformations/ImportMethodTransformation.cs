@@ -85,11 +85,15 @@ using PostSharp.Sdk.Utilities;
         targetType,
         string.Join("\" or \"", parent.Properties.MemberNames),
         new MethodSignature(delegateSignature));
+       return;
       }
-      return;
-     }
 
-     this.methodName = targetMethodRef.Method.Name;
+      // Another aspect may introduce the member later on the type: it is looked up again when the type is initialized.
+      targetMethodRef = null;
+     }
+     else {
+      this.methodName = targetMethodRef.Method.Name;
+     }
 
      IType delegateType = targetType.Module.GetType(parent.FieldType.MapGenericArguments(aspectInstanceContex));
     
@@ -100,32 +104,58 @@ using PostSharp.Sdk.Utilities;
        this.AspectWeaverInstance,
        delegateType,
        targetMethodRef,
-       parent.Properties.Order),
+       parent.Properties.Order,
+       targetMethodRef == null ? this : null),
       TypeInitializationClientScopes.Instance);
+    }
+
+    /// <summary>
+    /// Finds the member that another aspect introduced after the import was applied (none when it is not there, or
+    /// when the current aspect introduced it).
+    /// </summary>
+    internal GenericMethodReference FindMethodIntroducedByAnotherAspect() {
+     TypeDefDeclaration targetType = (TypeDefDeclaration)this.AspectWeaverInstance.TargetElement.ParentType;
+     GenericMethodReference targetMethodRef;
+     if (!parent.MemberFinder.TryFindMethod(targetType, this.AspectWeaverInstance.AspectType, out targetMethodRef)
+      || !VisibilityHelper.IsVisible(targetMethodRef.Method, targetType)
+      || targetMethodRef.Method.GetTag<object>(IntroduceMemberTransformation.IntroducingAspectWeaverInstanceTag) == this.AspectWeaverInstance) {
+      return null;
+     }
+
+     return targetMethodRef;
     }
    }
 
    private class MethodImportInitializationClient : InitializationClient {
     private readonly GenericMethodReference method;
     private readonly IType delegateType;
+    private readonly ImportMethodTransformationInstance lateImport;
 
     public MethodImportInitializationClient(
      GenericFieldReference aspectField,
      AspectWeaverInstance aspectWeaverInstance,
      IType delegateType,
      GenericMethodReference method,
-     ImportMemberOrder order)
+     ImportMemberOrder order,
+     ImportMethodTransformationInstance lateImport = null)
      : base( aspectField, aspectWeaverInstance, order ) {
      this.delegateType = delegateType;
      this.method = method;
+     this.lateImport = lateImport;
     }
 
     public override string GetDisplayName() {
-     return "Imports method " + method.Method.Name;
+     return "Imports method " + method?.Method.Name;
     }
 
     protected override void EmitLoadValue( InstructionWriter writer ) {
-     this.LoadDelegate( writer, this.method, this.delegateType );
+     GenericMethodReference importedMethod = this.method ?? this.lateImport.FindMethodIntroducedByAnotherAspect();
+     if (importedMethod == null) {
+      writer.EmitInstruction(OpCodeNumber.Ldnull);
+      return;
+     }
+
+     this.LoadDelegate( writer, importedMethod, this.delegateType );
     }
    }
   }
