@@ -158,6 +158,7 @@ namespace PostSharp.Patterns.Threading.Primitives
                 }
 
                 this.readerCount--;
+                this.ForgetFreeHolder();
                 granted = this.GrantWaiters();
             }
 
@@ -179,6 +180,7 @@ namespace PostSharp.Patterns.Threading.Primitives
                     this.upgradeableOwner = null;
                 }
 
+                this.ForgetFreeHolder();
                 granted = this.GrantWaiters();
             }
 
@@ -200,10 +202,24 @@ namespace PostSharp.Patterns.Threading.Primitives
                     this.writeOwner = null;
                 }
 
+                this.ForgetFreeHolder();
                 granted = this.GrantWaiters();
             }
 
             Complete( granted );
+        }
+
+        /// <summary>
+        /// Lets the current flow forget its holder once it holds no lock, so that the threads and tasks it starts
+        /// afterwards are other flows (they share its locks only while it holds them).
+        /// </summary>
+        private void ForgetFreeHolder()
+        {
+            var holder = this.currentHolder.Value;
+            if ( holder != null && !this.readersByHolder.ContainsKey( holder ) && this.upgradeableOwner != holder && this.writeOwner != holder )
+            {
+                this.currentHolder.Value = null;
+            }
         }
 
         private void Enter( LockKind kind )
