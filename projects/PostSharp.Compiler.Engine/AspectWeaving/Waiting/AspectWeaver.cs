@@ -243,15 +243,16 @@ namespace PostSharp.Sdk.AspectWeaver
         internal virtual MethodDefDeclaration GetRuntimeInitializeMethod() => null;
 
         /// <summary>
-        /// Registers the initialization of an instance-scoped aspect in the constructors of its target type: its instance
-        /// made, then (second stage) initialized.
+        /// Registers the initialization of an instance-scoped aspect in the constructors of its target type: the
+        /// prototype in its field at the start of each constructor (until the instance is made), its instance made, then
+        /// (second stage) initialized.
         /// </summary>
         internal void PopulateTypeInitializationManager( AspectWeaverInstance aspectWeaverInstance )
         {
             this.AspectInfrastructureTask.TypeInitializationManager.RegisterClient(
                 (TypeDefDeclaration) aspectWeaverInstance.TargetElement.ParentType,
                 new AspectInitializationClient( aspectWeaverInstance ),
-                TypeInitializationClientScopes.Instance | TypeInitializationClientScopes.InstanceStage2 );
+                TypeInitializationClientScopes.Instance | TypeInitializationClientScopes.InstanceStage2 | TypeInitializationClientScopes.BeforeInstanceConstructor );
         }
 
         /// <summary>

@@ -295,7 +295,9 @@ namespace PostSharp.Sdk.AspectWeaver
         /// <summary>
         /// Emits, into the initializer of an object, the object's own instance of the instance-scoped aspect, made by
         /// the prototype (<c>CreateInstance</c>, given the object); in the second stage, once the members are imported
-        /// into it, its <c>RuntimeInitializeInstance</c>.
+        /// into it, its <c>RuntimeInitializeInstance</c>. At the start of a constructor, the prototype stands in the
+        /// field while it is empty, for the advices that run before the instance is made (the field initializers, the
+        /// base constructor), as 034's woven renders show (<c>HyperlinkUserException.g.cs</c>).
         /// </summary>
         public void EmitInstanceInitialization( InstructionWriter writer, InstructionBlock block, TypeInitializationClientScopes scope )
         {
@@ -307,7 +309,17 @@ namespace PostSharp.Sdk.AspectWeaver
             writer.AttachInstructionSequence( sequence );
             writer.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
 
-            if ( scope == TypeInitializationClientScopes.Instance )
+            if ( scope == TypeInitializationClientScopes.BeforeInstanceConstructor )
+            {
+                InstructionSequence endSequence = block.AddInstructionSequence( null, NodePosition.After, null );
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                writer.EmitInstructionField( OpCodeNumber.Ldfld, instanceField );
+                writer.EmitBranchingInstruction( OpCodeNumber.Brtrue, endSequence );
+                writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
+                writer.EmitInstructionField( OpCodeNumber.Ldsfld, this.AspectRuntimeInstanceField.PrototypeField );
+                writer.EmitInstructionField( OpCodeNumber.Stfld, instanceField );
+            }
+            else if ( scope == TypeInitializationClientScopes.Instance )
             {
                 writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
                 writer.EmitInstructionField( OpCodeNumber.Ldsfld, this.AspectRuntimeInstanceField.PrototypeField );
