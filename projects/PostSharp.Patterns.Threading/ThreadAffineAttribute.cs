@@ -22,6 +22,15 @@ namespace PostSharp.Patterns.Threading
 
         internal override IConcurrencyController CreateControllerImpl() => ThreadAffineController.GetInstance();
 
+        /// <inheritdoc />
+        public override void RuntimeInitializeInstance()
+        {
+            base.RuntimeInitializeInstance();
+
+            // The object belongs to the thread that creates it: its controller is that thread's.
+            this.GetConcurrencyController();
+        }
+
         internal override ThreadingModel ThreadingModel => ThreadingModels.ThreadAffine;
 
         /// <summary>

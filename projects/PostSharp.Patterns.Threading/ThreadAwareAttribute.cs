@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using PostSharp.Aspects;
@@ -17,7 +19,9 @@ namespace PostSharp.Patterns.Threading
     /// Base of the aspects that give a class a threading model. The aspect gives the object an
     /// <see cref="IConcurrencyController"/> and, for each entry point of the class, the access that the method must
     /// acquire from it (computed at build time by <see cref="GetConcurrentAccessLevel"/>); woven entry points call
-    /// <see cref="OnMethodEntry"/> and then <see cref="OnMethodSuccess"/> or <see cref="OnMethodException"/>.
+    /// <see cref="OnMethodEntry"/> and then <see cref="OnMethodSuccess"/> or <see cref="OnMethodException"/>. With
+    /// <see cref="RuntimeVerificationEnabled"/>, a field of the constructed object written without the access the
+    /// model requires raises the controller's exception (<see cref="OnFieldSet"/>).
     /// </summary>
     [ProvideAspectRole( "ThreadingModel" )]
     [ProvideAspectRole( StandardRoles.Threading )]
@@ -31,13 +35,28 @@ namespace PostSharp.Patterns.Threading
         [PNonSerialized] private IConcurrencyController controller;
         [PNonSerialized] private IConcurrencyController parentController;
         private ObjectAccessLevel[] accessLevels;
+        [PNonSerialized] private List<MethodInfo> entryPoints;
+        [PNonSerialized] private List<FieldInfo> writableFields;
 
         /// <summary>
         /// Initializes a new <see cref="ThreadAwareAttribute"/>.
         /// </summary>
         protected ThreadAwareAttribute()
         {
+            if ( PostSharpEnvironment.IsPostSharpRunning )
+            {
+                this.RuntimeVerificationEnabled = string.Equals(
+                    PostSharpEnvironment.CurrentProject.EvaluateExpression( "{$Configuration}" ), "debug",
+                    StringComparison.OrdinalIgnoreCase );
+            }
         }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the threading model is verified at run time: the entry points of the
+        /// models that acquire access only then (thread-affine), and the field writes. By default, in the debug
+        /// configuration of the project (<c>{$Configuration}</c>).
+        /// </summary>
+        public bool RuntimeVerificationEnabled { get; set; }
 
         /// <summary>
         /// Constructor for deserialization.
@@ -97,15 +116,38 @@ namespace PostSharp.Patterns.Threading
             base.CompileTimeInitialize( type, aspectInfo );
 
             var builder = new DeclarationIdentifierArrayBuilder<ObjectAccessLevel>();
+            var requiresAcquire = this.ThreadingModel.RequiresAcquire( this.RuntimeVerificationEnabled );
+            this.entryPoints = new List<MethodInfo>();
             foreach ( var method in type.GetMethods( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly ) )
             {
                 var isEntryPoint = method.IsPublic || method.IsAssembly || method.IsFamilyOrAssembly || this.IsExplicitEntryPoint( method );
                 var isAsync = method.GetStateMachineKind() == StateMachineKind.Async;
-                builder.Add( method, this.GetConcurrentAccessLevel( method, isEntryPoint, isAsync ) );
+                var level = this.GetConcurrentAccessLevel( method, isEntryPoint, isAsync );
+                builder.Add( method, level );
+
+                // An async method would hold its access across its awaits, which the synchronous entry advices do not
+                // suspend: it is not advised.
+                if ( requiresAcquire && !method.IsAbstract && !isAsync && level != ObjectAccessLevel.None && level != ObjectAccessLevel.NotApplicable )
+                {
+                    this.entryPoints.Add( method );
+                }
             }
 
             this.accessLevels = builder.ToArray();
+
+            // Fields of delegate types are left out (their null test, assignment and invocation are seldom safe in C#),
+            // and so are explicitly synchronized fields and properties.
+            this.writableFields = this.RuntimeVerificationEnabled && this.ThreadingModel.RequiresCheckedWrites
+                ? type.GetFields( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly )
+                      .Where( f => !f.IsInitOnly && !typeof(Delegate).IsAssignableFrom( f.FieldType ) &&
+                                   !ReflectionSearch.HasCustomAttribute( (MemberInfo) f.GetAutomaticProperty() ?? f, typeof(ExplicitlySynchronizedAttribute), false ) )
+                      .ToList()
+                : new List<FieldInfo>();
         }
+
+        private IEnumerable<MethodInfo> SelectEntryPoints( Type type ) => this.entryPoints;
+
+        private IEnumerable<FieldInfo> SelectWritableFields( Type type ) => this.writableFields;
 
         /// <inheritdoc />
         protected override bool Advise( object obj ) => false;
@@ -114,9 +156,12 @@ namespace PostSharp.Patterns.Threading
         protected override bool IsEligibleChild( object child, ChildInfo childInfo ) => child.QueryInterface<IThreadAware>() != null;
 
         /// <summary>
-        /// Called by a woven entry point: acquires the access that the method needs.
+        /// Called by a woven entry point: acquires the access that the method needs (an implicit access is resolved by
+        /// the controller of the threading model).
         /// </summary>
-        public void OnMethodEntry( DeclarationIdentifier method, out ConcurrentAccessToken token )
+        [OnMethodEntryAdvice]
+        [MethodPointcut( nameof(SelectEntryPoints) )]
+        public void OnMethodEntry( [DeclarationIdentifier] DeclarationIdentifier method, [State( StateScope.Method )] out ConcurrentAccessToken token )
         {
             token = ConcurrentAccessToken.Null;
 
@@ -128,7 +173,6 @@ namespace PostSharp.Patterns.Threading
             {
                 case ObjectAccessLevel.None:
                 case ObjectAccessLevel.NotApplicable:
-                case ObjectAccessLevel.Implicit:
                 case ObjectAccessLevel.AsyncImplicit:
                     return;
 
@@ -141,12 +185,30 @@ namespace PostSharp.Patterns.Threading
         /// <summary>
         /// Called by a woven entry point when the method returns: releases the access.
         /// </summary>
-        public static void OnMethodSuccess( ref ConcurrentAccessToken token ) => token.Dispose();
+        [OnMethodSuccessAdvice( Master = nameof(OnMethodEntry) )]
+        public static void OnMethodSuccess( [State( StateScope.Method )] ref ConcurrentAccessToken token ) => token.Dispose();
 
         /// <summary>
         /// Called by a woven entry point when the method throws: releases the access.
         /// </summary>
-        public static void OnMethodException( ref ConcurrentAccessToken token ) => token.Dispose();
+        [OnMethodExceptionAdvice( Master = nameof(OnMethodEntry) )]
+        public static void OnMethodException( [State( StateScope.Method )] ref ConcurrentAccessToken token ) => token.Dispose();
+
+        /// <summary>
+        /// Called when a field of the object is written: once the object is constructed, the current thread must have
+        /// write access to it (the controller raises its exception otherwise).
+        /// </summary>
+        [OnLocationSetValueAdvice]
+        [MethodPointcut( nameof(SelectWritableFields) )]
+        public void OnFieldSet( LocationInterceptionArgs args )
+        {
+            if ( this.InitializationStatus == AspectInitializationStatus.Constructed )
+            {
+                this.GetConcurrencyController().RequireAccess( ObjectAccessLevel.Write );
+            }
+
+            args.ProceedSetValue();
+        }
 
         /// <summary>
         /// Serializer for <see cref="ThreadAwareAttribute"/>.
