@@ -169,20 +169,7 @@ namespace PostSharp.Sdk.AspectWeaver
                             continue;
                         }
 
-                        if ( !this.adviceWeavers.TryGetValue( factory, out AdviceWeaver adviceWeaver ) )
-                        {
-                            adviceWeaver = factory.Create();
-                            adviceWeaver.Initialize( this );
-                            this.adviceWeavers.Add( factory, adviceWeaver );
-                        }
-
-                        AdviceInfo adviceInfo = new AdviceInfo( customAttribute, genericContext );
-                        adviceInfo.Initialize( this, adviceWeaver.DefaultLinesOfCodeAvoided );
-
-                        if ( adviceWeaver.ValidateAdvice( adviceInfo ) )
-                        {
-                            adviceWeaver.AddAdvice( adviceInfo );
-                        }
+                        this.AddAdvice( this.adviceWeavers, factory, new AdviceInfo( customAttribute, genericContext ) );
                     }
                 }
 
@@ -197,6 +184,27 @@ namespace PostSharp.Sdk.AspectWeaver
                 adviceWeaver.EndAddAdvices();
                 this.RequiresRuntimeInstance |= adviceWeaver.RequiresRuntimeInstance;
                 this.RequiresRuntimeReflectionObject |= adviceWeaver.RequiresRuntimeReflectionObject;
+            }
+        }
+
+        /// <summary>
+        /// Gives an advice to the weaver that <paramref name="factory"/> makes, made once per factory in
+        /// <paramref name="adviceWeavers"/>; the advice is added where the weaver validates it.
+        /// </summary>
+        internal void AddAdvice( Dictionary<IFactory<AdviceWeaver>, AdviceWeaver> adviceWeavers, IFactory<AdviceWeaver> factory, AdviceInfo adviceInfo )
+        {
+            if ( !adviceWeavers.TryGetValue( factory, out AdviceWeaver adviceWeaver ) )
+            {
+                adviceWeaver = factory.Create();
+                adviceWeaver.Initialize( this );
+                adviceWeavers.Add( factory, adviceWeaver );
+            }
+
+            adviceInfo.Initialize( this, adviceWeaver.DefaultLinesOfCodeAvoided );
+
+            if ( adviceWeaver.ValidateAdvice( adviceInfo ) )
+            {
+                adviceWeaver.AddAdvice( adviceInfo );
             }
         }
 

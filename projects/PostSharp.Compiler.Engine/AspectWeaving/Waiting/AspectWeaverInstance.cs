@@ -212,21 +212,10 @@ namespace PostSharp.Sdk.AspectWeaver
                     return false;
                 }
 
-                if ( !adviceWeavers.TryGetValue( factory, out AdviceWeaver adviceWeaver ) )
-                {
-                    adviceWeaver = factory.Create();
-                    adviceWeaver.Initialize( this.AspectWeaver );
-                    adviceWeavers.Add( factory, adviceWeaver );
-                }
-
                 MetadataDeclaration aspectMember = advice.AspectMember is MethodBase method
                     ? (MetadataDeclaration) module.FindMethod( method, BindingOptions.Default ).GetMethodDefinition()
                     : module.FindField( (FieldInfo) advice.AspectMember, BindingOptions.Default ).GetFieldDefinition();
-                AdviceInfo adviceInfo = new AdviceInfo( advice, aspectMember, this.AspectType.GetGenericContext(), module );
-                adviceInfo.Initialize( this.AspectWeaver, adviceWeaver.DefaultLinesOfCodeAvoided );
-
-                if ( adviceWeaver.ValidateAdvice( adviceInfo ) )
-                    adviceWeaver.AddAdvice( adviceInfo );
+                this.AspectWeaver.AddAdvice( adviceWeavers, factory, new AdviceInfo( advice, aspectMember, this.AspectType.GetGenericContext(), module ) );
             }
 
             foreach ( AdviceWeaver adviceWeaver in adviceWeavers.Values )
