@@ -44,6 +44,47 @@ static class Program
             Assert.Equal( "set F=5\nget F=5\n5\nset P=x\nget P=x\nx\nget R=7\n7\n", output );
         }
 
+        // A location-interception aspect on an int field, read through its address (string concatenation, ToString()), inside
+        // and outside its type, on an instance and a static field: the getter's advice is seen each time, as for a read by value.
+        [Fact]
+        public void AnInterceptedFieldReadThroughItsAddressGoesThroughTheAdvice()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using PostSharp.Aspects;
+
+[Serializable]
+public class Plus : LocationInterceptionAspect
+{
+    public override void OnGetValue( LocationInterceptionArgs args ) { args.ProceedGetValue(); args.Value = (int) args.Value + 1000; Console.WriteLine( ""get "" + args.LocationName ); }
+}
+
+class Sensor
+{
+    [Plus] public int Level;
+    [Plus] public static int Count;
+    public string Show() { return ""inside="" + this.Level; }
+}
+
+static class Program
+{
+    static int Main()
+    {
+        Sensor s = new Sensor();
+        s.Level = 7;
+        Sensor.Count = 3;
+        Console.WriteLine( ""level="" + s.Level );
+        Console.WriteLine( s.Level.ToString() );
+        Console.WriteLine( ""count="" + Sensor.Count );
+        Console.WriteLine( s.Show() );
+        Console.WriteLine( s.Level );
+        return 0;
+    }
+}" );
+
+            Assert.Equal( "get Level\nlevel=1007\nget Level\n1007\nget Count\ncount=1003\nget Level\ninside=1007\nget Level\n1007\n", output );
+        }
+
         // An event-interception aspect: the advices run around the adding, the invocation and the removal of a handler.
         [Fact]
         public void AnEventInterceptionAspectInterceptsTheAddInvokeAndRemoveOfAHandler()

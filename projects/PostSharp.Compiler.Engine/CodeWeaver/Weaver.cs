@@ -282,7 +282,7 @@ namespace PostSharp.Sdk.CodeWeaver
         /// <summary>
         /// Replaces the reads and writes of the encapsulated fields, in every method of the module but their accessors (and the
         /// bodies moved out of them), by
-        /// calls of the accessors (the address of a field stays taken from the field).
+        /// calls of the accessors (the address of a field is taken from a local holding the value that the getter read).
         /// </summary>
         private void RedirectFieldAccesses()
         {
@@ -329,6 +329,16 @@ namespace PostSharp.Sdk.CodeWeaver
                                     this.writer.EmitSymbolSequencePoint( instruction.SymbolSequencePoint );
 
                                 this.writer.EmitInstructionMethod( OpCodeNumber.Call, accessor );
+
+                                if ( instruction.OpCodeNumber == OpCodeNumber.Ldflda || instruction.OpCodeNumber == OpCodeNumber.Ldsflda )
+                                {
+                                    IField field = instruction.FieldOperand;
+                                    LocalVariableSymbol local = method.MethodBody.RootInstructionBlock.DefineLocalVariable(
+                                        field.FieldType.MapGenericArguments( field.GetGenericContext( GenericContextOptions.None ) ),
+                                        DebuggerSpecialNames.GetVariableSpecialName( this.Module.Domain, "fieldValue" ) );
+                                    this.writer.EmitInstructionLocalVariable( OpCodeNumber.Stloc, local );
+                                    this.writer.EmitInstructionLocalVariable( OpCodeNumber.Ldloca, local );
+                                }
                             }
                         }
 
@@ -362,6 +372,8 @@ namespace PostSharp.Sdk.CodeWeaver
             {
                 case OpCodeNumber.Ldfld:
                 case OpCodeNumber.Ldsfld:
+                case OpCodeNumber.Ldflda:
+                case OpCodeNumber.Ldsflda:
                     isRead = true;
                     break;
 
