@@ -1,7 +1,9 @@
 using PostSharp.Aspects.Configuration;
 using PostSharp.Extensibility;
+using PostSharp.Sdk.AspectInfrastructure;
 using PostSharp.Sdk.AspectWeaver;
 using PostSharp.Sdk.AspectWeaver.AspectWeavers;
+using PostSharp.Sdk.AspectWeaver.Transformations;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility.Compilers;
 
@@ -17,6 +19,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
     {
         private ILoggingProfileService loggingProfileService;
         private MethodLoggingAspectTransformation transformation;
+        private StateMachineMarkerTransformation stateMachineMarkerTransformation;
 
         public MethodLoggingAspectWeaver()
             : base( new AspectConfigurationAttribute(), MulticastTargets.Method | MulticastTargets.InstanceConstructor | MulticastTargets.StaticConstructor )
@@ -35,6 +38,8 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
             this.transformation = new MethodLoggingAspectTransformation( this, this.CompilerAdapterService );
 
             this.ApplyWaivedEffects( this.transformation );
+
+            this.stateMachineMarkerTransformation = new StateMachineMarkerTransformation( this );
         }
 
         protected override AspectWeaverInstance CreateAspectWeaverInstance( AspectInstanceInfo aspectInstanceInfo )
@@ -76,7 +81,14 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
 
                 StateMachineInfo stateMachineInfo = this.parent.CompilerAdapterService.GetStateMachineInfo( method );
 
-                adder.Add( method, this.parent.transformation.CreateInstance( this, method, stateMachineInfo, profile ) );
+                AspectWeaverTransformationInstance transformationInstance = this.parent.transformation.CreateInstance( this, method, stateMachineInfo, profile );
+
+                if ( stateMachineInfo.IsSemanticallyAdvisedByDiagnostics() )
+                {
+                    adder.Add( method, this.parent.stateMachineMarkerTransformation.CreateInstance( this, (IMethodBodyTransformationInstance) transformationInstance ) );
+                }
+
+                adder.Add( method, transformationInstance );
             }
 
             protected override bool ValidateTargetTypeSignature( ITypeSignature typeSignature )

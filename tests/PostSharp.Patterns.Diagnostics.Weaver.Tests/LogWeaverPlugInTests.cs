@@ -56,6 +56,37 @@ static class Program
 }}
 ";
 
+        // [Log] on a class with an async method, an iterator and a plain method.
+        private const string stateMachineProgram = @"
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using PostSharp.Patterns.Diagnostics;
+using PostSharp.Patterns.Diagnostics.Backends.Console;
+
+[Log]
+class Teapot
+{
+    public async Task<int> Steep( int minutes ) { await Task.Delay( 10 ); if ( minutes < 0 ) throw new InvalidOperationException( ""cold"" ); return minutes * 2; }
+    public IEnumerable<int> Pour( int cups ) { for ( int i = 0; i < cups; i++ ) yield return i; }
+    public int Add( int a, int b ) { return a + b; }
+}
+
+static class Program
+{
+    static int Main()
+    {
+        LoggingServices.DefaultBackend = new ConsoleLoggingBackend();
+        Teapot teapot = new Teapot();
+        Console.WriteLine( teapot.Steep( 3 ).Result );
+        try { teapot.Steep( -1 ).Wait(); } catch ( AggregateException ) { Console.WriteLine( ""caught"" ); }
+        foreach ( int cup in teapot.Pour( 1 ) ) Console.WriteLine( cup );
+        Console.WriteLine( teapot.Add( 2, 3 ) );
+        return 0;
+    }
+}
+";
+
         private static readonly string[] references = { "PostSharp.dll", "PostSharp.Patterns.Common.dll", "PostSharp.Patterns.Diagnostics.dll" };
 
         private readonly string directory = Path.Combine( Path.GetTempPath(), "pslog-" + Guid.NewGuid().ToString( "N" ) );
@@ -93,6 +124,21 @@ static class Program
         {
             File.WriteAllText( Path.Combine( this.directory, "Program.cs" ), source );
             return this.Run( "mcs", "-debug- -out:Program.exe -r:" + string.Join( " -r:", references ) + " Program.cs", out output );
+        }
+
+        // As the weaving tests compile, with Roslyn: the state machines that mcs writes are not recognized as such.
+        private int CompileWithRoslyn( string source, out string output )
+        {
+            this.Run( "dotnet", "--list-sdks", out string sdks );
+            string sdk = sdks.Split( new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries ).Last().Trim();
+            string csc = Path.Combine( sdk.Substring( sdk.IndexOf( '[' ) + 1 ).TrimEnd( ']' ), sdk.Substring( 0, sdk.IndexOf( ' ' ) ), "Roslyn", "bincore", "csc.dll" );
+            string framework = Path.GetDirectoryName( typeof(object).Assembly.Location );
+            string frameworkReferences = string.Join( " ", new[] { "mscorlib", "System", "System.Core", "Facades/System.Runtime", "Facades/System.Threading.Tasks" }
+                                                              .Select( r => "-r:\"" + Path.Combine( framework, r + ".dll" ) + "\"" ) );
+
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ), source );
+            return this.Run( "dotnet", "\"" + csc + "\" -nologo -noconfig -nostdlib " + frameworkReferences + " -out:Program.exe -r:" + string.Join( " -r:", references ) + " Program.cs",
+                             out output );
         }
 
         private int Weave( bool withPlugInDirectory, out string output )
@@ -163,6 +209,42 @@ static class Program
                           "Warning | Trace  | Calculator.Fail(what = \"boom\") | Failed: exception = {System.InvalidOperationException}.\n" +
                           "  System.InvalidOperationException: boom\n" +
                           "caught", string.Join( "\n", lines ) );
+        }
+
+        // The async method logs its entry with the parameters, its await and resumption, its success with the return value
+        // and an exception thrown after the await as a failure; the iterator its entry (as its first MoveNext), each
+        // yield and its end; the plain method as any method (the records of the constructor skipped).
+        [Fact]
+        public void LogOnAClassWithAnAsyncMethodAndAnIteratorLogsTheirEntryAndEnd()
+        {
+            Assert.Equal( 0, this.Run( "mono", "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Licensing.exe" ) + "\" StartEvaluation", out string output ) );
+            Assert.True( this.CompileWithRoslyn( stateMachineProgram, out output ) == 0, output );
+
+            Assert.True( this.Weave( true, out output ) == 0, output );
+            foreach ( string reference in references )
+                File.Copy( Path.Combine( this.directory, reference ), Path.Combine( this.directory, "out", reference ) );
+
+            Assert.Equal( 0, this.Run( "mono", "out/Program.exe", out output ) );
+            string[] lines = output.Replace( "\r", "" ).Split( '\n' ).Where( l => l.Length > 0 && !l.StartsWith( "    at " ) ).Skip( 2 ).ToArray();
+            Assert.Equal( "Debug   | Trace  | Teapot.Steep(minutes = 3) | Starting.\n" +
+                          "Debug   | Trace  | Teapot.Steep(minutes = 3) | Awaiting: asyncCallId = AsyncCall-1.\n" +
+                          "Debug   | Trace  | Teapot.Steep(minutes = 3) | Resuming: asyncCallId = AsyncCall-1.\n" +
+                          "Debug   | Trace  | Teapot.Steep(minutes = 3) | Succeeded: returnValue = 6.\n" +
+                          "6\n" +
+                          "Debug   | Trace  | Teapot.Steep(minutes = -1) | Starting.\n" +
+                          "Debug   | Trace  | Teapot.Steep(minutes = -1) | Awaiting: asyncCallId = AsyncCall-2.\n" +
+                          "Debug   | Trace  | Teapot.Steep(minutes = -1) | Resuming: asyncCallId = AsyncCall-2.\n" +
+                          "Warning | Trace  | Teapot.Steep(minutes = -1) | Failed: exception = {System.InvalidOperationException}.\n" +
+                          "  System.InvalidOperationException: cold\n" +
+                          "caught\n" +
+                          "Debug   | Trace  | Teapot.Pour(cups = 1) | Enumerating.\n" +
+                          "Debug   | Trace  | Teapot.Pour(cups = 1) | Yielded.\n" +
+                          "0\n" +
+                          "Debug   | Trace  | Teapot.Pour(cups = 1) | Enumerating.\n" +
+                          "Debug   | Trace  | Teapot.Pour(cups = 1) | Succeeded.\n" +
+                          "Debug   | Trace  | Teapot.Add(a = 2, b = 3) | Starting.\n" +
+                          "Debug   | Trace  | Teapot.Add(a = 2, b = 3) | Succeeded: returnValue = 5.\n" +
+                          "5", string.Join( "\n", lines ) );
         }
     }
 }

@@ -56,7 +56,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
 
                 options |=
                     MethodBodyTransformationOptions
-                        .DoNotDuplicateFinallyBlocks;
+                        .DoNotDuplicateFinallyBlocks | MethodBodyTransformationOptions.RequiresAsyncCallId;
 
                 return options;
             }

@@ -30,7 +30,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         public virtual void Open(AsyncCallId asyncCallId, ref LogMemberInfo memberInfo)
         {
             var threadContext = memberInfo.ThreadContext;
-            this.Open(memberInfo.Source, ref threadContext);
+            this.Open(memberInfo.Source, ref threadContext, default);
             this.AsyncCallId = asyncCallId;
             this.MemberName = memberInfo.MemberName;
             this.GenerateId(  false );
