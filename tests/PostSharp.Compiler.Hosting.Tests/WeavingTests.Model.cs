@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace PostSharp.Compiler.Hosting.Tests
@@ -75,6 +76,31 @@ static class Program
 }", modelLibraries );
 
             Assert.Equal( "parent True\nchild True\nparent False\nTrue\n", output );
+        }
+
+        // The build-time checks of the annotations that are not aspects (task type "ValidateAnnotations"): [Child] on a
+        // property with a body and [Pure] on a method taking a mutable class stop the build, nothing written; [Child] on a
+        // static field warns and is dropped, [Child] in a class that is not aggregatable warns once the aspects are found.
+        [Fact]
+        public void AnnotationsThatFailTheirBuildTimeValidationAreReported()
+        {
+            const string program = "using PostSharp.Patterns.Model;\n[Aggregatable] public class Document { }\nstatic class Program { static int Main() { return 0; } }\n";
+
+            Assert.Equal( 1, this.Weave( this.profile, program + "[Aggregatable] public class Folder { private Document d; [Child] public Document Document { get { return this.d; } set { this.d = value; } } }",
+                                         out string output, modelLibraries ) );
+            Assert.Contains( "error COM003: The [ChildAttribute] attribute cannot be applied to Document Document: only fields and automatic properties can be marked.", output );
+
+            Assert.Equal( 1, this.Weave( this.profile, program + "public class Mutable { public int X; }\npublic static class Pure { [Pure] public static int Get( Mutable m ) { return m.X; } }",
+                                         out output, modelLibraries ) );
+            Assert.Contains( "error DOM004: The method Pure.Get cannot be marked as pure because one of its parameters is neither immutable nor of type object.", output );
+            Assert.False( File.Exists( Path.Combine( this.directory, "out", "Program.exe" ) ) );
+
+            Assert.Equal( 0, this.Weave( this.profile, program + "[Aggregatable] public class Folder { [Child] public static Document Shared; [Child] public Document Document { get; set; } }\n" +
+                                                                 "public class Plain { [Child] public Document Document; }",
+                                         out output, modelLibraries ) );
+            Assert.Contains( "warning COM012: The [ChildAttribute] attribute cannot be applied to the static member Document Shared.", output );
+            Assert.Contains( "warning COM013: The [PostSharp.Patterns.Model.ChildAttribute] attribute is applied to Document Document, but its declaring type Plain is not aggregatable.", output );
+            Assert.Contains( "0 errors, 2 warnings", output );
         }
 
         // [Recordable]: the changes of an object attached to the recorder are undone and redone.

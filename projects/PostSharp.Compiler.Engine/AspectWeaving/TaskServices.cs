@@ -23,6 +23,11 @@ namespace PostSharp.Sdk.Extensibility.Tasks
         IEnumerator<IAnnotationInstance> GetAnnotationsOfType( Type type, bool includeDerivedTypes, bool deep );
 
         IEnumerator<IAnnotationInstance> GetAnnotationsOfType( TypeDefDeclaration type, bool includeDerivedTypes, bool deep );
+
+        /// <summary>
+        /// Removes an annotation from the repository (one that failed its validation).
+        /// </summary>
+        void RemoveAnnotation( IAnnotationInstance annotation );
     }
 
     /// <summary>

@@ -117,6 +117,11 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                                 Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "CountLinesOfCode" ) },
                                 ExportedServices = new List<System.Type> { typeof(IWeavingSymbolsService) }
                             },
+
+                            new TaskTypeConfiguration( "ValidateAnnotations", project => new ValidateAnnotationsTask(), TaskPhase.Analyze )
+                            {
+                                Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration( "AnnotationRepository" ) }
+                            },
                         }
                 };
 

@@ -40,6 +40,8 @@ namespace PostSharp.Sdk.Extensibility.Configuration
                     };
 
             instance.TaskFactories.Add( "AutoDetect", CreateAutoDetectTask );
+            // After AutoDetect (tasks of a phase run in the order they are added): the weaver it brings in is there to be asked.
+            instance.TaskFactories.Add( "ValidateAnnotations", project => new ValidateAnnotationsTask() );
             instance.TaskFactories.Add( "Compile", CreateCompileTask );
             instance.TaskFactories.Add( "WriteWeavingSymbols", CreateWriteWeavingSymbolsTask );
 

@@ -53,6 +53,12 @@ namespace PostSharp.Sdk.Extensibility.Tasks
             this.annotationsByType = null;
         }
 
+        public void RemoveAnnotation( IAnnotationInstance annotation )
+        {
+            this.annotations.Remove( annotation );
+            this.annotationsByType = null;
+        }
+
         public IEnumerator<IAnnotationInstance> GetAnnotationsOfType( Type type, bool includeDerivedTypes, bool deep )
         {
             // Found in the domain: the module may reference only types derived from it.

@@ -55,23 +55,16 @@ namespace PostSharp.Sdk.Extensibility.Tasks
         /// <returns>true in case of success, false in case of failure.</returns>
         public override bool Execute()
         {
-            // Prepare search declarations.
+            // Prepare search declarations (in the domain: a module that references neither type gets no reference).
             ModuleDeclaration module = this.Project.Module;
-            this.suppressAnnotationValidationAttribute = module.FindType( typeof(SuppressAnnotationValidationAttribute) );
-
-            IMethod compileTimeValidateMethod =
-                module.FindMethod(
-                    module.Cache.GetType( typeof(IValidableAnnotation), BindingOptions.Default ),
-                    "CompileTimeValidate"
-                    );
-            compileTimeValidateMethod.GetMethodDefinition( BindingOptions.Default );
+            this.suppressAnnotationValidationAttribute = module.Domain.FindTypeDefinition( typeof(SuppressAnnotationValidationAttribute), BindingOptions.DontThrowException );
 
             IAnnotationRepositoryService annotationRepositoryService =
                 this.Project.GetService<IAnnotationRepositoryService>( true );
 
             // Enumerate annotations while collecting the annotations to remove,
             // because removing them during the enumeration would change the list of annotations.
-            IEnumerator<IAnnotationInstance> enumeration = annotationRepositoryService.GetAnnotationsOfType( typeof(IValidableAnnotation), true );
+            IEnumerator<IAnnotationInstance> enumeration = annotationRepositoryService.GetAnnotationsOfType( typeof(IValidableAnnotation), true, true );
             List<IAnnotationInstance> annotationsToRemove = new List<IAnnotationInstance>();
             while ( enumeration.MoveNext() )
             {
@@ -84,7 +77,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
 
                 IValidableAnnotation annotation =
                     (IValidableAnnotation)CustomAttributeHelper.ConstructRuntimeObject( annotationInstance.Value );
-                object serializedObject = annotationInstance.TargetElement.GetReflectionObject(
+                object serializedObject = annotationInstance.TargetElement.GetReflectionObjectImpl(
                     null, null,
                     BindingOptions.Default );
 
@@ -102,11 +95,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
                             MessageLocation.Of( annotationInstance ),
 
                             // User code.
-                            () => annotation.CompileTimeValidate( serializedObject ),
-
-                            // Exceptions that can be reported. It is an error for the user code
-                            // to throw other exceptions.
-                            typeof(InvalidAnnotationException) );
+                            () => annotation.CompileTimeValidate( serializedObject ) );
                 }
                 catch ( InvalidAnnotationException e )
                 {
