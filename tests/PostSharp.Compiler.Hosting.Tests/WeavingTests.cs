@@ -161,6 +161,7 @@ static class Program
     [Trace] static void Fail() { throw new InvalidOperationException( ""boom"" ); }
     [Trace] static async Task<int> Twice( int x ) { await Task.Delay( 10 ); return 2 * x; }
     [Trace] static IEnumerable<int> Items() { yield return 1; yield return 2; }
+    [Trace] static async Task<int> Steep( int minutes ) { await Task.Delay( 10 ); throw new InvalidOperationException( ""cold"" ); }
 
     static int Main()
     {
@@ -168,6 +169,7 @@ static class Program
         try { Fail(); } catch ( InvalidOperationException ) { Console.WriteLine( ""caught"" ); }
         Console.WriteLine( Twice( 4 ).Result );
         foreach ( int item in Items() ) Console.WriteLine( ""item "" + item );
+        try { Steep( 3 ).Wait(); } catch ( AggregateException e ) { Console.WriteLine( ""caught "" + e.InnerException.Message ); }
         return 0;
     }
 }" );
@@ -175,7 +177,8 @@ static class Program
             Assert.Equal( "entry Add 1,2\nsuccess 3\nexit Add\n3\n" +
                           "entry Fail \nexception boom\nexit Fail\ncaught\n" +
                           "entry Twice 4\nyield \nresume\nsuccess 8\nexit Twice\n8\n" +
-                          "entry Items \nyield 1\nitem 1\nresume\nyield 2\nitem 2\nresume\nsuccess \nexit Items\n", output );
+                          "entry Items \nyield 1\nitem 1\nresume\nyield 2\nitem 2\nresume\nsuccess \nexit Items\n" +
+                          "entry Steep 3\nyield \nresume\nexception cold\nexit Steep\ncaught cold\n", output );
         }
 
         // The licence check: with no evaluation started, and with an evaluation started 46 days ago (it lasted 45), the

@@ -56,7 +56,7 @@ static class Program
 }}
 ";
 
-        // [Log] on a class with an async method, an iterator and a plain method.
+        // [Log] on a class with async methods (one always throws after its await), an iterator and a plain method.
         private const string stateMachineProgram = @"
 using System;
 using System.Collections.Generic;
@@ -67,7 +67,8 @@ using PostSharp.Patterns.Diagnostics.Backends.Console;
 [Log]
 class Teapot
 {
-    public async Task<int> Steep( int minutes ) { await Task.Delay( 10 ); if ( minutes < 0 ) throw new InvalidOperationException( ""cold"" ); return minutes * 2; }
+    public async Task<int> Steep( int minutes ) { await Task.Delay( 10 ); return minutes * 2; }
+    public async Task<int> Stew( int minutes ) { await Task.Delay( 10 ); throw new InvalidOperationException( ""cold"" ); }
     public IEnumerable<int> Pour( int cups ) { for ( int i = 0; i < cups; i++ ) yield return i; }
     public int Add( int a, int b ) { return a + b; }
 }
@@ -79,7 +80,7 @@ static class Program
         LoggingServices.DefaultBackend = new ConsoleLoggingBackend();
         Teapot teapot = new Teapot();
         Console.WriteLine( teapot.Steep( 3 ).Result );
-        try { teapot.Steep( -1 ).Wait(); } catch ( AggregateException ) { Console.WriteLine( ""caught"" ); }
+        try { teapot.Stew( 9 ).Wait(); } catch ( AggregateException ) { Console.WriteLine( ""caught"" ); }
         foreach ( int cup in teapot.Pour( 1 ) ) Console.WriteLine( cup );
         Console.WriteLine( teapot.Add( 2, 3 ) );
         return 0;
@@ -211,9 +212,10 @@ static class Program
                           "caught", string.Join( "\n", lines ) );
         }
 
-        // The async method logs its entry with the parameters, its await and resumption, its success with the return value
-        // and an exception thrown after the await as a failure; the iterator its entry (as its first MoveNext), each
-        // yield and its end; the plain method as any method (the records of the constructor skipped).
+        // An async method logs its entry with the parameters, its await and resumption, its success with the return value,
+        // or (one whose end cannot be reached) the exception thrown after the await as a failure; the iterator its entry
+        // (as its first MoveNext), each yield and its end; the plain method as any method (the records of the constructor
+        // skipped).
         [Fact]
         public void LogOnAClassWithAnAsyncMethodAndAnIteratorLogsTheirEntryAndEnd()
         {
@@ -231,10 +233,10 @@ static class Program
                           "Debug   | Trace  | Teapot.Steep(minutes = 3) | Resuming: asyncCallId = AsyncCall-1.\n" +
                           "Debug   | Trace  | Teapot.Steep(minutes = 3) | Succeeded: returnValue = 6.\n" +
                           "6\n" +
-                          "Debug   | Trace  | Teapot.Steep(minutes = -1) | Starting.\n" +
-                          "Debug   | Trace  | Teapot.Steep(minutes = -1) | Awaiting: asyncCallId = AsyncCall-2.\n" +
-                          "Debug   | Trace  | Teapot.Steep(minutes = -1) | Resuming: asyncCallId = AsyncCall-2.\n" +
-                          "Warning | Trace  | Teapot.Steep(minutes = -1) | Failed: exception = {System.InvalidOperationException}.\n" +
+                          "Debug   | Trace  | Teapot.Stew(minutes = 9) | Starting.\n" +
+                          "Debug   | Trace  | Teapot.Stew(minutes = 9) | Awaiting: asyncCallId = AsyncCall-2.\n" +
+                          "Debug   | Trace  | Teapot.Stew(minutes = 9) | Resuming: asyncCallId = AsyncCall-2.\n" +
+                          "Warning | Trace  | Teapot.Stew(minutes = 9) | Failed: exception = {System.InvalidOperationException}.\n" +
                           "  System.InvalidOperationException: cold\n" +
                           "caught\n" +
                           "Debug   | Trace  | Teapot.Pour(cups = 1) | Enumerating.\n" +

@@ -107,20 +107,20 @@ namespace PostSharp.Sdk.CodeWeaver
             {
                 this.FindReturnAndYieldInstructionSequences( reader, rootBlock, out InstructionSequence returnSequence, out List<InstructionSequence> yieldSequences );
 
-                if ( returnSequence == null )
-                {
-                    returnSequence = this.AddMethodReturnInstructionSequence( instructionWriter, yieldSequences );
-                }
-
                 if ( yieldSequences.Count == 0 )
                 {
                     throw new AssertionFailedException( $"The return instruction of the MoveNext() method of the async method {this.stateMachineInfo.PublicMethod} was not found." );
                 }
 
+                if ( returnSequence == null )
+                {
+                    returnSequence = this.AddMethodReturnInstructionSequence( instructionWriter, yieldSequences );
+                }
+
                 InstructionSequence yieldTarget = yieldSequences[yieldSequences.Count - 1];
                 this.ReturnBranchTarget = yieldTarget;
 
-                if ( this.IsReturnValueVariableExpected() )
+                if ( this.IsReturnValueVariableExpected() && this.ReturnValueVariable == null )
                 {
                     this.ReturnValueVariable = FindSetResultArgument( reader, returnSequence )
                                                ?? throw new AssertionFailedException( $"The result variable of the async method {this.stateMachineInfo.PublicMethod} was not found." );
@@ -279,11 +279,29 @@ namespace PostSharp.Sdk.CodeWeaver
             return resultType != null && !resultType.IsIntrinsic( IntrinsicType.Void );
         }
 
-        /// <summary>Gives the completion sequence when the method has none.</summary>
+        /// <summary>
+        /// Gives the completion sequence when the method has none (its end cannot be reached: it always throws, and the
+        /// compiler wrote no <c>SetResult</c>): a branch to the final return, before it, with a new return value variable.
+        /// Only an advice that swallows the exception reaches it, and the task is then left uncompleted.
+        /// </summary>
         protected virtual InstructionSequence AddMethodReturnInstructionSequence( InstructionWriter instructionWriter, List<InstructionSequence> yieldSequences )
         {
-            throw new AssertionFailedException( "The SetResult call was not found in the MoveNext() method" +
-                                                $" of the async method {instructionWriter.MethodBody.Method.DeclaringType}." );
+            InstructionSequence yieldSequence = yieldSequences[yieldSequences.Count - 1];
+            InstructionSequence sequence = yieldSequence.ParentInstructionBlock.AddInstructionSequence( null, NodePosition.Before, yieldSequence );
+            sequence.Comment = "ModifiedAsync:returnSequence";
+            instructionWriter.AttachInstructionSequence( sequence );
+            instructionWriter.EmitSymbolSequencePoint( SymbolSequencePoint.Hidden );
+            instructionWriter.EmitBranchingInstruction( OpCodeNumber.Br, yieldSequence );
+            instructionWriter.DetachInstructionSequence();
+
+            if ( this.IsReturnValueVariableExpected() )
+            {
+                this.ReturnValueVariable = yieldSequence.MethodBody.RootInstructionBlock.DefineLocalVariable(
+                    this.stateMachineInfo.AsyncResultType.MapGenericArguments( this.stateMachineInfo.PublicToMoveNextGenericMap ),
+                    DebuggerSpecialNames.GetReturnValueVariableName( yieldSequence.MethodBody.Method.Domain ) );
+            }
+
+            return sequence;
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace PostSharp.Sdk.CodeWeaver
         protected override InstructionSequence? AddMethodReturnInstructionSequence( InstructionWriter instructionWriter, List<InstructionSequence> yieldSequences )
         {
             throw new AssertionFailedException( "The return sequence was not found in the MoveNext() method" +
-                                                $" of the async iterator {instructionWriter.MethodBody.Method.DeclaringType}.");
+                                                $" of the async iterator {this.stateMachineInfo.PublicMethod}.");
         }
 
         protected override int RewriteAwaitOnCompletedCalls( InstructionReader reader, InstructionWriter writer, InstructionBlock block,
