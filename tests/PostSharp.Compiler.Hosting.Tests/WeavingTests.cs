@@ -150,7 +150,7 @@ public class Trace : OnMethodBoundaryAspect
 ";
 
         // A method-boundary aspect on a plain method (returning, then throwing), on an async method (its awaits are
-        // yields and resumes) and on an iterator.
+        // yields and resumes; a generic one too) and on an iterator.
         [Fact]
         public void AMethodBoundaryAspectRunsItsAdvicesAroundPlainAsyncAndIteratorMethods()
         {
@@ -162,6 +162,7 @@ static class Program
     [Trace] static async Task<int> Twice( int x ) { await Task.Delay( 10 ); return 2 * x; }
     [Trace] static IEnumerable<int> Items() { yield return 1; yield return 2; }
     [Trace] static async Task<int> Steep( int minutes ) { await Task.Delay( 10 ); throw new InvalidOperationException( ""cold"" ); }
+    [Trace] static async Task<T> Brew<T>( T leaf ) { await Task.Delay( 10 ); return leaf; }
 
     static int Main()
     {
@@ -170,6 +171,7 @@ static class Program
         Console.WriteLine( Twice( 4 ).Result );
         foreach ( int item in Items() ) Console.WriteLine( ""item "" + item );
         try { Steep( 3 ).Wait(); } catch ( AggregateException e ) { Console.WriteLine( ""caught "" + e.InnerException.Message ); }
+        Console.WriteLine( Brew( ""green"" ).Result );
         return 0;
     }
 }" );
@@ -178,7 +180,8 @@ static class Program
                           "entry Fail \nexception boom\nexit Fail\ncaught\n" +
                           "entry Twice 4\nyield \nresume\nsuccess 8\nexit Twice\n8\n" +
                           "entry Items \nyield 1\nitem 1\nresume\nyield 2\nitem 2\nresume\nsuccess \nexit Items\n" +
-                          "entry Steep 3\nyield \nresume\nexception cold\nexit Steep\ncaught cold\n", output );
+                          "entry Steep 3\nyield \nresume\nexception cold\nexit Steep\ncaught cold\n" +
+                          "entry Brew green\nyield \nresume\nsuccess green\nexit Brew\ngreen\n", output );
         }
 
         // The licence check: with no evaluation started, and with an evaluation started 46 days ago (it lasted 45), the

@@ -185,10 +185,14 @@ namespace PostSharp.Sdk.CodeModel
 
         // A type operand that is a signature (an intrinsic, a generic instance, an array …) is given as the module's
         // TypeSpec of it, created now: the writer of the module sizes its tables before it writes the bodies. A boxed type
-        // stands for its class (a boxed intrinsic for the runtime type of the intrinsic, e.g. System.Object).
+        // stands for its class (a boxed intrinsic for the runtime type of the intrinsic, e.g. System.Object); a generic
+        // parameter (as a generic map gives it, e.g. a state machine's) for its !n or !!n.
         private ITypeSignature GetTypeOperand( ITypeSignature type )
         {
             ModuleDeclaration module = this.MethodBody.Module;
+
+            if ( type is GenericParameterDeclaration genericParameter )
+                type = module.Cache.GetGenericParameter( genericParameter.Ordinal, genericParameter.Kind );
 
             if ( type is TypeSignatures.BoxedTypeSignature boxed )
             {
