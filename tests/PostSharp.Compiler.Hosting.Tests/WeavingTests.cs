@@ -150,11 +150,17 @@ public class Trace : OnMethodBoundaryAspect
 ";
 
         // A method-boundary aspect on a plain method (returning, then throwing), on an async method (its awaits are
-        // yields and resumes) and on an iterator.
+        // yields and resumes; one an instance method of a struct) and on an iterator.
         [Fact]
         public void AMethodBoundaryAspectRunsItsAdvicesAroundPlainAsyncAndIteratorMethods()
         {
             string output = this.WeaveAndRun( boundaryAspect + @"
+struct Meter
+{
+    public int Base;
+    [Trace] public async Task<int> Read( int x ) { await Task.Delay( 10 ); return this.Base + x; }
+}
+
 static class Program
 {
     [Trace] static int Add( int x, int y ) { return x + y; }
@@ -170,6 +176,7 @@ static class Program
         Console.WriteLine( Twice( 4 ).Result );
         foreach ( int item in Items() ) Console.WriteLine( ""item "" + item );
         try { Steep( 3 ).Wait(); } catch ( AggregateException e ) { Console.WriteLine( ""caught "" + e.InnerException.Message ); }
+        Console.WriteLine( new Meter { Base = 5 }.Read( 2 ).Result );
         return 0;
     }
 }" );
@@ -178,7 +185,8 @@ static class Program
                           "entry Fail \nexception boom\nexit Fail\ncaught\n" +
                           "entry Twice 4\nyield \nresume\nsuccess 8\nexit Twice\n8\n" +
                           "entry Items \nyield 1\nitem 1\nresume\nyield 2\nitem 2\nresume\nsuccess \nexit Items\n" +
-                          "entry Steep 3\nyield \nresume\nexception cold\nexit Steep\ncaught cold\n", output );
+                          "entry Steep 3\nyield \nresume\nexception cold\nexit Steep\ncaught cold\n" +
+                          "entry Read 2\nyield \nresume\nsuccess 7\nexit Read\n7\n", output );
         }
 
         // The licence check: with no evaluation started, and with an evaluation started 46 days ago (it lasted 45), the

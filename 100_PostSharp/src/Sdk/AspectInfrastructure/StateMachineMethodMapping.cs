@@ -109,6 +109,11 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 {
                     instructionWriter.EmitInstruction( OpCodeNumber.Ldarg_0 );
                     instructionWriter.EmitInstructionField(OpCodeNumber.Ldfld, parent.instanceField);
+
+                    if ( this.parent.IsValueType && !cast )
+                    {
+                        instructionWriter.EmitConvertToObject( this.parent.instanceField.FieldType );
+                    }
                 }
                 else
                 {
@@ -166,6 +171,12 @@ namespace PostSharp.Sdk.AspectInfrastructure
             {
                 writer.EmitInstruction( OpCodeNumber.Ldarg_0 );
                 loadValueAction( writer );
+
+                if ( cast && this.parent.IsValueType )
+                {
+                    writer.EmitConvertFromObject( this.parent.instanceField.FieldType );
+                }
+
                 writer.EmitInstructionField( OpCodeNumber.Stfld, parent.instanceField );
             }
 
