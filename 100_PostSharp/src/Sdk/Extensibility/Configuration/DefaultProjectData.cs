@@ -41,7 +41,8 @@ namespace PostSharp.Sdk.Extensibility.Configuration
 
             instance.TaskFactories.Add( "AutoDetect", CreateAutoDetectTask );
             // After AutoDetect (tasks of a phase run in the order they are added): the weaver it brings in is there to be asked.
-            instance.TaskFactories.Add( "ValidateAnnotations", project => new ValidateAnnotationsTask() );
+            // No factory: the task type's own creates the task.
+            instance.TaskFactories.Add( "ValidateAnnotations", null );
             instance.TaskFactories.Add( "Compile", CreateCompileTask );
             instance.TaskFactories.Add( "WriteWeavingSymbols", CreateWriteWeavingSymbolsTask );
 
