@@ -5,6 +5,9 @@ using PostSharp.Patterns.Caching.API;
 using PostSharp.Patterns.Caching.API.Dependencies;
 using Xunit;
 
+// Mono (6.8) now and then crashes natively when the two backends' test classes start their tests at once: one at a time.
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.Patterns.Caching.Backends.AspNetCache.Tests
 {
     // Mono's HttpRuntime.Cache renews a sliding item each time it is read and drops it only when its expiration

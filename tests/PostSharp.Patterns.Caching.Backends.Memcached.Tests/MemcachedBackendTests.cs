@@ -30,13 +30,14 @@ namespace PostSharp.Patterns.Caching.Backends.Memcached.Tests
         [Fact]
         public void ItemsExpire()
         {
-            this.backend.SetItem( this.Item( "absolute", 1 ), new CacheItemPolicy { AbsoluteExpiration = DateTimeOffset.Now.AddSeconds( 1 ) } );
-            this.backend.SetItem( this.Item( "sliding", 2 ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromSeconds( 1 ) } );
+            this.backend.SetItem( this.Item( "absolute", 1 ), new CacheItemPolicy { AbsoluteExpiration = DateTimeOffset.Now.AddSeconds( 2 ) } );
+            this.backend.SetItem( this.Item( "sliding", 2 ), new CacheItemPolicy { SlidingExpirationOffset = TimeSpan.FromSeconds( 2 ) } );
             Assert.Equal( 1, this.backend.GetItem( this.prefix + "absolute" ).Value );
             Assert.Equal( 2, this.backend.GetItem( this.prefix + "sliding" ).Value );
 
-            // memcached counts whole seconds on a clock it updates once a second: an item set to live 1 s may live almost 3.
-            Thread.Sleep( 4000 );
+            // memcached counts whole seconds on a clock it updates once a second: an item set to live 2 s may live only
+            // a little over 1 (1 s would be gone at the next tick), or almost 4.
+            Thread.Sleep( 5000 );
 
             Assert.Null( this.backend.GetItem( this.prefix + "absolute" ) );
             Assert.False( this.backend.ContainsKey( this.prefix + "sliding" ) );
