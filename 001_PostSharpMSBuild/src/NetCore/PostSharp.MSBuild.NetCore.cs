@@ -383,7 +383,7 @@ namespace PostSharp.MSBuild.NetCore {
                 return false;
             }
 
-            primaryRuntime = frameworks[0];
+            primaryRuntime = frameworks.First((RuntimeFramework x) => StringComparer.OrdinalIgnoreCase.Equals(x.Name, "Microsoft.NETCore.App"));
             return true;
         }
 

@@ -441,7 +441,7 @@ namespace PostSharp.MSBuild.NetCore
             }
             else
             {
-                primaryRuntime = frameworks[0];
+                primaryRuntime = netCoreRuntimes[0];
 
                 return true;
             }
