@@ -86,6 +86,8 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli
                     }
                     else if (TryParseProperty(currentDirectory, file, lineNumber, line, ref result, out name, out value))
                     {
+                        if (name == null)
+                            continue;
                         var lowerName = name.ToLowerInvariant();
                         if (lowerName == "searchpath")
                         {
@@ -177,8 +179,10 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli
                     }
                 }
 
-                buildClient.Projects = inputProjects.Count > 0 ? inputProjects.ToArray() : null;
-                buildClient.AddIns = inputAddIns.Count > 0 ? inputAddIns.ToArray() : null;
+                if (inputProjects.Count > 0)
+                    buildClient.Projects = inputProjects.ToArray();
+                if (inputAddIns.Count > 0)
+                    buildClient.AddIns = inputAddIns.ToArray();
             }
 
             return result;
