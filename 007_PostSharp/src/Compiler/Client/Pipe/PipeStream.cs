@@ -329,8 +329,9 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         return true;
                     }
+                    return false;
                 }
-                return false;
+                return true;
             }
         }
 
@@ -432,9 +433,11 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         case 1:
                             CancelIo(this._handle);
+                            GetOverlappedResult(this._handle, this._overlapped, out bytesRead, true);
                             return 0;
                         case (int) WaitHandle.WaitTimeout:
                             CancelIo(this._handle);
+                            GetOverlappedResult(this._handle, this._overlapped, out bytesRead, true);
                             throw new TimeoutException($"Timeout when reading from pipe. Timeout is set to {this.Timeout}.");
                         default:
                             if (!GetOverlappedResult(this._handle, this._overlapped, out bytesRead, false))
@@ -534,10 +537,12 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         case 1:
                             CancelIo(this._handle);
+                            GetOverlappedResult(this._handle, this._overlapped, out written, true);
                             throw new PipeException("Operation aborted.");
 
                         case (int) WaitHandle.WaitTimeout:
                             CancelIo(this._handle);
+                            GetOverlappedResult(this._handle, this._overlapped, out written, true);
                             throw new TimeoutException("Timeout when writing to pipe.");
                         default:
                             if (!GetOverlappedResult(this._handle, this._overlapped, out written, false))

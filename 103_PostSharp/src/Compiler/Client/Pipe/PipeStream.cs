@@ -513,10 +513,12 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         case 1:
                             CancelIo(_handle);
+                            GetOverlappedResult(_handle, _overlapped, out bytesRead, true);
                             return 0;
 
                         case WaitHandle.WaitTimeout:
                             CancelIo(_handle);
+                            GetOverlappedResult(_handle, _overlapped, out bytesRead, true);
                             throw new TimeoutException(
                                 string.Format(CultureInfo.InvariantCulture, "Timeout when reading from pipe. Timeout is set to {0}.", Timeout));
 
@@ -595,10 +597,12 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         case 1:
                             CancelIo(_handle);
+                            GetOverlappedResult(_handle, _overlapped, out bytesWritten, true);
                             throw new PipeException("Operation aborted.");
 
                         case WaitHandle.WaitTimeout:
                             CancelIo(_handle);
+                            GetOverlappedResult(_handle, _overlapped, out bytesWritten, true);
                             throw new TimeoutException("Timeout when writing to pipe.");
 
                         default:

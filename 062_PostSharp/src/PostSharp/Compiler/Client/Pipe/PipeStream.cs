@@ -457,10 +457,12 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         case 1: // aborted
                             CancelIo( _handle );
+                            GetOverlappedResult( _handle, _overlapped, out read, true );
                             return 0;
 
                         case WaitHandle.WaitTimeout:
                             CancelIo( _handle );
+                            GetOverlappedResult( _handle, _overlapped, out read, true );
                             throw new TimeoutException( string.Format(
                                     CultureInfo.InvariantCulture,
                                     "Timeout when reading from pipe. Timeout is set to {0}.",
@@ -543,10 +545,12 @@ namespace PostSharp.Compiler.Client.Pipe
                     {
                         case 1: // aborted
                             CancelIo( _handle );
+                            GetOverlappedResult( _handle, _overlapped, out written, true );
                             throw new PipeException( "Operation aborted." );
 
                         case WaitHandle.WaitTimeout:
                             CancelIo( _handle );
+                            GetOverlappedResult( _handle, _overlapped, out written, true );
                             throw new TimeoutException( "Timeout when writing to pipe." );
                     }
 
