@@ -11,7 +11,7 @@ namespace PostSharp.HQ
                 return null;
             }
 
-            return new Version( version.Major, version.Minor, version.Build );
+            return version.Build < 0 ? new Version( version.Major, version.Minor ) : new Version( version.Major, version.Minor, version.Build );
         }
     }
 }
