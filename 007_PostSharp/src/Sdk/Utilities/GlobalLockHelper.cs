@@ -36,7 +36,14 @@ namespace PostSharp.Sdk.Utilities
                     cts.Token.ThrowIfCancellationRequested();
 
                     // Wait until it is safe to enter.
-                    if ( lockMutex.WaitOne( frequencyOfCancellationVerifications ) )
+                    try
+                    {
+                        if ( lockMutex.WaitOne( frequencyOfCancellationVerifications ) )
+                        {
+                            break;
+                        }
+                    }
+                    catch ( AbandonedMutexException )
                     {
                         break;
                     }
@@ -70,7 +77,10 @@ namespace PostSharp.Sdk.Utilities
 
             void Dispose( bool disposing )
             {
-                mutex.ReleaseMutex();
+                if ( disposing )
+                {
+                    mutex.ReleaseMutex();
+                }
             }
 
             public void Dispose()
