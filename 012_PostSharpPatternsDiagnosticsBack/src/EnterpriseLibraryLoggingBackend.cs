@@ -14,7 +14,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.EnterpriseLibrary
         /// Initializes a new <see cref="EnterpriseLibraryLoggingBackend"/> using the logging configuration defined
         /// in the default .config file.
         /// </summary>
-        public EnterpriseLibraryLoggingBackend() : this(null)
+        public EnterpriseLibraryLoggingBackend() : this(Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Writer)
         {
             this.LogWriter = Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Writer;
         }
