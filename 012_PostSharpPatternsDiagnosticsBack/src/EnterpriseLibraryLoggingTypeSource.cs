@@ -20,7 +20,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.EnterpriseLibrary
         /// </summary>
         /// <param name="parent">Parent source (namespace).</param>
         /// <param name="sourceType">Type (if this source represents a type) or <c>null</c> (if this source represents a namespace).</param>
-        public EnterpriseLibraryLoggingTypeSource(LoggingNamespaceSource parent, Type sourceType) : base(parent, sourceType.FullName, sourceType)
+        public EnterpriseLibraryLoggingTypeSource(LoggingNamespaceSource parent, Type sourceType) : base(parent, sourceType?.FullName, sourceType)
         {
             
             this.Categories = ((EnterpriseLibraryLoggingBackend) parent.Backend).Options.GetCategories(this).ToList().AsReadOnly();
