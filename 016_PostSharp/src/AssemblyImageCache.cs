@@ -91,20 +91,27 @@ internal class AssemblyImageCache
 				}
 				if (!fileChanged && File.Exists(hashFilePath))
 				{
-					string[] lines2 = File.ReadAllLines(hashFilePath);
-					long storedTime2 = long.Parse(lines2[0]);
-					long fileTimeUtc2 = File.GetLastWriteTimeUtc(filePath).ToFileTimeUtc();
-					if (storedTime2 == fileTimeUtc2)
+					try
 					{
-						currentHash = lines2[1];
+						string[] lines2 = File.ReadAllLines(hashFilePath);
+						long storedTime2 = long.Parse(lines2[0]);
+						long fileTimeUtc2 = File.GetLastWriteTimeUtc(filePath).ToFileTimeUtc();
+						if (storedTime2 == fileTimeUtc2)
+						{
+							currentHash = lines2[1];
+						}
+						else
+						{
+							previousHash = lines2[1];
+							fileChanged = true;
+						}
 					}
-					else
+					catch (Exception)
 					{
-						previousHash = lines2[1];
-						fileChanged = true;
+						currentHash = null;
 					}
 				}
-				if (fileChanged || !File.Exists(hashFilePath))
+				if (fileChanged || currentHash == null)
 				{
 					using (UnmanagedMemoryStream stream = new UnmanagedMemoryStream((byte*)(void*)(IntPtr)image.BaseAddress, image.Size))
 					{

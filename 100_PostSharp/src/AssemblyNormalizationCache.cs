@@ -101,27 +101,37 @@ internal class AssemblyNormalizationCache
                 // Double-check under lock
                 if (!hashCacheExpired && File.Exists(hashCacheFilePath))
                 {
-                    string[] lines = File.ReadAllLines(hashCacheFilePath);
-                    long fileTimeUtc = long.Parse(lines[0], CultureInfo.InvariantCulture);
+                    try
+                    {
+                        string[] lines = File.ReadAllLines(hashCacheFilePath);
+                        long fileTimeUtc = long.Parse(lines[0], CultureInfo.InvariantCulture);
 
-                    if (fileTimeUtc == File.GetLastWriteTimeUtc(originalImageFilePath).ToFileTimeUtc())
-                    {
-                        originalImageHash = lines[1];
-                        CoreTrace.AssemblyNormalizer?.WriteLine(
-                            "Hash cache file \"{0}\" is up-to-date. Image hash is \"{1}\".",
-                            hashCacheFilePath, originalImageHash);
+                        if (fileTimeUtc == File.GetLastWriteTimeUtc(originalImageFilePath).ToFileTimeUtc())
+                        {
+                            originalImageHash = lines[1];
+                            CoreTrace.AssemblyNormalizer?.WriteLine(
+                                "Hash cache file \"{0}\" is up-to-date. Image hash is \"{1}\".",
+                                hashCacheFilePath, originalImageHash);
+                        }
+                        else
+                        {
+                            formerImageHash = lines[1];
+                            hashCacheExpired = true;
+                            CoreTrace.AssemblyNormalizer?.WriteLine(
+                                "Hash cache file \"{0}\" has expired. The former image hash is \"{1}\".",
+                                hashCacheFilePath, formerImageHash);
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        formerImageHash = lines[1];
-                        hashCacheExpired = true;
                         CoreTrace.AssemblyNormalizer?.WriteLine(
-                            "Hash cache file \"{0}\" has expired. The former image hash is \"{1}\".",
-                            hashCacheFilePath, formerImageHash);
+                            "Error reading from hash cache file \"{0}\". Encountered exception \"{1}\".",
+                            hashCacheFilePath, ex.Message);
+                        originalImageHash = null;
                     }
                 }
 
-                if (hashCacheExpired || !File.Exists(hashCacheFilePath))
+                if (hashCacheExpired || originalImageHash == null)
                 {
                     CoreTrace.AssemblyNormalizer?.WriteLine("Computing hash for \"{0}\".", originalImageFilePath);
 

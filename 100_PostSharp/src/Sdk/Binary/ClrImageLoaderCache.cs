@@ -101,24 +101,31 @@ internal class ClrImageLoaderCache
             {
                 if (!hashFileExpired && File.Exists(hashCacheFile))
                 {
-
-                    string[] hashFileContent = File.ReadAllLines(hashCacheFile);
-                    long formerTimestamp = long.Parse(hashFileContent[0], CultureInfo.InvariantCulture);
-
-                    if (formerTimestamp == File.GetLastWriteTimeUtc(originalImagePath).ToFileTimeUtc())
+                    try
                     {
-                        imageHash = hashFileContent[1];
-                        CoreTrace.AssemblyNormalizer?.WriteLine( "Hash cache file \"{0}\" is up-to-date. Image hash is \"{1}\".", hashCacheFile, imageHash );
+                        string[] hashFileContent = File.ReadAllLines(hashCacheFile);
+                        long formerTimestamp = long.Parse(hashFileContent[0], CultureInfo.InvariantCulture);
+
+                        if (formerTimestamp == File.GetLastWriteTimeUtc(originalImagePath).ToFileTimeUtc())
+                        {
+                            imageHash = hashFileContent[1];
+                            CoreTrace.AssemblyNormalizer?.WriteLine( "Hash cache file \"{0}\" is up-to-date. Image hash is \"{1}\".", hashCacheFile, imageHash );
+                        }
+                        else
+                        {
+                            formerImageHash = hashFileContent[1];
+                            hashFileExpired = true;
+                            CoreTrace.AssemblyNormalizer?.WriteLine( "Hash cache file \"{0}\" has expired. The former image hash is \"{1}\".", hashCacheFile, formerImageHash );
+                        }
                     }
-                    else
+                    catch ( Exception e )
                     {
-                        formerImageHash = hashFileContent[1];
-                        hashFileExpired = true;
-                        CoreTrace.AssemblyNormalizer?.WriteLine( "Hash cache file \"{0}\" has expired. The former image hash is \"{1}\".", hashCacheFile, formerImageHash );
+                        CoreTrace.AssemblyNormalizer?.WriteLine( "Error reading from hash cache file \"{0}\". Encountered exception \"{1}\".", hashCacheFile, e.Message );
+                        imageHash = null;
                     }
                 }
 
-                if (hashFileExpired || !File.Exists(hashCacheFile))
+                if (hashFileExpired || imageHash == null)
                 {
                     CoreTrace.AssemblyNormalizer?.WriteLine( "Computing hash for \"{0}\".", originalImagePath );
 
