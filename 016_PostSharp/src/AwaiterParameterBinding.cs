@@ -58,7 +58,7 @@ internal class AwaiterParameterBinding : AdviceParameterBinding
         }
 
         ITypeSignature type = this.Parameter.ParameterType.GetNakedType( TypeNakingOptions.IgnoreManagedPointers );
-        if ( ( !type.IsAssignableTo( this.data.ICriticalNotifyCompletionType.TranslateType( type.Module ) ) &&
+        if ( ( ( this.data.ICriticalNotifyCompletionType == null || !type.IsAssignableTo( this.data.ICriticalNotifyCompletionType.TranslateType( type.Module ) ) ) &&
                !type.IsAssignableTo( this.data.INotifyCompletionType.TranslateType( type.Module ) ) ) )
         {
             SdkMessages.Messages.Write( MessageLocation.Of( this.Parameter ), SeverityType.Error, "LA0152",
