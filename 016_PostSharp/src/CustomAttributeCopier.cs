@@ -78,7 +78,8 @@ internal static class CustomAttributeCopier
                         switch ( overrideAction )
                         {
                             case CustomAttributeOverrideAction.Ignore:
-                                return;
+                                add = false;
+                                break;
 
                             case CustomAttributeOverrideAction.Fail:
                                 SdkMessages.Messages.Write(

@@ -95,7 +95,8 @@ internal static class CustomAttributeAdvices
                             attributeType, contextDeclaration.GetTokenType(), contextDeclaration );
                             return;
                         case CustomAttributeOverrideAction.Ignore:
-                            return;
+                            isDefault = false;
+                            break;
                         case CustomAttributeOverrideAction.MergeAddProperty:
                             isDefault = false;
                             MemberwiseReplaceArguments( customAttributeDeclaration, existingCustomAttributes.Current, false );

@@ -89,7 +89,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         switch ( customAttributeInstance.OverrideAction )
                         {
                             case CustomAttributeOverrideAction.Ignore:
-                                return;
+                                addCustomAttribute = false;
+                                break;
 
                             case CustomAttributeOverrideAction.Fail:
                                 AspectWeaverMessageSource.Instance.Write(
