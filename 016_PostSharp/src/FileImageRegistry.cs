@@ -19,13 +19,12 @@ internal class FileImageRegistry : MarshalByRefObject, IService
     {
         FileImage fileImage;
 
-        if ( !this.mappedFiles.TryGetValue( filename, out fileImage ) )
-            lock ( this.mappedFiles )
-                if ( !this.mappedFiles.TryGetValue( filename, out fileImage ) )
-                {
-                    fileImage = FileImageLoader.OpenFile( filename, true );
-                    this.mappedFiles.Add( filename, fileImage );
-                }
+        lock ( this.mappedFiles )
+            if ( !this.mappedFiles.TryGetValue( filename, out fileImage ) )
+            {
+                fileImage = FileImageLoader.OpenFile( filename, true );
+                this.mappedFiles.Add( filename, fileImage );
+            }
 
         return fileImage.BaseAddress;
     }
