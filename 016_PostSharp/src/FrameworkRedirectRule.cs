@@ -41,7 +41,7 @@ internal class FrameworkRedirectRule : FrameworkCompatibilityRule
 		Version targetVersion = FrameworkParser.GetFrameworkVersion(targetProjectProperties);
 		if (sourceFramework == this.sourceFramework && targetFramework == this.targetFramework)
 		{
-			if (this.minFrameworkVersion == null || this.minFrameworkVersion <= sourceVersion && this.minFrameworkVersion <= targetVersion && (this.maxFrameworkVersion == null || this.maxFrameworkVersion >= sourceVersion && this.maxFrameworkVersion >= targetVersion))
+			if ((this.minFrameworkVersion == null || this.minFrameworkVersion <= sourceVersion && this.minFrameworkVersion <= targetVersion) && (this.maxFrameworkVersion == null || this.maxFrameworkVersion >= sourceVersion && this.maxFrameworkVersion >= targetVersion))
 			{
 				return sourceVersion <= targetVersion;
 			}
