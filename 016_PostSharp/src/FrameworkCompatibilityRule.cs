@@ -16,9 +16,9 @@ using System.Xml.XPath;
 
 internal abstract class FrameworkCompatibilityRule
 {
-	public abstract TargetFrameworkBase SourceFramework();
+	public abstract TargetFrameworkBase SourceFramework { get; }
 
-	public abstract TargetFrameworkBase TargetFramework();
+	public abstract TargetFrameworkBase TargetFramework { get; }
 
 	public abstract bool? IsCompatible(TargetFrameworkBase sourceFramework, XElement sourceElement, TargetFrameworkBase targetFramework, XElement targetElement);
 

@@ -23,14 +23,20 @@ internal sealed class FrameworkVersionRule : FrameworkCompatibilityRule
 
 	private readonly Version oldestCompatibleVersion;
 
-	public override TargetFrameworkBase SourceFramework()
+	public override TargetFrameworkBase SourceFramework
 	{
-		return framework;
+		get
+		{
+			return framework;
+		}
 	}
 
-	public override TargetFrameworkBase TargetFramework()
+	public override TargetFrameworkBase TargetFramework
 	{
-		return framework;
+		get
+		{
+			return framework;
+		}
 	}
 
 	public FrameworkVersionRule(TargetFrameworkBase framework, Version version = null, Version oldestCompatibleVersion = null)
