@@ -266,7 +266,7 @@ class InstructionDispatcher<T>
     private void Ldc_I4_6(Instruction instruction, T argument) { this.VisitLdcI4(instruction, argument, 6); }
     private void Ldc_I4_7(Instruction instruction, T argument) { this.VisitLdcI4(instruction, argument, 7); }
     private void Ldc_I4_8(Instruction instruction, T argument) { this.VisitLdcI4(instruction, argument, 8); }
-    private void Ldc_I4_S(Instruction instruction, T argument) { this.VisitLdcI4(instruction, argument, (int) instruction.ByteOperand); }
+    private void Ldc_I4_S(Instruction instruction, T argument) { this.VisitLdcI4(instruction, argument, (int) unchecked((sbyte) instruction.ByteOperand)); }
     private void VisitLdcI4(Instruction instruction, T argument) { this.VisitLdcI4(instruction, argument, instruction.Int32Operand); }
     public virtual void VisitLdcI8(Instruction instruction, T argument) { }
     public virtual void VisitLdcR4(Instruction instruction, T argument) { }

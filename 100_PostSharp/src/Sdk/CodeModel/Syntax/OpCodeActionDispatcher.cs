@@ -413,7 +413,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
         private void Handle_Ldc_I4_S( Instruction instruction, T state )
         {
-            Handle_Ldc_I4( instruction, state, (int)instruction.ByteOperand );
+            Handle_Ldc_I4( instruction, state, (int)unchecked((sbyte)instruction.ByteOperand) );
         }
 
         private void Handle_Ldc_I4( Instruction instruction, T state )
