@@ -32,6 +32,7 @@ internal sealed class InterfaceIntroduction
                 new GenericTypeInstanceTypeSignature(
                     ((IModuleElement) interfaceType).Module.Cache.GetItem<INamedType>( delegate { return (INamedType) ((IModuleElement) interfaceType).Module.FindType( typeof(IProtectedInterface<>) ); } ),
                     new ITypeSignature[] { interfaceType } );
+            this.ancestorImplementedInterfaces = InterfaceHelper.GetAllImplementedInterfaces( interfaceType );
             return;
         }
         else if (generateImplementationAccessor)

@@ -19,8 +19,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations {
             this.AncestorOverrideAction = ancestorOverrideAction;
             this.GenerateImplementationAccessor = generateImplementationAccessor;
 
-            // A protected interface is exposed through IProtectedInterface of the interface type,
-            // so InheritedInterfaces stays null in that case.
+            // A protected interface is exposed through IProtectedInterface of the interface type.
             if ( isProtected ) {
                 // The module cache resolves the generic type definition once per module instead of
                 // on every specification.
@@ -33,8 +32,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations {
                     this.InterfaceAccessorType = new GenericTypeInstanceTypeSignature( interfaceType.Module.Cache.GetItem<INamedType>( 
                         () => (INamedType) interfaceType.Module.FindType( typeof( IComposed<> ) ) ), new ITypeSignature[] { interfaceType } );
                 }
-                this.InheritedInterfaces = InterfaceHelper.GetAllImplementedInterfaces( interfaceType );
             }
+            this.InheritedInterfaces = InterfaceHelper.GetAllImplementedInterfaces( interfaceType );
         }
 
         public ITypeSignature InterfaceType { get; private set; }
