@@ -154,7 +154,7 @@ internal class IntroduceMemberWeaver : AdviceWeaver
 
                 foreach (AdviceInfo advice in this.Advices)
                 {
-                    if ((object) advice.Annotation.TargetElement == semantic.Method) 
+                    if (advice.Annotation != null && (object) advice.Annotation.TargetElement == semantic.Method) 
                     {
                         argument = CustomAttributeHelper.ConstructRuntimeObject<IntroduceMemberAttribute>(advice.Annotation.Value);
                         break;

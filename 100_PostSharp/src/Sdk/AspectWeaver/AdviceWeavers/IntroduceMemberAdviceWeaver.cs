@@ -205,7 +205,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 
                     foreach (AdviceInfo adviceInfo in this.Advices)
                     {
-                        if ((object) adviceInfo.Annotation.TargetElement == (object) m.Method)
+                        if (adviceInfo.Annotation != null && (object) adviceInfo.Annotation.TargetElement == (object) m.Method)
                         {
                             properties = adviceInfo.Annotation.Value.ConstructRuntimeObject<IntroduceMemberAttribute>();
                             break;
