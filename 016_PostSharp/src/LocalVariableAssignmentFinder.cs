@@ -77,9 +77,9 @@ internal static class LocalVariableAssignmentFinder
             {
                 case SyntaxElementKind.BinaryExpression:
                     IBinaryExpression candidateBinaryExpression = (IBinaryExpression)candidate.Expression;
-                    ILocalVariableExpression left = (ILocalVariableExpression)candidateBinaryExpression.Left;
+                    ILocalVariableExpression left = candidateBinaryExpression.Left as ILocalVariableExpression;
 
-                    if (variable == left.LocalVariable)
+                    if (left != null && variable == left.LocalVariable)
                     {
                         results.Add(candidateBinaryExpression);
                         return;
@@ -88,7 +88,7 @@ internal static class LocalVariableAssignmentFinder
 
                 case SyntaxElementKind.AddressOfExpression:
                 case SyntaxElementKind.MethodCallExpression:
-                    throw new AssertionFailedException();
+                    break;
             }
 
             candidate = candidate.PreviousSibling;
