@@ -36,7 +36,7 @@ internal abstract class MethodExecutionWeaverBase : MethodLevelAspectWeaver
 			optimizations = MethodExecutionAdviceOptimizations.IgnoreEventArgs;
 		}
 
-		if ( (optimizations & MethodExecutionAdviceOptimizations.IgnoreEventArgs) == 0 )
+		if ( overrideMethod != null && (optimizations & MethodExecutionAdviceOptimizations.IgnoreAll) != MethodExecutionAdviceOptimizations.IgnoreAll )
 		{
 			adviceTarget = new AdviceTarget( overrideMethod, (int) optimizations, null, true );
 			this.IncrementLinesOfCodeSaved( overrideMethod.Method );
