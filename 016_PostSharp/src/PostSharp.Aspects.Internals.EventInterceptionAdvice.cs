@@ -536,6 +536,8 @@ internal class EventInterceptionWeaver : MethodLevelAspectWeaver
                                                                (byte)(parent.semantic == MethodSemantics.Fire ? 4 : 3));
                                                              _1.EmitInstructionType(OpCodeNumber.Castclass,
                                                                 parent.assets.ArgsImplType);
+                                                             _1.EmitInstructionMethod(OpCodeNumber.Callvirt,
+                                                                parent.assets.GetEventMethod);
                   
                                                         });
                         valueBoxed = false;

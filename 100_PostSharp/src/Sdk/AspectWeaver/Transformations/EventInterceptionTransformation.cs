@@ -482,7 +482,9 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                                                                        ref ILocalStorage local, out bool mayBeNull)
                     {
                         if (local == null)
-                            local = CreateContextItemStorage(methodMappingContextItem, instructionWriter);
+                            local = methodMappingContextItem == MethodMappingContextItem.EventInfo
+                                        ? MethodMapping.DefineLocalStorage(parent.assets.EventInfoType, instructionWriter.MethodBody.RootInstructionBlock, null, true)
+                                        : CreateContextItemStorage(methodMappingContextItem, instructionWriter);
 
                         if (methodMappingContextItem == MethodMappingContextItem.EventInterceptionAdviceArgs)
                         {
@@ -505,6 +507,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                                                                        else
                                                                            writer.EmitInstructionByte(OpCodeNumber.Ldarg_S, 3);
                                                                        writer.EmitInstructionType(OpCodeNumber.Castclass, parent.assets.EventInterceptionArgsImplType);
+                                                                       writer.EmitInstructionMethod(OpCodeNumber.Callvirt, parent.assets.EventInterceptionArgsGetEventMethod);
                                                                    });
                             mayBeNull = false;
                         }
