@@ -110,6 +110,7 @@ namespace PostSharp.Platform.NetFramework
         [MethodImpl( MethodImplOptions.PreserveSig )]
         unsafe int StrongNameTokenFromAssemblyEx( [MarshalAs( UnmanagedType.LPWStr )] string pwzFilePath, out byte* ppbStrongNameToken, out uint pcbStrongNameToken, out byte* ppbPublicKeyBlob, out uint pcbPublicKeyBlob );
 
+        [MethodImpl( MethodImplOptions.PreserveSig )]
         unsafe int StrongNameTokenFromPublicKey( byte* pbPublicKeyBlob, uint cbPublicKeyBlob, out byte* ppbStrongNameToken, out uint pcbStrongNameToken );
     }
 }

@@ -137,9 +137,11 @@ namespace PostSharp.Hosting.DotNet
     unsafe int StrongNameTokenFromAssemblyEx( [MarshalAs( UnmanagedType.LPWStr )] string pwzFilePath, out byte* ppbStrongNameToken, out uint pcbStrongNameToken, out byte* ppbPublicKeyBlob, out uint pcbPublicKeyBlob );
     
     /// <summary>
-    /// Without PreserveSig, a failing HRESULT here is turned into an exception and the int return
-    /// takes the native out value, unlike every other member.
+    /// The raw HRESULT is returned as the int rather than turned into an exception, like every
+    /// other member.
     /// </summary>
+    [PreserveSig]
+    [MethodImpl( MethodImplOptions.PreserveSig )]
     unsafe int StrongNameTokenFromPublicKey( byte* pbPublicKeyBlob, uint cbPublicKeyBlob, out byte* ppbStrongNameToken, out uint pcbStrongNameToken );
   }
 }
