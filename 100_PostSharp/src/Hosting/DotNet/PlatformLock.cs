@@ -24,7 +24,8 @@ namespace PostSharp.Hosting.DotNet
         {
             if (Handle != IntPtr.Zero)
             {
-                if (WaitForSingleObject(Handle, -1) != 0)
+                int result = WaitForSingleObject(Handle, -1);
+                if (result != 0 && result != 0x80)
                     throw new Win32Exception("Cannot acquire the platform lock.");
             }
         }
@@ -36,7 +37,7 @@ namespace PostSharp.Hosting.DotNet
 
             if (Handle != IntPtr.Zero)
             {
-                if (!ReleaseMutex(Handle))
+                if (!ReleaseMutex(Handle) && disposing)
                     throw new Win32Exception("Cannot release the platform lock.");
             }
 

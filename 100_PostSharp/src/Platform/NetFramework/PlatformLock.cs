@@ -31,10 +31,15 @@ internal sealed class PlatformLock : CriticalFinalizerObject, IDisposable
             throw new PlatformNotSupportedException();
         }
 
-        // Waits with no timeout. Any result other than zero, including an abandoned mutex, throws.
-        if ( Handle != 0 && WaitForSingleObject( Handle, -1 ) != 0 )
+        // Waits with no timeout. An abandoned mutex (0x80) is acquired too; any other result
+        // than zero throws.
+        if ( Handle != 0 )
         {
-            throw new Win32Exception( "Cannot acquire the platform lock." );
+            int result = WaitForSingleObject( Handle, -1 );
+            if ( result != 0 && result != 0x80 )
+            {
+                throw new Win32Exception( "Cannot acquire the platform lock." );
+            }
         }
     }
 
@@ -42,14 +47,14 @@ internal sealed class PlatformLock : CriticalFinalizerObject, IDisposable
     /// ReleaseMutex succeeds only on the thread that owns the mutex. Each nested acquisition on
     /// that thread needs its own release.
     /// </summary>
-    private void DisposeImpl()
+    private void DisposeImpl( bool disposing )
     {
         if ( this.disposed ) return;
 
         if ( Handle != 0 )
         {
             var released = ReleaseMutex( Handle );
-            if ( !released )
+            if ( !released && disposing )
             {
                 throw new Win32Exception( "Cannot release the platform lock." );
             }
@@ -60,12 +65,12 @@ internal sealed class PlatformLock : CriticalFinalizerObject, IDisposable
 
     public void Dispose()
     {
-        this.DisposeImpl();
+        this.DisposeImpl( true );
         GC.SuppressFinalize( this );
     }
 
     ~PlatformLock()
     {
-        this.DisposeImpl();
+        this.DisposeImpl( false );
     }
 }

@@ -26,8 +26,11 @@ namespace PostSharp.Hosting.DotNet
         public PlatformLock()
         {
             if ( Handle != IntPtr.Zero )
-                if ( WaitForSingleObject( Handle, -1 ) != 0 )
+            {
+                int result = WaitForSingleObject( Handle, -1 );
+                if ( result != 0 && result != 0x80 )
                     throw new Win32Exception( "Cannot acquire the platform lock." );
+            }
         }
 
         private void Dispose( bool isDisposing )
@@ -38,7 +41,7 @@ namespace PostSharp.Hosting.DotNet
             // Note: if the is an unmanaged resource, don't check 'isDisposing'. This method must be called
             // from the Dispose().            
             if ( Handle != IntPtr.Zero )
-                if ( !ReleaseMutex( Handle ) )
+                if ( !ReleaseMutex( Handle ) && isDisposing )
                     throw new Win32Exception( "Cannot release the platform lock." );
 
 
