@@ -193,7 +193,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                                         break;
                                     case AspectDependencyPosition.Before:
                                         begin = 0;
-                                        end = i - 1;
+                                        end = i;
                                         break;
                                     case AspectDependencyPosition.Undefined:
                                         begin = 0;

@@ -212,7 +212,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
                       case AspectDependencyPosition.After:
                         firstIndex = 0;
-                        lastIndex = i - 1;
+                        lastIndex = i;
                         break;
 
                       default:
