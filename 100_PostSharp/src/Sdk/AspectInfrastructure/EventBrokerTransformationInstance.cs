@@ -308,7 +308,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                             byRefTemporaries = new LocalVariableSymbol[this.delegateInvokeMethod.ParameterCount];
 
                         LocalVariableSymbol parameterTemporary =
-                            this.invokeHandlerMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(parameterType, argVariableName.Value);
+                            this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(parameterType, argVariableName.Value);
 
                         byRefTemporaries[i] = parameterTemporary;
 
@@ -336,10 +336,10 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             if (byRefTemporaries != null)
             {
-                InstructionBlock endBody = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.AddChildBlock(null, NodePosition.After, null);
+                InstructionBlock endBody = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.AddChildBlock(null, NodePosition.After, null);
                 rootInstructionBlock.AddExceptionHandlerFinally(endBody, NodePosition.After);
 
-                InstructionBlock tightExitBlock = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.AddChildBlock(null, NodePosition.After, null);
+                InstructionBlock tightExitBlock = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.AddChildBlock(null, NodePosition.After, null);
                 InstructionSequence tightExitSequence = tightExitBlock.AddInstructionSequence(null, NodePosition.After, null);
                 InstructionSequence endBodySequence = endBody.AddInstructionSequence(null, NodePosition.After, null);
 
@@ -350,7 +350,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 }
                 else
                 {
-                    returnValueTemporary = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(this.onHandlerInvokedMethod.ReturnParameter.ParameterType, "returnValue");
+                    returnValueTemporary = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(this.onHandlerInvokedMethod.ReturnParameter.ParameterType, "returnValue");
                     instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Stloc, returnValueTemporary);
                 }
 
@@ -379,6 +379,10 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 if (returnValueTemporary != null)
                 {
                     instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, returnValueTemporary);
+                }
+                else
+                {
+                    instructionWriter.EmitInstruction(OpCodeNumber.Ldnull);
                 }
             }
 

@@ -424,7 +424,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
             LocalVariableSymbol[] byRefParameters = null;
             for (int i = 0; i < this.delegateInvokeMethod.ParameterCount; i++)
             {
-                ITypeSignature parameterType = canonicalDefaultInvokeHandlerInstance.GetParameterType(i);
+                ITypeSignature parameterType = canonicalDefaultInvokeHandlerInstance.GetParameterType(i + 1);
 
                 // I we can pass a reference, we do that, otherwise we have to create a tempoarary variable.
                 if (!((bool)parameterType.BelongsToClassification(TypeClassifications.ManagedPointer)))
@@ -440,7 +440,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                     if (byRefParameters == null)
                         byRefParameters = new LocalVariableSymbol[this.delegateInvokeMethod.ParameterCount];
 
-                    LocalVariableSymbol local = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(parameterType, "arg{0}");
+                    LocalVariableSymbol local = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(parameterType, "arg{0}");
                     byRefParameters[i] = local;
 
                     argumentsWriter.EmitLoadArgument(i, instructionWriter);
@@ -463,10 +463,10 @@ namespace PostSharp.Sdk.AspectInfrastructure
             // In case there are byREf parameters, we have to copy values back from temporary variables.
             if (byRefParameters != null)
             {
-                InstructionBlock finallyBlock = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.AddChildBlock(NodePosition.After);
+                InstructionBlock finallyBlock = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.AddChildBlock(NodePosition.After);
                 block.AddExceptionHandlerFinally(finallyBlock, NodePosition.After);
 
-                InstructionBlock copyBackBlock = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.AddChildBlock(NodePosition.After);
+                InstructionBlock copyBackBlock = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.AddChildBlock(NodePosition.After);
                 InstructionSequence copyBackBranchTarget = copyBackBlock.AddInstructionSequence(NodePosition.After);
 
                 InstructionSequence copyBackSequence = finallyBlock.AddInstructionSequence(NodePosition.After);
@@ -474,7 +474,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 LocalVariableSymbol resultVariable;
                 if (!this.delegateHasVoidReturnType)
                 {
-                    resultVariable = this.invokeHandlerMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(onHandlerInvokedMethod.ReturnParameter.ParameterType, "returnValue");
+                    resultVariable = this.onHandlerInvokedMethod.MethodBody.RootInstructionBlock.DefineLocalVariable(onHandlerInvokedMethod.ReturnParameter.ParameterType, "returnValue");
                     // The boxed result must be saved before leave, because leave empties the
                     // evaluation stack. It is loaded again at the branch target.
                     instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Stloc, resultVariable);
@@ -510,6 +510,8 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
                 if (resultVariable != null)
                     instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, resultVariable);
+                else
+                    instructionWriter.EmitInstruction(OpCodeNumber.Ldnull);
 
             }
 
@@ -863,6 +865,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
             for (int i=0; i<this.delegateInvokeMethod.ParameterCount; i++)
                 interceptMethod.Parameters.Add(new ParameterDeclaration(i, invokeMethodDefinition.Parameters[i].Name, this.delegateInvokeMethod.GetParameterType(i).MapGenericArguments( this.delegateInvokeMethod.DeclaringType.GetGenericContext( GenericContextOptions.None ) )));
 
+            interceptMethod.MethodBody = new MethodBodyDeclaration();
             interceptMethod.MethodBody.RootInstructionBlock = interceptMethod.MethodBody.CreateInstructionBlock();
             
             InstructionSequence sequence =
