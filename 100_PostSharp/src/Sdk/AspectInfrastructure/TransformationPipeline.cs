@@ -73,7 +73,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
                 {
                     CoreTrace.AspectInfrastructure?.WriteLine( "Execute transformation {0}: {1}", i, transformations[i] );
 
-                    inputContext.Ordinal = i;
+                    branch.Context.Ordinal = i;
                     branch.Context.MustAddSymJoinPoint = !transformationIsComplete[i];
 
                     IMethodBodyTransformationInstance methodBodyTransformation = transformations[i] as IMethodBodyTransformationInstance;

@@ -118,8 +118,8 @@ namespace PostSharp.Sdk.AspectInfrastructure
 				{
 					CoreTrace.AspectInfrastructure.WriteLine("Execute transformation {0}: {1}", i, transformations[i]);
 
-					// Ordinal is set on the initial context, not on the branch context.
-					context.Ordinal = i;
+					// Ordinal is set on the branch context.
+					branch.Context.Ordinal = i;
 					branch.Context.MustAddSymJoinPoint = !implemented[i];
 
                     IMethodBodyTransformationInstance methodBodyTransformation = transformations[i] as IMethodBodyTransformationInstance;
@@ -151,9 +151,9 @@ namespace PostSharp.Sdk.AspectInfrastructure
                         
                         if (branch.Context.IsTerminated)
                         {
-                            // Returning here ends the whole pipeline, including branches still
-                            // waiting in the queue.
-                            return;
+                            // Breaking here ends only this branch; branches still waiting in
+                            // the queue are processed.
+                            break;
                         }
                     }
                     else
