@@ -54,10 +54,10 @@ internal class AbstractMethodStubber : AspectTransformBase
             }
             else
             {
-                if ( ( methodDefDeclaration.Attributes & MethodAttributes.UnmanagedExport ) != 0 )
+                if ( ( methodDefDeclaration.Attributes & (MethodAttributes.UnmanagedExport | MethodAttributes.PinvokeImpl) ) != 0 )
                 {
-                    // If the method is UnmanagedExport, we have to remove that flag from now on.
-                    methodDefDeclaration.Attributes &= ~MethodAttributes.UnmanagedExport;
+                    // If the method is UnmanagedExport or PInvoke, we have to remove that flag from now on.
+                    methodDefDeclaration.Attributes &= ~(MethodAttributes.UnmanagedExport | MethodAttributes.PinvokeImpl);
                 }
             }
 

@@ -70,11 +70,11 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                     // lose its abstract flag too.
                     isAbstract = true;
                 }
-                else if ((methodDefDeclaration.Attributes & MethodAttributes.UnmanagedExport) != 0)
+                else if ((methodDefDeclaration.Attributes & (MethodAttributes.UnmanagedExport | MethodAttributes.PinvokeImpl)) != 0)
                 {
-                    // The unmanaged export flag is cleared on the method before its new body is
-                    // built.
-                    methodDefDeclaration.Attributes &= ~MethodAttributes.UnmanagedExport;
+                    // The unmanaged export and platform-invoke flags are cleared on the method
+                    // before its new body is built.
+                    methodDefDeclaration.Attributes &= ~(MethodAttributes.UnmanagedExport | MethodAttributes.PinvokeImpl);
                 }
  
 
