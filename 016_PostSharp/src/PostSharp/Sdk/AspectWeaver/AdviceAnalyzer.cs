@@ -20,6 +20,7 @@ namespace PostSharp.Sdk.AspectWeaver
     static readonly TagId adviceAnalyzerErrorTagId = TagId.Register("C21BD6DD-3F5A-4A0C-8959-7D331C5CE67F");
 
     readonly Dictionary<IMethod, long> methodExecutionLookups = new Dictionary<IMethod, long>( MethodComparer.GetInstance() );
+    readonly HashSet<MethodDefDeclaration> methodsInAnalysis = new HashSet<MethodDefDeclaration>();
     private ITypeSignature adviceArgsType;
     private IMethod optimizationAttributeConstructor;
     private SerializationType optimizationSerializationType;
@@ -245,8 +246,23 @@ namespace PostSharp.Sdk.AspectWeaver
               {
                 // The AdviceArgs is passed to a concrete method.
                 long calleeOptimizations;
+                MethodDefDeclaration calleeDefinition = method.GetMethodDefinition();
 
-                this.analyzer.ComputeOptimizations( method.GetMethodDefinition(), out calleeOptimizations );
+                if ( !this.analyzer.methodsInAnalysis.Add( calleeDefinition ) )
+                {
+                  // The callee is already being analyzed (recursive call), so assume it uses everything.
+                  this.accumulatedFlags |= this.analyzer.flags.IgnoreAllFlags;
+                  break;
+                }
+
+                try
+                {
+                  this.analyzer.ComputeOptimizations( calleeDefinition, out calleeOptimizations );
+                }
+                finally
+                {
+                  this.analyzer.methodsInAnalysis.Remove( calleeDefinition );
+                }
                 this.accumulatedFlags |= this.analyzer.flags.IgnoreAllFlags & ~calleeOptimizations;
               }
 
