@@ -33,9 +33,13 @@ internal class CopyCustomAttributesAdviceWeaver : AdviceWeaver
 
     private class Group : AdviceGroup
     {
-        private readonly CopyCustomAttributesTransformation transformation;
+        private CopyCustomAttributesTransformation transformation;
 
         public Group(AdviceWeaver parent) : base(parent)
+        {
+        }
+
+        protected override void Initialize()
         {
             if (this.Advices.Count > 0)
             {
@@ -45,7 +49,7 @@ internal class CopyCustomAttributesAdviceWeaver : AdviceWeaver
                     values[i] = this.Advices[i].Annotation.Value;
                 }
 
-                this.transformation = new CopyCustomAttributesTransformation(parent.AspectWeaver, values, this.Advices[0].Annotation.TargetElement);
+                this.transformation = new CopyCustomAttributesTransformation(this.AdviceWeaver.AspectWeaver, values, this.Advices[0].Annotation.TargetElement);
             }
         }
 

@@ -42,27 +42,14 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 		private class Group : AdviceGroup
 		{
 
-		    private readonly CopyCustomAttributesTransformation transformation;
+		    private CopyCustomAttributesTransformation transformation;
+
+		    private readonly AdviceWeaver parent;
 
 			public Group( AdviceWeaver parent )
 				: base( parent )
 			{
-			    // The transformation is created only when there are annotations; otherwise it
-			    // stays null and the group provides nothing.
-			    if ( this.Annotations.Count > 0 )
-			    {
-			        IAnnotationValue[] values = new IAnnotationValue[this.Annotations.Count];
-			        for ( int i = 0 ; i < values.Length ; i++ )
-			        {
-			            // All annotation values are gathered into one transformation, so a single
-			            // transformation copies every attribute.
-			            values[i] = this.Annotations[i].Value;
-			        }
-
-			        // The target is taken from the first annotation, so all annotations in the
-			        // group are expected to share one type.
-			        this.transformation = new CopyCustomAttributesTransformation( parent.AspectWeaver, values, this.Annotations[0].TargetElement );
-			    }
+			    this.parent = parent;
 			}
 
 			/// <summary>
@@ -74,6 +61,23 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 			/// transformations and to add them to a transformation pipeline.</param>
 			public override void ProvideTransformations(AspectWeaverInstance aspectWeaverInstance, AspectWeaverTransformationAdder adder)
 			{
+			    // The transformation is created only when there are annotations; otherwise it
+			    // stays null and the group provides nothing.
+			    if ( this.transformation == null && this.Annotations.Count > 0 )
+			    {
+			        IAnnotationValue[] values = new IAnnotationValue[this.Annotations.Count];
+			        for ( int i = 0 ; i < values.Length ; i++ )
+			        {
+			            // All annotation values are gathered into one transformation, so a single
+			            // transformation copies every attribute.
+			            values[i] = this.Annotations[i].Value;
+			        }
+
+			        // The target is taken from the first annotation, so all annotations in the
+			        // group are expected to share one type.
+			        this.transformation = new CopyCustomAttributesTransformation( this.parent.AspectWeaver, values, this.Annotations[0].TargetElement );
+			    }
+
 			    if ( this.transformation != null )
 			        adder.Add( aspectWeaverInstance.TargetElement, this.transformation.CreateInstance( aspectWeaverInstance ) );
 			}
