@@ -164,7 +164,7 @@ internal class IntroduceInterfaceAdviceWeaver : GroupingAdviceWeaver
             // If we have encountered a provide-interface advice that was not realized as custom attributes
             // (therefore we do not yet know its contents in order to provide a concrete instance), we have to gather
             // the required information now.
-            if (this.advicesInformation == null)
+            if (this.advicesInformation == null || this.AdviceWeaver.AspectWeaver.AspectType.IsGenericDefinition)
             {
                 this.InferInterface( aspectWeaverInstance.AspectType );
             }

@@ -124,7 +124,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
                     return;
                 }
 
-                if ( this.interfaceSpecifications == null )
+                if ( this.interfaceSpecifications == null || this.AdviceWeaver.AspectWeaver.AspectType.IsGenericDefinition )
                 {
                     this.interfaceSpecifications = this.GetInterfaceSpecifications( aspectWeaverInstance.AspectType );
                 }

@@ -131,9 +131,8 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
                     return;
                 }
 
-                // Lazy fill-in for generic aspects, using the first instance's aspect type; later
-                // instances reuse that same array.
-                if ( null == this.interfaceSpecifications )
+                // Fill-in for generic aspects, computed from each instance's own aspect type.
+                if ( null == this.interfaceSpecifications || aspectWeaverInstance.AspectWeaver.AspectType.IsGenericDefinition )
                     GetInterfaceSpecifications( aspectWeaverInstance.AspectType );
 
                 AspectWeaverTransformationInstance instance = this.transformation.CreateInstance( aspectWeaverInstance, this.interfaceSpecifications,
