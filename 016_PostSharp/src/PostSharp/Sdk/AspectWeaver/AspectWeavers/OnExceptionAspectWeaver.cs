@@ -89,7 +89,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                 MethodDefDeclaration method = (MethodDefDeclaration) this.TargetElement;
 
                 // A target that cannot have a body gets no transformation at all.
-                if (!method.MayHaveBody)
+                if (!method.MayHaveBody || this.parent.transformation == null)
                     return;
 
                 ITypeSignature exceptionType;
