@@ -329,7 +329,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
             public override void EmitStoreArgument( int index, InstructionWriter instructionWriter, Action<InstructionWriter> loadValueAction )
             {
                 this.SetArrayVariable(instructionWriter);
-                ITypeSignature elementType = this.methodSignature.GetParameterType(index);
+                ITypeSignature elementType = this.methodSignature.GetParameterType(index + this.ignoredFirstParameters);
                 instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, this.arrayVariable);
                 instructionWriter.EmitInstructionInt32(OpCodeNumber.Ldc_I4, index);
                 loadValueAction(instructionWriter);
@@ -343,7 +343,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloc, this.arrayVariable);
                 instructionWriter.EmitInstructionInt32(OpCodeNumber.Ldc_I4, index);
                 instructionWriter.EmitInstruction(OpCodeNumber.Ldelem_Ref);
-                instructionWriter.EmitConvertFromObject(this.methodSignature.GetParameterType(index).GetNakedType(TypeNakingOptions.IgnoreManagedPointers));
+                instructionWriter.EmitConvertFromObject(this.methodSignature.GetParameterType(index + this.ignoredFirstParameters).GetNakedType(TypeNakingOptions.IgnoreManagedPointers));
             }
 
 

@@ -81,7 +81,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 this.EnsureLoadArguments( instructionWriter );
 
                 // Get the argument's type.
-                ITypeSignature argumentType = this.methodSignature.GetParameterType( index );
+                ITypeSignature argumentType = this.methodSignature.GetParameterType( index + this.ignoredFirstParameters );
 
                 // Push the array on the stack.
                 instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, this.arrayLocal );
@@ -105,7 +105,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, this.arrayLocal );
                 instructionWriter.EmitInstructionInt32( OpCodeNumber.Ldc_I4, index );
                 instructionWriter.EmitInstruction( OpCodeNumber.Ldelem_Ref );
-                instructionWriter.EmitConvertFromObject( this.methodSignature.GetParameterType( index ).GetNakedType( TypeNakingOptions.IgnoreManagedPointers ) );
+                instructionWriter.EmitConvertFromObject( this.methodSignature.GetParameterType( index + this.ignoredFirstParameters ).GetNakedType( TypeNakingOptions.IgnoreManagedPointers ) );
             }
 
             private void EnsureLoadArguments( InstructionWriter instructionWriter )
