@@ -412,6 +412,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
         {
             this.loadArgumentsKind = LoadArgumentsMode.None;
             this.loadArgumentsAction = null;
+            this.CacheStorage = null;
         }
 
         /// <summary>
