@@ -41,7 +41,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     initializationDependencies.Add(
                         new AspectDependency(
                             AspectDependencyAction.Order,
-                            AspectDependencyPosition.Before,
+                            AspectDependencyPosition.After,
                             new OrDependencyCondition(
                                 new AspectRoleDependencyCondition("AspectInstantiation"),
                                 new AspectRoleDependencyCondition("AspectInfrastructure"),
