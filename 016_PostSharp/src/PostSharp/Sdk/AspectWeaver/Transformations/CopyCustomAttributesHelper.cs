@@ -103,15 +103,16 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         switch (customAttributesInfo.OverrideAction)
                         {
                             case CustomAttributeOverrideAction.Skip:
-                                // Returns from the whole method, not just this attribute, so the
-                                // remaining attributes in the collection are not copied either.
-                                return;
+                                // Only this attribute is skipped; the remaining attributes in the
+                                // collection are still copied.
+                                addCA = false;
+                                break;
 
                             case CustomAttributeOverrideAction.Warn:
-                                // Reported with error severity although the action is named Warn;
-                                // like Skip, this also ends the whole method.
-                                AspectWeaverMessageSource.Instance.Write(SeverityType.Error, "LA0073", new object[] { targetType, targetElement.GetTokenType(), targetElement });
-                                return;
+                                // Reported with warning severity; only this attribute is skipped.
+                                AspectWeaverMessageSource.Instance.Write(SeverityType.Warning, "LA0073", new object[] { targetType, targetElement.GetTokenType(), targetElement });
+                                addCA = false;
+                                break;
 
                             case CustomAttributeOverrideAction.AddProperties:
                                 // Once at least one existing attribute was merged, the template
