@@ -68,6 +68,7 @@ using PostSharp.Sdk.CodeModel.TypeSignatures;
       AspectWeaverMessageSource.Instance.Write(targetType, this.parent.Properties.IsRequired ? SeverityType.Error : SeverityType.Warning, "LA0083",
        this.parent.AspectField.Field,
        eventRef );
+      return;
      }
 
      GenericMethodReference targetAdder = GetAccessor(eventRef, MethodSemantics.AddOn, targetType);

@@ -76,13 +76,15 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 if ( !eventRef.GetEventType( targetType ).Equals( signature.GenericArguments[0] ) )
                 {
                     // A delegate type mismatch is only a warning for an optional import, and in
-                    // either case the import still goes on.
+                    // either case the import is skipped and leaves the aspect field unset.
                     AspectWeaverMessageSource.Instance.Write(
                         this.parent.Attribute.IsRequired ? SeverityType.Error : SeverityType.Warning,
                         "LA0083" /* The delegate type of the aspect field \'7\' is not compatible with the type of the master event \'8\'. */,
                         this.parent.AspectField,
                         eventRef
                         );
+
+                    return;
                 }
 
                 // Find the accessors
