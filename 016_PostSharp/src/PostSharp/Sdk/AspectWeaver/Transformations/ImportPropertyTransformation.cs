@@ -109,10 +109,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                 GenericMethodReference getter = GetAccessor( property.Property, property.GenericMap, MethodSemantics.Getter, targetType );
                 // An accessor the target type cannot see is dropped. A null accessor becomes a
                 // null delegate at initialization.
-                if ( !VisibilityHelper.IsVisible( getter.Method, targetType ) ) getter = null;
+                if ( getter != null && !VisibilityHelper.IsVisible( getter.Method, targetType ) ) getter = null;
 
                 GenericMethodReference setter = GetAccessor( property.Property, property.GenericMap, MethodSemantics.Setter, targetType );
-                if ( !VisibilityHelper.IsVisible( setter.Method, targetType ) ) setter = null;
+                if ( setter != null && !VisibilityHelper.IsVisible( setter.Method, targetType ) ) setter = null;
 
                 // Both delegate types are instantiated with the field type's own generic
                 // arguments, so they match the constructor parameters found below.
