@@ -139,7 +139,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                     if ( this.instanceLocal != null )
                     {
-                        instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloca, this.instanceLocal );
+                        instructionWriter.EmitInstructionLocalVariable( cast ? OpCodeNumber.Ldloca : OpCodeNumber.Ldloc, this.instanceLocal );
                         if ( !cast )
                             instructionWriter.EmitInstructionType( OpCodeNumber.Box, this.Parent.valueType );
                         return;
@@ -267,10 +267,13 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         InstructionSequence sequence = instructionWriter.CurrentInstructionSequence;
                         InstructionSequence nullSequence =
                             sequence.ParentInstructionBlock.AddInstructionSequence( null, NodePosition.After, sequence );
+                        InstructionSequence endSequence =
+                            sequence.ParentInstructionBlock.AddInstructionSequence( null, NodePosition.After, nullSequence );
                         instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, this.aspectArgsLocal );
                         instructionWriter.EmitBranchingInstruction( OpCodeNumber.Brtrue, nullSequence );
                         instructionWriter.EmitInstruction( OpCodeNumber.Ldnull );
                         instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Stloc, local );
+                        instructionWriter.EmitBranchingInstruction( OpCodeNumber.Br, endSequence );
                         instructionWriter.DetachInstructionSequence();
 
                         instructionWriter.AttachInstructionSequence( nullSequence );
@@ -278,6 +281,9 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         instructionWriter.EmitInstructionMethod( OpCodeNumber.Call,
                                                                  this.Parent.getMetadataMethod );
                         instructionWriter.EmitInstructionLocalVariable( OpCodeNumber.Stloc, local );
+                        instructionWriter.DetachInstructionSequence();
+
+                        instructionWriter.AttachInstructionSequence( endSequence );
                     }
                     else if (methodMappingContextItem == this.Parent.methodMappingArgsGuid)
                     {
