@@ -87,7 +87,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                                                          {
                                                              Name = uniqueName,
                                                              Attributes =
-                                                                 TypeAttributes.Public | TypeAttributes.NestedPublic |
+                                                                 TypeAttributes.NestedPublic |
                                                                  TypeAttributes.Sealed | TypeAttributes.BeforeFieldInit
                                                          };
                     context.BindingsContainerType.Types.Add( bindingType );
