@@ -208,7 +208,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         method.Value, false );
                 }
 
-                if ( existingEvent.Event.EventType == targetType )
+                if ( existingEvent.Event.DeclaringType == targetType )
                 {
                     CopyCustomAttributesHelper.CopyCustomAttributes(
                         this.parent.parentIntroduceMemberInfo.CopyCustomAttributeInfos,

@@ -152,7 +152,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         ImplementMethod(context, targetType, pair.Key.Method, pair.Value);
                     }
 
-                    if (hostingEvent.Event.EventType == targetType)
+                    if (hostingEvent.Event.DeclaringType == targetType)
                         CopyCustomAttributesHelper.CopyCustomAttributes(parent.parentIntroduceMemberInfo.CopyCustomAttributeInfos, hostingEvent.Event);
                 }
             }
