@@ -376,8 +376,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                             writer.EmitPrefix(InstructionPrefixes.Tail);
                             writer.EmitInstructionMethod(handlerMethod.IsVirtual && !handlerMethod.IsSealed &&
                                                          !handlerMethod.DeclaringType.IsSealed
-                                                            ? OpCodeNumber.Call
-                                                            : OpCodeNumber.Callvirt, handlerMethod.Translate(introducedMethod.Module));
+                                                            ? OpCodeNumber.Callvirt
+                                                            : OpCodeNumber.Call, handlerMethod.Translate(introducedMethod.Module));
                             writer.EmitInstruction(OpCodeNumber.Ret);
                             writer.DetachInstructionSequence();
                         }
