@@ -53,7 +53,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                                                      out introduceMethod))
                     return;
 
-                if (introduceMethod)
+                if (!introduceMethod)
                     return;
 
                 this.ImplementMethod(context, targetType, this.parent.introduceMemberStaticInfo.HandlerMethod, introduceMemberInfo);
