@@ -110,12 +110,12 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                             this.AddSymJoinPoint(context, "Override property " + parent.sourceProperty.Name);
                     }
 
-                    // The Default calling convention marks an instance property; parameters are
-                    // filled in below.
+                    // The calling convention follows the source property, so an instance property
+                    // keeps its has-this flag; parameters are filled in below.
                     PropertyDeclaration newHostingProperty = new PropertyDeclaration
                                                                  {
                                                                      Name = parent.sourceProperty.Name,
-                                                                     CallingConvention = CallingConvention.Default,
+                                                                     CallingConvention = parent.sourceProperty.CallingConvention,
                                                                      Attributes = parent.sourceProperty.Attributes
                                                                  };
 
