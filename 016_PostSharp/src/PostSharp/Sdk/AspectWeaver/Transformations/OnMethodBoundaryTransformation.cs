@@ -619,7 +619,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
                         // Ensure that the structure has been constructed.
                         if (argumentsWriter.HasLoadArgumentsAction)
+                        {
                             argumentsWriter.EmitLoadArguments(instructionWriter);
+                            instructionWriter.EmitInstruction(OpCodeNumber.Pop);
+                        }
                         else
                             argumentsWriter.EmitCreateArguments(ourMethodMappingWriter, instructionWriter);
 
