@@ -89,7 +89,7 @@ namespace PostSharp.Sdk.Binary
 
             moduleWriter = new ModuleWriter(this);
 
-            this.strongNameSign = this.strongNameOptions == StrongNameOptions.Sign && this.strongNameKeyInfo.HasPrivateKey;
+            this.strongNameSign = this.strongNameOptions == StrongNameOptions.Sign && Platform.Current.StrongNameApi.GetKeyInfo(this.strongNameKey).HasPrivateKey;
         }
 
         public ILWriterCompatibility Compatibility { get; private set;}
@@ -214,7 +214,7 @@ namespace PostSharp.Sdk.Binary
                 this.optionalHeader32->SubsysMinor = 0;
                 // The header size covers the DOS header, the NT header, the optional header and
                 // one header per section, rounded up to the file alignment.
-                this.optionalHeader32->HeaderSize = AlignUp((uint)(NativeTypes.DosHeader.Size + sizeof(NtHeader) + sizeof(OptionalHeader32) +
+                this.optionalHeader32->HeaderSize = AlignUp((uint)(NativeTypes.DosHeader.Size + sizeof(NtHeader) + sizeof(OptionalHeader32) + sizeof(DataDirectories) +
                     this.numberOfSections * sizeof(SectionHeader)), this.module.FileAlignment);
                 this.optionalHeader32->Checksum = 0; // Set later
                 this.optionalHeader32->Subsystem = (ushort) this.module.Subsystem;
@@ -236,7 +236,7 @@ namespace PostSharp.Sdk.Binary
                 this.optionalHeader64->Magic = PortableExecutableKind.PE32Plus;
                 this.optionalHeader64->LinkedMajorVersion = 8; // Pretend we are linker v8
                 this.optionalHeader64->LinkerMinorVersion = 0;
-                this.optionalHeader64->ImageBase = (uint)this.module.ImageBase;
+                this.optionalHeader64->ImageBase = (ulong)this.module.ImageBase;
                 this.optionalHeader64->SectionAlignment = ImageWriter.sectionAlignment;
                 this.optionalHeader64->FileAlignment = this.module.FileAlignment;
                 this.optionalHeader64->OsMajor = 4; // Pretend we are Windows NT 4.0
@@ -245,7 +245,7 @@ namespace PostSharp.Sdk.Binary
                 this.optionalHeader64->UserMinor = 0;
                 this.optionalHeader64->SubsysMajor = 4; // Pretend we are Windows NT 4.0
                 this.optionalHeader64->SubsysMinor = 0;
-                this.optionalHeader64->HeaderSize = AlignUp((uint)(NativeTypes.DosHeader.Size + sizeof(NtHeader) + sizeof(OptionalHeader64) +
+                this.optionalHeader64->HeaderSize = AlignUp((uint)(NativeTypes.DosHeader.Size + sizeof(NtHeader) + sizeof(OptionalHeader64) + sizeof(DataDirectories) +
                                                                   this.numberOfSections * sizeof(SectionHeader)), this.module.FileAlignment);
                 this.optionalHeader64->Checksum = 0; // Set later
                 this.optionalHeader64->Subsystem = (ushort)this.module.Subsystem;
