@@ -60,7 +60,7 @@ namespace PostSharp.Sdk.Binary
         {
             foreach ( Segment segment in this.segments )
             {
-                if ( offset >= segment.Offset && offset < segment.Offset + segment.Buffer.Buffer.Length )
+                if ( offset >= segment.Offset && offset < segment.Offset + segment.Size )
                 {
                     return segment.Pointer + offset - segment.Offset;
                 }
@@ -101,7 +101,7 @@ namespace PostSharp.Sdk.Binary
             {
                 segment = this.segments[this.currentSegmentIndex + 1];
                 // A reused segment that is too small is released and replaced at the same index.
-                if ( segment.Size < bytes )
+                if ( segment.Buffer == null || segment.Size < bytes )
                 {
                     segment.Dispose();
                     segment = new Segment( this.Offset, bytes );
@@ -340,6 +340,11 @@ namespace PostSharp.Sdk.Binary
             // which the offset chain below depends on.
             this.CloseCurrentSegment();
             includedBufferWriter.CloseCurrentSegment();
+
+            int staleIndex = includedBufferWriter.currentSegmentIndex + 1;
+            for ( int i = staleIndex; i < includedBufferWriter.segments.Count; i++ )
+                includedBufferWriter.segments[i].Dispose();
+            includedBufferWriter.segments.RemoveRange( staleIndex, includedBufferWriter.segments.Count - staleIndex );
 
             // Inserted right after the current segment, so any reusable segments after it move
             // behind the included ones.
