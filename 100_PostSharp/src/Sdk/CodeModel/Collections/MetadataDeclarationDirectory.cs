@@ -66,10 +66,9 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         bool IDictionary<MetadataDeclaration, T>.TryGetValue(MetadataDeclaration key, out T value)
         {
-            // This always reports success. An absent key comes back as default(T), so callers must
-            // test the value itself.
+            // An absent key comes back as default(T) and reports false, as ContainsKey does.
             value = this[key];
-            return true;
+            return !IsDefault(value);
         }
 
         ICollection<T> IDictionary<MetadataDeclaration, T>.Values

@@ -8,7 +8,7 @@ internal sealed class PermissionComparer : IEqualityComparer<PermissionSetDeclar
 {
 	public bool Equals(PermissionSetDeclaration __a, PermissionSetDeclaration __b)
 	{
-		if (__a.Xml != __b.Xml)
+		if (__a.SecurityAction != __b.SecurityAction || __a.Xml != __b.Xml)
 		{
 			return false;
 		}
@@ -599,7 +599,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 		bool IDictionary<MetadataDeclaration,T0>.TryGetValue( MetadataDeclaration key, out T0 value )
 		{
 			value = this[key];
-			return true;
+			return !MetadataDeclarationDirectory<T0>.IsNull(value);
 		}
 
 		ICollection<T0> IDictionary<MetadataDeclaration,T0>.Values
