@@ -352,13 +352,14 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         private void PerformLazyLoading()
         {
-            // This method only ever sets PostponeLazyLoading, and only when the owner is not
-            // deeply loaded. While the state differs, DoLazyLoading runs on every access.
+            // This method only ever sets PostponeLazyLoading, either when the owner is not
+            // deeply loaded or once DoLazyLoading has been started, so loading runs only once.
             if (this.state != ElementCollectionState.PostponeLazyLoading)
             {
                 // Do lazy loading only if the parent element is deeply loaded.
                 if (this.Owner.IsDeeplyLoaded())
                 {
+                    this.state = ElementCollectionState.PostponeLazyLoading;
                     this.DoLazyLoading();
                 }
                 else
