@@ -38,7 +38,7 @@ namespace PostSharp.Sdk.CodeModel
             TypeDefDeclaration consoleTypedef = consoleType.GetTypeDefinition();
 
             IMethodSignature writeLineSignature = new MethodSignature( consoleType.Module,
-                                                             CallingConvention.Instance,
+                                                             CallingConvention.Default,
                                                               IntrinsicTypeSignature.GetInstance(IntrinsicType.Void, consoleType.Module ),
                                                               new ITypeSignature[] { IntrinsicTypeSignature.GetInstance(IntrinsicType.String, consoleType.Module ) }, 0 );
 
