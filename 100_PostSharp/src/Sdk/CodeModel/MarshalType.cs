@@ -83,7 +83,7 @@ namespace PostSharp.Sdk.CodeModel
 
                     int iidParamNumber = -1;
 
-                    if ( buffer.Offset < buffer.Size && AcceptsIidParam( nativeType ) )
+                    if ( buffer.Offset < buffer.Size && AcceptsIidParam( elementType ) )
                     {
                         iidParamNumber = (int)buffer.ReadCompressedUInt32();
                     }

@@ -252,7 +252,7 @@ namespace PostSharp.Sdk.CodeModel.MarshalTypes
                 writer.WriteByte( (byte) this.ElementType );
             }
 
-            if ( this.IidParameterIndex != -1 && AcceptsIidParam( UnmanagedType.ByValArray ) )
+            if ( this.IidParameterIndex != -1 && AcceptsIidParam( this.ElementType ) )
             {
                 writer.WriteCompressedUInt32( this.IidParameterIndex );
             }

@@ -72,7 +72,7 @@ namespace PostSharp.Sdk.CodeModel
 
                     int fixedArrayIidParameter = -1;
 
-                    if ( reader.Offset < reader.Size && IsInterfaceType(type) )
+                    if ( reader.Offset < reader.Size && IsInterfaceType(fixedArrayElementType) )
                         fixedArrayIidParameter = (int) MetadataReaderHelpers.ReadCompressedUInt32(ref reader);
 
                     return new PostSharp.Sdk.CodeModel.MarshalTypes.FixedArrayMarshalType(fixedArrayElementType, fixedArraySize, fixedArrayIidParameter);
