@@ -197,7 +197,7 @@ namespace PostSharp.Sdk.CodeModel
                         case OpCodeNumber.Call:
                         case OpCodeNumber.Callvirt:
                         case OpCodeNumber.Newobj:
-                            if ( !instruction.MethodOperand.IsStatic && instruction.MethodOperand.Name != ".ctor" )
+                            if ( !instruction.MethodOperand.IsStatic && instruction.OpCodeNumber != OpCodeNumber.Newobj )
                                 this.Pop( 1 );
 
                             this.Pop( instruction.MethodOperand.ParameterCount );
