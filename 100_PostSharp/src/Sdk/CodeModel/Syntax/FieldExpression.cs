@@ -60,7 +60,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         {
             get
             {
-                return !this.IsVolatile;
+                return !this.IsVolatile && (this.Instance == null || this.Instance.CanReorder);
             }
         }
     }

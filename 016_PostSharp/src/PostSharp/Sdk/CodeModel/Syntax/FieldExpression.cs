@@ -104,7 +104,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         /// </summary>
         public override bool CanReorder
         {
-            get { return !this.IsVolatile; }
+            get { return !this.IsVolatile && (this.Instance == null || this.Instance.CanReorder); }
         }
 
         #endregion
