@@ -55,7 +55,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
         Type IMethodCallExpression.ConstrainedType
         {
-            get { return this.ConstrainedType.GetSystemType(ParentMethodBody.GenericTypeArguments, ParentMethodBody.GenericMethodArguments, BindingOptions.Default); }
+            get { return this.ConstrainedType?.GetSystemType(ParentMethodBody.GenericTypeArguments, ParentMethodBody.GenericMethodArguments, BindingOptions.Default); }
         }
 
         #endregion

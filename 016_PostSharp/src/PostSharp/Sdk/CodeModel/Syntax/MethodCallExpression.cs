@@ -112,6 +112,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         {
             get
             {
+                if ( this.ConstrainedType == null )
+                    return null;
                 return this.ConstrainedType.GetSystemType( this.GetMethodBody().GenericTypeArguments, this.GetMethodBody().GenericMethodArguments, BindingOptions.Default );
             }
         }
