@@ -1360,7 +1360,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 Expression size = context.methodBody.Pop();
                 Expression source = context.methodBody.Pop();
                 Expression destination = context.methodBody.Pop();
-                AppendStatement( context, new CopyBufferExpression( source, size, destination,
+                AppendStatement( context, new CopyBufferExpression( source, destination, size,
                                                                     InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
                                                                     InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ) );
             }
@@ -1370,7 +1370,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             {
                 Expression size = context.methodBody.Pop();
                 Expression value = context.methodBody.Pop();
-                AppendStatement( context, new InitBufferExpression( size, value,
+                Expression destination = context.methodBody.Pop();
+                AppendStatement( context, new InitBufferExpression( destination, size,
                                                                     InstructionPrefixExtensions.IsVolatile( instruction.Prefixes ),
                                                                     InstructionPrefixExtensions.GetAddressAlignment( instruction.Prefixes ) ) );
             }
