@@ -118,18 +118,15 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 switch ( handler.Options )
                 {
                     case System.Reflection.ExceptionHandlingClauseOptions.Fault:
-                        variable = this.methodBody.CreateVariable( this.methodBody.module.Cache
-                                                                       .GetIntrinsic( IntrinsicType.Object ) );
-
-                        filterVariable = this.methodBody.CreateVariable( this.methodBody.module.Cache
-                                                                             .GetIntrinsic( IntrinsicType.Object ) );
-
                         elementKind = SyntaxElementKind.Catch;
                         break;
 
                     case System.Reflection.ExceptionHandlingClauseOptions.Filter:
                         variable = this.methodBody.CreateVariable( this.methodBody.module.Cache
                                                                        .GetIntrinsic( IntrinsicType.Object ) );
+
+                        filterVariable = this.methodBody.CreateVariable( this.methodBody.module.Cache
+                                                                             .GetIntrinsic( IntrinsicType.Object ) );
 
                         elementKind = SyntaxElementKind.Filter;
                         break;
@@ -163,7 +160,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                 }
 
                 InstructionSequence instructionSequence = handler.HandlerBlock.FindFirstInstructionSequence();
-                if ( handler.Options != System.Reflection.ExceptionHandlingClauseOptions.Finally )
+                if ( handler.Options != System.Reflection.ExceptionHandlingClauseOptions.Finally &&
+                     handler.Options != System.Reflection.ExceptionHandlingClauseOptions.Fault )
                 {
                     SyntaxInstructionSequence syntaxInstructionSequence = this.methodBody.GetSyntaxSequence( instructionSequence );
                     syntaxInstructionSequence.SetStackVariables( new[] { variable } );
