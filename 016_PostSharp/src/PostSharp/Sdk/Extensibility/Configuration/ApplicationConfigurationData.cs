@@ -59,7 +59,7 @@ namespace PostSharp.Sdk.Extensibility.Configuration
 				{
 					new TaskTypeConfiguration("Compile", delegate(PostSharp.Sdk.Extensibility.Configuration.IExpressionEvaluator project) {return new PostSharp.Sdk.Extensibility.Tasks.CompileTask();}, "Generate"),
 					new TaskTypeConfiguration("Verify", delegate(PostSharp.Sdk.Extensibility.Configuration.IExpressionEvaluator project) {return new PostSharp.Sdk.Extensibility.Tasks.VerifyTask();}, "Generate")
-						{Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration("Compiled", false), }},
+						{Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration("Compile", false), }},
 					new TaskTypeConfiguration("MulticastAttribute", delegate(PostSharp.Sdk.Extensibility.Configuration.IExpressionEvaluator project) {return new PostSharp.Sdk.Extensibility.Tasks.MulticastAttributeTask();}, "Analyze")
 						{Dependencies = new DependencyConfigurationCollection { new DependencyConfiguration("AnnotationRepository"), }},
 					new TaskTypeConfiguration("AnnotationRepository", delegate(PostSharp.Sdk.Extensibility.Configuration.IExpressionEvaluator project) {return new PostSharp.Sdk.Extensibility.Tasks.AnnotationRepositoryTask();}, "Analyze")
