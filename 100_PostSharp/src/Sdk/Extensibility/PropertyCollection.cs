@@ -121,11 +121,10 @@ namespace PostSharp.Sdk.Extensibility
                     CoreTrace.ProjectLoader?.WriteLine("Importing the property {{{0}}}={{{1}}}.",
                                                          pair.Key, pair.Value);
 
-                    // If this collection already sealed the key, SetValue throws, and pairs merged
-                    // before it stay applied.
-                    this.SetValue(pair.Key, pair.Value.Value, pair.Value.MessageLocation, pair.Value.IsExpression);
+                    // A key that this collection already sealed is skipped.
+                    this.TrySetValue(pair.Key, pair.Value.Value, pair.Value.MessageLocation, pair.Value.IsExpression);
                     // Sealing after setting lets the sealed source value land first; sealing
-                    // before would make SetValue throw.
+                    // before would make the set fail.
                     if (pair.Value.IsSealed)
                         this.Seal(pair.Key);
                 }

@@ -120,7 +120,7 @@ namespace PostSharp.Sdk.Extensibility
             {
                 foreach ( var property in properties.properties )
                 {
-                    this.SetValue( property.Key, property.Value.Value, property.Value.IsExpression );
+                    this.TrySetValue( property.Key, property.Value.Value, property.Value.IsExpression );
 
                     if ( property.Value.IsSealed )
                     {
