@@ -80,9 +80,9 @@ namespace PostSharp.Sdk.Extensibility.Tasks
       bool flag = pointerTypeSignature != null ? pointerTypeSignature.IsManaged : false;
       if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.InParameter) != global::PostSharp.Extensibility.MulticastAttributes.Default && !flag)
         return true;
-      if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.OutParameter) != global::PostSharp.Extensibility.MulticastAttributes.Default && flag && (candidateParameter.Attributes & ParameterAttributes.In) == ParameterAttributes.None)
+      if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.OutParameter) != global::PostSharp.Extensibility.MulticastAttributes.Default && flag && (candidateParameter.Attributes & (ParameterAttributes.In | ParameterAttributes.Out)) == ParameterAttributes.Out)
         return true;
-      if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.RefParameter) != global::PostSharp.Extensibility.MulticastAttributes.Default && flag && (candidateParameter.Attributes & ParameterAttributes.In) != ParameterAttributes.None)
+      if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.RefParameter) != global::PostSharp.Extensibility.MulticastAttributes.Default && flag && (candidateParameter.Attributes & (ParameterAttributes.In | ParameterAttributes.Out)) != ParameterAttributes.Out)
         return true;
       return false;
     }
