@@ -22,7 +22,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         /// Backs the collection with a plain list, so items keep the order in which they were
         /// added.
         /// </summary>
-        internal override ICollectionFactory<SymEvolution> GetBuildFactory()
+        internal override ICollectionFactory<SymEvolution> GetCollectionFactory()
         {
             return ListFactory<SymEvolution>.Default;
         }

@@ -17,7 +17,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
         }
 
-        internal override ICollectionFactory<SymJoinPoint> GetBuildFactory()
+        internal override ICollectionFactory<SymJoinPoint> GetCollectionFactory()
         {
             return ListFactory<SymJoinPoint>.Default;
         }
