@@ -25,7 +25,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         }
 
 
-        internal override ICollectionFactory<T> CreateFactory()
+        internal override ICollectionFactory<T> GetCollectionFactory()
         {
             return this.elementFactory;
         }

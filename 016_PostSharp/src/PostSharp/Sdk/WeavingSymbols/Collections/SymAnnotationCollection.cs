@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
         }
 
-        internal override ICollectionFactory<SymAnnotation> CreateFactory()
+        internal override ICollectionFactory<SymAnnotation> GetCollectionFactory()
         {
             return DefaultCollectionFactory;
         }

@@ -46,7 +46,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
             }
         }
 
-        internal override ICollectionFactory<SymAspectClass> CreateFactory()
+        internal override ICollectionFactory<SymAspectClass> GetCollectionFactory()
         {
             return DefaultCollectionFactory;
         }
@@ -82,7 +82,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
             SymAspectClass cachedAspectClass;
 
-            // The cast depends on CreateFactory producing AspectClassIndex collections. Changing
+            // The cast depends on GetCollectionFactory producing AspectClassIndex collections. Changing
             // the factory breaks this method.
             Index<MetadataDeclaration, SymAspectClass> index = (Index<MetadataDeclaration, SymAspectClass>) this.GetLoadedItems();
 

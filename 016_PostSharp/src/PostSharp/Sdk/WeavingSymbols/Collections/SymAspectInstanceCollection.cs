@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
         }
 
-        internal override ICollectionFactory<SymAspectInstance> CreateFactory()
+        internal override ICollectionFactory<SymAspectInstance> GetCollectionFactory()
         {
             return DefaultCollectionFactory;
         }

@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
         }
 
-        internal override ICollectionFactory<SymAspectUsage> CreateFactory()
+        internal override ICollectionFactory<SymAspectUsage> GetCollectionFactory()
         {
             return DefaultCollectionFactory;
         }

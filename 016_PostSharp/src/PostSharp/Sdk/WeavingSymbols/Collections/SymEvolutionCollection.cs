@@ -21,7 +21,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
         }
 
-        internal override ICollectionFactory<SymEvolution> CreateFactory()
+        internal override ICollectionFactory<SymEvolution> GetCollectionFactory()
         {
             return DefaultCollectionFactory;
         }

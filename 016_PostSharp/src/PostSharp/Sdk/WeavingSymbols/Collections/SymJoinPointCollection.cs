@@ -22,7 +22,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         {
         }
 
-        internal override ICollectionFactory<SymJoinPoint> CreateFactory()
+        internal override ICollectionFactory<SymJoinPoint> GetCollectionFactory()
         {
             return DefaultCollectionFactory;
         }
