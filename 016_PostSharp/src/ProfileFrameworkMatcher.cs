@@ -46,6 +46,8 @@ internal sealed class ProfileFrameworkMatcher : FrameworkCompatibilityRule
             this.cache = new Dictionary<Tuple<Version, FrameworkName>, bool?>();
 
         bool? result;
+        if (platform != this.sourcePlatform)
+            return CheckCompatibility(platform, platformFrameworkElement, runtimeFrameworkName);
         var cacheKey = Tuple.Create(FrameworkParser.GetVersion(platformFrameworkElement), runtimeFrameworkName);
         if (!this.cache.TryGetValue(cacheKey, out result))
         {
