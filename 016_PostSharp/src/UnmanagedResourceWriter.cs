@@ -355,6 +355,7 @@ internal interface IRecordStore
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     unsafe int OpenLinkedRecord([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.LPWStr)] string name, out byte* first, out uint firstLength, out byte* second, out uint secondLength);
 
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     unsafe int TranslateOffset(byte* buffer, uint size, out byte* result, out uint length);
 }
 
