@@ -35,14 +35,15 @@ internal static class WindowsRuntimeTypeEquivalence
             return true;
         }
 
-        if ( string.Equals( windowsRuntimeType.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime",
+        if ( ( string.Equals( windowsRuntimeType.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime",
                             StringComparison.OrdinalIgnoreCase )
              ||
-             ( string.Equals( windowsRuntimeType.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime.UI.Xaml",
-                              StringComparison.OrdinalIgnoreCase ) &&
+               string.Equals( windowsRuntimeType.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime.UI.Xaml",
+                              StringComparison.OrdinalIgnoreCase ) ) &&
                windowsRuntimeType.Name.StartsWith( "Windows.", StringComparison.Ordinal )
                &&
-               IsWindowsRuntimeAssembly( type.DeclaringAssembly ) ) )
+               IsWindowsRuntimeAssembly( type.DeclaringAssembly ) &&
+               string.Equals( windowsRuntimeType.Name, type.Name, StringComparison.Ordinal ) )
         {
             return true;
         }
