@@ -37,6 +37,7 @@ namespace PostSharp.Patterns.Model
 
         private EventHandler<AncestorChangedEventArgs> ancestorChangedEventHandlers;
         private EventHandler parentChangedEventHandlers;
+        private EventHandler<AncestorChangedEventArgs> parentAncestorChangedHandler;
 
         #endregion
 
@@ -99,6 +100,11 @@ namespace PostSharp.Patterns.Model
                 {
                     // 'isDetached' must be false if 'referencesToParent' is non-zero.
                     isDetached = true;
+
+                    if ( this.parent != null && this.ancestorChangedEventHandlers != null )
+                    {
+                        this.parent.QueryInterface<IAggregatable>(true).AncestorChanged -= this.parentAncestorChangedHandler;
+                    }
 
                     this.parent = null;
                     this.parentAttacher = AttacherInstance.Null;
@@ -237,7 +243,7 @@ namespace PostSharp.Patterns.Model
                     {
                         // Keep the old parent for later unsubscription
                         parentAggregatable = this.parent.QueryInterface<IAggregatable>(true);
-                        parentAggregatable.AncestorChanged -= this.OnParentAncestorChanged;
+                        parentAggregatable.AncestorChanged -= this.parentAncestorChangedHandler;
                     }
 
                     this.parent = newParent;
@@ -247,7 +253,7 @@ namespace PostSharp.Patterns.Model
                     {
                         if (parentAggregatable == null)
                             parentAggregatable = this.parent.QueryInterface<IAggregatable>(true);
-                        parentAggregatable.AncestorChanged += this.OnParentAncestorChanged;
+                        parentAggregatable.AncestorChanged += this.parentAncestorChangedHandler = this.OnParentAncestorChanged;
                     }
                 }
             }
@@ -364,7 +370,7 @@ namespace PostSharp.Patterns.Model
                     // local handler arrives, so idle objects keep no links to their parents.
                     if (this.ancestorChangedEventHandlers == null && this.parent != null)
                     {
-                        this.parent.QueryInterface<IAggregatable>(true).AncestorChanged += this.OnParentAncestorChanged;
+                        this.parent.QueryInterface<IAggregatable>(true).AncestorChanged += this.parentAncestorChangedHandler = this.OnParentAncestorChanged;
                     }
                     this.ancestorChangedEventHandlers += value;
 
@@ -392,7 +398,7 @@ namespace PostSharp.Patterns.Model
                     // removed, matching the add accessor.
                     if (this.ancestorChangedEventHandlers == null && this.parent != null)
                     {
-                        this.parent.QueryInterface<IAggregatable>(true).AncestorChanged -= this.OnParentAncestorChanged;
+                        this.parent.QueryInterface<IAggregatable>(true).AncestorChanged -= this.parentAncestorChangedHandler;
                     }
                 }
                 finally
