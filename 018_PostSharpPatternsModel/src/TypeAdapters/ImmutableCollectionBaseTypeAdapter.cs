@@ -55,7 +55,6 @@ namespace PostSharp.Patterns.Model.TypeAdapters
                     switch (this.itemRelationshipKind)
                     {
                         case RelationshipKind.Child:
-                        case RelationshipKind.Reference:
                         case RelationshipKind.ParentSurrogate:
                         case RelationshipKind.ChildOrParentSurrogate:
                             return RelationshipKind.ParentSurrogate;
