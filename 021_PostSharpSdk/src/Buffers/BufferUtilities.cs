@@ -203,12 +203,12 @@ namespace PostSharp.Sdk.Buffers
                 try
                 {
                     RtlZeroMemory( target, count );
+                    return;
                 }
                 catch (EntryPointNotFoundException)
                 {
                     rtlZeroMemoryAvailable = false;
                 }
-                return;
             }
     
             byte* dest = target;
@@ -466,9 +466,9 @@ namespace PostSharp.Sdk.Buffers
                 return true;
             }
 
-            if (left == null && right == null)
+            if (left == null || right == null)
             {
-                return true;
+                return false;
             }
 
             if (left.Length != right.Length)

@@ -195,13 +195,12 @@ namespace PostSharp.Sdk.Buffers
                 try
                 {
                     RtlZeroMemory(target, count);
+                    return;
                 }
                 catch (EntryPointNotFoundException)
                 {
                     rtlZeroMemoryAvailable = false;
                 }
-
-                return;
             }
 
             byte* dest = target;
