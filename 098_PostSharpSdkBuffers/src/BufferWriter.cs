@@ -81,7 +81,7 @@ namespace PostSharp.Sdk.Buffers
                 return this.OffsetToPointerImpl( offset );
             }
 
-            return currentSegmentStart + offset;
+            return currentSegmentStart + ( offset - currentSegmentOffset );
         }
 
         protected void SetCurrentSegment( int offset, byte* origin, int size )

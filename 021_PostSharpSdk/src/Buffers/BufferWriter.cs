@@ -102,7 +102,7 @@ namespace PostSharp.Sdk.Buffers
             if (offset <= this.currentSegmentOffset || offset > this.currentSegmentOffset + (this.currentSegmentEnd - this.currentSegmentStart))
                 return this.OffsetToPointerImpl(offset);
 
-            return (void*) (this.currentSegmentStart + offset);
+            return (void*) (this.currentSegmentStart + (offset - this.currentSegmentOffset));
         }
 
         /// <summary>
