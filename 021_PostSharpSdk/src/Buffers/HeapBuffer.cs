@@ -59,7 +59,7 @@ namespace PostSharp.Sdk.Buffers
             // Allocate the heap.
             try
             {
-                HeapBuffer.heapHandle = HeapBuffer.Win32.HeapCreate( HeapBuffer.Win32.HEAP_NO_SERIALIZE, (UIntPtr) ( 16 << 20 ), (UIntPtr) 0 );
+                HeapBuffer.heapHandle = HeapBuffer.Win32.HeapCreate( 0, (UIntPtr) ( 16 << 20 ), (UIntPtr) 0 );
             }
             catch
             {
@@ -162,6 +162,22 @@ namespace PostSharp.Sdk.Buffers
                     SimpleLinkedListNode<HeapBuffer> newNode = new SimpleLinkedListNode<HeapBuffer>( this, buffers[ (int) this.size ] );
                     buffers[ (int) this.size ] = newNode;
                 }
+            }
+            else if (this.managedBuffer != null)
+            {
+                // Unpooled managed buffer: release the pinned handle.
+                this.managedBufferHandle.Free();
+                this.managedBuffer = null;
+                this.nativeBuffer = NativeBuffer.Null;
+            }
+            else if (!this.nativeBuffer.IsNull && heapHandle != IntPtr.Zero)
+            {
+                // Buffer allocated from the native heap: return it to the heap.
+                unsafe
+                {
+                    HeapBuffer.Win32.HeapFree( heapHandle, 0, (IntPtr) this.nativeBuffer.Address );
+                }
+                this.nativeBuffer = NativeBuffer.Null;
             }
         }
 
