@@ -316,27 +316,29 @@ namespace PostSharp.Sdk.Buffers
             includedBufferWriter.CloseCurrentSegment();
 
             // Take segments from the other writer.
-            this.segments.InsertRange(this.currentSegmentIndex + 1, includedBufferWriter.segments);
+            int includedCount = includedBufferWriter.currentSegmentIndex + 1;
+            List<Segment> includedSegments = includedBufferWriter.segments.GetRange(0, includedCount);
+            this.segments.InsertRange(this.currentSegmentIndex + 1, includedSegments);
 
             // Adjust offsets.
             int offset = this.Offset;
             // Example: with this.Offset at 100 and included sizes 512 and 30, the new offsets are
             // 100 and 612.
-            foreach (Segment segment in includedBufferWriter.segments)
+            foreach (Segment segment in includedSegments)
             {
                 segment.Offset = offset;
                 offset += segment.Size;
             }
 
             // Adjust the current segment.
-            this.currentSegmentIndex += includedBufferWriter.segments.Count;
+            this.currentSegmentIndex += includedSegments.Count;
             Segment currentSegment = this.segments[this.currentSegmentIndex];
             this.SetCurrentSegment(currentSegment.Offset, currentSegment.Pointer, currentSegment.Size);
             // Writing resumes just after the included writer's last byte.
             this.CurrentPosition = includedBufferWriter.CurrentPosition;
 
             // Annihilate the other builder.
-            includedBufferWriter.segments.Clear();
+            includedBufferWriter.segments.RemoveRange(0, includedCount);
             includedBufferWriter.Dispose();
         }
 

@@ -211,21 +211,23 @@ namespace PostSharp.Sdk.Buffers
             this.CloseCurrentSegment();
             includedBufferWriter.CloseCurrentSegment();
             
-            this.segments.InsertRange( this.currentSegmentIndex+1, includedBufferWriter.segments);
+            int includedCount = includedBufferWriter.currentSegmentIndex + 1;
+            List<Segment> includedSegments = includedBufferWriter.segments.GetRange(0, includedCount);
+            this.segments.InsertRange( this.currentSegmentIndex+1, includedSegments);
             
             int offset = this.Offset;
-            foreach (Segment segment in includedBufferWriter.segments)
+            foreach (Segment segment in includedSegments)
             {
                 segment.Offset = offset;
                 offset += segment.Size;
             }
 
-            this.currentSegmentIndex += includedBufferWriter.segments.Count;
+            this.currentSegmentIndex += includedSegments.Count;
 
             Segment lastSegment = this.segments[currentSegmentIndex];
             SetCurrentSegment( lastSegment.Offset , lastSegment.Pointer, lastSegment.Size );
             this.CurrentPosition = includedBufferWriter.CurrentPosition;
-            includedBufferWriter.segments.Clear();
+            includedBufferWriter.segments.RemoveRange(0, includedCount);
             includedBufferWriter.Dispose();
 
             
