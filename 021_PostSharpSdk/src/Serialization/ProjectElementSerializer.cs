@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Reflection;
@@ -281,8 +282,10 @@ namespace PostSharp.Sdk.Serialization
                 if ( field.GetCustomAttributes( typeof( ObsoleteAttribute ), false ).Length > 0 )
                     continue;
 
-                // Two non-obsolete fields with the same value make Add throw ArgumentException.
-                tokenMap.Add( Convert.ToInt64( field.GetRawConstantValue() ), field.Name );
+                // When two non-obsolete fields share a value, the first one is kept.
+                long fieldValue = Convert.ToInt64( field.GetRawConstantValue() );
+                if ( !tokenMap.ContainsKey( fieldValue ) )
+                    tokenMap.Add( fieldValue, field.Name );
             }
 
             if ( enumType.IsDefined( typeof( FlagsAttribute ), false ) )
@@ -311,6 +314,8 @@ namespace PostSharp.Sdk.Serialization
                     return resultString;
                 }
             }
+            else if ( !tokenMap.ContainsKey( value ) )
+                return value.ToString( CultureInfo.InvariantCulture );
             else if ( renderTypeName )
                 return enumType.Name + "." + tokenMap[value];
             else

@@ -225,7 +225,11 @@ namespace PostSharp.Sdk.Serialization
             {
                 if (field.IsStatic && field.GetCustomAttributes(typeof(ObsoleteAttribute), false).Length == 0)
                 {
-                    enumNames.Add(Convert.ToInt64(field.GetRawConstantValue()), field.Name);
+                    long fieldValue = Convert.ToInt64(field.GetRawConstantValue());
+                    if (!enumNames.ContainsKey(fieldValue))
+                    {
+                        enumNames.Add(fieldValue, field.Name);
+                    }
                 }
             }
 
@@ -258,6 +262,10 @@ namespace PostSharp.Sdk.Serialization
             }
             else
             {
+                if (!enumNames.ContainsKey(value))
+                {
+                    return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                }
                 if (renderTypeName)
                 {
                     return enumType.Name + "." + enumNames[value];
