@@ -91,7 +91,7 @@ namespace PostSharp.Sdk.Threading
             if ( !Object.Equals( item, effectiveItem ) )
                 return false;
 
-            return this.dictionary.TryRemove( key, out item );
+            return ((ICollection<KeyValuePair<KeyType, ItemType>>) this.dictionary).Remove( new KeyValuePair<KeyType, ItemType>( key, item ) );
         }
 
         public int Count
