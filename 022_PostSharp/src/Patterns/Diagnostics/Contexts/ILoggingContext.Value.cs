@@ -687,6 +687,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
             else
             {
                 this.ExecutionContextData = parent;
+                this.ownsExecutionContextData = false;
             }
         }
 
