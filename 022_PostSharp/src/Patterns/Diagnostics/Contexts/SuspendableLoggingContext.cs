@@ -44,6 +44,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
             base.Open( typeSource, ref threadContext, data );
 
             this.Source = typeSource;
+            this.IsSuspended = false;
             this.Begin( false, ref threadContext );
 
             // Thread context must be initialized because indentation rules apply to the entire thread.
