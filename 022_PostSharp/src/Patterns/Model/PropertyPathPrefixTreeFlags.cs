@@ -7,6 +7,6 @@ namespace PostSharp.Patterns.Model
     {
         CurrentNodePresent = 1,
         FirstNodePresent = 2,
-        SecondNodePresent = 3
+        SecondNodePresent = 4
     }
 }

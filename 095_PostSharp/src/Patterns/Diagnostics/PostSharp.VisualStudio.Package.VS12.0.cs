@@ -1035,7 +1035,7 @@ namespace PostSharp.Patterns.Model
    {
       CurrentNodePresent = 1,
       FirstNodePresent = 2,
-      SecondNodePresent = 3,
+      SecondNodePresent = 4,
    }
 
    /// <summary>
