@@ -144,7 +144,7 @@ namespace PostSharp.HQ
 
         public static void ThrowOnFailure( int hr, string description )
         {
-            if (hr != 0)
+            if (hr < 0)
             {
                 if (description == null)
                     description = "";

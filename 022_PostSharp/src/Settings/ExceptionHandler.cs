@@ -161,7 +161,7 @@ namespace PostSharp.Settings
 
         public static void ThrowOnFailure( int hr, string description )
         {
-            if ( hr != 0 )
+            if ( hr < 0 )
             {
                 if ( description == null )
                     description = "";

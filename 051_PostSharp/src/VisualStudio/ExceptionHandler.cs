@@ -29,8 +29,8 @@ namespace PostSharp.VisualStudio
 
         public static void ThrowOnFailure(int hr, string description)
         {
-            // Only S_OK passes; S_FALSE and other success codes throw as well.
-            if (hr != ErrorCodes.S_OK)
+            // Only failure codes throw; S_OK, S_FALSE and other success codes pass.
+            if (hr < 0)
             {
                 if (description == null)
                     description = "";

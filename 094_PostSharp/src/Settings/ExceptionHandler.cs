@@ -175,10 +175,10 @@ namespace PostSharp.Settings
 
         public static void ThrowOnFailure(int hr, string description)
         {
-            // Any nonzero code throws, positive success codes included. For example, ("Load
+            // Only failure codes (negative) throw; success codes pass. For example, ("Load
             // failed", -2147467259) gives the message "Load failed Error code: 0x80004005", and a
             // null description gives only "Error code: 0x…".
-            if (hr != 0)
+            if (hr < 0)
             {
                 if (description == null)
                     description = "";

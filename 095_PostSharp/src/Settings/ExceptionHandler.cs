@@ -166,8 +166,8 @@ namespace PostSharp.Settings
 
         public static void ThrowOnFailure(int hr, string description)
         {
-            // Any code other than S_OK throws, including success codes such as S_FALSE.
-            if (hr != VSConstants.S_OK)
+            // Only failure codes throw; success codes such as S_FALSE pass.
+            if (hr < 0)
             {
                 var extraInfo = description ?? "";
                 if (extraInfo.Length > 0)

@@ -148,7 +148,7 @@ namespace PostSharp.Settings.ErrorHandling
 
         public static void ThrowOnFailure(int hr, string description)
         {
-            if (hr != 0) // VSConstants.S_OK
+            if (hr < 0)
             {
                 if (description == null)
                     description = "";
