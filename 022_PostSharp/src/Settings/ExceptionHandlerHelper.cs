@@ -33,7 +33,7 @@ namespace PostSharp.Settings
             {
                 if (ReflectionSearch.HasCustomAttribute(targetMethod, typeof(ExplicitlySynchronizedAttribute), true))
                 {
-                    if (targetMethod.GetBaseDefinition().DeclaringType.IsExternal() || !targetMethod.ImplementsExternalInterface())
+                    if (!targetMethod.GetBaseDefinition().DeclaringType.IsExternal() && !targetMethod.ImplementsExternalInterface())
                     {
                         exceptionHandlerInstance = null;
                         return false;

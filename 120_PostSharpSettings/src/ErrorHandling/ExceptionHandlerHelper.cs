@@ -42,8 +42,8 @@ namespace PostSharp.Settings.ErrorHandling
             // We don't want to add exception handlers to these properties.
             if (targetMethod.IsPropertyAccessor() &&
                 ReflectionSearch.HasCustomAttribute( targetMethod, typeof(PostSharp.Patterns.Threading.ExplicitlySynchronizedAttribute), true ) &&
-                (targetMethod.GetBaseDefinition().DeclaringType.IsExternal() ||
-                 !targetMethod.ImplementsExternalInterface()))
+                !targetMethod.GetBaseDefinition().DeclaringType.IsExternal() &&
+                !targetMethod.ImplementsExternalInterface())
             {
                 exceptionHandlerInstance = null;
                 return false;
