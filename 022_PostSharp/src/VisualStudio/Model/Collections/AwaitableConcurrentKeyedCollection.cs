@@ -41,6 +41,7 @@ namespace PostSharp.VisualStudio.Model.Collections
     {
       while ( true )
       {
+          var semaphore = Volatile.Read( ref this.itemAddedSemaphore );
           TItem item = this.dictionary[key];
           if ( item != null )
           {
@@ -49,7 +50,7 @@ namespace PostSharp.VisualStudio.Model.Collections
 
           this.ThrowWhenAddingCompleted( false );
 
-          await this.itemAddedSemaphore.WaitAsync( cancellationToken );
+          await semaphore.WaitAsync( cancellationToken );
 
       }
     }
@@ -60,7 +61,7 @@ namespace PostSharp.VisualStudio.Model.Collections
 
       this.dictionary.Add( item );
 
-      this.itemAddedSemaphore.Release();
+      this.SignalItemAdded();
     }
 
     public TItem GetOrAdd( TKey key, Func<TKey, TItem> valueFactory )
@@ -75,7 +76,7 @@ namespace PostSharp.VisualStudio.Model.Collections
 
       if ( added )
       {
-        this.itemAddedSemaphore.Release();
+        this.SignalItemAdded();
       }
 
       return item;
@@ -84,9 +85,14 @@ namespace PostSharp.VisualStudio.Model.Collections
     public void CompleteAdding()
     {
       this.isAddingCompleted = true;
-      this.itemAddedSemaphore.Release();
+      this.itemAddedSemaphore.Release( int.MaxValue );
       this.itemAddedSemaphore.Dispose();
       this.itemAddedSemaphore = null;
+    }
+
+    private void SignalItemAdded()
+    {
+      Interlocked.Exchange( ref this.itemAddedSemaphore, new SemaphoreSlim( 0 ) ).Release( int.MaxValue );
     }
 
     public TItem GetOrAdd( TItem item )
