@@ -20,11 +20,10 @@ namespace PostSharp.VisualStudio.Services.Build
 
         public override Task<IImmutableDictionary<string, string>> GetGlobalPropertiesAsync(CancellationToken cancellationToken)
         {
-            return Task.FromResult<IImmutableDictionary<string, string>>(buildPropertiesSources
+            return Task.FromResult<IImmutableDictionary<string, string>>(ImmutableDictionary<string, string>.Empty.SetItems(buildPropertiesSources
                 .Where(x => x != null)
                 .SelectMany(x => x.GetProperties())
-                .ToArray()
-                .ToImmutableDictionary());
+                .ToArray()));
         }
     }
 }

@@ -30,11 +30,10 @@ namespace PostSharp.VisualStudio.Package.VS15.Build
 
         public override Task<System.Collections.Immutable.IImmutableDictionary<string, string>> GetGlobalPropertiesAsync(CancellationToken cancellationToken)
         {
-            // Sources whose lazy value is null are skipped. ImmutableDictionary.CreateRange throws
-            // if two sources give the same key with different values, so property names must not
-            // clash across sources.
+            // Sources whose lazy value is null are skipped. If two sources give the same key, the
+            // later value wins.
             return Task.FromResult(
-                System.Collections.Immutable.ImmutableDictionary.CreateRange(
+                System.Collections.Immutable.ImmutableDictionary<string, string>.Empty.SetItems(
                     buildPropertiesSources.Where( x => x.Value != null ).SelectMany( x => x.Value.GetProperties() ).ToArray()
                     )
                 );
