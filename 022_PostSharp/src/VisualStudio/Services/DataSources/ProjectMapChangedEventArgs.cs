@@ -128,7 +128,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
             this.immutableAspect.VisitChildrenMethod = new global::System.Func<global::PostSharp.Patterns.Model.ChildVisitor, global::PostSharp.Patterns.Model.ChildVisitorOptions, global::System.Object, System.Boolean>(this.VisitChildrenCore);
             this.immutableAspect.OnParentChangedMethod = new global::System.Action(this.OnParentChangedBase);
             this.immutableAspect.__GetThreadAwareImplMethod = new global::System.Func<global::PostSharp.Patterns.Threading.ThreadAwareAttribute>(this.__GetThreadAwareImpl);
-            this.immutableAspect.BaseFinalizeMethod = new global::System.Action(base.Finalize);
+            this.immutableAspect.BaseFinalizeMethod = new global::System.Action(() => { });
             this.immutableAspect.OnChildAttachedBaseMethod = new global::System.Action<global::System.Object, global::PostSharp.Patterns.Model.ChildInfo>(this.OnChildAttachedBase);
             ((PostSharp.Patterns.Threading.ReadOnlyThreadAwareAttribute)(this.immutableAspect)).RuntimeInitializeInstance();
             this.immutableAspect.InitializeAspectInstance(reason);

@@ -278,7 +278,7 @@ namespace PostSharp.VisualStudio.View.Documents
             actorAttribute.VisitChildrenMethod = new System.Func<PostSharp.Patterns.Model.ChildVisitor, PostSharp.Patterns.Model.ChildVisitorOptions, object, bool>(VisitChildrenCore);
             actorAttribute.OnParentChangedMethod = new System.Action(OnParentChangedBase);
             actorAttribute.__GetThreadAwareImplMethod = new System.Func<PostSharp.Patterns.Threading.ThreadAwareAttribute>(__GetThreadAwareImpl);
-            actorAttribute.BaseFinalizeMethod = new System.Action(base.Finalize);
+            actorAttribute.BaseFinalizeMethod = new System.Action(() => { });
             actorAttribute.OnChildAttachedBaseMethod = new System.Action<object, PostSharp.Patterns.Model.ChildInfo>(OnChildAttachedBase);
             ((PostSharp.Patterns.Threading.ThreadAwareAttribute)actorAttribute).RuntimeInitializeInstance();
             actorAttribute.InitializeAspectInstance(reason);
