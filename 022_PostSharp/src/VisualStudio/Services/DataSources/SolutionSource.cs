@@ -108,6 +108,8 @@ namespace PostSharp.VisualStudio.Services.DataSources
             // These objects must be built on the main thread.
             this.quietPeriodTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( this.AdvancedOptions.DelayAfterSymbolFileChanged ) );
             this.quietPeriodTimer.Tick += this.OnTimerTick;
+            this.changedEventTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( this.AdvancedOptions.DelayAfterSymbolFileChanged ) );
+            this.changedEventTimer.Tick += this.OnChangedDelayed;
             this.AdvancedOptions.Changed += this.OnOptionsChanged;
             this.projectSymbolParserActor.QueueEmpty += this.OnActorQueueEmpty;
 
