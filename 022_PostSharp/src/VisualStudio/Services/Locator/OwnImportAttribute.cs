@@ -198,7 +198,10 @@ namespace PostSharp.VisualStudio.Services.Locator
 
             foreach ( var service in list )
             {
-                await ((IAsyncInitializedService) service).WhenInitializedAsync( cancellationToken );
+                if ( service is IAsyncInitializedService serviceWithInitialization )
+                {
+                    await serviceWithInitialization.WhenInitializedAsync( cancellationToken );
+                }
             }
         }
 
