@@ -34,7 +34,7 @@ namespace PostSharp.VisualStudio.Services.Locator
             Instance = this;
         }
 
-        internal Dictionary<Type, List<Type>> Catalogue = OwnServiceRepository.BuildTimeInstance.Catalogue;
+        internal Dictionary<Type, List<Type>> Catalogue = PostSharpEnvironment.IsPostSharpRunning ? OwnServiceRepository.BuildTimeInstance.Catalogue : null;
 
         /// <summary>
         /// Serializer of the <see cref="OwnServiceRepositoryAspect"/> class.
