@@ -25,7 +25,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
         public async Task ExecuteAsync(IProgressTaskObserver observer, CancellationToken cancellationToken )
         {
             cancellationToken.ThrowIfCancellationRequested();
-            ((_DTE)this.project.DTE).ExecuteCommand("File.OpenFile", this.filePath);
+            ((_DTE)this.project.DTE).ExecuteCommand("File.OpenFile", "\"" + this.filePath + "\"");
             await Task.CompletedTask;
         }
 
