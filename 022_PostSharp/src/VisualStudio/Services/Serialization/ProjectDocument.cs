@@ -154,7 +154,12 @@ namespace PostSharp.VisualStudio.Services.Serialization
 
             if (projectItem != null)
             {
-                return GetInstanceFromProjectItem(projectItem);
+                var projectDocument = GetInstanceFromProjectItem(projectItem);
+
+                if (projectDocument != null)
+                {
+                    return projectDocument;
+                }
             }
 
             projectItem = project.ProjectItems.Cast<EnvDTE.ProjectItem>()
@@ -313,6 +318,14 @@ namespace PostSharp.VisualStudio.Services.Serialization
                 {
                     value = defaultValue;
                 }
+                catch (FormatException)
+                {
+                    value = defaultValue;
+                }
+                catch (OverflowException)
+                {
+                    value = defaultValue;
+                }
             }
 
             return value;
@@ -460,9 +473,8 @@ namespace PostSharp.VisualStudio.Services.Serialization
             nsm.AddNamespace("p", ProjectNamespace);
             nsm.AddNamespace("n", oldMulticastAspect.AttributeNamespace);
 
-            string propsString = oldMulticastAspect.AttributeProperties.Aggregate(
-                new StringBuilder("["), (sb, kv) => sb.AppendFormat("@{0}={1}", kv.Key, kv.Value)).Append("]")
-                .ToString();
+            string propsString = "[" + string.Join(" and ", oldMulticastAspect.AttributeProperties.Select(
+                kv => string.Format("@{0}={1}", kv.Key, XPathHelper.EscapeLiteral(Convert.ToString(kv.Value))))) + "]";
 
             XmlNodeList multicastNodes = this.xmlDocument.SelectNodes(
                 string.Format("/p:Project/p:Multicast/n:{0}{1}",

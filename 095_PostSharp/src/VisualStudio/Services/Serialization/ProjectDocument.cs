@@ -158,7 +158,9 @@ namespace PostSharp.VisualStudio.Services.Serialization
                 .SingleOrDefault(i => i.Name.Equals(psprojName, StringComparison.OrdinalIgnoreCase));
             if (item != null)
             {
-                return GetInstanceFromProjectItem(item);
+                ProjectDocument document = GetInstanceFromProjectItem(item);
+                if (document != null)
+                    return document;
             }
 
             // Look for a file named postsharp.config
@@ -284,6 +286,14 @@ namespace PostSharp.VisualStudio.Services.Serialization
                 catch (InvalidCastException)
                 {
 
+                    return defaultValue;
+                }
+                catch (FormatException)
+                {
+                    return defaultValue;
+                }
+                catch (OverflowException)
+                {
                     return defaultValue;
                 }
             }
