@@ -105,7 +105,6 @@ namespace PostSharp.VisualStudio.View.LearningHub
 				try
 				{
 					this.StartOpenLearningToolWindowAsync();
-					this.HideAsync();
 				}
 				finally
 				{
