@@ -83,7 +83,7 @@ namespace PostSharp.VisualStudio.View.Metrics
             }
         }
 
-        [Background]
+        [Dispatched]
         [SuppressMessage("Microsoft.Design", "CA1031")]
         private void UpdateData()
         {
