@@ -134,7 +134,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
                 {
                     if (value == null)
                     {
-                        msbuildProject.Xml.RemoveChild(element);
+                        element.Parent.RemoveChild(element);
                     }
                     else
                     {

@@ -191,7 +191,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
                 {
                     if ( value == null )
                     {
-                        msbuildProject.Xml.RemoveChild( prop );
+                        prop.Parent.RemoveChild( prop );
                     }
                     else
                     {
@@ -344,7 +344,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
             // React only if the value is being changed.
             foreach ( string c in configurationNames )
             {
-                if ( this.GetProperty( msbuildProject, property, configurationNames ).Value == newValue )
+                if ( this.GetProperty( msbuildProject, property, new[] { c } ).Value == newValue )
                     continue;
 
 

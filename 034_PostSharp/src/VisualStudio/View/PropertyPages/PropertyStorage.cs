@@ -211,7 +211,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
                 {
                     if ( value == null )
                     {
-                        msbuildProject.Xml.RemoveChild( actualProperty );
+                        actualProperty.Parent.RemoveChild( actualProperty );
                     }
                     else
                     {
