@@ -232,7 +232,7 @@ namespace PostSharp.MSBuild
 
             var sb = new StringBuilder(hash.Length * 2);
 
-            for (var i = 0; i < 8; i++)
+            for (var i = 0; i < Math.Min(8, hash.Length); i++)
             {
                 var b = hash[i];
                 sb.AppendFormat(CultureInfo.InvariantCulture, "{0:x2}", (int) b);
