@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
@@ -82,7 +83,7 @@ namespace PostSharp.Convert
 
             int modifications = 0;
             // Correct references
-            foreach ( XmlElement reference in document.SelectNodes( "/m:Project/m:ItemGroup/m:Reference", nsManager ) )
+            foreach ( XmlElement reference in document.SelectNodes( "/m:Project/m:ItemGroup/m:Reference", nsManager ).Cast<XmlElement>().ToList() )
             {
 
                 string include = reference.GetAttribute( "Include" );

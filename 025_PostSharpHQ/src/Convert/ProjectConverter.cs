@@ -66,7 +66,7 @@ namespace PostSharp.HQ.Convert
                 while ((line = reader.ReadLine()) != null)
                 {
 
-                    string[] lineParts = line.Split(':');
+                    string[] lineParts = line.Split(new[] {':'}, 2);
 
                     string shortName = lineParts[0].Trim();
                     string location = lineParts[1].Trim();
@@ -105,7 +105,7 @@ namespace PostSharp.HQ.Convert
             int changesCount = 0;
 
             // Check the <Reference> tags.
-            foreach (XmlElement referenceElement in projectDocument.SelectNodes("/m:Project/m:ItemGroup/m:Reference", nsManager))
+            foreach (XmlElement referenceElement in projectDocument.SelectNodes("/m:Project/m:ItemGroup/m:Reference", nsManager).Cast<XmlElement>().ToList())
             {
                 // Abstract the reference's simple name (without assembly name and version).
                 string include = referenceElement.GetAttribute("Include");
@@ -209,7 +209,7 @@ namespace PostSharp.HQ.Convert
                 XmlElement importPostSharpElement = null;
                 XmlElement importVisualBasicElement = null;
 
-                string targetsToImport = Path.Combine(postsharpRelativeDirectory, "PostSharp.targets");
+                string targetsToImport = remove ? null : Path.Combine(postsharpRelativeDirectory, "PostSharp.targets");
                 foreach (XmlElement importElement in projectDocument.SelectNodes("/m:Project/m:Import", nsManager))
                 {
                     string project = importElement.GetAttribute("Project");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using System.Reflection;
 
@@ -48,7 +49,7 @@ namespace PostSharp.UI.Convert
                 string line;
                 while ( (line = reader.ReadLine()) != null )
                 {
-                    string[] tokens = line.Split(':');
+                    string[] tokens = line.Split(new[] {':'}, 2);
 
                     string oldFile = tokens[0].Trim();
                     string newFile = tokens[1].Trim();
@@ -155,7 +156,7 @@ namespace PostSharp.UI.Convert
 
             // Modifying references.
             int changeCount = 0;
-            foreach (XmlElement reference in document.SelectNodes("/m:Project/m:ItemGroup/m:Reference", nsManager))
+            foreach (XmlElement reference in document.SelectNodes("/m:Project/m:ItemGroup/m:Reference", nsManager).Cast<XmlElement>().ToList())
             {
                 string includeName = reference.GetAttribute("Include");
 
@@ -266,7 +267,7 @@ namespace PostSharp.UI.Convert
                 // Locate the Import elements
                 XmlElement importPostSharp = null;
                 XmlElement importLanguage = null;
-                string neededPath = Path.Combine(postsharpTargetsFromProject, "PostSharp.targets");
+                string neededPath = remove ? null : Path.Combine(postsharpTargetsFromProject, "PostSharp.targets");
                 foreach (XmlElement import in document.SelectNodes("/m:Project/m:Import", nsManager))
                 {
                     string projectFile = import.GetAttribute("Project");
