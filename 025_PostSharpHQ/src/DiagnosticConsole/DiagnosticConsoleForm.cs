@@ -109,6 +109,7 @@ namespace PostSharp.HQ.DiagnosticConsole
             if ( !File.Exists( this.msbuildComboBox.Text ) )
             {
                 MessageBox.Show( this, string.Format( "Cannot find {0}.", this.msbuildComboBox.Text ) );
+                return;
             }
 
             if ( string.IsNullOrEmpty( this.projectTextBox.Text ) )
@@ -120,6 +121,7 @@ namespace PostSharp.HQ.DiagnosticConsole
             if ( !File.Exists( this.projectTextBox.Text ) )
             {
                 MessageBox.Show( this, string.Format( "Cannot find {0}.", this.projectTextBox.Text ) );
+                return;
             }
             
 
