@@ -98,8 +98,8 @@ namespace PostSharp.HQ
                                              WNDCLASSEX lpWndClass);
 
         [DllImport("User32.dll", CharSet = CharSet.Unicode)]
-        private static extern int DefWindowProc(IntPtr hWnd, int Msg,
-                                                int wParam, int lParam);
+        private static extern IntPtr DefWindowProc(IntPtr hWnd, int Msg,
+                                                IntPtr wParam, IntPtr lParam);
 
         [DllImport("User32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr LoadCursor(IntPtr hInstance,
@@ -275,15 +275,15 @@ namespace PostSharp.HQ
         /// <summary>
         /// Every message goes to DefWindowProc, which handles erasing, moving and destruction.
         /// </summary>
-        private static int CustomWindowProc(IntPtr hWnd, int Msg,
-                                             int wParam, int lParam)
+        private static IntPtr CustomWindowProc(IntPtr hWnd, int Msg,
+                                             IntPtr wParam, IntPtr lParam)
         {
-            int result = DefWindowProc(hWnd, Msg, wParam, lParam);
+            IntPtr result = DefWindowProc(hWnd, Msg, wParam, lParam);
             return result;
         }
 
-        private delegate int WindowProc(IntPtr hWnd, int Msg,
-                                         int wParam, int lParam);
+        private delegate IntPtr WindowProc(IntPtr hWnd, int Msg,
+                                         IntPtr wParam, IntPtr lParam);
 
         /// <summary>
         /// Held in a static field so the delegate stays reachable while native code holds its
