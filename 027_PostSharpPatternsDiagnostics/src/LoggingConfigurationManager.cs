@@ -205,6 +205,10 @@ namespace PostSharp.Patterns.Diagnostics
                     catch (Exception e)
                     {
                         activity.SetException(e);
+                        if (throwing)
+                        {
+                            throw;
+                        }
                     }
                 }
             }
