@@ -208,9 +208,11 @@ namespace PostSharp.Patterns.Diagnostics.Transactions
 
             var fallback = (options & ExtendedTransactionExpressionOptions.Fallback) != 0;
 
+            var throwing = (options & ExtendedTransactionExpressionOptions.ThrowIfCannotParse) != 0;
+
             if ( !this.extendedExpressions.TryGetValue( name, out var expression ) )
             {
-                expression = this.GetOpenTransactionExpression( transactionProperties.Data.Metadata, attribute.Value, defaultValue, fallback, fallback );
+                expression = this.GetOpenTransactionExpression( transactionProperties.Data.Metadata, attribute.Value, defaultValue, throwing, false );
                 this.extendedExpressions.TryAdd( name, expression );
             }
 
