@@ -14,6 +14,11 @@ namespace PostSharp.HQ
                 return null;
             }
 
+            if (version.Build < 0)
+            {
+                return new Version(version.Major, version.Minor);
+            }
+
             return new Version(version.Major, version.Minor, version.Build);
         }
     }

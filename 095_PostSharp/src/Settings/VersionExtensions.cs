@@ -10,6 +10,10 @@ namespace PostSharp.Settings
             {
                 return null;
             }
+            else if (version.Build < 0)
+            {
+                return new Version(version.Major, version.Minor);
+            }
             else
             {
                 return new Version(version.Major, version.Minor, version.Build);

@@ -8,6 +8,8 @@ namespace PostSharp.HQ
     {
       if ( version == null )
         return null;
+      else if ( version.Build < 0 )
+        return new Version( version.Major, version.Minor );
       else
         return new Version( version.Major, version.Minor, version.Build );
     }
