@@ -6,7 +6,7 @@ namespace PostSharp.HQ.Vsx
   public sealed class VsxPackage
   {
     internal VsxPackage( string id, string name, bool allUsers, string keyFileName, Version requiredVersion, string searchTerm, string localVsixFileName, Version minimalVsVersion ) :
-      this( id, name, allUsers, keyFileName, requiredVersion, searchTerm, localVsixFileName, minimalVsVersion, new Version[] { minimalVsVersion } )
+      this( id, name, allUsers, keyFileName, requiredVersion, searchTerm, localVsixFileName, minimalVsVersion, new Version[0] )
     {
     }
 

@@ -6,14 +6,13 @@ namespace PostSharp.HQ.Vsx
     public sealed class VsxPackage
     {
         /// <summary>
-        /// The supported set holds only minimalVsVersion, so IsVsSupported matches that exact
-        /// version and not later ones.
+        /// The supported set is empty, so IsVsSupported matches minimalVsVersion and later ones.
         /// </summary>
         internal VsxPackage(string id, string name, bool allUsers, string keyFileName,
                             Version requiredVersion,
                             string searchTerm, string localVsixFileName,
                             Version minimalVsVersion) : this(id, name, allUsers, keyFileName, requiredVersion, searchTerm,
-                                                             localVsixFileName, minimalVsVersion, new[] { minimalVsVersion })
+                                                             localVsixFileName, minimalVsVersion, new Version[0])
         {
         }
 
