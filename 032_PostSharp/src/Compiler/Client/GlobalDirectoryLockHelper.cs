@@ -14,7 +14,10 @@ namespace PostSharp.Compiler.Client
             // The directory is mixed into the identifier, so the same parts under different
             // directories take different mutexes. Hashing keeps the raw path text out of the mutex
             // name.
-            return HashHelper.GetStringHash(HashHelper.GetIdentifierString( new object[] { this.directory, identifierParts } ));
+            object[] allParts = new object[identifierParts.Length + 1];
+            allParts[0] = this.directory;
+            System.Array.Copy( identifierParts, 0, allParts, 1, identifierParts.Length );
+            return HashHelper.GetStringHash(HashHelper.GetIdentifierString( allParts ));
         }
     }
 }
