@@ -49,7 +49,18 @@ namespace PostSharp.Compiler.Client
                     while ( true )
                     {
                         timeoutCts.Token.ThrowIfCancellationRequested();
-                        if (mutex.WaitOne(sleepTime))
+                        bool acquired;
+                        try
+                        {
+                            acquired = mutex.WaitOne( sleepTime );
+                        }
+                        catch ( AbandonedMutexException )
+                        {
+                            // The previous owner ended without releasing it; the mutex is now owned.
+                            acquired = true;
+                        }
+
+                        if ( acquired )
                         {
                             break;
                         }
@@ -84,7 +95,8 @@ namespace PostSharp.Compiler.Client
 
             private void Dispose( bool disposing )
             {
-                this.mutex.ReleaseMutex();
+                if ( disposing )
+                    this.mutex.ReleaseMutex();
             }
 
             public void Dispose()

@@ -63,7 +63,18 @@ namespace PostSharp.Sdk.Utilities
                     // not acquired in that case.
                     linkedCancellationSource.Token.ThrowIfCancellationRequested();
 
-                    if( !mutex.WaitOne( sleepTime ) )
+                    bool acquired;
+                    try
+                    {
+                        acquired = mutex.WaitOne( sleepTime );
+                    }
+                    catch( AbandonedMutexException )
+                    {
+                        // The previous owner ended without releasing it; the mutex is now owned.
+                        acquired = true;
+                    }
+
+                    if( !acquired )
                     {
                         // Short waits between cancellation checks keep the task responsive while
                         // backing off under contention.
