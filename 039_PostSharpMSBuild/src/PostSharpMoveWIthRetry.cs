@@ -13,6 +13,9 @@ namespace PostSharp.MSBuild
 
         internal override void Do( string source, string destination )
         {
+            if ( File.Exists( destination ) )
+                File.Delete( destination );
+
             File.Move( source, destination );
         }
     }

@@ -110,8 +110,9 @@ namespace PostSharp.MSBuild
                         Directory.CreateDirectory(destinationFolder);
                     }
 
-                    // Ensure the destination file does not exist.
-                    if (File.Exists(destination))
+                    // Ensure the destination file does not exist. The copy task handles an
+                    // existing destination itself.
+                    if (!(this is PostSharp21CopyWithRetry) && File.Exists(destination))
                     {
                         // Deleting inside the try means a locked destination is retried like a
                         // locked copy.

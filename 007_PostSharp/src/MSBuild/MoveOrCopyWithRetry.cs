@@ -135,8 +135,8 @@ namespace PostSharp.MSBuild
                         Directory.CreateDirectory( directory );
 
                     // File.Move fails when the destination exists, so it is removed before Do
-                    // runs.
-                    if ( File.Exists( destination ) )
+                    // runs. The copy task handles an existing destination itself.
+                    if ( !(this is PostSharp30CopyWithRetry) && File.Exists( destination ) )
                         File.Delete( destination );
 
                     this.Do(source, destination);

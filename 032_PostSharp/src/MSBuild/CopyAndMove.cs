@@ -187,9 +187,9 @@ namespace PostSharp.MSBuild
                     }
 
 
-                    // Removed so that File.Move and CreateHardLink do not fail on an existing
-                    // file.
-                    if ( File.Exists( destination ) )
+                    // Removed so that File.Move does not fail on an existing file. The copy task
+                    // handles an existing destination itself.
+                    if ( !(this is PostSharp30CopyWithRetry) && File.Exists( destination ) )
                     {
                         File.Delete( destination );
                     }

@@ -139,8 +139,9 @@ namespace PostSharp.MSBuild
                         Directory.CreateDirectory( destinationFolder );
                     }
 
-                    // Removed first because File.Move fails when the destination exists.
-                    if ( File.Exists( destination ) )
+                    // Removed first because File.Move fails when the destination exists. The copy
+                    // task handles an existing destination itself.
+                    if ( !(this is PostSharp30CopyWithRetry) && File.Exists( destination ) )
                     {
                         File.Delete( destination );
                     }

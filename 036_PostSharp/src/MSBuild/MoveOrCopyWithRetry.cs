@@ -155,8 +155,9 @@ namespace PostSharp.MSBuild
                         Directory.CreateDirectory( directory );
 
                     // Removing the destination first keeps File.Move from failing on an existing
-                    // file; a locked destination throws here and is retried.
-                    if ( File.Exists( destination ) )
+                    // file; a locked destination throws here and is retried. The copy task handles an
+                    // existing destination itself.
+                    if ( !(this is PostSharp30CopyWithRetry) && File.Exists( destination ) )
                         File.Delete( destination );
 
                     this.Do( source, destination );

@@ -58,11 +58,6 @@ namespace PostSharp.MSBuild
                         Directory.CreateDirectory( destinationDirectory );
                     }
 
-                    if ( File.Exists( destination ) )
-                    {
-                        File.Delete( destination );
-                    }
-
                     action( source, destination );
                     return true;
                 }
