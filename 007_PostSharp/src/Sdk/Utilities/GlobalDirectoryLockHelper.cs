@@ -11,7 +11,10 @@ namespace PostSharp.Sdk.Utilities
 
         protected override string GetFullIdentifier( params object[] identifierParts )
         {
-            return HashHelper.GetStringHash(HashHelper.GetIdentifierString(directory,identifierParts));
+            object[] parts = new object[identifierParts.Length + 1];
+            parts[0] = directory;
+            identifierParts.CopyTo( parts, 1 );
+            return HashHelper.GetStringHash(HashHelper.GetIdentifierString(parts));
         }
     }
 }

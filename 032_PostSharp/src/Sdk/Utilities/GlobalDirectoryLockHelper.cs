@@ -18,7 +18,10 @@ namespace PostSharp.Sdk.Utilities
         {
             // The identifier is hashed, which keeps the mutex name a fixed length and free of path
             // characters.
-            return HashHelper.GetStringHash( HashHelper.GetIdentifierString( this.directory, identifierParts ) );
+            object[] parts = new object[identifierParts.Length + 1];
+            parts[0] = this.directory;
+            identifierParts.CopyTo( parts, 1 );
+            return HashHelper.GetStringHash( HashHelper.GetIdentifierString( parts ) );
         }
     }
 }
