@@ -88,7 +88,7 @@ namespace PostSharp.Sdk.Utilities
         }
 
         /// <summary>
-        /// Releases the mutex once on Dispose, or from the finalizer if Dispose was never called.
+        /// Releases the mutex once on Dispose; the finalizer does not release it, because it runs on a thread that does not own the mutex.
         /// </summary>
         private class Handle : IDisposable
         {
@@ -106,7 +106,10 @@ namespace PostSharp.Sdk.Utilities
 
             private void Dispose( bool disposing )
             {
-                this.mutex.ReleaseMutex();
+                if( disposing )
+                {
+                    this.mutex.ReleaseMutex();
+                }
 
             }
 
