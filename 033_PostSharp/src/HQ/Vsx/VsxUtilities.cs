@@ -123,13 +123,9 @@ namespace PostSharp.HQ.Vsx
                     .CurrentUser
                     .OpenSubKey( string.Format( @"Software\Microsoft\VisualStudio\{0}\ExtensionManager\EnabledExtensions", vsVersion ), false ) )
             {
-                // Without an EnabledExtensions key, the method returns null here and never looks
-                // in the Extensions folder.
-                if ( enabledExtensions == null )
+                // Without an EnabledExtensions key, the search goes on in the Extensions folder.
+                if ( enabledExtensions != null )
                 {
-                    return null;
-                }
-
                 foreach (
                     string extensionInfo in enabledExtensions.GetValueNames() )
                 {
@@ -142,6 +138,7 @@ namespace PostSharp.HQ.Vsx
                         enabledVsxVersionCache.Add( cacheKey, enabledVersion );
                         return enabledVersion;
                     }
+                }
                 }
             }
 
