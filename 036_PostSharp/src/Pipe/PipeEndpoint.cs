@@ -112,8 +112,7 @@ namespace PostSharp.Pipe
 
         public void Abort()
         {
-            lock (this)
-                this.stream.Abort();
+            this.stream.Abort();
         }
     }
 }

@@ -114,10 +114,7 @@ namespace PostSharp.Pipe
 
         public void Abort()
         {
-            lock ( this )
-            {
-                this.stream.Abort();
-            }
+            this.stream.Abort();
         }
     }
 }
