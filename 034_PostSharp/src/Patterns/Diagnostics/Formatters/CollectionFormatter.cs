@@ -58,7 +58,7 @@ namespace PostSharp.Patterns.Diagnostics.Formatters
                         if ( count == 5 )
                         {
                             first = false;
-                            count = 0;
+                            count = -1;
                         }
                     }
 
