@@ -8,11 +8,16 @@ namespace PostSharp.Patterns.Diagnostics.Formatters
         public override void Write( UnsafeStringBuilder sb, double value )
         {
             var integer = Math.Floor( value );
+            var decimals = (int) Math.Round( 100 * (value - integer) );
+
+            if ( decimals >= 100 )
+            {
+                integer += 1;
+                decimals = 0;
+            }
 
             Int64Formatter.Instance.Write( sb, (long) integer );
             sb.Append( '.' );
-
-            var decimals = (int) Math.Round( 100 * (value - integer) );
 
             if ( decimals == 0 )
             {

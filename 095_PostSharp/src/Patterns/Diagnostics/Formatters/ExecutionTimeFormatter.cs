@@ -8,10 +8,16 @@ namespace PostSharp.Patterns.Diagnostics.Formatters
         public override void Write(UnsafeStringBuilder sb, double value)
         {
             var intPart = Math.Floor(value);
+            var fracPart = (int)Math.Round(100.0 * (value - intPart));
+
+            if (fracPart >= 100)
+            {
+                intPart++;
+                fracPart = 0;
+            }
+
             Int64Formatter.Instance.Write(sb, (long)intPart);
             sb.Append('.');
-
-            var fracPart = (int)Math.Round(100.0 * (value - intPart));
 
             if (fracPart == 0)
             {
