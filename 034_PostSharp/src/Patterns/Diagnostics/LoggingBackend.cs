@@ -632,7 +632,17 @@ namespace PostSharp.Patterns.Diagnostics
 
         private void EnableImpl()
         {
-            this.SubscribeToAwaitInstrumentationServices();
+            lock ( this.customAsyncContextCountSync )
+            {
+                this.UnsubscribeFromAwaitInstrumentationServices();
+
+                if ( this.customAsyncContextCount > 0 )
+                {
+                    AwaitInstrumentationServices.AsyncMethodSuspended += this.OnAsyncMethodSuspended;
+                    AwaitInstrumentationServices.AsyncMethodResumed += this.OnAsyncMethodResumed;
+                }
+            }
+
             this.RefreshSources();
             
         }
