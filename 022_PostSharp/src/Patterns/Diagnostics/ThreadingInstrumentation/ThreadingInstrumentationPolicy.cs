@@ -243,11 +243,15 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             {
                 args.Proceed();
 
-                if ( logSource.Default.IsEnabled )
+                // A lazy sequence is not enumerated again, which would run its projection a second
+                // time.
+                Task[] tasks = args.Arguments[0] as Task[] ?? ( args.Arguments[0] as IReadOnlyCollection<Task> )?.ToArray();
+
+                if ( tasks != null && logSource.Default.IsEnabled )
                 {
                     TaskInfoRegistry.RegisterTaskInfo(
                         (Task) args.ReturnValue,
-                        TaskInfo.ForWhenAny( (Task[]) args.Arguments[0] ) );
+                        TaskInfo.ForWhenAny( tasks ) );
                 }
             }
 
@@ -259,11 +263,15 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             {
                 args.Proceed();
 
-                if ( logSource.Default.IsEnabled )
+                // A lazy sequence is not enumerated again, which would run its projection a second
+                // time.
+                Task[] tasks = args.Arguments[0] as Task[] ?? ( args.Arguments[0] as IReadOnlyCollection<Task> )?.ToArray();
+
+                if ( tasks != null && logSource.Default.IsEnabled )
                 {
                     TaskInfoRegistry.RegisterTaskInfo(
                         (Task) args.ReturnValue,
-                        TaskInfo.ForWhenAll( (Task[]) args.Arguments[0] ) );
+                        TaskInfo.ForWhenAll( tasks ) );
                 }
             }
 

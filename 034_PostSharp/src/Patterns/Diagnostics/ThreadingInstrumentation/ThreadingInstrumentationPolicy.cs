@@ -273,7 +273,13 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             {
                 args.Proceed();
 
-                TaskInfoRegistry.RegisterTaskInfo( (Task)args.ReturnValue, TaskInfo.ForWhenAny( (Task[])args.Arguments[0] ) );
+                // A lazy sequence is not enumerated again, which would run its projection a second time.
+                Task[] tasks = args.Arguments[0] as Task[] ?? (args.Arguments[0] as IReadOnlyCollection<Task>)?.ToArray();
+
+                if ( tasks != null )
+                {
+                    TaskInfoRegistry.RegisterTaskInfo( (Task)args.ReturnValue, TaskInfo.ForWhenAny( tasks ) );
+                }
             }
 
 
@@ -285,7 +291,13 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             {
                 args.Proceed();
 
-                TaskInfoRegistry.RegisterTaskInfo( (Task)args.ReturnValue, TaskInfo.ForWhenAll( (Task[])args.Arguments[0] ) );
+                // A lazy sequence is not enumerated again, which would run its projection a second time.
+                Task[] tasks = args.Arguments[0] as Task[] ?? (args.Arguments[0] as IReadOnlyCollection<Task>)?.ToArray();
+
+                if ( tasks != null )
+                {
+                    TaskInfoRegistry.RegisterTaskInfo( (Task)args.ReturnValue, TaskInfo.ForWhenAll( tasks ) );
+                }
             }
 
             [MethodInterceptionAdviceOptimization(MethodInterceptionAdviceOptimizations.IgnoreGetMethod)]

@@ -124,7 +124,10 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
       public static void WhenAny( MethodInterceptionArgs args )
       {
         args.Proceed();
-        TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAny( (Task[]) args.Arguments[0] ) );
+        // A lazy sequence is not enumerated again, which would run its projection a second time.
+        Task[] tasks = args.Arguments[0] as Task[] ?? ( args.Arguments[0] as IReadOnlyCollection<Task> )?.ToArray();
+        if ( tasks != null )
+          TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAny( tasks ) );
       }
 
       [MethodInterceptionAdviceOptimization( MethodInterceptionAdviceOptimizations.IgnoreGetMethod )]
@@ -134,7 +137,10 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
       public static void WhenAll( MethodInterceptionArgs args )
       {
         args.Proceed();
-        TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAll( (Task[]) args.Arguments[0] ) );
+        // A lazy sequence is not enumerated again, which would run its projection a second time.
+        Task[] tasks = args.Arguments[0] as Task[] ?? ( args.Arguments[0] as IReadOnlyCollection<Task> )?.ToArray();
+        if ( tasks != null )
+          TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAll( tasks ) );
       }
 
       [MatchPointcut( "Run" )]

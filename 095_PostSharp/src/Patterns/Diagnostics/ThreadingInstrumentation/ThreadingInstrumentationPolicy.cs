@@ -96,7 +96,10 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             public static void WhenAny( MethodInterceptionArgs args )
             {
                 args.Proceed();
-                TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAny( (Task[]) args.Arguments[0] ) );
+                // A lazy sequence is not enumerated again, which would run its projection a second time.
+                Task[] tasks = args.Arguments[0] as Task[] ?? ( args.Arguments[0] as IReadOnlyCollection<Task> )?.ToArray();
+                if ( tasks != null )
+                    TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAny( tasks ) );
             }
 
             [OnMethodInvokeAdvice( LinesOfCodeAvoided = 0, SemanticallyAdvisedMethodKinds = SemanticallyAdvisedMethodKinds.None )]
@@ -106,7 +109,10 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             public static void WhenAll( MethodInterceptionArgs args )
             {
                 args.Proceed();
-                TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAll( (Task[]) args.Arguments[0] ) );
+                // A lazy sequence is not enumerated again, which would run its projection a second time.
+                Task[] tasks = args.Arguments[0] as Task[] ?? ( args.Arguments[0] as IReadOnlyCollection<Task> )?.ToArray();
+                if ( tasks != null )
+                    TaskInfoRegistry.RegisterTaskInfo( (Task) args.ReturnValue, TaskInfo.ForWhenAll( tasks ) );
             }
 
             [OnMethodInvokeAdvice( LinesOfCodeAvoided = 0, SemanticallyAdvisedMethodKinds = SemanticallyAdvisedMethodKinds.None )]
