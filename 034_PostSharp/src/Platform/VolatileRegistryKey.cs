@@ -96,7 +96,7 @@ namespace PostSharp.Platform
         public void DeleteSubKey(string subKey)
         {
             VolatileRegistryKey parentKey = this.OpenParentOf(subKey);
-            string name = Path.GetFileName(subKey);
+            string name = subKey.Split(VolatileRegistryKey.separators, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? string.Empty;
 
             if (parentKey != null)
             {
@@ -107,7 +107,7 @@ namespace PostSharp.Platform
         public void DeleteSubKey(string subKey, bool throwOnMissingSubKey)
         {
             VolatileRegistryKey parentKey = this.OpenParentOf(subKey);
-            string name = Path.GetFileName(subKey);
+            string name = subKey.Split(VolatileRegistryKey.separators, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? string.Empty;
 
             if (parentKey != null)
             {
