@@ -71,6 +71,11 @@ namespace PostSharp.HQ.Wizard
             int removedItems = this.parts.Count - this.selectedPageIndex - 1;
             if ( removedItems > 0 )
             {
+                for ( int i = this.selectedPageIndex + 1; i < this.parts.Count; i++ )
+                {
+                    this.pageToIndexDictionary.Remove( this.parts[i] );
+                }
+
                 this.parts.RemoveRange( this.selectedPageIndex + 1, removedItems );
             }
 

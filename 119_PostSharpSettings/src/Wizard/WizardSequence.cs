@@ -76,6 +76,11 @@ namespace PostSharp.Settings.Wizard
 
             if (index > 0)
             {
+                for (var i = this.selectedPageIndex + 1; i < this.parts.Count; i++)
+                {
+                    this.pageToIndexDictionary.Remove( this.parts[i] );
+                }
+
                 this.parts.RemoveRange( this.selectedPageIndex + 1, index );
             }
 

@@ -89,6 +89,11 @@ namespace PostSharp.Settings.Wizard
 
             if (partsToRemove > 0)
             {
+                for (int i = this.selectedPageIndex + 1; i < this.parts.Count; i++)
+                {
+                    this.pageToIndexDictionary.Remove(this.parts[i]);
+                }
+
                 this.parts.RemoveRange(this.selectedPageIndex + 1, partsToRemove);
             }
 

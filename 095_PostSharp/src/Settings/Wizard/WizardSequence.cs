@@ -61,6 +61,11 @@ namespace PostSharp.Settings.Wizard
 
             if (pagesAfterCurrentPage > 0)
             {
+                for (var i = this.selectedPageIndex + 1; i < this.parts.Count; i++)
+                {
+                    this.pageToIndexDictionary.Remove(this.parts[i]);
+                }
+
                 this.parts.RemoveRange(this.selectedPageIndex + 1, pagesAfterCurrentPage);
             }
 
