@@ -165,7 +165,7 @@ namespace PostSharp.VisualStudio.Debugging.Client
                             continue;
                         }
 
-                        var frameData = this.frameData[frame.FrameBase];
+                        var frameData = this.GetFrameData( frame.FrameBase );
                         var transformation = frameData.Transformation;
 
                         if ( transformation == StackFrameTransformation.Hide ||
