@@ -129,9 +129,23 @@ namespace PostSharp.VisualStudio.Debugging.Client
             {
                 string url = null;
                 int length;
-                if (documents[i].GetUrl(urlChars.Length, out length, urlChars) == 0)
+                if (documents[i].GetUrl(0, out length, null) == 0)
                 {
-                    url = string.Intern(new string(urlChars, 0, length));
+                    if (length > urlChars.Length)
+                    {
+                        urlChars = new char[length];
+                    }
+
+                    if (documents[i].GetUrl(urlChars.Length, out length, urlChars) == 0)
+                    {
+                        length = Math.Min(length, urlChars.Length);
+                        if (length > 0 && urlChars[length - 1] == '\0')
+                        {
+                            length--;
+                        }
+
+                        url = string.Intern(new string(urlChars, 0, length));
+                    }
                 }
 
                 sequencePoints[i] = new SequencePoint(offsets[i], url, lines[i], columns[i], endLines[i], endColumns[i]);

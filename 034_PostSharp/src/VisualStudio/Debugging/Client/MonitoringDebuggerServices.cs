@@ -283,9 +283,23 @@ namespace PostSharp.VisualStudio.Debugging.Client
             {
                 string url = null;
 
-                if (documents[i].GetUrl(lengthArray.Length, out var urlLength, lengthArray) == 0)
+                if (documents[i].GetUrl(0, out var urlLength, null) == 0)
                 {
-                    url = string.Intern(new string(lengthArray, 0, urlLength));
+                    if (urlLength > lengthArray.Length)
+                    {
+                        lengthArray = new char[urlLength];
+                    }
+
+                    if (documents[i].GetUrl(lengthArray.Length, out urlLength, lengthArray) == 0)
+                    {
+                        urlLength = Math.Min(urlLength, lengthArray.Length);
+                        if (urlLength > 0 && lengthArray[urlLength - 1] == '\0')
+                        {
+                            urlLength--;
+                        }
+
+                        url = string.Intern(new string(lengthArray, 0, urlLength));
+                    }
                 }
 
                 sequencePoints[i] = new SequencePoint(

@@ -79,9 +79,23 @@ namespace PostSharp.VisualStudio.Debugging.Client
             {
                 string path = null;
 
-                if ( documents[i].GetUrl( buffer.Length, out int length, buffer ) == 0 )
+                if ( documents[i].GetUrl( 0, out int length, null ) == 0 )
                 {
-                    path = string.Intern( new string( buffer, 0, length ) );
+                    if ( length > buffer.Length )
+                    {
+                        buffer = new char[length];
+                    }
+
+                    if ( documents[i].GetUrl( buffer.Length, out length, buffer ) == 0 )
+                    {
+                        length = Math.Min( length, buffer.Length );
+                        if ( length > 0 && buffer[length - 1] == '\0' )
+                        {
+                            length--;
+                        }
+
+                        path = string.Intern( new string( buffer, 0, length ) );
+                    }
                 }
 
                 sequencePoints[i] = new SequencePoint(
