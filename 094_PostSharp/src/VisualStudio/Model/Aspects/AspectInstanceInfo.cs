@@ -11,7 +11,10 @@ namespace PostSharp.VisualStudio.Model.Aspects
   {
     public void AddRange(AspectInstanceInfoCollection instances)
     {
-      ((List<AspectInstanceInfo>)Items).AddRange(instances);
+      foreach (AspectInstanceInfo instance in instances)
+      {
+        Add(instance);
+      }
     }
 
     public void Sort(IComparer<AspectInstanceInfo> comparer)

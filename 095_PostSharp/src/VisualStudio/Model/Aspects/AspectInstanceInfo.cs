@@ -10,7 +10,10 @@ namespace PostSharp.VisualStudio.Model.Aspects
     {
         public void AddRange( AspectInstanceInfoCollection instances )
         {
-            ((List<AspectInstanceInfo>) this.Items).AddRange( instances );
+            foreach ( AspectInstanceInfo instance in instances )
+            {
+                this.Add( instance );
+            }
         }
 
         public void Sort( IComparer<AspectInstanceInfo> comparer )
