@@ -216,7 +216,7 @@ namespace PostSharp.VisualStudio.Package.Services
                     if (this.oldProperty != null && node == this.oldProperty)
                     {
                         var changedProperty =
-                            this.oldProperty.WithType(NewType)
+                            ((PropertyDeclarationSyntax)base.VisitPropertyDeclaration(node)).WithType(NewType)
                                 .WithLeadingTrivia(this.oldProperty.GetLeadingTrivia())
                                 .WithTrailingTrivia(this.oldProperty.GetTrailingTrivia())
                                 .WithAdditionalAnnotations(Formatter.Annotation);
@@ -225,7 +225,7 @@ namespace PostSharp.VisualStudio.Package.Services
                     }
                     else
                     {
-                        return node;
+                        return base.VisitPropertyDeclaration(node);
                     }
                 }
 
@@ -260,7 +260,7 @@ namespace PostSharp.VisualStudio.Package.Services
 
                     var speculativeSymbolInfo = this.context.SemanticModel.GetSpeculativeSymbolInfo(name.SpanStart, node.Left, SpeculativeBindingOption.BindAsExpression);
 
-                    if (speculativeSymbolInfo.CandidateSymbols.Length == 0 && speculativeSymbolInfo.Symbol.Equals(this.context.Symbol))
+                    if (speculativeSymbolInfo.CandidateSymbols.Length == 0 && this.context.Symbol.Equals(speculativeSymbolInfo.Symbol))
                     {
                         var oldValue = (ObjectCreationExpressionSyntax)node.Right;
 
