@@ -60,9 +60,9 @@ namespace PostSharp.VisualStudio.Package.Services.Language
         public override void VisitVariableDeclarator(VariableDeclaratorSyntax node)
         {
             DeclaringNode = node;
-            // The whole declarator is used, so the span also covers any initializer, for example
-            // "x = 1" rather than "x".
-            IdentifierSpan = node.Span;
+            // Only the identifier is used, so the span excludes any initializer, for example
+            // "x" rather than "x = 1".
+            IdentifierSpan = node.Identifier.Span;
         }
 
         public override void VisitMethodDeclaration(MethodDeclarationSyntax node)
