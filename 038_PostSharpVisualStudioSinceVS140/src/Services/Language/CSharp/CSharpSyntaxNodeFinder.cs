@@ -41,8 +41,6 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
         {
             if (identification.Any() && name == identification.Peek())
             {
-                // The segment is consumed before descending and is not put back if the descent
-                // finds nothing.
                 identification.Pop();
 
                 if (identification.Any())
@@ -53,6 +51,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
                         if (x != null)
                             return x;
                     }
+                    identification.Push(name);
                 }
                 else
                     return node;

@@ -34,8 +34,8 @@ namespace PostSharp.VisualStudio.Package.Services.Language
             // that subtree, even if a deeper node would match.
             if (identification.Any() && name == identification.Peek())
             {
-                // Popped before descending, and never pushed back when the subtree yields nothing,
-                // so a failed branch leaves the path shorter for the siblings that follow.
+                // Popped before descending, and pushed back when the subtree yields nothing,
+                // so a failed branch leaves the path whole for the siblings that follow.
                 identification.Pop();
                 if (identification.Any())
                 {
@@ -43,6 +43,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language
                     {
                         return child;
                     }
+                    identification.Push(name);
                 }
                 else
                 {

@@ -39,6 +39,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language.CSharp
                         if (found != null)
                             return found;
                     }
+                    identification.Push(name);
                 }
                 else
                 {
