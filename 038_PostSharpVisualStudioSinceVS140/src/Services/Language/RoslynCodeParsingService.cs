@@ -191,10 +191,10 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language
                     return document;
                 }
 
-                // SingleOrDefault throws if more than one linked document maps to the active
-                // project's hierarchy ID; when none match, documentId is null and the method ends
-                // up returning null, so the caller reports the document as unavailable.
-                var documentId = ids.Where(id => id != null).SingleOrDefault(id =>
+                // The first linked document that maps to the active project's hierarchy ID is
+                // taken; when none match, documentId is null and the method ends up returning
+                // null, so the caller reports the document as unavailable.
+                var documentId = ids.Where(id => id != null).FirstOrDefault(id =>
                 {
                     var doc = this.workspace.Value.CurrentSolution.GetDocument(id);
                     if (doc?.Project == null || doc.Project.Id == null)

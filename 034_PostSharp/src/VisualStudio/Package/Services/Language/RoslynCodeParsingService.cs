@@ -207,7 +207,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language
                     return document;
                 }
                 
-                DocumentId requiredDocumentId = documentIds.Where(id => id != null).SingleOrDefault(id =>
+                DocumentId requiredDocumentId = documentIds.Where(id => id != null).FirstOrDefault(id =>
                 {
                     Document currentDocument = workspace.CurrentSolution.GetDocument(id);
                     if (currentDocument == null || currentDocument.Project == null || currentDocument.Project.Id == null)
