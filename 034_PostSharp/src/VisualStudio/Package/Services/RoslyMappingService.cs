@@ -42,7 +42,7 @@ namespace PostSharp.VisualStudio.Package.Services
 
         public static CodeElement GetCodeElement( SyntaxNode node )
         {
-            var text = node.GetText();
+            var text = node.SyntaxTree.GetText();
 
             var textBuffer = text.Container.TryGetTextBuffer();
             if ( textBuffer == null )
