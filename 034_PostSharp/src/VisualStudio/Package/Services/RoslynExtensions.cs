@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -63,7 +64,13 @@ namespace PostSharp.VisualStudio.Package.Services
             {
                 // Namespaces are looked up by name across the whole compilation rather than
                 // through the semantic model.
-                symbol = semanticModel.Compilation.GlobalNamespace.FindNamespace( ((NamespaceDeclarationSyntax)searchedNode).Name.ToString() );
+                var names = ((NamespaceDeclarationSyntax)searchedNode).Name.ToString().Split( '.' ).Select( n => n.Trim() ).ToArray();
+                var namespaceSymbol = semanticModel.Compilation.GlobalNamespace.FindNamespace( names[0] );
+                for ( int i = 1; i < names.Length && namespaceSymbol != null; i++ )
+                {
+                    namespaceSymbol = namespaceSymbol.GetNamespaceMembers().FirstOrDefault( n => n.Name == names[i] );
+                }
+                symbol = namespaceSymbol;
             }
             else
             {
