@@ -43,8 +43,7 @@ namespace PostSharp.VisualStudio.Package.Services
 
             public override void VisitNamedType( INamedTypeSymbol symbol )
             {
-                this.VisitIfNotNull( symbol.ContainingType );
-                this.VisitIfNotNull( symbol.ContainingNamespace );
+                this.VisitIfNotNull( (ISymbol) symbol.ContainingType ?? symbol.ContainingNamespace );
                 this.Append( symbol.Name );
             }
 
