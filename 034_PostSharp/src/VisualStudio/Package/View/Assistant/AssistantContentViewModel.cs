@@ -197,7 +197,7 @@ namespace PostSharp.VisualStudio.Package.View.Assistant
 
         internal void DisableAllItems()
         {
-            this.editorOptions.ShowAssistant = true;
+            this.editorOptions.ShowAssistant = false;
             this.editorOptions.Save();
         }
 
