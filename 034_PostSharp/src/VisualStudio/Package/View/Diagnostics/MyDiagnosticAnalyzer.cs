@@ -338,7 +338,10 @@ namespace PostSharp.VisualStudio.Package.View.Diagnostics
                             this.diagnosticsBySymbolKind.Add( syntaxKind, diagnostics );
                         }
 
-                        diagnostics.Add( diagnostic );
+                        if ( !diagnostics.Contains( diagnostic ) )
+                        {
+                            diagnostics.Add( diagnostic );
+                        }
                     } );
             }
 
