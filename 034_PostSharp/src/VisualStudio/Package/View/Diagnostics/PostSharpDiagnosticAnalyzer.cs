@@ -94,7 +94,7 @@ namespace PostSharp.VisualStudio.Package.View.Diagnostics
     {
       get
       {
-        if ( this.disabled || !this.optionsService.Value.EditorOptions.ShowDiagnostics )
+        if ( this.disabled )
           return ImmutableArray<DiagnosticDescriptor>.Empty;
         return this.supportedDiagnostics;
       }
@@ -209,7 +209,17 @@ namespace PostSharp.VisualStudio.Package.View.Diagnostics
         }
       }
       else
-        this.AnalyzeSemanticModelCore( analysisContext );
+      {
+        try
+        {
+          this.AnalyzeSemanticModelCore( analysisContext );
+        }
+        catch ( System.Runtime.InteropServices.COMException ex )
+        {
+          if ( ex.HResult != -2147417856 )
+            throw;
+        }
+      }
     }
 
     private void AnalyzeSemanticModelCore( SemanticModelAnalysisContext analysisContext )
