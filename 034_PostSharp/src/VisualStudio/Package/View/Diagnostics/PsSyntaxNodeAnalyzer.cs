@@ -78,6 +78,11 @@ namespace PostSharp.VisualStudio.Package.View.Diagnostics
                 return;
             }
 
+            if (symbolContext.Symbol.DeclaringSyntaxReferences.Length == 0)
+            {
+                return;
+            }
+
             var semanticModel = symbolContext.Compilation.GetSemanticModel(symbolContext.Symbol.DeclaringSyntaxReferences[0].SyntaxTree);
 
             var roslynContext = new RoslynContext(symbolContext.Symbol, semanticModel, null);
@@ -132,6 +137,17 @@ namespace PostSharp.VisualStudio.Package.View.Diagnostics
                     var eventIdentifier = eventSyntax.Identifier;
                     return eventIdentifier.GetLocation();
 
+                case SyntaxKind.ClassDeclaration:
+                case SyntaxKind.StructDeclaration:
+                case SyntaxKind.InterfaceDeclaration:
+                case SyntaxKind.EnumDeclaration:
+                    var typeSyntax = (BaseTypeDeclarationSyntax)syntaxNode;
+                    return typeSyntax.Identifier.GetLocation();
+
+                case SyntaxKind.DelegateDeclaration:
+                    var delegateSyntax = (DelegateDeclarationSyntax)syntaxNode;
+                    return delegateSyntax.Identifier.GetLocation();
+
                 default:
                     return null;
             }
@@ -163,7 +179,7 @@ namespace PostSharp.VisualStudio.Package.View.Diagnostics
             {
                 action(SymbolKind.NamedType);
             }
-            if ((flags & (MulticastTargets.Method | MulticastTargets.StaticConstructor | MulticastTargets.InstanceConstructor)) != 0)
+            if ((flags & (MulticastTargets.StaticConstructor | MulticastTargets.InstanceConstructor)) != 0 && (flags & MulticastTargets.Method) == 0)
             {
                 action(SymbolKind.Method);
             }
