@@ -246,19 +246,14 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions
                     return;
                 }
 
-                // Roslyn line numbers are zero-based, yet one is subtracted here and clamped at 0.
-                // So for a span starting on line 5 the text is read from snapshot line 4, and an
-                // identifier on line 0 or 1 both map to line 0.
-                var lineNumber = this.currentSymbolNameTextSpan.Value.Start.Line > 0
-                                     ? this.currentSymbolNameTextSpan.Value.Start.Line - 1
-                                     : 0;
+                // Roslyn line numbers are zero-based, like the snapshot's.
+                var lineNumber = this.currentSymbolNameTextSpan.Value.Start.Line;
                 var currentSymbolStart = currentTextSnapshot.GetLineFromLineNumber(lineNumber)
                                                             .Start.Position;
-                // The Roslyn character offsets are shifted back by one before being added to the
-                // line start. With a line starting at 100 and characters 8..12, the span is
-                // 107..111.
-                var span = Span.FromBounds(currentSymbolStart + this.currentSymbolNameTextSpan.Value.Start.Character - 1,
-                                           currentSymbolStart + this.currentSymbolNameTextSpan.Value.End.Character - 1);
+                // The Roslyn character offsets are added to the line start. With a line starting at
+                // 100 and characters 8..12, the span is 108..112.
+                var span = Span.FromBounds(currentSymbolStart + this.currentSymbolNameTextSpan.Value.Start.Character,
+                                           currentSymbolStart + this.currentSymbolNameTextSpan.Value.End.Character);
 
                 // The computed bounds can fall outside the snapshot when the Roslyn document and
                 // the buffer are out of step. In that case the symbol stays invalid, and the

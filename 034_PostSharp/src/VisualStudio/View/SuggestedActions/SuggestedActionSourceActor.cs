@@ -222,16 +222,14 @@ namespace PostSharp.VisualStudio.View.SuggestedActions
                     return;
                 }
 
-                var lineNumber = (this.currentSymbolNameTextSpan.Value.Start.Line > 0)
-                                     ? this.currentSymbolNameTextSpan.Value.Start.Line - 1
-                                     : 0;
+                var lineNumber = this.currentSymbolNameTextSpan.Value.Start.Line;
 
                 var lineStartPosition = snapshot.GetLineFromLineNumber(lineNumber).Start;
 
                 var totalLineStartPosition = lineStartPosition.Position;
 
-                var trackingStartPosition = totalLineStartPosition + this.currentSymbolNameTextSpan.Value.Start.Character - 1;
-                var trackingEndPosition = totalLineStartPosition + this.currentSymbolNameTextSpan.Value.End.Character - 1;
+                var trackingStartPosition = totalLineStartPosition + this.currentSymbolNameTextSpan.Value.Start.Character;
+                var trackingEndPosition = totalLineStartPosition + this.currentSymbolNameTextSpan.Value.End.Character;
                 var span = Span.FromBounds(trackingStartPosition, trackingEndPosition);
 
                 try

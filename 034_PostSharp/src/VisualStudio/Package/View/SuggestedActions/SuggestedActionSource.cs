@@ -221,11 +221,11 @@ namespace PostSharp.VisualStudio.Package.View.SuggestedActions
                     return;
                 }
 
-                int line1 = this.currentSymbolNameTextSpan.Value.Start.Line > 0 ? this.currentSymbolNameTextSpan.Value.Start.Line - 1 : 0;
+                int line1 = this.currentSymbolNameTextSpan.Value.Start.Line;
                 int lineStart = textSnapshot.GetLineFromLineNumber( line1 ).Start.Position;
 
-                Span symbolSpan = Span.FromBounds( lineStart + this.currentSymbolNameTextSpan.Value.Start.Character - 1, lineStart
-                                                   + this.currentSymbolNameTextSpan.Value.End.Character - 1 );
+                Span symbolSpan = Span.FromBounds( lineStart + this.currentSymbolNameTextSpan.Value.Start.Character, lineStart
+                                                   + this.currentSymbolNameTextSpan.Value.End.Character );
 
                 try
                 {
