@@ -87,12 +87,12 @@ namespace PostSharp.VisualStudio.Services.DataSources
                     {
                         string[] framework = activeProjectContext.Substring(index1 + 1, (index2 - index1) - 1).Trim().Split(';');
 
-                        // If Should has 3 string, we want the last string, the framworl for Context.
+                        // If Should has 3 string, we want the first string, the framworl for Context.
                         if (framework.Length == 3)
                         {
                             // Condition in order to check if the framework is correct,
                             // In same cases We can find VSHPROPID_ActiveIntellisenseProjectContext property return a different value.
-                            activeProjectContextFramework = framework[2];
+                            activeProjectContextFramework = framework[0];
                             if (!Project.TargetFrameworks.Contains(activeProjectContextFramework))
                             {
                                 string oldTargetFrameworks = activeProjectContextFramework;
