@@ -46,6 +46,8 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
             if (res != null)
               return res;
           }
+
+          identification.Push(name);
         }
         else
           return node;
