@@ -42,7 +42,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language
             supportedProjectFileExtensions = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase)
             {
                 { ".csproj", "C#" },
-                { ".vbproj", "VisualBasic" }
+                { ".vbproj", "Visual Basic" }
             }.ToImmutableDictionary();
         }
 

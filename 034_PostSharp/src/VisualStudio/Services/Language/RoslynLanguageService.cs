@@ -31,7 +31,7 @@ namespace PostSharp.VisualStudio.Services.Language
     private static readonly ImmutableArray<string> supportedSourceCodeFileExtensions =
       ImmutableArray.Create("*.cs", "*.vb");
 
-    private static readonly ImmutableDictionary<string, string> supportedProjectFileExtensions = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { ".csproj", CSharpLanguageAdapter.RoslynName }, { ".vbproj", "VisualBasic" } }.ToImmutableDictionary();
+    private static readonly ImmutableDictionary<string, string> supportedProjectFileExtensions = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { ".csproj", CSharpLanguageAdapter.RoslynName }, { ".vbproj", VisualBasicLanguageAdapter.RoslynName } }.ToImmutableDictionary();
 
     [Reference] public override ILanguageAdapter DefaultLanguageAdapter { get; } = VisualBasicLanguageAdapter.Instance;
 

@@ -51,7 +51,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language
                                                          ".csproj", "C#"
                                                      },
                                                      {
-                                                         ".vbproj", "VisualBasic"
+                                                         ".vbproj", "Visual Basic"
                                                      }
                                                  }.ToImmutableDictionary();
         }
