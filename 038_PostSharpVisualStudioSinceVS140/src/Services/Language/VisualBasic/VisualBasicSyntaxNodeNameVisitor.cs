@@ -125,7 +125,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic
 
         public override string VisitOperatorStatement(OperatorStatementSyntax node)
         {
-            return this.GetMethodName(node.OperatorKeyword.GetIdentifierText(), node.ParameterList);
+            return this.GetMethodName(node.OperatorToken, node.ParameterList);
         }
 
         public override string VisitOperatorBlock(OperatorBlockSyntax node)

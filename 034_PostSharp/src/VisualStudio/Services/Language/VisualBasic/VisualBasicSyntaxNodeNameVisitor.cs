@@ -48,7 +48,7 @@ namespace PostSharp.VisualStudio.Services.Language.VisualBasic
                 this.GetMethodName(".ctor", node.ParameterList);
 
         public override string VisitOperatorStatement(OperatorStatementSyntax node) =>
-            this.GetMethodName(node.OperatorKeyword.GetIdentifierText(), node.ParameterList);
+            this.GetMethodName(node.OperatorToken, node.ParameterList);
         
         public override string VisitOperatorBlock(OperatorBlockSyntax node) => this.VisitOperatorStatement(node.OperatorStatement);
 
