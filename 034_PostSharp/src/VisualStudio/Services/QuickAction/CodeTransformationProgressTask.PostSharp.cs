@@ -212,7 +212,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             aggregatableAspect.OnAncestorChangedMethod = OnAncestorChanged;
             aggregatableAspect.OnChildAttachedMethod = OnChildAttached;
             aggregatableAspect.RuntimeInitializeInstance();
-            aggregatableAspect.RuntimeInitializeInstance(reason);
+            aggregatableAspect.InitializeAspectInstance(reason);
 
             immutableAspect = (ImmutableAttribute) CodeTransformationProgressTaskAspects.ImmutableAspect
                 .CreateInstance(new global::PostSharp.Aspects.AdviceArgs(this));
