@@ -57,7 +57,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             }
         }
 
-        public bool HasTargetProject => this.Project != null && (!this.Project.IsShared || this.Project.ImportingProjects.Length == 0);
+        public bool HasTargetProject => this.Project != null && (!this.Project.IsShared || this.Project.ImportingProjects.Length > 0);
 
         [Reference]
         public PsProjectInfo Project { get; }
