@@ -271,7 +271,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                         return false;
                     }
 
-                    foreach (PsProjectInfo projectInfo in targetProject.ImportingProjects)
+                    foreach (PsProjectInfo projectInfo in targetProject.IsShared ? (IEnumerable<PsProjectInfo>) targetProject.ImportingProjects : new[] { targetProject })
                     {
                         foreach (PsProjectTargetInfo projectTargetInfo in projectInfo.Targets)
                         {
