@@ -105,9 +105,9 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 // instance instead.
                 tasksCollection = new ProgressTaskCollection(GetTasks(true).ToList());
 
-                // Any long-running step moves the whole run into the progress window; otherwise
-                // every step runs silently on the calling thread.
-                if (tasksCollection.Any((task) => task.IsLongRunning))
+                // Any long-running step, or an upgrade step to run first, moves the whole run into the
+                // progress window; otherwise every step runs silently on the calling thread.
+                if (tasksCollection.Any((task) => task.IsLongRunning) || wizardProcesses.Count > 0)
                 {
                     showSummaryWindow = true;
                     progressProvider = tasksCollection;

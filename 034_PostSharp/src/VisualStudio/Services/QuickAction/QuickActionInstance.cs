@@ -111,7 +111,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 taskCollection = new ProgressTaskCollection(
                         (await this.GetTasksAsync(true, cancellationToken)).ToList());
 
-                if (taskCollection.Any(task => task.IsLongRunning))
+                if (taskCollection.Any(task => task.IsLongRunning) || wizardProcesses.Count > 0)
                 {
                     hasUserInterface = true;
                     taskProvider = taskCollection;

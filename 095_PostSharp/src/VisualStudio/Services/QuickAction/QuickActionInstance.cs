@@ -167,7 +167,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
       else
       {
         tasksCollection = new ProgressTaskCollection(GetTasks(true).ToList());
-        if (tasksCollection.Any((IProgressTask task) => task.IsLongRunning))
+        if (tasksCollection.Any((IProgressTask task) => task.IsLongRunning) || wizardProcesses.Count > 0)
         {
           needsWizard = true;
           tasks = tasksCollection;
