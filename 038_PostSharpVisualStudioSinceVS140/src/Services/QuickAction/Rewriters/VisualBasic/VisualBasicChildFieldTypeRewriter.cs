@@ -185,8 +185,14 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.QuickAction.Rewriters.Visua
                 // changes even when a single Dim declares several variables.
                 if (this.oldField != null && node == this.oldField)
                 {
+                    AsClauseSyntax newAsClause = this.newAsClauseSyntax;
+                    if (this.oldField.AsClause is AsNewClauseSyntax asNewClause && asNewClause.NewExpression is ObjectCreationExpressionSyntax asNewCreation)
+                    {
+                        newAsClause = asNewClause.WithNewExpression(asNewCreation.WithType(this.NewType));
+                    }
+
                     VariableDeclaratorSyntax returnProp = node.WithAsClause(
-                                                                       this.newAsClauseSyntax
+                                                                       newAsClause
                                                                            .WithLeadingTrivia(this.oldField.AsClause.GetLeadingTrivia())
                                                                            .WithTrailingTrivia(this.oldField.AsClause.GetTrailingTrivia()))
                                                               .WithLeadingTrivia(this.oldField.GetLeadingTrivia())
@@ -219,8 +225,14 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.QuickAction.Rewriters.Visua
             {
                 if (this.oldProperty != null && node == this.oldProperty)
                 {
+                    AsClauseSyntax newAsClause = this.newAsClauseSyntax;
+                    if (this.oldProperty.AsClause is AsNewClauseSyntax asNewClause && asNewClause.NewExpression is ObjectCreationExpressionSyntax asNewCreation)
+                    {
+                        newAsClause = asNewClause.WithNewExpression(asNewCreation.WithType(this.NewType));
+                    }
+
                     PropertyStatementSyntax returnProp = this.oldProperty
-                                                             .WithAsClause(this.newAsClauseSyntax)
+                                                             .WithAsClause(newAsClause)
                                                              .WithLeadingTrivia(this.oldProperty.GetLeadingTrivia())
                                                              .WithTrailingTrivia(this.oldProperty.GetTrailingTrivia())
                                                              .WithAdditionalAnnotations(Formatter.Annotation); // annotation for formatter
@@ -262,7 +274,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.QuickAction.Rewriters.Visua
                     PropertyBlockSyntax newPropertyBlock = node.WithPropertyStatement(declaration);
                     // SingleOrDefault throws if more than one Set accessor is present.
                     AccessorBlockSyntax setBlock = newPropertyBlock.Accessors.SingleOrDefault(x => x.AccessorStatement.AccessorKeyword.ToString().Equals("Set", System.StringComparison.OrdinalIgnoreCase));
-                    if (setBlock != null)
+                    if (setBlock != null && setBlock.AccessorStatement.ParameterList != null)
                     {
                         // the setter
                         ParameterSyntax parameterFound = setBlock.AccessorStatement.ParameterList.Parameters.Single().WithAsClause(this.newAsClauseSyntax).WithoutTrailingTrivia();

@@ -159,7 +159,13 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.VisualBasic
       {
         if ( this.oldField != null && node == this.oldField )
         {
-          var variableDeclaratorSyntax = node.WithAsClause( this.newAsClauseSyntax.WithLeadingTrivia( this.oldField.AsClause.GetLeadingTrivia() ).WithTrailingTrivia( this.oldField.AsClause.GetTrailingTrivia() ) ).WithLeadingTrivia( this.oldField.GetLeadingTrivia() ).WithTrailingTrivia( this.oldField.GetTrailingTrivia() ).WithAdditionalAnnotations( Formatter.Annotation );
+          AsClauseSyntax newAsClause = this.newAsClauseSyntax;
+          if ( this.oldField.AsClause is AsNewClauseSyntax asNewClause && asNewClause.NewExpression is ObjectCreationExpressionSyntax asNewCreation )
+          {
+            newAsClause = asNewClause.WithNewExpression( asNewCreation.WithType( this.NewType ) );
+          }
+
+          var variableDeclaratorSyntax = node.WithAsClause( newAsClause.WithLeadingTrivia( this.oldField.AsClause.GetLeadingTrivia() ).WithTrailingTrivia( this.oldField.AsClause.GetTrailingTrivia() ) ).WithLeadingTrivia( this.oldField.GetLeadingTrivia() ).WithTrailingTrivia( this.oldField.GetTrailingTrivia() ).WithAdditionalAnnotations( Formatter.Annotation );
 
           if ( node.Initializer != null && node.Initializer.Value.IsKind( SyntaxKind.ObjectCreationExpression ) )
           {
@@ -177,7 +183,13 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.VisualBasic
       {
         if ( this.oldProperty != null && node == this.oldProperty )
         {
-          var propertyStatementSyntax = this.oldProperty.WithAsClause( this.newAsClauseSyntax ).WithLeadingTrivia( this.oldProperty.GetLeadingTrivia() ).WithTrailingTrivia( this.oldProperty.GetTrailingTrivia() ).WithAdditionalAnnotations( Formatter.Annotation );
+          AsClauseSyntax newAsClause = this.newAsClauseSyntax;
+          if ( this.oldProperty.AsClause is AsNewClauseSyntax asNewClause && asNewClause.NewExpression is ObjectCreationExpressionSyntax asNewCreation )
+          {
+            newAsClause = asNewClause.WithNewExpression( asNewCreation.WithType( this.NewType ) );
+          }
+
+          var propertyStatementSyntax = this.oldProperty.WithAsClause( newAsClause ).WithLeadingTrivia( this.oldProperty.GetLeadingTrivia() ).WithTrailingTrivia( this.oldProperty.GetTrailingTrivia() ).WithAdditionalAnnotations( Formatter.Annotation );
 
           if ( node.Initializer != null && node.Initializer.Value.IsKind( SyntaxKind.ObjectCreationExpression ) )
           {
@@ -201,7 +213,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.VisualBasic
           var settParameterImplicit = propertyBlockSyntax.Accessors.SingleOrDefault( x => x.AccessorStatement.AccessorKeyword.ToString().Equals( "Set",
             StringComparison.OrdinalIgnoreCase ) );
 
-          if ( settParameterImplicit != null )
+          if ( settParameterImplicit != null && settParameterImplicit.AccessorStatement.ParameterList != null )
           {
             var parameter = settParameterImplicit.AccessorStatement.ParameterList.Parameters.Single().WithAsClause( this.newAsClauseSyntax ).WithoutTrailingTrivia();
 
