@@ -122,11 +122,9 @@ namespace PostSharp.VisualStudio.SinceVS140.Services
         {
             get
             {
-                // The result of the adapter call is discarded, so the kind always comes from the
-                // symbol's kind below.
                 if (this.syntaxNode != null)
                 {
-                    this.LanguageAdapter.ToCodeElementKind(this.syntaxNode);
+                    return this.LanguageAdapter.ToCodeElementKind(this.syntaxNode);
                 }
 
                 return ToCodeElementKind(this.symbol.Kind);

@@ -142,7 +142,7 @@ namespace PostSharp.VisualStudio.Services
             {
                 if (this.SyntaxNode != null)
                 {
-                    LanguageAdapter.ToCodeElementKind(this.SyntaxNode);
+                    return LanguageAdapter.ToCodeElementKind(this.SyntaxNode);
                 }
 
                 return ToCodeElementKind(this.Symbol.Kind);
