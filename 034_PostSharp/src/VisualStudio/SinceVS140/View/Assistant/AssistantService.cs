@@ -31,8 +31,8 @@ namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
         public void OpenAssistToolWindow(AssistantContent assistantContent)
         {
             // The panel opens only when all three hold: content is not empty, the editor option is
-            // on, and the visibility manager reports Hidden for this content.
-            if (!assistantContent.IsEmpty && optionsService.EditorOptions.ShowAssistant && this.visibilityManager.GetVisibility(assistantContent) == AssistantVisibility.Hidden)
+            // on, and the visibility manager does not report Hidden for this content.
+            if (!assistantContent.IsEmpty && optionsService.EditorOptions.ShowAssistant && this.visibilityManager.GetVisibility(assistantContent) != AssistantVisibility.Hidden)
             {
                 // If no tool window comes back, the content is silently not shown.
                 this.toolWindowManager.ShowFloatingToolWindow<AssistantToolWindow>()?.Control.WpfControl.SetContent(assistantContent);
