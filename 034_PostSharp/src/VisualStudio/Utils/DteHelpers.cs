@@ -113,11 +113,11 @@ namespace PostSharp.VisualStudio.Utils
         public static ImmutableArray<PsProjectId> GetImportingProjectIds( this IVsHierarchy hierarchy )
         {
             if ( hierarchy == null )
-                return new ImmutableArray<PsProjectId>();
+                return ImmutableArray<PsProjectId>.Empty;
 
             // `GetProperty(…, VSHPROPID_AssociatedSharedProjectID, …)` can be slow and we know that only shared projects can have associated importing projects.
             if ( !hierarchy.IsSharedProject() )
-                return new ImmutableArray<PsProjectId>();
+                return ImmutableArray<PsProjectId>.Empty;
 
             IVsSharedAssetsProject assetsProject;
             if ( HierarchyUtilities.TryGetHierarchyProperty( hierarchy, VSConstants.VSITEMID_ROOT, sharedAssetsProjectPropertyId, out assetsProject ) && assetsProject != null )
@@ -131,7 +131,7 @@ namespace PostSharp.VisualStudio.Utils
                 return builder.ToImmutable();
             }
 
-            return new ImmutableArray<PsProjectId>();
+            return ImmutableArray<PsProjectId>.Empty;
         }
 
         public static string GetProjectName( this IVsHierarchy hierarchy ) => hierarchy.GetProperty<string>( __VSHPROPID.VSHPROPID_Name );
