@@ -18,12 +18,11 @@ namespace PostSharp.VisualStudio.Utils
 
             foreach (var field in enumType.GetFields())
             {
-                // Obsolete members are skipped; two non-obsolete members sharing one value make
-                // Add throw.
+                // Obsolete members are skipped; of members sharing one value, the last one names it.
                 if (field.IsStatic)
                 {
                     if (field.GetCustomAttributes(typeof(ObsoleteAttribute), false).Length == 0)
-                        enumConstants.Add(Convert.ToInt64(field.GetRawConstantValue()), field.Name);
+                        enumConstants[Convert.ToInt64(field.GetRawConstantValue())] = field.Name;
                 }
             }
 

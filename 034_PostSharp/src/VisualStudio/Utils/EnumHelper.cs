@@ -15,7 +15,7 @@ namespace PostSharp.VisualStudio.Utils
             {
                 if ( field.IsStatic && field.GetCustomAttributes( typeof(ObsoleteAttribute), false ).Length == 0 )
                 {
-                    names.Add( Convert.ToInt64( field.GetRawConstantValue() ), field.Name );
+                    names[Convert.ToInt64( field.GetRawConstantValue() )] = field.Name;
                 }
             }
 

@@ -17,7 +17,7 @@ namespace PostSharp.VisualStudio.Utils
             {
                 if ( field.IsStatic && field.GetCustomAttributes( typeof( ObsoleteAttribute ), false ).Length == 0  )
                 {
-                    dictionary.Add( Convert.ToInt64( field.GetRawConstantValue() ), field.Name );
+                    dictionary[Convert.ToInt64( field.GetRawConstantValue() )] = field.Name;
                 }
             }
 

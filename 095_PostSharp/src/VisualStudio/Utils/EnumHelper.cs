@@ -16,7 +16,8 @@ namespace  PostSharp.VisualStudio.Utils
             var values = enumType.GetFields()
                                 .Where( info => info.IsStatic )
                                 .Where( info => info.GetCustomAttributes( typeof( ObsoleteAttribute ), false ).Length == 0 )
-                                .ToDictionary( info => Convert.ToInt64( info.GetRawConstantValue() ), info => info.Name );
+                                .GroupBy( info => Convert.ToInt64( info.GetRawConstantValue() ) )
+                                .ToDictionary( group => group.Key, group => group.Last().Name );
 
             // check if flags enum
             if ( enumType.IsDefined( typeof( FlagsAttribute ), false ) )
