@@ -59,7 +59,7 @@ namespace PostSharp.VisualStudio.View.AspectExplorer
             this.DataContext = this;
             
             this.services.WhenInitializedAsync()
-                .ContinueWith( _ => this.OnInitialized(), TaskScheduler.Current );
+                .ContinueWith( _ => this.OnInitialized(), TaskScheduler.FromCurrentSynchronizationContext() );
         }
 
         private bool isInitialized = false;
