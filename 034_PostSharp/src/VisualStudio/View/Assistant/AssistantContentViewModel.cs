@@ -99,7 +99,7 @@ namespace PostSharp.VisualStudio.View.Assistant
 
         internal void DisableAllItems()
         {
-            this.editorOptions.ShowAssistant = true;
+            this.editorOptions.ShowAssistant = false;
             this.editorOptions.Save();
         }
 
