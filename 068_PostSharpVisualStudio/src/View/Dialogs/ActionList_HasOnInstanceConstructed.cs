@@ -104,10 +104,12 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
                 // Categories are shown in name order, and the first one starts open and selected.
                 this.categories = categoryViewModels.Values.OrderBy(model => model.Name).ToImmutableList();
-                // An empty ItemsSource leaves no categories, so indexing the first one throws; at
-                // least one item is required.
-                this.categories[0].IsSelected = true;
-                this.selectedCategory = this.categories[0];
+                if (this.categories.Count > 0)
+                {
+                    this.categories[0].IsSelected = true;
+                    this.selectedCategory = this.categories[0];
+                }
+
                 this.accordion.ItemsSource = this.categories;
             }
         }

@@ -127,8 +127,11 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
                 this.categories = viewModels.Values.OrderBy( model => model.Name ).ToImmutableList();
 
-                this.categories[0].IsSelected = true;
-                this._selectedCategory = this.categories[0];
+                if ( this.categories.Count > 0 )
+                {
+                    this.categories[0].IsSelected = true;
+                    this._selectedCategory = this.categories[0];
+                }
 
                 this.accordion.ItemsSource = this.categories;
             }

@@ -83,8 +83,12 @@ namespace PostSharp.VisualStudio.View.Dialogs
                     .OrderBy(model => model.Name)
                     .ToImmutableList();
 
-                this.categories[0].IsSelected = true;
-                this.selectedCategory = this.categories[0];
+                if (this.categories.Count > 0)
+                {
+                    this.categories[0].IsSelected = true;
+                    this.selectedCategory = this.categories[0];
+                }
+
                 this.accordion.ItemsSource = this.categories;
             }
         }
