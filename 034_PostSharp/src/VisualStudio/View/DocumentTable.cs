@@ -46,7 +46,7 @@ namespace PostSharp.VisualStudio.View
             this.InitializeCollection( documentsList );
         }
 
-        [Reader]
+        [Writer]
         private void OnDocumentAdded( object sender, DocumentEventArgs documentEventArgs )
         {
             if ( this.documents != null )
@@ -55,13 +55,13 @@ namespace PostSharp.VisualStudio.View
             }
         }
 
-        [Reader]
+        [Writer]
         private void OnDocumentRemoved( object sender, DocumentEventArgs documentEventArgs )
         {
             this.documents?.Remove( documentEventArgs.Document.FileName );
         }
 
-        [Reader]
+        [Writer]
         private void OnDocumentsCollectionInvalidated( object sender, EventArgs eventArgs )
         {
             this.documents = null;
