@@ -162,9 +162,12 @@ namespace PostSharp.VisualStudio.View.Markers
 
             this.markersVisible = this.EditorOptions.ShowTextMarkers;
 
-            foreach ( PsDocumentInfo document in this.DocumentTable.GetDocuments() )
+            if ( this.markersVisible && this.WorkspaceService.Solution != null && this.WorkspaceService.Solution.Aspects.Count > 0 )
             {
-                this.AddMarkers( document, immediate : true );
+                foreach ( PsDocumentInfo document in this.DocumentTable.GetDocuments() )
+                {
+                    this.AddMarkers( document, immediate : true );
+                }
             }
 
             this.DocumentTable.DocumentOpened += this.OnDocumentOpened;
