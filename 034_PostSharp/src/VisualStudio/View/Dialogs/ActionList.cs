@@ -30,7 +30,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
             this.IsEnabled = false;
             var quickActionVisibilityManager = this.quickActionVisibilityManager;
 
-            quickActionVisibilityManager.WhenAvailableAsync().ContinueWith( this.OnInitialized, TaskScheduler.Current );
+            quickActionVisibilityManager.WhenAvailableAsync().ContinueWith( this.OnInitialized, TaskScheduler.FromCurrentSynchronizationContext() );
         }
 
         private event EventHandler _navigate;

@@ -106,7 +106,7 @@ namespace PostSharp.VisualStudio.View.Options.CodeActions
             this.IsEnabled = false;
 
             var qam = this.quickActionVisibilityManager;
-            qam.WhenAvailableAsync().ContinueWith(this.OnInitialized, TaskScheduler.Current);
+            qam.WhenAvailableAsync().ContinueWith(this.OnInitialized, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }
 }
