@@ -49,7 +49,7 @@ namespace PostSharp.VisualStudio.View.Options.General
             if (System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
                 return;
 
-            services.WhenInitializedAsync().ContinueWith(OnInitialized, TaskScheduler.Current);
+            services.WhenInitializedAsync().ContinueWith(OnInitialized, TaskScheduler.FromCurrentSynchronizationContext());
             base.IsEnabled = false;
         }
 
