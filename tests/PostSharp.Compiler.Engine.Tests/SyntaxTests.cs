@@ -50,6 +50,8 @@ class Program
         catch ( Exception e ) when ( e.Message == ""a"" ) { return 1; }
     }
 
+    static int Small() { return -5; }
+
     static void Main() { Console.WriteLine( Compute( 4 ) ); Console.WriteLine( Same( null, null ) ); Console.WriteLine( Filtered( 1 ) ); }
 }
 ";
@@ -149,6 +151,34 @@ class Program
                 Collector filterBlock = new Collector();
                 filterBlock.VisitSyntaxElement( filter.FilterBlock );
                 Assert.Contains( filterBlock.Elements.OfType<ILocalVariableExpression>(), v => v.LocalVariable == filter.FilterLocalVariable );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
+        }
+
+        [Fact]
+        public void ShortConstantKeepsItsSign()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-syntax-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( directory );
+
+            try
+            {
+                string source = Path.Combine( directory, "Program.cs" );
+                string assembly = Path.Combine( directory, "Program.exe" );
+                File.WriteAllText( source, program );
+                Assert.Equal( 0, Run( "mcs", "-debug- -out:\"" + assembly + "\" \"" + source + "\"" ).ExitCode );
+
+                using Domain domain = new Domain();
+                ModuleDeclaration module = domain.LoadAssembly( assembly ).ManifestModule;
+                MethodDefDeclaration small = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( "Small" );
+
+                // 'return -5' is compiled to ldc.i4.s, whose operand is a signed byte.
+                Collector collector = new Collector();
+                collector.VisitMethodBody( new SyntaxService( module ).GetMethodBody( small, MethodBodyAbstractionLevel.Syntax ) );
+                Assert.Equal( -5, collector.Elements.OfType<IConstantExpression>().Single().Value );
             }
             finally
             {
