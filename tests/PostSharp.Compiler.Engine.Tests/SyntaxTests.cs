@@ -50,8 +50,6 @@ class Program
         catch ( Exception e ) when ( e.Message == ""a"" ) { return 1; }
     }
 
-    static int Small() { return -5; }
-
     static void Main() { Console.WriteLine( Compute( 4 ) ); Console.WriteLine( Same( null, null ) ); Console.WriteLine( Filtered( 1 ) ); }
 }
 ";
@@ -158,32 +156,81 @@ class Program
             }
         }
 
-        [Fact]
-        public void ShortConstantKeepsItsSign()
+        private const string blockProgram = @"
+.assembly extern mscorlib {}
+.assembly Blocks {}
+.class public Program extends [mscorlib]System.Object
+{
+    .field public int32 f
+    .method public specialname rtspecialname instance void .ctor() { ldarg.0 call instance void [mscorlib]System.Object::.ctor() ret }
+    .method public static class Program Make() { newobj instance void Program::.ctor() ret }
+    .method public static void Fill( native int buffer, int32 size ) { ldarg.0 ldc.i4.0 ldarg.1 initblk ret }
+    .method public static void Copy( native int target, native int source, int32 size ) { ldarg.0 ldarg.1 ldarg.2 cpblk ret }
+    .method public static void Discard() { call class Program Program::Make() ldfld int32 Program::f pop ret }
+    .method public static int32 Small() { ldc.i4.s -5 ret }
+}
+";
+
+        private static void WithBlockProgram( Action<Func<string, List<IMethodBodyElement>>> test )
         {
             string directory = Path.Combine( Path.GetTempPath(), "engine-syntax-" + Guid.NewGuid().ToString( "N" ) );
             Directory.CreateDirectory( directory );
 
             try
             {
-                string source = Path.Combine( directory, "Program.cs" );
-                string assembly = Path.Combine( directory, "Program.exe" );
-                File.WriteAllText( source, program );
-                Assert.Equal( 0, Run( "mcs", "-debug- -out:\"" + assembly + "\" \"" + source + "\"" ).ExitCode );
+                string source = Path.Combine( directory, "Blocks.il" );
+                string assembly = Path.Combine( directory, "Blocks.dll" );
+                File.WriteAllText( source, blockProgram );
+                var assembled = Run( "ilasm", "/dll /output:\"" + assembly + "\" \"" + source + "\"" );
+                Assert.True( assembled.ExitCode == 0, assembled.Output );
 
                 using Domain domain = new Domain();
                 ModuleDeclaration module = domain.LoadAssembly( assembly ).ManifestModule;
-                MethodDefDeclaration small = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( "Small" );
-
-                // 'return -5' is compiled to ldc.i4.s, whose operand is a signed byte.
-                Collector collector = new Collector();
-                collector.VisitMethodBody( new SyntaxService( module ).GetMethodBody( small, MethodBodyAbstractionLevel.Syntax ) );
-                Assert.Equal( -5, collector.Elements.OfType<IConstantExpression>().Single().Value );
+                SyntaxService service = new SyntaxService( module );
+                test( name =>
+                {
+                    MethodDefDeclaration method = ( (TypeDefDeclaration) module.FindType( "Program" ) ).Methods.GetOneByName( name );
+                    Collector collector = new Collector();
+                    collector.VisitMethodBody( service.GetMethodBody( method, MethodBodyAbstractionLevel.Syntax ) );
+                    return collector.Elements;
+                } );
             }
             finally
             {
                 Directory.Delete( directory, true );
             }
+        }
+
+        [Fact]
+        public void BlockInstructionsTakeTheirOperandsInStackOrder()
+        {
+            WithBlockProgram( read =>
+            {
+                // initblk pops the size, the fill value and the address; cpblk the size, the source and the target.
+                InitBufferExpression fill = read( "Fill" ).OfType<InitBufferExpression>().Single();
+                Assert.Equal( "buffer", ( (ParameterExpression) fill.Buffer ).Parameter.Name );
+                Assert.Equal( "size", ( (ParameterExpression) fill.Length ).Parameter.Name );
+
+                CopyBufferExpression copy = read( "Copy" ).OfType<CopyBufferExpression>().Single();
+                Assert.Equal( "target", ( (ParameterExpression) copy.Destination ).Parameter.Name );
+                Assert.Equal( "source", ( (ParameterExpression) copy.Source ).Parameter.Name );
+                Assert.Equal( "size", ( (ParameterExpression) copy.Length ).Parameter.Name );
+            } );
+        }
+
+        [Fact]
+        public void DiscardedFieldReadKeepsTheCallOfItsInstance()
+        {
+            // Make().f read and dropped: the read may throw and the call has effects, so both stay in the tree.
+            WithBlockProgram( read =>
+                Assert.Contains( read( "Discard" ).OfType<MethodCallExpression>(), c => c.Method.Name == "Make" ) );
+        }
+
+        [Fact]
+        public void ShortConstantKeepsItsSign()
+        {
+            // The operand of ldc.i4.s is a signed byte.
+            WithBlockProgram( read => Assert.Equal( -5, read( "Small" ).OfType<IConstantExpression>().Single().Value ) );
         }
 
         private static string Format( IMethodBody body )
