@@ -58,6 +58,20 @@ namespace PostSharp.MSBuild.Tests
         }
 
         [Fact]
+        public void CopyWithRetryKeepsNewerDestination()
+        {
+            var build = new MSBuildRunner();
+            var source = build.Write( "a.txt", "source" );
+            var destination = build.Write( "out/a.txt", "newer" );
+            File.SetLastWriteTime( source, new DateTime( 2020, 1, 1 ) );
+            File.SetLastWriteTime( destination, new DateTime( 2021, 1, 1 ) );
+
+            Assert.Equal( 0, build.RunTarget( "<Target Name='Test'><PostSharpCopyWithRetry SourceFiles='a.txt' DestinationFolder='out' /></Target>" ) );
+
+            Assert.Equal( "newer", File.ReadAllText( destination ) );
+        }
+
+        [Fact]
         public void ChangeAppConfigAddsBindingRedirect()
         {
             var build = new MSBuildRunner();
