@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -44,6 +45,32 @@ namespace PostSharp.Patterns.Diagnostics.Tests
             var info = TaskInfoRegistry.GetTaskInfo( task );
             Assert.Equal( TaskInfoKind.Method, info.Kind );
             Assert.Same( method, info.Method );
+        }
+
+        // The binding class that the weaver generates for Task.WhenAll(IEnumerable<Task>).
+        private sealed class WhenAllBinding : MethodBinding<Task>
+        {
+            public static readonly WhenAllBinding Singleton = new WhenAllBinding();
+
+            public override Task Invoke( ref object instance, Arguments arguments, object aspectArgs )
+                => Task.WhenAll( ( (Arguments<IEnumerable<Task>>) arguments ).Arg0 );
+        }
+
+        [Fact]
+        public void ThreadingPolicy_RegistersWhenAllOverAList()
+        {
+            LoggingServices.DefaultBackend = new ConsoleLoggingBackend { Options = { Theme = ConsoleThemes.None } };
+            var tasks = new List<Task> { Task.FromResult( 1 ), Task.FromResult( 2 ) };
+            var args = new MethodInterceptionArgsImpl<Task>( null, new Arguments<IEnumerable<Task>> { Arg0 = tasks } )
+                       {
+                           TypedBinding = WhenAllBinding.Singleton
+                       };
+
+            ThreadingInstrumentationPolicy.TaskEnhancements.WhenAll( args );
+
+            var info = TaskInfoRegistry.GetTaskInfo( (Task) args.ReturnValue );
+            Assert.Equal( TaskInfoKind.WhenAll, info.Kind );
+            Assert.Equal( tasks, info.Tasks );
         }
     
         // The binding class that the weaver generates for ThreadPool.QueueUserWorkItem(WaitCallback).
