@@ -117,6 +117,18 @@ namespace PostSharp.Compiler.Hosting.NetCoreCli.Tests
             Assert.Contains( "error : The host " + host + " is a native Windows program; on this system use the managed host (/Host:Managed).", output );
         }
 
+        [Fact]
+        public void APropertyWithoutValueInTheConfigurationIsReportedAndExitsWithTen()
+        {
+            var directory = NewProject( "/P:Optimize\n" );
+
+            var (exitCode, output) = Run( directory, "@compile.rsp" );
+
+            Assert.Equal( 10, exitCode );
+            Assert.Contains( "Parameter /P: in", output );
+            Assert.Contains( "has invalid value \"Optimize\". Expected <Property Name>=<Property Value>.", output );
+        }
+
         [Theory]
         [InlineData( "Not enough arguments" )]
         [InlineData( "RSP expected as a first argument", "compile.txt" )]
