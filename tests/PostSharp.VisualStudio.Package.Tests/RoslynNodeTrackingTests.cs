@@ -5,7 +5,9 @@ using Microsoft.CodeAnalysis.Text;
 using PostSharp.Extensibility;
 using PostSharp.VisualStudio.SinceVS140.Services;
 using PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp;
+using PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic;
 using PostSharp.VisualStudio.Services.Language.CSharp;
+using PostSharp.VisualStudio.Services.Language.VisualBasic;
 using Xunit;
 
 namespace PostSharp.VisualStudio.Package.Tests
@@ -23,12 +25,12 @@ namespace N
     }
 }";
 
-        private static Document CreateDocument( string code )
+        private static Document CreateDocument( string code, string language = LanguageNames.CSharp )
         {
             var workspace = new AdhocWorkspace();
-            var project = workspace.AddProject( "P", LanguageNames.CSharp )
+            var project = workspace.AddProject( "P", language )
                                    .AddMetadataReference( MetadataReference.CreateFromFile( typeof(object).Assembly.Location ) );
-            return project.AddDocument( "C.cs", SourceText.From( code ) );
+            return project.AddDocument( language == LanguageNames.CSharp ? "C.cs" : "C.vb", SourceText.From( code ) );
         }
 
         // The editor keeps a declaration's identity across edits: the identifier made from the node finds the same
@@ -50,6 +52,54 @@ namespace N
             var foundMethod = Assert.IsType<MethodDeclarationSyntax>( found );
             Assert.Equal( "s", foundMethod.ParameterList.Parameters[0].Identifier.Text );
             Assert.NotEqual( method.SpanStart, foundMethod.SpanStart );
+        }
+
+        // A namespace written in two blocks: a declaration of the second block is found, after the first block did not
+        // hold it.
+        [Fact]
+        public void IdentifierFindsTheDeclarationInTheSecondBlockOfANamespace()
+        {
+            var root = CreateDocument( @"
+namespace N
+{
+    class A { }
+}
+
+namespace N
+{
+    class C
+    {
+        public void M(int a) { }
+    }
+}" ).GetSyntaxRootAsync().Result;
+            var method = root.DescendantNodes().OfType<MethodDeclarationSyntax>().Single();
+
+            var found = new CSharpSyntaxNodeFinder().Visit( root, new CSharpSyntaxNodeIdentifierFactory().Create( method ) );
+
+            Assert.Equal( method.Span, Assert.IsType<MethodDeclarationSyntax>( found ).Span );
+        }
+
+        // Two Visual Basic operators with the same parameters are told apart by their operator.
+        [Fact]
+        public void IdentifierFindsTheVisualBasicOperatorByItsToken()
+        {
+            var root = CreateDocument( @"
+Namespace N
+    Class C
+        Public Shared Operator +(a As C, b As C) As C
+            Return a
+        End Operator
+        Public Shared Operator -(a As C, b As C) As C
+            Return b
+        End Operator
+    End Class
+End Namespace", LanguageNames.VisualBasic ).GetSyntaxRootAsync().Result;
+            var minus = root.DescendantNodes().OfType<Microsoft.CodeAnalysis.VisualBasic.Syntax.OperatorBlockSyntax>()
+                            .Single( o => o.OperatorStatement.OperatorToken.Text == "-" );
+
+            var found = new VisualBasicSyntaxNodeFinder().Visit( root, new VisualBasicSyntaxNodeIdentifierFactory().Create( minus ) );
+
+            Assert.Equal( "-", Assert.IsType<Microsoft.CodeAnalysis.VisualBasic.Syntax.OperatorStatementSyntax>( found ).OperatorToken.Text );
         }
 
         // Quick actions offer an aspect only on declarations whose kind and attributes match the aspect's multicast
