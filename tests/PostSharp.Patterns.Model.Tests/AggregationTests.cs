@@ -68,6 +68,22 @@ namespace PostSharp.Patterns.Model.Tests
         }
 
         [Fact]
+        public void DetachedChildNoLongerHearsItsOldAncestors()
+        {
+            var root = new Node( "root" );
+            var a = new Node( "a" );
+            var changes = 0;
+            a.AncestorChanged += ( sender, args ) => changes++;
+            root.Children.Add( a );
+            root.Children.Remove( a );
+            changes = 0;
+
+            // The old parent moves under a new one: the detached child is no longer its descendant.
+            new Node( "top" ).Children.Add( root );
+            Assert.Equal( 0, changes );
+        }
+
+        [Fact]
         public void ChildOfTwoParentsIsRefused()
         {
             var (root, a, b, a1) = BuildTree();
