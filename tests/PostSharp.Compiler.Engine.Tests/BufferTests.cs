@@ -67,6 +67,30 @@ namespace PostSharp.Compiler.Engine.Tests
             }
         }
 
+        [Fact]
+        public void IncludingAReusedWriterTakesOnlyItsNewBytes()
+        {
+            using ( SegmentedBufferWriter writer = new SegmentedBufferWriter( 16 ) )
+            using ( SegmentedBufferWriter included = new SegmentedBufferWriter( 16 ) )
+            {
+                writer.WriteInt32( 1 );
+
+                // The included writer filled several segments, then was reset and reused for fewer bytes.
+                for ( int i = 0; i < 20; i++ )
+                {
+                    included.WriteInt32( 99 );
+                }
+
+                included.Reset();
+                included.WriteInt32( 2 );
+
+                writer.Include( included );
+                writer.WriteInt32( 3 );
+
+                Assert.Equal( "010000000200000003000000", BitConverter.ToString( writer.ToArray() ).Replace( "-", "" ) );
+            }
+        }
+
         private delegate T ReadFunc<T>( ref BufferReader reader );
 
         private static byte[] Write( Action<SegmentedBufferWriter> write )
