@@ -122,6 +122,17 @@ namespace PostSharp.VisualStudio.Package.Tests
             Assert.Equal( "Managed", ( await storage.GetPropertyAsync( host ) ).Value );
         }
 
+        [Fact]
+        public async Task ABlankValueRemovesAConfigurationIndependentProperty()
+        {
+            var storage = await this.OpenPropertyPageAsync();
+            await storage.SetPropertyAsync( host, "Managed" );
+
+            await storage.SetPropertyAsync( host, " " );
+
+            Assert.Empty( this.ValuesInProjectFile( host.Name ) );
+        }
+
         public void Dispose()
         {
             ProjectCollection.GlobalProjectCollection.UnloadProject( this.msBuildProject );
