@@ -172,10 +172,11 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp
                 declarationInfoName, "Backing field", null);
 
             // An expression-bodied property has no accessor list, so its getter is never visited;
-            // this hidden entry stands in for it and reuses the backing field name.
+            // this hidden entry stands in for it and takes the getter's own name.
             if (!node.HasGetter())
             {
-                this.AddHiddenElement(node.Identifier, this.GetBackingFieldDeclarationInfoName(symbol),
+                this.AddHiddenElement(node.Identifier,
+                    this.GetDeclarationInfoName(((IPropertySymbol) symbol).GetMethod),
                     declarationInfoName, "Backing field getter", "Getter");
             }
 
