@@ -94,7 +94,14 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.QuickAction.Rewriters.CShar
                 }
                 else if (oldProperty != null)
                 {
-                    NewType = GetNewType((GenericNameSyntax)oldProperty.Type);
+                    if (oldProperty.Type.IsKind(SyntaxKind.QualifiedName))
+                    {
+                        NewType = GetNewType((GenericNameSyntax)((QualifiedNameSyntax)(oldProperty.Type)).Right);
+                    }
+                    else
+                    {
+                        NewType = GetNewType((GenericNameSyntax)oldProperty.Type);
+                    }
                 }
             }
 
@@ -148,7 +155,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.QuickAction.Rewriters.CShar
                     return newProperty;
                 }
 
-                return node;
+                return base.VisitPropertyDeclaration(node);
             }
 
             public override SyntaxNode VisitAssignmentExpression(AssignmentExpressionSyntax node)

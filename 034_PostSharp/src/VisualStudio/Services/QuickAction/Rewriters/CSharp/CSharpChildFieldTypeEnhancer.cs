@@ -178,7 +178,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.CSharp
                     return propertyDeclaration;
                 }
 
-                return node;
+                return base.VisitPropertyDeclaration(node);
             }
 
             public override SyntaxNode VisitAssignmentExpression(AssignmentExpressionSyntax node)
