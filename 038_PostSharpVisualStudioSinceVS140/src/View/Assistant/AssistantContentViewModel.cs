@@ -194,7 +194,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.Assistant
 
         internal void DisableAllItems()
         {
-            editorOptions.ShowAssistant = true;
+            editorOptions.ShowAssistant = false;
             editorOptions.Save();
         }
 
