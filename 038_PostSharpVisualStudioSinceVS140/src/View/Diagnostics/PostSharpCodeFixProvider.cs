@@ -126,6 +126,9 @@ namespace PostSharp.VisualStudio.SinceVS140.View.Diagnostics
                     }
                 }
             }
+            catch ( OperationCanceledException )
+            {
+            }
             catch ( Exception x )
             {
                 PostSharpEnvironment.CurrentProduct.OnFatalException( x );
