@@ -93,7 +93,7 @@ namespace PostSharp.Sdk.Extensibility
         /// </summary>
         protected virtual void Dispose( bool disposing )
         {
-            if ( this.ownsRemoteObject )
+            if ( disposing && this.ownsRemoteObject )
             {
                 IDisposable disposable = this.Value as IDisposable;
 

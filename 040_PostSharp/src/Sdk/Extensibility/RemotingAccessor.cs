@@ -92,7 +92,7 @@ namespace PostSharp.Sdk.Extensibility
         /// its is launched from the destructor.</param>
         protected virtual void Dispose(bool disposing)
         {
-            if (ownsRemoteObject)
+            if (disposing && ownsRemoteObject)
             {
                 IDisposable disposable = Value as IDisposable;
                 if (disposable != null) disposable.Dispose();

@@ -90,7 +90,7 @@ namespace PostSharp.Sdk.Extensibility
         /// <param name="disposing">Indicates if the object is disposing.</param>
         protected virtual void Dispose(bool disposing)
         {
-            if (this.ownsRemoteObject)
+            if (disposing && this.ownsRemoteObject)
             {
                 // The field is still set here, because Dispose clears it only after this call
                 // returns.
