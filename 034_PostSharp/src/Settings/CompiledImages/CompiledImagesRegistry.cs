@@ -57,6 +57,8 @@ namespace PostSharp.Settings.CompiledImages
 
         public static void AddCompiledImageVersion(string version, IEnumerable<CompiledAssembly> assemblies)
         {
+            RemoveCompiledImageVersion(version);
+
             using (IRegistryKey versionRegistryKey =
                 UserSettings.OpenRegistryKey(true, true, compiledImagesRegistryKeyName + @"\" + version))
             {

@@ -60,6 +60,8 @@ namespace PostSharp.Settings.CompiledImages
 
         public static void AddCompiledImageVersion(String version, IEnumerable<CompiledAssembly> assemblies)
         {
+            RemoveCompiledImageVersion(version);
+
             using (IRegistryKey key = UserSettings.OpenRegistryKey(true, true, compiledImagesRegistryKeyName + "\\" + version))
             {
                 foreach (string subKeyName in key.GetSubKeyNames())

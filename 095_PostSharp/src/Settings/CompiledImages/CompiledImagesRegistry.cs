@@ -53,6 +53,8 @@ namespace PostSharp.Settings.CompiledImages
 
         public static void AddCompiledImageVersion(string version, IEnumerable<CompiledAssembly> assemblies)
         {
+            RemoveCompiledImageVersion(version);
+
             using (var versionKey = UserSettings.OpenRegistryKey(true, true, compiledImagesRegistryKeyName + @"\" + version))
             {
                 foreach (var name in versionKey.GetSubKeyNames())
