@@ -142,7 +142,7 @@ namespace PostSharp.Compiler.Client
           result = ToolInvocationHelper.InvokeTool(
                           buildClient.Logger,
                           dotnetTool,
-                          "restore --no-cache " + dependenciesProjectFile,
+                          "restore --no-cache \"" + dependenciesProjectFile + "\"",
                           compilerDependenciesRestoreDirectory,
                           cancellationToken,
                           ("NUGET_PACKAGES", compilerDependenciesFallbackPackageStoreDirectory));
@@ -152,7 +152,7 @@ namespace PostSharp.Compiler.Client
           result = ToolInvocationHelper.InvokeTool(
                           buildClient.Logger,
                           dotnetTool,
-                          "restore " + dependenciesProjectFile,
+                          "restore \"" + dependenciesProjectFile + "\"",
                           compilerDependenciesRestoreDirectory,
                           cancellationToken);
 
