@@ -41,7 +41,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Serilog
                 case LogLevel.Error:
                     return LogEventLevel.Error;
 
-                case LogLevel.Fatal:
+                case LogLevel.Critical:
                     return LogEventLevel.Fatal;
 
                 default:

@@ -181,7 +181,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Serilog
                         logger.Error( this.Exception, message.ToString(), arguments );
                         break;
 
-                    case LogLevel.Fatal:
+                    case LogLevel.Critical:
                         logger.Fatal( this.Exception, message.ToString(), arguments );
                         break;
                 }
@@ -213,7 +213,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Serilog
                         logger.Error( message.ToString(), arguments );
                         break;
 
-                    case LogLevel.Fatal:
+                    case LogLevel.Critical:
                         logger.Fatal( message.ToString(), arguments );
                         break;
                 }
