@@ -56,7 +56,7 @@ namespace PostSharp.Sdk.User
                 WebClient client = new WebClient();
                 client.DownloadDataCompleted += OnDownloadCompleted;
                 client.DownloadDataAsync(
-                    new Uri( String.Format("http://content.example/embedded/content.xml?version={0}&client={1}", ApplicationInfo.Version.ToString(),
+                    new Uri( String.Format("https://content.example/embedded/content.xml?version={0}&client={1}", ApplicationInfo.Version.ToString(),
                                  UserSettings.ClientId) ), callback);
             }
             catch (Exception e)

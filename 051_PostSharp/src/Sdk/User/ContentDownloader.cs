@@ -74,7 +74,7 @@ namespace PostSharp.Sdk.User
                 // OnDownloadCompleted.
                 client.DownloadDataAsync(
                     new Uri(string.Format(
-                        "http://www.contentfeed.example/embedded/content.xml?version={0}&client={1}",
+                        "https://www.contentfeed.example/embedded/content.xml?version={0}&client={1}",
                         ApplicationInfo.Version, UserSettings.ClientId)), callback);
             }
             catch (Exception exception)
