@@ -24,6 +24,7 @@ namespace PostSharp.VisualStudio
         // Double buffering for extra performance.
         StringBuilder buffer1 = new StringBuilder();
         StringBuilder buffer2 = new StringBuilder();
+        readonly object bufferLock = new object();
         /// <summary>
         /// Manual-reset, so it stays signaled until the writer thread resets it while holding the
         /// lock.
@@ -63,7 +64,7 @@ namespace PostSharp.VisualStudio
 
         public override void Write( string message )
         {
-            lock ( this.buffer1 )
+            lock ( this.bufferLock )
             {
                 this.buffer1.Append( message );
                 this.bufferDirtyEvent.Set();
@@ -72,7 +73,7 @@ namespace PostSharp.VisualStudio
 
         public override void WriteLine( string message )
         {
-            lock ( this.buffer1 )
+            lock ( this.bufferLock )
             {
                 this.buffer1.Append( message );
                 this.buffer1.Append( Environment.NewLine );
@@ -89,7 +90,7 @@ namespace PostSharp.VisualStudio
 
                 // Lock the buffer, exchange it and unlock it.
                 StringBuilder buffer;
-                lock ( this.buffer1 )
+                lock ( this.bufferLock )
                 {
                     buffer = this.buffer1;
                     this.buffer1 = this.buffer2;

@@ -15,6 +15,7 @@ namespace PostSharp.VisualStudio.Package
         private IVsOutputWindowPane pane;
         private StringBuilder buffer1 = new StringBuilder();
         private StringBuilder buffer2 = new StringBuilder();
+        private readonly object bufferLock = new object();
 
         public void Initialize(IServiceProvider site)
         {
@@ -47,7 +48,7 @@ namespace PostSharp.VisualStudio.Package
 
         private void Write(string severity, string format, params object[] args)
         {
-            lock (this.buffer1)
+            lock (this.bufferLock)
             {
                 this.buffer1.Append(severity);
                 this.buffer1.Append(", ");
@@ -71,7 +72,7 @@ namespace PostSharp.VisualStudio.Package
         private void FlushCore()
         {
             StringBuilder flushedBuffer;
-            lock (this.buffer1)
+            lock (this.bufferLock)
             {
                 flushedBuffer = this.buffer1;
                 if (flushedBuffer.Length == 0)
