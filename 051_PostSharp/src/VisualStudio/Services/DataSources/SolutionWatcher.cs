@@ -95,7 +95,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 return;
 
 
-            lock ( this )
+            lock ( this.projectWatchers )
             {
                 if ( !IsProjectSupported( project ) )
                     // double-check
@@ -338,7 +338,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
         {
             DisableTimer();
 
-            lock ( this )
+            lock ( this.projectWatchers )
             {
 
                 foreach ( ProjectWatcher projectWatcher in this.projectWatchers.Values )
