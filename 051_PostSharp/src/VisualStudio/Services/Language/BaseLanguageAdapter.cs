@@ -235,8 +235,11 @@ namespace PostSharp.VisualStudio.Services.Language
         {
             string className = codeType.FullName.Replace(", ", ",");
 
-            activator.VisitCodeElement(className, (CodeElement)codeType, null,
-                                       DefaultCodeLocator);
+            if (!activator.VisitCodeElement(className, (CodeElement)codeType, null,
+                                       DefaultCodeLocator))
+            {
+                return false;
+            }
 
             try
             {
