@@ -121,7 +121,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp {
 							advanceColumn = false;
 							separatorLength = 1;
 							skip = 1;
-						} else {
+						} else if (( !inString )) {
 							split = true;
 							skip = ( -1 );
 						}
@@ -157,7 +157,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp {
 									if (( lineEnd < 0 )) {
 										skip = ( -1 );
 									} else {
-										skip = ( lineEnd - position );
+										skip = ( ( lineEnd - index ) - 1 );
 									}
 								}
 							}
@@ -170,13 +170,13 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp {
 						inString = ( !inString );
 						split = true;
 						separatorLength = 1;
-						skip = 1;
+						skip = 0;
 						break;
 					}
 
 				case '\\':
 					{
-						skip = ( inString ? 2 : 1 );
+						skip = 1;
 						break;
 					}
 

@@ -208,7 +208,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
 
                         // Available characters count.
                         ignore = 1;
-                        next = 1;
+                        next = 0;
                         break;
 
                     // Outside a string the backslash is skipped together with one following

@@ -70,7 +70,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
             stringLiteral = !stringLiteral;
             addToken = true;
             tokenLength = 1;
-            currentCharacterIndexDelta = 1;
+            currentCharacterIndexDelta = 0;
             break;
 
           case ' ':
@@ -90,7 +90,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
             addNewLine = false;
             break;
           case '\\':
-            currentCharacterIndexDelta = stringLiteral ? 2 : 1;
+            currentCharacterIndexDelta = 1;
             break;
 
           case '/':
@@ -101,14 +101,14 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
               {
                 case '*':
                   addToken = true;
-                  int index = text.IndexOf("*/", currentCharIndex);
+                  int index = text.IndexOf("*/", tokenCharIndex + 2);
                   if (index < 0)
                   {
                     currentCharacterIndexDelta = -1;
                   }
                   else
                   {
-                    currentCharacterIndexDelta = index - currentCharIndex + 2;
+                    currentCharacterIndexDelta = index - tokenCharIndex + 1;
                   }
                   break;
 
@@ -121,7 +121,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                   }
                   else
                   {
-                    currentCharacterIndexDelta = endOfLineIndex - currentCharIndex;
+                    currentCharacterIndexDelta = endOfLineIndex - tokenCharIndex - 1;
                   }
                   break;
               }

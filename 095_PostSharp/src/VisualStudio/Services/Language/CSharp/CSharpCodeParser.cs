@@ -148,7 +148,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                         isWithinString = !isWithinString;
                         isBlank = true;
                         duplicate = 1;
-                        skip = 1;
+                        skip = 0;
                         break;
 
                     case '\\':
