@@ -23,6 +23,7 @@ namespace PostSharp.VisualStudio.View.Markers
             ServiceProviderHelper.GetService(site, out optionsService);
             ServiceProviderHelper.GetService(site, out modelService);
             ServiceProviderHelper.GetService(site, out uiService);
+            this.markersVisible = optionsService.GeneralOptions.ShowTextMarkers;
 
 
             documentTable = new DocumentTable(site);
