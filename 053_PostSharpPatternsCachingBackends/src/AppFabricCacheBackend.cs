@@ -116,7 +116,18 @@ namespace PostSharp.Patterns.Caching.Backends.AppFabricCache
             var timeout = CreateTimeout( policy );
             IEnumerable<DataCacheTag> tags = this.CreateTags( item.Dependencies );
 
-            if ( timeout.HasValue )
+            if ( region == null )
+            {
+                if ( timeout.HasValue )
+                {
+                    cache.Put( item.Key, item, timeout.Value );
+                }
+                else
+                {
+                    cache.Put( item.Key, item );
+                }
+            }
+            else if ( timeout.HasValue )
             {
                 cache.Put( item.Key, item, timeout.Value, tags, region );
             }
@@ -141,7 +152,14 @@ namespace PostSharp.Patterns.Caching.Backends.AppFabricCache
         /// <inheritdoc />
         public override void RemoveItem( string key )
         {
-            this.cache.Remove( key, region );
+            if ( region == null )
+            {
+                this.cache.Remove( key );
+            }
+            else
+            {
+                this.cache.Remove( key, region );
+            }
         }
 
         /// <inheritdoc />

@@ -50,6 +50,16 @@ namespace Microsoft.ApplicationServer.Caching
         }
 
         /// <summary>
+        /// Adds or replaces an object of the default region, without time-out.
+        /// </summary>
+        public void Put( string key, object value ) => this.Put( key, value, null, null, null );
+
+        /// <summary>
+        /// Adds or replaces an object of the default region, that is removed after <paramref name="timeout"/>.
+        /// </summary>
+        public void Put( string key, object value, TimeSpan timeout ) => this.Put( key, value, timeout, null, null );
+
+        /// <summary>
         /// Adds or replaces an object with tags, without time-out.
         /// </summary>
         public void Put( string key, object value, IEnumerable<DataCacheTag> tags, string region )
@@ -91,6 +101,11 @@ namespace Microsoft.ApplicationServer.Caching
 
             return Deserialize( data );
         }
+
+        /// <summary>
+        /// Removes an object of the default region; returns whether it was there.
+        /// </summary>
+        public bool Remove( string key ) => this.Remove( key, null );
 
         /// <summary>
         /// Removes an object; returns whether it was there.
