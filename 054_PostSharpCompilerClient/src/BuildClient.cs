@@ -474,8 +474,7 @@ namespace PostSharp.Compiler.Client
 
             this.logger.LogVerbose(isProcessUnattendedLog);
             // An unattended build falls back from the resident server to a native process. The
-            // NetCore host also reaches the default branch and logs an error, but execution
-            // continues and the tool still runs through dotnet.
+            // NetCore host is accepted as is and the tool runs through dotnet.
             switch (this.Host)
             {
                 case HostKind.PipeServer:
@@ -488,6 +487,7 @@ namespace PostSharp.Compiler.Client
                     
                 case HostKind.Managed:
                 case HostKind.Native:
+                case HostKind.NetCore:
                     break;
 
                 default:
