@@ -50,6 +50,7 @@ namespace PostSharp.MSBuild.NetCore
             string tfm = json["runtimeOptions"]?["tfm"]?.Value<string>();
             string frameworkName = json["runtimeOptions"]?["framework"]?["name"]?.Value<string>();
             string frameworkVersion = json["runtimeOptions"]?["framework"]?["version"]?.Value<string>();
+            var frameworksArray = json["runtimeOptions"]?["frameworks"] as JArray;
 
             var additionalProbingPaths = new System.Collections.Generic.List<string>();
             foreach (var path in (JArray)json["runtimeOptions"]?["additionalProbingPaths"] ?? new JArray())
@@ -62,7 +63,13 @@ namespace PostSharp.MSBuild.NetCore
                 RuntimeOptions = new RuntimeConfigRuntimeOptions()
                 {
                     Tfm = tfm,
-                    Frameworks = new RuntimeConfigFramework[]
+                    Frameworks = frameworksArray != null && frameworksArray.Count > 0
+                    ? frameworksArray.Select(f => new RuntimeConfigFramework
+                        {
+                            Name = f["name"]?.Value<string>(),
+                            Version = f["version"]?.Value<string>()
+                        }).ToArray()
+                    : new RuntimeConfigFramework[]
                     {
                         new RuntimeConfigFramework
                         {
