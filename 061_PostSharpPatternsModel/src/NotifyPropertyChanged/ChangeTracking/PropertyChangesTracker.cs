@@ -273,7 +273,7 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.ChangeTracking
                     break;
                 }
 
-                if ( repetitions == infiniteChangeLoopHeuristicDepth )
+                if ( repetitions > infiniteChangeLoopHeuristicDepth )
                 {
                     throw new NotifyPropertyChangedOverflowException( "Possibly an infinite loop while raising PropertyChanged events." );
                 }
@@ -300,7 +300,7 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.ChangeTracking
                     break;
                 }
 
-                if ( repetitions == infiniteChangeLoopHeuristicDepth )
+                if ( repetitions > infiniteChangeLoopHeuristicDepth )
                 {
                     throw new NotifyPropertyChangedOverflowException( "Possibly an infinite loop while raising PropertyChanged events." );
                 }
@@ -416,7 +416,7 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.ChangeTracking
                     }
                 }
 
-                if ( loopCount == infiniteChangeLoopHeuristicDepth )
+                if ( loopCount > infiniteChangeLoopHeuristicDepth )
                 {
                     throw new NotifyPropertyChangedOverflowException( "Possibly an infinite loop while raising PropertyChanged events." );
                 }
