@@ -61,8 +61,8 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.ChangeTracking
         {
             if (propertyRecord == null || propertyRecord.LocationBinding == null || !memoizedValues.TryGetValue(propertyRecord.LocationName, out var oldValue))
             {
-                var newValue = propertyRecord.LocationBinding.GetValue(controller.Instance);
-                SetValue(propertyRecord.LocationBinding, newValue);
+                var newValue = propertyRecord?.LocationBinding?.GetValue(controller.Instance);
+                SetValue(propertyRecord?.LocationBinding, newValue);
                 return true;
             }
             else
