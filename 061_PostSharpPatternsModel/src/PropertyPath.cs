@@ -255,10 +255,10 @@ namespace PostSharp.Patterns.Model
         {
             var appended = new PropertyPath();
 
-            var newComponents = new string[this.components.Length + 1];
+            var newComponents = new string[this.Length + 1];
 
             var n = 0;
-            for ( ; n < this.components.Length; n++ )
+            for ( ; n < this.Length; n++ )
             {
                 newComponents[n] = this.components[n];
             }
@@ -274,10 +274,10 @@ namespace PostSharp.Patterns.Model
         {
             var appended = new PropertyPath();
 
-            var newComponents = new string[this.components.Length + components.Length];
+            var newComponents = new string[this.Length + components.Length];
 
             var m = 0;
-            for ( ; m < this.components.Length; m++ )
+            for ( ; m < this.Length; m++ )
             {
                 newComponents[m] = this.components[m];
             }
