@@ -24,11 +24,13 @@ namespace PostSharp.Compiler.Client.Pipe
         protected override void ReadContent(BinaryReader reader)
         {
             this.Version = reader.ReadString();
+            this.ProcessId = reader.ReadInt32();
         }
 
         protected override void WriteContent(BinaryWriter writer)
         {
             writer.Write(this.Version);
+            writer.Write(this.ProcessId);
         }
     }
 }
