@@ -69,7 +69,7 @@ namespace PostSharp.MSBuild
 
             TaskItem newItem = new TaskItem( assemblyName.ItemSpec );
             newItem.SetMetadata( "Name", parsedName.Name );
-            newItem.SetMetadata( "FusionName", assemblyName.GetMetadata( "FusionName" ) );
+            newItem.SetMetadata( "FusionName", fusionName );
             if ( parsedName.Version != null )
             {
               newItem.SetMetadata( "Version", parsedName.Version.ToString() );
