@@ -86,7 +86,6 @@ namespace PostSharp.MSBuild
         {
           case LogLevel.Warning:
             this.log.LogWarning( data );
-            this.HasError = true;
             break;
 
           case LogLevel.Error:
