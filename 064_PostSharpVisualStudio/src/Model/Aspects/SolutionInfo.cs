@@ -35,6 +35,7 @@ namespace PostSharp.VisualStudio.Model.Aspects
             this.advices.Clear();
             this.aspectClasses.Clear();
             this.projects.Clear();
+            this.aspectReferences.Clear();
         }
 
         internal void AddAspectReference(IAspectReference aspectReference)
