@@ -82,7 +82,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
             if (IsProjectSupported(project))
             {
                 string assemblyName;
-                lock (this)
+                lock (this.projectWatchers)
                 {
                     if (!IsProjectSupported(project))
                         return;
@@ -112,7 +112,10 @@ namespace PostSharp.VisualStudio.Services.DataSources
                 return;
             }
 
-            this.StartWatchProjectRecursive(project, null);
+            lock (this.projectWatchers)
+            {
+                this.StartWatchProjectRecursive(project, null);
+            }
             ThreadPool.QueueUserWorkItem(this.RefreshCallback);
         }
 
