@@ -42,7 +42,7 @@ namespace PostSharp.VisualStudio.Services.Language
         public TextBufferRange LocateCodeElement(CodeElement codeType, DeclarationInfo declaration)
         {
             FindCodeElementVisitor visitor = new FindCodeElementVisitor(declaration.FullName, this.IsCaseSensitive ? StringComparison.InvariantCulture : StringComparison.InvariantCultureIgnoreCase);
-            if (!this.VisitCodeElement(codeType, visitor))
+            if (this.VisitCodeElement(codeType, visitor) && visitor.CodeElement == null)
                 return null;
 
 
