@@ -60,8 +60,6 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                     case '\n':
                         mustAddCurrent = true;
                         addCurrentLength = 0;
-                        currentLine++;
-                        currentColumn = 1;
                         mustIncrementColumn = false;
                         break;
 
@@ -95,7 +93,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                         {
                             case '*':
                                 mustAddCurrent = true;
-                                int blockCommentEnd = text.IndexOf("*/", scanTokenStart);
+                                int blockCommentEnd = text.IndexOf("*/", tokenStart + 2);
 
                                 if (blockCommentEnd < 0)
                                 {
@@ -103,7 +101,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                                 }
                                 else
                                 {
-                                    seek = blockCommentEnd - scanTokenStart + 2;
+                                    seek = blockCommentEnd - tokenStart + 1;
                                 }
                                 break;
 
@@ -117,7 +115,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                                 }
                                 else
                                 {
-                                    seek = eolIndex - scanTokenStart;
+                                    seek = eolIndex - tokenStart - 1;
                                 }
                                 break;
 
@@ -125,14 +123,14 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                         break;
 
                     case '\\':
-                        seek = insideAtString ? 2 : 1;
+                        seek = 1;
                         break;
 
                     case '"':
                         insideAtString = !insideAtString;
                         mustAddCurrent = true;
                         addCurrentLength = 1;
-                        seek = 1;
+                        seek = 0;
                         break;
 
                     default:
@@ -151,6 +149,12 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                         result.Add(new TextToken(new string(c, addCurrentLength), currentLine, currentColumn + currentTokenLength));
 
                     currentTokenStart += seek + 1;
+                }
+
+                if (c == '\n')
+                {
+                    currentLine++;
+                    currentColumn = 1;
                 }
 
                 if (seek < 0)
