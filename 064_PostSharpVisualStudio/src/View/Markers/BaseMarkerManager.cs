@@ -27,6 +27,7 @@ namespace PostSharp.VisualStudio.View.Markers
       ServiceProviderHelper.GetService( site, out this.modelService );
       ServiceProviderHelper.GetService( site, out this.uiService );
       this.documentTable = new DocumentTable( site );
+      this.markersVisible = this.optionsService.GeneralOptions.ShowTextMarkers;
 
       this.documentTable.DocumentOpened += this.OnDocumentOpened;
       this.documentTable.DocumentClosed += this.OnDocumentClosed;
