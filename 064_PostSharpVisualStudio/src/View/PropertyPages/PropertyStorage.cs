@@ -246,7 +246,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
 
                 if (0 == buildStorage.GetPropertyValue(property.Name, configurationName, (uint)property.Storage, out currentValue) && currentValue == requestedValue)
                 {
-                    newValue = null;
+                    continue;
                 }
 
                 SetMSBuildProperty(property, configurationName, newValue);
