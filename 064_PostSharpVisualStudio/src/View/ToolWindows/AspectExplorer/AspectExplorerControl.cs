@@ -321,11 +321,12 @@ namespace PostSharp.VisualStudio.View.ToolWindows.AspectExplorer
                 {
                     foreach (AdviceInfo advice in aspectClassInfo.Advices)
                     {
+                        CodeTreeNode adviceNode = node;
                         if (!advice.AdviceDeclaration.Equals(aspectClassInfo.AspectClassDeclaration))
                         {
-                            node = this.upperTreeView.GetNode(advice.AdviceDeclaration);
+                            adviceNode = this.upperTreeView.GetNode(advice.AdviceDeclaration);
                         }
-                        node.Effects.Add(advice);
+                        adviceNode.Effects.Add(advice);
                     }
                 }
             }

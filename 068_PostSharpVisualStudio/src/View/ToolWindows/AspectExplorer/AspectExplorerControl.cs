@@ -347,12 +347,13 @@ namespace PostSharp.VisualStudio.View.ToolWindows.AspectExplorer
                 {
                     foreach ( AdviceInfo advice in aspect.Advices )
                     {
+                        CodeTreeNode adviceNode = node;
                         if ( ! advice.AdviceDeclaration.Equals( aspect.AspectClassDeclaration ) )
                         {
-                            node = this.upperTreeView.GetNode( advice.AdviceDeclaration );
+                            adviceNode = this.upperTreeView.GetNode( advice.AdviceDeclaration );
                         }
 
-                        node.Effects.Add( advice );
+                        adviceNode.Effects.Add( advice );
                     }
                 }
             }

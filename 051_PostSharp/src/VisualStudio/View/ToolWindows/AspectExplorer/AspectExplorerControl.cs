@@ -311,12 +311,13 @@ namespace PostSharp.VisualStudio.View.ToolWindows.AspectExplorer
                 {
                     foreach ( AdviceInfo advice in aspectClass.Advices )
                     {
+                        CodeTreeNode adviceNode = node;
                         if ( !advice.AdviceDeclaration.Equals( aspectClass.AspectClassDeclaration ) )
                         {
-                            node = this.upperTreeView.GetNode( advice.AdviceDeclaration );
+                            adviceNode = this.upperTreeView.GetNode( advice.AdviceDeclaration );
                         }
 
-                        node.Effects.Add( advice );
+                        adviceNode.Effects.Add( advice );
                     }
                 }
             }
