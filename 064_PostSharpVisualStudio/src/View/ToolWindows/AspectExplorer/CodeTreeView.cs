@@ -211,9 +211,11 @@ namespace PostSharp.VisualStudio.View.ToolWindows.AspectExplorer
                 nodes = node.Nodes;
             }
 
-            // A type counts as its own declaring type. A member uses its declaring type. Anything
-            // else gets null and skips the namespace and type levels.
-            TypeDeclarationInfo declaringType = declaration as TypeDeclarationInfo ?? (declaration as MemberDeclarationInfo)?.DeclaringType;
+            // A type counts as its own declaring type. A member uses its declaring type, and a
+            // parameter uses that of its parent method. Anything else gets null and skips the
+            // namespace and type levels.
+            TypeDeclarationInfo declaringType = declaration as TypeDeclarationInfo ?? (declaration as MemberDeclarationInfo)?.DeclaringType
+                ?? (declaration as ParameterDeclarationInfo)?.ParentMethod.DeclaringType;
 
             if ( this.groupByNamespace &&  declaringType != null)
             {

@@ -166,6 +166,8 @@ namespace PostSharp.VisualStudio.View.ToolWindows.AspectExplorer
                 MemberDeclarationInfo memberDeclaration = declaration as MemberDeclarationInfo;
                 if (memberDeclaration != null)
                     declaringType = memberDeclaration.DeclaringType;
+                else if (declaration.Kind == DeclarationKind.Parameter)
+                    declaringType = ((ParameterDeclarationInfo)declaration).ParentMethod.DeclaringType;
             }
 
             if (this.groupByNamespace && declaringType != null)
