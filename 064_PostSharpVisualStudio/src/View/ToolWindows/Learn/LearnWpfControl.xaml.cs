@@ -45,7 +45,6 @@ namespace PostSharp.VisualStudio.View.ToolWindows.Learn
             if (Uri.TryCreate(modelView.Url, UriKind.Absolute, out uri) &&
                 (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
-                Process.Start(uri.AbsoluteUri);
                 WebBrowser.OpenUrl(modelView.Url, "Learn");
             }
 
