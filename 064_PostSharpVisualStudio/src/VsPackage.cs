@@ -646,7 +646,7 @@ namespace PostSharp.VisualStudio
                     break;
             }
 
-            IVsUIShell uiShell = this.GetService( typeof( IVsUIShell ) ) as IVsUIShell;
+            IVsUIShell uiShell = this.GetService( typeof( SVsUIShell ) ) as IVsUIShell;
             if ( uiShell != null )
             {
                 POINTS[] points = new POINTS[ 1 ];

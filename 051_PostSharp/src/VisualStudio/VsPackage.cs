@@ -502,7 +502,7 @@ namespace PostSharp.VisualStudio
                     break;
             }
 
-            var uiShell = this.GetService( typeof(IVsUIShell) ) as IVsUIShell;
+            var uiShell = this.GetService( typeof(SVsUIShell) ) as IVsUIShell;
             if ( uiShell == null ) return;
 
             // The MSVS shell menu always shows on top of the mouse cursor and not below.

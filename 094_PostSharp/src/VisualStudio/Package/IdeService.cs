@@ -41,7 +41,7 @@ namespace PostSharp.VisualStudio.Package
             }
 
 
-            var shell = this.serviceProvider.GetServiceChecked( typeof ( IVsUIShell ) ) as IVsUIShell;
+            var shell = this.serviceProvider.GetServiceChecked( typeof ( SVsUIShell ) ) as IVsUIShell;
 
             if ( shell != null )
             {

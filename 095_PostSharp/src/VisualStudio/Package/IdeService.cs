@@ -35,7 +35,7 @@ namespace PostSharp.VisualStudio.Package
                     break;
             }
 
-            var uiShell = this.serviceProvider.GetServiceChecked( typeof(IVsUIShell) ) as IVsUIShell;
+            var uiShell = this.serviceProvider.GetServiceChecked( typeof(SVsUIShell) ) as IVsUIShell;
 
             if (uiShell != null)
             {
