@@ -145,6 +145,7 @@ namespace PostSharp.VisualStudio.v10
                     SnapshotSpan spanOfNode = session.ApplicableToSpan.GetSpan(this.view.TextSnapshot);
                     Rect geometryBounds = this.view.TextViewLines.GetMarkerGeometry(new SnapshotSpan(this.view.TextSnapshot, spanOfNode)).Bounds;
                     Point mousePositionOverMarker = e.GetPosition(this.view.VisualElement);
+                    mousePositionOverMarker.Offset(this.view.ViewportLeft, this.view.ViewportTop);
 
                     Trace.TraceInformation("Moused moved. Position relative to the marker: {0}. Marker bounds: {1}.",
                                            mousePositionOverMarker, geometryBounds);

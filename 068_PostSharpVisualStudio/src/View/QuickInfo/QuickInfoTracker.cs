@@ -77,6 +77,7 @@ namespace PostSharp.VisualStudio.View.QuickInfo
 
             // Get the mouse position relative to the view.
             Point viewPoint = e.GetPosition( (IInputElement) this.view.VisualElement );
+            viewPoint.Offset( this.view.ViewportLeft, this.view.ViewportTop );
 
             TraceUtility.TraceInformation( "Moused moved. Position relative to the marker: {0}. Marker bounds: {1}.", viewPoint, markerRect );
 

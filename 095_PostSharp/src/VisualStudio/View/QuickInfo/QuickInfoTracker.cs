@@ -63,6 +63,7 @@ namespace PostSharp.VisualStudio.View.QuickInfo
 
             Rect markerGeometryBounds = markerGeometry.Bounds;
             Point position = e.GetPosition(this.view.VisualElement);
+            position.Offset(this.view.ViewportLeft, this.view.ViewportTop);
             TraceUtility.TraceInformation("Moused moved. Position relative to the marker: {0}. Marker bounds: {1}.", position, markerGeometryBounds);
             if (markerGeometryBounds.Left < position.X
                 && markerGeometryBounds.Right > position.X
