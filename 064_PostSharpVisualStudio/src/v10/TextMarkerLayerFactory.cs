@@ -274,7 +274,11 @@ namespace PostSharp.VisualStudio.v10
             }
 
             // Map enhanced code element in the visible lines.
-            this.AddAdornments(e.NewOrReformattedLines);
+            if (this.layer != null)
+            {
+                this.layer.RemoveAllAdornments();
+            }
+            this.AddAdornments(this.view.TextViewLines);
         }
 
         /// <summary>
