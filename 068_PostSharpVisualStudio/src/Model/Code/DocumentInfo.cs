@@ -85,7 +85,7 @@ namespace PostSharp.VisualStudio.Model.Code
 
             // Check extension of active document
             if (documentExtension == null
-                || languageAdapterFactory.IsSourceCodeFileCaptionSupported(documentExtension))
+                || !languageAdapterFactory.IsSourceCodeFileCaptionSupported(documentExtension))
                 return null;
 
             // pointer to the IVsCodeWindow
