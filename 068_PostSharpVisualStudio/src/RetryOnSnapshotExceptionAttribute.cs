@@ -26,7 +26,7 @@ namespace PostSharp.VisualStudio
                 }
                 catch ( Exception ex )
                 {
-                    if ( IsSnapshotOutOfDateException( ex ) || ex is TransientCodeModelException)
+                    if ( !( IsSnapshotOutOfDateException( ex ) || ex is TransientCodeModelException ) )
                     {
                         throw;
                     }
