@@ -111,6 +111,8 @@ namespace PostSharp.VisualStudio.Services.Chat
                 {
                     if (this.serviceStatus == ChatServiceStatus.Forbidden)
                         this.StopService();
+                    else if (this.timer != null)
+                        this.timer.Enabled = true;
                 }
                 finally
                 {
