@@ -275,6 +275,17 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
         public void Dispose()
         {
+            this.CancelPreviousLoad();
+
+            if ( this.fileWatcher != null )
+            {
+                this.fileWatcher.EnableRaisingEvents = false;
+                this.fileWatcher.Changed -= this.OnFileChanged;
+                this.fileWatcher.Deleted -= this.OnFileChanged;
+                this.fileWatcher.Renamed -= this.OnFileChanged;
+                this.fileWatcher.Dispose();
+                this.fileWatcher = null;
+            }
         }
     }
 }
