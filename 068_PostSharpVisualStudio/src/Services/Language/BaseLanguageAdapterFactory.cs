@@ -58,9 +58,9 @@ namespace PostSharp.VisualStudio.Services.Language
                     return normalizedKind;
                 }
 
-                // Only reached when the unique name is known; a null kind would make the lookup
-                // throw.
-                if (unsupportedProjectKinds.TryGetValue(kind, out normalizedKind))
+                // Only reached when the unique name is known; a null kind skips the lookup,
+                // which would otherwise throw.
+                if (kind != null && unsupportedProjectKinds.TryGetValue(kind, out normalizedKind))
                 {
                     return normalizedKind;
                 }

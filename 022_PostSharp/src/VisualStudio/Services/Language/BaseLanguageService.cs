@@ -66,7 +66,7 @@ namespace PostSharp.VisualStudio.Services.Language
                 }
 
                 // If not, test for a few unsupported project kinds.
-                if (unsupportedProjectKinds.TryGetValue(projectKind, out languageName))
+                if (projectKind != null && unsupportedProjectKinds.TryGetValue(projectKind, out languageName))
                 {
                     return languageName;
                 }

@@ -54,7 +54,7 @@ namespace PostSharp.VisualStudio.Services.Language
                     return description;
                 }
 
-                if ( unsupportedProjectKinds.TryGetValue( guid, out description ) )
+                if ( guid != null && unsupportedProjectKinds.TryGetValue( guid, out description ) )
                 {
                     return description;
                 }
