@@ -64,6 +64,8 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
 
                 // Indicates whether the current token character completes a token.
                 bool isString = false;
+                // Indicates whether the current token character starts a new line.
+                bool isNewLine = false;
                 // ignore is how many copies of the delimiter to emit as a token of its own; next
                 // is how many extra characters to skip past it, with -1 meaning stop tokenizing.
                 int ignore = 0, next = 0;
@@ -116,6 +118,10 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                             break;
                         }
 
+                        // Make sure to ignore a single colon inside of strings.
+                        if ( isInString )
+                            break;
+
                         isString = true;
                         next = -1;
                         break;
@@ -124,8 +130,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                     // still emitted with the position it started on.
                     case '\n':
                         isString = true;
-                        lineStart++;
-                        columnStart = 1;
+                        isNewLine = true;
                         incrementsColumn = false;
                         break;
 
@@ -192,7 +197,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                                 }
 
                                 // Else, set the next line.
-                                next = nextLine - i;
+                                next = nextLine - tokenCharIndex - 1;
                                 break;
                         }
 
@@ -211,11 +216,10 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                         next = 0;
                         break;
 
-                    // Outside a string the backslash is skipped together with one following
-                    // character; inside a string it is skipped with two more, covering an escaped
-                    // character.
+                    // The backslash is skipped together with one following character; inside a
+                    // string this covers an escaped character.
                     case '\\':
-                        next = isInString ? 2 : 1;
+                        next = 1;
                         break;
 
                     default:
@@ -247,6 +251,13 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
 
                     // Save the index read.
                     currentTokenStart += next + 1;
+                }
+
+                // Move to the next line once the pending word has been emitted.
+                if ( isNewLine )
+                {
+                    lineStart++;
+                    columnStart = 1;
                 }
 
                 // If final index is -1, break.

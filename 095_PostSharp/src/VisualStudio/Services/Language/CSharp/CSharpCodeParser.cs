@@ -94,7 +94,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                             duplicate = 1;
                             skip = 1;
                         }
-                        else
+                        else if ( !isWithinString )
                         {
                             isBlank = true;
                             skip = -1;
@@ -138,7 +138,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                                     }
                                     else
                                     {
-                                        skip = index1 - index;
+                                        skip = index1 - tokenIndex - 1;
                                     }
                                     break;
                             }
@@ -152,7 +152,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
                         break;
 
                     case '\\':
-                        skip = isWithinString ? 2 : 1;
+                        skip = 1;
                         break;
 
                     default:
