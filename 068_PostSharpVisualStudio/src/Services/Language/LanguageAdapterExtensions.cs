@@ -29,11 +29,11 @@ namespace PostSharp.VisualStudio.Services.Language
                 nameVisitor = new NameVisitor();
             }
 
+            nameVisitor.Reset();
             nameVisitor.CodeElement = codeElement;
             languageAdapter.VisitCodeElement( codeElement, nameVisitor );
 
-            // If the walk never reaches the target, this returns whatever name was set by an
-            // earlier call on this thread, or null.
+            // If the walk never reaches the target, this returns null.
             return nameVisitor.CodeElementName;
         }
 
@@ -44,6 +44,11 @@ namespace PostSharp.VisualStudio.Services.Language
             public CodeElement CodeElement { get; set; }
 
             public string CodeElementName { get; private set; }
+
+            public void Reset()
+            {
+                this.CodeElementName = null;
+            }
 
             /// <summary>
             /// Returning false stops the walk once the target element is found; true keeps
