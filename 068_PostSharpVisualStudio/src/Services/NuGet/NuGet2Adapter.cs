@@ -111,6 +111,7 @@ namespace PostSharp.VisualStudio.Services.NuGet
         {
             VersionSpec versionSpec2 = typeForwardingService.CreateInstance<VersionSpec>();
             versionSpec2.MinVersion = typeForwardingService.CreateInstance<SemanticVersion>(minVersion);
+            versionSpec2.IsMinInclusive = true;
             if (maxVersion != null)
             {
                 versionSpec2.MaxVersion = typeForwardingService.CreateInstance<SemanticVersion>(maxVersion);
