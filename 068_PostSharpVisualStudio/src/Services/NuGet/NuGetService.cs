@@ -103,7 +103,8 @@ namespace PostSharp.VisualStudio.Services.NuGet
           get { return !nugetMissing.Value; }
         }
 
-        protected NuGetService( IEnumerable<INugetAdapter> nugetAdapters )
+        [ImportingConstructor]
+        protected NuGetService( [ImportMany] IEnumerable<INugetAdapter> nugetAdapters )
         {
           this.nugetAdapters = nugetAdapters;
           currentNugetAdapter = new Lazy<INugetAdapter>( () => nugetAdapters.FirstOrDefault( adapter => adapter.IsAvailable() ), LazyThreadSafetyMode.ExecutionAndPublication );
