@@ -25,6 +25,7 @@ namespace PostSharp.VisualStudio.Services.Packages
         [Reference]
         private readonly INuGetService nugetService;
 
+        [ImportingConstructor]
         protected RemovePostSharpService([NotNull] INuGetService nugetService)
         {
             this.nugetService = nugetService;
