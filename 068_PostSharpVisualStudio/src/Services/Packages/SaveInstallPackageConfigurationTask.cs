@@ -60,7 +60,7 @@ namespace PostSharp.VisualStudio.Services.Packages
 		/// <summary>
 		/// Initializes a new <see cref="SaveInstallPackageConfigurationTask"/>.
 		/// </summary>
-		protected SaveInstallPackageConfigurationTask( InstallPackageOptions options, IPackageService packageService )
+		internal SaveInstallPackageConfigurationTask( InstallPackageOptions options, IPackageService packageService )
 		{
 			this.options = options;
 			this.packageService = packageService;
