@@ -25,6 +25,6 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         /// its reader-writer lock.
         /// </summary>
         [Child]
-        public AdvisableCollection<AggregatableFieldViewModel> Members { get; private set; }
+        public AdvisableCollection<AggregatableFieldViewModel> Members { get; private set; } = new AdvisableCollection<AggregatableFieldViewModel>();
     }
 }

@@ -13,7 +13,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
         #region Members
 
         [Child]
-        public AdvisableCollection<AggregatableFieldViewModel> Members { get; private set; }
+        public AdvisableCollection<AggregatableFieldViewModel> Members { get; private set; } = new AdvisableCollection<AggregatableFieldViewModel>();
 
         #endregion
 

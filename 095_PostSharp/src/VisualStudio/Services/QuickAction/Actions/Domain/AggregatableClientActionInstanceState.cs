@@ -13,7 +13,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
     public class AggregatableClientActionInstanceState : CustomAttributeQuickActionInstanceState
     {
         [Child]
-        public AdvisableCollection<AggregatableFieldViewModel> Members { get; private set; }
+        public AdvisableCollection<AggregatableFieldViewModel> Members { get; private set; } = new AdvisableCollection<AggregatableFieldViewModel>();
 
 
         public void PopulateMembers(ICodeElement type)
