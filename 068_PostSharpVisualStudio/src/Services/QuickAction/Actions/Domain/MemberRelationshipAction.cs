@@ -36,8 +36,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Domain
                 // Edits must land in the document that declares the member, not the one showing
                 // the reference; First throws if no document path matches.
                 var memberDocument = compilationModel.Documents.First(s => s.Path == projectMember.Syntax.SyntaxTree.FilePath);
-                Member member = memberDocument.GetMemberFromMemberRef(memberRef);
-                this.ApplyChangesToMember(memberDocument, member);
+                Member targetMember = memberDocument.GetMemberFromMemberRef(memberRef);
+                this.ApplyChangesToMember(memberDocument, targetMember);
             }
         }
 
