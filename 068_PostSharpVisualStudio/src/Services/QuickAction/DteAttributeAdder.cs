@@ -28,10 +28,10 @@ namespace PostSharp.VisualStudio.Services.QuickAction
 
       string argumentList = null;
 
-      // Positional arguments come first, then named values as "Key=Value". Union drops duplicates,
-      // so two identical strings appear once.
+      // Positional arguments come first, then named values as "Key=Value". Concat keeps every entry,
+      // so two identical strings both appear.
       List<string> arguments = ((ICollection<string>)attribute.Arguments ?? new List<string>())
-        .Union(((IEnumerable<KeyValuePair<string, string>>)attribute.Properties ?? Enumerable.Empty<KeyValuePair<string, string>>())
+        .Concat(((IEnumerable<KeyValuePair<string, string>>)attribute.Properties ?? Enumerable.Empty<KeyValuePair<string, string>>())
           .Select(kv => $"{kv.Key}={kv.Value}")).ToList();
 
       // With no arguments the list stays null, and the bracket cleanup below runs.
@@ -118,8 +118,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
     }
 
     /// <summary>
-    /// Text insertion writes only Name and named values; positional Arguments are not included
-    /// here.
+    /// Text insertion writes Name, then positional Arguments, then named values.
     /// </summary>
     private static void CreateAttributeFromText(object element, AttributeDescription attribute, bool newLine)
     {
@@ -130,13 +129,26 @@ namespace PostSharp.VisualStudio.Services.QuickAction
       builder.Append('[');
       builder.Append(attribute.Name);
       var properties = attribute.Properties;
-      if (properties != null && properties.Count > 0)
+      var positional = (ICollection<string>)attribute.Arguments ?? new List<string>();
+      if (positional.Count > 0 || (properties != null && properties.Count > 0))
       {
         builder.Append('(');
         // Despite its name, "first" becomes true after the first pair, so a separator goes before
         // every later pair.
         bool first = false;
-        foreach (var kv in properties)
+        foreach (var arg in positional)
+        {
+          if (first)
+          {
+            builder.Append(", ");
+          }
+          else
+          {
+            first = true;
+          }
+          builder.Append(arg);
+        }
+        foreach (var kv in (IEnumerable<KeyValuePair<string, string>>)properties ?? Enumerable.Empty<KeyValuePair<string, string>>())
         {
           if (first)
           {
