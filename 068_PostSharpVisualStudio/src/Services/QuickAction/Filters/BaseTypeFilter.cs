@@ -49,10 +49,12 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
             hashCode = hashCode * 23 + base.CalculateHashCode();
             hashCode = hashCode * 23 + this.Inherited.GetHashCode();
 
+            var setHashCode = 0;
             foreach (var baseType in this.BaseTypes)
             {
-                hashCode = hashCode * 23 + baseType.GetHashCode();
+                setHashCode = unchecked(setHashCode + baseType.GetHashCode());
             }
+            hashCode = hashCode * 23 + setHashCode;
 
             return hashCode;
         }

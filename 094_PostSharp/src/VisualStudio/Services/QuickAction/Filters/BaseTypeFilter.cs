@@ -54,7 +54,7 @@
 
                 foreach (string s in this.BaseTypes)
                 {
-                    code = code * 23 + s.GetHashCode();
+                    code += s.GetHashCode();
                 }
 
                 return code;

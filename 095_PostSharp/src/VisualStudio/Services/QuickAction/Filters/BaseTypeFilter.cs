@@ -65,7 +65,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 
             foreach ( string baseType in this.BaseTypes )
             {
-                hashCode = hashCode * 23 + baseType.GetHashCode();
+                hashCode += baseType.GetHashCode();
             }
 
             return hashCode;
