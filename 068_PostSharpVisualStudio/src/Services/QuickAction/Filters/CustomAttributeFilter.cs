@@ -69,7 +69,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 
             foreach (var customAttribute in this.CustomAttributes)
             {
-                hasCode = hasCode * 23 + customAttribute.GetHashCode();
+                hasCode += customAttribute.GetHashCode();
             }
 
             return hasCode;

@@ -32,12 +32,13 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 
         protected override int CalculateHashCode()
         {
-            // Seeds with 17 and folds in the base hash and each name with factor 23.
+            // Seeds with 17, folds in the base hash with factor 23 and adds each name's hash, so the
+            // order of the names does not change it.
             int code = 17;
             code = code * 23 + base.CalculateHashCode();
 
             foreach (var s in this.strings)
-                code = code * 23 + s.GetHashCode();
+                code += s.GetHashCode();
 
             return code;
         }

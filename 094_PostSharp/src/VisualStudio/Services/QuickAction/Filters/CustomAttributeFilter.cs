@@ -77,7 +77,7 @@
 
             foreach (string s in this.CustomAttributes)
             {
-                code = code * 23 + s.GetHashCode();
+                code += s.GetHashCode();
             }
 
             return code;

@@ -97,7 +97,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 
             foreach ( string customAttribute in this.CustomAttributes )
             {
-                hashCode = hashCode * 23 + customAttribute.GetHashCode();
+                hashCode += customAttribute.GetHashCode();
             }
 
             return hashCode;

@@ -32,7 +32,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
 
             foreach (var s in this.strings)
             {
-                hashCode = hashCode*23 + s.GetHashCode();
+                hashCode += s.GetHashCode();
             }
 
             return hashCode;
