@@ -17,7 +17,7 @@ using ThreadHelper = Microsoft.VisualStudio.Shell.ThreadHelper;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [Immutable]
-    public abstract class QuickActionContext : IEquatable<QuickActionContext>
+    public abstract partial class QuickActionContext : IEquatable<QuickActionContext>
     {
         /// <summary>
         /// Reference marks a property the Immutable aspect does not treat as owned by this object,
