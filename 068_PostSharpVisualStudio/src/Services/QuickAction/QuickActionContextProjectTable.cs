@@ -98,6 +98,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         /// Readers take the read lock, so a lookup never observes a rebuild half done; null means
         /// the project is not in the table.
         /// </summary>
+        [Reader]
         public QuickActionContextProjectInfo GetQuickActionContextProjectInfo(Project project)
         {
             if (this.quickActionContextProjectInfos.TryGetValue(project, out var info))

@@ -71,6 +71,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             this.ProjectCollectionChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        [Reader]
         public QuickActionContextProjectInfo GetQuickActionContextProjectInfo(Project project)
         {
             return this.quickActionContextProjectInfos.TryGetValue(project, out QuickActionContextProjectInfo quickActionProjectInfo)
