@@ -7,7 +7,7 @@ using PostSharp.Patterns.Threading;
 namespace PostSharp.VisualStudio.Services.QuickAction
 {
     [ThreadAffine]
-    public class QuickActionEvaluationCache : IDisposable
+    public partial class QuickActionEvaluationCache : IDisposable
     {
         [Child]
         private AdvisableDictionary<EnvDTE.Project, QuickActionContextProjectInfo> cachedProjectInfos = new AdvisableDictionary<EnvDTE.Project, QuickActionContextProjectInfo>();
