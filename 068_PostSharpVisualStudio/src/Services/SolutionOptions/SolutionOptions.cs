@@ -91,6 +91,7 @@ namespace PostSharp.VisualStudio.Services.SolutionOptions
             this.Changed?.Invoke( this, EventArgs.Empty );
         }
 
+        [ImportingConstructor]
         protected SolutionOptions([Required]BuildEventsObserver buildEventsObserver )
         {
             this.buildEventsObserver = buildEventsObserver;
