@@ -32,6 +32,7 @@ namespace PostSharp.VisualStudio.Services.SolutionWideProcessing
             {
                 ProjectCollection.GlobalProjectCollection.DisableMarkDirty = true;
                 ProjectCollection.GlobalProjectCollection.SetGlobalProperty( solutionBuildIdPropertyName, Guid.NewGuid().ToString() );
+                ProjectCollection.GlobalProjectCollection.DisableMarkDirty = false;
             }
         }
 
@@ -46,6 +47,7 @@ namespace PostSharp.VisualStudio.Services.SolutionWideProcessing
                 {
                     ProjectCollection.GlobalProjectCollection.DisableMarkDirty = true;
                     ProjectCollection.GlobalProjectCollection.SetGlobalProperty( solutionBuildIdPropertyName, string.Empty );
+                    ProjectCollection.GlobalProjectCollection.DisableMarkDirty = false;
 
                     SolutionBuildHelper.GetSolutionBuildFinishedWaitHandle( globalPropertyValue ).Set();
                 }
