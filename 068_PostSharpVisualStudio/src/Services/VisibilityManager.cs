@@ -27,6 +27,7 @@ namespace PostSharp.VisualStudio.Services
 
     }
 
+    [Reader]
     public string GetVisibility( string registryKeyName )
     {
       if ( this.registryKey != null )
@@ -40,6 +41,7 @@ namespace PostSharp.VisualStudio.Services
       }
     }
 
+    [Writer]
     public void SetVisibility( string registryKeyName, string visibility )
     {
       // Skips the registry write when the stored value already matches; a null visibility throws
@@ -53,6 +55,7 @@ namespace PostSharp.VisualStudio.Services
         this.registryKey.SetValue( registryKeyName, visibility );
     }
         
+    [Writer]
     public void Clear()
     {
       // Assumes the key was opened; a null key throws here, unlike the other members.
@@ -65,6 +68,7 @@ namespace PostSharp.VisualStudio.Services
     [Reference]
     private RegistryKey registryKey;
 
+    [Writer]
     public void Dispose()
     {
       if ( this.registryKey != null )

@@ -33,11 +33,13 @@ namespace PostSharp.VisualStudio.Services
 			return Task.CompletedTask;
 		}
 
+		[Reader]
 		public string? GetVisibility(string registryKeyName)
 		{
 			return this.registryKey?.GetValue(registryKeyName, null) as string;
 		}
 
+		[Writer]
 		public void SetVisibility(string registryKeyName, string visibility)
 		{
 			if (visibility.Equals(this.GetVisibility(registryKeyName)))
@@ -46,6 +48,7 @@ namespace PostSharp.VisualStudio.Services
 			this.registryKey?.SetValue(registryKeyName, visibility);
 		}
 
+		[Writer]
 		public void Clear()
 		{
 			foreach (string valueName in this.registryKey!.GetValueNames())
@@ -54,6 +57,7 @@ namespace PostSharp.VisualStudio.Services
 			}
 		}
 
+		[Writer]
 		protected override void Dispose(bool disposing)
 		{
 			this.registryKey?.Dispose();

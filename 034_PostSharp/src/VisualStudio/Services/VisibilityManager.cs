@@ -31,6 +31,7 @@ internal partial class VisibilityManager : AsyncInitializedObject
         return Task.CompletedTask;
     }
 
+    [Reader]
     public string? GetVisibility( string registryKeyName )
     {
         var visibility = this.registryKey?.GetValue(registryKeyName) as string;
@@ -38,6 +39,7 @@ internal partial class VisibilityManager : AsyncInitializedObject
         return visibility;
     }
 
+    [Writer]
     public void SetVisibility( string registryKeyName, string visibility )
     {
         if ( visibility.Equals(this.GetVisibility(registryKeyName)) )
@@ -48,6 +50,7 @@ internal partial class VisibilityManager : AsyncInitializedObject
         this.registryKey?.SetValue(registryKeyName, visibility);
     }
 
+    [Writer]
     public void Clear()
     {
         foreach ( var valueName in this.registryKey.GetValueNames() )
@@ -56,6 +59,7 @@ internal partial class VisibilityManager : AsyncInitializedObject
         }
     }
 
+    [Writer]
     protected override void Dispose( bool disposing )
     {
         this.registryKey?.Dispose();

@@ -31,6 +31,7 @@ namespace PostSharp.VisualStudio.Services
         /// The visibility, that can be <see cref="VS.Visibility.Visible"/>, <see cref="VS.Visibility.Ignored"/>, or <see cref="VS.Visibility.Hidden"/>,
         /// or <b>null</b>.
         /// </returns>
+        [Reader]
         public string GetVisibility(string registryKeyName)
         {
             if ( this.registryKey == null)
@@ -47,6 +48,7 @@ namespace PostSharp.VisualStudio.Services
         /// </summary>
         /// <param name="registryKeyName">The "registryKey" as specified in the <see cref="GetVisibility"/> method.</param>
         /// <param name="visibility">a visibility string ("visible", "ignored" or "invisible").</param>
+        [Writer]
         public void SetVisibility( string registryKeyName, string visibility)
         {
             // Skip if it's the same value.
@@ -58,6 +60,7 @@ namespace PostSharp.VisualStudio.Services
             this.registryKey?.SetValue( registryKeyName, visibility );
         }
 
+        [Writer]
         public void Clear()
         {
             foreach (var valueName in this.registryKey.GetValueNames() )
@@ -66,6 +69,7 @@ namespace PostSharp.VisualStudio.Services
             }
         }
 
+        [Writer]
         public void Dispose()
         {
             this.registryKey?.Dispose();
