@@ -20,7 +20,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
     /// Thread-affine: constructing and calling GetParts must happen on the same thread.
     /// </summary>
     [ThreadAffine]
-    internal class UpgradePackageProcess : IWizardProcess
+    internal partial class UpgradePackageProcess : IWizardProcess
     {
         // Comments
         //   . the projectsWithCurrentVersion property matches IReadOnlyDictionary<EnvDTE.Project, Version> where
