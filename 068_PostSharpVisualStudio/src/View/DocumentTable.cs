@@ -49,6 +49,7 @@ namespace PostSharp.VisualStudio.View
             this.source.DocumentClosed += this.OnDocumentClosed;
         }
 
+        [Writer]
         private void OnDocumentAdded(object sender, DocumentEventArgs documentEventArgs)
         {
             // Additions arriving while the list is invalidated are dropped; the next full load
@@ -60,11 +61,13 @@ namespace PostSharp.VisualStudio.View
             }
         }
 
+        [Writer]
         private void OnDocumentRemoved(object sender, DocumentEventArgs documentEventArgs)
         {
             this.documents?.Remove(documentEventArgs.Document.FileName);
         }
 
+        [Writer]
         private void OnDocumentsCollectionInvalidated(object sender, EventArgs eventArgs)
         {
             // Null means no valid list until the source reloads or the IDE finishes starting;
@@ -94,6 +97,7 @@ namespace PostSharp.VisualStudio.View
         /// Builds a new dictionary from the source and replaces the old one, so any earlier entries
         /// are discarded.
         /// </summary>
+        [Writer]
         private void InitializeCollection()
         {
             var documents = this.source.GetDocuments();
@@ -107,12 +111,14 @@ namespace PostSharp.VisualStudio.View
             }
         }
 
+        [Reader]
         public ImmutableList<DocumentInfo> GetDocuments()
         {
             // Returns a snapshot, so callers can enumerate it while the table keeps changing.
             return this.documents?.Values.ToImmutableList() ?? ImmutableList<DocumentInfo>.Empty;
         }
 
+        [Reader]
         public DocumentInfo GetDocumentInfo(string filePath)
         {
             DocumentInfo document = null;

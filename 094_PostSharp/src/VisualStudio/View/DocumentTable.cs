@@ -40,6 +40,7 @@ namespace PostSharp.VisualStudio.View
             this.source.DocumentClosed += this.OnDocumentClosed;
         }
 
+        [Writer]
         private void OnDocumentAdded(object sender, DocumentEventArgs documentEventArgs)
         {
             if (this.documents != null)
@@ -48,6 +49,7 @@ namespace PostSharp.VisualStudio.View
             }
         }
 
+        [Writer]
         private void OnDocumentRemoved(object sender, DocumentEventArgs documentEventArgs)
         {
             if (this.documents != null)
@@ -56,6 +58,7 @@ namespace PostSharp.VisualStudio.View
             }
         }
 
+        [Writer]
         private void OnDocumentsCollectionChanged(object sender, EventArgs eventArgs)
         {
             this.documents = null;
@@ -79,6 +82,7 @@ namespace PostSharp.VisualStudio.View
             }
         }
 
+        [Writer]
         private void InitializeCollection()
         {
             var originalDocuments = this.source.GetDocuments();
@@ -94,6 +98,7 @@ namespace PostSharp.VisualStudio.View
         /// Gets all documents in the document table.
         /// </summary>
         /// <returns>Collection of documents in the document table.</returns>
+        [UpgradeableReader]
         public ImmutableList<DocumentInfo> GetDocuments()
         {
             this.EnsureCollectionIsInitialized();
@@ -106,6 +111,7 @@ namespace PostSharp.VisualStudio.View
         /// </summary>
         /// <param name="filePath">Path to the document.</param>
         /// <returns>Information about document located at the given path or null if such document doesn't exist.</returns>
+        [UpgradeableReader]
         public DocumentInfo GetDocumentInfo(string filePath)
         {
             this.EnsureCollectionIsInitialized();

@@ -31,16 +31,19 @@ namespace PostSharp.VisualStudio.View {
             this.source.DocumentClosed += this.OnDocumentClosed;
         }
 
+        [Writer]
         private void OnDocumentAdded(object sender, DocumentEventArgs documentEventArgs) {
             if (this.documents != null) {
                 this.documents[documentEventArgs.Document.FileName] = documentEventArgs.Document;
             }
         }
 
+        [Writer]
         private void OnDocumentRemoved(object sender, DocumentEventArgs documentEventArgs) {
             this.documents?.Remove(documentEventArgs.Document.FileName);
         }
 
+        [Writer]
         private void OnDocumentsCollectionInvalidated(object sender, EventArgs eventArgs) {
             this.documents = null;
         }
@@ -57,6 +60,7 @@ namespace PostSharp.VisualStudio.View {
             this.DocumentClosed?.Invoke(this, documentEventArgs);
         }
 
+        [Writer]
         private void InitializeCollection() {
             var documents = this.source.GetDocuments();
             this.documents = new AdvisableDictionary<string, DocumentInfo>(documents.Count, StringComparer.OrdinalIgnoreCase);
@@ -65,10 +69,12 @@ namespace PostSharp.VisualStudio.View {
             }
         }
 
+        [Reader]
         public ImmutableList<DocumentInfo> GetDocuments() {
             return this.documents?.Values.ToImmutableList() ?? ImmutableList<DocumentInfo>.Empty;
         }
 
+        [Reader]
         public DocumentInfo GetDocumentInfo(string filePath) {
             DocumentInfo documentInfo = null;
             return this.documents?.TryGetValue(filePath, out documentInfo) == true
