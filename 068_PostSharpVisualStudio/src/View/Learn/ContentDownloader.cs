@@ -56,7 +56,7 @@ namespace PostSharp.VisualStudio.View.Learn
 				dataWebClient.DownloadDataCompleted += OnDownloadCompleted;
 				dataWebClient.DownloadDataAsync(
 					new Uri( string.Format(
-						"http://www.content-host.example/embedded/content.xml?version={0}&client={1}",
+						"https://www.content-host.example/embedded/content.xml?version={0}&client={1}",
 						ApplicationInfo.Version, UserSettings.ClientId ) ), callback );
 			}
 			catch ( Exception ex )
