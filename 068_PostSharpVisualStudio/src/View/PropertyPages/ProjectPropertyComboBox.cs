@@ -59,7 +59,7 @@ namespace PostSharp.VisualStudio.View.PropertyPages
                     string value = parts[0];
                     string name = parts.Length > 1 ? parts[1] : value;
 
-                    this.Items[i] = new Item( value, name );
+                    this.Items[i] = new Item( name, value );
                 }
             }
         }
