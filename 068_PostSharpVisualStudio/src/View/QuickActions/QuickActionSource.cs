@@ -137,6 +137,7 @@ namespace PostSharp.VisualStudio.View.QuickActions
                 if (!this.optionsService.Value.EditorOptions.ShowSmartTags)
                 {
                     TraceUtility.TraceInformation("  feature disabled");
+                    return;
                 }
 
 
