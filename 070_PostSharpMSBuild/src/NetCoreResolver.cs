@@ -198,8 +198,8 @@ internal class NetCoreResolver
                     }
 
                 default:
-                    // ARM and other process architectures on Windows are not handled and throw.
-                    throw new InvalidOperationException();
+                    // ARM and other process architectures on Windows use the default executable.
+                    return NetCoreConstants.DotNetCliExecutable;
             }
         }
 
