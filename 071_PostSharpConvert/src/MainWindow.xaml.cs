@@ -143,7 +143,15 @@ namespace PostSharp.Convert
 
             // The pattern also matches other project kinds, which the switch below filters down to
             // C# and Visual Basic.
-            string[] files = Directory.GetFiles( folder, "*.*proj" );
+            string[] files;
+            try
+            {
+                files = Directory.GetFiles( folder, "*.*proj" );
+            }
+            catch ( UnauthorizedAccessException )
+            {
+                return;
+            }
             foreach ( string file in files )
             {
                 switch ( Path.GetExtension( file ) )
@@ -158,7 +166,15 @@ namespace PostSharp.Convert
                 }
             }
 
-            string[] subfolders = Directory.GetDirectories( folder );
+            string[] subfolders;
+            try
+            {
+                subfolders = Directory.GetDirectories( folder );
+            }
+            catch ( UnauthorizedAccessException )
+            {
+                return;
+            }
             foreach ( string subfolder in subfolders )
             {
                 // Source control metadata folders are skipped; the comparison ignores case.
@@ -171,7 +187,7 @@ namespace PostSharp.Convert
                         continue;
                 }
 
-                // Directory access errors are not caught here and end the thread-pool work item.
+                // Folders that cannot be read are skipped by the recursive call.
                 this.ScanFolder( subfolder );
             }
         }
@@ -279,12 +295,14 @@ namespace PostSharp.Convert
 
             this.taskDialog.Closing += ( o, args ) => this.closing = true;
 
+            TaskDialog convertDialog = this.taskDialog;
+
             ThreadPool.QueueUserWorkItem(
                 delegate
                     {
                         // Progress callbacks come from the worker thread and are marshalled to the
                         // UI thread to update the bar.
-                        this.ConvertProjects( selectedProjects, postsharpDirectory, prepareForSourceControl, i => this.Dispatcher.BeginInvoke( new Action( () => this.taskDialog.ProgressBar.Value = i ) ) );
+                        this.ConvertProjects( selectedProjects, postsharpDirectory, prepareForSourceControl, i => this.Dispatcher.BeginInvoke( new Action( () => convertDialog.ProgressBar.Value = i ) ) );
                     } );
 
             this.taskDialog.Show();
@@ -297,6 +315,7 @@ namespace PostSharp.Convert
         private void ConvertProjects( List<Project> projects, string postsharpDirectory, bool prepareForSourceControl, Action<int> progressAction )
         {
             int successes = 0, failures = 0;
+            TaskDialog dialog = this.taskDialog;
 
             // Collects exception details across all projects; the summary shown at the end does
             // not include this text.
@@ -329,11 +348,14 @@ namespace PostSharp.Convert
 
             this.Dispatcher.BeginInvoke(new Action(delegate
             {
-                if (!this.closing)
-                    this.taskDialog.Close();
-                // Cleared only after all projects are processed, so the progress callbacks queued
-                // earlier still find the dialog.
-                this.taskDialog = null;
+                if (this.taskDialog == dialog)
+                {
+                    if (!this.closing)
+                        this.taskDialog.Close();
+                    // Cleared only after all projects are processed, so the progress callbacks queued
+                    // earlier still find the dialog.
+                    this.taskDialog = null;
+                }
 
                 if (failures == 0)
                 {

@@ -99,7 +99,18 @@ namespace PostSharp.UI.Convert
         {
             if (closing) return;
 
-            foreach (string file in Directory.GetFiles(folder, "*.*proj"))
+            string[] files, subFolders;
+            try
+            {
+                files = Directory.GetFiles(folder, "*.*proj");
+                subFolders = Directory.GetDirectories(folder);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return;
+            }
+
+            foreach (string file in files)
             {
                 switch (Path.GetExtension(file))
                 {
@@ -111,7 +122,7 @@ namespace PostSharp.UI.Convert
                 }
             }
 
-            foreach (string subFolder in Directory.GetDirectories(folder))
+            foreach (string subFolder in subFolders)
             {
                 string subFolderName = Path.GetFileName(subFolder).ToLowerInvariant();
                 switch ( subFolderName )
@@ -227,6 +238,7 @@ namespace PostSharp.UI.Convert
         private void ConvertProjects(List<Project> projects, string postsharpDirectory, bool prepareForSourceControl, Action<int> progressAction)
         {
             int successes = 0, failures = 0;
+            ProgressWindow dialog = this.taskDialog;
 
             StringWriter writer = new StringWriter();
             ProjectConverter converter = new ProjectConverter(postsharpDirectory, writer);
@@ -254,8 +266,9 @@ namespace PostSharp.UI.Convert
             Dispatcher.BeginInvoke(new Action(delegate
                                                   {
 
-                                                      this.taskDialog.Close();
-                                                      this.taskDialog = null;
+                                                      dialog.Close();
+                                                      if (this.taskDialog == dialog)
+                                                          this.taskDialog = null;
                                                       if (failures == 0)
                                                       {
                                                           MessageBox.Show(this, String.Format("All {0} project(s) were successfully converted.", successes),
