@@ -304,7 +304,7 @@ namespace PostSharp.Frigate.Enumerators
 
             if ( this.IsHidden( parent ) )
             {
-                return this.FindLogicalParent( parent.Parent );
+                return this.FindLogicalParent( parent );
             }
 
             return parent;
