@@ -64,7 +64,7 @@ namespace PostSharp.Frigate.Enumerators
 
             // Remove this node from the parent node
             if ( parent.Parent != null )
-                parent.Parent.ExpandedChildren.Remove( activity );
+                parent.Parent.ExpandedChildren.Remove( parent.Node );
 
             // Update the total count.
             if ( this.ExpandedChildrenCount < totalDescendants )
