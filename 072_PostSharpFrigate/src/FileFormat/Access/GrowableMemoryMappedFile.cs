@@ -187,7 +187,7 @@ namespace PostSharp.Frigate.FileFormat.Access
 							growableMemoryMappedFileSection.Dispose();
 						}
 					}
-					if (this.IsReadOnly && this.FileMappingHandle != IntPtr.Zero)
+					if (this.FileMappingHandle != IntPtr.Zero)
 					{
 						Win32FileMapping.CloseHandle(this.FileMappingHandle);
 						this.FileMappingHandle = IntPtr.Zero;
