@@ -316,7 +316,7 @@ namespace PostSharp.Frigate.FileFormat.Access
                 this.lastSection = new LogFileSection( this, this.file.AllocateSection(), true );
                 this.sections.Add( this.lastSection.Rva, new WeakReference<LogFileSection>( this.lastSection ) );
 
-                return this.lastSection.AllocatePage( false );
+                return this.lastSection.AllocatePage( isShared );
             }
             finally
             {
