@@ -120,6 +120,11 @@ namespace PostSharp.Frigate.FileFormat.Access
         internal RecordAddress<FormattingStringRecord> WriteFormattingString( FormattingStringKey cacheKey, PostSharp.Patterns.Formatters.UnsafeString template,
             IReadOnlyList<FormattingStringParameterInfo> formattingStringParameters )
         {
+            var templateString = this.WriteString( template );
+
+            if (templateString.IsNull)
+                return default(RecordAddress<FormattingStringRecord>);
+
             var formattingString = this.ReserveRecord<FormattingStringRecord>( FormattingStringRecord.ComputeSize( formattingStringParameters.Count ) );
 
             if (formattingString.IsNull)
@@ -127,7 +132,7 @@ namespace PostSharp.Frigate.FileFormat.Access
 
 
             formattingString.Value->ParameterCount = (short) formattingStringParameters.Count;
-            formattingString.Value->Template = (RecordReference<StringRecord>) this.WriteString( template );
+            formattingString.Value->Template = (RecordReference<StringRecord>) templateString;
 
             for (int i = 0; i < formattingStringParameters.Count; i++)
             {
