@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Caching;
 using PostSharp.Frigate.Enumerators;
 using PostSharp.Frigate.Enumerators.NodeMapping;
@@ -46,7 +47,10 @@ namespace PostSharp.Frigate.Viewer.Activities
 
         protected void InvalidateCache()
         {
-            this.cache.Trim( 100 );
+            foreach ( string key in this.cache.Select( entry => entry.Key ).ToList() )
+            {
+                this.cache.Remove( key );
+            }
             this.itemZero = null;
         }
 
