@@ -283,6 +283,10 @@ namespace PostSharp.Frigate.Enumerators
             while ( this.expandState.IsExpanded( activity ) )
             {
                 var lastChild = this.FindLastLogicalChild( activity );
+                if ( lastChild.IsNull )
+                {
+                    break;
+                }
                 activity = lastChild;
                 this.CurrentDepth++;
             }

@@ -159,7 +159,14 @@ namespace PostSharp.Frigate.Viewer.Activities
         {
             while ( this.ExpandState.IsExpanded( node ) )
             {
-                node = this.FindLogicalLastChild( node );
+                ActivityAddress lastChild = this.FindLogicalLastChild( node );
+
+                if ( lastChild.IsNull )
+                {
+                    break;
+                }
+
+                node = lastChild;
                 this.CurrentDepth++;
             }
 
