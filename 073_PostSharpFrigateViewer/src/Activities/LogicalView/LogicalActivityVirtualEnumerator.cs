@@ -62,7 +62,7 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
         protected override ActivityAddress FindLogicalLastChild( ActivityAddress address )
         {
             if ( address == rootActivity )
-                return FindPreviousVisible( address.FirstChild );
+                return FindPreviousVisible( address.LastChild );
 
             return base.FindLogicalLastChild( address );
         }
