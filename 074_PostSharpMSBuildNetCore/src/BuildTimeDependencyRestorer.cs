@@ -438,9 +438,9 @@ namespace PostSharp.MSBuild.NetCore
 
 		static bool IsRestorableFramework( NuGetFramework framework )
 		{
-			return (framework.Framework.Equals( ".NETStandard", StringComparison.OrdinalIgnoreCase ) && framework.Version >= MinNetStandardVersion && framework.Platform == null) ||
-				   (framework.Framework.Equals( ".NETCoreApp", StringComparison.OrdinalIgnoreCase ) && framework.Version >= MinNetCoreAppVersion && (framework.Platform == null || framework.Platform == "Windows")) ||
-				   (framework.Framework.Equals( ".NETFramework", StringComparison.OrdinalIgnoreCase ) && framework.Version >= MinNetVersion && (framework.Platform == null || framework.Platform == "Windows"));
+			return (framework.Framework.Equals( ".NETStandard", StringComparison.OrdinalIgnoreCase ) && framework.Version >= MinNetStandardVersion && string.IsNullOrEmpty( framework.Platform )) ||
+				   (framework.Framework.Equals( ".NETCoreApp", StringComparison.OrdinalIgnoreCase ) && framework.Version >= MinNetCoreAppVersion && (string.IsNullOrEmpty( framework.Platform ) || string.Equals( framework.Platform, "Windows", StringComparison.OrdinalIgnoreCase ))) ||
+				   (framework.Framework.Equals( ".NETFramework", StringComparison.OrdinalIgnoreCase ) && framework.Version >= MinNetVersion && (string.IsNullOrEmpty( framework.Platform ) || string.Equals( framework.Platform, "Windows", StringComparison.OrdinalIgnoreCase )));
 		}
 
 		static void CreateReferencePackRestoreProject( NuGetFramework framework, string projectFilePath )
