@@ -889,7 +889,7 @@ namespace PostSharp.MSBuild
                 builder.Add(ToolsRuntimeOptions);
             }
 
-            builder.Add(finalToolPath);
+            builder.Add("\"" + finalToolPath + "\"");
             builder.Add(argsString);
 
             return string.Join(" ", builder);

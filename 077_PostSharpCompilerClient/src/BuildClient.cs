@@ -451,8 +451,8 @@ namespace PostSharp.Compiler.Client
                         }
 
                         args1 = !string.IsNullOrEmpty(runtimeVersion)
-                            ? $"--fx-version {runtimeVersion} {toolsPath} {args}" 
-                            : $"{toolsPath} {args}";
+                            ? $"--fx-version {runtimeVersion} \"{toolsPath}\" {args}" 
+                            : $"\"{toolsPath}\" {args}";
 
                         if (!ToolInvocationHelper.InvokeTool(this.logger, dotNetCliExecutable, args1,
                             cancellationToken: cancellationToken, exitCode: out exitCode))

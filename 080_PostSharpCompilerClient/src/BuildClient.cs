@@ -293,18 +293,18 @@ namespace PostSharp.Compiler.Client
 
                     if ( node["assemblyIdentity"] is XmlElement assemblyIdentityNode && this.ProjectReferences != null )
                     {
-                        string assemblyName = assemblyIdentityNode["name"]?.Value;
+                        string assemblyName = assemblyIdentityNode.Attributes["name"]?.Value;
                         if ( assemblyName == null )
                         {
                             continue;
                         }
 
-                        string publicKeyToken = assemblyIdentityNode["publicKeyToken"]?.Value;
+                        string publicKeyToken = assemblyIdentityNode.Attributes["publicKeyToken"]?.Value;
                         var publicKeyTokenCombined = assemblyName + "," + publicKeyToken;
 
                         if ( systemAssemblies.TryGetValue( publicKeyTokenCombined, out AssemblyName dependencyAssemblyName ) )
                         {
-                            if ( node["bindingRedirect"]?["newVersion"]?.Value is string redirectionTargetString && Version.TryParse( redirectionTargetString, out var redirectionTarget )  )
+                            if ( node["bindingRedirect"]?.Attributes["newVersion"]?.Value is string redirectionTargetString && Version.TryParse( redirectionTargetString, out var redirectionTarget )  )
                             {
                                 if ( redirectionTarget > dependencyAssemblyName.Version )
                                 {
@@ -617,7 +617,7 @@ namespace PostSharp.Compiler.Client
                             args.Add( ToolsRuntimeOptions );
                         }
 
-                        args.Add( compilerPath );
+                        args.Add( "\"" + compilerPath + "\"" );
                         args.Add( commandLine );
 
                         if ( !ToolInvocationHelper.InvokeTool(
