@@ -55,7 +55,7 @@ namespace PostSharp.Compiler.Client
             {
                 cachedIsStrict =
                     Environment.GetEnvironmentVariable("POSTSHARPHOST_STRICT")
-                        ?.Equals("False", StringComparison.InvariantCultureIgnoreCase) == true;
+                        ?.Equals("True", StringComparison.InvariantCultureIgnoreCase) == true;
             }
 
             return cachedIsStrict.Value;
