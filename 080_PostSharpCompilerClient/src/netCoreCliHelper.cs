@@ -142,7 +142,7 @@ namespace PostSharp.Compiler.Client
 
                 // If the version is specified only as major.minor (no revision, typically because of wildcards),
                 // we search for an actual match.
-                if (userOverriddenVersion.Patch == 0 && !this.buildClient.ToolsRuntimeVersion.EndsWith(".0"))
+                if (userOverriddenVersion.Patch == 0 && this.buildClient.ToolsRuntimeVersion.Split('.').Length < 3)
                 {
                     runtimeVersion = installedRuntimeVersions.Values
                                          .Where(v => v.Version.Major == userOverriddenVersion.Major && v.Version.Minor == userOverriddenVersion.Minor)
@@ -492,9 +492,11 @@ namespace PostSharp.Compiler.Client
                         highestRuntimeVersion = runtimeVersion;                        
                     }
 
-                    installedRuntimeVersions.Add(
-                        runtimeVersion,
-                        new NetCoreRuntimeInfo(runtimeVersion, Path.Combine(directory, runtimeVersion.ToString()), order++));
+                    lock (installedRuntimeVersions)
+                    {
+                        installedRuntimeVersions[runtimeVersion] =
+                            new NetCoreRuntimeInfo(runtimeVersion, Path.Combine(directory, runtimeVersion.ToString()), order++);
+                    }
 
                 }
             }
