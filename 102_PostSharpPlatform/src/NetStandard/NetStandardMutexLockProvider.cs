@@ -47,8 +47,16 @@ namespace PostSharp.Platform.NetStandard
 				{
 					while (!timeoutTokenSource.Token.IsCancellationRequested)
 					{	
-						if (mutex.WaitOne(currentOneTryTimeout))
+						try
 						{
+							if (mutex.WaitOne(currentOneTryTimeout))
+							{
+								return true;
+							}
+						}
+						catch (AbandonedMutexException)
+						{
+							// The previous owner ended without releasing it; ownership has passed to this thread.
 							return true;
 						}
 						

@@ -64,8 +64,16 @@ namespace PostSharp.Platform.NetStandard
                     {
                         while ( !abortSource.Token.IsCancellationRequested )
                         {
-                            if ( mutex.WaitOne( initialTimeout ) )
+                            try
                             {
+                                if ( mutex.WaitOne( initialTimeout ) )
+                                {
+                                    return true;
+                                }
+                            }
+                            catch ( AbandonedMutexException )
+                            {
+                                // The previous owner ended without releasing it; ownership has passed to this thread.
                                 return true;
                             }
 
