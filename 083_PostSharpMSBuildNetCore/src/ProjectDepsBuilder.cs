@@ -444,8 +444,6 @@ namespace PostSharp.MSBuild.NetCore
                 if ( this.buildClient.AdditionalProbingPaths != null )
                 {
                     var additionalProbingPaths = this.buildClient.AdditionalProbingPaths.Split( ';' );
-                    // Additional probing paths are added to this array, but package directories
-                    // below are searched in assetsFile.PackageFolders only.
                     packageFolders = packageFolders.Concat( additionalProbingPaths ).ToArray();
                 }
 
@@ -507,7 +505,7 @@ namespace PostSharp.MSBuild.NetCore
 
                         string? dependencyPackageAbsolutePath = null;
 
-                        foreach ( var packageFolder in assetsFile.PackageFolders )
+                        foreach ( var packageFolder in packageFolders )
                         {
                             string dependencyPath = Path.Combine(
                                 packageFolder,
@@ -543,12 +541,11 @@ namespace PostSharp.MSBuild.NetCore
                             library.Sha512,
                             signaturePath );
 
-                        // Runtime and RuntimeTargets are combined; when Runtime is null only the
-                        // RuntimeTargets keys are used. When both are null the sequence is null,
-                        // and the foreach below throws.
+                        // Runtime and RuntimeTargets are combined; a null side contributes no
+                        // keys, so the sequence is empty when both are null.
                         var runtimeDependenciesKeys =
-                            targetDependency.Value.Runtime?.Concat( targetDependency.Value.RuntimeTargets?.Keys )
-                            ?? targetDependency.Value.RuntimeTargets?.Keys;
+                            ( targetDependency.Value.Runtime ?? Enumerable.Empty<string>() )
+                            .Concat( targetDependency.Value.RuntimeTargets?.Keys ?? Enumerable.Empty<string>() );
 
                         foreach ( var runtimeDependencyKey in runtimeDependenciesKeys )
                         {
