@@ -420,7 +420,7 @@ namespace PostSharp.MSBuild.NetCore
 
                         // Search paths where packages can be restored from.
                         string packagePath = null;
-                        foreach (var packageFolder in assetsFile.PackageFolders)
+                        foreach (var packageFolder in packageFolders)
                         {
                             string candidatePackagePath = Path.Combine(packageFolder, dependency.Key.Name.ToLowerInvariant(),
                                 dependency.Key.Version.ToNormalizedString());
@@ -454,7 +454,7 @@ namespace PostSharp.MSBuild.NetCore
 
                         // Process the "runtime" and "runtimeTargets" entries of the dependency; tombstones and signature files are skipped.
 
-                        var runtimeTargets = dependency.Value.Runtime?.Concat(dependency.Value.RuntimeTargets?.Keys) ?? dependency.Value.RuntimeTargets?.Keys;
+                        var runtimeTargets = (dependency.Value.Runtime ?? Enumerable.Empty<string>()).Concat(dependency.Value.RuntimeTargets?.Keys ?? Enumerable.Empty<string>());
                         foreach (var relativePath in runtimeTargets)
                         {
                             this.buildClient.Logger.LogVerbose($"Processing {relativePath}.");
