@@ -97,9 +97,12 @@ namespace PostSharp.Patterns.Caching
                     throw new InvalidOperationException("Another auto-refresh has begun " +
                         "before the previous one ended.");
                 }
-                // Task.Run moves the recomputation off the thread that raised the event, so that
-                // thread's thread-static context is left untouched.
-                autoRefreshTasks[key] = Task.Run(() => Context.AutoRefreshValue(args));
+                // The task moves the recomputation off the thread that raised the event, so that
+                // thread's thread-static context is left untouched. It is started only after it is
+                // stored, so its final write to the slot always comes after this one.
+                var autoRefreshTask = new Task(() => Context.AutoRefreshValue(args));
+                autoRefreshTasks[key] = autoRefreshTask;
+                autoRefreshTask.Start(TaskScheduler.Default);
             }
         }
 
@@ -215,17 +218,23 @@ namespace PostSharp.Patterns.Caching
                 var previousContext = currentContext;
                 BeginNewContext(key);
 
-                // A null result is stored as the NullValue marker so that it can be told apart
-                // from a miss, where GetItem returns null.
-                object value = valueProvider() ?? SpecialCacheValues.NullValue;
-                SetItem(key,
-                   value, configuration, currentContext.Dependencies);
+                try
+                {
+                    // A null result is stored as the NullValue marker so that it can be told apart
+                    // from a miss, where GetItem returns null.
+                    object value = valueProvider() ?? SpecialCacheValues.NullValue;
+                    SetItem(key,
+                       value, configuration, currentContext.Dependencies);
 
-                // Inner dependencies become outer dependencies. For example, if A calls cached B
-                // and B depends on object X, invalidating X also clears A.
-                previousContext?.Dependencies.AddRange(currentContext.Dependencies);
-                currentContext = previousContext;
-                return value;
+                    // Inner dependencies become outer dependencies. For example, if A calls cached B
+                    // and B depends on object X, invalidating X also clears A.
+                    previousContext?.Dependencies.AddRange(currentContext.Dependencies);
+                    return value;
+                }
+                finally
+                {
+                    currentContext = previousContext;
+                }
             }
 
             private static object GetValueOnCacheHit(CacheItem item)
@@ -245,33 +254,45 @@ namespace PostSharp.Patterns.Caching
             {
                 var args = (CacheItemRemovedArguments)argsObject;
                 var key = args.CacheItem.Key;
-                var autoRefreshInfo = autoRefreshInfos[key];
-
-                if (currentContext != null)
+                try
                 {
-                    // This should never happen, because we use new task for AutoRefresh.
-                    throw new InvalidOperationException("The auto-refresh cannot be called withing an existing context.");
+                    AutoRefreshInfo autoRefreshInfo;
+                    lock (autoRefreshSubscriptionLock)
+                    {
+                        if (!autoRefreshInfos.TryGetValue(key, out autoRefreshInfo))
+                        {
+                            return;
+                        }
+                    }
+
+                    if (currentContext != null)
+                    {
+                        // This should never happen, because we use new task for AutoRefresh.
+                        throw new InvalidOperationException("The auto-refresh cannot be called withing an existing context.");
+                    }
+                    BeginNewContext(key);
+
+                    object value = autoRefreshInfo.ValueProvider();
+
+                    // If the key was written again while the provider ran, the refresh throws instead
+                    // of overwriting that value.
+                    if (CacheConfiguration.Backend.ContainsKey(key))
+                    {
+                        throw new InvalidOperationException("The key exists in the cache immediately after removing from the cache.");
+                    }
+
+                    SetItem(
+                       key,
+                       value,
+                       autoRefreshInfo.Configuration, currentContext.Dependencies);
                 }
-                BeginNewContext(key);
-
-                object value = autoRefreshInfo.ValueProvider();
-
-                // If the key was written again while the provider ran, the refresh throws instead
-                // of overwriting that value.
-                if (CacheConfiguration.Backend.ContainsKey(key))
+                finally
                 {
-                    throw new InvalidOperationException("The key exists in the cache immediately after removing from the cache.");
+                    // Clearing the context and the task slot marks the refresh as finished, so the
+                    // next removal can start a new one.
+                    currentContext = null;
+                    autoRefreshTasks[key] = null;
                 }
-
-                SetItem(
-                   key,
-                   value,
-                   autoRefreshInfo.Configuration, currentContext.Dependencies);
-
-                // Clearing the context and the task slot marks the refresh as finished, so the
-                // next removal can start a new one.
-                currentContext = null;
-                autoRefreshTasks[key] = null;
             }
 
             /// <summary>
