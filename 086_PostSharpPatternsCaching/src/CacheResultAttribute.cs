@@ -22,7 +22,7 @@ namespace PostSharp.Patterns.Caching
         /// <summary>
         /// Passed to every aspect created in ProvideAspects, and serialized with the attribute.
         /// </summary>
-        private CacheItemConfiguration configuration;
+        private CacheItemConfiguration configuration = new CacheItemConfiguration();
 
         public CacheResultAttribute()
         {
@@ -94,8 +94,17 @@ namespace PostSharp.Patterns.Caching
         /// <param name="aspectInfo">Unused.</param>
         public override void CompileTimeInitialize(MethodBase method, AspectInfo aspectInfo)
         {
-            // Derived from the target method at build time.
-            this.configuration = new CacheItemConfiguration(method);
+            // Derived from the target method at build time, keeping any values set on the attribute.
+            var derived = new CacheItemConfiguration(method);
+            if (this.configuration != null)
+            {
+                if (this.configuration.Bucket != null) derived.Bucket = this.configuration.Bucket;
+                if (this.configuration.AutoRefresh.HasValue) derived.AutoRefresh = this.configuration.AutoRefresh;
+                if (this.configuration.AbsoluteExpiration.HasValue) derived.AbsoluteExpiration = this.configuration.AbsoluteExpiration;
+                if (this.configuration.SlidingExpirationOffset.HasValue) derived.SlidingExpirationOffset = this.configuration.SlidingExpirationOffset;
+                if (this.configuration.Priority.HasValue) derived.Priority = this.configuration.Priority;
+            }
+            this.configuration = derived;
         }
 
         /// <summary>

@@ -15,6 +15,10 @@ namespace PostSharp.Patterns.Caching.ConfigurationModel
         public TimeSpan? SlidingExpirationOffset { get; set; }
         public CacheItemPriority? Priority { get; set; }
 
+        public CacheItemConfiguration()
+        {
+        }
+
         public CacheItemConfiguration(object targetElement)
         {
             ProfileName = CacheHelper.GetCacheProfileName( targetElement );
