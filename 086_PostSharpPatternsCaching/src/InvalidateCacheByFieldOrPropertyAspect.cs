@@ -107,11 +107,12 @@ namespace PostSharp.Patterns.Caching
 				Invalidate(args.Instance);
 			}
 
-			// args.Value is the incoming value here, not the one being replaced. The before and
-			// after options therefore both invalidate dependents of the new value.
+			// args.Value is the incoming value here, not the one being replaced. The before option
+			// reads the stored value and invalidates dependents of the replaced value; the after
+			// option invalidates dependents of the new value.
 			if (configuration.OnSetByValue == LocationInterceptionBehavior.BeforeInvocation)
 			{
-				Invalidate(args.Value);
+				Invalidate(args.GetCurrentValue());
 			}
 
 			args.ProceedSetValue();
