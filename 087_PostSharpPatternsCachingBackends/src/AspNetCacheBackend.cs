@@ -47,7 +47,7 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache
             {
                 foreach (var objectDependency in objectDependencies)
                 {
-                    this.cache.Insert(objectDependency, Guid.Empty, null, Cache.NoAbsoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null);
+                    this.cache.Add(objectDependency, Guid.Empty, null, Cache.NoAbsoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null);
                 }
             }
 
