@@ -114,6 +114,11 @@ namespace PostSharp.VisualStudio.Debugging.Server
         /// </summary>
         private void Dispose(bool disposing)
         {
+            if (!disposing)
+            {
+                return;
+            }
+
             var associatedBreakpoints = AssociatedBreakpoints;
             foreach (var breakpoint in associatedBreakpoints)
             {
