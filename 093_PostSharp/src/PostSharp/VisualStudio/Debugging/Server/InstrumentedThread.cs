@@ -31,7 +31,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
 
         #region Internal static utilities
         /// <summary>
-        /// Compares the last element of the stack walk with the recorded top frame by frame base
+        /// Compares the first element of the stack walk with the recorded top frame by frame base
         /// and method only, ignoring offsets.
         /// </summary>
         public static bool IsCurrentFrameInstrumented(DkmThread thread)
@@ -46,12 +46,12 @@ namespace PostSharp.VisualStudio.Debugging.Server
             if (callStack.Length == 0) return false;
 
             // Non-CLR top frame.
-            var address = callStack[callStack.Length - 1].InstructionAddress as DkmClrInstructionAddress;
+            var address = callStack[0].InstructionAddress as DkmClrInstructionAddress;
             if (address == null) return false;
 
             // The method on top of the stack is not the same the one that we assumed is on top of the stack.
             return
-                context.GetTopFrame().FrameBase == callStack[callStack.Length - 1].FrameBase &&
+                context.GetTopFrame().FrameBase == callStack[0].FrameBase &&
                 context.GetTopFrame().MethodId == address.MethodId;
         }
 
@@ -310,7 +310,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
 
             if (callStack.Length != 0 && callStack[0].FrameBase != topFrame.FrameBase)
             {
-                DkmLog.Info("Error when removing frame [Base:{0}; Method:{1}; Offset:{2}] - top frame does not match.",
+                DkmLog.Info("Error when removing frame {0} - top frame does not match.",
                     DkmLog.Format(frame));
                 DkmLog.Info("Instrumented frames:\n{0}", GetDebugString(context));
                 ExceptionTracker.TrackCustom(true, true,
@@ -327,7 +327,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
 
             if (callStack.Length == 0)
             {
-                DkmLog.Info("Error when removing frame [Base:{0}; Method:{1}; Offset:{2}] - call stack is empty.",
+                DkmLog.Info("Error when removing frame {0} - call stack is empty.",
                     DkmLog.Format(frame));
                 DkmLog.Info("Instrumented frames:\n{0}", GetDebugString(context));
                 ExceptionTracker.TrackCustom(true, true, new[]
