@@ -71,9 +71,13 @@ namespace PostSharp.VisualStudio.Debugging.Server.Messaging
                 { 
                     return typeof(CustomMessageHelper).Assembly.GetType(typeName);
                 }
+                else if (typeName == typeof(Guid).FullName && assemblyName == typeof(Guid).Assembly.FullName)
+                {
+                    return typeof(Guid);
+                }
                 else
                 {
-                    return null;
+                    throw new SerializationException( $"Type '{typeName}' from assembly '{assemblyName}' cannot be deserialized." );
                 }
             }
         }
