@@ -512,7 +512,7 @@ namespace PostSharp.VisualStudio.Debugging.Server
             {
               DebuggerTrace.Current?.Info( "    This is async interception binding state machine. StepOverAspect is false. We step into the advice method." );
               stepper.ContinueStep( thread, DkmStepKind.Into );
-
+              eventDescriptor.Suppress();
               return;
             }
           }
