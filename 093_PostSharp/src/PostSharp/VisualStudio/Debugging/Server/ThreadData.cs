@@ -28,10 +28,10 @@ namespace PostSharp.VisualStudio.Debugging.Server
             if (callStack.Count == 0)
                 return false;
 
-            var frame = callStack[callStack.Count - 1].InstructionAddress as DkmClrInstructionAddress;
+            var frame = callStack[0].InstructionAddress as DkmClrInstructionAddress;
             if (frame == null)
                 return false;
-            return context.GetTopFrame().FrameBase == callStack[callStack.Count - 1].FrameBase
+            return context.GetTopFrame().FrameBase == callStack[0].FrameBase
                     && context.GetTopFrame().Method == frame.MethodId;
         }
 
