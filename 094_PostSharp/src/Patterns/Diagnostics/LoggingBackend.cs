@@ -200,7 +200,7 @@ namespace PostSharp.Patterns.Diagnostics
             }
 
             var context = currentContexts[this.handle];
-            if ( context == null )
+            if ( context == null || context.Backend != this )
             {
                 currentContexts[this.handle] = context = this.CreateThreadContext();
 
