@@ -11,7 +11,7 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
 {
     public abstract class TextLogRecordBuilder : LogRecordBuilder
     {
-        private static readonly char[] lineSeparators = new char[] { '\n', '\f' };
+        private static readonly char[] lineSeparators = new char[] { '\r', '\n', '\f' };
 
         private static readonly IFormatter<Type> typeFormatter = FormatterRepository<Formatters.LoggingFormattingRole>.Get<Type>();
         private static readonly IFormatter<double> durationFormatter = new DurationFormatter();

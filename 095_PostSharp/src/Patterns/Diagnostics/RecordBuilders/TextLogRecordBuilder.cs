@@ -16,7 +16,7 @@ namespace PostSharp.Patterns.Diagnostics.RecordBuilders
     /// </summary>
     public abstract class TextLogRecordBuilder : LogRecordBuilder
     {
-        private static readonly char[] lineSeparators = new[] { '\n', '\f' };
+        private static readonly char[] lineSeparators = new[] { '\r', '\n', '\f' };
         private static readonly IFormatter<double> durationFormatter = new ExecutionTimeFormatter();
         private static readonly IFormatter<int> intFormatter = FormatterRepository<LoggingFormattingRole>.Get<int>();
         private readonly UnsafeStringBuilder actionStringBuilder;
