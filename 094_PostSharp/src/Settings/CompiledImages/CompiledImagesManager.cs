@@ -295,6 +295,11 @@ namespace PostSharp.Settings.CompiledImages
                 }
             }
 
+            if (arguments.Length == 3)
+            {
+                return Task.FromResult(0);
+            }
+
             // Remove the final "& ".
             arguments.Remove(arguments.Length - 2, 2);
 
