@@ -1264,7 +1264,7 @@ namespace PostSharp.HQ
 
                 private static bool IsCamelCase( string word )
                 {
-                    if ( Regex.IsMatch( word, "|[A-Z]+|s" ) && Regex.IsMatch( word, "|[a-z]+|s" ) )
+                    if ( Regex.IsMatch( word, "[A-Z]" ) && Regex.IsMatch( word, "[a-z]" ) )
                     {
                         return true;
                     }

@@ -379,7 +379,7 @@ namespace PostSharp.Settings.Licensing
                 static bool IsCamelCase(string word)
                 {
                     //check to see if the string has any uppercase letters and any lower case letters
-                    if (Regex.IsMatch(word, @"|[A-Z]+|s") && Regex.IsMatch(word, @"|[a-z]+|s"))
+                    if (Regex.IsMatch(word, @"[A-Z]") && Regex.IsMatch(word, @"[a-z]"))
                     {
                         return true;
                     }
