@@ -135,7 +135,10 @@ namespace PostSharp.VisualStudio.Package.Services
         return false;
       }
 
-      return this.CheckCustomAttributes( context, filter, context.CodeElement, cancellationToken );
+      var codeType = context.CodeElement as CodeType;
+      return codeType != null
+               ? this.CheckCustomAttributes( context, filter, codeType, cancellationToken )
+               : this.CheckCustomAttributes( context, filter, context.CodeElement, cancellationToken );
 
     }
 

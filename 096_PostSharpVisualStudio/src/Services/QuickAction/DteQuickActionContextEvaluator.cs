@@ -155,7 +155,10 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 return false;
             }
 
-            return this.CheckCustomAttributes( context, filter, context.CodeElement, cancellationToken );
+            var codeType = context.CodeElement as CodeType;
+            return codeType != null
+                       ? this.CheckCustomAttributes( context, filter, codeType, cancellationToken )
+                       : this.CheckCustomAttributes( context, filter, context.CodeElement, cancellationToken );
         }
 
         protected override bool Evaluate( DteQuickActionContext context, FieldOrAutomaticPropertyFilter filter, CancellationToken cancellationToken )

@@ -129,7 +129,10 @@ namespace PostSharp.VisualStudio.Package.Services
             if ( context.ContextKind != QuickActionContextKind.Project )
                 return false;
 
-            return CheckCustomAttributes( context, filter, context.CodeElement, cancellationToken );
+            var codeType = context.CodeElement as CodeType;
+            return codeType != null
+                       ? CheckCustomAttributes( context, filter, codeType, cancellationToken )
+                       : CheckCustomAttributes( context, filter, context.CodeElement, cancellationToken );
         }
 
         protected override bool Evaluate( QuickActionContext context, DeclaringTypeCustomAttributeFilter filter,

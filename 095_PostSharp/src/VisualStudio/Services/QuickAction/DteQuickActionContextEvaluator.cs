@@ -163,7 +163,10 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 return false;
             }
 
-            return CheckCustomAttributes(context, filter, context.CodeElement, cancellationToken);
+            var codeType = context.CodeElement as CodeType;
+            return codeType != null
+                       ? CheckCustomAttributes(context, filter, codeType, cancellationToken)
+                       : CheckCustomAttributes(context, filter, context.CodeElement, cancellationToken);
         }
 
         protected override bool Evaluate(DteQuickActionContext context, FieldOrAutomaticPropertyFilter filter,
