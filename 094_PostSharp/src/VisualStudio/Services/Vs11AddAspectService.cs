@@ -14,6 +14,12 @@ namespace PostSharp.VisualStudio.Services
     {
         [Reference] private readonly DteQuickActionContextFactory contextFactory;
 
+        [ImportingConstructor]
+        public Vs11AddAspectService(DteQuickActionContextFactory contextFactory)
+        {
+            this.contextFactory = contextFactory;
+        }
+
         public override bool CanAddAspect()
         {
             return this.contextFactory.CreateForCurrentCaretPosition() != null;
