@@ -38,7 +38,7 @@ namespace PostSharp.Extensibility
 
         public static object[][] GetAsyncCallStack()
         {
-            return CurrentThreadContext?.Serialize();
+            return (GetCurrentContext.Invoke(CurrentContextAsyncLocal) ?? CurrentThreadContext)?.Serialize();
         }
 
         public static void EndAsyncCall(ref ContextStack context)

@@ -176,9 +176,9 @@ namespace PostSharp.Extensibility
         /// </summary>
         public static object[][] GetAsyncCallStack()
         {
-            // This reads the thread-static context, not the GetCurrentContext storage that
-            // BeginAsyncCall and EndAsyncCall maintain.
-            return CurrentThreadContext?.Serialize();
+            // This reads the GetCurrentContext storage that BeginAsyncCall and EndAsyncCall maintain,
+            // falling back to the thread-static context when that storage reports none.
+            return ( GetCurrentContext( CurrentContextAsyncLocal ) ?? CurrentThreadContext )?.Serialize();
         }
 
         /// <summary>
