@@ -160,10 +160,10 @@ namespace PostSharp.Patterns.Diagnostics
 
                 using ( var builder =
                     logger.GetRecordBuilder(
-                        new CustomLogRecordOptions( level, LogRecordKind.CustomActivityOutcome,
+                        new CustomLogRecordOptions( level, LogRecordKind.CustomRecord,
                             loggingSource.Options.Properties, attributes, messageName ), in callerInfo ) )
                 {
-                    builder.BeginWriteCustomActivityOutcome( messageName );
+                    builder.BeginWriteCustomActivityDescription( messageName );
                     writeAction( builder, formattingString, in parameters );
 
                     if ( exception != null )
