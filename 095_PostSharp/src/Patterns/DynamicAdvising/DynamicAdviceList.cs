@@ -221,6 +221,8 @@ namespace PostSharp.Patterns.DynamicAdvising
 
         public T QueryInterface<T>() where T : class
         {
+            EnsureInitialized();
+
             var dynamicAdvices = this.GetAdvicesForCurrentThread();
             // Stops at the first null slot. The first advice in Order that returns non-null wins.
             foreach ( IDynamicAdvice block in dynamicAdvices )
@@ -248,6 +250,8 @@ namespace PostSharp.Patterns.DynamicAdvising
         /// <returns><c>true</c> if the advice was removed, or <c>false</c> if the advice did not exist anymore in the list.</returns>
         public bool Unadvise(Type type)
         {
+            EnsureInitialized();
+
             bool lockTaken = false;
 
             try
