@@ -56,7 +56,7 @@ namespace PostSharp.Sdk.Collections
     {
       if ( this.HasValue )
       {
-        if ( !this.value.Equals( item ) )
+        if ( !EqualityComparer<V>.Default.Equals( this.value, item ) )
           return -1;
         else
           return 0;
@@ -140,7 +140,7 @@ namespace PostSharp.Sdk.Collections
     /// <returns>True if the element is the current <see cref="Singleton{V}"/>.</returns>
     public bool Contains( V item )
     {
-      return this.HasValue && this.value.Equals( item );
+      return this.HasValue && EqualityComparer<V>.Default.Equals( this.value, item );
     }
 
 
@@ -186,7 +186,7 @@ namespace PostSharp.Sdk.Collections
     {
       this.AssertWritable();
 
-      if ( this.HasValue && this.value.Equals( item ) )
+      if ( this.HasValue && EqualityComparer<V>.Default.Equals( this.value, item ) )
       {
         this.Clear();
         return true;
