@@ -15,7 +15,7 @@ namespace PostSharp.Settings.Vsx
     internal class CliVsxProcess : VsxProcess
     {
         [Child]
-        private CliObserver observer;
+        private CliObserver observer = new CliObserver();
 
         public async Task<CliExitCodes> RunAsync( CancellationToken cancellationToken )
         {

@@ -14,7 +14,7 @@ namespace PostSharp.Settings.Vsx
     class CliVsxProcess : VsxProcess
     {
         [PostSharp.Patterns.Model.Child]
-        CliObserver observer;
+        CliObserver observer = new CliObserver();
 
         public CliExitCodes Run(CancellationToken cancellationToken)
         {
