@@ -43,13 +43,13 @@ namespace PostSharp.Settings.Vsx
 
     public bool MustInstallVsxUnobtrusive(VsxPackage package)
     {
-      return VsVersions.Keys.Any(v => package.IsVsSupported(v) && this.vsxRepository.IsVsxInstalled(v, package,
+      return !VsVersions.Keys.Any(v => package.IsVsSupported(v) && this.vsxRepository.IsVsxInstalled(v, package,
         package.RequiredVersion)); 
     }
 
     public bool MustInstallVsxUnobtrusive(VsxPackage package, Version minimalVersion)
     {
-      return VsVersions.Keys.Any(v => package.IsVsSupported(v) && this.vsxRepository.IsVsxInstalled(v, package, minimalVersion)); 
+      return !VsVersions.Keys.Any(v => package.IsVsSupported(v) && this.vsxRepository.IsVsxInstalled(v, package, minimalVersion)); 
     }
 
     public bool MustUpdateVsx(VsxPackage package)
