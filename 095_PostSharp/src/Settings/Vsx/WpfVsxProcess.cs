@@ -52,7 +52,7 @@ namespace PostSharp.Settings.Vsx
         {
             global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder builder = new global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder(((global::PostSharp.Settings.Vsx.WpfVsxProcess )(this)), controller);
             this.Build(builder);
-            return builder.Parts.ToArray();
+            return builder.Parts == null ? new IWizardPart[0] : builder.Parts.ToArray();
         }
 
         [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
@@ -417,6 +417,16 @@ namespace PostSharp.Settings.Vsx
 
                 private PartsFieldAccessBinding()
                 {
+                }
+                static PartsFieldAccessBinding()
+                {
+                    locationInfo = global::PostSharp.Reflection.ReflectionHelper.GetLocation(typeof(global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder), typeof(global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder).GetMethod("get_parts", global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic, null, new global::System.Type[] {
+    }
+    , null), typeof(global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder).GetMethod("set_parts", global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic, null, new global::System.Type[] {
+        typeof(global::PostSharp.Patterns.Collections.AdvisableCollection<PostSharp.Settings.Wizard.IWizardPart>)
+    }
+    , null));
+                    singleton = new PartsFieldAccessBinding();
                 }
                 public override PostSharp.Reflection.DeclarationIdentifier DeclarationIdentifier
                 {
