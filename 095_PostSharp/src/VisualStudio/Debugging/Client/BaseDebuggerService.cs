@@ -38,10 +38,13 @@ namespace PostSharp.VisualStudio.Debugging.Client
         {
             // Import services. We wait until import happens because we need to work over MEF.
             GlobalServiceProvider.AddInitializeAction(
-                serviceProvider => AttributedModelServices.SatisfyImportsOnce(serviceProvider, this));
-            this.optionsService.DebuggerOptions.Changed += this.OnDebuggerOptionsChanged;
-            this.solutionOptions.Changed += this.OnDebuggerOptionsChanged;
-            this.DebuggerOptions = new CachedDebuggerOptions(this.optionsService, this.solutionOptions);
+                serviceProvider =>
+                {
+                    AttributedModelServices.SatisfyImportsOnce(serviceProvider, this);
+                    this.optionsService.DebuggerOptions.Changed += this.OnDebuggerOptionsChanged;
+                    this.solutionOptions.Changed += this.OnDebuggerOptionsChanged;
+                    this.DebuggerOptions = new CachedDebuggerOptions(this.optionsService, this.solutionOptions);
+                });
         }
 
         private void OnDebuggerOptionsChanged( object sender, EventArgs e )

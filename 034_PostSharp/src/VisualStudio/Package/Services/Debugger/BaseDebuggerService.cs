@@ -17,10 +17,12 @@ namespace PostSharp.VisualStudio.Package.Services.Debugger
         protected BaseDebuggerService()
         {
             PostSharp.VisualStudio.GlobalServiceProvider.AddInitializeAction(
-                serviceProvider => AttributedModelServices.SatisfyImportsOnce(serviceProvider, this));
-
-            this.optionsService.DebuggerOptions.Changed += this.OnDebuggerOptionsChanged;
-            this.DebuggerOptions = new CachedDebuggerOptions(this.optionsService.DebuggerOptions);
+                serviceProvider =>
+                {
+                    AttributedModelServices.SatisfyImportsOnce(serviceProvider, this);
+                    this.optionsService.DebuggerOptions.Changed += this.OnDebuggerOptionsChanged;
+                    this.DebuggerOptions = new CachedDebuggerOptions(this.optionsService.DebuggerOptions);
+                });
         }
 
         void OnDebuggerOptionsChanged(object sender, EventArgs e)
