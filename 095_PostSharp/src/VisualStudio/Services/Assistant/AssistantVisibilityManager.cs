@@ -14,6 +14,7 @@ namespace PostSharp.VisualStudio.Services.Assistant
         [Reference]
         private readonly VisibilityManager visibilityManager;
 
+        [ImportingConstructor]
         protected AssistantVisibilityManager( IOptionsService optionService ) 
         {
             this.visibilityManager = new VisibilityManager( optionService, "AssistantVisibility" );
