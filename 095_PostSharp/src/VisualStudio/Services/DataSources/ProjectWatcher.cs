@@ -260,6 +260,14 @@ namespace PostSharp.VisualStudio.Services.DataSources
 
         public void Dispose()
         {
+            if ( this.fileWatcher != null )
+            {
+                this.fileWatcher.EnableRaisingEvents = false;
+                this.fileWatcher.Dispose();
+                this.fileWatcher = null;
+            }
+
+            this.CancelPreviousLoad();
         }
     }
 }
