@@ -60,7 +60,7 @@ namespace PostSharp.VisualStudio.Services.Language
     public TextBufferRange LocateCodeElement( CodeElement codeType, DeclarationInfo declaration )
     {
       var visitor = new FindCodeElementVisitor( declaration.FullName, this.IsCaseSensitive ? StringComparison.InvariantCulture : StringComparison.InvariantCultureIgnoreCase );
-      if ( !this.VisitCodeElement( codeType, visitor ) )
+      if ( this.VisitCodeElement( codeType, visitor ) )
         return null;
 
       return visitor.CodeLocator.GetCodeLocation( visitor.CodeElement );
@@ -88,6 +88,7 @@ namespace PostSharp.VisualStudio.Services.Language
         if ( string.Equals( codeElementName, this.declarationName, this.stringComparison ) )
         {
           this.CodeElement = codeElement;
+          this.CodeLocator = codeLocator;
           return false;
         }
 
@@ -181,7 +182,8 @@ namespace PostSharp.VisualStudio.Services.Language
       // member signatures.
       var fullNameReplaced = fullName.Replace( ", ", "," );
 
-      activator.VisitCodeElement( fullNameReplaced, (CodeElement) codeType, null, DefaultCodeLocator );
+      if ( !activator.VisitCodeElement( fullNameReplaced, (CodeElement) codeType, null, DefaultCodeLocator ) )
+        return false;
       foreach ( CodeElement codeMember in codeType.Members.GetSafeEnumerable() )
       {
         try
