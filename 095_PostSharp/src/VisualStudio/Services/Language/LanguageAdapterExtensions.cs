@@ -43,8 +43,18 @@ namespace PostSharp.VisualStudio.Services.Language
             /// Gets or sets the code element for which we
             /// want the name.
             /// </summary>
+            public CodeElement CodeElement
+            {
+                get { return this.codeElement; }
+                set
+                {
+                    this.codeElement = value;
+                    this.CodeElementName = null;
+                }
+            }
+
             [Reference]
-            public CodeElement CodeElement { get; set; }
+            private CodeElement codeElement;
 
             /// <summary>
             /// Gets an encoded name of the code element.
