@@ -101,6 +101,7 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet
         {
             var spec = this.typeForwardingService.CreateInstance<VersionSpec>();
             spec.MinVersion = this.typeForwardingService.CreateInstance<SemanticVersion>( minVersion );
+            spec.IsMinInclusive = true;
 
             if ( maxVersion != null )
             {
@@ -141,7 +142,8 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet
 
             this.nugetMissing = this.packageInstallerObj == null || this.packageSourceProviderObj == null ||
                                 this.packageRepositoryFactoryObj == null || this.packageInstallerObj.Value == null ||
-                                this.packageSourceProviderObj.Value == null || this.packageRepositoryFactoryObj.Value == null;
+                                this.packageSourceProviderObj.Value == null || this.packageRepositoryFactoryObj.Value == null ||
+                                this.packageInstallerServicesObj == null || this.packageInstallerServicesObj.Value == null;
 
             if ( this.nugetMissing ) return;
 
