@@ -157,9 +157,10 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet
             }
         }
 
+        [ImportingConstructor]
         protected NuGetService(
             SVsServiceProvider serviceProvider,
-            IEnumerable<Lazy<INugetAdapter>> nugetAdapters,
+            [ImportMany] IEnumerable<Lazy<INugetAdapter>> nugetAdapters,
             [Required] PostSharpVersionResolver versionResolver,
             [Required] IOptionsService optionsService )
         {
