@@ -80,8 +80,8 @@ namespace PostSharp.VisualStudio.Services.Packages
         /// This depends on Aggregation50Package, so that field must stay declared above this one.
         /// </summary>
         public static readonly PackageSpec Model50Package = new(
-            "PostSharp.Patterns.Model", new( 4, 1 ), PackageCompatibilitySet.ModelPackage,
-            new[] { PostSharp41Package, Common40Package, Aggregation50Package }, true );
+            "PostSharp.Patterns.Model", new( 5, 0 ), PackageCompatibilitySet.ModelPackage,
+            new[] { PostSharp50Package, Common50Package, Aggregation50Package }, true );
 
         /// <summary>
         /// These last two reference only entries declared earlier.
