@@ -102,12 +102,27 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             sb.Append('[');
             sb.Append(attribute.Name);
 
+            var positionalArgs = attribute.Arguments ?? ImmutableList<string>.Empty;
             var namedArgs = attribute.Properties;
-            if (namedArgs != null && namedArgs.Count > 0)
+            if (positionalArgs.Any() || (namedArgs != null && namedArgs.Count > 0))
             {
                 sb.Append('(');
                 var firstArg = false;
-                foreach (var kv in namedArgs)
+                foreach (var arg in positionalArgs)
+                {
+                    if (firstArg)
+                    {
+                        sb.Append(", ");
+                    }
+                    else
+                    {
+                        firstArg = true;
+                    }
+
+                    sb.Append(arg);
+                }
+
+                foreach (var kv in namedArgs ?? Enumerable.Empty<KeyValuePair<string, string>>())
                 {
                     if (firstArg)
                     {
@@ -119,7 +134,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                     }
 
                     sb.Append(kv.Key);
-                    sb.Append(' ');
+                    sb.Append('=');
                     sb.Append(kv.Value);
                 }
 
