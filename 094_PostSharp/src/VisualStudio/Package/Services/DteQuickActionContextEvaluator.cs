@@ -129,6 +129,20 @@ namespace PostSharp.VisualStudio.Package.Services
                         }
                     }
                 }
+
+                if ( interfaces != null )
+                {
+                    enumerator = interfaces.GetEnumeratorSafe();
+                    while ( enumerator.MoveNext() )
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        var interfaceCodeType = enumerator.Current as CodeType;
+                        if ( interfaceCodeType != null && IsAssignableTo( interfaceCodeType, targetTypes, checkBaseTypes, cancellationToken ) )
+                        {
+                            return true;
+                        }
+                    }
+                }
             }
 
             return false;

@@ -144,6 +144,19 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                         }
                     }
                 }
+
+                if (implementedInterfaces != null)
+                {
+                    enumerator = implementedInterfaces.GetEnumeratorSafe();
+                    while (enumerator.MoveNext())
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        if (enumerator.Current is CodeType codeType && this.IsAssignableTo(codeType, targetTypes, checkBaseTypes, cancellationToken))
+                        {
+                            return true;
+                        }
+                    }
+                }
             }
 
             return false;
@@ -578,7 +591,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         {
             if (!QuickActionContextFactoryHelpers.TryGetProjectInfo(hierarchy, this.projectTable, out var targetProjectInfo))
             {
-                return null;
+                return Task.FromResult<QuickActionContext>(null);
             }
 
             return Task.FromResult<QuickActionContext>(new DteQuickActionContext(targetProjectInfo, fileCodeModel, codeElement));
