@@ -298,7 +298,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.QuickAction.Rewriters.Visua
                            .WithAdditionalAnnotations(Formatter.Annotation); // annotation for formatter
                 }
 
-                return node;
+                return base.VisitPropertyBlock(node);
             }
 
             /// <summary>

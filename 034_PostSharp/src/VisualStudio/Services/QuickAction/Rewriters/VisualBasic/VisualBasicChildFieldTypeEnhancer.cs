@@ -227,7 +227,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Rewriters.VisualBasic
           return propertyBlockSyntax.WithLeadingTrivia( this.oldProperty.GetLeadingTrivia() ).WithTrailingTrivia( this.oldProperty.GetTrailingTrivia() ).WithAdditionalAnnotations( Formatter.Annotation );
         }
 
-        return node;
+        return base.VisitPropertyBlock( node );
       }
 
       public override SyntaxNode VisitAssignmentStatement( AssignmentStatementSyntax node )
