@@ -38,7 +38,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services
         /// declaration in the current file (see GetReferenceTypeFields). The document is not
         /// checked.
         /// </summary>
-        public RoslynCodeElement([Required] ISymbol symbol, [Required] SyntaxNode syntaxNode, Document document)
+        public RoslynCodeElement([Required] ISymbol symbol, SyntaxNode syntaxNode, Document document)
         {
             this.symbol = symbol;
             this.Document = document;
