@@ -409,8 +409,8 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions
         }
 
         /// <summary>
-        /// Only the view events are unsubscribed. The buffer's ChangedLowPriority handler and the
-        /// timer's Tick handler remain attached.
+        /// The view events and the buffer's ChangedLowPriority handler are unsubscribed. The
+        /// timer's Tick handler remains attached.
         /// </summary>
         void Dispose(bool disposing)
         {
@@ -420,6 +420,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions
                 {
                     this.view.LayoutChanged -= this.OnLayoutChanged;
                     this.view.Caret.PositionChanged -= this.OnCaretPositionChanged;
+                    this.buffer.ChangedLowPriority -= this.OnBufferChanged;
 
                     this.quietPeriodTimer.Dispose();
                     this.view = null;

@@ -166,6 +166,7 @@ namespace PostSharp.VisualStudio.View.SmartTags
                     // Unsubscribe from events.
                     this.view.LayoutChanged -= this.OnLayoutChanged;
                     this.view.Caret.PositionChanged -= this.OnCaretPositionChanged;
+                    this.buffer.ChangedLowPriority -= this.OnBufferChanged;
 
                     this.quietPeriodTimer.Dispose();
 

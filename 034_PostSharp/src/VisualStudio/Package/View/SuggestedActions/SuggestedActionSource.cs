@@ -380,6 +380,7 @@ namespace PostSharp.VisualStudio.Package.View.SuggestedActions
                 {
                     this.view.LayoutChanged -= this.OnLayoutChanged;
                     this.view.Caret.PositionChanged -= this.OnCaretPositionChanged;
+                    this.buffer.ChangedLowPriority -= this.OnBufferChanged;
                     this.quietPeriodTimer.Dispose();
                     this.view = null;
                 }

@@ -347,6 +347,7 @@ namespace PostSharp.VisualStudio.Package.View.SmartTags
                 {
                     this.view.LayoutChanged -= this.OnLayoutChanged;
                     this.view.Caret.PositionChanged -= this.OnCaretPositionChanged;
+                    this.buffer.ChangedLowPriority -= this.OnBufferChanged;
 
                     this.quietPeriodTimer.Dispose();
 
