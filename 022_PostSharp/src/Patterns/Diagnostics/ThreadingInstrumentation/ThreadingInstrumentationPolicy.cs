@@ -133,7 +133,11 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
 
                 CallerInfo dynamicCallerInfo = CallerInfo.GetDynamic( 1 );
 
-                WaitCallback callback = (WaitCallback) args.Arguments[0];
+                if ( !( args.Arguments[0] is WaitCallback callback ) )
+                {
+                    args.Proceed();
+                    return;
+                }
 
                 LogLevelSource logSourceValue = logSource.Default;
                 string messageType = "ThreadPool." + args.Method.Name;

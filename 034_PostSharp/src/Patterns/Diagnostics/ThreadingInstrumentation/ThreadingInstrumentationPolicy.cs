@@ -162,7 +162,11 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             [OnMethodInvokeAdvice(LinesOfCodeAvoided = 0)]
             public static void QueueUserWorkItem( MethodInterceptionArgs args )
             {
-                var callback = (WaitCallback) args.Arguments[0];
+                if ( !( args.Arguments[0] is WaitCallback callback ) )
+                {
+                    args.Proceed();
+                    return;
+                }
                 var callerInfo = CallerInfo.GetDynamic(1);
 
                 using ( var activity = logSource.Default.OpenActivity( SemanticMessageBuilder.Semantic( "ThreadPool." + args.Method.Name, ("Method", callback.GetMethodInfo()) ), initiatorActivityOptions, callerInfo ) )

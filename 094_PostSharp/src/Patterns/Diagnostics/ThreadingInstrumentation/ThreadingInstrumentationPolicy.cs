@@ -521,7 +521,11 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
       [OnMethodInvokeAdvice( LinesOfCodeAvoided = 0 )]
       public static void QueueUserWorkItem( MethodInterceptionArgs args )
       {
-        var waitCallback = (WaitCallback)args.Arguments[0];
+        if ( !( args.Arguments[0] is WaitCallback waitCallback ) )
+        {
+          args.Proceed();
+          return;
+        }
         var callerInfo = GetCallerInfo();
 
         LogActivity activity = null;

@@ -439,7 +439,11 @@ namespace PostSharp.Patterns.Diagnostics.ThreadingInstrumentation
             [MethodInterceptionAdviceOptimization( MethodInterceptionAdviceOptimizations.None )]
             public static void QueueUserWorkItem( MethodInterceptionArgs args )
             {
-                WaitCallback callback = (WaitCallback) args.Arguments[0];
+                if ( !( args.Arguments[0] is WaitCallback callback ) )
+                {
+                    args.Proceed();
+                    return;
+                }
                 CallerInfo callerInfo = CallerInfo.GetDynamic( 1 );
 
                 using ( LogActivity<SemanticMessage<MethodInfo>> activity = logSource.Default.OpenActivity( SemanticMessageBuilder.Semantic( "ThreadPool." + args.Method.Name, ("Method", callback.GetMethodInfo()) ), initiatorActivityOptions, callerInfo ) )
