@@ -122,10 +122,10 @@ namespace PostSharp.Sdk.Buffers
             {
                 do
                 {
-                    ((int*) dest)[0] = ((int*) src)[0];
                     ((int*) dest)[-1] = ((int*) src)[-1];
                     ((int*) dest)[-2] = ((int*) src)[-2];
                     ((int*) dest)[-3] = ((int*) src)[-3];
+                    ((int*) dest)[-4] = ((int*) src)[-4];
                     dest -= kernelMinSize;
                     src -= kernelMinSize;
                 }
@@ -136,29 +136,29 @@ namespace PostSharp.Sdk.Buffers
             {
                 if ((count & 8) != 0)
                 {
-                    ((int*) dest)[0] = ((int*) src)[0];
                     ((int*) dest)[-1] = ((int*) src)[-1];
+                    ((int*) dest)[-2] = ((int*) src)[-2];
                     dest -= 8;
                     src -= 8;
                 }
 
                 if ((count & 4) != 0)
                 {
-                    ((int*) dest)[0] = ((int*) src)[0];
+                    ((int*) dest)[-1] = ((int*) src)[-1];
                     dest -= 4;
                     src -= 4;
                 }
 
                 if ((count & 2) != 0)
                 {
-                    ((short*) dest)[0] = ((short*) src)[0];
+                    ((short*) dest)[-1] = ((short*) src)[-1];
                     dest -= 2;
                     src -= 2;
                 }
 
                 if ((count & 1) != 0)
                 {
-                    dest[0] = src[0];
+                    dest[-1] = src[-1];
                 }
             }
         }
