@@ -222,7 +222,7 @@ namespace PostSharp.Compiler.Client.Pipe
             do
             {
                 var now = DateTime.Now;
-                var timeOut = now.AddMilliseconds( waitTimeout );
+                var timeOut = waitTimeout < 0 ? DateTime.MaxValue : now.AddMilliseconds( waitTimeout );
                 error = (int) ErrorCodes.ERROR_FILE_NOT_FOUND;
                 while ( error == (int) ErrorCodes.ERROR_FILE_NOT_FOUND && DateTime.Now < timeOut )
                 {
