@@ -100,7 +100,9 @@ namespace PostSharp.Convert
                 string targetReference = assemblies[name];
                 if ( targetReference == null )
                 {
+                    this.log.WriteLine( "{0}: removing reference {1}.", projectFileName, name );
                     reference.ParentNode.RemoveChild( reference );
+                    modifications++;
                 }
                 else
                 {
