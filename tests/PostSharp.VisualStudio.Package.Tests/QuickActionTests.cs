@@ -78,6 +78,8 @@ namespace Shop
     {
         [PostSharp.Patterns.Model.Child] public System.Collections.Generic.List<Order> Orders { get; set; }
         [PostSharp.Patterns.Model.Child] public Order Last { get; set; }
+        [PostSharp.Patterns.Model.Child] private System.Collections.Generic.List<Order> pending;
+        public System.Collections.Generic.List<Order> Pending { get { if ( pending == null ) pending = new System.Collections.Generic.List<Order>(); return pending; } }
     }
 
     [PostSharp.Patterns.Contracts.NotNull]
@@ -352,6 +354,19 @@ namespace Shop
             var action = Assert.Single( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Orders", catalogue ) ).Actions );
             Assert.Equal( "Change type to AdvisableCollection or AdvisableDictionary", action.Caption );
             Assert.Empty( ( await this.GetActionsAsync<PropertyDeclarationSyntax>( "Last", catalogue ) ).Actions );
+        }
+
+        // The child-field type change also retypes the collection that another property's getter assigns to the field.
+        [Fact]
+        public async Task ChildFieldTypeChangeRetypesTheFieldAssignedInAnotherProperty()
+        {
+            var (context, _) = await this.GetActionsAsync<VariableDeclaratorSyntax>( "pending" );
+            var rewriter = (IRoslynCodeEnhancer) await context.LanguageAdapter.GetRewriterAsync( new ChangeChildFieldTypeEnhancementSpec( context.CodeElement ), CancellationToken.None );
+            var solution = await rewriter.RewriteAsync( this.workspace.CurrentSolution, CancellationToken.None );
+
+            var text = ( await solution.GetDocument( this.document.Id ).GetTextAsync() ).ToString();
+            Assert.Matches( @"private AdvisableCollection<Order>\s*pending;", text );
+            Assert.Matches( @"pending = new AdvisableCollection<Order>\s*\(\);", text );
         }
     }
 }
