@@ -61,6 +61,26 @@ namespace PostSharp.Patterns.Diagnostics.Tests
         }
 
         [Fact]
+        public void ConsoleBackend_WritesEachLineOfAnExceptionWithWindowsLineBreaksOnce()
+        {
+            var output = new StringWriter();
+            var oldOut = System.Console.Out;
+            System.Console.SetOut( output );
+
+            try
+            {
+                LoggingServices.DefaultBackend = new ConsoleLoggingBackend { Options = { Theme = ConsoleThemes.None } };
+                LogSource.Get( typeof(SampleProgram) ).Error.Write( FormattedMessageBuilder.Formatted( "Cannot open" ), new InvalidOperationException( "disk\r\nfull" ) );
+            }
+            finally
+            {
+                System.Console.SetOut( oldOut );
+            }
+
+            AssertRecords( output.ToString(), "System.InvalidOperationException: disk" + Environment.NewLine, "full" + Environment.NewLine );
+        }
+
+        [Fact]
         public void TraceBackend_WritesToTheTraceListeners()
         {
             var output = new StringWriter();
