@@ -345,6 +345,22 @@ namespace Shop
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Crate", catalogue ) ).Actions );
         }
 
+        // Its dialog lists the reference fields of the class (here without the rule of [Disposable], so it is offered
+        // on the crate), for the user to choose their relationship.
+        [Fact]
+        public async Task AggregatableDialogListsTheReferenceFieldsOfTheClass()
+        {
+            var catalogue = new QuickActionProvider( new IQuickActionRule[] { new Services.QuickAction.Actions.Domain.ActionRuleAggregatableActionDiagnosticActionRule(
+                                                         new Services.QuickAction.Actions.Domain.AggregatableAttributeQuickActionDiagnosticActionRule[0] ) },
+                                                     this.evaluator, default );
+
+            var (context, actions) = await this.GetActionsAsync<ClassDeclarationSyntax>( "Crate", catalogue );
+            var instance = (Services.QuickAction.Actions.Domain.AggregatableClientActionInstance) await Assert.Single( actions ).CreateInstanceAsync( context, CancellationToken.None );
+            instance.State.PopulateMembers( context.CodeElement );
+
+            Assert.Equal( new[] { "Orders", "pending", "Last" }, instance.State.Members.Select( m => m.MemberName ) );
+        }
+
         // The child-field type rule (COM008): offered on a [Child] list, not on a [Child] of another type.
         [Fact]
         public async Task CatalogueOffersTheChildFieldTypeChangeOnChildCollectionsOnly()
