@@ -183,6 +183,16 @@ namespace Shop
             Assert.Empty( ( await this.GetActionsAsync<ClassDeclarationSyntax>( "Order" ) ).Actions );
         }
 
+        // The evaluation cache keys its results by filter: filters on the same names given in another order are equal,
+        // so they hash alike.
+        [Fact]
+        public void FiltersOnTheSameNamesInAnotherOrderHashAlike()
+        {
+            Assert.Equal( new BaseTypeFilter( "A", "B" ).GetHashCode(), new BaseTypeFilter( "B", "A" ).GetHashCode() );
+            Assert.Equal( new CustomAttributeFilter( "A", "B" ).GetHashCode(), new CustomAttributeFilter( "B", "A" ).GetHashCode() );
+            Assert.Equal( new LocationTypeFilter( "A", "B" ).GetHashCode(), new LocationTypeFilter( "B", "A" ).GetHashCode() );
+        }
+
         // The product's catalogue: the number contracts are offered on a numeric location, not on a string one.
         [Fact]
         public async Task CatalogueOffersTheNumberContractsOnNumbersOnly()
