@@ -86,6 +86,32 @@ namespace PostSharp.Tests
             Assert.Equal( unchecked( (int) 0x80070005 ), failure.HResult );
             HResultHelper.ThrowExceptionForHResult( 0 );
         }
+
+        [Fact]
+        public void TheDebuggerSeesTheAsyncCallsThatTheContextStorageRecords()
+        {
+            PostSharpDebuggerInterop.ContextStack stored = null;
+            var get = PostSharpDebuggerInterop.GetCurrentContext;
+            var set = PostSharpDebuggerInterop.SetCurrentContext;
+            PostSharpDebuggerInterop.GetCurrentContext = _ => stored;
+            PostSharpDebuggerInterop.SetCurrentContext = ( _, context ) => stored = context;
+            try
+            {
+                MethodInfo method = typeof(BuildTimeServicesTests).GetMethod( nameof(AsyncMethod), BindingFlags.NonPublic | BindingFlags.Static );
+                PostSharpDebuggerInterop.ContextStack frame = null;
+                PostSharpDebuggerInterop.BeginAsyncCall( ref frame, method.DeclaringType.TypeHandle, method.MethodHandle, method.DeclaringType.TypeHandle, method.MethodHandle );
+
+                object[][] stack = PostSharpDebuggerInterop.GetAsyncCallStack();
+
+                Assert.Single( stack );
+                Assert.Equal( method.MetadataToken, stack[0][2] );
+            }
+            finally
+            {
+                PostSharpDebuggerInterop.GetCurrentContext = get;
+                PostSharpDebuggerInterop.SetCurrentContext = set;
+            }
+        }
     
         // A type being woven: it has no serializer yet, the weaver's build-time provider serializes it.
         public sealed class Woven
