@@ -128,6 +128,25 @@ namespace PostSharp.Patterns.Model.Tests
             }
         }
 
+        // A handler that changes the object again at each event would loop for ever: the tracker stops it.
+        [Fact]
+        public void EndlessChangesFromHandlersAreStopped()
+        {
+            var person = new Person();
+            var looping = true;
+            person.PropertyChanged += ( sender, args ) =>
+            {
+                if ( looping )
+                {
+                    person.Age++;
+                }
+            };
+
+            Assert.Throws<NotifyPropertyChangedOverflowException>( () => person.Age = 1 );
+            looping = false;
+            NotifyPropertyChangedServices.RaiseEventsImmediate( person );
+        }
+
         [Fact]
         public void SignallingAnObjectWithoutTheAspectIsRefused()
         {
