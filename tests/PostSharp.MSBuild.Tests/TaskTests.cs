@@ -118,6 +118,18 @@ namespace PostSharp.MSBuild.Tests
         }
 
         [Fact]
+        public void ParseAssemblyNamesGivesTheFusionNameReadFromTheFile()
+        {
+            var build = new MSBuildRunner();
+
+            Assert.Equal( 0, build.RunTarget( $@"<Target Name='Test'>
+                <PostSharpParseAssemblyNames AssemblyNames='{typeof( TaskTests ).Assembly.Location}' FilterFileName='PostSharp.MSBuild.Tests'><Output TaskParameter='FilteredAssemblyNames' ItemName='F' /></PostSharpParseAssemblyNames>
+                <WriteLinesToFile File='names.txt' Lines=""@(F->'%(FusionName)')"" Overwrite='true' /></Target>" ) );
+
+            Assert.StartsWith( "PostSharp.MSBuild.Tests, Version=", File.ReadAllText( build.PathOf( "names.txt" ) ).Trim() );
+        }
+
+        [Fact]
         public void ParseProjectAssetsListsPackageAssemblies()
         {
             var build = new MSBuildRunner();
