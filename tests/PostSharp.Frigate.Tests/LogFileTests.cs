@@ -164,6 +164,25 @@ namespace PostSharp.Frigate.Tests
             }
         }
 
+        [Fact]
+        public void DisposingAWrittenLogClosesTheFile()
+        {
+            var path = this.NewPath( "closed.log" );
+            SampleLog.Write( path );
+
+            Assert.DoesNotContain( path, Directory.GetFiles( "/proc/self/fd" ).Select( ReadLink ) );
+        }
+
+        [DllImport( "libc" )]
+        private static extern int readlink( string path, byte[] buffer, int size );
+
+        private static string ReadLink( string link )
+        {
+            var buffer = new byte[4096];
+            var length = readlink( link, buffer, buffer.Length );
+            return length < 0 ? null : System.Text.Encoding.UTF8.GetString( buffer, 0, length );
+        }
+
         private static System.Collections.Generic.IEnumerable<ActivityModel> Children( ActivityModel activity )
         {
             for ( var child = activity.FirstChild; !child.IsNull; child = child.NextSibling )
