@@ -3,6 +3,7 @@ using PostSharp.Frigate.FileFormat;
 using PostSharp.Frigate.FileFormat.Access;
 using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Patterns.Formatters;
 using System;
 using System.IO;
 using System.Linq;
@@ -181,6 +182,24 @@ namespace PostSharp.Frigate.Tests
             var buffer = new byte[4096];
             var length = readlink( link, buffer, buffer.Length );
             return length < 0 ? null : System.Text.Encoding.UTF8.GetString( buffer, 0, length );
+        }
+
+        [Fact]
+        public unsafe void AFormattingStringIsNotWrittenWithoutItsTemplate()
+        {
+            using ( var log = LogFile.Create( this.NewPath( "full.log" ) ) )
+            {
+                // Fill the page up to the room of a formatting string record, too small for its template as well.
+                var page = log.AllocatePage();
+                var recordSize = RecordHeader.GetTotalSize( FormattingStringRecord.ComputeSize( 1 ), false );
+                page.ReserveRecord<StringRecord>( (int) ( log.PageSize - page.AllocatedSize ) - sizeof(RecordHeader) - recordSize );
+
+                var template = new UnsafeStringBuilderPool( 256, true, 1 ).GetInstance();
+                template.Append( new string( 'x', 100 ) );
+                var formattingString = page.WriteFormattingString( default, template.ToUnsafeString(), new FormattingStringParameterInfo[1] );
+
+                Assert.True( formattingString.IsNull || !formattingString.Value->Template.IsNull );
+            }
         }
 
         private static System.Collections.Generic.IEnumerable<ActivityModel> Children( ActivityModel activity )
