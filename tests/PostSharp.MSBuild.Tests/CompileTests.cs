@@ -38,6 +38,20 @@ namespace PostSharp.MSBuild.Tests
             Assert.Contains( $"error : The application to execute does not exist: '{intermediate}/PostSharp.Compiler.Hosting.CommandLine.dll'", build.Output );
         }
 
+        [Fact]
+        public void CompileStepStartsTheHostFromAnIntermediateDirectoryWithASpace()
+        {
+            var build = WriteProject();
+            build.Write( "tools/netcoreapp2.1/PostSharp.Compiler.Engine.dll", "" );
+            build.Write( "tools/netcoreapp2.1/PostSharp.Compiler.Hosting.CommandLine.deps.json",
+                "{\"runtimeTarget\":{\"name\":\".NETCoreApp,Version=v2.1\"},\"targets\":{\".NETCoreApp,Version=v2.1\":{}},\"libraries\":{}}" );
+
+            Assert.NotEqual( 0, build.Run( "build Lib.csproj -p:PostSharpToolsDirectory=tools -p:PostSharpReadyToRunDisabled=True " +
+                                           "-p:PostSharpDependencyRestoreDisabled=True -p:PostSharpNoProjectAssetsFile=True \"-p:IntermediateOutputPath=obj/with space/\"" ) );
+
+            Assert.Contains( $"does not exist: '{build.PathOf( "obj/with space/PostSharp" )}/PostSharp.Compiler.Hosting.CommandLine.dll'", build.Output );
+        }
+
         // A net48 console program that references the runtime library and holds an aspect; it imports the targets and
         // sets nothing else, so the client takes the .NET Framework tools laid out beside the targets.
         private static MSBuildRunner WriteProgram( string aspectBody )
