@@ -93,6 +93,20 @@ namespace PostSharp.Platform.Tests
         }
 
         [Fact]
+        public void MutexLock_AbandonedByAThreadThatEnded_IsAcquired()
+        {
+            using ( var systemLock = new NetStandardMutexLockProvider().Get( "test-" + Guid.NewGuid().ToString( "N" ) ) )
+            {
+                var owner = new Thread( () => systemLock.Lock( shortTimeout, CancellationToken.None ) );
+                owner.Start();
+                owner.Join();
+
+                Assert.True( systemLock.Lock( shortTimeout, CancellationToken.None ) );
+                systemLock.Unlock();
+            }
+        }
+
+        [Fact]
         public void Semaphore_LimitsParallelismAcrossHandles()
         {
             var provider = SystemServiceLocator.GetService<ISystemSemaphoreProvider>();
