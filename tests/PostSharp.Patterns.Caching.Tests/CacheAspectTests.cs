@@ -142,5 +142,14 @@ namespace PostSharp.Patterns.Caching.Tests
             Assert.Equal( "orders #2", CallGetOrders() );
             Assert.Equal( 2, repository.Calls );
         }
+
+        [Fact]
+        public void SettingsOfTheAttributeAreKeptAtBuildTime()
+        {
+            var attribute = new CacheResultAttribute { Bucket = "orders" };
+            attribute.CompileTimeInitialize( typeof(Repository).GetMethod( nameof(Repository.GetOrders) ), null );
+
+            Assert.Equal( "orders", attribute.Bucket );
+        }
     }
 }
