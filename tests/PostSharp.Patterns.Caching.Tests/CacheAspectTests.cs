@@ -1,7 +1,10 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Internals;
+using PostSharp.Patterns.Caching.API;
+using PostSharp.Patterns.Caching.Backends;
 using PostSharp.Patterns.Caching.Backends.AspNetCache;
 using PostSharp.Patterns.Caching.ConfigurationModel;
 using PostSharp.Patterns.Caching.KeyBuilders;
@@ -19,9 +22,15 @@ namespace PostSharp.Patterns.Caching.Tests
         public sealed class Repository
         {
             public int Calls;
+            public bool Throws;
 
             public string GetOrders( Customer customer )
             {
+                if ( this.Throws )
+                {
+                    throw new TimeoutException();
+                }
+
                 this.Calls++;
                 CacheController.Context.AddObjectDependency( customer );
                 return "orders #" + this.Calls;
@@ -143,6 +152,23 @@ namespace PostSharp.Patterns.Caching.Tests
             Assert.Equal( 2, repository.Calls );
         }
 
+        private static IMethodInterceptionAspect GetOrdersAspect( CacheResultAttribute attribute )
+        {
+            var getOrders = typeof(Repository).GetMethod( nameof(Repository.GetOrders) );
+            attribute.CompileTimeInitialize( getOrders, null );
+            return (IMethodInterceptionAspect) attribute.ProvideAspects( getOrders ).Single().Aspect;
+        }
+
+        private static string GetOrders( IMethodInterceptionAspect aspect, Repository repository, Customer customer )
+        {
+            var args = new MethodInterceptionArgsImpl<string>( repository, new Arguments<Customer> { Arg0 = customer } )
+                       {
+                           TypedBinding = GetOrdersBinding.Singleton, Method = typeof(Repository).GetMethod( nameof(Repository.GetOrders) )
+                       };
+            aspect.OnInvoke( args );
+            return args.TypedReturnValue;
+        }
+
         [Fact]
         public void SettingsOfTheAttributeAreKeptAtBuildTime()
         {
@@ -150,6 +176,42 @@ namespace PostSharp.Patterns.Caching.Tests
             attribute.CompileTimeInitialize( typeof(Repository).GetMethod( nameof(Repository.GetOrders) ), null );
 
             Assert.Equal( "orders", attribute.Bucket );
+        }
+
+        [Fact]
+        public void FailedCachedCallLeavesNoContextBehind()
+        {
+            Configure();
+
+            Assert.Throws<TimeoutException>( () => GetOrders( GetOrdersAspect( new CacheResultAttribute() ), new Repository { Throws = true }, new Customer() ) );
+            Assert.Throws<InvalidOperationException>( () => CacheController.Context.AddObjectDependency( new Customer() ) );
+        }
+
+        // A backend that reports the items that it is asked to remove.
+        private sealed class ReportingBackend : MemoryCachingBackend
+        {
+            protected override void RemoveItemCore( string key )
+            {
+                base.RemoveItemCore( key );
+                this.OnItemRemoved( key, CacheItemRemovalReason.Removal, this.Id );
+            }
+        }
+
+        [Fact]
+        public void RemovedItemWithoutAutoRefreshIsComputedAgain()
+        {
+            Configure();
+            CacheConfiguration.Backend = new ReportingBackend();
+            var repository = new Repository();
+            var customer = new Customer();
+            GetOrders( GetOrdersAspect( new CacheResultAttribute { AutoRefresh = true } ), repository, new Customer() );
+            var aspect = GetOrdersAspect( new CacheResultAttribute() );
+            Assert.Equal( "orders #2", GetOrders( aspect, repository, customer ) );
+
+            CacheConfiguration.Backend.RemoveItem( CacheConfiguration.KeyBuilder.BuildMethodKey(
+                typeof(Repository).GetMethod( nameof(Repository.GetOrders) ), new Arguments<Customer> { Arg0 = customer }, repository ) );
+
+            Assert.Equal( "orders #3", GetOrders( aspect, repository, customer ) );
         }
     }
 }
