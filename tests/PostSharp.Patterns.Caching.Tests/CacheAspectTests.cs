@@ -56,6 +56,20 @@ namespace PostSharp.Patterns.Caching.Tests
                 => ( (Repository) instance ).GetOrders( ( (Arguments<Customer>) arguments ).Arg0 );
         }
 
+        public sealed class Order
+        {
+            public Customer Customer;
+        }
+
+        private sealed class OrderCustomerBinding : LocationBinding<Customer>
+        {
+            public static readonly OrderCustomerBinding Singleton = new OrderCustomerBinding();
+
+            public override Customer GetValue( ref object instance, Arguments index, object aspectArgs ) => ( (Order) instance ).Customer;
+
+            public override void SetValue( ref object instance, Arguments index, Customer value, object aspectArgs ) => ( (Order) instance ).Customer = value;
+        }
+
         private sealed class UpdateOrdersBinding : MethodBinding
         {
             public static readonly UpdateOrdersBinding Singleton = new UpdateOrdersBinding();
@@ -212,6 +226,24 @@ namespace PostSharp.Patterns.Caching.Tests
                 typeof(Repository).GetMethod( nameof(Repository.GetOrders) ), new Arguments<Customer> { Arg0 = customer }, repository ) );
 
             Assert.Equal( "orders #3", GetOrders( aspect, repository, customer ) );
+        }
+
+        [Fact]
+        public void ReplacingAValueInvalidatesTheItemsOfTheReplacedValue()
+        {
+            Configure();
+            var configuration = new CacheInvalidationConfiguration { OnSetByValue = LocationInterceptionBehavior.BeforeInvocation };
+            configuration.AssignProfileNameByTarget( typeof(Order).GetField( nameof(Order.Customer) ) );
+            var invalidateAspect = new InvalidateCacheByFieldOrPropertyAspect( configuration );
+            var aspect = GetOrdersAspect( new CacheResultAttribute() );
+            var repository = new Repository();
+            var order = new Order { Customer = new Customer() };
+            var replaced = order.Customer;
+            Assert.Equal( "orders #1", GetOrders( aspect, repository, replaced ) );
+
+            invalidateAspect.OnSetValue( new LocationInterceptionArgsImpl<Customer>( order, null ) { TypedBinding = OrderCustomerBinding.Singleton, TypedValue = new Customer() } );
+
+            Assert.Equal( "orders #2", GetOrders( aspect, repository, replaced ) );
         }
     }
 }
