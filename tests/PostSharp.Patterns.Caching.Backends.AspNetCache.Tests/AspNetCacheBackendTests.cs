@@ -45,6 +45,16 @@ namespace PostSharp.Patterns.Caching.Backends.AspNetCache.Tests
         }
 
         [Fact]
+        public void SecondItemOnADependencyKeepsTheFirst()
+        {
+            var customer = new ObjectDependency( new Customer { Id = 7 } ) { Key = this.prefix + "customer:7" };
+            this.backend.SetItem( this.Item( "orders", "three orders", customer ), new CacheItemPolicy() );
+            this.backend.SetItem( this.Item( "invoices", "two invoices", customer ), new CacheItemPolicy() );
+
+            Assert.Equal( "three orders", this.backend.GetItem( this.prefix + "orders" )?.Value );
+        }
+
+        [Fact]
         public void ItemExpires()
         {
             this.backend.SetItem( this.Item( "absolute", 1 ), new CacheItemPolicy { AbsoluteExpiration = DateTimeOffset.Now.AddSeconds( 1 ) } );
