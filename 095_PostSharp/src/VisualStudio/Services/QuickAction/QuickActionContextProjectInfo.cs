@@ -13,7 +13,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         [Reference]
         public LibraryCompatibilitySet TargetFrameworks { get; }
 
-        protected QuickActionContextProjectInfo(bool isUwp, [Required] LibraryCompatibilitySet targetFrameworks)
+        public QuickActionContextProjectInfo(bool isUwp, [Required] LibraryCompatibilitySet targetFrameworks)
         {
             this.IsUwp = isUwp;
             this.TargetFrameworks = targetFrameworks;
