@@ -23,6 +23,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
         public event EventHandler ProjectCollectionChanged;
 
 
+        [ImportingConstructor]
         protected QuickActionContextProjectTable(IModelService source)
         {
             this.source = source;
