@@ -53,7 +53,8 @@ namespace PostSharp.VisualStudio.Services.QuickInfo
         // Resources.
         private static readonly FontFamily fontFamily = new FontFamily( "Segoe UI, MS UI Gothic" );
 
-        protected QuickInfoContentProvider( IServiceProvider serviceProvider )
+        [ImportingConstructor]
+        protected QuickInfoContentProvider( [Import( typeof(SVsServiceProvider) )] IServiceProvider serviceProvider )
         {
             this.shell2 = (IVsUIShell2) serviceProvider.GetService( typeof(SVsUIShell) );
             this.dte = (DTE) serviceProvider.GetService( typeof(SDTE) );
