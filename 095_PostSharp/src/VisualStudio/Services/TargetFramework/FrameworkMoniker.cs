@@ -116,7 +116,7 @@ namespace PostSharp.VisualStudio.Services.TargetFramework
 
             var builder = new StringBuilder(32);
             builder.Append(identifier);
-            builder.Append(",v");
+            builder.Append(",Version=v");
             builder.Append(version);
 
             if (!string.IsNullOrEmpty(profile))
