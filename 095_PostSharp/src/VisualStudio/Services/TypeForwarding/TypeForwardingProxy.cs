@@ -123,7 +123,7 @@ namespace PostSharp.VisualStudio.Services.TypeForwarding
             }
 
             // Unwrap function arguments
-            var args = new object[call.InArgCount];
+            var args = new object[call.ArgCount];
             for (int i = 0; i < args.Length; i++)
             {
                 object arg = call.GetArg(i);
@@ -157,7 +157,7 @@ namespace PostSharp.VisualStudio.Services.TypeForwarding
                     result = new TypeForwardingProxy(result, method.ReturnType, service).GetTransparentProxy();
                 }
             }
-            return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
         }
 
         internal TypeForwardingProxy(object obj, Type targetInterfaceType, TypeForwardingService service) : base(targetInterfaceType)

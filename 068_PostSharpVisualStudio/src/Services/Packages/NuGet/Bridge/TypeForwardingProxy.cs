@@ -119,7 +119,7 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet.Bridge
         methodMapping.Add( requestedMethodInfo, targetMethodInfo );
       }
 
-      var outMsgArgs = new object[methodCall.InArgCount];
+      var outMsgArgs = new object[methodCall.ArgCount];
       for ( int i = 0; i < outMsgArgs.Length; i++ )
       {
         var arg = methodCall.GetArg( i );
@@ -138,7 +138,7 @@ namespace PostSharp.VisualStudio.Services.Packages.NuGet.Bridge
         result = new TypeForwardingProxy( result, requestedMethodInfo.ReturnType ).GetTransparentProxy();
       }
 
-      return new ReturnMessage( result, null, 0, methodCall.LogicalCallContext, methodCall );
+      return new ReturnMessage( result, outMsgArgs, outMsgArgs.Length, methodCall.LogicalCallContext, methodCall );
     }
 
     public static object GetUnderlyingObject( object argument )
