@@ -334,6 +334,7 @@ namespace PostSharp.VisualStudio.Utils
             {
                 case vsCMElement.vsCMElementEnum:
                 case vsCMElement.vsCMElementClass:
+                case vsCMElement.vsCMElementInterface:
                 case vsCMElement.vsCMElementStruct:
                 case vsCMElement.vsCMElementDelegate:
                     return (CodeType)codeElement;

@@ -301,6 +301,7 @@ namespace PostSharp.VisualStudio.Utils
                 case vsCMElement.vsCMElementClass:
                 case vsCMElement.vsCMElementDelegate:
                 case vsCMElement.vsCMElementEnum:
+                case vsCMElement.vsCMElementInterface:
                 case vsCMElement.vsCMElementStruct:
                     return (CodeType)codeElement;
 
