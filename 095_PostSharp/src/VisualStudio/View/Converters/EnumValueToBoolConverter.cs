@@ -20,6 +20,9 @@ namespace PostSharp.VisualStudio.View.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            if (!(value is bool) || !(bool)value)
+                return Binding.DoNothing;
+
             return parameter;
         }
         #endregion
