@@ -39,6 +39,7 @@ namespace PostSharp.VisualStudio.View.Dialogs
 
         public QuickActionCategoryViewModel(QuickActionCategory category)
         {
+            this.Object = category;
             this.Name = category.Caption ?? category.Name;
             this.Children = new QuickActionInstanceViewModelCollection();
         }
