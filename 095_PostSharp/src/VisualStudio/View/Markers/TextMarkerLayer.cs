@@ -338,6 +338,9 @@ namespace PostSharp.VisualStudio.View.Markers
             ICollection<EnhancedCodeElement> enhancedCodeElements;
             this.textMarkerManager.CodeParsingService.TryGetEnhancedCodeElements(this.document, default(CancellationToken), out enhancedCodeElements);
 
+            if (enhancedCodeElements == null && this.enhancedSpans == null)
+                return;
+
             if (!this.ScanSnapshot(this.view.TextSnapshot, enhancedCodeElements))
                 return;
 
