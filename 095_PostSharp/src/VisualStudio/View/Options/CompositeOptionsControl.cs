@@ -11,6 +11,8 @@ namespace PostSharp.VisualStudio.View.Options
         public CompositeOptionsControl()
         {
             this.InitializeComponent();
+            this.Items = new AdvisableCollection<OptionsControl>();
+            this.Headers = new AdvisableCollection<Label>();
         }
 
         [Child( IsParentSurrogate = true )]
