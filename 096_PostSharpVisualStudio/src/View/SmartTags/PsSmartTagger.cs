@@ -328,7 +328,7 @@ namespace PostSharp.VisualStudio.View.SmartTags
 
             List<QuickActionInstanceViewModel> quickActions = this.GetQuickActions(CancellationToken.None).GetAwaiter().GetResult();
 
-            if (quickActions == null)
+            if (quickActions == null || quickActions.Count == 0)
             {
                 TraceUtility.TraceInformation("  no eligible quick action");
                 return null;

@@ -287,7 +287,7 @@ namespace PostSharp.VisualStudio.Package.View.SmartTags
             }
 
             var actions = this.GetQuickActions( CancellationToken.None ).GetAwaiter().GetResult();
-            if ( actions == null )
+            if ( actions == null || actions.Count == 0 )
             {
                 TraceUtility.TraceInformation( "  no eligible quick action" );
                 return null;
