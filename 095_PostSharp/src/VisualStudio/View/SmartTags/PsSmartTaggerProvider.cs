@@ -38,7 +38,7 @@ namespace PostSharp.VisualStudio.View.SmartTags
 
         private ITagger<SmartTag> CreateSmartTagger( ITextView textView, ITextBuffer buffer )
         {
-            if ( buffer == null || textView == null )
+            if ( this.disabled || buffer == null || textView == null )
                 return null;
 
             if ( buffer == textView.TextBuffer )
