@@ -410,7 +410,7 @@ namespace PostSharp.VisualStudio.Services.Language.CSharp
             {
                 stringBuilder.Append('.');
                 string memberName = method.MemberName;
-                if ((options & ClassViewNameOptions.NoSpaceInList) != 0)
+                if ((options & ClassViewNameOptions.NoSpaceInList) == 0)
                 {
                     memberName = memberName.Replace(",", ", ");
                 }
