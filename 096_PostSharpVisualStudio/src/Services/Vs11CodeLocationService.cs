@@ -30,6 +30,7 @@ namespace PostSharp.VisualStudio.Services
         [Reference] private readonly ILanguageAdapterFactory languageAdapterFactory;
         
 
+        [ImportingConstructor]
         protected Vs11CodeLocationService(SVsServiceProvider serviceProvider, ILanguageAdapterFactory languageAdapterFactory)
         {
             this.languageAdapterFactory = languageAdapterFactory;
