@@ -167,6 +167,7 @@ namespace PostSharp.VisualStudio.View.SmartTags
                     this.view.LayoutChanged -= this.OnLayoutChanged;
                     this.view.Caret.PositionChanged -= this.OnCaretPositionChanged;
                     this.buffer.ChangedLowPriority -= this.OnBufferChanged;
+                    this.quietPeriodTimer.Tick -= this.OnTick;
 
                     this.quietPeriodTimer.Dispose();
 
