@@ -38,6 +38,7 @@ namespace PostSharp.VisualStudio.View.SmartTags
         [Reference]
         private readonly System.ComponentModel.Composition.ICompositionService defaultCompositionService;
 
+        [ImportingConstructor]
         protected PsSmartTaggerProvider( IIdeService ideService, SVsServiceProvider serviceProvider,
                                          ISmartTagBroker smartTagBroker )
         {

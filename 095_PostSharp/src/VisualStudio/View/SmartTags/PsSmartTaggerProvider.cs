@@ -23,6 +23,7 @@ namespace PostSharp.VisualStudio.View.SmartTags
         private readonly bool disabled;
         [Reference] private readonly ICompositionService defaultCompositionService;
 
+        [ImportingConstructor]
         protected PsSmartTaggerProvider( IIdeService ideService, SVsServiceProvider serviceProvider, ISmartTagBroker smartTagBroker )
         {
             this.smartTagBroker = smartTagBroker;
