@@ -592,7 +592,11 @@ internal class EventInterceptionAspectWeaver : AspectWeaverTaskBase
                     }
                     else if (methodMappingContextItem == MethodMappingContextItem.EventInfo)
                     {
-                        local.EmitStore(writer, _ => this.EmitLoadOriginalArgs(_));
+                        local.EmitStore(writer, _ =>
+                        {
+                            this.EmitLoadOriginalArgs(_);
+                            _.EmitInstructionMethod(OpCodeNumber.Callvirt, this.Parent2.assets.GetEventMethod);
+                        });
                         isLocalReadOnly = false;
                     }
                     else

@@ -548,7 +548,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     public override void EmitStoreContextItemIntoLocal(MethodMappingContextItem methodMappingContextItem, InstructionWriter instructionWriter, ref LocalVariableSymbol local, out bool mayBeNull)
                     {
                         if (local == null)
-                            local = this.CreateContextItemLocal(methodMappingContextItem, instructionWriter);
+                            local = methodMappingContextItem == MethodMappingContextItem.EventInterceptionAdviceArgs
+                                        ? this.CreateContextItemLocal(methodMappingContextItem, instructionWriter)
+                                        : instructionWriter.MethodBody.RootInstructionBlock.DefineLocalVariable(this.parent.assets.EventInfoType,
+                                            DebuggerSpecialNames.GetVariableSpecialName("eventInfo", DebuggerSpecialVariableKind.ShortLived));
 
                         if (methodMappingContextItem == MethodMappingContextItem.EventInterceptionAdviceArgs)
                         {
@@ -568,12 +571,12 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 #pragma warning restore 618
                              // EventInfo is read through the same advice-args object as
                              // EventInterceptionAdviceArgs, so the same argument index and cast
-                             // apply; the base mapping reaches the event through the get_Event
-                             // method passed to its constructor.
+                             // apply; the event is then taken from it through get_Event.
                              instructionWriter.EmitInstructionByte(
                             OpCodeNumber.Ldarg_S, this.parent.semantic == MethodSemantics.Fire ? (byte) 4 : (byte) 3);
 
                             instructionWriter.EmitInstructionType(OpCodeNumber.Castclass, this.parent.assets.EventInterceptionArgsImplType);
+                            instructionWriter.EmitInstructionMethod(OpCodeNumber.Callvirt, this.parent.assets.EventInterceptionArgsGetEventMethod);
                             instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Stloc, local);
                             mayBeNull = false;
                         }
