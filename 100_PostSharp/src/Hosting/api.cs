@@ -60,6 +60,7 @@ internal unsafe interface INativeApi
     int LoadFile([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* result, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
     int LoadFilePair([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* first, out uint firstSize, out byte* second, out uint secondSize);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     int DecodeBuffer(byte* data, uint dataSize, out byte* result, out uint resultSize);
 }
 
