@@ -72,6 +72,8 @@ internal class NetCoreFrameworkPlatform : FrameworkPlatformBase
 
         if ( !context.FrameworkReferences.Any( r => r.Id == "Microsoft.NETCore.App" ) )
         {
+            this.targetingPacksId = HashHelper.GetStringHash( string.Empty );
+            this.typeIndexBase = new FrameworkName( FrameworkName.Identifier, FrameworkName.Version ).ToString();
             return;
         }
 

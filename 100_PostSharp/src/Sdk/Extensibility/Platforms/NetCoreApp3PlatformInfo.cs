@@ -71,6 +71,8 @@ namespace PostSharp.Sdk.Extensibility.Platforms
             // We don't have this dependency, no reference assemblies.
             if (!platformContext.FrameworkReferences.Any(x => x.Id == principalFrameworkReferenceName))
             {
+                targetingPacksId = HashHelper.GetStringHash(string.Empty);
+                typeIndexBaseDirectory = new FrameworkName(this.FrameworkName.Identifier, this.FrameworkName.Version).ToString();
                 return;
             }
 
