@@ -289,6 +289,11 @@ namespace PostSharp.Platform.WindowsPdb
             {
                 CoreTrace.DebugReader?.WriteLine( $"Loading document {i}." );
                 var document = this.LoadDocument( documents[i] );
+                if ( document == null )
+                {
+                    continue;
+                }
+
                 this._documents.Add( document );
                 documentMap[document.FileName!] = document;
             }
