@@ -211,7 +211,7 @@ internal class PropertyIntroducer : MemberIntroducer
                 targetProperty.Parameters.Capacity = sourceProperty.Parameters.Count;
                 foreach (ITypeSignature parameterType in sourceProperty.Parameters)
                 {
-                    targetProperty.Parameters.Add(parameterType.TranslateType(targetProperty.Module));
+                    targetProperty.Parameters.Add(parameterType.TranslateType(targetProperty.Module).MapGenericArguments(mergedGenericMap));
                 }
 
                 foreach (KeyValuePair<MethodSemanticDeclaration, IntroductionTarget> pair in linkedMembers)
