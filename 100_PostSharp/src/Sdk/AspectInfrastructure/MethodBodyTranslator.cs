@@ -282,7 +282,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             public override void EmitInstructionInt16(OpCodeNumber code, short operand)
             {
-                this.instructionWriter.EmitInstructionInt64(code, operand);
+                this.instructionWriter.EmitInstructionInt16(code, operand);
             }
 
             public override void EmitInstructionSingle(OpCodeNumber code, float operand)

@@ -343,7 +343,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
 			public override void EmitInstructionInt16( OpCodeNumber code, short operand )
 			{
-				instructionWriter.EmitInstructionInt64( code, operand );
+				instructionWriter.EmitInstructionInt16( code, operand );
 			}
 
 			public override void EmitInstructionSingle( OpCodeNumber code, float operand )
