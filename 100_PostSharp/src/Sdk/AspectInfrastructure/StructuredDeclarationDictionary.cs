@@ -196,7 +196,8 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
         internal bool Visit( Func<IMetadataDeclaration, bool> visitor )
         {
-            this.externalCollection.Visit( visitor );
+            if ( !this.externalCollection.Visit( visitor ) )
+                return false;
 
             Set<IMetadataDeclaration> visitedElements = new Set<IMetadataDeclaration>( this.currentModuleTransformations.Keys.Count );
 
@@ -274,7 +275,7 @@ namespace PostSharp.Sdk.AspectInfrastructure
 
             public int Count { get; private set; }
 
-            public void Visit( Func<IMetadataDeclaration, bool> visitor )
+            public bool Visit( Func<IMetadataDeclaration, bool> visitor )
             {
                 foreach ( TokenType tokenType in sortedTokenTypes )
                 {
@@ -283,10 +284,13 @@ namespace PostSharp.Sdk.AspectInfrastructure
                     {
                         foreach ( IMetadataDeclaration declaration in items.Keys )
                         {
-                            visitor( declaration );
+                            if ( !visitor( declaration ) )
+                                return false;
                         }
                     }
                 }
+
+                return true;
             }
 
             public T[] GetItems( IMetadataDeclaration targetElement )
