@@ -410,7 +410,8 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                 callerToHookTypeGenericMap = originatingType.GetGenericContext(GenericContextOptions.None); // neutral
                 hookContainerType = originatingType;
             }
-            else if (accessibility == MethodAttributes.Family || accessibility == MethodAttributes.FamORAssem ||
+            else if (accessibility == MethodAttributes.Family ||
+                     (accessibility == MethodAttributes.FamORAssem && !ReferenceEquals(targetMethodDef.DeclaringType.Module, module)) ||
                      (!virtualCall && targetMethodIsVirtual && !targetMethodIsLeaf))
             {
                 // In the last case, we need to pretend that the target type actually derives from the originating type, which
