@@ -226,6 +226,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines
                         foreach (GenericParameterDeclaration genericParameter in calledMethod.GenericParameters)
                         {
                             GenericParameterDeclaration newParameter = genericParameter.Clone(module);
+                            newMethod.GenericParameters.Add(newParameter);
                             newParameter.Constraints.AddRangeCloned(genericParameter.Constraints,
                                                                     declaringTypeToTargetTypeMap);
                         }
