@@ -111,6 +111,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     this.instanceLocal.EmitLoadAddress( instructionWriter );
                     if ( !cast )
                     {
+                        instructionWriter.EmitInstructionType( OpCodeNumber.Ldobj, this.parent.InstanceValueType );
                         instructionWriter.EmitInstructionType( OpCodeNumber.Box, this.parent.InstanceValueType );
                         return;
                     }

@@ -129,7 +129,7 @@ class GeneratedMoveNextMethodMappingWriter : MethodMappingWriter
         {
             if (instanceLocal != null)
             {
-                instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloca, instanceLocal);
+                instructionWriter.EmitInstructionLocalVariable(cast ? OpCodeNumber.Ldloca : OpCodeNumber.Ldloc, instanceLocal);
                 if (!cast)
                     instructionWriter.EmitInstructionType(OpCodeNumber.Box, parent.valueType);
                 return;
