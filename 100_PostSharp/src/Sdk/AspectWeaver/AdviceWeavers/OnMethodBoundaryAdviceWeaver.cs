@@ -333,17 +333,10 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
 
                 var legacyMode = handlerMethod.Method.Parameters.Count > 0 && handlerMethod.Method.Parameters[0].ParameterType.Equals( this.parent.assets.MethodExecutionArgsType );
 
-                if ((methodExecutionAdviceOptimizations & MethodExecutionAdviceOptimizations.EnableHandleException) == MethodExecutionAdviceOptimizations.None)
-                {
-                    advice = new PostSharp.Sdk.AspectWeaver.Transformations.AdviceInstance( handlerMethod,
-                        (int) methodExecutionAdviceOptimizations,
-                        adviceInfo,
-                        legacyMode );
-                }
-                else
-                {
-                    advice = default( PostSharp.Sdk.AspectWeaver.Transformations.AdviceInstance );
-                }
+                advice = new PostSharp.Sdk.AspectWeaver.Transformations.AdviceInstance( handlerMethod,
+                    (int) methodExecutionAdviceOptimizations,
+                    adviceInfo,
+                    legacyMode );
             }
 
             private SemanticallyAdvisedMethodKinds GetSemanticallyAdvisedMethods()
