@@ -738,11 +738,16 @@ namespace PostSharp.Sdk.AspectWeaver
                 TypeDefDeclaration aspectProviderType = module.FindType( aspectProvider.GetType() )
                         .GetTypeDefinition();
 
-                SymAspectInstance symAspectInstance = new SymAspectInstance( aspectProviderType );
+                SymAspectInstance symAspectInstance = null;
 
-                SymAspectUsage symAspectUsage =
-                        this.symAspectModule.CreateSymAspectUsage( aspectProviderType, module.AssemblyManifest );
-                symAspectUsage.Instances.Add( symAspectInstance );
+                if ( this.symAspectModule != null )
+                {
+                    symAspectInstance = new SymAspectInstance( aspectProviderType );
+
+                    SymAspectUsage symAspectUsage =
+                            this.symAspectModule.CreateSymAspectUsage( aspectProviderType, module.AssemblyManifest );
+                    symAspectUsage.Instances.Add( symAspectInstance );
+                }
 
                 this.PopulateAspectInstances(
                         MessageLocation.Unknown,
@@ -1013,7 +1018,10 @@ namespace PostSharp.Sdk.AspectWeaver
             this.EmitAspectInitialization( aspectWeaverInstance );
 
             this.Aspects.Add( aspectInstanceInfo.TargetElement, aspectWeaverInstance );
-            aspectInstanceInfo.SymAspectInstance.IsValid = true;
+            if ( aspectInstanceInfo.SymAspectInstance != null )
+            {
+                aspectInstanceInfo.SymAspectInstance.IsValid = true;
+            }
             aspectInstanceInfo.IsInitialized = true;
 
             this.PopulateAspectInstances( aspectWeaverInstance, newAspects );
@@ -1095,7 +1103,7 @@ namespace PostSharp.Sdk.AspectWeaver
             int countStaged = 0;
             if ( this.stagedAspects != null )
             {
-                stagedAspects = this.stagedAspects.GetItems( declaration );
+                stagedAspects = this.stagedAspects.GetItems( declaration ) ?? EmptyArray<AspectInstanceInfo>.GetInstance();
                 countStaged = stagedAspects.Length;
             }
 
@@ -1103,7 +1111,7 @@ namespace PostSharp.Sdk.AspectWeaver
             int countDiscovered = 0;
             if ( this.discoveredAspects != null )
             {
-                discoveredAspects = this.discoveredAspects.GetItems( declaration );
+                discoveredAspects = this.discoveredAspects.GetItems( declaration ) ?? EmptyArray<AspectInstanceInfo>.GetInstance();
 
                 foreach ( AspectInstanceInfo discoveredAspect in discoveredAspects )
                 {
