@@ -168,7 +168,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                                            this.stateMachineInfo.Kind == StateMachineKind.Iterator ||
                                            this.parent.semanticAdvisingHelper.IsAwaitableMethod( methodDef );
 
-                        if ( hasOnInvoke && this.parent.transformation != null && this.GetUnsupportedTargetAction() == UnsupportedTargetAction.Fallback )
+                        if ( hasOnInvoke && this.parent.transformation != null && this.GetUnsupportedTargetAction() == UnsupportedTargetAction.Ignore )
                         {
                             return;
                         }
@@ -236,7 +236,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                 }
 
 
-                if ( this.parent.transformation == null && this.GetUnsupportedTargetAction() == UnsupportedTargetAction.Ignore )
+                if ( this.parent.transformation == null && this.GetUnsupportedTargetAction() == UnsupportedTargetAction.Fallback )
                 {
                     MessageLocationExtensions.Write( AspectWeaverMessageSource.Instance, this.SymAspectInstance, SeverityType.Error, "LA0171", this.AspectWeaver.GetAspectDisplayName() );
                     return false;
