@@ -13,6 +13,7 @@ using PostSharp.Sdk.Extensibility;
 using PostSharp.Sdk.Extensibility.Licensing;
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace PostSharp.Sdk.AspectWeaver
 {
@@ -25,7 +26,16 @@ namespace PostSharp.Sdk.AspectWeaver
       public int Compare(AspectWeaverPlugIn x, AspectWeaverPlugIn y)
       {
         // PlugIns are sorted in the reverse order of their priority so that higher levels (smaller numbers) are first.
-        return x.Priority.CompareTo(y.Priority);
+        int result = x.Priority.CompareTo(y.Priority);
+        if (result != 0 || ReferenceEquals(x, y))
+          return result;
+
+        // Distinct plug-ins with the same priority must all be kept in the set.
+        result = string.CompareOrdinal(x.GetType().FullName, y.GetType().FullName);
+        if (result != 0)
+          return result;
+
+        return RuntimeHelpers.GetHashCode(x).CompareTo(RuntimeHelpers.GetHashCode(y));
       }
     }
 
