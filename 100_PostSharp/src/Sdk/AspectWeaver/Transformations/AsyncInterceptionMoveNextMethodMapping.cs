@@ -115,6 +115,8 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         instructionWriter.EmitInstructionType( OpCodeNumber.Box, this.parent.InstanceValueType );
                         return;
                     }
+
+                    return;
                 }
 
                 var isValueType = this.parent.IsValueType;
