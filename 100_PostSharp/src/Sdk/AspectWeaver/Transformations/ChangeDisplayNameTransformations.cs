@@ -281,7 +281,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
 
           foreach (var parameter in sourceProperty.Parameters)
           {
-            newProperty.Parameters.Add(parameter.TranslateType(newProperty.Module));
+            newProperty.Parameters.Add(parameter.TranslateType(newProperty.Module).MapGenericArguments( targetGenericContext ));
           }
 
           foreach (var methodSemantic in methodSemantics)
