@@ -222,6 +222,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                         instructionWriter.EmitInstructionLocalVariable(OpCodeNumber.Ldloca, this.instanceLocal);
                         if (!cast)
                         {
+                            instructionWriter.EmitInstructionType(OpCodeNumber.Ldobj, this.Parent.valueType);
                             instructionWriter.EmitInstructionType(OpCodeNumber.Box, this.Parent.valueType);
                         }
                     }
@@ -395,6 +396,10 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     }
                     else if (methodMappingContextItem == this.Parent.methodMappingArgsGuid)
                     {
+                        if (local == null)
+                        {
+                            local = this.aspectArgsLocal;
+                        }
                         if (!ReferenceEquals(this.aspectArgsLocal, local))
                         {
                             local.EmitStore(instructionWriter, writer =>

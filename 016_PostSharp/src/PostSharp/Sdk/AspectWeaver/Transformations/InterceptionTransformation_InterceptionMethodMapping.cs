@@ -287,6 +287,7 @@ namespace PostSharp.Sdk.AspectWeaver.Transformations
                     }
                     else if (methodMappingContextItem == this.Parent.methodMappingArgsGuid)
                     {
+                        if (local == null) local = this.aspectArgsLocal;
                         if (Object.ReferenceEquals(this.aspectArgsLocal, local))
                         {
                             // The arguments list has already been
