@@ -49,13 +49,17 @@ class ManagedMemoryFileImage : FileImage
     /// <param name="disposing">True to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
     protected override void Dispose(bool disposing)
     {
+        if (this.handle.IsAllocated)
+        {
+            // Release unmanaged resources.
+            this.handle.Free();
+        }
+
         if (disposing)
         {
             // Release managed resources.
             if (this.Buffer != null)
             {
-                // Release unmanaged resources.
-                this.handle.Free();
                 this.Buffer = null;
             }
 
