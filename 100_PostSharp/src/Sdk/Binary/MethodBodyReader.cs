@@ -345,6 +345,10 @@ namespace PostSharp.Sdk.Binary
                 {
                     this.AddLocalsToBlock( childBlock, variables, constants );
                 }
+                else
+                {
+                    childBlock = parentBlock;
+                }
 
                 if (errorCode != GetBlockErrorCode.Success)
                 {
