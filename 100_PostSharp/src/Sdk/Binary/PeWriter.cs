@@ -68,7 +68,7 @@ internal sealed partial class PeWriter : IDisposable
 
             this.moduleWriter = new ModuleWriter(this);
             this.strongNameSign = (this.strongNameOptions & StrongNameOptions.Force) != 0 ||
-                                  (this.strongNameOptions == StrongNameOptions.Sign && strongNameKeyInfo.HasPrivateKey);
+                                  (this.strongNameOptions == StrongNameOptions.Sign && strongNameService.GetKeyInfo( this.strongNameKey ).HasPrivateKey);
         }
 
         private unsafe void Write(out bool signed)
@@ -111,8 +111,8 @@ internal sealed partial class PeWriter : IDisposable
             this.peHeadersSize = this.mainWriter.Offset;
 
             this.WriteTextSection();
-            this.WriteDataSection();
             this.WriteResourcesSection();
+            this.WriteDataSection();
             this.WriteRelocSection();
 
             this.moduleWriter.DebugWriter?.WriteToFile();
