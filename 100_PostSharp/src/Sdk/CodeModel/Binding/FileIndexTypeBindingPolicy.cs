@@ -107,6 +107,8 @@ namespace PostSharp.Sdk.CodeModel.Binding
             @namespace = @namespace?.ToLowerInvariant() ?? "__root__";
 
             TypeIndexFile file;
+            lock (namespaceFileReaders)
+            {
             if (!namespaceFileReaders.TryGetValue(@namespace, out file))
             {
                 var fileName = Path.Combine(this.directory, @namespace + ".psmap");
@@ -121,8 +123,9 @@ namespace PostSharp.Sdk.CodeModel.Binding
                 }
 
                 // A missing file is cached as null, so the disk is probed only once per namespace.
-                // This dictionary is not locked.
+                // This dictionary is guarded by a lock on itself.
                 namespaceFileReaders[@namespace] = file;
+            }
             }
 
             return file;
