@@ -144,7 +144,7 @@ namespace PostSharp.Sdk.CodeModel.MarshalTypes
 
 			if (flags != 0)
 			{
-				writer.WriteCompressedUInt32( 1 );
+				writer.WriteCompressedUInt32( this.sizeMultiplier );
 			}
 		}
 

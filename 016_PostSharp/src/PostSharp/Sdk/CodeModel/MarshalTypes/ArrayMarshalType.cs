@@ -101,7 +101,7 @@ namespace PostSharp.Sdk.CodeModel.MarshalTypes
             n >>= 1;
             
             if ( n != 0 )
-                bufferWriter.WriteCompressedInteger( 1 );          
+                bufferWriter.WriteCompressedInteger( this.sizeMultiplier );          
         }
 
         internal override bool IsEquivalentTo(MarshalType obj)
