@@ -100,7 +100,7 @@ internal sealed class MetadataTokenSerializationType : SerializationType
             return;
         }
 
-        writer.WriteString(((IMetadataDeclaration) value).ToString(), Encoding.UTF8);
+        writer.WriteInt32((int) ((IMetadataDeclaration) value).MetadataToken.Value);
     }
 
     internal override CorElementType CorElementType => CorElementType.Int32;
