@@ -272,15 +272,19 @@ namespace PostSharp.Sdk.CodeModel
                         case OpCodeNumber.And:
                         case OpCodeNumber.Or:
                         case OpCodeNumber.Xor:
-                        case OpCodeNumber.Shl:
-                        case OpCodeNumber.Shr:
-                        case OpCodeNumber.Shr_Un:
                         case OpCodeNumber.Neg:
                         case OpCodeNumber.Not:
                         case OpCodeNumber.Mul_Ovf:
                         case OpCodeNumber.Mul_Ovf_Un:
                             // Result is the same than right operand (ECMA-335 I  12.1 table)
                             this.Push( oldStatus.Peek( 0 ) );
+                            break;
+
+                        case OpCodeNumber.Shl:
+                        case OpCodeNumber.Shr:
+                        case OpCodeNumber.Shr_Un:
+                            // Result is the same than the shifted value (ECMA-335 III 1.5 table)
+                            this.Push( oldStatus.Peek( 1 ) );
                             break;
 
                         // Conversion opcodes
@@ -504,11 +508,13 @@ namespace PostSharp.Sdk.CodeModel
                             break;
 
                         case OpCodeNumber.Ldelema:
-                            this.Push(new PointerTypeSignature(oldStatus.Peek(1), true));
+                            this.Push(new PointerTypeSignature(instruction.TypeOperand, true));
                             break;
 
                         case OpCodeNumber.Ldelem_Ref:
-                            this.Push(oldStatus.Peek(1));
+                            this.Push(oldStatus.Peek(1).GetNakedType(TypeNakingOptions.IgnoreModifiers) is ArrayTypeSignature arrayType
+                                          ? arrayType.ElementType
+                                          : this.module.Cache.GetIntrinsic(IntrinsicType.Object));
                             break;
 
                         case OpCodeNumber.Ldind_Ref:

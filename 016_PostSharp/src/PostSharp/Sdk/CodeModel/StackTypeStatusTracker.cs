@@ -290,14 +290,17 @@ namespace PostSharp.Sdk.CodeModel
                 case OpCodeNumber.And:
                 case OpCodeNumber.Or:
                 case OpCodeNumber.Xor:
-                case OpCodeNumber.Shl:
-                case OpCodeNumber.Shr:
-                case OpCodeNumber.Shr_Un:
                 case OpCodeNumber.Neg:
                 case OpCodeNumber.Not:
                 case OpCodeNumber.Mul_Ovf:
                 case OpCodeNumber.Mul_Ovf_Un:
                     this.Push( trackerState.PeekAt( 0 ) );
+                    break;
+
+                case OpCodeNumber.Shl:
+                case OpCodeNumber.Shr:
+                case OpCodeNumber.Shr_Un:
+                    this.Push( trackerState.PeekAt( 1 ) );
                     break;
 
                 case OpCodeNumber.Ldind_I:
@@ -465,11 +468,12 @@ namespace PostSharp.Sdk.CodeModel
                     break;
 
                 case OpCodeNumber.Ldelema:
-                    this.Push( new PointerTypeSignature( trackerState.PeekAt( 1 ), true ) );
+                    this.Push( new PointerTypeSignature( instruction.TypeOperand, true ) );
                     break;
 
                 case OpCodeNumber.Ldelem_Ref:
-                    this.Push( trackerState.PeekAt( 1 ) );
+                    ArrayTypeSignature arrayType = trackerState.PeekAt( 1 ).GetNakedType( TypeNakingOptions.IgnoreAll ) as ArrayTypeSignature;
+                    this.Push( arrayType != null ? arrayType.ElementType : this.module.Cache.GetIntrinsic( IntrinsicType.Object ) );
                     break;
 
                 case OpCodeNumber.Ldind_Ref:
