@@ -52,8 +52,8 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             // Both operands are cloned after the base copy, so the clone owns its own operand
             // subtrees.
             BinaryExpression clone = (BinaryExpression) base.Clone();
-            clone.Left = clone.Left.Clone();
-            clone.Right = clone.Right.Clone();
+            clone.Left = clone.Left?.Clone();
+            clone.Right = clone.Right?.Clone();
             return clone;
         }
     }

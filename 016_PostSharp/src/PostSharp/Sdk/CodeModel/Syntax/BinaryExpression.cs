@@ -106,9 +106,9 @@ namespace PostSharp.Sdk.CodeModel.Syntax
         internal override  Expression CloneForReorder()
         {
             BinaryExpression clone = (BinaryExpression) base.CloneForReorder();
-            
+            if ( clone.Left != null )
                 clone.Left = clone.Left.CloneForReorder();
-                
+            if ( clone.Right != null )
                 clone.Right = clone.Right.CloneForReorder();
             
             return clone;
