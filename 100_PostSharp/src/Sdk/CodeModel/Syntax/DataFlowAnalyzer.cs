@@ -166,7 +166,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
                         var value = ((IUnaryExpression) refArg).Value;
                         while (value != null &&
                                value.MethodBodyElementKind == MethodBodyElementKind.ParenthesizedExpression)
-                            value = value.ParentElement as IExpression;
+                            value = ((IUnaryExpression) value).Value;
 
                         if (value is ILocalVariableExpression localVariableExpression &&
                             ReferenceEquals(localVariable, localVariableExpression.LocalVariable))
