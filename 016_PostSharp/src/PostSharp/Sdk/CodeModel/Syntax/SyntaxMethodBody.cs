@@ -120,13 +120,13 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             }
         }
 
-        private void MakeExpressionUnreorderable(SyntaxInstructionSequence instructionSequence)
+        private void MakeExpressionUnreorderable(SyntaxInstructionSequence instructionSequence, bool all = false)
         {
             for (int i = 0; i < this.stack.Count; i++)
             {
                 Expression expression = this.stack[i];
 
-                if (!expression.CanReorder)
+                if (!expression.CanReorder || (all && !(expression is StackVariableExpression)))
                 {
                     StackVariable variable = this.CreateVariable(expression.ReturnType);
                     Expression variableExpression = new StackVariableExpression(this, variable, null);

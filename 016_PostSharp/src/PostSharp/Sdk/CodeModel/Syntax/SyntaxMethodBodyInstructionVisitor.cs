@@ -93,6 +93,9 @@ namespace PostSharp.Sdk.CodeModel.Syntax
             public override void Handle_Starg( Instruction instruction, InstructionContext context, int index )
             {
                 Expression value = context.methodBody.Pop();
+
+                // Reads of the parameter still on the stack must see the value before this store.
+                context.methodBody.MakeExpressionUnreorderable( context.currentSequence, true );
                 AppendAssignment( context, GetArgument( context, index ), value );
             }
 
