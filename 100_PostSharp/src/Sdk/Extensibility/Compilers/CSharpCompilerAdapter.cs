@@ -111,7 +111,7 @@ namespace PostSharp.Sdk.Extensibility.Compilers
 
             var map = GetExtensionMethodDeclarationMaps( declaringType );
 
-            return map.methodToImpl != null && map.methodToImpl.ContainsKey( (MethodDefDeclaration) method );
+            return map.methodToImpl != null && map.methodToImpl.ContainsKey( methodDef );
         }
 
         public override MethodDefDeclaration GetExtensionBlockImplementationFromMetadata( MetadataDeclaration declaration)
