@@ -54,12 +54,12 @@ internal class NetCoreFrameworkPlatform : FrameworkPlatformBase
             return;
         }
 
-        this.initialized = true;
-
         if ( context.KnownFrameworkReferences == null )
         {
             throw new InvalidOperationException( $"Cannot search for .NET Core 3.0 based framework before the platform context is initialized." );
         }
+
+        this.initialized = true;
 
         this.InitializeTargetingPacks( context );
 

@@ -50,12 +50,12 @@ namespace PostSharp.Sdk.Extensibility.Platforms
         public override void Initialize(IPlatformContext platformContext)
         {
             if (initialized) return;
-            initialized = true;
             if (platformContext.KnownFrameworkReferences == null)
             {
                 throw new InvalidOperationException("Cannot search for .NET Core 3.0 based framework" +
                     " before the platform context is initialized.");
             }
+            initialized = true;
             InitializeTargetingPacks(platformContext);
             if (platformContext.NativePlatform is NetCoreApp3PlatformInfo nativePlatform)
             {

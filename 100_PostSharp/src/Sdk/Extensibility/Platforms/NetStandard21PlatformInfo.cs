@@ -29,8 +29,6 @@ namespace PostSharp.Sdk.Extensibility.Platforms
                 return;
             }
 
-            initialized = true;
-
             using var activity = EarlyTrace.AssemblyBinder
                                         ?.Activity($"Initializing platform {FrameworkName}.");
             if (platformContext.KnownFrameworkReferences == null)
@@ -38,6 +36,8 @@ namespace PostSharp.Sdk.Extensibility.Platforms
                 throw new InvalidOperationException(
                     "Cannot search for .NET Standard 2.1 based framework before the platform context is initialized.");
             }
+
+            initialized = true;
 
             var matchingKnownFrameworkReference = platformContext.KnownFrameworkReferences
                                       .Where(x => x.Id == implicitFrameworkReference && x.TargetFramework == NuGetFramework)
@@ -71,7 +71,7 @@ namespace PostSharp.Sdk.Extensibility.Platforms
         {
             this.Initialize(platformContext);
 
-            if (bindingContext == BindingContext.RuntimeType)
+            if (bindingContext != BindingContext.RuntimeType)
             {
                 return new FrameworkName(this.FrameworkName.Identifier, this.FrameworkName.Version).ToString();
             }
