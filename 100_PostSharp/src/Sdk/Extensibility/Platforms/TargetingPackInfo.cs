@@ -115,7 +115,7 @@ namespace PostSharp.Sdk.Extensibility.Platforms
             hashCode = hashCode * -1521134295 + StringComparer.OrdinalIgnoreCase.GetHashCode(this.PackageName);
             hashCode = hashCode * -1521134295 + EqualityComparer<NuGetVersion>.Default.GetHashCode(this.PackageVersion);
             hashCode = hashCode * -1521134295 + StringComparer.OrdinalIgnoreCase.GetHashCode(this.PackageDirectory);
-            hashCode = hashCode * -1521134295 + StringComparer.OrdinalIgnoreCase.GetHashCode(this.Profile);
+            hashCode = hashCode * -1521134295 + (this.Profile == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(this.Profile));
             hashCode = hashCode * -1521134295 + EqualityComparer<NuGetFramework>.Default.GetHashCode(this.TargetFramework);
             return hashCode;
         }
