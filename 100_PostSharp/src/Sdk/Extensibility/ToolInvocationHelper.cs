@@ -80,10 +80,7 @@ namespace PostSharp.Sdk.Extensibility
                     process.BeginErrorReadLine();
                     process.BeginOutputReadLine();
 
-                    if (!process.HasExited)
-                    {
-                        process.WaitForExit();
-                    }
+                    process.WaitForExit();
                 }
                 return process.ExitCode;
             }

@@ -71,10 +71,7 @@ namespace PostSharp.Sdk.Extensibility
                 process.BeginErrorReadLine();
                 process.BeginOutputReadLine();
 
-                if ( !process.HasExited )
-                {
-                    process.WaitForExit();
-                }
+                process.WaitForExit();
 
                 return process.ExitCode;
             }
