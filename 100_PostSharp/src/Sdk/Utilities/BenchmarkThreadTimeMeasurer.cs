@@ -167,7 +167,7 @@ namespace PostSharp.Sdk.Utilities
 
                 if (error == size )
                 {
-                    return new ProcessThreadTimes( -1, -1, (long)threadInfo.pth_system_time, (long)threadInfo.pth_user_time);
+                    return new ProcessThreadTimes( -1, -1, (long)(threadInfo.pth_system_time / 100), (long)(threadInfo.pth_user_time / 100));
                 }
             }
             catch ( Exception reason )
