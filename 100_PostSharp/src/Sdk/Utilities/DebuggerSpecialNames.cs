@@ -117,7 +117,7 @@ namespace PostSharp.Sdk.Utilities
           return null;
         }
 
-        return name.Substring( j + 3);
+        return name.Substring( j + 4);
       }
 
       /// <summary>
