@@ -148,7 +148,7 @@ internal class StateMachineArgumentsRedirection : StateMachineRedirectionBase
                 // calls see the same copy. Without byReference the copy is boxed again.
                 if (this.instanceCopyLocal != null)
                 {
-                    writer.EmitInstructionLocalVariable(OpCodeNumber.Ldloca, this.instanceCopyLocal);
+                    writer.EmitInstructionLocalVariable(byReference ? OpCodeNumber.Ldloca : OpCodeNumber.Ldloc, this.instanceCopyLocal);
                     if (!byReference)
                     {
                         writer.EmitInstructionType(OpCodeNumber.Box, this.parent.instanceValueType);
