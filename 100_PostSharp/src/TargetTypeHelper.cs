@@ -47,8 +47,8 @@ internal static class TargetTypeHelper
 			return true;
 		}
 
-		if ( string.Equals( type1.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime", System.StringComparison.OrdinalIgnoreCase ) ||
-			 string.Equals( type1.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime.UI.Xam", System.StringComparison.OrdinalIgnoreCase ) &&
+		if ( ( string.Equals( type1.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime", System.StringComparison.OrdinalIgnoreCase ) ||
+			 string.Equals( type1.DeclaringAssembly.Name, "System.Runtime.WindowsRuntime.UI.Xaml", System.StringComparison.OrdinalIgnoreCase ) ) &&
 				type1.Name.StartsWith( "Windows.", System.StringComparison.Ordinal ) &&
 				type2.DeclaringAssembly.IsWindowsRuntimeFacade() )
 		{
