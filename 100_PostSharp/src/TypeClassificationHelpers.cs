@@ -13,7 +13,7 @@ internal static class TypeClassificationHelpers
         if ((requestedTypeSpecification & TypeClassifications.NoAutoBoxing) != 0 && typeClassification == TypeClassifications.Interface)
         {
             // Boxing will be avoided.
-            switch (requestedTypeSpecification)
+            switch (requestedTypeSpecification & ~TypeClassifications.NoAutoBoxing)
             {
                 case TypeClassifications.Class:
                 case TypeClassifications.Struct:
