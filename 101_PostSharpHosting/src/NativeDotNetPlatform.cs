@@ -189,7 +189,7 @@ namespace PostSharp.Hosting
             using (new PlatformLock())
             {
                 int bufferSize = 512;
-                StringBuilder buffer = new StringBuilder(bindingIdentity, 256);
+                StringBuilder buffer = new StringBuilder(bindingIdentity, bufferSize);
 
                 if (!domainManager.Host.ApplyBindingPolicy(buffer, ref bufferSize))
                 {
