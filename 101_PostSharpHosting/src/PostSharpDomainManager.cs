@@ -83,8 +83,6 @@ namespace PostSharp.Hosting
             // up before it is returned.
             domain.DoCallBack( info.Initialize );
 
-            domain.DomainUnload += this.AppDomainOnDomainUnload;
-
             return domain;
         }
 
@@ -318,6 +316,7 @@ namespace PostSharp.Hosting
                 InitializePlatform( getClrIdentityManagerFunctionPointer, hostConfigurationFile );
                 
                 AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+                AppDomain.CurrentDomain.DomainUnload += Current.AppDomainOnDomainUnload;
 
                 PlatformLock.Handle = this.platformMutexHandle;
 
