@@ -29,7 +29,7 @@ namespace PostSharp.Hosting.NetFramework
             using ( new PlatformLock() )
             {
                 int length = 512;
-                StringBuilder sb = new StringBuilder(reference, 256);
+                StringBuilder sb = new StringBuilder(reference, length);
                 if (!this.domainManager.Host.ApplyBindingPolicy(sb, ref length))
                 {
                     sb = new StringBuilder(reference, length);
