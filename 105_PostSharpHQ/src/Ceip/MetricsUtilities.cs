@@ -82,7 +82,7 @@ namespace PostSharp.HQ.Ceip
         {
             lock ( metricsUtilitiesLock )
             {
-                if ( UserSettings.UsageReportingAction == ReportingAction.Upload )
+                if ( UserSettings.UsageReportingAction == ReportingAction.Yes )
                 {
                     TraceUtility.TraceInformation( $"Flushing feature usage {( canUpload ? "with" : "without" )} possible upload.");
                     VisualStudioUsage.Flush( canUpload, null );
