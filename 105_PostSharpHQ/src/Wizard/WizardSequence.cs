@@ -52,15 +52,16 @@ namespace PostSharp.HQ.Wizard
 
         void AppendParts( params IWizardPart[] parts )
         {
+            int offset = this.parts.Count;
             this.parts.AddRange( parts );
 
             for (int i = 0; i < parts.Length; i++)
             {
-                this.pageToIndexDictionary.Add( parts[i], i );
+                this.pageToIndexDictionary.Add( parts[i], offset + i );
 
                 if (this.sequenceBookmark != null)
                 {
-                    parts[i].AssignBookmark( new WizardBookmark( this.sequenceBookmark, i ) );
+                    parts[i].AssignBookmark( new WizardBookmark( this.sequenceBookmark, offset + i ) );
                 }
             }
         }
@@ -247,8 +248,7 @@ namespace PostSharp.HQ.Wizard
             {
                 this.GoToNextPage();
             }
-
-            if (this.selectedPart != null)
+            else if (this.selectedPart != null)
             {
                 this.selectedPart.OnActivated();
             }

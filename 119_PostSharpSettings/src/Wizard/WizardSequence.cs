@@ -202,8 +202,7 @@ namespace PostSharp.Settings.Wizard
             {
                 await this.GoToNextPageAsync();
             }
-
-            if (this.selectedPart != null)
+            else if (this.selectedPart != null)
             {
                 await this.selectedPart.OnActivatedAsync();
             }

@@ -207,7 +207,10 @@ namespace PostSharp.Settings.Wizard
             {
                 this.GoToNextPage();
             }
-            this.selectedPart?.OnActivated();
+            else
+            {
+                this.selectedPart?.OnActivated();
+            }
         }
 
         public void OnInactivated()
