@@ -64,12 +64,13 @@ namespace PostSharp.HQ.Vsx
         };
 
         /// <summary>
-        /// True only when every package needs installing. One package already present in a
-        /// supported IDE is enough to return false.
+        /// True only when every package with an installed supported IDE needs installing. One package
+        /// already present in a supported IDE is enough to return false.
         /// </summary>
         public static bool MustInstallVsx()
         {
-            return OurVsxPackages.All(p => MustInstallVsxUnobtrusive(p));
+            var packages = OurVsxPackages.Where(p => VsVersions.Any(v => p.IsVsSupported(v) && IsVisualStudioInstalled(v))).ToArray();
+            return packages.Any() && packages.All(p => MustInstallVsxUnobtrusive(p));
         }
 
         /// <summary>
@@ -87,12 +88,12 @@ namespace PostSharp.HQ.Vsx
         }
 
         /// <summary>
-        /// Unlike MustInstallVsxUnobtrusive, every supported IDE version must have the extension.
+        /// Unlike MustInstallVsxUnobtrusive, every installed supported IDE version must have the extension.
         /// When no version is supported, All is true and nothing needs installing.
         /// </summary>
         public static bool MustInstallVsx(VsxPackage package)
         {
-            var supportedVersions = VsVersions.Where(package.IsVsSupported);
+            var supportedVersions = VsVersions.Where(v => package.IsVsSupported(v) && IsVisualStudioInstalled(v));
             if (supportedVersions.All(v => IsVsxInstalled(v, package)))
             {
                 return false;
