@@ -39,7 +39,12 @@ namespace PostSharp.Patterns.Threading
         public static TypePredicates GetTypePredicates(Type type)
         {
             TypePredicates result;
-            if (!cache.TryGetValue(type, out result))
+            bool found;
+            lock (cache)
+            {
+                found = cache.TryGetValue(type, out result);
+            }
+            if (!found)
             {
                 bool isMutable;
                 bool hasReference;
@@ -101,7 +106,10 @@ namespace PostSharp.Patterns.Threading
 
                 result = new TypePredicates(!isMutable, hasReference);
 
-                cache.Add(type, result);
+                lock (cache)
+                {
+                    cache[type] = result;
+                }
             }
 
 
