@@ -52,7 +52,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Audit
         }
 
         /// <summary>
-        /// The message argument is ignored; the text comes from the context description. Clearing
+        /// The record text comes from the message argument. Clearing
         /// CurrentRecord after publishing means a second Write without a new BeginRecord publishes
         /// nothing.
         /// </summary>
@@ -60,7 +60,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Audit
         {
             if (this.CurrentRecord != null)
             {
-                this.CurrentRecord.Text = this.Context.Description.ToString();
+                this.CurrentRecord.Text = message.ToString();
                 this.Backend.PublishRecord(this.CurrentRecord);
                 this.CurrentRecord = null;
             }
