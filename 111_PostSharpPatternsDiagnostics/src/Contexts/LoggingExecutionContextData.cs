@@ -11,6 +11,8 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
     {
         private long nextChildId;
 
+        private LoggingExecutionContextData childIdSource;
+
         internal bool LacksId => this.ContextId == 0;
 
         internal LoggingContextLocalConfiguration CurrentVerbosityConfiguration { get; set; }
@@ -51,6 +53,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         {
             var clone = (LoggingExecutionContextData) this.MemberwiseClone();
             clone.nextChildId = 0;
+            clone.childIdSource = null;
 
             return clone;
         }
@@ -58,6 +61,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         internal LoggingExecutionContextData WithConfiguration( LoggingContextLocalConfiguration newConfiguration )
         {
             var clone = Clone();
+            clone.childIdSource = this.childIdSource ?? this;
             clone.CurrentVerbosityConfiguration = newConfiguration;
             return clone;
         }
@@ -78,7 +82,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         /// <returns>Returns a new child context ID.</returns>
         public long GenerateChildContextId()
         {
-            return Interlocked.Increment( ref this.nextChildId );
+            return Interlocked.Increment( ref (this.childIdSource ?? this).nextChildId );
         }
     }
 }

@@ -39,6 +39,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         {
             LoggingExecutionContextData clone = (LoggingExecutionContextData) this.MemberwiseClone();
             clone.nextChildId = 0;
+            clone.childIdSource = null;
 
             return clone;
         }
@@ -46,6 +47,7 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
         internal LoggingExecutionContextData WithConfiguration( LoggingContextLocalConfiguration newConfiguration )
         {
             LoggingExecutionContextData clone = this.Clone();
+            clone.childIdSource = this.childIdSource ?? this;
             clone.CurrentVerbosityConfiguration = newConfiguration;
 
             return clone;
@@ -63,7 +65,9 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
 
         private long nextChildId;
 
+        private LoggingExecutionContextData childIdSource;
+
         public long GenerateChildContextId()
-            => Interlocked.Increment( ref this.nextChildId );
+            => Interlocked.Increment( ref (this.childIdSource ?? this).nextChildId );
     }
 }
