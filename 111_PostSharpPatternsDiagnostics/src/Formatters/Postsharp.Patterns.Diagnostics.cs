@@ -176,7 +176,9 @@ namespace PostSharp.Patterns.Diagnostics.Formatters
       global::PostSharp.Patterns.Formatters.UnsafeStringBuilder stringBuilder,
       global::System.Lazy<T> value)
     {
-      if (value.IsValueCreated)
+      if (value == null)
+        stringBuilder.Append('n', 'u', 'l', 'l');
+      else if (value.IsValueCreated)
         global::PostSharp.Patterns.Formatters.FormatterRepository<TKind>.Get<T>().Write(stringBuilder, value.Value);
       else
         stringBuilder.Append("not created");

@@ -13,7 +13,9 @@ namespace PostSharp.Patterns.Diagnostics.Formatters
     {
         public override void Write(UnsafeStringBuilder stringBuilder, Lazy<T> value)
         {
-            if (!value.IsValueCreated)
+            if (value == null)
+                stringBuilder.Append('n', 'u', 'l', 'l');
+            else if (!value.IsValueCreated)
                 stringBuilder.Append("not created");
             else
                 FormatterRepository<TKind>.Get<T>().Write(stringBuilder, value.Value);

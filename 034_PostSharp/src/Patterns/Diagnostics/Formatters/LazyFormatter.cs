@@ -14,7 +14,11 @@ namespace PostSharp.Patterns.Diagnostics.Formatters
         /// <inheritdoc />
         public override void Write( UnsafeStringBuilder stringBuilder, Lazy<T> value )
         {
-            if ( !value.IsValueCreated )
+            if ( value == null )
+            {
+                stringBuilder.Append( 'n', 'u', 'l', 'l' );
+            }
+            else if ( !value.IsValueCreated )
             {
                 stringBuilder.Append( "not created" );
             }
