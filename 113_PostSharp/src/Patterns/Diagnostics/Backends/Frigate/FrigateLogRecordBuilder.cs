@@ -141,7 +141,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
             UnsafeString template,
             FormattingStringKind kind )
         {
-            if ( this.formattingStringParameters.Count == 0 )
+            if ( this.formattingStringParameters.Count == 0 && this.cachedFormattingString.IsNull )
             {
                 return this.threadContext.WriteString( template );
             }
@@ -340,6 +340,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
         public override unsafe void SetExecutionTime( double executionTime, bool isOvertime )
         {
             base.SetExecutionTime( executionTime, isOvertime );
+            this.overtime = isOvertime;
 
             var logicalActivity = this.context.LogicalActivity.Value;
             logicalActivity->ExecutionTime = (float) executionTime;
