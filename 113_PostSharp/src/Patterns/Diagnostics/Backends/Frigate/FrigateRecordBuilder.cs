@@ -40,6 +40,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
         public override unsafe void SetExecutionTime( double executionTime, bool isOvertime )
         {
             base.SetExecutionTime( executionTime, isOvertime );
+            this.overtime = isOvertime;
             this.logicalContext.LogicalActivity.Activity->ExecutionTime = (float) executionTime;
         }
 
