@@ -16,7 +16,7 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate
 
         internal static void RegisterWaitAll(Task resultingTask, Task[] awaitedTasks)
         {
-            tasks.Add( resultingTask, new TaskInfo( AggregateTaskKind.WaitAll, awaitedTasks ) );
+            tasks.GetValue( resultingTask, key => new TaskInfo( AggregateTaskKind.WaitAll, awaitedTasks ) );
         }
 
         internal static TaskInfo GetTaskInfo( Task resultingTask )
