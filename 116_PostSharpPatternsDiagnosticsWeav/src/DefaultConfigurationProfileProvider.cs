@@ -56,9 +56,9 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
 
         public IEnumerable<ProjectResource> GetResources(string sectionName, string sectionNamespace)
         {
-            // Nothing is yielded only when both the section name and the namespace differ; a match
-            // on either one returns all three profiles.
-            if (sectionName != "LoggingProfiles" &&
+            // Nothing is yielded unless both the section name and the namespace match; only a match
+            // on both returns all three profiles.
+            if (sectionName != "LoggingProfiles" ||
                 sectionNamespace != "clr-namespace:PostSharp.Patterns.Diagnostics;assembly:PostSharp.Patterns.Diagnostics")
                 yield break;
 
