@@ -86,7 +86,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                 var config = (LoggingBuildTimeConfiguration) xmlDeserializer.DeserializeElement(configType, element.XElement, 0);
                 
                 if (config == null)
-                    return;
+                    continue;
 
                 this.configuration.Merge( config );
             }
