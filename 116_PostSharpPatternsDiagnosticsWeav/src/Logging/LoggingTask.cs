@@ -102,7 +102,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
             {
                 if ( deserializer.DeserializeElement( configurationType, configurationElement.XElement, 0 ) is not LoggingBuildTimeConfiguration configuration )
                 {
-                    return;
+                    continue;
                 }
 
                 this.configuration.Merge( configuration );
