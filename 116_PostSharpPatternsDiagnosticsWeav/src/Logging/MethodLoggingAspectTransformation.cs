@@ -761,7 +761,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver.Logging
                             {
                                 var pdescBlock = writer.CurrentInstructionSequence.ParentInstructionBlock.AddInstructionSequence();
 
-                                writer.EmitInstruction( OpCodeNumber.Ldc_I4_0 );
+                                writer.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, isOvertimeLocal );
                                 writer.EmitBranchingInstruction( OpCodeNumber.Brfalse, pdescBlock );
 
                                 writer.EmitInstructionLocalVariable( OpCodeNumber.Ldloc, recordBuilderVariable );
