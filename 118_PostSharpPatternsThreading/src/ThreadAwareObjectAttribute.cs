@@ -314,7 +314,11 @@ namespace PostSharp.Patterns.Threading
                 {
                     this.parentAsThreadAware = parent.QueryInterface<IThreadAware>();
 
-                    if (this.parentAsThreadAware.ThreadingModel.IsValidChild(this.ThreadingModel ))
+                    if ( this.parentAsThreadAware == null )
+                    {
+                        // The parent is not thread-aware, so the current instance keeps its own controller.
+                    }
+                    else if (this.parentAsThreadAware.ThreadingModel.IsValidChild(this.ThreadingModel ))
                     {
                         this.useParentController = true;
                     }
