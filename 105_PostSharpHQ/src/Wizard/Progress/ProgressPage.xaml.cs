@@ -81,7 +81,7 @@ namespace PostSharp.HQ.Wizard.Progress
 
                 this.OperationLabel.Content = task.Caption;
 
-                this.CancelButtonEnabled = false;
+                this.CancelButtonEnabled = true;
 
                 try
                 {
@@ -133,6 +133,10 @@ namespace PostSharp.HQ.Wizard.Progress
                         t.Exception.InnerExceptions.SelectMany( ExceptionHandler.UnwrapException )
                             .Select( e => e.Message )
                             .ToArray() ) );
+            }
+            else if ( t.IsCanceled )
+            {
+                this.Controller.Close( false );
             }
             else
             {

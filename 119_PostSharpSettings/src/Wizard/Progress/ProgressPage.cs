@@ -51,7 +51,7 @@ namespace PostSharp.Settings.Wizard.Progress
 
                 this.currentProgressTask = task;
                 this.operationLabel.Content = task.Caption;
-                this.CancelButtonEnabled = false;
+                this.CancelButtonEnabled = true;
                 Task t = null;
                 try
                 {
@@ -107,8 +107,6 @@ namespace PostSharp.Settings.Wizard.Progress
 
             if (this.currentProgressTask != null)
             {
-                // One token source serves every task, so once it is cancelled, every later task
-                // also gets an already-cancelled token.
                 this.cancellationTokenSource.Cancel();
             }
 
@@ -135,6 +133,10 @@ namespace PostSharp.Settings.Wizard.Progress
                 {
                     await this.StartNextTaskAsync();
                 }
+            }
+            else if (t.IsCanceled)
+            {
+                await this.Controller.CloseAsync(false);
             }
             else
             {

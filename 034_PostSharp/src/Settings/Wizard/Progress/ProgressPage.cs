@@ -50,7 +50,7 @@ namespace PostSharp.Settings.Wizard.Progress
 
                 this.OperationLabel.Content = progressTask.Caption;
 
-                this.CancelButtonEnabled = false;
+                this.CancelButtonEnabled = true;
 
                 Task completionTask;
                 try
@@ -143,6 +143,10 @@ namespace PostSharp.Settings.Wizard.Progress
                     // If the error is fatal, quit.
                     return;
                 }
+            }
+            else if (t.IsCanceled)
+            {
+                await this.Controller.CloseAsync(false);
             }
             else
             {

@@ -56,7 +56,7 @@ namespace PostSharp.Settings.Wizard.Progress
 
                 this.currentProgressTask = task;
                 this.OperationLabel.Content = task.Caption;
-                CancelButtonEnabled = false;
+                CancelButtonEnabled = true;
 
                 Task t = null;
                 try
@@ -115,6 +115,10 @@ namespace PostSharp.Settings.Wizard.Progress
                         this.Controller,
                         t.Exception.InnerExceptions.SelectMany( ExceptionHandler.UnwrapException ).Select( e => e.Message )
                          .ToArray() ) );
+            }
+            else if ( t.IsCanceled )
+            {
+                this.Controller.Close( false );
             }
             else
             {
