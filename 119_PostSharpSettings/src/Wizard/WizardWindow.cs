@@ -14,7 +14,7 @@ namespace PostSharp.Settings.Wizard
 
         public WizardWindow(BrandingResources branding, IWizardProcess[] processes)
         {
-            this.branding = PostSharpBranding.Instance;
+            this.branding = branding ?? PostSharpBranding.Instance;
 
             this.InitializeComponent();
 
