@@ -48,8 +48,8 @@ namespace PostSharp.Settings.Vsx
 
             public Task AddNotRequiredPageAsync()
             {
-                this.Parts = null;
-                this.tasks = null;
+                this.Parts.Clear();
+                this.tasks.Clear();
                 return Task.CompletedTask;
             }
 
