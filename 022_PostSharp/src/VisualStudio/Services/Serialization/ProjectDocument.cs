@@ -167,6 +167,11 @@ namespace PostSharp.VisualStudio.Services.Serialization
 
             if (projectItem != null)
             {
+                if (create && !File.Exists(projectItem.get_FileNames(1)))
+                {
+                    CreateEmptyProjectFile(projectItem.get_FileNames(1));
+                }
+
                 return GetInstanceFromProjectItem(projectItem);
             }
 
@@ -233,7 +238,7 @@ namespace PostSharp.VisualStudio.Services.Serialization
                 return Enumerable.Empty<XmlElement>();
             }
 
-            var elements = this.xmlDocument.DocumentElement.GetElementsByTagName(name).OfType<XmlElement>();
+            var elements = this.xmlDocument.DocumentElement.GetElementsByTagName(name, ns).OfType<XmlElement>();
 
             return elements.Where(x => x.NamespaceURI == ns);
         }

@@ -168,6 +168,8 @@ namespace PostSharp.VisualStudio.Services.Serialization
             .SingleOrDefault(i => i.Name.Equals("postsharp.config", StringComparison.OrdinalIgnoreCase));
             if (item != null)
             {
+                if (create && !File.Exists(item.FileNames[1]))
+                    CreateEmptyProjectFile(item.FileNames[1]);
                 return GetInstanceFromProjectItem(item);
             }
 
@@ -219,7 +221,7 @@ namespace PostSharp.VisualStudio.Services.Serialization
         {
             if (this.xmlDocument?.DocumentElement == null)
                 return Enumerable.Empty<XmlElement>();
-            return this.xmlDocument.DocumentElement.GetElementsByTagName(name).OfType<XmlElement>().Where(x => x.NamespaceURI == ns);
+            return this.xmlDocument.DocumentElement.GetElementsByTagName(name, ns).OfType<XmlElement>().Where(x => x.NamespaceURI == ns);
         }
         public string GetPrefix(string ns)
         {
