@@ -51,10 +51,11 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
             var that = other as CustomAttributeFilter;
             if (that == null) return false;
 
-            // Inherited, Multicast and the attribute name set must all match. Names are compared
-            // as sets, ignoring order.
+            // Inherited, Multicast, UseAspectReferences and the attribute name set must all match.
+            // Names are compared as sets, ignoring order.
             return this.Inherited == that.Inherited &&
                    this.Multicast == that.Multicast &&
+                   this.UseAspectReferences == that.UseAspectReferences &&
                    this.CustomAttributes.SetEquals(that.CustomAttributes);
         }
 

@@ -62,6 +62,7 @@
 
             return
                 otherStr != null && this.Inherited == otherStr.Inherited && this.Multicast == otherStr.Multicast &&
+                this.UseAspectReferences == otherStr.UseAspectReferences &&
                 this.CustomAttributes.SetEquals(otherStr.CustomAttributes);
         }
 

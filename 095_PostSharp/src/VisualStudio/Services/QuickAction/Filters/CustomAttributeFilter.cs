@@ -78,6 +78,11 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
                 return false;
             }
 
+            if ( this.UseAspectReferences != otherFilter.UseAspectReferences )
+            {
+                return false;
+            }
+
 
             if ( !this.CustomAttributes.SetEquals( otherFilter.CustomAttributes ) )
             {
