@@ -231,7 +231,10 @@ namespace PostSharp.Settings.Wizard
         public async Task GoToBookmarkAsync( WizardBookmark bookmark, int level = 0 )
         {
             await this.SelectPageAsync( bookmark[level] );
-            this.selectedPart?.GoToBookmarkAsync( bookmark, level + 1 );
+            if (this.selectedPart != null)
+            {
+                await this.selectedPart.GoToBookmarkAsync( bookmark, level + 1 );
+            }
         }
         
         public async Task PopulateLabelsAsync( System.Collections.Generic.IList<IWizardLabel> labels )

@@ -280,7 +280,10 @@ namespace PostSharp.Settings.Wizard
         public async Task GoToBookmarkAsync(WizardBookmark bookmark, int level = 0)
         {
             await SelectPageAsync(bookmark[level]);
-            this.selectedPart?.GoToBookmarkAsync(bookmark, level + 1);
+            if (this.selectedPart != null)
+            {
+                await this.selectedPart.GoToBookmarkAsync(bookmark, level + 1);
+            }
         }
 
         public async Task PopulateLabelsAsync(IList<IWizardLabel> labels)
