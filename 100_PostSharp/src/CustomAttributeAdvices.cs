@@ -93,7 +93,8 @@ internal static class CustomAttributeAdvices
                             Diagnostics2.TheMessageSource.Write( contextDeclaration,
                             SeverityType.Warning, "LA0073",
                             attributeType, contextDeclaration.GetTokenType(), contextDeclaration );
-                            return;
+                            isDefault = false;
+                            break;
                         case CustomAttributeOverrideAction.Ignore:
                             isDefault = false;
                             break;
