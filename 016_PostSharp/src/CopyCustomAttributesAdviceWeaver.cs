@@ -32,10 +32,14 @@ internal class CopyCustomAttributesAdviceWeaver : AdviceWeaver
 
     private class CopyCustomAttributesAdviceGroup : AdviceGroup
     {
-        private readonly CopyAttributesTransformer helper;
+        private CopyAttributesTransformer helper;
 
         public CopyCustomAttributesAdviceGroup( AdviceWeaver parent )
             : base( parent )
+        {
+        }
+
+        protected override void Initialize()
         {
             if ( this.Advices.Count > 0 )
             {
@@ -45,7 +49,7 @@ internal class CopyCustomAttributesAdviceWeaver : AdviceWeaver
                     annotationValues[i] = this.Advices[i].Annotation.Value;
                 }
 
-                this.helper = new CopyAttributesTransformer( parent.AspectWeaver, annotationValues,
+                this.helper = new CopyAttributesTransformer( this.AdviceWeaver.AspectWeaver, annotationValues,
                                                              this.Advices[0].Annotation.TargetElement );
             }
         }
