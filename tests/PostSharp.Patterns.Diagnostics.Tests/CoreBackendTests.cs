@@ -81,6 +81,25 @@ namespace PostSharp.Patterns.Diagnostics.Tests
         }
 
         [Fact]
+        public void HierarchicalIds_OfChildrenOpenedUnderANewVerbosity_AreNotReused()
+        {
+            var backend = new ConsoleLoggingBackend { Options = { Theme = ConsoleThemes.None, ContextIdGenerationStrategy = ContextIdGenerationStrategy.Hierarchical } };
+            LoggingServices.DefaultBackend = backend;
+            var source = LogSource.Get( typeof(SampleProgram) );
+
+            using ( source.Default.OpenActivity( FormattedMessageBuilder.Formatted( "Parent" ) ) )
+            {
+                long first;
+                using ( var child = source.Default.OpenActivity( FormattedMessageBuilder.Formatted( "First" ) ) )
+                    first = ( (Contexts.LoggingContext) child.Context ).Id;
+
+                using ( backend.CreateVerbosityConfiguration().Use() )
+                using ( var child = source.Default.OpenActivity( FormattedMessageBuilder.Formatted( "Second" ) ) )
+                    Assert.NotEqual( first, ( (Contexts.LoggingContext) child.Context ).Id );
+            }
+        }
+
+        [Fact]
         public void TraceBackend_WritesToTheTraceListeners()
         {
             var output = new StringWriter();
