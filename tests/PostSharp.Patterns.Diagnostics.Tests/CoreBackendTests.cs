@@ -100,6 +100,26 @@ namespace PostSharp.Patterns.Diagnostics.Tests
         }
 
         [Fact]
+        public void AuditBackend_PublishesTheTextOfTheRecord()
+        {
+            var texts = new System.Collections.Generic.List<string>();
+            EventHandler<Audit.AuditRecordEventArgs> handler = ( sender, e ) => texts.Add( e.Record.Text );
+            Audit.AuditServices.RecordPublished += handler;
+
+            try
+            {
+                LoggingServices.DefaultBackend = new Backends.Audit.AuditBackend();
+                SampleProgram.Add( 3, "four" );
+            }
+            finally
+            {
+                Audit.AuditServices.RecordPublished -= handler;
+            }
+
+            Assert.Contains( texts, t => t.Contains( "Succeeded: returnValue = 7." ) );
+        }
+
+        [Fact]
         public void TraceBackend_WritesToTheTraceListeners()
         {
             var output = new StringWriter();
