@@ -6,7 +6,9 @@ using System.Threading;
 using PostSharp.Frigate.FileFormat.Access;
 using PostSharp.Frigate.FileFormat.Model;
 using PostSharp.Frigate.FileFormat.Structure;
+using PostSharp.Patterns.Diagnostics.Contexts;
 using PostSharp.Patterns.Diagnostics.Tests;
+using PostSharp.Reflection;
 using Xunit;
 
 namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Tests
@@ -26,6 +28,37 @@ namespace PostSharp.Patterns.Diagnostics.Backends.Frigate.Tests
             for ( var child = activity.FirstChild; !child.IsNull; child = child.NextSibling )
             {
                 yield return child;
+            }
+        }
+
+        // Logs the entry of a method the way woven code does, with the same record id at each call.
+        private static void LogEntry( int value )
+        {
+            var state = LoggingServices.Roles[LoggingRoles.Tracing].GetAbstractSource( typeof(SampleProgram) ).GetLocalState();
+            var profile = new LoggingProfile( "default" );
+            var memberInfo = new LogMemberInfo( profile, in state, "Square", 1, 0, 0 );
+            var context = state.Backend.OpenSyncContext( ref memberInfo );
+            var entry = new LogRecordInfo( LogRecordKind.MethodEntry, profile.DefaultOptions, 1001 );
+            var builder = context.GetRecordBuilder( ref entry, ref memberInfo );
+            builder.SetParameter( 0, "x", ParameterKind.Value, "int", value );
+            builder.Complete();
+            context.Dispose();
+        }
+
+        [Fact]
+        public void ARecordWrittenTwice_KeepsTheParameterValuesOfEachCall()
+        {
+            var backend = new FrigateLoggingBackend( this.path );
+            LoggingServices.DefaultBackend = backend;
+            LogEntry( 2 );
+            LogEntry( 3 );
+            LoggingServices.DefaultBackend = null;
+            backend.Dispose();
+
+            using ( var log = LogFile.OpenReadOnly( this.path ) )
+            {
+                var thread = log.Process.Threads.Single( t => t.ManagedThreadId == Thread.CurrentThread.ManagedThreadId );
+                Assert.Equal( new[] { "Square(x = 2)", "Square(x = 3)" }, Children( thread.RootActivity ).Select( a => a.Description.ToString() ) );
             }
         }
 
