@@ -142,10 +142,10 @@ static class Program
                              out output );
         }
 
-        private int Weave( bool withPlugInDirectory, out string output )
+        private int Weave( bool withPlugInDirectory, out string output, string projectFile = "" )
         {
             string host = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Compiler.Hosting.CommandLine.exe" );
-            string arguments = "\"" + host + "\" /nologo Program.exe /P:Output=out/Program.exe";
+            string arguments = "\"" + host + "\" /nologo Program.exe " + projectFile + " /P:Output=out/Program.exe";
             if ( withPlugInDirectory )
                 arguments += " \"/P:PlugInDirectory=" + AppDomain.CurrentDomain.BaseDirectory.TrimEnd( '/' ) + "\"";
 
@@ -210,6 +210,25 @@ static class Program
                           "Warning | Trace  | Calculator.Fail(what = \"boom\") | Failed: exception = {System.InvalidOperationException}.\n" +
                           "  System.InvalidOperationException: boom\n" +
                           "caught", string.Join( "\n", lines ) );
+        }
+
+        // A profile with an execution-time threshold: a method that runs longer is logged as overtime, with its
+        // execution time.
+        [Fact]
+        public void AMethodRunningLongerThanTheThresholdIsLoggedWithItsExecutionTime()
+        {
+            Assert.Equal( 0, this.Run( "mono", "\"" + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "PostSharp.Licensing.exe" ) + "\" StartEvaluation", out string output ) );
+            Assert.True( this.Compile( string.Format( logProgram, "Log" ).Replace( "return a + b;", "System.Threading.Thread.Sleep( 50 ); return a + b;" ), out output ) == 0, output );
+            File.WriteAllText( Path.Combine( this.directory, "Program.psproj" ),
+                               "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'><Logging xmlns='clr-namespace:PostSharp.Patterns.Diagnostics;assembly:PostSharp.Patterns.Diagnostics'>" +
+                               "<Logging.Profiles><LoggingProfile Name='Default' ExecutionTimeThreshold='10'/></Logging.Profiles></Logging></Project>" );
+
+            Assert.True( this.Weave( true, out output, "Program.psproj" ) == 0, output );
+            foreach ( string reference in references )
+                File.Copy( Path.Combine( this.directory, reference ), Path.Combine( this.directory, "out", reference ) );
+
+            Assert.Equal( 0, this.Run( "mono", "out/Program.exe", out output ) );
+            Assert.Contains( "Calculator.Add(a = 2, b = 3) | Overtime: returnValue = 5, executionTime = ", output );
         }
 
         // An async method logs its entry with the parameters, its await and resumption, its success with the return value,
