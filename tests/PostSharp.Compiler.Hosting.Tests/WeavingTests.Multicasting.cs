@@ -37,6 +37,27 @@ static class Program
             Assert.Equal( "swallowed boom\nafter\nsquare 6\n37\n", output );
         }
 
+        // An interception aspect on a protected internal extern method, called from a class that does not derive from the
+        // method's type: the call site is woven (through a hook outside the class hierarchy) and the build succeeds.
+        [Fact]
+        public void ACallOfAnInterceptedProtectedInternalMethodFromANonDerivedClassIsWoven()
+        {
+            Assert.True( this.Weave( this.profile, @"
+using System;
+using System.Runtime.InteropServices;
+using PostSharp.Aspects;
+
+[Serializable]
+public class Answer : MethodInterceptionAspect
+{
+    public override void OnInvoke( MethodInterceptionArgs args ) { args.ReturnValue = 42; }
+}
+
+class Native { [Answer] [DllImport( ""none"" )] protected internal static extern int Ask(); }
+
+static class Program { static int Main() { Console.WriteLine( Native.Ask() ); return 0; } }", out string output ) == 0, output );
+        }
+
         // Multicasting: an assembly-level attribute on App.Services.* with a higher-priority exclusion of Hidden*, an
         // aspect provider giving aspect instances (serialized, as [Serializable] aspects are), and an aspect dependency:
         // Second, declared After First, runs its entry advice after First's, although Second is written first.
