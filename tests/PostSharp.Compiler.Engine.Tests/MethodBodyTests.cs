@@ -174,6 +174,50 @@ namespace PostSharp.Compiler.Engine.Tests
                 encoder.Regions );
         }
 
+        private static long StackSample( long value, int count, int[] counts, object items )
+        {
+            counts[0]++;
+            return ( value << count ) + ( (string[]) items )[0].Length;
+        }
+
+        // The stack types that the tracker gives after a shift (the shifted value's), an ldelema (a pointer to the
+        // element) and an ldelem.ref (the element, the array coming from a cast).
+        [Fact]
+        public void StackTypesAreThoseOfTheShiftedValueAndOfTheArrayElements()
+        {
+            using Domain domain = new Domain();
+            ModuleDeclaration module = domain.LoadAssembly( typeof(MethodBodyTests).Assembly.Location ).ManifestModule;
+            MethodInfo sample = typeof(MethodBodyTests).GetMethod( nameof(StackSample), BindingFlags.NonPublic | BindingFlags.Static );
+            MethodBodyDeclaration body = ( (MethodDefDeclaration) module.GetDeclaration( new MetadataToken( (uint) sample.MetadataToken ) ) ).MethodBody;
+
+            StackTypeStatusTracker tracker = new StackTypeStatusTracker( body );
+            TopRecorder recorder = new TopRecorder( tracker );
+            body.Visit( new IMethodBodyVisitor[] { tracker, recorder } );
+
+            Assert.Equal( new[] { "System.Int64", "System.Int32&", "System.String" },
+                          new[] { OpCodeNumber.Shl, OpCodeNumber.Ldelema, OpCodeNumber.Ldelem_Ref }.Select( o => recorder.Tops[o].ToString() ) );
+        }
+
+        // Keeps the top of the tracker's stack after each kind of instruction (visited after the tracker).
+        private sealed class TopRecorder : IMethodBodyVisitor
+        {
+            private readonly StackTypeStatusTracker tracker;
+
+            public TopRecorder( StackTypeStatusTracker tracker ) => this.tracker = tracker;
+
+            public Dictionary<OpCodeNumber, ITypeSignature> Tops { get; } = new Dictionary<OpCodeNumber, ITypeSignature>();
+
+            public void EnterInstructionBlock( InstructionBlock block ) { }
+            public void LeaveInstructionBlock( InstructionBlock block ) { }
+            public void EnterInstructionSequence( InstructionSequence sequence ) { }
+            public void LeaveInstructionSequence( InstructionSequence sequence ) { }
+            public void VisitInstruction( InstructionReader reader )
+            {
+                if ( this.tracker.Height > 0 )
+                    this.Tops[reader.CurrentInstruction.OpCodeNumber] = this.tracker.GetAt( 0 );
+            }
+        }
+
         private static IEnumerable<InstructionBlock> FindBlocks( InstructionBlock block )
         {
             yield return block;
