@@ -1,5 +1,8 @@
 using System;
+using System.Runtime.InteropServices;
 using PostSharp.Sdk.Buffers;
+using PostSharp.Sdk.CodeModel;
+using PostSharp.Sdk.CodeModel.MarshalTypes;
 using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
 
@@ -89,6 +92,17 @@ namespace PostSharp.Compiler.Engine.Tests
 
                 Assert.Equal( "010000000200000003000000", BitConverter.ToString( writer.ToArray() ).Replace( "-", "" ) );
             }
+        }
+
+        // The marshalling descriptor of an array sized by a constant alone (no size parameter: multiplier 0) is read
+        // back with the same multiplier.
+        [Fact]
+        public void ArrayMarshalTypeKeepsItsSizeMultiplier()
+        {
+            byte[] bytes = Write( w => new ArrayMarshalType( UnmanagedType.I4, 0, 4, 0, -1 ).Write( w ) );
+
+            ArrayMarshalType read = (ArrayMarshalType) Read( bytes, ( ref BufferReader r ) => MarshalType.Read( ref r ) );
+            Assert.Equal( (0, 4, 0), (read.ArraySizeParameterIndex, read.AdditionalSize, read.SizeMultiplier) );
         }
 
         private delegate T ReadFunc<T>( ref BufferReader reader );
