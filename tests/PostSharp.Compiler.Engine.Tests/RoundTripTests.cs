@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection.PortableExecutable;
 using PostSharp.Platform;
 using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.Extensibility;
@@ -194,6 +195,8 @@ static class Program
 
                 var verification = Run( "sn", "-q -v \"" + output + "\"" );
                 Assert.True( verification.ExitCode == 0, verification.Output );
+                using ( PEReader reader = new PEReader( File.OpenRead( output ) ) )
+                    Assert.Equal( CorFlags.StrongNameSigned, reader.PEHeaders.CorHeader.Flags & CorFlags.StrongNameSigned );
                 Assert.Equal( Run( "mono", "\"" + input + "\"" ), Run( "mono", "\"" + output + "\"" ) );
             }
             finally
