@@ -205,6 +205,46 @@ static class Program
             }
         }
 
+        // A 64-bit program with mapped data (the initial values of a static array) and unmanaged resources (the version
+        // resource the compiler adds) is written with its sections in address order and an image size that covers them.
+        [Fact]
+        public void SixtyFourBitProgramWithDataAndResourcesKeepsItsSectionsInTheImage()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-sections-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( directory );
+
+            try
+            {
+                string source = Path.Combine( directory, "Wide.cs" );
+                string input = Path.Combine( directory, "Wide.exe" );
+                string output = Path.Combine( directory, "out", "Wide.exe" );
+                File.WriteAllText( source, "static class Program { static readonly int[] primes = { 2, 3, 5, 7, 11, 13, 17, 19 }; " +
+                                           "static void Main() { System.Console.WriteLine( primes[7] ); } }" );
+                var compiler = Run( "mcs", "-platform:x64 -out:\"" + input + "\" \"" + source + "\"" );
+                Assert.True( compiler.ExitCode == 0, compiler.Output );
+
+                ProjectInvocationParameters parameters = new ProjectInvocationParameters( new[] { "default" } );
+                parameters.Properties["Input"] = input;
+                parameters.Properties["Output"] = output;
+
+                using ( Project project = new Project( parameters ) )
+                {
+                    Assert.True( project.Load() );
+                    Assert.True( project.Execute() );
+                }
+
+                using PEReader reader = new PEReader( File.OpenRead( output ) );
+                var sections = reader.PEHeaders.SectionHeaders;
+                Assert.Equal( new[] { ".text", ".rsrc", ".data" }, sections.Select( s => s.Name ) );
+                Assert.Equal( sections.Select( s => s.VirtualAddress ).OrderBy( a => a ), sections.Select( s => s.VirtualAddress ) );
+                Assert.True( reader.PEHeaders.PEHeader.SizeOfImage >= sections.Last().VirtualAddress + sections.Last().VirtualSize );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
+        }
+
         // A program compiled for the .NET Framework that calls a .NET Standard 2.0 library (compiled against the
         // reference assemblies of the standard, so its references go to netstandard): the program is written back and
         // runs beside the library like the original.
