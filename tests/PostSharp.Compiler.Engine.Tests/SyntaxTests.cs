@@ -168,6 +168,7 @@ class Program
     .method public static void Copy( native int target, native int source, int32 size ) { ldarg.0 ldarg.1 ldarg.2 cpblk ret }
     .method public static void Discard() { call class Program Program::Make() ldfld int32 Program::f pop ret }
     .method public static int32 Small() { ldc.i4.s -5 ret }
+    .method public static int32 Store( int32 a ) { ldarg.0 ldc.i4.5 starg.s 0 ldarg.0 add ret }
 }
 ";
 
@@ -231,6 +232,14 @@ class Program
         {
             // The operand of ldc.i4.s is a signed byte.
             WithBlockProgram( read => Assert.Equal( -5, read( "Small" ).OfType<IConstantExpression>().Single().Value ) );
+        }
+
+        [Fact]
+        public void ParameterReadBeforeAStoreIsNotMovedAfterIt()
+        {
+            // a + (a = 5): the left operand is the value of a before the store, not a read of a after it.
+            WithBlockProgram( read => Assert.IsNotType<ParameterExpression>(
+                read( "Store" ).OfType<IBinaryExpression>().Single( b => b.MethodBodyElementKind == MethodBodyElementKind.Add ).Left ) );
         }
 
         private static string Format( IMethodBody body )
