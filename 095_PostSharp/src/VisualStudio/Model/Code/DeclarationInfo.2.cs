@@ -1,3 +1,0 @@
-namespace PostSharp.VisualStudio.Model.Code
-{
-}
