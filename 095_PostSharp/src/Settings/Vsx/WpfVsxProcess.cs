@@ -74,13 +74,13 @@ namespace PostSharp.Settings.Vsx
         protected override void InitializeAspects()
         {
             base.InitializeAspects();
-            this.hii(AspectInitializationReason.Manual);
+            this.InitializeAspectsCore(AspectInitializationReason.Manual);
         }
         [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
         protected override object MemberwiseClone()
         {
             global::PostSharp.Settings.Vsx.WpfVsxProcess result = ((global::PostSharp.Settings.Vsx.WpfVsxProcess)(base.MemberwiseClone()));
-            result.hii(AspectInitializationReason.Clone);
+            result.InitializeAspectsCore(AspectInitializationReason.Clone);
             result.aggregatableAspect.OnCloned(this.aggregatableAspect);
             result.threadAffineAspect.OnCloned(this.threadAffineAspect);
             return result;
@@ -295,13 +295,13 @@ namespace PostSharp.Settings.Vsx
             [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
             protected virtual void InitializeAspects()
             {
-                this.hir(AspectInitializationReason.Manual);
+                this.InitializeAspectsCore(AspectInitializationReason.Manual);
             }
             [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
             protected virtual object MemberwiseClone()
             {
                 global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder result = ((global::PostSharp.Settings.Vsx.WpfVsxProcess.VsxProcessBuilder)(base.MemberwiseClone()));
-                result.hir(AspectInitializationReason.Clone);
+                result.InitializeAspectsCore(AspectInitializationReason.Clone);
                 result.aggregatableAspect.OnCloned(this.aggregatableAspect);
                 result.threadAffineAspect.OnCloned(this.threadAffineAspect);
                 return result;
@@ -318,7 +318,7 @@ namespace PostSharp.Settings.Vsx
                 VsxProcessBuilderAspects.Initialize();
             }
 
-            protected VsxProcessBuilder(global::PostSharp.Settings.Vsx.WpfVsxProcess vsxProcess, global::PostSharp.Settings.Wizard.IWizardController controller, global::PostSharp.Aspects.ConstructorDepth __depth) { if (aggregatableAspect == null) { aggregatableAspect = VsxProcessBuilderAspects.AggregatableAspect; } if (threadAffineAspect == null) { threadAffineAspect = VsxProcessBuilderAspects.ThreadAffineAspect; } this.hir(global::PostSharp.Aspects.Advices.AspectInitializationReason.Constructor); this.vsxProcess = vsxProcess ; this.controller = controller ; this.Parts = new AdvisableCollection<PostSharp.Settings.Wizard.IWizardPart>() ; this.tasks = new AdvisableCollection<PostSharp.Settings.Wizard.Progress.IProgressTask>() ; if (__depth.IsZero) { this.OnInstanceConstructed();  } }
+            protected VsxProcessBuilder(global::PostSharp.Settings.Vsx.WpfVsxProcess vsxProcess, global::PostSharp.Settings.Wizard.IWizardController controller, global::PostSharp.Aspects.ConstructorDepth __depth) { if (aggregatableAspect == null) { aggregatableAspect = VsxProcessBuilderAspects.AggregatableAspect; } if (threadAffineAspect == null) { threadAffineAspect = VsxProcessBuilderAspects.ThreadAffineAspect; } this.InitializeAspectsCore(global::PostSharp.Aspects.Advices.AspectInitializationReason.Constructor); this.vsxProcess = vsxProcess ; this.controller = controller ; this.Parts = new AdvisableCollection<PostSharp.Settings.Wizard.IWizardPart>() ; this.tasks = new AdvisableCollection<PostSharp.Settings.Wizard.Progress.IProgressTask>() ; if (__depth.IsZero) { this.OnInstanceConstructed();  } }
             [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
             internal sealed class PartsFieldBinding : global::PostSharp.Aspects.Internals.LocationBinding<PostSharp.Patterns.Collections.AdvisableCollection<PostSharp.Settings.Wizard.IWizardPart>>
             {
@@ -642,13 +642,13 @@ namespace PostSharp.Settings.Vsx
             [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
             protected virtual void InitializeAspects()
             {
-                this.hjc(AspectInitializationReason.Manual);
+                this.InitializeAspectsCore(AspectInitializationReason.Manual);
             }
             [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCode()]
             protected virtual object MemberwiseClone()
             {
                 global::PostSharp.Settings.Vsx.WpfVsxProcess.OpenWelcomeWebPageTask result = ((global::PostSharp.Settings.Vsx.WpfVsxProcess.OpenWelcomeWebPageTask)(base.MemberwiseClone()));
-                result.hjc(AspectInitializationReason.Clone);
+                result.InitializeAspectsCore(AspectInitializationReason.Clone);
                 result.aggregatableAspect.OnCloned(this.aggregatableAspect);
                 result.immutableAspect.OnCloned(this.immutableAspect);
                 return result;
@@ -665,7 +665,7 @@ namespace PostSharp.Settings.Vsx
                 OpenWelcomeWebPageTaskAspects.Initialize();
             }
 
-            protected OpenWelcomeWebPageTask(global::System.Version currentInstalledVersion, global::PostSharp.Aspects.ConstructorDepth __depth) { if (aggregatableAspect == null) { aggregatableAspect = OpenWelcomeWebPageTaskAspects.AggregatableAspect; } if (immutableAspect == null) { immutableAspect = OpenWelcomeWebPageTaskAspects.ImmutableAspect; } this.hjc(global::PostSharp.Aspects.Advices.AspectInitializationReason.Constructor); this.currentInstalledVersion = currentInstalledVersion ; if (__depth.IsZero) { this.OnInstanceConstructed();  } }
+            protected OpenWelcomeWebPageTask(global::System.Version currentInstalledVersion, global::PostSharp.Aspects.ConstructorDepth __depth) { if (aggregatableAspect == null) { aggregatableAspect = OpenWelcomeWebPageTaskAspects.AggregatableAspect; } if (immutableAspect == null) { immutableAspect = OpenWelcomeWebPageTaskAspects.ImmutableAspect; } this.InitializeAspectsCore(global::PostSharp.Aspects.Advices.AspectInitializationReason.Constructor); this.currentInstalledVersion = currentInstalledVersion ; if (__depth.IsZero) { this.OnInstanceConstructed();  } }
             internal sealed class PropertyChangedEventBroker : global::PostSharp.Aspects.Internals.SafeEventBroker
             {
                 public PropertyChangedEventBroker(object instance) :  base(instance)
