@@ -62,7 +62,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         /// <summary>
         /// Shares one list factory across all instances, created once in the static constructor.
         /// </summary>
-        internal override ICollectionFactory<SymEvolution> __nc0e076f617088ba98350ad10()
+        internal override ICollectionFactory<SymEvolution> GetCollectionFactory()
         {
             return collectionFactory;
         }

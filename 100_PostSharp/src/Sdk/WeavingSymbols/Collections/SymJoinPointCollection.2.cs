@@ -38,7 +38,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
             throw new NotSupportedException();
         }
 
-        internal override ICollectionFactory<SymJoinPoint> __nc0e076f617088ba98350ad10()
+        internal override ICollectionFactory<SymJoinPoint> GetCollectionFactory()
         {
             return collectionFactory;
         }

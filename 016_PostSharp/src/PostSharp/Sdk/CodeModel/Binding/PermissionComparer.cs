@@ -449,7 +449,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 		{
 		}
 
-		internal override global::PostSharp.Sdk.Collections.ICollectionFactory<T0> __nc0e076f617088ba98350ad10()
+		internal override global::PostSharp.Sdk.Collections.ICollectionFactory<T0> GetCollectionFactory()
 		{
 			return PositionedDeclarationCollection<T0>.collectionFactory;
 		}
@@ -839,7 +839,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 			get { return (PostSharp.Sdk.Collections.IIndex<int, T0>)(object)this.ilp(); }
 		}
 
-		internal sealed override global::PostSharp.Sdk.Collections.ICollectionFactory<T0> __nc0e076f617088ba98350ad10()
+		internal sealed override global::PostSharp.Sdk.Collections.ICollectionFactory<T0> GetCollectionFactory()
 		{
 			return OrdinalDeclarationCollection<T0>.indexFactory;
 		}

@@ -31,7 +31,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
 		/// <summary>
 		/// Every instance shares the one static list factory, so storage is always a plain list.
 		/// </summary>
-		internal override ICollectionFactory<SymJoinPoint> __nc0e076f617088ba98350ad10()
+		internal override ICollectionFactory<SymJoinPoint> GetCollectionFactory()
 		{
 			return collectionFactory;
 		}

@@ -19,7 +19,7 @@ namespace PostSharp.Sdk.WeavingSymbols.Collections
         }
 
         internal override ICollectionFactory<SymJoinPoint>
-            __nc0e076f617088ba98350ad10()
+            GetCollectionFactory()
         {
             return collectionFactory;
         }
