@@ -39,7 +39,7 @@ internal static class CustomAttributeSerializer
     public static void WriteNamedArgument( BufferWriter stream, MemberValuePair memberValue, ReflectionNameOptions options )
     {
         stream.WriteByte( memberValue.MemberKind == MemberKind.Field ? (byte)'S' : (byte)'T' );
-        memberValue.Value.Type.__nb7e3a5631a0118bef11f7779( stream, options );
+        memberValue.Value.Type.WriteReflectionName( stream, options );
         stream.WritePrefixedString( memberValue.MemberName, Encoding.UTF8 );
         memberValue.Value.kfv( stream );
     }
