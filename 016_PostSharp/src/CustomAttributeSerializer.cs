@@ -18,7 +18,7 @@ internal static class CustomAttributeSerializer
 
                 foreach ( MemberValuePair argument in declaration.ConstructorArguments )
                 {
-                    argument.Value.kfv( writer );
+                    argument.Value.SerializeTo( writer );
                 }
 
                 writer.WriteInt16( (short)declaration.NamedArguments.Count );
@@ -41,7 +41,7 @@ internal static class CustomAttributeSerializer
         stream.WriteByte( memberValue.MemberKind == MemberKind.Field ? (byte)'S' : (byte)'T' );
         memberValue.Value.Type.WriteReflectionName( stream, options );
         stream.WritePrefixedString( memberValue.MemberName, Encoding.UTF8 );
-        memberValue.Value.kfv( stream );
+        memberValue.Value.SerializeTo( stream );
     }
 
 }
