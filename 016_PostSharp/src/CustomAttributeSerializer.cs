@@ -9,7 +9,7 @@ internal static class CustomAttributeSerializer
 {
     public static IBuffer SerializeAttribute( CustomAttributeDeclaration declaration )
     {
-        if ( declaration.kry().IsNull )
+        if ( declaration.GetOriginalSerialization().IsNull )
         {
             using ( var writer = new SegmentedBufferWriter() )
             {
@@ -33,7 +33,7 @@ internal static class CustomAttributeSerializer
         }
         else
         {
-            return declaration.kry().ToBuffer();
+            return declaration.GetOriginalSerialization().ToBuffer();
         }
     }
     public static void WriteNamedArgument( BufferWriter stream, MemberValuePair memberValue, ReflectionNameOptions options )
