@@ -580,7 +580,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 		public bool Remove(MetadataDeclaration key)
 		{
 			int tokenTypeIndex = (int) key.GetTokenType();
-			int tokenIndex = key.MetadataToken.khy();
+			int tokenIndex = key.MetadataToken.GetIndex();
 
 			PostSharp.Sdk.Collections.ExtensibleArray<T0> array = this.arrays[tokenTypeIndex];
 
@@ -622,17 +622,17 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
 		private T0 GetValue(MetadataToken token)
 		{
-			int tokenIndex = token.khy();
+			int tokenIndex = token.GetIndex();
 
-			PostSharp.Sdk.Collections.ExtensibleArray<T0> array = this.arrays[token.khx()];
+			PostSharp.Sdk.Collections.ExtensibleArray<T0> array = this.arrays[token.GetTableIndex()];
 			if (array == null) return default(T0);
 			else return array[tokenIndex];
 		}
 
 		private void SetValue(MetadataToken token, T0 value)
 		{
-			int tokenTypeIndex = token.khx();
-			int tokenIndex = token.khy();
+			int tokenTypeIndex = token.GetTableIndex();
+			int tokenIndex = token.GetIndex();
 
 			PostSharp.Sdk.Collections.ExtensibleArray<T0> array = this.arrays[tokenTypeIndex];
 
@@ -645,7 +645,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 					if (array == null)
 					{
 						array = new PostSharp.Sdk.Collections.ExtensibleArray<T0>(
-							this.module.kvh().kgz(token.khw()));
+							this.module.kvh().kgz(token.GetTokenType()));
 						this.arrays[tokenTypeIndex] = array;
 					}
 				}
@@ -792,7 +792,7 @@ internal class MetadataTokenIndex<T0> : global::PostSharp.Sdk.Collections.Index<
 	{
 		public int Compare(PostSharp.Sdk.CodeModel.MetadataToken x, PostSharp.Sdk.CodeModel.MetadataToken y)
 		{
-			return x.khv().CompareTo(y.khv());
+			return x.GetTotalIndex().CompareTo(y.GetTotalIndex());
 		}
 
 		public static MetadataTokenIndex<T0>.MetadataTokenComparer Instance = new MetadataTokenIndex<T0>.MetadataTokenComparer();
