@@ -645,7 +645,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 					if (array == null)
 					{
 						array = new PostSharp.Sdk.Collections.ExtensibleArray<T0>(
-							this.module.kvh().kgz(token.GetTokenType()));
+							this.module.GetTables().GetTableSize(token.GetTokenType()));
 						this.arrays[tokenTypeIndex] = array;
 					}
 				}
@@ -726,7 +726,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 					foreach ( KeyValuePair<int, T0> pair in array )
 					{
 						MetadataToken token = new MetadataToken(tokenType, pair.Key);
-						MetadataDeclaration member = module.kvh().GetDeclaration(token);
+						MetadataDeclaration member = module.GetTables().GetDeclaration(token);
 						yield return
 							new KeyValuePair<MetadataDeclaration, T0>(member, pair.Value);
 					}
