@@ -460,7 +460,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 		/// <returns>An <see cref="IEnumerator&lt;T&gt;"/> instance.</returns>
 		public IEnumerable<T0> GetByEmitOrder()
 		{
-			PositionedIndexedCollection byEmitOrderCollection = (PositionedIndexedCollection) (object) ilp();
+			PositionedIndexedCollection byEmitOrderCollection = (PositionedIndexedCollection) (object) GetLoadedItems();
 			if (byEmitOrderCollection == null) return PostSharp.Sdk.Collections.EmptyCollection<T0>.GetInstance();
 			else return byEmitOrderCollection.GetEmitOrderValues();
 		}
@@ -836,7 +836,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
         /// </summary>
 		protected internal global::PostSharp.Sdk.Collections.IIndex<int, T0> Implementation
 		{
-			get { return (PostSharp.Sdk.Collections.IIndex<int, T0>)(object)this.ilp(); }
+			get { return (PostSharp.Sdk.Collections.IIndex<int, T0>)(object)this.GetLoadedItems(); }
 		}
 
 		internal sealed override global::PostSharp.Sdk.Collections.ICollectionFactory<T0> GetCollectionFactory()
