@@ -324,7 +324,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
 			if (first == null) throw new ArgumentException("This argument should be of type IType.", "x");
 			if (first == null) throw new ArgumentException("This argument should be of type IType.", "y");
 
-			return first.__na213d9c16b3e8c06bed04ee7(second, BindingOptions.Default);
+			return first.Equals(second, BindingOptions.Default);
         }
 
 		public int GetHashCode(object obj)
@@ -356,7 +356,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
 		public new bool Equals(TypeSignature x, TypeSignature y)
 		{
 			if (x == null || y == null) return false;
-			return ((global::TypeRelationComparer) x).__na213d9c16b3e8c06bed04ee7(y, BindingOptions.Default);
+			return ((global::TypeRelationComparer) x).Equals(y, BindingOptions.Default);
 		}
 
 		public int GetHashCode(TypeSignature obj)
