@@ -18,14 +18,14 @@ internal sealed class PermissionComparer : IEqualityComparer<PermissionSetDeclar
 		}
 		else
 		{
-			return global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.ioy().Equals(__a.Attributes, __b.Attributes);
+			return global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.GetInstance().Equals(__a.Attributes, __b.Attributes);
 		}
 	}
 	public int GetHashCode(PermissionSetDeclaration __a)
 	{
 		int answer = (int) __a.SecurityAction;
 		if (__a.Xml != null) global::HashCombiner.Combine(ref answer, __a.Xml.GetHashCode());
-		else global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.ioy().GetHashCode(__a.Attributes));
+		else global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.GetInstance().GetHashCode(__a.Attributes));
 		return answer;
 	}
 	public bool Equals(PermissionDeclaration __a, PermissionDeclaration __b)
@@ -39,7 +39,7 @@ internal sealed class PermissionComparer : IEqualityComparer<PermissionSetDeclar
 	{
 		int answer = __a.Type.GetCanonicalHashCode();
 		global::HashCombiner.Combine(ref answer, __a.Type.GetCanonicalHashCode());
-		global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<MemberValuePair, MemberValuePairComparers>.ioy().GetHashCode(__a.Properties));
+		global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<MemberValuePair, MemberValuePairComparers>.GetInstance().GetHashCode(__a.Properties));
 		return answer;
 	}
 }
