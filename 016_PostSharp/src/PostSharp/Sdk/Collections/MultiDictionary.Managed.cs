@@ -110,7 +110,7 @@ namespace PostSharp.Sdk.Collections
                 collectionItem = new KeyEntry();
                 this.dictionary.Add( key, collectionItem );
             }
-            collectionItem.Values.cog( value );
+            collectionItem.Values.Add( value );
             this.count++;
         }
 
@@ -136,7 +136,7 @@ namespace PostSharp.Sdk.Collections
                 collectionItem = new KeyEntry();
                 this.dictionary.Add( key, collectionItem );
             }
-            collectionItem.Values.coh( values );
+            collectionItem.Values.AddRange( values );
             this.count += values.Length;
         }
 
@@ -155,12 +155,12 @@ namespace PostSharp.Sdk.Collections
                 KeyEntry collectionItem;
                 if ( this.dictionary.TryGetValue( pair.Key, out collectionItem ) )
                 {
-                    collectionItem.Values.cog( pair.Value.Values );
+                    collectionItem.Values.Add( pair.Value.Values );
                 }
                 else
                 {
                     this.dictionary.Add( pair.Key, new KeyEntry() {
-                        Values = pair.Value.Values.coj()
+                        Values = pair.Value.Values.Clone()
                     } );
                 }
             }
@@ -222,7 +222,7 @@ namespace PostSharp.Sdk.Collections
             if ( this.dictionary == null )
                 return false;
             KeyEntry value;
-            return this.TryGetEntry(item.Key, out value) && value.Values.col( item.Value );
+            return this.TryGetEntry(item.Key, out value) && value.Values.Contains( item.Value );
         }
 
         public void CopyTo( KeyValuePair<K, V>[] array, int arrayIndex )
@@ -252,7 +252,7 @@ namespace PostSharp.Sdk.Collections
             
             KeyEntry value;
             if ( this.TryGetEntry(key, out value) )
-                return value.Values.coo();
+                return value.Values.GetCount();
             return 0;
         }
 
@@ -266,7 +266,7 @@ namespace PostSharp.Sdk.Collections
             if (this.dictionary == null || !this.TryGetEntry(key, out value))
                 return EmptyArray<V>.GetInstance();
 
-            return value.Values.coi();
+            return value.Values.ToArray();
         }
 
         public IEnumerator< V > GetEnumeratorByKey( K key )
@@ -299,12 +299,12 @@ namespace PostSharp.Sdk.Collections
             KeyEntry collectionItem;
             if ( this.TryGetEntry(key, out collectionItem))
                 {
-                    if ( !collectionItem.Values.con( value ) )
+                    if ( !collectionItem.Values.Remove( value ) )
                         return false;
 
                     this.count--;
 
-                    if ( collectionItem.Values.coo() == 0 )
+                    if ( collectionItem.Values.GetCount() == 0 )
                         this.dictionary.Remove( key );
 
                     return true;
@@ -337,7 +337,7 @@ namespace PostSharp.Sdk.Collections
             KeyEntry collectionItem;
             if ( this.dictionary != null && this.TryGetEntry(key, out collectionItem) )
             {
-                this.count -= collectionItem.Values.coo();
+                this.count -= collectionItem.Values.GetCount();
                 this.dictionary.Remove(key);
                 return true;
             }
