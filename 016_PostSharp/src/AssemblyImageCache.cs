@@ -82,7 +82,7 @@ internal class AssemblyImageCache
 		}
 		if (notCached || fileChanged)
 		{
-			Mutex mutex = new ErrorLogger().iyx(new object[] { hashFilePath });
+			Mutex mutex = new ErrorLogger().CreateTimelineMutex(new object[] { hashFilePath });
 			try
 			{
 				if (mutex != null)
@@ -166,7 +166,7 @@ internal class AssemblyImageCache
 		{
 			string oldAssemblyPath = Path.Combine(assembliesDirectory, previousHash + ".assembly");
 			string oldReferencePath = Path.Combine(assembliesDirectory, previousHash + ".assembly.ref");
-			Mutex mutex2 = new ErrorLogger().iyx(new object[] { oldAssemblyPath });
+			Mutex mutex2 = new ErrorLogger().CreateTimelineMutex(new object[] { oldAssemblyPath });
 			try
 			{
 				if (mutex2 != null)
@@ -236,7 +236,7 @@ internal class AssemblyImageCache
 		}
 		if (assemblyMissing || addReference)
 		{
-			Mutex mutex3 = new ErrorLogger().iyx(new object[] { assemblyPath });
+			Mutex mutex3 = new ErrorLogger().CreateTimelineMutex(new object[] { assemblyPath });
 			try
 			{
 				if (mutex3 != null)
