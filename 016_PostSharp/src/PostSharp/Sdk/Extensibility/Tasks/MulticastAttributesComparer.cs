@@ -37,7 +37,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
               {
                 if (includeAnyGeneration)
                   return true;
-                ApplicabilityResult applicabilityResult = this.applicabilityChecker.jhy(declaration);
+                ApplicabilityResult applicabilityResult = this.applicabilityChecker.GetApplicability(declaration);
                 if (applicabilityResult == ApplicabilityResult.NotApplicable)
                   return false;
                 if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.UserGenerated) != global::PostSharp.Extensibility.MulticastAttributes.Default && applicabilityResult == ApplicabilityResult.UserGenerated || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.CompilerGenerated) != global::PostSharp.Extensibility.MulticastAttributes.Default && applicabilityResult == ApplicabilityResult.CompilerGenerated)
@@ -62,7 +62,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
           bool flag = (attributes & FieldAttributes.Literal) != FieldAttributes.PrivateScope;
           if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.Literal) != global::PostSharp.Extensibility.MulticastAttributes.Default && flag || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.NonLiteral) != global::PostSharp.Extensibility.MulticastAttributes.Default && !flag)
           {
-            ApplicabilityResult applicabilityResult = this.applicabilityChecker.jhy(candidateField);
+            ApplicabilityResult applicabilityResult = this.applicabilityChecker.GetApplicability(candidateField);
             if (applicabilityResult == ApplicabilityResult.NotApplicable)
               return false;
             if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.UserGenerated) != global::PostSharp.Extensibility.MulticastAttributes.Default && applicabilityResult == ApplicabilityResult.UserGenerated || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.CompilerGenerated) != global::PostSharp.Extensibility.MulticastAttributes.Default && applicabilityResult == ApplicabilityResult.CompilerGenerated)
@@ -94,7 +94,7 @@ namespace PostSharp.Sdk.Extensibility.Tasks
       TypeAttributes typeAttributes = attributes & TypeAttributes.VisibilityMask;
       if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.Internal) != global::PostSharp.Extensibility.MulticastAttributes.Default && (typeAttributes == TypeAttributes.NestedAssembly || typeAttributes == TypeAttributes.NotPublic) || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.Public) != global::PostSharp.Extensibility.MulticastAttributes.Default && (typeAttributes == TypeAttributes.NestedPublic || typeAttributes == TypeAttributes.Public) || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.InternalOrProtected) != global::PostSharp.Extensibility.MulticastAttributes.Default && typeAttributes == TypeAttributes.VisibilityMask || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.InternalAndProtected) != global::PostSharp.Extensibility.MulticastAttributes.Default && typeAttributes == TypeAttributes.NestedFamANDAssem || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.Protected) != global::PostSharp.Extensibility.MulticastAttributes.Default && typeAttributes == TypeAttributes.NestedFamily || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.Private) != global::PostSharp.Extensibility.MulticastAttributes.Default && typeAttributes == TypeAttributes.NestedPrivate)
       {
-        ApplicabilityResult applicabilityResult = this.applicabilityChecker.jhy(candidateType);
+        ApplicabilityResult applicabilityResult = this.applicabilityChecker.GetApplicability(candidateType);
         if (applicabilityResult == ApplicabilityResult.NotApplicable)
           return false;
         if ((acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.UserGenerated) != global::PostSharp.Extensibility.MulticastAttributes.Default && applicabilityResult == ApplicabilityResult.UserGenerated || (acceptableAttributes & global::PostSharp.Extensibility.MulticastAttributes.CompilerGenerated) != global::PostSharp.Extensibility.MulticastAttributes.Default && applicabilityResult == ApplicabilityResult.CompilerGenerated)
