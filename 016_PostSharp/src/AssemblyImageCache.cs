@@ -45,7 +45,7 @@ internal class AssemblyImageCache
 		Directory.CreateDirectory(hashesDirectory);
 		Directory.CreateDirectory(assembliesDirectory);
 		filePath = Path.GetFullPath(filePath);
-		string pathHash = HashUtility.iyy(HashUtility.iza(new object[] { filePath }));
+		string pathHash = HashUtility.ComputeHash(HashUtility.FormatMessage(new object[] { filePath }));
 		LocalAllocFileImage localAllocFileImage = null;
 		string hashFilePath = Path.Combine(hashesDirectory, pathHash + ".hash");
 		bool notCached = false;
@@ -116,7 +116,7 @@ internal class AssemblyImageCache
 					using (UnmanagedMemoryStream stream = new UnmanagedMemoryStream((byte*)(void*)(IntPtr)image.BaseAddress, image.Size))
 					{
 						byte[] hash = MD5.Create().ComputeHash(stream);
-						currentHash = HashUtility.iyz(hash);
+						currentHash = HashUtility.ToHexString(hash);
 					}
 					int attempt = 0;
 					while (true)
