@@ -48,8 +48,8 @@ internal sealed class FrameworkVersionRule : FrameworkCompatibilityRule
 
 	public override bool? IsCompatible(TargetFrameworkBase sourceFramework, XElement sourceElement, TargetFrameworkBase targetFramework, XElement targetElement)
 	{
-		Version sourceVersion = FrameworkParser.bhm(sourceElement);
-		Version targetVersion = FrameworkParser.bhm(targetElement);
+		Version sourceVersion = FrameworkParser.GetFrameworkVersion(sourceElement);
+		Version targetVersion = FrameworkParser.GetFrameworkVersion(targetElement);
 		if (sourceFramework == framework && targetFramework == framework)
 		{
 			if (version == null || targetVersion == version)
