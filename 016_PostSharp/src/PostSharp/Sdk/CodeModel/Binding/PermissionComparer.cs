@@ -61,7 +61,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
 			if (object.ReferenceEquals(x, y)) return true;
 			if (x == null) return y == null;
 			if (y == null) return false;
-			return x.kfw(y);
+			return x.IsEquivalentTo(y);
 		}
 		public  int GetHashCode(SerializedValue obj)
 		{
