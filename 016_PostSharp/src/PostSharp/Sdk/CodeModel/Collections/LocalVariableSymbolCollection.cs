@@ -37,27 +37,27 @@ namespace PostSharp.Sdk.CodeModel.Collections
                     yield return symbol;
             }
 
-            void ICollection<ISyntaxLocalVariable>.Add( ISyntaxLocalVariable _0 )
+            void ICollection<ISyntaxLocalVariable>.Add( ISyntaxLocalVariable item )
             {
                 throw new NotSupportedException();
             }
         
-            bool ICollection<ISyntaxLocalVariable>.Contains( ISyntaxLocalVariable _0 )
+            bool ICollection<ISyntaxLocalVariable>.Contains( ISyntaxLocalVariable item )
             {
-                LocalVariableSymbol convertedItem = _0 as LocalVariableSymbol;
+                LocalVariableSymbol convertedItem = item as LocalVariableSymbol;
                 if ( convertedItem == null )
                     return false;
                 else
                     return this.Contains( convertedItem );
             }
         
-            void ICollection<ISyntaxLocalVariable>.CopyTo( ISyntaxLocalVariable[] _0, int _1 )
+            void ICollection<ISyntaxLocalVariable>.CopyTo( ISyntaxLocalVariable[] array, int arrayIndex )
             {
                 for ( int i = 0; i < this.Count; i++ )
-                    _0[_1 + i] = this[i];
+                    array[arrayIndex + i] = this[i];
             }
         
-            bool ICollection<ISyntaxLocalVariable>.Remove( ISyntaxLocalVariable _0 )
+            bool ICollection<ISyntaxLocalVariable>.Remove( ISyntaxLocalVariable item )
             {
                 throw new NotSupportedException();
             }
@@ -70,25 +70,25 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         #region IList<ISyntaxLocalVariable> Members
 
-            int IList<ISyntaxLocalVariable>.IndexOf( ISyntaxLocalVariable _0 )
+            int IList<ISyntaxLocalVariable>.IndexOf( ISyntaxLocalVariable item )
             {
-                LocalVariableSymbol convertedItem = _0 as LocalVariableSymbol;
+                LocalVariableSymbol convertedItem = item as LocalVariableSymbol;
                 if ( convertedItem == null )
                     return -1;
                 else
                     return this.IndexOf( convertedItem );
             }
         
-            void IList<ISyntaxLocalVariable>.Insert( int _0, ISyntaxLocalVariable _1 )
+            void IList<ISyntaxLocalVariable>.Insert( int index, ISyntaxLocalVariable item )
             {
                 throw new NotSupportedException();
             }
 
-            ISyntaxLocalVariable IList<ISyntaxLocalVariable>.this[int _0]
+            ISyntaxLocalVariable IList<ISyntaxLocalVariable>.this[int index]
             {
                 get
                 {
-                    return this[_0];
+                    return this[index];
                 }
                 set
                 {
