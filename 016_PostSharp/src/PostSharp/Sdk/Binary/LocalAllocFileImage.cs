@@ -13,13 +13,13 @@ namespace PostSharp.Sdk.Binary
         #region File I/O Functions
 
         [DllImport( "kernel32.dll", SetLastError = true, CharSet = CharSet.Auto )]
-        static extern IntPtr CreateFile( [MarshalAs( UnmanagedType.LPTStr )] String _0, [MarshalAs( UnmanagedType.U4 )] System.IO.FileAccess _1, [MarshalAs( UnmanagedType.U4 )] System.IO.FileShare _2, IntPtr _3, [MarshalAs( UnmanagedType.U4 )] System.IO.FileMode _4, [MarshalAs( UnmanagedType.U4 )] System.IO.FileAttributes _5, IntPtr _6 );
+        static extern IntPtr CreateFile( [MarshalAs( UnmanagedType.LPTStr )] String filename, [MarshalAs( UnmanagedType.U4 )] System.IO.FileAccess access, [MarshalAs( UnmanagedType.U4 )] System.IO.FileShare share, IntPtr securityAttributes, [MarshalAs( UnmanagedType.U4 )] System.IO.FileMode creationDisposition, [MarshalAs( UnmanagedType.U4 )] System.IO.FileAttributes flagsAndAttributes, IntPtr templateFile );
 
         [DllImport( "kernel32.dll", CharSet = CharSet.Auto, SetLastError = true )]
-        static extern unsafe bool ReadFile( IntPtr _0, IntPtr _1, int _2, out int _3, IntPtr _4 );
+        static extern unsafe bool ReadFile( IntPtr hFile, IntPtr lpBuffer, int nNumberOfBytesToRead, out int lpNumberOfBytesRead, IntPtr lpOverlapped );
 
         [DllImport( "kernel32.dll", CharSet = CharSet.Auto, SetLastError = true )]
-        static extern bool CloseHandle( IntPtr _0 );
+        static extern bool CloseHandle( IntPtr hObject );
 
         #endregion
                
