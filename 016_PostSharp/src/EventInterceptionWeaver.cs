@@ -519,24 +519,24 @@ internal class EventInterceptionWeaver : MethodLevelAspectWeaver
 
                     if (methodMappingContextItem == MethodMappingContextItem.EventInterceptionAdviceArgs)
                     {
-                        localStorage.EmitStore(writer, delegate(InstructionWriter _1)
+                        localStorage.EmitStore(writer, delegate(InstructionWriter writer1)
                                                         {
-                                                            _1.EmitInstructionByte( OpCodeNumber.Ldarg_S,
+                                                            writer1.EmitInstructionByte( OpCodeNumber.Ldarg_S,
                                                                (byte)(parent.semantic == MethodSemantics.Fire ? 4 : 3) );
-                                                            _1.EmitInstructionType( OpCodeNumber.Castclass,
+                                                            writer1.EmitInstructionType( OpCodeNumber.Castclass,
                                                                 parent.assets.ArgsImplType );
                                                         });
                         valueBoxed = false;
                     }
                     else if (methodMappingContextItem == MethodMappingContextItem.EventInfo)
                     {
-                        localStorage.EmitStore(writer, delegate(InstructionWriter _1)
+                        localStorage.EmitStore(writer, delegate(InstructionWriter writer1)
                                                         {
-                                                            _1.EmitInstructionByte(OpCodeNumber.Ldarg_S,
+                                                            writer1.EmitInstructionByte(OpCodeNumber.Ldarg_S,
                                                                (byte)(parent.semantic == MethodSemantics.Fire ? 4 : 3));
-                                                             _1.EmitInstructionType(OpCodeNumber.Castclass,
+                                                             writer1.EmitInstructionType(OpCodeNumber.Castclass,
                                                                 parent.assets.ArgsImplType);
-                                                             _1.EmitInstructionMethod(OpCodeNumber.Callvirt,
+                                                             writer1.EmitInstructionMethod(OpCodeNumber.Callvirt,
                                                                 parent.assets.GetEventMethod);
                   
                                                         });
