@@ -6,40 +6,40 @@ using PostSharp.Sdk.CodeModel.Binding;
 
 internal sealed class PermissionComparer : IEqualityComparer<PermissionSetDeclaration>, IEqualityComparer<PermissionDeclaration>
 {
-	public bool Equals(PermissionSetDeclaration __a, PermissionSetDeclaration __b)
+	public bool Equals(PermissionSetDeclaration x, PermissionSetDeclaration y)
 	{
-		if (__a.SecurityAction != __b.SecurityAction || __a.Xml != __b.Xml)
+		if (x.SecurityAction != y.SecurityAction || x.Xml != y.Xml)
 		{
 			return false;
 		}
-		else if (__a.Xml != null)
+		else if (x.Xml != null)
 		{
 			return true;
 		}
 		else
 		{
-			return global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.GetInstance().Equals(__a.Attributes, __b.Attributes);
+			return global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.GetInstance().Equals(x.Attributes, y.Attributes);
 		}
 	}
-	public int GetHashCode(PermissionSetDeclaration __a)
+	public int GetHashCode(PermissionSetDeclaration obj)
 	{
-		int answer = (int) __a.SecurityAction;
-		if (__a.Xml != null) global::HashCombiner.Combine(ref answer, __a.Xml.GetHashCode());
-		else global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.GetInstance().GetHashCode(__a.Attributes));
+		int answer = (int) obj.SecurityAction;
+		if (obj.Xml != null) global::HashCombiner.Combine(ref answer, obj.Xml.GetHashCode());
+		else global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<PermissionDeclaration, PermissionComparer>.GetInstance().GetHashCode(obj.Attributes));
 		return answer;
 	}
-	public bool Equals(PermissionDeclaration __a, PermissionDeclaration __b)
+	public bool Equals(PermissionDeclaration x, PermissionDeclaration y)
 	{
-		if (object.ReferenceEquals(__a, __b)) return true;
-		if (!TypeComparer.GetInstance().Equals(__a.Type, __b.Type)) return false;
-		if (!global::MemberValuePairComparers.ipa().Equals(__a.Properties, __b.Properties)) return false;
+		if (object.ReferenceEquals(x, y)) return true;
+		if (!TypeComparer.GetInstance().Equals(x.Type, y.Type)) return false;
+		if (!global::MemberValuePairComparers.ipa().Equals(x.Properties, y.Properties)) return false;
 		return true;
 	}
-	public int GetHashCode(PermissionDeclaration __a)
+	public int GetHashCode(PermissionDeclaration obj)
 	{
-		int answer = __a.Type.GetCanonicalHashCode();
-		global::HashCombiner.Combine(ref answer, __a.Type.GetCanonicalHashCode());
-		global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<MemberValuePair, MemberValuePairComparers>.GetInstance().GetHashCode(__a.Properties));
+		int answer = obj.Type.GetCanonicalHashCode();
+		global::HashCombiner.Combine(ref answer, obj.Type.GetCanonicalHashCode());
+		global::HashCombiner.Combine(ref answer, global::PermissionDeclarationComparers<MemberValuePair, MemberValuePairComparers>.GetInstance().GetHashCode(obj.Properties));
 		return answer;
 	}
 }
