@@ -107,7 +107,7 @@ namespace PostSharp.Sdk.AspectWeaver
                     if (locCalcTask != null)
                     {
                         this.adviceAttributes.LinesOfCodeAvoided =
-                            locCalcTask.EstimateLinesAvoided( methodDef ).axv;
+                            locCalcTask.EstimateLinesAvoided( methodDef ).Y;
                     }
                 }
             }
