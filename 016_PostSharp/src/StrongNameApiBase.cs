@@ -6,8 +6,8 @@ using PostSharp.Sdk.Buffers;
 
 internal abstract class StrongNameApiBase : StrongNameApi
 {
-  private readonly IRecordStore strongName;
-  protected StrongNameApiBase(IRecordStore clrStrongName)
+  private readonly IClrStrongName strongName;
+  protected StrongNameApiBase(IClrStrongName clrStrongName)
   {
     this.strongName = clrStrongName;
   }
@@ -36,7 +36,7 @@ internal abstract class StrongNameApiBase : StrongNameApi
             else
             {
               flag = true;
-              int num = this.strongName.ReserveBuffer((string)null, numPtr, (uint)publicKeyOrToken.GetKeyBlob().Length, out zero, out length);
+              int num = this.strongName.StrongNameGetPublicKey((string)null, numPtr, (uint)publicKeyOrToken.GetKeyBlob().Length, out zero, out length);
               if (num != 0)
               {
                 Marshal.ThrowExceptionForHR(num);
@@ -46,13 +46,13 @@ internal abstract class StrongNameApiBase : StrongNameApi
           else
           {
             flag = true;
-            int num = this.strongName.ReserveBuffer(publicKeyOrToken.GetContainerName(), (byte*)null, 0u, out zero, out length);
+            int num = this.strongName.StrongNameGetPublicKey(publicKeyOrToken.GetContainerName(), (byte*)null, 0u, out zero, out length);
             if (num != 0)
             {
               Marshal.ThrowExceptionForHR(num);
             }
           }
-          int num2 = this.strongName.ScanBuffer(zero, length, out uint num3);
+          int num2 = this.strongName.StrongNameSignatureSize(zero, length, out uint num3);
           if (num2 != 0)
           {
             Marshal.ThrowExceptionForHR(num2);
@@ -63,7 +63,7 @@ internal abstract class StrongNameApiBase : StrongNameApi
         {
           if (flag && (UIntPtr)zero != UIntPtr.Zero)
           {
-            this.strongName.FreeBuffer(zero);
+            this.strongName.StrongNameFreeBuffer(zero);
           }
         }
       }
@@ -84,7 +84,7 @@ internal abstract class StrongNameApiBase : StrongNameApi
         {
           fixed (byte* ptr2 = privateKey.GetKeyBlob())
           {
-            num = this.strongName.MoveRecord(assemblyFile, null, ptr2, (uint)privateKey.GetKeyBlob().Length, out ptr, out num2, (uint)flags);
+            num = this.strongName.StrongNameSignatureGenerationEx(assemblyFile, null, ptr2, (uint)privateKey.GetKeyBlob().Length, out ptr, out num2, (uint)flags);
             if (num != 0)
             {
               Marshal.ThrowExceptionForHR(num);
@@ -93,7 +93,7 @@ internal abstract class StrongNameApiBase : StrongNameApi
         }
         else
         {
-          num = this.strongName.MoveRecord(assemblyFile, privateKey.GetContainerName(), null, 0u, out ptr, out num2, (uint)flags);
+          num = this.strongName.StrongNameSignatureGenerationEx(assemblyFile, privateKey.GetContainerName(), null, 0u, out ptr, out num2, (uint)flags);
           if (num != 0)
           {
             Marshal.ThrowExceptionForHR(num);
@@ -107,7 +107,7 @@ internal abstract class StrongNameApiBase : StrongNameApi
       {
         if ((UIntPtr)ptr != UIntPtr.Zero)
         {
-          this.strongName.FreeBuffer(ptr);
+          this.strongName.StrongNameFreeBuffer(ptr);
         }
       }
     }
