@@ -49,7 +49,7 @@ namespace PostSharp.Sdk.CodeModel
             ITypeSignature nakedBaseType =
                 baseType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned);
 
-            int result = ((TypeRelationComparer) nakedBaseType).MatchesConstraint(
+            int result = ((ITypeSignatureInternal) nakedBaseType).MatchesConstraint(
                 nakedDerivedType,
                 genericMap, TypeRelationMode.Assignability, this, out resultGenericMap);
 
@@ -61,7 +61,7 @@ namespace PostSharp.Sdk.CodeModel
             GenericMap resultGenericMap;
 
             int result =
-                ((TypeRelationComparer)derivedType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned)).MatchesConstraint(
+                ((ITypeSignatureInternal)derivedType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned)).MatchesConstraint(
                  baseType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned),
                  genericMap, TypeRelationMode.Equivalence, this, out resultGenericMap);
 

@@ -81,7 +81,7 @@ namespace PostSharp.Sdk.CodeModel
             GenericMap newGenericMap;
 
             return
-                ((TypeRelationComparer) derivedType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned)).
+                ((ITypeSignatureInternal) derivedType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned)).
                     GetAssignmentDistanceCore(
                         baseType.GetNakedType(TypeNakingOptions.IgnoreOptionalCustomModifiers | TypeNakingOptions.IgnorePinned),
                         genericMap,

@@ -318,8 +318,8 @@ namespace PostSharp.Sdk.CodeModel.Binding
 
 		public new bool Equals(object x, object y)
 		{
-			global::TypeRelationComparer first = x as global::TypeRelationComparer;
-			global::TypeRelationComparer second = y as global::TypeRelationComparer;
+			ITypeSignatureInternal first = x as ITypeSignatureInternal;
+			ITypeSignatureInternal second = y as ITypeSignatureInternal;
 
 			if (first == null) throw new ArgumentException("This argument should be of type IType.", "x");
 			if (first == null) throw new ArgumentException("This argument should be of type IType.", "y");
@@ -329,7 +329,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
 
 		public int GetHashCode(object obj)
 		{
-			global::TypeRelationComparer first = obj as global::TypeRelationComparer;
+			ITypeSignatureInternal first = obj as ITypeSignatureInternal;
 			if (first == null) throw new ArgumentException("The object is either null either of the wrong type.", "obj");
 			return GetHashCode((ITypeSignature)first);
         }
@@ -356,7 +356,7 @@ namespace PostSharp.Sdk.CodeModel.Binding
 		public new bool Equals(TypeSignature x, TypeSignature y)
 		{
 			if (x == null || y == null) return false;
-			return ((global::TypeRelationComparer) x).Equals(y, BindingOptions.Default);
+			return ((ITypeSignatureInternal) x).Equals(y, BindingOptions.Default);
 		}
 
 		public int GetHashCode(TypeSignature obj)
