@@ -63,7 +63,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
             // The owner must implement ISecurable, or this cast throws InvalidCastException. The
             // owner is also the argument for the import.
             ISecurable securable = (ISecurable) this.Owner;
-            securable.Module.kvf().ImportPermissionSets( securable );
+            securable.Module.GetModuleReader().ImportPermissionSets( securable );
         }
     }
 }
