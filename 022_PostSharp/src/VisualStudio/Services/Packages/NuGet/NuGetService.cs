@@ -45,12 +45,12 @@ if (!RoslynWorkspace.CurrentSolution.IsSaved())throw new PostSharp.Sdk.UserExcep
  
 var sources = PackageSourceProvider.GetSources(true, false).Select(x => x.Value); 
  try {
-var nuGetVersion = package.MinVersion != null ? new NuGetVersion(package.MinVersion) : null; 
+var minVersion = package.MinVersion != null ? new NuGetVersion(package.MinVersion) : null; 
 var minVersionInclude = package.MinVersion != null; 
-var nuGetVersion2 = package.MaxVersion != null ? new NuGetVersion(package.MaxVersion) : null; 
+var maxVersion = package.MaxVersion != null ? new NuGetVersion(package.MaxVersion) : null; 
 var maxVersionInclude = package.MaxVersion != null; 
             
-var versionRange = new VersionRange(nuGetVersion, minVersionInclude, nuGetVersion2, maxVersionInclude, new FloatRange(NuGetVersionFloatBehavior.AbsoluteLatest));
+var versionRange = new VersionRange(minVersion, minVersionInclude, maxVersion, maxVersionInclude, new FloatRange(NuGetVersionFloatBehavior.AbsoluteLatest));
  
 var nuGetVersionSearch = new NuGetVersionSearch(); 
 var result = (await nuGetVersionSearch.FindBestVersionAsync(package.Name, versionRange, sources, cancellationToken)); 
