@@ -89,13 +89,13 @@ namespace PostSharp.VisualStudio.Services.NuGet
 
         private void InstallPackageImpl(Project project, DependencySpec package, CancellationToken cancellationToken)
         {
-            IPackage package2 = this.GetPackage(package);
-            if (package2 == null) throw new FileNotFoundException(string.Format("Cannot find the package '{0}'", package));
+            IPackage packageToInstall = this.GetPackage(package);
+            if (packageToInstall == null) throw new FileNotFoundException(string.Format("Cannot find the package '{0}'", package));
 
             try
             {
-                this.packageInstaller.InstallPackage(this.GetPackageRepository(), project, package2.Id,
-                    package2.Version.ToString(), false, false);
+                this.packageInstaller.InstallPackage(this.GetPackageRepository(), project, packageToInstall.Id,
+                    packageToInstall.Version.ToString(), false, false);
             }
             catch (TargetInvocationException tex)
             {
@@ -109,16 +109,16 @@ namespace PostSharp.VisualStudio.Services.NuGet
 
         private VersionSpec ToVersionSpec(Version minVersion, Version maxVersion)
         {
-            VersionSpec versionSpec2 = typeForwardingService.CreateInstance<VersionSpec>();
-            versionSpec2.MinVersion = typeForwardingService.CreateInstance<SemanticVersion>(minVersion);
-            versionSpec2.IsMinInclusive = true;
+            VersionSpec spec = typeForwardingService.CreateInstance<VersionSpec>();
+            spec.MinVersion = typeForwardingService.CreateInstance<SemanticVersion>(minVersion);
+            spec.IsMinInclusive = true;
             if (maxVersion != null)
             {
-                versionSpec2.MaxVersion = typeForwardingService.CreateInstance<SemanticVersion>(maxVersion);
-                versionSpec2.IsMaxInclusive = true;
+                spec.MaxVersion = typeForwardingService.CreateInstance<SemanticVersion>(maxVersion);
+                spec.IsMaxInclusive = true;
             }
 
-            return versionSpec2;
+            return spec;
         }
 
         private IPackage GetPackage(DependencySpec package)
