@@ -124,8 +124,7 @@ namespace PostSharp.VisualStudio.Services.NuGet
         private IPackage GetPackage(DependencySpec package)
         {
             IPackageRepository packageRepository = this.GetPackageRepository();
-            bool flag = package.MaxVersion != null;
-            bool allowPrereleaseVersions = this.allowPrereleaseVersions || flag;
+            bool allowPrereleaseVersions = this.allowPrereleaseVersions || package.MaxVersion != null;
             return typeForwardingService.GetStaticProxy<PackageRepositoryExtensions>().FindPackage(
                 packageRepository, package.Name, this.ToVersionSpec(package.MinVersion, package.MaxVersion),
                 allowPrereleaseVersions, false);
