@@ -64,8 +64,8 @@ namespace PostSharp.VisualStudio.Services.NuGet
                 return Task.FromResult( true );
               }
 
-              var process2 = new ProgressProcess( new ProgressTaskCollection( new InstallPackageTask( project, package, this ) ), true, true );
-              var window  = new VsWizardWindow( process2 ) {Title = "Add NuGet package" };
+              var installProcess = new ProgressProcess( new ProgressTaskCollection( new InstallPackageTask( project, package, this ) ), true, true );
+              var window  = new VsWizardWindow( installProcess ) {Title = "Add NuGet package" };
               window.ShowModal();
 
               return Task.FromResult( true );
