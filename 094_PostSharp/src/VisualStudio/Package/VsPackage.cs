@@ -439,9 +439,9 @@ namespace PostSharp.VisualStudio.Package
 			if (service != null)
 			{
 				OleMenuCommand oleMenuCommand1 = MenuUtils.CreateMenuCommand(GuidList.guidDynamicMenuDevelopmentCmdSet, 14U, new EventHandler(this.AddPostSharpToProjectAction), new EventHandler(this.QueryStatusForAddPostSharpToProjectAction));
-				service.AddCommand((MenuCommand) oleMenuCommand1);
+				service.AddCommand(oleMenuCommand1);
 				OleMenuCommand oleMenuCommand2 = MenuUtils.CreateMenuCommand(GuidList.guidAspectPackageCmdSet, 1536U, new EventHandler(this.AddAspectAction), new EventHandler(this.QueryStatusForAddAspectAction));
-				service.AddCommand((MenuCommand) oleMenuCommand2);
+				service.AddCommand(oleMenuCommand2);
 				MenuCommand command1 = MenuUtils.CreateMenuCommand(GuidList.guidAspectPackageCmdSet, 1280U, new EventHandler(this.AddPolicyToProjectAction), new EventHandler(this.QueryStatusForAddPolicyToProjectAction));
 				service.AddCommand(command1);
 				MenuCommand command2 = MenuUtils.CreateMenuCommand(GuidList.guidAspectPackageCmdSet, 1281U, new EventHandler(this.AddPolicyToSolutionAction), new EventHandler(this.QueryStatusForAddPolicyToSolutionAction));
