@@ -12,7 +12,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics
     public sealed class LogAction : CustomAttributeQuickAction
     {
         public LogAction() : base("Add logging", QuickActionCategory.Diagnostics, "PostSharp.Patterns.Diagnostics.LogAttribute", PackageSpec.Diagnostics30Package, Extensibility.MulticastTargets.Class | Extensibility.MulticastTargets.Struct | Extensibility.MulticastTargets.Method
-             | Extensibility.MulticastTargets.InstanceConstructor | Extensibility.MulticastTargets.StaticConstructor | Extensibility.MulticastTargets.Event | Extensibility.MulticastTargets.Assembly | (Extensibility.MulticastTargets) 0x4000, Extensibility.MulticastAttributes.NonAbstract)
+             | Extensibility.MulticastTargets.InstanceConstructor | Extensibility.MulticastTargets.StaticConstructor | Extensibility.MulticastTargets.Event | Extensibility.MulticastTargets.Assembly | MulticastTargetsEx.Namespace, Extensibility.MulticastAttributes.NonAbstract)
         {
             // Multicasting is configured for methods and both kinds of constructor, so that
             // applying the aspect at a broader level reaches the executable members.
