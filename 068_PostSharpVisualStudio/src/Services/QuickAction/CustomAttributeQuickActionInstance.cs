@@ -372,7 +372,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
                 target.Add("AttributeTargetTypes", $"\"{source.TargetNamespace}.*\"");
             }
 
-            var targets = (MulticastTargets)0;
+            var targets = MulticastTargets.None;
 
             if (source.IncludeNormalMethod)
             {
@@ -408,7 +408,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
 
         private void RenderVisibilityOptions( string attributeName, MemberVisibility visibility, MulticastAttributes defaultAttributes, IDictionary<string, string> target )
         {
-            var visibilityAttributes = (MulticastAttributes) 0;
+            var visibilityAttributes = MulticastAttributes.None;
 
             if ( visibility.IncludePublic )
             {
