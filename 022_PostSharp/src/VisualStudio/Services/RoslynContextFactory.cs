@@ -374,9 +374,9 @@ namespace PostSharp.VisualStudio.Services
             if (location == null)
                 return false;
 
-            var location1 = location.GetLineSpan().Span;
+            var locationSpan = location.GetLineSpan().Span;
 
-            if (location1.Start.Line != location1.End.Line)
+            if (locationSpan.Start.Line != locationSpan.End.Line)
             {
                 TraceUtility.TraceInformation("  multiline position");
                 return false;
@@ -388,8 +388,8 @@ namespace PostSharp.VisualStudio.Services
                 return false;
             }
 
-            var line = location1.Start.Line;
-            var character = location1.Start.Character;
+            var line = locationSpan.Start.Line;
+            var character = locationSpan.Start.Character;
 
             if (line != range.Start.Line || character < range.Start.Character || character > range.End.Character)
             {
