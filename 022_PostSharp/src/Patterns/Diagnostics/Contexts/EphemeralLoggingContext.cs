@@ -32,9 +32,8 @@ namespace PostSharp.Patterns.Diagnostics.Contexts
             this.ActivationContext = parent;
             this.Recycle();
             ThreadLoggingContext threadContext = this.ThreadContext;
-            LoggingTypeSource typeSource1 = typeSource;
             LogEventData none = default;
-            this.Open( typeSource1, ref threadContext, in none );
+            this.Open( typeSource, ref threadContext, in none );
             this.GenerateId( false );
             this.PushExecutionContextData();
         }
