@@ -10,7 +10,7 @@ namespace PostSharp.VisualStudio.View.SuggestedActions
     /// <summary>
     /// Gives the quick-action instances for a refactoring request at a location of a document. 034's provider base
     /// implements it; 038 holds an older, synchronous form under the SinceVS140 namespace, and 022's declaration list
-    /// (<c>Sdk.cs</c>, not built) this one.
+    /// (<c>ServiceInterfacesAndEnums.cs</c>, not built) this one.
     /// </summary>
     internal interface IActionInstancesViewModelProvider
     {
