@@ -152,21 +152,21 @@ namespace PostSharp.MSBuild.NetCore {
             }
 
             Architecture? architecture;
-            string text = default(string);
+            string actualSdkRuntimeIdentifier = default(string);
 
             architecture = default(Architecture?);
-            text = buildClient.NetCoreSdkRuntimeIdentifier;
-            if (string.IsNullOrEmpty(text))
+            actualSdkRuntimeIdentifier = buildClient.NetCoreSdkRuntimeIdentifier;
+            if (string.IsNullOrEmpty(actualSdkRuntimeIdentifier))
             {
-                text = GetSdkRidFromVersionFile();
-                buildClient.Logger.LogDiagnosticMessage("Determined .NET Core SDK RID from .version file: " + text);
-                if (string.IsNullOrEmpty(text))
+                actualSdkRuntimeIdentifier = GetSdkRidFromVersionFile();
+                buildClient.Logger.LogDiagnosticMessage("Determined .NET Core SDK RID from .version file: " + actualSdkRuntimeIdentifier);
+                if (string.IsNullOrEmpty(actualSdkRuntimeIdentifier))
                 {
-                    text = GetSdkRidFromCurrentProcess();
-                    buildClient.Logger.LogDiagnosticMessage("Determined .NET Core SDK RID from MSBuild process: " + text);
+                    actualSdkRuntimeIdentifier = GetSdkRidFromCurrentProcess();
+                    buildClient.Logger.LogDiagnosticMessage("Determined .NET Core SDK RID from MSBuild process: " + actualSdkRuntimeIdentifier);
                 }
 
-                if (string.IsNullOrEmpty(text))
+                if (string.IsNullOrEmpty(actualSdkRuntimeIdentifier))
                 {
                     buildClient.Logger.LogError("Unable to detect current sdk default runtime identifier.");
                     dotnetRoot = null;
@@ -177,11 +177,11 @@ namespace PostSharp.MSBuild.NetCore {
                 }
             }
 
-            architecture = GetArchitectureFromRid(text);
+            architecture = GetArchitectureFromRid(actualSdkRuntimeIdentifier);
             buildClient.Logger.LogDiagnosticMessage($"Determined .NET Core SDK architecture: {architecture}");
             if (!architecture.HasValue || !(architecture == Architecture.X86 || architecture == Architecture.X64) || (architecture != Architecture.X64 && (IsOSPlatform(OSPlatform.Linux) || IsOSPlatform(OSPlatform.OSX))))
             {
-                buildClient.Logger.LogError("This version of PostSharp does not support " + text + " runtime.");
+                buildClient.Logger.LogError("This version of PostSharp does not support " + actualSdkRuntimeIdentifier + " runtime.");
                 dotnetRoot = null;
                 dotnetCliCommand = null;
                 runtimeIdentifier = null;
@@ -196,8 +196,8 @@ namespace PostSharp.MSBuild.NetCore {
                     buildClient.Logger.LogDiagnosticMessage("Target platform is AnyCPU, use default .NET CLI.");
                     dotnetRoot = buildClient.NetCoreRoot;
                     dotnetCliCommand = GetDefaultDotnetCliPath();
-                    runtimeIdentifier = text;
-                    sdkRuntimeIdentifier = text;
+                    runtimeIdentifier = actualSdkRuntimeIdentifier;
+                    sdkRuntimeIdentifier = actualSdkRuntimeIdentifier;
                     return true;
                 }
 
@@ -208,8 +208,8 @@ namespace PostSharp.MSBuild.NetCore {
                         buildClient.Logger.LogDiagnosticMessage("Target platform is x86, use default .NET CLI.");
                         dotnetRoot = buildClient.NetCoreRoot;
                         dotnetCliCommand = GetDefaultDotnetCliPath();
-                        runtimeIdentifier = text;
-                        sdkRuntimeIdentifier = text;
+                        runtimeIdentifier = actualSdkRuntimeIdentifier;
+                        sdkRuntimeIdentifier = actualSdkRuntimeIdentifier;
                         return true;
                     }
 
@@ -225,11 +225,11 @@ namespace PostSharp.MSBuild.NetCore {
                             return false;
                         }
 
-                        string text3 = Path.Combine(GetEnvironmentVariable("PROGRAMW6432"), "dotnet");
-                        string text4 = Path.Combine(GetEnvironmentVariable("PROGRAMW6432"), "dotnet", NetCoreConstants.DotNetCliExecutable);
-                        if (!FileExists(text4))
+                        string x64DotnetRoot = Path.Combine(GetEnvironmentVariable("PROGRAMW6432"), "dotnet");
+                        string x64DotnetCliCommand = Path.Combine(GetEnvironmentVariable("PROGRAMW6432"), "dotnet", NetCoreConstants.DotNetCliExecutable);
+                        if (!FileExists(x64DotnetCliCommand))
                         {
-                            buildClient.Logger.LogError("The build targets x64 platform. Could not find x64 .NET CLI on path \"" + text4 + "\".");
+                            buildClient.Logger.LogError("The build targets x64 platform. Could not find x64 .NET CLI on path \"" + x64DotnetCliCommand + "\".");
                             dotnetRoot = null;
                             dotnetCliCommand = null;
                             runtimeIdentifier = null;
@@ -237,11 +237,11 @@ namespace PostSharp.MSBuild.NetCore {
                             return false;
                         }
 
-                        buildClient.Logger.LogDiagnosticMessage("Target platform is x64, use .NET CLI on: " + text4);
-                        dotnetRoot = text3;
-                        dotnetCliCommand = text4;
+                        buildClient.Logger.LogDiagnosticMessage("Target platform is x64, use .NET CLI on: " + x64DotnetCliCommand);
+                        dotnetRoot = x64DotnetRoot;
+                        dotnetCliCommand = x64DotnetCliCommand;
                         runtimeIdentifier = "win-x64";
-                        sdkRuntimeIdentifier = text;
+                        sdkRuntimeIdentifier = actualSdkRuntimeIdentifier;
                         return true;
                     }
                 }
@@ -252,18 +252,18 @@ namespace PostSharp.MSBuild.NetCore {
                         buildClient.Logger.LogDiagnosticMessage("Target platform is x64, use default .NET CLI.");
                         dotnetRoot = buildClient.NetCoreRoot;
                         dotnetCliCommand = GetDefaultDotnetCliPath();
-                        runtimeIdentifier = text;
-                        sdkRuntimeIdentifier = text;
+                        runtimeIdentifier = actualSdkRuntimeIdentifier;
+                        sdkRuntimeIdentifier = actualSdkRuntimeIdentifier;
                         return true;
                     }
 
                     if (buildClient.ProcessorArchitecture.Equals("x86", StringComparison.OrdinalIgnoreCase) && Is64BitOperatingSystem())
                     {
-                        string text5 = Path.Combine(GetEnvironmentVariable("PROGRAMFILES(X86)"), "dotnet");
-                        string text6 = Path.Combine(GetEnvironmentVariable("PROGRAMFILES(X86)"), "dotnet", NetCoreConstants.DotNetCliExecutable);
-                        if (!FileExists(text6))
+                        string x86DotnetRoot = Path.Combine(GetEnvironmentVariable("PROGRAMFILES(X86)"), "dotnet");
+                        string x86DotnetCliCommand = Path.Combine(GetEnvironmentVariable("PROGRAMFILES(X86)"), "dotnet", NetCoreConstants.DotNetCliExecutable);
+                        if (!FileExists(x86DotnetCliCommand))
                         {
-                            buildClient.Logger.LogError("The build targets x86 platform. Could not find x86 .NET CLI on path \"" + text6 + "\".");
+                            buildClient.Logger.LogError("The build targets x86 platform. Could not find x86 .NET CLI on path \"" + x86DotnetCliCommand + "\".");
                             dotnetRoot = null;
                             dotnetCliCommand = null;
                             runtimeIdentifier = null;
@@ -271,11 +271,11 @@ namespace PostSharp.MSBuild.NetCore {
                             return false;
                         }
 
-                        buildClient.Logger.LogDiagnosticMessage("Target platform is x86, use .NET CLI on: " + text6);
-                        dotnetRoot = text5;
-                        dotnetCliCommand = text6;
+                        buildClient.Logger.LogDiagnosticMessage("Target platform is x86, use .NET CLI on: " + x86DotnetCliCommand);
+                        dotnetRoot = x86DotnetRoot;
+                        dotnetCliCommand = x86DotnetCliCommand;
                         runtimeIdentifier = "win-x86";
-                        sdkRuntimeIdentifier = text;
+                        sdkRuntimeIdentifier = actualSdkRuntimeIdentifier;
                         return true;
                     }
                 }
@@ -286,8 +286,8 @@ namespace PostSharp.MSBuild.NetCore {
             buildClient.Logger.LogDiagnosticMessage("Running on Linux, use default .NET CLI.");
             dotnetRoot = buildClient.NetCoreRoot;
             dotnetCliCommand = GetDefaultDotnetCliPath();
-            runtimeIdentifier = text;
-            sdkRuntimeIdentifier = text;
+            runtimeIdentifier = actualSdkRuntimeIdentifier;
+            sdkRuntimeIdentifier = actualSdkRuntimeIdentifier;
             return true;
         }
 
@@ -482,8 +482,8 @@ namespace PostSharp.MSBuild.NetCore {
                 return false;
             }
 
-            NuGetVersion.TryParse(commandOutput, out var result);
-            if (result != nativeNetCoreSdkVersion)
+            NuGetVersion.TryParse(commandOutput, out var targetRuntimeSdkVersion);
+            if (targetRuntimeSdkVersion != nativeNetCoreSdkVersion)
             {
                 buildClient.Logger.LogError($"The build targets {targetRuntimeIdentifier} platform and uses .NET Core SDK ({sdkRuntimeIdentifier}) {nativeNetCoreSdkVersion}, " + $"but platform specific .NET Core SDK {targetRuntimeIdentifier} {nativeNetCoreSdkVersion} is not installed.");
                 return false;
@@ -557,13 +557,13 @@ namespace PostSharp.MSBuild.NetCore {
                 return false;
             }
 
-            if (!GetSharedState().InstalledSdkVersions.TryGetValue(netCoreSdkVersion, out var value))
+            if (!GetSharedState().InstalledSdkVersions.TryGetValue(netCoreSdkVersion, out var sdk))
             {
                 buildClient.Logger.LogError(string.Format("Could not detect .NET Core SDK directory for version {0}.", netCoreSdkVersion));
                 return false;
             }
 
-            netCoreSdkDirectory = value.Directory;
+            netCoreSdkDirectory = sdk.Directory;
             if (!DirectoryExists(netCoreSdkDirectory))
             {
                 buildClient.Logger.LogWarning(string.Format("Detected .NET Core SDK directory for version {0} does not exist: \"{1}\"", netCoreSdkVersion, netCoreSdkDirectory));
@@ -577,37 +577,37 @@ namespace PostSharp.MSBuild.NetCore {
         {
             if (buildClient.FrameworkReferences != null)
             {
-                List<string> list = new List<string>();
-                NuGetFramework b2 = NuGetFramework.Parse(buildClient.TargetFramework);
+                List<string> runtimeFrameworkNamesList = new List<string>();
+                NuGetFramework buildFramework = NuGetFramework.Parse(buildClient.TargetFramework);
                 foreach (Item frameworkReference in buildClient.FrameworkReferences)
                 {
-                    Item obj = null;
+                    Item bestKnownFrameworkReference = null;
                     NuGetFramework firstKnownFramework = null;
                     foreach (Item knownFrameworkReference in buildClient.KnownFrameworkReferences)
                     {
-                        if (StringComparer.OrdinalIgnoreCase.Equals(frameworkReference.Value, knownFrameworkReference.Value) && knownFrameworkReference.Metadata.TryGetValue("TargetFramework", out var value))
+                        if (StringComparer.OrdinalIgnoreCase.Equals(frameworkReference.Value, knownFrameworkReference.Value) && knownFrameworkReference.Metadata.TryGetValue("TargetFramework", out var targetFramework))
                         {
-                            NuGetFramework nuGetFramework = NuGetFramework.Parse(value);
-                            if ((DefaultCompatibilityProvider.Instance.IsCompatible(nuGetFramework, b2) || DefaultCompatibilityProvider.Instance.IsCompatible(b2, nuGetFramework)) && (obj == null || DefaultCompatibilityProvider.Instance.IsCompatible(nuGetFramework, firstKnownFramework)))
+                            NuGetFramework nuGetFramework = NuGetFramework.Parse(targetFramework);
+                            if ((DefaultCompatibilityProvider.Instance.IsCompatible(nuGetFramework, buildFramework) || DefaultCompatibilityProvider.Instance.IsCompatible(buildFramework, nuGetFramework)) && (bestKnownFrameworkReference == null || DefaultCompatibilityProvider.Instance.IsCompatible(nuGetFramework, firstKnownFramework)))
                             {
-                                obj = knownFrameworkReference;
+                                bestKnownFrameworkReference = knownFrameworkReference;
                                 firstKnownFramework = nuGetFramework;
                             }
                         }
                     }
 
-                    if (obj != null)
+                    if (bestKnownFrameworkReference != null)
                     {
-                        string text = (obj.Metadata.ContainsKey("RuntimeFrameworkName") ? obj.Metadata["RuntimeFrameworkName"] : null);
-                        string s = (obj.Metadata.ContainsKey("RuntimePackAlwaysCopyLocal") ? obj.Metadata["RuntimePackAlwaysCopyLocal"] : null);
-                        if (text != null && !StringComparer.OrdinalIgnoreCase.Equals(s, "true"))
+                        string frameworkName = (bestKnownFrameworkReference.Metadata.ContainsKey("RuntimeFrameworkName") ? bestKnownFrameworkReference.Metadata["RuntimeFrameworkName"] : null);
+                        string copyLocal = (bestKnownFrameworkReference.Metadata.ContainsKey("RuntimePackAlwaysCopyLocal") ? bestKnownFrameworkReference.Metadata["RuntimePackAlwaysCopyLocal"] : null);
+                        if (frameworkName != null && !StringComparer.OrdinalIgnoreCase.Equals(copyLocal, "true"))
                         {
-                            list.Add(text);
+                            runtimeFrameworkNamesList.Add(frameworkName);
                         }
                     }
                 }
 
-                if (!list.Where((string x) => StringComparer.OrdinalIgnoreCase.Equals(x, "Microsoft.NETCore.App")).Any())
+                if (!runtimeFrameworkNamesList.Where((string x) => StringComparer.OrdinalIgnoreCase.Equals(x, "Microsoft.NETCore.App")).Any())
                 {
                     runtimeFrameworkNames = new string[1]
                     {
@@ -616,7 +616,7 @@ namespace PostSharp.MSBuild.NetCore {
                     return true;
                 }
 
-                runtimeFrameworkNames = list.Distinct().ToArray();
+                runtimeFrameworkNames = runtimeFrameworkNamesList.Distinct().ToArray();
                 return true;
             }
 
@@ -629,7 +629,7 @@ namespace PostSharp.MSBuild.NetCore {
 
         public bool GetRuntimeFrameworkVersion(NuGetVersion netCoreSdkVersion, string[] runtimeFrameworkNames, out RuntimeFramework[] runtimeFrameworks, out NetCoreRollForwardKind? rollForwardBehavior, CancellationToken cancellationToken)
         {
-            List<RuntimeFramework> list = new List<RuntimeFramework>();
+            List<RuntimeFramework> runtimeFrameworkList = new List<RuntimeFramework>();
             rollForwardBehavior = null;
             foreach (string runtimeFrameworkName in runtimeFrameworkNames)
             {
@@ -641,21 +641,21 @@ namespace PostSharp.MSBuild.NetCore {
                     return false;
                 }
 
-                list.Add(runtimeFramework.Value);
+                runtimeFrameworkList.Add(runtimeFramework.Value);
                 if (!rollForwardBehavior.HasValue || runtimeFrameworkName == "Microsoft.NETCore.App")
                 {
                     rollForwardBehavior = rollForwardBehavior2;
                 }
             }
 
-            runtimeFrameworks = list.ToArray();
+            runtimeFrameworks = runtimeFrameworkList.ToArray();
             return true;
         }
 
         internal bool GetRuntimeFrameworkVersion(NuGetVersion netCoreSdkVersion, string runtimeFrameworkName, out RuntimeFramework? runtimeFramework, out NetCoreRollForwardKind? rollForwardBehavior, CancellationToken cancellationToken)
         {
             runtimeFramework = null;
-            NuGetVersion nuGetVersion = null;
+            NuGetVersion selectedRuntimeVersion = null;
             rollForwardBehavior = null;
             buildClient.Logger.LogVerbose("Detecting a suitable " + runtimeFrameworkName + " runtime version to execute PostSharp.");
             if (!ReadInstalledRuntimeVersions(cancellationToken))
@@ -670,32 +670,32 @@ namespace PostSharp.MSBuild.NetCore {
                     buildClient.Logger.LogMessage("User runtime version override: {0}.", buildClient.ToolsRuntimeVersion);
                 }
 
-                NuGetVersion nuGetVersion2;
-                if (!NuGetVersion.TryParse(buildClient.ToolsRuntimeVersion, out nuGetVersion2))
+                NuGetVersion userOverriddenVersion;
+                if (!NuGetVersion.TryParse(buildClient.ToolsRuntimeVersion, out userOverriddenVersion))
                 {
                     buildClient.Logger.LogError("Invalid value \"{0}\" of the ToolsRuntimeVersion property: Unable to parse.", buildClient.ToolsRuntimeVersion);
                     return false;
                 }
 
-                int num = buildClient.ToolsRuntimeVersion.Count((char c) => c == '.');
-                if (num < 2 && string.IsNullOrEmpty(nuGetVersion2.Release))
+                int components = buildClient.ToolsRuntimeVersion.Count((char c) => c == '.');
+                if (components < 2 && string.IsNullOrEmpty(userOverriddenVersion.Release))
                 {
-                    NuGetVersion value = GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName).Where((CliRuntimeFrameworkInfo v) => !v.Version.IsPrerelease).Where((CliRuntimeFrameworkInfo v) => v.Version.Major == nuGetVersion2.Major && (num == 0 || v.Version.Minor == nuGetVersion2.Minor)).Where((CliRuntimeFrameworkInfo v) => v.Version >= NetCoreConstants.MinimumSupportedRuntimeVersion)
+                    NuGetVersion bestRuntimeMatchVersion = GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName).Where((CliRuntimeFrameworkInfo v) => !v.Version.IsPrerelease).Where((CliRuntimeFrameworkInfo v) => v.Version.Major == userOverriddenVersion.Major && (components == 0 || v.Version.Minor == userOverriddenVersion.Minor)).Where((CliRuntimeFrameworkInfo v) => v.Version >= NetCoreConstants.MinimumSupportedRuntimeVersion)
                         .OrderByDescending((CliRuntimeFrameworkInfo v) => v.Order)
                         .FirstOrDefault().Version;
-                    if (value == null)
+                    if (bestRuntimeMatchVersion == null)
                     {
                         buildClient.Logger.LogError("Invalid value \"" + buildClient.ToolsRuntimeVersion + "\" of the ToolsRuntimeVersion property: " + $"No matching version equals or above {NetCoreConstants.MinimumSupportedRuntimeVersion} is installed. Please install a compatible runtime and restart Visual Studio.");
                         return false;
                     }
 
-                    nuGetVersion = value;
+                    selectedRuntimeVersion = bestRuntimeMatchVersion;
                     rollForwardBehavior = NetCoreRollForwardKind.Disable;
-                    buildClient.Logger.LogVerbose("Selecting the highest available minor version: {0}.", nuGetVersion);
+                    buildClient.Logger.LogVerbose("Selecting the highest available minor version: {0}.", selectedRuntimeVersion);
                 }
-                else if (!string.IsNullOrEmpty(nuGetVersion2.Release))
+                else if (!string.IsNullOrEmpty(userOverriddenVersion.Release))
                 {
-                    if (!GetSharedState().InstalledRuntimeFrameworks.ContainsKey((runtimeFrameworkName, nuGetVersion2)))
+                    if (!GetSharedState().InstalledRuntimeFrameworks.ContainsKey((runtimeFrameworkName, userOverriddenVersion)))
                     {
                         if (StringComparer.OrdinalIgnoreCase.Equals(runtimeFrameworkName, "Microsoft.NETCore.App"))
                         {
@@ -703,63 +703,63 @@ namespace PostSharp.MSBuild.NetCore {
                             return false;
                         }
 
-                        NuGetVersion value2 = GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName).Where((CliRuntimeFrameworkInfo v) => v.Version.Major == nuGetVersion2.Major && v.Version.Minor == nuGetVersion2.Minor).Where((CliRuntimeFrameworkInfo v) => v.Version >= nuGetVersion2)
+                        NuGetVersion bestRuntimeMatchVersion = GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName).Where((CliRuntimeFrameworkInfo v) => v.Version.Major == userOverriddenVersion.Major && v.Version.Minor == userOverriddenVersion.Minor).Where((CliRuntimeFrameworkInfo v) => v.Version >= userOverriddenVersion)
                             .OrderBy((CliRuntimeFrameworkInfo v) => v.Order)
                             .FirstOrDefault().Version;
-                        if (value2 == null)
+                        if (bestRuntimeMatchVersion == null)
                         {
                             buildClient.Logger.LogError("Invalid value \"" + buildClient.ToolsRuntimeVersion + "\" of the ToolsRuntimeVersion property: No matching " + runtimeFrameworkName + " runtime version is installed. Please install the specified runtime version and restart Visual Studio.");
                             return false;
                         }
 
-                        buildClient.Logger.LogVerbose("Selecting the higher preview version: {0}.", value2);
-                        nuGetVersion = value2;
+                        buildClient.Logger.LogVerbose("Selecting the higher preview version: {0}.", bestRuntimeMatchVersion);
+                        selectedRuntimeVersion = bestRuntimeMatchVersion;
                         rollForwardBehavior = NetCoreRollForwardKind.Disable;
                     }
                     else
                     {
-                        buildClient.Logger.LogVerbose("Selecting the exact preview version: {0}.", nuGetVersion2);
-                        nuGetVersion = nuGetVersion2;
+                        buildClient.Logger.LogVerbose("Selecting the exact preview version: {0}.", userOverriddenVersion);
+                        selectedRuntimeVersion = userOverriddenVersion;
                         rollForwardBehavior = NetCoreRollForwardKind.Disable;
                     }
                 }
                 else
                 {
-                    if (nuGetVersion2 < NetCoreConstants.MinimumSupportedRuntimeVersion)
+                    if (userOverriddenVersion < NetCoreConstants.MinimumSupportedRuntimeVersion)
                     {
                         buildClient.Logger.LogError("Invalid value \"" + buildClient.ToolsRuntimeVersion + "\" of the ToolsRuntimeVersion property: " + $"PostSharp supports only version {NetCoreConstants.MinimumSupportedRuntimeVersion} or above.");
                         return false;
                     }
 
-                    if (!GetSharedState().InstalledRuntimeFrameworks.ContainsKey((runtimeFrameworkName, nuGetVersion2)))
+                    if (!GetSharedState().InstalledRuntimeFrameworks.ContainsKey((runtimeFrameworkName, userOverriddenVersion)))
                     {
                         buildClient.Logger.LogError("Invalid value \"" + buildClient.ToolsRuntimeVersion + "\" of the ToolsRuntimeVersion property: The specified runtime version is not installed. Please install the runtime, then restart Visual Studio.");
                         return false;
                     }
 
-                    buildClient.Logger.LogVerbose("Selecting the exact version: {0}.", nuGetVersion2);
-                    nuGetVersion = nuGetVersion2;
+                    buildClient.Logger.LogVerbose("Selecting the exact version: {0}.", userOverriddenVersion);
+                    selectedRuntimeVersion = userOverriddenVersion;
                     rollForwardBehavior = NetCoreRollForwardKind.Disable;
                 }
             }
             else
             {
-                NuGetVersion nuGetVersion3 = null;
-                nuGetVersion3 = ReadSdkRuntimeVersion(netCoreSdkVersion, runtimeFrameworkName, cancellationToken);
-                if (nuGetVersion3 != null)
+                NuGetVersion sdkRuntimeVersion = null;
+                sdkRuntimeVersion = ReadSdkRuntimeVersion(netCoreSdkVersion, runtimeFrameworkName, cancellationToken);
+                if (sdkRuntimeVersion != null)
                 {
                     if (!netCoreSdkVersion.IsPrerelease)
                     {
-                        buildClient.Logger.LogDiagnosticMessage($"Searching for the latest {runtimeFrameworkName} runtime patch compatible with SDK {netCoreSdkVersion}. Minimum runtime version is {nuGetVersion3}.");
-                        NuGetVersion nuGetVersion4 = (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName).OrderByDescending((CliRuntimeFrameworkInfo v) => v.Order)
+                        buildClient.Logger.LogDiagnosticMessage($"Searching for the latest {runtimeFrameworkName} runtime patch compatible with SDK {netCoreSdkVersion}. Minimum runtime version is {sdkRuntimeVersion}.");
+                        NuGetVersion bestRuntimeVersion = (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName).OrderByDescending((CliRuntimeFrameworkInfo v) => v.Order)
                                 .Select((CliRuntimeFrameworkInfo v) => v.Version)
                                     where !v.IsPrerelease
-                                    where v.Major == nuGetVersion3.Major && v.Minor == nuGetVersion3.Minor && v.Patch >= nuGetVersion3.Patch
+                                    where v.Major == sdkRuntimeVersion.Major && v.Minor == sdkRuntimeVersion.Minor && v.Patch >= sdkRuntimeVersion.Patch
                                     select v).FirstOrDefault();
-                        if (nuGetVersion4 != null)
+                        if (bestRuntimeVersion != null)
                         {
-                            nuGetVersion = nuGetVersion4;
-                            buildClient.Logger.LogDiagnosticMessage("Detected SDK runtime version's latest patch: {0}.", nuGetVersion);
+                            selectedRuntimeVersion = bestRuntimeVersion;
+                            buildClient.Logger.LogDiagnosticMessage("Detected SDK runtime version's latest patch: {0}.", selectedRuntimeVersion);
                             rollForwardBehavior = NetCoreRollForwardKind.Minor;
                         }
                         else
@@ -770,27 +770,27 @@ namespace PostSharp.MSBuild.NetCore {
                     }
                     else
                     {
-                        buildClient.Logger.LogDiagnosticMessage($"Searching for preview runtime version compatible with SDK {netCoreSdkVersion}. Required version is {nuGetVersion3}.");
-                        if (GetSharedState().InstalledRuntimeFrameworks.ContainsKey((runtimeFrameworkName, nuGetVersion3)))
+                        buildClient.Logger.LogDiagnosticMessage($"Searching for preview runtime version compatible with SDK {netCoreSdkVersion}. Required version is {sdkRuntimeVersion}.");
+                        if (GetSharedState().InstalledRuntimeFrameworks.ContainsKey((runtimeFrameworkName, sdkRuntimeVersion)))
                         {
-                            nuGetVersion = nuGetVersion3;
-                            buildClient.Logger.LogDiagnosticMessage("Detected preview SDK exact runtime version: {0}.", nuGetVersion);
+                            selectedRuntimeVersion = sdkRuntimeVersion;
+                            buildClient.Logger.LogDiagnosticMessage("Detected preview SDK exact runtime version: {0}.", selectedRuntimeVersion);
                             rollForwardBehavior = NetCoreRollForwardKind.Disable;
                         }
                         else
                         {
-                            string[] runtimeFrameworkReleaseLabels = nuGetVersion3.ReleaseLabels.ToArray();
-                            NuGetVersion nuGetVersion5 = (from v in (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName)
+                            string[] runtimeFrameworkReleaseLabels = sdkRuntimeVersion.ReleaseLabels.ToArray();
+                            NuGetVersion bestRuntimeVersion = (from v in (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName)
                                             .OrderByDescending((CliRuntimeFrameworkInfo v) => v.Order)
                                             .Select((CliRuntimeFrameworkInfo v) => (Version: v.Version, ReleaseLabels: v.Version.ReleaseLabels.ToArray()))
                                                         where v.Version.IsPrerelease && v.ReleaseLabels.Length >= 2
-                                                        where v.Version.Major == nuGetVersion3.Major && v.Version.Minor == nuGetVersion3.Minor && v.ReleaseLabels[0] == runtimeFrameworkReleaseLabels[0] && v.ReleaseLabels[1] == runtimeFrameworkReleaseLabels[1]
+                                                        where v.Version.Major == sdkRuntimeVersion.Major && v.Version.Minor == sdkRuntimeVersion.Minor && v.ReleaseLabels[0] == runtimeFrameworkReleaseLabels[0] && v.ReleaseLabels[1] == runtimeFrameworkReleaseLabels[1]
                                                         select v).Select((v) => v.Version)
                                     select v).FirstOrDefault();
-                            if (nuGetVersion5 != null)
+                            if (bestRuntimeVersion != null)
                             {
-                                nuGetVersion = nuGetVersion5;
-                                buildClient.Logger.LogDiagnosticMessage("Detected close version to preview SDK runtime version: {0}.", nuGetVersion);
+                                selectedRuntimeVersion = bestRuntimeVersion;
+                                buildClient.Logger.LogDiagnosticMessage("Detected close version to preview SDK runtime version: {0}.", selectedRuntimeVersion);
                                 rollForwardBehavior = NetCoreRollForwardKind.Disable;
                             }
                             else
@@ -803,16 +803,16 @@ namespace PostSharp.MSBuild.NetCore {
                 }
                 else if (!netCoreSdkVersion.IsPrerelease)
                 {
-                    NuGetVersion nuGetVersion6 = (from v in (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName)
+                    NuGetVersion bestRuntimeVersion = (from v in (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName)
                                     .OrderByDescending((CliRuntimeFrameworkInfo v) => v.Order)
                                     .Select((CliRuntimeFrameworkInfo v) => v.Version)
                                     where !v.IsPrerelease
                                     select v).Where((NuGetVersion v) => v.Major == netCoreSdkVersion.Major && !(v.Minor < netCoreSdkVersion.Minor))
                                 select v).FirstOrDefault();
-                    if (nuGetVersion6 != null)
+                    if (bestRuntimeVersion != null)
                     {
-                        nuGetVersion = nuGetVersion6;
-                        buildClient.Logger.LogDiagnosticMessage("Detected SDK runtime version's latest patch: {0}.", nuGetVersion);
+                        selectedRuntimeVersion = bestRuntimeVersion;
+                        buildClient.Logger.LogDiagnosticMessage("Detected SDK runtime version's latest patch: {0}.", selectedRuntimeVersion);
                         rollForwardBehavior = NetCoreRollForwardKind.Minor;
                     }
                     else
@@ -823,16 +823,16 @@ namespace PostSharp.MSBuild.NetCore {
                 }
                 else
                 {
-                    NuGetVersion nuGetVersion7 = (from v in (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName)
+                    NuGetVersion bestRuntimeVersion = (from v in (from v in GetSharedState().InstalledRuntimeFrameworks.Values.Where((CliRuntimeFrameworkInfo v) => v.Name == runtimeFrameworkName)
                                     .OrderByDescending((CliRuntimeFrameworkInfo v) => v.Order)
                                     .Select((CliRuntimeFrameworkInfo v) => v.Version)
                                     where v.IsPrerelease
                                     select v).Where((NuGetVersion v) => v.Major == netCoreSdkVersion.Major && v.Minor == netCoreSdkVersion.Minor)
                                 select v).FirstOrDefault();
-                    if (nuGetVersion7 != null)
+                    if (bestRuntimeVersion != null)
                     {
-                        nuGetVersion = nuGetVersion7;
-                        buildClient.Logger.LogDiagnosticMessage("Detected SDK runtime version's latest preview: {0}.", nuGetVersion7);
+                        selectedRuntimeVersion = bestRuntimeVersion;
+                        buildClient.Logger.LogDiagnosticMessage("Detected SDK runtime version's latest preview: {0}.", bestRuntimeVersion);
                         rollForwardBehavior = NetCoreRollForwardKind.Minor;
                     }
                     else
@@ -843,20 +843,20 @@ namespace PostSharp.MSBuild.NetCore {
                 }
             }
 
-            if (nuGetVersion == null)
+            if (selectedRuntimeVersion == null)
             {
                 buildClient.Logger.LogError($"Could not detect runtime for sdk {netCoreSdkVersion}.");
                 return false;
             }
 
-            if (!GetSharedState().InstalledRuntimeFrameworks.TryGetValue((runtimeFrameworkName, nuGetVersion), out var value3))
+            if (!GetSharedState().InstalledRuntimeFrameworks.TryGetValue((runtimeFrameworkName, selectedRuntimeVersion), out var cliRuntimeFramework))
             {
-                buildClient.Logger.LogError($"Could not detect directory for selected {runtimeFrameworkName} runtime version {nuGetVersion}.");
+                buildClient.Logger.LogError($"Could not detect directory for selected {runtimeFrameworkName} runtime version {selectedRuntimeVersion}.");
                 return false;
             }
 
-            buildClient.Logger.LogDiagnosticMessage($"Using runtime version {nuGetVersion} in directory {value3.Directory}. Rollforward behavior: {rollForwardBehavior}");
-            runtimeFramework = new RuntimeFramework(runtimeFrameworkName, nuGetVersion, value3.Directory);
+            buildClient.Logger.LogDiagnosticMessage($"Using runtime version {selectedRuntimeVersion} in directory {cliRuntimeFramework.Directory}. Rollforward behavior: {rollForwardBehavior}");
+            runtimeFramework = new RuntimeFramework(runtimeFrameworkName, selectedRuntimeVersion, cliRuntimeFramework.Directory);
             return true;
         }
 
@@ -961,33 +961,33 @@ namespace PostSharp.MSBuild.NetCore {
             }
 
             Regex regex = new Regex("\\s*(?<version>[^ ]*) \\[(?<directory>[^\\]]*)\\]\\s*");
-            int num = 0;
-            string[] array = commandOutput.Split(new char[1]
+            int order = 0;
+            string[] lines = commandOutput.Split(new char[1]
             {
             '\n'
             });
-            foreach (string text in array)
+            foreach (string line in lines)
             {
-                if (string.IsNullOrWhiteSpace(text))
+                if (string.IsNullOrWhiteSpace(line))
                 {
                     continue;
                 }
 
-                Match match = regex.Match(text);
+                Match match = regex.Match(line);
                 if (!match.Success)
                 {
-                    buildClient.Logger.LogWarning(string.Format("Cannot parse the output of 'dotnet {0}': invalid line: {{0}}", "--list-sdks"), text);
+                    buildClient.Logger.LogWarning(string.Format("Cannot parse the output of 'dotnet {0}': invalid line: {{0}}", "--list-sdks"), line);
                     continue;
                 }
 
-                string value = match.Groups["version"].Value;
-                string value2 = match.Groups["directory"].Value;
-                buildClient.Logger.LogDiagnosticMessage("Detected sdk version " + value + " under \"" + value2 + "\".");
-                NuGetVersion nuGetVersion = NuGetVersion.Parse(value);
-                string text2 = Path.Combine(value2, nuGetVersion.ToString());
-                if (DirectoryExists(text2) && !GetSharedState().InstalledSdkVersions.TryGetValue(nuGetVersion, out var _))
+                string sdkVersion = match.Groups["version"].Value;
+                string directory = match.Groups["directory"].Value;
+                buildClient.Logger.LogDiagnosticMessage("Detected sdk version " + sdkVersion + " under \"" + directory + "\".");
+                NuGetVersion nuGetVersion = NuGetVersion.Parse(sdkVersion);
+                string sdkPath = Path.Combine(directory, nuGetVersion.ToString());
+                if (DirectoryExists(sdkPath) && !GetSharedState().InstalledSdkVersions.TryGetValue(nuGetVersion, out var _))
                 {
-                    GetSharedState().InstalledSdkVersions.Add(nuGetVersion, new CliSdkVersionInfo(nuGetVersion, text2, num++));
+                    GetSharedState().InstalledSdkVersions.Add(nuGetVersion, new CliSdkVersionInfo(nuGetVersion, sdkPath, order++));
                 }
             }
 
@@ -1011,34 +1011,34 @@ namespace PostSharp.MSBuild.NetCore {
             }
 
             Regex regex = new Regex("\\s*(?<name>[^ ]*) (?<version>[^ ]*) \\[(?<directory>[^\\]]*)\\]\\s*");
-            int num = 0;
-            string[] array = commandOutput.Split(new char[1]
+            int order = 0;
+            string[] lines = commandOutput.Split(new char[1]
             {
             '\n'
             });
-            foreach (string text in array)
+            foreach (string line in lines)
             {
-                if (string.IsNullOrWhiteSpace(text))
+                if (string.IsNullOrWhiteSpace(line))
                 {
                     continue;
                 }
 
-                Match match = regex.Match(text);
+                Match match = regex.Match(line);
                 if (!match.Success)
                 {
-                    buildClient.Logger.LogWarning(string.Format("Cannot parse the output of 'dotnet {0}': invalid line: {{0}}", "--list-runtimes"), text);
+                    buildClient.Logger.LogWarning(string.Format("Cannot parse the output of 'dotnet {0}': invalid line: {{0}}", "--list-runtimes"), line);
                     continue;
                 }
 
-                string value = match.Groups["name"].Value;
-                string value2 = match.Groups["version"].Value;
-                string value3 = match.Groups["directory"].Value;
-                buildClient.Logger.LogDiagnosticMessage("Detected " + value + " runtime version " + value2 + " under \"" + value3 + "\".");
-                NuGetVersion nuGetVersion = NuGetVersion.Parse(value2);
-                string text2 = Path.Combine(value3, nuGetVersion.ToString());
-                if (DirectoryExists(text2) && !GetSharedState().InstalledRuntimeFrameworks.TryGetValue((value, nuGetVersion), out var _))
+                string frameworkName = match.Groups["name"].Value;
+                string frameworkVersion = match.Groups["version"].Value;
+                string frameworkDirectory = match.Groups["directory"].Value;
+                buildClient.Logger.LogDiagnosticMessage("Detected " + frameworkName + " runtime version " + frameworkVersion + " under \"" + frameworkDirectory + "\".");
+                NuGetVersion nuGetVersion = NuGetVersion.Parse(frameworkVersion);
+                string frameworkPath = Path.Combine(frameworkDirectory, nuGetVersion.ToString());
+                if (DirectoryExists(frameworkPath) && !GetSharedState().InstalledRuntimeFrameworks.TryGetValue((frameworkName, nuGetVersion), out var _))
                 {
-                    GetSharedState().InstalledRuntimeFrameworks.Add((value, nuGetVersion), new CliRuntimeFrameworkInfo(value, nuGetVersion, text2, num++));
+                    GetSharedState().InstalledRuntimeFrameworks.Add((frameworkName, nuGetVersion), new CliRuntimeFrameworkInfo(frameworkName, nuGetVersion, frameworkPath, order++));
                 }
             }
 
