@@ -1,9 +1,9 @@
 using System;
 using PostSharp.Sdk.CodeModel;
 
-    internal abstract partial class InliningTransform : kh
+    internal abstract partial class InliningTransform : MethodTransformBase
     {
-        protected partial class ArgumentRewriter : hw
+        protected partial class ArgumentRewriter : BodyCopyTransform
         {
             public ArgumentRewriter(InstructionBlock sourceInstructionBlock, MethodBodyDeclaration targetMethodBody, LocalVariableSymbol instanceVariable, LocalVariableSymbol[] parameterVariables, bool[] takeAddressOfParameterVariable, GenericMap genericMap) : base(sourceInstructionBlock.MethodBody, targetMethodBody)
             {
@@ -16,7 +16,7 @@ using PostSharp.Sdk.CodeModel;
 
             public InstructionBlock GetSourceBlock()
             {
-                return __n87d2faef7daa5a4d3a0d4b16(SourceBlock);
+                return MapInstructionBlock(SourceBlock);
             }
 
             protected override void EmitLoadArgumentAddress(int oldParameterOrdinal, InstructionWriter writer)
