@@ -2,19 +2,19 @@ using PostSharp.Sdk.Binary.Debug;
 
 class HoistedLocalScopeWrapper : IDebugStateMachineHoistedLocalScope
 {
-    private ei scope;
+    private StateMachineHoistedLocalScope scope;
 
     public int StartOffset
     {
-        get { return this.scope.cbj; }
+        get { return this.scope.StartOffset; }
     }
 
     public int EndOffset
     {
-        get { return this.scope.cbk; }
+        get { return this.scope.EndOffset; }
     }
 
-    public HoistedLocalScopeWrapper( ei wrapped )
+    public HoistedLocalScopeWrapper( StateMachineHoistedLocalScope wrapped )
     {
         this.scope = wrapped;
     }
