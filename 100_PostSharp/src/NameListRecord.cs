@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-internal sealed class NameListRecord : ay
+internal sealed class NameListRecord : Record
 {
     private readonly IList<string> names;
 
@@ -21,7 +21,7 @@ internal sealed class NameListRecord : ay
     [SpecialName]
     public override Guid GetRecordId()
     {
-        return az.bbz;
+        return RecordIds.NameList;
     }
     public override void WriteContent( BufferWriter writer )
     {

@@ -2,7 +2,7 @@ using PostSharp.Sdk.Buffers;
 using System;
 using System.Runtime.CompilerServices;
 
-internal class RawBytesRecord : ay
+internal class RawBytesRecord : Record
 {
     private readonly byte[] content;
 
@@ -19,7 +19,7 @@ internal class RawBytesRecord : ay
     [SpecialName]
     public override Guid GetRecordId()
     {
-        return az.bcf;
+        return RecordIds.RawBytes;
     }
     public override void WriteContent( BufferWriter writer )
     {
