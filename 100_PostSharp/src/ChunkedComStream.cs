@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using IStream = System.Runtime.InteropServices.ComTypes.IStream;
 
-internal sealed class ChunkedComStream : cv
+internal sealed class ChunkedComStream : IUnsafeComStream
 {
     private readonly int chunkSize;
 
@@ -77,7 +77,7 @@ internal sealed class ChunkedComStream : cv
         }
     }
 
-    unsafe void cv.__n2e30eb4338d06b323a05f6fc(byte* buffer, Int32 count, Int32* bytesRead)
+    unsafe void IUnsafeComStream.Read(byte* buffer, Int32 count, Int32* bytesRead)
     {
         var position = this.position;
         var chunkIndex = position / this.chunkSize;
@@ -147,7 +147,7 @@ internal sealed class ChunkedComStream : cv
         return newPosition;
     }
 
-    unsafe void cv.__ncdffb29c52cddc08dd70b5d8(Int64 offset, Int32 origin, Int64* newPosition)
+    unsafe void IUnsafeComStream.Seek(Int64 offset, Int32 origin, Int64* newPosition)
     {
         int result;
 
@@ -172,17 +172,17 @@ internal sealed class ChunkedComStream : cv
         }
     }
 
-    void cv.__n2437321ad2de681fee12e219(Int64 newSize)
+    void IUnsafeComStream.SetSize(Int64 newSize)
     {
         this.length = (Int32)newSize;
     }
 
-    void cv.__n63b3f9c1b1eeec418d29b5d8(out STATSTG statistics, Int32 flags)
+    void IUnsafeComStream.Stat(out STATSTG statistics, Int32 flags)
     {
         statistics = new STATSTG { cbSize = this.length };
     }
 
-    unsafe void cv.__n1ea957c43c2f82a00e2d7e00(byte* buffer, Int32 count, Int32* bytesWritten)
+    unsafe void IUnsafeComStream.Write(byte* buffer, Int32 count, Int32* bytesWritten)
     {
         var position = this.position;
         var chunkIndex = position / this.chunkSize;
@@ -218,31 +218,31 @@ internal sealed class ChunkedComStream : cv
         }
     }
 
-    void cv.__n753b35bc2f45b695ed3f2b04(Int32 flags)
+    void IUnsafeComStream.Commit(Int32 flags)
     {
     }
 
-    void cv.__nce1fd129283f3bf30731fc1d(out IStream clone)
-    {
-        throw new NotSupportedException();
-    }
-
-    unsafe void cv.__ndd6c4bcd8fd3294d38ae50e5(IStream target, Int64 count, Int32* bytesRead, Int32* bytesWritten)
+    void IUnsafeComStream.Clone(out IStream clone)
     {
         throw new NotSupportedException();
     }
 
-    void cv.__nbd865113b0676b5895cb1de0(Int64 offset, Int64 count, Int32 lockType)
+    unsafe void IUnsafeComStream.CopyTo(IStream target, Int64 count, Int32* bytesRead, Int32* bytesWritten)
     {
         throw new NotSupportedException();
     }
 
-    void cv.__n027e4cb18e27891d2b33996b()
+    void IUnsafeComStream.__nbd865113b0676b5895cb1de0(Int64 offset, Int64 count, Int32 lockType)
     {
         throw new NotSupportedException();
     }
 
-    void cv.__n5828b9eaf76d0ea771dd27c7(Int64 offset, Int64 count, Int32 lockType)
+    void IUnsafeComStream.Revert()
+    {
+        throw new NotSupportedException();
+    }
+
+    void IUnsafeComStream.__n5828b9eaf76d0ea771dd27c7(Int64 offset, Int64 count, Int32 lockType)
     {
         throw new NotSupportedException();
     }
