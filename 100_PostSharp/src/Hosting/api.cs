@@ -10,58 +10,58 @@ using System.Text;
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 [Guid("9FD93CCF-3280-4391-B3A9-96E1CDE77C8D")]
 [SuppressUnmanagedCodeSecurity]
-internal unsafe interface INativeApi
+internal unsafe interface IClrStrongName
 {
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int QueryValue([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromAssemblyFile([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int SetValue([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromAssemblyFileW([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int ReadBuffer(byte* source, uint sourceSize, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromBlob(byte* source, uint sourceSize, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int DeleteValue([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromFile([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int OpenKey([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromFileW([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int QueryHandleValue(IntPtr handle, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromHandle(IntPtr handle, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int CreateKey([MarshalAs(UnmanagedType.LPWStr)] string container, [MarshalAs(UnmanagedType.LPWStr)] string name, out uint result);
+    int StrongNameCompareAssemblies([MarshalAs(UnmanagedType.LPWStr)] string container, [MarshalAs(UnmanagedType.LPWStr)] string name, out uint result);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int FreeBuffer(byte* buffer);
+    int StrongNameFreeBuffer(byte* buffer);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetSize([MarshalAs(UnmanagedType.LPWStr)] string name, byte* buffer, uint* size);
+    int StrongNameGetBlob([MarshalAs(UnmanagedType.LPWStr)] string name, byte* buffer, uint* size);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int ConvertBuffer(byte* source, uint sourceSize, byte* target, uint* targetSize);
+    int StrongNameGetBlobFromImage(byte* source, uint sourceSize, byte* target, uint* targetSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int EncryptData([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize, out byte* result, out uint resultSize);
+    int StrongNameGetPublicKey([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize, out byte* result, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetLastError(uint code, out uint result);
+    int StrongNameHashSize(uint code, out uint result);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int RemoveKey([MarshalAs(UnmanagedType.LPWStr)] string name);
+    int StrongNameKeyDelete([MarshalAs(UnmanagedType.LPWStr)] string name);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int ReadResource([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out byte* result, out uint resultSize);
+    int StrongNameKeyGen([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out byte* result, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int ReadRange([MarshalAs(UnmanagedType.LPWStr)] string name, uint start, uint length, out byte* result, out uint resultSize);
+    int StrongNameKeyGenEx([MarshalAs(UnmanagedType.LPWStr)] string name, uint start, uint length, out byte* result, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int WriteData([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize);
+    int StrongNameKeyInstall([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int TransformData([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize);
+    int StrongNameSignatureGeneration([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int TransformValue([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize, uint flags);
+    int StrongNameSignatureGenerationEx([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize, uint flags);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int CalculateChecksum(byte* data, uint dataSize, out uint result);
+    int StrongNameSignatureSize(byte* data, uint dataSize, out uint result);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetKeyCount([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out uint result);
+    int StrongNameSignatureVerification([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out uint result);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int SetFlag([MarshalAs(UnmanagedType.LPWStr)] string name, bool force, bool* result);
+    int StrongNameSignatureVerificationEx([MarshalAs(UnmanagedType.LPWStr)] string name, bool force, bool* result);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetBlockSize(byte* data, uint dataSize, uint flags, out uint result);
+    int StrongNameSignatureVerificationFromImage(byte* data, uint dataSize, uint flags, out uint result);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int LoadFile([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* result, out uint resultSize);
+    int StrongNameTokenFromAssembly([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* result, out uint resultSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int LoadFilePair([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* first, out uint firstSize, out byte* second, out uint secondSize);
+    int StrongNameTokenFromAssemblyEx([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* first, out uint firstSize, out byte* second, out uint secondSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int DecodeBuffer(byte* data, uint dataSize, out byte* result, out uint resultSize);
+    int StrongNameTokenFromPublicKey(byte* data, uint dataSize, out byte* result, out uint resultSize);
 }
 
 internal struct ByteBlob

@@ -16,7 +16,7 @@ namespace PostSharp.Hosting.DotNet
         [Obfuscation(Exclude = true)]
         public static readonly DotNet20StrongNameApi Instance = new DotNet20StrongNameApi();
 
-        private partial class NativeStrongNameApi : INativeApi
+        private partial class NativeStrongNameApi : IClrStrongName
         {
             [DllImport("mscoree.dll")]
             private static extern unsafe bool StrongNameSignatureSize(byte* pbStrongNameBlob, uint cbStrongNameBlob, out uint pcbSize);
@@ -33,13 +33,13 @@ namespace PostSharp.Hosting.DotNet
             [DllImport("mscoree.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
             private unsafe static extern bool StrongNameSignatureGenerationEx(string wszFilePath, string wszKeyContainer, byte* pbKeyBlob, uint cbKeyBlob, out byte* ppbSignatureBlob, out uint pcbSignatureBlob, uint dwFlags);
 
-            unsafe int INativeApi.FreeBuffer(byte* pbMemory)
+            unsafe int IClrStrongName.StrongNameFreeBuffer(byte* pbMemory)
             {
                 StrongNameFreeBuffer(pbMemory);
                 return 0;
             }
 
-            unsafe int INativeApi.EncryptData(
+            unsafe int IClrStrongName.StrongNameGetPublicKey(
                        string pwzKeyContainer,
                        byte* pbKeyBlob,
                        uint cbKeyBlob,
@@ -56,7 +56,7 @@ namespace PostSharp.Hosting.DotNet
                 }
             }
 
-            unsafe int INativeApi.TransformValue(
+            unsafe int IClrStrongName.StrongNameSignatureGenerationEx(
              string wszFilePath,
              string wszKeyContainer,
              byte* pbKeyBlob,
@@ -76,7 +76,7 @@ namespace PostSharp.Hosting.DotNet
                 }
             }
 
-            unsafe int INativeApi.CalculateChecksum(byte* pbStrongNameBlob, uint cbStrongNameBlob, out uint pcbSize)
+            unsafe int IClrStrongName.StrongNameSignatureSize(byte* pbStrongNameBlob, uint cbStrongNameBlob, out uint pcbSize)
             {
                 if (StrongNameSignatureSize(pbStrongNameBlob, cbStrongNameBlob, out pcbSize))
                 {

@@ -12,12 +12,12 @@ namespace PostSharp.Hosting.DotNet
         {
         }
 
-        static INativeApi GetClrStrongName()
+        static IClrStrongName GetClrStrongName()
         {
             using (new PlatformLock())
             {
                 Guid clsid = new Guid(0xB79B0ACD, 0xF5CD, 0x409b, 0xB5, 0xA5, 0xA1, 0x62, 0x44, 0x61, 0x0B, 0x92);
-                Guid iid = typeof(INativeApi).GUID;
+                Guid iid = typeof(IClrStrongName).GUID;
 
                 IntPtr ppObject;
                 int hr = ClrRuntimeFactory.GetCurrent().CreateInstance(ref clsid, ref iid, out ppObject);
@@ -25,7 +25,7 @@ namespace PostSharp.Hosting.DotNet
                 if (hr != 0)
                     Marshal.ThrowExceptionForHR(hr);
 
-                return (INativeApi)Marshal.GetObjectForIUnknown(ppObject);
+                return (IClrStrongName)Marshal.GetObjectForIUnknown(ppObject);
             }
         }
 
