@@ -110,20 +110,20 @@ internal struct ByteValue
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 [Guid("BD39D1D2-BA2F-486a-89B0-B4B0CB466891")]
 [SuppressUnmanagedCodeSecurity]
-internal interface INativeMetadata
+internal interface IClrRuntimeInfo
 {
-    int GetName([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
-    int GetVersion([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int GetVersionString([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int GetRuntimeDirectory([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
     int IsLoaded(IntPtr handle, out bool result);
-    int GetEnvironmentString(int id, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length, int flags);
-    int OpenModule([MarshalAs(UnmanagedType.LPWStr)] string name, out IntPtr handle);
-    int OpenModuleAnsi([MarshalAs(UnmanagedType.LPStr)] string name, out IntPtr handle);
-    int CreateInstance(ref Guid classId, ref Guid interfaceId, out IntPtr instance);
-    int IsEnabled(out bool result);
-    int SetOption(int option, [MarshalAs(UnmanagedType.LPWStr)] string value);
-    int GetOptionText(out int option, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
-    int Reset();
-    int GetState(out bool started, out int flags);
+    int LoadErrorString(int id, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length, int flags);
+    int LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string name, out IntPtr handle);
+    int GetProcAddress([MarshalAs(UnmanagedType.LPStr)] string name, out IntPtr handle);
+    int GetInterface(ref Guid classId, ref Guid interfaceId, out IntPtr instance);
+    int IsLoadable(out bool result);
+    int SetDefaultStartupFlags(int option, [MarshalAs(UnmanagedType.LPWStr)] string value);
+    int GetDefaultStartupFlags(out int option, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int BindAsLegacyV2Runtime();
+    int IsStarted(out bool started, out int flags);
 }
 
 internal struct NameRecord

@@ -20,7 +20,7 @@ namespace PostSharp.Hosting.DotNet
                 Guid iid = typeof(IClrStrongName).GUID;
 
                 IntPtr ppObject;
-                int hr = ClrRuntimeFactory.GetCurrent().CreateInstance(ref clsid, ref iid, out ppObject);
+                int hr = ClrRuntimeFactory.GetCurrent().GetInterface(ref clsid, ref iid, out ppObject);
 
                 if (hr != 0)
                     Marshal.ThrowExceptionForHR(hr);
