@@ -49,7 +49,7 @@ namespace PostSharp.Sdk.CodeModel.Collections
 
         protected override void DoLazyLoading()
         {
-            this.Owner.Module.gzd().ImportExportedTypes();
+            this.Owner.Module.ExportedTypeDeclarationProvider.ImportExportedTypes();
         }
     }
 }
