@@ -192,14 +192,14 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
     : base(task)
   {
     this.stateMachineDetector = new StateMachineDetector(task.Project.Module);
-    if (this.stateMachineDetector.hnj())
+    if (this.stateMachineDetector.IsAsyncSupported)
     {
       this.asyncStateMachineRewriter = new AsyncStateMachineRewriter(task);
       this.awaitedTaskFactory = new AwaitedTaskFactory(task);
     }
     this.defaultInstanceFactory = new DefaultInstanceFactory(task);
     this.awaitedMethodFactory = new AwaitedMethodFactory(task);
-    this.fixAwaitTaskAfterAsTask = this.kmc().Project.TryEvaluateBoolean("{$FixAwaitTaskAfterAsTask}", out var result, null) & result;
+    this.fixAwaitTaskAfterAsTask = this.Task.Project.TryEvaluateBoolean("{$FixAwaitTaskAfterAsTask}", out var result, null) & result;
   }
 
   protected bool TransformMethodBodyInstances(
@@ -226,9 +226,9 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
     IDependencyTransformationInstance conflictingInstance = null;
     DeferredInstance deferredInstance = null;
     local.placeholderInstance = null;
-    StateMachineInfo stateMachineInfo = this.kmc().Project.GetService<ICompilerAdapterService>(true).GetStateMachineInfo(local.method);
+    StateMachineInfo stateMachineInfo = this.Task.Project.GetService<ICompilerAdapterService>(true).GetStateMachineInfo(local.method);
     local.isStateMachine = (uint) stateMachineInfo.Kind > 0U;
-    bool skipRequirementChecks = this.stateMachineDetector.hnl(local.method);
+    bool skipRequirementChecks = this.stateMachineDetector.IsEnumerableMethod(local.method);
     for (int index = transformations.Length - 1; index >= 0; --index)
     {
       IDependencyTransformationInstance transformationInstance = transformations[index];
@@ -238,7 +238,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
       }
       else
       {
-        MethodBodyTransformationOptions bodyTransformationOptions = MethodBodyOptionsResolver.ker(bodyTransformationInstance, local.method, semantics);
+        MethodBodyTransformationOptions bodyTransformationOptions = MethodBodyOptionsResolver.GetOptionsCompatible(bodyTransformationInstance, local.method, semantics);
         if ((bodyTransformationOptions & MethodBodyTransformationOptions.StateMachineAware) != MethodBodyTransformationOptions.None)
         {
           if (this.IsYieldResumeConflict(bodyTransformationOptions, hasNonStateMachineAware, local.method))
@@ -280,7 +280,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
           {
             finalizersStarted = true;
             if (local.isStateMachine)
-              finalizers.Add(new AsyncMethodTransformer.StateMachineInfoUpdater(this.kmc().Project));
+              finalizers.Add(new AsyncMethodTransformer.StateMachineInfoUpdater(this.Task.Project));
             if (!local.isStateMachine && !local.pendingFlushed)
               local.pendingInstance = getEvolvingTransformation();
           }
@@ -338,8 +338,8 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
         RestructureResult instructionBlock = this.RestructureStateMachine(instructionWriter, stateMachineInfo, customAwaiterCount, requiresAwaitedTask, requiresAwaitedMethod);
         if (!instructionBlock.Success)
           return false;
-        deferredInstance.SetTarget(new AsyncMethodTransformer.OriginalBodyInstance(this.kmc(), instructionBlock.PrincipalBlock));
-        local.placeholderInstance.SetTarget(new aph(this.kmc(), stateMachineInfo, instructionBlock));
+        deferredInstance.SetTarget(new AsyncMethodTransformer.OriginalBodyInstance(this.Task, instructionBlock.PrincipalBlock));
+        local.placeholderInstance.SetTarget(new StateMachineTransformationInstance(this.Task, stateMachineInfo, instructionBlock));
       }
     }
     local.instances.Reverse();
@@ -352,29 +352,29 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
     bool hasNonYieldResumeAwareTransformation,
     MethodDefDeclaration method)
   {
-    return ((options & MethodBodyTransformationOptions.YieldResumeAware) != MethodBodyTransformationOptions.None & hasNonYieldResumeAwareTransformation) && !this.stateMachineDetector.hnl(method);
+    return ((options & MethodBodyTransformationOptions.YieldResumeAware) != MethodBodyTransformationOptions.None & hasNonYieldResumeAwareTransformation) && !this.stateMachineDetector.IsEnumerableMethod(method);
   }
 
   private void AddDefaultInstance(List<ITransformationInstance> newTransformations, MethodDefDeclaration method)
   {
-    if (this.stateMachineDetector.hnm(method))
+    if (this.stateMachineDetector.IsSupportedAsyncLikeMethod(method))
       newTransformations.Add((ITransformationInstance) this.asyncStateMachineRewriter.CreateTransformationInstance());
     else
-      newTransformations.Add((ITransformationInstance) this.defaultInstanceFactory.kzc());
+      newTransformations.Add((ITransformationInstance) this.defaultInstanceFactory.CreateInstance());
   }
 
   private bool TryAddAwaitedInstance(List<ITransformationInstance> newTransformations, MethodDefDeclaration method)
   {
-    bool isAsync = this.stateMachineDetector.hnm(method);
-    bool flag = this.stateMachineDetector.hnl(method);
+    bool isAsync = this.stateMachineDetector.IsSupportedAsyncLikeMethod(method);
+    bool flag = this.stateMachineDetector.IsEnumerableMethod(method);
     if (isAsync)
     {
-      newTransformations.Add((ITransformationInstance) this.awaitedTaskFactory.ldt());
+      newTransformations.Add((ITransformationInstance) this.awaitedTaskFactory.CreateInstance());
       return true;
     }
     if (!flag)
       return false;
-    newTransformations.Add((ITransformationInstance) this.awaitedMethodFactory.kzp());
+    newTransformations.Add((ITransformationInstance) this.awaitedMethodFactory.CreateInstance());
     return true;
   }
 
@@ -414,7 +414,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
       infrastructureOptions |= RestructureFlags.CanRequireAwaiterData;
     if (this.fixAwaitTaskAfterAsTask)
       infrastructureOptions |= RestructureFlags.FixAwaitTaskAfterAsTask;
-    RestructureResult instructionBlock = MethodBodyRestructureExtensions.cxo(stateMachineInfo, customDataCount, infrastructureOptions).Restructure(writer);
+    RestructureResult instructionBlock = MethodBodyRestructureExtensions.CreateMoveNextMethodBodyRestructurer(stateMachineInfo, customDataCount, infrastructureOptions).Restructure(writer);
     if (instructionBlock.Success)
     {
       instructionBlock.PrincipalBlock.Detach();
@@ -550,7 +550,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
           instance.EmitNopIfNecessary();
           instance.DetachInstructionSequence();
           using (BodyRelocator restructurer = new BodyRelocator(this.originalBlock, context.InstructionBlock.MethodBody, variable, localVariables, flagArray, context.MethodMapping.GenericMap))
-            instructionBlock = restructurer.kuf();
+            instructionBlock = restructurer.Translate();
           context.InstructionBlock.AddChildBlock(instructionBlock, NodePosition.After, null);
           if (flag || context.MethodMapping.IsValueType && !context.MethodMapping.MethodMappingInformation.IsStatic)
           {
@@ -581,7 +581,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
           }
         }
         using (InstructionReader reader = context.InstructionBlock.MethodBody.CreateInstructionReader())
-          this.task.kdp().RedirectReturnInstructions(reader, instance, instructionBlock, context.LeaveBranchTarget, context.ReturnValueVariable, this.originalBlock.IsProtected || instructionBlock.IsProtected);
+          this.task.WeavingHelperInternal.RedirectReturnInstructions(reader, instance, instructionBlock, context.LeaveBranchTarget, context.ReturnValueVariable, this.originalBlock.IsProtected || instructionBlock.IsProtected);
       }
     }
 
@@ -591,7 +591,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
       using (InstructionReader reader = this.originalBlock.MethodBody.CreateInstructionReader())
       {
         using (InstructionWriter instance = InstructionWriter.GetInstance())
-          this.task.kdp().RedirectReturnInstructions(reader, instance, this.originalBlock, context.LeaveBranchTarget, context.ReturnValueVariable, this.originalBlock.IsProtected);
+          this.task.WeavingHelperInternal.RedirectReturnInstructions(reader, instance, this.originalBlock, context.LeaveBranchTarget, context.ReturnValueVariable, this.originalBlock.IsProtected);
       }
     }
 
@@ -614,7 +614,7 @@ internal abstract partial class AsyncMethodTransformer : AspectInfrastructureBas
 
     public void ApplyTo(StateMachineInfo stateMachineInfo)
     {
-      stateMachineInfo.nek(this.project);
+      stateMachineInfo.FixUp(this.project);
     }
   }
 
