@@ -47,7 +47,7 @@ class MarkerTransformation : IDependencyTransformationInstance, ITransformationI
     public string GetDisplayName()
     {
         return string.Format( CultureInfo.InvariantCulture, "{1}: Marker {0} ({2})", this.position.ToUpperInvariant(),
-                              this.lateWeaver.AspectWeaver.GetAspectDisplayName(), this.lateWeaver.ihp() );
+                              this.lateWeaver.AspectWeaver.GetAspectDisplayName(), this.lateWeaver.Index );
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ class MarkerTransformation : IDependencyTransformationInstance, ITransformationI
             // If we can commute (i.e. dependency orientation does not matter)
 
             // Order by order of file reading.
-            position = (this.lateWeaver.ihp() > other.lateWeaver.ihp()) ? AspectDependencyPosition.After : AspectDependencyPosition.Before;
+            position = (this.lateWeaver.Index > other.lateWeaver.Index) ? AspectDependencyPosition.After : AspectDependencyPosition.Before;
         }
 
         return true;
