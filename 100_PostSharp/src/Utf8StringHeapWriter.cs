@@ -9,7 +9,7 @@ internal sealed class Utf8StringHeapWriter : StringHeapBase
 
     public Utf8StringHeapWriter()
     {
-        ((BufferWriter) this.gcj()).WriteByte(0);
+        ((BufferWriter) this.Writer).WriteByte(0);
     }
 
     public uint GetOffset(string textString)
@@ -27,12 +27,12 @@ internal sealed class Utf8StringHeapWriter : StringHeapBase
     {
         fixed (char* text = textString)
         {
-            var offset = (uint) ((BufferWriter) this.gcj()).Offset;
+            var offset = (uint) ((BufferWriter) this.Writer).Offset;
             var byteSize = Encoding.UTF8.GetMaxByteCount(textString.Length) + 1;
-            var bytes = ((BufferWriter) this.gcj()).GetAddress(byteSize);
+            var bytes = ((BufferWriter) this.Writer).GetAddress(byteSize);
             var actualByteLength = Encoding.UTF8.GetBytes(text, textString.Length, bytes, byteSize);
-            ((BufferWriter) this.gcj()).Move(actualByteLength);
-            ((BufferWriter) this.gcj()).WriteByte(0);
+            ((BufferWriter) this.Writer).Move(actualByteLength);
+            ((BufferWriter) this.Writer).WriteByte(0);
             return offset;
         }
     }
