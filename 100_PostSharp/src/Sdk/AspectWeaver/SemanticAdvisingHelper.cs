@@ -140,7 +140,7 @@ internal class SemanticAdvisingHelper
     }
    
 
-    public StateMachineTransformationKind2 GetTransformationKind( bool applyToStateMachine, StateMachineInfo stateMachineInfo, MethodDefDeclaration targetMethod,
+    public StateMachineTransformationKindInternal GetTransformationKind( bool applyToStateMachine, StateMachineInfo stateMachineInfo, MethodDefDeclaration targetMethod,
                                                                   UnsupportedTargetAction unsupportedTargetAction, bool isAsyncIteratorSupported )
     {
         if ( applyToStateMachine )
@@ -150,14 +150,14 @@ internal class SemanticAdvisingHelper
                  && !isAsyncIteratorSupported )
             {
                 if ( unsupportedTargetAction == UnsupportedTargetAction.Fail )
-                    return StateMachineTransformationKind2.DoNotTransform;
+                    return StateMachineTransformationKindInternal.DoNotTransform;
 
                 // continue
             }
             else if ( stateMachineInfo.Kind != StateMachineKind.None
                  && stateMachineInfo.PublicMethod == targetMethod )
             {
-                return StateMachineTransformationKind2.ModifyExistingStateMachine;
+                return StateMachineTransformationKindInternal.ModifyExistingStateMachine;
             }
         }
 
@@ -167,44 +167,44 @@ internal class SemanticAdvisingHelper
         {
             if ( this.IsSupportedAsyncLikeMethod( targetMethod ) && this.IsAsyncSupported )
             {
-                return StateMachineTransformationKind2.CreateNewAsyncStateMachine;
+                return StateMachineTransformationKindInternal.CreateNewAsyncStateMachine;
             }
 
             if ( this.IsSupportedEnumerableMethod( targetMethod ) )
             {
-                return StateMachineTransformationKind2.CreateNewIteratorStateMachine;
+                return StateMachineTransformationKindInternal.CreateNewIteratorStateMachine;
             }
 
             if ( unsupportedTargetAction == UnsupportedTargetAction.Fail )
             {
-                return StateMachineTransformationKind2.DoNotTransform;
+                return StateMachineTransformationKindInternal.DoNotTransform;
             }
         }
 
-        return StateMachineTransformationKind2.NonSemanticTransformation;
+        return StateMachineTransformationKindInternal.NonSemanticTransformation;
     }
 }
 
 /// <summary>
-/// Converts a <see cref="StateMachineTransformationKind2"/> to the corresponding <see cref="StateMachineTransformationKind"/>.
+/// Converts a <see cref="StateMachineTransformationKindInternal"/> to the corresponding <see cref="StateMachineTransformationKind"/>.
 /// </summary>
 internal static class StateMachineTransformationKindExtensions
 {
-    public static StateMachineTransformationKind TransformToObsoleteKind( this StateMachineTransformationKind2 transformationKind2 )
+    public static StateMachineTransformationKind TransformToObsoleteKind( this StateMachineTransformationKindInternal transformationKind2 )
     {
         switch ( transformationKind2 )
         {
-            case StateMachineTransformationKind2.DoNotTransform:
-            case StateMachineTransformationKind2.NonSemanticTransformation:
+            case StateMachineTransformationKindInternal.DoNotTransform:
+            case StateMachineTransformationKindInternal.NonSemanticTransformation:
                 return StateMachineTransformationKind.None;
 
-            case StateMachineTransformationKind2.ModifyExistingStateMachine:
+            case StateMachineTransformationKindInternal.ModifyExistingStateMachine:
                 return StateMachineTransformationKind.ModifyStateMachine;
 
-            case StateMachineTransformationKind2.CreateNewAsyncStateMachine:
+            case StateMachineTransformationKindInternal.CreateNewAsyncStateMachine:
                 return StateMachineTransformationKind.CreateAsyncStateMachine;
 
-            case StateMachineTransformationKind2.CreateNewIteratorStateMachine:
+            case StateMachineTransformationKindInternal.CreateNewIteratorStateMachine:
                 return StateMachineTransformationKind.CreateIteratorStateMachine;
 
             default:

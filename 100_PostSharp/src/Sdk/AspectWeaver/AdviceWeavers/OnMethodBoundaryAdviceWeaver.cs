@@ -296,13 +296,13 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
                     this.GetUnsupportedTargetAction(),
                     !this.advices.OnYield.IsActive && !this.advices.OnResume.IsActive);
 
-                if ( stateMachineTransformKind == StateMachineTransformationKind2.DoNotTransform )
+                if ( stateMachineTransformKind == StateMachineTransformationKindInternal.DoNotTransform )
                     return;
 
                 var transformationInstance = this.transformation.CreateInstance( aspectWeaverInstance, null,
                     stateMachineTransformKind.TransformToObsoleteKind(), this.WeavingSymbolAttributes, (MethodDefDeclaration) pointcutMatch.TargetDeclaration );
 
-                if ( stateMachineTransformKind == StateMachineTransformationKind2.ModifyExistingStateMachine )
+                if ( stateMachineTransformKind == StateMachineTransformationKindInternal.ModifyExistingStateMachine )
                 {
                     var stateMachineTransformation = this.stateMachineMarkerTransformation.CreateInstance( aspectWeaverInstance, (PostSharp.Sdk.AspectInfrastructure.IMethodBodyTransformationInstance) transformationInstance );
                     adder.Add( pointcutMatch.TargetDeclaration, stateMachineTransformation );

@@ -99,12 +99,12 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                     return;
                 }
 
-                StateMachineTransformationKind2 transformationKind2 = this.parent.semanticAdvisingHelper.GetTransformationKind( this.applyToStateMachine,
+                StateMachineTransformationKindInternal transformationKind2 = this.parent.semanticAdvisingHelper.GetTransformationKind( this.applyToStateMachine,
                                                                                                                                this.stateMachineInfo,
                                                                                                                                methodDef,
                                                                                                                                this.GetUnsupportedTargetAction(),
                                                                                                                                true );
-                if ( transformationKind2 == StateMachineTransformationKind2.DoNotTransform )
+                if ( transformationKind2 == StateMachineTransformationKindInternal.DoNotTransform )
                 {
                     return;
                 }
@@ -134,7 +134,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                                                                                                     this.GetWeavingSymbolAttributes(),
                                                                                                     (MethodDefDeclaration)this.TargetElement );
 
-                if ( transformationKind2 == StateMachineTransformationKind2.ModifyExistingStateMachine )
+                if ( transformationKind2 == StateMachineTransformationKindInternal.ModifyExistingStateMachine )
                 {
                     adder.Add( this.TargetElement, this.parent.stateMachineMarkerTransformation.CreateInstance( this, (IMethodBodyTransformationInstance) aspectWeaverTransformationInstance ) );
                 }

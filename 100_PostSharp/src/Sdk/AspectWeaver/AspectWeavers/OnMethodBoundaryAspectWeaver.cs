@@ -120,11 +120,11 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
             {
                 MethodDefDeclaration targetMethod = (MethodDefDeclaration)this.TargetElement;
 
-                StateMachineTransformationKind2 transformationKind = this.parent.semanticAdvisingHelper.GetTransformationKind(
+                StateMachineTransformationKindInternal transformationKind = this.parent.semanticAdvisingHelper.GetTransformationKind(
                     this.applyToStateMachine, this.stateMachineInfo, targetMethod, this.GetUnsupportedTargetAction(),
                     !this.parent.advices.OnYield.IsActive && !this.parent.advices.OnResume.IsActive);
 
-                if (transformationKind == StateMachineTransformationKind2.DoNotTransform)
+                if (transformationKind == StateMachineTransformationKindInternal.DoNotTransform)
                 {
                     return;
                 }
@@ -132,7 +132,7 @@ namespace PostSharp.Sdk.AspectWeaver.AspectWeavers
                 AspectWeaverTransformationInstance transformationInstance = this.parent.transformation.CreateInstance(
                     this, null, transformationKind.TransformToObsoleteKind(), this.GetWeavingSymbolAttributes(), (MethodDefDeclaration)this.TargetElement);
 
-                if (transformationKind == StateMachineTransformationKind2.ModifyExistingStateMachine)
+                if (transformationKind == StateMachineTransformationKindInternal.ModifyExistingStateMachine)
                 {
                     adder.Add(this.TargetElement, this.parent.stateMachineMarkerTransformation.CreateInstance(this, (IMethodBodyTransformationInstance) transformationInstance));
                 }

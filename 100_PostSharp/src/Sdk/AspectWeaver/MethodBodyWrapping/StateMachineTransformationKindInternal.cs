@@ -33,7 +33,7 @@ namespace PostSharp.Sdk.AspectWeaver.MethodBodyWrapping
 
 namespace PostSharp.Sdk.AspectWeaver
 {
-    internal enum StateMachineTransformationKind2
+    internal enum StateMachineTransformationKindInternal
     {
         DoNotTransform,
         NonSemanticTransformation,
