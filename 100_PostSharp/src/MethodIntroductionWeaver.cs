@@ -17,12 +17,12 @@ internal class MethodIntroductionWeaver : MemberIntroducer
         this.introduceMethodStaticInfo = introduceMemberStaticInfo;
     }
 
-    public AspectWeaverTransformationInstance CreateTransformation( AspectWeaverInstance _0, SymJoinPointAttributes _1 )
+    public AspectWeaverTransformationInstance CreateTransformation( AspectWeaverInstance aspectWeaverInstance, SymJoinPointAttributes symJoinPointAttributes )
     {
-        return new MethodIntroductionInstance( this, _0, _1 );
+        return new MethodIntroductionInstance( this, aspectWeaverInstance, symJoinPointAttributes );
     }
 
-    public override string GetDisplayName( MethodSemantics _0 )
+    public override string GetDisplayName( MethodSemantics semantic )
     {
         return string.Format( CultureInfo.InvariantCulture, "Introduces method {0}", this.sourceMethod.Name );
     }
@@ -38,9 +38,9 @@ internal class MethodIntroductionWeaver : MemberIntroducer
             this.advice = parent;
         }
 
-        public override void Implement( TransformationContext _0 )
+        public override void Implement( TransformationContext context )
         {
-            TypeDefDeclaration targetType = ( (TypeDefDeclaration) ( _0.TargetElement ) );
+            TypeDefDeclaration targetType = ( (TypeDefDeclaration) ( context.TargetElement ) );
             ModuleDeclaration targetModule = targetType.Module;
 
             // Implement the insert in the CLR type
@@ -70,7 +70,7 @@ internal class MethodIntroductionWeaver : MemberIntroducer
             if (!found | skip)
                return;
 
-            this.implementImportMethod( _0, targetType,
+            this.implementImportMethod( context, targetType,
                                          sourceMethodReference,
                                         introductionTarget, true );
         }
