@@ -341,7 +341,7 @@ namespace PostSharp.Sdk.CodeWeaver
                     {
                         IMethod method = instruction.MethodOperand;
                         GenericMap methodMap = method.GetGenericContext( GenericContextOptions.None );
-                        IMethodSignature signature = (IMethodSignature) method;
+                        IMethodSignature signature = method;
                         InstructionBlock rootBlock = block.MethodBody.RootInstructionBlock;
 
                         DeferredAwaitCall call = new DeferredAwaitCall
@@ -546,7 +546,7 @@ namespace PostSharp.Sdk.CodeWeaver
 
             IMethod method = instruction.MethodOperand;
             return method != null && method.IsGenericInstance && ( method.Name == "AwaitUnsafeOnCompleted" || method.Name == "AwaitOnCompleted" ) &&
-                   ( (IMethodSignature) method ).ParameterCount == 2;
+                   method.ParameterCount == 2;
         }
 
         private static LocalVariableSymbol FindSetResultArgument( InstructionReader reader, InstructionSequence returnSequence )

@@ -11,7 +11,7 @@ namespace PostSharp.Sdk.WeavingSymbols
     /// </summary>
     public abstract class SymElement : Element
     {
-        internal override Domain GetDomain() => ( this.Parent as Element )?.Domain;
+        internal override Domain GetDomain() => this.Parent?.Domain;
     }
 
     /// <summary>

@@ -156,7 +156,7 @@ namespace PostSharp.Sdk.AspectWeaver
                 {
                     foreach ( CustomAttributeDeclaration customAttribute in declaration.CustomAttributes )
                     {
-                        IType attributeType = (IType) customAttribute.Constructor.DeclaringType;
+                        IType attributeType = customAttribute.Constructor.DeclaringType;
                         if ( !attributeType.IsAssignableTo( adviceType.TranslateType( attributeType.Module ) ) )
                         {
                             continue;

@@ -213,7 +213,7 @@ namespace PostSharp.Sdk.AspectWeaver
                 }
 
                 MetadataDeclaration aspectMember = advice.AspectMember is MethodBase method
-                    ? (MetadataDeclaration) module.FindMethod( method, BindingOptions.Default ).GetMethodDefinition()
+                    ? module.FindMethod( method, BindingOptions.Default ).GetMethodDefinition()
                     : module.FindField( (FieldInfo) advice.AspectMember, BindingOptions.Default ).GetFieldDefinition();
                 this.AspectWeaver.AddAdvice( adviceWeavers, factory, new AdviceInfo( advice, aspectMember, this.AspectType.GetGenericContext(), module ) );
             }

@@ -74,7 +74,7 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines.StateMachin
             moveNextMethod.MethodBody.InitLocalVariables = true;
             moveNextMethod.MethodBody.StateMachineKickoffMethod = stateMachineInfo.PublicMethod;
 
-            ITypeSignature stateMachineType = GenericHelper.GetCanonicalGenericInstance( (IGenericTypeDefinition) stateMachineTypeDef );
+            ITypeSignature stateMachineType = GenericHelper.GetCanonicalGenericInstance( stateMachineTypeDef );
             IField builderField = GenericHelper.GetCanonicalGenericInstance( stateMachineInfo.AsyncMethodBuilderField );
             IField stateField = stateMachineInfo.StateField;
             bool returnsVoid = stateMachineInfo.AsyncResultType.IsIntrinsic( IntrinsicType.Void );
@@ -255,17 +255,17 @@ namespace PostSharp.Sdk.AspectInfrastructure.TransformationPipelines.StateMachin
                 this.TaskAwaiterGenericType = (IGenericTypeDefinition) module.Cache.GetType( typeof(TaskAwaiter<>) );
 
                 INamedType builderType = (INamedType) module.Cache.GetType( typeof(AsyncTaskMethodBuilder) );
-                this.AsyncTaskMethodBuilderAwaitOnCompletedMethod = (IGenericMethodDefinition) module.FindMethod( builderType, "AwaitUnsafeOnCompleted" );
-                this.AsyncTaskMethodBuilderSetResultMethod = (IGenericMethodDefinition) module.FindMethod( builderType, "SetResult" );
-                this.AsyncTaskMethodBuilderSetExceptionMethod = (IGenericMethodDefinition) module.FindMethod( builderType, "SetException" );
+                this.AsyncTaskMethodBuilderAwaitOnCompletedMethod = module.FindMethod( builderType, "AwaitUnsafeOnCompleted" );
+                this.AsyncTaskMethodBuilderSetResultMethod = module.FindMethod( builderType, "SetResult" );
+                this.AsyncTaskMethodBuilderSetExceptionMethod = module.FindMethod( builderType, "SetException" );
 
                 INamedType genericBuilderType = (INamedType) module.Cache.GetType( typeof(AsyncTaskMethodBuilder<>) );
-                this.AsyncTaskMethodBuilderGenericAwaitOnCompletedMethod = (IGenericMethodDefinition) module.FindMethod( genericBuilderType, "AwaitUnsafeOnCompleted" );
+                this.AsyncTaskMethodBuilderGenericAwaitOnCompletedMethod = module.FindMethod( genericBuilderType, "AwaitUnsafeOnCompleted" );
                 // SetResult(TResult), not the overload taking a completed task.
                 MethodDefDeclaration setResultDef = genericBuilderType.GetTypeDefinition().Methods.GetByName( "SetResult" )
                     .First( methodDef => methodDef.Parameters[0].ParameterType.GetNakedType( TypeNakingOptions.Default ) is GenericParameterTypeSignature );
                 this.AsyncTaskMethodBuilderGenericSetResultMethod = (IGenericMethodDefinition) module.FindMethod( setResultDef );
-                this.AsyncTaskMethodBuilderGenericSetExceptionMethod = (IGenericMethodDefinition) module.FindMethod( genericBuilderType, "SetException" );
+                this.AsyncTaskMethodBuilderGenericSetExceptionMethod = module.FindMethod( genericBuilderType, "SetException" );
             }
         }
     }

@@ -75,12 +75,12 @@ namespace PostSharp.Sdk.CodeModel
 
         IAnnotationValue IAnnotationInstance.Value => this;
 
-        MetadataDeclaration IAnnotationInstance.TargetElement => this.Parent as MetadataDeclaration;
+        MetadataDeclaration IAnnotationInstance.TargetElement => this.Parent;
 
         /// <summary>
         /// Gets the declaration the attribute is applied to.
         /// </summary>
-        public MetadataDeclaration TargetElement => this.Parent as MetadataDeclaration;
+        public MetadataDeclaration TargetElement => this.Parent;
 
         public CustomAttributeDeclaration Translate( ModuleDeclaration module ) => module == this.Module ? this : this.Clone( module );
 

@@ -28,7 +28,7 @@ namespace PostSharp.Sdk.CodeModel
 
         public bool? IsValueTypeSafe()
             => (this.Attributes & GenericParameterAttributes.NotNullableValueTypeConstraint) != 0 ? true :
-               (this.Attributes & GenericParameterAttributes.ReferenceTypeConstraint) != 0 ? false : (bool?) null;
+               (this.Attributes & GenericParameterAttributes.ReferenceTypeConstraint) != 0 ? false : null;
 
         public int? GetValueSize() => null;
 

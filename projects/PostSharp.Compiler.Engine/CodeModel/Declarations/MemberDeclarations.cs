@@ -190,7 +190,7 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public new TypeDefDeclaration Parent => base.Parent as TypeDefDeclaration;
 
-        public TypeDefDeclaration DeclaringType => this.Parent as TypeDefDeclaration;
+        public TypeDefDeclaration DeclaringType => this.Parent;
 
         IType IMember.DeclaringType => this.DeclaringType;
 

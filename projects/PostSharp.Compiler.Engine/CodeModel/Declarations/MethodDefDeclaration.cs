@@ -227,7 +227,7 @@ namespace PostSharp.Sdk.CodeModel
 
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly;
             IEnumerable<MethodBase> candidates = this.Name == ".ctor" || this.Name == ".cctor"
-                ? (IEnumerable<MethodBase>) declaringType.GetConstructors( all )
+                ? declaringType.GetConstructors( all )
                 : declaringType.GetMethods( all );
 
             foreach ( MethodBase candidate in candidates )

@@ -164,7 +164,7 @@ namespace PostSharp.Sdk.CodeModel
 
         #region Type signature
 
-        public int? GetValueSize() => this.ExplicitTypeSize > 0 ? this.ExplicitTypeSize : (int?) null;
+        public int? GetValueSize() => this.ExplicitTypeSize > 0 ? this.ExplicitTypeSize : null;
 
         public Type GetSystemType( Type[] genericTypeArguments, Type[] genericMethodArguments )
             => this.GetSystemType( genericTypeArguments, genericMethodArguments, BindingOptions.Default );

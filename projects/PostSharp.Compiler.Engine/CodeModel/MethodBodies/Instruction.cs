@@ -98,7 +98,7 @@ namespace PostSharp.Sdk.CodeModel
                         return this.GetSwitchTargetsOperand();
                     case OperandType.ShortInlineVar:
                     case OperandType.InlineVar:
-                        return this.operand ?? (object) this.number;
+                        return this.operand ?? this.number;
                     case OperandType.InlineI:
                     case OperandType.ShortInlineI:
                     case OperandType.InlineI8:
@@ -115,7 +115,7 @@ namespace PostSharp.Sdk.CodeModel
             {
                 MetadataToken token = new MetadataToken( (uint) this.number );
                 this.operand = this.OperandType == OperandType.InlineString
-                    ? (object) new LiteralString( this.methodBody.ResolveUserString( token ) )
+                    ? new LiteralString( this.methodBody.ResolveUserString( token ) )
                     : this.methodBody.ResolveToken( token );
                 this.unresolvedToken = false;
             }
@@ -512,9 +512,9 @@ namespace PostSharp.Sdk.CodeModel
                     return prefix + this.OpCodeNumber;
                 case OperandType.InlineBrTarget:
                 case OperandType.ShortInlineBrTarget:
-                    return prefix + this.OpCodeNumber + " " + ( this.operand ?? (object) this.number );
+                    return prefix + this.OpCodeNumber + " " + ( this.operand ?? this.number );
                 default:
-                    return prefix + this.OpCodeNumber + " " + ( this.operand ?? ( this.unresolvedToken ? new MetadataToken( (uint) this.number ) : (object) this.number ) );
+                    return prefix + this.OpCodeNumber + " " + ( this.operand ?? ( this.unresolvedToken ? new MetadataToken( (uint) this.number ) : this.number ) );
             }
         }
     }

@@ -19,6 +19,6 @@ namespace PostSharp.Sdk.CodeModel
         /// </summary>
         public static FieldInfo GetSystemField( this IField field, Type[] genericTypeArguments, Type[] genericMethodArguments,
                                                 BindingOptions bindingOptions = BindingOptions.Default )
-            => (FieldInfo) ( (IMetadataDeclaration) field ).GetReflectionObject( genericTypeArguments, genericMethodArguments, bindingOptions );
+            => (FieldInfo) field.GetReflectionObject( genericTypeArguments, genericMethodArguments, bindingOptions );
     }
 }

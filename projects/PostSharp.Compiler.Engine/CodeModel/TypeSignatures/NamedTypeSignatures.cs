@@ -24,7 +24,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
             }
             else
             {
-                moduleWriter.WriteTypeDeclarationSignature( (IType) type, bufferWriter, true );
+                moduleWriter.WriteTypeDeclarationSignature( type, bufferWriter, true );
             }
         }
 

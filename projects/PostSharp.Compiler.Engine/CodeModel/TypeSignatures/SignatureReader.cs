@@ -226,7 +226,7 @@ namespace PostSharp.Sdk.CodeModel.TypeSignatures
             ArrayDimension[] dimensions = new ArrayDimension[rank];
             for ( int i = 0; i < rank; i++ )
             {
-                dimensions[i] = new ArrayDimension( i < lowerBoundCount ? lowerBounds[i] : (int?) null, i < sizeCount ? sizes[i] : (int?) null );
+                dimensions[i] = new ArrayDimension( i < lowerBoundCount ? lowerBounds[i] : null, i < sizeCount ? sizes[i] : null );
             }
 
             return new ArrayTypeSignature( elementType, dimensions );

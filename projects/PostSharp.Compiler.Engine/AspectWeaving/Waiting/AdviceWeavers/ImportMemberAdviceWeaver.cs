@@ -94,7 +94,7 @@ namespace PostSharp.Sdk.AspectWeaver.AdviceWeavers
                 else
                 {
                     IImportMemberAdviseProperties properties = advice.Annotation != null
-                        ? (IImportMemberAdviseProperties) advice.Annotation.Value.ConstructRuntimeObject<ImportMemberAttribute>()
+                        ? advice.Annotation.Value.ConstructRuntimeObject<ImportMemberAttribute>()
                         : (IImportMemberAdviseProperties) advice.AdviceInstance;
                     NamedMemberFinder finder = new NamedMemberFinder( properties, field );
 

@@ -172,7 +172,7 @@ namespace PostSharp.Sdk.Collections
         public bool TryGetFirstValueByKey( TKey key, out TValue value ) => this.dictionary.TryGetValue( key, out value );
 
         public IEnumerable<TValue> GetValuesByKey( TKey key )
-            => this.dictionary.TryGetValue( key, out TValue value ) ? new Singleton<TValue>( value ) : (IEnumerable<TValue>) EmptyArray<TValue>.GetInstance();
+            => this.dictionary.TryGetValue( key, out TValue value ) ? new Singleton<TValue>( value ) : EmptyArray<TValue>.GetInstance();
 
         public IEnumerator<TValue> GetEnumerator() => this.dictionary.Values.GetEnumerator();
 
