@@ -16,14 +16,14 @@ internal sealed class Utf8StringHeapWriter : StringHeapBase
     {
         if (!this.stringTable.TryGetValue(textString, out var offset))
         {
-            offset = AddString2(textString);
+            offset = WriteString(textString);
             this.stringTable.Add(textString, offset);
         }
 
         return offset;
     }
 
-    private unsafe uint AddString2(string textString)
+    private unsafe uint WriteString(string textString)
     {
         fixed (char* text = textString)
         {
