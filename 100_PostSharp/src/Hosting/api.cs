@@ -13,55 +13,55 @@ using System.Text;
 internal unsafe interface IClrStrongName
 {
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetHashFromAssemblyFile([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromAssemblyFile([MarshalAs(UnmanagedType.LPWStr)] string pszFilePath, uint* piHashAlg, byte* pbHash, uint cchHash, out uint pchHash);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetHashFromAssemblyFileW([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromAssemblyFileW([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, uint* piHashAlg, byte* pbHash, uint cchHash, out uint pchHash);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetHashFromBlob(byte* source, uint sourceSize, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromBlob(byte* pbBlob, uint cchBlob, uint* piHashAlg, byte* pbHash, uint cchHash, out uint pchHash);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetHashFromFile([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromFile([MarshalAs(UnmanagedType.LPWStr)] string pszFilePath, uint* piHashAlg, byte* pbHash, uint cchHash, out uint pchHash);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetHashFromFileW([MarshalAs(UnmanagedType.LPWStr)] string name, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromFileW([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, uint* piHashAlg, byte* pbHash, uint cchHash, out uint pchHash);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetHashFromHandle(IntPtr handle, uint* flags, byte* buffer, uint bufferSize, out uint resultSize);
+    int GetHashFromHandle(IntPtr hFile, uint* piHashAlg, byte* pbHash, uint cchHash, out uint pchHash);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameCompareAssemblies([MarshalAs(UnmanagedType.LPWStr)] string container, [MarshalAs(UnmanagedType.LPWStr)] string name, out uint result);
+    int StrongNameCompareAssemblies([MarshalAs(UnmanagedType.LPWStr)] string pwzAssembly1, [MarshalAs(UnmanagedType.LPWStr)] string pwzAssembly2, out uint pdwResult);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameFreeBuffer(byte* buffer);
+    int StrongNameFreeBuffer(byte* pbMemory);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameGetBlob([MarshalAs(UnmanagedType.LPWStr)] string name, byte* buffer, uint* size);
+    int StrongNameGetBlob([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, byte* pbBlob, uint* pcbBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameGetBlobFromImage(byte* source, uint sourceSize, byte* target, uint* targetSize);
+    int StrongNameGetBlobFromImage(byte* pbBase, uint dwLength, byte* pbBlob, uint* pcbBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameGetPublicKey([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize, out byte* result, out uint resultSize);
+    int StrongNameGetPublicKey([MarshalAs(UnmanagedType.LPWStr)] string pwzKeyContainer, byte* pbKeyBlob, uint cbKeyBlob, out byte* ppbPublicKeyBlob, out uint pcbPublicKeyBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameHashSize(uint code, out uint result);
+    int StrongNameHashSize(uint ulHashAlg, out uint pcbSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameKeyDelete([MarshalAs(UnmanagedType.LPWStr)] string name);
+    int StrongNameKeyDelete([MarshalAs(UnmanagedType.LPWStr)] string pwzKeyContainer);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameKeyGen([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out byte* result, out uint resultSize);
+    int StrongNameKeyGen([MarshalAs(UnmanagedType.LPWStr)] string pwzKeyContainer, uint dwFlags, out byte* ppbKeyBlob, out uint pcbKeyBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameKeyGenEx([MarshalAs(UnmanagedType.LPWStr)] string name, uint start, uint length, out byte* result, out uint resultSize);
+    int StrongNameKeyGenEx([MarshalAs(UnmanagedType.LPWStr)] string pwzKeyContainer, uint dwFlags, uint dwKeySize, out byte* ppbKeyBlob, out uint pcbKeyBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameKeyInstall([MarshalAs(UnmanagedType.LPWStr)] string name, byte* data, uint dataSize);
+    int StrongNameKeyInstall([MarshalAs(UnmanagedType.LPWStr)] string pwzKeyContainer, byte* pbKeyBlob, uint cbKeyBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameSignatureGeneration([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize);
+    int StrongNameSignatureGeneration([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, [MarshalAs(UnmanagedType.LPWStr)] string pwzKeyContainer, byte* pbKeyBlob, uint cbKeyBlob, out byte* ppbSignatureBlob, out uint pcbSignatureBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameSignatureGenerationEx([MarshalAs(UnmanagedType.LPWStr)] string name, [MarshalAs(UnmanagedType.LPWStr)] string container, byte* data, uint dataSize, out byte* result, out uint resultSize, uint flags);
+    int StrongNameSignatureGenerationEx([MarshalAs(UnmanagedType.LPWStr)] string wszFilePath, [MarshalAs(UnmanagedType.LPWStr)] string wszKeyContainer, byte* pbKeyBlob, uint cbKeyBlob, out byte* ppbSignatureBlob, out uint pcbSignatureBlob, uint dwFlags);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameSignatureSize(byte* data, uint dataSize, out uint result);
+    int StrongNameSignatureSize(byte* pbPublicKeyBlob, uint cbPublicKeyBlob, out uint pcbSize);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameSignatureVerification([MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out uint result);
+    int StrongNameSignatureVerification([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, uint dwInFlags, out uint pdwOutFlags);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameSignatureVerificationEx([MarshalAs(UnmanagedType.LPWStr)] string name, bool force, bool* result);
+    int StrongNameSignatureVerificationEx([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, bool fForceVerification, bool* pfWasVerified);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameSignatureVerificationFromImage(byte* data, uint dataSize, uint flags, out uint result);
+    int StrongNameSignatureVerificationFromImage(byte* pbBase, uint dwLength, uint dwInFlags, out uint pdwOutFlags);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameTokenFromAssembly([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* result, out uint resultSize);
+    int StrongNameTokenFromAssembly([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, out byte* ppbStrongNameToken, out uint pcbStrongNameToken);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameTokenFromAssemblyEx([MarshalAs(UnmanagedType.LPWStr)] string name, out byte* first, out uint firstSize, out byte* second, out uint secondSize);
+    int StrongNameTokenFromAssemblyEx([MarshalAs(UnmanagedType.LPWStr)] string pwzFilePath, out byte* ppbStrongNameToken, out uint pcbStrongNameToken, out byte* ppbPublicKeyBlob, out uint pcbPublicKeyBlob);
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int StrongNameTokenFromPublicKey(byte* data, uint dataSize, out byte* result, out uint resultSize);
+    int StrongNameTokenFromPublicKey(byte* pbPublicKeyBlob, uint cbPublicKeyBlob, out byte* ppbStrongNameToken, out uint pcbStrongNameToken);
 }
 
 internal struct ByteBlob
@@ -112,18 +112,18 @@ internal struct ByteValue
 [SuppressUnmanagedCodeSecurity]
 internal interface IClrRuntimeInfo
 {
-    int GetVersionString([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
-    int GetRuntimeDirectory([MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
-    int IsLoaded(IntPtr handle, out bool result);
-    int LoadErrorString(int id, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length, int flags);
-    int LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string name, out IntPtr handle);
-    int GetProcAddress([MarshalAs(UnmanagedType.LPStr)] string name, out IntPtr handle);
-    int GetInterface(ref Guid classId, ref Guid interfaceId, out IntPtr instance);
-    int IsLoadable(out bool result);
-    int SetDefaultStartupFlags(int option, [MarshalAs(UnmanagedType.LPWStr)] string value);
-    int GetDefaultStartupFlags(out int option, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, out int length);
+    int GetVersionString([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwzBuffer, out int pcchBuffer);
+    int GetRuntimeDirectory([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwzBuffer, out int pcchBuffer);
+    int IsLoaded(IntPtr hndProcess, out bool pbLoaded);
+    int LoadErrorString(int iResourceID, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwzBuffer, out int pcchBuffer, int iLocaleID);
+    int LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string pwzDllName, out IntPtr phndModule);
+    int GetProcAddress([MarshalAs(UnmanagedType.LPStr)] string pszProcName, out IntPtr ppProc);
+    int GetInterface(ref Guid rclsid, ref Guid riid, out IntPtr ppUnk);
+    int IsLoadable(out bool pbLoadable);
+    int SetDefaultStartupFlags(int dwStartupFlags, [MarshalAs(UnmanagedType.LPWStr)] string pwzHostConfigFile);
+    int GetDefaultStartupFlags(out int pdwStartupFlags, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwzHostConfigFile, out int pcchHostConfigFile);
     int BindAsLegacyV2Runtime();
-    int IsStarted(out bool started, out int flags);
+    int IsStarted(out bool pbStarted, out int pdwStartupFlags);
 }
 
 internal struct NameRecord
