@@ -8,7 +8,7 @@ using PostSharp.VisualStudio.Services.QuickAction;
 namespace PostSharp.VisualStudio.Package
 {
     /// <summary>
-    /// The members of the package that its commands (034's <c>PostSharpPackage.3.cs</c>) call and that no part holds.
+    /// The members of the package that its commands (034's <c>PostSharpPackage.ProjectAndWindowCommands.cs</c>) call and that no part holds.
     /// </summary>
     public sealed partial class PostSharpPackage
     {

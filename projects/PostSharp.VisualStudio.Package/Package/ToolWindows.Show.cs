@@ -9,7 +9,7 @@ namespace PostSharp.VisualStudio.Package
 {
     /// <summary>
     /// The static openers of the Aspect Explorer and metrics windows that the package's commands (034's
-    /// <c>PostSharpPackage.3.cs</c>) call on the window classes; in no part. They show the pane's frame; the windows show
+    /// <c>PostSharpPackage.ProjectAndWindowCommands.cs</c>) call on the window classes; in no part. They show the pane's frame; the windows show
     /// the open solution (the IDE's), whose path the callers give.
     /// </summary>
     internal static class ToolWindowOpeners
