@@ -4,7 +4,7 @@ using PostSharp.VisualStudio.Utils;
 
 namespace PostSharp.VisualStudio.Services.DataSources
 {
-    // The constructor that no part of 034 holds (its caller is SolutionWatcher.5): the watcher listens to the project's
+    // The constructor that no part of 034 holds (its caller is SolutionWatcher.SyncProjectList): the watcher listens to the project's
     // hierarchy and reads the project's active context. (The served interop gives no way to advise a shared project's
     // importing-project events, so the shared-assets cookie stays unset.)
     internal partial class ProjectWatcher

@@ -104,7 +104,7 @@ namespace PostSharp.VisualStudio.Services.DataSources
             }
         }
 
-        /// <summary>Subscribes the refresh (SolutionWatcher.4) to the quiet-period timer.</summary>
+        /// <summary>Subscribes the refresh (SolutionWatcher.ProjectListRefresh) to the quiet-period timer.</summary>
         partial void WireRefresh();
 
         private void OnParserQueueEmpty( object sender, EventArgs e )

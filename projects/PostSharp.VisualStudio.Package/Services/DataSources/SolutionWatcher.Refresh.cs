@@ -5,8 +5,8 @@ using PostSharp.VisualStudio.Model.ProjectSystem;
 
 namespace PostSharp.VisualStudio.Services.DataSources
 {
-    // The refresh that the quiet-period timer starts, and the project of a hierarchy that SolutionWatcher.4 (034)
-    // synchronises (in no part; written as .5 finds or creates it).
+    // The refresh that the quiet-period timer starts, and the project of a hierarchy that SolutionWatcher.ProjectListRefresh (034)
+    // synchronises (in no part; written as .SyncProjectList finds or creates it).
     internal sealed partial class SolutionWatcher
     {
         partial void WireRefresh() => this.quietPeriodTimer.Tick += this.OnQuietPeriodElapsed;
