@@ -50,56 +50,56 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
 
         [DebuggerAspectGeneratedCode]
         protected virtual bool VisitChildren(ChildVisitor visitor, ChildVisitorOptions options, object state)
-          => hkv.VisitChildren(visitor, options, state);
+          => aggregatableAspect.VisitChildren(visitor, options, state);
 
         [DebuggerAspectGeneratedCode]
         protected virtual bool VisitChildrenCore(ChildVisitor visitor, ChildVisitorOptions options, object state)
-          => hkv.VisitChildrenCore(visitor, options, state);
+          => aggregatableAspect.VisitChildrenCore(visitor, options, state);
 
         [DebuggerAspectGeneratedCode]
         [DebuggerTargetMethod((PostSharp.Aspects.Internals.Dummy.TargetMemberId)100675255)]
         protected virtual void OnParentChanged()
         {
-          this.hku.OnParentChanged();
+          this.immutableAspect.OnParentChanged();
         }
 
         [DebuggerAspectGeneratedCode]
         [DebuggerTargetMethod((PostSharp.Aspects.Internals.Dummy.TargetMemberId)100675253)]
         protected virtual void OnChildAttached(object child, ChildInfo childInfo)
         {
-          this.hku.OnChildAttached(child, childInfo);
+          this.immutableAspect.OnChildAttached(child, childInfo);
         }
 
         [DebuggerAspectGeneratedCode]
         protected virtual void OnChildDetached(object child, ChildInfo childInfo)
         {
-          this.hkv.OnChildDetached(child, childInfo);
+          this.aggregatableAspect.OnChildDetached(child, childInfo);
         }
 
         [Constraints.Internal(AttributeId = 978884381224616992L)]
         [DebuggerAspectGeneratedCode]
         protected virtual AggregatableAttribute __GetCanonicalAggregatableAttribute()
         {
-          return this.hkv.__GetCanonicalAggregatableAttribute();
+          return this.aggregatableAspect.__GetCanonicalAggregatableAttribute();
         }
         
 
         [DebuggerAspectGeneratedCode]
         protected virtual void OnAncestorChanged(AncestorChangedEventArgs args)
         {
-          this.hkv.OnAncestorChanged(args);
+          this.aggregatableAspect.OnAncestorChanged(args);
         }
 
         [DebuggerAspectGeneratedCode]
         bool IAttachable.AttachToParent(RelationshipInfo relationshipInfo, IAttacher attacher, object attacherState)
         {
-          return ((IAttachable) this.hkv).AttachToParent(relationshipInfo, attacher, attacherState);
+          return ((IAttachable) this.aggregatableAspect).AttachToParent(relationshipInfo, attacher, attacherState);
         }
 
         [DebuggerAspectGeneratedCode]
         bool IAttachable.DetachFromParent()
         {
-          return ((IAttachable) this.hkv).DetachFromParent();
+          return ((IAttachable) this.aggregatableAspect).DetachFromParent();
         }
 
         
@@ -107,7 +107,7 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
         [DebuggerAspectGeneratedCode]
         void IAttachable.OnDeserialization(object caller)
         {
-          ((IAttachable) this.hkv).OnDeserialization(caller);
+          ((IAttachable) this.aggregatableAspect).OnDeserialization(caller);
         }
 
         object IAggregatable.Parent
@@ -115,59 +115,59 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
           [DebuggerAspectGeneratedCode]
           get
           {
-            return ((IAggregatable) this.hkv).Parent;
+            return ((IAggregatable) this.aggregatableAspect).Parent;
           }
         }
 
-        event EventHandler IAggregatable.ParentChanged { [DebuggerAspectGeneratedCode] add { ((IAggregatable) this.hkv).ParentChanged += value; } [DebuggerAspectGeneratedCode] remove { ((IAggregatable) this.hkv).ParentChanged -= value; } }
+        event EventHandler IAggregatable.ParentChanged { [DebuggerAspectGeneratedCode] add { ((IAggregatable) this.aggregatableAspect).ParentChanged += value; } [DebuggerAspectGeneratedCode] remove { ((IAggregatable) this.aggregatableAspect).ParentChanged -= value; } }
 
-        event EventHandler<AncestorChangedEventArgs> IAggregatable.AncestorChanged { [DebuggerAspectGeneratedCode] add { ((IAggregatable) this.hkv).AncestorChanged += value; } [DebuggerAspectGeneratedCode] remove { ((IAggregatable) this.hkv).AncestorChanged -= value; } }
+        event EventHandler<AncestorChangedEventArgs> IAggregatable.AncestorChanged { [DebuggerAspectGeneratedCode] add { ((IAggregatable) this.aggregatableAspect).AncestorChanged += value; } [DebuggerAspectGeneratedCode] remove { ((IAggregatable) this.aggregatableAspect).AncestorChanged -= value; } }
 
         RelationshipKind IAggregatable.ParentRelationship
         {
           [DebuggerAspectGeneratedCode]
           get
           {
-            return ((IAggregatable) this.hkv).ParentRelationship;
+            return ((IAggregatable) this.aggregatableAspect).ParentRelationship;
           }
         }
 
         [DebuggerAspectGeneratedCode]
         bool IAggregatable.VisitChildren(ChildVisitor visitor, [Optional] ChildVisitorOptions options, [Optional] object state)
         {
-          return ((IAggregatable) this.hkv).VisitChildren(visitor, options, state);
+          return ((IAggregatable) this.aggregatableAspect).VisitChildren(visitor, options, state);
         }
 
         [NonSerialized]
-        private ImmutableAttribute hku;
+        private ImmutableAttribute immutableAspect;
 
         [NonSerialized]
-        private AggregatableAttribute hkv;
+        private AggregatableAttribute aggregatableAspect;
 
         [DebuggerSourceMethod((PostSharp.Aspects.Internals.Dummy.SourceMemberId)100675239)]
-        private void hkw(object child, ChildInfo childInfo)
+        private void AggregatableOnChildAttached(object child, ChildInfo childInfo)
         {
-          this.hkv.OnChildAttached(child, childInfo);
+          this.aggregatableAspect.OnChildAttached(child, childInfo);
         }
 
         [Constraints.Internal(AttributeId = -9126100458023337071L)]
         [DebuggerAspectGeneratedCode]
         protected virtual ThreadAwareAttribute __GetThreadAwareImpl()
         {
-          return this.hku.__GetThreadAwareImpl();
+          return this.immutableAspect.__GetThreadAwareImpl();
         }
 
         [DebuggerSourceMethod((PostSharp.Aspects.Internals.Dummy.SourceMemberId)100675238)]
-        private void hkx()
+        private void AggregatableOnParentChanged()
         {
-          this.hkv.OnParentChanged();
+          this.aggregatableAspect.OnParentChanged();
         }
         
 
         [DebuggerAspectGeneratedCode]
         void IThreadAware.OnParentControllerChanged(IConcurrencyController? parentController)
         {
-          ((IThreadAware) this.hku).OnParentControllerChanged(parentController);
+          ((IThreadAware) this.immutableAspect).OnParentControllerChanged(parentController);
         }
 
         IConcurrencyController IThreadAware.ConcurrencyController
@@ -175,7 +175,7 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
           [DebuggerAspectGeneratedCode]
           get
           {
-            return ((IThreadAware) this.hku).ConcurrencyController;
+            return ((IThreadAware) this.immutableAspect).ConcurrencyController;
           }
         }
         
@@ -184,24 +184,24 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
         [DebuggerAspectGeneratedCode]
         protected virtual void InitializeAspects()
         {
-          this.hky(AspectInitializationReason.Manual);
+          this.InitializeAspects(AspectInitializationReason.Manual);
         }
 
         [DebuggerAspectGeneratedCode]
         protected virtual object MemberwiseClone()
         {
           AddCustomAttributeSpec a = (AddCustomAttributeSpec) base.MemberwiseClone();
-          a.hky(AspectInitializationReason.Clone);
-          a.hkv.OnCloned(this.hkv);
-          a.hku.OnCloned(this.hku);
+          a.InitializeAspects(AspectInitializationReason.Clone);
+          a.aggregatableAspect.OnCloned(this.aggregatableAspect);
+          a.immutableAspect.OnCloned(this.immutableAspect);
           return (object) a;
         }
 
         [DebuggerAspectGeneratedCode]
         protected virtual void OnInstanceConstructed()
         {
-          this.hkv.OnInstanceConstructed();
-          this.hku.OnInstanceConstructed();
+          this.aggregatableAspect.OnInstanceConstructed();
+          this.immutableAspect.OnInstanceConstructed();
         }
 
         [DebuggerAspectGeneratedCode]
@@ -214,15 +214,15 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
 
         protected AddCustomAttributeSpec(string elementName, AttributeDescription attribute, ICodeElement codeElement, ConstructorDepth __depth)
         {
-          if (this.hkv == null)
+          if (this.aggregatableAspect == null)
           {
-            this.hkv = AddCustomAttributeSpecAspects.AggregatableAspect;
+            this.aggregatableAspect = AddCustomAttributeSpecAspects.AggregatableAspect;
           }
-          if (this.hku == null)
+          if (this.immutableAspect == null)
           {
-            this.hku = AddCustomAttributeSpecAspects.ImmutableAspect;
+            this.immutableAspect = AddCustomAttributeSpecAspects.ImmutableAspect;
           }
-          this.hky(AspectInitializationReason.Constructor);
+          this.InitializeAspects(AspectInitializationReason.Constructor);
           this.elementName = elementName;
           this.AttributeDescription = attribute;
           this.CodeElement = codeElement;
@@ -234,15 +234,15 @@ namespace PostSharp.VisualStudio.Services.Language.TransformationSpecs
 
         protected AddCustomAttributeSpec(string path, string elementName, AttributeDescription attribute, string projectName, ConstructorDepth __depth)
         {
-          if (this.hkv == null)
+          if (this.aggregatableAspect == null)
           {
-            this.hkv = AddCustomAttributeSpecAspects.AggregatableAspect;
+            this.aggregatableAspect = AddCustomAttributeSpecAspects.AggregatableAspect;
           }
-          if (this.hku == null)
+          if (this.immutableAspect == null)
           {
-            this.hku = AddCustomAttributeSpecAspects.ImmutableAspect;
+            this.immutableAspect = AddCustomAttributeSpecAspects.ImmutableAspect;
           }
-          this.hky(AspectInitializationReason.Constructor);
+          this.InitializeAspects(AspectInitializationReason.Constructor);
           AddCustomAttributeSpecAspects.GuiThreadAspect.OnEntry(null);
           this.elementName = elementName;
           this.GlobalAspectsFilePath = path;

@@ -46,58 +46,58 @@ namespace PostSharp.VisualStudio.Services.Language.VisualBasic
 
         [DebuggerAspectGeneratedCode]
         protected override bool VisitChildren(ChildVisitor visitor, ChildVisitorOptions options, object state)
-          => hkr.VisitChildren(visitor, options, state);
+          => aggregatableAspect.VisitChildren(visitor, options, state);
 
         [DebuggerAspectGeneratedCode]
         protected override bool VisitChildrenCore(ChildVisitor visitor, ChildVisitorOptions options, object state)
-          => hkr.VisitChildrenCore(visitor, options, state);
+          => aggregatableAspect.VisitChildrenCore(visitor, options, state);
 
         [DebuggerTargetMethod( (PostSharp.Aspects.Internals.Dummy.TargetMemberId) 100675221 )]
         [DebuggerAspectGeneratedCode]
         protected override void OnParentChanged()
         {
-          this.hkq.OnParentChanged();
+          this.immutableAspect.OnParentChanged();
         }
 
         [DebuggerAspectGeneratedCode]
         protected override void OnChildAttached(object child, ChildInfo childInfo)
         {
-          this.hkq.OnChildAttached(child, childInfo);
+          this.immutableAspect.OnChildAttached(child, childInfo);
         }
 
         [NonSerialized]
-        private ImmutableAttribute hkq;
+        private ImmutableAttribute immutableAspect;
 
         [NonSerialized]
-        private AggregatableAttribute hkr;
+        private AggregatableAttribute aggregatableAspect;
 
         [Constraints.Internal(AttributeId = -9126100458023337071L)]
         [DebuggerAspectGeneratedCode]
         protected override ThreadAwareAttribute __GetThreadAwareImpl()
         {
-          return this.hkq.__GetThreadAwareImpl();
+          return this.immutableAspect.__GetThreadAwareImpl();
         }
 
         [DebuggerSourceMethod((PostSharp.Aspects.Internals.Dummy.SourceMemberId)100675218)]
-        private void hks()
+        private void AggregatableOnParentChanged()
         {
-          this.hkr.OnParentChanged();
+          this.aggregatableAspect.OnParentChanged();
         }
 
         [DebuggerAspectGeneratedCode]
         protected override void InitializeAspects()
         {
           base.InitializeAspects();
-          this.hkt(AspectInitializationReason.Manual);
+          this.InitializeAspects(AspectInitializationReason.Manual);
         }
 
         [DebuggerAspectGeneratedCode]
         protected override object MemberwiseClone()
         {
           VisualBasicAddCustomAttributeEnhancer a = (VisualBasicAddCustomAttributeEnhancer) base.MemberwiseClone();
-          a.hkt(AspectInitializationReason.Clone);
-          a.hkr.OnCloned(this.hkr);
-          a.hkq.OnCloned(this.hkq);
+          a.InitializeAspects(AspectInitializationReason.Clone);
+          a.aggregatableAspect.OnCloned(this.aggregatableAspect);
+          a.immutableAspect.OnCloned(this.immutableAspect);
           return (object) a;
         }
 
@@ -105,8 +105,8 @@ namespace PostSharp.VisualStudio.Services.Language.VisualBasic
         protected override void OnInstanceConstructed()
         {
           base.OnInstanceConstructed();
-          this.hkr.OnInstanceConstructed();
-          this.hkq.OnInstanceConstructed();
+          this.aggregatableAspect.OnInstanceConstructed();
+          this.immutableAspect.OnInstanceConstructed();
         }
 
         [DebuggerAspectGeneratedCode]
