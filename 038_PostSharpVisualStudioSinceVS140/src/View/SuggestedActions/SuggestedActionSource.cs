@@ -609,7 +609,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
             // The clone is a shallow copy: it shares buffer, view, options and even the same lazy
             // provider with the original. Only its aspect state is set up again.
             SuggestedActionSource clone = (SuggestedActionSource)base.MemberwiseClone();
-            clone.kl(global::PostSharp.Aspects.Advices.AspectInitializationReason.Clone);
+            clone.InitializeAspects(global::PostSharp.Aspects.Advices.AspectInitializationReason.Clone);
             ((global::PostSharp.Aspects.InstanceLevelAspect)(clone.aggregatableAspect)).OnCloned((global::PostSharp.Aspects.ICloneAwareAspect)this.aggregatableAspect);
             ((global::PostSharp.Aspects.InstanceLevelAspect)(clone.immutableAspect)).OnCloned((global::PostSharp.Aspects.ICloneAwareAspect)this.immutableAspect);
             return (object)clone;
@@ -625,7 +625,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
         protected virtual void InitializeAspects() {
             // Deserialization uses the same aspect set-up as construction, with a different
             // reason.
-            this.kl(global::PostSharp.Aspects.Advices.AspectInitializationReason.Deserialization);
+            this.InitializeAspects(global::PostSharp.Aspects.Advices.AspectInitializationReason.Deserialization);
         }
 
         [global::PostSharp.Aspects.Internals.DebuggerAspectGeneratedCodeAttribute]
@@ -647,7 +647,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
             }
             // Aspects are set up before any field is assigned, so they are ready when the body
             // runs.
-            this.kl(global::PostSharp.Aspects.Advices.AspectInitializationReason.Constructor);
+            this.InitializeAspects(global::PostSharp.Aspects.Advices.AspectInitializationReason.Constructor);
             this.buffer = buffer;
             this.view = view;
             this.compositionService = compositionService;
