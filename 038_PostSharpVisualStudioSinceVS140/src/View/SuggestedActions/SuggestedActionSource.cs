@@ -179,10 +179,10 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
                 }
             } catch(System.Exception __exception) {
                 PostSharp.Aspects.MethodExecutionArgs __aspectInfo = new PostSharp.Aspects.MethodExecutionArgs(default(object), default(global::PostSharp.Aspects.Arguments));
-                global::System.Reflection.MethodBase __method = global::PostSharp.ImplementationDetails.AspectBindings.gh._8;
+                global::System.Reflection.MethodBase __method = global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects._8;
                 __aspectInfo.Method = __method;
                 __aspectInfo.Exception = __exception;
-                global::PostSharp.ImplementationDetails.AspectBindings.gh.a113.OnException(__aspectInfo);
+                global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.a113.OnException(__aspectInfo);
                 // Continue and Return both swallow the failure, so Dispose returns normally and
                 // the provider may be left undisposed. ThrowException rethrows whatever exception
                 // the handler set, and any other value rethrows the original one with its stack.
@@ -219,10 +219,10 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
                 }
             } catch(System.Exception __exception) {
                 PostSharp.Aspects.MethodExecutionArgs __aspectInfo = new PostSharp.Aspects.MethodExecutionArgs(default(object), default(global::PostSharp.Aspects.Arguments));
-                global::System.Reflection.MethodBase __method = global::PostSharp.ImplementationDetails.AspectBindings.gh._9;
+                global::System.Reflection.MethodBase __method = global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects._9;
                 __aspectInfo.Method = __method;
                 __aspectInfo.Exception = __exception;
-                global::PostSharp.ImplementationDetails.AspectBindings.gh.a114.OnException(__aspectInfo);
+                global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.a114.OnException(__aspectInfo);
                 // After a swallowed failure the out parameter is reset to an empty Guid because
                 // the first branch may have left it unset. retval keeps its default, false.
                 switch (__aspectInfo.FlowBehavior) {
@@ -256,10 +256,10 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
                 }
             } catch(System.Exception __exception) {
                 PostSharp.Aspects.MethodExecutionArgs __aspectInfo = new PostSharp.Aspects.MethodExecutionArgs(default(object), default(global::PostSharp.Aspects.Arguments));
-                global::System.Reflection.MethodBase __method = global::PostSharp.ImplementationDetails.AspectBindings.gh._a;
+                global::System.Reflection.MethodBase __method = global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects._a;
                 __aspectInfo.Method = __method;
                 __aspectInfo.Exception = __exception;
-                global::PostSharp.ImplementationDetails.AspectBindings.gh.a115.OnException(__aspectInfo);
+                global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.a115.OnException(__aspectInfo);
                 // A swallowed failure leaves retval at its default, so the caller gets null, not
                 // an empty sequence as in the disabled branch.
                 switch (__aspectInfo.FlowBehavior) {
@@ -404,14 +404,14 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
                         }
                     } catch(Exception __exception) {
                         __aspectInfo = new PostSharp.Aspects.MethodExecutionArgs(default(object), default(global::PostSharp.Aspects.Arguments));
-                        __method = global::PostSharp.ImplementationDetails.AspectBindings.gh._b;
+                        __method = global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects._b;
                         __aspectInfo.Method = __method;
                         __aspectInfo.Exception = __exception;
                         // The shared handler decides what happens next. Continue or Return
                         // swallows the exception and completes the task with the default result,
                         // false. ThrowException rethrows the exception the handler left in the
                         // args, and any other value rethrows the original one.
-                        global::PostSharp.ImplementationDetails.AspectBindings.gh.a116.OnException(__aspectInfo);
+                        global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.a116.OnException(__aspectInfo);
                         switch (__aspectInfo.FlowBehavior) {
                         case PostSharp.Aspects.FlowBehavior.Continue:
                         case PostSharp.Aspects.FlowBehavior.Return:
@@ -632,7 +632,7 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
         static SuggestedActionSource () {
             // Runs before any instance exists, so the shared aspect instances read in the
             // constructor are ready.
-            global::PostSharp.ImplementationDetails.AspectBindings.gh.Initialize();
+            global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.Initialize();
         }
 
         [global::PostSharp.Aspects.Internals.DebuggerSourceMethodAttribute(100663469)]
@@ -640,10 +640,10 @@ namespace PostSharp.VisualStudio.SinceVS140.View.SuggestedActions {
             // The aspect fields are filled only when still null, so a value already set, for
             // example on a clone, is kept.
             if ((this.aggregatableAspect == null)) {
-                this.aggregatableAspect = global::PostSharp.ImplementationDetails.AspectBindings.gh.a190;
+                this.aggregatableAspect = global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.a190;
             }
             if ((this.immutableAspect == null)) {
-                this.immutableAspect = global::PostSharp.ImplementationDetails.AspectBindings.gh.a112;
+                this.immutableAspect = global::PostSharp.ImplementationDetails.AspectBindings.SuggestedActionSourceAspects.a112;
             }
             // Aspects are set up before any field is assigned, so they are ready when the body
             // runs.
