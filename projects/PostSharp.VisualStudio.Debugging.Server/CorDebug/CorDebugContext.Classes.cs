@@ -71,7 +71,7 @@ namespace PostSharp.VisualStudio.Debugging.Server.CorDebug
             var name = new char[length];
             module.GetName( length, out length, name );
 
-            return new string( name, 0, (int) Math.Max( 0, (int) length - 1 ) );
+            return new string( name, 0, Math.Max( 0, (int) length - 1 ) );
         }
     }
 }
