@@ -12,17 +12,17 @@ namespace PostSharp.Frigate.Viewer.Activities
     public partial class ActivityListView : UserControl
     {
         private readonly ActivityListViewModel activityListViewModel;
-        private readonly INavigationController tabFactory;
+        private readonly INavigationController navigationController;
 
         public ActivityListView()
         {       
             this.InitializeComponent();
         }
 
-        public ActivityListView( ActivityListViewModel activityListViewModel, INavigationController tabFactory )
+        public ActivityListView( ActivityListViewModel activityListViewModel, INavigationController navigationController )
             : this()
         {
-            this.tabFactory = tabFactory;
+            this.navigationController = navigationController;
             this.activityListViewModel = activityListViewModel;
 
             if ( this.activityListViewModel.Count == 1 )
@@ -120,7 +120,7 @@ namespace PostSharp.Frigate.Viewer.Activities
         private void OnOpenThreadViewClicked( object sender, RoutedEventArgs e )
         {
             ActivityViewModel activity = GetActivityOfContextMenuItem( (MenuItem) sender );
-            this.tabFactory.CurrentState = NavigationState.CreateThreadView( activity.Node );
+            this.navigationController.CurrentState = NavigationState.CreateThreadView( activity.Node );
         }
 
         private static ActivityViewModel GetActivityOfContextMenuItem( MenuItem menuItem )
@@ -132,7 +132,7 @@ namespace PostSharp.Frigate.Viewer.Activities
         {
             ActivityViewModel activity = GetActivityOfContextMenuItem( (MenuItem) sender );
 
-            this.tabFactory.CurrentState = NavigationState.CreateLogicalView( activity.Node.LogicalActivity );
+            this.navigationController.CurrentState = NavigationState.CreateLogicalView( activity.Node.LogicalActivity );
         }
 
         private void DataGrid_OnColumnReordering( object sender, DataGridColumnReorderingEventArgs e )

@@ -6,7 +6,7 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
 {
     abstract class BaseLogicalActivityListViewModel : ActivityListViewModel
     {
-        protected BaseLogicalActivityListViewModel( INavigationController tabFactory ) : base( tabFactory )
+        protected BaseLogicalActivityListViewModel( INavigationController navigationController ) : base( navigationController )
         {
         }
 

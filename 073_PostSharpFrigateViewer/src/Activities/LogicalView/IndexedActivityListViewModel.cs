@@ -8,7 +8,7 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
     {
         private readonly IndexModel indexAddress;
 
-        public IndexedActivityListViewModel(IndexViewId index, INavigationController tabFactory) : base(tabFactory)
+        public IndexedActivityListViewModel(IndexViewId index, INavigationController navigationController) : base(navigationController)
         {
             // The address has to be stored before Initialize runs, because Initialize can reach
             // CreateEnumerator, which reads it.

@@ -8,8 +8,8 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
     {
         private readonly ActivityModel rootActivity;
 
-        public LogicalActivityListViewModel( LogicalViewId viewId, INavigationController tabFactory )
-            : base( tabFactory )
+        public LogicalActivityListViewModel( LogicalViewId viewId, INavigationController navigationController )
+            : base( navigationController )
         {
             this.rootActivity = viewId.RootActivity;
 
