@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -73,6 +74,9 @@ namespace PostSharp.Patterns.Caching.KeyBuilders
             AppendType( cacheKeyBuilder, o.GetType() );
             cacheKeyBuilder.Append( '~' );
             cacheKeyBuilder.Append( o.GetHashCode() );
+            // Distinct values can share a hash code, so values that convert to a string add it.
+            if ( o is IConvertible )
+                cacheKeyBuilder.Append( '~' ).Append( Convert.ToString( o, CultureInfo.InvariantCulture ) );
         }
 
         private static void AppendGenericArguments( StringBuilder cacheKeyBuilder, Type[] genericArguments )
