@@ -193,6 +193,16 @@ namespace PostSharp.Patterns.Caching.Tests
         }
 
         [Fact]
+        public void CallsWithDifferentNumbersGetDifferentKeys()
+        {
+            // As long, -1 and 0 have the same hash code.
+            var abs = typeof(Math).GetMethod( nameof(Math.Abs), new[] { typeof(long) } );
+            var builder = new StringCacheKeyBuilder();
+
+            Assert.NotEqual( builder.BuildMethodKey( abs, new object[] { 0L } ), builder.BuildMethodKey( abs, new object[] { -1L } ) );
+        }
+
+        [Fact]
         public void FailedCachedCallLeavesNoContextBehind()
         {
             Configure();
