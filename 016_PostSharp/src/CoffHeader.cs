@@ -8,9 +8,10 @@ internal struct CoffHeader
     public uint Reserved;
     ushort machine;
     public ushort SectionCount;
+    public uint Timestamp;
     public uint SymbolTableOffset;
     public uint SymbolCount;
-    public uint OptionalHeaderSize;
+    public ushort OptionalHeaderSize;
     public ushort Characteristics;
     public OptionalHeader OptionalHeader;
     public System.Reflection.ImageFileMachine Machine() { return (System.Reflection.ImageFileMachine)this.machine; }
