@@ -11,7 +11,7 @@ using PostSharp.Sdk.WeavingSymbols;
 // ReSharper disable once CheckNamespace
 internal sealed class LinesOfCodeMetricsTask : Task
 {
-    private static readonly bool includeMetadataDeclarations;
+    private static readonly bool includeMetadataDeclarations = true;
 
     public override bool Execute()
     {
