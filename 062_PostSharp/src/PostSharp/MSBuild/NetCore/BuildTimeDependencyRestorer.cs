@@ -42,9 +42,6 @@ namespace PostSharp.MSBuild.NetCore
         /// <returns>True on success, false on failure. See <paramref name="compilerAssetsJsonFilePath"/> for resulting path.</returns>
         public bool Restore(NuGetVersion sdkVersion, string nativeRuntimeIdentifier, string compilerToolsDirectory, NuGetVersion runtimeVersion, out string compilerAssetsJsonFilePath, CancellationToken cancellationToken)
         {
-            // Computed before the disabled and null-SDK checks, so it runs even when those paths
-            // return early.
-            var restoreFramework = this.DetermineRestoreFramework(sdkVersion, runtimeVersion);
             if (this.buildClient.DependencyRestoreDisabled)
             {
                 // A disabled restore counts as success but yields a null assets path, so callers
@@ -61,6 +58,8 @@ namespace PostSharp.MSBuild.NetCore
                 compilerAssetsJsonFilePath = null;
                 return false;
             }
+
+            var restoreFramework = this.DetermineRestoreFramework(sdkVersion, runtimeVersion);
 
             // Collect the list of packages that are required: base on .NET SDK version and native Windows runtime used.
             var allRequiredPackages = new HashSet<NameVersionPair>();
