@@ -16,7 +16,7 @@ namespace PostSharp.Patterns.Model
         private Dictionary<string, PropertyPathPrefixTreeNode> rest;
         private PropertyPathPrefixTreeFlags flags;
 
-        public bool IsEmpty => this.flags == 0;
+        public bool IsEmpty => this.flags == 0 && this.firstComponent == null;
 
         public bool Add( PropertyPath path, int offset )
         {
