@@ -152,5 +152,16 @@ namespace PostSharp.Patterns.Model.Tests
         {
             Assert.Throws<System.ArgumentException>( () => NotifyPropertyChangedServices.SignalPropertyChanged( new object(), "X" ) );
         }
+
+        // A tree of property paths that holds only a longer path (a child's property) is not empty.
+        [Fact]
+        public void PrefixTreeHoldingALongerPathIsNotEmpty()
+        {
+            var tree = new PropertyPathPrefixTree();
+            Assert.True( tree.IsEmpty );
+            Assert.True( tree.Add( new PropertyPath( "Address", "City" ) ) );
+            Assert.False( tree.IsEmpty );
+            Assert.True( tree.ContainsPrefixOf( new PropertyPath( "Address", "City" ) ) );
+        }
     }
 }
