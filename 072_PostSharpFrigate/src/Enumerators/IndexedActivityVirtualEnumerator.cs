@@ -60,9 +60,15 @@ namespace PostSharp.Frigate.Enumerators
             {
                 return true;
             }
+            else if ( this.SetCurrentIndexEntry( this.currentEntry.Previous ) )
+            {
+                // The row above a root is the last visible descendant of the previous root.
+                this.MoveToPreviousDescendantCore( this.Current );
+                return true;
+            }
             else
             {
-                return this.SetCurrentIndexEntry( this.currentEntry.Previous );
+                return false;
             }
         }
     }

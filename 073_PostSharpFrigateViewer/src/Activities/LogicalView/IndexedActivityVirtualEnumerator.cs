@@ -56,7 +56,14 @@ namespace PostSharp.Frigate.Viewer.Activities.LogicalView
                 return true;
             }
 
-            return SetCurrentIndexEntry( this.currentEntryAddress.Page.GetRecordAddress<IndexEntryRecord>( this.currentEntryRecord->PreviousEntry ) );
+            if (!SetCurrentIndexEntry( this.currentEntryAddress.Page.GetRecordAddress<IndexEntryRecord>( this.currentEntryRecord->PreviousEntry ) ))
+            {
+                return false;
+            }
+
+            // The row above a root is the last visible descendant of the previous root.
+            this.MoveToPreviousDescendantCore( this.Current );
+            return true;
         }
     }
 }
