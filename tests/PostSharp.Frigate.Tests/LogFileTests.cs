@@ -1,4 +1,6 @@
 using Newtonsoft.Json.Linq;
+using PostSharp.Frigate.Enumerators;
+using PostSharp.Frigate.Enumerators.NodeMapping;
 using PostSharp.Frigate.FileFormat;
 using PostSharp.Frigate.FileFormat.Access;
 using PostSharp.Frigate.FileFormat.Model;
@@ -199,6 +201,35 @@ namespace PostSharp.Frigate.Tests
                 var formattingString = page.WriteFormattingString( default, template.ToUnsafeString(), new FormattingStringParameterInfo[1] );
 
                 Assert.True( formattingString.IsNull || !formattingString.Value->Template.IsNull );
+            }
+        }
+
+        // In a list of indexed activities, the row above a root is the last visible row of the root before it.
+        [Fact]
+        public unsafe void MovingBackFromAnIndexedRootLandsOnThePreviousRootsLastVisibleChild()
+        {
+            using ( var log = LogFile.Create( this.NewPath( "indexed.log" ) ) )
+            {
+                var page = log.AllocatePage();
+                var outer = page.ReserveRecord<ActivityRecord>();
+                var inner = page.ReserveRecord<ActivityRecord>();
+                var next = page.ReserveRecord<ActivityRecord>();
+                outer.Value->FirstChild = outer.Value->LastChild = inner;
+                outer.Value->ChildrenCount = 1;
+                inner.Value->Parent = outer;
+                log.AppendToIndex( "calls", outer.ToModel() );
+                log.AppendToIndex( "calls", next.ToModel() );
+
+                var expandState = new ActivityVirtualExpandState( new TrivialNodeMapper() );
+                var rows = new IndexedActivityVirtualEnumerator( expandState, log.Process.Indexes["calls"] );
+                expandState.Expand( outer.ToModel(), ActivityModel.Null, 1 );
+
+                Assert.True( rows.MoveTo( 2 ) );
+                Assert.Equal( next.ToModel(), rows.Current );
+
+                Assert.True( rows.MovePrevious() );
+                Assert.Equal( inner.ToModel(), rows.Current );
+                Assert.Equal( 1, rows.CurrentDepth );
             }
         }
 
