@@ -4,6 +4,7 @@ using PostSharp.Extensibility;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Utils;
 
 namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
 {
@@ -16,7 +17,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
 
         protected override FileCodeModel GetFileCodeModel()
         {
-            return this.project.ProjectItems.AddFromFile(this.fileName).FileCodeModel;
+            var projectItem = this.project.ProjectItems.AddFromFile(this.fileName);
+            return projectItem.FileCodeModel ?? new NewFileCodeModel(projectItem);
         }
 
         public override string Caption
