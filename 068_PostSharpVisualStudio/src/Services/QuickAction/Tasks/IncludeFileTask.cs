@@ -19,7 +19,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
         /// </summary>
         protected override EnvDTE.FileCodeModel GetFileCodeModel()
         {
-            return this.project.ProjectItems.AddFromFile( this.fileName ).FileCodeModel;
+            var projectItem = this.project.ProjectItems.AddFromFile( this.fileName );
+            return projectItem.FileCodeModel ?? new PostSharp.VisualStudio.Utils.NewFileCodeModel( projectItem );
         }
 
         /// <summary>

@@ -13,7 +13,8 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Tasks
 
         protected override FileCodeModel GetFileCodeModel()
         {
-            return this.project.ProjectItems.AddFromFile( this.fileName ).FileCodeModel;
+            var projectItem = this.project.ProjectItems.AddFromFile( this.fileName );
+            return projectItem.FileCodeModel ?? new Utils.NewFileCodeModel( projectItem );
         }
 
         public override string Caption
