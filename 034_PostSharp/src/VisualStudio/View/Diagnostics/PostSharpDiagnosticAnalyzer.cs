@@ -44,6 +44,16 @@ namespace PostSharp.VisualStudio.View.Diagnostics
 
         public PostSharpDiagnosticAnalyzer()
         {
+            // The analyzer's imports (the import aspects are not woven here): the catalogue's rules and the filter
+            // evaluator from the package's service repository, references to its context factory and editor options,
+            // and the IDE's Roslyn workspace.
+            this.quickActionRules = OwnServiceRepository.RunTimeInstance.GetServices( typeof(IQuickActionRule) ).Cast<IQuickActionRule>().ToList();
+            this.filterEvaluator = (RoslynQuickActionFilterEvaluator) OwnServiceRepository.RunTimeInstance.GetService( typeof(RoslynQuickActionFilterEvaluator) );
+            this.contextFactory = AsyncRef<RoslynContextFactory>.Service<RoslynContextFactory>();
+            this.editorOptions = AsyncRef<IEditorOptions>.Service<IEditorOptions>();
+            this.workspace = new AsyncRef<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>(
+                IdeImports.MefAsync<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>(), false );
+
             foreach ( var rule in this.quickActionRules )
             {
                 if ( rule is IQuickActionDiagnostic diagnostic )
