@@ -52,6 +52,8 @@ namespace PostSharp.VisualStudio.View.Metrics
 
         private async Task InitializeAsync()
         {
+            // Imported from the package's service repository (the import aspect is not woven here).
+            this.workspaceService = (IWorkspaceService) Services.Locator.OwnServiceRepository.RunTimeInstance.GetService( typeof(IWorkspaceService) );
             this.workspaceService.SolutionUpdated += this.OnSolutionUpdated;
             this.Configuration = await MetricsConfigurationViewModel.CreateAsync();
             this.DataContext = this;
