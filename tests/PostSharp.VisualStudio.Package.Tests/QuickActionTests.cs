@@ -394,5 +394,30 @@ namespace Shop
             Assert.Matches( @"private AdvisableCollection<Order>\s*pending;", text );
             Assert.Matches( @"pending = new AdvisableCollection<Order>\s*\(\);", text );
         }
+
+        // The analyzer that the IDE's Roslyn host creates takes the catalogue's rules from the package's services and
+        // supports their diagnostics, the lock rule's among them.
+        [Fact]
+        public void AnalyzerSupportsTheCatalogueDiagnostics()
+        {
+            var analyzer = new global::PostSharp.VisualStudio.View.Diagnostics.PostSharpDiagnosticAnalyzer();
+
+            Assert.Contains( "THR016", analyzer.SupportedDiagnostics.Select( d => d.Id ) );
+        }
+
+        // Including the global aspects file that is on disk but not in the project: a project system that gives the
+        // added item no code model still has the file included, and the task completes.
+        [Fact]
+        public async Task IncludingAFileWithoutCodeModelCompletes()
+        {
+            var item = HostObject<EnvDTE.ProjectItem>.Create( _ => null );
+            var items = HostObject<EnvDTE.ProjectItems>.Create( call => call.MethodName == "AddFromFile" ? item : null );
+            var project = HostObject<EnvDTE.Project>.Create( call => call.MethodName == "get_ProjectItems" ? items : null );
+            var task = new Services.QuickAction.Tasks.IncludeFileTask( project, @"C:\Shop\GlobalAspects.cs" );
+
+            await task.ExecuteAsync( null, CancellationToken.None );
+
+            Assert.Same( item, task.FileCodeModel.Parent );
+        }
     }
 }
