@@ -52,11 +52,12 @@ namespace PostSharp.VisualStudio.Services.DataSources
                     break;
                 case WorkspaceChangeKind.ProjectAdded:
                 case WorkspaceChangeKind.ProjectReloaded:
+                case WorkspaceChangeKind.ProjectChanged:
                 case WorkspaceChangeKind.DocumentAdded:
                     var newProject = e.NewSolution.GetProject(e.ProjectId);
                     this.EventsListener.OnRoslynProjectChanged(newProject);
                     break;
-                case WorkspaceChangeKind.ProjectChanged:
+                case WorkspaceChangeKind.ProjectRemoved:
                     var oldProject = e.OldSolution.GetProject(e.ProjectId);
                     this.EventsListener.OnRoslynProjectRemoved(oldProject);
                     break;
