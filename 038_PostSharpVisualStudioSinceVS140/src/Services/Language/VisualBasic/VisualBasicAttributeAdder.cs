@@ -246,6 +246,11 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic
 
             attributeTextBuilder.Append(attribute.Name);
 
+            if (isKeyword)
+            {
+                attributeTextBuilder.Append(']');
+            }
+
             IDictionary<string, string> properties = attribute.Properties ?? ImmutableDictionary<string, string>.Empty;
 
             string[] fullArguments = (attribute.Arguments ?? Enumerable.Empty<string>())
@@ -259,11 +264,6 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic
                 attributeTextBuilder.Append(string.Join(", ", fullArguments));
 
                 attributeTextBuilder.Append(')');
-            }
-
-            if (isKeyword)
-            {
-                attributeTextBuilder.Append(']');
             }
 
             attributeTextBuilder.Append('>');

@@ -185,6 +185,11 @@ internal static class VisualBasicAttributeHelper
 
         sb.Append( attribute.Name );
 
+        if ( isKeyword )
+        {
+            sb.Append( ']' );
+        }
+
         var arguments = ( attribute.Properties ?? ImmutableDictionary<string, string>.Empty ).Select( keyValue => string.Format( CultureInfo.InvariantCulture, "{0}:={1}", keyValue.Key, keyValue.Value ) );
 
         if ( attribute.Arguments is not null )
@@ -202,11 +207,6 @@ internal static class VisualBasicAttributeHelper
                 sb.Append( string.Join( ", ", arg ) );
                 sb.Append( ')' );
             }
-        }
-
-        if ( isKeyword )
-        {
-            sb.Append( ']' );
         }
 
         sb.Append( '>' );
