@@ -23,10 +23,10 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic
     internal class VisualBasicLanguageAdapter : IRoslynLanguageAdapter
     {
         /// <summary>
-        /// Matches compiler-generated backing field names such as "&lt;Name&gt;k__BackingField",
+        /// Matches compiler-generated backing field names such as "_Name",
         /// capturing "Name" as the property group.
         /// </summary>
-        private static readonly Regex propertyBackingFieldRegex = new Regex(@"<(?<property>\w+)>k__BackingField");
+        private static readonly Regex propertyBackingFieldRegex = new Regex(@"^_(?<property>\w+)");
         private static readonly VisualBasicDeclaringNodeVisitor declaringNodeVisitor = new VisualBasicDeclaringNodeVisitor();
         private static readonly VisualBasicIdentifierLocationVisitor identifierLocationVisitor = new VisualBasicIdentifierLocationVisitor();
         private static readonly VisualBasicSyntaxNodeIdentifierFactory syntaxNodeIdentificationFactory = new VisualBasicSyntaxNodeIdentifierFactory();
@@ -147,7 +147,7 @@ namespace PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic
 
         /// <summary>
         /// A field whose name matches the backing field pattern is shown as a property, so
-        /// "&lt;Count&gt;k__BackingField" displays as Property rather than Field.
+        /// "_Count" displays as Property rather than Field.
         /// </summary>
         public DeclarationKind GetDisplayDeclarationKind( DeclarationInfo declaration )
         {

@@ -19,7 +19,7 @@ namespace PostSharp.VisualStudio.Services.Language.VisualBasic
     [Immutable]
     internal partial class VisualBasicLanguageAdapter : RoslynLanguageAdapter
     {
-        private static readonly Regex propertyBackingFieldRegex = new Regex( @"<(?<property>\w+)>k__BackingField" );
+        private static readonly Regex propertyBackingFieldRegex = new Regex( @"^_(?<property>\w+)" );
 
         private static readonly VisualBasicDeclaringNodeVisitor declaringNodeVisitor = new VisualBasicDeclaringNodeVisitor();
 
