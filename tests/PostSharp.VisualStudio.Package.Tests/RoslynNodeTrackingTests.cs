@@ -1,11 +1,14 @@
+using System.Collections.Immutable;
 using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Text;
 using PostSharp.Extensibility;
+using PostSharp.VisualStudio.Model.Code;
 using PostSharp.VisualStudio.SinceVS140.Services;
 using PostSharp.VisualStudio.SinceVS140.Services.Language.CSharp;
 using PostSharp.VisualStudio.SinceVS140.Services.Language.VisualBasic;
+using PostSharp.VisualStudio.Services.Language;
 using PostSharp.VisualStudio.Services.Language.CSharp;
 using PostSharp.VisualStudio.Services.Language.VisualBasic;
 using Xunit;
@@ -100,6 +103,32 @@ End Namespace", LanguageNames.VisualBasic ).GetSyntaxRootAsync().Result;
             var found = new VisualBasicSyntaxNodeFinder().Visit( root, new VisualBasicSyntaxNodeIdentifierFactory().Create( minus ) );
 
             Assert.Equal( "-", Assert.IsType<Microsoft.CodeAnalysis.VisualBasic.Syntax.OperatorStatementSyntax>( found ).OperatorToken.Text );
+        }
+
+        // An attribute whose name is a Visual Basic keyword is added with the name alone in brackets, its arguments
+        // after them.
+        [Fact]
+        public void VisualBasicAttributeWithAKeywordNameKeepsItsArgumentsOutsideTheBrackets()
+        {
+            var root = CreateDocument( @"
+Class C
+    Sub M()
+    End Sub
+End Class", LanguageNames.VisualBasic ).GetSyntaxRootAsync().Result;
+            var method = root.DescendantNodes().OfType<Microsoft.CodeAnalysis.VisualBasic.Syntax.MethodStatementSyntax>().Single();
+
+            var newRoot = VisualBasicAttributeHelper.AddAttributeAsync( root, method, new AttributeDescription( "Optional", arguments: ImmutableList.Create( "1" ) ) ).Result;
+
+            Assert.Contains( "<[Optional](1)>", newRoot.ToFullString() );
+        }
+
+        // The backing field of a Visual Basic auto-property, which the compiler names "_Name", shows as the property.
+        [Fact]
+        public void VisualBasicBackingFieldShowsAsAProperty()
+        {
+            var field = new FieldDeclarationInfo( "F:N.C::_Name", "_Name", null, null );
+
+            Assert.Equal( DeclarationKind.Property, PostSharp.VisualStudio.Services.Language.VisualBasic.VisualBasicLanguageAdapter.Instance.GetDisplayDeclarationKind( field ) );
         }
 
         // Quick actions offer an aspect only on declarations whose kind and attributes match the aspect's multicast
