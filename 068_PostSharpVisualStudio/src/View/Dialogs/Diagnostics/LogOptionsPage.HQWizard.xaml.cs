@@ -1,3 +1,4 @@
+using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Services.QuickAction;
 using PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics;
@@ -13,7 +14,14 @@ namespace PostSharp.VisualStudio.View.Dialogs.Diagnostics
     internal LogOptionsPage( HQ.Wizard.IWizardController controller, CustomAttributeQuickActionInstance model, LogWizardProcess process )
       : base( controller )
     {
+      this.model = model;
+      this.process = process;
       InitializeComponent();
+
+      // The process has read the profiles; deleted ones are not listed.
+      this.allProfiles = new AdvisableCollection<LogProfileModel>( process.LogProfiles.Where( p => !p.IsDeleted ).Select( LogProfileModel.FromProfile ) );
+      this.visibleProfiles = new AdvisableCollection<LogProfileModel>( this.allProfiles );
+      this.profilesList.ItemsSource = this.visibleProfiles;
     }
 
     public override void OnNext()
