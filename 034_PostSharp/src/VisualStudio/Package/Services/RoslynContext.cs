@@ -28,7 +28,7 @@ namespace PostSharp.VisualStudio.Package.Services
                                 [Required]SyntaxNode node,
                                 [Required]SemanticModel semanticModel, 
                                 Document document , 
-                                [Required]IVsHierarchy hierarchy,
+                                IVsHierarchy hierarchy,
                                 QuickActionFilterCache filterCache )
         {
             this.Document = document;
