@@ -66,9 +66,14 @@ namespace PostSharp.VisualStudio.Services.Locator
             }
         }
 
-        public Task WhenAvailableAsync( CancellationToken cancellationToken = default(CancellationToken) )
+        public async Task WhenAvailableAsync( CancellationToken cancellationToken = default(CancellationToken) )
         {
-            return this.GetValueAsync( cancellationToken );
+            T value = await this.GetValueAsync( cancellationToken );
+
+            if ( this.isAsyncInitializedDeclaringType )
+            {
+                await ((AsyncInitializedObject) (object) value).WhenInitializedAsync( cancellationToken );
+            }
         }
 
         public async ValueTask<bool> WhenAvailableOrTimeoutAsync( int timeout, CancellationToken cancellationToken )
