@@ -49,6 +49,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions
                 }
 
                 if (this.Context.ContextKind == QuickActionContextKind.Project &&
+                    state.SelectedProfile != null &&
                     state.SelectedProfile.ProfileName != "Default" &&
                     state.SelectedProfile.ProfileName != "Exceptions")
                 {

@@ -84,7 +84,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics
                 this.SetMulticastOptions(state.MulticastOptions, properties);
             }
 
-            if (this.Context.ContextKind == QuickActionContextKind.File && state.SelectedProfile.ProfileName != "Default" && state.SelectedProfile.ProfileName != "Exceptions")
+            if (this.Context.ContextKind == QuickActionContextKind.File && state.SelectedProfile != null && state.SelectedProfile.ProfileName != "Default" && state.SelectedProfile.ProfileName != "Exceptions")
             {
                 properties.Add("ProfileName", state.SelectedProfile.ProfileName);
             }
@@ -94,7 +94,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics
         {
             LogActionInstanceState state = this.State;
 
-            if (state.SelectedProfile.ProfileName != "Default" && state.SelectedProfile.ProfileName != "Exceptions")
+            if (state.SelectedProfile != null && state.SelectedProfile.ProfileName != "Default" && state.SelectedProfile.ProfileName != "Exceptions")
             {
                 arguments.Add(string.Format("\"{0}\"", state.SelectedProfile.ProfileName));
             }
