@@ -41,6 +41,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction
             : base( parent, context )
         {
             this.parent = parent;
+            this.installPackageProcess = new InstallPackageProcess( this.GetInstallPackageRequestsAsync, this.PackageService );
         }
 
         private const string globalAspectsTemplateName = "GlobalAspects";
