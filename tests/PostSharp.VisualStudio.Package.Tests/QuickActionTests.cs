@@ -419,5 +419,40 @@ namespace Shop
 
             Assert.Same( item, task.FileCodeModel.Parent );
         }
+
+        // The light bulb asks a custom-attribute action whether it can show a preview: it can, as no package is to be
+        // installed for it (the instance's install step is set up when the instance is created).
+        [Fact]
+        public async Task CustomAttributeActionSupportsPreviewWhenNoPackageIsToBeInstalled()
+        {
+            var (context, actions) = await this.GetActionsAsync<PropertyDeclarationSyntax>( "Customer" );
+            var instance = new CustomAttributeQuickActionInstance( (CustomAttributeQuickAction) Assert.Single( actions ), context );
+
+            Assert.True( await instance.IsPreviewSupportedAsync( CancellationToken.None ) );
+        }
+
+        // Logging added to a whole project while the dialog has no profile selected (no profile in the list): the
+        // attribute gets no profile name.
+        [Fact]
+        public async Task ProjectLoggingWithoutASelectedProfileNamesNoProfile()
+        {
+            var project = await PsProjectInfo.CreateAsync( IdeHost.CreateProjectHierarchy( this.document.Project.FilePath, "Shop" ), new PsSolutionInfo( null ) );
+            var action = (CustomAttributeQuickAction) Assert.Single( new Services.QuickAction.Actions.Diagnostics.LogActionDiagnosticActionRule().Actions );
+            var instance = new ProjectLogActionInstance( action, new RoslynContext( project ) );
+
+            var properties = new Dictionary<string, string>();
+            instance.PopulateProperties( properties );
+
+            Assert.False( properties.ContainsKey( "ProfileName" ) );
+        }
+
+        private sealed class ProjectLogActionInstance : Services.QuickAction.Actions.Diagnostics.LogActionInstance
+        {
+            public ProjectLogActionInstance( CustomAttributeQuickAction parent, QuickActionContext context ) : base( parent, context )
+            {
+            }
+
+            public void PopulateProperties( IDictionary<string, string> properties ) => this.PopulateAttributeProperties( properties );
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using PostSharp.VisualStudio.Services;
 using PostSharp.VisualStudio.Services.Locator;
 using PostSharp.VisualStudio.View.Markers;
@@ -22,6 +24,31 @@ namespace PostSharp.VisualStudio.Package.Tests
             publishingService.OnSolutionUpdated();
 
             Assert.Equal( 1, invalidations );
+        }
+
+        // A reference to a service that initializes itself asynchronously: while the service's initialization runs,
+        // waiting for the service with a timeout says it is not available, as the reference's IsAvailable does; once
+        // the initialization ends, it is.
+        [Fact]
+        public async Task ReferenceToAServiceIsAvailableOnlyOnceTheServiceIsInitialized()
+        {
+            var service = new SlowService();
+            service.BeginInitialize();
+            var reference = new AsyncRef<SlowService>( Task.FromResult( service ), true );
+
+            Assert.False( reference.IsAvailable );
+            Assert.False( await reference.WhenAvailableOrTimeoutAsync( 100, CancellationToken.None ) );
+
+            service.Initialized.SetResult( true );
+            Assert.True( await reference.WhenAvailableOrTimeoutAsync( 10000, CancellationToken.None ) );
+            Assert.True( reference.IsAvailable );
+        }
+
+        private sealed class SlowService : AsyncInitializedObject
+        {
+            public readonly TaskCompletionSource<bool> Initialized = new TaskCompletionSource<bool>();
+
+            protected override Task InitializeAsync( CancellationToken cancellationToken ) => this.Initialized.Task;
         }
     }
 }
