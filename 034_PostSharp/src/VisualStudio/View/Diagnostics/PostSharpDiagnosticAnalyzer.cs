@@ -30,7 +30,7 @@ namespace PostSharp.VisualStudio.View.Diagnostics
     /// </summary>
     [Immutable]
     [DiagnosticAnalyzer( LanguageNames.CSharp, LanguageNames.VisualBasic )]
-    public class PostSharpDiagnosticAnalyzer : DiagnosticAnalyzer
+    public partial class PostSharpDiagnosticAnalyzer : DiagnosticAnalyzer
     {
         [Reference] private RoslynQuickActionFilterEvaluator filterEvaluator;
         private AsyncRef<RoslynContextFactory> contextFactory;
@@ -44,15 +44,7 @@ namespace PostSharp.VisualStudio.View.Diagnostics
 
         public PostSharpDiagnosticAnalyzer()
         {
-            // The analyzer's imports (the import aspects are not woven here): the catalogue's rules and the filter
-            // evaluator from the package's service repository, references to its context factory and editor options,
-            // and the IDE's Roslyn workspace.
-            this.quickActionRules = OwnServiceRepository.RunTimeInstance.GetServices( typeof(IQuickActionRule) ).Cast<IQuickActionRule>().ToList();
-            this.filterEvaluator = (RoslynQuickActionFilterEvaluator) OwnServiceRepository.RunTimeInstance.GetService( typeof(RoslynQuickActionFilterEvaluator) );
-            this.contextFactory = AsyncRef<RoslynContextFactory>.Service<RoslynContextFactory>();
-            this.editorOptions = AsyncRef<IEditorOptions>.Service<IEditorOptions>();
-            this.workspace = new AsyncRef<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>(
-                IdeImports.MefAsync<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>(), false );
+            this.ImportServices();
 
             foreach ( var rule in this.quickActionRules )
             {
