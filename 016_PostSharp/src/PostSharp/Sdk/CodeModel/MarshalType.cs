@@ -32,7 +32,7 @@ namespace PostSharp.Sdk.CodeModel
                     int iidParameter = -1;
                     int arraySizeParameterIndex = -1;
 
-                    if ( reader.Offset < reader.Size && IsInterfaceType(type) )
+                    if ( reader.Offset < reader.Size && IsInterfaceType(elementType) )
                         iidParameter = (int) MetadataReaderHelpers.ReadCompressedUInt32(ref reader);
 
                     if ( reader.Offset < reader.Size )
