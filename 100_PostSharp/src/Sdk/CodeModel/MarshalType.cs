@@ -39,7 +39,7 @@ namespace PostSharp.Sdk.CodeModel
                     int lengthParamNumber = 1;
                     int lengthAdditive = -1;
                     int iidParameterNumber = -1;
-                    if ( buffer.Offset < buffer.Size && AcceptsIidParam( nativeType ) )
+                    if ( buffer.Offset < buffer.Size && AcceptsIidParam( elementNativeType ) )
                     {
                         iidParameterNumber = (int)buffer.ReadCompressedUInt32();
                     }
