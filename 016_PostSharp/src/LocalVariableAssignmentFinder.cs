@@ -153,7 +153,7 @@ internal static class LocalVariableAssignmentFinder
                     while ( argumentExpression != null && argumentExpression.SyntaxElementKind == SyntaxElementKind.ReferenceExpression)
                     {
                         // Skip any potential reference expressions.
-                        argumentExpression = argumentExpression.ParentElement as IExpression;
+                        argumentExpression = ((IUnaryExpression)argumentExpression).Value;
                     }
 
                     ILocalVariableExpression argumentLocalVariable = argumentExpression as ILocalVariableExpression;
