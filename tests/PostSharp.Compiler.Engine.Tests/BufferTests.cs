@@ -105,6 +105,18 @@ namespace PostSharp.Compiler.Engine.Tests
             Assert.Equal( (0, 4, 0), (read.ArraySizeParameterIndex, read.AdditionalSize, read.SizeMultiplier) );
         }
 
+        // The descriptor of an array of interfaces carries the element's IID parameter before the size fields.
+        [Fact]
+        public void ArrayOfInterfacesMarshalTypeKeepsItsSizeParameter()
+        {
+            ArrayMarshalType written = new ArrayMarshalType( UnmanagedType.Interface, 2, 0, 1, 1 );
+            byte[] bytes = Write( w => written.Write( w ) );
+
+            ArrayMarshalType read = (ArrayMarshalType) Read( bytes, ( ref BufferReader r ) => MarshalType.Read( ref r ) );
+            Assert.Equal( 2, read.ArraySizeParameterIndex );
+            Assert.True( read.Equals( (MarshalType) written ) );
+        }
+
         private delegate T ReadFunc<T>( ref BufferReader reader );
 
         private static byte[] Write( Action<SegmentedBufferWriter> write )
