@@ -12,6 +12,12 @@ namespace PostSharp.Platform.NetStandard
         public const int MAXTHREADNAMESIZE = 64;
         public const int PROC_PIDTHREADINFO = 5;
 
+        // macOS values of <fcntl.h>, <errno.h> and <semaphore.h> (UnixInterop holds Linux's).
+        public const int O_CREAT = 0x0200;
+        public const int O_EXCL = 0x0800;
+        public const int EAGAIN = 35;
+        public static readonly unsafe void* SEM_FAILED = (void*) -1;
+
         [DllImport(libpthread, CharSet = CharSet.Ansi, SetLastError = true, EntryPoint = "sem_open")]
         public static extern unsafe void* sem_open([MarshalAs(UnmanagedType.LPStr)] string name,
             int oflag, int mode, uint init_value);
