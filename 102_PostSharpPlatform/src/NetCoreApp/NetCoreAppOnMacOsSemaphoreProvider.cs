@@ -13,17 +13,17 @@ namespace PostSharp.Platform.NetCoreApp
 
 			var semaphoreName = "/pssem-" + PostSharp.Platform.Utilities.HashHelper.GetStringHash( name );
 
-			var semPtr = OsxInterop.sem_open( semaphoreName, UnixInterop.O_CREAT | UnixInterop.O_EXCL, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
+			var semPtr = OsxInterop.sem_open( semaphoreName, OsxInterop.O_CREAT | OsxInterop.O_EXCL, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
 			
-			if ( semPtr == null )
+			if ( semPtr == OsxInterop.SEM_FAILED )
 			{
 				var errorCode = Marshal.GetLastWin32Error();
 				
 				if ( errorCode == UnixInterop.EEXIST )
 				{
-					semPtr = OsxInterop.sem_open( semaphoreName, UnixInterop.O_CREAT, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
+					semPtr = OsxInterop.sem_open( semaphoreName, OsxInterop.O_CREAT, UnixInterop.S_IRWXU | UnixInterop.S_IRWXG | UnixInterop.S_IRWXO, ( uint ) initialCount );
 
-					if ( semPtr == null )
+					if ( semPtr == OsxInterop.SEM_FAILED )
 					{
 						errorCode = Marshal.GetLastWin32Error();
 					}
@@ -117,7 +117,7 @@ namespace PostSharp.Platform.NetCoreApp
 				{
 					var errorCode = Marshal.GetLastWin32Error();
 
-					if ( errorCode != UnixInterop.EWOULDBLOCK && errorCode != UnixInterop.EINTR )
+					if ( errorCode != OsxInterop.EAGAIN && errorCode != UnixInterop.EINTR )
 					{
 						throw new Exception( string.Format( "Could not wait on the semaphore. Error code: {0}", Marshal.GetLastWin32Error() ) );
 					}
