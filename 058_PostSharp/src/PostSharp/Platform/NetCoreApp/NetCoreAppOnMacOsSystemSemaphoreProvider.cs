@@ -67,7 +67,7 @@ namespace PostSharp.Platform.NetCoreApp
                 {
                     int err = Marshal.GetLastWin32Error();
                     
-                    if (err != UnixInterop.EWOULDBLOCK && err != UnixInterop.EINTR)
+                    if (err != OsxInterop.EAGAIN && err != UnixInterop.EINTR)
                         // ignore recoverable error codes - any other means failure
                     {
                         throw new Exception($"Could not wait on the semaphore. Error code: {Marshal.GetLastWin32Error()}");
