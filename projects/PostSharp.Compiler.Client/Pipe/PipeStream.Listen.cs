@@ -40,6 +40,7 @@ namespace PostSharp.Compiler.Client.Pipe
                 if ( WaitHandle.WaitAny( new WaitHandle[] { _overlappedEvent, this.abortEvent } ) != 0 )
                 {
                     CancelIo( _handle );
+                    GetOverlappedResult( _handle, _overlapped, out _, true );
                     return false;
                 }
 
