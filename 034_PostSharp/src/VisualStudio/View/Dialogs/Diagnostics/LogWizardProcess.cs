@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 [ThreadAffine]
-public sealed class LogWizardProcess : IWizardProcess
+public sealed partial class LogWizardProcess : IWizardProcess
 {
     [Reference]
     private ILoggingProfileRepository? loggingProfileRepository;
@@ -23,6 +23,7 @@ public sealed class LogWizardProcess : IWizardProcess
     public LogWizardProcess(LogActionInstance model)
     {
         this.Model = model;
+        this.ImportServices();
     }
 
     [Reference]
