@@ -33,7 +33,7 @@ namespace PostSharp.VisualStudio.Services.Language
 
     private static readonly ImmutableDictionary<string, string> supportedProjectFileExtensions = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { ".csproj", CSharpLanguageAdapter.RoslynName }, { ".vbproj", VisualBasicLanguageAdapter.RoslynName } }.ToImmutableDictionary();
 
-    [Reference] public override ILanguageAdapter DefaultLanguageAdapter { get; } = VisualBasicLanguageAdapter.Instance;
+    [Reference] public override ILanguageAdapter DefaultLanguageAdapter { get; } = CSharpLanguageAdapter.Instance;
 
     public static RoslynLanguageAdapter GetLanguageAdapter(SyntaxNode node)
     {
