@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Build.Construction;
 using Microsoft.Build.Evaluation;
@@ -163,6 +164,26 @@ namespace PostSharp.VisualStudio.Package.Tests
             Assert.Equal( 121, target.AspectInfo.ManualLinesOfCode );
             Assert.Empty( solution.Aspects );
             Assert.Empty( solution.FindAspectReferences( target.Id, method.FullName ) );
+        }
+
+        // The Aspect Explorer's tree of the loaded aspects while the IDE's Roslyn workspace has no project of their
+        // assembly: the language service's default adapter, C#, names the members.
+        [Fact]
+        public async Task AspectExplorerNamesMembersInCSharpWhenTheWorkspaceHasNoProject()
+        {
+            File.WriteAllText( this.symbolFile, Symbols );
+            var solution = new PsSolutionInfo( null );
+            await this.OpenProjectAsync( solution );
+            await RefreshAsync( solution );
+
+            // The IDE's workspace, which the service's initialization takes from the IDE's component model.
+            var languageService = new Services.Language.RoslynLanguageService();
+            typeof(Services.Language.RoslynLanguageService).GetProperty( "workspace", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( languageService, new IdeHost.Workspace() );
+            var builder = new VisualStudio.View.AspectExplorer.CodeTreeViewModelBuilder( solution, languageService, Services.Configuration.CodeGrouping.NamespaceType, Services.Configuration.CodeSortOrder.Alphabetically );
+            var (root, _) = await builder.PopulateAffectedDeclarationsAsync( solution.Aspects.ToList(), null, 100, default );
+
+            var type = Assert.Single( Assert.Single( root.Children ).Children );
+            Assert.EndsWith( "Place(int)", Assert.Single( type.Children ).Name );
         }
 
         // The enhanced declarations that the parsing service gives for an open C# document of the loaded project.
