@@ -70,7 +70,7 @@ namespace PostSharp.Settings.Vsx
     #region "Public Static: Visual Studio Version Support for VSX Packages"
 
     public static readonly Dictionary<string, string> VsVersions =
-      new Dictionary<string, string> { { "12.0", "VS2013" }, { "14.0", "VS2015" } };
+      new Dictionary<string, string> { { "12.0", "VS2013" }, { "14.0", "VS2015" }, { "15.0", "VS2017" }, { "16.0", "VS2019" } };
 
     #endregion
   }
