@@ -35,7 +35,7 @@ namespace PostSharp.VisualStudio.Services.Locator
             Instance = this;
         }
 
-        internal Dictionary<System.Type, List<System.Type>> Catalogue = OwnServiceRepository.BuildTimeInstance.Catalogue;
+        internal Dictionary<System.Type, List<System.Type>> Catalogue = PostSharp.Extensibility.PostSharpEnvironment.IsPostSharpRunning ? OwnServiceRepository.BuildTimeInstance.Catalogue : null;
 
         public OwnServiceRepositoryAspect()
         {
