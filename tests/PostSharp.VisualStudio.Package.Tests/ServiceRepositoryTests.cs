@@ -44,6 +44,16 @@ namespace PostSharp.VisualStudio.Package.Tests
             Assert.True( reference.IsAvailable );
         }
 
+        // Outside the weaver, the runtime creates the repository's aspect through its serializer before it reads the
+        // aspect's catalogue into it: the creation must not ask for the weaver's build-time repository.
+        [Fact]
+        public void RepositoryAspectIsCreatedAtRunTime()
+        {
+            var aspect = (OwnServiceRepositoryAspect) new OwnServiceRepositoryAspect.Serializer().CreateInstance( typeof(OwnServiceRepositoryAspect), null );
+
+            Assert.Null( aspect.Catalogue );
+        }
+
         private sealed class SlowService : AsyncInitializedObject
         {
             public readonly TaskCompletionSource<bool> Initialized = new TaskCompletionSource<bool>();
