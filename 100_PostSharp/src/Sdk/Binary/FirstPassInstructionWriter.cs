@@ -34,6 +34,11 @@ namespace PostSharp.Sdk.Binary
         private MethodBodyDeclaration methodBody;
 
         /// <summary>
+        /// Sets the flags of the local variables that each instruction read uses.
+        /// </summary>
+        private readonly LocalVariableReferenceVisitor localVariableReferenceVisitor;
+
+        /// <summary>
         /// Initializes a new <see cref="FirstPassInstructionWriter"/> instance for a given
         /// method body.
         /// </summary>
@@ -41,8 +46,9 @@ namespace PostSharp.Sdk.Binary
         internal FirstPassInstructionWriter(MethodBodyDeclaration body)
         {
             this.methodBody = body;
-            this.LocalVariableHasMissingSymbol = new bool[body.LocalVariableMaxOrdinal];
-            this.LocalVariableHasReference = new bool[body.LocalVariableMaxOrdinal];
+            this.localVariableReferenceVisitor = new LocalVariableReferenceVisitor( body );
+            this.LocalVariableHasMissingSymbol = this.localVariableReferenceVisitor.LocalVariableHasMissingSymbol;
+            this.LocalVariableHasReference = this.localVariableReferenceVisitor.LocalVariableHasReference;
         }
 
        
@@ -116,7 +122,10 @@ namespace PostSharp.Sdk.Binary
                     // Read instructions
                     int instructionCount = 0;
                     while (reader.ReadInstruction())
+                    {
                         instructionCount++;
+                        this.localVariableReferenceVisitor.VisitInstruction( reader );
+                    }
 
                     reader.LeaveInstructionSequence();
                 }
