@@ -27,7 +27,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
         MemberInfo IMetadataExpression.Declaration
         {
-            get { return (MemberInfo)this.Declaration.GetReflectionObjectImpl(null, null, BindingOptions.Default); }
+            get { return (MemberInfo)this.Declaration.GetReflectionObjectImpl(ParentMethodBody.GenericTypeArguments, ParentMethodBody.GenericMethodArguments, BindingOptions.Default); }
         }
 
         #endregion
