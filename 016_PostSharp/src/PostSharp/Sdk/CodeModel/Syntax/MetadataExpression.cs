@@ -28,7 +28,7 @@ namespace PostSharp.Sdk.CodeModel.Syntax
 
         System.Reflection.MemberInfo IMetadataExpression.Declaration
         {
-            get { return (System.Reflection.MemberInfo)this.Declaration.GetReflectionObjectCore(null, null, BindingOptions.Default); }
+            get { return (System.Reflection.MemberInfo)this.Declaration.GetReflectionObjectCore(this.GetMethodBody().GenericTypeArguments, this.GetMethodBody().GenericMethodArguments, BindingOptions.Default); }
         }
 
         #region Expression Implementation
