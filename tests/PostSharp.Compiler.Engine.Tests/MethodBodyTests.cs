@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +10,7 @@ using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using PostSharp.Reflection;
+using PostSharp.Sdk.Binary;
 using PostSharp.Sdk.CodeModel;
 using PostSharp.Sdk.Extensibility.Licensing;
 using Xunit;
@@ -196,6 +198,34 @@ namespace PostSharp.Compiler.Engine.Tests
 
             Assert.Equal( new[] { "System.Int64", "System.Int32&", "System.String" },
                           new[] { OpCodeNumber.Shl, OpCodeNumber.Ldelema, OpCodeNumber.Ldelem_Ref }.Select( o => recorder.Tops[o].ToString() ) );
+        }
+
+        // The first pass of the writer flags the locals that instructions load or store, and those of them that have no
+        // symbol (ilasm writes none without /debug): here the second local, not the first, which nothing uses.
+        [Fact]
+        public void FirstPassFlagsTheLocalsThatInstructionsUseAndTheirMissingSymbols()
+        {
+            string directory = Path.Combine( Path.GetTempPath(), "engine-firstpass-" + Guid.NewGuid().ToString( "N" ) );
+            Directory.CreateDirectory( directory );
+
+            try
+            {
+                string source = Path.Combine( directory, "Locals.il" ), assembly = Path.Combine( directory, "Locals.dll" );
+                File.WriteAllText( source, ".assembly extern mscorlib {} .assembly Locals {} .class public C extends [mscorlib]System.Object" +
+                                           " { .method public static int32 M() { .locals init ( int32 unused, int32 used ) ldc.i4.1 stloc.1 ldloc.1 ret } }" );
+                using ( Process ilasm = Process.Start( new ProcessStartInfo( "ilasm", "/dll /quiet /output:\"" + assembly + "\" \"" + source + "\"" ) { UseShellExecute = false } ) )
+                    ilasm.WaitForExit();
+
+                using Domain domain = new Domain();
+                MethodDefDeclaration method = ( (TypeDefDeclaration) domain.LoadAssembly( assembly ).ManifestModule.FindType( "C" ) ).Methods.GetOneByName( "M" );
+                new FirstPassInstructionWriter( method.MethodBody ).Prepare( out bool[] missingSymbol, out bool[] referenced );
+                Assert.Equal( new[] { false, true }, referenced );
+                Assert.Equal( new[] { false, true }, missingSymbol );
+            }
+            finally
+            {
+                Directory.Delete( directory, true );
+            }
         }
 
         // Keeps the top of the tracker's stack after each kind of instruction (visited after the tracker).

@@ -169,6 +169,7 @@ class Program
     .method public static void Discard() { call class Program Program::Make() ldfld int32 Program::f pop ret }
     .method public static int32 Small() { ldc.i4.s -5 ret }
     .method public static int32 Store( int32 a ) { ldarg.0 ldc.i4.5 starg.s 0 ldarg.0 add ret }
+    .method public static valuetype [mscorlib]System.RuntimeTypeHandle Token<T>() { ldtoken !!0 ret }
 }
 ";
 
@@ -240,6 +241,14 @@ class Program
             // a + (a = 5): the left operand is the value of a before the store, not a read of a after it.
             WithBlockProgram( read => Assert.IsNotType<ParameterExpression>(
                 read( "Store" ).OfType<IBinaryExpression>().Single( b => b.MethodBodyElementKind == MethodBodyElementKind.Add ).Left ) );
+        }
+
+        [Fact]
+        public void ATokenOfAGenericParameterIsResolvedInTheContextOfItsMethod()
+        {
+            // ldtoken !!0 in Token<T>: the reflection object of the token is the method's own T.
+            WithBlockProgram( read => Assert.Equal( "T",
+                ( (Type) ( (IMetadataExpression) read( "Token" ).OfType<MetadataExpression>().Single() ).Declaration ).Name ) );
         }
 
         private static string Format( IMethodBody body )
