@@ -23,7 +23,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
         {
             ModuleDeclaration module = this.Project.Module;
             ITypeSignature taskType = module.FindType(typeof(System.Threading.Tasks.Task), BindingOptions.DontThrowException);
-            TypeDefDeclaration taskGenericType = module.FindType(typeof(Task<>), BindingOptions.DontThrowException).GetTypeDefinition();
+            TypeDefDeclaration taskGenericType = module.FindType(typeof(Task<>), BindingOptions.DontThrowException)?.GetTypeDefinition();
 
             if (taskGenericType == null || taskType == null)
             {
@@ -55,7 +55,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
             {
                 Advice advice = new Advice(module);
 
-                weaver.AddMethodLevelAdvice(advice, pointcut: null, kinds: JoinPointKinds.InsteadOfInlineCall, targetElements: startMethods);
+                weaver.AddMethodLevelAdvice(advice, pointcut: null, kinds: JoinPointKinds.AfterCall, targetElements: startMethods);
                 weaver.Weave();
             }
 
