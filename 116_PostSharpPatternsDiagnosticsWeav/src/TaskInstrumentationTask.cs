@@ -17,7 +17,7 @@ namespace PostSharp.Patterns.Diagnostics.Weaver
             ModuleDeclaration module = task.Project.Module;
 
             ITypeSignature taskType = module.FindType(typeof(System.Threading.Tasks.Task), BindingOptions.OnlyExisting);
-            TypeDefDeclaration taskOfTType = module.FindType(typeof(System.Threading.Tasks.Task<>), BindingOptions.OnlyExisting).GetTypeDefinition();
+            TypeDefDeclaration taskOfTType = module.FindType(typeof(System.Threading.Tasks.Task<>), BindingOptions.OnlyExisting)?.GetTypeDefinition();
 
             if (taskOfTType == null || taskType == null)
             {
