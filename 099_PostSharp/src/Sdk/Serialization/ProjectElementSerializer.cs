@@ -81,7 +81,7 @@ namespace PostSharp.Sdk.Serialization
                     }
                     else
                     {
-                        strValue = Convert.ToString(value);
+                        strValue = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                     }
 
 
@@ -149,7 +149,7 @@ namespace PostSharp.Sdk.Serialization
                         }
                         else
                         {
-                            value = Convert.ChangeType(value, propertyType);
+                            value = Convert.ChangeType(value, propertyType, System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                     }
