@@ -130,9 +130,9 @@ namespace PostSharp.Sdk.Serialization
                     }
                     else
                     {
-                        // Convert.ToString and Convert.ChangeType both use the current culture, so
-                        // numbers and dates round-trip only under the same culture.
-                        stringValue = Convert.ToString( value );
+                        // Convert.ToString and Convert.ChangeType both use the invariant culture, so
+                        // numbers and dates round-trip under any culture.
+                        stringValue = Convert.ToString( value, CultureInfo.InvariantCulture );
                     }
 
                     element.SetAttribute( property.Name, stringValue );
@@ -221,7 +221,7 @@ namespace PostSharp.Sdk.Serialization
                         }
                         else
                         {
-                            value = Convert.ChangeType( stringValue, type );
+                            value = Convert.ChangeType( stringValue, type, CultureInfo.InvariantCulture );
                         }
                     }
                     catch
