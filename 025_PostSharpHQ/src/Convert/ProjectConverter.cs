@@ -190,7 +190,7 @@ namespace PostSharp.HQ.Convert
                 // Check the existence of the DontImportPostSharp property.
                 bool hasDontImportPostSharp = false;
 
-                foreach(XmlElement dontImportPostSharpElement in projectDocument.SelectNodes("/m:Project/m:PropertyGroup/m:DontImportPostSharp", nsManager))
+                foreach(XmlElement dontImportPostSharpElement in projectDocument.SelectNodes("/m:Project/m:PropertyGroup/m:DontImportPostSharp", nsManager).Cast<XmlElement>().ToList())
                 {
                     if ((dontImportPostSharpElement.InnerText ?? "" ).Trim().Equals("True", StringComparison.OrdinalIgnoreCase))
                     {
@@ -210,7 +210,7 @@ namespace PostSharp.HQ.Convert
                 XmlElement importVisualBasicElement = null;
 
                 string targetsToImport = remove ? null : Path.Combine(postsharpRelativeDirectory, "PostSharp.targets");
-                foreach (XmlElement importElement in projectDocument.SelectNodes("/m:Project/m:Import", nsManager))
+                foreach (XmlElement importElement in projectDocument.SelectNodes("/m:Project/m:Import", nsManager).Cast<XmlElement>().ToList())
                 {
                     string project = importElement.GetAttribute("Project");
                     string fileName = Path.GetFileName(project);
