@@ -247,7 +247,7 @@ namespace PostSharp.UI.Convert
                 // Locate the DontImportPostSharp
                 bool hasDontImportPostSharpProperty = false;
                 foreach (XmlElement dontImport in
-                    document.SelectNodes("/m:Project/m:PropertyGroup/m:DontImportPostSharp", nsManager))
+                    document.SelectNodes("/m:Project/m:PropertyGroup/m:DontImportPostSharp", nsManager).Cast<XmlElement>().ToList())
                 {
                     if ((dontImport.InnerText ?? "").Trim().Equals("True", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -268,7 +268,7 @@ namespace PostSharp.UI.Convert
                 XmlElement importPostSharp = null;
                 XmlElement importLanguage = null;
                 string neededPath = remove ? null : Path.Combine(postsharpTargetsFromProject, "PostSharp.targets");
-                foreach (XmlElement import in document.SelectNodes("/m:Project/m:Import", nsManager))
+                foreach (XmlElement import in document.SelectNodes("/m:Project/m:Import", nsManager).Cast<XmlElement>().ToList())
                 {
                     string projectFile = import.GetAttribute("Project");
                     string projectFileName2 = Path.GetFileName(projectFile);
