@@ -196,14 +196,14 @@ public sealed class AggregatableAttribute : InstanceLevelAspect, IAttachable, IA
                         binding.Execute<object>(ResetValueAction.Instance, ref instance );
                     }
                 }
+            }
 
-                if (this.ParentBindings != null)
+            if (this.ParentBindings != null)
+            {
+                foreach (ILocationBinding binding in this.ParentBindings)
                 {
-                    foreach (ILocationBinding binding in this.ParentBindings)
-                    {
-                        object instance = this.Instance;
-                        binding.Execute<object>(ResetValueAction.Instance, ref instance);
-                    }
+                    object instance = this.Instance;
+                    binding.Execute<object>(ResetValueAction.Instance, ref instance);
                 }
             }
         }
