@@ -88,6 +88,12 @@ static class Program
 }
 ";
 
+        // A project file adding the threading instrumentation, whose task type the plug-in file does not declare.
+        private const string threadingProject =
+            "<Project xmlns='http://schemas.postsharp.org/1.0/configuration'>" +
+            "<TaskType Name='ThreadingInstrumentation' Implementation='PostSharp.Patterns.Diagnostics.Weaver.ThreadingInstrumentationTask, PostSharp.Patterns.Diagnostics.Weaver' Phase='Transform'/>" +
+            "<Tasks><ThreadingInstrumentation/></Tasks></Project>";
+
         private static readonly string[] references = { "PostSharp.dll", "PostSharp.Patterns.Common.dll", "PostSharp.Patterns.Diagnostics.dll" };
 
         private readonly string directory = Path.Combine( Path.GetTempPath(), "pslog-" + Guid.NewGuid().ToString( "N" ) );
@@ -167,6 +173,38 @@ static class Program
                 File.Copy( Path.Combine( this.directory, reference ), Path.Combine( this.directory, "out", reference ) );
             Assert.Equal( 0, this.Run( "mono", "out/Program.exe", out output ) );
             Assert.Equal( "started by Delay", output.Trim() );
+        }
+
+        // The threading instrumentation (its task type declared by a project file) keeps each call returning a task and
+        // hands the task it returns, with the method called, to the registry. (The registry's RegisterMethod takes a
+        // caller too, so the woven program is read, not run.)
+        [Fact]
+        public void ThreadingInstrumentationKeepsTheCallsReturningTasks()
+        {
+            Assert.True( this.Compile( taskProgram.Replace( "[assembly: TaskInstrumentationPolicy]", "" ), out string output ) == 0, output );
+            File.WriteAllText( Path.Combine( this.directory, "Threading.psproj" ), threadingProject );
+
+            Assert.True( this.Weave( true, out output, "Threading.psproj" ) == 0, output );
+            this.Run( "monodis", "out/Program.exe", out output );
+            string[] il = output.Split( '\n' );
+            int call = Array.FindIndex( il, l => l.Contains( "call class [mscorlib]System.Threading.Tasks.Task class [mscorlib]System.Threading.Tasks.Task::Delay(int32)" ) );
+            Assert.True( call >= 0, output );
+            Assert.EndsWith( "dup", il[call + 1].Trim() );
+        }
+
+        // A program built against a framework without the task library (the 2.0 one given as its reference): the task
+        // instrumentation, and the threading instrumentation, leave it as it is.
+        [Fact]
+        public void TaskInstrumentationSkipsAModuleWhoseFrameworkHasNoTasks()
+        {
+            string framework = Path.Combine( Path.GetDirectoryName( Path.GetDirectoryName( typeof(object).Assembly.Location ) ), "2.0-api", "mscorlib.dll" );
+            File.WriteAllText( Path.Combine( this.directory, "Program.cs" ),
+                               "using PostSharp.Patterns.Diagnostics;\n[assembly: TaskInstrumentationPolicy]\nstatic class Program { static int Main() { return 0; } }" );
+            Assert.True( this.Run( "mcs", "-debug- -nostdlib -r:\"" + framework + "\" -out:Program.exe -r:PostSharp.Patterns.Diagnostics.dll Program.cs", out string output ) == 0, output );
+            File.WriteAllText( Path.Combine( this.directory, "Threading.psproj" ), threadingProject );
+
+            Assert.True( this.Weave( true, out output, "\"/P:ResolvedReferences=" + framework + "\"" ) == 0, output );
+            Assert.True( this.Weave( true, out output, "Threading.psproj \"/P:ResolvedReferences=" + framework + "\"" ) == 0, output );
         }
 
         // [Log] names the plug-in and its part PostSharp.Patterns.Diagnostics through ILogAspect: the plug-in is found
