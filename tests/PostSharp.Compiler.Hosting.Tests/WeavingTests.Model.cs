@@ -78,6 +78,34 @@ static class Program
             Assert.Equal( "parent True\nchild True\nparent False\nTrue\n", output );
         }
 
+        // [Aggregatable] with a [Parent] field and no child: the field follows the parent, and a memberwise clone of the
+        // object starts without one.
+        [Fact]
+        public void AggregatableCloneForgetsTheParentOfTheOriginal()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using PostSharp.Patterns.Model;
+
+[Aggregatable] public class Folder { [Child] public Document Document { get; set; } }
+[Aggregatable] public class Document { [Parent] public Folder Folder; public Document Copy() { return (Document) this.MemberwiseClone(); } }
+
+static class Program
+{
+    static int Main()
+    {
+        Folder folder = new Folder();
+        Document document = new Document();
+        folder.Document = document;
+        Document copy = document.Copy();
+        Console.WriteLine( ( document.Folder == folder ) + "" "" + ( copy.Folder == null ) + "" "" + ( ( (IAggregatable) copy ).Parent == null ) );
+        return 0;
+    }
+}", modelLibraries );
+
+            Assert.Equal( "True True True\n", output );
+        }
+
         // The build-time checks of the annotations that are not aspects (task type "ValidateAnnotations"): [Child] on a
         // property with a body and [Pure] on a method taking a mutable class stop the build, nothing written; [Child] on a
         // static field warns and is dropped, [Child] in a class that is not aggregatable warns once the aspects are found.
