@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PostSharp.Aspects;
+using PostSharp.Reflection;
 
 namespace PostSharp.Patterns.Model.NotifyPropertyChanged.DependencyAnalysis
 {
@@ -25,12 +26,12 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.DependencyAnalysis
         public FieldLocationRecord AddField(
             Type genericTypeInstance,
             string locationName,
-            string locationFullName,
+            DeclarationIdentifier declarationIdentifier,
             Type locationType,
             Type declaringType,
             ILocationBinding locationBinding )
         {
-            FieldLocationRecord newRecord = new FieldLocationRecord( genericTypeInstance, locationName, locationFullName, locationType, declaringType, locationBinding );
+            FieldLocationRecord newRecord = new FieldLocationRecord( genericTypeInstance, locationName, declarationIdentifier, locationType, declaringType, locationBinding );
             this.fieldRecordMap.Add( Tuple.Create(genericTypeInstance, locationName), newRecord );
 
             return newRecord;
@@ -46,12 +47,12 @@ namespace PostSharp.Patterns.Model.NotifyPropertyChanged.DependencyAnalysis
         public PropertyLocationRecord AddProperty(
             Type genericTypeInstance,
             string locationName,
-            string locationFullName,
+            DeclarationIdentifier declarationIdentifier,
             Type locationType,
             Type declaringType,
             ILocationBinding locationBinding )
         {
-            PropertyLocationRecord newRecord = new PropertyLocationRecord( genericTypeInstance, locationName, locationFullName, locationType, declaringType, locationBinding );
+            PropertyLocationRecord newRecord = new PropertyLocationRecord( genericTypeInstance, locationName, declarationIdentifier, locationType, declaringType, locationBinding );
             this.propertyRecordMap.Add( Tuple.Create( genericTypeInstance, locationName ), newRecord );
 
             return newRecord;
