@@ -26,15 +26,15 @@ namespace PostSharp.Settings.Vsx
             new VsxPackage(
                 id: "NuGet.67e54e40-0ae3-42c5-a949-fddf5739e6a5",
                 name: "NuGet Package Manager for Visual Studio 2013",
-                deployable: true,
-                detectionFile: "NuGet.Core.dll",
+                allUsers: true,
+                keyFileName: "NuGet.Core.dll",
                 requiredVersion: new Version(2, 12),
-                vsxFilePath: "nuget",
-                minimalVsUpdateVersion: null,
+                searchTerm: "nuget",
+                minimalVsUpdateUpdateVersion: null,
                 requiredVsSkuVersion: new Version(12, 0),
-                maximalVsSkuVersion: null,
-                installerComponentName: "Microsoft .NET Framework 4.5",
-                prerequisitePackages: null 
+                localVsixFileName: null,
+                requiredFramework: "Microsoft .NET Framework 4.5",
+                prerequisites: null 
 
                 )
         };
