@@ -75,12 +75,12 @@ namespace PostSharp.Settings.Wizard
             return hashCode;
         }
 
-        protected WizardBookmark()
+        public WizardBookmark()
         {
             this.nodes = ImmutableArray<int>.Empty;
         }
 
-        protected WizardBookmark(WizardBookmark parentBookmark, int index)
+        public WizardBookmark(WizardBookmark parentBookmark, int index)
         {
             if (parentBookmark != null)
             {
