@@ -64,7 +64,7 @@ namespace PostSharp.VisualStudio.Package.View.SuggestedActions
 
         public event EventHandler<EventArgs> SuggestedActionsChanged;
 
-        protected SuggestedActionSource( ITextBuffer buffer, ITextView view, ICompositionService compositionService )
+        public SuggestedActionSource( ITextBuffer buffer, ITextView view, ICompositionService compositionService )
         {
             this.quietPeriodTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( 0.5 ) );
 
