@@ -6,6 +6,10 @@ namespace PostSharp.VisualStudio.Services.Language;
 
 internal class OperatorCodeLocator : MethodCodeLocator
 {
+    public OperatorCodeLocator( BaseCodeParser parser ) : base( parser )
+    {
+    }
+
     public override TextBufferRange GetCodeLocation( CodeElement codeElement )
     {
         var tokenLine = this.GetHeader( codeElement, out var tokenPoint );
