@@ -9,7 +9,7 @@ namespace PostSharp.VisualStudio.Services.Configuration
     [Synchronized]
     internal class AspectExplorerOptions : Options, IAspectExplorerOptions
     {
-        public AspectExplorerOptions() : base()
+        public AspectExplorerOptions(IOptionsService optionsService) : base(optionsService, nameof(AspectExplorerOptions))
         {
 
         }
