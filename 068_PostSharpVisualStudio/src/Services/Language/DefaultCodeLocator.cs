@@ -39,7 +39,7 @@ namespace PostSharp.VisualStudio.Services.Language
         return new TextBufferRange(startPoint, codeElement.Name.Length);
       }
       
-      protected DefaultCodeLocator (EnvDTE.vsCMPart part)
+      public DefaultCodeLocator (EnvDTE.vsCMPart part)
       {
         this.part = part;
       }
