@@ -18,7 +18,7 @@ namespace PostSharp.VisualStudio.Services.Language
         [Reference] private readonly BaseCodeParser parser;
         [Child] private DefaultCodeLocator defaultCodeLocator = new DefaultCodeLocator(vsCMPart.vsCMPartNavigate);
 
-        protected EventCodeLocator(BaseCodeParser parser)
+        public EventCodeLocator(BaseCodeParser parser)
         {
             this.parser = parser;
         }
