@@ -41,7 +41,7 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics
     /// threads see each property change whole.
     /// </summary>
     [ReaderWriterSynchronized]
-    public class LogActionInstanceState : CustomAttributeQuickActionInstanceState
+    public partial class LogActionInstanceState : CustomAttributeQuickActionInstanceState
     {
         /// <summary>
         /// Child rather than Reference: the multicast options are owned by this state, so they

@@ -7,7 +7,7 @@ using System.Collections.Immutable;
 namespace PostSharp.VisualStudio.Services.QuickAction.Actions.Diagnostics
 {
     [ReaderWriterSynchronized]
-    public class LogActionInstanceState : CustomAttributeQuickActionInstanceState
+    public partial class LogActionInstanceState : CustomAttributeQuickActionInstanceState
     {
         private ImmutableList<Project> seenProjects = ImmutableList<Project>.Empty;
         private ImmutableList<Project> visibleProjects = ImmutableList<Project>.Empty;
