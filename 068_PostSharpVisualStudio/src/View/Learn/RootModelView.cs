@@ -29,7 +29,7 @@ namespace PostSharp.VisualStudio.View.Learn
         private int readItemCount;
         private bool showAllItems;
 
-        protected RootModelView( XmlDocument document )
+        public RootModelView( XmlDocument document )
         {
             this.items = new AdvisableCollection<LearnItemModelView>();
 
