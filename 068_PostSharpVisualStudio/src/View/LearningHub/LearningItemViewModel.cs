@@ -117,7 +117,7 @@ namespace PostSharp.VisualStudio.View.LearningHub
         public AdvisableHashSet<string> Qualifiers { get; private set; }
 
 
-        protected LearningItemViewModel(LearningHubViewModel learningHub, XmlElement source, int originalScore)
+        public LearningItemViewModel(LearningHubViewModel learningHub, XmlElement source, int originalScore)
         {
             this.Qualifiers = new AdvisableHashSet<string>();
             this.learningHub = learningHub;
