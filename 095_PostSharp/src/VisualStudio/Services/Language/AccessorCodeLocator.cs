@@ -9,6 +9,10 @@ namespace PostSharp.VisualStudio.Services.Language
     [Immutable]
     internal class AccessorCodeLocator : PropertyCodeLocator
     {
+        public AccessorCodeLocator(BaseCodeParser parser) : base(parser)
+        {
+        }
+
         public override TextBufferRange GetCodeLocation(CodeElement codeElement)
         {
             // Parse the declaration.

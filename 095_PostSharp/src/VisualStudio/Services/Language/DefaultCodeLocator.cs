@@ -13,7 +13,7 @@ namespace PostSharp.VisualStudio.Services.Language
     {
         private readonly vsCMPart part;
 
-        protected DefaultCodeLocator( vsCMPart part )
+        public DefaultCodeLocator( vsCMPart part )
         {
             this.part = part;
         }

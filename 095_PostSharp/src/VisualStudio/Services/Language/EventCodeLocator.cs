@@ -23,7 +23,7 @@ namespace PostSharp.VisualStudio.Services.Language
         [Reference]
         private readonly BaseCodeParser parser;
 
-        protected EventCodeLocator( BaseCodeParser parser )
+        public EventCodeLocator( BaseCodeParser parser )
         {
             this.parser = parser;
         }

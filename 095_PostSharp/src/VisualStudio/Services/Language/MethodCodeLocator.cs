@@ -16,7 +16,7 @@ namespace PostSharp.VisualStudio.Services.Language
         [Reference] protected readonly BaseCodeParser parser;
         private static readonly char[] trimmableChars = new char[] { ' ', '\t', '\r', '\n', ';' };
 
-        protected MethodCodeLocator( BaseCodeParser parser )
+        public MethodCodeLocator( BaseCodeParser parser )
         {
             this.parser = parser;
         }

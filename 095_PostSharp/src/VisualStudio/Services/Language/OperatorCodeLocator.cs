@@ -7,6 +7,10 @@ namespace PostSharp.VisualStudio.Services.Language
 {
     class OperatorCodeLocator : MethodCodeLocator
     {
+        public OperatorCodeLocator(BaseCodeParser parser) : base(parser)
+        {
+        }
+
         public override TextBufferRange GetCodeLocation(CodeElement codeElement)
         {
             TextPoint startPoint;

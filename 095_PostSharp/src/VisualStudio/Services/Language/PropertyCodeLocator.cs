@@ -10,6 +10,10 @@ namespace PostSharp.VisualStudio.Services.Language
     [Immutable]
     internal class PropertyCodeLocator : MethodCodeLocator
     {
+        public PropertyCodeLocator(BaseCodeParser parser) : base(parser)
+        {
+        }
+
         protected override void GetHeader(CodeElement codeElement, out TextPoint startPoint, out TextPoint endPoint)
         {
             startPoint = codeElement.StartPoint;
