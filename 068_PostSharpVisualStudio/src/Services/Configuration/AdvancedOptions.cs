@@ -8,6 +8,10 @@ namespace PostSharp.VisualStudio.Services.Configuration
     [Synchronized]
     internal class AdvancedOptions : Options, IAdvancedOptions
     {
+        public AdvancedOptions(IOptionsService optionsService) : base(optionsService, nameof(AdvancedOptions))
+        {
+        }
+
         public bool DiagnosticWindow { get; set; }
         public int DelayAfterSymbolFileChanged { get; set; }
     }

@@ -8,6 +8,10 @@ namespace PostSharp.VisualStudio.Services.Configuration
     /// </summary>
     internal class DebuggerOptions : Options, IDebuggerOptions
     {
+        public DebuggerOptions(IOptionsService optionsService) : base(optionsService, nameof(DebuggerOptions))
+        {
+        }
+
         /// <inheritdoc />
         public bool FilterCallStack { get; set; }
 

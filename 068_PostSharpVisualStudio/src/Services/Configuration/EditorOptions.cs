@@ -10,6 +10,10 @@ namespace PostSharp.VisualStudio.Services.Configuration
     [Synchronized]
     internal class EditorOptions : Options, IEditorOptions
     {
+        public EditorOptions(IOptionsService optionsService) : base(optionsService, nameof(EditorOptions))
+        {
+        }
+
         /// <summary>
         /// Each flag starts false until a setter assigns it.
         /// </summary>

@@ -10,6 +10,10 @@ namespace PostSharp.VisualStudio.Services.Configuration
     [Synchronized]
     internal class LearningHubOptions : Options, ILearningHubOptions
     {
+        public LearningHubOptions(IOptionsService optionsService) : base(optionsService, nameof(LearningHubOptions))
+        {
+        }
+
         private bool openOnStartup;
         private string chatServiceUrl;
 

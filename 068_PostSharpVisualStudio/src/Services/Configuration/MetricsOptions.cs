@@ -8,6 +8,10 @@ namespace PostSharp.VisualStudio.Services.Configuration
     /// </summary>
     internal class MetricsOptions : Options, IMetricsOptions
     {
+        public MetricsOptions(IOptionsService optionsService) : base(optionsService, nameof(MetricsOptions))
+        {
+        }
+
         /// <inheritdoc />
         public bool ShowAvoidedRatio { get; set; }
 

@@ -9,6 +9,10 @@ namespace PostSharp.VisualStudio.Services.Configuration;
 [Synchronized]
 internal class NuGetOptions : Options, INuGetOptions
 {
+    public NuGetOptions(IOptionsService optionsService) : base(optionsService, nameof(NuGetOptions))
+    {
+    }
+
     private bool alwaysUseNuget;
 
     public bool AlwaysUseNuget
