@@ -18,7 +18,6 @@ namespace PostSharp.Settings.Wizard
 
             this.InitializeComponent();
 
-            this.branding = branding ?? PostSharpBranding.Instance;
             this.wizard.InitializeAsync(this.branding.Logo, processes);
         }
 
