@@ -12,7 +12,7 @@ namespace PostSharp.Patterns.Threading
     {
         private static readonly HashSet<Assembly> processedAssemblies = new HashSet<Assembly>();
         private static readonly PortableConcurrentDictionary<Type, bool> assumedImmutableTypes = new PortableConcurrentDictionary<Type, bool>();
-        private static readonly Dictionary<Type, TypePredicates> cache = new Dictionary<Type, TypePredicates>();
+        private static readonly PortableConcurrentDictionary<Type, TypePredicates> cache = new PortableConcurrentDictionary<Type, TypePredicates>();
 
         private static void ScanAssemby(Assembly assembly)
         {
@@ -39,12 +39,7 @@ namespace PostSharp.Patterns.Threading
         public static TypePredicates GetTypePredicates(Type type)
         {
             TypePredicates result;
-            bool found;
-            lock (cache)
-            {
-                found = cache.TryGetValue(type, out result);
-            }
-            if (!found)
+            if (!cache.TryGetValue(type, out result))
             {
                 bool isMutable;
                 bool hasReference;
@@ -106,10 +101,7 @@ namespace PostSharp.Patterns.Threading
 
                 result = new TypePredicates(!isMutable, hasReference);
 
-                lock (cache)
-                {
-                    cache[type] = result;
-                }
+                cache[type] = result;
             }
 
 
