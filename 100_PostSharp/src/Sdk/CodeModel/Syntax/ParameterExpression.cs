@@ -35,8 +35,8 @@ public sealed class ParameterExpression : Expression, IParameterExpression
     public override bool IsAddressable => true;
 
     /// <summary>
-    /// A read of a parameter has no side effects, so it may always be moved relative to other
-    /// expressions.
+    /// A read of a parameter has no side effects, so it may be moved relative to other expressions;
+    /// the syntax builder spills the stack before a store to a parameter (starg).
     /// </summary>
     public override bool CanReorder => true;
 }

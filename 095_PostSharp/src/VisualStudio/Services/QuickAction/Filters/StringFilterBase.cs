@@ -13,11 +13,6 @@ namespace PostSharp.VisualStudio.Services.QuickAction.Filters
         [Child]
         protected AdvisableHashSet<string> strings { get; private set; }
 
-        protected StringFilterBase()
-        {
-            this.strings = new AdvisableHashSet<string>();
-        }
-
         public override bool Equals(IQuickActionFilter other)
         {
             if (!base.Equals(other))
