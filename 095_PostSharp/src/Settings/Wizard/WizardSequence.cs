@@ -12,7 +12,7 @@ namespace PostSharp.Settings.Wizard
 {
     [HasInheritedAttribute]
     [ThreadAffine]
-    class WizardSequence : IWizardController
+    class WizardSequence : IWizardController, IWizardPart
     {
         [Child(ItemsRelationship = RelationshipKind.Reference)]
         AdvisableCollection<IWizardPart> parts;
@@ -29,6 +29,18 @@ namespace PostSharp.Settings.Wizard
             this.selectedPageIndex = -1;
             this.pageToIndexDictionary = new AdvisableDictionary<IWizardPart, int>();
             this.Controller = controller;
+        }
+
+        public WizardSequence([Required] IWizardController controller, IEnumerable<IWizardProcess> processes)
+            : this(controller)
+        {
+            if (processes != null)
+            {
+                foreach (var process in processes)
+                {
+                    this.AppendProcess(process);
+                }
+            }
         }
 
         private void AppendProcess(IWizardProcess process)
