@@ -3,7 +3,7 @@ using System;
 namespace System.Runtime.CompilerServices
 {
     [AttributeUsage(AttributeTargets.ReturnValue | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
-    sealed class IsReadOnlyAttribute : Attribute
+    sealed partial class IsReadOnlyAttribute : Attribute
     {
     }
 }

@@ -1,7 +1,7 @@
 namespace System.Runtime.CompilerServices
 {
     [global::Microsoft.CodeAnalysis.EmbeddedAttribute()]
-    internal sealed class IsReadOnlyAttribute : global::System.Attribute
+    internal sealed partial class IsReadOnlyAttribute : global::System.Attribute
     {
         public IsReadOnlyAttribute()
         {
