@@ -62,5 +62,25 @@ static class Program
 
             Assert.Equal( "run\n", output );
         }
+
+        // The profiling aspect (built into the IDE package) beside the settings library's exception handler, which provides
+        // the main-thread monitor: their order rules leave no cycle (monitor, handler, profile), so the method is woven and
+        // its run profiled.
+        [Fact]
+        public void TheProfileAspectIsOrderedWithTheExceptionHandlerAndItsMainThreadMonitor()
+        {
+            string output = this.WeaveAndRun( @"
+using System;
+using PostSharp.Settings.ErrorHandling;
+using PostSharp.Settings.Profiling;
+
+static class Program
+{
+    [Profile] [ExceptionHandler] static void Run() { Console.WriteLine( ""run"" ); }
+    static int Main() { Run(); Console.WriteLine( ProfileAttribute.CollectedData ); return 0; }
+}", "PostSharp.VisualStudio.Package", "PostSharp.Settings.Support", "PostSharp.Settings.Abstractions" );
+
+            Assert.StartsWith( "run\nProgram.Run: SamplesCount 1,", output );
+        }
     }
 }

@@ -14,7 +14,7 @@ namespace PostSharp.Settings.Profiling
     /// of class methods and properties.
     /// </summary>
     [AspectTypeDependency(AspectDependencyAction.Order, AspectDependencyPosition.After, typeof(ExceptionHandlerAttribute))]
-    [AspectTypeDependency(AspectDependencyAction.Order, AspectDependencyPosition.Before, typeof(MainThreadPerformanceMonitorAspect))]
+    [AspectTypeDependency(AspectDependencyAction.Order, AspectDependencyPosition.After, typeof(MainThreadPerformanceMonitorAspect))]
     [AspectRoleDependency(AspectDependencyAction.Order, AspectDependencyPosition.After, "Validation")]
     [AspectRoleDependency(AspectDependencyAction.Order, AspectDependencyPosition.Before, "DataBinding")]
     [AspectRoleDependency(AspectDependencyAction.Order, AspectDependencyPosition.After, "Threading")]
