@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -213,8 +212,7 @@ namespace PostSharp.Compiler.Engine.Tests
                 string source = Path.Combine( directory, "Locals.il" ), assembly = Path.Combine( directory, "Locals.dll" );
                 File.WriteAllText( source, ".assembly extern mscorlib {} .assembly Locals {} .class public C extends [mscorlib]System.Object" +
                                            " { .method public static int32 M() { .locals init ( int32 unused, int32 used ) ldc.i4.1 stloc.1 ldloc.1 ret } }" );
-                using ( Process ilasm = Process.Start( new ProcessStartInfo( "ilasm", "/dll /quiet /output:\"" + assembly + "\" \"" + source + "\"" ) { UseShellExecute = false } ) )
-                    ilasm.WaitForExit();
+                Assert.Equal( 0, SyntaxTests.Run( "ilasm", "/dll /quiet /output:\"" + assembly + "\" \"" + source + "\"" ).ExitCode );
 
                 using Domain domain = new Domain();
                 MethodDefDeclaration method = ( (TypeDefDeclaration) domain.LoadAssembly( assembly ).ManifestModule.FindType( "C" ) ).Methods.GetOneByName( "M" );

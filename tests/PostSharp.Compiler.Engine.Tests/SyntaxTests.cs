@@ -258,7 +258,7 @@ class Program
             return writer.ToString();
         }
 
-        private static (int ExitCode, string Output) Run( string fileName, string arguments )
+        internal static (int ExitCode, string Output) Run( string fileName, string arguments )
         {
             ProcessStartInfo startInfo = new ProcessStartInfo( fileName, arguments )
             {
